@@ -1,0 +1,9 @@
+namespace WelvoVan.Models;
+
+public enum ClipFitMode
+{
+    None,
+    Fit,
+    Fill,
+    Stretch
+}

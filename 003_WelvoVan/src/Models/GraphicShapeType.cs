@@ -1,0 +1,7 @@
+namespace WelvoVan.Models;
+
+public enum GraphicShapeType
+{
+    Box,
+    Circle
+}

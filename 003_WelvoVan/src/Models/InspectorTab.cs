@@ -1,0 +1,15 @@
+namespace WelvoVan.Models;
+
+public enum InspectorTab
+{
+    Transform,
+    Effects = 2,
+    MotionEffects,
+    Audio,
+    Color,
+    Text,
+    Shape,
+    Presets = 9,
+    MotionPresets = 9,
+    Space3D
+}

@@ -1,0 +1,8 @@
+namespace WelvoVan.Models;
+
+public enum MaskShapeType
+{
+    Rectangle,
+    Circle,
+    Freeform
+}

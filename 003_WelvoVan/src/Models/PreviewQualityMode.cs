@@ -1,0 +1,7 @@
+namespace WelvoVan.Models;
+
+public enum PreviewQualityMode
+{
+    Optimized,
+    Original
+}

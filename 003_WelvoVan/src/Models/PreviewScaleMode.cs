@@ -1,0 +1,9 @@
+namespace WelvoVan.Models;
+
+public enum PreviewScaleMode
+{
+    Fit,
+    Fill,
+    Stretch,
+    ActualSize
+}

@@ -1,0 +1,9 @@
+namespace WelvoVan.Models;
+
+public enum TextBreakLevel
+{
+    FullText,
+    Line,
+    Word,
+    Character
+}

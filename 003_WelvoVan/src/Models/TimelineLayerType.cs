@@ -1,0 +1,8 @@
+namespace WelvoVan.Models;
+
+public enum TimelineLayerType
+{
+    Regular,
+    Adjustment,
+    Motion
+}

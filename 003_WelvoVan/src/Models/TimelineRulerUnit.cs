@@ -1,0 +1,9 @@
+namespace WelvoVan.Models;
+
+public enum TimelineRulerUnit
+{
+    Timecode,
+    Seconds,
+    Frames,
+    Meters
+}

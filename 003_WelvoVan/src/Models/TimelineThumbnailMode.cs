@@ -1,0 +1,9 @@
+namespace WelvoVan.Models;
+
+public enum TimelineThumbnailMode
+{
+    ThumbnailsStrip,
+    HeadFrame,
+    HeadMidTail,
+    FullClipSingleFrame
+}

@@ -1,0 +1,9 @@
+namespace WelvoVan.Models;
+
+public enum XmemlMediaKind
+{
+    Unknown,
+    Video,
+    Audio,
+    Image
+}

@@ -1,0 +1,7 @@
+namespace WelvoVan.Services;
+
+public enum AppTheme
+{
+    Monochrome,
+    Blue
+}

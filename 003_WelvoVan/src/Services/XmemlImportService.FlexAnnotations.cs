@@ -1,0 +1,470 @@
+using System.Xml.Linq;
+using WelvoVan.Models;
+
+namespace WelvoVan.Services;
+
+public static partial class XmemlImportService
+{
+    /// <summary>
+    /// Restores the editor's own settings from the stored node; it runs last in ToProjectClip and
+    /// overrides values derived from FCP7. A null node changes nothing.
+    /// </summary>
+    private static void ApplyProjectAnnotations(ProjectClip clip, XElement? flexNode)
+    {
+        if (flexNode == null) return;
+
+        // ClipProject identifiers (id, color, z-index).
+        var projectNode = flexNode.Element("ClipProject");
+        if (projectNode != null)
+        {
+            // A stored non-empty id replaces the generated one, so the media map in Import must be
+            // keyed after this call.
+            if (Guid.TryParse(projectNode.Element("Id")?.Value, out var idGuid) && idGuid != Guid.Empty)
+                clip.Id = idGuid;
+            var colorHex = projectNode.Element("ColorHex")?.Value;
+            if (colorHex is not null && !string.IsNullOrWhiteSpace(colorHex))
+                clip.ColorHex = colorHex;
+            if (int.TryParse(projectNode.Element("ZIndex")?.Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var z))
+                clip.ZIndex = z;
+        }
+
+        // Transform: position, scale, rotation, opacity, blend mode, flips, bypass, motion.
+        var transformNode = flexNode.Element("TransformData");
+        if (transformNode != null)
+        {
+            clip.PositionX = ParseDouble(transformNode.Element("PositionX")?.Value, clip.PositionX);
+            clip.PositionY = ParseDouble(transformNode.Element("PositionY")?.Value, clip.PositionY);
+            clip.PositionZ = ParseDouble(transformNode.Element("PositionZ")?.Value, clip.PositionZ);
+            clip.Scale = ParseDouble(transformNode.Element("Scale")?.Value, clip.Scale);
+            clip.ScaleX = ParseDouble(transformNode.Element("ScaleX")?.Value, clip.ScaleX);
+            clip.ScaleY = ParseDouble(transformNode.Element("ScaleY")?.Value, clip.ScaleY);
+            clip.ScaleZ = ParseDouble(transformNode.Element("ScaleZ")?.Value, clip.ScaleZ);
+            clip.IsUniformScale = bool.TryParse(transformNode.Element("IsUniformScale")?.Value, out var uni) ? uni : clip.IsUniformScale;
+            // Rotation defaults to 0 here, not to the current value, and all other rotation axes
+            // are always reset.
+            clip.Rotation = ParseDouble(transformNode.Element("Rotation")?.Value, 0.0);
+            clip.SourceRotation = 0.0;
+            clip.RotationX = 0.0;
+            clip.RotationY = 0.0;
+            clip.RotationZ = 0.0;
+            clip.Opacity = ParseDouble(transformNode.Element("Opacity")?.Value, clip.Opacity);
+            var blend = transformNode.Element("BlendMode")?.Value;
+            if (blend is not null && !string.IsNullOrWhiteSpace(blend)) clip.BlendMode = blend;
+            clip.IsFlippedHorizontally = bool.TryParse(transformNode.Element("IsFlippedHorizontally")?.Value, out var fh) && fh;
+            clip.IsFlippedVertically = bool.TryParse(transformNode.Element("IsFlippedVertically")?.Value, out var fv) && fv;
+            clip.IsTransformBypassed = bool.TryParse(transformNode.Element("IsTransformBypassed")?.Value, out var byp) && byp;
+            clip.MotionKeysFrozen = bool.TryParse(transformNode.Element("MotionKeysFrozen")?.Value, out var frz) && frz;
+            clip.MotionPresetName = transformNode.Element("MotionPresetName")?.Value;
+            clip.MotionTrackEnabled = bool.TryParse(transformNode.Element("MotionTrackEnabled")?.Value, out var mte) ? mte : true;
+
+            // Reconstruct motion keyframes from FLEX metadata
+            var motionKeysNode = transformNode.Element("MotionKeyframes");
+            if (motionKeysNode != null)
+            {
+                // Stored keyframes replace any keyframes built from animated Motion parameters;
+                // their rotations are always imported as 0.
+                clip.MotionKeyframes = new List<ProjectMotionKeyframe>();
+                foreach (var keyframeNode in motionKeysNode.Elements("Keyframe"))
+                {
+                    var kfx = new ProjectMotionKeyframe
+                    {
+                        Time = ParseDouble(keyframeNode.Element("Time")?.Value, 0.0),
+                        PositionX = ParseDouble(keyframeNode.Element("PositionX")?.Value, 0.0),
+                        PositionY = ParseDouble(keyframeNode.Element("PositionY")?.Value, 0.0),
+                        PositionZ = ParseDouble(keyframeNode.Element("PositionZ")?.Value, 0.0),
+                        Scale = ParseDouble(keyframeNode.Element("Scale")?.Value, 1.0),
+                        ScaleZ = ParseDouble(keyframeNode.Element("ScaleZ")?.Value, 1.0),
+                        Rotation = 0.0,
+                        RotationX = 0.0,
+                        RotationY = 0.0,
+                        RotationZ = 0.0,
+                        Easing = keyframeNode.Element("Easing")?.Value ?? "Linear",
+                    };
+                    clip.MotionKeyframes.Add(kfx);
+                }
+            }
+        }
+
+        // Crop is reset on import.
+        clip.CropLeft = 0.0;
+        clip.CropTop = 0.0;
+        clip.CropRight = 0.0;
+        clip.CropBottom = 0.0;
+        clip.CropCornerRadius = 0.0;
+        clip.CropRotation = 0.0;
+        clip.CropKeyframes = null;
+
+        var space3dNode = flexNode.Element("Space3DData");
+        if (space3dNode != null)
+        {
+            clip.IsSpace3D = bool.TryParse(space3dNode.Element("IsSpace3D")?.Value, out var is3d) && is3d;
+            clip.Space3DDepth = ParseDouble(space3dNode.Element("Depth")?.Value, clip.Space3DDepth);
+            clip.Space3DDepthRangeLimit = ParseDouble(space3dNode.Element("DepthRangeLimit")?.Value, 5000.0);
+            clip.Space3DScale = ParseDouble(space3dNode.Element("Scale")?.Value, 1.0);
+            clip.Space3DPosX = ParseDouble(space3dNode.Element("PosX")?.Value, 0.0);
+            clip.Space3DPosY = ParseDouble(space3dNode.Element("PosY")?.Value, 0.0);
+            clip.Space3DRotationX = ParseDouble(space3dNode.Element("RotationX")?.Value, 0.0);
+            clip.Space3DRotationY = ParseDouble(space3dNode.Element("RotationY")?.Value, 0.0);
+            clip.Space3DRotationZ = ParseDouble(space3dNode.Element("RotationZ")?.Value, 0.0);
+            if (Guid.TryParse(space3dNode.Element("ParentId")?.Value, out var parentId))
+                clip.Space3DParentId = parentId;
+            if (Guid.TryParse(space3dNode.Element("GroupId")?.Value, out var groupId))
+                clip.GroupId = groupId;
+            clip.Space3DGroupColor = space3dNode.Element("GroupColor")?.Value;
+        }
+        var cameraViewNode = flexNode.Element("CameraViewData");
+        if (cameraViewNode != null)
+        {
+            clip.CameraPosX = ParseDouble(cameraViewNode.Element("PosX")?.Value, 0.0);
+            clip.CameraPosXRangeLimit = ParseDouble(cameraViewNode.Element("PosXRangeLimit")?.Value, 5000.0);
+            clip.CameraPosY = ParseDouble(cameraViewNode.Element("PosY")?.Value, 800.0);
+            clip.CameraPosYRangeLimit = ParseDouble(cameraViewNode.Element("PosYRangeLimit")?.Value, 5000.0);
+            clip.CameraPosZ = ParseDouble(cameraViewNode.Element("PosZ")?.Value, 0.0);
+            clip.CameraPosZRangeLimit = ParseDouble(cameraViewNode.Element("PosZRangeLimit")?.Value, 5000.0);
+            clip.CameraPitch = ParseDouble(cameraViewNode.Element("Pitch")?.Value, 0.0);
+            clip.CameraYaw = ParseDouble(cameraViewNode.Element("Yaw")?.Value, 0.0);
+            clip.CameraRoll = ParseDouble(cameraViewNode.Element("Roll")?.Value, 0.0);
+            clip.ScenePitch = ParseDouble(cameraViewNode.Element("ScenePitch")?.Value, 0.0);
+            clip.SceneYaw = ParseDouble(cameraViewNode.Element("SceneYaw")?.Value, 0.0);
+            clip.SceneRoll = ParseDouble(cameraViewNode.Element("SceneRoll")?.Value, 0.0);
+            clip.CameraAnchorPoint = ParseDouble(cameraViewNode.Element("AnchorPoint")?.Value, 0.0);
+            clip.CameraFov = ParseDouble(cameraViewNode.Element("Fov")?.Value, 68.0);
+            clip.CameraFocalLength = ParseDouble(cameraViewNode.Element("FocalLength")?.Value, 50.0);
+            clip.CameraAutoCenter = bool.TryParse(cameraViewNode.Element("AutoCenter")?.Value, out var ac) && ac;
+            clip.CameraDofEnabled = bool.TryParse(cameraViewNode.Element("DofEnabled")?.Value, out var dof) && dof;
+            clip.CameraFocusDistance = ParseDouble(cameraViewNode.Element("FocusDistance")?.Value, 800.0);
+            clip.CameraBlurAmount = ParseDouble(cameraViewNode.Element("BlurAmount")?.Value, 2.8);
+            // These two flags default to true: only an explicit "false" turns them off.
+            clip.CameraApertureChangeBlur = !bool.TryParse(cameraViewNode.Element("ApertureChangeBlur")?.Value, out var acb) || acb;
+            clip.CameraApertureChangeLight = !bool.TryParse(cameraViewNode.Element("ApertureChangeLight")?.Value, out var acl) || acl;
+            clip.IsFocusOnTargetObject = bool.TryParse(cameraViewNode.Element("IsFocusOnTargetObject")?.Value, out var ftgt) && ftgt;
+            if (Guid.TryParse(cameraViewNode.Element("FocusTargetId")?.Value, out var focusTarget))
+                clip.CameraFocusTargetId = focusTarget;
+            clip.CameraTrackEnabled = bool.TryParse(cameraViewNode.Element("TrackEnabled")?.Value, out var cte) ? cte : true;
+
+            // Reconstruct camera keyframes from FLEX metadata
+            var cameraKeysNode = cameraViewNode.Element("CameraKeyframes");
+            if (cameraKeysNode != null)
+            {
+                clip.CameraKeyframes = new List<ProjectCameraKeyframe>();
+                foreach (var keyframeNode in cameraKeysNode.Elements("Keyframe"))
+                {
+                    var kf = new ProjectCameraKeyframe
+                    {
+                        Time = ParseDouble(keyframeNode.Element("Time")?.Value, 0.0),
+                        PosX = ParseDouble(keyframeNode.Element("PosX")?.Value, 0.0),
+                        PosY = ParseDouble(keyframeNode.Element("PosY")?.Value, 800.0),
+                        PosZ = ParseDouble(keyframeNode.Element("PosZ")?.Value, 0.0),
+                        Pitch = ParseDouble(keyframeNode.Element("Pitch")?.Value, 0.0),
+                        Yaw = ParseDouble(keyframeNode.Element("Yaw")?.Value, 0.0),
+                        Roll = ParseDouble(keyframeNode.Element("Roll")?.Value, 0.0),
+                        ScenePitch = ParseDouble(keyframeNode.Element("ScenePitch")?.Value, 0.0),
+                        SceneYaw = ParseDouble(keyframeNode.Element("SceneYaw")?.Value, 0.0),
+                        SceneRoll = ParseDouble(keyframeNode.Element("SceneRoll")?.Value, 0.0),
+                        Fov = ParseDouble(keyframeNode.Element("Fov")?.Value, 68.0),
+                        FocalLength = ParseDouble(keyframeNode.Element("FocalLength")?.Value, 50.0),
+                        DofEnabled = bool.TryParse(keyframeNode.Element("DofEnabled")?.Value, out var kfDof) && kfDof,
+                        FocusDistance = ParseDouble(keyframeNode.Element("FocusDistance")?.Value, 800.0),
+                        BlurAmount = ParseDouble(keyframeNode.Element("BlurAmount")?.Value, 2.8),
+                        Easing = keyframeNode.Element("Easing")?.Value ?? "Linear",
+                    };
+                    clip.CameraKeyframes.Add(kf);
+                }
+            }
+        }
+
+        // Adjustment data.
+        var adjNode = flexNode.Element("AdjustmentData");
+        if (adjNode != null)
+        {
+            clip.IsAdjustmentClip = bool.TryParse(adjNode.Element("IsAdjustmentClip")?.Value, out var isAdj) && isAdj;
+            var childLayers = adjNode.Element("ChildLayerIds");
+            if (childLayers != null)
+            {
+                clip.ChildLayerIds = new List<Guid>();
+                foreach (var childId in childLayers.Elements("Id"))
+                {
+                    if (Guid.TryParse(childId.Value, out var gid))
+                        clip.ChildLayerIds.Add(gid);
+                }
+            }
+        }
+
+        // Master color-adjust panel: all sliders, color wheels, filters, LUT and creative-look keys.
+        var cadNode = flexNode.Element("ColorAdjustData");
+        if (cadNode != null)
+        {
+            // Colour fields missing from the stored panel reset to neutral defaults and discard
+            // values from FCP7 filters.
+            clip.Temperature = ParseDouble(cadNode.Element("Temperature")?.Value, 0.0);
+            clip.Tint = ParseDouble(cadNode.Element("Tint")?.Value, 0.0);
+            clip.Exposure = ParseDouble(cadNode.Element("Exposure")?.Value, 0.0);
+            clip.Brightness = ParseDouble(cadNode.Element("Brightness")?.Value, 0.0);
+            clip.Contrast = ParseDouble(cadNode.Element("Contrast")?.Value, 0.0);
+            clip.Highlights = ParseDouble(cadNode.Element("Highlights")?.Value, 0.0);
+            clip.Midtones = ParseDouble(cadNode.Element("Midtones")?.Value, 0.0);
+            clip.Shadows = ParseDouble(cadNode.Element("Shadows")?.Value, 0.0);
+            clip.Whites = ParseDouble(cadNode.Element("Whites")?.Value, 0.0);
+            clip.Blacks = ParseDouble(cadNode.Element("Blacks")?.Value, 0.0);
+            clip.Saturation = ParseDouble(cadNode.Element("Saturation")?.Value, 0.0);
+            clip.Vibrance = ParseDouble(cadNode.Element("Vibrance")?.Value, 0.0);
+            clip.Gamma = ParseDouble(cadNode.Element("Gamma")?.Value, 0.0);
+            clip.Hue = ParseDouble(cadNode.Element("Hue")?.Value, 0.0);
+            clip.InvertColors = bool.TryParse(cadNode.Element("Invert")?.Value, out var inv) && inv;
+            clip.IsColorAdjustBypassed = bool.TryParse(cadNode.Element("IsBypassed")?.Value, out var byp) && byp;
+            var wheels = cadNode.Element("ColorWheels");
+            if (wheels != null)
+            {
+                clip.LiftHue = ParseDouble(wheels.Element("LiftHue")?.Value, 0.0);
+                clip.LiftSaturation = ParseDouble(wheels.Element("LiftSaturation")?.Value, 0.0);
+                clip.LiftLuminance = ParseDouble(wheels.Element("LiftLuminance")?.Value, 0.0);
+                clip.GammaHue = ParseDouble(wheels.Element("GammaHue")?.Value, 0.0);
+                clip.GammaSaturation = ParseDouble(wheels.Element("GammaSaturation")?.Value, 0.0);
+                clip.GammaLuminance = ParseDouble(wheels.Element("GammaLuminance")?.Value, 0.0);
+                clip.GainHue = ParseDouble(wheels.Element("GainHue")?.Value, 0.0);
+                clip.GainSaturation = ParseDouble(wheels.Element("GainSaturation")?.Value, 0.0);
+                clip.GainLuminance = ParseDouble(wheels.Element("GainLuminance")?.Value, 0.0);
+                clip.OffsetHue = ParseDouble(wheels.Element("OffsetHue")?.Value, 0.0);
+                clip.OffsetSaturation = ParseDouble(wheels.Element("OffsetSaturation")?.Value, 0.0);
+                clip.OffsetLuminance = ParseDouble(wheels.Element("OffsetLuminance")?.Value, 0.0);
+            }
+            var lvl = cadNode.Element("Levels");
+            if (lvl != null)
+            {
+                clip.LevelsBlackPoint = ParseDouble(lvl.Element("BlackPoint")?.Value, 0.0);
+                clip.LevelsMidpoint = ParseDouble(lvl.Element("Midpoint")?.Value, 1.0);
+                clip.LevelsWhitePoint = ParseDouble(lvl.Element("WhitePoint")?.Value, 255.0);
+                clip.LevelsOutputBlack = ParseDouble(lvl.Element("OutputBlack")?.Value, 0.0);
+                clip.LevelsOutputWhite = ParseDouble(lvl.Element("OutputWhite")?.Value, 255.0);
+            }
+            var bal = cadNode.Element("ColorBalance");
+            if (bal != null)
+            {
+                clip.ColorBalanceRed = ParseDouble(bal.Element("Red")?.Value, 0.0);
+                clip.ColorBalanceGreen = ParseDouble(bal.Element("Green")?.Value, 0.0);
+                clip.ColorBalanceBlue = ParseDouble(bal.Element("Blue")?.Value, 0.0);
+            }
+            var curv = cadNode.Element("Curves");
+            if (curv != null)
+            {
+                clip.CurvesShadows = ParseDouble(curv.Element("Shadows")?.Value, 25.0);
+                clip.CurvesMidtones = ParseDouble(curv.Element("Midtones")?.Value, 50.0);
+                clip.CurvesHighlights = ParseDouble(curv.Element("Highlights")?.Value, 75.0);
+            }
+            var filt = cadNode.Element("Filters");
+            if (filt != null)
+            {
+                clip.Filter = filt.Element("Filter")?.Value ?? "None";
+                clip.ColorizeHue = ParseDouble(filt.Element("ColorizeHue")?.Value, 180.0);
+                clip.ColorizeSaturation = ParseDouble(filt.Element("ColorizeSaturation")?.Value, 50.0);
+                clip.ColorizeAmount = ParseDouble(filt.Element("ColorizeAmount")?.Value, 0.0);
+                clip.Grayscale = ParseDouble(filt.Element("Grayscale")?.Value, 0.0);
+                clip.Sepia = ParseDouble(filt.Element("Sepia")?.Value, 0.0);
+                clip.CreativeLook = filt.Element("CreativeLook")?.Value ?? "None";
+                clip.CreativeLookIntensity = ParseDouble(filt.Element("CreativeLookIntensity")?.Value, 100.0);
+                clip.LutPath = filt.Element("LutPath")?.Value;
+            }
+            var selc = cadNode.Element("SelectiveColors");
+            if (selc != null)
+            {
+                clip.SelectiveHues = new List<double>();
+                clip.SelectiveSats = new List<double>();
+                clip.SelectiveLums = new List<double>();
+                // The three lists are filled in step, so index i of each list describes the same
+                // entry.
+                foreach (var entry in selc.Elements("SelectiveColorEntry"))
+                {
+                    clip.SelectiveHues.Add(ParseDouble(entry.Element("Hue")?.Value, 0.0));
+                    clip.SelectiveSats.Add(ParseDouble(entry.Element("Saturation")?.Value, 0.0));
+                    clip.SelectiveLums.Add(ParseDouble(entry.Element("Luminance")?.Value, 0.0));
+                }
+            }
+        }
+
+        // Effects list (skip auto-managed effects; the transform/camera/graphic/audio panels already cover them).
+        var effectsNode = flexNode.Element("ClipEffectsData");
+        if (effectsNode != null)
+        {
+            // The stored effect list replaces every catalog effect added from FCP7 filters.
+            clip.Effects.Clear();
+            foreach (var effectNode in effectsNode.Elements("Effect"))
+            {
+                var typeName = effectNode.Element("Name")?.Value ?? string.Empty;
+                // These entries are skipped because the dedicated panels restored above already
+                // cover them.
+                if (string.Equals(typeName, "Graphic", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(typeName, "GraphicClip", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(typeName, "TextBlockData", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(typeName, "TransformMotionKeyframes", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(typeName, "Camera", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(typeName, "AudioEffect", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(typeName, "Softness", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                var effect = new ProjectClipEffect
+                {
+                    Id = effectNode.Element("Id")?.Value ?? string.Empty,
+                    Name = effectNode.Element("Name")?.Value ?? string.Empty,
+                    Category = effectNode.Element("Category")?.Value ?? "Other",
+                    SubCategory = effectNode.Element("SubCategory")?.Value ?? "General",
+                    Description = effectNode.Element("Description")?.Value ?? string.Empty,
+                    IsEnabled = !bool.TryParse(effectNode.Element("IsEnabled")?.Value, out var on) || on,
+                    CustomName = effectNode.Element("CustomName")?.Value ?? string.Empty,
+                    KeyColorHex = effectNode.Element("KeyColor")?.Value,
+                    Order = int.TryParse(effectNode.Element("Order")?.Value, out var ord) ? ord : 0,
+                };
+
+                var paramsNode = effectNode.Element("Parameters");
+                if (paramsNode != null)
+                {
+                    foreach (var pNode in paramsNode.Elements("Float"))
+                    {
+                        effect.Parameters.Add(new ProjectEffectParameter
+                        {
+                            Name = pNode.Element("Name")?.Value ?? string.Empty,
+                            DisplayName = pNode.Element("DisplayName")?.Value ?? string.Empty,
+                            Value = ParseDouble(pNode.Element("Value")?.Value, 0.0),
+                            MinValue = ParseDouble(pNode.Element("MinValue")?.Value, 0.0),
+                            MaxValue = ParseDouble(pNode.Element("MaxValue")?.Value, 100.0),
+                            DefaultValue = ParseDouble(pNode.Element("DefaultValue")?.Value, 0.0),
+                            Step = ParseDouble(pNode.Element("Step")?.Value, 1.0),
+                            Unit = pNode.Element("Unit")?.Value ?? string.Empty,
+                            IsColor = bool.TryParse(pNode.Element("IsColor")?.Value, out var isC) && isC,
+                            ColorHex = pNode.Element("ColorHex")?.Value ?? string.Empty,
+                        });
+                    }
+                }
+
+                var kfsNode = effectNode.Element("Keyframes");
+                if (kfsNode != null)
+                {
+                    foreach (var kfNode in kfsNode.Elements("Keyframe"))
+                    {
+                        var kf = new ProjectEffectKeyframe
+                        {
+                            Time = ParseDouble(kfNode.Element("Time")?.Value, 0.0),
+                            Easing = kfNode.Element("Easing")?.Value ?? "Linear",
+                        };
+                        var valsNode = kfNode.Element("Values");
+                        if (valsNode != null)
+                        {
+                            foreach (var vNode in valsNode.Elements("Item"))
+                            {
+                                var pName = vNode.Attribute("Name")?.Value ?? string.Empty;
+                                if (!string.IsNullOrEmpty(pName))
+                                {
+                                    kf.Values[pName] = ParseDouble(vNode.Value, 0.0);
+                                }
+                            }
+                        }
+
+                        var colValsNode = kfNode.Element("ColorValues");
+                        if (colValsNode != null)
+                        {
+                            foreach (var cvNode in colValsNode.Elements("Item"))
+                            {
+                                var cName = cvNode.Attribute("Name")?.Value ?? string.Empty;
+                                if (!string.IsNullOrEmpty(cName))
+                                {
+                                    // XElement.Value is never null, so the white fallback is never
+                                    // used.
+                                    kf.ColorValues[cName] = cvNode.Value ?? "#FFFFFF";
+                                }
+                            }
+                        }
+                        effect.Keyframes.Add(kf);
+                    }
+                }
+
+                clip.Effects.Add(effect);
+            }
+        }
+
+        // Graphic payload (title/caption text or shape).
+        var graphicNode = flexNode.Element("GraphicData");
+        if (graphicNode != null)
+        {
+            // Missing fields take the editor's defaults for a new graphic.
+            clip.GraphicData = new GraphicClipData
+            {
+                TextContent = graphicNode.Element("TextContent")?.Value ?? "Text",
+                FontFamily = graphicNode.Element("FontFamily")?.Value ?? "Segoe UI",
+                FontSize = ParseDouble(graphicNode.Element("FontSize")?.Value, 54.0),
+                FontColorHex = graphicNode.Element("FontColorHex")?.Value ?? "#FFFFFF",
+                IsBold = bool.TryParse(graphicNode.Element("IsBold")?.Value, out var gb) && gb,
+                IsItalic = bool.TryParse(graphicNode.Element("IsItalic")?.Value, out var gi) && gi,
+                TextAlignment = graphicNode.Element("TextAlignment")?.Value ?? "Center",
+                HasOutline = bool.TryParse(graphicNode.Element("HasOutline")?.Value, out var ho) && ho,
+                OutlineColorHex = graphicNode.Element("OutlineColorHex")?.Value ?? "#000000",
+                OutlineThickness = ParseDouble(graphicNode.Element("OutlineThickness")?.Value, 4.0),
+                ShadowOpacity = ParseDouble(graphicNode.Element("ShadowOpacity")?.Value, 1.0),
+                HasTextOutline = bool.TryParse(graphicNode.Element("HasTextOutline")?.Value, out var gto) && gto,
+                TextOutlineColorHex = graphicNode.Element("TextOutlineColorHex")?.Value ?? "#000000",
+                TextOutlineThickness = ParseDouble(graphicNode.Element("TextOutlineThickness")?.Value, 2.0),
+                Tracking = ParseDouble(graphicNode.Element("Tracking")?.Value, 0.0),
+                LineSpacing = ParseDouble(graphicNode.Element("LineSpacing")?.Value, 0.0),
+                AnimationType = graphicNode.Element("AnimationType")?.Value ?? "None",
+                AnimationExitType = graphicNode.Element("AnimationExitType")?.Value ?? "None",
+                AnimationEndPercent = ParseDouble(graphicNode.Element("AnimationEndPercent")?.Value, 100.0),
+                AnimationEasing = graphicNode.Element("AnimationEasing")?.Value ?? "EaseOut",
+                TypingMode = graphicNode.Element("TypingMode")?.Value ?? "CharacterLevel",
+                AnimationFadeInOut = bool.TryParse(graphicNode.Element("AnimationFadeInOut")?.Value, out var fadeIO) && fadeIO,
+                AnimationFadeOut = bool.TryParse(graphicNode.Element("AnimationFadeOut")?.Value, out var fadeO) && fadeO,
+                HasBackground = bool.TryParse(graphicNode.Element("HasBackground")?.Value, out var gbg) && gbg,
+                BackgroundColorHex = graphicNode.Element("BackgroundColorHex")?.Value ?? "#000000",
+                BackgroundOpacity = ParseDouble(graphicNode.Element("BackgroundOpacity")?.Value, 0.6),
+                CornerRadius = ParseDouble(graphicNode.Element("CornerRadius")?.Value, 12.0),
+                Padding = ParseDouble(graphicNode.Element("Padding")?.Value, 20.0),
+                BackgroundWidth = ParseDouble(graphicNode.Element("BackgroundWidth")?.Value, 0.0),
+                BackgroundHeight = ParseDouble(graphicNode.Element("BackgroundHeight")?.Value, 0.0),
+                FillColorHex = graphicNode.Element("FillColorHex")?.Value ?? "#FF0055FF",
+                StrokeColorHex = graphicNode.Element("StrokeColorHex")?.Value ?? "#FFFFFF",
+                StrokeThickness = ParseDouble(graphicNode.Element("StrokeThickness")?.Value, 2.0),
+                ShapeCornerRadius = ParseDouble(graphicNode.Element("ShapeCornerRadius")?.Value, 0.0),
+                ShapeWidth = ParseDouble(graphicNode.Element("ShapeWidth")?.Value, 300.0),
+                ShapeHeight = ParseDouble(graphicNode.Element("ShapeHeight")?.Value, 200.0),
+            };
+            if (Enum.TryParse<GraphicKind>(graphicNode.Element("Kind")?.Value, out var gkind))
+            {
+                clip.GraphicData.Kind = gkind;
+            }
+            if (Enum.TryParse<GraphicShapeType>(graphicNode.Element("ShapeType")?.Value, out var gshape))
+            {
+                clip.GraphicData.ShapeType = gshape;
+            }
+        }
+
+        // Audio transform data.
+        var audioNode = flexNode.Element("AudioClipTransformData");
+        if (audioNode != null)
+        {
+            clip.Volume = ParseDouble(audioNode.Element("Volume")?.Value, clip.Volume);
+            clip.Pan = ParseDouble(audioNode.Element("Pan")?.Value, clip.Pan);
+            // Mute is only changed when the stored value parses; otherwise the import's own mute
+            // decision stands.
+            clip.IsAudioMuted = bool.TryParse(audioNode.Element("IsAudioMuted")?.Value, out var ma) ? ma : clip.IsAudioMuted;
+            clip.Speed = ParseDouble(audioNode.Element("Speed")?.Value, clip.Speed);
+            clip.IsReversed = bool.TryParse(audioNode.Element("IsReversed")?.Value, out var rev) && rev;
+            // Stored fade durations are seconds and override the durations derived from
+            // transitions.
+            clip.FadeInDuration = TimeSpan.FromSeconds(ParseDouble(audioNode.Element("FadeInDuration")?.Value, clip.FadeInDuration.TotalSeconds));
+            clip.FadeOutDuration = TimeSpan.FromSeconds(ParseDouble(audioNode.Element("FadeOutDuration")?.Value, clip.FadeOutDuration.TotalSeconds));
+            var fi = audioNode.Element("FadeInTransition")?.Value;
+            if (fi is not null && !string.IsNullOrWhiteSpace(fi)) clip.FadeInTransition = fi;
+            var fo = audioNode.Element("FadeOutTransition")?.Value;
+            if (fo is not null && !string.IsNullOrWhiteSpace(fo)) clip.FadeOutTransition = fo;
+            var xf = audioNode.Element("CrossfadeTransition")?.Value;
+            if (xf is not null && !string.IsNullOrWhiteSpace(xf)) clip.CrossfadeTransition = xf;
+            var hex = audioNode.Element("HeadCrossfadeTransition")?.Value;
+            if (hex is not null && !string.IsNullOrWhiteSpace(hex)) clip.HeadCrossfadeTransition = hex;
+            var txe = audioNode.Element("TailCrossfadeTransition")?.Value;
+            if (txe is not null && !string.IsNullOrWhiteSpace(txe)) clip.TailCrossfadeTransition = txe;
+            var hcf = audioNode.Element("HeadCrossfadeEasing")?.Value;
+            if (hcf is not null && !string.IsNullOrWhiteSpace(hcf)) clip.HeadCrossfadeEasing = hcf;
+            var tcf = audioNode.Element("TailCrossfadeEasing")?.Value;
+            if (tcf is not null && !string.IsNullOrWhiteSpace(tcf)) clip.TailCrossfadeEasing = tcf;
+        }
+    }
+}

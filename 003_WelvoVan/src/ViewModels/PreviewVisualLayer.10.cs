@@ -1,0 +1,187 @@
+using System.Diagnostics.CodeAnalysis;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace WelvoVan.ViewModels;
+
+/// <summary>
+/// Represents a source visual layer rendered in the preview monitor.
+/// </summary>
+public partial class PreviewVisualLayer : ObservableObject
+{
+    /// <summary>
+    /// Every derived transition value is re-announced on each progress step, so bindings redraw the
+    /// frame without reading this value themselves. Adding a derived property that reads progress
+    /// means adding its name to this list.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveX), nameof(EffectiveY), nameof(EffectiveScaleX), nameof(EffectiveScaleY), nameof(TransitionScaleX), nameof(TransitionScaleY), nameof(TransitionClip))]
+    public partial double TransitionProgress { get; set; }
+
+    /// <summary>
+    /// Direction is the only input listed here that re-announces EffectiveZIndex, so stacking order
+    /// is refreshed when a layer switches between incoming and outgoing. The scale values are not
+    /// listed, so direction alone does not refresh them.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveX), nameof(EffectiveY), nameof(EffectiveZIndex), nameof(TransitionClip))]
+    public partial bool IsTransitionOutgoing { get; set; }
+
+    /// <summary>
+    /// No derived values are announced for volume, so only bindings to this property itself see a
+    /// change.
+    /// </summary>
+    [ObservableProperty]
+    public partial double Volume { get; set; }
+
+    [ObservableProperty]
+    public partial double Pan { get; set; }
+
+    /// <summary>
+    /// One filter name drives several effect slots and the scale values. Any new effect that reads
+    /// the filter must be added to this list, or it will show stale output until another input
+    /// changes.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(EffectiveScaleX), nameof(EffectiveScaleY), nameof(ColorEffect), nameof(HasColorEffect), nameof(BlurEffect), nameof(SharpenEffect), nameof(ToneEffect), nameof(HasFilter), nameof(InvertEffect), nameof(FilterDescription))]
+    public partial string? Filter
+    {
+        get;
+        // This attribute tells the compiler's nullability analysis that the named field holds a
+        // value once the setter returns.
+        [MemberNotNull("_filter")]
+        set;
+    }
+
+    /// <summary>
+    /// A mirror flip changes only the horizontal scale sign, so only EffectiveScaleX is
+    /// re-announced.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(EffectiveScaleX))]
+    public partial bool IsFlippedHorizontally { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(EffectiveScaleY))]
+    public partial bool IsFlippedVertically { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Exposure { get; set; }
+
+    /// <summary>
+    /// Brightness feeds the white point and both brightness terms, as well as the tone and
+    /// luminance effects.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(WhitePoint), nameof(BrightnessOffset), nameof(BrightnessScale), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Brightness { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CurveEffect), nameof(ContrastPivot), nameof(GammaCurve), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Contrast { get; set; }
+
+    /// <summary>
+    /// Saturation and Vibrance both announce SaturationFactor, so that factor depends on both
+    /// values.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SaturationFactor), nameof(CurveEffect), nameof(ColorEffect), nameof(HasColorEffect), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Saturation { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CurveEffect), nameof(ContrastPivot), nameof(GammaCurve), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Gamma { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Highlights { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Midtones { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Shadows { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Temperature { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Tint { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double Hue { get; set; }
+
+    /// <summary>
+    /// Unlike the other colour inputs, vibrance does not announce HasColorGrade, so that flag is
+    /// not refreshed when only vibrance changes.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SaturationFactor), nameof(CurveEffect), nameof(ColorEffect), nameof(HasColorEffect))]
+    public partial double Vibrance { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(InvertEffect))]
+    public partial bool InvertColors { get; set; }
+
+    /// <summary>
+    /// Whites reaches the image only through WhitePoint. ToneEffect and LuminanceEffect are not
+    /// announced from here.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(WhitePoint), nameof(HasColorGrade))]
+    public partial double Whites { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CurveEffect), nameof(HasColorGrade))]
+    public partial double Blacks { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    public partial double LiftHue { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    public partial double LiftSat { get; set; }
+
+    /// <summary>
+    /// The luminance part of each wheel goes into a level value and the luminance effect. Hue and
+    /// saturation go into ColorWheelEffect instead, so the two halves of a wheel refresh different
+    /// bindings.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(LiftLevel), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double LiftLum { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    public partial double GammaHue { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    public partial double GammaSat { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(GammaLevel), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double GammaLum { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    public partial double GainHue { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    public partial double GainSat { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(GainLevel), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    public partial double GainLum { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    public partial double OffsetHue { get; set; }
+}

@@ -1,0 +1,438 @@
+using System;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using WelvoVan.Media;
+using WelvoVan.Models;
+using WelvoVan.ViewModels;
+using Microsoft.Win32;
+
+namespace WelvoVan.Views
+{
+    public partial class TimelineView : UserControl
+    {
+	    private void OnCrossfadeEdgeMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            CancelSlipDrag();
+            if (sender is not FrameworkElement fe) return;
+            if (fe.DataContext is not TimelineClip leftClip) return;
+            if (DataContext is not TimelineViewModel vm) return;
+            if (e.LeftButton != MouseButtonState.Pressed) return;
+            if (leftClip.IsLocked) { e.Handled = true; return; }
+
+            bool isEndEdge = fe.Tag?.ToString() == TrimEdgeTag.End;
+            var edge = isEndEdge ? TrimEdge.End : TrimEdge.Start;
+            // For an end edge, the paired clip is the one whose start lies within a microsecond of
+            // leftClip's end, on any track. For a start edge, it is the one whose end meets
+            // leftClip's start. Ties go to the shortest candidate.
+            var pairedClip = isEndEdge
+                ? vm.Tracks.SelectMany(t => t.Clips)
+                    .Where(x => Math.Abs(x.StartTime.TotalSeconds - leftClip.EndTime.TotalSeconds) < 0.000001)
+                    .OrderBy(x => x.EndTime).FirstOrDefault()
+                : vm.Tracks.SelectMany(t => t.Clips)
+                    .Where(x => Math.Abs(x.EndTime.TotalSeconds - leftClip.StartTime.TotalSeconds) < 0.000001)
+                    .OrderBy(x => x.StartTime).FirstOrDefault();
+
+            // With no neighbour at the seam, or a locked one, the click is still marked handled so
+            // no other drag starts from it.
+            if (pairedClip == null || pairedClip.IsLocked)
+            {
+                e.Handled = true;
+                return;
+            }
+
+            // Pause playback if running
+            if (vm.IsPlaying) vm.IsPlaying = false;
+
+            // The drag edits the neighbouring clip, not the clip whose element was pressed.
+            vm.SetActiveEditClip(pairedClip);
+
+            // Store the drag state
+            dzn = EdgeDragMode.Trim;
+            dzf = edge;
+            dzg = pairedClip;
+            dzl = fe;
+            // Every later move measures from this press point rather than from the previous move,
+            // so rounding errors don't build up over the drag.
+            dzh = e.GetPosition(ebz);
+            // Seeding the last X with the press point makes the move handler ignore jitter near
+            // the press position.
+            dzq = dzh.X;
+            // These originals are the base for all trim math during the drag. The clip's live
+            // values are overwritten on each move.
+            dzi = pairedClip.StartTime;
+            dzj = pairedClip.Duration;
+            dzk = pairedClip.SourceStartTime;
+
+            // Reset hysteresis state so the first snapped move is clean
+            vm.ResetSnapHysteresis();
+
+            BeginCrossfadeEdgePins(vm, pairedClip, edge, leftClip);
+
+            // Snapshot all clips in the same group (or just this clip if ungrouped).
+            dzm.Clear();
+            // The group query matches pairedClip's own GroupId, so the paired clip is always part
+            // of the snapshot.
+            if (pairedClip.GroupId.HasValue)
+            {
+                var groupClips = vm.Tracks
+                    .SelectMany(t => t.Clips)
+                    .Where(c => c.GroupId == pairedClip.GroupId)
+                    .ToList();
+                foreach (var gc in groupClips)
+                    dzm.Add((gc, gc.StartTime, gc.Duration, gc.SourceStartTime));
+            }
+            else
+            {
+                dzm.Add((pairedClip, pairedClip.StartTime, pairedClip.Duration, pairedClip.SourceStartTime));
+            }
+
+            // Snapshot downstream clips on the same track when rippling.
+            dzo.Clear();
+            dxl.Clear();
+            // Ripple runs when the setting is on or Z is held down. The index check guards the
+            // Tracks lookup.
+            if ((vm.IsRippleDeleteEnabled || Keyboard.IsKeyDown(Key.Z)) &&
+                pairedClip.TrackIndex >= 0 && pairedClip.TrackIndex < vm.Tracks.Count)
+            {
+                // ToList fixes the downstream set and order at press time, before any StartTime
+                // changes during the drag.
+                foreach (var c in vm.Tracks[pairedClip.TrackIndex].Clips
+                                    .Where(x => x.StartTime >= pairedClip.EndTime && x != pairedClip)
+                                    .OrderBy(x => x.StartTime)
+                                    .ToList())
+                {
+                    dxl.Add((c, c.StartTime));
+                }
+            }
+
+            vm.SelectClip(pairedClip);
+
+            vm.IsClipDragInProgress = true;
+
+            dzt = leftClip;
+
+            // Highlight trim edges
+            pairedClip.IsStartEdgeTrimming = edge == TrimEdge.Start;
+            pairedClip.IsEndEdgeTrimming = edge == TrimEdge.End;
+
+            // Capture keeps move and lost-capture events on this element even when the pointer
+            // leaves it.
+            fe.CaptureMouse();
+            e.Handled = true;
+        }
+	    private void OnClipTrimMouseMove(object sender, MouseEventArgs e)
+        {
+            if (DataContext is not TimelineViewModel vm) return;
+            if (vm.PixelsPerSecond <= 0) return;
+
+            if (e.LeftButton != MouseButtonState.Pressed) return;
+
+            // The slip branch runs only when at least one slip entry was recorded.
+            if (dzn == EdgeDragMode.Slip && dzf != TrimEdge.None && dzg != null && dzo.Count > 0)
+            {
+                var slipCur = e.GetPosition(ebz);
+                // Moves under 1 px since the last handled move are ignored.
+                if (!double.IsNaN(dzq) && Math.Abs(slipCur.X - dzq) < 1.0)
+                {
+                    e.Handled = true; return;
+                }
+                dzq = slipCur.X;
+                double slipDX = (slipCur.X - dzh.X) / vm.PixelsPerSecond;
+                var minDur = TimeSpan.FromSeconds(0.05);
+                foreach (var (slipClip, origSt, origDur, origSpeed) in dzo)
+                {
+                    // The source content covered stays fixed, and speed follows from it. Example:
+                    // 4 s at 1.5x covers 6 s of source. Stretching the clip to 3 s gives a speed
+                    // of 2.0.
+                    double contentSeconds = origDur.TotalSeconds * origSpeed;
+                    TimeSpan newDur;
+                    TimeSpan? newStart = null;
+                    if (dzf == TrimEdge.Start)
+                    {
+                        TimeSpan origEnd = origSt + origDur;
+                        TimeSpan proposedStart = origSt + TimeSpan.FromSeconds(slipDX);
+                        if (proposedStart < TimeSpan.Zero) proposedStart = TimeSpan.Zero;
+                        if (proposedStart > origEnd - minDur) proposedStart = origEnd - minDur;
+                        TimeSpan snapped = vm.SnapTrimTime(proposedStart, dzg, 12.0, null);
+                        // The snapped value is used only if it stays in range. Otherwise the
+                        // clamped unsnapped start is kept.
+                        if (snapped >= TimeSpan.Zero && snapped <= origEnd - minDur)
+                            proposedStart = snapped;
+                        newDur = origEnd - proposedStart;
+                        newStart = proposedStart;
+                    }
+                    else
+                    {
+                        TimeSpan proposedDur = origDur + TimeSpan.FromSeconds(slipDX);
+                        if (proposedDur < minDur) proposedDur = minDur;
+                        TimeSpan snappedDur = vm.SnapTrimTime(origSt + proposedDur, dzg, 12.0, null) - origSt;
+                        if (snappedDur >= minDur) proposedDur = snappedDur;
+                        newDur = proposedDur;
+                    }
+
+                    // Keep the covered source content constant and derive the new speed from it.
+                    double newSpeed = newDur.TotalSeconds > 0.0001 ? contentSeconds / newDur.TotalSeconds : origSpeed;
+                    // At the 0.1 and 20 limits, the covered content no longer stays constant.
+                    newSpeed = Math.Clamp(newSpeed, 0.1, 20.0);
+                    slipClip.Speed = newSpeed;
+                    if (newStart.HasValue) slipClip.StartTime = newStart.Value;
+                    slipClip.SetDurationWithMotionKeyRescale(newDur);
+                }
+                double guideX = (dzf == TrimEdge.Start ? dzg.StartTime.TotalSeconds : dzg.EndTime.TotalSeconds) * vm.PixelsPerSecond;
+                UpdateSpeedGuide(dzg.Speed, dzg.Duration, guideX);
+                vm.NotifyClipDragPreviewRefresh();
+                e.Handled = true;
+                return;
+            }
+
+            if (dzn == EdgeDragMode.Trim && dzf != TrimEdge.None && dzg != null)
+            {
+                var cur = e.GetPosition(ebz);
+                // The trim filter is finer than the slip filter: 0.25 px.
+                if (!double.IsNaN(dzq) && Math.Abs(cur.X - dzq) < 0.25)
+                {
+                    e.Handled = true; return;
+                }
+
+                dzq = cur.X;
+                double deltaPixels = cur.X - dzh.X;
+                double deltaSeconds = deltaPixels / vm.PixelsPerSecond;
+
+                var minDur = TimeSpan.FromSeconds(0.05);
+                bool isStillClip = dzg.MediaItem?.Type == MediaType.Image
+                                   || dzg.IsGraphic
+                                   || dzg.IsAdjustmentClip;
+                // An empty target list is passed as null.
+                var snapTargets = dzr.Count > 0 ? dzr : null;
+                if (dzf == TrimEdge.Start)
+                {
+                    TimeSpan leftUpperBound = dzi + dzj;
+                    TimeSpan rawEdge = dzi + TimeSpan.FromSeconds(deltaSeconds);
+                    if (rawEdge < TimeSpan.Zero) rawEdge = TimeSpan.Zero;
+                    double speedL = dzg.Speed > 0 ? dzg.Speed : 1.0;
+                    // The start can move earlier only as far as source content exists before
+                    // SourceStartTime, converted by speed. Example: a source start of 4 s at 2x
+                    // allows 2 s earlier. Still clips can go back to zero.
+                    TimeSpan lowerBoundL = isStillClip
+                        ? TimeSpan.Zero
+                        : dzi - TimeSpan.FromSeconds(dzk.TotalSeconds / speedL);
+                    if (rawEdge < lowerBoundL) rawEdge = lowerBoundL;
+                    // Keeps at least 50 ms of clip.
+                    TimeSpan maxEdge = leftUpperBound - minDur;
+                    if (rawEdge > maxEdge) rawEdge = maxEdge;
+
+                    // Snapping can pull the edge outside the bounds, so it is clamped again.
+                    TimeSpan snapped = vm.SnapTrimTime(rawEdge, dzg, 16.0, snapTargets);
+                    if (snapped < TimeSpan.Zero) snapped = TimeSpan.Zero;
+                    if (snapped < lowerBoundL) snapped = lowerBoundL;
+                    if (snapped > maxEdge) snapped = maxEdge;
+
+                    // Every group member shifts by the same delta, taken from the paired clip's
+                    // final clamped edge.
+                    TimeSpan deltaApplied = snapped - dzi;
+
+                    foreach (var (groupClip, origSt, origDur, origSrc) in dzm)
+                    {
+                        // Unlike isStillClip, this check doesn't count adjustment clips as still.
+                        bool isStill = groupClip.MediaItem.Type == MediaType.Image || groupClip.IsGraphic;
+                        double gSpeed = groupClip.Speed > 0 ? groupClip.Speed : 1.0;
+                        TimeSpan newSt = origSt + deltaApplied;
+                        if (newSt < TimeSpan.Zero) newSt = TimeSpan.Zero;
+                        TimeSpan origEnd = origSt + origDur;
+                        if (newSt > origEnd - minDur) newSt = origEnd - minDur;
+                        groupClip.StartTime = newSt;
+                        groupClip.SetDurationWithMotionKeyRescale(origEnd - newSt);
+                        // The source start advances by the timeline shift times speed. Example: +1
+                        // s at 2x means +2 s of source.
+                        groupClip.SourceStartTime = isStill
+                            ? TimeSpan.Zero
+                            : origSrc + TimeSpan.FromSeconds((newSt - origSt).TotalSeconds * gSpeed);
+                    }
+
+                    // Ripple: keep the group at its original position and shift downstream clips instead.
+                    if (dxl.Count > 0)
+                    {
+                        // With ripple, the group keeps its original start but keeps the shortened
+                        // duration. Downstream clips move earlier by the same amount and stop at
+                        // zero. Example: a start trim of +1 s pulls them 1 s earlier.
+                        foreach (var (groupClip, origSt, _, _) in dzm)
+                            groupClip.StartTime = origSt;
+                        foreach (var (downstreamClip, origStart) in dxl)
+                        {
+                            TimeSpan newStart = origStart - deltaApplied;
+                            downstreamClip.StartTime = newStart < TimeSpan.Zero ? TimeSpan.Zero : newStart;
+                        }
+                    }
+                }
+                else if (dzf == TrimEdge.End)
+                {
+                    double speedO = dzg.Speed > 0 ? dzg.Speed : 1.0;
+                    TimeSpan newDur = dzj + TimeSpan.FromSeconds(deltaSeconds);
+                    if (newDur < minDur) newDur = minDur;
+
+                    if (!isStillClip && dzg.MediaItem.Duration > TimeSpan.Zero)
+                    {
+                        // The end can't run past the remaining source. Example: 10 s of media,
+                        // source start 4 s, speed 2x gives at most 3 s. The minimum is 0.05 s.
+                        double remainingSecs = (dzg.MediaItem.Duration - dzk).TotalSeconds / speedO;
+                        TimeSpan sourceBound = TimeSpan.FromSeconds(Math.Max(0.05, remainingSecs));
+                        if (newDur > sourceBound)
+                            newDur = sourceBound;
+                    }
+
+                    TimeSpan rawOutPoint = dzi + newDur;
+                    TimeSpan candidateDur = vm.SnapTrimTime(rawOutPoint, dzg, 16.0, snapTargets) - dzi;
+                    if (candidateDur < minDur)
+                        candidateDur = minDur;
+
+                    // Snapping may push past the source end, so the bound is applied again.
+                    if (!isStillClip && dzg.MediaItem.Duration > TimeSpan.Zero)
+                    {
+                        TimeSpan sourceBound = TimeSpan.FromSeconds(Math.Max(0.05, (dzg.MediaItem.Duration - dzk).TotalSeconds / speedO));
+                        if (candidateDur > sourceBound)
+                            candidateDur = sourceBound;
+                    }
+
+                    // Each member applies the paired clip's delta but is clamped by its own source
+                    // length. Members can therefore end up with different changes.
+                    TimeSpan deltaApplied = candidateDur - dzj;
+                    foreach (var (groupClip, _, origDur, origSrc) in dzm)
+                    {
+                        bool isStill = groupClip.MediaItem.Type == MediaType.Image || groupClip.IsGraphic;
+                        double gSpeed = groupClip.Speed > 0 ? groupClip.Speed : 1.0;
+                        TimeSpan groupNewDur = origDur + deltaApplied;
+                        if (groupNewDur < minDur) groupNewDur = minDur;
+                        if (!isStill && groupClip.MediaItem.Duration > TimeSpan.Zero)
+                        {
+                            TimeSpan bound = TimeSpan.FromSeconds(Math.Max(0.05, (groupClip.MediaItem.Duration - origSrc).TotalSeconds / gSpeed));
+                            if (groupNewDur > bound) groupNewDur = bound;
+                        }
+                        groupClip.SetDurationWithMotionKeyRescale(groupNewDur);
+                    }
+
+                    if (dxl.Count > 0)
+                    {
+                        foreach (var (downstreamClip, origStart) in dxl)
+                        {
+                            // Downstream clips shift by the paired clip's delta, not by each
+                            // member's clamped change.
+                            TimeSpan newStart = origStart + deltaApplied;
+                            downstreamClip.StartTime = newStart < TimeSpan.Zero ? TimeSpan.Zero : newStart;
+                        }
+                    }
+
+                    // Pre-extend timeline during drag when the out point exceeds current duration.
+                    // Throttle: only update when at least 120ms have passed since the last update.
+                    {
+                        long now = Environment.TickCount64;
+                        // The timeline is extended at most every 120 ms while the raw out point is
+                        // past its current length.
+                        if (rawOutPoint > vm.TimelineDuration && now - dzu > 120)
+                        {
+                            dzu = now;
+                            vm.UpdateTimelineDuration();
+                        }
+                    }
+                }
+
+                // Register trimmed clips in the thumbnail 'dirty' cache
+                if (dzf == TrimEdge.End)
+                {
+                    // Only end trims mark clips for thumbnail regeneration.
+                    foreach (var (groupClip, _, _, _) in dzm)
+                        if (groupClip.CanGenerateStartThumbnail)
+                            dzp.Add(groupClip);
+                }
+
+                double edgeSeconds = dzf == TrimEdge.Start ? dzg.StartTime.TotalSeconds : dzg.EndTime.TotalSeconds;
+                double edgeXTrim = edgeSeconds * vm.PixelsPerSecond;
+                UpdateTrimGuide(TimeSpan.FromSeconds(edgeSeconds), edgeXTrim);
+                vm.NotifyClipDragPreviewRefresh();
+                e.Handled = true;
+            }
+
+        }
+	    /// <summary>
+	    /// Clears highlights on every clip the drag touched. The final sweep over all tracks also
+	    /// catches clips outside those snapshots.
+	    /// </summary>
+	    private void ClearTrimHighlights()
+        {
+            EndCrossfadeEdgePins();
+            if (dzg != null)
+            {
+                dzg.IsStartEdgeTrimming = false;
+                dzg.IsEndEdgeTrimming = false;
+            }
+            // Clear group members that were highlighted
+            foreach (var (groupClip, _, _, _) in dzm)
+            {
+                groupClip.IsStartEdgeTrimming = false;
+                groupClip.IsEndEdgeTrimming = false;
+            }
+            foreach (var (moveClip, _, _, _) in dzo)
+            {
+                moveClip.IsStartEdgeTrimming = false;
+                moveClip.IsEndEdgeTrimming = false;
+            }
+            if (dzw != null)
+            {
+                dzw.IsStartEdgeTrimming = false;
+                dzw.IsEndEdgeTrimming = false;
+            }
+
+            // Defensive sweep anywhere to capture broken highlights
+            if (DataContext is TimelineViewModel vm)
+            {
+                foreach (var layer in vm.Tracks)
+                    foreach (var c in layer.Clips)
+                    {
+                        if (c.IsStartEdgeTrimming) c.IsStartEdgeTrimming = false;
+                        if (c.IsEndEdgeTrimming) c.IsEndEdgeTrimming = false;
+                    }
+            }
+        }
+	    /// <summary>
+	    /// Runs when capture ends for any reason, so cleanup happens on release and on interruption
+	    /// alike.
+	    /// </summary>
+	    private void OnClipTrimLostMouseCapture(object sender, MouseEventArgs e)
+        {
+            ClearTrimHighlights();
+            HideDragStartGuide();
+            Mouse.OverrideCursor = null;
+
+            // NaN turns off the jitter filter until the next press seeds it.
+            dzq = double.NaN;
+
+            // Highlights and cursor are always reset. Drag state is reset only if a drag mode was
+            // active.
+            if (DataContext is TimelineViewModel vm && dzn != EdgeDragMode.None)
+            {
+                // Reset hysteresis so the next drag starts fresh
+                vm.ResetSnapHysteresis();
+
+                // Clean up
+                dzt = null;
+                dzm.Clear();
+                dzo.Clear();
+                dxl.Clear();
+                dzn = EdgeDragMode.None;
+                dzf = TrimEdge.None;
+                dzg = null;
+                vm.IsClipDragInProgress = false;
+                vm.SetActiveEditClip(null);
+                // During the drag the duration was only extended, with throttling, so it is
+                // recomputed in full here.
+                vm.UpdateTimelineDuration();
+                vm.NotifyClipDragPreviewRefresh(flushImmediately: true);
+                vm.NotifyClipModified();
+            }
+        }
+    }
+}
