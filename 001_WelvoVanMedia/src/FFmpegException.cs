@@ -8,4 +8,6 @@ public sealed class FFmpegException : Exception
 {
     /// <summary>Код ошибки AVERROR (отрицательное значение) или 0.</summary>
     public int ErrorCode { get; }
+
+    public FFmpegException(string message, int errorCode) : base(message) => ErrorCode = errorCode;
 }

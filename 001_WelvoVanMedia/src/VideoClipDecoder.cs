@@ -330,7 +330,7 @@ public sealed unsafe class VideoClipDecoder : IDisposable
             int r = ffmpeg.avcodec_receive_frame(codecContext, frame);
             if (r == 0)
             {
-                return DecodedFrame.ab(frame, timeBaseSeconds);
+                return DecodedFrame.Wrap(frame, timeBaseSeconds);
             }
             if (r == AverrorTryAgain)
             {
