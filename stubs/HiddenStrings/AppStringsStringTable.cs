@@ -2,7 +2,7 @@
 // The real table hides its text; nothing here decodes it. Each accessor hands back its own name.
 namespace App.Strings;
 
-public static class StringTable
+internal static class StringTable
 {
     public static string StringAt16() => "StringAt16";
     public static string StringAt19() => "StringAt19";
