@@ -1,0 +1,56 @@
+using WelvoVan.Media;
+using Xunit;
+
+namespace WelvoVan.Tests.Media;
+
+public class TimelineClockTests
+{
+    private sealed class FixedAudioClock(double seconds, bool stable) : IAudioHardwareClock
+    {
+        public double GetAudioPositionSeconds() => seconds;
+        public bool IsAudioDeviceStable => stable;
+    }
+
+    [Fact]
+    public void SeekPlayPause_KeepThePosition()
+    {
+        var clock = new TimelineClock();
+        clock.Seek(4.0);
+        Assert.Equal(4.0, clock.PositionSeconds, 6);
+        clock.Play();
+        Thread.Sleep(30);
+        clock.Pause();
+        var paused = clock.PositionSeconds;
+        Assert.InRange(paused, 4.01, 5.0);
+        Thread.Sleep(20);
+        Assert.Equal(paused, clock.PositionSeconds);
+        Assert.Equal(0.0, new TimelineClock { Speed = 2 }.PositionSeconds);
+        Assert.Throws<ArgumentOutOfRangeException>(() => clock.Speed = double.NaN);
+    }
+
+    [Fact]
+    public void Synchronize_HardSeeksPastSixtyMilliseconds()
+    {
+        var clock = new TimelineClock();
+        clock.RequestSource(ClockSource.MonotonicSystem);
+        clock.Play();
+        clock.Synchronize(10.0, ClockSource.AudioHardware);
+        Assert.InRange(clock.PositionSeconds, 10.0, 10.5);
+        Assert.True(clock.DriftMilliseconds > 9000);
+    }
+
+    [Fact]
+    public void StableAudioDevice_DrivesThePositionAtNormalSpeed()
+    {
+        var clock = new TimelineClock();
+        clock.SetAudioClockProvider(new FixedAudioClock(7.5, stable: true));
+        clock.Play();
+        Assert.Equal(ClockSource.AudioHardware, clock.ActiveSource);
+        Assert.Equal(7.5, clock.PositionSeconds, 6);
+
+        var unstable = new TimelineClock();
+        unstable.SetAudioClockProvider(new FixedAudioClock(7.5, stable: false));
+        unstable.Play();
+        Assert.InRange(unstable.PositionSeconds, 0.0, 1.0);
+    }
+}
