@@ -72,5 +72,6 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     radius = clamp(radius, 0, 0.5);
     float2 corner = abs(a) - (half - radius);
     float outside = length(max(corner, 0)) + min(max(corner.x, corner.y), 0) - radius;
-    return c * saturate(0.5 - outside / 0.002);
+    // One pixel of anti-aliasing along the outline.
+    return c * saturate(0.5 - outside / max(fwidth(outside), 0.00001));
 }
