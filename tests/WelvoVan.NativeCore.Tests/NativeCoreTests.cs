@@ -1,0 +1,109 @@
+using System.Diagnostics;
+using WelvoVan.NativeCore;
+using Xunit;
+
+namespace WelvoVan.NativeCore.Tests;
+
+/// <summary>
+/// Drives NativeCore through 002's own wrappers on media made with the ffmpeg CLI.
+/// </summary>
+public sealed class NativeCoreTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("nctest").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private string Make(string name, string args)
+    {
+        var path = Path.Combine(_dir, name);
+        using var p = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -y {args} \"{path}\"") { RedirectStandardError = true })!;
+        var err = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, err);
+        return path;
+    }
+
+    private string MakeVideo() =>
+        Make("clip.mp4", "-f lavfi -i testsrc=size=320x240:rate=25:duration=2 -f lavfi -i sine=frequency=440:duration=2 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest");
+
+    [Fact]
+    public void Probe_ReportsStreamsOfGeneratedClip()
+    {
+        Assert.True(NativeImageTools.TryProbe(MakeVideo(), out var info));
+        Assert.Equal((320, 240, 1, 1), (info.Width, info.Height, info.HasVideo, info.HasAudio));
+        Assert.Equal(25, info.Fps, 3);
+        Assert.InRange(info.DurationSeconds, 1.9, 2.2);
+        Assert.Equal(("h264", "aac", "yuv420p", 8), (info.VideoCodec, info.AudioCodec, info.PixelFormat, info.BitsPerRawSample));
+        Assert.StartsWith("mov,mp4", info.ContainerName);
+    }
+
+    [Fact]
+    public void Probe_MissingFileFails()
+    {
+        Assert.False(NativeImageTools.TryProbe(Path.Combine(_dir, "missing.mp4"), out var info));
+        Assert.Equal(0, info.HasVideo);
+    }
+
+    [Fact]
+    public void HoverSlices_WritesJpegsNamedAsHoverScrubServiceReadsThem()
+    {
+        // HoverScrubService passes (path, 20, 480, 270, 4, cacheDir, prefix) and reads {prefix}{i:00}.jpg.
+        Assert.True(NativeImageTools.TryGenerateHoverSlices(MakeVideo(), 20, 480, 270, 4, _dir, "abc_o_"));
+        for (var i = 1; i <= 20; i++)
+        {
+            var bytes = File.ReadAllBytes(Path.Combine(_dir, $"abc_o_{i:00}.jpg"));
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, bytes[..2]);
+        }
+    }
+
+    [Fact]
+    public void Mixer_ReadsTwoSourcesAsStereoAtMixerRate()
+    {
+        var a = Make("a.wav", "-f lavfi -i sine=frequency=440:sample_rate=48000:duration=1 -ac 1");
+        var b = Make("b.ogg", "-f lavfi -i aevalsrc=sin(4000*t)/8|sin(4000*t)/8:s=22050:d=1 -c:a libvorbis");
+        using var engine = new NativeAudioEngine(44100, 2);
+        var ida = engine.AddSource(a, 0.5, 1, 0, 1f, false);
+        var idb = engine.AddSource(b, 0, 1, 0, 1f, false);
+        var buf = new float[8192];
+        foreach (var (id, frames) in new[] { (ida, 22050), (idb, 44100) })
+        {
+            int total = 0, n;
+            float peak = 0;
+            while ((n = engine.ReadSource(id, buf, buf.Length)) > 0)
+            {
+                total += n;
+                for (var i = 0; i < n; i += 2) peak = Math.Max(peak, Math.Abs(buf[i + 1]));
+            }
+            Assert.InRange(total / 2, frames - 1200, frames + 1200);
+            Assert.InRange(peak, 0.115f, 0.135f); // amplitude 1/8 on both channels, the mono one too
+            Assert.True(engine.IsSourceEof(id));
+        }
+    }
+
+    [Fact]
+    public void Source_ReadsFromOffsetForwardAndBackwardWhenReversed()
+    {
+        // A ramp whose value is its own time in seconds.
+        var ramp = Make("ramp.flac", "-f lavfi -i aevalsrc=t:s=44100:d=1");
+        using var engine = new NativeAudioEngine(44100, 2);
+        var buf = new float[512];
+        var fwd = engine.AddSource(ramp, 0.25, 1, 0, 1f, false);
+        engine.ReadSource(fwd, buf, buf.Length);
+        Assert.Equal(0.25f, buf[0], 0.001f);
+        engine.SeekSource(fwd, 0.75);
+        engine.ReadSource(fwd, buf, buf.Length);
+        Assert.Equal(0.75f, buf[0], 0.001f);
+
+        var rev = engine.AddSource(ramp, 0.6, 1, 0, 1f, true);
+        int total = 0, n;
+        float last = 1f;
+        while ((n = engine.ReadSource(rev, buf, buf.Length)) > 0)
+        {
+            if (total == 0) Assert.Equal(0.6f, buf[0], 0.001f);
+            for (var i = 0; i < n; i += 2) { Assert.True(buf[i] < last); last = buf[i]; }
+            total += n;
+        }
+        Assert.Equal(0.6 * 44100, total / 2, 2.0);
+        Assert.True(engine.IsSourceEof(rev));
+    }
+}
