@@ -3,6 +3,8 @@ namespace WelvoVan.Localization;
 
 public static class Strings
 {
+    public const string EasingInstant = "Hold";
+    public const string EasingSmooth = "Smooth";
     public const string ActionApplyMediaAsProject = "Action apply media as project";
     public const string ActionProjectVideoSize = "Action project video size";
     public const string ActionSetFrameRate = "Action set frame rate";
