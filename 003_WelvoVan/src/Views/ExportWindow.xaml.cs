@@ -166,12 +166,12 @@ namespace WelvoVan.Views
                 ["h264"] = nameof(RenderOutputFormat.Mp4H264),
                 ["libx264"] = nameof(RenderOutputFormat.Mp4H264),
                 ["avc"] = nameof(RenderOutputFormat.Mp4H264),
-                ["hevc"] = nameof(RenderOutputFormat.Mp4Hevc),
-                ["h265"] = nameof(RenderOutputFormat.Mp4Hevc),
+                ["hevc"] = nameof(RenderOutputFormat.Mp4H265),
+                ["h265"] = nameof(RenderOutputFormat.Mp4H265),
                 ["av1"] = nameof(RenderOutputFormat.Mp4Av1),
-                ["vp8"] = nameof(RenderOutputFormat.WebMVp8),
-                ["vp9"] = nameof(RenderOutputFormat.WebMVp9),
-                ["prores"] = nameof(RenderOutputFormat.MovProRes),
+                ["vp8"] = nameof(RenderOutputFormat.WebmVp8),
+                ["vp9"] = nameof(RenderOutputFormat.WebmVp9),
+                ["prores"] = nameof(RenderOutputFormat.MovProRes422),
             };
             if (!map.TryGetValue(key, out string? format)) return 0;
             for (int i = 0; i < FormatComboBox.Items.Count; i++)

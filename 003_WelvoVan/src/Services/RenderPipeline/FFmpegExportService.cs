@@ -200,7 +200,7 @@ namespace WelvoVan.Services.RenderPipeline
             Job = job;
         }
 
-        internal void UpdateStatus(RenderJobStatus status)
+        internal void SetStatus(RenderJobStatus status)
         {
             Status = status;
             if (status == RenderJobStatus.Rendering)
@@ -242,11 +242,11 @@ namespace WelvoVan.Services.RenderPipeline
             StatusChanged?.Invoke(this);
         }
 
-        internal void UpdateProgress(double progress)
+        internal void SetProgress(double progress)
         {
             // Reuses the last known frame and speed values so a percentage-only report does not
             // erase them.
-            UpdateProgress(new RenderProgressInfo
+            SetProgress(new RenderProgressInfo
             {
                 Percentage = progress,
                 CurrentFrame = CurrentFrame,
@@ -258,7 +258,7 @@ namespace WelvoVan.Services.RenderPipeline
             });
         }
 
-        internal void UpdateProgress(RenderProgressInfo progress)
+        internal void SetProgress(RenderProgressInfo progress)
         {
             // Zero, empty or null fields in a report are ignored and keep the previous value; only
             // the percentage is always taken, clamped to 0–100.
@@ -288,7 +288,7 @@ namespace WelvoVan.Services.RenderPipeline
         /// Clears all run data so the entry can be queued again for a new job. Ends by moving to
         /// Queued, which raises the status notifications.
         /// </summary>
-        internal void ResetForJob(RenderJob job)
+        internal void SetJob(RenderJob job)
         {
             Job = job;
             Progress = 0;
@@ -311,7 +311,7 @@ namespace WelvoVan.Services.RenderPipeline
             OnPropertyChanged(nameof(TimeProcessed));
             OnPropertyChanged(nameof(StatusDetailText));
             OnPropertyChanged(nameof(ElapsedTime));
-            UpdateStatus(RenderJobStatus.Queued);
+            SetStatus(RenderJobStatus.Queued);
         }
     }
 }

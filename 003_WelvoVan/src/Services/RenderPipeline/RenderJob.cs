@@ -1,4 +1,6 @@
+using System.IO;
 using WelvoVan.Media;
+using WelvoVan.Services.RenderPipeline.Stages;
 
 namespace WelvoVan.Services.RenderPipeline;
 
@@ -142,9 +144,53 @@ public sealed record RenderJob
     /// Exr16Sequence counts as a sequence here, but it has no case in ExtensionFor and gets the
     /// default extension.
     /// </summary>
-    public bool IsImageSequence => Format is RenderOutputFormat.PngSequence
+    public bool IsImageSequence => Format is RenderOutputFormat.PngSequence or RenderOutputFormat.JpegSequence
                                          or RenderOutputFormat.TiffSequence
                                          or RenderOutputFormat.Exr16Sequence;
+
+    // Stages that belong to the job; RenderPipelineOrchestrator.ExecuteAsync runs them in order.
+    public DecodeAndCacheStage DecodeAndCacheStage { get; init; } = new();
+    public PrecomputeStage     PrecomputeStage     { get; init; } = new();
+    public LutBakeStage        LutBakeStage        { get; init; } = new();
+    public TheaterMaskStage    TheaterMaskStage    { get; init; } = new();
+
+    /// <summary>Full-frame PNG masks (theater bars) laid over the finished picture.</summary>
+    public IReadOnlyList<string> TheaterMaskAssets { get; init; } = [];
+
+    /// <summary>Reports pipeline progress (0..1), and stops the pipeline here once the job is cancelled.</summary>
+    public Task hd(double fraction)
+    {
+        CancellationToken.ThrowIfCancellationRequested();
+        Progress?.Report(fraction);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Start of the encode: the output folder exists, a stale output is gone, the render flag is up.</summary>
+    public Task ded(RenderJob job)
+    {
+        job.CancellationToken.ThrowIfCancellationRequested();
+        var state = RenderJobState.Of(job);
+        if (!job.IsImageSequence)
+        {
+            if (Path.GetDirectoryName(job.OutputPath) is { Length: > 0 } dir) Directory.CreateDirectory(dir);
+            if (File.Exists(job.OutputPath)) File.Delete(job.OutputPath);
+        }
+        else Directory.CreateDirectory(job.OutputPath);
+        q.aeh.IsVideoRenderInProgress = !job.IsAudioOnly;
+        AppLogger.LogInfo($"[RenderPipeline] Composing {job.JobName}: {state.VisualContexts.Count} visual, {state.AudioContexts.Count} audio clips, encoder {state.Encoder?.Name}", "Render");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>End of the encode: the output must exist; the job's temporary folder is removed.</summary>
+    public Task dee(RenderJob job)
+    {
+        var state = RenderJobState.Of(job);
+        bool written = File.Exists(job.OutputPath) || (Directory.Exists(job.OutputPath) && Directory.EnumerateFiles(job.OutputPath).Any());
+        state.DeleteTempDirectory();
+        if (!written) throw new InvalidOperationException($"The render produced no output at {job.OutputPath}.");
+        Progress?.Report(1.0);
+        return Task.CompletedTask;
+    }
 
     // -----------------------------------------------------------------
     // Extension helper
@@ -160,6 +206,7 @@ public sealed record RenderJob
         RenderOutputFormat.MovDnxhd     => q.ahb.yeg(),
         RenderOutputFormat.WebmVp9      => q.ahb.yen(),
         RenderOutputFormat.WebmAv1      => q.ahb.yen(),
+        RenderOutputFormat.WebmVp8      => q.ahb.yen(),
         RenderOutputFormat.Mp3Audio     => q.ahb.aamh(),
         RenderOutputFormat.WavAudio     => q.ahb.zdv(),
         RenderOutputFormat.FlacAudio    => q.ahb.aami(),

@@ -187,7 +187,7 @@ public static partial class RenderPipelineOrchestrator
                 (bottomLeft.x, bottomLeft.y), (bottomRight.x, bottomRight.y));
     }
 
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static string Inv(double value) => value.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Whether <paramref name="effect"/> applies to <paramref name="target"/>: the target must sit on a

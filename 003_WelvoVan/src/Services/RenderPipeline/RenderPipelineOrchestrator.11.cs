@@ -151,7 +151,7 @@ public static partial class RenderPipelineOrchestrator
         }
         string text7 = text6;
         string hardwareAcceleration = await ResolveHardwareAccelerationAsync(ffmpegPath, job.CancellationToken);
-        string arguments = $"-y {arg} {hardwareAcceleration} -filter_complex_script \"{text5}\" -map \"[aout]\" -ar 48000 -ac 2 -sample_fmt s16 {text7} -t {gridDuration.ToString("0.000000", CultureInfo.InvariantCulture)} \"{job.OutputPath}\"";
+        string arguments = $"-y -hwaccel {hardwareAcceleration} {arg} -filter_complex_script \"{text5}\" -map \"[aout]\" -ar 48000 -ac 2 -sample_fmt s16 {text7} -t {gridDuration.ToString("0.000000", CultureInfo.InvariantCulture)} \"{job.OutputPath}\"";
         await FFmpegRunner.RunWithProgressAsync(ffmpegPath, arguments, job.TotalSeconds, progress2, 0.0, 100.0, job.CancellationToken, job.FrameRate, "audio");
     }
 
@@ -173,7 +173,7 @@ public static partial class RenderPipelineOrchestrator
         string text = await ResolveHardwareAccelerationAsync(ffmpegPath, job.CancellationToken);
         // -g 1 makes every frame a keyframe, so the second pass can read the stem frame by frame
         // without seeking back.
-        string arguments = $"-y {string.Join(" ", item)} {text} -filter_complex_script \"{scriptPath2}\" {item3} -an -c:v libx264 -preset fast -crf 16 -pix_fmt yuv420p -g 1 -keyint_min 1 -bf 0 -movflags +faststart -t {job.GridDuration.ToString("0.000000", CultureInfo.InvariantCulture)} \"{visStemMp4}\"";
+        string arguments = $"-y -hwaccel {text} {string.Join(" ", item)} -filter_complex_script \"{scriptPath2}\" {item3} -an -c:v libx264 -preset fast -crf 16 -pix_fmt yuv420p -g 1 -keyint_min 1 -bf 0 -movflags +faststart -t {job.GridDuration.ToString("0.000000", CultureInfo.InvariantCulture)} \"{visStemMp4}\"";
         await FFmpegRunner.RunWithProgressAsync(ffmpegPath, arguments, job.TotalSeconds, progress2, 10.0, 80.0, job.CancellationToken, job.FrameRate, "render");
         FrameGrid grid = job.Grid;
         // The frame rate is capped at 25 and held at a minimum of 1, so a very low ExactFps still

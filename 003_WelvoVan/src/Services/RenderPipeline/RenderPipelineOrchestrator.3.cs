@@ -9,7 +9,7 @@ namespace WelvoVan.Services.RenderPipeline
     {
         private static string BuildNumericFFmpegExpression(double startTime, double endTime, string insideExpr, string outsideExpr)
         {
-            return $"if(lt(t,{F(startTime)},{F(endTime)}),{insideExpr},{outsideExpr})";
+            return $"if(between(t,{F(startTime)},{F(endTime)}),{insideExpr},{outsideExpr})";
         }
 
         private static string BuildKeyframeExpression(MotionKeyframeTrack track, Func<MotionKeyframe, double> score, double timelineOffset, double fallback)
@@ -159,7 +159,7 @@ namespace WelvoVan.Services.RenderPipeline
                 || string.Equals(curve, WelvoVan.Models.EasingCurve.Names.Sine, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static List<ClipRenderContext> CollectAudioContexts(RenderJob job, List<ClipRenderContext> videoContexts)
+        internal static List<ClipRenderContext> CollectAudioContexts(RenderJob job, List<ClipRenderContext> videoContexts)
         {
             // When audio is disabled the list is empty, even if some video clips carry audio.
             if (!job.IncludeAudio)
@@ -181,7 +181,7 @@ namespace WelvoVan.Services.RenderPipeline
             return videoOnly.Concat(audioOnly).ToList();
         }
 
-        private static List<ClipRenderContext> ReplaceSpace3DGroupsWithCaptures(List<ClipRenderContext> manifestVideoClips, RenderJob job, Dictionary<Guid, Space3DRasterizer.GroupCapture> groupCaptures)
+        internal static List<ClipRenderContext> ReplaceSpace3DGroupsWithCaptures(List<ClipRenderContext> manifestVideoClips, RenderJob job, Dictionary<Guid, Space3DRasterizer.GroupCapture> groupCaptures)
         {
             var renderedClips = new List<ClipRenderContext>();
             var layerClipByCaptureId = new Dictionary<Guid, ClipRenderContext>();

@@ -15,7 +15,7 @@ namespace WelvoVan.Services.RenderPipeline
         /// <summary>
         /// 마스크 이펙트 PNG 사전 렌더링
         /// </summary>
-        private static void PreRenderMaskPngsForAllClips(
+        internal static void PreRenderMaskPngsForAllClips(
             List<ClipRenderContext> allClips,
             int outputWidth,
             int outputHeight,

@@ -14,7 +14,7 @@ namespace WelvoVan.Services.RenderPipeline
         /// <param name="encoder">The selected encoder info.</param>
         /// <param name="hasAudio">Whether the source has audio.</param>
         /// <returns>Native ffmpeg codec arguments.</returns>
-        private static string BuildNativeCodecArgs(RenderJob job, DetectedEncoder encoder, bool hasAudio)
+        internal static string BuildNativeCodecArgs(RenderJob job, DetectedEncoder encoder, bool hasAudio)
         {
             // The tuple gives two quality values per tier: crf feeds the software encoders, h265Q
             // feeds every hardware encoder.

@@ -1,5 +1,4 @@
 using WelvoVan.Models;
-using q = WelvoVan.Services.core;
 using WelvoVan.Services.Masking;
 using WelvoVan.Services.RenderPipeline.Stages;
 using System;
@@ -127,7 +126,7 @@ namespace WelvoVan.Services.RenderPipeline
         /// <summary>
         /// Collect valid (renderable) clips, sorted by depth, track index, ZIndex and start time.
         /// </summary>
-        private static List<ClipRenderContext> CollectRenderableClips(RenderJob a, RenderSourcePolicy b = RenderSourcePolicy.OriginalOnly)
+        internal static List<ClipRenderContext> CollectRenderableClips(RenderJob a, RenderSourcePolicy b = RenderSourcePolicy.OriginalOnly)
         {
             var an = a.CanvasWidth;
             var ao = a.CanvasHeight;
@@ -162,7 +161,7 @@ namespace WelvoVan.Services.RenderPipeline
             var bi = a.VideoClips.Where(bj =>
                 (bj.Type == ClipType.Video || bj.Type == ClipType.Image || bj.Type == ClipType.GIF)
                 && System.IO.File.Exists(bj.SourcePath))
-                .Select(bl => jl(bl, an, ao, q.ahc.zek))
+                .Select(bl => jl(bl, an, ao, a, b))
                 .Where(bm => (bm.IsSpace3D || Math.Abs(bm.Space3DDepth) >= 0.001 || Math.Abs(bm.PositionZ) >= 0.001) ? !(bm.Space3DDepth == 0 && bm.PositionZ == 0) : true)
                 .OrderBy(bn => bn, System.Collections.Generic.Comparer<ClipRenderContext>.Create(CompareClips))
                 .ToList();

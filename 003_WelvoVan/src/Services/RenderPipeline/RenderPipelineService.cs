@@ -39,7 +39,11 @@ public enum RenderOutputFormat
     GifAnimation,
     ApngAnimation,
     PngSequence,
-    VobMpeg2
+    VobMpeg2,
+    WebmVp8,
+    JpegSequence,
+    TiffSequence,
+    Exr16Sequence
 }
 
 /// <summary>

@@ -1,0 +1,10 @@
+namespace q;
+
+/// <summary>
+/// Process-wide render flag that RenderPipelineOrchestrator.ExecuteAsync reads as q.aeh: raised
+/// when a video composition starts (RenderJob.ded) and lowered when it has produced its output.
+/// </summary>
+public static class aeh
+{
+    public static volatile bool IsVideoRenderInProgress;
+}
