@@ -17,12 +17,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private double _cameraPosZRangeLimit;
 
-    /// <summary>
-    /// Every range-limit property feeds the same handler, so the handler cannot tell which axis
-    /// changed and only sees the new limit value.
-    /// </summary>
-    partial void OnCameraPosZRangeLimitChanged(double value) { OnUniformRangeLimitChangedInternal(value); }
-
     [ObservableProperty]
     private double _cameraPitch;
 
@@ -35,8 +29,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private double _cameraPitchRangeLimit;
 
-    partial void OnCameraPitchRangeLimitChanged(double value) { OnUniformRangeLimitChangedInternal(value); }
-
     [ObservableProperty]
     private double _cameraYaw;
 
@@ -44,8 +36,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private double _cameraYawRangeLimit;
-
-    partial void OnCameraYawRangeLimitChanged(double value) { OnUniformRangeLimitChangedInternal(value); }
 
     [ObservableProperty]
     private double _cameraRoll;
@@ -55,8 +45,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private double _cameraRollRangeLimit;
 
-    partial void OnCameraRollRangeLimitChanged(double value) { OnUniformRangeLimitChangedInternal(value); }
-
     [ObservableProperty]
     private double _scenePitch;
 
@@ -64,8 +52,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private double _scenePitchRangeLimit;
-
-    partial void OnScenePitchRangeLimitChanged(double value) { OnUniformRangeLimitChangedInternal(value); }
 
     [ObservableProperty]
     private double _sceneYaw;
@@ -75,8 +61,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private double _sceneYawRangeLimit;
 
-    partial void OnSceneYawRangeLimitChanged(double value) { OnUniformRangeLimitChangedInternal(value); }
-
     [ObservableProperty]
     private double _sceneRoll;
 
@@ -84,8 +68,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private double _sceneRollRangeLimit;
-
-    partial void OnSceneRollRangeLimitChanged(double value) { OnUniformRangeLimitChangedInternal(value); }
 
     /// <summary>
     /// No changed hook, so toggling auto-key only notifies bindings and triggers no other work
@@ -151,24 +133,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private bool _canDetachAudioFromInspector;
-
-    [ObservableProperty]
-    private double _speed;
-
-    /// <summary>
-    /// Runs after the value is already stored, so an infinite or NaN speed stays in the property;
-    /// this hook only reports it.
-    /// </summary>
-    partial void OnSpeedChanged(double value)
-    {
-        // Both checks are needed because NaN is not infinite and infinity is not NaN.
-        if (double.IsInfinity(value) || double.IsNaN(value))
-        {
-            // Reports through ExceptionStore instead of throwing, so the setter never fails and
-            // binding keeps working.
-            ExceptionStore.AddException(new Exception("Speed cannot be infinity or NaN."));
-        }
-    }
 
     [ObservableProperty]
     private bool _isReversed;

@@ -136,13 +136,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private double _levelsOutputBlack = 0.0;
 
-    /// <summary>
-    /// Output white starts at 1.0 while output black starts at 0.0, so the initial output range
-    /// spans 0 to 1.
-    /// </summary>
-    [ObservableProperty]
-    private double _levelsOutputWhite = 1.0;
-
     [ObservableProperty]
     private double _colorBalanceRed = 0.0;
 

@@ -158,7 +158,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable {
     /// </summary>
     [ObservableProperty]
     [NotNull]
-    public partial string? TextContent { get; set; }
+    public partial string? TextContent { get; set; } = string.Empty;
 
 
     /// <summary>
@@ -173,7 +173,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable {
     /// Gets or sets the font size.
     /// </summary>
     [ObservableProperty]
-    public partial double FontSize { get; set; } = 72;
+    public partial double FontSize { get; set; } = 64;
 
 
     /// <summary>
@@ -268,7 +268,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable {
     /// Gets or sets the line spacing.
     /// </summary>
     [ObservableProperty]
-    public partial double LineSpacing { get; set; } = 1;
+    public partial double LineSpacing { get; set; } = 24;
 
 
     /// <summary>
@@ -371,5 +371,5 @@ public partial class InspectorViewModel : ObservableObject, IDisposable {
     /// Gets or sets the corner radius.
     /// </summary>
     [ObservableProperty]
-    public partial double CornerRadius { get; set; } = 30;
+    public partial double CornerRadius { get; set; } = 12;
 }

@@ -116,12 +116,6 @@ public partial class InspectorViewModel : ObservableObject
     private GraphicShapeType _shapeType = GraphicShapeType.Rectangle;
 
     [ObservableProperty]
-    private double _shapeWidth = 500;
-
-    [ObservableProperty]
-    private double _shapeHeight = 380;
-
-    [ObservableProperty]
     private string _shapeFillColorHex = "#00CC44";
 
     [ObservableProperty]
@@ -174,10 +168,6 @@ public partial class InspectorViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _isEffectSyncPlayhead = true;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PresetThumbnailHeight))]
-    private double _presetThumbnailWidth;
 
     [ObservableProperty]
     private bool _isDeformAutoKeyEnabled = true;

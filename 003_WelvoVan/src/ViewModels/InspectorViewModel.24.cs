@@ -221,11 +221,6 @@ namespace WelvoVan.ViewModels
             CommitSnapshotAfterEdit(value ? "Enable Basic Animation" : "Disable Basic Animation", coalesce: false);
         }
 
-        [ObservableProperty] double selectedTextScale;
-        [ObservableProperty] double selectedTextOffsetX;
-        [ObservableProperty] double selectedTextOffsetY;
-        [ObservableProperty] double selectedTextRotation;
-
         [ObservableProperty] bool showAnchorPoint = false;
 
         partial void OnShowAnchorPointChanged(bool value)

@@ -25,19 +25,14 @@ namespace WelvoVan.ViewModels
     public partial class InspectorViewModel : ObservableObject, IDisposable
     {
         private readonly ITransformationPresetService _transformationPresetService;
-        public ObservableCollection<EffectPreset> EffectPresets { get; }
         public double PositionX { get; set; }
         public double PositionY { get; set; }
         public double Scale { get; set; }
-        public double ScaleX { get; set; }
-        public double ScaleY { get; set; }
-        public double Rotation { get; set; }
         public double RotationX { get; set; }
         public double RotationY { get; set; }
         public double RotationZ { get; set; }
         public double ScaleZ { get; set; }
         public double PositionZ { get; set; }
-        public bool Is3DAnimateChecked { get; set; }
 
         // Add any other interesting property names you want to expose.
         private static readonly List<string> _oftoSpecificProperties = new() { WelvoVan.Localization.LocalizationHelper.Get("Text") };

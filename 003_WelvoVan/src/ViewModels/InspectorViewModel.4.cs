@@ -27,8 +27,6 @@ namespace WelvoVan.ViewModels
         private readonly ObservableCollection<InspectorTab> _tabOrder = new ObservableCollection<InspectorTab>();
         [ObservableProperty]
         private string _selectedAnchorMode = LOC("InspectorVM.Defaults.AnchorMode");
-        [ObservableProperty]
-        private double _opacity = 1d;
         /// <summary>
         /// Changing the uniform flag also raises ScaleLabel so the label text follows the toggle.
         /// </summary>
@@ -181,8 +179,6 @@ namespace WelvoVan.ViewModels
         private readonly ObservableCollection<TransformationPreset> _motionPresets = new ObservableCollection<TransformationPreset>();
         private readonly ObservableCollection<EffectPreset> _effectPresets = new ObservableCollection<EffectPreset>();
         private readonly ObservableCollection<EffectsPackage> _effectsPackages = new ObservableCollection<EffectsPackage>();
-        [ObservableProperty]
-        private double _saturation = 1d;
         /// <summary>
         /// Levels whites of 255 are the top of an 8-bit channel, so the default maps input white
         /// straight to output white.
@@ -262,21 +258,13 @@ namespace WelvoVan.ViewModels
         [ObservableProperty]
         private string _selectedEffectCategory = LOC("InspectorVM.EffectCategories.Entry1");
         [ObservableProperty]
-        private string _textContent = string.Empty;
-        [ObservableProperty]
         private string _selectedEffectName = LOC("InspectorVM.EffectList.Entry4");
         [ObservableProperty]
-        private string _selectedFontFamily = LOC("InspectorVM.Defaults.FontFamily");
-        [ObservableProperty]
         private string _fontWeight = LOC("InspectorVM.Defaults.FontWeight");
-        [ObservableProperty]
-        private double _fontSize = 64d;
         [ObservableProperty]
         private string _textColor = LOC("InspectorVM.Defaults.PrimaryColor");
         [ObservableProperty]
         private bool _isOutlineEnabled = true;
-        [ObservableProperty]
-        private string _textAlignment = LOC("InspectorVM.Defaults.TextAlignment");
         [ObservableProperty]
         private string _outlineColor = LOC("InspectorVM.Defaults.SecondaryColor");
         [ObservableProperty]
@@ -303,10 +291,6 @@ namespace WelvoVan.ViewModels
         private string _strokeColor = LOC("InspectorVM.Defaults.StrokeColor");
         [ObservableProperty]
         private double _fillOpacity = 0.75;
-        [ObservableProperty]
-        private double _cornerRadius = 12d;
-        [ObservableProperty]
-        private double _lineSpacing = 24d;
         [ObservableProperty]
         private double _shapeWidth = 1920d;
         [ObservableProperty]

@@ -69,10 +69,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private double _posX;
     [ObservableProperty] private double _posY;
-    [ObservableProperty] private double _cropTop;
-    [ObservableProperty] private double _cropBottom;
-    [ObservableProperty] private double _cropLeft;
-    [ObservableProperty] private double _cropRight;
 
     // Per-property visibility
     [ObservableProperty] private bool _showZoom;
@@ -91,7 +87,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     [ObservableProperty] private bool _showOpacity;
     [ObservableProperty] private bool _showCastsShadows;
     [ObservableProperty] private double _shadowDirection;
-    [ObservableProperty] private double _shadowDistance;
     [ObservableProperty] private double _shadowBlur;
 
     /// <summary>

@@ -4,13 +4,14 @@ using WelvoVan.Services;
 using q;
 using System;
 using System.Linq;
+using WelvoVan.Stores;
 
 namespace WelvoVan.ViewModels;
 
 public partial class InspectorViewModel : ObservableObject, IDisposable
 {
 [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraPosXChanged(double value)
+        partial void OnCameraPosXChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -33,7 +34,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraPosXRangeLimitChanged(double value)
+        partial void OnCameraPosXRangeLimitChanged(double value)
         {
             double num = Math.Max(100.0, Math.Abs(value));
             if (TargetClip != null)
@@ -46,7 +47,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraPosYChanged(double value)
+        partial void OnCameraPosYChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -69,7 +70,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraPosYRangeLimitChanged(double value)
+        partial void OnCameraPosYRangeLimitChanged(double value)
         {
             double num = Math.Max(100.0, Math.Abs(value));
             if (TargetClip != null)
@@ -82,7 +83,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraPosZChanged(double value)
+        partial void OnCameraPosZChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -105,7 +106,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraPosZRangeLimitChanged(double value)
+        partial void OnCameraPosZRangeLimitChanged(double value)
         {
             double num = Math.Max(100.0, Math.Abs(value));
             if (TargetClip != null)
@@ -118,7 +119,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraPitchChanged(double value)
+        private void OnCameraPitchChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -133,7 +134,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraPitchRangeLimitChanged(double value)
+        partial void OnCameraPitchRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
             if (TargetClip != null)
@@ -145,7 +146,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraYawChanged(double value)
+        private void OnCameraYawChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -160,7 +161,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraYawRangeLimitChanged(double value)
+        partial void OnCameraYawRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
             if (TargetClip != null)
@@ -172,7 +173,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraRollChanged(double value)
+        private void OnCameraRollChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -187,7 +188,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraRollRangeLimitChanged(double value)
+        partial void OnCameraRollRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
             if (TargetClip != null)
@@ -199,7 +200,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnScenePitchChanged(double value)
+        private void OnScenePitchChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -214,7 +215,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnScenePitchRangeLimitChanged(double value)
+        partial void OnScenePitchRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
             if (TargetClip != null)
@@ -226,7 +227,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnSceneYawChanged(double value)
+        private void OnSceneYawChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -241,7 +242,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnSceneYawRangeLimitChanged(double value)
+        partial void OnSceneYawRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
             if (TargetClip != null)
@@ -253,7 +254,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnSceneRollChanged(double value)
+        private void OnSceneRollChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -268,7 +269,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnSceneRollRangeLimitChanged(double value)
+        partial void OnSceneRollRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
             if (TargetClip != null)
@@ -280,7 +281,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraAnchorPointChanged(double value)
+        private void OnCameraAnchorPointChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -295,7 +296,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraFovChanged(double value)
+        private void OnCameraFovChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -309,7 +310,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraFocalLengthChanged(double value)
+        private void OnCameraFocalLengthChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -326,7 +327,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraAutoCenterChanged(bool value)
+        private void OnCameraAutoCenterChangedInternal(bool value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -340,7 +341,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraDofEnabledChanged(bool value)
+        private void OnCameraDofEnabledChangedInternal(bool value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -360,7 +361,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraFocusDistanceChanged(double value)
+        private void OnCameraFocusDistanceChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -380,7 +381,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraBlurAmountChanged(double value)
+        private void OnCameraBlurAmountChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -400,7 +401,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraApertureChangeBlurChanged(bool value)
+        private void OnCameraApertureChangeBlurChangedInternal(bool value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -420,7 +421,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnCameraApertureChangeLightChanged(bool value)
+        private void OnCameraApertureChangeLightChangedInternal(bool value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -440,8 +441,15 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnSpeedChanged(double value)
+        partial void OnSpeedChanged(double value)
         {
+            // Both checks are needed because NaN is not infinite and infinity is not NaN.
+            if (double.IsInfinity(value) || double.IsNaN(value))
+            {
+                // Reports through ExceptionStore instead of throwing, so the setter never fails and
+                // binding keeps working.
+                ExceptionStore.AddException(new Exception("Speed cannot be infinity or NaN."));
+            }
             if (isSyncing || TargetClip == null)
             {
                 return;
@@ -471,7 +479,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsReversedChanged(bool value)
+        partial void OnIsReversedChanged(bool value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -483,7 +491,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnVolumeChanged(double value)
+        partial void OnVolumeChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -495,7 +503,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnPanChanged(double value)
+        partial void OnPanChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -507,7 +515,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnFadeInSecondsChanged(double value)
+        partial void OnFadeInSecondsChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -519,7 +527,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnFadeOutSecondsChanged(double value)
+        partial void OnFadeOutSecondsChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -531,7 +539,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsNoiseReductionEnabledChanged(bool value)
+        partial void OnIsNoiseReductionEnabledChanged(bool value)
         {
             if (isSyncing)
             {
@@ -550,7 +558,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsEnhanceAudioEnabledChanged(bool value)
+        partial void OnIsEnhanceAudioEnabledChanged(bool value)
         {
             if (isSyncing)
             {
@@ -569,7 +577,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsReverbEnabledChanged(bool value)
+        partial void OnIsReverbEnabledChanged(bool value)
         {
             if (isSyncing)
             {
@@ -588,7 +596,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsDelayEnabledChanged(bool value)
+        partial void OnIsDelayEnabledChanged(bool value)
         {
             if (isSyncing)
             {
@@ -607,7 +615,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsPitchShifterEnabledChanged(bool value)
+        partial void OnIsPitchShifterEnabledChanged(bool value)
         {
             if (isSyncing)
             {
@@ -626,7 +634,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsEqualizerEnabledChanged(bool value)
+        partial void OnIsEqualizerEnabledChanged(bool value)
         {
             if (isSyncing)
             {
@@ -645,7 +653,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsVolumeEnhancerEnabledChanged(bool value)
+        partial void OnIsVolumeEnhancerEnabledChanged(bool value)
         {
             if (isSyncing)
             {
@@ -664,7 +672,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnSelectedFilterChanged(string value)
+        partial void OnSelectedFilterChanged(string value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -677,13 +685,13 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnSelectedTransformSubTabIndexChanged(int value)
+        partial void OnSelectedTransformSubTabIndexChanged(int value)
         {
             OnPropertyChanged(ahb.wbe());
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnIsColorAdjustBypassedChanged(bool value)
+        partial void OnIsColorAdjustBypassedChanged(bool value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -696,7 +704,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnBrightnessChanged(double value)
+        partial void OnBrightnessChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -708,7 +716,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnContrastChanged(double value)
+        partial void OnContrastChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -720,7 +728,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnExposureChanged(double value)
+        partial void OnExposureChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -732,7 +740,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnGammaChanged(double value)
+        partial void OnGammaChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -744,7 +752,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnHighlightsChanged(double value)
+        partial void OnHighlightsChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -756,7 +764,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnMidtonesChanged(double value)
+        partial void OnMidtonesChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -768,7 +776,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnShadowsChanged(double value)
+        partial void OnShadowsChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
@@ -780,7 +788,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-        private void OnWhitesChanged(double value)
+        partial void OnWhitesChanged(double value)
         {
             if (isSyncing || TargetClip == null)
             {
