@@ -32,9 +32,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private ActiveSelectionPanel _lastActiveSelectionPanel = ActiveSelectionPanel.Timeline;
 
     [ObservableProperty]
-    private DeleteTargetMemory _deleteMemory = DeleteTargetMemory.LastUsed;
-
-    [ObservableProperty]
     private string _projectName = StringResources.AppName;
 
     [ObservableProperty]
@@ -252,15 +249,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private void SetMonochromeTheme() => ShowMonochromeTheme();
-
-    [RelayCommand]
-    private void SetBlueTheme() => ShowBlueTheme();
-
-    [RelayCommand]
-    private void RebuildAudioPeaks() => StartBuildPeaks();
-
-    [RelayCommand]
     private void Undo()
     {
         TimelinePanel.Undo();
@@ -314,33 +302,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void RippleDeleteGap() => Timeline.RippleDeleteGapCommand.Execute(null);
 
     [RelayCommand]
-    private async Task SaveProjectAsync()
-    {
-        await SaveProjectInternalAsync(saveAs: false);
-    }
-
-    [RelayCommand]
-    private async Task SaveProjectAsAsync()
-    {
-        await SaveProjectInternalAsync(saveAs: true);
-    }
-
-    [RelayCommand]
     private async Task CollectProjectAsync()
     {
         await CollectProjectInternalAsync();
-    }
-
-    [RelayCommand]
-    private async Task OpenProjectAsync(string? projectPath)
-    {
-        await OpenProjectInternalAsync(projectPath);
-    }
-
-    [RelayCommand]
-    private async Task ImportXmemlAsync(string? xmlPath)
-    {
-        await ImportXmlInternalAsync(xmlPath, asTimeline: true);
     }
 
     [RelayCommand]
@@ -359,11 +323,5 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private async Task CloseProjectAsync()
     {
         await CloseProjectInternalAsync();
-    }
-
-    [RelayCommand]
-    private async Task OpenRecentProjectAsync(string? projectPath)
-    {
-        await OpenProjectInternalAsync(projectPath);
     }
 }

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.Views;
@@ -89,6 +90,7 @@ namespace WelvoVan.ViewModels
             }
         }
 
+        [RelayCommand]
         private async Task ImportXmemlAsync(string filePath)
         {
             if (string.IsNullOrEmpty(filePath))
@@ -235,6 +237,7 @@ namespace WelvoVan.ViewModels
             }
         }
 
+        [RelayCommand]
         private async Task OpenProjectAsync(string filePath)
         {
             if (string.IsNullOrEmpty(filePath))
@@ -299,6 +302,7 @@ namespace WelvoVan.ViewModels
         /// <summary>
         /// A missing recent file is skipped silently with no status message.
         /// </summary>
+        [RelayCommand]
         private async Task OpenRecentProjectAsync(string filePath)
         {
             if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))

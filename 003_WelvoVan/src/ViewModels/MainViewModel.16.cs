@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using WelvoVan;
 using WelvoVan.Models;
 using WelvoVan.Services;
@@ -123,6 +124,7 @@ namespace WelvoVan.ViewModels
             return MediaPool.MediaItems.FirstOrDefault(m => string.Equals(m.FilePath, filePath, StringComparison.OrdinalIgnoreCase));
         }
 
+        [RelayCommand]
         private async Task SaveProjectAsAsync()
         {
             IsSavingProject = true;
@@ -179,6 +181,7 @@ namespace WelvoVan.ViewModels
                 ExceptionDispatchInfo.Capture(saveFailure).Throw();
         }
 
+        [RelayCommand]
         private async Task SaveProjectAsync()
         {
             // With no file yet, Save As picks a path and then calls back here to do the actual

@@ -33,11 +33,6 @@ namespace WelvoVan.ViewModels
         [ObservableProperty] private string _backgroundProcessText = LOC.MainViewModel_ReadyLabel;
         [ObservableProperty] private string _exportPreset = LOC.MainViewModel_Original;
         [ObservableProperty] private string _previewResolutionPolicy = LOC.MainViewModel_Original;
-        [ObservableProperty] private double _playbackSpeed = 1.0;
-        [ObservableProperty] private int _projectWidth = 1920;
-        [ObservableProperty] private int _projectHeight = 1080;
-        [ObservableProperty] private double _projectFps = 25.0;
-        [ObservableProperty] private int _monitorRefreshRate = 60;
         [ObservableProperty] private DeleteTargetMemory _deleteMemory = DeleteTargetMemory.TimelineClips;
 
         private TimeSpan _lastPushedAudioPosition = TimeSpan.MinValue;

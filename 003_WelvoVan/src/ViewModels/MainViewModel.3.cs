@@ -133,11 +133,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         MarkModified();
     }
 
-    private async Task<MediaItem> ResolveOrImportMediaAsync(string filePath)
-    {
-        return await MediaPool.ResolveOrImportMediaAsync(filePath);
-    }
-
     /// <summary>
     /// Swaps the clip's media for an existing media item while keeping its position and source
     /// start. Adjustment clips are left untouched. Records one undoable ReplaceClipMediaAction.

@@ -115,8 +115,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     // Allocation-free FNV-1a over the *value bits* instead of
     // string.GetHashCode — .NET randomizes string hashing per process.
     // Double.DoubleToInt64Bits keeps -0.0/+0.0 and NaN payloads distinct.
-    private const ulong FnvOffsetBasis = 14695981039346656037UL;
-    private const ulong FnvPrime = 1099511628211UL;
 
     /// <summary>
     /// Mixes the eight bytes of v from lowest to highest, one FNV-1a step per byte. The unsigned

@@ -54,9 +54,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _isProcessing;
 
     [ObservablePropertyAttribute]
-    private bool _isProjectModified;
-
-    [ObservablePropertyAttribute]
     private bool _isMediaPoolVisible;
 
     [ObservablePropertyAttribute]
