@@ -66,63 +66,7 @@ public partial class PreviewVisualLayer : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Exposure { get; set; }
-
-    /// <summary>
-    /// Brightness feeds the white point and both brightness terms, as well as the tone and
-    /// luminance effects.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(WhitePoint), nameof(BrightnessOffset), nameof(BrightnessScale), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Brightness { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CurveEffect), nameof(ContrastPivot), nameof(GammaCurve), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Contrast { get; set; }
-
-    /// <summary>
-    /// Saturation and Vibrance both announce SaturationFactor, so that factor depends on both
-    /// values.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SaturationFactor), nameof(CurveEffect), nameof(ColorEffect), nameof(HasColorEffect), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Saturation { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CurveEffect), nameof(ContrastPivot), nameof(GammaCurve), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Gamma { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Highlights { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
     public partial double Midtones { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Shadows { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Temperature { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Tint { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
-    public partial double Hue { get; set; }
-
-    /// <summary>
-    /// Unlike the other colour inputs, vibrance does not announce HasColorGrade, so that flag is
-    /// not refreshed when only vibrance changes.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SaturationFactor), nameof(CurveEffect), nameof(ColorEffect), nameof(HasColorEffect))]
-    public partial double Vibrance { get; set; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(InvertEffect))]

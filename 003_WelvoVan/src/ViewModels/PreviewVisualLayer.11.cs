@@ -47,14 +47,8 @@ public partial class PreviewVisualLayer : ObservableObject
     private double _curvesHighlights = 0;
     public double CurvesHighlights { get => _curvesHighlights; set => SetProperty(ref _curvesHighlights, value); }
 
-    private double _colorizeHue;
-    public double ColorizeHue { get => _colorizeHue; set => SetProperty(ref _colorizeHue, value); }
-
     private double _colorizeSat;
     public double ColorizeSat { get => _colorizeSat; set => SetProperty(ref _colorizeSat, value); }
-
-    private double _colorizeAmount;
-    public double ColorizeAmount { get => _colorizeAmount; set => SetProperty(ref _colorizeAmount, value); }
 
     private double _grayscale = 0;
     public double Grayscale { get => _grayscale; set => SetProperty(ref _grayscale, value); }
@@ -86,9 +80,6 @@ public partial class PreviewVisualLayer : ObservableObject
     private double[] _selectiveCenterHues = [0, 0, 0, 0, 0, 0, 0, 0];
     public double[] SelectiveCenterHues { get => _selectiveCenterHues; set => SetProperty(ref _selectiveCenterHues, value); }
 
-    private double[] _selectiveHues = [0, 0, 0, 0, 0, 0, 0, 0];
-    public double[] SelectiveHues { get => _selectiveHues; set => SetProperty(ref _selectiveHues, value); }
-
     private double[] _selectiveSats = [0, 0, 0, 0, 0, 0, 0, 0];
     public double[] SelectiveSats { get => _selectiveSats; set => SetProperty(ref _selectiveSats, value); }
 
@@ -98,14 +89,9 @@ public partial class PreviewVisualLayer : ObservableObject
     /// <summary>
     /// Every selective array starts with eight entries. Code that replaces one should keep that
     /// length so the same index stays valid across all seven arrays.
-    /// </summary>
-    private double[] _selectiveRanges = [0.2, 0.2, 0.2, 0.2, 0.2, 0.2, 0.2, 0.2];
-    /// <summary>
     /// Unlike the hue, saturation and lightness arrays, which start at zero, ranges start at 0.2,
     /// shades at 0.1 and smooths at 0.05.
     /// </summary>
-    public double[] SelectiveRanges { get => _selectiveRanges; set => SetProperty(ref _selectiveRanges, value); }
-
     private double[] _selectiveShades = [0.1, 0.1, 0.1, 0.1, 0.1, 0.1, 0.1, 0.1];
     public double[] SelectiveShades { get => _selectiveShades; set => SetProperty(ref _selectiveShades, value); }
 

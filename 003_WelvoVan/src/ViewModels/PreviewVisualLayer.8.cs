@@ -22,10 +22,6 @@ public partial class PreviewVisualLayer : ObservableObject
     private bool _isActive;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DipPlateZIndex))]
-    private int _zIndex;
-
-    [ObservableProperty]
     private bool _isVideo;
 
     [ObservableProperty]

@@ -26,25 +26,6 @@ public partial class PreviewVisualLayer : ObservableObject
     [ObservableProperty]
     private GraphicClipData? _graphicData;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveTranslateX))]
-    private double _translateX;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveTranslateY))]
-    private double _translateY;
-
-    /// <summary>
-    /// Uniform scale feeds EffectiveScale, EffectiveScaleX and EffectiveScaleY together, so it
-    /// re-raises all three plus HasTransform.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveScale))]
-    [NotifyPropertyChangedFor(nameof(EffectiveScaleX))]
-    [NotifyPropertyChangedFor(nameof(EffectiveScaleY))]
-    [NotifyPropertyChangedFor(nameof(HasTransform))]
-    private double _scale;
-
     /// <summary>
     /// Re-raises only its own axis; EffectiveScale and EffectiveScaleY are left alone.
     /// </summary>
@@ -95,11 +76,6 @@ public partial class PreviewVisualLayer : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveTranslateY))]
     private double _motionTranslateY;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveRotation))]
-    [NotifyPropertyChangedFor(nameof(HasTransform))]
-    private double _rotation;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveRotation))]
@@ -179,9 +155,6 @@ public partial class PreviewVisualLayer : ObservableObject
     [NotifyPropertyChangedFor(nameof(EffectiveScaleX))]
     [NotifyPropertyChangedFor(nameof(EffectiveScaleY))]
     private double _sourceRotation;
-
-    [ObservableProperty]
-    private double _opacity;
 
     /// <summary>
     /// Only EffectiveCrop is re-raised when the bound clip changes.

@@ -51,9 +51,6 @@ public partial class PreviewVisualLayer : ObservableObject
     private int zIndex;
 
     [ObservableProperty]
-    private bool isActive;
-
-    [ObservableProperty]
     private bool isHovered;
 
     [ObservableProperty]
@@ -66,13 +63,7 @@ public partial class PreviewVisualLayer : ObservableObject
     private string mediaType = "Video";
 
     [ObservableProperty]
-    private ImageSource? imageSource;
-
-    [ObservableProperty]
     private string? mediaPath;
-
-    [ObservableProperty]
-    private GraphicClipData? graphicData;
 
     /// <summary>
     /// TranslateX and OffsetX both feed EffectiveTranslateX; Y follows the same pairing. Changing
@@ -101,6 +92,7 @@ public partial class PreviewVisualLayer : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveRotation))]
     [NotifyPropertyChangedFor(nameof(NoiseGrainBrush))]
+    [NotifyPropertyChangedFor(nameof(HasTransform))]
     private double rotation;
 
     [ObservableProperty]
@@ -157,6 +149,9 @@ public partial class PreviewVisualLayer : ObservableObject
     [NotifyPropertyChangedFor(nameof(EffectiveScale))]
     [NotifyPropertyChangedFor(nameof(EffectiveTranslateX))]
     [NotifyPropertyChangedFor(nameof(EffectiveTranslateY))]
+    [NotifyPropertyChangedFor(nameof(EffectiveScaleX))]
+    [NotifyPropertyChangedFor(nameof(EffectiveScaleY))]
+    [NotifyPropertyChangedFor(nameof(HasTransform))]
     private double scale = 1.0;
 
     /// <summary>
@@ -239,8 +234,8 @@ public partial class PreviewVisualLayer : ObservableObject
     private double hue;
 
     /// <summary>
-    /// Brightness and Saturation default to 1.0, while Contrast defaults to 0. A reset should
-    /// restore these same values.
+    /// Brightness and Saturation default to 0, as Contrast does. A reset should restore these same
+    /// values.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveBrightness))]
@@ -249,7 +244,7 @@ public partial class PreviewVisualLayer : ObservableObject
     [NotifyPropertyChangedFor(nameof(ActiveVisualEffect))]
     [NotifyPropertyChangedFor(nameof(EffectiveColorEffect))]
     [NotifyPropertyChangedFor(nameof(HasColorGrading))]
-    private double brightness = 1.0;
+    private double brightness;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveContrast))]
@@ -272,7 +267,7 @@ public partial class PreviewVisualLayer : ObservableObject
     [NotifyPropertyChangedFor(nameof(ActiveVisualEffect))]
     [NotifyPropertyChangedFor(nameof(EffectiveColorEffect))]
     [NotifyPropertyChangedFor(nameof(HasColorGrading))]
-    private double saturation = 1.0;
+    private double saturation;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveContrast))]
@@ -516,14 +511,14 @@ public partial class PreviewVisualLayer : ObservableObject
     private string toneCurveMode = "Linear";
 
     /// <summary>
-    /// The selective-color arrays hold six entries each and are index-aligned, so entry i in every
-    /// array describes the same band. Arrays are compared by reference, so writing one element in
+    /// The selective-color arrays are index-aligned, so entry i in every array describes the same
+    /// band. Arrays are compared by reference, so writing one element in
     /// place raises nothing. A new array must be assigned for the change to reach the view.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveSelectiveColorEffect))]
     [NotifyPropertyChangedFor(nameof(HasSelectiveColor))]
-    private double[] selectiveHues = [0, 0, 0, 0, 0, 0];
+    private double[] selectiveHues = [0, 0, 0, 0, 0, 0, 0, 0];
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveColorEffect))]
@@ -552,7 +547,7 @@ public partial class PreviewVisualLayer : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveSelectiveColorEffect))]
     [NotifyPropertyChangedFor(nameof(HasSelectiveColor))]
-    private double[] selectiveRanges = [0, 0, 0, 0, 0, 0];
+    private double[] selectiveRanges = [0.2, 0.2, 0.2, 0.2, 0.2, 0.2, 0.2, 0.2];
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveSelectiveColorEffect))]
