@@ -24,20 +24,6 @@ namespace WelvoVan.ViewModels;
 
 public partial class TimelineViewModel : ObservableObject
 {
-    public MainViewModel MainViewModel { get; set; }
-
-    public ObservableCollection<TimelineLayer> Tracks { get; } = new();
-
-    public IUndoRedoService UndoRedoService { get; set; }
-
-    public TimelineClip SelectedClip { get; set; }
-
-    public string DefaultCrossfadeTransition { get; set; }
-
-    public string DefaultTransitionEasing { get; set; }
-
-    public bool IsPlaying { get; set; }
-
     /// <summary>
     /// Applies advanced transitions between clips. Includes optional fade in/out edges.
     /// Creates automatic overlaps where there is a gap, then crossfades all overlaps.

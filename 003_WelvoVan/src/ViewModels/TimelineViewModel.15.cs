@@ -70,10 +70,6 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 }
 ";
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(TimelineDurationMs))]
-    private TimeSpan _playheadPosition;
-
     partial void OnPlayheadPositionChanged(TimeSpan value)
     {
         // Forward seeks to listeners, except while initializing or playing
@@ -84,10 +80,6 @@ float4 main(float2 uv : TEXCOORD) : COLOR
             OnTimelineSeek?.Invoke(value);
         }
     }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(TimelineDurationMs))]
-    private double _pixelsPerSecond = 50.0;
 
     private bool _isSyncingZoom; // Guard against circular sync
 
@@ -172,7 +164,6 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 
     private System.Windows.Threading.DispatcherTimer? _zoomDebounceTimer;
 
-    [ObservableProperty]
     private ObservableCollection<TimelineLayer> _layers = new();
 
     [ObservableProperty]
@@ -181,13 +172,6 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     partial void OnSelectedClipChanged(TimelineClip? value)
     {
     }
-
-    /// <summary>
-    /// Thumbnail display mode inside clips: 0 = Middle frame, 1 = Filmstrip, 2 = None.
-    /// Drives the TimelineThumbnailMode dropdown in the title bar.
-    /// </summary>
-    [ObservableProperty]
-    private TimelineThumbnailMode _timelineThumbnailMode = TimelineThumbnailMode.Filmstrip;
 
     partial void OnTimelineThumbnailModeChanged(TimelineThumbnailMode value)
     {
@@ -242,6 +226,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
         // Re-raised so the title bar dropdown stays in step after the individual flags are toggled
         // on their own.
         OnPropertyChanged(nameof(TimelineThumbnailMode));
+        RequestTimelineVisualRefresh?.Invoke();
     }
 
     [ObservableProperty]
@@ -396,12 +381,6 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     [ObservableProperty]
     private bool _hasLoopRegion = false;
 
-    [ObservableProperty]
-    private TimeSpan _loopInPosition = TimeSpan.Zero;
-
-    [ObservableProperty]
-    private TimeSpan _loopOutPosition = TimeSpan.Zero;
-
     // Viewport width of the timeline area
     [ObservableProperty]
     private double _viewportWidth = 1200.0;
@@ -433,7 +412,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     // This breaks the circular by-design deadlock that arises from relying on the VM property for wiring.
     public TimelineSequence? BoundSequence { get; set; }
 
-    partial void OnLayersChanged(ObservableCollection<Models.TimelineLayer> value)
+    private void OnLayersChanged(ObservableCollection<Models.TimelineLayer> value)
     {
         // Sync AllTracks when Layers is set via property binding
         foreach (var track in value)
@@ -487,6 +466,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     /// Default preserves prior 45px clip band; adjust in settings if guides need a different default.
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TimelineWidth))]
     private double _defaultLayerHeight = 45.0;
 
     partial void OnLayerHeightScaleChanged(double value)

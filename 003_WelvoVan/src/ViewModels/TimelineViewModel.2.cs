@@ -201,11 +201,6 @@ public partial class TimelineViewModel : ObservableObject
         set => jhl = value;
     }
 
-    private void RaiseTimelineVisualRefresh()
-    {
-        RequestTimelineVisualRefresh?.Invoke();
-    }
-
     // --------------------------------------------------------------------
     // Premiere-style render data — derived brushes the WPF Timeline
     // control binds to. Each property resolves the hex on access so a

@@ -17,6 +17,7 @@ public partial class TimelineViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(FormattedPlayheadPosition))]
     [NotifyPropertyChangedFor(nameof(CurrentFrameCount))]
     [NotifyPropertyChangedFor(nameof(FormattedFrameCount))]
+    [NotifyPropertyChangedFor(nameof(TimelineDurationMs))]
     private TimeSpan playheadPosition = TimeSpan.Zero;
 
     [ObservableProperty]
@@ -24,7 +25,8 @@ public partial class TimelineViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(FormattedTimelineDuration))]
     [NotifyPropertyChangedFor(nameof(CurrentFrameCount))]
     [NotifyPropertyChangedFor(nameof(FormattedFrameCount))]
-    private double pixelsPerSecond = 25;
+    [NotifyPropertyChangedFor(nameof(TimelineDurationMs))]
+    private double pixelsPerSecond = 50.0;
     [ObservableProperty]
     private int outputHeight = 1080;
     [ObservableProperty]
@@ -166,9 +168,6 @@ public partial class TimelineViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(LoopDuration))]
     [NotifyPropertyChangedFor(nameof(FormattedLoopDuration))]
     private TimeSpan loopOutPosition = TimeSpan.Zero;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(TimelineWidth))]
-    private double defaultLayerHeight = 800;
     private readonly ObservableCollection<TimelineLayer> tracks = new();
     private readonly ObservableCollection<TimelineSequence> sequences = new();
 

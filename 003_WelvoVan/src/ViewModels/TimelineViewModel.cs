@@ -56,15 +56,9 @@ namespace WelvoVan.ViewModels
 
         private MainViewModel? mainViewModel;
 
-        [ObservableProperty]
-        private double horizontalScrollOffset;
-
         #endregion
 
         #region Zoom Level Helpers
-
-        [ObservableProperty]
-        private ThumbnailFillMode thumbnailFillMode = ThumbnailFillMode.Actual;
 
         [ObservableProperty]
         private TimelineRulerUnit rulerUnit = TimelineRulerUnit.Seconds;
@@ -75,9 +69,6 @@ namespace WelvoVan.ViewModels
         #endregion
 
         #region Clipboard
-
-        [ObservableProperty]
-        private bool hasClipboardContent;
 
         private Action? clipboardChanged;
 
@@ -106,7 +97,6 @@ namespace WelvoVan.ViewModels
         [NotifyPropertyChangedFor(nameof(FormattedLoopDuration))]
         private bool isLoopEnabled;
 
-        [ObservableProperty]
         private double timelineWidth;
 
         /// <summary>
