@@ -120,115 +120,24 @@ public partial class MediaPoolViewModel : ObservableObject
     // Import commands
     // ------------------------------------------------------------------
 
+    /// <summary>
+    /// Opens the media file picker and imports the chosen files into the active bin.
+    /// </summary>
     [RelayCommand]
     private async Task ImportMediaAsync()
     {
+        AppLogger.LogInfo("Import media: opening file dialog", nameof(MediaPoolViewModel));
+
         List<string> paths = ide.OpenMediaFileDialog();
         if (paths.Count == 0) return;
+
+        AppLogger.LogInfo($"Import media: {paths.Count} file(s) selected", nameof(MediaPoolViewModel));
 
         // The first path's folder stands in for the whole batch. The dialog returned at least one
         // path, so paths[0] exists.
         LayoutService.Instance.LastMediaPoolPath = Path.GetDirectoryName(paths[0]);
 
         await AddFilesAsync(paths);
-    }
-
-    public async Task AddFilesAsync(IEnumerable<string> filePaths, Guid? targetBinId = null)
-    {
-        var supported = new List<string>();
-        foreach (string path in filePaths)
-        {
-            // Sidecar files next to the media are dropped without logging, so dropping a folder
-            // that holds both does not flood the log with skip messages.
-            if (path.EndsWith(MetaSidecarService.SidecarExtension, StringComparison.OrdinalIgnoreCase))
-                continue;
-
-            string ext = Path.GetExtension(path).ToLowerInvariant();
-            if (MediaItem.SupportedExtensions.Contains(ext)
-                && !UnsupportedCodecService.IsUnsupportedFile(path))
-                supported.Add(path);
-            else
-                AppLogger.LogInfo($"Import skipped: {Path.GetFileName(path)}", "MediaPool");
-        }
-
-        if (supported.Count == 0)
-        {
-            AppLogger.LogInfo("No supported media files found", "MediaPool");
-            return;
-        }
-
-        int totalCount = supported.Count;
-        AppLogger.LogInfo($"Import started ({totalCount} file{(totalCount == 1 ? "" : "s")})", "MediaPool");
-
-        // Precedence is the explicit targetBinId, then a non-empty ActiveBinId, then a new batch
-        // bin. CreateImportBatchBin only runs when neither of the first two gives a bin, so an
-        // import into an existing bin never creates an empty extra one.
-        Guid? resolvedBinId = targetBinId ??
-            ((ActiveBinId ?? Guid.Empty) != Guid.Empty
-                ? ActiveBinId
-                : CreateImportBatchBin(supported));
-
-        var cts = new CancellationTokenSource();
-        // The token source is published so the import can be cancelled from outside. FinishImport
-        // clears it only if it is still this batch's source.
-        ido = cts;
-
-        foreach (string path in supported)
-        {
-            // Cancellation is checked once per file, before that file starts, and throws out of
-            // the method. In that case FinishImport and the tab save below do not run for this
-            // batch.
-            cts.Token.ThrowIfCancellationRequested();
-
-            try
-            {
-                // Each file is handled on its own. A failure logs and moves on, so one bad file
-                // never stops the rest of the batch.
-                var media = new MediaItem(path);
-
-                // Add to UI immediately so items appear in the pool while probing/extracting run in background
-                await InvokeOnUiAsync(() =>
-                {
-                    MediaItems.Add(media);
-                    // The whole batch lands in one bin; stamp it before the item is selected.
-                    if (resolvedBinId.HasValue && default(Guid) != resolvedBinId && resolvedBinId.Value == default(Guid) == false)
-                        media.BinId = resolvedBinId;
-                    // MediaItems.Count counts the whole pool, not just this batch. If the pool
-                    // already had items, the progress text can exceed totalCount; with 3 items
-                    // present and 2 files importing, the first file shows 4/2.
-                    AppLogger.LogInfo($"Importing… ({MediaItems.Count}/{totalCount}) → {media.FileName}", "MediaPool");
-                    // Selecting the newest item matters for the proxy step, which only runs while
-                    // the item is still SelectedMediaItem. Importing several files therefore
-                    // leaves proxies only for items that are still selected when their probe
-                    // finishes.
-                    SelectedMediaItem = media;
-                    StatusMessage = $"Importiere… ({MediaItems.Count}/{totalCount}) — {media.FileName}";
-                    iei?.Invoke();
-                });
-
-                // Finish metadata, thumbnail and audio in background, then proxy
-                await ImportMediaBackgroundAsync(media, cts.Token);
-            }
-            catch (UnsupportedCodecException)
-            {
-                // Nicht erkannte Codecs ohne Warnmeldung einfach überspringen
-                AppLogger.LogInfo($"Import skipped (unsupported codec): {Path.GetFileName(path)}", "MediaPool");
-            }
-            catch (Exception ex)
-            {
-                AppLogger.LogInfo($"Import error for {Path.GetFileName(path)}: {ex.Message}", "MediaPool");
-            }
-        }
-
-        // No loading window is shown on this path, so null is passed.
-        FinishImport(cts, null);
-        TabSessionService.Instance.SaveCurrentTab(notify: false);
-
-        // This is the total pool size after import, not the number of files imported in this
-        // batch.
-        int finalCount = MediaItems.Count;
-        StatusMessage = $"Importiert: {finalCount}";
-        AppLogger.LogInfo($"Importiert: {finalCount}", "MediaPool");
     }
 
     private void FinishImport(CancellationTokenSource cts, LoadingMediaWindow? loadingWin)

@@ -28,7 +28,7 @@ namespace WelvoVan.ViewModels
         {
             // With no bin given, the bin comes from ActiveBinId as it stands when the call starts.
             // Changing the active bin later does not move clips from this batch.
-            var targetBin = binId ?? ActiveBinId;
+            Guid? targetBin = binId;
             // Cancel any prior in-flight enrichment so a re-import doesn't collide
             // with leftover background work from the previous batch.
             _enrichmentCts?.Cancel();
@@ -40,7 +40,10 @@ namespace WelvoVan.ViewModels
 
             // Paths that no longer exist are dropped silently. They appear neither in the
             // rejection notice nor in the count.
-            var candidates = filePaths.Where(File.Exists).ToList();
+            // Sidecar files next to the media are dropped without logging, so dropping a folder
+            // that holds both does not flood the log with skip messages.
+            var candidates = filePaths.Where(File.Exists)
+                .Where(p => !p.EndsWith(MetaSidecarService.SidecarExtension, StringComparison.OrdinalIgnoreCase)).ToList();
 
             // Phase 14.2 — block unsupported file types at the import door so the user
             // never sees a clip that imports successfully and then fails to decode at
@@ -55,7 +58,8 @@ namespace WelvoVan.ViewModels
                     // If a newer import cancels this one during filtering, the loop stops. Files
                     // not yet checked are neither rejected nor imported.
                     if (enrichmentCts.Token.IsCancellationRequested) break;
-                    if (UnsupportedCodecService.IsUnsupportedFile(path))
+                    if (!MediaItem.SupportedExtensions.Contains(Path.GetExtension(path).ToLowerInvariant())
+                        || UnsupportedCodecService.IsUnsupportedFile(path))
                     {
                         rejected.Add(Path.GetFileName(path));
                         continue;
@@ -75,6 +79,13 @@ namespace WelvoVan.ViewModels
                         "Unsupported Media");
                 }
             }
+
+            // Precedence is the explicit binId, then a non-empty ActiveBinId, then a new batch
+            // bin. CreateImportBatchBin only runs when neither of the first two gives a bin, so an
+            // import into an existing bin never creates an empty extra one.
+            targetBin ??= (ActiveBinId ?? Guid.Empty) != Guid.Empty
+                ? ActiveBinId
+                : candidates.Count > 0 ? CreateImportBatchBin(candidates) : null;
 
             if (enrichmentCts.Token.IsCancellationRequested)
             {
@@ -233,6 +244,7 @@ namespace WelvoVan.ViewModels
             finally
             {
                 FinishImport(enrichmentCts, phase1Window);
+                TabSessionService.Instance.SaveCurrentTab(notify: false);
             }
         }
 
@@ -337,20 +349,6 @@ namespace WelvoVan.ViewModels
             // This happens only when files were actually picked.
             ActiveBinId = bin.Id;
             await AddFilesAsync(files, bin.Id);
-        }
-
-        /// <summary>
-        /// Opens the media file picker and imports the chosen files into the active bin.
-        /// </summary>
-        public async Task ImportMediaAsync()
-        {
-            AppLogger.LogInfo("Import media: opening file dialog", nameof(MediaPoolViewModel));
-
-            var files = _dialogService.OpenMediaFilesDialog();
-            if (files == null || files.Length == 0) return;
-
-            AppLogger.LogInfo($"Import media: {files.Length} file(s) selected", nameof(MediaPoolViewModel));
-            await AddFilesAsync(files);
         }
     }
 }
