@@ -182,6 +182,13 @@ float4 main(float2 uv : TEXCOORD) : COLOR
         // thumbnails.
         this.ShowSpeedIndicator = (value == TimelineThumbnailMode.Filmstrip);
         this.ShowSpeedBadge = (value == TimelineThumbnailMode.MiddleFrame);
+        foreach (var layer in Tracks)
+        {
+            foreach (var clip in layer.Clips)
+            {
+                clip.NotifyThumbnailModeChanged(value);
+            }
+        }
     }
 
     [ObservableProperty]
@@ -259,6 +266,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     partial void OnSpeedIndicatorColorChanged(string value)
     {
         SpeedIndicatorShaderConstants.UpdateColorFromHex(value);
+        RaiseTimelineVisualRefresh();
     }
 
     [ObservableProperty]
@@ -269,6 +277,11 @@ float4 main(float2 uv : TEXCOORD) : COLOR
         // The shader only needs the magnitude, so reverse playback animates the wave at the same
         // speed as forward playback.
         SpeedIndicatorShaderConstants.UpdatePlaybackSpeed(Math.Abs(value));
+        // The tolerance stops the two speed properties from echoing changes back and forth.
+        if (MainViewModel != null && Math.Abs(MainViewModel.PlaybackSpeed - value) > 0.001)
+        {
+            MainViewModel.PlaybackSpeed = value;
+        }
     }
 
     [ObservableProperty]
@@ -277,6 +290,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     partial void OnSpeedIndicatorThicknessChanged(double value)
     {
         SpeedIndicatorShaderConstants.UpdateTrackHeight(value);
+        RaiseTimelineVisualRefresh();
     }
 
     [ObservableProperty]
@@ -285,6 +299,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     partial void OnSpeedIndicatorWavelengthChanged(double value)
     {
         SpeedIndicatorShaderConstants.UpdateWavelength(value);
+        RaiseTimelineVisualRefresh();
     }
 
     [ObservableProperty]
@@ -295,6 +310,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
         // Writes a static on TimelineClip, so the ratio applies to every clip, not just clips of
         // this timeline.
         TimelineClip.ThumbnailHeightRatio = value;
+        RaiseTimelineVisualRefresh();
     }
 
     private static string NormalizeHexColorForCompute(string colorValue)
@@ -325,9 +341,11 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 
     [ObservableProperty]
     private ThumbnailFillMode _thumbnailFillMode;
+    partial void OnThumbnailFillModeChanged(ThumbnailFillMode value) => RaiseTimelineVisualRefresh();
 
     [ObservableProperty]
     private TimelineRulerUnit _timelineRulerUnit;
+    partial void OnTimelineRulerUnitChanged(TimelineRulerUnit value) => RaiseTimelineVisualRefresh();
 
     [ObservableProperty]
     private double _defaultCrossfadeDuration;
