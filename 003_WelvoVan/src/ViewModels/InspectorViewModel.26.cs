@@ -25,14 +25,14 @@ namespace WelvoVan.ViewModels
     public partial class InspectorViewModel : ObservableObject, IDisposable
     {
         private readonly ITransformationPresetService _transformationPresetService;
-        public double PositionX { get; set; }
-        public double PositionY { get; set; }
-        public double Scale { get; set; }
-        public double RotationX { get; set; }
-        public double RotationY { get; set; }
-        public double RotationZ { get; set; }
-        public double ScaleZ { get; set; }
-        public double PositionZ { get; set; }
+        [ObservableProperty] private double _positionX;
+        [ObservableProperty] private double _positionY;
+        [ObservableProperty] private double _scale;
+        [ObservableProperty] private double _rotationX;
+        [ObservableProperty] private double _rotationY;
+        [ObservableProperty] private double _rotationZ;
+        [ObservableProperty] private double _scaleZ;
+        [ObservableProperty] private double _positionZ;
 
         // Add any other interesting property names you want to expose.
         private static readonly List<string> _oftoSpecificProperties = new() { WelvoVan.Localization.LocalizationHelper.Get("Text") };
