@@ -435,11 +435,11 @@ namespace WelvoVan.Models
                     // Handlers are detached from the old collection and from each of its effects,
                     // so the effects do not keep this clip alive or raise events on it after
                     // replacement.
-                    _effects.CollectionChanged -= OnEffectsCollectionChanged;
+                    _effects.CollectionChanged -= VideoEffectsCollectionChanged;
                     foreach (var effect in _effects)
                     {
                         effect.PropertyChanged -= OnEffectPropertyChanged;
-                        effect.IsEnabledChanged -= OnEffectIsEnabledChanged;
+                        effect.IsEnabledChanged -= OnEffectsStateChanged;
                     }
                 }
 
@@ -447,11 +447,11 @@ namespace WelvoVan.Models
                 // after a set.
                 _effects = value ?? new ObservableCollection<ClipEffect>();
 
-                _effects.CollectionChanged += OnEffectsCollectionChanged;
+                _effects.CollectionChanged += VideoEffectsCollectionChanged;
                 foreach (var effect in _effects)
                 {
                     effect.PropertyChanged += OnEffectPropertyChanged;
-                    effect.IsEnabledChanged += OnEffectIsEnabledChanged;
+                    effect.IsEnabledChanged += OnEffectsStateChanged;
                 }
 
                 // HasEffects depends on the collection, so it is raised together with Effects.

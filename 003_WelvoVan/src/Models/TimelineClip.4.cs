@@ -206,10 +206,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
             // Unhooks from the old instance before replacing it. Without this, the old object
             // would keep raising changes into this clip and keep it alive.
             if (sdr is not null)
-                sdr.PropertyChanged -= OnGraphicDataPropertyChanged;
+                sdr.PropertyChanged -= GraphicData_PropertyChanged;
             sdr = value;
             if (sdr is not null)
-                sdr.PropertyChanged += OnGraphicDataPropertyChanged;
+                sdr.PropertyChanged += GraphicData_PropertyChanged;
             // Runs after the handler is attached and before GraphicData's change is raised, so
             // listeners see the new data already wired up.
             OnGraphicDataAttached(value);

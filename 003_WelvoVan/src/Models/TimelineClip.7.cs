@@ -17,10 +17,13 @@ namespace WelvoVan.Models
     public partial class TimelineClip : ObservableObject, IDisposable
     {
         private TimeSpan _offset = TimeSpan.Zero;
+        [ObservableProperty]
         private TimeSpan _duration = TimeSpan.FromSeconds(5);
         private TimeSpan _sourceIn = TimeSpan.Zero;
+        [ObservableProperty]
         private string _sourcePath = string.Empty;
         private string _sourceKind = TimelineFlatAssetKind.VideoClip;
+        [ObservableProperty]
         private double _timelineVolume = 1.0;
         /// <summary>
         /// Default translate values are 1.0 and not zero.
@@ -32,9 +35,13 @@ namespace WelvoVan.Models
         private double _colorContrast = 1.0;
         private string _colorTint = "#FFFFFFFF";
         private double _colorHueShift = 1.0;
+        [ObservableProperty]
         private TimeSpan _fadeInDuration = TimeSpan.Zero;
+        [ObservableProperty]
         private TimeSpan _fadeOutDuration = TimeSpan.Zero;
+        [ObservableProperty]
         private string _fadeInEasing = TimelineFlatAssetKind.None;
+        [ObservableProperty]
         private string _fadeOutEasing = TimelineFlatAssetKind.None;
         private string _masterFadeInEasing = TimelineFlatAssetKind.None;
         private string _masterFadeOutEasing = TimelineFlatAssetKind.None;
@@ -44,6 +51,7 @@ namespace WelvoVan.Models
         private string _audioWidthEasing = TimelineFlatAssetKind.None;
         private double _audioTrim = 1.0;
         private double _audioWidth = 1.0;
+        [ObservableProperty]
         private double _transitionVolume = 1.0;
         private double _velocityMaxScale = 2000.0;
         private double _velocityMinScale = 2000.0;
@@ -79,6 +87,7 @@ namespace WelvoVan.Models
         private bool _endTransitionPreviousTransformation = true;
         private bool _endTransitionPreviousTrim = true;
         private ObservableCollection<Guid> _childLayerIds = new ObservableCollection<Guid>();
+        [ObservableProperty]
         private string _colorHex = TimelineFlatAssetKind.HexWhite;
         private double _volumeMaxScale = 1.0;
         private double _volumeBlur = 255.0;
@@ -102,7 +111,6 @@ namespace WelvoVan.Models
         private double[] _secondarySatThreshold = { 50, 50, 50, 50, 50, 50, 50, 50 };
         private double _sourceWidth = 1.0;
         private double _sourceHeight = 1.0;
-        private ObservableCollection<ClipEffect> _videoEffects = new ObservableCollection<ClipEffect>();
         private Guid _id = Guid.NewGuid();
         private TimelineThumbnailMode _thumbnailStripMode = TimelineThumbnailMode.HeadFrame;
         private string _thumbnailCacheKey = string.Empty;
@@ -112,7 +120,7 @@ namespace WelvoVan.Models
         /// </summary>
         public TimelineClip()
         {
-            _videoEffects.CollectionChanged += VideoEffectsCollectionChanged;
+            _effects.CollectionChanged += VideoEffectsCollectionChanged;
             _childLayerIds.CollectionChanged += ChildLayerIdsCollectionChanged;
         }
 
@@ -401,19 +409,19 @@ namespace WelvoVan.Models
         {
             // This guards the case where the collection field has been set to null after
             // construction.
-            if (_videoEffects == null) _videoEffects = new ObservableCollection<ClipEffect>();
+            if (_effects == null) _effects = new ObservableCollection<ClipEffect>();
             // The default transform is inserted at index 0 so that it comes before any other
             // effect.
-            if (_videoEffects.Count(e => ClipEffectCatalog.IsTransformationEffect(e.Name)) == 0)
+            if (_effects.Count(e => ClipEffectCatalog.IsTransformationEffect(e.Name)) == 0)
             {
                 var def = ClipEffectCatalog.CreateEffect(ClipEffectCatalog.Transformation);
                 if (def != null)
                 {
                     def.IsEnabled = true; def.IsSelected = true; def.IsExpanded = true;
-                    _videoEffects.Insert(0, def); IsTransformBypassed = false;
+                    _effects.Insert(0, def); IsTransformBypassed = false;
                 }
             }
-            var Xfm = _videoEffects.FirstOrDefault(e => ClipEffectCatalog.IsTransformationEffect(e.Name));
+            var Xfm = _effects.FirstOrDefault(e => ClipEffectCatalog.IsTransformationEffect(e.Name));
             if (Xfm != null)
             {
                 // Motion keyframes are copied into the transform effect only when the effect has
@@ -546,9 +554,5 @@ namespace WelvoVan.Models
         }
 
         public void NotifyVisualPreferencesChanged() { OnPropertyChanged(nameof(ClipDisplayLeft)); OnPropertyChanged(nameof(ClipDisplayTop)); OnPropertyChanged(nameof(ShowThumbnailArea)); OnPropertyChanged(nameof(ShowThumbnail)); OnPropertyChanged(nameof(Surface)); OnPropertyChanged(nameof(TextToneBrush)); }
-        /// <summary>
-        /// Regenerates the still thumbnails, passing true and false to RegenerateStillsAsync.
-        /// </summary>
-        public async Task EnsureMidAndTailThumbnailsAsync() { await RegenerateStillsAsync(true, false); }
     }
 }

@@ -256,7 +256,7 @@ namespace WelvoVan.Models
             return clone;
         }
 
-        private async Task EnsureMidAndTailThumbnailsAsync()
+        public async Task EnsureMidAndTailThumbnailsAsync()
         {
             if (!CanGenerateStartThumbnail)
             {
@@ -308,12 +308,12 @@ namespace WelvoVan.Models
                     await clip.UpdateStartThumbnailAsync();
                 }
 
-                if (EnableFilmstripGeneration && clip._thumbnailMode == TimelineThumbnailMode.Filmstrip)
+                if (EnableFilmstripGeneration && clip._thumbnailStripMode == TimelineThumbnailMode.Filmstrip)
                 {
                     await clip.UpdateFilmstripAsync();
                 }
 
-                if (requestMidTail && clip._thumbnailMode == TimelineThumbnailMode.HeadMidTail)
+                if (requestMidTail && clip._thumbnailStripMode == TimelineThumbnailMode.HeadMidTail)
                 {
                     await clip.EnsureMidAndTailThumbnailsAsync();
                 }
@@ -419,7 +419,7 @@ namespace WelvoVan.Models
         /// </summary>
         partial void OnMediaItemChanging(MediaItem? value)
         {
-            if (MediaItem != null) MediaItem.PropertyChanged -= MediaItem_PropertyChanged;
+            if (MediaItem != null) MediaItem.PropertyChanged -= OnMediaItemPropertyChanged;
         }
 
         partial void OnMediaItemChanged(MediaItem? value)
@@ -428,7 +428,7 @@ namespace WelvoVan.Models
             {
                 // Keeps the new item's duration at the time of assignment.
                 mediaItemDurationSnapshot = value.Duration;
-                value.PropertyChanged += MediaItem_PropertyChanged;
+                value.PropertyChanged += OnMediaItemPropertyChanged;
 
                 // Only a non-zero source rotation overrides the clip's rotation, so media with no
                 // rotation keeps the current value.
@@ -468,13 +468,13 @@ namespace WelvoVan.Models
         /// <summary>
         /// Rotation and aspect ratio are raised again because they can depend on the motion track.
         /// </summary>
-        partial void OnMotionTrackChanged(MotionKeyframeTrack? value)
+        private void OnMotionTrackAttached(MotionKeyframeTrack? value)
         {
             OnPropertyChanged(nameof(SourceRotation));
             OnPropertyChanged(nameof(AspectRatio));
         }
 
-        partial void OnGraphicDataChanged(GraphicClipData? value)
+        private void OnGraphicDataAttached(GraphicClipData? value)
         {
             OnPropertyChanged(nameof(GraphicTitle));
             OnPropertyChanged(nameof(IsGraphicContentLeft));
