@@ -239,20 +239,20 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public ObservableCollection<Guid> ChildLayerIds
     {
-        get => sfy;
+        get => _childLayerIds;
         set
         {
             // Reference equality is used because two different collections holding the same ids
             // still need the handler moved over.
-            if (ReferenceEquals(sfy, value))
+            if (ReferenceEquals(_childLayerIds, value))
                 return;
-            if (sfy is not null)
-                sfy.CollectionChanged -= OnChildLayerIdsChanged;
+            if (_childLayerIds is not null)
+                _childLayerIds.CollectionChanged -= ChildLayerIdsCollectionChanged;
             // Null is replaced by an empty collection, so ChildLayerIds is never null once it has
             // been set. The handler is moved to the new collection, so changes to the old one are
             // no longer observed.
-            sfy = value ?? [];
-            sfy.CollectionChanged += OnChildLayerIdsChanged;
+            _childLayerIds = value ?? [];
+            _childLayerIds.CollectionChanged += ChildLayerIdsCollectionChanged;
             NotifyChildLayersChanged();
         }
     }
