@@ -3,5 +3,7 @@ namespace WelvoVan.Models;
 public enum GraphicShapeType
 {
     Box,
-    Circle
+    Circle,
+    Rectangle = Box,
+    RoundedRectangle = Box
 }

@@ -3,6 +3,8 @@ namespace WelvoVan.Models;
 public enum InspectorTab
 {
     Transform,
+    Motion,
+    Transforms = Transform,
     Effects = 2,
     MotionEffects,
     Audio,

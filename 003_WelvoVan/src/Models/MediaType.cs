@@ -4,5 +4,6 @@ public enum MediaType
 {
     Video,
     Audio,
-    Image
+    Image,
+    Text
 }

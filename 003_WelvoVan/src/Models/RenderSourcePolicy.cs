@@ -5,4 +5,6 @@ public enum RenderSourcePolicy
     OriginalOnly,
     PreferProxy,
     PreferOriginal,
+    Original = OriginalOnly,
+    Proxy = PreferProxy,
 }

@@ -4,5 +4,7 @@ public enum ThumbnailFillMode
 {
     RepeatTile,
     Stretch,
-    CenterOnce
+    CenterOnce,
+    Actual = CenterOnce,
+    Fit = Stretch
 }

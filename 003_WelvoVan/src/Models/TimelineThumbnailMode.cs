@@ -5,5 +5,9 @@ public enum TimelineThumbnailMode
     ThumbnailsStrip,
     HeadFrame,
     HeadMidTail,
-    FullClipSingleFrame
+    FullClipSingleFrame,
+    None,
+    Filmstrip = ThumbnailsStrip,
+    MiddleFrame = FullClipSingleFrame,
+    MiddleOnly = FullClipSingleFrame
 }

@@ -3,5 +3,7 @@ namespace WelvoVan.Services;
 public enum AppTheme
 {
     Monochrome,
-    Blue
+    Blue,
+    Light,
+    Dark
 }

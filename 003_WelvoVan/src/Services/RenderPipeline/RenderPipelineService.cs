@@ -39,7 +39,14 @@ public enum RenderOutputFormat
     GifAnimation,
     ApngAnimation,
     PngSequence,
-    VobMpeg2
+    VobMpeg2,
+    JpegSequence,
+    TiffSequence,
+    Exr16Sequence,
+    WebMVp8,
+    Mp4Hevc = Mp4H265,
+    WebMVp9 = WebmVp9,
+    MovProRes = MovProRes422
 }
 
 /// <summary>
