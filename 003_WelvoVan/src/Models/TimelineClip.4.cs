@@ -206,10 +206,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
             // Unhooks from the old instance before replacing it. Without this, the old object
             // would keep raising changes into this clip and keep it alive.
             if (sdr is not null)
-                sdr.PropertyChanged -= OnGraphicDataPropertyChanged;
+                sdr.PropertyChanged -= GraphicData_PropertyChanged;
             sdr = value;
             if (sdr is not null)
-                sdr.PropertyChanged += OnGraphicDataPropertyChanged;
+                sdr.PropertyChanged += GraphicData_PropertyChanged;
             // Runs after the handler is attached and before GraphicData's change is raised, so
             // listeners see the new data already wired up.
             OnGraphicDataAttached(value);
@@ -239,20 +239,20 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public ObservableCollection<Guid> ChildLayerIds
     {
-        get => sfy;
+        get => _childLayerIds;
         set
         {
             // Reference equality is used because two different collections holding the same ids
             // still need the handler moved over.
-            if (ReferenceEquals(sfy, value))
+            if (ReferenceEquals(_childLayerIds, value))
                 return;
-            if (sfy is not null)
-                sfy.CollectionChanged -= OnChildLayerIdsChanged;
+            if (_childLayerIds is not null)
+                _childLayerIds.CollectionChanged -= ChildLayerIdsCollectionChanged;
             // Null is replaced by an empty collection, so ChildLayerIds is never null once it has
             // been set. The handler is moved to the new collection, so changes to the old one are
             // no longer observed.
-            sfy = value ?? [];
-            sfy.CollectionChanged += OnChildLayerIdsChanged;
+            _childLayerIds = value ?? [];
+            _childLayerIds.CollectionChanged += ChildLayerIdsCollectionChanged;
             NotifyChildLayersChanged();
         }
     }
