@@ -20,6 +20,12 @@ namespace WelvoVan.Services
     /// </summary>
     public static class AppLogger
     {
+        /// <summary>Category names passed to the Log methods.</summary>
+        public static class Category
+        {
+            public const string General = "GENERAL";
+        }
+
         /// <summary>
         /// Immutable record of one logged message, kept in the recent history and passed to
         /// EntryLogged subscribers. Its message is already redacted, and its category is already

@@ -439,4 +439,40 @@ public class SettingsService : ISettingsService
         catch { }
         return false;
     }
+
+    /// <summary>Root of the user's WelvoVan folders (Documents\WelvoVan).</summary>
+    public static string SettingsRootDirectory => FLEXStorageService.RootDirectory;
+
+    /// <summary>
+    /// Reads a named numeric setting: the AppSettings property of that name on the current
+    /// service. False when there is no such property or it holds no number.
+    /// </summary>
+    private static bool TryGetNumber(string key, out double value)
+    {
+        value = 0;
+        var settings = CurrentService?.CurrentSettings;
+        var prop = settings?.GetType().GetProperty(key);
+        object? raw = prop?.GetIndexParameters().Length == 0 ? prop.GetValue(settings) : null;
+        switch (raw)
+        {
+            case bool b: value = b ? 1 : 0; return true;
+            case IConvertible c when raw is not string:
+                try { value = c.ToDouble(System.Globalization.CultureInfo.InvariantCulture); return true; }
+                catch { return false; }
+            default: return false;
+        }
+    }
+
+    public static bool TryGetInt(string key, out int value)
+    {
+        bool ok = TryGetNumber(key, out double d);
+        value = ok ? (int)Math.Round(d) : 0;
+        return ok;
+    }
+
+    public static int GetInt(string key, int defaultValue) => TryGetInt(key, out int v) ? v : defaultValue;
+
+    public static bool TryGetDouble(string key, out double value) => TryGetNumber(key, out value);
+
+    public static double GetDouble(string key, double defaultValue) => TryGetDouble(key, out double v) ? v : defaultValue;
 }
