@@ -49,14 +49,14 @@ namespace WelvoVan.Services
         }
 
         /// <summary>Thumbnail of a media file at a position, cached by file, size, date and time.</summary>
-        public static async Task<string?> ExtractThumbnailAsync(string filePath, TimeSpan position)
+        public static async Task<string?> ExtractThumbnailAsync(string filePath, TimeSpan position, CancellationToken ct = default)
         {
             if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)) return null;
             var fi = new FileInfo(filePath);
             string target = Path.Combine(CacheDirectory,
                 $"{Path.GetFileNameWithoutExtension(filePath)}_{Hash($"{fi.FullName}|{fi.Length}|{fi.LastWriteTimeUtc.Ticks}|{position.Ticks}")}.jpg");
             if (File.Exists(target)) return target;
-            return await ExtractFrameAsync(filePath, position, target, 320) ? target : null;
+            return await ExtractFrameAsync(filePath, position, target, 320, ct) ? target : null;
         }
 
         /// <summary>Start, mid or tail frame of a timeline clip. Images are their own thumbnail.</summary>
