@@ -426,9 +426,9 @@ namespace WelvoVan.Views
 
         #region Clip Trim Drag Handling
 
-        private enum TrimEdge { None, Start, End }
+        private enum TrimEdge { None, Start, End, Left = Start, Right = End }
 
-        private enum EdgeDragMode { None, Trim, Roll, Speed }
+        private enum EdgeDragMode { None, Trim, Roll, Speed, Slip, Stretch }
 
         /// <summary>
         /// Finds the same-track clip that overlaps the dragged edge. For an End edge, this is the

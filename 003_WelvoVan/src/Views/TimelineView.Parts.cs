@@ -1,0 +1,35 @@
+using System.Windows.Controls;
+using System.Windows.Shapes;
+
+namespace WelvoVan.Views;
+
+// The code-behind reaches several named parts of TimelineView.xaml under two names; these are the
+// second names of the same elements.
+public partial class TimelineView
+{
+    private TextBox TaskSearchTextBox => ebe;
+    private Button ClearTaskSearchButton => ebf;
+    private ScrollViewer TasksScrollViewer => ebg;
+    private Slider TrackHeightSlider => ebu;
+    private ScrollViewer TracksScrollViewer => ebv;
+    private ScrollViewer ScrollViewer => ebv;
+    private Grid TimelineCanvas => ebz;
+    private Grid DragCanvas => ebz;
+    private Grid ClipsCanvas => ebz;
+    private Grid NormalTrackSegmentsCanvas => ebz;
+    private Grid SurfaceCanvas => ebz;
+    private Canvas ClipDragCanvas => eco;
+    private Canvas SlipOverlayCanvas => eco;
+    private Border DropTargetGhost => ebt;
+    private Rectangle SelectionBox => ecc;
+    private Rectangle SnapStartGuide => ecl;
+    private Border SnapStartGuideAdorner => ecm;
+    private TextBlock SnapStartGuideText => ecn;
+
+    /// <summary>The Tag values of the clip trim handles in TimelineView.xaml.</summary>
+    private static class TrimEdgeTag
+    {
+        public const string Start = "StartEdge";
+        public const string End = "EndEdge";
+    }
+}
