@@ -88,7 +88,4 @@ namespace WelvoVan.Services
             return sb.ToString();
         }
     }
-
-    public record StabilizationProgress(string Stage, double Percent);
-    public record StabilizationResult(string OutputPath, double DurationSeconds);
 }

@@ -293,4 +293,7 @@ namespace WelvoVan.Services
         // Extracts time=00:00:12.34 from ffmpeg output
         private static readonly Regex FfmpegTimeRegex = new Regex(@"time=(\d+):(\d+):(\d+\.\d+)", RegexOptions.Compiled);
     }
+
+    public record StabilizationProgress(string Stage, double Percent);
+    public record StabilizationResult(string OutputPath, double DurationSeconds);
 }

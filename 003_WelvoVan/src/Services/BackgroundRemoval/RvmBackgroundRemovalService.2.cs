@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RvmProc = System.Diagnostics.Process;
+using WelvoVan.Services.Matting;
 
 namespace WelvoVan.Services.BackgroundRemoval
 {
@@ -115,7 +116,7 @@ namespace WelvoVan.Services.BackgroundRemoval
         }
 
         private static readonly object _sessionSync = new();
-        private static InferenceSession? _session;
+        private static MattingModelSession? _session;
         private static string? _sessionModelPath;
 
         public sealed class BakeResult
@@ -197,7 +198,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                 throw new FileNotFoundException("The matting model file was not found.", modelPath);
 
             // Load RVM once up front for video clips; BiRefNet for images loads per image.
-            InferenceSession? session = request.Engine == MattingEngine.Rvm || !request.IsImage
+            MattingModelSession? session = request.Engine == MattingEngine.Rvm || !request.IsImage
                 ? LoadSession(modelPath, request.DownsampleRatio)
                 : null;
 
@@ -252,7 +253,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                         {
                             try
                             {
-                                using var bir = new BirefNetMattingEngine(modelPath);
+                                using var bir = new RvmMatter(modelPath);
                                 MatteResult single = bir.Matte(rgbBuffer, targetWidth, targetHeight);
                                 Compose(bgraBuffer, rgbBuffer, single.Alpha, targetWidth * targetHeight);
                             }
@@ -276,7 +277,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                                 // session was loaded above.
                                 session ??= LoadSession(modelPath, request.DownsampleRatio);
                                 srcNchw = ToNchw01(rgbBuffer, srcNchw);
-                                var m = session.Matte(srcNchw, targetWidth, targetHeight);
+                                var m = session.Process(srcNchw, targetWidth, targetHeight);
                                 // If the matte is almost entirely empty, keep the source fully opaque
                                 // instead of producing a blank transparent frame.
                                 float sum = 0f;
@@ -322,7 +323,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                     try
                     {
                         srcNchw = ToNchw01(rgbBuffer, srcNchw);
-                        InferenceSession.RvmMatte result = session!.Matte(srcNchw, targetWidth, targetHeight);
+                        MattingModelSession.MattingFrame result = session!.Process(srcNchw, targetWidth, targetHeight);
                         Compose(bgraBuffer, rgbBuffer, result, targetWidth * targetHeight);
                     }
                     catch (Exception ex)
@@ -425,7 +426,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             };
         }
 
-        private static InferenceSession LoadSession(string? modelPath, float downsampleRatio)
+        private static MattingModelSession LoadSession(string? modelPath, float downsampleRatio)
         {
             if (string.IsNullOrWhiteSpace(modelPath))
                 throw new InvalidOperationException("RVM model path is empty.");
@@ -440,7 +441,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                     return _session;
 
                 _session?.Dispose();
-                _session = new InferenceSession(modelPath, downsampleRatio);
+                _session = new MattingModelSession(modelPath, downsampleRatio);
                 _sessionModelPath = modelPath;
                 return _session;
             }
@@ -635,7 +636,7 @@ namespace WelvoVan.Services.BackgroundRemoval
         }
 
         /// Composes BGRA from RGB + alpha (VP9 alpha is straight, not premultiplied).
-        private static void Compose(byte[] bgraOut, byte[] rgbIn, InferenceSession.RvmMatte matte, int pixels)
+        private static void Compose(byte[] bgraOut, byte[] rgbIn, MattingModelSession.MattingFrame matte, int pixels)
         {
             float[] srcAlpha = matte.Alpha;
             for (int i = 0; i < pixels; i++)
