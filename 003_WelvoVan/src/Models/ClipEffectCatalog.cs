@@ -8,7 +8,7 @@ namespace WelvoVan.Models
     /// This is the single registry of effect definitions. It maps display and history names to
     /// freshly built ClipEffect instances with default parameter values.
     /// </summary>
-    public static class ClipEffectCatalog
+    public static partial class ClipEffectCatalog
     {
         /// <summary>
         /// Factories are stored in registration order. Every lookup and listing walks this list in

@@ -10,7 +10,6 @@ namespace WelvoVan.ViewModels;
 
 public partial class InspectorViewModel : ObservableObject, IDisposable
 {
-[global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraPosXChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -33,7 +32,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraPosXRangeLimitChanged(double value)
         {
             double num = Math.Max(100.0, Math.Abs(value));
@@ -46,7 +44,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wbk());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraPosYChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -69,7 +66,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraPosYRangeLimitChanged(double value)
         {
             double num = Math.Max(100.0, Math.Abs(value));
@@ -82,7 +78,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wbm());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraPosZChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -105,7 +100,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraPosZRangeLimitChanged(double value)
         {
             double num = Math.Max(100.0, Math.Abs(value));
@@ -118,7 +112,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wbo());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraPitchChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -133,7 +126,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraPitchRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
@@ -145,7 +137,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wmw());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraYawChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -160,7 +151,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraYawRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
@@ -172,7 +162,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wmz());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraRollChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -187,7 +176,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnCameraRollRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
@@ -199,7 +187,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wnc());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnScenePitchChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -214,7 +201,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnScenePitchRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
@@ -226,7 +212,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wnf());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnSceneYawChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -241,7 +226,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnSceneYawRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
@@ -253,7 +237,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wni());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnSceneRollChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -268,7 +251,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnSceneRollRangeLimitChanged(double value)
         {
             double num = Math.Max(10.0, Math.Abs(value));
@@ -280,7 +262,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(ahb.wnl());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraAnchorPointChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -295,7 +276,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraFovChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -309,7 +289,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraFocalLengthChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -326,7 +305,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraAutoCenterChangedInternal(bool value)
         {
             if (isSyncing || TargetClip == null)
@@ -340,7 +318,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraDofEnabledChangedInternal(bool value)
         {
             if (isSyncing || TargetClip == null)
@@ -360,7 +337,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraFocusDistanceChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -380,7 +356,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraBlurAmountChangedInternal(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -400,7 +375,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraApertureChangeBlurChangedInternal(bool value)
         {
             if (isSyncing || TargetClip == null)
@@ -420,7 +394,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         private void OnCameraApertureChangeLightChangedInternal(bool value)
         {
             if (isSyncing || TargetClip == null)
@@ -440,7 +413,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnSpeedChanged(double value)
         {
             // Both checks are needed because NaN is not infinite and infinity is not NaN.
@@ -478,7 +450,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsReversedChanged(bool value)
         {
             if (isSyncing || TargetClip == null)
@@ -490,7 +461,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnVolumeChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -502,7 +472,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnPanChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -514,7 +483,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnFadeInSecondsChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -526,7 +494,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnFadeOutSecondsChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -538,7 +505,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsNoiseReductionEnabledChanged(bool value)
         {
             if (isSyncing)
@@ -557,7 +523,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsEnhanceAudioEnabledChanged(bool value)
         {
             if (isSyncing)
@@ -576,7 +541,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsReverbEnabledChanged(bool value)
         {
             if (isSyncing)
@@ -595,7 +559,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsDelayEnabledChanged(bool value)
         {
             if (isSyncing)
@@ -614,7 +577,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsPitchShifterEnabledChanged(bool value)
         {
             if (isSyncing)
@@ -633,7 +595,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsEqualizerEnabledChanged(bool value)
         {
             if (isSyncing)
@@ -652,7 +613,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsVolumeEnhancerEnabledChanged(bool value)
         {
             if (isSyncing)
@@ -671,7 +631,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnSelectedFilterChanged(string value)
         {
             if (isSyncing || TargetClip == null)
@@ -684,13 +643,11 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             CommitSnapshotAfterEdit(ahb.wnp(), false);
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnSelectedTransformSubTabIndexChanged(int value)
         {
             OnPropertyChanged(ahb.wbe());
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnIsColorAdjustBypassedChanged(bool value)
         {
             if (isSyncing || TargetClip == null)
@@ -703,7 +660,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             CommitSnapshotAfterEdit(value ? ahb.wnr() : ahb.wnq(), false);
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnBrightnessChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -715,7 +671,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnContrastChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -727,7 +682,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnExposureChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -739,7 +693,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnGammaChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -751,7 +704,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnHighlightsChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -763,7 +715,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnMidtonesChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -775,7 +726,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnShadowsChanged(double value)
         {
             if (isSyncing || TargetClip == null)
@@ -787,7 +737,6 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             notifyClipChanged.Invoke();
         }
 
-        [global::System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
         partial void OnWhitesChanged(double value)
         {
             if (isSyncing || TargetClip == null)
