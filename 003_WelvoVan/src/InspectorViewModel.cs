@@ -1,4 +1,4 @@
-using CommunityToolkit.Mvvm.ComponentModel; using CommunityToolkit.Mvvm.Input; using WelvoVan.Models; using WelvoVan.Services; using System; using System.Collections.Generic; using System.Collections.ObjectModel; using System.IO; using System.Linq; using System.Text.Json; using System.Windows; using System.Windows.Input; using WelvoVan.Strings; using System.Windows.Media; namespace WelvoVan.ViewModels;
+using CommunityToolkit.Mvvm.ComponentModel; using CommunityToolkit.Mvvm.Input; using WelvoVan.Models; using WelvoVan.Services; using System; using System.Collections.Generic; using System.Collections.ObjectModel; using System.IO; using System.Linq; using System.Text.Json; using System.Windows; using System.Windows.Input; using static WelvoVan.Strings; using System.Windows.Media; namespace WelvoVan.ViewModels;
 
 public partial class InspectorViewModel : ObservableObject, IDisposable {
 

@@ -1,10 +1,9 @@
-// Readable string table Strings: the texts that its callers use.
-namespace WelvoVan.Localization;
+// Readable string table Strings: the texts that its callers use. Callers in WelvoVan.* reach it
+// unqualified; the root InspectorViewModel.cs imports its nested LocalizedStrings.
+namespace WelvoVan;
 
-public static class Strings
+public static partial class Strings
 {
-    public const string EasingInstant = "Hold";
-    public const string EasingSmooth = "Smooth";
     public const string ActionApplyMediaAsProject = "Action apply media as project";
     public const string ActionProjectVideoSize = "Action project video size";
     public const string ActionSetFrameRate = "Action set frame rate";
