@@ -62,5 +62,10 @@ namespace WelvoVan.Models
         public const string Transformation = "Transformation";
         public const string Vibrance = "Vibrance";
         public const string Whites = "Whites";
+
+        /// <summary>True for the built-in transformation effects, by the same names as TimelineClip.IsTransformationEffect.</summary>
+        public static bool IsTransformationEffect(string? name)
+            => string.Equals(name, "Transform", System.StringComparison.OrdinalIgnoreCase)
+               || string.Equals(name, "3D Transform", System.StringComparison.OrdinalIgnoreCase);
     }
 }
