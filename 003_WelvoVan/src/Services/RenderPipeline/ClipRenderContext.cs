@@ -35,6 +35,24 @@ public sealed class ClipRenderContext
     #region Source
 
     public TimelineClip? SourceClip { get; set; }
+
+    /// <summary>A clip of the audio mix (RenderAudioAsync): sets the members the audio chain reads.</summary>
+    public TimelineClip? AudioClip
+    {
+        get => SourceClip;
+        init
+        {
+            if (value == null) return;
+            (SourceClip, ClipId, ClipName, TrackIndex) = (value, value.Id, value.Name, value.TrackIndex);
+            (StartTime, Duration, SourceStartTime) = (value.StartTime, value.Duration, value.SourceStartTime);
+            SourcePath = MediaSourceResolver.Resolve(value.MediaItem, RenderSourcePolicy.OriginalOnly);
+            HasAudio = true;
+            (Speed, IsReversed, Volume, Pan) = (value.Speed > 0 ? value.Speed : 1.0, value.IsReversed, value.Volume, value.Pan);
+            (FadeInDuration, FadeOutDuration) = (value.FadeInDuration, value.FadeOutDuration);
+            (HeadOverlapSpan, TailOverlapSpan) = (value.HeadOverlapSpan, value.TailOverlapSpan);
+            Effects = value.Effects?.Where(e => e != null).ToList() ?? new();
+        }
+    }
     public string? SourcePath { get; set; }
 
     /// <summary>
@@ -453,7 +471,7 @@ public sealed class ClipRenderContext
         bool hasAudio = !clip.IsGraphic &&
                         !clip.IsAdjustmentClip &&
                         clip.MediaItem != null &&
-                        clip.MediaItem.Type != MediaType.Image &&
+                        clip.MediaItem.Type != Models.MediaType.Image &&
                         clip.HasAudioPresence;
         // Adjustment clips never render their own video. Track mute and non-solo status drop both
         // video and audio.
@@ -472,7 +490,7 @@ public sealed class ClipRenderContext
         // clips never touch the file system here.
         if (hasAudio)
         {
-            if (clip.MediaItem?.Type == MediaType.Video)
+            if (clip.MediaItem?.Type == Models.MediaType.Video)
             {
                 if (!clip.MediaItem.HasAudioStream)
                 {
@@ -499,7 +517,7 @@ public sealed class ClipRenderContext
             skipAudio = true;
         }
 
-        bool isStillImage = !clip.IsGraphic && clip.MediaItem?.Type == MediaType.Image;
+        bool isStillImage = !clip.IsGraphic && clip.MediaItem?.Type == Models.MediaType.Image;
         bool isAnimatedGraphic = clip.IsGraphic && clip.GraphicData?.IsAnimatedText == true;
 
         // FlipH and FlipV chosen as the clip's Filter are turned into flip flags below and the

@@ -6,6 +6,8 @@ namespace WelvoVan.Services.RenderPipeline;
 
 public static class GraphicsRasterizer
 {
+    private static class FileDiagnostics { public const string ModuleName = "GraphicsRasterizer"; }
+
     /// <summary>
     /// Batch-rasterize all graphic clips in the timeline to PNG files.
     /// Animated graphics are rendered to a numbered frame sequence; static graphics to a single PNG.
