@@ -26,6 +26,15 @@ namespace WelvoVan.Services
         /// </summary>
         private static string Dbl(double v) => v.ToString("0.################", Inv);
 
+        /// <summary>Appended to the audio mix so the summed peaks stay below full scale.</summary>
+        public const string LimiterFilter = ",alimiter=limit=0.95:level=disabled";
+
+        /// <summary>The first step of the 3D tilt chain: the frame as RGBA, so the warp leaves transparent edges.</summary>
+        public static string Build3DPerspectiveSetup() => "format=rgba";
+
+        /// <summary>A motion expression with its scale placeholder {scale} replaced by <paramref name="scaleToken"/>.</summary>
+        public static string FormatExpr(string expr, string scaleToken) => expr.Replace("{scale}", scaleToken);
+
         // Generate FFmpeg video filter chain
         public static string BuildFilterChain(IEnumerable<ClipEffect> effects, int targetW = 1920, int targetH = 1080, double clipDuration = 5.0)
         {

@@ -196,7 +196,9 @@ public static partial class RenderPipelineOrchestrator
                 text2 = $"-i \"{visStemMp4}\" -plays 0 -c:v apng -f apng \"{job.OutputPath}\"";
                 break;
             case RenderOutputFormat.PngSequence:
-                text2 = $"-i \"{visStemMp4}\" -start_number 0 \"{job.OutputPath}\"";
+                // The output path is the sequence's folder; the frames are numbered files inside it.
+                Directory.CreateDirectory(job.OutputPath);
+                text2 = $"-i \"{visStemMp4}\" -start_number 0 \"{Path.Combine(job.OutputPath, "frame_%06d.png")}\"";
                 break;
             default:
                 throw new InvalidOperationException($"RenderVisualElementsAsync called for non-visual format {job.Format}");

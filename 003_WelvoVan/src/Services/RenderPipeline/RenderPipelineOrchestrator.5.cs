@@ -319,10 +319,11 @@ public static partial class RenderPipelineOrchestrator
         }
 
         // Step 1: Scale
-        string scaleW = "max(iw," + width + ")";
+        string scaleW = "'max(iw," + width + ")'";
         // After scaling, the frame is padded up to at least the canvas size and centred. Smaller
         // clips are never cropped here, and larger clips keep their full size for the transform.
-        string scaleH = "max(ih," + height + ")";
+        // The quotes keep the commas inside max() from splitting the chain.
+        string scaleH = "'max(ih," + height + ")'";
         videoFilters.Add("scale="
             + scaledW + ":" + scaledH
             + scaleFlags

@@ -304,7 +304,7 @@ namespace WelvoVan.Services.RenderPipeline
                 AppLogger.LogWarning(
                     $"GetNativeCodecFromCodecName: unknown codecName='{codecName}' -- returning null",
                     RenderPipelineConstants.LogFlavorEncode,
-                    exception: null);
+                    ex: null);
                 return null;
             }
 
@@ -348,7 +348,7 @@ namespace WelvoVan.Services.RenderPipeline
                     AppLogger.LogWarning(
                         RenderPipelineConstants.LogAudioCopyNotSupported,
                         RenderPipelineConstants.LogFlavorEncode,
-                        exception: null);
+                        ex: null);
                     return RenderPipelineConstants.CodecMapAudioFormat;
                 default:
                     // Unknown names pass through lowercased and trimmed, with no validation.

@@ -65,6 +65,7 @@ namespace WelvoVan.Services.RenderPipeline
             const double StageUnits = 20.0;
 
             await job.hd(1.0 / StageUnits);
+            RenderJobState.Of(job).Progress = progressInfo;
 
             string ac = null;
             List<string> ad = null;

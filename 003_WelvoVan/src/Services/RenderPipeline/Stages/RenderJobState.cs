@@ -21,6 +21,8 @@ internal sealed class RenderJobState
     public List<ClipRenderContext> VisualContexts { get; set; } = [];
     public List<ClipRenderContext> AudioContexts { get; set; } = [];
     public DetectedEncoder? Encoder { get; set; }
+    /// <summary>The queue's progress reporter, handed to the encode runs (set by ExecuteAsync).</summary>
+    public IProgress<RenderProgressInfo>? Progress { get; set; }
     /// <summary>True when the frame server (001's compositor) renders the picture, false for the ffmpeg filter graph.</summary>
     public bool UseFrameServer { get; set; }
     public List<string> TheaterMasks { get; } = [];

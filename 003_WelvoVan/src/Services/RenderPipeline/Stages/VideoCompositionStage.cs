@@ -28,16 +28,16 @@ public sealed class VideoCompositionStage
 
         if (job.IsAudioOnly)
         {
-            await RenderPipelineOrchestrator.RenderAudioAsync(job, ffmpeg, temp);
+            await RenderPipelineOrchestrator.RenderAudioAsync(job, ffmpeg, temp, null, state.Progress);
         }
         else if (job.IsImageSequence || job.Format is RenderOutputFormat.GifAnimation or RenderOutputFormat.ApngAnimation)
         {
-            await RenderPipelineOrchestrator.RenderVisualElementsAsync(job, state.VisualContexts, ffmpeg, temp);
+            await RenderPipelineOrchestrator.RenderVisualElementsAsync(job, state.VisualContexts, ffmpeg, temp, null, state.Progress);
         }
         else if (state.UseFrameServer)
         {
             await UnifiedFrameServer.ExecuteAsync(job, state.VisualContexts, state.AudioContexts, state.Encoder!,
-                ffmpeg, temp, null, null, ct);
+                ffmpeg, temp, state.Progress, null, ct);
         }
         else
         {
@@ -49,7 +49,7 @@ public sealed class VideoCompositionStage
             string codec = RenderPipelineOrchestrator.BuildNativeCodecArgs(job, state.Encoder!, hasAudio);
             string args = $"-y {string.Join(" ", inputs)} -filter_complex_script \"{script}\" {outputMap} {(hasAudio ? audioMap : string.Empty)} {codec} " +
                           $"-r {job.FrameRateStr} -t {job.GridDuration.ToString("0.000000", CultureInfo.InvariantCulture)} \"{job.OutputPath}\"";
-            await FFmpegRunner.RunWithProgressAsync(ffmpeg, args, job.TotalSeconds, null, 0, 100, ct, job.FrameRate, "render");
+            await FFmpegRunner.RunWithProgressAsync(ffmpeg, args, job.TotalSeconds, state.Progress, 0, 100, ct, job.FrameRate, "render");
         }
         _trackProgress?.Invoke(tracks);
 
