@@ -1,5 +1,4 @@
 using WelvoVan.Models;
-using WelvoVan.Services.Markers;
 
 namespace WelvoVan.ViewModels;
 

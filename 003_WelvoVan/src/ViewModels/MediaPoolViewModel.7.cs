@@ -4,11 +4,9 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using WelvoVan.Helpers;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using Microsoft.Win32;
-using Timeline = WelvoVan.Models.Timeline;
 
 namespace WelvoVan.ViewModels;
 

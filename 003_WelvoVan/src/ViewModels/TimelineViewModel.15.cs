@@ -3,14 +3,8 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelvoVan.Media.Rendering;
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Services.AI;
-using WelvoVan.Services.Collaboration;
-using WelvoVan.Services.Export;
-using WelvoVan.Services.Parsing;
-using WelvoVan.Services.Undo;
 
 namespace WelvoVan.ViewModels;
 

@@ -5,14 +5,9 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelvoVan.Helpers;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.Services.BackgroundRemoval;
-using WelvoVan.Services.Effects;
-using WelvoVan.Services.GPU;
-using WelvoVan.Services.MediaSource;
-using InfoLog = WelvoVan.Helpers.ShortTermLogging;
 // ReSharper disable InconsistentNaming
 
 namespace WelvoVan.ViewModels;

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using WelvoVan.Media;
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Timeline.Snapping;
 using WelvoVan.Views;
 
 #nullable disable

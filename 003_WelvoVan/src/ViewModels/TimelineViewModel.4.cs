@@ -193,7 +193,7 @@ public partial class TimelineViewModel : ObservableObject
         // Clip ordering: earlier StartTime first; on equal start, the index a clip had when the
         // drag began decides, and clips with no recorded index sort after all recorded ones
         // (int.MaxValue).
-        jiw = (a, b) =>
+        clipStartComparison = (a, b) =>
         {
         int cmp = a.StartTime.CompareTo(b.StartTime);
         if (cmp != 0) return cmp;

@@ -57,7 +57,7 @@ public partial class TimelineViewModel
             targetTrack = CreateTrack();
             addedTrack = targetTrack;
             addedTrackInsertPos = insertPos;
-            InsertTrack(targetTrack, insertPos, select: false);
+            InsertTrack(targetTrack, insertPos, recordUndo: false);
             AppLogger.LogInfo($"Created new track '{targetTrack.Name}' for duplicated clip.", LogCategories.Timeline);
         }
 

@@ -6,11 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.Services.BackgroundRemoval;
-using WelvoVan.Services.Hotkeys;
-using WelvoVan.Services.Logging;
-using WelvoVan.Services.Markers;
 using WelvoVan.Services.RenderPipeline;
-using WelvoVan.Services.VideoUpscale;
 using WelvoVan.ViewModels;
 
 namespace WelvoVan.Views;

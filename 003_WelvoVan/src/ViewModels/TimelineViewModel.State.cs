@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using WelvoVan.Models;
+using WelvoVan.Services;
+
+namespace WelvoVan.ViewModels;
+
+/// <summary>
+/// State of the timeline that the other pieces use under these names: the short field names are
+/// joined to the readable fields and events of the other pieces where those hold the same thing.
+/// </summary>
+public partial class TimelineViewModel
+{
+    // Joined to the fields and events of TimelineViewModel.cs / TimelineViewModel.3.cs.
+    private PendingRippleSession? jjf { get => pendingRipple; set => pendingRipple = value; }
+    private TimelineSpaceSnapshot? jjg { get => spaceSnapshot; set => spaceSnapshot = value; }
+    private TimelineLayer? jjm { get => anchorLayer; set => anchorLayer = value; }
+    private MainViewModel? jgr { get => mainViewModel; set => mainViewModel = value; }
+    private IUndoRedoService? jjb { get => undoRedoService; set => undoRedoService = value!; }
+    private bool jid { get => isSwitchingSequence; set => isSwitchingSequence = value; }
+    private bool jiz { get => isDragging; set => isDragging = value; }
+    private bool jja { get => isBatchUpdating; set => isBatchUpdating = value; }
+    private Action? jhl { get => refreshRequested; set => refreshRequested = value; }
+    private Action<TimelineClip>? jfo { get => clipEditRequested; set => clipEditRequested = value; }
+    private Action<TimelineClip>? jjh => clipActivated;
+    private Action<TimelineSequence>? jhz { get => sequenceOpened; set => sequenceOpened = value; }
+    private Action<TimelineSequence>? jib { get => sequenceClosed; set => sequenceClosed = value; }
+    private Action<TimeSpan>? jih => PlayheadMoved;
+    private Action? jii => SelectionChanged;
+    private Action? jij => TrackSelectionChanged;
+    private Action? jik => layersChanged;
+    private Action? jir => RequestCenterOnPlayhead;
+    private Comparison<TimelineClip> crossfadeWorkComparison => clipStartComparison;
+
+    private Action<TimelineSequence>? jia;
+    private Action<TimelineSequence>? jic;
+    private readonly ObservableCollection<TimelineMarker> jfj = new();
+    private readonly ObservableCollection<TimelineLayer> jhu = new();
+    private readonly ObservableCollection<TimelineSequence> jhv = new();
+    private TimelineClip? jfk;
+    private TimelineClip? anchorClip;
+    private ClipSnapshot? jje;
+    /// <summary>Span of the clip opened for graphic editing, taken when it was opened.</summary>
+    private TimeSpan jfl, jfm;
+    /// <summary>Set while the playhead is written without notifying seek listeners.</summary>
+    private bool jfb;
+    /// <summary>Set while Tracks is rebuilt by a timeline switch.</summary>
+    private bool jiy;
+    /// <summary>Re-entrancy guard of the clip selection.</summary>
+    private bool jjc;
+    private bool jjd;
+    private bool suppressOverlapUpdate;
+    private long lastDragPreviewRefreshMs;
+    private readonly List<TimelineClip> activeCrossfadePins = new();
+    private readonly Dictionary<TimelineClip, int> crossfadeWorkByClip = new();
+    private readonly List<TimelineClip> crossfadeWorkList = new();
+    private readonly Dictionary<TimelineLayer, string> _trackNameBeforeEdit = new();
+    private TimeSpan? _snapAnchorTime, _snapClipAnchorTime, _snapTrimAnchorTime;
+
+    private bool _isInitializing => jfb;
+    private TimeSpan MsaaPreviewStart => jfl;
+    private TimeSpan MsaaPreviewEnd => jfm;
+    private const string LogCategory = "Timeline";
+
+    private const string DefaultPlayheadPlacementMode = "Center";
+    private const string DefaultMusicTransportInaudiblePassMode = "Skip";
+    private const string DefaultSeTransportPlaceAlign = "Start";
+    private const string DefaultVerticalZoomTimeLabelPlacement = "Top";
+    private const string DefaultBgmTransportPlaceAlign = "Start";
+
+    public event Action<TimeSpan>? OnTimelineSeek;
+    public event Action<TimelineSequence>? TimelineRenamed;
+
+    public double ProjectFps { get; set; } = 25.0;
+    public double TimelineDurationMs => TimelineDuration.TotalMilliseconds;
+    public List<TimelineClip> SelectedClips => GetSelectedClips();
+
+    // Preferences copied from AppSettings by ApplyPreferenceSettings; defaults as in AppSettings.
+    [ObservableProperty] private bool snapToGrid = true;
+    [ObservableProperty] private bool snapToClips = true;
+    [ObservableProperty] private bool snapToPlayhead = true;
+    [ObservableProperty] private bool snapToMarkers = true;
+    [ObservableProperty] private double snapStrengthPercent = 50.0;
+    [ObservableProperty] private bool snapHysteresis = true;
+    [ObservableProperty] private bool rippleDelete;
+    [ObservableProperty] private bool scrollWheelZooms = true;
+    [ObservableProperty] private bool transformationSliderScrubsPlayhead = true;
+    [ObservableProperty] private bool speedChangeRipplesDuration = true;
+    [ObservableProperty] private bool snapSplitToFrames = true;
+    [ObservableProperty] private bool refreshHeadFrameOnTrim = true;
+    [ObservableProperty] private bool confirmBeforeDeletingClip;
+    [ObservableProperty] private bool showClipName = true;
+    [ObservableProperty] private bool followPlayheadWhilePlaying = true;
+    [ObservableProperty] private bool enableFilmstripGeneration = true;
+
+    /// <summary>Hands out the adjustment group colours in turn.</summary>
+    private static class AutoGroupColors
+    {
+        private static int next;
+        public static string Next() => GroupColorPalette[next++ % GroupColorPalette.Length];
+    }
+
+    private struct RippleSnapCandidate
+    {
+        public TimeSpan CandidateClipStart, CandidateClipEnd, BestDelta, TargetTime;
+    }
+
+    private struct FallbackRippleSnapCandidate
+    {
+        public TimeSpan BestClipStart, BestDelta, TargetTime;
+    }
+}
