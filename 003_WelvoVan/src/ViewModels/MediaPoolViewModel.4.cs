@@ -140,7 +140,7 @@ public partial class MediaPoolViewModel : ObservableObject
         await AddFilesAsync(paths);
     }
 
-    private void FinishImport(CancellationTokenSource cts, LoadingMediaWindow? loadingWin)
+    private void FinishImport(CancellationTokenSource cts, LoadingMediaWindow? loadingWin = null)
     {
         // The field is cleared only when it still refers to this source, so a newer import that
         // has already replaced it keeps its own token.

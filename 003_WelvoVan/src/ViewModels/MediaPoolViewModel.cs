@@ -26,10 +26,10 @@ public partial class MediaPoolViewModel : ObservableObject
 
     // ── Filter State ──
     [ObservableProperty]
-    private Guid? _filterBinId;
+    private Guid? _activeBinId;
 
     [ObservableProperty]
-    private MediaType? _filterMediaType;
+    private MediaType? _activeTypeFilter;
 
     [ObservableProperty]
     private bool _isFilterActive;

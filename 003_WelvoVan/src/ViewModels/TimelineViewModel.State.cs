@@ -111,4 +111,18 @@ public partial class TimelineViewModel
     {
         public TimeSpan BestClipStart, BestDelta, TargetTime;
     }
+
+    public partial class TrackSpaceEvent
+    {
+        private Guid? jov;
+        private bool jow;
+        private TimeSpan jox;
+        private string? joy, joz;
+    }
+}
+
+/// <summary>Timeline scale defaults: 1 is the unscaled size.</summary>
+internal static class TimelineTimeUtility
+{
+    public const double DefaultPixelsPerSecond = 1.0;
 }

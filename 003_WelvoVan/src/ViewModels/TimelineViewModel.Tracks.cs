@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
-using WelvoVan;
+using WelvoVan.Utils;
 using WelvoVan.Models;
 using WelvoVan.Services;
 
@@ -286,6 +286,41 @@ public partial class TimelineViewModel
         UpdateTimelineDuration();
         SelectClip(clip);
     }
+
+    #endregion
+
+    #region Clip edits
+
+    /// <summary>Sets a clip's speed and direction; its length follows the speed, and with
+    /// <paramref name="ripple"/> the later clips of its track follow its new end.</summary>
+    private void ApplyClipSpeed(TimelineClip clip, double speed, bool ripple, bool reverse)
+    {
+        if (speed <= 0) return;
+        var oldEnd = clip.EndTime;
+        var sourceTicks = clip.Duration.Ticks * clip.Speed;
+        clip.Speed = speed;
+        clip.IsReversed = reverse;
+        clip.Duration = TimeSpan.FromTicks((long)(sourceTicks / speed));
+        var delta = clip.EndTime - oldEnd;
+        if (ripple && delta != TimeSpan.Zero && Tracks.FirstOrDefault(t => t.Clips.Contains(clip)) is { } track)
+            foreach (var c in track.Clips.Where(c => c != clip && c.StartTime >= oldEnd).ToList()) c.StartTime += delta;
+        UpdateTimelineDuration();
+        NotifyClipModified();
+    }
+
+    /// <summary>True when the timeline <paramref name="sourceTimelineId"/> is the active one or nests it.</summary>
+    private bool ReachesActiveTimeline(Guid sourceTimelineId, HashSet<Guid> visited)
+    {
+        if (sourceTimelineId == ActiveTimeline?.Id) return true;
+        if (!visited.Add(sourceTimelineId)) return false;
+        var sequence = Timelines.FirstOrDefault(t => t.Id == sourceTimelineId);
+        return sequence != null && sequence.Tracks.SelectMany(t => t.Clips)
+            .Any(c => c.MediaItem is { IsNest: true, NestedTimelineId: Guid nested } && ReachesActiveTimeline(nested, visited));
+    }
+
+    /// <summary>Reloads a split half's stills: its start frame when its start moved, else its mid and tail frames.</summary>
+    private System.Threading.Tasks.Task RegenerateStillsAsync(TimelineClip clip, bool startMoved) =>
+        startMoved ? clip.EnsureThumbnailAsync() : clip.EnsureMidAndTailThumbnailsAsync();
 
     #endregion
 }
