@@ -14,7 +14,7 @@ public partial class PreviewVisualLayer : ObservableObject
     /// means adding its name to this list.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveX), nameof(EffectiveY), nameof(EffectiveScaleX), nameof(EffectiveScaleY), nameof(TransitionScaleX), nameof(TransitionScaleY), nameof(TransitionClip))]
+    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveTranslateX), nameof(EffectiveTranslateY), nameof(EffectiveScaleX), nameof(EffectiveScaleY), nameof(TransitionScaleX), nameof(TransitionScaleY), nameof(EffectiveClipGeometry))]
     public partial double TransitionProgress { get; set; }
 
     /// <summary>
@@ -23,7 +23,7 @@ public partial class PreviewVisualLayer : ObservableObject
     /// listed, so direction alone does not refresh them.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveX), nameof(EffectiveY), nameof(EffectiveZIndex), nameof(TransitionClip))]
+    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveTranslateX), nameof(EffectiveTranslateY), nameof(EffectiveZIndex), nameof(EffectiveClipGeometry))]
     public partial bool IsTransitionOutgoing { get; set; }
 
     /// <summary>
@@ -42,7 +42,7 @@ public partial class PreviewVisualLayer : ObservableObject
     /// changes.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveScaleX), nameof(EffectiveScaleY), nameof(ColorEffect), nameof(HasColorEffect), nameof(BlurEffect), nameof(SharpenEffect), nameof(ToneEffect), nameof(HasFilter), nameof(InvertEffect), nameof(FilterDescription))]
+    [NotifyPropertyChangedFor(nameof(EffectiveScaleX), nameof(EffectiveScaleY), nameof(EffectiveColorEffect), nameof(HasColorGrading), nameof(EffectiveBlurEffect), nameof(EffectiveSharpenEffect), nameof(HasFilter), nameof(EffectiveInvertEffect), nameof(FilterDescription))]
     public partial string? Filter
     {
         get;
@@ -65,11 +65,11 @@ public partial class PreviewVisualLayer : ObservableObject
     public partial bool IsFlippedVertically { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ToneEffect), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorEffect), nameof(HasColorGrading))]
     public partial double Midtones { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorEffect), nameof(HasColorEffect), nameof(InvertEffect))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorEffect), nameof(HasColorGrading), nameof(EffectiveInvertEffect))]
     public partial bool InvertColors { get; set; }
 
     /// <summary>
@@ -77,19 +77,19 @@ public partial class PreviewVisualLayer : ObservableObject
     /// announced from here.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(WhitePoint), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveHighlights), nameof(HasColorGrading))]
     public partial double Whites { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CurveEffect), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorEffect), nameof(HasColorGrading))]
     public partial double Blacks { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorWheelsEffect), nameof(HasColorWheels), nameof(HasColorGrading))]
     public partial double LiftHue { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorWheelsEffect), nameof(HasColorWheels), nameof(HasColorGrading))]
     public partial double LiftSat { get; set; }
 
     /// <summary>
@@ -98,34 +98,34 @@ public partial class PreviewVisualLayer : ObservableObject
     /// bindings.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(LiftLevel), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveShadows), nameof(EffectiveColorEffect), nameof(HasColorGrading))]
     public partial double LiftLum { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorWheelsEffect), nameof(HasColorWheels), nameof(HasColorGrading))]
     public partial double GammaHue { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorWheelsEffect), nameof(HasColorWheels), nameof(HasColorGrading))]
     public partial double GammaSat { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(GammaLevel), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveGamma), nameof(EffectiveColorEffect), nameof(HasColorGrading))]
     public partial double GammaLum { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorWheelsEffect), nameof(HasColorWheels), nameof(HasColorGrading))]
     public partial double GainHue { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorWheelsEffect), nameof(HasColorWheels), nameof(HasColorGrading))]
     public partial double GainSat { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(GainLevel), nameof(LuminanceEffect), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveHighlights), nameof(EffectiveColorEffect), nameof(HasColorGrading))]
     public partial double GainLum { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ColorWheelEffect), nameof(HasColorWheels), nameof(HasColorGrade))]
+    [NotifyPropertyChangedFor(nameof(EffectiveColorWheelsEffect), nameof(HasColorWheels), nameof(HasColorGrading))]
     public partial double OffsetHue { get; set; }
 }

@@ -18,7 +18,7 @@ namespace WelvoVan.ViewModels
 
         public void RefreshMaskBrush()
         {
-            OnPropertyChanged(nameof(MaskBrush));
+            OnPropertyChanged(nameof(EffectiveMaskBrush));
         }
 
         // ── State flag properties ─────────────────────────────────────────────
@@ -130,7 +130,7 @@ namespace WelvoVan.ViewModels
             OnPropertyChanged(nameof(MaskRotation));
             OnPropertyChanged(nameof(MaskInvert));
             OnPropertyChanged(nameof(MaskType));
-            OnPropertyChanged(nameof(HasMask));
+            OnPropertyChanged(nameof(HasActiveMask));
             OnPropertyChanged(nameof(Vignette));
             OnPropertyChanged(nameof(VignetteRadius));
             OnPropertyChanged(nameof(VignetteFeather));
@@ -144,7 +144,7 @@ namespace WelvoVan.ViewModels
             OnPropertyChanged(nameof(HasChromaKeyedEffect));
             OnPropertyChanged(nameof(EffectivePerspectiveEffect));
             OnPropertyChanged(nameof(EffectivePreMaskPerspectiveEffect));
-            OnPropertyChanged(nameof(MaskBrush));
+            OnPropertyChanged(nameof(EffectiveMaskBrush));
             OnPropertyChanged(nameof(Pixelate));
             OnPropertyChanged(nameof(Chromatic));
             OnPropertyChanged(nameof(RGBSeparation));

@@ -105,7 +105,7 @@ public partial class PreviewVisualLayer : ObservableObject
             if (!HasColorGrading) return null;
 
             // Lazily create — reused across sampling calls on the same layer.
-            ColorAdjustEffect fx = itw ?? (itw = new ColorAdjustEffect());
+            ColorAdjustEffect fx = _colorAdjustEffect ?? (_colorAdjustEffect = new ColorAdjustEffect());
             // The instance is shared across calls, so every grading property is reassigned here to
             // avoid keeping stale values from an earlier sample.
             fx.Exposure = EffectiveExposure;

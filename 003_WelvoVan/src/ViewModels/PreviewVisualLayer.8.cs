@@ -4,8 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.Effects;
-using WelvoVan.Native;
-using WelvoVan.Utilities;
 
 namespace WelvoVan.ViewModels;
 

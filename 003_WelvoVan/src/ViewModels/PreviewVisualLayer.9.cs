@@ -102,15 +102,15 @@ public partial class PreviewVisualLayer : ObservableObject
     /// transform and mask decides which of them applies.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveCrop))]
-    [NotifyPropertyChangedFor(nameof(EffectiveCropBeforeTransform))]
-    [NotifyPropertyChangedFor(nameof(EffectiveCropAfterTransform))]
+    [NotifyPropertyChangedFor(nameof(CropRect))]
+    [NotifyPropertyChangedFor(nameof(EffectivePreMaskCropBrush))]
+    [NotifyPropertyChangedFor(nameof(EffectiveAfterTransformCropBrush))]
     private bool _isCropBeforeTransform;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveCrop))]
-    [NotifyPropertyChangedFor(nameof(EffectiveCropBeforeTransform))]
-    [NotifyPropertyChangedFor(nameof(EffectiveCropAfterTransform))]
+    [NotifyPropertyChangedFor(nameof(CropRect))]
+    [NotifyPropertyChangedFor(nameof(EffectivePreMaskCropBrush))]
+    [NotifyPropertyChangedFor(nameof(EffectiveAfterTransformCropBrush))]
     private bool _isCropBeforeMask;
 
     [ObservableProperty]
@@ -160,7 +160,7 @@ public partial class PreviewVisualLayer : ObservableObject
     /// Only EffectiveCrop is re-raised when the bound clip changes.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveCrop))]
+    [NotifyPropertyChangedFor(nameof(CropRect))]
     private TimelineClip? _boundClip;
 
     [ObservableProperty]
@@ -202,7 +202,7 @@ public partial class PreviewVisualLayer : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsTransitionActive))]
     [NotifyPropertyChangedFor(nameof(IsSlideLeftTransition))]
     [NotifyPropertyChangedFor(nameof(IsSlideRightTransition))]
-    [NotifyPropertyChangedFor(nameof(EffectiveCrop))]
+    [NotifyPropertyChangedFor(nameof(CropRect))]
     [NotifyPropertyChangedFor(nameof(IsCrossfadeTransition))]
     [NotifyPropertyChangedFor(nameof(IsTtuTransition))]
     [NotifyPropertyChangedFor(nameof(EffectiveTranslateX))]
@@ -210,7 +210,7 @@ public partial class PreviewVisualLayer : ObservableObject
     [NotifyPropertyChangedFor(nameof(EffectiveScaleX))]
     [NotifyPropertyChangedFor(nameof(EffectiveScaleY))]
     [NotifyPropertyChangedFor(nameof(TransitionOpacity))]
-    [NotifyPropertyChangedFor(nameof(TransitionClip))]
+    [NotifyPropertyChangedFor(nameof(EffectiveClipGeometry))]
     [NotifyPropertyChangedFor(nameof(IsTransitionActive))]
     private string? _activeTransitionKind;
 }

@@ -12,18 +12,18 @@ public partial class PreviewVisualLayer : ObservableObject
     /// Effect instances are held in fields and start out null. WPF effects are DispatcherObjects,
     /// so an instance created on the UI thread stays tied to that thread unless it is frozen.
     /// </summary>
-    private InvertEffect? invertEffect;
-    private GradientMapEffect? gradientMapEffect;
-    private ChromakeyEffect? chromakeyEffect;
-    private LensDistortionEffect? lensDistortionEffect;
-    private PixelateEffect? pixelateEffect;
-    private WaveEffect? waveEffect;
-    private SharpenEffect? sharpenEffect;
-    private DeformEffect? deformEffect;
-    private BlurEffect? blurEffect;
-    private ColorAdjustEffect? colorAdjustEffect;
-    private ColorWheelsEffect? colorWheelsEffect;
-    private SelectiveColorEffect? selectiveColorEffect;
+    private InvertEffect? _invertEffect;
+    private GradientMapEffect? _gradientMapEffect;
+    private ChromakeyEffect? _chromakeyEffect;
+    private LensDistortionEffect? _lensDistortionEffect;
+    private PixelateEffect? _wpfPixelate;
+    private WaveEffect? _wpfWave;
+    private SharpenEffect? _wpfSharpen;
+    private DeformEffect? _wpfDeform;
+    private BlurEffect? _wpfBlur;
+    private ColorAdjustEffect? _colorAdjustEffect;
+    private ColorWheelsEffect? _colorWheelsEffect;
+    private SelectiveColorEffect? _selectiveColorEffect;
 
     /// <summary>
     /// Each [ObservableProperty] field gets a generated public property. Its setter raises
@@ -38,7 +38,7 @@ public partial class PreviewVisualLayer : ObservableObject
     /// <summary>
     /// This non-nullable field is not assigned anywhere in this file.
     /// </summary>
-    private PreviewViewModel owner;
+    private PreviewViewModel iua;
 
     [ObservableProperty]
     private bool isVisible;
@@ -727,8 +727,8 @@ public partial class PreviewVisualLayer : ObservableObject
     /// One perspective instance is kept for after the mask and one for before it. Both are
     /// refreshed by the same perspective inputs.
     /// </summary>
-    private Perspective3DEffect? perspectiveEffect;
-    private Perspective3DEffect? preMaskPerspectiveEffect;
+    private Perspective3DEffect? iyu;
+    private Perspective3DEffect? iyv;
     /// <summary>
     /// Each cached brush sits next to the key it was built for. Updating one of the pair without
     /// the other leaves them out of step.
