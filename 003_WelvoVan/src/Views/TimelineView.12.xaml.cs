@@ -127,6 +127,9 @@ namespace WelvoVan.Views
 
             public TimelineClip NextClip { get; set; }
 
+            /// <summary>The still clip that follows the moved run: the next clip.</summary>
+            public TimelineClip FollowerClip => NextClip;
+
             public Guid NextClipId { get; set; }
 
             public bool HadCrossfade { get; set; }

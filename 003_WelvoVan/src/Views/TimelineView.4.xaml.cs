@@ -428,7 +428,7 @@ namespace WelvoVan.Views
 
         private enum TrimEdge { None, Start, End, Left = Start, Right = End }
 
-        private enum EdgeDragMode { None, Trim, Roll, Speed, Slip, Stretch }
+        private enum EdgeDragMode { None, Trim, Roll, Speed, Slip = Speed, Stretch = Speed }
 
         /// <summary>
         /// Finds the same-track clip that overlaps the dragged edge. For an End edge, this is the

@@ -22,6 +22,7 @@ namespace WelvoVan.Views
     {
         private void ApplyTransitionEasing(string easing)
         {
+            _transEase = easing;
             var clip = this.eau;
             if (clip is null) return;
 
