@@ -8,7 +8,6 @@ using System.Windows.Media;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.ViewModels;
-using Color = WelvoVan.Media.Color;
 
 namespace WelvoVan.Views;
 public partial class TimelineView : UserControl

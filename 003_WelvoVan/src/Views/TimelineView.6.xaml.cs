@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using WelvoVan.Models;
 using WelvoVan.ViewModels;
-using WelvoVan.MediaEngine.Native;
 using WelvoVan.Services;
 using Microsoft.Win32;
 

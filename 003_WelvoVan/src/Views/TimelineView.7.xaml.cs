@@ -5,12 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using WelvoVan.Models;
 using WelvoVan.ViewModels;
-using WelvoVan.ViewModels.Timeline;
 using WelvoVan.Services;
-using WelvoVan.Services.Timeline;
 using System.Windows.Controls.Primitives;
 using System.Collections.Generic;
-using WelvoVan.Helpers;
 using WelvoVan.UI.Strings;
 
 namespace WelvoVan.Views

@@ -19,6 +19,7 @@ public partial class TimelineView
     private Grid NormalTrackSegmentsCanvas => ebz;
     private Grid SurfaceCanvas => ebz;
     private Canvas ClipDragCanvas => eco;
+    private Canvas Canvas => eci;
     private Canvas SlipOverlayCanvas => eco;
     private Border DropTargetGhost => ebt;
     private Rectangle SelectionBox => ecc;
