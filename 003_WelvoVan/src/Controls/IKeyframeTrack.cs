@@ -8,7 +8,7 @@ namespace WelvoVan.Controls;
 /// Move operation captured on drag end: a keyframe moved from one key
 /// time to another.
 /// </summary>
-public readonly record struct KeyframeMove(double From, double To);
+public record struct KeyframeMove(double From, double To);
 
 /// <summary>
 /// Event args for bulk keyframe-move notifications. Lets the host apply
