@@ -1,4 +1,7 @@
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
+using WelvoVan.Models;
 using WelvoVan.ViewModels;
 
 namespace WelvoVan.Views;
@@ -11,6 +14,17 @@ public partial class PreviewView
     private PreviewViewModel? _viewModel => viewModel;
     private PreviewViewModel? _vm => viewModel;
     private PreviewViewModel? mainViewModel => viewModel;
+    private PreviewViewModel? Preview => viewModel;
+    private PreviewViewModel? djo => viewModel;
+    private InspectorViewModel? _inspector => viewModel?.Inspector;
+    private NativeFramePresenter _framePresenter => _nativePresenter;
+    private NativeFramePresenter _cachedPreview => _nativePresenter;
+    private NativeFramePresenter _renderer => _nativePresenter;
+    private NativePipeline _nativeBridge => _nativePipeline;
+    private Grid PreviewViewport => _previewViewport;
+    internal FrameworkElement ViewerBorder => _previewViewport;
+    private Canvas _overlayCursorCanvas => MaskCanvas;
+    private TextBox _inlineTextEditor => PART_InlineTextEditorBox;
     private NativeFramePresenter NativePresenter => _nativePresenter;
     private NativeFramePresenter _nativeHost => _nativePresenter;
     private ScrollViewer previewScrollViewer => _previewScrollViewer;
@@ -26,4 +40,49 @@ public partial class PreviewView
     private ContentPresenter PART_GraphicSlot7 => VisualLayer8GraphicHost;
     private ContentPresenter PART_GraphicSlot8 => VisualLayer9GraphicHost;
     private ContentPresenter PART_GraphicSlot9 => VisualLayer10GraphicHost;
+
+    // Layer slots and their dynamic hosts.
+    private List<DualBufferSlot> dki => _dualBufferLayers;
+    private List<DualBufferSlot> _slots => _dualBufferLayers;
+    private List<DualBufferSlot> _dualBufferSlots => _dualBufferLayers;
+    private Dictionary<int, Grid> dkj => _dynamicSourceHosts;
+    private Dictionary<int, ContentPresenter> dkk => _dynamicGraphicHosts;
+    private HashSet<GraphicClipData> dlb => _graphicsPendingRebuild;
+    private bool djp => _isDraggingUniqueOverlayUI;
+    private bool djt => _isResizingUniqueOverlayUI;
+    private FrameworkElement? dlc => _geoDraggingHandle;
+
+    // Mask drag state (PreviewView.xaml.cs holds the fields).
+    private MaskDragMode maskDragMode { get => _maskDragMode; set => _maskDragMode = value; }
+    private MaskInteractionCorner maskDragCorner { get => _maskDragCorner; set => _maskDragCorner = value; }
+    private MaskInteractionSide maskDragSide { get => _maskDragSide; set => _maskDragSide = value; }
+    private Point maskDragStart { get => _maskDragStart; set => _maskDragStart = value; }
+    private double maskDragInitialX { get => _maskInitX; set => _maskInitX = value; }
+    private double maskDragInitialY { get => _maskInitY; set => _maskInitY = value; }
+    private double maskDragInitialWidth { get => _maskInitW; set => _maskInitW = value; }
+    private double maskDragInitialHeight { get => _maskInitH; set => _maskInitH = value; }
+    private double maskDragInitialRotation { get => _maskInitRotation; set => _maskInitRotation = value; }
+    private Rect maskDrawRect { get => _maskDrawRect; set => _maskDrawRect = value; }
+    private Rect cachedInvertRect => _invertButtonHitRect;
+    private Rect djl => _invertButtonHitRect;
+
+    // Inline text editing and the transform gestures (pressed in PreviewView.9, moved in .10, released in .11).
+    private bool _isEditingInline => _isInlineTextEditing;
+    private bool _isTransformDragging { get => _isMouseDown; set => _isMouseDown = value; }
+    private bool _isTransformRotating { get => _transformDragMode != null; set { if (!value) _transformDragMode = null; } }
+    private string? _boundingBoxEditMode
+    {
+        get => _transformDragMode == AppMessages.DragTagTransformRotate ? nameof(InspectorViewModel.ActiveTransformRotation)
+            : _transformDragMode == AppMessages.DragTagTransformScale ? nameof(InspectorViewModel.ActiveTransformScale) : null;
+        set => _transformDragMode = value == nameof(InspectorViewModel.ActiveTransformRotation) ? AppMessages.DragTagTransformRotate
+            : value == nameof(InspectorViewModel.ActiveTransformScale) ? AppMessages.DragTagTransformScale : null;
+    }
+    private Point _boundingBoxPivotWorld => _textBoundingBoxCenterInRoot;
+    private double _bbStartScale => _transformInitialHandleScale;
+    private double _bbStartDistance => _transformInitialMouseDist;
+    private double _bbStartAngle => _transformInitialMouseAngle;
+    private double _bbStartValue => _transformInitialHandleRotation;
+    private CanvasTool _currentCanvasTool => IsMaskEditorActive() ? CanvasTool.Mask : CanvasTool.Selection;
+
+    private void UpdateGraphicInteractionsVisibility() => UpdateTextTransformBoundingBox();
 }

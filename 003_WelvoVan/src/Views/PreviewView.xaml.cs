@@ -43,7 +43,7 @@ namespace WelvoVan.Views
         #endregion
 
         // Eyedropper picker state
-        private WelvoVan.ViewModels.PreviewViewModel? _previewViewModel;
+        private WelvoVan.ViewModels.PreviewViewModel? _previewViewModel => viewModel;
         private bool _isEyedropperActive        = false;
         private System.Windows.Point _eyedropperMouseCanvasPos = new System.Windows.Point();
         private double _eyedropperViewportZoomX  = 1.0;
