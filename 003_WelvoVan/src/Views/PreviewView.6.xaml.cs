@@ -14,7 +14,7 @@ using System.Windows.Shapes;
 using WelvoVan.Effects;
 using WelvoVan.Models;
 using WelvoVan.ViewModels;
-using WelvoVan.ViewModels.Preview;
+using AudioVisualGraphicModel = WelvoVan.Models.GraphicClipData;
 using WelvoVan.Services;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

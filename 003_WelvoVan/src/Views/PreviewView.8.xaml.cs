@@ -16,9 +16,7 @@ using System.Text.Json;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.ViewModels;
-using WelvoVan.Views.Dialogs;
 using Microsoft.Win32;
-using MediaBitmap = WelvoVan.Media.MediaBitmap;
 using DrawingPoint = System.Windows.Point;
 
 namespace WelvoVan.Views

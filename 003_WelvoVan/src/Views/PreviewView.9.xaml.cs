@@ -9,7 +9,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using WelvoVan.ViewModels;
 using WelvoVan.Models;
-using WelvoVan.Core;
 
 namespace WelvoVan.Views
 {

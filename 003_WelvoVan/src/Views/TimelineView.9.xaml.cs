@@ -269,6 +269,10 @@ namespace WelvoVan.Views
             // left unchanged after the file has already been picked.
             var mainVm = System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel;
             if (mainVm == null) return;
+            // Whole media replaces the file under every clip that uses it; clip only goes on below.
+            var mode = ReplaceClipDialog.Show(Window.GetWindow(this));
+            if (mode == ReplaceClipMode.None) return;
+            if (mode == ReplaceClipMode.WholeMedia) { await mainVm.ReplaceWholeMediaAsync(clip, filePath); return; }
 
             WelvoVan.Services.MediaIngestionService.MediaIngestionResult result;
             // The media kind is decided by file extension alone, not by the file's contents.
