@@ -324,6 +324,49 @@ namespace WelvoVan.Views
                     }
                 }
             }
+
+            // One unit of the per-unit animations: it appears at its share of the entrance
+            // (0..exitStart), moves in by the animation type, and fades with the exit.
+            Inline CreateFontTransformedInline(string text, int unitIndex)
+            {
+                double start = (double)unitIndex / totalUnits * exitStart;
+                double span = Math.Max(0.04, exitStart / totalUnits);
+                double p = Math.Clamp((progress - start) / span, 0.0, 1.0);
+                double eased = WelvoVan.Services.EasingEquations.Ease(g.AnimationEasing, p);
+                double opacity = isWriteOn || hasTypewriter ? (p > 0.0 ? 1.0 : 0.0) : eased;
+                if (hasExit && progress > exitStartBound)
+                    opacity *= 1.0 - Math.Clamp((progress - exitStartBound) / (1.0 - exitStartBound), 0.0, 1.0);
+
+                double dx = hasSlideLeft ? (1.0 - eased) * 40.0 : hasSlideRight ? -(1.0 - eased) * 40.0 : 0.0;
+                double dy = hasSlideUp ? (1.0 - eased) * 38.0 : hasSlideDown ? -(1.0 - eased) * 38.0 : 0.0;
+                if (isGlitch && p < 1.0) dx += ((unitIndex * 7919) % 9 - 4) * 2.0 * (1.0 - p);
+                double unitScale = isZoom ? 0.5 + 0.5 * eased : 1.0;
+                if (!hasOtherEffects && dx == 0.0 && dy == 0.0 && unitScale == 1.0)
+                    return CreateFontTransformedRun(text, opacity);
+
+                var group = new TransformGroup();
+                if (Math.Abs(run.Rotation) > 0.01) group.Children.Add(new RotateTransform(run.Rotation));
+                if (unitScale != 1.0) group.Children.Add(new ScaleTransform(unitScale, unitScale));
+                group.Children.Add(new TranslateTransform(run.OffsetX + dx, run.OffsetY + dy));
+                var brush = foreground.Clone();
+                brush.Opacity = opacity;
+                var block = new TextBlock
+                {
+                    Text = text, FontFamily = fontFamily, FontSize = size, FontWeight = weight, FontStyle = style, Foreground = brush,
+                    RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = group
+                };
+                if (run.IsUnderline) block.TextDecorations = TextDecorations.Underline;
+                return new InlineUIContainer(block) { BaselineAlignment = BaselineAlignment.Baseline };
+            }
+
+            Run CreateFontTransformedRun(string text, double opacity)
+            {
+                var brush = foreground.Clone();
+                brush.Opacity = opacity;
+                var r = new Run(text) { FontFamily = fontFamily, FontSize = size, FontWeight = weight, FontStyle = style, Foreground = brush };
+                if (run.IsUnderline) r.TextDecorations = TextDecorations.Underline;
+                return r;
+            }
         }
 
         /// <summary>

@@ -68,7 +68,7 @@ public partial class PreviewView
 
     // Inline text editing and the transform gestures (pressed in PreviewView.9, moved in .10, released in .11).
     private bool _isEditingInline => _isInlineTextEditing;
-    private bool _isTransformDragging { get => _isMouseDown; set => _isMouseDown = value; }
+    private bool _isTransformDragging { get => _isMouseDown || _isAnchorDragging; set => _isMouseDown = _isAnchorDragging = value; }
     private bool _isTransformRotating { get => _transformDragMode != null; set { if (!value) _transformDragMode = null; } }
     private string? _boundingBoxEditMode
     {
@@ -85,4 +85,10 @@ public partial class PreviewView
     private CanvasTool _currentCanvasTool => IsMaskEditorActive() ? CanvasTool.Mask : CanvasTool.Selection;
 
     private void UpdateGraphicInteractionsVisibility() => UpdateTextTransformBoundingBox();
+
+    // The 3D view mode that the 3D button starts in: the camera orbit over the XZ ground plane.
+    private static class KnownViewModes
+    {
+        public static string XZViewModeGuid => ViewportModes.Space3D;
+    }
 }
