@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using WelvoVan.Models;
 using WelvoVan.ViewModels;
 
@@ -69,7 +68,12 @@ public partial class PreviewView
     // Inline text editing and the transform gestures (pressed in PreviewView.9, moved in .10, released in .11).
     private bool _isEditingInline => _isInlineTextEditing;
     private bool _isTransformDragging { get => _isMouseDown || _isAnchorDragging; set => _isMouseDown = _isAnchorDragging = value; }
-    private bool _isTransformRotating { get => _transformDragMode != null; set { if (!value) _transformDragMode = null; } }
+    // The box handles capture PreviewRoot (PreviewView.9); ending the gesture releases it too.
+    private bool _isTransformRotating
+    {
+        get => _transformDragMode != null;
+        set { if (!value) { _transformDragMode = null; PreviewRoot.ReleaseMouseCapture(); } }
+    }
     private string? _boundingBoxEditMode
     {
         get => _transformDragMode == AppMessages.DragTagTransformRotate ? nameof(InspectorViewModel.ActiveTransformRotation)
