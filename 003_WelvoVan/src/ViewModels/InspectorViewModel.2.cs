@@ -117,7 +117,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     // ── Transformation / motion presets ──
 
-    public TransformationEditorViewModel Transformation { get; }
+    public TransformationEditorViewModel Transformation => _transformationEditor;
 
     public ObservableCollection<TransformationPreset> MotionPresets { get; } = new();
 

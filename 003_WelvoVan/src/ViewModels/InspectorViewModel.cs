@@ -8,20 +8,20 @@ namespace WelvoVan.ViewModels;
 public partial class InspectorViewModel : ObservableObject, IDisposable
 {
     /// <summary>
-    /// The timeline view model and the apply and reset callbacks are readonly, so they are fixed
+    /// The timeline view model and the apply and reset callbacks are set only by the constructor, so they are fixed
     /// for the lifetime of this instance.
     /// </summary>
-    private readonly TimelineViewModel _timelineViewModel;
-    private readonly Action _onApplyTransform;
+    private TimelineViewModel _timelineViewModel;
+    private Action _onApplyTransform;
     private readonly Action _onResetTransform;
     /// <summary>
-    /// The throttler is created once with the view model and is readonly, so all preview updates
+    /// The throttler is created once, by the constructor, so all preview updates
     /// from this inspector share one instance.
     /// </summary>
-    private readonly PreviewUpdateThrottler _previewUpdateThrottler = new(firstImmediate: false);
+    private PreviewUpdateThrottler _previewUpdateThrottler;
     /// <summary>Returns (width, height) of the active canvas preview.</summary>
-    private readonly Func<(int width, int height)> _getCanvasResolution;
-    private readonly ISettingsService _settingsService;
+    private Func<(int width, int height)>? _getCanvasResolution;
+    private ISettingsService? _settingsService;
     private bool _isInitializing;
     private bool _isDisposed;
 
@@ -158,7 +158,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     [ObservableProperty] private bool _showFilterPostfxMenu;
     [ObservableProperty] private ClipEffect? _selectedColorEffect;
 
-    private readonly TransformationEditorViewModel _transformationEditor;
+    private TransformationEditorViewModel _transformationEditor;
 
     [ObservableProperty] private int _currentPage;
     /// <summary>
