@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Views.Dialogs;
 
 namespace WelvoVan.ViewModels;
 

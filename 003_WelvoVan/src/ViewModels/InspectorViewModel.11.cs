@@ -7,8 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Controls;
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Services.Texteditor;
-using WelvoVan.Inspector;
 
 namespace WelvoVan.ViewModels
 {

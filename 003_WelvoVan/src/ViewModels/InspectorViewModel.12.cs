@@ -8,7 +8,6 @@ using WelvoVan.Services;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using WelvoVan.Models;
-using LANGUAGE;
 
 namespace WelvoVan.ViewModels
 {

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.UI;
-using WelvoVan.UI.Converters;
 using WelvoVan.Views;
 using System;
 using System.Collections.Generic;

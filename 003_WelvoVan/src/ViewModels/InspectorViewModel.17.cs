@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelvoVan.Commands;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.Views;

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using WelvoVan.Media;
 using WelvoVan.Models;
-using WelvoVan.Stores;
 
 namespace WelvoVan.ViewModels;
 

@@ -6,7 +6,6 @@ using WelvoVan.Media;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.Views;
-using WelvoVan.Views.Panels;
 
 namespace WelvoVan.ViewModels;
 

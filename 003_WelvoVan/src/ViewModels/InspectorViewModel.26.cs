@@ -10,14 +10,10 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
-using WelvoVan.Helpers;
 using WelvoVan.Services;
 using WelvoVan.Models;
 using DrawPoint = System.Windows.Point;
 using WelvoVan.Controls;
-using WelvoVan.Services.Effects;
-using WelvoVan.Services.Shaders;
-using WelvoVan.Services.Editing;
 using NumVec3 = System.Numerics.Vector3;
 
 namespace WelvoVan.ViewModels

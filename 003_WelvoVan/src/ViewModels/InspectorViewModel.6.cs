@@ -11,7 +11,6 @@ using WelvoVan.Models;
 using WelvoVan.Media;
 using WelvoVan.Services;
 using WelvoVan.Controls;
-using WelvoVan.Undo;
 
 namespace WelvoVan.ViewModels
 {

@@ -7,18 +7,9 @@ using System.Windows;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelvoVan.SourceGenerators;
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Services.ColorEffects;
-using WelvoVan.Services.Deform;
-using WelvoVan.Services.EffectPipeline;
-using WelvoVan.Services.Engine;
-using WelvoVan.Models.Engine;
 using WelvoVan.Media;
-using WelvoVan.Services.Motion;
-using WelvoVan.Services.Refinement;
-using WelvoVan.Services.Vfx;
 
 namespace WelvoVan.ViewModels
 {

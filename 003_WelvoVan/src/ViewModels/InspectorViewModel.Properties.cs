@@ -6,9 +6,7 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using WelvoVan.Models;
 using EditorTransitionKind = WelvoVan.Models.TransitionKind;
-using ETransitionType = WelvoVan.Models.TransitionType;
 using WelvoVan.Services;
-using WelvoVan.ViewModels.Commands;
 
 namespace WelvoVan.ViewModels
 {
