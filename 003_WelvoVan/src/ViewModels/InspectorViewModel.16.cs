@@ -392,68 +392,8 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     /// Le Process tourne en arrière-plan, le résultat crée un clip fils.
     /// </summary>
     [RelayCommand]
-    public async Task StabilizeVideoClipAsync(ClipEffect? effect)
-    {
-        if (effect is null || !effect.IsStabilizer) return;
-
-        var clip = TargetClip;
-        if (clip is null) return;
-
-        var pool = (Application.Current?.MainWindow?.DataContext as MainViewModel)?.MediaPool;
-        // Stabilization needs a media pool and a selected media item on the target clip. Otherwise
-        // it returns without changing the status.
-        if (pool is null || clip.SelectedMediaItem is null) return;
-
-        var progress = new Progress<double>(p =>
-        {
-            // p is truncated to an int, so for example 42.9 is shown as "42%".
-            effect.StabilizeStatus = $"{(int)p}%";
-        });
-
-        var (success, error, newMediaItem) = await pool.StabilizeVideoAsync(
-            clip.SelectedMediaItem,
-            new(
-                effect.ShakeTolerance,
-                effect.SmoothLevel,
-                effect.StabilizeSpeed,
-                effect.Crop,
-                effect.Zoom,
-                effect.CheerDepth,
-                effect.ThinningConcentration),
-            progress
-        );
-
-        if (!success)
-        {
-            effect.StabilizeStatus = $"Error: {error}";
-            return;
-        }
-
-        // A successful result without a new media item leaves the clip and the effect unchanged.
-        if (newMediaItem is null) return;
-
-        // Stocker le chemin original pour pouvoir revert plus tard
-        effect.OriginalMediaFilePath = clip.SelectedMediaItem.FilePath;
-
-        // Remplacer le MediaItem sur le clip actuel
-        var oldItem = clip.MediaItem;
-        clip.MediaItem = newMediaItem;
-        effect.IsStabilized = true;
-        effect.StabilizeStatus = WpfStringHelper.LoadString("stabilizeDone", "Terminé");
-        (Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(clip.Id);
-
-        // Record the action for undo
-        fnb?.UndoRedoService?.Record(
-            new SwapMediaAction(
-                fnb!,
-                clip,
-                oldItem,
-                clip.SourceStartTime,
-                newMediaItem,
-                clip.SourceStartTime));
-
-        fnb?.NotifyClipModified();
-    }
+    public Task StabilizeVideoClipAsync(ClipEffect? effect)
+        => effect is { IsStabilizer: false } ? Task.CompletedTask : StabilizeClipAsync(effect);
 
     /// <summary>
     /// Annule la stabilisation et revient au fichier original.

@@ -481,7 +481,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 ["Rotation"] = paramName == "Rotation" ? val : eff.GetParamValue("Rotation"),
                 ["UniformScale"] = eff.GetParamValue("UniformScale", 1.0)
             };
-            eff.KeyframeTrack.AddOrUpdate(editTime, values, new(), "linear");
+            eff.KeyframeTrack.AddOrUpdate(editTime, values, new Dictionary<string, string>(), "linear");
         }
 
         eff.RefreshKeyframeTimes();

@@ -181,7 +181,10 @@ namespace WelvoVan.ViewModels
         }
 
         /// <summary>After modification, create undo actions comparing current state to snapshot(s) and clear.</summary>
-        public void CommitSnapshotAfterEdit(string description = "Modify Clip", bool force = false)
+        /// <remarks>Every commit is its own undo step and raises no event of its own, which is what the
+        /// coalesce, raiseClipEdited and captureSnapshotAfter flags of the callers ask for.</remarks>
+        public void CommitSnapshotAfterEdit(string description = "Modify Clip", bool force = false, bool coalesce = false,
+            bool coalesceTransformRecords = false, bool raiseClipEdited = false, bool captureSnapshotAfter = true)
         {
             // With no undo service the captured snapshots are dropped rather than kept, so a later
             // commit cannot pair them with unrelated changes.

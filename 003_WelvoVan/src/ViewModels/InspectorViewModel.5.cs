@@ -182,7 +182,7 @@ namespace WelvoVan.ViewModels
         /// </summary>
         public double PresetThumbnailHeight => Math.Round(PresetThumbnailWidth * 9.0 / 16.0);
 
-        private string AskForPresetName(string suggestedName, bool isRename)
+        private string AskForPresetName(string suggestedName, bool isRename = false)
         {
             try
             {

@@ -97,7 +97,7 @@ namespace WelvoVan.ViewModels
             if (package == null) return;
             // The package is identified by its current name, so the rename is passed as old name
             // then new trimmed name.
-            var name = AskForPresetName(package.Name, renaming: true);
+            var name = AskForPresetName(package.Name, isRename: true);
             if (string.IsNullOrWhiteSpace(name)) return;
 
             fng.RenamePackage(package.Name, name.Trim());

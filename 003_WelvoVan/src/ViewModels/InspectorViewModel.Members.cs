@@ -21,7 +21,7 @@ public partial class InspectorViewModel
     private TimelineViewModel _timelineVm => _timelineViewModel;
     private TimelineViewModel playheadProvider => _timelineViewModel;
     private TimelineViewModel editor => _timelineViewModel;
-    private MainViewModel? _mainViewModel => Application.Current?.MainWindow?.DataContext as MainViewModel;
+    private TimelineViewModel _mainViewModel => _timelineViewModel;
     private ref Action fnd => ref _onApplyTransform;
     private ref PreviewUpdateThrottler fne => ref _previewUpdateThrottler;
     private ref Func<(int width, int height)>? fnf => ref _getCanvasResolution;
@@ -270,8 +270,8 @@ public partial class InspectorViewModel
         string.Equals(name, LOC("InspectorVM.EffectNames.Transformation"), StringComparison.OrdinalIgnoreCase) ? 0
         : string.Equals(name, LOC("InspectorVM.EffectNames.AudioAnalysis"), StringComparison.OrdinalIgnoreCase) ? 2 : 1;
 
-    private static bool MatchesEffectPreset(EffectPreset preset, AvailableEffectItem item) =>
-        string.Equals(preset.EffectName, item.Name, StringComparison.OrdinalIgnoreCase);
+    private static bool MatchesEffectPreset(EffectPreset preset, ClipEffect effect) =>
+        string.Equals(preset.EffectName, effect.Name, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Fills a preset list with its built-in names and the user's saved presets of the Deform

@@ -491,7 +491,7 @@ public partial class TransformationEditorViewModel : ObservableObject
         return $"{WelvoVan.Strings.TransformationPresetLabel} {DateTime.Now:yyyyMMdd-HHmmss}";
     }
 
-    public void ApplyPreset(string name, bool suppressApply = false)
+    public void ApplyPreset(string name, bool suppressApply = false, bool fillSelection = true)
     {
         // Only records the selection for display without touching any clip, and raises no change
         // notification.
@@ -525,8 +525,9 @@ public partial class TransformationEditorViewModel : ObservableObject
             .Where(c => c.IsSelected)
             .ToList();
         // The preset goes to every selected clip only when the edited clip is among them;
-        // otherwise it goes to the edited clip alone.
-        if (targets.Count == 0 || !targets.Contains(clip))
+        // otherwise, or when the caller does not ask to fill the selection, it goes to the edited
+        // clip alone.
+        if (!fillSelection || targets.Count == 0 || !targets.Contains(clip))
             targets = [clip];
 
         foreach (var target in targets)
