@@ -238,6 +238,8 @@ public partial class InspectorViewModel
     public bool IsTransformPropertiesVisible => HasSelectedClip && !IsAudioClipSelected;
     public bool IsAudioPropertiesVisible => HasSelectedClip && IsAudioClipSelected;
     public bool FxMotionVisibleProperty => TargetClip?.MotionTrack?.Enabled == true;
+    /// <summary>The anchor gizmo shows on the active mask effect.</summary>
+    public bool ShowMaskAnchorPoint => ShowAnchorPoint && IsMaskEffectActive;
     public bool ShowShapeCornerRadiusControl => ShapeType == GraphicShapeType.Rectangle;
 
     // Effects list state.

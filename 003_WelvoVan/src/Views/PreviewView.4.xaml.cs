@@ -674,12 +674,12 @@ namespace WelvoVan.Views
 
         private void OnInspectorPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(InspectorViewModel.TextPosX) || 
-                e.PropertyName == nameof(InspectorViewModel.TextPosY) || 
-                e.PropertyName == nameof(InspectorViewModel.TextSize) || 
-                e.PropertyName == nameof(InspectorViewModel.TextRotation) || 
-                e.PropertyName == nameof(InspectorViewModel.IsTextEnabled) ||
-                e.PropertyName == nameof(InspectorViewModel.TextCounterCurrent))
+            if (e.PropertyName == nameof(InspectorViewModel.ActiveTransformPosX) || 
+                e.PropertyName == nameof(InspectorViewModel.ActiveTransformPosY) || 
+                e.PropertyName == nameof(InspectorViewModel.ActiveTransformScale) || 
+                e.PropertyName == nameof(InspectorViewModel.ActiveTransformRotation) || 
+                e.PropertyName == nameof(InspectorViewModel.IsTextClipSelected) ||
+                e.PropertyName == nameof(InspectorViewModel.ActiveTextContent))
             {
                 // Deferred to Loaded priority so the bounding box is measured after layout
                 // reflects the changed text properties.
