@@ -5,12 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using WelvoVan.Models;
 using WelvoVan.ViewModels;
-using WelvoVan.ViewModels.Timeline;
 using WelvoVan.Services;
-using WelvoVan.Services.Timeline;
 using System.Windows.Controls.Primitives;
 using System.Collections.Generic;
-using WelvoVan.Helpers;
 using WelvoVan.UI.Strings;
 
 namespace WelvoVan.Views
@@ -22,6 +19,7 @@ namespace WelvoVan.Views
     {
         private void ApplyTransitionEasing(string easing)
         {
+            _transEase = easing;
             var clip = this.eau;
             if (clip is null) return;
 
