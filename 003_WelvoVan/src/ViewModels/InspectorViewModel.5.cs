@@ -410,7 +410,7 @@ namespace WelvoVan.ViewModels
                 {
                     var previewLayer = visualLayers.FirstOrDefault(l =>
                         ReferenceEquals(l.TimelineClip, clip)
-                        || string.Equals(l.ClipId, clip.Id, StringComparison.OrdinalIgnoreCase));
+                        || string.Equals(l.ClipId, clip.Id.ToString(), StringComparison.OrdinalIgnoreCase));
 
                     if (previewLayer is { MediaWidth: > 0, MediaHeight: > 0 })
                     {
