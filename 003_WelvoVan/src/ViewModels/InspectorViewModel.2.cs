@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Wpf.Services;
 
 namespace WelvoVan.ViewModels;
 
@@ -117,7 +116,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     // ── Transformation / motion presets ──
 
-    public TransformationEditorViewModel Transformation { get; }
+    public TransformationEditorViewModel Transformation => _transformationEditor;
 
     public ObservableCollection<TransformationPreset> MotionPresets { get; } = new();
 
@@ -482,7 +481,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 ["Rotation"] = paramName == "Rotation" ? val : eff.GetParamValue("Rotation"),
                 ["UniformScale"] = eff.GetParamValue("UniformScale", 1.0)
             };
-            eff.KeyframeTrack.AddOrUpdate(editTime, values, new(), "linear");
+            eff.KeyframeTrack.AddOrUpdate(editTime, values, new Dictionary<string, string>(), "linear");
         }
 
         eff.RefreshKeyframeTimes();

@@ -182,7 +182,7 @@ namespace WelvoVan.ViewModels
         /// </summary>
         public double PresetThumbnailHeight => Math.Round(PresetThumbnailWidth * 9.0 / 16.0);
 
-        private string AskForPresetName(string suggestedName, bool isRename)
+        private string AskForPresetName(string suggestedName, bool isRename = false)
         {
             try
             {
@@ -410,7 +410,7 @@ namespace WelvoVan.ViewModels
                 {
                     var previewLayer = visualLayers.FirstOrDefault(l =>
                         ReferenceEquals(l.TimelineClip, clip)
-                        || string.Equals(l.ClipId, clip.Id, StringComparison.OrdinalIgnoreCase));
+                        || string.Equals(l.ClipId, clip.Id.ToString(), StringComparison.OrdinalIgnoreCase));
 
                     if (previewLayer is { MediaWidth: > 0, MediaHeight: > 0 })
                     {
