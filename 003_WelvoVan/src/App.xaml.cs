@@ -65,7 +65,7 @@ public partial class App : System.Windows.Application
         EventManager.RegisterClassHandler(typeof(System.Windows.Controls.Slider), UIElement.PreviewMouseWheelEvent, new MouseWheelEventHandler(Slider_PreviewMouseWheel));
         EventManager.RegisterClassHandler(typeof(System.Windows.Controls.Slider), Control.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(Slider_PreviewMouseLeftButtonDown));
         
-        SliderBehaviors.Initialize();
+        SliderBehaviors.RegisterDragHandlers();
 
         EventManager.RegisterClassHandler(typeof(ComboBox), UIElement.PreviewMouseWheelEvent, new MouseWheelEventHandler(ComboBox_PreviewMouseWheel));
         

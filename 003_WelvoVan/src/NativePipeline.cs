@@ -183,7 +183,7 @@ namespace WelvoVan
 
             // A timing change invalidates frame positions and needs a full seek. A pure visual
             // change only needs recompositing at the current cursor.
-            if (stack.TryUpdateVisualProperties(updatedSegments, ref timingChanged))
+            if (stack.TryUpdateVisualProperties(updatedSegments, out timingChanged))
             {
                 maxSegmentEnd = stack.MaxSegmentEnd;
                 if (timingChanged)
@@ -492,10 +492,10 @@ namespace WelvoVan
                 frame = buffer.AcquireFreshestFrame();
                 if (frame is not null)
                 {
-                    Stats.cov();
+                    Stats.RecordConsumed();
                 }
-                Stats.cou(frame is not null);
-                Stats.cou(buffer.DroppedFramesCount);
+                Stats.RecordCacheLookup(frame is not null);
+                Stats.SetDropped(buffer.DroppedFramesCount);
                 return frame;
             }
 
@@ -529,16 +529,16 @@ namespace WelvoVan
             if (frame is not null)
             {
                 Interlocked.Exchange(ref lastPulledIndex, targetIndex);
-                Stats.cov();
-                Stats.cou(true);
+                Stats.RecordConsumed();
+                Stats.RecordCacheLookup(true);
             }
             else if (isPlayheadAdvance && isPlaying)
             {
                 // Playing but buffer empty while advancing playhead!
-                Stats.cou(false);
+                Stats.RecordCacheLookup(false);
             }
 
-            Stats.cou(buffer.DroppedFramesCount);
+            Stats.SetDropped(buffer.DroppedFramesCount);
 
             if (TimelineDebugLogger.IsActive && frame is not null)
             {
@@ -839,7 +839,7 @@ namespace WelvoVan
                         finally
                         {
                             stopwatch.Stop();
-                            Stats.cou(stopwatch.Elapsed.TotalMilliseconds);
+                            Stats.SetLastDecodeLatency(stopwatch.Elapsed.TotalMilliseconds);
                         }
 
                         // A result with no layers or no primary frame counts as a failure. Each
@@ -919,7 +919,7 @@ namespace WelvoVan
                                 surface.TimelinePositionSeconds = candidateTime;
                                 surface.RenderId = Interlocked.Increment(ref renderIdCounter);
                                 buffer.TryProduce(surface);
-                                Stats.cou();
+                                Stats.RecordProduced();
 
                                 producedCount++;
                                 // Advance the cursor to the next grid step

@@ -49,7 +49,12 @@ public static class Constants
     public const string PngExtension = ".png";
     public const string ThumbCacheDirName = "HoverCache";
     public const string TimelineSource = "Timeline";
-    public const string Transformation = "Transformation";
+    public static class Transformation { public const string Default = "Transformation"; }
+    // The audio effects (ClipDspProcessor in preview) that export renders, by effect type, with their FFmpeg filter.
+    public static readonly IReadOnlyDictionary<string, string> EffectToAudioFilter = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+    {
+        ["Graphic EQ"] = "superequalizer", ["Distortion"] = "acrusher", ["Echo"] = "aecho", ["Reverb"] = "aecho", ["Tremolo"] = "tremolo",
+    };
     public static class BlendModes { public const string Normal = "Normal"; }
     public static class CreativeLooks { public const string None = "None"; public const string BlackAndWhite = "Black and White"; public const string Sepia = "Sepia"; }
     public static class CrossfadeTransitions { public const string Default = "Crossfade"; }

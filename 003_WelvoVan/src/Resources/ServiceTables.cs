@@ -36,3 +36,34 @@ public static class DragDropService
     public const string MediaPoolItemsFormat = "MediaPoolDragItems";
     public const string TimelineTrackFormat = "TimelineTrack";
 }
+
+public static class AspectRatioValues
+{
+    // The "w:h" labels that ProjectService.GetAspectRatioString gives and IsCinemascopeAspect parses.
+    public const string Separator = ":";
+    public const string SixteenNine = "16:9";
+    public const string NineSixteen = "9:16";
+    public const string FourThree = "4:3";
+    public const string ThreeFour = "3:4";
+    public const string OneOne = "1:1";
+    public const string SevenThree = "7:3";
+    public const string TwoOne = "2:1";
+    public const string ScopeCinemascope = "2.39:1";
+    public const string ScopeAnamorphic = "2.35:1";
+    public const string ScopeFlat = "5:4";
+    public const string FourFive = "4:5";
+}
+
+public static class ViewportModes
+{
+    // The preview's viewport modes, as PreviewViewModel and Space3DService.SetViewMode pass them.
+    public const string Native2D = "Native2D";
+    public const string Space3D = "Space3D";
+}
+
+public static class Keyframe
+{
+    // The easings a loaded project falls back to: fades linear, keyframes smooth (as new keys get).
+    public const string LinearEasing = Constants.EasingLinear;
+    public const string SmoothEasing = WelvoVan.Localization.Strings.EasingSmooth;
+}

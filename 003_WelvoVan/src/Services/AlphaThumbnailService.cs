@@ -40,7 +40,7 @@ public static class AlphaThumbnailService
             {
                 using var decoder = new VideoClipDecoder();
                 decoder.Open(path);
-                return WelvoVan.Media.PixelFormats.HasAlpha(decoder.PixelFormat);
+                return WelvoVan.Media.PixelFormats.HasAlpha((FFmpeg.AutoGen.AVPixelFormat)decoder.PixelFormat);
             }
             catch
             {
@@ -85,7 +85,7 @@ public static class AlphaThumbnailService
                 var targetHeight = ComputeTargetHeight(frame.Width, frame.Height, targetWidth);
                 if (targetWidth <= 0) targetWidth = frame.Width;
 
-                using var converter = new FrameConverter(frame.Width, frame.Height, frame.PixelFormat, targetWidth, targetHeight);
+                using var converter = new FrameConverter(frame.Width, frame.Height, (FFmpeg.AutoGen.AVPixelFormat)frame.PixelFormat, targetWidth, targetHeight);
                 // 4 bytes per pixel for BGRA with no row padding; a 320x180 target needs 230,400
                 // bytes.
                 var bgra = new byte[targetWidth * targetHeight * 4];
@@ -168,7 +168,7 @@ public static class AlphaThumbnailService
 
                 try
                 {
-                    using var converter = new FrameConverter(frame.Width, frame.Height, frame.PixelFormat, cellWidth, cellHeight);
+                    using var converter = new FrameConverter(frame.Width, frame.Height, (FFmpeg.AutoGen.AVPixelFormat)frame.PixelFormat, cellWidth, cellHeight);
                     var cell = new byte[cellWidth * cellHeight * 4];
                     var cellPinned = System.Runtime.InteropServices.GCHandle.Alloc(cell, System.Runtime.InteropServices.GCHandleType.Pinned);
                     try
@@ -252,7 +252,7 @@ public static class AlphaThumbnailService
 
                 try
                 {
-                    using var converter = new FrameConverter(frame.Width, frame.Height, frame.PixelFormat, cellWidth, cellHeight);
+                    using var converter = new FrameConverter(frame.Width, frame.Height, (FFmpeg.AutoGen.AVPixelFormat)frame.PixelFormat, cellWidth, cellHeight);
                     var cell = new byte[cellWidth * cellHeight * 4];
                     var pinned = System.Runtime.InteropServices.GCHandle.Alloc(cell, System.Runtime.InteropServices.GCHandleType.Pinned);
                     try

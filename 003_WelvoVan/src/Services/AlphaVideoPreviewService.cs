@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -196,7 +197,7 @@ public static class AlphaVideoPreviewService
                 if (Converter == null || Converter.OutputWidth != srcW || Converter.OutputHeight != srcH)
                 {
                     Converter?.Dispose();
-                    Converter = new FrameConverter(srcW, srcH, frame.PixelFormat, srcW, srcH);
+                    Converter = new FrameConverter(srcW, srcH, (FFmpeg.AutoGen.AVPixelFormat)frame.PixelFormat, srcW, srcH);
                 }
 
                 var stride = srcW * 4;

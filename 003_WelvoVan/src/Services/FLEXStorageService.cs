@@ -80,6 +80,8 @@ namespace WelvoVan.Services
         public static string ModelsDirectory { get { var p = CombineRoot("Models"); EnsureDirectory(p); return p; } }
         public static string PackagesDirectory => CombineRoot("Packages");
         public static string PreferencesDirectory => CombineRoot("Preferences");
+        /// <summary>The settings file inside <see cref="PreferencesDirectory"/> (and the older FLXPreferences folders).</summary>
+        public const string PreferencesFileName = "Preferences.flxpref";
 
         /// <summary>
         /// Runs once per process. The flag is set before the work, so a failure partway is logged

@@ -337,7 +337,7 @@ public static class HoverScrubService
                             totalSeconds = 5.0;
                         }
 
-                        var firstFramePath = Path.Combine(cacheDir, $"{prefix}_card00001{ext}");
+                        var firstFramePath = Path.Combine(cacheDir, $"{prefix}%02d{ext}");
                         // Spread the slices evenly over the clip duration
                         var targetFps = 20.0 / totalSeconds;
                         var fpsStr = targetFps.ToString("F3", CultureInfo.InvariantCulture);
@@ -346,7 +346,7 @@ public static class HoverScrubService
                         var isHeavy = totalSeconds > 45.0;
                         var preSeekSecs = isHeavy ? "2" : "0";
 
-                        var firstFrameArgs = $"-ss {preSeekSecs} -noaccurate_seek -threads 1 -skip_frame nokey -i \"{path}\" -an -sn -dn -vf \"fps={fpsStr},scale=480:270:flags=bilinear,format=yuv420p\" -frames:v {HoverSliceCount} -f image2 -fps_mode passthrough -start_number 0 -q:v 4 -y -map_metadata -1 \"{firstFramePath}\"";
+                        var firstFrameArgs = $"-ss {preSeekSecs} -noaccurate_seek -threads 1 -skip_frame nokey -i \"{path}\" -an -sn -dn -vf \"fps={fpsStr},scale=480:270:flags=bilinear,format=yuv420p\" -frames:v {HoverSliceCount} -f image2 -fps_mode passthrough -start_number 1 -q:v 4 -y -map_metadata -1 \"{firstFramePath}\"";
                         var firstFrameInfo = new ProcessStartInfo
                         {
                             FileName = ffmpeg,
@@ -403,7 +403,7 @@ public static class HoverScrubService
                 _hoverExtractionGate.Release();
                 // The entry is removed in the finally block, so after a run that produced too few
                 // slices the next hover can start a fresh attempt.
-                _pendingHoverSlices.TryRemove(key, out _);
+                _pendingHoverSlices.TryRemove(key, out var _);
             }
         }));
     }

@@ -22,7 +22,7 @@ public static class InputHelpers
         {
             // Any ancestor that is a text box or password box counts, so keys inside their
             // templates are caught.
-            if (element is TextBoxBase or PasswordBox)
+            if (element is System.Windows.Controls.Primitives.TextBoxBase or PasswordBox)
             {
                 return true;
             }

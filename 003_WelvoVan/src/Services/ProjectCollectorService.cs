@@ -437,7 +437,7 @@ namespace WelvoVan.Services
             var projectModel =
                 new ProjectModel
                 {
-                    Version = ProjectService.ProjectFileVersion,
+                    Version = ProjectSchema.CurrentVersion,
                     ProjectName = destinationProjectName,
                     CreatedDate = mainVm.ProjectCreatedDate,
                     ModifiedDate = DateTime.UtcNow,
@@ -451,7 +451,7 @@ namespace WelvoVan.Services
 
                     IsPortraitMode = mainVm.IsPortraitMode,
                     AspectRatio =
-                        ProjectService.GetAspectRatio(
+                        ProjectService.GetAspectRatioString(
                             mainVm.ProjectWidth,
                             mainVm.ProjectHeight),
 
@@ -681,7 +681,7 @@ namespace WelvoVan.Services
                 foreach (var clip in track.Clips)
                 {
                     layer.Clips.Add(
-                        ProjectService.ConvertTimelineClip(
+                        ProjectService.ToProjectClip(
                             clip));
                 }
 
@@ -698,7 +698,7 @@ namespace WelvoVan.Services
             string json =
                 JsonSerializer.Serialize(
                     projectModel,
-                    ProjectService.SerializerOptions);
+                    ProjectService.ProjectJsonOptions);
 
             await ProjectService.WriteFileAtomicallyAsync(
                 destinationProjectFilePath,

@@ -48,7 +48,7 @@ namespace WelvoVan.Services
             {
                 var project = new ProjectModel
                 {
-                    Version = ProjectSchema.LatestVersion,
+                    Version = ProjectSchema.CurrentVersion,
                     ProjectName = projectName,
                     CreatedDate = mainVm.ProjectCreatedDate,
                     ModifiedDate = DateTime.UtcNow,
@@ -566,7 +566,7 @@ namespace WelvoVan.Services
                         try
                         {
                             var probe = default(WelvoVan.NativeCore.NativeMediaInfo);
-                            if (WelvoVan.NativeCore.NativeImageTools.TryProbe(mediaItem.FilePath, ref probe))
+                            if (WelvoVan.NativeCore.NativeImageTools.TryProbe(mediaItem.FilePath, out probe))
                             {
                                 if (string.IsNullOrEmpty(mediaItem.VideoCodec) && !string.IsNullOrWhiteSpace(probe.VideoCodec))
                                     mediaItem.VideoCodec = probe.VideoCodec.Trim().ToUpperInvariant();

@@ -26,8 +26,8 @@ namespace WelvoVan.Services
         /// <summary>Folder the installer is downloaded to (%LOCALAPPDATA%\app\updates).</summary>
         private static string UpdatesDirectory => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            MelsanexProfilerStrings.AppName,
-            MelsanexProfilerStrings.UpdatesFolder);
+            Views.MelsanexProfilerStrings.AppName,
+            Views.MelsanexProfilerStrings.UpdatesFolder);
 
         /// <summary>The version text as given when it carries more than Version prints, else the version.</summary>
         public static string FormatVersion(Version? version, string? raw)

@@ -21,6 +21,9 @@ public sealed class ClipRenderContext
     public int TrackIndex { get; init; }
     public int ZIndex { get; set; }
 
+    /// <summary>Paint order as CompareClips gives it: a lower track paints in front of a higher one, then ZIndex.</summary>
+    public long EffectiveZOrder() => -(long)TrackIndex * int.MaxValue + ZIndex;
+
     #endregion
 
     #region Timing

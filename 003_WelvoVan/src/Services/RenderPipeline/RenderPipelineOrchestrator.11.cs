@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using WelvoVan.Media;
 using WelvoVan.Models;
-using WelvoVan.Utilities;
 
 namespace WelvoVan.Services.RenderPipeline;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using WelvoVan.Models;
-using WelvoVan.Services.ExportPipeline;
 
 namespace WelvoVan.Services.RenderPipeline
 {

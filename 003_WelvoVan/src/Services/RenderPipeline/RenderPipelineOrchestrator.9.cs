@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelvoVan.Helpers;
 using WelvoVan.Models;
 using WelvoVan.ViewModels;
 

@@ -1,5 +1,4 @@
 using WelvoVan.Models;
-using WelvoVan.Services.Masking;
 using WelvoVan.Services.RenderPipeline.Stages;
 using System;
 using System.Collections.Generic;

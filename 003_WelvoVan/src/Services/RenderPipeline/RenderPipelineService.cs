@@ -1,7 +1,5 @@
 using System.Text.Json;
 using WelvoVan.Services.BackgroundRemoval;
-using WelvoVan.Services.Logging;
-using WelvoVan.Services.VideoUpscale;
 
 namespace WelvoVan.Services.RenderPipeline;
 

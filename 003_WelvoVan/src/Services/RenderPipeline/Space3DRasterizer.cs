@@ -20,7 +20,11 @@ public static class Space3DRasterizer
         string SequencePattern,
         TimeSpan Start,
         TimeSpan End,
-        HashSet<Guid> ChildClipIds);
+        HashSet<Guid> ChildClipIds)
+    {
+        /// <summary>The camera clip the sequence was captured for.</summary>
+        public TimelineClip? SourceClip { get; init; }
+    }
 
     public static bool HasSpace3DClips(RenderJob job) =>
         job.AdjustmentClips.Any(c => c.IsSpace3D) || job.VideoClips.Any(c => c.IsSpace3D);
@@ -283,7 +287,7 @@ public static class Space3DRasterizer
             seqPattern,
             windowStart,
             windowEnd,
-            containedVisuals.Select(v => v.Id).ToHashSet());
+            containedVisuals.Select(v => v.Id).ToHashSet()) { SourceClip = cam };
     }
 
     // ── Utility: Camera frame capture ────────────────────────────────────────

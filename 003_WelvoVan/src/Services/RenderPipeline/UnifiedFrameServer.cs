@@ -8,11 +8,8 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using FFmpeg.AutoGen;
-using WelvoVan.Interop;
 using WelvoVan.Media;
 using WelvoVan.Media.Wpf;
-using FLEXHub.Core.Logging;
-using FLEXHub.Core.Utilities;
 
 namespace WelvoVan.Services.RenderPipeline;
 
@@ -153,8 +150,8 @@ public static class UnifiedFrameServer
         process.BeginErrorReadLine();
 
         // Pooled surfaces for output frames and converted layer frames, reused across frames.
-        var surfacePool = new FrameSurfacePool(maxCached: 8);
-        var converterPool = new FrameSurfacePool(maxCached: 4);
+        var surfacePool = new FrameSurfacePool(maxPooled: 8);
+        var converterPool = new FrameSurfacePool(maxPooled: 4);
 
         // Converter cache keyed by source size/format and target size, so a FrameConverter
         // is created once per distinct shape instead of once per frame.
@@ -169,8 +166,8 @@ public static class UnifiedFrameServer
         try
         {
             // Stage 4: build layer compositor
-            using var compositor = new LayerVideoCompositor(segments, prefetchDurationSeconds: 0.2, maxQueueSize: 6,
-                canvasWidthOverride: safeWidth, canvasHeightOverride: safeHeight);
+            using var compositor = new LayerVideoCompositor(segments, lookaheadSeconds: 0.2, prerollFrameCount: 6,
+                canvasWidth: safeWidth, canvasHeight: safeHeight);
 
             using var inputStream = process.StandardInput.BaseStream;
 
@@ -500,7 +497,7 @@ public static class UnifiedFrameServer
             // GPU path: composite + read back into dst.
             if (gpuCompositor is not null &&
                 gpuCompositor.TryCompositeUnified(unifiedInputs, dst, safeWidth, safeHeight,
-                    transferPool: converterPool,
+                    scratchPool: converterPool,
                     getConverter: (w, h, fmt, tw, th) => GetCachedConverter(w, h, fmt, tw, th, converterCache)))
             {
                 return;
@@ -525,11 +522,11 @@ public static class UnifiedFrameServer
                         flipH: e.FlipH, flipV: e.FlipV,
                         brightness: e.Brightness, contrast: e.Contrast,
                         saturation: e.Saturation, temperature: e.Temperature, tint: e.Tint,
-                        invertColors: e.InvertColors,
+                        invert: e.InvertColors,
                         transitionKind: e.TransitionKind,
                         transitionProgress: e.TransitionProgress,
                         isTransitionOutgoing: e.IsTransitionOutgoing,
-                        centerX: e.CenterPointX, centerY: e.CenterPointY);
+                        centerPointX: e.CenterPointX, centerPointY: e.CenterPointY);
                     continue;
                 }
 
@@ -554,11 +551,11 @@ public static class UnifiedFrameServer
                         flipH: e.FlipH, flipV: e.FlipV,
                         brightness: e.Brightness, contrast: e.Contrast,
                         saturation: e.Saturation, temperature: e.Temperature, tint: e.Tint,
-                        invertColors: e.InvertColors,
+                        invert: e.InvertColors,
                         transitionKind: e.TransitionKind,
                         transitionProgress: e.TransitionProgress,
                         isTransitionOutgoing: e.IsTransitionOutgoing,
-                        centerX: e.CenterPointX, centerY: e.CenterPointY);
+                        centerPointX: e.CenterPointX, centerPointY: e.CenterPointY);
                 }
                 finally
                 {
@@ -614,7 +611,7 @@ public static class UnifiedFrameServer
             if (decoder.Frames.Count == 0) return null;
             // Converting to Bgra32 matches the pixel layout that StackBlender and the GPU path
             // expect. The stride is exactly w*4 with no padding.
-            var bgra = new FormatConvertedBitmap(decoder.Frames[0], PixelFormats.Bgra32, null, 0);
+            var bgra = new FormatConvertedBitmap(decoder.Frames[0], System.Windows.Media.PixelFormats.Bgra32, null, 0);
             int w = bgra.PixelWidth, h = bgra.PixelHeight;
             var s = new FrameSurface(w, h);
             int stride = w * 4;

@@ -7,7 +7,7 @@ namespace WelvoVan.Media.Wpf;
 /// Frames are ordered by timeline position in 100 ns ticks and owned by the cache until consumed.
 /// Dropped or flushed frames go back to the pool, and a consumed frame belongs to the caller.
 /// </summary>
-public sealed class PtsFrameCache : IDisposable
+public sealed class SurfacePipe : IDisposable
 {
     public const double DefaultToleranceSeconds = 0.040;
     private const double ToleranceTicksPerSecond = 10_000_000.0;
@@ -23,7 +23,7 @@ public sealed class PtsFrameCache : IDisposable
     private long _lastServedKey = -1;
     private bool _disposed;
 
-    public PtsFrameCache(int maxCapacity, FrameSurfacePool pool)
+    public SurfacePipe(int maxCapacity, FrameSurfacePool pool)
     {
         _maxFrames = Math.Max(2, maxCapacity);
         _pool = pool ?? throw new ArgumentNullException(nameof(pool));
@@ -37,10 +37,11 @@ public sealed class PtsFrameCache : IDisposable
         }
     }
 
+    public int Capacity => _maxFrames;
     public long DroppedFramesCount => Interlocked.Read(ref _dropCount);
     public long ServedFramesCount => Interlocked.Read(ref _serveCount);
 
-    public bool TryInsert(FrameSurface surface)
+    public bool TryProduce(FrameSurface surface)
     {
         if (surface == null)
             return false;
@@ -77,7 +78,7 @@ public sealed class PtsFrameCache : IDisposable
         }
     }
 
-    public FrameSurface? TryConsumeClosest(double targetTimeSeconds, double toleranceSeconds = DefaultToleranceSeconds)
+    public FrameSurface? AcquireClosestFrame(double targetTimeSeconds, double toleranceSeconds = DefaultToleranceSeconds)
     {
         lock (_syncRoot)
         {
@@ -169,7 +170,7 @@ public sealed class PtsFrameCache : IDisposable
     /// <summary>
     /// Takes the newest frame and returns every older one to the pool, leaving the cache empty.
     /// </summary>
-    public FrameSurface? TryConsumeFreshest()
+    public FrameSurface? AcquireFreshestFrame()
     {
         lock (_syncRoot)
         {
@@ -194,7 +195,10 @@ public sealed class PtsFrameCache : IDisposable
         }
     }
 
-    public void Flush()
+    /// <summary>A consumed frame goes back to the pool once the consumer has presented it.</summary>
+    public void ReleaseConsumed(FrameSurface surface) => _pool.Return(surface);
+
+    public void Clear()
     {
         lock (_syncRoot)
         {
