@@ -9,12 +9,12 @@ public static class ModelConstants
     public const string DownloadBiRefNetModelId = "birefnet";
     public const string DownloadBiRefNetModelName = "BiRefNet";
     public static string DownloadBiRefNetModelUrl => ModelBaseUrl + "/birefnet.onnx";
-    public const string DownloadModelDescription = "Background removal model.";
-    public static string DownloadModelFallbackUrl => ModelBaseUrl + "/fallback/u2net.onnx";
-    public const string DownloadModelFileName = "u2net.onnx";
-    public const string DownloadModelId = "u2net";
-    public const string DownloadModelName = "U2-Net";
-    public static string DownloadModelUrl => ModelBaseUrl + "/u2net.onnx";
+    public const string DownloadModelDescription = "Video matting model for background removal (Robust Video Matting).";
+    public static string DownloadModelFallbackUrl => ModelBaseUrl + "/fallback/rvm_mobilenetv3_fp32.onnx";
+    public const string DownloadModelFileName = "rvm_mobilenetv3_fp32.onnx";
+    public const string DownloadModelId = "rvm";
+    public const string DownloadModelName = "RVM";
+    public static string DownloadModelUrl => ModelBaseUrl + "/rvm_mobilenetv3_fp32.onnx";
     public const string DownloadPartFileExtension = ".part";
     // The real download server is not known; WELVOVAN_MODEL_URL points the downloads at a server, by default this machine.
     public static string ModelBaseUrl => Environment.GetEnvironmentVariable("WELVOVAN_MODEL_URL") ?? "http://127.0.0.1:8765/models";

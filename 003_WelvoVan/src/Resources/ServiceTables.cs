@@ -67,3 +67,9 @@ public static class Keyframe
     public const string LinearEasing = Constants.EasingLinear;
     public const string SmoothEasing = WelvoVan.Localization.Strings.EasingSmooth;
 }
+
+public static class TimelineTimeUtility
+{
+    // The zoom a new timeline starts with, as ProjectModel and TimelineSequence default to.
+    public const double DefaultPixelsPerSecond = 50.0;
+}

@@ -44,9 +44,9 @@ public static partial class Strings
     public const string CarriageReturnChar = "\r";
     public const string Common_CancelledByUser = "Common cancelled by user";
     public const string Common_MediaPool = "Common media pool";
-    public const string DefaultCreativeLook = "Default creative look";
-    public const string DefaultCrossfadeTransitionName = "Default crossfade transition name";
-    public const string DefaultTransitionEasingName = "Default transition easing name";
+    public const string DefaultCreativeLook = Constants.CreativeLooks.None;
+    public const string DefaultCrossfadeTransitionName = ViewModels.TimelineEditConstants.DefaultCrossfadeTransition;
+    public const string DefaultTransitionEasingName = ViewModels.TimelineEditConstants.DefaultTransitionEasing;
     public const string DlgCopyAttributes = "Dlg copy attributes";
     public const string DlgNoAttributesCopied = "Dlg no attributes copied";
     public const string DlgNoClipsToPasteAttrs = "Dlg no clips to paste attrs";
@@ -166,7 +166,7 @@ public static partial class Strings
     public const string Punch = "Punch";
     public const string PunchCursorString = "Punch cursor string";
     public const string RightAlignment = "Right alignment";
-    public const string SegoeUiVariableFontFamily = "Segoe ui variable font family";
+    public const string SegoeUiVariableFontFamily = "Segoe UI Variable";
     public const string SlideDown = "SlideDown";
     public const string SlideLeft = "Slide Left";
     public const string SlideRight = "Slide Right";

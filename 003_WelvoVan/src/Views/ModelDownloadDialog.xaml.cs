@@ -1,5 +1,4 @@
 using WelvoVan.Services.BackgroundRemoval;
-using WelvoVan.Shared.Loc;
 using System.Windows;
 using System.Windows.Input;
 

@@ -1,6 +1,5 @@
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Shared.Loc;
 using System.Windows;
 using System.Windows.Input;
 
