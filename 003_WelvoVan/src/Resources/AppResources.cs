@@ -47,4 +47,9 @@ public static class AppResources
     public const string MainWindowYouAreUsingLatestVersion = "You are using the latest version ({0}).";
     public const string ProjectFileExtension = ".flex";
     public const string UntitledLabel = "Untitled label";
+
+    public static class Strings
+    {
+        public const string TimelinePlaceClipsHere = "Drop clips here";
+    }
 }

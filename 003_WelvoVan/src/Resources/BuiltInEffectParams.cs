@@ -6,6 +6,7 @@ public static class BuiltInEffectParams
     public const string Amplitude = "Amplitude";
     public const string AmplitudeX = "Amplitude X";
     public const string Angle = "Angle";
+    public const string Color = "color";
     public const string DeformCurveBottom = "Deform Curve Bottom";
     public const string DeformCurveLeft = "Deform Curve Left";
     public const string DeformCurveRight = "Deform Curve Right";

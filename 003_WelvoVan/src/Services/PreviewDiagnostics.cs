@@ -13,6 +13,9 @@ public static class PreviewDiagnostics
     /// Returns a dash for null or empty input; if the path cannot be parsed, the raw string is
     /// returned unchanged, so callers always get printable text.
     /// </summary>
+    /// <summary>A timeline position as the diagnostics print it: seconds with three decimals.</summary>
+    public static string FormatTime(TimeSpan position) => position.TotalSeconds.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) + "s";
+
     public static string ShortName(string? path)
     {
         if (string.IsNullOrEmpty(path)) return "—";

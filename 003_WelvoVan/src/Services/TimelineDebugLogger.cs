@@ -13,6 +13,9 @@ namespace WelvoVan.Services;
 /// </summary>
 public static class TimelineDebugLogger
 {
+    /// <summary>The category of the preview composition entries.</summary>
+    public const string Previewing = "PREVIEW";
+
     private static readonly object _lockObject = new object();
     private static bool _initialized = false;
     private static string LogFilePath;

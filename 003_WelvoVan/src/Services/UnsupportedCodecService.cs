@@ -48,6 +48,37 @@ namespace WelvoVan.Services
             return false;
         }
 
+        /// <summary>The dropped paths that can be imported at all: existing files (folders and vanished paths drop out).</summary>
+        public static List<string> FilterProblematicPaths(IEnumerable<string> paths)
+        {
+            var result = new List<string>();
+            foreach (string path in paths ?? Array.Empty<string>())
+                if (!string.IsNullOrWhiteSpace(path) && System.IO.File.Exists(path)) result.Add(path);
+            return result;
+        }
+
+        /// <summary>The paths whose codec the editor rejects.</summary>
+        public static List<string> FilterUnsupported(IEnumerable<string> paths)
+        {
+            var result = new List<string>();
+            foreach (string path in paths ?? Array.Empty<string>())
+                if (IsUnsupportedFile(path)) result.Add(path);
+            return result;
+        }
+
+        /// <summary>The rejection text for the given paths, listed by file name.</summary>
+        public static string BuildMessage(IReadOnlyList<string> paths)
+        {
+            var names = new List<string>();
+            foreach (string path in paths ?? Array.Empty<string>()) names.Add(System.IO.Path.GetFileName(path));
+            return BuildRejectionMessage(names);
+        }
+
+        /// <summary>Shows the rejection in the app's dialog on the UI thread (callers may be on a worker).</summary>
+        public static void ShowAppDialog(string message) =>
+            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+                WelvoVan.Views.AppDialog.Show(message, RejectionTitle, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning));
+
         public static string BuildRejectionMessage(string fileName)
         {
             // A null or blank file name falls back to "This file" instead of an empty pair of

@@ -331,7 +331,7 @@ public partial class TimelineViewModel : ObservableObject
                 if (existingStab != null)
                 {
                     existingStab.StabilizeProgress = p.Percent;
-                    existingStab.StabilizeStatus = p.Status;
+                    existingStab.StabilizeStatus = p.Stage;
                 }
                 BusyProgress = p.Percent;
             });

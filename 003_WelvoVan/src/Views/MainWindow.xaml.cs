@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
+using WelvoVan.Localization;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.Services.RenderPipeline;
