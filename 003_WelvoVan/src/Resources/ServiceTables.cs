@@ -73,3 +73,17 @@ public static class TimelineTimeUtility
     // The zoom a new timeline starts with, as ProjectModel and TimelineSequence default to.
     public const double DefaultPixelsPerSecond = 50.0;
 }
+
+public static class LogCategories
+{
+    // AppLogger categories of the timeline view model.
+    public const string Playback = "Playback";
+    public const string Timeline = "Timeline";
+}
+
+public static class AppLogTags
+{
+    // AppLogger categories of the media pool.
+    public const string Media = "MediaPool";
+    public const string Proxies = "Proxies";
+}

@@ -408,6 +408,7 @@ public sealed class RenderQueue : IDisposable
                 {
                     entry.ErrorMessage = ex.Message;
                     entry.SetStatus(RenderJobStatus.Failed);
+                    RenderFailureLog.Write(entry.Job.JobName, ex);
                     entry.IsSelected = false;
                     // Only the failure path deletes the output file. A cancelled job goes through
                     // the catch above and leaves its file in place.
