@@ -22,11 +22,8 @@ using WpfLine = System.Windows.Shapes.Line;
 using WpfEllipse = System.Windows.Shapes.Ellipse;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfBinding = System.Windows.Data.Binding;
-<<<<<<< HEAD
-=======
 using MediaVectorDictionary = System.Collections.Generic.Dictionary<string, float[]>;
 using AvaColorDictionary = System.Collections.Generic.Dictionary<string, float[]>;
->>>>>>> services2
 using AvaPointKind = WelvoVan.Media.Services.PointKind;
 using WpfBorder = System.Windows.Controls.Border;
 using WpfCanvas = System.Windows.Controls.Canvas;
