@@ -50,7 +50,7 @@ namespace WelvoVan.Models
                 // end stays and only later ones go. The list is copied with ToList before any
                 // removal, because removing from the collection while it is being enumerated would
                 // throw.
-                var expired = track.Keyframes.Where(k => k.TimelineOffset > durationSec).ToList();
+                var expired = track.Keyframes.Where(k => k.Time > durationSec).ToList();
                 if (expired.Count > 0)
                 {
                     foreach (var k in expired) track.Keyframes.Remove(k);
@@ -63,7 +63,7 @@ namespace WelvoVan.Models
             var camTrack = CameraTrack;
             if (camTrack != null && camTrack.Keyframes.Count > 0)
             {
-                var expired = camTrack.Keyframes.Where(k => k.TimelineOffset > durationSec).ToList();
+                var expired = camTrack.Keyframes.Where(k => k.Time > durationSec).ToList();
                 if (expired.Count > 0)
                 {
                     foreach (var k in expired) camTrack.Keyframes.Remove(k);
@@ -74,7 +74,7 @@ namespace WelvoVan.Models
             var spTrack = Space3DTrack;
             if (spTrack != null && spTrack.Keyframes.Count > 0)
             {
-                var expired = spTrack.Keyframes.Where(k => k.TimelineOffset > durationSec).ToList();
+                var expired = spTrack.Keyframes.Where(k => k.Time > durationSec).ToList();
                 if (expired.Count > 0)
                 {
                     foreach (var k in expired) spTrack.Keyframes.Remove(k);

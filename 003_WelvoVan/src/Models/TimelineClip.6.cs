@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelvoVan.MediaEngine;
 using WelvoVan.Services;
 
 namespace WelvoVan.Models
@@ -202,7 +201,7 @@ namespace WelvoVan.Models
                 case nameof(MediaItem.FilePath):
                 case nameof(MediaItem.FileName):
                     OnPropertyChanged(nameof(FileDisplayName));
-                    OnPropertyChanged(nameof(DisplayName));
+                    OnPropertyChanged(nameof(DisplayClipName));
                     break;
                 case nameof(MediaItem.Duration):
                     // A duration change may resize the clip. See

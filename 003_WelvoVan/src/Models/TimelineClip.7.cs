@@ -6,9 +6,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using FFmpeg.AutoGen;
-using WelvoVan.Services.Audio;
-using WelvoVan.Models.Native;
-using WelvoVan.Services.Timeline;
 using System.Runtime.InteropServices;
 using Media = WelvoVan.Media;
 
@@ -144,7 +141,7 @@ namespace WelvoVan.Models
             OnPropertyChanged(nameof(PrimaryTint));
             OnPropertyChanged(nameof(FlattenedVideoEffects));
             OnPropertyChanged(nameof(HueShift));
-            OnPropertyChanged(nameof(ChildLayerSummary));
+            OnPropertyChanged(nameof(ChildLayersSummary));
             OnPropertyChanged(nameof(ChildLayerVisibilityHint));
             OnPropertyChanged(nameof(HasChildLayerVisibilityHint));
             OnPropertyChanged(nameof(HasVisualEffect));
@@ -162,7 +159,7 @@ namespace WelvoVan.Models
             OnPropertyChanged(nameof(HasChildLayerSelection));
             OnPropertyChanged(nameof(ChildLayerSelectionSummary));
             OnPropertyChanged(nameof(DisplayedChildLayerIds));
-            OnPropertyChanged(nameof(ChildLayerSummary));
+            OnPropertyChanged(nameof(ChildLayersSummary));
             OnPropertyChanged(nameof(ChildLayerVisibilityHint));
             OnPropertyChanged(nameof(HasChildLayerVisibilityHint));
             OnPropertyChanged(nameof(FlattenedVideoEffects));

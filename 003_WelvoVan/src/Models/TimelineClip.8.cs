@@ -492,19 +492,19 @@ namespace WelvoVan.Models
         /// </summary>
         private void GraphicData_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(GraphicClipData.Title) || e.PropertyName == nameof(GraphicClipData.TextContent) || e.PropertyName == nameof(GraphicClipData.ContentType))
+            if (e.PropertyName == nameof(GraphicClipData.TextContent) || e.PropertyName == nameof(GraphicClipData.Kind))
             {
                 OnPropertyChanged(nameof(GraphicTitle));
                 return;
             }
 
-            if (e.PropertyName == nameof(GraphicClipData.ContentAlignmentHorizontal))
+            if (e.PropertyName == nameof(GraphicClipData.TextAlignment))
             {
                 OnPropertyChanged(nameof(IsGraphicContentCenter));
                 return;
             }
 
-            if (e.PropertyName == nameof(GraphicClipData.FillColor))
+            if (e.PropertyName == nameof(GraphicClipData.FillColorHex))
             {
                 OnPropertyChanged(nameof(IsGraphicContentLeft));
                 OnPropertyChanged(nameof(IsGraphicContentRight));

@@ -134,9 +134,14 @@ public partial class TimelineClip
     // The eight selective-colour bands.
     private readonly double[] shy = { 0, 30, 60, 120, 180, 240, 280, 320 };
     private readonly double[] shz = new double[8], sia = new double[8], sib = new double[8], sic = new double[8], sid = new double[8], sie = new double[8];
-    private readonly double[] _selectiveHueCenters = { 0, 30, 60, 120, 180, 240, 280, 320 };
-    private readonly double[] _selectiveHueWidths = new double[8], _selectiveHueSoftness = new double[8], _selectiveSaturations = new double[8];
-    private readonly double[] _selectiveOpacities = new double[8], _selectiveBlendModes = new double[8], _selectiveInverts = new double[8];
+    // The names ResetSelectiveColors writes through, in the order of SetSelectiveColorAdjust's arguments.
+    private double[] _selectiveHueCenters => shy;
+    private double[] _selectiveHueWidths => shz;
+    private double[] _selectiveHueSoftness => sia;
+    private double[] _selectiveSaturations => sib;
+    private double[] _selectiveOpacities => sic;
+    private double[] _selectiveBlendModes => sid;
+    private double[] _selectiveInverts => sie;
     private double _scale = 1.0, _scaleX = 1.0, _scaleY = 1.0, _positionZ, _centerPointX, _centerPointY;
     private bool _isUniformScale = true, _isCropBeforeTransform, _is3DTransformBeforeMask;
     private bool _disposed;
