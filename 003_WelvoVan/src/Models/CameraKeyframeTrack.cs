@@ -6,7 +6,7 @@ using WelvoVan.ViewModels;
 namespace WelvoVan.Models;
 
 /// <summary>Snapshot of player POV + all animated camera channels at one time.</summary>
-public readonly record struct CameraSample(
+public record struct CameraSample(
     double PosX,
     double PosY,
     double PosZ,

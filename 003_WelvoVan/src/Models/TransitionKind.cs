@@ -52,6 +52,29 @@ namespace WelvoVan.Models
         public const string FadeToBlack = "Fade to Black";
         public const string FadeToWhite = "Fade to White";
 
+        // Names the preview and the timeline compare against; the Diagonal* and Fade* names are the
+        // kinds above.
+        public const string Crossfade = TimelineTransition.Crossfade;
+        public const string CrossDissolve = "Cross Dissolve";
+        public const string Cut = "Cut";
+        public const string MixPrefix = "Mix";
+        public const string DissolvePrefix = "Dissolve";
+        public const string FadeFromBlack = "Fade from Black";
+        public const string FadeBlack = FadeToBlack;
+        public const string FadeWhite = FadeToWhite;
+        public const string Bezier = "Bezier";
+        public const string Rotate = "Rotate";
+        public const string EaseInEaseOut = "Ease In Ease Out";
+        public const string ClockWipe = "Clock Wipe";
+        public const string IrisOpen = "Iris Open";
+        public const string IrisClose = "Iris Close";
+        public const string SlideIrisOpen = "Slide Iris Open";
+        public const string SlideIrisClose = "Slide Iris Close";
+        public const string DiagonalTopLeft = DiagTopLeft;
+        public const string DiagonalTopRight = DiagTopRight;
+        public const string DiagonalBottomLeft = DiagBottomLeft;
+        public const string DiagonalBottomRight = DiagBottomRight;
+
         /// <summary>
         /// These four and the two diagonals below map to xfade names but appear in no group and not
         /// in All.
