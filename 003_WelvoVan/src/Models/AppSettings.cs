@@ -48,6 +48,13 @@ namespace WelvoVan.Models
         /// resets the preference.
         /// </summary>
         public string PreviewLayoutPosition { get; set; } = "BottomLeft";
+        public const string PreviewLayoutCenter = "Center";
+
+        // Timeline colours that a theme switch resets to, one set per theme (Black is the dark one).
+        public const string DefaultCrossfadeBoxColorBlack = "#FFC04A", DefaultCrossfadeBoxColorBlue = "#FFFFFF";
+        public const string DefaultEnvelopeLineColorBlack = "#00E0D0", DefaultEnvelopeLineColorBlue = "#FFC04A";
+        public const string DefaultSpeedIndicatorColorBlack = "#000000", DefaultSpeedIndicatorColorBlue = "#FFFFFF";
+        public const string DefaultAudioVolumeLineColorBlack = "#FFFFFF", DefaultAudioVolumeLineColorBlue = "#FFC04A";
         public string Theme { get; set; } = "Dark";
         public bool UseNativeEngine { get; set; } = true;
         /// <summary>

@@ -48,6 +48,9 @@ public partial class ClipEffect : ObservableObject
     [ObservableProperty] private bool _isAutoKeyEnabled;
     [ObservableProperty] private bool _isSyncingMaskParams;
 
+    /// <summary>The keyframe times selected in the effect's keyframe lane.</summary>
+    public ObservableCollection<double> SelectedTimes { get; } = new();
+
     // Keyframes.
     [ObservableProperty] private EffectKeyframeTrack? _keyframeTrack;
     [ObservableProperty] private bool _isAnimated;

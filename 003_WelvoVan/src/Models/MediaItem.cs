@@ -223,6 +223,12 @@ public partial class MediaItem : ObservableObject
     public string? EffectiveThumbnailPath =>
         !string.IsNullOrEmpty(HoverThumbnailPath) ? HoverThumbnailPath : ThumbnailPath;
 
+    /// <summary>True when the file that playback would open (proxy or original) is on disk.</summary>
+    public bool ResolvedSourceExists => File.Exists(EffectiveVideoSourcePath);
+
+    /// <summary>True when a proxy file stands on disk for a video source, so it can replace the original.</summary>
+    public bool IsProxySourceCompatible => Type == MediaType.Video && !string.IsNullOrEmpty(ProxyFilePath) && File.Exists(ProxyFilePath);
+
     public string FormattedDuration => Timecode.FromTimeSpan(Duration, -1);
     public string FormattedResolution => Width > 0 && Height > 0 ? $"{Width}x{Height}" : "---";
 

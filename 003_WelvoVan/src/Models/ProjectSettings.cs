@@ -8,6 +8,8 @@ namespace WelvoVan.Models;
 /// </summary>
 public class ProjectSettings
 {
+    public const string ProjectFileExtension = WelvoVan.Localization.AppResources.ProjectFileExtension;
+
     /// <summary>
     /// Left null for new projects; callers must assign name and location before use.
     /// </summary>

@@ -33,11 +33,11 @@ public partial class TimelineClip
     public const string DeformParamRadiusTopLeft = "Radius TL", DeformParamRadiusTopRight = "Radius TR", DeformParamRadiusBottomRight = "Radius BR", DeformParamRadiusBottomLeft = "Radius BL";
 
     // Timeline look defaults; the same values as the AppSettings defaults.
-    public const string DefaultCrossfadeBoxColor = "#FFC04A";
+    public const string DefaultCrossfadeBoxColor = AppSettings.DefaultCrossfadeBoxColorBlack;
     public const double DefaultCrossfadeBoxOpacity = 0.35;
     public const double DefaultCrossfadeBoxBorderThickness = 1.0;
-    public const string DefaultEnvelopeLineColor = "#00E0D0";
-    public const string DefaultSpeedIndicatorColor = "#000000";
+    public const string DefaultEnvelopeLineColor = AppSettings.DefaultEnvelopeLineColorBlack;
+    public const string DefaultSpeedIndicatorColor = AppSettings.DefaultSpeedIndicatorColorBlack;
     public const double DefaultSpeedIndicatorThickness = 1.5;
     public const double DefaultSpeedIndicatorWavelength = 1.0;
     public const double DefaultThumbnailHeightRatio = 0.7;
