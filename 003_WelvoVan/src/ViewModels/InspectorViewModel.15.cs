@@ -412,7 +412,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         // Adjustment-layer tracks and the clip's own track are left out, so an adjustment clip
         // can't be assigned itself or other adjustment layers.
         var candidates = timeline.Tracks
-            .Where(t => t.Visibility != TrackVisibility.AdjustmentLayer && t.Id != TargetClip.OwnerTrackId)
+            .Where(t => !t.IsAdjustmentLayer && t.Id != TargetClip.OwnerTrackId)
             .OrderBy(t => t.TrackIndex)
             .Select(t => (t.Id, t.Name))
             .ToList();

@@ -403,7 +403,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         var pool = (Application.Current?.MainWindow?.DataContext as MainViewModel)?.MediaPool;
         // Stabilization needs a media pool and a selected media item on the target clip. Otherwise
         // it returns without changing the status.
-        if (pool is null || clip.SelectedMediaItem is null) return;
+        if (pool is null || clip.MediaItem is null) return;
 
         var progress = new Progress<double>(p =>
         {
@@ -412,7 +412,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         });
 
         var (success, error, newMediaItem) = await pool.StabilizeVideoAsync(
-            clip.SelectedMediaItem,
+            clip.MediaItem,
             new(
                 effect.ShakeTolerance,
                 effect.SmoothLevel,
@@ -434,7 +434,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         if (newMediaItem is null) return;
 
         // Stocker le chemin original pour pouvoir revert plus tard
-        effect.OriginalMediaFilePath = clip.SelectedMediaItem.FilePath;
+        effect.OriginalMediaFilePath = clip.MediaItem.FilePath;
 
         // Remplacer le MediaItem sur le clip actuel
         var oldItem = clip.MediaItem;

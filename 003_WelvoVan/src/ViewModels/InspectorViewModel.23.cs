@@ -297,7 +297,7 @@ namespace WelvoVan.ViewModels
                 {
                     // Uniform scale on the clip writes both zoom axes along with Scale, but only
                     // the Scale keyframe is synced.
-                    ApplyTransform(c => { c.ZoomX = clampedValue; c.ZoomY = clampedValue; c.Scale = clampedValue; });
+                    ApplyTransform(c => { c.ScaleX = clampedValue; c.ScaleY = clampedValue; c.Scale = clampedValue; });
                     SyncKeyframeOnPropertyEdited("Scale", clampedValue);
                 }
             }
@@ -327,7 +327,7 @@ namespace WelvoVan.ViewModels
                 }
                 else
                 {
-                    ApplyTransform(c => c.ZoomX = clampedValue);
+                    ApplyTransform(c => c.ScaleX = clampedValue);
                     SyncKeyframeOnPropertyEdited("ScaleX", clampedValue);
                 }
             }
@@ -405,7 +405,7 @@ namespace WelvoVan.ViewModels
                 }
                 else
                 {
-                    ApplyTransform(c => { c.ZoomX = clampedValue; c.ZoomY = clampedValue; c.Scale = clampedValue; });
+                    ApplyTransform(c => { c.ScaleX = clampedValue; c.ScaleY = clampedValue; c.Scale = clampedValue; });
                     SyncKeyframeOnPropertyEdited("Scale", clampedValue);
                 }
             }
@@ -435,7 +435,7 @@ namespace WelvoVan.ViewModels
                 }
                 else
                 {
-                    ApplyTransform(c => c.ZoomY = clampedValue);
+                    ApplyTransform(c => c.ScaleY = clampedValue);
                     SyncKeyframeOnPropertyEdited("ScaleY", clampedValue);
                 }
             }
@@ -521,7 +521,7 @@ namespace WelvoVan.ViewModels
                 }
                 else
                 {
-                    ApplyTransform(c => c.RotationZCenterX = _cpx_clamped);
+                    ApplyTransform(c => c.CenterPointX = _cpx_clamped);
                     SyncKeyframeOnPropertyEdited("RotationZCenterX", _cpx_clamped);
                 }
                 // Both notifications are raised on this path. The transform change alone does not
@@ -568,7 +568,7 @@ namespace WelvoVan.ViewModels
                 }
                 else
                 {
-                    ApplyTransform(c => c.RotationZCenterY = _cpy_clamped);
+                    ApplyTransform(c => c.CenterPointY = _cpy_clamped);
                     SyncKeyframeOnPropertyEdited("RotationZCenterY", _cpy_clamped);
                 }
                 TargetClip!.NotifyTransformChanged();
@@ -621,7 +621,7 @@ namespace WelvoVan.ViewModels
             var snapped = Math.Round(value, 2);
             Space3DLogger.Log("ZZ", $"ViewModel_SetVal '{TargetClip?.Name}' val={snapped}");
             if (Is3DAnimateChecked) { RecordSnapshotBeforeAnimatedEdit(); RecordAnimatedProperty("ScaleZ", snapped); }
-            else ApplyTransform(c => c.ZoomZ = snapped);
+            else ApplyTransform(c => c.ScaleZ = snapped);
             OnSliderDragStart();
             fnc();
         }

@@ -625,8 +625,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Each selective array always holds 8 entries, one per index 0–7.
             layer.SelectiveCenterHues = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveCenterHue(k)).ToArray();
             layer.SelectiveHues = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveHue(k)).ToArray();
-            layer.SelectiveSats = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveSaturation(k)).ToArray();
-            layer.SelectiveLums = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveLuminance(k)).ToArray();
+            layer.SelectiveSats = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveSat(k)).ToArray();
+            layer.SelectiveLums = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveLum(k)).ToArray();
             layer.SelectiveRanges = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveRange(k)).ToArray();
             layer.SelectiveShades = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveShade(k)).ToArray();
             layer.SelectiveSmooths = bypassed ? null : Enumerable.Range(0, 8).Select(k => clip.GetSelectiveSmooth(k)).ToArray();

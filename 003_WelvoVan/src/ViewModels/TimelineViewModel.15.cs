@@ -453,7 +453,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     }
 
     // Delegate to ActiveTimeline only
-    public ObservableCollection<Models.TimelineLayer> AllTracks => ActiveTimeline?.Layers ?? new ObservableCollection<Models.TimelineLayer>();
+    public ObservableCollection<Models.TimelineLayer> AllTracks => ActiveTimeline?.Tracks ?? new ObservableCollection<Models.TimelineLayer>();
 
     [ObservableProperty]
     private bool _isBusy;

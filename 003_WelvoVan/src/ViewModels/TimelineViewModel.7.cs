@@ -38,7 +38,7 @@ namespace WelvoVan.ViewModels
             }
             // Filter out modifier clips linked to media clips in the project
             // so they don't get removed separately (they follow their linked clip)
-            clipsToDelete.RemoveAll(c => c.IsAdjustmentClip && c.LinkedClipId != null);
+            clipsToDelete.RemoveAll(c => c.IsAdjustmentClip && c.ModifiesClipId != null);
 
             if (clipsToDelete.Count > 0)
             {

@@ -800,14 +800,14 @@ namespace WelvoVan.Views
                 // Select clip under mouse if nothing selected (including text clips)
                 if (selClip == null && _vm.Timeline != null)
                 {
-                    long pos = _vm.Timeline.PlayheadPosition;
+                    var pos = _vm.Timeline.PlayheadPosition;
                     // Takes the first clip under the playhead on the highest-indexed unmuted
                     // track. Both ends of the clip count as inside it.
                     var targetClip = _vm.Timeline.Tracks
                         .Where(t => !t.IsMuted)
                         .OrderByDescending(t => t.TrackIndex)
                         .SelectMany(t => t.Clips)
-                        .FirstOrDefault(c => pos >= c.StartPosition && pos <= c.EndPosition);
+                        .FirstOrDefault(c => pos >= c.StartTime && pos <= c.EndTime);
 
                     if (targetClip != null)
                     {

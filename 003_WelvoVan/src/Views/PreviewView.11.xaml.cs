@@ -198,7 +198,7 @@ namespace WelvoVan.Views
                         .Where(t => !t.IsMuted)
                         .OrderByDescending(t => t.TrackIndex)
                         .SelectMany(t => t.Clips)
-                        .FirstOrDefault(c => time.TotalSeconds >= c.TimelineOffset.TotalSeconds && time.TotalSeconds <= (c.TimelineOffset.TotalSeconds + c.Duration.TotalSeconds));
+                        .FirstOrDefault(c => time.TotalSeconds >= c.StartTime.TotalSeconds && time.TotalSeconds <= (c.StartTime.TotalSeconds + c.Duration.TotalSeconds));
                     if (clip != null)
                     {
                         _viewModel.Timeline.SelectClip(clip);

@@ -22,7 +22,7 @@ public static partial class RenderPipelineOrchestrator
         TimeSpan timeSpan3 = timeSpan.Item1;
         // Clips taken from both lists are deduplicated by Id and sorted by start time. Only those
         // overlapping the range are kept.
-        List<ClipRenderContext> list = (from c in (from c in job.AudioClips.Where((TimelineClip c) => !c.IsMuted).Concat(job.VideoClips.Where((TimelineClip c) => !c.IsMuted)).DistinctBy((TimelineClip c) => c.Id)
+        List<ClipRenderContext> list = (from c in (from c in job.AudioClips.Where((TimelineClip c) => !c.EffectiveIsMuted).Concat(job.VideoClips.Where((TimelineClip c) => !c.EffectiveIsMuted)).DistinctBy((TimelineClip c) => c.Id)
                                                     orderby c.StartTime
                                                     select c).Select((TimelineClip audioClip) => new ClipRenderContext
                                                     {

@@ -71,7 +71,7 @@ public static partial class RenderPipelineOrchestrator
         // Also trigger when DOF is enabled for this render or the camera track carries DOF
         // keyframes anywhere on it.
         bool hasDofKeyframes = ctx.CameraDofEnabled ||
-                               camTrack?.Keyframes.Any(kf => kf.DepthOfField != null) == true;
+                               camTrack?.Keyframes.Any(kf => kf.DofEnabled) == true;
 
         if (!anyAnimation && !hasDofKeyframes) return;
 
