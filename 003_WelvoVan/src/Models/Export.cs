@@ -6,7 +6,7 @@ namespace WelvoVan.Models;
 /// </summary>
 public static class Export
 {
-    public static class ExportFormatNames { public const string Mp4 = nameof(WelvoVan.Services.RenderPipeline.RenderOutputFormat.Mp4H264); }
+    public static class ExportFormatNames { public const string Mp4 = "Mp4H264"; }
     public static class ExportVideoCodecs { public const string H264 = "h264"; }
     public static class ExportAudioCodecs { public const string Aac = "aac"; }
     public static class ExportResolutions { public const string Original = "Project default"; }

@@ -54,7 +54,7 @@ namespace WelvoVan.Models
 
         // Names the preview and the timeline compare against; the Diagonal* and Fade* names are the
         // kinds above.
-        public const string Crossfade = TimelineTransition.Crossfade;
+        public const string Crossfade = "Crossfade";
         public const string CrossDissolve = "Cross Dissolve";
         public const string Cut = "Cut";
         public const string MixPrefix = "Mix";
