@@ -548,7 +548,7 @@ namespace WelvoVan.Services
                     string[] files;
                     try
                     {
-                        files = Directory.GetFiles(autoSavedDir, "*.flxproj");
+                        files = Directory.GetFiles(autoSavedDir, "*" + WelvoVan.Localization.AppResources.ProjectFileExtension);
                     }
                     catch { continue; }
 
@@ -676,7 +676,7 @@ namespace WelvoVan.Services
                 if (!Directory.Exists(ProjectsDirectory))
                     return results;
 
-                var files = Directory.GetFiles(ProjectsDirectory, "*.flxproj");
+                var files = Directory.GetFiles(ProjectsDirectory, "*" + WelvoVan.Localization.AppResources.ProjectFileExtension);
                 foreach (var file in files)
                 {
                     try

@@ -90,7 +90,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _audioGraph.PlaybackSpeed = value;
             // The audio graph keeps buffered samples at the old rate, so the snapshot is pushed
             // again from the playhead with a forced reset to drop them.
-            PushAudioSnapshot(Timeline?.PlayheadPosition ?? TimeSpan.Zero, forceReset: true);
+            PushAudioSnapshot(Timeline?.PlayheadPosition ?? TimeSpan.Zero, force: true);
         }
 
         UpdatePreviewForPlayhead(Timeline?.PlayheadPosition ?? TimeSpan.Zero, Timeline?.IsPlaying ?? false);
@@ -166,7 +166,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 Preview.CanvasHeight = ProjectHeight;
                 Preview.NotifyOrientationChanged();
             }
-            InvalidateNativeSignature(resetForAudio: true);
+            InvalidateNativeSignature(forcePredecode: true);
             // Cached render samples belong to the old canvas shape and are cleared before the
             // preview is redrawn at the playhead.
             Array.Clear(_lastVideoRenderSamples, 0, _lastVideoRenderSamples.Length);
@@ -195,7 +195,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 Preview.CanvasHeight = ProjectHeight;
                 Preview.NotifyOrientationChanged();
             }
-            InvalidateNativeSignature(resetForAudio: true);
+            InvalidateNativeSignature(forcePredecode: true);
             Array.Clear(_lastVideoRenderSamples, 0, _lastVideoRenderSamples.Length);
             UpdatePreviewForPlayhead(Timeline?.PlayheadPosition ?? TimeSpan.Zero);
             AppLogger.LogInfo(StringResources.LogToggledToPortrait, "OnIsPortraitModeChanged");
@@ -249,21 +249,21 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private void Undo()
+    public void Undo()
     {
         TimelinePanel.Undo();
         NotifyEditCommandStateChanged();
     }
 
     [RelayCommand]
-    private void Redo()
+    public void Redo()
     {
         TimelinePanel.Redo();
         NotifyEditCommandStateChanged();
     }
 
     [RelayCommand]
-    private void TogglePlayback()
+    public void TogglePlayback()
     {
         // A null Timeline falls through to StartPlayback.
         if (Timeline is { IsPlaying: true })
@@ -277,51 +277,51 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private void SplitClip() => Timeline.SplitSelectedClipCommand.Execute(null);
+    public void SplitClip() => Timeline.SplitSelectedClipCommand.Execute(null);
 
     /// <summary>
     /// The delete runs fire-and-forget; the returned task is discarded, so exceptions from it are
     /// not observed by the command.
     /// </summary>
     [RelayCommand]
-    private void DeleteSelected() => _ = ExecuteDeleteSelectedAsync();
+    public void DeleteSelected() => _ = ExecuteDeleteSelectedAsync();
 
     [RelayCommand]
-    private void CopySelected() => Timeline.CopySelectedCommand.Execute(null);
+    public void CopySelected() => Timeline.CopySelectedCommand.Execute(null);
 
     [RelayCommand]
-    private void CutSelected() => Timeline.CutSelectedCommand.Execute(null);
+    public void CutSelected() => Timeline.CutSelectedCommand.Execute(null);
 
     [RelayCommand]
-    private void PasteSelected() => Timeline.PasteSelectedCommand.Execute(null);
+    public void PasteSelected() => Timeline.PasteSelectedCommand.Execute(null);
 
     [RelayCommand]
-    private void SelectAll() => Timeline.SelectAllCommand.Execute(null);
+    public void SelectAll() => Timeline.SelectAllCommand.Execute(null);
 
     [RelayCommand]
-    private void RippleDeleteGap() => Timeline.RippleDeleteGapCommand.Execute(null);
+    public void RippleDeleteGap() => Timeline.RippleDeleteGapCommand.Execute(null);
 
     [RelayCommand]
     private async Task CollectProjectAsync()
     {
-        await CollectProjectInternalAsync();
+        await SaveProjectForSharingAsync();
     }
 
     [RelayCommand]
     private async Task ExportXmlAsync(string? xmlPath)
     {
-        await ExportXmlInternalAsync(xmlPath);
+        await ExportXmemlAsync(xmlPath);
     }
 
     [RelayCommand]
     private void NewProject()
     {
-        NewProjectInternal();
+        _ = NewProjectAsync();
     }
 
     [RelayCommand]
     private async Task CloseProjectAsync()
     {
-        await CloseProjectInternalAsync();
+        await NewProjectAsync();
     }
 }

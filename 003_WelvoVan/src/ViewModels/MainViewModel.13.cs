@@ -13,33 +13,33 @@ public partial class MainViewModel : ObservableObject, IDisposable
         /// Scale, opacity, contrast, saturation and gamma start at 1, the multiplicative identity,
         /// so a new adjustment leaves its targets unchanged.
         /// </summary>
-        private double _scaleX = 1d;
-        private double _scaleY = 1d;
-        private double _opacity = 1d;
-        private double _contrast = 1d;
-        private double _saturation = 1d;
-        private double _gamma = 1d;
+        private double hkb = 1d;
+        private double hkc = 1d;
+        private double hkd = 1d;
+        private double hki = 1d;
+        private double hku = 1d;
+        private double hkv = 1d;
         /// <summary>
         /// Intensity is on a 0 to 100 scale, unlike the 1-based factors above; 100 is the full
         /// default.
         /// </summary>
-        private double _intensity = 100d;
-        private readonly List<ClipEffect> _effects = new List<ClipEffect>();
-        private string _name = string.Empty;
+        private double hlx = 100d;
+        private readonly List<ClipEffect> hmd = new List<ClipEffect>();
+        private string hme = string.Empty;
         /// <summary>
         /// A HashSet keeps each target layer id once, so adding the same layer twice is ignored.
         /// </summary>
-        private readonly HashSet<Guid> _targetLayerIds = new HashSet<Guid>();
-        private readonly List<TimelineClip> _targetClips = new List<TimelineClip>();
-        private double _width = 800d;
-        private double _angle = 60d;
-        private double _radius = 50d;
-        private double _reach = 800d;
-        private bool _isEnabled = true;
+        private readonly HashSet<Guid> hmf = new HashSet<Guid>();
+        private readonly List<TimelineClip> hmg = new List<TimelineClip>();
+        private double hmj = 800d;
+        private double hmo = 60d;
+        private double hmp = 50d;
+        private double hmr = 800d;
+        private bool hmt = true;
         /// <summary>
         /// Starts true, so a new adjustment reaches every layer, not only the ones in the target
         /// sets.
         /// </summary>
-        private bool _affectsAllLayers = true;
+        private bool hmu = true;
     }
 }

@@ -238,7 +238,7 @@ namespace WelvoVan.ViewModels
         /// Creates the project from the given settings, then saves it straight away into the chosen
         /// or default folder.
         /// </summary>
-        private async Task CreateProjectAsync(ProjectSettings settings)
+        public async Task CreateAndSaveProjectAsync(ProjectSettings settings)
         {
             CreateNewProject(settings);
             // A blank name becomes "Untitled".

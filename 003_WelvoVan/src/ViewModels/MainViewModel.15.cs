@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Models;
+using WelvoVan.Localization;
 using WelvoVan.Services;
 using WelvoVan.Views;
 using Microsoft.Win32;
@@ -45,9 +46,8 @@ namespace WelvoVan.ViewModels
             try
             {
                 StatusMessage = "正在导出 Premiere XML...";
-                // Export runs off the UI thread; the last argument, 30, is passed through to the
-                // export service unchanged.
-                await Task.Run(() => XmemlExportService.Export(this, filePath, ProjectName ?? "Untitled", 30));
+                // Export runs off the UI thread.
+                await Task.Run(() => XmemlExportService.Export(filePath, this));
                 StatusMessage = $"已导出: {Path.GetFileName(filePath)}";
                 AppLogger.LogInfo($"导出 Premiere XML: {filePath}", "XMEML");
 
@@ -124,7 +124,7 @@ namespace WelvoVan.ViewModels
             {
                 // Parsing runs off the UI thread; applying the model stays on the caller's context
                 // because it changes bound collections and reports progress.
-                result = await Task.Run(() => XmemlService.ParseFile(filePath));
+                result = await Task.Run(() => XmemlImportService.Import(filePath, importProgress));
                 await ProjectService.ApplyProjectModelAsync(result.Project, this, importProgress);
             }
             catch (Exception ex)
@@ -158,7 +158,7 @@ namespace WelvoVan.ViewModels
             InvalidateNativeSignature();
             ProjectTitle = ProjectName ?? "FLEX Editor";
             Timeline.MovePlayheadToClipsCenter();
-            UpdatePreviewForPlayhead(Timeline.PlayheadPosition, playAudio: false);
+            UpdatePreviewForPlayhead(Timeline.PlayheadPosition);
 
             StatusMessage = $"已导入 {result.Report.ClipCount} 个片段：{ProjectName}";
             AppLogger.LogInfo($"导入 Premiere XML: {filePath} → {result.Report.ClipCount} 片段, {result.Report.MediaItemCount} 去重媒体, {result.Project.Tracks.Count} 轨道", "XMEML");
@@ -186,7 +186,7 @@ namespace WelvoVan.ViewModels
                 Directory.CreateDirectory(tempDir);
                 // The timestamp resolves to whole seconds, so two saves within the same second
                 // would share one path.
-                existingProjectPath = Path.Combine(tempDir, $"autosave_{DateTime.Now:yyyyMMdd_HHmmss}.ffproj");
+                existingProjectPath = Path.Combine(tempDir, $"autosave_{DateTime.Now:yyyyMMdd_HHmmss}{AppResources.ProjectFileExtension}");
                 originalProjectName = ProjectName ?? "未保存的项目";
             }
 
@@ -215,11 +215,11 @@ namespace WelvoVan.ViewModels
                 else
                 {
                     var parentDir = Path.GetDirectoryName(ProjectFilePath);
-                    autoSaveBackupDir = Path.Combine(parentDir ?? string.Empty, "AutoSave");
+                    autoSaveBackupDir = Path.Combine(parentDir ?? string.Empty, "AutoSaved");
                     Directory.CreateDirectory(autoSaveBackupDir);
                     var timestamp = now.ToString("yyyyMMdd_HHmmss");
                     var baseName = string.IsNullOrWhiteSpace(ProjectName) ? Path.GetFileNameWithoutExtension(ProjectFilePath) : ProjectName;
-                    autoSavePath = Path.Combine(autoSaveBackupDir, $"{baseName}_auto_{timestamp}.ffproj");
+                    autoSavePath = Path.Combine(autoSaveBackupDir, $"{baseName}_auto_{timestamp}{AppResources.ProjectFileExtension}");
                 }
 
                 await ProjectService.SaveProjectAsync(autoSavePath, this, originalProjectName ?? ProjectName ?? "未保存的项目");
@@ -238,15 +238,15 @@ namespace WelvoVan.ViewModels
         }
 
         [RelayCommand]
-        private async Task OpenProjectAsync(string filePath)
+        public async Task OpenProjectAsync(string? filePath = null)
         {
             if (string.IsNullOrEmpty(filePath))
             {
                 var dialog = new OpenFileDialog
                 {
                     Title = "打开项目",
-                    Filter = "FLEX 项目 (*.ffproj)|*.ffproj",
-                    DefaultExt = ".ffproj"
+                    Filter = $"FLEX 项目 (*{AppResources.ProjectFileExtension})|*{AppResources.ProjectFileExtension}",
+                    DefaultExt = AppResources.ProjectFileExtension
                 };
                 if (dialog.ShowDialog() != true)
                     return;
@@ -271,7 +271,7 @@ namespace WelvoVan.ViewModels
                 AddToRecentProjects(filePath, ProjectName);
                 InvalidateNativeSignature();
                 Timeline.MovePlayheadToClipsCenter();
-                UpdatePreviewForPlayhead(Timeline.PlayheadPosition, playAudio: false);
+                UpdatePreviewForPlayhead(Timeline.PlayheadPosition);
                 // Image previews are preloaded fire-and-forget; their failures are not observed
                 // here.
                 foreach (var clip in Timeline.Tracks.SelectMany(t => t.Clips))
@@ -303,7 +303,7 @@ namespace WelvoVan.ViewModels
         /// A missing recent file is skipped silently with no status message.
         /// </summary>
         [RelayCommand]
-        private async Task OpenRecentProjectAsync(string filePath)
+        public async Task OpenRecentProjectAsync(string filePath)
         {
             if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
                 return;

@@ -182,7 +182,7 @@ namespace WelvoVan.ViewModels
         }
 
         [RelayCommand]
-        private async Task SaveProjectAsync()
+        public async Task SaveProjectAsync()
         {
             // With no file yet, Save As picks a path and then calls back here to do the actual
             // save.

@@ -58,9 +58,9 @@ namespace WelvoVan.ViewModels
         public MainViewModel(IFFmpegService ffmpegService, IDialogService dialogService, ISettingsService settingsService, IUndoRedoService undoRedoService = null)
         {
             // Without an injected service, a private UndoRedoService is created.
-            hia = undoRedoService ?? new UndoRedoService();
-            hfv = settingsService;
-            hfw = dialogService;
+            _undoRedoService = undoRedoService ?? new UndoRedoService();
+            _settingsService = settingsService;
+            _dialogService = dialogService;
 
             string layoutPosition = hfv.CurrentSettings.PreviewLayoutPosition ?? "";
             _isStandardPreviewLayout = layoutPosition != "";
@@ -71,7 +71,7 @@ namespace WelvoVan.ViewModels
             hgy = theme == "";
             ThemeManager.ApplyTheme(hgy ? AppTheme.Light : AppTheme.Dark);
 
-            hhw = new MediaPoolViewModel(ffmpegService, dialogService);
+            _mediaPoolViewModel = new MediaPoolViewModel(ffmpegService, dialogService);
             MediaPool.IsCreateProxiesEnabled = true;
             MediaPool.ViewMode = hfv.CurrentSettings.MediaPoolViewMode;
             MediaPool.ViewModeChangedCallback = mode =>
@@ -80,7 +80,7 @@ namespace WelvoVan.ViewModels
                 hfv.Save();
             };
 
-            hhx = new TimelineViewModel
+            _timelineViewModel = new TimelineViewModel
             {
                 UndoRedoService = UndoRedo,
                 ProjectFps = ProjectFps,
@@ -90,7 +90,7 @@ namespace WelvoVan.ViewModels
             // Timecode.DefaultFps is static, so it is set here to match the project rate.
             Timecode.DefaultFps = ProjectFps;
 
-            hhy = new PreviewViewModel
+            _previewViewModel = new PreviewViewModel
             {
                 CanvasWidth = ProjectWidth,
                 CanvasHeight = ProjectHeight,
@@ -98,7 +98,7 @@ namespace WelvoVan.ViewModels
                 PreviewQuality = PreviewQualityMode.Optimized
             };
 
-            hhz = new InspectorViewModel(Timeline, OnClipTransformChanged, () => (Preview.CanvasWidth, Preview.CanvasHeight), hfv)
+            _inspectorViewModel = new InspectorViewModel(Timeline, OnClipTransformChanged, () => (Preview.CanvasWidth, Preview.CanvasHeight), hfv)
             {
                 UndoRedoService = UndoRedo
             };
@@ -156,7 +156,7 @@ namespace WelvoVan.ViewModels
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // The returned task is awaited inside an async void handler, so an exception thrown
             // there is not passed back to MediaPool.
-            MediaPool.OpenProjectRequested += async (s, e) => await OpenProjectAsync();
+            MediaPool.OpenProjectRequested += async (s, e) => await OpenProjectAsync(null);
 
             ProxyService.ProxyCompleted += OnProxyCompleted;
 
@@ -241,18 +241,18 @@ namespace WelvoVan.ViewModels
             PreviewTelemetry.Instance.TargetFps = ProjectFps > 0d ? ProjectFps : 25d;
 
             // The mixer's background thread is started before ApplyPreferences, which follows it.
-            hgi = new AudioMixerEngine(FFmpegService.FFmpegExecutablePath);
+            _audioMixerEngine = new AudioMixerEngine(FFmpegService.FFmpegExecutablePath);
             hgi.StartBackgroundThread();
 
             ApplyPreferences();
 
             AppLogger.LogInfo($"{MonitorRefreshRate}{ProjectFps}", "");
 
-            hgf = new DispatcherTimer(DispatcherPriority.Background)
+            _autoSaveTimer = new DispatcherTimer(DispatcherPriority.Background)
             {
                 Interval = TimeSpan.FromMinutes(Math.Clamp(hfv.CurrentSettings.AutoSaveIntervalMinutes, 1, 120))
             };
-            hgf.Tick += OnAutoSaveTick;
+            hgf.Tick += (s, _) => AutoSaveTick(s);
             hgf.Start();
 
             // Peak service events can come from other threads and are sent to the UI thread. With

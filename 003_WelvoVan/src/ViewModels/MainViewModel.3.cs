@@ -527,7 +527,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         MarkModified();
         // Размещение клипа меняет только ключи Space3D/маски — drift
         // структуры ловит NativeStructureSignature.
-        InvalidateNativeSignature(structureChanged: false);
+        InvalidateNativeSignature();
         // Cached preview state is cleared before notifying clips, so handlers triggered by
         // NotifyTransformChanged do not read stale data.
         hep.Invalidate();

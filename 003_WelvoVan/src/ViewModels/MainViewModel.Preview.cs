@@ -22,16 +22,16 @@ public partial class MainViewModel
     /// Preview.IsUpdatingLayers is held true for the whole body and always released in the finally
     /// block, which also raises the layers-updated notification.
     /// </summary>
-    public void UpdatePreviewForPlayhead(TimeSpan playhead, bool startPlayback = false, bool isPlayingUpdate = false)
+    public void UpdatePreviewForPlayhead(TimeSpan playhead, bool targetChanged = false, bool isPlayingUpdate = false)
     {
         // A playing update that lands on the frame already applied is skipped.
-        // Calls with startPlayback=true are always allowed to proceed.
+        // Calls with targetChanged=true are always allowed to proceed.
         double earlyFps = ProjectFps > 0 ? ProjectFps : 25.0;
         // The 0.0001 bias absorbs floating-point error just below a frame boundary. For example,
         // at 25 fps, 0.04 s can come out as 0.99999 frames, and the bias makes it floor to frame 1
         // instead of frame 0.
         long earlyFrameIndex = (long)Math.Floor(playhead.TotalSeconds * earlyFps + 0.0001);
-        if (isPlayingUpdate && !startPlayback && earlyFrameIndex == _previewLastAppliedFrameIndex)
+        if (isPlayingUpdate && !targetChanged && earlyFrameIndex == _previewLastAppliedFrameIndex)
             return;
         // Recorded before any work runs, so a frame whose update throws is still treated as
         // applied by the next playing update.

@@ -1,0 +1,303 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using WelvoVan.Models;
+using WelvoVan.Services;
+using WelvoVan.Services.AudioEngine;
+using WelvoVan.Views;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace WelvoVan.ViewModels;
+
+/// <summary>
+/// The fields, state and helpers that the other MainViewModel pieces use, under the names they use.
+/// Names that stand for a member already held under another name point at it.
+/// </summary>
+public partial class MainViewModel : ObservableObject, IDisposable
+{
+    // Easing names of new keyframes: the second and later keys ease linearly, a first key holds.
+    public const string EasingLinear = EasingCurve.Names.Linear;
+    public const string EasingConstant = EasingCurve.Names.Hold;
+
+    // Services, sub view models, timers and engines set in the constructor.
+    private ISettingsService hfv => _settingsService;
+    private IDialogService? _messageService => _dialogService;
+    private AudioMixerEngine hgi => _audioMixerEngine;
+    private AudioMixerEngine _audioMixer => _audioMixerEngine;
+    private AudioMixerEngine _audioGraph => _audioMixerEngine;
+    private AudioMixerEngine _audioPlayback => _audioMixerEngine;
+    private DispatcherTimer hgf => _autoSaveTimer;
+    private DispatcherTimer? hgb;
+    private DispatcherTimer? _playbackAdvanceTimer => hgb;
+    private IUndoRedoService TimelinePanel => UndoRedo;
+    private NestedTimelineExpander hep => _nestedExpander;
+    private NestedTimelineExpander _expander => _nestedExpander;
+    private NestedTimelineExpander _nestedTimelineExpander => _nestedExpander;
+
+    // Per-layer state, grown together by EnsureLastLayerClipIdsCapacity.
+    private Guid?[] hej = new Guid?[LayerSignatureCapacity];
+    private bool[] hek = new bool[LayerSignatureCapacity];
+    private ulong[] hel = new ulong[LayerSignatureCapacity];
+    private bool[] _lastLayerSignatureValid => hek;
+    private ulong[] _lastLayerSignatures => hel;
+    private readonly HashSet<int> hem = new();
+    private readonly bool[] _previewLayersWithContent = new bool[LayerSignatureCapacity];
+    private readonly int[] _idleFramesPerLayer = new int[LayerSignatureCapacity];
+    private readonly double[] _lastVideoRenderSamples = new double[LayerSignatureCapacity];
+    private readonly Dictionary<string, int> _slotKeyToPooledLayer = new();
+    private readonly Dictionary<string, int> _slotKeyToAlternateLayer = new();
+
+    // Native preview signatures: structure, visual, combined, predecode.
+    private string _lastNativeSignature = string.Empty;
+    private string _lastNativeVisualSignature = string.Empty;
+    private string _lastNativeCombinedSignature = string.Empty;
+    private string _lastNativePreDecodeSignature = string.Empty;
+    private string _nativeLastLoggedCombinedSignature = string.Empty;
+    private string her { get => _lastNativeSignature; set => _lastNativeSignature = value; }
+    private string hes { get => _lastNativeVisualSignature; set => _lastNativeVisualSignature = value; }
+    private string heq { get => _lastNativeCombinedSignature; set => _lastNativeCombinedSignature = value; }
+    private string het { get => _lastNativePreDecodeSignature; set => _lastNativePreDecodeSignature = value; }
+    private bool _lastNativeEngageState;
+    private bool _nativeFramePushPending;
+    private long _previewLastAppliedFrameIndex = -1L;
+    private long hev;
+    private readonly List<TimelineLayer> _nativeLayerScratch = new();
+    private readonly List<TimelineClip> hhm = new();
+    private readonly List<TimelineLayer> hhn = new();
+    private readonly Dictionary<Guid, string> hgm = new();
+    private Guid? hey;
+
+    // Codecs the in-process decoder plays; any other known codec needs the fallback path.
+    private static readonly HashSet<string> NativeDecodableCodecs = new(StringComparer.OrdinalIgnoreCase) { "h264", "hevc", "vp8", "vp9", "av1", "mpeg4", "mpeg2video", "prores", "mjpeg" };
+
+    // Audio snapshot push.
+    private DateTime _lastAudioPush = DateTime.MinValue;
+    private string _lastAudioSnapshotSig = string.Empty;
+    private IReadOnlyList<TimelineClip> _cachedFlatClips = Array.Empty<TimelineClip>();
+
+    // Scrubbing and free play.
+    private double hfi = -1d;
+    private TimeSpan hfd;
+    private long hfe;
+    private TimeSpan hff;
+    private double hfg;
+    private bool hfh;
+    private bool hfc;
+    private DateTime hfa = DateTime.MinValue;
+    private bool hfq;
+    private TimelineClip? hfz;
+    private TimeSpan hga = TimeSpan.MinValue;
+    private long hgc;
+    private bool hgd;
+    private long hge = -1L;
+
+    // Transform refresh coalescing.
+    private bool hfj;
+    private bool hfk;
+    private DispatcherTimer? hfl;
+
+    // Layout and theme read at start, and the first-clip auto-save.
+    private bool hgv;
+    private bool hgy;
+    private bool hhc;
+    private bool hhd;
+    private int hhe;
+    private bool hgn;
+    private DateTime hib = DateTime.Now;
+
+    // Project state.
+    private bool _suppressMarkModified;
+    private bool _isResettingProject;
+    private bool _isRestoringSession;
+    private DateTime _lastModified;
+    [ObservableProperty] private string _projectTitle = "FLEX Editor";
+    [ObservableProperty] private string _latestActivity = string.Empty;
+    [ObservableProperty] private string _importProgressHint = string.Empty;
+    [ObservableProperty] private bool _isPreviewMaximized;
+
+    /// <summary>Proxy generation settings; the FFmpeg path is resolved into them before use.</summary>
+    public ProjectSettings ProxySettings { get; } = new ProjectSettings();
+
+    /// <summary>The preview window shows the project file's name, or the project name before it is saved.</summary>
+    public string PreviewWindowTitle => string.IsNullOrEmpty(ProjectFilePath) ? ProjectName : Path.GetFileNameWithoutExtension(ProjectFilePath);
+
+    // Property names whose change is a project edit; UI-only state is left out.
+    private static readonly HashSet<string> DirtySequencePropsSet = new() { "Name", "Duration", "Width", "Height", "FrameRate" };
+    private static readonly HashSet<string> DirtyBinPropsSet = new() { "Name", "ParentBinId", "Color" };
+    private static readonly HashSet<string> DirtyMediaPropsSet = new() { "FilePath", "FileName", "BinId", "ProxyPath", "Rating", "Label", "Comment" };
+    private static readonly HashSet<string> DirtyTrackPropsSet = new() { "Name", "IsMuted", "IsSolo", "IsLocked", "IsHidden", "Opacity", "Volume", "Height", "TrackIndex", "BlendMode" };
+    private static readonly HashSet<string> DirtyClipPropsSet = new() { "StartTime", "Duration", "SourceStartTime", "Name", "Speed", "Volume", "Pan", "Opacity", "IsAudioMuted", "IsVideoMuted", "IsReversed", "FadeInDuration", "FadeOutDuration", "PositionX", "PositionY", "PositionZ", "Scale", "ScaleX", "ScaleY", "ScaleZ", "Rotation", "RotationX", "RotationY", "RotationZ", "BlendMode", "ColorHex", "GraphicData", "MediaItem", "TrackIndex", "IsFlippedHorizontally", "IsFlippedVertically" };
+    private static readonly HashSet<string> DirtyTimelinePropsSet = new() { "TimelineDuration", "HasLoopRegion", "LoopInPosition", "LoopOutPosition" };
+
+    public void Dispose()
+    {
+        if (_isDisposed) return;
+        _isDisposed = true;
+        hgb?.Stop();
+        _autoSaveTimer?.Stop();
+        hfl?.Stop();
+        AppLogger.EntryLogged -= OnAppLogEntry;
+        _audioMixerEngine?.Dispose();
+    }
+
+    public void StepForward() => Preview.StepForward();
+    public void StepBackward() => Preview.StepBackward();
+    public void StepForwardSeconds(double seconds) => Preview.StepFrames((long)Math.Round(seconds * (ProjectFps > 0 ? ProjectFps : 25d)));
+    public void StepBackwardSeconds(double seconds) => StepForwardSeconds(-seconds);
+
+    private void StartPlayback() => Preview.Play();
+    private void StopPlayback() => Preview.Pause();
+
+    /// <summary>Deletes what DeleteMemory names: pool media, or the timeline's selected clips or tracks.</summary>
+    private Task ExecuteDeleteSelectedAsync()
+    {
+        if (DeleteMemory == DeleteTargetMemory.MediaClip)
+            MediaPool.DeleteMediaCommand.Execute(MediaPool.SelectedMediaItem ?? MediaPool.MediaItems.FirstOrDefault(m => m.IsSelected));
+        else
+            Timeline.DeleteSelected();
+        return Task.CompletedTask;
+    }
+
+    private void NotifyEditCommandStateChanged() => OnUndoRedoStateChanged();
+
+    private void FlushUpdatePreviewAsync()
+    {
+        // Renders the position held back by the scrub throttle.
+        hfc = false;
+        hfa = DateTime.UtcNow;
+        UpdatePreviewForPlayhead(hfd);
+    }
+
+    private void UpdatePeakQueueStatus(bool isBusy, string name, double progress)
+    {
+        IsBuildingPeaks = isBusy;
+        PeakBuildingProgress = progress;
+        PeakBuildingText = name;
+    }
+
+    private void ApplyCompletedPeaks(string filePath, float[] peaks)
+    {
+        foreach (var media in MediaPool.MediaItems.Where(m => string.Equals(m.FilePath, filePath, StringComparison.OrdinalIgnoreCase)))
+            media.WaveformData = peaks;
+    }
+
+    private void ShowImportReport(string filePath, XmemlImportResult result) =>
+        AppDialog.Show(Application.Current?.MainWindow, result.Report.BuildSummary(), Path.GetFileName(filePath), MessageBoxButton.OK, MessageBoxImage.Information);
+
+    /// <summary>Moves the project to the top of the recent list (one entry per path) and saves the settings.</summary>
+    private void AddToRecentProjects(string? filePath, string? projectName)
+    {
+        if (string.IsNullOrWhiteSpace(filePath)) return;
+        var recent = _settingsService.CurrentSettings.RecentProjects;
+        recent.RemoveAll(r => r == null || string.Equals(r.FilePath, filePath, StringComparison.OrdinalIgnoreCase));
+        recent.Insert(0, new RecentProject { FilePath = filePath, ProjectName = projectName ?? Path.GetFileNameWithoutExtension(filePath), LastOpened = DateTime.Now });
+        _settingsService.Save();
+        RefreshProjectHistory();
+    }
+
+    private static string DefaultProjectFolder() => FLEXStorageService.ProjectsDirectory;
+
+    /// <summary>Starts an empty, unsaved project with the given size, frame rate and name.</summary>
+    private void CreateNewProject(ProjectSettings settings)
+    {
+        Timeline.Tracks.Clear();
+        MediaPool.MediaItems.Clear();
+        UndoRedo?.Clear();
+        if (settings.Width > 0 && settings.Height > 0)
+        {
+            ProjectWidth = settings.Width;
+            ProjectHeight = settings.Height;
+            ApplyOrientationFlags(settings.Width >= settings.Height, settings.Width < settings.Height);
+        }
+        if (settings.FrameRate > 0) ProjectFps = settings.FrameRate;
+        ProjectName = string.IsNullOrWhiteSpace(settings.ProjectName) ? "Untitled" : settings.ProjectName.Trim();
+        ProjectFilePath = string.Empty;
+        ProxyService.SetProjectRoot(null);
+        ProjectCreatedDate = DateTime.Now;
+        IsProjectModified = false;
+        ProjectTitle = ProjectName;
+        UpdatePreviewForPlayhead(TimeSpan.Zero);
+    }
+
+    /// <summary>Sets the orientation flags without the resolution swap their change handlers make.</summary>
+    public void ApplyOrientationFlags(bool isLandscape, bool isPortrait)
+    {
+        _isLandscapeMode = isLandscape;
+        _isPortraitMode = isPortrait;
+        OnPropertyChanged(nameof(IsLandscapeMode));
+        OnPropertyChanged(nameof(IsPortraitMode));
+        Preview?.NotifyOrientationChanged();
+    }
+
+    /// <summary>Restores the saved orientation at start; the frame is turned to match, unmodified.</summary>
+    public void ApplyStartupOrientation(bool isLandscape)
+    {
+        ApplyOrientationFlags(isLandscape, !isLandscape);
+        if (isLandscape != (ProjectWidth >= ProjectHeight))
+            ChangeProjectResolution(ProjectHeight, ProjectWidth, markModified: false);
+    }
+
+    public void ChangeProjectResolution(int width, int height, bool markModified)
+    {
+        if (width <= 0 || height <= 0 || (width == ProjectWidth && height == ProjectHeight)) return;
+        RescaleGraphicsForResolution(ProjectWidth, ProjectHeight, width, height);
+        ProjectWidth = width;
+        ProjectHeight = height;
+        RefreshAfterProjectSettingsChange();
+        if (markModified) MarkModified();
+    }
+
+    /// <summary>Redraws the preview and the inspector after size, frame rate or orientation change.</summary>
+    public void RefreshAfterProjectSettingsChange()
+    {
+        InvalidateNativeSignature();
+        UpdatePreviewForPlayhead(Timeline.PlayheadPosition);
+        Inspector?.NotifyProjectSizeChanged();
+        Inspector?.UpdateSelectionState();
+    }
+
+    private IEnumerable<TimelineClip> GraphicClips() => Timeline.Tracks.SelectMany(t => t.Clips).Where(c => c.IsGraphic);
+
+    /// <summary>Graphic sizes follow the frame: a 1920 to 3840 change doubles them on that axis.</summary>
+    private void RescaleGraphicsForResolution(int oldWidth, int oldHeight, int newWidth, int newHeight)
+    {
+        if (oldWidth <= 0 || oldHeight <= 0) return;
+        foreach (var clip in GraphicClips())
+            clip.GraphicData?.ScaleToResolution(newWidth / (double)oldWidth, newHeight / (double)oldHeight);
+    }
+
+    private ProjectSettingsState CaptureProjectSettingsState() => new ProjectSettingsState
+    {
+        Width = ProjectWidth,
+        Height = ProjectHeight,
+        Fps = ProjectFps,
+        IsLandscape = IsLandscapeMode,
+        IsPortrait = IsPortraitMode,
+        Clips = GraphicClips().Select(c => (c, ClipSnapshot.Capture(c))).ToList()
+    };
+
+    /// <summary>
+    /// Replaces a clip's media with a file already ingested. The dialog picks the whole media
+    /// (every clip that uses it) or this clip only; the clip only then spans start to end.
+    /// </summary>
+    public void ReplaceClip(TimelineClip clip, MediaItem media, TimeSpan start, TimeSpan end, bool isStaticImage, bool isAudioOnly)
+    {
+        if (clip == null || media == null) return;
+        switch (ReplaceClipDialog.Show(null))
+        {
+            case ReplaceClipMode.WholeMedia:
+                _ = ReplaceWholeClipAsync(clip, media.FilePath);
+                break;
+            case ReplaceClipMode.ClipOnly:
+                ReplaceClipWithMediaItem(clip, media);
+                if (end > start) clip.Duration = end - start;
+                Timeline.UpdateTimelineDuration();
+                break;
+        }
+    }
+}
