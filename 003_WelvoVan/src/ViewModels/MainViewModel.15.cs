@@ -277,7 +277,7 @@ namespace WelvoVan.ViewModels
                 foreach (var clip in Timeline.Tracks.SelectMany(t => t.Clips))
                 {
                     if (clip.MediaItem?.Type == MediaType.Image && !string.IsNullOrEmpty(clip.MediaItem.FilePath))
-                        _ = PreloadImageAsync(ResolveImagePreviewSource(clip.MediaItem), null);
+                        PreloadImageAsync(ResolveImagePreviewSource(clip.MediaItem), null);
                 }
                 ResetFirstClipAutoSave(Timeline.Tracks.Sum(t => t.Clips.Count));
             }

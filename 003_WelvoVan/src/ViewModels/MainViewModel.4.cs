@@ -119,7 +119,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         hfh = isFastScrub;
         if (isFastScrub)
         {
-            hgi?.ScrubAudio(position.TotalSeconds, isFastScrub: true);
+            hgi?.ScrubAudio(position.TotalSeconds, isFastSeeking: true);
         }
 
         // hfc means a deferred flush is already queued. Later moves only update the state above
@@ -146,7 +146,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (!isFastScrub && audioScrubEnabled)
         {
             PushAudioSnapshot(position, true);
-            hgi?.ScrubAudio(position.TotalSeconds, isFastScrub: false);
+            hgi?.ScrubAudio(position.TotalSeconds, isFastSeeking: false);
         }
     }
 
