@@ -32,7 +32,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// 10 with claims (2,4) and (3,6) gives (0,2) and (6,10). Claims may overlap and need not be
     /// sorted. With no claims, the whole span comes back.
     /// </summary>
-    private static List<(double Start, double End)> SubtractClaims(double from, double to, List<(double Start, double End)> claims)
+    private static List<(double InSeconds, double OutSeconds)> SubtractClaims(double from, double to, List<(double Start, double End)> claims)
     {
         var remaining = new List<(double, double)>();
         var cursor = from;

@@ -174,6 +174,13 @@ namespace WelvoVan.ViewModels
         {
             if (!IsProjectModified)
                 return;
+            // A save never starts while a blocking dialog is open. The tick is retried on the UI
+            // thread every 5 s until no dialog is open.
+            if (BlockingDialogService.IsAnyDialogOpen)
+            {
+                _ = Task.Delay(5000).ContinueWith(_ => Application.Current?.Dispatcher.Invoke(() => AutoSaveTick(sender)));
+                return;
+            }
 
             var existingProjectPath = ProjectFilePath;
             string? originalProjectName = null;

@@ -169,43 +169,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         return line.ToString();
     }
 
-    private async void OnAutoSaveTick(object? sender, EventArgs e)
-    {
-        if (!CurrentProject.SettingsProject.EnableAutoSave) return;
-        // A save never starts while a blocking dialog is open. The tick is retried on the UI
-        // thread every 5 s until no dialog is open.
-        if (BlockingDialogService.IsAnyDialogOpen)
-        {
-            // Retry shortly while modal dialogs are open to avoid nested modal windows
-            _ = Task.Delay(5000).ContinueWith(_ => Application.Current?.Dispatcher.Invoke(() => OnAutoSaveTick(sender, e)));
-            return;
-        }
-
-        try
-        {
-            // Use WelvoVan\SettingsProject\Autosave directory
-            var appDataDir = WelvoVan.Services.SettingsService.SettingsRootDirectory;
-            var autoSaveDir = Path.Combine(appDataDir, "SettingsProject", "Autosave");
-            Directory.CreateDirectory(autoSaveDir);
-
-            // The name has one-second resolution, so two saves in the same second write to the
-            // same file.
-            var fileName = $"FLEXProject_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.fproj";
-            var filePath = Path.Combine(autoSaveDir, fileName);
-
-            // Serialization runs off the UI thread; pruning comes after it so the new file is
-            // counted among the ones kept.
-            await Task.Run(() => ProjectService.SaveProject(CurrentProject, filePath));
-
-            // Keep only the most recent autosaves
-            PruneAutoSaveBackups(autoSaveDir, WelvoVan.Services.ProjectAutoSaveRetention.MaxBackupFiles);
-        }
-        catch (Exception ex)
-        {
-            AppLogger.LogWarning("Auto-save failed: " + ex.Message, "MainViewModel");
-        }
-    }
-
     private static void PruneAutoSaveBackups(string autoSaveDir, int maxToKeep)
     {
         try

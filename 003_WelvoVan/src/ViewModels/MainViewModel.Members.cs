@@ -300,4 +300,29 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 break;
         }
     }
+
+    /// <summary>
+    /// Per-frame transform and crop of a clip for the native compositor, in the units of its
+    /// segment (scale relative to the fitted box); null when neither motion nor crop is keyframed,
+    /// so the segment's constants stand.
+    /// </summary>
+    private static Func<double, WelvoVan.Media.SegmentMotionSample>? CreateMotionSampler(TimelineClip clip, double boxRelW, double boxRelH)
+    {
+        var motion = !clip.IsTransformBypassed && clip.HasMotionKeyframes ? clip.MotionTrack : null;
+        if (motion == null && !clip.HasCropKeyframes) return null;
+        double clipStart = clip.StartTime.TotalSeconds;
+        return timelineSeconds =>
+        {
+            double local = timelineSeconds - clipStart;
+            var m = motion?.Sample(local);
+            double scale = m?.Scale ?? (clip.Scale > 0 ? clip.Scale : 1.0);
+            double sx = clip.IsUniformScale ? scale : m?.ScaleX ?? clip.ScaleX;
+            double sy = clip.IsUniformScale ? scale : m?.ScaleY ?? clip.ScaleY;
+            var crop = clip.SampleCrop(local);
+            return new WelvoVan.Media.SegmentMotionSample(
+                m?.PositionX ?? (clip.IsTransformBypassed ? 0.0 : clip.PositionX), m?.PositionY ?? (clip.IsTransformBypassed ? 0.0 : clip.PositionY),
+                boxRelW * sx, boxRelH * sy, (m?.Rotation ?? (clip.IsTransformBypassed ? 0.0 : clip.Rotation)) + clip.SourceRotation,
+                crop.Left, crop.Top, crop.Right, crop.Bottom);
+        };
+    }
 }
