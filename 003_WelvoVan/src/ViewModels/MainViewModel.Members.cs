@@ -127,10 +127,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public string PreviewWindowTitle => string.IsNullOrEmpty(ProjectFilePath) ? ProjectName : Path.GetFileNameWithoutExtension(ProjectFilePath);
 
     // Property names whose change is a project edit; UI-only state is left out.
-    private static readonly HashSet<string> DirtySequencePropsSet = new() { "Name", "Duration", "Width", "Height", "FrameRate" };
-    private static readonly HashSet<string> DirtyBinPropsSet = new() { "Name", "ParentBinId", "Color" };
-    private static readonly HashSet<string> DirtyMediaPropsSet = new() { "FilePath", "FileName", "BinId", "ProxyPath", "Rating", "Label", "Comment" };
-    private static readonly HashSet<string> DirtyTrackPropsSet = new() { "Name", "IsMuted", "IsSolo", "IsLocked", "IsHidden", "Opacity", "Volume", "Height", "TrackIndex", "BlendMode" };
+    private static readonly HashSet<string> DirtySequencePropsSet = new() { "Name", "TimelineDuration", "HasLoopRegion", "LoopInPosition", "LoopOutPosition" };
+    private static readonly HashSet<string> DirtyBinPropsSet = new() { "Name" };
+    private static readonly HashSet<string> DirtyMediaPropsSet = new() { "FilePath", "FileName", "BinId", "ProxyDisabled", "HasChromaKey", "ChromaKeyColor", "ChromaKeySpillSuppression", "ChromaKeyEdgeSoftness" };
+    private static readonly HashSet<string> DirtyTrackPropsSet = new() { "Name", "IsMuted", "IsSolo", "IsLocked", "Height", "TrackIndex", "TrackType" };
     private static readonly HashSet<string> DirtyClipPropsSet = new() { "StartTime", "Duration", "SourceStartTime", "Name", "Speed", "Volume", "Pan", "Opacity", "IsAudioMuted", "IsVideoMuted", "IsReversed", "FadeInDuration", "FadeOutDuration", "PositionX", "PositionY", "PositionZ", "Scale", "ScaleX", "ScaleY", "ScaleZ", "Rotation", "RotationX", "RotationY", "RotationZ", "BlendMode", "ColorHex", "GraphicData", "MediaItem", "TrackIndex", "IsFlippedHorizontally", "IsFlippedVertically" };
     private static readonly HashSet<string> DirtyTimelinePropsSet = new() { "TimelineDuration", "HasLoopRegion", "LoopInPosition", "LoopOutPosition" };
 
