@@ -17,10 +17,10 @@ using WpfColor   = global::System.Windows.Media.Color;
 using WpfBrushes = global::System.Windows.Media.Brushes;
 using MediaColor = global::WelvoVan.Media.Models.Color;
 using MediaRgb   = global::WelvoVan.Media.Models.Rgb;
-using StringTable = global::q.ahb;
 
 namespace WelvoVan.ViewModels
 {
+    using StringTable = global::q.ahb;
     public partial class MainViewModel : ObservableObject, IDisposable
     {
         private static double ComputeClipFadeFactor(TimelineClip clip, TimeSpan playhead)
