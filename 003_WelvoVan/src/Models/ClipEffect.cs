@@ -60,7 +60,7 @@ public partial class ClipEffect : ObservableObject
     // Stabilizer.
     [ObservableProperty] private bool _isStabilized;
     [ObservableProperty] private bool _isStabilizing;
-    [ObservableProperty] private int _stabilizeProgress;
+    [ObservableProperty] private double _stabilizeProgress;
     [ObservableProperty] private string _stabilizeStatus = string.Empty;
     [ObservableProperty] private string? _originalMediaFilePath;
 

@@ -89,12 +89,12 @@ public partial class MotionKeyframeTrack : ObservableObject
     /// <summary>
     /// Overload which also stores 3D rotation (rotX/Y/Z), Z scale and position depth.
     /// </summary>
-    public MotionKeyframe AddOrUpdate(double time, double x, double y, double scale, double rotation,
-                                      double rotX, double rotY, double rotZ,
+    public MotionKeyframe AddOrUpdate(double time, double posX, double posY, double scale, double rotation,
+                                      double rotationX, double rotationY, double rotationZ,
                                       double scaleZ = 1, double posZ = 0,
                                       string? easing = null)
     {
-        return AddOrUpdate(time, x, y, scale, rotation, rotX, rotY, rotZ, scaleZ, posZ, easing, 0, 0);
+        return AddOrUpdate(time, posX, posY, scale, rotation, rotationX, rotationY, rotationZ, scaleZ, posZ, easing, 0, 0);
     }
 
     /// <summary>
@@ -102,30 +102,30 @@ public partial class MotionKeyframeTrack : ObservableObject
     /// and pivot values, so shorter overloads reset those fields to neutral. Easing changes only
     /// when it is non-null.
     /// </summary>
-    public MotionKeyframe AddOrUpdate(double time, double x, double y, double scale, double rotation,
-                                      double rotX, double rotY, double rotZ,
+    public MotionKeyframe AddOrUpdate(double time, double posX, double posY, double scale, double rotation,
+                                      double rotationX, double rotationY, double rotationZ,
                                       double scaleZ, double posZ, string? easing,
-                                      double centerPtX, double centerPtY,
+                                      double centerPointX, double centerPointY,
                                       double scaleX = 1, double scaleY = 1)
     {
         var existing = KeyframeNear(time);
         if (existing != null)
         {
-            existing.PositionX = x;
-            existing.PositionY = y;
+            existing.PositionX = posX;
+            existing.PositionY = posY;
             existing.Scale = scale;
             // A zero or negative per-axis scale falls back to the uniform scale. For example, with
             // scaleX 0 and scale 1.5, ScaleX becomes 1.5.
             existing.ScaleX = scaleX > 0 ? scaleX : scale;
             existing.ScaleY = scaleY > 0 ? scaleY : scale;
             existing.Rotation = rotation;
-            existing.RotationX = rotX;
-            existing.RotationY = rotY;
-            existing.RotationZ = rotZ;
+            existing.RotationX = rotationX;
+            existing.RotationY = rotationY;
+            existing.RotationZ = rotationZ;
             existing.ScaleZ = scaleZ;
             existing.PositionZ = posZ;
-            existing.CenterPointX = centerPtX;
-            existing.CenterPointY = centerPtY;
+            existing.CenterPointX = centerPointX;
+            existing.CenterPointY = centerPointY;
             if (easing != null) existing.Easing = easing;
             return existing;
         }
@@ -135,19 +135,19 @@ public partial class MotionKeyframeTrack : ObservableObject
         var mk = new MotionKeyframe
         {
             Time = Math.Max(0, time),
-            PositionX = x,
-            PositionY = y,
+            PositionX = posX,
+            PositionY = posY,
             Scale = scale,
             ScaleX = scaleX > 0 ? scaleX : scale,
             ScaleY = scaleY > 0 ? scaleY : scale,
             Rotation = rotation,
-            RotationX = rotX,
-            RotationY = rotY,
-            RotationZ = rotZ,
+            RotationX = rotationX,
+            RotationY = rotationY,
+            RotationZ = rotationZ,
             ScaleZ = scaleZ,
             PositionZ = posZ,
-            CenterPointX = centerPtX,
-            CenterPointY = centerPtY,
+            CenterPointX = centerPointX,
+            CenterPointY = centerPointY,
             Easing = easing ?? (_keyframes.Count > 0 ? Q.EasingSmooth : Q.EasingInstant)
         };
         _keyframes.Add(mk);

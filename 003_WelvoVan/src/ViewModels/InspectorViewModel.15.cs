@@ -556,7 +556,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        var dlg = new WelvoVan.Views.CrossfadeDialog(CrossfadeDurationSeconds, showDurationVolumeOptions: false, videoTransitionMode: false)
+        var dlg = new WelvoVan.Views.CrossfadeDialog(CrossfadeDurationSeconds)
         {
             Owner = Application.Current.MainWindow,
         };
@@ -634,7 +634,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
         var actions = before
-            .Select(pair => (IUndoableAction)new ModifyClipAction(pair.Clip, pair.Snapshot))
+            .Select(pair => (IUndoableAction)new ModifyClipFullStateAction(pair.Clip, pair.Snapshot, ClipSnapshot.Capture(pair.Clip)))
             .ToList();
         Timeline.UndoRedoService?.Record(new CompoundAction(actions,
             fadeIn ? ChatLocalizationService.StudioText.AddFadeInCommand : ChatLocalizationService.StudioText.AddFadeOutCommand));

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using WelvoVan.Helpers;
 using WelvoVan.Models;
 using WelvoVan.Services;
 

@@ -158,7 +158,7 @@ namespace WelvoVan.ViewModels
             // the blend mode on every edited clip at once.
             if (_isUpdating || TargetClip == null) return;
             RecordSnapshotBeforeEdit();
-            string val = string.IsNullOrEmpty(value) ? BlendModes.Normal : value;
+            string val = string.IsNullOrEmpty(value) ? Constants.BlendModes.Normal : value;
             // Blend mode is applied to every clip from GetClipsToEdit, not only TargetClip, but
             // the guard still requires a TargetClip. A null or empty value is stored as
             // BlendModes.Normal, while the undo label uses the raw value, so clearing the mode
@@ -203,7 +203,7 @@ namespace WelvoVan.ViewModels
             {
                 // Mask data is created or loaded only when the mask effect is selected, not when
                 // it is added.
-                newValue.InitOrLoadMasks();
+                newValue.InitOrLoadMasks(false);
             }
             OnPropertyChanged(nameof(IsNotClippingMaskEffectSelected));
             OnPropertyChanged(nameof(IsNotHeroStabilizeEffectSelected));

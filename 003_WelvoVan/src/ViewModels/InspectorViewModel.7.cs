@@ -600,7 +600,7 @@ namespace WelvoVan.ViewModels
             }
 
             var actions = affectedClips
-                .Select<TimelineClip, IUndoableAction>(c => new ClipModifiedAction(c, neighborSnapshots[c], ClipSnapshot.Capture(c), "Apply Transition"))
+                .Select<TimelineClip, IUndoableAction>(c => new ModifyClipFullStateAction(c, neighborSnapshots[c], ClipSnapshot.Capture(c), description: "Apply Transition"))
                 .ToList();
 
             if (actions.Count > 0)

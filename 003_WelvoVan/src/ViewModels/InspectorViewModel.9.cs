@@ -160,7 +160,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                     rotationZ: kfRotZ,
                     scaleZ: kfSclZ,
                     posZ: kfPosZ,
-                    useCustomAnchor: q.ahb.uov(),
+                    easing: q.ahb.uov(),
                     centerPointX: kfCenterX,
                     centerPointY: kfCenterY,
                     scaleX: kfScaleX,

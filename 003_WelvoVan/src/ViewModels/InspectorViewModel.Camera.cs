@@ -296,7 +296,7 @@ namespace WelvoVan.ViewModels
                 if (t < TimeSpan.Zero) t = TimeSpan.Zero;
 
                 if (IsCameraSyncPlayhead && null != fnb)
-                    fnb.SetPlayhead(t, syncViewToPlayhead: true);
+                    fnb.SetPlayhead(t, notify: true);
                 CameraEditTime = prev.Time;
                 SetCameraSelectedTimes(new[] { prev.Time });
                 // false keeps the edit time just set from being replaced by the playhead position.
@@ -326,7 +326,7 @@ namespace WelvoVan.ViewModels
                 if (t < TimeSpan.Zero) t = TimeSpan.Zero;
 
                 if (IsCameraSyncPlayhead && null != fnb)
-                    fnb.SetPlayhead(t, syncViewToPlayhead: true);
+                    fnb.SetPlayhead(t, notify: true);
                 CameraEditTime = next.Time;
                 SetCameraSelectedTimes(new[] { next.Time });
                 OnCameraPlayheadPositionChanged(false);

@@ -710,7 +710,7 @@ namespace WelvoVan.ViewModels
             TargetClip.Effects.Clear();
             TargetClip.Filter = q.ahb.vex();
             TargetClip.ClearTransformationState();
-            TargetClip.RefreshMotionClipName(forceDefault: true);
+            TargetClip.RefreshMotionClipName(clearPresetLabel: true);
             TargetClip.NotifyEffectsChanged();
             // The lists are rebuilt after clearing, so the inspector does not keep showing effects
             // that were removed.

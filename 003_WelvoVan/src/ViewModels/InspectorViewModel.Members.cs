@@ -348,4 +348,7 @@ public partial class InspectorViewModel
         "InspectorVM.CropShapes.Entry4" => "Circle",
         _ => key,
     };
+
+    /// <summary>Pushes the throttled pending transform write into the clip now.</summary>
+    public void FlushClipEditToModel() => fne?.FlushImmediately();
 }

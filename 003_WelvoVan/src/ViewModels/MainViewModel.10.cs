@@ -14,12 +14,8 @@ using WelvoVan.Services.AudioEngine;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelvoVan.Commands;
 using WelvoVan.Models;
-using WelvoVan.Services.WebImport;
 using WelvoVan.Services.RenderPipeline;
-using WelvoVan.Services.Subtitle;
-using WelvoVan.Services.Transition;
 using WelvoVan.Localization;
 
 namespace WelvoVan.ViewModels;

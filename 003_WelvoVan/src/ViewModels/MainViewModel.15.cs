@@ -115,8 +115,8 @@ namespace WelvoVan.ViewModels
             StatusMessage = "正在读取 Premiere XML...";
             var importProgress = new Progress<WorkProgress>(p =>
             {
-                StatusMessage = $"[{p.Step}/{p.Total}] {p.Message}";
-                ImportProgressHint = p.Message;
+                StatusMessage = $"[{p.Percent}%] {p.Stage}";
+                ImportProgressHint = p.Detail;
             });
 
             XmemlImportResult result;

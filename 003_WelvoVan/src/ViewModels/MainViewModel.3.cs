@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Utilities;
 using MediaType = WelvoVan.Models.MediaType;
 
 namespace WelvoVan.ViewModels;

@@ -14,7 +14,6 @@ using WelvoVan.Media;
 using WelvoVan.Media.Wpf;
 using WelvoVan.NativeCore;
 using WelvoVan.Services;
-using WelvoVan.Services.AI;
 using WelvoVan.Services.AudioEngine;
 using WelvoVan.Views;
 using Microsoft.Web.WebView2.Wpf;

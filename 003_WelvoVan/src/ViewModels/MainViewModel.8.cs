@@ -15,8 +15,6 @@ using WelvoVan.Views;
 using Microsoft.Win32;
 using WpfColor   = global::System.Windows.Media.Color;
 using WpfBrushes = global::System.Windows.Media.Brushes;
-using MediaColor = global::WelvoVan.Media.Models.Color;
-using MediaRgb   = global::WelvoVan.Media.Models.Rgb;
 
 namespace WelvoVan.ViewModels
 {

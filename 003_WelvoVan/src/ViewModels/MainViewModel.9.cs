@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelvoVan.Models;
 using WelvoVan.Services;
-using WelvoVan.Media.Rendering;
 using System.Runtime.InteropServices;
 
 namespace WelvoVan.ViewModels

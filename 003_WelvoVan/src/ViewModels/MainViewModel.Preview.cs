@@ -143,7 +143,7 @@ public partial class MainViewModel
                                 if (currentClip.ChildLayerIds.Contains(affectedTrack.Id)
                                     || affectedTrack.Clips.Any(c2 =>
                                         (c2.MediaItem != null && currentClip.ChildLayerIds.Contains(c2.MediaItem.Id))
-                                        || (!string.IsNullOrEmpty(c2.GraphicId) && currentClip.ChildLayerIds.Contains(c2.GraphicId))
+                                        || (!string.IsNullOrEmpty(c2.GraphicId) && currentClip.ChildLayerIds.Contains(Guid.Parse(c2.GraphicId)))
                                         || (c2.AdjustmentId != null && currentClip.ChildLayerIds.Contains(c2.AdjustmentId))))
                                 {
                                     affectedTracks.Add(affectedTrack);

@@ -645,7 +645,7 @@ public partial class TransformationEditorViewModel : ObservableObject
         // Seeks within half a millisecond of the playhead are skipped so the timeline does not
         // re-seek for nothing.
         if (Math.Abs((tl.PlayheadPosition - seekTo).TotalMilliseconds) < 0.5) return;
-        tl.SetPlayhead(seekTo, alsoSeek: true);
+        tl.SetPlayhead(seekTo, notify: true);
     }
 
     public bool HasSelection => SelectedTimes.Count > 0;
