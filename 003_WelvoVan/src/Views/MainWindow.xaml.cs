@@ -741,7 +741,7 @@ namespace WelvoVan.Views
                 : WelvoVan.Services.RenderPipeline.RenderJobFactory.BuildUniquePath(folder,
                     WelvoVan.Services.RenderPipeline.RenderJobFactory.GetBaseName(_viewModel), ext);
             var jobs = WelvoVan.Services.RenderPipeline.RenderJobFactory.BuildJobs(
-                _viewModel, settings, path, partIndex: null, CancellationToken.None, out var reason);
+                _viewModel, settings, path, progress: null, CancellationToken.None, out var reason);
             if (jobs == null || jobs.Count == 0)
             {
                 AppDialog.Show(this,
@@ -752,7 +752,7 @@ namespace WelvoVan.Views
 
             var queueService = RenderQueueProvider.Queue;
             foreach (var job in jobs)
-                queueService.Enqueue(job, startImmediately: false);
+                queueService.Enqueue(job);
 
             AppLogger.LogInfo(
                 $"Render-Queue: {jobs[0].JobName} ({jobs.Count} Teile) angelegt.",

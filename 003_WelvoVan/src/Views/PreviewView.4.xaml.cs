@@ -596,7 +596,7 @@ namespace WelvoVan.Views
                 {
                     // With the native engine paused mid-scrub, one step-mode frame is pulled and
                     // presented. It is released straight after presenting.
-                    var scrubSurface = _nativePipeline.TryPullFrame(viewModel.CurrentTime.TotalSeconds, isStepMode: true);
+                    var scrubSurface = _nativePipeline.TryPullFrame(viewModel.CurrentTime.TotalSeconds, isScrubbing: true);
                     if (scrubSurface != null)
                     {
                         _nativePresenter.PresentFrame(scrubSurface);

@@ -285,7 +285,7 @@ namespace WelvoVan.Views
                 _nativePipeline.SetPlaying(true);
                 // Playback starts from the current position without a seek, so the pipeline can
                 // keep any frames it has already decoded.
-                _nativePipeline.SubmitTarget(_viewModel.CurrentTime.TotalSeconds, seek: false);
+                _nativePipeline.SubmitTarget(_viewModel.CurrentTime.TotalSeconds, isSeekOrScrub: false);
             }
 
             EnsureVisualSlots(_viewModel.VisualLayers.Count);

@@ -1,6 +1,3 @@
-using WelvoVan.Coordinators;
-using WelvoVan.Extensions;
-using WelvoVan.Helpers;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.ViewModels;
@@ -26,7 +23,7 @@ namespace WelvoVan.Views
                 var ext = System.IO.Path.GetExtension(p)?.ToLowerInvariant() ?? string.Empty;
                 // An empty or missing extension is not a video extension, so such a path counts as
                 // audio; an empty array returns true.
-                if (MediaCategoryResolver.IsVideoExtension(ext)) return false;  // contains a video file
+                if (MediaItem.SupportedExtensions.Contains(ext) && MediaItem.GetMediaType(ext) == MediaType.Video) return false;  // contains a video file
             }
             return true; // all files are audio
         }

@@ -1,7 +1,6 @@
 using WelvoVan.Models;
 using WelvoVan.Services;
 using WelvoVan.ViewModels;
-using WelvoVan.Views.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,8 +54,7 @@ namespace WelvoVan.Views
             // revealed.
             List<string> paths = [.. targets.Select(c => c.MediaItem?.FilePath).Where(p => !string.IsNullOrWhiteSpace(p))!];
             if (paths.Count == 0) return;
-            Window? owner = Window.GetWindow(this);
-            FileSystemNavigation.RevealManyInExplorer(paths, owner);
+            FileSystemNavigation.RevealManyInExplorer(paths, nameof(TimelineView));
         }
 
         private List<TimelineClip> GetContextMenuClips(object sender)
@@ -114,7 +112,7 @@ namespace WelvoVan.Views
                 return;
             }
 
-            await mainViewModel.MediaPool.CreateProxiesAsync(targets, settings);
+            await mainViewModel.MediaPool.CreateProxiesAsync(targets);
         }
 
         private void OnSwitchToOriginalMenuItemClick(object sender, RoutedEventArgs e)
@@ -217,7 +215,7 @@ namespace WelvoVan.Views
                         clip,
                         [.. clip.ChildLayerIds],
                         newIds,
-                        notifyModified: () => vm.NotifyClipModified()));
+                        onChanged: () => vm.NotifyClipModified()));
                 }
                 clip.ChildLayerIds.Clear();
                 foreach (Guid id in newIds)
@@ -438,8 +436,8 @@ namespace WelvoVan.Views
                     // remain, a 3D viewport falls back to Perspective.
                     bool anyHas3D = vm.Tracks.Any(t => t.Clips.Any(c => c.IsSpace3D));
                     main.Preview.Is3DAvailable = anyHas3D;
-                    if (!anyHas3D && main.Preview.ActiveViewportMode == ViewportMode.Viewport3D)
-                        main.Preview.SetViewportMode(ViewportMode.Perspective);
+                    if (!anyHas3D && main.Preview.ActiveViewportMode == ViewportModes.Space3D)
+                        main.Preview.SetViewportMode(ViewportModes.Native2D);
                     main.Inspector?.UpdateSelectionState();
                     main.RequestPreviewUpdate();
                 }
@@ -488,7 +486,7 @@ namespace WelvoVan.Views
                         // that were already in the requested state add no undo entry.
                         if (IsSameState(before, after)) continue;
                         actions.Add(new ModifyClipFullStateAction(c, before, after,
-                            notifyModified: vm.NotifyClipModified,
+                            onChanged: vm.NotifyClipModified,
                             description: targetState ? "Enable 3D" : "Disable 3D"));
                     }
                 }

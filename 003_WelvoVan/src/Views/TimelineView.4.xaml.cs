@@ -306,7 +306,7 @@ namespace WelvoVan.Views
         private async Task ExtractAndApplySlipFrameAsync(LiveFrameSession session, TimeSpan source, bool isStart, int generation)
         {
             // A null frame leaves the current image, whether thumbnail or placeholder, in place.
-            BitmapSource? frame = await session.GetFrameAsync(source);
+            BitmapSource? frame = await session.GetFrameAsync(source, 320);
             if (frame == null)
                 return;
 

@@ -430,7 +430,7 @@ namespace WelvoVan.Views
                 // During the drag the duration was only extended, with throttling, so it is
                 // recomputed in full here.
                 vm.UpdateTimelineDuration();
-                vm.NotifyClipDragPreviewRefresh(flushImmediately: true);
+                vm.NotifyClipDragPreviewRefresh(force: true);
                 vm.NotifyClipModified();
             }
         }

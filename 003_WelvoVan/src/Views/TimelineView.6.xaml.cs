@@ -61,7 +61,7 @@ public partial class TimelineView : UserControl
                     vm.UndoRedoService?.Record(new ModifyClipSpeedAction(clip, vm,
                         origSpeed, clip.IsReversed,
                         origDur, clip.Speed, clip.IsReversed, clip.Duration,
-                        originalStartTime: origStart, newStartTime: clip.StartTime));
+                        oldStartTime: origStart, newStartTime: clip.StartTime));
                 }
             }
             _stretchClips.Clear();
@@ -73,7 +73,7 @@ public partial class TimelineView : UserControl
             if (anySpeedChanged)
             {
                 vm.UpdateTimelineDuration();
-                vm.NotifyClipDragPreviewRefresh(refreshMedia: true);
+                vm.NotifyClipDragPreviewRefresh(force: true);
                 vm.NotifyClipModified();
             }
             else
@@ -290,7 +290,7 @@ public partial class TimelineView : UserControl
                 }
 
                 vm.UpdateTimelineDuration();
-                vm.NotifyClipDragPreviewRefresh(refreshMedia: true);
+                vm.NotifyClipDragPreviewRefresh(force: true);
                 vm.NotifyClipModified();
             }
             else
@@ -383,7 +383,7 @@ public partial class TimelineView : UserControl
         }
 
         // Media is not refreshed on each move, only the preview.
-        vm.NotifyClipDragPreviewRefresh(refreshMedia: false);
+        vm.NotifyClipDragPreviewRefresh(force: false);
     }
 
     private void CommitFadeDrag(TimelineViewModel vm, FadeEdge edge, string description)
@@ -422,7 +422,7 @@ public partial class TimelineView : UserControl
                 fadeClip,
                 oldState,
                 ClipSnapshot.Capture(fadeClip),
-                onStateChanged: vm.NotifyClipModified,
+                onChanged: vm.NotifyClipModified,
                 description: _fadeAffectedClips.Count > 1
                     ? $"{description} ({actions.Count + 1})"
                     : description));
@@ -723,7 +723,7 @@ public partial class TimelineView : UserControl
                 clip,
                 beforeReset,
                 afterReset,
-                onStateChanged: vm.NotifyClipModified,
+                onChanged: vm.NotifyClipModified,
                 description: Lang._TimelineView.Get("ResetClipVolume")));
 
             vm.NotifyClipModified();
@@ -774,7 +774,7 @@ public partial class TimelineView : UserControl
         if (Math.Abs(_volumeDragClip.Volume - newValue) > 0.001)
         {
             _volumeDragClip.Volume = newValue;
-            vm.NotifyClipDragPreviewRefresh(refreshMedia: false);
+            vm.NotifyClipDragPreviewRefresh(force: false);
         }
 
         e.Handled = true;
@@ -798,7 +798,7 @@ public partial class TimelineView : UserControl
             _volumeDragClip,
             _volumeDragOldState,
             newState,
-            onStateChanged: vm.NotifyClipModified,
+            onChanged: vm.NotifyClipModified,
             description: description));
 
         vm.NotifyClipModified();
@@ -897,7 +897,7 @@ public partial class TimelineView : UserControl
                 clip,
                 beforeReset,
                 afterReset,
-                onStateChanged: vm.NotifyClipModified,
+                onChanged: vm.NotifyClipModified,
                 description: Lang._TimelineView.Get("ResetClipOpacity")));
 
             vm.NotifyClipOpacityChanged(clip);

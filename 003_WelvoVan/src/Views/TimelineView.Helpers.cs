@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using WelvoVan.Models;
@@ -44,7 +45,7 @@ public partial class TimelineView
     }
 
     /// <summary>Scrolls only when the playhead is outside the viewport, then centres it.</summary>
-    private void ScrollToPlayhead()
+    public void ScrollToPlayhead()
     {
         if (ViewModel is not { } vm) return;
         double x = vm.PlayheadPosition.TotalSeconds * vm.PixelsPerSecond;
@@ -52,6 +53,12 @@ public partial class TimelineView
         double width = TracksScrollViewer.ViewportWidth;
         if (x < offset || x > offset + width)
             TracksScrollViewer.ScrollToHorizontalOffset(Math.Max(0, x - width / 2));
+    }
+
+    /// <summary>Re-stamps every clip visual from the current view-model state (TimelineViewModel.RequestTimelineVisualRefresh).</summary>
+    public void RefreshClipVisuals()
+    {
+        if (ViewModel is { } vm) CollectionViewSource.GetDefaultView(vm.Tracks)?.Refresh();
     }
 
     // Middle-button drag pans the tracks; OnTracksPreviewMouseUp ends it.
