@@ -436,8 +436,8 @@ namespace WelvoVan.Views
                     // remain, a 3D viewport falls back to Perspective.
                     bool anyHas3D = vm.Tracks.Any(t => t.Clips.Any(c => c.IsSpace3D));
                     main.Preview.Is3DAvailable = anyHas3D;
-                    if (!anyHas3D && main.Preview.ActiveViewportMode == ViewportModes.Space3D)
-                        main.Preview.SetViewportMode(ViewportModes.Native2D);
+                    if (!anyHas3D && main.Preview.ActiveViewportMode == ViewModels.ViewportModes.Space3D)
+                        main.Preview.SetViewportMode(ViewModels.ViewportModes.Native2D);
                     main.Inspector?.UpdateSelectionState();
                     main.RequestPreviewUpdate();
                 }
