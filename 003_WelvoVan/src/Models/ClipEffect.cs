@@ -60,7 +60,7 @@ public partial class ClipEffect : ObservableObject
     // Stabilizer.
     [ObservableProperty] private bool _isStabilized;
     [ObservableProperty] private bool _isStabilizing;
-    [ObservableProperty] private int _stabilizeProgress;
+    [ObservableProperty] private double _stabilizeProgress;
     [ObservableProperty] private string _stabilizeStatus = string.Empty;
     [ObservableProperty] private string? _originalMediaFilePath;
 
@@ -327,11 +327,13 @@ public partial class ClipEffect : ObservableObject
     #region Masks
 
     /// <summary>
-    /// Loads the masks from the MasksData parameter. Without saved data a new mask effect gets
-    /// one rectangle; a loaded one keeps what the project holds.
+    /// Loads the masks from the MasksData parameter; masks already loaded are kept unless
+    /// forceReload. Without saved data a new mask effect gets one rectangle; a forced reload
+    /// (a loaded project, a clone) keeps what the data holds.
     /// </summary>
-    public void InitOrLoadMasks(bool fromProject)
+    public void InitOrLoadMasks(bool forceReload = false)
     {
+        if (!forceReload && Masks.Count > 0) return;
         foreach (var m in Masks) m.PropertyChanged -= OnMaskItemPropertyChanged;
         Masks.Clear();
         var json = GetParam(MasksDataParam)?.ColorHex;
@@ -340,7 +342,7 @@ public partial class ClipEffect : ObservableObject
         {
             try { loaded = JsonSerializer.Deserialize<List<MaskItem>>(json); } catch (JsonException) { }
         }
-        if (loaded == null && !fromProject) loaded = new List<MaskItem> { new MaskItem { ShapeType = MaskShapeType.Rectangle } };
+        if (loaded == null && !forceReload) loaded = new List<MaskItem> { new MaskItem { ShapeType = MaskShapeType.Rectangle } };
         foreach (var m in loaded ?? new List<MaskItem>())
         {
             m.PropertyChanged += OnMaskItemPropertyChanged;

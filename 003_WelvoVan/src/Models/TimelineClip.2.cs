@@ -255,6 +255,9 @@ namespace WelvoVan.Models
         public TimeSpan OverlapSpan => OverlapEnd - OverlapStart;
         public TimeSpan HeadOverlapSpan => HeadOverlapEnd - HeadOverlapStart;
         public TimeSpan TailOverlapSpan => TailOverlapEnd - TailOverlapStart;
+        /// <summary>The span outside the crossfades: from the end of the head overlap to the start of the tail overlap.</summary>
+        public TimeSpan EffectiveStart => StartTime + HeadOverlapSpan;
+        public TimeSpan EffectiveEnd => EndTime - TailOverlapSpan;
 
         /// <summary>Seconds of the transition span: the Tail span when the end edge is
         /// in play, else the Head span. Never negative.</summary>

@@ -295,6 +295,12 @@ namespace WelvoVan.Models
             }
         }
 
+        /// <summary>Rebuilds the clip's stills after its source window moved: start frame, then the strip
+        /// or the mid/tail frames of the current mode. No transition video cache is kept on the clip, so
+        /// there is nothing outbound to invalidate.</summary>
+        public Task RegenerateStillsAsync(bool invalidateOutboundTransitionVideoCaches = false, bool emitDiagnostics = false) =>
+            UpdateThumbnailTrackAsync(this, requestStart: true, requestMidTail: true);
+
         /// <summary>
         /// Steps run in order and each one is awaited. Filmstrip and mid/tail frames depend on the
         /// current thumbnail mode, so only the preview type being shown is built.
@@ -320,7 +326,7 @@ namespace WelvoVan.Models
             }
         }
 
-        private async Task UpdateFilmstripAsync(double pixelsPerSecondOverride = 0, double clipHeightOverride = 0)
+        internal async Task UpdateFilmstripAsync(double pixelsPerSecondOverride = 0, double clipHeightOverride = 0)
         {
             if (CanGenerateStartThumbnail)
             {

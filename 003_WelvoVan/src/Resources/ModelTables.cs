@@ -37,22 +37,6 @@ public static class BlendModes
     public const string Normal = Constants.BlendModes.Normal;
 }
 
-public static class FlexColors
-{
-    // The colour a 3D group member shows before it carries its own.
-    public const string ThreeDGroupDefaultHex = "#FF3D8BFF";
-}
-
-public static class EasingFunctions
-{
-    // The easing names, spelt as in TransitionKind.Easings.
-    public const string Linear = "Linear";
-    public const string EaseInOut = "Ease In-Out";
-    public const string EaseIn = "Ease In";
-    public const string EaseOut = "Ease Out";
-    public const string Hold = "Hold";
-}
-
 public static class EasingLibrary
 {
     public const string Linear = EasingFunctions.Linear;

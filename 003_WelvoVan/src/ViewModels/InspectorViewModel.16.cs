@@ -109,13 +109,13 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             var effectsToRemove = new List<ClipEffect>();
 
             var layerEffect = clip.Effects.FirstOrDefault(e => string.Equals(e.Name, effect.Name, StringComparison.OrdinalIgnoreCase));
-            // Fallback match: when no effect name matches, the effect's FilterEffect display name
+            // Fallback match: when no effect name matches, the effect's display name (EffectName)
             // is also compared, case-insensitively.
             if (layerEffect == null)
             {
                 layerEffect = clip.Effects.FirstOrDefault(e =>
                     string.Equals(e.Name, effect.Name, StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(e.FilterEffect?.DisplayName, effect.Name, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(e.EffectName, effect.Name, StringComparison.OrdinalIgnoreCase));
             }
 
             if (layerEffect != null)

@@ -301,9 +301,8 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 
     partial void OnThumbnailHeightRatioChanged(double value)
     {
-        // Writes a static on TimelineClip, so the ratio applies to every clip, not just clips of
-        // this timeline.
-        TimelineClip.ThumbnailHeightRatio = value;
+        // Rescales the clips against the 0.7 baseline ratio, as applying the settings does.
+        foreach (var c in Tracks.SelectMany(t => t.Clips)) c.ThumbnailHeightScale = value / 0.7;
         RaiseTimelineVisualRefresh();
     }
 

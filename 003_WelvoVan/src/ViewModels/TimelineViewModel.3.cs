@@ -372,7 +372,7 @@ public partial class TimelineViewModel : ObservableObject
     /// gesture triggers.
     /// </summary>
     private bool IsCrossfadePinActive(TimelineClip clip) =>
-        activeCrossfadePins.Any(c => ReferenceEquals(c.CrossfadePinner, clip));
+        activeCrossfadePins.Any(c => ReferenceEquals(c, clip));
 
     /// <summary>
     /// The clips an in-flight drag owns for this overlap step; <see cref="UpdateOverlaps"/>

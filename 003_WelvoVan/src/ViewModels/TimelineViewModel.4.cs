@@ -291,11 +291,8 @@ public partial class TimelineViewModel : ObservableObject
 
         if (e.PropertyName == nameof(TimelineClip.StartTime) ||
             e.PropertyName == nameof(TimelineClip.Duration) ||
-            e.PropertyName == nameof(TimelineClip.NoteDuration) ||
             e.PropertyName == nameof(TimelineClip.IsLocked) ||
-            e.PropertyName == nameof(TimelineClip.CrossfadeDurationIn) ||
-            e.PropertyName == nameof(TimelineClip.VolumeEnvelopePoints) ||
-            e.PropertyName == nameof(TimelineClip.SpeedEnvelopePoints))
+            e.PropertyName == nameof(TimelineClip.CrossfadeDurationIn))
         {
             NotifyClipModified();
         }
