@@ -156,6 +156,8 @@ public partial class MediaItem : ObservableObject
     // Thumbnails.
     [ObservableProperty] private bool _isThumbnailGenerating;
     [ObservableProperty] private int _thumbnailGenerationProgress;
+    [ObservableProperty] private string _thumbnailStatus = string.Empty;
+    [ObservableProperty] private int _thumbnailGenerationProgress;
     [ObservableProperty] private string? _thumbnailStatus;
     [ObservableProperty] private BitmapSource? _thumbnail;
     [ObservableProperty] private BitmapSource?[] _thumbnailStrip = Array.Empty<BitmapSource?>();
@@ -188,9 +190,9 @@ public partial class MediaItem : ObservableObject
     [ObservableProperty] private int _waveformSampleRate = 250;
     [ObservableProperty] private string? _waveformPath;
     [ObservableProperty] private string? _waveformImagePath;
-    [ObservableProperty] private ImageSource? _waveformImage;
 
-    public void SetWaveformImage(ImageSource? image) => WaveformImage = image;
+    /// <summary>Takes the waveform picture computed for the item (a PNG path).</summary>
+    public void SetWaveformImage(string? imagePath) => WaveformImagePath = imagePath;
 
     /// <summary>
     /// Re-extracts the pool thumbnail, e.g. after the item was relinked to another file.

@@ -41,3 +41,15 @@ public static class EasingLibrary
 {
     public const string Linear = EasingFunctions.Linear;
 }
+
+public static class GraphicClip
+{
+    // The file extension of a saved graphic (shape/text) definition.
+    public const string GsDefinitionExtension = ".gs";
+}
+
+public static class ThumbnailStatus
+{
+    // The status text a media item shows when its thumbnail could not be made.
+    public const string Failed = "Thumbnail failed";
+}

@@ -21,6 +21,10 @@ namespace WelvoVan.Services
             PropertyNameCaseInsensitive = true
         };
 
+        /// <summary>A preset name: not blank; letters, numbers, spaces, - and _ only.</summary>
+        public static bool IsValidName(string name) =>
+            !string.IsNullOrWhiteSpace(name) && name.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '-' || c == '_');
+
         private static string PresetsDirectory => FLEXStorageService.PresetsDirectory;
         private static string PackagesDirectory => FLEXStorageService.PackagesDirectory;
         private static string MotionPresetsFilePath => Path.Combine(PresetsDirectory, ahb.aaah());

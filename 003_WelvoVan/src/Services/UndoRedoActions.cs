@@ -576,3 +576,38 @@ public sealed class ExpandedTimelineTrack
             : "nest:" + nestHost.Id.ToString("N") + "/" + track.Id.ToString("N");
     }
 }
+
+/// <summary>
+/// Undoable action for turning a media item's proxy on: holds the item's proxy state from before
+/// the toggle and the state it has when the action is made; both sides pin the proxy again.
+/// </summary>
+public sealed class ProxyToggleUndoAction : IUndoableAction
+{
+    private readonly MediaPoolViewModel _pool;
+    private readonly MediaItem _item;
+    private readonly (bool Disabled, bool Active, string? Path) _old;
+    private readonly (bool Disabled, bool Active, string? Path) _new;
+
+    public string Description => "Enable Proxy";
+
+    public ProxyToggleUndoAction(MediaPoolViewModel pool, MediaItem item, bool oldDisabled, bool oldActive, string? oldProxyFilePath)
+    {
+        _pool = pool;
+        _item = item;
+        _old = (oldDisabled, oldActive, oldProxyFilePath);
+        _new = (item.ProxyDisabled, item.IsProxyActive, item.ProxyFilePath);
+    }
+
+    public void Execute() => Apply(_new);
+
+    public void Undo() => Apply(_old);
+
+    private void Apply((bool Disabled, bool Active, string? Path) state)
+    {
+        _item.ProxyDisabled = state.Disabled;
+        _item.IsProxyActive = state.Active;
+        _item.ProxyFilePath = state.Path;
+        ProxyService.PinExistingProxy(_item);
+        _pool.RefreshBinState();
+    }
+}

@@ -317,6 +317,9 @@ namespace WelvoVan.ViewModels
         
 
 
+        /// <summary>How the timeline's usage set names an item: its file path.</summary>
+        private static string UsageKey(MediaItem item) => item.FilePath ?? string.Empty;
+
         [RelayCommand]
         private void RemoveUnusedMedia()
         {

@@ -128,7 +128,7 @@ public partial class MediaPoolViewModel : ObservableObject
     {
         AppLogger.LogInfo("Import media: opening file dialog", nameof(MediaPoolViewModel));
 
-        List<string> paths = ide.OpenMediaFileDialog();
+        List<string> paths = ide.OpenMediaFilesDialog()?.ToList() ?? new();
         if (paths.Count == 0) return;
 
         AppLogger.LogInfo($"Import media: {paths.Count} file(s) selected", nameof(MediaPoolViewModel));

@@ -19,6 +19,21 @@ namespace WelvoVan.ViewModels
 {
     public partial class MediaPoolViewModel : ObservableObject
     {
+        /// <summary>A new bin for an import batch that names no bin; its id.</summary>
+        private Guid? CreateImportBatchBin(IReadOnlyCollection<string> paths)
+        {
+            var bin = new MediaBin { Name = $"Import {DateTime.Now:yyyy-MM-dd HH:mm}" };
+            Bins.Add(bin);
+            RefreshBinState();
+            return bin.Id;
+        }
+
+        /// <summary>Phase 2 of an import for one item: probe, thumbnail and strip, proxy.</summary>
+        private Task RunPhase2ForSingleItemAsync(MediaItem item, CancellationToken ct) => ImportMediaBackgroundAsync(item, ct);
+
+        /// <summary>The queued part of an import for one item: media info, thumbnail and waveform.</summary>
+        private Task RunThumbnailAndWaveformForItemAsync(MediaItem item, CancellationToken ct) => LoadMediaInfoInBackgroundAsync(item, ct);
+
         /// <summary>
         /// Imports a batch into one bin. Rejects unsupported files, adds the rest one by one with a
         /// progress window, and queues background work per clip. The whole batch is recorded as a
@@ -74,7 +89,7 @@ namespace WelvoVan.ViewModels
                         $"AddFilesAsync rejected {rejected.Count} unsupported file(s): {string.Join(", ", rejected)}",
                         nameof(MediaPoolViewModel));
                     // Fire-and-forget — the import pipeline does not block on user dismissal.
-                    _ = _dialogService.ShowMessage(
+                    _dialogService.ShowMessage(
                         UnsupportedCodecService.BuildRejectionMessage(rejected),
                         "Unsupported Media");
                 }
@@ -194,8 +209,8 @@ namespace WelvoVan.ViewModels
                     // Phase 2b — route thumbnail + waveform generation through the shared
                     // BackgroundTaskScheduler (Phase 4 — VM.07).
                     BackgroundTaskScheduler.Media.Enqueue(
-                        runAsync: async () => await RunThumbnailAndWaveformForItemAsync(item, token).ConfigureAwait(true),
-                        displayName: item.FileName);
+                        work: async () => await RunThumbnailAndWaveformForItemAsync(item, token).ConfigureAwait(true),
+                        label: item.FileName);
                 }
                 catch (OperationCanceledException)
                 {

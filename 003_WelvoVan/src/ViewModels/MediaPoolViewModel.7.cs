@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using WelvoVan.Models;
 using WelvoVan.Services;
+using WelvoVan.Views;
 using Microsoft.Win32;
 
 namespace WelvoVan.ViewModels;
@@ -259,5 +260,16 @@ public partial class MediaPoolViewModel : ObservableObject
         StatusMessage = attached == toEnable.Count
             ? $"Proxy enabled for {toEnable.Count} item(s)."
             : $"Proxy enabled for {attached}/{toEnable.Count} item(s).";
+    }
+
+    /// <summary>Timeline "Switch back to proxies": re-enables the items' proxies, resuming those not yet built.</summary>
+    public Task SwitchBackToProxiesAsync(IEnumerable<MediaItem> items, ProjectSettings settings) => EnableProxyForItemsAsync(items);
+
+    /// <summary>A finished proxy: the item stops showing generation and the timeline graph refreshes.</summary>
+    public Task HandleProxyCompletedAsync(MediaItem item)
+    {
+        item.IsProxyGenerating = false;
+        OnTimelineGraphChanged?.Invoke();
+        return Task.CompletedTask;
     }
 }

@@ -346,6 +346,9 @@ public partial class MediaPoolViewModel : ObservableObject
         StatusMessage = $"Keeping original media for {item.FileName}.";
     }
 
+    /// <summary>Shows the item whose proxy is being built, with its progress, in the pool's status line.</summary>
+    private void FillProxyToolbar(MediaItem item) => StatusMessage = $"Proxy: {item.FileName} ({item.ProxyProgress:0}%)";
+
     [RelayCommand]
     public async Task CreateProxyAsync(MediaItem? item)
     {
