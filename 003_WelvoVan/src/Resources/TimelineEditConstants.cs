@@ -7,3 +7,9 @@ public static class TimelineEditConstants
     public const string DefaultTransitionEasing = "Linear";
     public const string TransitionNoneSentinel = "None";
 }
+
+// Readable string table localXaml: the timeline log lines that its callers use.
+internal static class localXaml
+{
+    public const string UI_ViewModel_Timeline__No_ca = "No cached ripple session to apply.";
+}

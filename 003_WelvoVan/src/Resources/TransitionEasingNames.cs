@@ -5,3 +5,9 @@ public static class TransitionEasingNames
 {
     public const string Linear = "Linear";
 }
+
+public static class TransitionEasing
+{
+    // The easing of a fade that the timeline adds itself, spelt as in TransitionKind.Easings.
+    public const string EaseInOut = EasingFunctions.EaseInOut;
+}

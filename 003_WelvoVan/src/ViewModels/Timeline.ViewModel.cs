@@ -71,7 +71,7 @@ namespace WelvoVan.ViewModels
             {
                 var session = jjf;
                 jjf = null;
-                ExecuteRippleSession(session, applyToClips: true);
+                ExecuteRippleSession(session, recordUndo: true);
             }
             else
             {
@@ -409,12 +409,12 @@ namespace WelvoVan.ViewModels
                                     var transitionValue = !string.IsNullOrWhiteSpace(pairTransition)
                                         ? pairTransition
                                         : (string.IsNullOrWhiteSpace(DefaultCrossfadeTransition)
-                                            ? CrossfadeParamv2.EcsTrxOverlap
+                                            ? TimelineEditConstants.DefaultCrossfadeTransition
                                             : DefaultCrossfadeTransition);
                                     var easingValue = !string.IsNullOrWhiteSpace(pairEasing)
                                         ? pairEasing
                                         : (string.IsNullOrWhiteSpace(DefaultTransitionEasing)
-                                            ? EasingTypesv2.Chi2
+                                            ? TimelineEditConstants.DefaultTransitionEasing
                                             : DefaultTransitionEasing);
                                     ApplyCrossfadePair(clip, firstNeighbor, transitionValue, easingValue);
                                 }

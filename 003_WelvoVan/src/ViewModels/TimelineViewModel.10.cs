@@ -117,7 +117,7 @@ public partial class TimelineViewModel : ObservableObject
         bool newValue = !targets[0].IsAudioMuted;
         // Recorded before the change is applied, so the action can capture each clip's state as it
         // was.
-        UndoRedoService?.Record(new WelvoVan.Services.ToggleClipMuteAction(targets, imageTrack: false, newValue, () => NotifyClipModified()));
+        UndoRedoService?.Record(new WelvoVan.Services.ToggleClipMuteAction(targets, isVideo: false, newValue, () => NotifyClipModified()));
 
         foreach (var t in targets) t.IsAudioMuted = newValue;
         string prefix = "[ClipMute] ";
@@ -136,7 +136,7 @@ public partial class TimelineViewModel : ObservableObject
         if (targets.Count == 0) return;
 
         bool newValue = !targets[0].IsVideoMuted;
-        UndoRedoService?.Record(new WelvoVan.Services.ToggleClipMuteAction(targets, imageTrack: true, newValue, () => NotifyClipModified()));
+        UndoRedoService?.Record(new WelvoVan.Services.ToggleClipMuteAction(targets, isVideo: true, newValue, () => NotifyClipModified()));
 
         foreach (var t in targets) t.IsVideoMuted = newValue;
         string prefix = "[ClipMute] ";

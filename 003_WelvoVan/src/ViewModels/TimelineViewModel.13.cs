@@ -347,7 +347,7 @@ namespace WelvoVan.ViewModels
             }
         }
 
-        public void SelectTrack(TimelineLayer track, bool isMulti = false, bool isRange = false)
+        public void SelectTrack(TimelineLayer track, bool isMulti = false, bool isRange = false, bool makePrimary = true)
         {
              if (track == null) return;
 
@@ -385,10 +385,10 @@ namespace WelvoVan.ViewModels
              }
              else
              {
-                 // A plain click selects exactly this track and also makes it the active target.
+                 // A plain click selects exactly this track and, with makePrimary, makes it the active target.
                  foreach (var t in Tracks) t.IsSelected = (t == track);
                  jjm = track;
-                 SetActiveTargetTrack(track);
+                 if (makePrimary) SetActiveTargetTrack(track);
              }
              jij?.Invoke();
              jik?.Invoke();

@@ -644,10 +644,10 @@ public partial class TimelineViewModel : ObservableObject
             PixelsPerSecond = target.PixelsPerSecond;
             ZoomLevel = target.ZoomLevel;
 
-            // Push playhead with skipCanvasSync = true so the setter
+            // Push playhead silently (notify: false) so the setter
             // doesn't cost a canvas sync on a surface that is about
             // to be swapped out.
-            SetPlayhead(target.PlayheadPosition, skipCanvasSync: true);
+            SetPlayhead(target.PlayheadPosition, notify: false);
 
             UpdateTimelineDuration();
 

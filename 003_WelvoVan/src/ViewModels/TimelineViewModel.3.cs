@@ -46,7 +46,7 @@ public partial class TimelineViewModel : ObservableObject
         var switchedFrom = ActiveTimeline;
 
         Timelines.Remove(target);
-        TimelineClosed?.Invoke(target);
+        NotifyTimelineClosed(target);
         OnPropertyChanged(nameof(Timelines));
 
         if (ReferenceEquals(ActiveTimeline, target))

@@ -41,7 +41,7 @@ public partial class TimelineViewModel
         if (trackInsertIndex >= 0 && trackInsertIndex < Tracks.Count)
         {
             TimelineLayer aboveTrack = Tracks[trackInsertIndex];
-            if (!aboveTrack.IsLocked && !aboveTrack.Clips.Any(c => c.Overlaps(source)))
+            if (!aboveTrack.IsLocked && !aboveTrack.Clips.Any(c => c.DoesOverlap(source)))
             {
                 targetTrack = aboveTrack;
             }

@@ -29,8 +29,9 @@ public partial class TimelineViewModel
 
     #region Undo recording
 
-    public void RecordCompound(List<IUndoableAction> actions, string description)
+    public void RecordCompound(List<IUndoableAction> actions, string description, IUndoableAction? last = null)
     {
+        RecordIfAnyInto(actions, last);
         var valid = actions.Where(a => a is not null).ToList();
         if (valid.Count == 1) UndoRedoService?.Record(valid[0]);
         else if (valid.Count > 1) UndoRedoService?.Record(new CompoundAction(valid, description));
