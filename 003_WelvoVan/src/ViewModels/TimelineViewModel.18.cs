@@ -14,6 +14,10 @@ public partial class TimelineViewModel : ObservableObject
     {
         CloseGapToAnchor = 0,
         JoinAfterMovedClip = 1,
+        Ripple,
+        Shift,
+        ExtendEnd,
+        TrimEnd,
     }
 
     /// <summary>

@@ -259,6 +259,45 @@ public partial class TimelineViewModel
     }
     public void PasteClipboardAtPlayhead() => PasteClips();
 
+    /// <summary>An empty clip (an adjustment clip, it holds no media) at <paramref name="time"/>.</summary>
+    public void AddEmptyClipAt(TimeSpan time, TimelineLayer track) => AddAdjustmentClip(track, time);
+
+    /// <summary>Asks for an image, imports it into the media pool and places it on <paramref name="track"/>.</summary>
+    public async System.Threading.Tasks.Task AddImageClipOnTrack(TimelineLayer track, TimeSpan time)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Images|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp;*.tif;*.tiff" };
+        if (dialog.ShowDialog() != true) return;
+        var mediaPool = (System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel)?.MediaPool;
+        if (mediaPool == null) return;
+        await mediaPool.AddFilesAsync(new[] { dialog.FileName });
+        var item = mediaPool.MediaItems.FirstOrDefault(m => string.Equals(m.FilePath, dialog.FileName, StringComparison.OrdinalIgnoreCase));
+        if (item != null) AddClip(item, Tracks.IndexOf(track), time);
+    }
+
+    /// <summary>Zooms so the range fills the viewport and centres it, with the playhead at its middle.</summary>
+    public void NavigateClipView(double startSeconds, double endSeconds)
+    {
+        double span = Math.Max(0.1, endSeconds - startSeconds);
+        PixelsPerSecond = Math.Clamp(ViewportWidth / span, MinPixelsPerSecond, MaxPixelsPerSecond);
+        SetPlayhead(TimeSpan.FromSeconds(startSeconds + (endSeconds - startSeconds) / 2));
+        ScrollPlayheadIntoView();
+    }
+
+    /// <summary>The "Add transitions" dialog; on OK the chosen transitions go onto the selected clips.</summary>
+    public void OpenAddTransitionsDialog()
+    {
+        var dialog = new WelvoVan.Views.CrossfadeDialog { Owner = System.Windows.Application.Current?.MainWindow };
+        if (dialog.ShowDialog() == true)
+            ApplyTransitions(dialog.DurationSeconds, dialog.IsRandomMix, dialog.IncludeFadeInOut);
+    }
+
+    /// <summary>A proxy finished: clips that show the item redraw.</summary>
+    public void HandleProxyCompleted(MediaItem item)
+    {
+        if (Tracks.SelectMany(t => t.Clips).Any(c => ReferenceEquals(c.MediaItem, item)))
+            RaiseTimelineVisualRefresh();
+    }
+
     public void ClearAllMarkers()
     {
         if (Markers.Count == 0) return;
