@@ -156,8 +156,6 @@ public partial class MediaItem : ObservableObject
     // Thumbnails.
     [ObservableProperty] private bool _isThumbnailGenerating;
     [ObservableProperty] private int _thumbnailGenerationProgress;
-    [ObservableProperty] private string _thumbnailStatus = string.Empty;
-    [ObservableProperty] private int _thumbnailGenerationProgress;
     [ObservableProperty] private string? _thumbnailStatus;
     [ObservableProperty] private BitmapSource? _thumbnail;
     [ObservableProperty] private BitmapSource?[] _thumbnailStrip = Array.Empty<BitmapSource?>();
