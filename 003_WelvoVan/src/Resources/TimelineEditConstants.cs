@@ -13,3 +13,11 @@ internal static class localXaml
 {
     public const string UI_ViewModel_Timeline__No_ca = "No cached ripple session to apply.";
 }
+
+// Readable string table LOC: the main view model's starting texts.
+internal static class LOC
+{
+    public const string MainViewModel_ReadyLabel = "Ready";
+    public const string MainViewModel_Original = "Original";
+    public const string MainViewModel_Theme_Classic = "Classic";
+}

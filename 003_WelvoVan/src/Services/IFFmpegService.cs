@@ -22,6 +22,10 @@ namespace WelvoVan.Services
         Task<string> GenerateThumbnailAsync(string filePath, TimeSpan position, MediaType mediaType);
         Task<string> GenerateFastMediaPoolThumbnailAsync(string filePath, MediaType mediaType);
         Task<string> ExtractFrameThumbnailAsync(string filePath, TimeSpan position, MediaType mediaType);
+        object? LastMotionMetadata { get; }
+        Task<ThumbnailInfo> ExtractThumbnailAndInfoAsync(string filePath, double seconds, int droppedFrames,
+            bool showScopes, bool enableGrading, bool agxTone, GradingParameters grading, CancellationToken ct = default);
+        Task<List<System.Windows.Media.Imaging.BitmapSource?>?> ExtractThumbnailsAsync(string filePath, IList<double> times, int droppedFrames, CancellationToken ct = default);
         /// <summary>
         /// A knownDurationSeconds of 0 is the default, so callers without a known duration can omit
         /// it; cancellation stops the extraction early.

@@ -315,6 +315,10 @@ public partial class MediaPoolViewModel : ObservableObject
         }
     }
 
+    /// <summary>A pixel format other than 8-bit 4:2:0, which the preview has to normalise.</summary>
+    private static bool RequiresNormalization(string? pixelFormat) =>
+        !string.IsNullOrWhiteSpace(pixelFormat) && pixelFormat.Trim() is not ("yuv420p" or "yuvj420p");
+
     private static Task InvokeOnUiAsync(Action action)
     {
         Dispatcher? dispatcher = Application.Current?.Dispatcher;
