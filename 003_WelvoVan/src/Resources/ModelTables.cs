@@ -32,11 +32,6 @@ public static class BuiltInEffectDefaults
     public const string DefaultStrobeColor = "#FFFFFFFF";
 }
 
-public static class BlendModes
-{
-    public const string Normal = Constants.BlendModes.Normal;
-}
-
 public static class EasingLibrary
 {
     public const string Linear = EasingFunctions.Linear;
