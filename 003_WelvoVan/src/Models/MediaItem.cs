@@ -188,9 +188,9 @@ public partial class MediaItem : ObservableObject
     [ObservableProperty] private int _waveformSampleRate = 250;
     [ObservableProperty] private string? _waveformPath;
     [ObservableProperty] private string? _waveformImagePath;
-    [ObservableProperty] private ImageSource? _waveformImage;
 
-    public void SetWaveformImage(ImageSource? image) => WaveformImage = image;
+    /// <summary>Takes the waveform picture computed for the item (a PNG path).</summary>
+    public void SetWaveformImage(string? imagePath) => WaveformImagePath = imagePath;
 
     /// <summary>
     /// Re-extracts the pool thumbnail, e.g. after the item was relinked to another file.

@@ -128,7 +128,7 @@ public partial class MediaPoolViewModel : ObservableObject
     {
         AppLogger.LogInfo("Import media: opening file dialog", nameof(MediaPoolViewModel));
 
-        List<string> paths = ide.OpenMediaFileDialog();
+        List<string> paths = ide.OpenMediaFilesDialog()?.ToList() ?? new();
         if (paths.Count == 0) return;
 
         AppLogger.LogInfo($"Import media: {paths.Count} file(s) selected", nameof(MediaPoolViewModel));
@@ -314,6 +314,10 @@ public partial class MediaPoolViewModel : ObservableObject
             AppLogger.LogInfo($"Proxy skipped: pixel format \"{format}\", Achroma stays locked in this tab.", "MediaPool");
         }
     }
+
+    /// <summary>A pixel format other than 8-bit 4:2:0, which the preview has to normalise.</summary>
+    private static bool RequiresNormalization(string? pixelFormat) =>
+        !string.IsNullOrWhiteSpace(pixelFormat) && pixelFormat.Trim() is not ("yuv420p" or "yuvj420p");
 
     private static Task InvokeOnUiAsync(Action action)
     {

@@ -46,7 +46,7 @@ public partial class TimelineViewModel : ObservableObject
         var switchedFrom = ActiveTimeline;
 
         Timelines.Remove(target);
-        TimelineClosed?.Invoke(target);
+        NotifyTimelineClosed(target);
         OnPropertyChanged(nameof(Timelines));
 
         if (ReferenceEquals(ActiveTimeline, target))
@@ -372,7 +372,7 @@ public partial class TimelineViewModel : ObservableObject
     /// gesture triggers.
     /// </summary>
     private bool IsCrossfadePinActive(TimelineClip clip) =>
-        activeCrossfadePins.Any(c => ReferenceEquals(c.CrossfadePinner, clip));
+        activeCrossfadePins.Any(c => ReferenceEquals(c, clip));
 
     /// <summary>
     /// The clips an in-flight drag owns for this overlap step; <see cref="UpdateOverlaps"/>
