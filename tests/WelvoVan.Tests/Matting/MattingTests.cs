@@ -19,6 +19,8 @@ public class MattingTests
         return dir;
     });
 
+    internal static string Model(string name) => Path.Combine(ModelDir.Value, name);
+
     private static string ScriptPath([CallerFilePath] string source = "") =>
         Path.Combine(Path.GetDirectoryName(source)!, "make_models.py");
 

@@ -5,4 +5,5 @@ internal static class AppLogger
 {
     public static void LogInfo(string message, string category = "INFO") { }
     public static void LogError(string message, string category = "ERROR", Exception? ex = null) { }
+    public static void LogWarning(string message, string category = "WARN") { }
 }
