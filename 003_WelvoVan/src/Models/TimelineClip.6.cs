@@ -222,6 +222,9 @@ namespace WelvoVan.Models
                 case nameof(MediaItem.WaveformImagePath):
                     OnPropertyChanged(nameof(WaveformImagePath));
                     break;
+                case nameof(MediaItem.WaveformData):
+                    OnPropertyChanged(nameof(WaveformData));
+                    break;
                 case nameof(MediaItem.Rotation):
                     // A new source rotation can swap width and height, so AspectRatio is raised
                     // too.

@@ -356,6 +356,7 @@ namespace WelvoVan.Services
         public static async Task LoadProjectAsync(string filePath, MainViewModel mainVm)
         {
             string? tempJsonPath = null;
+            var previousProjectPath = mainVm.ProjectFilePath;
             try
             {
                 if (!File.Exists(filePath))
@@ -396,10 +397,11 @@ namespace WelvoVan.Services
 
                 // ApplyProjectModelAsync clears the current tracks, media and bins first. A
                 // failure partway through leaves a mix of old and new state, which the catch block
-                // below replaces from the backup.
+                // below replaces from the backup. Anchored media paths resolve against the file
+                // being opened, so its path is set first.
+                mainVm.ProjectFilePath = filePath;
                 await ApplyProjectModelAsync(project, mainVm);
 
-                mainVm.ProjectFilePath = filePath;
                 // The project name always comes from the file name; the ProjectName stored inside
                 // the JSON is not used here.
                 mainVm.ProjectName = Path.GetFileNameWithoutExtension(filePath);
@@ -410,6 +412,7 @@ namespace WelvoVan.Services
             catch (Exception ex)
             {
                 AppLogger.LogError($"Fehler beim Laden des Projekts: {filePath}", "ProjectService", ex);
+                mainVm.ProjectFilePath = previousProjectPath;
 
                 // Reload autosave
                 if (tempJsonPath != null)
@@ -420,7 +423,10 @@ namespace WelvoVan.Services
                         var project = JsonSerializer.Deserialize<ProjectModel>(tempJson, ProjectJsonOptions);
                         if (project != null)
                         {
+                            // The backup's media paths are anchored to the temp file.
+                            mainVm.ProjectFilePath = tempJsonPath;
                             await ApplyProjectModelAsync(project, mainVm);
+                            mainVm.ProjectFilePath = previousProjectPath;
                             // The restored state comes from a temp file, not from the project on
                             // disk, so it is flagged modified to prompt a save.
                             mainVm.IsProjectModified = true;
@@ -429,6 +435,7 @@ namespace WelvoVan.Services
                     }
                     catch (Exception ex2)
                     {
+                        mainVm.ProjectFilePath = previousProjectPath;
                         AppLogger.LogError($"Fehler beim Laden der temporären Sicherung: {ex2.Message}", "ProjectService", ex2);
                     }
                 }

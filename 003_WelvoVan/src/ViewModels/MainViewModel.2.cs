@@ -482,9 +482,9 @@ namespace WelvoVan.ViewModels
                 // has somewhere to write.
                 if (string.IsNullOrEmpty(ProjectFilePath))
                 {
-                    string folder = Path.Combine(Path.GetTempPath(), "", "");
+                    string folder = Path.Combine(Path.GetTempPath(), "WelvoVan", "Unsaved");
                     Directory.CreateDirectory(folder);
-                    ProjectFilePath = Path.Combine(folder, DateTime.Now.ToString(""));
+                    ProjectFilePath = Path.Combine(folder, $"autosave_{DateTime.Now:yyyyMMdd_HHmmss}{Localization.AppResources.ProjectFileExtension}");
                 }
 
                 hhd = true;

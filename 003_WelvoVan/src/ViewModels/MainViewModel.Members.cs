@@ -206,7 +206,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void CreateNewProject(ProjectSettings settings)
     {
         Timeline.Tracks.Clear();
+        Timeline.Markers.Clear();
+        Timeline.HasLoopRegion = false;
+        Timeline.Timelines.Clear();
+        Timeline.InitializeDefaultTimeline();
+        BackgroundTaskScheduler.Media.Clear();
+        BackgroundTaskScheduler.Visuals.Clear();
         MediaPool.MediaItems.Clear();
+        MediaPool.ClearBins();
+        MediaPool.SyncNestItems(Timeline.Timelines);
         UndoRedo?.Clear();
         if (settings.Width > 0 && settings.Height > 0)
         {
