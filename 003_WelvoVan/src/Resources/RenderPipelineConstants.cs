@@ -35,7 +35,7 @@ public static class RenderPipelineConstants
     public const string CodecH264QsvBitrate = "-c:v h264_qsv -preset medium -b:v ";
     public const string CodecH264QsvQuality = "-c:v h264_qsv -preset medium -global_quality ";
     public const string CodecH264VideoToolbox = "h264_videotoolbox";
-    public const string CodecHdrColorspace = " -color_primaries bt2020 -color_trc smpte2084 -colorspace bt2020nc";
+    public const string CodecHdrColorspace = " -color_primaries bt709 -color_trc bt709 -colorspace bt709";
     public const string CodecHevcAmf = "hevc_amf";
     public const string CodecHevcAmfQuality = "-c:v hevc_amf -quality quality -rc cqp -qp_i ";
     public const string CodecHevcNvenc = "hevc_nvenc";

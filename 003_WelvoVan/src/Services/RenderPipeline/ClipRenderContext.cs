@@ -49,7 +49,7 @@ public sealed class ClipRenderContext
             (SourceClip, ClipId, ClipName, TrackIndex) = (value, value.Id, value.Name, value.TrackIndex);
             (StartTime, Duration, SourceStartTime) = (value.StartTime, value.Duration, value.SourceStartTime);
             SourcePath = MediaSourceResolver.Resolve(value.MediaItem, RenderSourcePolicy.OriginalOnly);
-            HasAudio = true;
+            HasAudio = value.HasAudioPresence;
             (Speed, IsReversed, Volume, Pan) = (value.Speed > 0 ? value.Speed : 1.0, value.IsReversed, value.Volume, value.Pan);
             (FadeInDuration, FadeOutDuration) = (value.FadeInDuration, value.FadeOutDuration);
             (HeadOverlapSpan, TailOverlapSpan) = (value.HeadOverlapSpan, value.TailOverlapSpan);

@@ -20,14 +20,14 @@ public static partial class RenderPipelineOrchestrator
         TimeSpan timeSpan2 = timeSpan.Item2;
         TimeSpan timeSpan3 = timeSpan.Item1;
         // Clips taken from both lists are deduplicated by Id and sorted by start time. Only those
-        // overlapping the range are kept.
+        // with sound that overlap the range are kept.
         List<ClipRenderContext> list = (from c in (from c in job.AudioClips.Where((TimelineClip c) => !c.EffectiveIsMuted).Concat(job.VideoClips.Where((TimelineClip c) => !c.EffectiveIsMuted)).DistinctBy((TimelineClip c) => c.Id)
                                                     orderby c.StartTime
                                                     select c).Select((TimelineClip audioClip) => new ClipRenderContext
                                                     {
                                                         AudioClip = audioClip
                                                     })
-                                        where c.EndTime > timeSpan3 && c.StartTime < timeSpan2
+                                        where c.HasAudio && c.EndTime > timeSpan3 && c.StartTime < timeSpan2
                                         select c).ToList();
         // With no audible clip in range, no file is written and progress still reaches 100.
         if (list.Count == 0)
@@ -139,10 +139,14 @@ public static partial class RenderPipelineOrchestrator
         switch (job.Format)
         {
             case RenderOutputFormat.Mp3Audio:
-                text6 = "-codec:a libmp3lame -b:a 320k";
+                // libmp3lame takes planar samples only, so the s16 below is overridden with s16p.
+                text6 = "-codec:a libmp3lame -b:a 320k -sample_fmt s16p";
                 break;
             case RenderOutputFormat.FlacAudio:
                 text6 = "-codec:a flac";
+                break;
+            case RenderOutputFormat.WavAudio:
+                text6 = "-codec:a pcm_s16le";
                 break;
             default:
                 text6 = "-codec:a aac -b:a 384k";
@@ -195,9 +199,13 @@ public static partial class RenderPipelineOrchestrator
                 text2 = $"-i \"{visStemMp4}\" -plays 0 -c:v apng -f apng \"{job.OutputPath}\"";
                 break;
             case RenderOutputFormat.PngSequence:
-                // The output path is the sequence's folder; the frames are numbered files inside it.
+            case RenderOutputFormat.JpegSequence:
+            case RenderOutputFormat.TiffSequence:
+                // The output path is the sequence's folder; the frames are numbered files inside it
+                // (JPEG at high quality).
                 Directory.CreateDirectory(job.OutputPath);
-                text2 = $"-i \"{visStemMp4}\" -start_number 0 \"{Path.Combine(job.OutputPath, "frame_%06d.png")}\"";
+                string frames = job.Format switch { RenderOutputFormat.JpegSequence => "frame_%06d.jpg", RenderOutputFormat.TiffSequence => "frame_%06d.tif", _ => "frame_%06d.png" };
+                text2 = $"-i \"{visStemMp4}\" -start_number 0 {(job.Format == RenderOutputFormat.JpegSequence ? "-q:v 2 " : "")}\"{Path.Combine(job.OutputPath, frames)}\"";
                 break;
             default:
                 throw new InvalidOperationException($"RenderVisualElementsAsync called for non-visual format {job.Format}");

@@ -80,6 +80,11 @@ namespace WelvoVan.Services.RenderPipeline
                                 ? $"-c:v libvpx-vp9 -cpu-used {RenderPipelineConstants.CodecVp9CpuUsed} -row-mt {RenderPipelineConstants.CodecVp9RowMt} -b:v {job.Bitrate}{RenderPipelineConstants.CodecBitrateSuffix}"
                                 : $"{RenderPipelineConstants.CodecVp9Quality}{crf}{RenderPipelineConstants.CodecQualitySuffix}";
                             break;
+                        case RenderOutputFormat.WebmVp8:
+                            videoCodec = useCustomBitrate
+                                ? $"-c:v libvpx -b:v {job.Bitrate}{RenderPipelineConstants.CodecBitrateSuffix}"
+                                : $"-c:v libvpx -b:v 0 -crf {crf}{RenderPipelineConstants.CodecQualitySuffix}";
+                            break;
                         case RenderOutputFormat.Mp4Av1:
                         case RenderOutputFormat.WebmAv1:
                             // Mp4Av1 and WebmAv1 share the same libaom-av1 arguments, and this
@@ -144,6 +149,7 @@ namespace WelvoVan.Services.RenderPipeline
                 {
                     case RenderOutputFormat.WebmVp9:
                     case RenderOutputFormat.WebmAv1:
+                    case RenderOutputFormat.WebmVp8:
                         audioCodec = RenderPipelineConstants.CodecAudioOpus;
                         break;
                     case RenderOutputFormat.MovProRes422:

@@ -66,8 +66,8 @@ public static class UnifiedFrameServer
         string wavPath = Path.Combine(tempDir, "audio.wav");
         bool hasAudio = false;
 
-        // A failure in the audio mix is not fatal. hasAudio stays false, so no audio input or
-        // -pad_v option is added and the export continues without sound.
+        // A failure in the audio mix is not fatal. hasAudio stays false, so no audio input is
+        // added and the export continues without sound.
         try
         {
             hasAudio = await OfflineAudioRenderer.RenderAudioToWavAsync(audioContexts, job.RangeStart, job.RangeEnd, wavPath, ct);
@@ -98,8 +98,8 @@ public static class UnifiedFrameServer
 
         string gridStr = job.GridDuration.ToString("g", Inv);
         string encArgs = UnifiedFrameServer.BuildEncoderArgs(job, encoder, hasAudio);
-        // The -pad_v option is added only when a WAV input exists.
-        string encArgsPad = hasAudio ? "-pad_v auto" : string.Empty;
+        // ffmpeg has no -pad_v option; the WAV covers the whole range, so nothing is padded.
+        string encArgsPad = string.Empty;
         string audioTrackStr = hasAudio ? $"-i \"{wavPath}\"" : string.Empty;
 
         string args =
