@@ -7,10 +7,10 @@ public static class MelsanexProfilerStrings
     public const string DownloadedUpdateLogPrefix = "Downloaded update to ";
     public const string DownloadedUpdateLogSuffix = ".";
     public const string FullInstallerOpenFailedPrefix = "Could not open the installer: ";
-    public const string GitHubReleasesUrl = "http://127.0.0.1/releases";
+    public const string GitHubReleasesUrl = WelvoVan.Models.AppVersionInfo.InstallerUrl;
     public const string UpdateDownloadFailedPrefix = "Update download failed: ";
     public const string UpdateErrorTitle = "Update error title";
-    public const string UpdateOpenBrowserSuffix = " Open the releases page in the browser instead.";
+    public const string UpdateOpenBrowserSuffix = " Download the installer in the browser instead?";
     public const string UpdateVersionPrefix = "Version ";
     public const string UpdatesFolder = "Updates";
 }

@@ -14,7 +14,7 @@ namespace WelvoVan.ViewModels
 {
     public partial class MainViewModel : ObservableObject, IDisposable
     {
-        private async Task ReplaceWholeClipAsync(TimelineClip clip, string filePath)
+        internal async Task ReplaceWholeClipAsync(TimelineClip clip, string filePath)
         {
             if (clip == null || string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
                 return;

@@ -282,23 +282,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
     };
 
     /// <summary>
-    /// Replaces a clip's media with a file already ingested. The dialog picks the whole media
-    /// (every clip that uses it) or this clip only; the clip only then spans start to end.
+    /// Replaces this clip's media only (the caller has already asked whole media or clip only)
+    /// with a file already ingested; the clip then spans start to end.
     /// </summary>
     public void ReplaceClip(TimelineClip clip, MediaItem media, TimeSpan start, TimeSpan end, bool isStaticImage, bool isAudioOnly)
     {
         if (clip == null || media == null) return;
-        switch (ReplaceClipDialog.Show(null))
-        {
-            case ReplaceClipMode.WholeMedia:
-                _ = ReplaceWholeClipAsync(clip, media.FilePath);
-                break;
-            case ReplaceClipMode.ClipOnly:
-                ReplaceClipWithMediaItem(clip, media);
-                if (end > start) clip.Duration = end - start;
-                Timeline.UpdateTimelineDuration();
-                break;
-        }
+        ReplaceClipWithMediaItem(clip, media);
+        if (end > start) clip.Duration = end - start;
+        Timeline.UpdateTimelineDuration();
     }
 
     /// <summary>

@@ -272,7 +272,7 @@ namespace WelvoVan.Views
             // Whole media replaces the file under every clip that uses it; clip only goes on below.
             var mode = ReplaceClipDialog.Show(Window.GetWindow(this));
             if (mode == ReplaceClipMode.None) return;
-            if (mode == ReplaceClipMode.WholeMedia) { await mainVm.ReplaceWholeMediaAsync(clip, filePath); return; }
+            if (mode == ReplaceClipMode.WholeMedia) { await mainVm.ReplaceWholeClipAsync(clip, filePath); return; }
 
             WelvoVan.Services.MediaIngestionService.MediaIngestionResult result;
             // The media kind is decided by file extension alone, not by the file's contents.
