@@ -1,15 +1,14 @@
-using System.Reflection;
 using System.Windows;
 
 namespace WelvoVan.Views;
 
-/// <summary>Help ▸ About: the product name and the running assembly's version.</summary>
+/// <summary>Help ▸ About: the product name and the version the update check compares against.</summary>
 public partial class AboutWindow : Window
 {
     public AboutWindow()
     {
         InitializeComponent();
-        VersionText.Text = "Version " + (Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? string.Empty);
+        VersionText.Text = "Version " + WelvoVan.Models.AppVersionInfo.CurrentVersion;
     }
 
     private void OnCloseClicked(object sender, RoutedEventArgs e) => Close();

@@ -1128,7 +1128,7 @@ namespace WelvoVan.Views
                 _viewModel.Timeline.SetOutPoint();
                 e.Handled = true;
             }
-            else if (e.Key == Key.X && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
+            else if ((e.Key == Key.X || (e.Key == Key.System && e.SystemKey == Key.X)) && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
             {
                 _viewModel.Timeline.ClearLoopRegion();
                 e.Handled = true;

@@ -45,7 +45,16 @@ public partial class PreferencesWindow : Window
         DialogResult = true;
     }
 
-    private void OnMonochromeThemeClicked(object sender, RoutedEventArgs e) => _viewModel?.SetMonochromeTheme();
+    // The theme applies at once; the edited copy follows so OK does not put the old theme back.
+    private void OnMonochromeThemeClicked(object sender, RoutedEventArgs e)
+    {
+        _viewModel?.SetMonochromeTheme();
+        if (_edited != null) _edited.Theme = "Monochrome";
+    }
 
-    private void OnBlueThemeClicked(object sender, RoutedEventArgs e) => _viewModel?.SetBlueTheme();
+    private void OnBlueThemeClicked(object sender, RoutedEventArgs e)
+    {
+        _viewModel?.SetBlueTheme();
+        if (_edited != null) _edited.Theme = "Blue";
+    }
 }
