@@ -117,7 +117,31 @@ public partial class ClipEffect : ObservableObject
     #region Parameters
 
     public EffectParameter? GetParam(string name) =>
-        Parameters.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+        Parameters.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
+        ?? Parameters.FirstOrDefault(p => ParamKey(p.Name) == ParamKey(name));
+
+    /// <summary>
+    /// A parameter name without case, units and separators, with the short forms the callers
+    /// spell ("pos_x", "posY", "offsetX", "centerX", "s_x", "is_uniform_scale", "Amount") on the catalog's name.
+    /// </summary>
+    internal static string ParamKey(string name)
+    {
+        var k = new string(System.Text.RegularExpressions.Regex.Replace(name, @"\(.*?\)", "").Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+        return k switch
+        {
+            "posx" or "offsetx" => "positionx",
+            "posy" or "offsety" => "positiony",
+            "sx" => "scalex",
+            "sy" => "scaley",
+            "scalepercent" => "scale",
+            "centerx" or "centerpointx" or "rotationzcenterx" => "anchorx",
+            "centery" or "centerpointy" or "rotationzcentery" => "anchory",
+            "uniformscale" or "isuniformscale" => "lockaspectratio",
+            "amount" or "intensity" or "vignetteamount" => "strength",
+            "vignettesize" => "size",
+            _ => k,
+        };
+    }
 
     public bool HasParam(string name) => GetParam(name) != null;
 

@@ -50,7 +50,8 @@ namespace WelvoVan.Models
 
         public double GetValue(string paramName, double fallback = 0.0)
         {
-            return Values.TryGetValue(paramName, out double val) ? val : fallback;
+            return Values.TryGetValue(paramName, out double val) ? val
+                : Values.FirstOrDefault(kv => ClipEffect.ParamKey(kv.Key) == ClipEffect.ParamKey(paramName)) is { Key: not null } m ? m.Value : fallback;
         }
 
         public void SetValue(string paramName, double val)

@@ -284,9 +284,9 @@ public partial class PreviewVisualLayer
     public double VignetteFeather => EnabledEffect(nameof(Vignette))?.SampleParamValue("Feather", LayerPlayheadSeconds, 50.0) ?? 0.0;
 
     public bool ChromaEnabled => ChromaKeyEffect is not null;
-    public double ChromaTolerance => ChromaParam("Tolerance", 25.0);
-    public double ChromaSoftness => ChromaParam("Softness", 10.0);
-    public double ChromaSpill => ChromaParam("Spill", 0.0);
+    public double ChromaTolerance => ChromaParam(HistoryEffectNames.KeyTolerance(), 25.0);
+    public double ChromaSoftness => ChromaParam(HistoryEffectNames.KeySoftness(), 10.0);
+    public double ChromaSpill => ChromaParam(HistoryEffectNames.SpillSuppression(), 0.0);
     public double ChromaFringe => ChromaParam("Fringe", 0.0);
     public double ChromaFringeSize => ChromaParam("Fringe Size", 0.0);
     public double ChromaRimLight => ChromaParam("Rim Light", 0.0);
