@@ -303,7 +303,7 @@ namespace WelvoVan.ViewModels
         }
 
         /// <summary>
-        /// Only a width change pushes an update here. No height handler is defined here.
+        /// A width change pushes an update; the height and the other shape fields do it in the Members piece.
         /// </summary>
         partial void OnShapeWidthChanged(double value) => UpdateSelectedGraphicIfAny();
     }

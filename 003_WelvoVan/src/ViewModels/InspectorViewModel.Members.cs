@@ -142,6 +142,22 @@ public partial class InspectorViewModel
     [ObservableProperty] private string _fitToggleLabel = "FIT";
     [ObservableProperty] private string _fitToggleToolTip = string.Empty;
 
+    // A crop slider edit goes to the clip (and its crop key) through OnCropParamChanged.
+    partial void OnCropLeftChanged(double value) => OnCropParamChanged();
+    partial void OnCropTopChanged(double value) => OnCropParamChanged();
+    partial void OnCropRightChanged(double value) => OnCropParamChanged();
+    partial void OnCropBottomChanged(double value) => OnCropParamChanged();
+    partial void OnCropCornerRadiusChanged(double value) => OnCropParamChanged();
+    partial void OnCropRotationChanged(double value) => OnCropParamChanged();
+    partial void OnCropFeatherChanged(double value) => OnCropParamChanged();
+
+    // The other shape fields reach the selected shape the way its width does.
+    partial void OnShapeHeightChanged(double value) => UpdateSelectedGraphicIfAny();
+    partial void OnShapeFillColorHexChanged(string value) => UpdateSelectedGraphicIfAny();
+    partial void OnShapeStrokeColorHexChanged(string value) => UpdateSelectedGraphicIfAny();
+    partial void OnShapeStrokeThicknessChanged(double value) => UpdateSelectedGraphicIfAny();
+    partial void OnShapeCornerRadiusChanged(double value) => UpdateSelectedGraphicIfAny();
+
     private bool _isAnimationTransitionPending;
     private bool _isBasicAnimationTransitionPending;
     private bool _is3DAnimationTransitionPending;
