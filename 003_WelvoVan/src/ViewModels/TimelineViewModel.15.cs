@@ -382,8 +382,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     [ObservableProperty]
     private bool _isRippleDeleteEnabled;
 
-    [ObservableProperty]
-    private bool _showFileNameOnClip;
+    public bool ShowFileNameOnClip { get => ShowClipName; set => ShowClipName = value; }
 
     [ObservableProperty]
     private bool _isPlaying;

@@ -91,7 +91,7 @@ public partial class TimelineViewModel
     [ObservableProperty] private bool snapSplitToFrames = true;
     [ObservableProperty] private bool refreshHeadFrameOnTrim = true;
     [ObservableProperty] private bool confirmBeforeDeletingClip;
-    [ObservableProperty] private bool showClipName = true;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowFileNameOnClip))] private bool showClipName = true;
     [ObservableProperty] private bool followPlayheadWhilePlaying = true;
     [ObservableProperty] private bool enableFilmstripGeneration = true;
 
