@@ -481,7 +481,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             if (hfq && nextPosition >= Timeline.LoopOutPosition)
             {
                 nextPosition = Timeline.LoopInPosition;
-                Timeline.SetPlayhead(nextPosition);
+                Timeline.SetPlayhead(nextPosition, notify: false);
                 Preview.CurrentTime = nextPosition;
                 hgi?.Seek(nextPosition.TotalSeconds);
                 UpdatePreviewForPlayhead(nextPosition, targetChanged: true);
@@ -501,7 +501,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             if (nextPosition >= effectiveEnd && effectiveEnd > TimeSpan.Zero)
             {
                 nextPosition = TimeSpan.Zero;
-                Timeline.SetPlayhead(nextPosition);
+                Timeline.SetPlayhead(nextPosition, notify: false);
                 Preview.CurrentTime = nextPosition;
                 UpdatePreviewForPlayhead(nextPosition, targetChanged: true);
                 return;
@@ -533,7 +533,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             PreviewTelemetry.Instance.UpdateClockMaster("Video");
         }
 
-        Timeline.SetPlayhead(nextPosition);
+        Timeline.SetPlayhead(nextPosition, notify: false);
         Preview.CurrentTime = nextPosition;
 
         LogPlaybackDeepTick(nextPosition, "TICK-FREE", delta.TotalMilliseconds);

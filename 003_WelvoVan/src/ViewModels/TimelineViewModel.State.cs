@@ -70,7 +70,7 @@ public partial class TimelineViewModel
     private const string DefaultVerticalZoomTimeLabelPlacement = "Top";
     private const string DefaultBgmTransportPlaceAlign = "Start";
 
-    public event Action<TimeSpan>? OnTimelineSeek;
+    private Action<TimeSpan>? OnTimelineSeek => PlayheadMoved;
     public event Action<TimelineSequence>? TimelineRenamed;
 
     public double ProjectFps { get; set; } = 25.0;

@@ -21,6 +21,7 @@ public partial class PreviewView
     private NativeFramePresenter _renderer => _nativePresenter;
     private NativePipeline _nativeBridge => _nativePipeline;
     private Grid PreviewViewport => _previewViewport;
+    private Image CanvasImage => _previewImage;
     internal FrameworkElement ViewerBorder => _previewViewport;
     private Canvas _overlayCursorCanvas => MaskCanvas;
     private TextBox _inlineTextEditor => PART_InlineTextEditorBox;
