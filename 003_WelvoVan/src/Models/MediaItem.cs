@@ -215,10 +215,10 @@ public partial class MediaItem : ObservableObject
     public double AspectRatio => EffectiveHeight > 0 ? (double)EffectiveWidth / EffectiveHeight : 16.0 / 9.0;
 
     /// <summary>
-    /// The active proxy when there is one on disk, otherwise the original file.
+    /// The file preview reads under <see cref="PreviewSourcePolicy"/>: the active proxy when there
+    /// is one on disk (unless preview asks for the original), otherwise the original file.
     /// </summary>
-    public string EffectiveVideoSourcePath =>
-        IsProxyActive && !string.IsNullOrEmpty(ProxyFilePath) && File.Exists(ProxyFilePath) ? ProxyFilePath! : FilePath;
+    public string EffectiveVideoSourcePath => MediaSourceResolver.Resolve(this, PreviewSourcePolicy) ?? FilePath;
 
     public string? EffectiveThumbnailPath =>
         !string.IsNullOrEmpty(HoverThumbnailPath) ? HoverThumbnailPath : ThumbnailPath;

@@ -344,7 +344,7 @@ public class AudioPeakService
 
         try
         {
-            var peaks = await DecodePeaksWithFFmpegAsync(mediaFilePath, progress =>
+            var peaks = await PeakDecodeMkv(mediaFilePath, knownDurationSeconds, progress =>
             {
                 CurrentProgress = progress;
                 PeakProgressChanged?.Invoke(mediaFilePath, progress);
@@ -772,9 +772,10 @@ public class AudioPeakService
         psi.ArgumentList.Add("-loglevel"); psi.ArgumentList.Add("warning");
         psi.ArgumentList.Add("-i"); psi.ArgumentList.Add(filePath);
         psi.ArgumentList.Add("-vn");
-        psi.ArgumentList.Add("-ac"); psi.ArgumentList.Add("1");
+        // Stereo 16-bit frames, 4 bytes each, as PeakProcessFrames reads them.
+        psi.ArgumentList.Add("-ac"); psi.ArgumentList.Add("2");
         psi.ArgumentList.Add("-ar"); psi.ArgumentList.Add(targetSampleRate.ToString());
-        psi.ArgumentList.Add("-f");  psi.ArgumentList.Add("f32le");
+        psi.ArgumentList.Add("-f");  psi.ArgumentList.Add("s16le");
         psi.ArgumentList.Add("-");
 
         using var process = new Process { StartInfo = psi };

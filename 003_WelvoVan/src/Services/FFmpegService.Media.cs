@@ -200,6 +200,12 @@ namespace WelvoVan.Services
                         if (bits > 0) item.BitDepth = bits;
                         if (s.TryGetProperty("tags", out var tags) && Str(tags, "rotate") is string rot && int.TryParse(rot, out int r))
                             item.Rotation = r;
+                        // Newer ffprobe reports it only as the display matrix's counter-clockwise
+                        // angle; negated to the clockwise 0..359 that the native probe gives.
+                        else if (s.TryGetProperty("side_data_list", out var sides))
+                            foreach (var side in sides.EnumerateArray())
+                                if (side.TryGetProperty("rotation", out var rv) && rv.ValueKind == JsonValueKind.Number)
+                                    item.Rotation = ((-(int)Math.Round(rv.GetDouble())) % 360 + 360) % 360;
                         if (duration <= 0) duration = Num(s, "duration");
                     }
                     else if (kind == "audio" && !hasAudio)
@@ -226,49 +232,11 @@ namespace WelvoVan.Services
             ExtractFrameThumbnailForClipAsync(filePath, position, mediaType)!;
 
         /// <summary>
-        /// Peak values (0..1) of the first audio stream, decoded by ffmpeg to mono float PCM at
-        /// 8 kHz, one peak per 1/100 s.
+        /// The clip waveform's peaks, in the packed 250-per-second form the timeline draws, through
+        /// the shared peak cache of <see cref="AudioPeakService"/>; empty when there are none.
         /// </summary>
-        public async Task<float[]> ExtractWaveformDataAsync(string filePath, double knownDurationSeconds = 0, CancellationToken cancellationToken = default)
-        {
-            string ffmpeg = FFmpegExecutablePath;
-            if (string.IsNullOrEmpty(ffmpeg) || !File.Exists(filePath)) return Array.Empty<float>();
-            const int sampleRate = 8000, samplesPerPeak = sampleRate / 100;
-            var psi = new ProcessStartInfo(ffmpeg) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var a in new[] { "-v", "error", "-i", filePath, "-vn", "-ac", "1", "-ar", sampleRate.ToString(Inv), "-f", "f32le", "-" })
-                psi.ArgumentList.Add(a);
-            using var p = Process.Start(psi)!;
-            _ = p.StandardError.ReadToEndAsync(cancellationToken);
-            var peaks = new List<float>(knownDurationSeconds > 0 ? (int)(knownDurationSeconds * 100) + 1 : 1024);
-            var buffer = new byte[samplesPerPeak * 4 * 64];
-            int filled = 0, count = 0;
-            float peak = 0;
-            var stream = p.StandardOutput.BaseStream;
-            try
-            {
-                int read;
-                while ((read = await stream.ReadAsync(buffer.AsMemory(filled), cancellationToken)) > 0)
-                {
-                    filled += read;
-                    int whole = filled / 4 * 4;
-                    for (int i = 0; i < whole; i += 4)
-                    {
-                        peak = Math.Max(peak, Math.Abs(BitConverter.ToSingle(buffer, i)));
-                        if (++count == samplesPerPeak) { peaks.Add(Math.Min(1f, peak)); peak = 0; count = 0; }
-                    }
-                    Array.Copy(buffer, whole, buffer, 0, filled - whole);
-                    filled -= whole;
-                }
-                await p.WaitForExitAsync(cancellationToken);
-            }
-            catch (OperationCanceledException)
-            {
-                try { p.Kill(true); } catch { }
-                throw;
-            }
-            if (count > 0) peaks.Add(Math.Min(1f, peak));
-            return peaks.ToArray();
-        }
+        public async Task<float[]> ExtractWaveformDataAsync(string filePath, double knownDurationSeconds = 0, CancellationToken cancellationToken = default) =>
+            await AudioPeakService.Instance.GetOrQueuePeaksAsync(filePath, knownDurationSeconds, cancellationToken) ?? Array.Empty<float>();
 
         /// <summary>
         /// Plain export: the video clips one after another (each trimmed from its source and scaled
