@@ -189,6 +189,27 @@ public partial class MediaItem : ObservableObject
     [ObservableProperty] private string? _waveformPath;
     [ObservableProperty] private string? _waveformImagePath;
 
+    /// <summary>
+    /// The pool card shows <see cref="Thumbnail"/>; a thumbnail file set later (project load, the
+    /// first-frame extraction, relink) becomes that bitmap, decoded small and frozen for any thread.
+    /// </summary>
+    partial void OnThumbnailPathChanged(string? value)
+    {
+        if (string.IsNullOrEmpty(value) || !File.Exists(value)) return;
+        try
+        {
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.DecodePixelWidth = 320;
+            bitmap.UriSource = new Uri(value);
+            bitmap.EndInit();
+            bitmap.Freeze();
+            Thumbnail = bitmap;
+        }
+        catch { /* unreadable picture: the card keeps what it shows */ }
+    }
+
     /// <summary>Takes the waveform picture computed for the item (a PNG path).</summary>
     public void SetWaveformImage(string? imagePath) => WaveformImagePath = imagePath;
 
