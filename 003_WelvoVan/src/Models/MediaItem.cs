@@ -189,6 +189,27 @@ public partial class MediaItem : ObservableObject
     [ObservableProperty] private string? _waveformPath;
     [ObservableProperty] private string? _waveformImagePath;
 
+    /// <summary>
+    /// The pool card shows <see cref="Thumbnail"/>; a thumbnail file set later (project load, the
+    /// first-frame extraction, relink) becomes that bitmap, decoded small and frozen for any thread.
+    /// </summary>
+    partial void OnThumbnailPathChanged(string? value)
+    {
+        if (string.IsNullOrEmpty(value) || !File.Exists(value)) return;
+        try
+        {
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.DecodePixelWidth = 320;
+            bitmap.UriSource = new Uri(value);
+            bitmap.EndInit();
+            bitmap.Freeze();
+            Thumbnail = bitmap;
+        }
+        catch { /* unreadable picture: the card keeps what it shows */ }
+    }
+
     /// <summary>Takes the waveform picture computed for the item (a PNG path).</summary>
     public void SetWaveformImage(string? imagePath) => WaveformImagePath = imagePath;
 
@@ -215,10 +236,10 @@ public partial class MediaItem : ObservableObject
     public double AspectRatio => EffectiveHeight > 0 ? (double)EffectiveWidth / EffectiveHeight : 16.0 / 9.0;
 
     /// <summary>
-    /// The active proxy when there is one on disk, otherwise the original file.
+    /// The file preview reads under <see cref="PreviewSourcePolicy"/>: the active proxy when there
+    /// is one on disk (unless preview asks for the original), otherwise the original file.
     /// </summary>
-    public string EffectiveVideoSourcePath =>
-        IsProxyActive && !string.IsNullOrEmpty(ProxyFilePath) && File.Exists(ProxyFilePath) ? ProxyFilePath! : FilePath;
+    public string EffectiveVideoSourcePath => MediaSourceResolver.Resolve(this, PreviewSourcePolicy) ?? FilePath;
 
     public string? EffectiveThumbnailPath =>
         !string.IsNullOrEmpty(HoverThumbnailPath) ? HoverThumbnailPath : ThumbnailPath;
