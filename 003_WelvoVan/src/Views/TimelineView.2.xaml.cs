@@ -197,6 +197,7 @@ public partial class TimelineView : UserControl
                     BeginSlipDrag(clip, vm, e.GetPosition(NormalTrackSegmentsCanvas));
                     DragCanvas.CaptureMouse();
                     e.Handled = true;
+                    return;
                 }
                 
                 _isClipPressed = true;

@@ -587,10 +587,9 @@ namespace WelvoVan.Views
                 if ((vm.IsRippleDeleteEnabled || Keyboard.IsKeyDown(Key.Z))
                     && clip.TrackIndex >= 0 && clip.TrackIndex < vm.Tracks.Count)
                 {
-                    // The edited clip's own start meets >=, so it is included in this list.
-                    // Grouped clips are left out.
+                    // The edited clip itself and grouped clips are left out.
                     foreach (var other in vm.Tracks[clip.TrackIndex].Clips
-                        .Where(c => c.GroupId == null && c.StartTime >= clip.StartTime)
+                        .Where(c => c != clip && c.GroupId == null && c.StartTime >= clip.StartTime)
                         .OrderBy(c => c.StartTime)
                         .ToList())
                         _edgeDragRippled.Add((other, other.StartTime));

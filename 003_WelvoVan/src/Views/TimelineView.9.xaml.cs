@@ -239,10 +239,18 @@ namespace WelvoVan.Views
 
         private void OnCopyClipsMenuItemClick(object sender, RoutedEventArgs e)
         {
+            if (this.DataContext is TimelineViewModel vm)
+            {
+                vm.CopyClipsCommand.Execute(null);
+            }
         }
 
         private void OnDeleteClipMenuItemClick(object sender, RoutedEventArgs e)
         {
+            if (this.DataContext is TimelineViewModel vm)
+            {
+                vm.DeleteSelectedClipCommand.Execute(null);
+            }
         }
 
         private void OnReplaceClipMenuItemClick(object sender, RoutedEventArgs e)

@@ -14,6 +14,7 @@ public partial class TimelineView
     private ScrollViewer TracksScrollViewer => ebv;
     private ScrollViewer ScrollViewer => ebv;
     private Grid TimelineCanvas => ebz;
+    private Grid TimelineRootGrid => ebz;
     private Grid DragCanvas => ebz;
     private Grid ClipsCanvas => ebz;
     private Grid NormalTrackSegmentsCanvas => ebz;

@@ -15,6 +15,11 @@ namespace WelvoVan.Views;
 
 public partial class TimelineView : UserControl
 {
+    public TimelineView()
+    {
+        InitializeComponent();
+    }
+
     private void OnTracksPreviewMouseUp(object sender, MouseButtonEventArgs e)
     {
         if (_isPanning && e.MiddleButton == MouseButtonState.Released)
