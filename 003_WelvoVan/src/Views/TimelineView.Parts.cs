@@ -12,6 +12,8 @@ public partial class TimelineView
     private ScrollViewer TasksScrollViewer => ebg;
     private Slider TrackHeightSlider => ebu;
     private ScrollViewer TracksScrollViewer => ebv;
+    // The track-header list, which follows the tracks' vertical offset.
+    private ScrollViewer RulerScrollViewer => ebr;
     private ScrollViewer ScrollViewer => ebv;
     private Grid TimelineCanvas => ebz;
     private Grid TimelineRootGrid => ebz;

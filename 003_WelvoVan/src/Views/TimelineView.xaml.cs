@@ -67,6 +67,7 @@ public partial class TimelineView : UserControl
     {
         // Synchronise ruler scroll offset vertically
         RulerScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
+        RulerHostScrollViewer.ScrollToHorizontalOffset(TracksScrollViewer.HorizontalOffset);
         
         // Push updated physical constraints into the VM context loop
         if (DataContext is TimelineViewModel viewModel)
