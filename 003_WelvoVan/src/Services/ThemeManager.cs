@@ -30,7 +30,8 @@ namespace WelvoVan.Services
 
             // Both palettes are rebuilt on every call. A key present in only one palette keeps the
             // previous theme's value after switching.
-            var tokens = theme == AppTheme.Dark ? DarkModeTokens() : LightModeTokens();
+            // Monochrome and Blue are both dark themes; only Light takes the light palette.
+            var tokens = theme != AppTheme.Light ? DarkModeTokens() : LightModeTokens();
 
             foreach (var (key, hex) in tokens)
             {
@@ -61,7 +62,7 @@ namespace WelvoVan.Services
             }
 
             // Update checkerboard transparency pattern
-            if (theme == AppTheme.Dark)
+            if (theme != AppTheme.Light)
             {
                 // Arguments are background colour, checker colour, cell size and inset. The
                 // brushes are frozen, so they are rebuilt rather than recoloured.

@@ -288,6 +288,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         DefaultLayerHeight = settings.DefaultLayerHeight > 0 ? settings.DefaultLayerHeight : 80;
         TimelineThumbnailMode = settings.TimelineThumbnailMode;
         PreviewQuality = settings.PreviewQuality;
+        // The theme goes first: its ThemeChanged resets the timeline colours to the theme's
+        // defaults, and ApplyPreferences then puts the saved colours back.
+        string theme = settings.Theme ?? "Monochrome";
+        // Any theme other than exactly "Blue", including null, resolves to Monochrome so exactly
+        // one theme flag is true.
+        IsMonochromeTheme = theme != "Blue";
+        IsBlueTheme = theme == "Blue";
+        ThemeManager.ApplyTheme(IsBlueTheme ? AppTheme.Blue : AppTheme.Monochrome);
         ApplyPreferences();
         if (Timeline != null)
         {
@@ -304,12 +312,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // needs Preview to be set.
         _audioMixerEngine.SetMonitorMode(Preview.AudioMonitorMode);
         _audioMixerEngine.SetNormalizeTargetDb(Preview.AudioNormalizeTargetDb);
-        string theme = settings.Theme ?? "Monochrome";
-        // Any theme other than exactly "Blue", including null, resolves to Monochrome so exactly
-        // one theme flag is true.
-        IsMonochromeTheme = theme != "Blue";
-        IsBlueTheme = theme == "Blue";
-        ThemeManager.ApplyTheme(IsBlueTheme ? AppTheme.Blue : AppTheme.Monochrome);
         OnPropertyChanged(nameof(AutoSaveIntervalMinutes));
         OnPropertyChanged(nameof(DefaultLayerHeight));
         OnPropertyChanged(nameof(TimelineThumbnailMode));

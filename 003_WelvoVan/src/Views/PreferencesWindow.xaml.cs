@@ -32,9 +32,13 @@ public partial class PreferencesWindow : Window
 
     private void OnOkClicked(object sender, RoutedEventArgs e)
     {
+        // OK by Enter leaves the focused text box unsaved (its binding updates on lost focus).
+        (System.Windows.Input.Keyboard.FocusedElement as System.Windows.Controls.TextBox)?.GetBindingExpression(System.Windows.Controls.TextBox.TextProperty)?.UpdateSource();
         var current = _viewModel?.SettingsService.CurrentSettings;
         if (current != null && _edited != null)
         {
+            // Through its setter, which retimes the auto-save timer; the copy below bypasses it.
+            _viewModel!.AutoSaveIntervalMinutes = _edited.AutoSaveIntervalMinutes;
             foreach (var p in typeof(AppSettings).GetProperties())
                 if (p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0)
                     p.SetValue(current, p.GetValue(_edited));
