@@ -452,7 +452,7 @@ public sealed class LayerVideoCompositor : IDisposable
                     scale = (float)Math.Clamp(
                         (timelineSeconds - (c.Segment.TimelineOutSeconds - c.Segment.TailOverlapDuration)) / c.Segment.TailOverlapDuration,
                         0.0, 1.0);
-                    var tailTrans = c.Segment.TailTransitionKind ?? c.Segment.TransitionKind;
+                    var tailTrans = (c.Segment.TailTransitionKind ?? c.Segment.TransitionKind)?.Replace(' ', '-');
                     isOut = true;
 
                     // During a tail overlap, only wipe and dip transitions move the outgoing clip.
@@ -532,7 +532,7 @@ public sealed class LayerVideoCompositor : IDisposable
 
                 if (!string.IsNullOrEmpty(trans) && scale < 0.999f)
                 {
-                    string t = trans.Trim().ToLowerInvariant();
+                    string t = trans.Trim().ToLowerInvariant().Replace(' ', '-');
                     // Without a canvas size, slide distances assume 1920×1080.
                     float wCanvas = _canvasW > 0 ? (float)_canvasW : 1920f;
                     float hCanvas = _canvasH > 0 ? (float)_canvasH : 1080f;

@@ -323,7 +323,7 @@ public static partial class RenderPipelineOrchestrator
             return;
         }
 
-        if (kindName.Equals("DipToBlack", StringComparison.OrdinalIgnoreCase))
+        if (kindName.Equals("DipToBlack", StringComparison.OrdinalIgnoreCase) || kindName == TransitionKind.FadeToBlack)
         {
             parts.Add($"fade=t={direction}:color=black:st={FormatSeconds(start)}:d={FormatSeconds(duration)}");
             return;
@@ -377,6 +377,8 @@ public static partial class RenderPipelineOrchestrator
     /// </summary>
     private static string? BuildWipeMaskExpr(string kind, string progress, bool isFadeIn)
     {
+        // The timeline's kinds ("Wipe Right (Soft 30%)") are spelt as the names below ("WipeRightSoft").
+        kind = kind.Replace(" (Soft 30%)", "Soft").Replace(" ", "");
         if (kind.Equals("WipeRight", StringComparison.OrdinalIgnoreCase) || kind.Equals("wipe-right", StringComparison.OrdinalIgnoreCase))
         {
             if (!isFadeIn)
