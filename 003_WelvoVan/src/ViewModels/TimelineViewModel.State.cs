@@ -71,7 +71,8 @@ public partial class TimelineViewModel
     private const string DefaultBgmTransportPlaceAlign = "Start";
 
     private Action<TimeSpan>? OnTimelineSeek => PlayheadMoved;
-    public event Action<TimelineSequence>? TimelineRenamed;
+    // A rename is a metadata change: the tab strip and the nest items in the pool follow it.
+    private Action<TimelineSequence>? TimelineRenamed => jic;
 
     public double ProjectFps { get; set; } = 25.0;
     public double TimelineDurationMs => TimelineDuration.TotalMilliseconds;
