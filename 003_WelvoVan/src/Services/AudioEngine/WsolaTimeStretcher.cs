@@ -23,6 +23,9 @@ namespace WelvoVan.Services.AudioEngine
         private readonly float[] _prevWindow   = new float[WindowFrames];
         private readonly float[] _pullScratch  = new float[WindowFrames * Channels * 4];
         private bool _firstWindow;
+        // Nominal start of the next window, in frames from the start of _inputBuf (the last
+        // chosen window); it moves hopOut per output hop, so the input advances at the speed.
+        private int _nominal;
 
         public void Reset()
         {
@@ -30,6 +33,7 @@ namespace WelvoVan.Services.AudioEngine
             _outputBuf.Clear();
             Array.Clear(_prevWindow, 0, _prevWindow.Length);
             _firstWindow = false;
+            _nominal = 0;
         }
 
         /// <summary>
@@ -67,7 +71,7 @@ namespace WelvoVan.Services.AudioEngine
                 int available = _inputBuf.Count / Channels;
                 // With less than one window left the remainder is emitted raw. Later calls then
                 // return only what further source reads provide.
-                if (available < WindowFrames)
+                if (available < Math.Max(0, _nominal) + WindowFrames)
                 {
                     // Tail: emit what remains and stop
                     for (int i = 0; i < _inputBuf.Count; i++) _outputBuf.Add(_inputBuf[i]);
@@ -82,19 +86,17 @@ namespace WelvoVan.Services.AudioEngine
                     for (int i = 0; i < WindowFrames; i++)
                         _prevWindow[i] = _inputBuf[WindowFrames + i];
                     _firstWindow = true;
-
-                    int consumed = WindowFrames * Channels;
-                    _inputBuf.RemoveRange(0, consumed);
+                    _nominal = hopOut;
                     continue;
                 }
 
                 // Correlation search: slide position R ± around hopOut
-                int inputPos = hopOut;
+                int inputPos = _nominal;
                 int srchLo   = Math.Max(0, inputPos - SearchRadius);
                 // srchHi can fall below srchLo when the input runs short. The loop is then skipped
                 // and bestPos falls back to min(hopOut, srchHi).
                 int srchHi   = Math.Min(available - WindowFrames, inputPos + SearchRadius);
-                int bestPos  = Math.Min(inputPos, srchHi);
+                int bestPos  = Math.Max(0, Math.Min(inputPos, srchHi));
                 float bestSAD = float.MaxValue;
 
                 for (int pos = srchLo; pos <= srchHi; pos += 2)
@@ -130,9 +132,10 @@ namespace WelvoVan.Services.AudioEngine
                 for (int i = 0; i < WindowFrames; i++)
                     _prevWindow[i] = _inputBuf[prevStart + i];
 
-                // Trim consumed input up to the crossfade-end
-                int trimMs = Math.Min(available, bestPos + HopFrames);
+                // Trim consumed input up to the chosen window, which the buffer then starts at
+                int trimMs = Math.Min(available, bestPos);
                 _inputBuf.RemoveRange(0, trimMs * Channels);
+                _nominal += hopOut - trimMs;
             }
 
             // Pop requested floats into destBuffer

@@ -158,6 +158,10 @@ namespace WelvoVan.Services.RenderPipeline
                             // Sources are read only while their clip overlaps the chunk; skipped
                             // chunks do not advance the source.
                             if (chunkEnd < clipStart || rangeChunkStart > clipEnd) continue;
+                            // A clip that starts inside this chunk is read into the frames from its
+                            // start on, so its first source sample lands on clipStart.
+                            int lead = clipStart > rangeChunkStart ? (int)Math.Round((clipStart - rangeChunkStart) * SampleRate) * Channels : 0;
+                            if (lead >= thisChunk) continue;
 
                             int samplesRead;
                             // Speeds within 0.005 of 1.0 read directly; others go through one
@@ -165,7 +169,7 @@ namespace WelvoVan.Services.RenderPipeline
                             // over.
                             if (Math.Abs(desc.Speed - 1.0) < 0.005)
                             {
-                                samplesRead = engine.ReadSource(sid, readBuffer, thisChunk);
+                                samplesRead = engine.ReadSource(sid, readBuffer, thisChunk - lead);
                             }
                             else
                             {
@@ -174,7 +178,7 @@ namespace WelvoVan.Services.RenderPipeline
                                     stretcher = new WsolaTimeStretcher();
                                     stretchers[sid] = stretcher;
                                 }
-                                samplesRead = stretcher.Process((buffer, count) => engine.ReadSource(sid, buffer, count), readBuffer, thisChunk, desc.Speed);
+                                samplesRead = stretcher.Process((buffer, count) => engine.ReadSource(sid, buffer, count), readBuffer, thisChunk - lead, desc.Speed);
                             }
                             if (samplesRead <= 0) continue;
 
@@ -185,7 +189,7 @@ namespace WelvoVan.Services.RenderPipeline
                             // Interleaved stereo: even indices are left, odd are right.
                             for (int i = 0; i < samplesRead; i += 2)
                             {
-                                var localSec = rangeChunkStart + i / 2.0 / SampleRate;
+                                var localSec = rangeChunkStart + (i + lead) / 2.0 / SampleRate;
                                 // Fade gain is evaluated per frame against the clip's timeline
                                 // span.
                                 var fade = (float)FadeEvaluation.CalculateAudioGain(localSec, clipStart, clipEnd, fadeState);
@@ -195,11 +199,11 @@ namespace WelvoVan.Services.RenderPipeline
                                 var leftGain = (float)Math.Clamp(1.0 - sourcePan, 0.0, 1.0) * gain;
                                 var rightGain = (float)Math.Clamp(1.0 + sourcePan, 0.0, 1.0) * gain;
 
-                                mixBuffer[i] += readBuffer[i] * leftGain;
+                                mixBuffer[i + lead] += readBuffer[i] * leftGain;
                                 // Guards an odd sample count so the right sample is never read
                                 // past samplesRead.
                                 if (i + 1 < samplesRead)
-                                    mixBuffer[i + 1] += readBuffer[i + 1] * rightGain;
+                                    mixBuffer[i + lead + 1] += readBuffer[i + 1] * rightGain;
                             }
                         }
 
