@@ -375,6 +375,15 @@ namespace WelvoVan.Services.AudioEngine
                     double sourceOffset = desc.GetSourceOffset(playhead).TotalSeconds;
                     if (sourceOffset < 0) sourceOffset = 0;
 
+                    // A source decodes one file in one direction; a clip whose file or direction
+                    // changed since it was opened gets a new source.
+                    if (_sourceIds.TryGetValue(desc.ClipId, out int openedId) && _sourceDescriptors.TryGetValue(desc.ClipId, out var opened)
+                        && (opened.IsReversed != desc.IsReversed || opened.FilePath != desc.FilePath))
+                    {
+                        _nativeEngine?.RemoveSource(openedId);
+                        _sourceIds.Remove(desc.ClipId);
+                    }
+
                     if (_sourceIds.TryGetValue(desc.ClipId, out int engineSourceId))
                     {
                         // Only push volume/pan changes to the native engine when they actually changed
@@ -1112,10 +1121,10 @@ namespace WelvoVan.Services.AudioEngine
 
                             double clipStart = desc.StartTime.TotalSeconds;
                             double clipEnd = desc.EndTime.TotalSeconds;
-                            // A 50 ms tolerance on each clip edge keeps sources just before their
-                            // start or just past their end in the mix. Fade evaluation then
-                            // decides how loud they are.
-                            if (_audioDecoderHeadSeconds < clipStart - 0.05 || _audioDecoderHeadSeconds > clipEnd + 0.05) continue;
+                            // A source joins the chunk in which its clip starts (it is placed at its
+                            // start below) and stays 50 ms past its end. Fade evaluation then
+                            // decides how loud it is.
+                            if (_audioDecoderHeadSeconds < clipStart - 4096.0 / SampleRate * (PlaybackSpeed > 0d ? PlaybackSpeed : 1d) || _audioDecoderHeadSeconds > clipEnd + 0.05) continue;
                             if (engine.IsSourceEof(kvp.Value)) continue;
 
                             _cachedActiveAudioSources.Add((kvp.Value, desc));
@@ -1146,12 +1155,16 @@ namespace WelvoVan.Services.AudioEngine
                     double rate = Math.Max(0.05, desc.Speed * speed);
                     int framesWanted = chunkSize / 2;
                     int produced;
+                    // A clip that starts inside this chunk is read into the frames from its start on.
+                    int lead = clipStart > _audioDecoderHeadSeconds ? Math.Min(framesWanted, (int)Math.Round((clipStart - _audioDecoderHeadSeconds) / speed * SampleRate)) : 0;
+                    framesWanted -= lead;
+                    if (framesWanted <= 0) continue;
 
                     // Rates within 0.5% of 1.0 skip resampling, so normal-speed playback reads
                     // samples straight through with no interpolation cost.
                     if (Math.Abs(rate - 1.0) < 0.005)
                     {
-                        produced = engine.ReadSource(nativeSourceId, sourceBuffer, chunkSize);
+                        produced = engine.ReadSource(nativeSourceId, sourceBuffer, framesWanted * 2);
                     }
                     else
                     {
@@ -1213,13 +1226,13 @@ namespace WelvoVan.Services.AudioEngine
                     {
                         // Fade times advance by speed per output frame, so the fade envelope
                         // follows timeline time rather than output time.
-                        double sampleTime = _audioDecoderHeadSeconds + j / 2.0 / SampleRate * speed;
+                        double sampleTime = _audioDecoderHeadSeconds + (j / 2.0 + lead) / SampleRate * speed;
                         float gain = vol * (float)FadeEvaluation.CalculateAudioGain(sampleTime, clipStart, clipEnd, desc.FadeState);
 
-                        mixBuffer[j] += sourceBuffer[j] * ((float)Math.Clamp(1.0 - pan, 0.0, 1.0) * gain);
+                        mixBuffer[j + lead * 2] += sourceBuffer[j] * ((float)Math.Clamp(1.0 - pan, 0.0, 1.0) * gain);
                         if (j + 1 < produced)
                         {
-                            mixBuffer[j + 1] += sourceBuffer[j + 1] * ((float)Math.Clamp(1.0 + pan, 0.0, 1.0) * gain);
+                            mixBuffer[j + lead * 2 + 1] += sourceBuffer[j + 1] * ((float)Math.Clamp(1.0 + pan, 0.0, 1.0) * gain);
                         }
                     }
                 }
