@@ -53,7 +53,9 @@ namespace WelvoVan.Services
                 }
                 result.LatestVersion = latest;
                 result.LatestVersionRaw = latestRaw;
-                result.IsUpdateAvailable = current != null && latest > current;
+                // Missing parts count as 0, so "2027.3.65.0" on the server is not newer than "2027.3.65".
+                static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
+                result.IsUpdateAvailable = current != null && Full(latest) > Full(current);
                 result.Success = current != null;
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)

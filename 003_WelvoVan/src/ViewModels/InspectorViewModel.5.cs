@@ -191,7 +191,7 @@ namespace WelvoVan.ViewModels
                     isRename ? "New name:" : "Name (letters, numbers, spaces, - and _):",
                     isRename ? "Rename Preset" : "Save Preset",
                     suggestedName,
-                    WelvoVan.Services.TransformationPresetService.IsValidName,
+                    n => !WelvoVan.Services.TransformationPresetService.IsValidName(n),
                     isRename)
                 {
                     Owner = System.Windows.Application.Current?.MainWindow
