@@ -296,7 +296,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public void PasteSelected() => Timeline.PasteSelectedCommand.Execute(null);
 
     [RelayCommand]
-    public void SelectAll() => Timeline.SelectAllCommand.Execute(null);
+    public void SelectAll() { if (LastActiveSelectionPanel == ActiveSelectionPanel.MediaPool) MediaPool.SelectAll(); else Timeline.SelectAllCommand.Execute(null); }
 
     [RelayCommand]
     public void RippleDeleteGap() => Timeline.RippleDeleteGapCommand.Execute(null);

@@ -182,8 +182,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         clip.MediaItem = newMedia;
         clip.GraphicData = null;
         clip.ColorHex = newColorHex;
-        // The clip keeps its old source start, but the recorded action gets TimeSpan.Zero as the
-        // new source start. Redo can therefore differ from what was just applied.
+        // The clip keeps its old source start; the recorded action gets the same, so redo matches.
         clip.SourceStartTime = oldSourceStart;
         clip.Duration = newDuration;
         clip.Name = newMedia.FileName;
@@ -213,7 +212,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             oldTailThumbnail,
             oldFilmstrip,
             newMedia,
-            TimeSpan.Zero,
+            oldSourceStart,
             newDuration,
             newMedia.FileName,
             oldGraphicData,

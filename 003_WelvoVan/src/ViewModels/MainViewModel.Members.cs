@@ -297,7 +297,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         if (clip == null || media == null) return;
         ReplaceClipWithMediaItem(clip, media);
-        if (end > start) clip.Duration = end - start;
+        if (end > start) { clip.SourceStartTime = TimeSpan.Zero; clip.Duration = end - start; }
         Timeline.UpdateTimelineDuration();
     }
 

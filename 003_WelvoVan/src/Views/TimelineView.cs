@@ -555,6 +555,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 						{
 							mainVm.ReplaceClipOnlyAsync(replaceTarget, path);
 							e.Handled = true;
+							return;
 						}
 					}
 				}
