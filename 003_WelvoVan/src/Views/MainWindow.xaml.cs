@@ -901,7 +901,8 @@ namespace WelvoVan.Views
                 }
             }
 
-            if (e.Key == Key.D && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
+            // Ctrl+Shift+D is left to the preview's diagnostics toggle.
+            if (e.Key == Key.D && Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
             {
                 _viewModel.Timeline.DuplicateClipCommand.Execute(null);
                 e.Handled = true;
