@@ -1625,6 +1625,8 @@ namespace WelvoVan.Services
                 PositionX = k.PositionX,
                 PositionY = k.PositionY,
                 Scale = k.Scale <= 0 ? 1.0 : k.Scale,
+                ScaleX = k.ScaleX,
+                ScaleY = k.ScaleY,
                 Rotation = k.Rotation,
                 RotationX = k.RotationX,
                 RotationY = k.RotationY,
@@ -1679,7 +1681,8 @@ namespace WelvoVan.Services
                 Right = k.Right,
                 Bottom = k.Bottom,
                 CornerRadius = k.CornerRadius,
-                Rotation = k.Rotation
+                Rotation = k.Rotation,
+                Feather = k.Feather
             }), enabled);
             return cropTrack;
         }

@@ -196,7 +196,7 @@ namespace WelvoVan.Services
                     );
                     markersNode.Add(markerElem);
                 }
-                sequence.Add(markersNode);
+                sequence.Add(markersNode.Elements());
             }
 
             // The extension block is added after media and markers so that the standard elements
@@ -1169,7 +1169,7 @@ namespace WelvoVan.Services
             try
             {
                 var full = System.IO.Path.GetFullPath(filePath).Replace('\\', '/');
-                return "file://" + full.TrimStart('/');
+                return "file:///" + full.TrimStart('/');
             }
             catch
             {

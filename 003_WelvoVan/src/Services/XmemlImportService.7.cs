@@ -146,9 +146,8 @@ public static partial class XmemlImportService
             using (var file = new ProgressStream(xmlFilePath, fileLen, pos =>
                 tprog.Report(MapFraction(pos, fileLen, 0, ProgressFileLoaded), "载入FCP7 XML", FormatBytes(pos))))
             {
-                // DTD processing is prohibited, so a document carrying a DTD fails to load and is
-                // reported as InvalidDataException below.
-                using (var reader = XmlReader.Create(file, new XmlReaderSettings { IgnoreWhitespace = true, DtdProcessing = DtdProcessing.Prohibit }))
+                // The <!DOCTYPE xmeml> that XMEML files carry is skipped, not processed.
+                using (var reader = XmlReader.Create(file, new XmlReaderSettings { IgnoreWhitespace = true, DtdProcessing = DtdProcessing.Ignore }))
                     document = XDocument.Load(reader);
             }
         }
@@ -527,10 +526,12 @@ public static partial class XmemlImportService
 
         if (videoElement != null)
         {
-            // Width and height are read as direct children of media/video; when missing they stay
-            // 0 and Import infers the size from the file resources.
-            sequence.Width = (int)ParseDouble(Text(videoElement, "width"), 0.0);
-            sequence.Height = (int)ParseDouble(Text(videoElement, "height"), 0.0);
+            // Width and height are read from media/video, else from its format/samplecharacteristics
+            // (where the exporter writes them); when missing they stay 0 and Import infers the
+            // size from the file resources.
+            var formatChars = videoElement.Element("format")?.Element("samplecharacteristics");
+            sequence.Width = (int)ParseDouble(Text(videoElement, "width") ?? Text(formatChars, "width"), 0.0);
+            sequence.Height = (int)ParseDouble(Text(videoElement, "height") ?? Text(formatChars, "height"), 0.0);
         }
 
         var allTracks = new List<(XElement el, XmemlMediaKind kind)>();
