@@ -529,12 +529,11 @@ namespace WelvoVan.Services
                                 usedMediaFileNames,
                                 overwriteExisting);
 
-                        // Written relative to the nest .flex, for example "media/clip_1.mp4". Only
-                        // the nest's ProjectMediaItem records change; the live MediaItem shared
-                        // with the root timeline is left untouched.
+                        // Written relative to the nest .flex, for example ".\media\clip_1.mp4", so
+                        // the load resolves it. Only the nest's ProjectMediaItem records change;
+                        // the live MediaItem shared with the root timeline is left untouched.
                         sourceMediaPath =
-                            "media/" +
-                            Path.GetFileName(copiedPath);
+                            ProjectService.MakePathRelative(copiedPath, destinationProjectFilePath);
                     }
                     catch (Exception ex)
                     {
@@ -569,8 +568,7 @@ namespace WelvoVan.Services
                                 overwriteExisting);
 
                         sourceProxyPath =
-                            "proxies/" +
-                            Path.GetFileName(copiedProxyPath);
+                            ProjectService.MakePathRelative(copiedProxyPath, destinationProjectFilePath);
                     }
                     catch (Exception ex)
                     {

@@ -1270,10 +1270,11 @@ namespace WelvoVan.Services
                 PositionY = projClip.PositionY,
                 CenterPointX = projClip.CenterPointX,
                 CenterPointY = projClip.CenterPointY,
+                // Set before the scales: in uniform mode each scale setter overwrites the other two.
+                IsUniformScale = projClip.IsUniformScale,
                 Scale = projClip.Scale > 0 ? projClip.Scale : 1.0,
                 ScaleX = projClip.ScaleX > 0 ? projClip.ScaleX : (projClip.Scale > 0 ? projClip.Scale : 1.0),
                 ScaleY = projClip.ScaleY > 0 ? projClip.ScaleY : (projClip.Scale > 0 ? projClip.Scale : 1.0),
-                IsUniformScale = projClip.IsUniformScale,
                 IsCropBeforeTransform = projClip.IsCropBeforeTransform,
                 // Rotation
                 Rotation = projClip.Rotation,
@@ -1576,7 +1577,7 @@ namespace WelvoVan.Services
         // Stores paths inside the project folder relative to it, so a moved project
         // still resolves its media. Paths outside the project folder (or an empty
         // anchor) stay absolute. Inverse of MakePathAbsolute.
-        private static string MakePathRelative(string absolutePath, string projectFilePath)
+        internal static string MakePathRelative(string absolutePath, string projectFilePath)
         {
             // A null path is stored as an empty string; with no project path, nothing can be
             // anchored.
