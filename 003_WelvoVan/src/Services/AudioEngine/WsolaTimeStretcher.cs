@@ -90,11 +90,11 @@ namespace WelvoVan.Services.AudioEngine
                     continue;
                 }
 
-                // Correlation search: slide position R ± around hopOut
+                // Correlation search: slide position R ± around the nominal position
                 int inputPos = _nominal;
                 int srchLo   = Math.Max(0, inputPos - SearchRadius);
                 // srchHi can fall below srchLo when the input runs short. The loop is then skipped
-                // and bestPos falls back to min(hopOut, srchHi).
+                // and bestPos falls back to the nominal position, clamped to 0..srchHi.
                 int srchHi   = Math.Min(available - WindowFrames, inputPos + SearchRadius);
                 int bestPos  = Math.Max(0, Math.Min(inputPos, srchHi));
                 float bestSAD = float.MaxValue;
