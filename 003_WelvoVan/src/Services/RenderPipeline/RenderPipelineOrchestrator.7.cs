@@ -81,9 +81,11 @@ namespace WelvoVan.Services.RenderPipeline
                                 : $"{RenderPipelineConstants.CodecVp9Quality}{crf}{RenderPipelineConstants.CodecQualitySuffix}";
                             break;
                         case RenderOutputFormat.WebmVp8:
+                            // VP8 has no pure quality mode: -b:v 0 falls back to 256 kbit/s and its
+                            // CQ level runs 4..63, so the level is held under a high ceiling.
                             videoCodec = useCustomBitrate
                                 ? $"-c:v libvpx -b:v {job.Bitrate}{RenderPipelineConstants.CodecBitrateSuffix}"
-                                : $"-c:v libvpx -b:v 0 -crf {crf}{RenderPipelineConstants.CodecQualitySuffix}";
+                                : $"-c:v libvpx -crf {Math.Max(4, crf)} -b:v 50M{RenderPipelineConstants.CodecBitrateSuffix}";
                             break;
                         case RenderOutputFormat.Mp4Av1:
                         case RenderOutputFormat.WebmAv1:
