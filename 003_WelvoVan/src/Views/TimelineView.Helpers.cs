@@ -33,6 +33,29 @@ public partial class TimelineView
 
     private void FitToWindow() => ViewModel?.FitToContent();
 
+    /// <summary>Hooks the view-model requests that only the view can carry out (zoom to fit, centre on the playhead).</summary>
+    private void OnViewModelChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if (e.OldValue is TimelineViewModel old) { old.FitToContentRequested -= FitContentToViewport; old.RequestCenterOnPlayhead -= CenterOnPlayhead; }
+        if (e.NewValue is TimelineViewModel vm) { vm.FitToContentRequested += FitContentToViewport; vm.RequestCenterOnPlayhead += CenterOnPlayhead; }
+    }
+
+    /// <summary>Zooms so that everything up to the last clip's end fills the viewport, scrolled to the start.</summary>
+    private void FitContentToViewport()
+    {
+        if (ViewModel is not { } vm || TracksScrollViewer.ViewportWidth <= 0 || vm.MaxClipEndTime <= TimeSpan.Zero) return;
+        vm.PixelsPerSecond = Math.Clamp(TracksScrollViewer.ViewportWidth / vm.MaxClipEndTime.TotalSeconds, TimelineViewModel.MinPixelsPerSecond, TimelineViewModel.MaxPixelsPerSecond);
+        TracksScrollViewer.ScrollToHorizontalOffset(0);
+    }
+
+    /// <summary>Scrolls so the playhead stands in the middle of the viewport.</summary>
+    private void CenterOnPlayhead()
+    {
+        if (ViewModel is not { } vm) return;
+        TracksScrollViewer.UpdateLayout();
+        TracksScrollViewer.ScrollToHorizontalOffset(Math.Max(0, vm.PlayheadPosition.TotalSeconds * vm.PixelsPerSecond - TracksScrollViewer.ViewportWidth / 2));
+    }
+
     /// <summary>Zooms while keeping the playhead at the same place in the viewport.</summary>
     private void ApplyZoomAnchoredOnPlayhead(double newZoom)
     {

@@ -18,6 +18,7 @@ public partial class TimelineView : UserControl
     public TimelineView()
     {
         InitializeComponent();
+        DataContextChanged += OnViewModelChanged;
     }
 
     private void OnTracksPreviewMouseUp(object sender, MouseButtonEventArgs e)
