@@ -415,10 +415,10 @@ public static partial class RenderPipelineOrchestrator
             }
         }
 
-        // Enabled effects after the first mask run after the transform, so masks follow the moved
-        // clip.
+        // The first mask and the enabled effects after it run after the transform, so masks follow
+        // the moved clip.
         var remainingMaskEffects = firstMaskIdx >= 0
-            ? clip.Effects.Skip(firstMaskIdx + 1).Where(e => e.IsEnabled).ToList()
+            ? clip.Effects.Skip(firstMaskIdx).Where(e => e.IsEnabled).ToList()
             : new List<ClipEffect>();
 
         if (remainingMaskEffects.Count > 0)
