@@ -614,7 +614,7 @@ namespace WelvoVan.ViewModels
             int before = cropTrack.Keyframes.Count;
             cropTrack.AddOrUpdate(curTime,
             
-            CropLeft, CropTop, CropRight, CropBottom, CropCornerRadius, CropRotation, EasingLibrary.Linear);
+            CropLeft, CropTop, CropRight, CropBottom, CropCornerRadius, CropRotation, CropFeather, EasingLibrary.Linear);
             track.NotifyCropTrackChanged();
             // The time lists are only rebuilt when a key was added, not when an existing key was
             // just updated.
@@ -668,7 +668,7 @@ namespace WelvoVan.ViewModels
             var before = ClipSnapshot.Capture(track);
             double time = Math.Clamp(seconds, 0, CropTrackDuration);
 
-            cropTrack.AddOrUpdate(time, CropLeft, CropTop, CropRight, CropBottom, CropCornerRadius, CropRotation, EasingLibrary.Linear);
+            cropTrack.AddOrUpdate(time, CropLeft, CropTop, CropRight, CropBottom, CropCornerRadius, CropRotation, CropFeather, EasingLibrary.Linear);
             track.NotifyCropTrackChanged();
             RecordSnapshotForClip(track, before, "Add Crop Key");
 
