@@ -97,11 +97,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
             var track = item.layer;
             var clip = item.clip;
 
-            // Each clip is removed before its undo action is built. The undo counterpart of a
-            // removal is an AddClipAction that puts the clip back on the same track index.
-            track.Clips.Remove(clip);
+            // The delete action is built before the clip is removed, so it keeps the clip's slot;
+            // its undo puts the clip back on the same track.
             int trackIndex = Timeline.Tracks.IndexOf(track);
-            allActions.Add(new AddClipAction(Timeline, clip, trackIndex));
+            allActions.Add(new DeleteClipAction(Timeline, clip, trackIndex));
+            track.Clips.Remove(clip);
         }
 
         if (allActions.Count > 0)

@@ -82,9 +82,10 @@ namespace WelvoVan.ViewModels
          [RelayCommand]
         private void ShowAudios()
         {
-            // Clearing all three legacy flags first leaves ActiveTypeFilter as the only type
-            // filter in effect.
+            // Clearing the legacy flags and the text, shape and nest filters first leaves
+            // ActiveTypeFilter as the only filter in effect.
             _showAudiosOnly = _showImagesOnly = _showGraphicsOnly = false;
+            idw = idy = ieb = false;
             // Choosing the type that is already active clears the filter, so the same command
             // switches it on and off.
             ActiveTypeFilter = ActiveTypeFilter == MediaType.Audio ? null : MediaType.Audio;
@@ -95,6 +96,7 @@ namespace WelvoVan.ViewModels
         private void ShowImages()
         {
             _showAudiosOnly = _showImagesOnly = _showGraphicsOnly = false;
+            idw = idy = ieb = false;
             ActiveTypeFilter = ActiveTypeFilter == MediaType.Image ? null : MediaType.Image;
             ApplyFilter();
         }

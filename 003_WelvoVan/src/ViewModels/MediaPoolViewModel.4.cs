@@ -625,7 +625,7 @@ public partial class MediaPoolViewModel : ObservableObject
 
     partial void OnViewModeChanged(MediaPoolViewMode value)
     {
-        OnPropertyChanged("IsGridView");
+        OnPropertyChanged(nameof(IsThumbnailsView));
         OnPropertyChanged("IsListView");
         OnPropertyChanged(nameof(CardHeight));
         OnPropertyChanged(nameof(ThumbnailHeight));

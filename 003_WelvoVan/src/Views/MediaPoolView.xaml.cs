@@ -1157,6 +1157,9 @@ namespace WelvoVan.Views
             viewItem.Items.Add(listItem);
 
             contextMenu.Items.Add(viewItem);
+            contextMenu.Items.Add(new Separator());
+            contextMenu.Items.Add(new MenuItem { Header = "Remove Unused Media...", Command = vm.RemoveUnusedMediaCommand });
+            contextMenu.Items.Add(new MenuItem { Header = "Clear All...", Command = vm.ClearAllCommand });
 
             contextMenu.PlacementTarget = ContainerGrid;
             contextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
