@@ -90,7 +90,7 @@ public sealed class Space3DService
         return true;
     }
 
-    /// <summary>Base64 PNG of the page canvas at the given size, or an empty string on timeout.</summary>
+    /// <summary>PNG data URI of the page canvas at the given size, or an empty string on timeout.</summary>
     public async Task<string> CaptureFrameAsync(int frameIndex, int canvasWidth, int canvasHeight, int timeoutMs)
     {
         var message = new Space3DCaptureMessage { FrameIndex = frameIndex, RequestId = Guid.NewGuid().ToString("N"), CanvasW = canvasWidth, CanvasH = canvasHeight };
@@ -200,17 +200,19 @@ function source(l) {
     el.src = l.sourceUri; el.muted = true; el.onload = el.onloadeddata = () => scene && draw();
     media[l.sourceUri] = el;
   }
-  if (l.type === 'video' && Math.abs(el.currentTime - l.videoOffset) > 0.02) { el.currentTime = l.videoOffset; el.onseeked = () => draw(); }
+  if (l.type === 'video' && !el.seeking && Math.abs(el.currentTime - l.videoOffset) > 0.02) { el.currentTime = l.videoOffset; el.onseeked = () => draw(); }
   return el;
 }
 function draw() {
   const s = scene; cv.width = s.canvasW || 1920; cv.height = s.canvasH || 1080;
   g.clearRect(0, 0, cv.width, cv.height);
-  const zoom = s.camera && s.camera.posZ > 0 ? 800 / s.camera.posZ : 1;
+  // The camera's Y is its distance (800 = scale 1) and its Z the height; a layer's PosY points up.
+  const cam = s.camera || { posX: 0, posY: 800, posZ: 0 };
   const layers = [...s.layers].sort((a, b) => b.depthZ - a.depthZ);
   for (const l of layers) {
+    const zoom = 800 / Math.max(1, (cam.posY || 800) + l.depthZ);
     g.save(); g.globalAlpha = l.opacity;
-    g.translate(cv.width / 2 + (l.posX - (s.camera ? s.camera.posX : 0)) * zoom, cv.height / 2 + (l.posY - (s.camera ? s.camera.posY : 0)) * zoom);
+    g.translate(cv.width / 2 + (l.posX - cam.posX) * zoom, cv.height / 2 - (l.posY - cam.posZ) * zoom);
     g.rotate(l.rotZ * Math.PI / 180); g.scale(l.scale * zoom, l.scale * zoom);
     const w = l.width, h = l.height, el = source(l);
     if (l.isGraphic && l.textContent) {
@@ -222,7 +224,7 @@ function draw() {
     if (l.isSelected && !captureMode) { g.strokeStyle = '#3af'; g.lineWidth = 4; g.strokeRect(-w / 2, -h / 2, w, h); }
     g.restore();
   }
-  post({ type: 'frameRendered', time: s.time });
+  if (!Object.values(media).some(m => m.seeking || (m.tagName === 'VIDEO' && m.readyState < 2))) post({ type: 'frameRendered', time: s.time });
 }
 chrome.webview.addEventListener('message', e => {
   const m = e.data;
@@ -232,15 +234,21 @@ chrome.webview.addEventListener('message', e => {
     if (scene) draw();
     const out = document.createElement('canvas'); out.width = m.canvasW; out.height = m.canvasH;
     out.getContext('2d').drawImage(cv, 0, 0, m.canvasW, m.canvasH);
-    post({ type: 'captureResult', requestId: m.requestId, data: out.toDataURL('image/png').split(',')[1] });
+    post({ type: 'captureResult', requestId: m.requestId, data: out.toDataURL('image/png') });
   }
 });
 cv.addEventListener('click', e => {
   if (!scene) return;
   const r = cv.getBoundingClientRect(), x = (e.clientX - r.left) * cv.width / r.width - cv.width / 2, y = (e.clientY - r.top) * cv.height / r.height - cv.height / 2;
-  const hit = [...scene.layers].sort((a, b) => a.depthZ - b.depthZ).find(l => Math.abs(x - l.posX) <= l.width * l.scale / 2 && Math.abs(y - l.posY) <= l.height * l.scale / 2);
+  const cam = scene.camera || { posX: 0, posY: 800, posZ: 0 }, k = l => 800 / Math.max(1, (cam.posY || 800) + l.depthZ);
+  const hit = [...scene.layers].sort((a, b) => a.depthZ - b.depthZ).find(l => Math.abs(x / k(l) - (l.posX - cam.posX)) <= l.width * l.scale / 2 && Math.abs(-y / k(l) - (l.posY - cam.posZ)) <= l.height * l.scale / 2);
   if (hit) post({ type: 'layerSelected', id: hit.id });
 });
+// The wheel over the page never reaches the WPF host, so the page reports it as the host's wheel shortcut would.
+cv.addEventListener('wheel', e => {
+  e.preventDefault();
+  post({ type: 'wheel', axis: e.ctrlKey && e.shiftKey ? 'R' : e.ctrlKey ? 'X' : e.shiftKey ? 'Z' : 'Y', delta: (e.deltaY || e.deltaX) < 0 ? 1 : -1, isFine: e.altKey });
+}, { passive: false });
 </script></body></html>
 """;
 }

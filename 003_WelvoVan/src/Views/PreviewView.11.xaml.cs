@@ -414,7 +414,7 @@ namespace WelvoVan.Views
         }
         public async Task<bool> EnsureSpace3DInitializedAsync()
         {
-            return true;
+            return await EnsureSpace3DReadyAsync();
         }
         /// <summary>
         /// Each teardown step is wrapped in its own try so that a failure in one step does not skip
