@@ -94,7 +94,7 @@ namespace WelvoVan.ViewModels
 
                     // Decouple adjustment controls from track playhead completely.
                     // If paused, compute normalized Stage UI time mapped to this clip.
-                    if (!Preview.IsPlaying && adjustmentClip == Inspector.TargetClip && !Inspector.IsSyncTimelinePlayhead)
+                    if (!Preview.IsPlaying && adjustmentClip == Inspector.TargetClip && !Inspector.IsCameraSyncPlayhead)
                     {
                         currentT = adjustmentClip.StartTime + TimeSpan.FromSeconds(Inspector.CameraEditTime);
                     }
@@ -351,7 +351,7 @@ namespace WelvoVan.ViewModels
 
                     // Camera sample time, relative to the adjustment clip
                     double modelCamTime = (currentT - adjustmentClip.StartTime).TotalSeconds;
-                    if (!Preview.IsPlaying && adjustmentClip == Inspector.TargetClip && !Inspector.IsSyncTimelinePlayhead)
+                    if (!Preview.IsPlaying && adjustmentClip == Inspector.TargetClip && !Inspector.IsCameraSyncPlayhead)
                     {
                         modelCamTime = Inspector.CameraEditTime;
                     }
