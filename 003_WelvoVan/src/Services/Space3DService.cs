@@ -224,7 +224,7 @@ function draw() {
     if (l.isSelected && !captureMode) { g.strokeStyle = '#3af'; g.lineWidth = 4; g.strokeRect(-w / 2, -h / 2, w, h); }
     g.restore();
   }
-  if (!Object.values(media).some(m => m.seeking || (m.tagName === 'VIDEO' && m.readyState < 2))) post({ type: 'frameRendered', time: s.time });
+  if (!s.layers.some(l => { const m = media[l.sourceUri]; return m && (m.seeking || (m.tagName === 'VIDEO' && m.readyState < 2 && !m.error)); })) post({ type: 'frameRendered', time: s.time });
 }
 chrome.webview.addEventListener('message', e => {
   const m = e.data;
