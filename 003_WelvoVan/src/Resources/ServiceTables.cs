@@ -18,11 +18,6 @@ public static class AppDefaults
     public const double KeyframeBatchTimeEpsilonSeconds = 0.001;
 }
 
-public static class ProjectAutoSaveRetention
-{
-    public const int MaxBackupFiles = 10;
-}
-
 public static class ProjectDocumentDatabase
 {
     // The same family as ComponentDefaults.FontFamily.
