@@ -158,8 +158,6 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 
     private System.Windows.Threading.DispatcherTimer? _zoomDebounceTimer;
 
-    private ObservableCollection<TimelineLayer> _layers = new();
-
     [ObservableProperty]
     private TimelineClip? _selectedClip;
 
@@ -421,28 +419,6 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     // its own VM, but the wiring also runs there — this is a belt-and-braces guard).
     // This breaks the circular by-design deadlock that arises from relying on the VM property for wiring.
     public TimelineSequence? BoundSequence { get; set; }
-
-    private void OnLayersChanged(ObservableCollection<Models.TimelineLayer> value)
-    {
-        // Sync AllTracks when Layers is set via property binding
-        foreach (var track in value)
-        {
-            // Layers and AllTracks must hold the same tracks: missing ones are added here and
-            // extras are removed below, and existing ones keep their position.
-            if (!AllTracks.Contains(track))
-                AllTracks.Add(track);
-        }
-        
-        // Remove tracks that are no longer in Layers
-        var toRemove = AllTracks.Where(t => !value.Contains(t)).ToList();
-        // The removal list is built with ToList first so AllTracks is not modified while it is
-        // being enumerated.
-        foreach (var track in toRemove)
-            AllTracks.Remove(track);
-        
-        // Runs after the track sync so the duration is computed from the final set of tracks.
-        UpdateTimelineDuration();
-    }
 
     // Delegate to ActiveTimeline only
     public ObservableCollection<Models.TimelineLayer> AllTracks => ActiveTimeline?.Tracks ?? new ObservableCollection<Models.TimelineLayer>();
