@@ -440,9 +440,6 @@ public class SettingsService : ISettingsService
         return false;
     }
 
-    /// <summary>Root of the user's WelvoVan folders (Documents\WelvoVan).</summary>
-    public static string SettingsRootDirectory => FLEXStorageService.RootDirectory;
-
     /// <summary>
     /// Reads a named numeric setting: the AppSettings property of that name on the current
     /// service. False when there is no such property or it holds no number.
