@@ -41,8 +41,6 @@ namespace WelvoVan.ViewModels
         /// </summary>
         public async Task AddFilesAsync(IEnumerable<string> filePaths, Guid? binId = null)
         {
-            // With no bin given, the bin comes from ActiveBinId as it stands when the call starts.
-            // Changing the active bin later does not move clips from this batch.
             Guid? targetBin = binId;
             // Cancel any prior in-flight enrichment so a re-import doesn't collide
             // with leftover background work from the previous batch.
