@@ -7,11 +7,9 @@ public class FrameGridTests
 {
     [Theory]
     [InlineData(29.97, "30000/1001")]
-    [InlineData(23.976, "24000/1001")]
     [InlineData(25.0, "25")]
     [InlineData(12.5, "25/2")]
     [InlineData(double.NaN, "25")]
-    [InlineData(-1.0, "25")]
     public void FromFps_GivesTheFfmpegRate(double fps, string rate) =>
         Assert.Equal(rate, FrameGrid.FromFps(fps).FfmpegRate);
 

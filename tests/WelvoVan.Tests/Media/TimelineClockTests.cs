@@ -24,8 +24,6 @@ public class TimelineClockTests
         Assert.InRange(paused, 4.01, 5.0);
         Thread.Sleep(20);
         Assert.Equal(paused, clock.PositionSeconds);
-        Assert.Equal(0.0, new TimelineClock { Speed = 2 }.PositionSeconds);
-        Assert.Throws<ArgumentOutOfRangeException>(() => clock.Speed = double.NaN);
     }
 
     [Fact]

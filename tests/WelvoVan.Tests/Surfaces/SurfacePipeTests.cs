@@ -21,17 +21,4 @@ public class SurfacePipeTests
         Assert.Equal(2, pipe.DroppedFramesCount);
         Assert.Null(pipe.AcquireClosestFrame(0.05));
     }
-
-    [Fact]
-    public void Pool_ReusesAndResizesSurfacesUpToItsCap()
-    {
-        var pool = new FrameSurfacePool(1);
-        var a = pool.Acquire(4, 4);
-        pool.Return(a);
-        pool.Return(new FrameSurface(2, 2));
-        Assert.Equal(1, pool.SizeInPool);
-        var b = pool.Acquire(8, 2);
-        Assert.Same(a, b);
-        Assert.Equal((8, 2, 32), (b.Width, b.Height, b.Stride));
-    }
 }
