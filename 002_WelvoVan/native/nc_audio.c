@@ -1,7 +1,10 @@
 /* NativeCore: the audio mixer and its sources. Each source decodes its file to interleaved float
  * samples (the mixer's channel count, stereo in the editor) at the mixer's rate, from its offset,
  * forwards or, when reversed, backwards. Volume, pan and speed are kept with the source; the C#
- * callers apply gain, pan, fades and speed to what nc_audio_source_read hands back. */
+ * callers apply gain, pan, fades and speed to what nc_audio_source_read hands back, and
+ * nc_audio_mixer_read applies them itself: at the mixer's timeline position t each source stands at
+ * offset + t * speed (offset - t * speed when reversed). Also the peaks (nc_audio_peaks_*). */
+#include <math.h>
 #include <stdlib.h>
 #include <string.h>
 #include <libavformat/avformat.h>
@@ -27,6 +30,7 @@ typedef pthread_mutex_t nc_mutex;
 #endif
 
 #define REVERSE_WINDOW_SECONDS 0.5
+#define PEAKS_RATE 44100
 
 typedef struct Source {
     int id;
@@ -45,11 +49,15 @@ typedef struct Source {
     double rev_pos;      /* reversed: source time where the unread part ends */
     double volume, pan, offset;
     float speed;
+    int have;            /* mixer reads: 0 after a seek, 1 prev and cur held, 2 prev is the last frame */
+    double phase;        /* mixer reads: position between prev and cur */
     struct Source* next;
+    float hist[];        /* prev and cur, one sample frame each */
 } Source;
 
 typedef struct Mixer {
     int rate, channels, next_id;
+    double pos;          /* timeline seconds of the next nc_audio_mixer_read */
     Source* sources;
     nc_mutex lock;
 } Mixer;
@@ -167,12 +175,113 @@ static void fill_reversed(Source* s, Mixer* m)
 static void source_seek(Source* s, double t)
 {
     s->eof = 0;
+    s->have = 0;
     if (s->reversed) {
         s->rev_pos = t;
         s->len = s->pos = 0;
     } else {
         decoder_seek(s, t);
     }
+}
+
+/* Speeds below 0.05 play at 0.05, as in AudioMixerEngine. */
+static double source_speed(Source* s)
+{
+    return s->speed > 0.05f ? s->speed : 0.05;
+}
+
+/* The source time at the mixer's timeline position t. */
+static double source_time(Source* s, double t)
+{
+    return s->reversed ? s->offset - t * source_speed(s) : s->offset + t * source_speed(s);
+}
+
+/* Reads up to want floats (whole sample frames) from where the source stands; 0 at its end. */
+static int source_pull(Mixer* m, Source* s, float* dst, int want)
+{
+    int n = 0;
+    want -= want % m->channels;
+    while (n < want && !s->eof) {
+        if (s->pos == s->len) {
+            if (s->reversed) {
+                if (s->rev_pos <= 0) { s->eof = 1; break; }
+                fill_reversed(s, m);
+            } else if (s->done || decode_more(s, m) < 0) {
+                if (s->pos == s->len) s->eof = 1;
+            }
+            continue;
+        }
+        int k = s->len - s->pos;
+        if (k > want - n) k = want - n;
+        memcpy(dst + n, s->buf + s->pos, (size_t)k * sizeof(float));
+        s->pos += k;
+        n += k;
+    }
+    return n;
+}
+
+/* Opens path's best audio stream, decoded to the mixer's rate and channels. */
+static int source_open(Mixer* m, const char* path, Source** out)
+{
+    Source* s = calloc(1, sizeof(Source) + 2 * (size_t)m->channels * sizeof(float));
+    if (!s) return NC_ERR_OUT_OF_MEMORY;
+    const AVCodec* codec = NULL;
+    if (avformat_open_input(&s->fmt, path, NULL, NULL) < 0) { free(s); return NC_ERR_NOT_FOUND; }
+    int rc = NC_ERR_UNSUPPORTED;
+    if (avformat_find_stream_info(s->fmt, NULL) < 0 ||
+        (s->stream = av_find_best_stream(s->fmt, AVMEDIA_TYPE_AUDIO, -1, -1, &codec, 0)) < 0) goto fail;
+    s->dec = avcodec_alloc_context3(codec);
+    s->pkt = av_packet_alloc();
+    s->frm = av_frame_alloc();
+    if (!s->dec || !s->pkt || !s->frm) { rc = NC_ERR_OUT_OF_MEMORY; goto fail; }
+    avcodec_parameters_to_context(s->dec, s->fmt->streams[s->stream]->codecpar);
+    if (avcodec_open2(s->dec, codec, NULL) < 0) goto fail;
+
+    AVChannelLayout in, lay;
+    if (s->dec->ch_layout.order == AV_CHANNEL_ORDER_UNSPEC) av_channel_layout_default(&in, s->dec->ch_layout.nb_channels);
+    else av_channel_layout_copy(&in, &s->dec->ch_layout);
+    av_channel_layout_default(&lay, m->channels);
+    int sr = swr_alloc_set_opts2(&s->swr, &lay, AV_SAMPLE_FMT_FLT, m->rate,
+                                 &in, s->dec->sample_fmt, s->dec->sample_rate, 0, NULL);
+    static const double mono_to_all[8] = {1, 1, 1, 1, 1, 1, 1, 1};
+    if (sr >= 0 && in.nb_channels == 1 && m->channels <= 8) /* mono plays at full level on every channel */
+        sr = swr_set_matrix(s->swr, mono_to_all, 1);
+    av_channel_layout_uninit(&in);
+    av_channel_layout_uninit(&lay);
+    if (sr < 0 || swr_init(s->swr) < 0) goto fail;
+    *out = s;
+    return NC_OK;
+fail:
+    source_free(s);
+    return rc;
+}
+
+/* Adds the source's next frames, at its speed, volume and pan, into dst; returns how many it had.
+ * Frames are interpolated linearly between prev and cur, as AudioMixerEngine does. */
+static int mix_source(Mixer* m, Source* s, float* dst, int frames)
+{
+    int ch = m->channels, n;
+    float *prev = s->hist, *cur = s->hist + ch;
+    if (!s->have) {
+        if (source_pull(m, s, prev, ch) == 0) return 0;
+        s->have = source_pull(m, s, cur, ch) > 0 ? 1 : 2;
+        s->phase = 0;
+    }
+    float left = (float)(s->volume * fmin(fmax(1 - s->pan, 0), 1));
+    float right = (float)(s->volume * fmin(fmax(1 + s->pan, 0), 1));
+    for (n = 0; n < frames; n++) {
+        while (s->phase >= 1) {
+            if (s->have == 2) return n;
+            memcpy(prev, cur, (size_t)ch * sizeof(float));
+            if (source_pull(m, s, cur, ch) == 0) s->have = 2;
+            s->phase -= 1;
+        }
+        float f = s->have == 1 ? (float)s->phase : 0;
+        for (int c = 0; c < ch; c++)
+            dst[n * ch + c] += (prev[c] + (cur[c] - prev[c]) * f) * (ch != 2 ? (float)s->volume : c ? right : left);
+        s->phase += source_speed(s);
+    }
+    return n;
 }
 
 NC_API int nc_audio_mixer_create(int sampleRate, int channels, void** mixer)
@@ -207,46 +316,19 @@ NC_API int nc_audio_mixer_add_source(void* mixer, const char* path, double sourc
 {
     Mixer* m = mixer;
     if (!m || !path || !sourceId) return NC_ERR_INVALID_ARG;
-    Source* s = calloc(1, sizeof(Source));
-    if (!s) return NC_ERR_OUT_OF_MEMORY;
-    const AVCodec* codec = NULL;
-    if (avformat_open_input(&s->fmt, path, NULL, NULL) < 0) { free(s); return NC_ERR_NOT_FOUND; }
-    int rc = NC_ERR_UNSUPPORTED;
-    if (avformat_find_stream_info(s->fmt, NULL) < 0 ||
-        (s->stream = av_find_best_stream(s->fmt, AVMEDIA_TYPE_AUDIO, -1, -1, &codec, 0)) < 0) goto fail;
-    s->dec = avcodec_alloc_context3(codec);
-    s->pkt = av_packet_alloc();
-    s->frm = av_frame_alloc();
-    if (!s->dec || !s->pkt || !s->frm) { rc = NC_ERR_OUT_OF_MEMORY; goto fail; }
-    avcodec_parameters_to_context(s->dec, s->fmt->streams[s->stream]->codecpar);
-    if (avcodec_open2(s->dec, codec, NULL) < 0) goto fail;
-
-    AVChannelLayout in, out;
-    if (s->dec->ch_layout.order == AV_CHANNEL_ORDER_UNSPEC) av_channel_layout_default(&in, s->dec->ch_layout.nb_channels);
-    else av_channel_layout_copy(&in, &s->dec->ch_layout);
-    av_channel_layout_default(&out, m->channels);
-    int sr = swr_alloc_set_opts2(&s->swr, &out, AV_SAMPLE_FMT_FLT, m->rate,
-                                 &in, s->dec->sample_fmt, s->dec->sample_rate, 0, NULL);
-    static const double mono_to_all[8] = {1, 1, 1, 1, 1, 1, 1, 1};
-    if (sr >= 0 && in.nb_channels == 1 && m->channels <= 8) /* mono plays at full level on every channel */
-        sr = swr_set_matrix(s->swr, mono_to_all, 1);
-    av_channel_layout_uninit(&in);
-    av_channel_layout_uninit(&out);
-    if (sr < 0 || swr_init(s->swr) < 0) goto fail;
-
+    Source* s;
+    int rc = source_open(m, path, &s);
+    if (rc != NC_OK) return rc;
     s->volume = volume; s->pan = pan; s->speed = speed; s->offset = sourceOffset;
     s->reversed = isReversed != 0;
-    source_seek(s, sourceOffset);
     mutex_lock(&m->lock);
+    source_seek(s, source_time(s, m->pos));
     s->id = m->next_id++;
     s->next = m->sources;
     m->sources = s;
     mutex_unlock(&m->lock);
     *sourceId = s->id;
     return NC_OK;
-fail:
-    source_free(s);
-    return rc;
 }
 
 NC_API int nc_audio_mixer_remove_source(void* mixer, int sourceId)
@@ -283,23 +365,7 @@ NC_API int nc_audio_source_read(void* mixer, int sourceId, float* dst, int maxSa
     mutex_lock(&m->lock);
     Source* s = find_source(m, sourceId);
     if (!s) { mutex_unlock(&m->lock); return NC_ERR_NOT_FOUND; }
-    int want = maxSamples - maxSamples % m->channels, n = 0;
-    while (n < want && !s->eof) {
-        if (s->pos == s->len) {
-            if (s->reversed) {
-                if (s->rev_pos <= 0) { s->eof = 1; break; }
-                fill_reversed(s, m);
-            } else if (s->done || decode_more(s, m) < 0) {
-                if (s->pos == s->len) s->eof = 1;
-            }
-            continue;
-        }
-        int k = s->len - s->pos;
-        if (k > want - n) k = want - n;
-        memcpy(dst + n, s->buf + s->pos, (size_t)k * sizeof(float));
-        s->pos += k;
-        n += k;
-    }
+    int n = source_pull(m, s, dst, maxSamples);
     mutex_unlock(&m->lock);
     return n;
 }
@@ -324,4 +390,102 @@ NC_API int nc_audio_source_is_eof(void* mixer, int sourceId)
     int eof = s ? s->eof : 1;
     mutex_unlock(&m->lock);
     return eof;
+}
+
+/* 1 while the source is in the mixer and has not reached its end. */
+NC_API int nc_audio_source_is_running(void* mixer, int sourceId)
+{
+    Mixer* m = mixer;
+    if (!m) return NC_ERR_INVALID_ARG;
+    mutex_lock(&m->lock);
+    Source* s = find_source(m, sourceId);
+    int running = s && !s->eof;
+    mutex_unlock(&m->lock);
+    return running;
+}
+
+NC_API int nc_audio_mixer_source_count(void* mixer)
+{
+    Mixer* m = mixer;
+    if (!m) return NC_ERR_INVALID_ARG;
+    int n = 0;
+    mutex_lock(&m->lock);
+    for (Source* s = m->sources; s; s = s->next) n++;
+    mutex_unlock(&m->lock);
+    return n;
+}
+
+/* The mix of every source from the mixer's timeline position on. Returns the number of floats
+ * written, up to where the longest source ends; the position moves on by maxSamples. */
+NC_API int nc_audio_mixer_read(void* mixer, float* dst, int maxSamples)
+{
+    Mixer* m = mixer;
+    if (!m || !dst || maxSamples < 0) return NC_ERR_INVALID_ARG;
+    int frames = maxSamples / m->channels, n = 0;
+    memset(dst, 0, (size_t)frames * m->channels * sizeof(float));
+    mutex_lock(&m->lock);
+    for (Source* s = m->sources; s; s = s->next) {
+        int k = mix_source(m, s, dst, frames);
+        if (k > n) n = k;
+    }
+    m->pos += (double)frames / m->rate;
+    mutex_unlock(&m->lock);
+    return n * m->channels;
+}
+
+NC_API int nc_audio_mixer_seek(void* mixer, double timelineSeconds)
+{
+    Mixer* m = mixer;
+    if (!m) return NC_ERR_INVALID_ARG;
+    mutex_lock(&m->lock);
+    m->pos = timelineSeconds;
+    for (Source* s = m->sources; s; s = s->next) source_seek(s, source_time(s, timelineSeconds));
+    mutex_unlock(&m->lock);
+    return NC_OK;
+}
+
+/* Peaks: the largest absolute sample of any channel in each 1/peaksPerSecond of the file. The
+ * query counts them from the file's duration, so the caller can size the buffer for compute. */
+NC_API int nc_audio_peaks_query(const char* path, int peaksPerSecond, int* outCount)
+{
+    if (!path || !outCount || peaksPerSecond <= 0) return NC_ERR_INVALID_ARG;
+    *outCount = 0;
+    Mixer m = { .rate = PEAKS_RATE, .channels = 2 };
+    Source* s;
+    int rc = source_open(&m, path, &s);
+    if (rc != NC_OK) return rc;
+    if (s->fmt->duration != AV_NOPTS_VALUE)
+        *outCount = (int)ceil(s->fmt->duration / (double)AV_TIME_BASE * peaksPerSecond);
+    source_free(s);
+    return NC_OK;
+}
+
+/* Fills outData with up to capacity peaks; outCount is how many the file gave. */
+NC_API int nc_audio_peaks_compute(const char* path, int peaksPerSecond, int capacity, float* outData,
+                                  int* outCount, float* outMaxPeak)
+{
+    if (!path || !outData || !outCount || !outMaxPeak || peaksPerSecond <= 0 || capacity < 0) return NC_ERR_INVALID_ARG;
+    *outCount = 0;
+    *outMaxPeak = 0;
+    Mixer m = { .rate = PEAKS_RATE, .channels = 2 };
+    Source* s;
+    int rc = source_open(&m, path, &s);
+    if (rc != NC_OK) return rc;
+    memset(outData, 0, (size_t)capacity * sizeof(float));
+    float buf[4096];
+    int64_t frame = 0;
+    int n, count = 0;
+    while (frame * peaksPerSecond / PEAKS_RATE < capacity && (n = source_pull(&m, s, buf, 4096)) > 0) {
+        for (int i = 0; i < n; i += 2, frame++) {
+            int k = (int)(frame * peaksPerSecond / PEAKS_RATE);
+            if (k >= capacity) break;
+            float v = fmaxf(fabsf(buf[i]), fabsf(buf[i + 1]));
+            if (v > outData[k]) outData[k] = v;
+            if (v > *outMaxPeak) *outMaxPeak = v;
+            count = k + 1;
+        }
+    }
+    source_free(s);
+    *outCount = count;
+    return NC_OK;
 }

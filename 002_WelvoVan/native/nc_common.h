@@ -19,4 +19,9 @@
 #define NC_ERR_IO           -8
 #define NC_ERR_INTERNAL     -9
 
+/* nc_audio.c: the peaks, which nc_thumb.c draws for audio thumbnails. */
+NC_API int nc_audio_peaks_query(const char* path, int peaksPerSecond, int* outCount);
+NC_API int nc_audio_peaks_compute(const char* path, int peaksPerSecond, int capacity, float* outData,
+                                  int* outCount, float* outMaxPeak);
+
 #endif

@@ -13,13 +13,21 @@ public sealed class NativeCoreTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
+    private static byte[] Run(string exe, string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var err = p.StandardError.ReadToEndAsync();
+        var output = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(output);
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, err.Result);
+        return output.ToArray();
+    }
+
     private string Make(string name, string args)
     {
         var path = Path.Combine(_dir, name);
-        using var p = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -y {args} \"{path}\"") { RedirectStandardError = true })!;
-        var err = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, err);
+        Run("ffmpeg", $"-v error -y {args} \"{path}\"");
         return path;
     }
 
@@ -105,5 +113,47 @@ public sealed class NativeCoreTests : IDisposable
         }
         Assert.Equal(0.6 * 44100, total / 2, 2.0);
         Assert.True(engine.IsSourceEof(rev));
+    }
+
+    [Fact]
+    public void Peaks_FollowTheLevelOfASine()
+    {
+        var sine = Make("sine.wav", "-f lavfi -i aevalsrc='if(lt(t,1),0.5,0.25)*sin(2*PI*440*t)':s=48000:d=2");
+        Assert.True(NativeImageTools.TryPeaksQuery(sine, 10, out var count));
+        Assert.Equal(20, count);
+        var peaks = new float[count];
+        Assert.True(NativeImageTools.TryPeaksCompute(sine, 10, peaks, out var n, out var max));
+        Assert.Equal((20, 0.5f), (n, MathF.Round(max, 2)));
+        Assert.All(peaks[..10], p => Assert.Equal(0.5f, p, 0.01f));
+        Assert.All(peaks[10..], p => Assert.Equal(0.25f, p, 0.01f));
+    }
+
+    [Fact]
+    public void Mixer_MixesSourcesAtTheirOffsetsAndSeeks()
+    {
+        // A ramp whose value is its own time in seconds.
+        var ramp = Make("ramp.flac", "-f lavfi -i aevalsrc=t:s=44100:d=1");
+        using var engine = new NativeAudioEngine(44100, 2);
+        var fwd = engine.AddSource(ramp, 0.2, 1, -1, 1f, false); // left only
+        var rev = engine.AddSource(ramp, 0.9, 0.5, 1, 2f, true); // right only, half level, backwards at double speed
+        Assert.Equal(2, engine.SourceCount);
+        var buf = new float[2 * 4411];
+        Assert.Equal(buf.Length, engine.Read(buf, buf.Length));
+        Assert.Equal(0.2f, buf[0], 0.001f);
+        Assert.Equal(0.45f, buf[1], 0.001f);
+        Assert.Equal(0.3f, buf[8820], 0.001f); // 0.1 s in
+        Assert.Equal(0.35f, buf[8821], 0.001f);
+
+        engine.Seek(0.3);
+        engine.Read(buf, buf.Length);
+        Assert.Equal(0.5f, buf[0], 0.001f);
+        Assert.Equal(0.15f, buf[1], 0.001f);
+
+        engine.Seek(0.5); // the reversed source would stand before its start
+        Assert.Equal(buf.Length, engine.Read(buf, buf.Length));
+        Assert.Equal(0.7f, buf[0], 0.001f);
+        Assert.Equal(0f, buf[1]);
+        Assert.True(engine.IsSourceRunning(fwd));
+        Assert.False(engine.IsSourceRunning(rev));
     }
 }
