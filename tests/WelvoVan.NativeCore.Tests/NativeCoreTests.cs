@@ -31,6 +31,21 @@ public sealed class NativeCoreTests : IDisposable
         return path;
     }
 
+    /// <summary>A picture's size and its grey levels, row by row.</summary>
+    private static (int W, int H, byte[] Grey) ReadGrey(string path)
+    {
+        var size = System.Text.Encoding.ASCII.GetString(Run("ffprobe", $"-v error -show_entries stream=width,height -of csv=p=0 \"{path}\"")).Trim().Split(',');
+        return (int.Parse(size[0]), int.Parse(size[1]), Run("ffmpeg", $"-v error -i \"{path}\" -f rawvideo -pix_fmt gray -"));
+    }
+
+    /// <summary>The mean grey of columns [x0, x1) and rows [y0, y1).</summary>
+    private static double MeanGrey((int W, int H, byte[] Grey) pic, int x0, int x1, int y0, int y1) =>
+        Enumerable.Range(y0, y1 - y0).SelectMany(y => Enumerable.Range(x0, x1 - x0).Select(x => (double)pic.Grey[y * pic.W + x])).Average();
+
+    /// <summary>Black for its first second, then the test pattern.</summary>
+    private string MakeBlackStart() =>
+        Make("late.mp4", "-f lavfi -i testsrc=size=320x240:rate=25:duration=2,drawbox=c=black:t=fill:enable='lt(t,1)' -c:v libx264 -pix_fmt yuv420p");
+
     private string MakeVideo() =>
         Make("clip.mp4", "-f lavfi -i testsrc=size=320x240:rate=25:duration=2 -f lavfi -i sine=frequency=440:duration=2 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest");
 
@@ -113,6 +128,48 @@ public sealed class NativeCoreTests : IDisposable
         }
         Assert.Equal(0.6 * 44100, total / 2, 2.0);
         Assert.True(engine.IsSourceEof(rev));
+    }
+
+    [Fact]
+    public void Thumbnail_IsTheFrameAtItsTimeOrTheFirstNonBlackOne()
+    {
+        var clip = MakeBlackStart();
+        var jpg = Path.Combine(_dir, "t.jpg");
+        Assert.True(NativeImageTools.TryGenerateThumbnail(clip, 1.5, 160, 4, false, jpg));
+        var pic = ReadGrey(jpg);
+        Assert.Equal((160, 120), (pic.W, pic.H));
+        Assert.True(MeanGrey(pic, 0, 160, 0, 120) > 50);
+        Assert.True(NativeImageTools.TryGenerateThumbnail(clip, 0.5, 160, 4, false, jpg));
+        Assert.True(MeanGrey(ReadGrey(jpg), 0, 160, 0, 120) < 10);
+        Assert.True(NativeImageTools.TryGenerateFirstNonBlack(clip, 160, 4, jpg));
+        pic = ReadGrey(jpg);
+        Assert.Equal((160, 120), (pic.W, pic.H));
+        Assert.True(MeanGrey(pic, 0, 160, 0, 120) > 50);
+    }
+
+    [Fact]
+    public void Thumbnail_OfAudioDrawsItsWaveform()
+    {
+        var sine = Make("half.wav", "-f lavfi -i aevalsrc='0.5*sin(2*PI*440*t)':d=2");
+        var jpg = Path.Combine(_dir, "w.jpg");
+        Assert.True(NativeImageTools.TryGenerateThumbnail(sine, 0, 320, 4, true, jpg));
+        var pic = ReadGrey(jpg);
+        Assert.Equal((320, 180), (pic.W, pic.H));
+        // A bar half the height (rows 45..135) in every column; black above and below.
+        Assert.True(MeanGrey(pic, 0, 320, 60, 121) > 60);
+        Assert.True(MeanGrey(pic, 0, 320, 0, 30) < 10);
+        Assert.True(MeanGrey(pic, 0, 320, 150, 180) < 10);
+    }
+
+    [Fact]
+    public void Filmstrip_PutsEachTimeInItsColumn()
+    {
+        var strip = Path.Combine(_dir, "s.jpg");
+        Assert.True(NativeImageTools.TryGenerateFilmstrip(MakeBlackStart(), 0, 2, 4, 80, 60, 4, strip));
+        var pic = ReadGrey(strip);
+        Assert.Equal((320, 60), (pic.W, pic.H));
+        Assert.True(MeanGrey(pic, 0, 160, 0, 60) < 10); // 0.25 s and 0.75 s: black
+        Assert.True(MeanGrey(pic, 160, 320, 0, 60) > 50);
     }
 
     [Fact]
