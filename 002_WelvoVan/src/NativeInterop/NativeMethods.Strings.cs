@@ -5,7 +5,9 @@ namespace NativeInterop;
 /// <summary>
 /// The string and out overloads that the wrappers call. Their parameters follow what
 /// NativeImageTools and NativeAudioEngine pass: paths are UTF-8 strings, and the thumbnail calls
-/// take a JPEG quality and write their images to the given file or folder.
+/// take a JPEG quality and write their images to the given file or folder. Where they disagree with
+/// the pointer forms in NativeMethods.cs (RGBA buffers, end time, sampleEvery, channels, outOffset),
+/// these win: they are what the wrappers call and what NativeCore exports.
 /// </summary>
 internal static partial class NativeMethods
 {

@@ -115,6 +115,8 @@ internal static partial class NativeMethods
     public static extern int MediaProbe([MarshalAs(UnmanagedType.LPUTF8Str)] string path, out NativeMediaInfo outInfo);
 
     // ---- Thumbnails ----
+    // The thumbnail and peaks pointer forms below disagree with the string forms in
+    // NativeMethods.Strings.cs, which the wrappers call; NativeCore follows the string forms.
     [DllImport(LibraryName, EntryPoint = "nc_thumb_extract", ExactSpelling = true)]
     internal static extern unsafe int ThumbExtract(byte* path, double seconds, int width, int height, byte* outRgba);
 
