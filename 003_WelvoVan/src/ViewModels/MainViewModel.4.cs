@@ -503,6 +503,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 nextPosition = TimeSpan.Zero;
                 Timeline.SetPlayhead(nextPosition, notify: false);
                 Preview.CurrentTime = nextPosition;
+                hgi?.Seek(nextPosition.TotalSeconds);
                 UpdatePreviewForPlayhead(nextPosition, targetChanged: true);
                 return;
             }
