@@ -75,10 +75,10 @@ public partial class PreviewVisualLayer : ObservableObject
         double height = crop.Height;
         switch (kind)
         {
-            case TransitionKind.WipeLeft:
+            case TransitionKind.WipeRight:
             case TransitionKind.SlideLeft:
                 return new RectangleGeometry(new Rect(crop.Left, crop.Top, width * progress, height), 0.0, 0.0);
-            case TransitionKind.WipeRight:
+            case TransitionKind.WipeLeft:
             case TransitionKind.SlideRight:
                 // The revealed strip is anchored to the right edge and grows leftward. At progress
                 // 0.3 it starts at 70% of the width.
@@ -134,10 +134,10 @@ public partial class PreviewVisualLayer : ObservableObject
         double height = crop.Height;
         switch (kind)
         {
-            case TransitionKind.WipeLeft:
+            case TransitionKind.WipeRight:
             case TransitionKind.SlideLeft:
                 return new RectangleGeometry(new Rect(crop.Left + width * progress, crop.Top, width * (1.0 - progress), height), 0.0, 0.0);
-            case TransitionKind.WipeRight:
+            case TransitionKind.WipeLeft:
             case TransitionKind.SlideRight:
                 return new RectangleGeometry(new Rect(crop.Left, crop.Top, width * (1.0 - progress), height), 0.0, 0.0);
             case TransitionKind.WipeDown:
