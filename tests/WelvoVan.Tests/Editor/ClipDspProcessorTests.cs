@@ -1,0 +1,41 @@
+using WelvoVan.Models;
+using WelvoVan.Services.AudioEngine;
+using Xunit;
+
+namespace WelvoVan.Tests.Editor;
+
+// The preview's audio effects (ClipDspProcessor) read the parameters under the catalog's names,
+// as AudioClipDescriptor.FromClip hands them on from the clip's effect.
+public class ClipDspProcessorTests
+{
+    [Fact]
+    public void Echo_ReadsTheCatalogsDelayAndMix()
+    {
+        float[] Run(double mix)
+        {
+            var buffer = new float[2 * 1000];
+            buffer[0] = buffer[1] = 1f;
+            var echo = new AudioEffectDescriptor
+            {
+                Name = HistoryEffectNames.Echo(),
+                Parameters = new(StringComparer.OrdinalIgnoreCase)
+                {
+                    [HistoryEffectNames.EchoDelay()] = 10.0,
+                    [HistoryEffectNames.EchoDecay()] = 50.0,
+                    [HistoryEffectNames.EchoMix()] = mix,
+                },
+            };
+            new ClipDspProcessor(48000).Process(buffer, buffer.Length, new[] { echo });
+            return buffer;
+        }
+
+        // 10 ms at 48 kHz is 480 frames: the repeat comes back at the mix level.
+        var echoed = Run(50.0);
+        Assert.Equal(1f, echoed[0]);
+        Assert.Equal(0.5f, echoed[2 * 480], 3);
+        Assert.Equal(0.5f, echoed[2 * 480 + 1], 3);
+        Assert.Equal(0f, echoed[2 * 479]);
+        // A mix of 0 leaves the sound as it was.
+        Assert.Equal(0f, Run(0.0)[2 * 480]);
+    }
+}
