@@ -73,8 +73,12 @@ namespace WelvoVan.ViewModels
                     // If a newer import cancels this one during filtering, the loop stops. Files
                     // not yet checked are neither rejected nor imported.
                     if (enrichmentCts.Token.IsCancellationRequested) break;
-                    if (!MediaItem.SupportedExtensions.Contains(Path.GetExtension(path).ToLowerInvariant())
-                        || UnsupportedCodecService.IsUnsupportedFile(path))
+                    if (!MediaItem.SupportedExtensions.Contains(Path.GetExtension(path).ToLowerInvariant()))
+                    {
+                        AppLogger.LogInfo($"Import skipped: {Path.GetFileName(path)}", nameof(MediaPoolViewModel));
+                        continue;
+                    }
+                    if (UnsupportedCodecService.IsUnsupportedFile(path))
                     {
                         rejected.Add(Path.GetFileName(path));
                         continue;
