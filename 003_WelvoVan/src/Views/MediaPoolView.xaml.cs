@@ -453,6 +453,40 @@ namespace WelvoVan.Views
                 }
             }
 
+            async void OnDuplicateSelection(object s, RoutedEventArgs ev)
+            {
+                if (DataContext is MediaPoolViewModel v)
+                {
+                    // A duplicate is the same file imported again into the item's bin; nests have
+                    // no file and are left out.
+                    await v.AddFilesAsync(selection.Where(m => !string.IsNullOrEmpty(m.FilePath)).Select(m => m.FilePath), item.BinId);
+                }
+            }
+
+            void OnRenameMedia(object s, RoutedEventArgs ev)
+            {
+                if (DataContext is MediaPoolViewModel v)
+                {
+                    // The current name prefills the input.
+                    var dialog = new AppInputDialog("Rename Media", "Rename", item.FileName);
+                    // A cancelled dialog or blank input leaves the name unchanged, and surrounding
+                    // spaces are trimmed. A nest takes its name from its timeline, so the timeline
+                    // is renamed.
+                    if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.InputText))
+                    {
+                        if (item.IsNest)
+                            v.Timeline?.RenameTimeline(v.Timeline.Timelines.FirstOrDefault(t => t.Id == item.NestedTimelineId), dialog.InputText);
+                        else
+                            item.FileName = dialog.InputText.Trim();
+                    }
+                }
+            }
+
+            void OnShowProperties(object s, RoutedEventArgs ev)
+            {
+                AppDialog.Show(System.Windows.Application.Current.MainWindow, BuildMediaInfoText(item), "Properties \u2014 " + item.FileName, MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+
             // ---- Menu construction ----
 
             var menu = new ContextMenu();
@@ -534,12 +568,16 @@ namespace WelvoVan.Views
             }
 
             var duplicateItem = new MenuItem { Header = "Duplicate" };
+            duplicateItem.IsEnabled = selection.Any(m => !string.IsNullOrEmpty(m.FilePath));
+            duplicateItem.Click += OnDuplicateSelection;
             menu.Items.Add(duplicateItem);
 
             var renameItem = new MenuItem { Header = "Rename..." };
+            renameItem.Click += OnRenameMedia;
             menu.Items.Add(renameItem);
 
             var propertiesItem = new MenuItem { Header = "Properties..." };
+            propertiesItem.Click += OnShowProperties;
             menu.Items.Add(propertiesItem);
 
             menu.Items.Add(new Separator());
