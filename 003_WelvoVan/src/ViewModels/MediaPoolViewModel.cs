@@ -412,6 +412,13 @@ public partial class MediaPoolViewModel : ObservableObject
 
     public async Task CreateProxiesAsync(IEnumerable<MediaItem> items)
     {
+        // Items set to "Always Use Original Media" are resumed first: ResumeProxiesAsync clears
+        // the suppression, attaches or encodes their proxy and records the undo step. When nothing
+        // else needs a proxy, its status line stays.
+        var suppressed = items.Where(i => i.ProxySuppressed).ToList();
+        await ResumeProxiesAsync(suppressed);
+        items = items.Except(suppressed).ToList();
+        if (suppressed.Count > 0 && !items.Any(ProxyService.NeedsProxy)) return;
         StatusMessage = "Generating proxies...";
         const int maxConcurrency = 2;
         // At most two proxy generations run at once; a third item waits here until one of the
@@ -442,10 +449,9 @@ public partial class MediaPoolViewModel : ObservableObject
                 }
             });
         await Task.WhenAll(tasks);
-        // Success is counted across the whole pool, not just the items passed in, so proxies that
-        // were already active elsewhere are included in "succeeded" and can make "failed" come out
-        // negative.
-        var succeeded = MediaItems.Count(i => i.IsProxyActive);
+        // Success is counted over the items encoded here, so proxies active elsewhere in the pool
+        // (or just resumed above) do not make "failed" come out negative.
+        var succeeded = items.Count(i => ProxyService.NeedsProxy(i) && i.IsProxyActive);
         var failed = total - succeeded;
         StatusMessage = failed == 0
             ? $"Proxy generation complete: {succeeded}/{total} proxies ready."
