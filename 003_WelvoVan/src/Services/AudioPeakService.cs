@@ -772,8 +772,9 @@ public class AudioPeakService
         psi.ArgumentList.Add("-loglevel"); psi.ArgumentList.Add("warning");
         psi.ArgumentList.Add("-i"); psi.ArgumentList.Add(filePath);
         psi.ArgumentList.Add("-vn");
-        // Stereo 16-bit frames, 4 bytes each, as PeakProcessFrames reads them.
-        psi.ArgumentList.Add("-ac"); psi.ArgumentList.Add("2");
+        // Stereo 16-bit frames, 4 bytes each, as PeakProcessFrames reads them. A mono source (its
+        // one channel is FC) goes to both channels at full level; -ac 2 would upmix it at 1/sqrt(2).
+        psi.ArgumentList.Add("-af"); psi.ArgumentList.Add("pan=stereo|FL<FL+FC|FR<FR+FC");
         psi.ArgumentList.Add("-ar"); psi.ArgumentList.Add(targetSampleRate.ToString());
         psi.ArgumentList.Add("-f");  psi.ArgumentList.Add("s16le");
         psi.ArgumentList.Add("-");
