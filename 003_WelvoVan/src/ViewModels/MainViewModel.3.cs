@@ -135,8 +135,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Swaps the clip's media for an existing media item while keeping its position and source
     /// start. Adjustment clips are left untouched. Records one undoable ReplaceClipMediaAction.
+    /// A given new length plays the new source from its start for that long instead.
     /// </summary>
-    public void ReplaceClipWithMediaItem(TimelineClip clip, MediaItem newMedia)
+    public void ReplaceClipWithMediaItem(TimelineClip clip, MediaItem newMedia, TimeSpan? newLength = null)
     {
         if (clip == null || newMedia == null || clip.IsAdjustmentClip) return;
 
@@ -182,8 +183,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
         clip.MediaItem = newMedia;
         clip.GraphicData = null;
         clip.ColorHex = newColorHex;
-        // The clip keeps its old source start; the recorded action gets the same, so redo matches.
-        clip.SourceStartTime = oldSourceStart;
+        // The clip keeps its old source start unless a new length is given; the recorded action
+        // gets the same values, so redo matches.
+        var newSourceStart = newLength.HasValue ? TimeSpan.Zero : oldSourceStart;
+        newDuration = newLength ?? newDuration;
+        clip.SourceStartTime = newSourceStart;
         clip.Duration = newDuration;
         clip.Name = newMedia.FileName;
 
@@ -212,7 +216,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             oldTailThumbnail,
             oldFilmstrip,
             newMedia,
-            oldSourceStart,
+            newSourceStart,
             newDuration,
             newMedia.FileName,
             oldGraphicData,

@@ -296,8 +296,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public void ReplaceClip(TimelineClip clip, MediaItem media, TimeSpan start, TimeSpan end, bool isStaticImage, bool isAudioOnly)
     {
         if (clip == null || media == null) return;
-        ReplaceClipWithMediaItem(clip, media);
-        if (end > start) { clip.SourceStartTime = TimeSpan.Zero; clip.Duration = end - start; }
+        ReplaceClipWithMediaItem(clip, media, end > start ? end - start : null);
         Timeline.UpdateTimelineDuration();
     }
 
