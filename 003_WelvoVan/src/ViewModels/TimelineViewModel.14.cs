@@ -35,6 +35,7 @@ public partial class TimelineViewModel : ObservableObject
     /// <summary>
     /// Toggle track lock (undoable).
     /// </summary>
+    [RelayCommand]
     public void ToggleTrackLock(TimelineLayer track)
     {
         track.IsLocked = !track.IsLocked;
@@ -63,6 +64,7 @@ public partial class TimelineViewModel : ObservableObject
     /// <summary>
     /// Toggle track mute (undoable).
     /// </summary>
+    [RelayCommand]
     public void ToggleTrackMute(TimelineLayer track)
     {
         track.IsMuted = !track.IsMuted;
