@@ -236,14 +236,16 @@ public partial class TimelineViewModel
     /// <summary>Sets the hover highlight of a layer of the timeline that was created last.</summary>
     public static void SetLayerHoverHighlight(Guid layerId, bool isHighlighted) => lastCreated?.SetTrackHighlight(layerId, isHighlighted);
 
-    /// <summary>Fits the lane heights to <paramref name="availableHeight"/>; 0 keeps the current heights.</summary>
+    /// <summary>Fits the lane heights to <paramref name="availableHeight"/>; 0 keeps the current heights.
+    /// Tracks the user sized (header drag, Ctrl+wheel, or the height slider's scale) keep their height.</summary>
     public void UpdateTrackHeights(double availableHeight)
     {
         lastCreated = this;
         if (availableHeight <= 0 || IsLayerHeightLocked || Tracks.Count == 0) return;
         ViewportHeight = availableHeight;
+        if (Math.Abs(LayerHeightScale - 1.0) > 0.001) return;
         double height = Math.Max(TimelineLayer.MinHeight, availableHeight / Tracks.Count);
-        foreach (var t in Tracks) t.Height = Math.Min(height, TimelineLayer.DefaultHeight);
+        foreach (var t in Tracks.Where(t => !t.IsHeightCustomised)) t.Height = Math.Min(height, TimelineLayer.DefaultHeight);
     }
 
     #endregion
