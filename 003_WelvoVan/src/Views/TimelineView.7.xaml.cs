@@ -409,6 +409,32 @@ namespace WelvoVan.Views
             }
         }
 
+        // Sequence tabs: a double-click renames the sequence; dragging a tab out past its own edges
+        // and dropping it on another tab moves it to that tab's place.
+        private void OnTimelineTabDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is FrameworkElement { DataContext: TimelineSequence sequence } && DataContext is TimelineViewModel vm
+                && AppInputDialog.Show(Window.GetWindow(this), "Enter a new name for this timeline:", "Rename Timeline", sequence.Name) is { } name)
+                vm.RenameTimeline(sequence, name);
+        }
+
+        private void OnTimelineTabPreviewMouseMove(object sender, MouseEventArgs e)
+        {
+            if (e.LeftButton == MouseButtonState.Pressed && sender is FrameworkElement { DataContext: TimelineSequence sequence } tab
+                && (e.GetPosition(tab).X < 0 || e.GetPosition(tab).X > tab.ActualWidth))
+                DragDrop.DoDragDrop(tab, sequence, DragDropEffects.Move);
+        }
+
+        private void OnTimelineTabDrop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetData(typeof(TimelineSequence)) is TimelineSequence dragged
+                && sender is FrameworkElement { DataContext: TimelineSequence target } && DataContext is TimelineViewModel vm)
+            {
+                vm.ReorderTimeline(vm.Timelines.IndexOf(dragged), vm.Timelines.IndexOf(target));
+                e.Handled = true;
+            }
+        }
+
         /// <summary>Double-clicking a layer name badge immediately starts inline editing (pencil).</summary>
         private void OnLayerNameBadgeMouseDown(object sender, MouseButtonEventArgs e)
         {
