@@ -502,9 +502,8 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 
 		// Check for replace modifier (Alt)
 		bool isReplace = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Alt) == System.Windows.Input.ModifierKeys.Alt;
-		// Resolved before the replace check and reused by every add path, so the Alt target and
-		// the added clips land on the same track, possibly a different one than the track under
-		// the pointer.
+		// Used only to find the Alt-replace target, which may lie on another track; added clips
+		// land on the track under the pointer.
 		int resolvedTrackIndex = ResolveTrackIndex();
 		WelvoVan.Models.TimelineClip replaceTarget = null;
 
@@ -568,7 +567,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			: null);
 		if (draggedItems != null)
 		{
-			vm.AddClips(draggedItems, resolvedTrackIndex, dropTime);
+			vm.AddClips(draggedItems, targetTrackIndex, dropTime);
 			e.Handled = true;
 			return;
 		}
@@ -577,7 +576,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			var draggedItem = e.Data.GetData(WelvoVan.Services.DragDropService.MediaPoolItemFormat) as WelvoVan.Models.MediaItem;
 			if (draggedItem != null)
 			{
-				vm.AddClip(draggedItem, resolvedTrackIndex, dropTime, true);
+				vm.AddClip(draggedItem, targetTrackIndex, dropTime, true);
 				e.Handled = true;
 			}
 		}
@@ -613,7 +612,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 						{
 							WelvoVan.ViewModels.TimelineHistory.Instance.QueueClips(mediaItems);
 
-							vm.AddClips(mediaItems, resolvedTrackIndex, dropTime);
+							vm.AddClips(mediaItems, targetTrackIndex, dropTime);
 						}
 					});
 				});
