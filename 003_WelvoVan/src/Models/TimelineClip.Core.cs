@@ -98,8 +98,8 @@ public partial class TimelineClip
     [ObservableProperty] private string? _tailCrossfadeEasing;
 
     // Thumbnails.
-    [ObservableProperty] private string? _clipThumbnailPath;
-    [ObservableProperty] private string? _clipFilmstripPath;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(EffectiveFilmstripThumbnailPath))] private string? _clipThumbnailPath;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(EffectiveFilmstripThumbnailPath))] private string? _clipFilmstripPath;
     [ObservableProperty] private string? _midFrameThumbnailPath;
     [ObservableProperty] private string? _tailFrameThumbnailPath;
 
