@@ -145,7 +145,7 @@ public partial class TimelineViewModel : ObservableObject
         FLEXStorageService.EnsureDirectory(bakeDir);
         var ts = DateTime.Now.ToString("yyyyMMddHHmmss");
         var srcBase = Path.GetFileNameWithoutExtension(mediaItem.FilePath);
-        var ext = isImage ? ".png" : ".mov";
+        var ext = isImage ? ".png" : RvmBackgroundRemovalService.VideoOutputExtension;
         var outputPath = Path.Combine(bakeDir, $"{srcBase}_alpha_{ts}{ext}");
 
         var request = new BackgroundRemovalRequest

@@ -115,9 +115,11 @@ namespace WelvoVan.Services.BackgroundRemoval
             return null!;
         }
 
+        /// The transparent video's extension: libvpx-vp9 with alpha, which the mov muxer refuses.
+        public const string VideoOutputExtension = ".webm";
+
         private static readonly object _sessionSync = new();
         private static MattingModelSession? _session;
-        private static string? _sessionModelPath;
 
         public sealed class BakeResult
         {
