@@ -230,7 +230,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             // it must be drained too, even though nothing useful is written there.
             _ = DrainStdoutAsync(encoder);
 
-            // Buffer layouts: the RGB buffer holds 3 bytes per pixel, the BGRA buffer holds 4, and
+            // Buffer layouts: the RGB buffer holds 3 bytes per pixel, the output buffer holds 4 (RGBA), and
             // the float planes hold one value per channel per pixel.
             byte[] rgbBuffer = new byte[targetWidth * targetHeight * 3];
             float[] srcNchw = new float[targetWidth * targetHeight * 3];
@@ -509,7 +509,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                     "-f",
                     "rawvideo",
                     "-pix_fmt",
-                    "bgra",
+                    "rgba",
                     "-s",
                     $"{width}x{height}",
                     "-r",
@@ -529,7 +529,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                 "-loglevel", "error",
                 "-nostdin",
                 "-f", "rawvideo",
-                "-pix_fmt", "bgra",
+                "-pix_fmt", "rgba",
                 "-s", $"{width}x{height}",
                 "-r", fps.ToString(),
                 "-i", "pipe:0",
@@ -637,7 +637,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             return scratch;
         }
 
-        /// Composes BGRA from RGB + alpha (VP9 alpha is straight, not premultiplied).
+        /// Composes RGBA from RGB + alpha (VP9 alpha is straight, not premultiplied).
         private static void Compose(byte[] bgraOut, byte[] rgbIn, MattingModelSession.MattingFrame matte, int pixels)
         {
             float[] srcAlpha = matte.Alpha;
