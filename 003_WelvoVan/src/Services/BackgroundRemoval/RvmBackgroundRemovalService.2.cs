@@ -433,18 +433,14 @@ namespace WelvoVan.Services.BackgroundRemoval
             if (string.IsNullOrWhiteSpace(modelPath))
                 throw new InvalidOperationException("RVM model path is empty.");
 
-            // The session cache is static and shared, so loading and swapping happen under one
+            // The session is static and shared, so loading and swapping happen under one
             // lock.
             lock (_sessionSync)
             {
-                // A cached session is reused only when the model path matches, ignoring case. Any
-                // other path disposes the old session first, so only one model is held at a time.
-                if (_session != null && string.Equals(_sessionModelPath, modelPath, StringComparison.OrdinalIgnoreCase))
-                    return _session;
-
+                // Each bake starts from a fresh session, since the recurrent state belongs to one
+                // frame sequence. The old session is disposed first, so only one model is held at a time.
                 _session?.Dispose();
                 _session = new MattingModelSession(modelPath, downsampleRatio);
-                _sessionModelPath = modelPath;
                 return _session;
             }
         }
