@@ -422,8 +422,8 @@ namespace WelvoVan.Services.BackgroundRemoval
             return new BakeResult
             {
                 OutputPath = request.OutputPath,
-                Width = targetWidth,
-                Height = targetHeight,
+                Width = request.SourceWidth,
+                Height = request.SourceHeight,
                 FrameRate = fps,
             };
         }
@@ -512,6 +512,8 @@ namespace WelvoVan.Services.BackgroundRemoval
                     "1",
                     "-i",
                     "pipe:0",
+                    "-vf",
+                    Quote($"scale={request.SourceWidth}:{request.SourceHeight}"),
                     "-frames:v",
                     "1",
                     Quote(request.OutputPath),
@@ -535,6 +537,8 @@ namespace WelvoVan.Services.BackgroundRemoval
 
             args.Add("-map");
             args.Add("0:v:0");
+            // The matte was made at the processing size; the result goes back to the clip's own size.
+            args.AddRange(new[] { "-vf", Quote($"scale={request.SourceWidth}:{request.SourceHeight}") });
             if (request.HasAudio)
                 args.AddRange(new[] { "-map", "1:a:0", "-c:a", "libopus" });
 
