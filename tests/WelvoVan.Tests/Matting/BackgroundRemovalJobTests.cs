@@ -10,32 +10,49 @@ namespace WelvoVan.Tests.Matting;
 // that decodes with ffmpeg, mattes each frame and encodes a transparent VP9 clip.
 public class BackgroundRemovalJobTests
 {
-    private static string Run(string exe, params string[] args)
+    private static byte[] Run(string exe, params string[] args)
     {
         using var p = Process.Start(new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        string output = p.StandardOutput.ReadToEnd();
+        var output = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(output);
         p.StandardError.ReadToEnd();
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
-        return output;
+        return output.ToArray();
+    }
+
+    private static Task<RvmBackgroundRemovalService.BakeResult> Bake(string dir, string clip, string name)
+    {
+        string input = Path.Combine(dir, name + ".mp4");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"color=black:size=80x48:rate=10:duration=1,{clip}", "-pix_fmt", "yuv420p", input);
+        return RvmBackgroundRemovalService.BakeAsync(new BackgroundRemovalRequest
+        {
+            InputPath = input, OutputPath = Path.Combine(dir, name + RvmBackgroundRemovalService.VideoOutputExtension),
+            ModelPath = MattingTests.Model("rvm_test.onnx"), SourceWidth = 80, SourceHeight = 48, FrameRate = 10,
+            Duration = TimeSpan.FromSeconds(1), Engine = MattingEngine.Rvm,
+        });
     }
 
     [Fact]
     public async Task Bake_WritesATransparentClipOfEveryFrame()
     {
         string dir = Directory.CreateTempSubdirectory("bgrem").FullName;
-        string input = Path.Combine(dir, "in.mp4"), output = Path.Combine(dir, "out.webm");
-        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=64x32:rate=10:duration=1", "-pix_fmt", "yuv420p", input);
-        var result = await RvmBackgroundRemovalService.BakeAsync(new BackgroundRemovalRequest
-        {
-            InputPath = input, OutputPath = output, ModelPath = MattingTests.Model("rvm_test.onnx"),
-            SourceWidth = 64, SourceHeight = 32, FrameRate = 10, Duration = TimeSpan.FromSeconds(1), Engine = MattingEngine.Rvm,
-        });
-        Assert.Equal((64, 32), (result.Width, result.Height));
-        string probe = Run("ffprobe", "-v", "error", "-count_frames", "-show_entries", "stream=codec_name,nb_read_frames:stream_tags=alpha_mode", "-of", "default=nw=1", output);
+        // A white clip first: its recurrent state must not reach the next bake.
+        await Bake(dir, "negate", "white");
+        var result = await Bake(dir, "drawbox=w=40:h=48:color=red:t=fill", "redleft");
+
+        Assert.Equal((80, 48), (result.Width, result.Height));
+        string probe = System.Text.Encoding.UTF8.GetString(Run("ffprobe", "-v", "error", "-count_frames", "-show_entries",
+            "stream=codec_name,width,height,nb_read_frames:stream_tags=alpha_mode", "-of", "default=nw=1", result.OutputPath));
         Assert.Contains("codec_name=vp9", probe);
+        Assert.Contains("width=80\nheight=48", probe);
         Assert.Contains("nb_read_frames=10", probe);
         Assert.Contains("alpha_mode=1", probe);
+        byte[] rgba = Run("ffmpeg", "-v", "error", "-c:v", "libvpx-vp9", "-i", result.OutputPath, "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "rgba", "-");
+        byte[] red = rgba.AsSpan((24 * 80 + 10) * 4, 4).ToArray(), black = rgba.AsSpan((24 * 80 + 70) * 4, 4).ToArray();
+        // The test model's alpha is the channel mean: a third for red, none for black.
+        Assert.True(red[0] > 200 && red[2] < 60 && Math.Abs(red[3] - 85) < 20, string.Join(",", red));
+        Assert.True(black[3] < 20, string.Join(",", black));
     }
 
     [Fact]
