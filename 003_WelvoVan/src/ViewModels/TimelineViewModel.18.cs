@@ -83,7 +83,8 @@ public partial class TimelineViewModel : ObservableObject
         {
             engine = MattingEngine.BiRefNet;
             modelPath = RvmBackgroundRemovalService.FindImageModel();
-            if (string.IsNullOrEmpty(modelPath))
+            // FindImageModel takes any model when no image model is named; the RVM one goes to the RVM engine.
+            if (string.IsNullOrEmpty(modelPath) || Path.GetFileName(modelPath).Contains("rvm", StringComparison.OrdinalIgnoreCase))
             {
                 modelPath = RvmBackgroundRemovalService.FindModel();
                 if (!string.IsNullOrEmpty(modelPath))
