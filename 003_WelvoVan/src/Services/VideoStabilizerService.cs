@@ -21,9 +21,9 @@ namespace WelvoVan.Services
         public static string EscapeFilterPath(string path)
         {
             if (string.IsNullOrEmpty(path)) return string.Empty;
-            // Backslashes are converted first, then ':' is escaped because it separates filter
-            // options; C:\a\b.trf becomes C\:/a/b.trf.
-            return path.Replace('\\', '/').Replace(":", "\\:").Replace("'", "\\'");
+            // Backslashes are converted first, then ':' and quotes are escaped for both levels that
+            // ffmpeg unescapes (the filtergraph, then the filter's options); C:\a\b.trf becomes C\\:/a/b.trf.
+            return path.Replace('\\', '/').Replace(":", "\\\\:").Replace("'", "\\\\\\'");
         }
 
         /// <summary>

@@ -42,6 +42,20 @@ public class VideoStabilizerTests
     }
 
     [Fact]
+    public async Task Analysis_WritesItsTransformFileWhereThePathHoldsADriveColonOrAQuote()
+    {
+        string dir = Directory.CreateTempSubdirectory("stabilize").FullName;
+        string input = Path.Combine(dir, "in.mp4"), trf = Path.Combine(dir, "C:", "it's.trf");
+        Directory.CreateDirectory(Path.GetDirectoryName(trf)!);
+        Run("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x48:rate=10:duration=1 -pix_fmt yuv420p \"{input}\"");
+
+        await new VideoStabilizerService().RunStabilizationAnalysisAsync(input, trf);
+
+        Assert.True(File.Exists(trf));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task Stabilize_ReportsFfmpegsFailureForAFileThatIsNoVideo()
     {
         string input = Path.GetTempFileName();
