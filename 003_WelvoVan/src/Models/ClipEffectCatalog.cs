@@ -369,6 +369,14 @@ namespace WelvoVan.Models
             AddDefinition(HistoryEffectNames.HueShift(), HistoryEffectNames.VideoEffect(), HistoryEffectNames.Filter(), HistoryEffectNames.HueShiftDescription(),
                 new EffectParameter { Name = HistoryEffectNames.HueAngle(), DisplayName = HistoryEffectNames.HueAngle(), Value = 0.0, MinValue = -180.0, MaxValue = 180.0, DefaultValue = 0.0, Step = 1.0, Unit = HistoryEffectNames.UnitDegrees() });
 
+            // The stabilizer is baked by VideoStabilizerService: shakiness and accuracy drive the
+            // vidstab detect pass, smoothing and zoom its transform pass.
+            AddDefinition(TimelineClip.HeroStabilizeEffectName, HistoryEffectNames.VideoEffect(), HistoryEffectNames.Filter(), "Steadies a shaky video clip.",
+                new EffectParameter { Name = ViewModels.StabilizerParams.Shakiness, DisplayName = ViewModels.StabilizerParams.Shakiness, Value = 5.0, MinValue = 1.0, MaxValue = 10.0, DefaultValue = 5.0, Step = 1.0 },
+                new EffectParameter { Name = ViewModels.StabilizerParams.Accuracy, DisplayName = ViewModels.StabilizerParams.Accuracy, Value = 15.0, MinValue = 1.0, MaxValue = 15.0, DefaultValue = 15.0, Step = 1.0 },
+                new EffectParameter { Name = ViewModels.StabilizerParams.Smoothing, DisplayName = ViewModels.StabilizerParams.Smoothing, Value = 30.0, MinValue = 1.0, MaxValue = 100.0, DefaultValue = 30.0, Step = 1.0 },
+                new EffectParameter { Name = ViewModels.StabilizerParams.Zoom, DisplayName = ViewModels.StabilizerParams.Zoom, Value = 5.0, MinValue = 0.0, MaxValue = 20.0, DefaultValue = 5.0, Step = 1.0, Unit = HistoryEffectNames.UnitPercent() });
+
             // Only the uniform Scale is visible at first. ScaleX and ScaleY start hidden, and
             // UpdateTransformationVisibility in the factory switches between them from the lock
             // flag. The lock is stored as a 0/1 value with IsBool.

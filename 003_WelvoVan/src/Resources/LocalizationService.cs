@@ -7,7 +7,7 @@ public static class LocalizationService
     private static readonly Dictionary<string, string> Table = new(StringComparer.Ordinal)
     {
         ["Busy.Title"] = "Busy",
-        ["Effect.Stabilize"] = "Stabilize",
+        ["Effect.Stabilize"] = "Stabilizer",
         ["TL.WaitForCurrent"] = "Wait for the current task to finish.",
         ["TL.ClipRequired"] = "Select a clip first.",
         ["TL.BgRemNeedsVideoOrImage"] = "Background removal needs a video or image clip.",

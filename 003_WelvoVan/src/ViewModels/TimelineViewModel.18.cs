@@ -262,7 +262,7 @@ public partial class TimelineViewModel : ObservableObject
 
     /// <summary>
     /// Video stabilization on the selected clip. Reuses the same StabilizeEffect the
-    /// inspector shows: the clip's own effect parameters (Shakiness/BlurAmount/Accuracy/Smoothing)
+    /// inspector shows: the clip's own effect parameters (Shakiness/Accuracy/Smoothing/Zoom)
     /// drive the stabilization.
     ///
     /// Media-pool-first: the stabilized file is added to the media pool before the clip
@@ -310,10 +310,10 @@ public partial class TimelineViewModel : ObservableObject
         }
 
         // The effect's own values drive the stabilization passes.
-        int shakiness = existingStab != null ? (int)Math.Clamp(existingStab.GetParamValue("Shakiness", 5), 1, 10) : 5;
-        int blurAmount = existingStab != null ? (int)Math.Clamp(existingStab.GetParamValue("BlurAmount", 15), 1, 15) : 15;
-        int accuracy = existingStab != null ? (int)Math.Clamp(existingStab.GetParamValue("Accuracy", 30), 1, 100) : 30;
-        double smoothing = existingStab != null ? Math.Clamp(existingStab.GetParamValue("Smoothing", 5), 0, 20) : 5;
+        int shakiness = existingStab != null ? (int)Math.Clamp(existingStab.GetParamValue(StabilizerParams.Shakiness, 5), 1, 10) : 5;
+        int accuracy = existingStab != null ? (int)Math.Clamp(existingStab.GetParamValue(StabilizerParams.Accuracy, 15), 1, 15) : 15;
+        int smoothing = existingStab != null ? (int)Math.Clamp(existingStab.GetParamValue(StabilizerParams.Smoothing, 30), 1, 100) : 30;
+        double zoom = existingStab != null ? Math.Clamp(existingStab.GetParamValue(StabilizerParams.Zoom, 5), 0, 20) : 5;
 
         if (existingStab != null)
         {
@@ -342,7 +342,7 @@ public partial class TimelineViewModel : ObservableObject
             });
 
             var result = await stabilizer.StabilizeVideoAsync(
-                mediaItem.FilePath, null, shakiness, blurAmount, accuracy, smoothing, progress, cts.Token);
+                mediaItem.FilePath, null, shakiness, accuracy, smoothing, zoom, progress, cts.Token);
 
             MediaPoolViewModel mediaPool = (Application.Current?.MainWindow?.DataContext as MainViewModel)?.MediaPool
                 ?? throw new InvalidOperationException(LocalizationService.Get("TL.MediaPoolUnavailable"));
