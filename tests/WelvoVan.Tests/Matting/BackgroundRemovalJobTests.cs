@@ -62,6 +62,7 @@ public class BackgroundRemovalJobTests
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        string? modelUrl = Environment.GetEnvironmentVariable("WELVOVAN_MODEL_URL");
         Environment.SetEnvironmentVariable("WELVOVAN_MODEL_URL", $"http://127.0.0.1:{port}/models");
         byte[] body = Enumerable.Range(0, 100_000).Select(i => (byte)i).ToArray();
         using var server = new HttpListener();
@@ -79,7 +80,9 @@ public class BackgroundRemovalJobTests
             }
         });
 
-        string path = await ModelDownloadService.DownloadModelAsync(ModelDownloadService.RvmModel);
+        string path;
+        try { path = await ModelDownloadService.DownloadModelAsync(ModelDownloadService.RvmModel); }
+        finally { Environment.SetEnvironmentVariable("WELVOVAN_MODEL_URL", modelUrl); }
         await serving;
         try
         {
