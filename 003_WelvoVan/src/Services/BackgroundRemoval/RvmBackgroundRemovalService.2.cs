@@ -115,9 +115,11 @@ namespace WelvoVan.Services.BackgroundRemoval
             return null!;
         }
 
+        /// The transparent video's extension: libvpx-vp9 with alpha, which the mov muxer refuses.
+        public const string VideoOutputExtension = ".webm";
+
         private static readonly object _sessionSync = new();
         private static MattingModelSession? _session;
-        private static string? _sessionModelPath;
 
         public sealed class BakeResult
         {
@@ -228,7 +230,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             // it must be drained too, even though nothing useful is written there.
             _ = DrainStdoutAsync(encoder);
 
-            // Buffer layouts: the RGB buffer holds 3 bytes per pixel, the BGRA buffer holds 4, and
+            // Buffer layouts: the RGB buffer holds 3 bytes per pixel, the output buffer holds 4 (RGBA), and
             // the float planes hold one value per channel per pixel.
             byte[] rgbBuffer = new byte[targetWidth * targetHeight * 3];
             float[] srcNchw = new float[targetWidth * targetHeight * 3];
@@ -420,8 +422,8 @@ namespace WelvoVan.Services.BackgroundRemoval
             return new BakeResult
             {
                 OutputPath = request.OutputPath,
-                Width = targetWidth,
-                Height = targetHeight,
+                Width = request.SourceWidth,
+                Height = request.SourceHeight,
                 FrameRate = fps,
             };
         }
@@ -431,18 +433,14 @@ namespace WelvoVan.Services.BackgroundRemoval
             if (string.IsNullOrWhiteSpace(modelPath))
                 throw new InvalidOperationException("RVM model path is empty.");
 
-            // The session cache is static and shared, so loading and swapping happen under one
+            // The session is static and shared, so loading and swapping happen under one
             // lock.
             lock (_sessionSync)
             {
-                // A cached session is reused only when the model path matches, ignoring case. Any
-                // other path disposes the old session first, so only one model is held at a time.
-                if (_session != null && string.Equals(_sessionModelPath, modelPath, StringComparison.OrdinalIgnoreCase))
-                    return _session;
-
+                // Each bake starts from a fresh session, since the recurrent state belongs to one
+                // frame sequence. The old session is disposed first, so only one model is held at a time.
                 _session?.Dispose();
                 _session = new MattingModelSession(modelPath, downsampleRatio);
-                _sessionModelPath = modelPath;
                 return _session;
             }
         }
@@ -507,13 +505,15 @@ namespace WelvoVan.Services.BackgroundRemoval
                     "-f",
                     "rawvideo",
                     "-pix_fmt",
-                    "bgra",
+                    "rgba",
                     "-s",
                     $"{width}x{height}",
                     "-r",
                     "1",
                     "-i",
                     "pipe:0",
+                    "-vf",
+                    Quote($"scale={request.SourceWidth}:{request.SourceHeight}"),
                     "-frames:v",
                     "1",
                     Quote(request.OutputPath),
@@ -527,7 +527,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                 "-loglevel", "error",
                 "-nostdin",
                 "-f", "rawvideo",
-                "-pix_fmt", "bgra",
+                "-pix_fmt", "rgba",
                 "-s", $"{width}x{height}",
                 "-r", fps.ToString(),
                 "-i", "pipe:0",
@@ -537,6 +537,8 @@ namespace WelvoVan.Services.BackgroundRemoval
 
             args.Add("-map");
             args.Add("0:v:0");
+            // The matte was made at the processing size; the result goes back to the clip's own size.
+            args.AddRange(new[] { "-vf", Quote($"scale={request.SourceWidth}:{request.SourceHeight}") });
             if (request.HasAudio)
                 args.AddRange(new[] { "-map", "1:a:0", "-c:a", "libopus" });
 
@@ -635,7 +637,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             return scratch;
         }
 
-        /// Composes BGRA from RGB + alpha (VP9 alpha is straight, not premultiplied).
+        /// Composes RGBA from RGB + alpha (VP9 alpha is straight, not premultiplied).
         private static void Compose(byte[] bgraOut, byte[] rgbIn, MattingModelSession.MattingFrame matte, int pixels)
         {
             float[] srcAlpha = matte.Alpha;
