@@ -626,6 +626,13 @@ namespace WelvoVan.Views
                     MessageBoxImage.Warning);
                 return;
             }
+            // The save reports its own errors in the status bar and a cancelled Save As returns
+            // quietly: the window stays open unless the project is now saved to a file.
+            if (_viewModel.IsProjectModified || string.IsNullOrEmpty(_viewModel.ProjectFilePath))
+            {
+                _isClosingAfterSave = false;
+                return;
+            }
             // The settings are saved only after the project save succeeds, and then the window
             // closes for real.
             SaveWindowSettings();
