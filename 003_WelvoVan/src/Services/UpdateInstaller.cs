@@ -92,11 +92,17 @@ namespace WelvoVan.Services
             }
             if (total.HasValue && done != total.Value)
                 throw new IOException($"Download incomplete: {done} of {total.Value} bytes");
+            // The detached signature is stored beside the installer, where the check looks for it.
+            string signature = await _http.GetStringAsync(InstallerSignature.SignaturePathFor(InstallerUrl), ct);
+            await File.WriteAllTextAsync(InstallerSignature.SignaturePathFor(targetPath), signature, ct);
         }
 
-        /// <summary>Starts the downloaded installer and closes the editor so it can be replaced.</summary>
+        /// <summary>Checks the installer's signature, starts it and closes the editor so it can be replaced.</summary>
         public void InstallUpdateAndRestart(string installerPath)
         {
+            // An installer the publisher did not sign is never started; the reason the check logged is thrown.
+            if (!InstallerSignature.Verify(installerPath, AppVersionInfo.PublisherPublicKey))
+                throw new InvalidOperationException(AppLogger.RecentHistory.LastOrDefault(entry => entry.Category == nameof(InstallerSignature).ToUpperInvariant())?.Message);
             Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = true });
             System.Windows.Application.Current?.Shutdown();
         }
@@ -107,7 +113,7 @@ namespace WelvoVan.Services
             try
             {
                 if (!Directory.Exists(UpdatesDirectory)) return;
-                foreach (var file in Directory.EnumerateFiles(UpdatesDirectory, "*Setup_*.exe"))
+                foreach (var file in Directory.EnumerateFiles(UpdatesDirectory, "*Setup_*.*"))
                 {
                     try
                     {
