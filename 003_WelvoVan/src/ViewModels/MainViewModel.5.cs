@@ -163,7 +163,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Files are ordered newest first by last write time, and everything past the first
             // maxToKeep is deleted; a maxToKeep of 0 deletes all. ToList takes a snapshot so
             // deletion does not disturb the enumeration.
-            foreach (var stale in Directory.GetFiles(autoSaveDir, "*.fproj")
+            foreach (var stale in Directory.GetFiles(autoSaveDir, "*" + WelvoVan.Localization.AppResources.ProjectFileExtension)
                          .Select(f => new FileInfo(f))
                          .OrderByDescending(f => f.LastWriteTimeUtc)
                          .Skip(maxToKeep)
