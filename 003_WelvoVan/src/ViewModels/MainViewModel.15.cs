@@ -186,10 +186,10 @@ namespace WelvoVan.ViewModels
             string? originalProjectName = null;
 
             // A project that was never saved has no folder of its own, so each autosave goes to a
-            // new timestamped file in the temp Unsaved folder and nothing is pruned there.
+            // new timestamped file in the Projects folder's AutoSaved folder, where the lists read.
             if (string.IsNullOrEmpty(existingProjectPath))
             {
-                var tempDir = Path.Combine(Path.GetTempPath(), "WelvoVan", "Unsaved");
+                var tempDir = Path.Combine(FLEXStorageService.ProjectsDirectory, "AutoSaved");
                 Directory.CreateDirectory(tempDir);
                 // The timestamp resolves to whole seconds, so two saves within the same second
                 // would share one path.
@@ -231,10 +231,9 @@ namespace WelvoVan.ViewModels
 
                 await ProjectService.SaveProjectAsync(autoSavePath, this, originalProjectName ?? ProjectName ?? "未保存的项目");
 
-                // Only the AutoSave folder next to a saved project is pruned, down to 20 backups;
-                // temp autosaves build up.
-                if (autoSaveBackupDir != null)
-                    PruneAutoSaveBackups(autoSaveBackupDir, 20);
+                // The AutoSaved folder the backup went to is pruned down to 20 backups.
+                PruneAutoSaveBackups(autoSaveBackupDir ?? Path.GetDirectoryName(autoSavePath)!, 20);
+                OnPropertyChanged(nameof(AutoSavedProjectsForDisplay));
                 StatusMessage = $"自动保存: {Path.GetFileName(autoSavePath)}";
                 AppLogger.LogInfo($"项目已自动保存: {autoSavePath}", "Autosave");
             }

@@ -99,7 +99,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     public List<RecentProject> AutoSavedProjectsForDisplay
     {
-        get { return FLEXStorageService.GetAutoSavedProjects(ProjectFilePath, RecentProjects, FLEXStorageService.AutoSavedScope.CurrentProjectOnly); }
+        // A project with no file yet lists the unsaved auto-saves (autosave_<time>) that AutoSaveTick writes.
+        get { return FLEXStorageService.GetAutoSavedProjects(string.IsNullOrEmpty(ProjectFilePath) ? "autosave" + WelvoVan.Localization.AppResources.ProjectFileExtension : ProjectFilePath, RecentProjects, FLEXStorageService.AutoSavedScope.CurrentProjectOnly); }
     }
 
     private bool _isDragInterceptionRequested;
