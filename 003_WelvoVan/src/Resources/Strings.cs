@@ -132,7 +132,7 @@ public static partial class Strings
     public const string OFM_NoFilePathNotAvailable = "OFM no file path not available";
     public const string OFM_SelectClipInMediaPool = "OFM select clip in media pool";
     public const string OFM_SelectClipTitle = "OFM select clip title";
-    public const string OpenFileDialog_ProjectFilter = "Open file dialog project filter";
+    public const string OpenFileDialog_ProjectFilter = "FLEX project (*.flex)|*.flex";
     public const string Param_Amplitude = "Param amplitude";
     public const string Param_Offset = "Param offset";
     public const string Param_Twist = "Param twist";
