@@ -612,6 +612,9 @@ public static partial class XmemlImportService
             {
                 case "clipitem":
                     var clipItem = ParseClipItem(child, itemOrder++);
+                    // A clipitem that names no source track takes the kind of the track it sits on.
+                    if (string.IsNullOrEmpty(clipItem.SourceTrackType))
+                        clipItem.SourceTrackType = Models.Localization.S(kind == XmemlMediaKind.Audio ? "common.audio" : "common.video");
                     track.ClipItems.Add(clipItem);
                     track.Items.Add(clipItem);
                     onItemParsed?.Invoke();
