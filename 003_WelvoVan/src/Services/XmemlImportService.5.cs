@@ -58,9 +58,9 @@ public static partial class XmemlImportService
         {
             // Adjustment and graphic clipitems have no file; surface them as in-memory media items that
             // ApplyProjectAnnotations later fills from the FLEX node.
-            bool isAdjustmentClip = item.WelvoVanNode?.Element("AdjustmentData")?.Element("IsAdjustmentClip")?.Value == "true" ||
+            bool isAdjustmentClip = item.WelvoVanNode?.Element("Adjustment")?.Element("IsAdjustmentClip")?.Value == "true" ||
                                     item.Name.StartsWith("Adjustment", StringComparison.OrdinalIgnoreCase);
-            bool hasFlexGraphic = item.WelvoVanNode?.Element("GraphicData") != null;
+            bool hasFlexGraphic = item.WelvoVanNode?.Element("Graphic") != null;
             if (isAdjustmentClip || hasFlexGraphic)
             {
                 return new ProjectMediaItem

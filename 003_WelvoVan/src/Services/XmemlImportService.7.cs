@@ -694,7 +694,7 @@ public static partial class XmemlImportService
 
         // Keeps the editor's own stored settings node for ApplyProjectAnnotations and the
         // adjustment/graphic checks in ResolveMediaItem.
-        item.WelvoVanNode = element.Element("project");
+        item.WelvoVanNode = element.Element("dfx");
         return item;
     }
 

@@ -14,14 +14,14 @@ public static partial class XmemlImportService
         if (flexNode == null) return;
 
         // ClipProject identifiers (id, color, z-index).
-        var projectNode = flexNode.Element("ClipProject");
+        var projectNode = flexNode.Element("Clip");
         if (projectNode != null)
         {
             // A stored non-empty id replaces the generated one, so the media map in Import must be
             // keyed after this call.
-            if (Guid.TryParse(projectNode.Element("Id")?.Value, out var idGuid) && idGuid != Guid.Empty)
+            if (Guid.TryParse(projectNode.Element("ClipId")?.Value, out var idGuid) && idGuid != Guid.Empty)
                 clip.Id = idGuid;
-            var colorHex = projectNode.Element("ColorHex")?.Value;
+            var colorHex = projectNode.Element("colorhex")?.Value;
             if (colorHex is not null && !string.IsNullOrWhiteSpace(colorHex))
                 clip.ColorHex = colorHex;
             if (int.TryParse(projectNode.Element("ZIndex")?.Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var z))
@@ -29,33 +29,33 @@ public static partial class XmemlImportService
         }
 
         // Transform: position, scale, rotation, opacity, blend mode, flips, bypass, motion.
-        var transformNode = flexNode.Element("TransformData");
+        var transformNode = flexNode.Element("Transform");
         if (transformNode != null)
         {
             clip.PositionX = ParseDouble(transformNode.Element("PositionX")?.Value, clip.PositionX);
             clip.PositionY = ParseDouble(transformNode.Element("PositionY")?.Value, clip.PositionY);
             clip.PositionZ = ParseDouble(transformNode.Element("PositionZ")?.Value, clip.PositionZ);
-            clip.Scale = ParseDouble(transformNode.Element("Scale")?.Value, clip.Scale);
+            clip.Scale = ParseDouble(transformNode.Element("scale")?.Value, clip.Scale);
             clip.ScaleX = ParseDouble(transformNode.Element("ScaleX")?.Value, clip.ScaleX);
             clip.ScaleY = ParseDouble(transformNode.Element("ScaleY")?.Value, clip.ScaleY);
             clip.ScaleZ = ParseDouble(transformNode.Element("ScaleZ")?.Value, clip.ScaleZ);
             clip.IsUniformScale = bool.TryParse(transformNode.Element("IsUniformScale")?.Value, out var uni) ? uni : clip.IsUniformScale;
             // Rotation defaults to 0 here, not to the current value, and all other rotation axes
             // are always reset.
-            clip.Rotation = ParseDouble(transformNode.Element("Rotation")?.Value, 0.0);
+            clip.Rotation = ParseDouble(transformNode.Element("rotation")?.Value, 0.0);
             clip.SourceRotation = 0.0;
             clip.RotationX = 0.0;
             clip.RotationY = 0.0;
             clip.RotationZ = 0.0;
-            clip.Opacity = ParseDouble(transformNode.Element("Opacity")?.Value, clip.Opacity);
+            clip.Opacity = ParseDouble(transformNode.Element("opacity")?.Value, clip.Opacity);
             var blend = transformNode.Element("BlendMode")?.Value;
             if (blend is not null && !string.IsNullOrWhiteSpace(blend)) clip.BlendMode = blend;
             clip.IsFlippedHorizontally = bool.TryParse(transformNode.Element("IsFlippedHorizontally")?.Value, out var fh) && fh;
             clip.IsFlippedVertically = bool.TryParse(transformNode.Element("IsFlippedVertically")?.Value, out var fv) && fv;
             clip.IsTransformBypassed = bool.TryParse(transformNode.Element("IsTransformBypassed")?.Value, out var byp) && byp;
-            clip.MotionKeysFrozen = bool.TryParse(transformNode.Element("MotionKeysFrozen")?.Value, out var frz) && frz;
+            clip.MotionKeysFrozen = bool.TryParse(transformNode.Element("IsMotionKeysFrozen")?.Value, out var frz) && frz;
             clip.MotionPresetName = transformNode.Element("MotionPresetName")?.Value;
-            clip.MotionTrackEnabled = bool.TryParse(transformNode.Element("MotionTrackEnabled")?.Value, out var mte) ? mte : true;
+            clip.MotionTrackEnabled = bool.TryParse(transformNode.Element("MotionEnabled")?.Value, out var mte) ? mte : true;
 
             // Reconstruct motion keyframes from FLEX metadata
             var motionKeysNode = transformNode.Element("MotionKeyframes");
@@ -64,21 +64,21 @@ public static partial class XmemlImportService
                 // Stored keyframes replace any keyframes built from animated Motion parameters;
                 // their rotations are always imported as 0.
                 clip.MotionKeyframes = new List<ProjectMotionKeyframe>();
-                foreach (var keyframeNode in motionKeysNode.Elements("Keyframe"))
+                foreach (var keyframeNode in motionKeysNode.Elements("keyframe"))
                 {
                     var kfx = new ProjectMotionKeyframe
                     {
-                        Time = ParseDouble(keyframeNode.Element("Time")?.Value, 0.0),
+                        Time = ParseDouble(keyframeNode.Element("time")?.Value, 0.0),
                         PositionX = ParseDouble(keyframeNode.Element("PositionX")?.Value, 0.0),
                         PositionY = ParseDouble(keyframeNode.Element("PositionY")?.Value, 0.0),
                         PositionZ = ParseDouble(keyframeNode.Element("PositionZ")?.Value, 0.0),
-                        Scale = ParseDouble(keyframeNode.Element("Scale")?.Value, 1.0),
+                        Scale = ParseDouble(keyframeNode.Element("scale")?.Value, 1.0),
                         ScaleZ = ParseDouble(keyframeNode.Element("ScaleZ")?.Value, 1.0),
                         Rotation = 0.0,
                         RotationX = 0.0,
                         RotationY = 0.0,
                         RotationZ = 0.0,
-                        Easing = keyframeNode.Element("Easing")?.Value ?? "Linear",
+                        Easing = keyframeNode.Element("easing")?.Value ?? "Linear",
                     };
                     clip.MotionKeyframes.Add(kfx);
                 }
@@ -94,64 +94,64 @@ public static partial class XmemlImportService
         clip.CropRotation = 0.0;
         clip.CropKeyframes = null;
 
-        var space3dNode = flexNode.Element("Space3DData");
+        var space3dNode = flexNode.Element("Space3D");
         if (space3dNode != null)
         {
             clip.IsSpace3D = bool.TryParse(space3dNode.Element("IsSpace3D")?.Value, out var is3d) && is3d;
-            clip.Space3DDepth = ParseDouble(space3dNode.Element("Depth")?.Value, clip.Space3DDepth);
-            clip.Space3DDepthRangeLimit = ParseDouble(space3dNode.Element("DepthRangeLimit")?.Value, 5000.0);
-            clip.Space3DScale = ParseDouble(space3dNode.Element("Scale")?.Value, 1.0);
-            clip.Space3DPosX = ParseDouble(space3dNode.Element("PosX")?.Value, 0.0);
-            clip.Space3DPosY = ParseDouble(space3dNode.Element("PosY")?.Value, 0.0);
-            clip.Space3DRotationX = ParseDouble(space3dNode.Element("RotationX")?.Value, 0.0);
-            clip.Space3DRotationY = ParseDouble(space3dNode.Element("RotationY")?.Value, 0.0);
-            clip.Space3DRotationZ = ParseDouble(space3dNode.Element("RotationZ")?.Value, 0.0);
-            if (Guid.TryParse(space3dNode.Element("ParentId")?.Value, out var parentId))
+            clip.Space3DDepth = ParseDouble(space3dNode.Element("Space3DDepth")?.Value, clip.Space3DDepth);
+            clip.Space3DDepthRangeLimit = ParseDouble(space3dNode.Element("Space3DDepthRangeLimit")?.Value, 5000.0);
+            clip.Space3DScale = ParseDouble(space3dNode.Element("Space3DScale")?.Value, 1.0);
+            clip.Space3DPosX = ParseDouble(space3dNode.Element("Space3DPosX")?.Value, 0.0);
+            clip.Space3DPosY = ParseDouble(space3dNode.Element("Space3DPosY")?.Value, 0.0);
+            clip.Space3DRotationX = ParseDouble(space3dNode.Element("Space3DRotationX")?.Value, 0.0);
+            clip.Space3DRotationY = ParseDouble(space3dNode.Element("Space3DRotationY")?.Value, 0.0);
+            clip.Space3DRotationZ = ParseDouble(space3dNode.Element("Space3DRotationZ")?.Value, 0.0);
+            if (Guid.TryParse(space3dNode.Element("Space3DParentId")?.Value, out var parentId))
                 clip.Space3DParentId = parentId;
             if (Guid.TryParse(space3dNode.Element("GroupId")?.Value, out var groupId))
                 clip.GroupId = groupId;
-            clip.Space3DGroupColor = space3dNode.Element("GroupColor")?.Value;
+            clip.Space3DGroupColor = space3dNode.Element("Space3DGroupColor")?.Value;
         }
-        var cameraViewNode = flexNode.Element("CameraViewData");
+        var cameraViewNode = flexNode.Element("Camera");
         if (cameraViewNode != null)
         {
-            clip.CameraPosX = ParseDouble(cameraViewNode.Element("PosX")?.Value, 0.0);
-            clip.CameraPosXRangeLimit = ParseDouble(cameraViewNode.Element("PosXRangeLimit")?.Value, 5000.0);
-            clip.CameraPosY = ParseDouble(cameraViewNode.Element("PosY")?.Value, 800.0);
-            clip.CameraPosYRangeLimit = ParseDouble(cameraViewNode.Element("PosYRangeLimit")?.Value, 5000.0);
-            clip.CameraPosZ = ParseDouble(cameraViewNode.Element("PosZ")?.Value, 0.0);
-            clip.CameraPosZRangeLimit = ParseDouble(cameraViewNode.Element("PosZRangeLimit")?.Value, 5000.0);
-            clip.CameraPitch = ParseDouble(cameraViewNode.Element("Pitch")?.Value, 0.0);
-            clip.CameraYaw = ParseDouble(cameraViewNode.Element("Yaw")?.Value, 0.0);
-            clip.CameraRoll = ParseDouble(cameraViewNode.Element("Roll")?.Value, 0.0);
+            clip.CameraPosX = ParseDouble(cameraViewNode.Element("CameraPosX")?.Value, 0.0);
+            clip.CameraPosXRangeLimit = ParseDouble(cameraViewNode.Element("CameraPosXRangeLimit")?.Value, 5000.0);
+            clip.CameraPosY = ParseDouble(cameraViewNode.Element("CameraPosY")?.Value, 800.0);
+            clip.CameraPosYRangeLimit = ParseDouble(cameraViewNode.Element("CameraPosYRangeLimit")?.Value, 5000.0);
+            clip.CameraPosZ = ParseDouble(cameraViewNode.Element("CameraPosZ")?.Value, 0.0);
+            clip.CameraPosZRangeLimit = ParseDouble(cameraViewNode.Element("CameraPosZRangeLimit")?.Value, 5000.0);
+            clip.CameraPitch = ParseDouble(cameraViewNode.Element("CameraPitch")?.Value, 0.0);
+            clip.CameraYaw = ParseDouble(cameraViewNode.Element("CameraYaw")?.Value, 0.0);
+            clip.CameraRoll = ParseDouble(cameraViewNode.Element("CameraRoll")?.Value, 0.0);
             clip.ScenePitch = ParseDouble(cameraViewNode.Element("ScenePitch")?.Value, 0.0);
             clip.SceneYaw = ParseDouble(cameraViewNode.Element("SceneYaw")?.Value, 0.0);
             clip.SceneRoll = ParseDouble(cameraViewNode.Element("SceneRoll")?.Value, 0.0);
-            clip.CameraAnchorPoint = ParseDouble(cameraViewNode.Element("AnchorPoint")?.Value, 0.0);
-            clip.CameraFov = ParseDouble(cameraViewNode.Element("Fov")?.Value, 68.0);
-            clip.CameraFocalLength = ParseDouble(cameraViewNode.Element("FocalLength")?.Value, 50.0);
-            clip.CameraAutoCenter = bool.TryParse(cameraViewNode.Element("AutoCenter")?.Value, out var ac) && ac;
-            clip.CameraDofEnabled = bool.TryParse(cameraViewNode.Element("DofEnabled")?.Value, out var dof) && dof;
-            clip.CameraFocusDistance = ParseDouble(cameraViewNode.Element("FocusDistance")?.Value, 800.0);
-            clip.CameraBlurAmount = ParseDouble(cameraViewNode.Element("BlurAmount")?.Value, 2.8);
+            clip.CameraAnchorPoint = ParseDouble(cameraViewNode.Element("CameraAnchorPoint")?.Value, 0.0);
+            clip.CameraFov = ParseDouble(cameraViewNode.Element("CameraFov")?.Value, 68.0);
+            clip.CameraFocalLength = ParseDouble(cameraViewNode.Element("CameraFocalLength")?.Value, 50.0);
+            clip.CameraAutoCenter = bool.TryParse(cameraViewNode.Element("CameraAutoCenter")?.Value, out var ac) && ac;
+            clip.CameraDofEnabled = bool.TryParse(cameraViewNode.Element("CameraDofEnabled")?.Value, out var dof) && dof;
+            clip.CameraFocusDistance = ParseDouble(cameraViewNode.Element("CameraFocusDistance")?.Value, 800.0);
+            clip.CameraBlurAmount = ParseDouble(cameraViewNode.Element("CameraBlurAmount")?.Value, 2.8);
             // These two flags default to true: only an explicit "false" turns them off.
-            clip.CameraApertureChangeBlur = !bool.TryParse(cameraViewNode.Element("ApertureChangeBlur")?.Value, out var acb) || acb;
-            clip.CameraApertureChangeLight = !bool.TryParse(cameraViewNode.Element("ApertureChangeLight")?.Value, out var acl) || acl;
+            clip.CameraApertureChangeBlur = !bool.TryParse(cameraViewNode.Element("CameraApertureChangeBlur")?.Value, out var acb) || acb;
+            clip.CameraApertureChangeLight = !bool.TryParse(cameraViewNode.Element("CameraApertureChangeLight")?.Value, out var acl) || acl;
             clip.IsFocusOnTargetObject = bool.TryParse(cameraViewNode.Element("IsFocusOnTargetObject")?.Value, out var ftgt) && ftgt;
-            if (Guid.TryParse(cameraViewNode.Element("FocusTargetId")?.Value, out var focusTarget))
+            if (Guid.TryParse(cameraViewNode.Element("CameraFocusTargetId")?.Value, out var focusTarget))
                 clip.CameraFocusTargetId = focusTarget;
-            clip.CameraTrackEnabled = bool.TryParse(cameraViewNode.Element("TrackEnabled")?.Value, out var cte) ? cte : true;
+            clip.CameraTrackEnabled = bool.TryParse(cameraViewNode.Element("CameraEnabled")?.Value, out var cte) ? cte : true;
 
             // Reconstruct camera keyframes from FLEX metadata
             var cameraKeysNode = cameraViewNode.Element("CameraKeyframes");
             if (cameraKeysNode != null)
             {
                 clip.CameraKeyframes = new List<ProjectCameraKeyframe>();
-                foreach (var keyframeNode in cameraKeysNode.Elements("Keyframe"))
+                foreach (var keyframeNode in cameraKeysNode.Elements("keyframe"))
                 {
                     var kf = new ProjectCameraKeyframe
                     {
-                        Time = ParseDouble(keyframeNode.Element("Time")?.Value, 0.0),
+                        Time = ParseDouble(keyframeNode.Element("time")?.Value, 0.0),
                         PosX = ParseDouble(keyframeNode.Element("PosX")?.Value, 0.0),
                         PosY = ParseDouble(keyframeNode.Element("PosY")?.Value, 800.0),
                         PosZ = ParseDouble(keyframeNode.Element("PosZ")?.Value, 0.0),
@@ -166,7 +166,7 @@ public static partial class XmemlImportService
                         DofEnabled = bool.TryParse(keyframeNode.Element("DofEnabled")?.Value, out var kfDof) && kfDof,
                         FocusDistance = ParseDouble(keyframeNode.Element("FocusDistance")?.Value, 800.0),
                         BlurAmount = ParseDouble(keyframeNode.Element("BlurAmount")?.Value, 2.8),
-                        Easing = keyframeNode.Element("Easing")?.Value ?? "Linear",
+                        Easing = keyframeNode.Element("easing")?.Value ?? "Linear",
                     };
                     clip.CameraKeyframes.Add(kf);
                 }
@@ -174,7 +174,7 @@ public static partial class XmemlImportService
         }
 
         // Adjustment data.
-        var adjNode = flexNode.Element("AdjustmentData");
+        var adjNode = flexNode.Element("Adjustment");
         if (adjNode != null)
         {
             clip.IsAdjustmentClip = bool.TryParse(adjNode.Element("IsAdjustmentClip")?.Value, out var isAdj) && isAdj;
@@ -182,7 +182,7 @@ public static partial class XmemlImportService
             if (childLayers != null)
             {
                 clip.ChildLayerIds = new List<Guid>();
-                foreach (var childId in childLayers.Elements("Id"))
+                foreach (var childId in childLayers.Elements("id"))
                 {
                     if (Guid.TryParse(childId.Value, out var gid))
                         clip.ChildLayerIds.Add(gid);
@@ -191,28 +191,28 @@ public static partial class XmemlImportService
         }
 
         // Master color-adjust panel: all sliders, color wheels, filters, LUT and creative-look keys.
-        var cadNode = flexNode.Element("ColorAdjustData");
+        var cadNode = flexNode.Element("ColorAdjust");
         if (cadNode != null)
         {
             // Colour fields missing from the stored panel reset to neutral defaults and discard
             // values from FCP7 filters.
-            clip.Temperature = ParseDouble(cadNode.Element("Temperature")?.Value, 0.0);
-            clip.Tint = ParseDouble(cadNode.Element("Tint")?.Value, 0.0);
-            clip.Exposure = ParseDouble(cadNode.Element("Exposure")?.Value, 0.0);
-            clip.Brightness = ParseDouble(cadNode.Element("Brightness")?.Value, 0.0);
-            clip.Contrast = ParseDouble(cadNode.Element("Contrast")?.Value, 0.0);
-            clip.Highlights = ParseDouble(cadNode.Element("Highlights")?.Value, 0.0);
+            clip.Temperature = ParseDouble(cadNode.Element("temperature")?.Value, 0.0);
+            clip.Tint = ParseDouble(cadNode.Element("tint")?.Value, 0.0);
+            clip.Exposure = ParseDouble(cadNode.Element("exposure")?.Value, 0.0);
+            clip.Brightness = ParseDouble(cadNode.Element("brightness")?.Value, 0.0);
+            clip.Contrast = ParseDouble(cadNode.Element("contrast")?.Value, 0.0);
+            clip.Highlights = ParseDouble(cadNode.Element("highlights")?.Value, 0.0);
             clip.Midtones = ParseDouble(cadNode.Element("Midtones")?.Value, 0.0);
-            clip.Shadows = ParseDouble(cadNode.Element("Shadows")?.Value, 0.0);
+            clip.Shadows = ParseDouble(cadNode.Element("shadows")?.Value, 0.0);
             clip.Whites = ParseDouble(cadNode.Element("Whites")?.Value, 0.0);
             clip.Blacks = ParseDouble(cadNode.Element("Blacks")?.Value, 0.0);
-            clip.Saturation = ParseDouble(cadNode.Element("Saturation")?.Value, 0.0);
+            clip.Saturation = ParseDouble(cadNode.Element("saturation")?.Value, 0.0);
             clip.Vibrance = ParseDouble(cadNode.Element("Vibrance")?.Value, 0.0);
-            clip.Gamma = ParseDouble(cadNode.Element("Gamma")?.Value, 0.0);
+            clip.Gamma = ParseDouble(cadNode.Element("gamma")?.Value, 0.0);
             clip.Hue = ParseDouble(cadNode.Element("Hue")?.Value, 0.0);
-            clip.InvertColors = bool.TryParse(cadNode.Element("Invert")?.Value, out var inv) && inv;
-            clip.IsColorAdjustBypassed = bool.TryParse(cadNode.Element("IsBypassed")?.Value, out var byp) && byp;
-            var wheels = cadNode.Element("ColorWheels");
+            clip.InvertColors = bool.TryParse(cadNode.Element("InvertColors")?.Value, out var inv) && inv;
+            clip.IsColorAdjustBypassed = bool.TryParse(cadNode.Element("IsColorAdjustBypassed")?.Value, out var byp) && byp;
+            var wheels = cadNode;
             if (wheels != null)
             {
                 clip.LiftHue = ParseDouble(wheels.Element("LiftHue")?.Value, 0.0);
@@ -228,33 +228,33 @@ public static partial class XmemlImportService
                 clip.OffsetSaturation = ParseDouble(wheels.Element("OffsetSaturation")?.Value, 0.0);
                 clip.OffsetLuminance = ParseDouble(wheels.Element("OffsetLuminance")?.Value, 0.0);
             }
-            var lvl = cadNode.Element("Levels");
+            var lvl = cadNode;
             if (lvl != null)
             {
-                clip.LevelsBlackPoint = ParseDouble(lvl.Element("BlackPoint")?.Value, 0.0);
-                clip.LevelsMidpoint = ParseDouble(lvl.Element("Midpoint")?.Value, 1.0);
-                clip.LevelsWhitePoint = ParseDouble(lvl.Element("WhitePoint")?.Value, 255.0);
-                clip.LevelsOutputBlack = ParseDouble(lvl.Element("OutputBlack")?.Value, 0.0);
-                clip.LevelsOutputWhite = ParseDouble(lvl.Element("OutputWhite")?.Value, 255.0);
+                clip.LevelsBlackPoint = ParseDouble(lvl.Element("LevelsBlackPoint")?.Value, 0.0);
+                clip.LevelsMidpoint = ParseDouble(lvl.Element("LevelsMidpoint")?.Value, 1.0);
+                clip.LevelsWhitePoint = ParseDouble(lvl.Element("LevelsWhitePoint")?.Value, 255.0);
+                clip.LevelsOutputBlack = ParseDouble(lvl.Element("LevelsOutputBlack")?.Value, 0.0);
+                clip.LevelsOutputWhite = ParseDouble(lvl.Element("LevelsOutputWhite")?.Value, 255.0);
             }
-            var bal = cadNode.Element("ColorBalance");
+            var bal = cadNode;
             if (bal != null)
             {
-                clip.ColorBalanceRed = ParseDouble(bal.Element("Red")?.Value, 0.0);
-                clip.ColorBalanceGreen = ParseDouble(bal.Element("Green")?.Value, 0.0);
-                clip.ColorBalanceBlue = ParseDouble(bal.Element("Blue")?.Value, 0.0);
+                clip.ColorBalanceRed = ParseDouble(bal.Element("ColorBalanceRed")?.Value, 0.0);
+                clip.ColorBalanceGreen = ParseDouble(bal.Element("ColorBalanceGreen")?.Value, 0.0);
+                clip.ColorBalanceBlue = ParseDouble(bal.Element("ColorBalanceBlue")?.Value, 0.0);
             }
-            var curv = cadNode.Element("Curves");
+            var curv = cadNode;
             if (curv != null)
             {
-                clip.CurvesShadows = ParseDouble(curv.Element("Shadows")?.Value, 25.0);
-                clip.CurvesMidtones = ParseDouble(curv.Element("Midtones")?.Value, 50.0);
-                clip.CurvesHighlights = ParseDouble(curv.Element("Highlights")?.Value, 75.0);
+                clip.CurvesShadows = ParseDouble(curv.Element("CurvesShadows")?.Value, 25.0);
+                clip.CurvesMidtones = ParseDouble(curv.Element("CurvesMidtones")?.Value, 50.0);
+                clip.CurvesHighlights = ParseDouble(curv.Element("CurvesHighlights")?.Value, 75.0);
             }
-            var filt = cadNode.Element("Filters");
+            var filt = cadNode;
             if (filt != null)
             {
-                clip.Filter = filt.Element("Filter")?.Value ?? "None";
+                clip.Filter = filt.Element("filter")?.Value ?? "None";
                 clip.ColorizeHue = ParseDouble(filt.Element("ColorizeHue")?.Value, 180.0);
                 clip.ColorizeSaturation = ParseDouble(filt.Element("ColorizeSaturation")?.Value, 50.0);
                 clip.ColorizeAmount = ParseDouble(filt.Element("ColorizeAmount")?.Value, 0.0);
@@ -272,24 +272,24 @@ public static partial class XmemlImportService
                 clip.SelectiveLums = new List<double>();
                 // The three lists are filled in step, so index i of each list describes the same
                 // entry.
-                foreach (var entry in selc.Elements("SelectiveColorEntry"))
+                foreach (var entry in selc.Elements("SelectiveColor"))
                 {
                     clip.SelectiveHues.Add(ParseDouble(entry.Element("Hue")?.Value, 0.0));
-                    clip.SelectiveSats.Add(ParseDouble(entry.Element("Saturation")?.Value, 0.0));
+                    clip.SelectiveSats.Add(ParseDouble(entry.Element("saturation")?.Value, 0.0));
                     clip.SelectiveLums.Add(ParseDouble(entry.Element("Luminance")?.Value, 0.0));
                 }
             }
         }
 
         // Effects list (skip auto-managed effects; the transform/camera/graphic/audio panels already cover them).
-        var effectsNode = flexNode.Element("ClipEffectsData");
+        var effectsNode = flexNode.Element("Effects");
         if (effectsNode != null)
         {
             // The stored effect list replaces every catalog effect added from FCP7 filters.
             clip.Effects.Clear();
-            foreach (var effectNode in effectsNode.Elements("Effect"))
+            foreach (var effectNode in effectsNode.Elements("effect"))
             {
-                var typeName = effectNode.Element("Name")?.Value ?? string.Empty;
+                var typeName = effectNode.Element("name")?.Value ?? string.Empty;
                 // These entries are skipped because the dedicated panels restored above already
                 // cover them.
                 if (string.Equals(typeName, "Graphic", StringComparison.OrdinalIgnoreCase) ||
@@ -305,54 +305,54 @@ public static partial class XmemlImportService
 
                 var effect = new ProjectClipEffect
                 {
-                    Id = effectNode.Element("Id")?.Value ?? string.Empty,
-                    Name = effectNode.Element("Name")?.Value ?? string.Empty,
-                    Category = effectNode.Element("Category")?.Value ?? "Other",
-                    SubCategory = effectNode.Element("SubCategory")?.Value ?? "General",
-                    Description = effectNode.Element("Description")?.Value ?? string.Empty,
-                    IsEnabled = !bool.TryParse(effectNode.Element("IsEnabled")?.Value, out var on) || on,
-                    CustomName = effectNode.Element("CustomName")?.Value ?? string.Empty,
-                    KeyColorHex = effectNode.Element("KeyColor")?.Value,
-                    Order = int.TryParse(effectNode.Element("Order")?.Value, out var ord) ? ord : 0,
+                    Id = effectNode.Element("id")?.Value ?? string.Empty,
+                    Name = effectNode.Element("name")?.Value ?? string.Empty,
+                    Category = effectNode.Element("category")?.Value ?? "Other",
+                    SubCategory = effectNode.Element("sub_category")?.Value ?? "General",
+                    Description = effectNode.Element("description")?.Value ?? string.Empty,
+                    IsEnabled = !bool.TryParse(effectNode.Element("is_enabled")?.Value, out var on) || on,
+                    CustomName = effectNode.Element("custom_name")?.Value ?? string.Empty,
+                    KeyColorHex = effectNode.Element("keycolorhex")?.Value,
+                    Order = int.TryParse(effectNode.Element("order")?.Value, out var ord) ? ord : 0,
                 };
 
-                var paramsNode = effectNode.Element("Parameters");
+                var paramsNode = effectNode.Element("parameters");
                 if (paramsNode != null)
                 {
-                    foreach (var pNode in paramsNode.Elements("Float"))
+                    foreach (var pNode in paramsNode.Elements("parameter"))
                     {
                         effect.Parameters.Add(new ProjectEffectParameter
                         {
-                            Name = pNode.Element("Name")?.Value ?? string.Empty,
-                            DisplayName = pNode.Element("DisplayName")?.Value ?? string.Empty,
-                            Value = ParseDouble(pNode.Element("Value")?.Value, 0.0),
-                            MinValue = ParseDouble(pNode.Element("MinValue")?.Value, 0.0),
-                            MaxValue = ParseDouble(pNode.Element("MaxValue")?.Value, 100.0),
-                            DefaultValue = ParseDouble(pNode.Element("DefaultValue")?.Value, 0.0),
-                            Step = ParseDouble(pNode.Element("Step")?.Value, 1.0),
-                            Unit = pNode.Element("Unit")?.Value ?? string.Empty,
-                            IsColor = bool.TryParse(pNode.Element("IsColor")?.Value, out var isC) && isC,
-                            ColorHex = pNode.Element("ColorHex")?.Value ?? string.Empty,
+                            Name = pNode.Element("name")?.Value ?? string.Empty,
+                            DisplayName = pNode.Element("display_name")?.Value ?? string.Empty,
+                            Value = ParseDouble(pNode.Element("value")?.Value, 0.0),
+                            MinValue = ParseDouble(pNode.Element("min")?.Value, 0.0),
+                            MaxValue = ParseDouble(pNode.Element("max")?.Value, 100.0),
+                            DefaultValue = ParseDouble(pNode.Element("default")?.Value, 0.0),
+                            Step = ParseDouble(pNode.Element("step")?.Value, 1.0),
+                            Unit = pNode.Element("unit")?.Value ?? string.Empty,
+                            IsColor = bool.TryParse(pNode.Element("is_color")?.Value, out var isC) && isC,
+                            ColorHex = pNode.Element("colorhex")?.Value ?? string.Empty,
                         });
                     }
                 }
 
-                var kfsNode = effectNode.Element("Keyframes");
+                var kfsNode = effectNode.Element("keyframes");
                 if (kfsNode != null)
                 {
-                    foreach (var kfNode in kfsNode.Elements("Keyframe"))
+                    foreach (var kfNode in kfsNode.Elements("keyframe"))
                     {
                         var kf = new ProjectEffectKeyframe
                         {
-                            Time = ParseDouble(kfNode.Element("Time")?.Value, 0.0),
-                            Easing = kfNode.Element("Easing")?.Value ?? "Linear",
+                            Time = ParseDouble(kfNode.Element("time")?.Value, 0.0),
+                            Easing = kfNode.Element("easing")?.Value ?? "Linear",
                         };
-                        var valsNode = kfNode.Element("Values");
+                        var valsNode = kfNode.Element("valuesdict");
                         if (valsNode != null)
                         {
-                            foreach (var vNode in valsNode.Elements("Item"))
+                            foreach (var vNode in valsNode.Elements("entry"))
                             {
-                                var pName = vNode.Attribute("Name")?.Value ?? string.Empty;
+                                var pName = vNode.Attribute("key")?.Value ?? string.Empty;
                                 if (!string.IsNullOrEmpty(pName))
                                 {
                                     kf.Values[pName] = ParseDouble(vNode.Value, 0.0);
@@ -360,12 +360,12 @@ public static partial class XmemlImportService
                             }
                         }
 
-                        var colValsNode = kfNode.Element("ColorValues");
+                        var colValsNode = kfNode.Element("colorvaluesdict");
                         if (colValsNode != null)
                         {
-                            foreach (var cvNode in colValsNode.Elements("Item"))
+                            foreach (var cvNode in colValsNode.Elements("color"))
                             {
-                                var cName = cvNode.Attribute("Name")?.Value ?? string.Empty;
+                                var cName = cvNode.Attribute("key")?.Value ?? string.Empty;
                                 if (!string.IsNullOrEmpty(cName))
                                 {
                                     // XElement.Value is never null, so the white fallback is never
@@ -383,7 +383,7 @@ public static partial class XmemlImportService
         }
 
         // Graphic payload (title/caption text or shape).
-        var graphicNode = flexNode.Element("GraphicData");
+        var graphicNode = flexNode.Element("Graphic");
         if (graphicNode != null)
         {
             // Missing fields take the editor's defaults for a new graphic.
@@ -392,16 +392,16 @@ public static partial class XmemlImportService
                 TextContent = graphicNode.Element("TextContent")?.Value ?? "Text",
                 FontFamily = graphicNode.Element("FontFamily")?.Value ?? "Segoe UI",
                 FontSize = ParseDouble(graphicNode.Element("FontSize")?.Value, 54.0),
-                FontColorHex = graphicNode.Element("FontColorHex")?.Value ?? "#FFFFFF",
+                FontColorHex = graphicNode.Element("FontColor")?.Value ?? "#FFFFFF",
                 IsBold = bool.TryParse(graphicNode.Element("IsBold")?.Value, out var gb) && gb,
                 IsItalic = bool.TryParse(graphicNode.Element("IsItalic")?.Value, out var gi) && gi,
                 TextAlignment = graphicNode.Element("TextAlignment")?.Value ?? "Center",
                 HasOutline = bool.TryParse(graphicNode.Element("HasOutline")?.Value, out var ho) && ho,
-                OutlineColorHex = graphicNode.Element("OutlineColorHex")?.Value ?? "#000000",
+                OutlineColorHex = graphicNode.Element("OutlineColor")?.Value ?? "#000000",
                 OutlineThickness = ParseDouble(graphicNode.Element("OutlineThickness")?.Value, 4.0),
                 ShadowOpacity = ParseDouble(graphicNode.Element("ShadowOpacity")?.Value, 1.0),
                 HasTextOutline = bool.TryParse(graphicNode.Element("HasTextOutline")?.Value, out var gto) && gto,
-                TextOutlineColorHex = graphicNode.Element("TextOutlineColorHex")?.Value ?? "#000000",
+                TextOutlineColorHex = graphicNode.Element("TextOutlineColor")?.Value ?? "#000000",
                 TextOutlineThickness = ParseDouble(graphicNode.Element("TextOutlineThickness")?.Value, 2.0),
                 Tracking = ParseDouble(graphicNode.Element("Tracking")?.Value, 0.0),
                 LineSpacing = ParseDouble(graphicNode.Element("LineSpacing")?.Value, 0.0),
@@ -413,14 +413,14 @@ public static partial class XmemlImportService
                 AnimationFadeInOut = bool.TryParse(graphicNode.Element("AnimationFadeInOut")?.Value, out var fadeIO) && fadeIO,
                 AnimationFadeOut = bool.TryParse(graphicNode.Element("AnimationFadeOut")?.Value, out var fadeO) && fadeO,
                 HasBackground = bool.TryParse(graphicNode.Element("HasBackground")?.Value, out var gbg) && gbg,
-                BackgroundColorHex = graphicNode.Element("BackgroundColorHex")?.Value ?? "#000000",
+                BackgroundColorHex = graphicNode.Element("BackgroundColor")?.Value ?? "#000000",
                 BackgroundOpacity = ParseDouble(graphicNode.Element("BackgroundOpacity")?.Value, 0.6),
                 CornerRadius = ParseDouble(graphicNode.Element("CornerRadius")?.Value, 12.0),
                 Padding = ParseDouble(graphicNode.Element("Padding")?.Value, 20.0),
                 BackgroundWidth = ParseDouble(graphicNode.Element("BackgroundWidth")?.Value, 0.0),
                 BackgroundHeight = ParseDouble(graphicNode.Element("BackgroundHeight")?.Value, 0.0),
-                FillColorHex = graphicNode.Element("FillColorHex")?.Value ?? "#FF0055FF",
-                StrokeColorHex = graphicNode.Element("StrokeColorHex")?.Value ?? "#FFFFFF",
+                FillColorHex = graphicNode.Element("FillColor")?.Value ?? "#FF0055FF",
+                StrokeColorHex = graphicNode.Element("StrokeColor")?.Value ?? "#FFFFFF",
                 StrokeThickness = ParseDouble(graphicNode.Element("StrokeThickness")?.Value, 2.0),
                 ShapeCornerRadius = ParseDouble(graphicNode.Element("ShapeCornerRadius")?.Value, 0.0),
                 ShapeWidth = ParseDouble(graphicNode.Element("ShapeWidth")?.Value, 300.0),
@@ -437,11 +437,11 @@ public static partial class XmemlImportService
         }
 
         // Audio transform data.
-        var audioNode = flexNode.Element("AudioClipTransformData");
+        var audioNode = flexNode.Element("Playback");
         if (audioNode != null)
         {
             clip.Volume = ParseDouble(audioNode.Element("Volume")?.Value, clip.Volume);
-            clip.Pan = ParseDouble(audioNode.Element("Pan")?.Value, clip.Pan);
+            clip.Pan = ParseDouble(audioNode.Element("pan")?.Value, clip.Pan);
             // Mute is only changed when the stored value parses; otherwise the import's own mute
             // decision stands.
             clip.IsAudioMuted = bool.TryParse(audioNode.Element("IsAudioMuted")?.Value, out var ma) ? ma : clip.IsAudioMuted;
@@ -449,8 +449,8 @@ public static partial class XmemlImportService
             clip.IsReversed = bool.TryParse(audioNode.Element("IsReversed")?.Value, out var rev) && rev;
             // Stored fade durations are seconds and override the durations derived from
             // transitions.
-            clip.FadeInDuration = TimeSpan.FromSeconds(ParseDouble(audioNode.Element("FadeInDuration")?.Value, clip.FadeInDuration.TotalSeconds));
-            clip.FadeOutDuration = TimeSpan.FromSeconds(ParseDouble(audioNode.Element("FadeOutDuration")?.Value, clip.FadeOutDuration.TotalSeconds));
+            clip.FadeInDuration = TimeSpan.FromSeconds(ParseDouble(audioNode.Element("fade_in_duration")?.Value, clip.FadeInDuration.TotalSeconds));
+            clip.FadeOutDuration = TimeSpan.FromSeconds(ParseDouble(audioNode.Element("fade_out_duration")?.Value, clip.FadeOutDuration.TotalSeconds));
             var fi = audioNode.Element("FadeInTransition")?.Value;
             if (fi is not null && !string.IsNullOrWhiteSpace(fi)) clip.FadeInTransition = fi;
             var fo = audioNode.Element("FadeOutTransition")?.Value;
