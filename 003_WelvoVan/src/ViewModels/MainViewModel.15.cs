@@ -123,9 +123,11 @@ namespace WelvoVan.ViewModels
             try
             {
                 // Parsing runs off the UI thread; applying the model stays on the caller's context
-                // because it changes bound collections and reports progress.
+                // because it changes bound collections and reports progress. An import with no
+                // tracks is not applied, so the open project stays as it is.
                 result = await Task.Run(() => XmemlImportService.Import(filePath, importProgress));
-                await ProjectService.ApplyProjectModelAsync(result.Project, this, importProgress);
+                if (result.Project.Tracks.Count > 0)
+                    await ProjectService.ApplyProjectModelAsync(result.Project, this, importProgress);
             }
             catch (Exception ex)
             {
@@ -140,7 +142,7 @@ namespace WelvoVan.ViewModels
             // either message below.
             StatusMessage = $"已提取 {result.Report.ClipCount} 个片段";
 
-            // An import with no tracks leaves the file path, name and modified flag untouched.
+            // An import with no tracks leaves the project, its file path, name and modified flag untouched.
             if (result.Project.Tracks.Count == 0)
             {
                 StatusMessage = "未识别出任何剪辑片段";
