@@ -308,6 +308,7 @@ namespace WelvoVan.Models
         /// depends on ProjectCropKeyframe's contents.
         /// </summary>
         public double CropRotation { get; set; }
+        public double CropFeather { get; set; }
 
         // Motion Camera Tracking Enabled flag and position/orientation keyframes
         public List<ProjectCameraKeyframe>? CameraKeyframes { get; set; }
