@@ -324,6 +324,10 @@ public static partial class XmemlImportService
                     foreach (var trans in tList)
                         ApplyTransitionToClip(projectClip, trans, frameRate);
 
+                // Merge project-only annotations from the FLEX node of the anchor clipitem, or else of the video part,
+                // last, so they override the values derived from the FCP7 filters and transitions.
+                ApplyProjectAnnotations(projectClip, anchor.WelvoVanNode ?? group.VideoItem?.WelvoVanNode);
+
                 // Find the anchor layer and append the clip there.
                 var anchorLayer = projectModel.Layers.First(l => l.LayerIndex == trackIndex);
                 anchorLayer.Clips.Add(projectClip);

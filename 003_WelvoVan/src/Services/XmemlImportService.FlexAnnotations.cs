@@ -6,8 +6,8 @@ namespace WelvoVan.Services;
 public static partial class XmemlImportService
 {
     /// <summary>
-    /// Restores the editor's own settings from the stored node; it runs last in ToProjectClip and
-    /// overrides values derived from FCP7. A null node changes nothing.
+    /// Restores the editor's own settings from the stored node; it runs last for each clip in Import
+    /// and overrides values derived from FCP7. A null node changes nothing.
     /// </summary>
     private static void ApplyProjectAnnotations(ProjectClip clip, XElement? flexNode)
     {

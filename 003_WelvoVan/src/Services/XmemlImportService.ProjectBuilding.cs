@@ -78,10 +78,6 @@ public static partial class XmemlImportService
             ApplyAudioFiltersToProjectClip(clip, group.MergedAudioItem);
         }
 
-        // Merge project-only annotations from the FLEX node of the anchor clipitem, or else of the video part.
-        var sourceForAnnotations = clipItem.WelvoVanNode ?? group.VideoItem?.WelvoVanNode;
-        ApplyProjectAnnotations(clip, sourceForAnnotations);
-
         return clip;
     }
 }
