@@ -324,6 +324,10 @@ public static partial class XmemlImportService
                     foreach (var trans in tList)
                         ApplyTransitionToClip(projectClip, trans, frameRate);
 
+                // Merge project-only annotations from the FLEX node of the anchor clipitem, or else of the video part,
+                // last, so they override the values derived from the FCP7 filters and transitions.
+                ApplyProjectAnnotations(projectClip, anchor.WelvoVanNode ?? group.VideoItem?.WelvoVanNode);
+
                 // Find the anchor layer and append the clip there.
                 var anchorLayer = projectModel.Layers.First(l => l.LayerIndex == trackIndex);
                 anchorLayer.Clips.Add(projectClip);
@@ -612,6 +616,9 @@ public static partial class XmemlImportService
             {
                 case "clipitem":
                     var clipItem = ParseClipItem(child, itemOrder++);
+                    // A clipitem that names no source track takes the kind of the track it sits on.
+                    if (string.IsNullOrEmpty(clipItem.SourceTrackType))
+                        clipItem.SourceTrackType = Models.Localization.S(kind == XmemlMediaKind.Audio ? "common.audio" : "common.video");
                     track.ClipItems.Add(clipItem);
                     track.Items.Add(clipItem);
                     onItemParsed?.Invoke();
@@ -691,7 +698,7 @@ public static partial class XmemlImportService
 
         // Keeps the editor's own stored settings node for ApplyProjectAnnotations and the
         // adjustment/graphic checks in ResolveMediaItem.
-        item.WelvoVanNode = element.Element("project");
+        item.WelvoVanNode = element.Element("dfx");
         return item;
     }
 

@@ -123,9 +123,11 @@ namespace WelvoVan.ViewModels
             try
             {
                 // Parsing runs off the UI thread; applying the model stays on the caller's context
-                // because it changes bound collections and reports progress.
+                // because it changes bound collections and reports progress. An import with no
+                // tracks is not applied, so the open project stays as it is.
                 result = await Task.Run(() => XmemlImportService.Import(filePath, importProgress));
-                await ProjectService.ApplyProjectModelAsync(result.Project, this, importProgress);
+                if (result.Project.Tracks.Count > 0)
+                    await ProjectService.ApplyProjectModelAsync(result.Project, this, importProgress);
             }
             catch (Exception ex)
             {
@@ -140,7 +142,7 @@ namespace WelvoVan.ViewModels
             // either message below.
             StatusMessage = $"已提取 {result.Report.ClipCount} 个片段";
 
-            // An import with no tracks leaves the file path, name and modified flag untouched.
+            // An import with no tracks leaves the project, its file path, name and modified flag untouched.
             if (result.Project.Tracks.Count == 0)
             {
                 StatusMessage = "未识别出任何剪辑片段";
@@ -186,10 +188,10 @@ namespace WelvoVan.ViewModels
             string? originalProjectName = null;
 
             // A project that was never saved has no folder of its own, so each autosave goes to a
-            // new timestamped file in the temp Unsaved folder and nothing is pruned there.
+            // new timestamped file in the Projects folder's AutoSaved folder, where the lists read.
             if (string.IsNullOrEmpty(existingProjectPath))
             {
-                var tempDir = Path.Combine(Path.GetTempPath(), "WelvoVan", "Unsaved");
+                var tempDir = Path.Combine(FLEXStorageService.ProjectsDirectory, "AutoSaved");
                 Directory.CreateDirectory(tempDir);
                 // The timestamp resolves to whole seconds, so two saves within the same second
                 // would share one path.
@@ -231,10 +233,9 @@ namespace WelvoVan.ViewModels
 
                 await ProjectService.SaveProjectAsync(autoSavePath, this, originalProjectName ?? ProjectName ?? "未保存的项目");
 
-                // Only the AutoSave folder next to a saved project is pruned, down to 20 backups;
-                // temp autosaves build up.
-                if (autoSaveBackupDir != null)
-                    PruneAutoSaveBackups(autoSaveBackupDir, 20);
+                // The AutoSaved folder the backup went to is pruned down to 20 backups.
+                PruneAutoSaveBackups(autoSaveBackupDir ?? Path.GetDirectoryName(autoSavePath)!, 20);
+                OnPropertyChanged(nameof(AutoSavedProjectsForDisplay));
                 StatusMessage = $"自动保存: {Path.GetFileName(autoSavePath)}";
                 AppLogger.LogInfo($"项目已自动保存: {autoSavePath}", "Autosave");
             }
