@@ -1085,8 +1085,8 @@ namespace WelvoVan
                         layer.TransitionKind,
                         layer.TransitionProgress,
                         layer.IsTransitionOutgoing,
-                        0d,
-                        0d);
+                        layer.CenterPointX,
+                        layer.CenterPointY);
                 }
                 finally
                 {
