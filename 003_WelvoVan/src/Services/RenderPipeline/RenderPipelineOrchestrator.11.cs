@@ -239,8 +239,9 @@ public static partial class RenderPipelineOrchestrator
             process.Start();
             string text = await process.StandardOutput.ReadToEndAsync(cancellationToken);
             await process.WaitForExitAsync(cancellationToken);
-            // If cuda appears in the probe output, cuda is chosen; otherwise auto is used.
-            _resolvedHardwareAcceleration = (text.Contains("cuda") ? "cuda" : "auto");
+            // The probe lists what ffmpeg was built with, not a working device, so cuda is never
+            // forced: auto still takes CUDA where a device answers and decodes in software elsewhere.
+            _resolvedHardwareAcceleration = "auto";
         }
         catch
         {
