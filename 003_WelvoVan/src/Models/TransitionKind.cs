@@ -65,9 +65,10 @@ namespace WelvoVan.Models
         public const string Bezier = "Bezier";
         public const string Rotate = "Rotate";
         public const string EaseInEaseOut = "Ease In Ease Out";
-        public const string ClockWipe = "Clock Wipe";
-        public const string IrisOpen = "Iris Open";
-        public const string IrisClose = "Iris Close";
+        // The shape branches read the Shape group's kinds: Circle Out grows from the centre, Circle In closes from the corners.
+        public const string ClockWipe = Radial;
+        public const string IrisOpen = CircleOut;
+        public const string IrisClose = CircleIn;
         public const string SlideIrisOpen = "Slide Iris Open";
         public const string SlideIrisClose = "Slide Iris Close";
         public const string DiagonalTopLeft = DiagTopLeft;

@@ -377,8 +377,8 @@ public static partial class RenderPipelineOrchestrator
     /// </summary>
     private static string? BuildWipeMaskExpr(string kind, string progress, bool isFadeIn)
     {
-        // The timeline's kinds ("Wipe Right (Soft 30%)") are spelt as the names below ("WipeRightSoft").
-        kind = kind.Replace(" (Soft 30%)", "Soft").Replace(" ", "");
+        // The timeline's kinds ("Wipe Right (Soft 30%)", "Circle Out") are spelt as the names below ("WipeRightSoft", "CircleOpen").
+        kind = kind.Replace(" (Soft 30%)", "Soft").Replace(TransitionKind.CircleOut, TransitionKind.CircleOpen).Replace(TransitionKind.CircleIn, TransitionKind.CircleClose).Replace(" ", "");
         if (kind.Equals("WipeRight", StringComparison.OrdinalIgnoreCase) || kind.Equals("wipe-right", StringComparison.OrdinalIgnoreCase))
         {
             if (!isFadeIn)
