@@ -25,7 +25,6 @@ internal sealed class RenderJobState
     public IProgress<RenderProgressInfo>? Progress { get; set; }
     /// <summary>True when the frame server (001's compositor) renders the picture, false for the ffmpeg filter graph.</summary>
     public bool UseFrameServer { get; set; }
-    public List<string> TheaterMasks { get; } = [];
     public List<string> TempFiles { get; } = [];
 
     public void DeleteTempDirectory()

@@ -7,7 +7,7 @@ namespace WelvoVan.Services.RenderPipeline.Stages;
 /// The last stage: composes the picture and sound into the output. Audio-only formats are mixed
 /// by RenderAudioAsync; GIF, APNG and image sequences go through RenderVisualElementsAsync; video
 /// goes through the frame server (UnifiedFrameServer) or the ffmpeg filter graph, as
-/// PrecomputeStage chose. Theater masks are laid over the result.
+/// PrecomputeStage chose.
 /// </summary>
 public sealed class VideoCompositionStage
 {
@@ -52,8 +52,6 @@ public sealed class VideoCompositionStage
             await FFmpegRunner.RunWithProgressAsync(ffmpeg, args, job.TotalSeconds, state.Progress, 0, 100, ct, job.FrameRate, "render");
         }
         _trackProgress?.Invoke(tracks);
-
-        await TheaterMaskStage.ApplyAsync(job, state);
         return new Result(job.OutputPath, state.TempFiles);
     }
 }
