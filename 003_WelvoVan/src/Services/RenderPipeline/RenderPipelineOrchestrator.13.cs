@@ -5,8 +5,8 @@ using WelvoVan.Models;
 namespace WelvoVan.Services.RenderPipeline;
 
 /// <summary>
-/// The ffmpeg filter-graph back-end: one input and one labelled chain per clip, overlaid in
-/// stacking order on a black canvas of the job's size, plus the audio mix. Used for the video jobs
+/// The ffmpeg filter-graph back-end: one input and one labelled chain per clip (and an input per
+/// mask matte), overlaid in stacking order on a black canvas of the job's size, plus the audio mix. Used for the video jobs
 /// the frame server does not take and for the GIF, APNG and image-sequence stems.
 /// </summary>
 public static partial class RenderPipelineOrchestrator
@@ -36,22 +36,26 @@ public static partial class RenderPipelineOrchestrator
             if (clip.SkipVideo || string.IsNullOrEmpty(path) || end <= 0 || start >= duration) continue;
 
             inputs.Add(BuildClipInput(clip, path, fps, Math.Max(0.0, -start)));
+            string clipInput = $"[{inputs.Count - 1}:v]";
+            // Each enabled mask that MaskingStage rasterized is an input of its own, for the chain's alphamerge step.
+            foreach (var e in clip.Effects)
+            {
+                e.MaskInputIndex = e.IsEnabled && File.Exists(e.RasterizedMaskPath) ? inputs.Count : null;
+                if (e.MaskInputIndex != null) inputs.Add($"-i \"{e.RasterizedMaskPath}\"");
+            }
             string outLabel = string.Empty;
-            BuildClipFilterChain(clip, filters, bridgedEdges, ref outLabel, w, h, $"[{inputs.Count - 1}:v]", fps, clipIndex == 0,
+            BuildClipFilterChain(clip, filters, bridgedEdges, ref outLabel, w, h, clipInput, fps, clipIndex == 0,
                 TimeSpan.FromSeconds(Math.Max(0.0, start)), clipIndex, $"track{clip.TrackIndex}", null, tempDir, scaleFactor);
 
-            // Clips that went through the post-transform path already carry their placement.
+            // Clips that went through the post-transform path already carry their static placement.
             bool placed = clip.IsTransformBeforeMask || clip.HasPostTransformEffects;
             var (ox, oy) = placed ? (0.0, 0.0) : ComputePlacementOffset(clip, scaleFactor);
             string x = $"(W-w)/2+{F(ox)}", y = $"(H-h)/2+{F(oy)}";
             // Keyframed positions run on the export range's time base, which is the overlay's t.
-            if (!placed && !ShouldRetainSingleMotionExprForOptimizedPath(clip))
-            {
-                if (!string.IsNullOrWhiteSpace(clip.MotionShiftXExpr)) x += $"-({F(scaleFactor)}*({clip.MotionShiftXExpr}))";
-                if (!string.IsNullOrWhiteSpace(clip.MotionShiftYExpr)) y += $"-({F(scaleFactor)}*({clip.MotionShiftYExpr}))";
-            }
-            string next = $"[base{clipIndex + 1}]";
-            filters.Add($"{baseLabel}{outLabel}overlay=x='{x}':y='{y}':eval=frame:enable='between(t,{F(Math.Max(0.0, start))},{F(end)})'{next}");
+            if (!string.IsNullOrWhiteSpace(clip.MotionShiftXExpr)) x += $"+{F(scaleFactor)}*({clip.MotionShiftXExpr})";
+            if (!string.IsNullOrWhiteSpace(clip.MotionShiftYExpr)) y += $"+{F(scaleFactor)}*({clip.MotionShiftYExpr})";
+            string next = $"[base{clipIndex + 1}]", enable = $"enable='between(t,{F(Math.Max(0.0, start))},{F(end)})'";
+            filters.Add($"{baseLabel}{outLabel}overlay=x='{x}':y='{y}':eval=frame:{enable}{next}");
             baseLabel = next;
             clipIndex++;
         }
@@ -96,12 +100,13 @@ public static partial class RenderPipelineOrchestrator
         string? tempDir = null,
         double scaleFactor = 1.0)
     {
-        // The source is first fitted inside the canvas, so the scale step keeps its aspect ratio.
-        var chain = new List<string> { "setpts=PTS-STARTPTS", $"format=rgba,scale={outputWidth}:{outputHeight}:force_original_aspect_ratio=decrease," +
+        // The crop is cut from the source, as the frame server does; then the source is fitted inside
+        // the canvas, so the scale step keeps its aspect ratio.
+        var chain = new List<string> { "setpts=PTS-STARTPTS", $"format=rgba{BuildSourceCrop(clip)},scale={outputWidth}:{outputHeight}:force_original_aspect_ratio=decrease," +
             $"pad={outputWidth}:{outputHeight}:(ow-iw)/2:(oh-ih)/2:color=black@0" };
         string currentLabel = inputLabel;
         double speed = Math.Abs(clip.Speed) > 0.0001 ? clip.Speed : 1.0;
-        ApplyClipVisualFiltersWithPostTransform(clip, chain, null, ref currentLabel, outputWidth, outputHeight, string.Empty,
+        ApplyClipVisualFiltersWithPostTransform(clip, chain, filters, ref currentLabel, outputWidth, outputHeight, string.Empty,
             speed, false, clip.StartTime, clipIndex, null, null, tempDir, scaleFactor);
 
         AppendFadeFilters(clip, chain, graphicOpacityParts, ref currentLabel, clipIndex, outputWidth, outputHeight,
@@ -109,11 +114,29 @@ public static partial class RenderPipelineOrchestrator
             extendedHead: bridgedEdges?.Contains((clip.ClipId, true)) == true,
             extendedTail: bridgedEdges?.Contains((clip.ClipId, false)) == true);
 
+        // Keyframed scale, on the clip's own time, about the middle of the frame (the overlay keeps it centred).
+        if (!string.IsNullOrWhiteSpace(clip.MotionScaleExpr))
+            chain.Add($"scale=w='max(2,iw*({clip.MotionScaleExpr}))':h='max(2,ih*({clip.MotionScaleExpr}))':eval=frame");
         // The clip's frames start at its place on the output timeline.
         chain.Add($"fps={F(fps)},setpts=PTS-STARTPTS+{F(offset.TotalSeconds)}/TB");
         outputLabel = $"[clip{clipIndex}]";
-        // Some steps end in ';' (flips, copy); inside one chain every step is separated by ','.
-        filters.Add(currentLabel + string.Join(",", chain.Select(f => f.Trim().TrimEnd(';')).Where(f => f.Length > 0)) + outputLabel);
+        filters.Add(currentLabel + Chain(chain) + outputLabel);
+    }
+
+    /// <summary>Steps of one chain: some end in ';' (flips, copy); inside one chain every step is separated by ','.</summary>
+    private static string Chain(IEnumerable<string> steps) =>
+        string.Join(",", steps.Select(f => f.Trim().TrimEnd(';')).Where(f => f.Length > 0));
+
+    /// <summary>
+    /// The crop of the 2D path, on the source frame: crop amounts are percentages of each edge, and
+    /// the cut-away part becomes transparent.
+    /// </summary>
+    private static string BuildSourceCrop(ClipRenderContext clip)
+    {
+        if (clip.IsTransformBypassed || clip.IsSpace3D || !string.IsNullOrEmpty(clip.CapturedSequencePath) ||
+            !(clip.CropLeft > 0.01 || clip.CropTop > 0.01 || clip.CropRight > 0.01 || clip.CropBottom > 0.01)) return string.Empty;
+        double l = clip.CropLeft / 100.0, t = clip.CropTop / 100.0, r = clip.CropRight / 100.0, b = clip.CropBottom / 100.0;
+        return $",geq=r='r(X,Y)':g='g(X,Y)':b='b(X,Y)':a='alpha(X,Y)*between(X/W,{F(l)},{F(1 - r)})*between(Y/H,{F(t)},{F(1 - b)})'";
     }
 
     /// <summary>Mixes every audible clip into [aout]; returns the map argument, or empty when none is audible.</summary>
@@ -155,18 +178,12 @@ public static partial class RenderPipelineOrchestrator
     }
 
     /// <summary>
-    /// The transform step of the 2D path: crop, the 3D tilt as a perspective warp of the frame
-    /// corners, and the rotation. Placement on the canvas is left to the overlay.
+    /// The transform step of the 2D path: the 3D tilt as a perspective warp of the frame corners,
+    /// and the rotation (the crop was cut from the source, see BuildSourceCrop).
     /// </summary>
     private static void ApplyClipTransform(ClipRenderContext clip, List<string> videoFilters, int width, int height, string outputLabel, double scale)
     {
         if (clip.IsTransformBypassed) return;
-        if (clip.CropLeft > 0.01 || clip.CropTop > 0.01 || clip.CropRight > 0.01 || clip.CropBottom > 0.01)
-        {
-            // Crop amounts are percentages of each edge; the cut-away part becomes transparent.
-            double l = clip.CropLeft / 100.0, t = clip.CropTop / 100.0, r = clip.CropRight / 100.0, b = clip.CropBottom / 100.0;
-            videoFilters.Add($"geq=r='r(X,Y)':g='g(X,Y)':b='b(X,Y)':a='alpha(X,Y)*between(X/W,{F(l)},{F(1 - r)})*between(Y/H,{F(t)},{F(1 - b)})'");
-        }
         if (clip.Has3D && !clip.IsSpace3D)
         {
             double aspect = height > 0 ? (double)width / height : 16.0 / 9.0;
@@ -195,16 +212,6 @@ public static partial class RenderPipelineOrchestrator
 
     /// <summary>The static shift of a clip on the canvas, in output pixels.</summary>
     private static (double dx, double dy) ComputeLocalShift(ClipRenderContext clip, double scale) => ComputePlacementOffset(clip, scale);
-
-    /// <summary>True when the position motion is already carried by the zoom window, so it is not applied again as a shift.</summary>
-    private static bool ShouldRetainSingleMotionExprForOptimizedPath(ClipRenderContext clip) => HasStaticPositionMotion(clip);
-
-    /// <summary>
-    /// Extra shift terms from a 3D tilt. The tilt turns the frame about its own centre, which stays
-    /// in place, so there are none.
-    /// </summary>
-    private static (string rotX, string rotY) ComputeRotate3DOrMotionExprs(ClipRenderContext clip, TimeSpan startTime, int width, int height) =>
-        (string.Empty, string.Empty);
 
     /// <summary>The filter of a clip's named Filter: a flip, or a LUT when the name is a LUT file.</summary>
     private static string ResolveLutPath(string filter)

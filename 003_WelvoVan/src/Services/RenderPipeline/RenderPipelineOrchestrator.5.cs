@@ -291,7 +291,7 @@ public static partial class RenderPipelineOrchestrator
                     {
                         // The pending chain is flushed into its own graph line, so alphamerge can
                         // take it as a named input.
-                        filterLines.Add(currentLabel + string.Join(";", videoFilters) + vInLabel);
+                        filterLines.Add(currentLabel + Chain(videoFilters) + vInLabel);
                         videoFilters.Clear();
                     }
                     else
@@ -350,69 +350,12 @@ public static partial class RenderPipelineOrchestrator
             if (filterPipelineScale <= 0.0)
                 filterPipelineScale = 1.0;
             var (localShiftDx, localShiftDy) = ComputeLocalShift(clip, filterPipelineScale);
-
-            // Aplica Motion Shifts nativos no momento da animação
-            var retainSingleMotionWhenOptimized = ShouldRetainSingleMotionExprForOptimizedPath(clip);
-            // Motion shifts are negated. A scale other than 1 wraps the expression as
-            // -(scale*(expr)); scale 1 just prefixes a minus sign.
-            string shiftXStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftXExpr) ? "0" :
-                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"-({FormatScalerDouble(filterPipelineScale)}*({clip.MotionShiftXExpr}))" : "-" + clip.MotionShiftXExpr);
-            string shiftYStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftYExpr) ? "0" :
-                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"-({FormatScalerDouble(filterPipelineScale)}*({clip.MotionShiftYExpr}))" : "-" + clip.MotionShiftYExpr);
-
-            // Aplica rotação interna e orientação 3D no mesmo translate local, preservando o ponto de
-            // rotação do editor/preview durante a animação em vez de usar o centro absoluto do canvas.
-            if (!string.IsNullOrEmpty(clip.MotionRotationExpr))
-            {
-                // A pivot counts only when it is more than 0.001 away from the origin. Otherwise
-                // rotation adds no pivot correction.
-                bool hasPivot = Math.Abs(clip.CenterPointX) > 0.001 || Math.Abs(clip.CenterPointY) > 0.001;
-
-                if (hasPivot)
-                {
-                    double scaleOffX = clip.CenterPointX * filterPipelineScale;
-                    double scaleOffY = clip.CenterPointY * filterPipelineScale;
-                    double exportRot = clip.HasKeyframedPlacement ? clip.SourceRotation + clip.RotationZ : clip.Rotation + clip.RotationZ;
-                    string angleExpr = Math.Abs(exportRot) > 1e-9 ? $"({clip.MotionRotationExpr}+{FormatInvariantDouble(exportRot)})" : clip.MotionRotationExpr;
-                    string angExpr = "(" + angleExpr + ")";
-                    // This keeps the editor's pivot fixed during rotation. For a pivot of (c, d)
-                    // and angle a, it subtracts c(1-cos a)+d sin a in x and d(1-cos a)-c sin a in
-                    // y.
-                    shiftXStr = shiftXStr + $"-({FormatInvariantDouble(scaleOffX)}*(1-cos{angExpr})+{FormatInvariantDouble(scaleOffY)}*sin{angExpr})";
-                    shiftYStr = shiftYStr + $"-({FormatInvariantDouble(scaleOffY)}*(1-cos{angExpr})-{FormatInvariantDouble(scaleOffX)}*sin{angExpr})";
-                }
-            }
-
-            var (rotXStr, rotYStr) = ComputeRotate3DOrMotionExprs(clip, startTime, width, height);
-
-            // shiftXStr is never empty at this point, so this always concatenates the shift and
-            // the rotation terms.
-            string shiftXFinal = (shiftXStr.Length > 0 || !string.IsNullOrEmpty(rotXStr)) ? shiftXStr + rotXStr : "0";
-            string shiftYFinal = (shiftYStr.Length > 0 || !string.IsNullOrEmpty(rotYStr)) ? shiftYStr + rotYStr : "0";
-
-            if (filterLines != null)
-            {
-                string transformLabel = $"[vout_tfm{sd}]";
-                string canvasLabel = $"[canvas{sd}]";
-                string postTransformLabel = $"[vout_post{sd}]";
-                filterLines.Add(currentLabel + string.Join(";", videoFilters) + transformLabel);
-                // A transparent canvas at the output size, lasting as long as the clip, is the
-                // target the transformed clip is overlaid onto. Note that r= is given outputLabel.
-                filterLines.Add("color=c=black@0:s=" + width + "x" + height + ":r=" + outputLabel + ":d=" + clip.Duration.TotalSeconds.ToString("0.######", Invariant) + canvasLabel);
-                // eval=frame re-evaluates the position on every frame, so the motion expressions
-                // animate.
-                filterLines.Add(canvasLabel + transformLabel + "overlay=x='(" + FormatScalerDouble(localShiftDx) + ")" + shiftXFinal + "':y='(" + FormatScalerDouble(localShiftDy) + ")" + shiftYFinal + "':eval=frame,format=rgba" + postTransformLabel);
-                currentLabel = postTransformLabel;
-                videoFilters.Clear();
-            }
-            else
-            {
-                int postW = Math.Max(width, 2);
-                int postH = Math.Max(height, 2);
-                // Without graph lines, only the static local shift applies: pad by twice the
-                // shift, offset, and crop back. Animated expressions are dropped.
-                videoFilters.Add("pad=" + postW + "+2*abs(" + FormatScalerDouble(localShiftDx) + "):" + postH + "+2*abs(" + FormatScalerDouble(localShiftDy) + "):(ow-iw)/2+" + FormatScalerDouble(localShiftDx) + ":(oh-ih)/2+" + FormatScalerDouble(localShiftDy) + ":color=black@0,crop=" + postW + ":" + postH + ":(iw-" + postW + ")/2:(ih-" + postH + ")/2");
-            }
+            int postW = Math.Max(width, 2);
+            int postH = Math.Max(height, 2);
+            // The static local shift places the clip on a canvas-sized frame, so masks meet it where
+            // it stands: pad the frame (at least as large as the rotated clip) by twice the shift,
+            // offset, and crop back. Keyframed motion is left to the overlay (BuildFFmpegFilters).
+            videoFilters.Add("pad='max(iw," + postW + ")+2*abs(" + FormatScalerDouble(localShiftDx) + ")':'max(ih," + postH + ")+2*abs(" + FormatScalerDouble(localShiftDy) + ")':(ow-iw)/2+" + FormatScalerDouble(localShiftDx) + ":(oh-ih)/2+" + FormatScalerDouble(localShiftDy) + ":color=black@0,crop=" + postW + ":" + postH + ":(iw-" + postW + ")/2:(ih-" + postH + ")/2");
         }
 
         // The first mask and the enabled effects after it run after the transform, so masks follow
@@ -434,7 +377,7 @@ public static partial class RenderPipelineOrchestrator
 
                     if (videoFilters.Count > 0)
                     {
-                        filterLines.Add(currentLabel + string.Join(";", videoFilters) + vInLabel);
+                        filterLines.Add(currentLabel + Chain(videoFilters) + vInLabel);
                         videoFilters.Clear();
                     }
                     else
@@ -442,8 +385,11 @@ public static partial class RenderPipelineOrchestrator
                         vInLabel = currentLabel;
                     }
 
-                    filterLines.Add($"[{e.MaskInputIndex.Value}:v]scale={width}:{height}:flags=lanczos,format=rgba{mInLabel}");
-                    filterLines.Add($"{vInLabel}{mInLabel}alphamerge,format=rgba{mOutLabel}");
+                    filterLines.Add($"[{e.MaskInputIndex.Value}:v]scale={width}:{height}:flags=lanczos,format=gray{mInLabel}");
+                    // The matte multiplies the clip's own alpha, so the clear canvas around a scaled,
+                    // turned or cropped clip stays clear.
+                    filterLines.Add($"{vInLabel}split[vk{sd}_{i}][vc{sd}_{i}];[vc{sd}_{i}]alphaextract[va{sd}_{i}];[va{sd}_{i}]{mInLabel}blend=all_mode=multiply[ma{sd}_{i}];" +
+                                    $"[vk{sd}_{i}][ma{sd}_{i}]alphamerge,format=rgba{mOutLabel}");
                     currentLabel = mOutLabel;
                 }
                 else
