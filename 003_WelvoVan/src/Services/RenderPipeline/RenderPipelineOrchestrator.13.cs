@@ -6,7 +6,8 @@ namespace WelvoVan.Services.RenderPipeline;
 
 /// <summary>
 /// The ffmpeg filter-graph back-end: one input and one labelled chain per clip (and an input per
-/// mask matte), overlaid in stacking order on a black canvas of the job's size, plus the audio mix. Used for the video jobs
+/// mask matte), overlaid, or blended for a clip with a blend mode, in stacking order on a black
+/// canvas of the job's size, plus the audio mix. Used for the video jobs
 /// the frame server does not take and for the GIF, APNG and image-sequence stems.
 /// </summary>
 public static partial class RenderPipelineOrchestrator
@@ -55,7 +56,23 @@ public static partial class RenderPipelineOrchestrator
             if (!string.IsNullOrWhiteSpace(clip.MotionShiftXExpr)) x += $"+{F(scaleFactor)}*({clip.MotionShiftXExpr})";
             if (!string.IsNullOrWhiteSpace(clip.MotionShiftYExpr)) y += $"+{F(scaleFactor)}*({clip.MotionShiftYExpr})";
             string next = $"[base{clipIndex + 1}]", enable = $"enable='between(t,{F(Math.Max(0.0, start))},{F(end)})'";
-            filters.Add($"{baseLabel}{outLabel}overlay=x='{x}':y='{y}':eval=frame:{enable}{next}");
+            string? mode = FFmpegFilterGenerator.MapBlendModeToFFmpeg(clip.BlendMode);
+            if (mode == null)
+                filters.Add($"{baseLabel}{outLabel}overlay=x='{x}':y='{y}':eval=frame:{enable}{next}");
+            else
+            {
+                // A blend mode: the clip is placed on a clear canvas and blended over what lies below (the
+                // first input, as StackBlender's destination) at its opacity, in RGB; the result is kept
+                // where the clip covers.
+                int n = clipIndex;
+                filters.Add($"color=c=black@0:s={w}x{h}:r={job.FrameRateStr}:d={F(duration)},format=rgba[cv{n}]");
+                filters.Add($"[cv{n}]{outLabel}overlay=x='{x}':y='{y}':eval=frame:format=auto:{enable},format=gbrap,split[pa{n}][pb{n}]");
+                filters.Add($"{baseLabel}format=gbrap,split[ba{n}][bb{n}]");
+                filters.Add($"[ba{n}][pa{n}]blend=all_mode={mode}:all_opacity={F(Math.Clamp(clip.Opacity, 0.0, 1.0))}[bl{n}]");
+                filters.Add($"[pb{n}]alphaextract[am{n}]");
+                filters.Add($"[bl{n}][am{n}]alphamerge[bm{n}]");
+                filters.Add($"[bb{n}][bm{n}]overlay=format=auto:{enable}{next}");
+            }
             baseLabel = next;
             clipIndex++;
         }

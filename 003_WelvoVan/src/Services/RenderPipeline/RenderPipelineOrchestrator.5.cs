@@ -417,8 +417,8 @@ public static partial class RenderPipelineOrchestrator
         }
 
         bool hasBlendMode = !string.IsNullOrEmpty(FFmpegFilterGenerator.MapBlendModeToFFmpeg(clip.BlendMode));
-        // When a blend mode is set, opacity is skipped here; a clip without one gets it as an
-        // alpha multiplier.
+        // When a blend mode is set, the blend step (BuildFFmpegFilters) applies the opacity; a clip
+        // without one gets it here as an alpha multiplier.
         if (clip.Opacity < 0.99 && !hasBlendMode)
         {
             videoFilters.Add("lutrgb=a=val*" + FormatScalerDouble(Math.Clamp(clip.Opacity, 0.0, 1.0)));
