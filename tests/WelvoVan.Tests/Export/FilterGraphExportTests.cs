@@ -1,0 +1,109 @@
+using System.Collections;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.Loader;
+using Xunit;
+
+namespace WelvoVan.Tests.Export;
+
+// The export's ffmpeg filter graph (RenderPipelineOrchestrator.BuildFFmpegFilters) lives in the WPF
+// editor, whose clip model needs WPF and can't be compiled into this net10.0 project. The editor's
+// own build is loaded instead, and the graph it builds for clips made with lavfi runs through
+// Debian's ffmpeg as VideoCompositionStage runs it.
+public class FilterGraphExportTests : IDisposable
+{
+    private const int W = 320, H = 180;
+    private static readonly Assembly Editor = LoadEditor();
+    private readonly string _dir = Directory.CreateTempSubdirectory("graph").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static Assembly LoadEditor()
+    {
+        string bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "WelvoVan.Tests", "bin"), Path.Combine("003_WelvoVan", "bin"))
+            .TrimEnd(Path.DirectorySeparatorChar) + "-windows";
+        AssemblyLoadContext.Default.Resolving += (ctx, name) =>
+            File.Exists(Path.Combine(bin, name.Name + ".dll")) ? ctx.LoadFromAssemblyPath(Path.Combine(bin, name.Name + ".dll")) : null;
+        return AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(bin, "WelvoVan.dll"));
+    }
+
+    private static object New(string type, params (string Name, object Value)[] values)
+    {
+        object o = Activator.CreateInstance(Editor.GetType("WelvoVan." + type, true)!)!;
+        foreach (var (name, value) in values) o.GetType().GetProperty(name)!.SetValue(o, value);
+        return o;
+    }
+
+    private static void Run(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + args) { RedirectStandardError = true })!;
+        string err = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, err);
+    }
+
+    private string Make(string name, string lavfi)
+    {
+        string path = Path.Combine(_dir, name);
+        Run($"-f lavfi -i \"{lavfi}\" -frames:v 10 {(name.EndsWith(".png") ? "-frames:v 1" : "-c:v libx264 -pix_fmt yuv444p -qp 0")} \"{path}\"");
+        return path;
+    }
+
+    private static object Clip(string path, int track, params (string, object)[] values) =>
+        New("Services.RenderPipeline.ClipRenderContext", [("ClipId", Guid.NewGuid()), ("SourcePath", path), ("TrackIndex", track),
+            ("Duration", TimeSpan.FromSeconds(1)), ("IsStillImage", path.EndsWith(".png")), ("IsTransformBeforeMask", true), .. values]);
+
+    /// <summary>Builds and runs the graph of a 1 s, 10 fps, 320x180 export; returns frame 5 (t = 0.5 s) as RGB.</summary>
+    private byte[] Export(params object[] clips)
+    {
+        var job = New("Services.RenderPipeline.RenderJob", ("RangeEnd", TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("IncludeAudio", false));
+        job.GetType().GetProperty("CanvasWidth")!.SetValue(job, W);
+        job.GetType().GetProperty("CanvasHeight")!.SetValue(job, H);
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clips[0].GetType()))!;
+        foreach (var c in clips) list.Add(c);
+        var graph = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderPipelineOrchestrator", true)!
+            .GetMethod("BuildFFmpegFilters", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [job, list, Activator.CreateInstance(list.GetType()), _dir])!;
+        var (inputs, filters) = ((List<string>)graph.GetType().GetField("Item1")!.GetValue(graph)!, (List<string>)graph.GetType().GetField("Item2")!.GetValue(graph)!);
+        File.WriteAllText(Path.Combine(_dir, "filter.txt"), string.Join(";\n", filters));
+        string frame = Path.Combine(_dir, "frame.rgb");
+        Run($"{string.Join(" ", inputs)} -filter_complex_script \"{Path.Combine(_dir, "filter.txt")}\" -map \"[vout]\" -ss 0.5 -frames:v 1 -f rawvideo -pix_fmt rgb24 \"{frame}\"");
+        return File.ReadAllBytes(frame);
+    }
+
+    [Fact]
+    public void KeyframedTurnedCroppedMaskedClip_LandsWhereThePreviewPutsIt()
+    {
+        string matte = Make("matte.png", $"color=black:s={W}x{H},drawbox=x=0:y=0:w=200:h={H}:c=white:t=fill");
+        var mask = New("Models.ClipEffect", ("Name", "Mask"), ("IsEnabled", true), ("RasterizedMaskPath", matte));
+        var red = Clip(Make("red.mp4", $"color=red:s={W}x{H}:r=10"), 0, ("Scale", 0.5), ("IsUniformScale", true), ("Rotation", 180.0),
+            ("CropLeft", 20.0), ("MotionScaleExpr", "(1-0.5*t)"), ("MotionShiftXExpr", "(80*t)"));
+        ((IList)red.GetType().GetProperty("Effects")!.GetValue(red)!).Add(mask);
+
+        byte[] rgb = Export(Clip(Make("blue.png", $"color=blue:s={W}x{H}"), 1), red);
+
+        // At t = 0.5: the 160x90 clip turned 180°, its source's left 20 % cut (now on its right), the
+        // matte keeping x < 200, then scaled by 0.75 about the middle and moved 40 px right.
+        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        Assert.InRange(reds.Min(i => i % W), 138, 142);
+        Assert.InRange(reds.Max(i => i % W), 227, 231);
+        Assert.InRange(reds.Min(i => i / W), 54, 58);
+        Assert.InRange(reds.Max(i => i / W), 120, 125);
+        Assert.True(rgb[(10 * W + 10) * 3 + 2] > 200, "the matte must not cover the track below where the clip is not");
+    }
+
+    [Fact]
+    public void BlendModeClip_MultipliesWhatLiesBelowAtItsOpacity()
+    {
+        var below = Clip(Make("below.png", $"color=0xC87828:s={W}x{H}"), 1);
+        var top = Clip(Make("top.mp4", $"color=0x643BC8:s={W}x{H}:r=10"), 0, ("Scale", 0.5), ("IsUniformScale", true),
+            ("BlendMode", "Multiply"), ("Opacity", 0.5));
+
+        byte[] rgb = Export(below, top);
+
+        // StackBlender: (200,120,40) + ((200,120,40)·(100,59,200)/255 - (200,120,40))·0.5 = (139,74,36); outside the clip, the colour below.
+        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
+        Assert.All(Px(160, 90).Zip(new byte[] { 139, 74, 36 }), p => Assert.InRange(p.First, p.Second - 5, p.Second + 5));
+        Assert.All(Px(10, 10).Zip(new byte[] { 200, 120, 40 }), p => Assert.InRange(p.First, p.Second - 5, p.Second + 5));
+    }
+}
