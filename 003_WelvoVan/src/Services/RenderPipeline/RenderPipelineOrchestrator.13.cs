@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using WelvoVan.Models;
 
@@ -12,8 +11,6 @@ namespace WelvoVan.Services.RenderPipeline;
 /// </summary>
 public static partial class RenderPipelineOrchestrator
 {
-    private static CultureInfo Invariant => orm;
-
     internal static (List<string> inputs, List<string> filters, string outputMap, string audioMap) BuildFFmpegFilters(
         RenderJob job, List<ClipRenderContext> visualClips, List<ClipRenderContext> audioClips, string tempDir)
     {
