@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using WelvoVan.Models;
 
@@ -11,6 +12,8 @@ namespace WelvoVan.Services.RenderPipeline;
 /// </summary>
 public static partial class RenderPipelineOrchestrator
 {
+    private static CultureInfo Invariant => orm;
+
     internal static (List<string> inputs, List<string> filters, string outputMap, string audioMap) BuildFFmpegFilters(
         RenderJob job, List<ClipRenderContext> visualClips, List<ClipRenderContext> audioClips, string tempDir)
     {
@@ -45,13 +48,16 @@ public static partial class RenderPipelineOrchestrator
             BuildClipFilterChain(clip, filters, bridgedEdges, ref outLabel, w, h, clipInput, fps, clipIndex == 0,
                 TimeSpan.FromSeconds(Math.Max(0.0, start)), clipIndex, $"track{clip.TrackIndex}", null, tempDir, scaleFactor);
 
-            // Clips that went through the post-transform path already carry their static placement.
+            // Clips that went through the post-transform path already carry their placement.
             bool placed = clip.IsTransformBeforeMask || clip.HasPostTransformEffects;
             var (ox, oy) = placed ? (0.0, 0.0) : ComputePlacementOffset(clip, scaleFactor);
             string x = $"(W-w)/2+{F(ox)}", y = $"(H-h)/2+{F(oy)}";
             // Keyframed positions run on the export range's time base, which is the overlay's t.
-            if (!string.IsNullOrWhiteSpace(clip.MotionShiftXExpr)) x += $"+{F(scaleFactor)}*({clip.MotionShiftXExpr})";
-            if (!string.IsNullOrWhiteSpace(clip.MotionShiftYExpr)) y += $"+{F(scaleFactor)}*({clip.MotionShiftYExpr})";
+            if (!placed && !ShouldRetainSingleMotionExprForOptimizedPath(clip))
+            {
+                if (!string.IsNullOrWhiteSpace(clip.MotionShiftXExpr)) x += $"+{F(scaleFactor)}*({clip.MotionShiftXExpr})";
+                if (!string.IsNullOrWhiteSpace(clip.MotionShiftYExpr)) y += $"+{F(scaleFactor)}*({clip.MotionShiftYExpr})";
+            }
             string next = $"[base{clipIndex + 1}]", enable = $"enable='between(t,{F(Math.Max(0.0, start))},{F(end)})'";
             string? mode = FFmpegFilterGenerator.MapBlendModeToFFmpeg(clip.BlendMode);
             if (mode == null)
@@ -120,17 +126,15 @@ public static partial class RenderPipelineOrchestrator
             $"pad={outputWidth}:{outputHeight}:(ow-iw)/2:(oh-ih)/2:color=black@0" };
         string currentLabel = inputLabel;
         double speed = Math.Abs(clip.Speed) > 0.0001 ? clip.Speed : 1.0;
+        // The chain's t starts at the clip's place on the output timeline (offset).
         ApplyClipVisualFiltersWithPostTransform(clip, chain, filters, ref currentLabel, outputWidth, outputHeight, string.Empty,
-            speed, false, clip.StartTime, clipIndex, null, null, tempDir, scaleFactor);
+            speed, false, offset, clipIndex, null, null, tempDir, scaleFactor, fps);
 
         AppendFadeFilters(clip, chain, graphicOpacityParts, ref currentLabel, clipIndex, outputWidth, outputHeight,
             trackBaseName ?? string.Empty,
             extendedHead: bridgedEdges?.Contains((clip.ClipId, true)) == true,
             extendedTail: bridgedEdges?.Contains((clip.ClipId, false)) == true);
 
-        // Keyframed scale, on the clip's own time, about the middle of the frame (the overlay keeps it centred).
-        if (!string.IsNullOrWhiteSpace(clip.MotionScaleExpr))
-            chain.Add($"scale=w='max(2,iw*({clip.MotionScaleExpr}))':h='max(2,ih*({clip.MotionScaleExpr}))':eval=frame");
         // The clip's frames start at its place on the output timeline.
         chain.Add($"fps={F(fps)},setpts=PTS-STARTPTS+{F(offset.TotalSeconds)}/TB");
         outputLabel = $"[clip{clipIndex}]";
@@ -193,7 +197,7 @@ public static partial class RenderPipelineOrchestrator
 
     /// <summary>
     /// The transform step of the 2D path: the 3D tilt as a perspective warp of the frame corners,
-    /// and the rotation (the crop was cut from the source, see BuildSourceCrop).
+    /// the rotation and the keyframed scale (the crop was cut from the source, see BuildSourceCrop).
     /// </summary>
     private static void ApplyClipTransform(ClipRenderContext clip, List<string> videoFilters, int width, int height, string outputLabel, double scale)
     {
@@ -222,10 +226,27 @@ public static partial class RenderPipelineOrchestrator
             string a = FmtD(rotBase * Math.PI / 180.0);
             videoFilters.Add($"rotate={a}:c=none:ow=rotw({a}):oh=roth({a})");
         }
+        // Keyframed scale, on the clip's own time, about the middle of the frame (the placement
+        // keeps it centred).
+        if (!string.IsNullOrWhiteSpace(clip.MotionScaleExpr))
+            videoFilters.Add($"scale=w='max(2,iw*({clip.MotionScaleExpr}))':h='max(2,ih*({clip.MotionScaleExpr}))':eval=frame");
     }
 
     /// <summary>The static shift of a clip on the canvas, in output pixels.</summary>
     private static (double dx, double dy) ComputeLocalShift(ClipRenderContext clip, double scale) => ComputePlacementOffset(clip, scale);
+
+    /// <summary>
+    /// True when the position motion is already carried by a zoom window. This back-end's chain has
+    /// none (AppendClipMotionFilters is not part of it), so keyframed shifts always apply.
+    /// </summary>
+    private static bool ShouldRetainSingleMotionExprForOptimizedPath(ClipRenderContext clip) => false;
+
+    /// <summary>
+    /// Extra shift terms from a 3D tilt. The tilt turns the frame about its own centre, which stays
+    /// in place, so there are none.
+    /// </summary>
+    private static (string rotX, string rotY) ComputeRotate3DOrMotionExprs(ClipRenderContext clip, TimeSpan startTime, int width, int height) =>
+        (string.Empty, string.Empty);
 
     /// <summary>The filter of a clip's named Filter: a flip, or a LUT when the name is a LUT file.</summary>
     private static string ResolveLutPath(string filter)

@@ -28,7 +28,8 @@ public static partial class RenderPipelineOrchestrator
         int? sourceWidth = null,
         int? sourceHeight = null,
         string tempDir = null,
-        double filterPipelineScale = 1.0)
+        double filterPipelineScale = 1.0,
+        double fps = 30.0)
     {
         // Se clip vem de camera capture (sequencia de frames), usa cópia direta
         if (!string.IsNullOrEmpty(clip.CapturedSequencePath))
@@ -350,12 +351,74 @@ public static partial class RenderPipelineOrchestrator
             if (filterPipelineScale <= 0.0)
                 filterPipelineScale = 1.0;
             var (localShiftDx, localShiftDy) = ComputeLocalShift(clip, filterPipelineScale);
-            int postW = Math.Max(width, 2);
-            int postH = Math.Max(height, 2);
-            // The static local shift places the clip on a canvas-sized frame, so masks meet it where
-            // it stands: pad the frame (at least as large as the rotated clip) by twice the shift,
-            // offset, and crop back. Keyframed motion is left to the overlay (BuildFFmpegFilters).
-            videoFilters.Add("pad='max(iw," + postW + ")+2*abs(" + FormatScalerDouble(localShiftDx) + ")':'max(ih," + postH + ")+2*abs(" + FormatScalerDouble(localShiftDy) + ")':(ow-iw)/2+" + FormatScalerDouble(localShiftDx) + ":(oh-ih)/2+" + FormatScalerDouble(localShiftDy) + ":color=black@0,crop=" + postW + ":" + postH + ":(iw-" + postW + ")/2:(ih-" + postH + ")/2");
+
+            // Aplica Motion Shifts nativos no momento da animação
+            var retainSingleMotionWhenOptimized = ShouldRetainSingleMotionExprForOptimizedPath(clip);
+            // The shifts run on the export range's time; the canvas's t below is the clip's own,
+            // which starts at startTime on that range.
+            string rangeTime = $"(t+{F(startTime.TotalSeconds)})";
+            // Motion shifts move the clip the way PositionX/Y do. A scale other than 1 wraps the
+            // expression as +(scale*(expr)); scale 1 just prefixes a plus sign.
+            string shiftXStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftXExpr) ? "+0" :
+                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"+({FormatScalerDouble(filterPipelineScale)}*({orr(clip.MotionShiftXExpr, rangeTime)}))" : "+" + orr(clip.MotionShiftXExpr, rangeTime));
+            string shiftYStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftYExpr) ? "+0" :
+                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"+({FormatScalerDouble(filterPipelineScale)}*({orr(clip.MotionShiftYExpr, rangeTime)}))" : "+" + orr(clip.MotionShiftYExpr, rangeTime));
+
+            // Aplica rotação interna e orientação 3D no mesmo translate local, preservando o ponto de
+            // rotação do editor/preview durante a animação em vez de usar o centro absoluto do canvas.
+            if (!string.IsNullOrEmpty(clip.MotionRotationExpr))
+            {
+                // A pivot counts only when it is more than 0.001 away from the origin. Otherwise
+                // rotation adds no pivot correction.
+                bool hasPivot = Math.Abs(clip.CenterPointX) > 0.001 || Math.Abs(clip.CenterPointY) > 0.001;
+
+                if (hasPivot)
+                {
+                    double scaleOffX = clip.CenterPointX * filterPipelineScale;
+                    double scaleOffY = clip.CenterPointY * filterPipelineScale;
+                    double exportRot = clip.HasKeyframedPlacement ? clip.SourceRotation + clip.RotationZ : clip.Rotation + clip.RotationZ;
+                    string angleExpr = Math.Abs(exportRot) > 1e-9 ? $"({clip.MotionRotationExpr}+{FormatInvariantDouble(exportRot)})" : clip.MotionRotationExpr;
+                    string angExpr = "((" + angleExpr + ")*PI/180)";
+                    // This keeps the editor's pivot fixed during rotation, as ComputePlacementOffset
+                    // does for a still angle. For a pivot of (c, d) and angle a (degrees, in radians
+                    // for cos and sin), it adds c(1-cos a)+d sin a in x and d(1-cos a)-c sin a in y.
+                    shiftXStr = shiftXStr + $"+({FormatInvariantDouble(scaleOffX)}*(1-cos{angExpr})+{FormatInvariantDouble(scaleOffY)}*sin{angExpr})";
+                    shiftYStr = shiftYStr + $"+({FormatInvariantDouble(scaleOffY)}*(1-cos{angExpr})-{FormatInvariantDouble(scaleOffX)}*sin{angExpr})";
+                }
+            }
+
+            var (rotXStr, rotYStr) = ComputeRotate3DOrMotionExprs(clip, startTime, width, height);
+
+            // shiftXStr is never empty at this point, so this always concatenates the shift and
+            // the rotation terms.
+            string shiftXFinal = (shiftXStr.Length > 0 || !string.IsNullOrEmpty(rotXStr)) ? shiftXStr + rotXStr : "0";
+            string shiftYFinal = (shiftYStr.Length > 0 || !string.IsNullOrEmpty(rotYStr)) ? shiftYStr + rotYStr : "0";
+
+            if (filterLines != null)
+            {
+                string transformLabel = $"[vout_tfm{sd}]";
+                string canvasLabel = $"[canvas{sd}]";
+                string postTransformLabel = $"[vout_post{sd}]";
+                filterLines.Add(currentLabel + Chain(videoFilters) + transformLabel);
+                // A transparent canvas at the output size and frame rate, lasting as long as the
+                // clip, is the target the transformed clip is overlaid onto. Both start at 0, so the
+                // overlay's t is the clip's time.
+                filterLines.Add("color=c=black@0:s=" + width + "x" + height + ":r=" + F(fps) + ":d=" + clip.Duration.TotalSeconds.ToString("0.######", Invariant) + canvasLabel);
+                // eval=frame re-evaluates the position on every frame, so the motion expressions
+                // animate. The frame's centre lands on the canvas's centre plus the shifts.
+                filterLines.Add(canvasLabel + transformLabel + "overlay=x='(W-w)/2+(" + FormatScalerDouble(localShiftDx) + ")" + shiftXFinal + "':y='(H-h)/2+(" + FormatScalerDouble(localShiftDy) + ")" + shiftYFinal + "':eval=frame,format=rgba" + postTransformLabel);
+                currentLabel = postTransformLabel;
+                videoFilters.Clear();
+            }
+            else
+            {
+                int postW = Math.Max(width, 2);
+                int postH = Math.Max(height, 2);
+                // Without graph lines, only the static local shift applies: pad the frame (at least
+                // as large as the rotated clip) by twice the shift, offset, and crop back. Animated
+                // expressions are dropped.
+                videoFilters.Add("pad='max(iw," + postW + ")+2*abs(" + FormatScalerDouble(localShiftDx) + ")':'max(ih," + postH + ")+2*abs(" + FormatScalerDouble(localShiftDy) + ")':(ow-iw)/2+" + FormatScalerDouble(localShiftDx) + ":(oh-ih)/2+" + FormatScalerDouble(localShiftDy) + ":color=black@0,crop=" + postW + ":" + postH + ":(iw-" + postW + ")/2:(ih-" + postH + ")/2");
+            }
         }
 
         // The first mask and the enabled effects after it run after the transform, so masks follow
