@@ -74,21 +74,24 @@ public class FilterGraphExportTests : IDisposable
     [Fact]
     public void KeyframedTurnedCroppedMaskedClip_LandsWhereThePreviewPutsIt()
     {
-        string matte = Make("matte.png", $"color=black:s={W}x{H},drawbox=x=0:y=0:w=200:h={H}:c=white:t=fill");
+        string matte = Make("matte.png", $"color=black:s={W}x{H},drawbox=x=0:y=0:w={W}:h=130:c=white:t=fill");
         var mask = New("Models.ClipEffect", ("Name", "Mask"), ("IsEnabled", true), ("RasterizedMaskPath", matte));
-        var red = Clip(Make("red.mp4", $"color=red:s={W}x{H}:r=10"), 0, ("Scale", 0.5), ("IsUniformScale", true), ("Rotation", 180.0),
-            ("CropLeft", 20.0), ("MotionScaleExpr", "(1-0.5*t)"), ("MotionShiftXExpr", "(80*t)"));
+        var red = Clip(Make("red.mp4", $"color=red:s={W}x{H}:r=10"), 0, ("StartTime", TimeSpan.FromSeconds(0.2)), ("Scale", 0.5),
+            ("IsUniformScale", true), ("CropLeft", 20.0), ("CenterPointX", 10.0), ("CenterPointY", 10.0),
+            ("Rotation", 90.0), ("MotionRotationExpr", "(300*t)"), ("MotionScaleExpr", "(0.9-0.5*t)"), ("MotionShiftXExpr", "(80*t)"));
         ((IList)red.GetType().GetProperty("Effects")!.GetValue(red)!).Add(mask);
 
         byte[] rgb = Export(Clip(Make("blue.png", $"color=blue:s={W}x{H}"), 1), red);
 
-        // At t = 0.5: the 160x90 clip turned 180°, its source's left 20 % cut (now on its right), the
-        // matte keeping x < 200, then scaled by 0.75 about the middle and moved 40 px right.
+        // At t = 0.5, 0.3 s into the clip (rotation and scale run on the clip's time, the shift on
+        // the export's): the 160x90 clip with its source's left 20 % cut, turned 90° still and 90° by
+        // key (the cut now on its right) about the anchor (10, 10), so its middle moves by (20, 20),
+        // scaled by 0.75 and moved 40 px right; the matte keeps y < 130.
         var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
-        Assert.InRange(reds.Min(i => i % W), 138, 142);
-        Assert.InRange(reds.Max(i => i % W), 227, 231);
-        Assert.InRange(reds.Min(i => i / W), 54, 58);
-        Assert.InRange(reds.Max(i => i / W), 120, 125);
+        Assert.InRange(reds.Min(i => i % W), 158, 162);
+        Assert.InRange(reds.Max(i => i % W), 251, 256);
+        Assert.InRange(reds.Min(i => i / W), 74, 79);
+        Assert.InRange(reds.Max(i => i / W), 127, 131);
         Assert.True(rgb[(10 * W + 10) * 3 + 2] > 200, "the matte must not cover the track below where the clip is not");
     }
 
