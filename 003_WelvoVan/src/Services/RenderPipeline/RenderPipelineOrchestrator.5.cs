@@ -28,7 +28,8 @@ public static partial class RenderPipelineOrchestrator
         int? sourceWidth = null,
         int? sourceHeight = null,
         string tempDir = null,
-        double filterPipelineScale = 1.0)
+        double filterPipelineScale = 1.0,
+        double fps = 30.0)
     {
         // Se clip vem de camera capture (sequencia de frames), usa cópia direta
         if (!string.IsNullOrEmpty(clip.CapturedSequencePath))
@@ -291,7 +292,7 @@ public static partial class RenderPipelineOrchestrator
                     {
                         // The pending chain is flushed into its own graph line, so alphamerge can
                         // take it as a named input.
-                        filterLines.Add(currentLabel + string.Join(";", videoFilters) + vInLabel);
+                        filterLines.Add(currentLabel + Chain(videoFilters) + vInLabel);
                         videoFilters.Clear();
                     }
                     else
@@ -353,12 +354,15 @@ public static partial class RenderPipelineOrchestrator
 
             // Aplica Motion Shifts nativos no momento da animação
             var retainSingleMotionWhenOptimized = ShouldRetainSingleMotionExprForOptimizedPath(clip);
-            // Motion shifts are negated. A scale other than 1 wraps the expression as
-            // -(scale*(expr)); scale 1 just prefixes a minus sign.
-            string shiftXStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftXExpr) ? "0" :
-                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"-({FormatScalerDouble(filterPipelineScale)}*({clip.MotionShiftXExpr}))" : "-" + clip.MotionShiftXExpr);
-            string shiftYStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftYExpr) ? "0" :
-                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"-({FormatScalerDouble(filterPipelineScale)}*({clip.MotionShiftYExpr}))" : "-" + clip.MotionShiftYExpr);
+            // The shifts run on the export range's time; the canvas's t below is the clip's own,
+            // which starts at startTime on that range.
+            string rangeTime = $"(t+{F(startTime.TotalSeconds)})";
+            // Motion shifts move the clip the way PositionX/Y do. A scale other than 1 wraps the
+            // expression as +(scale*(expr)); scale 1 just prefixes a plus sign.
+            string shiftXStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftXExpr) ? "+0" :
+                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"+({FormatScalerDouble(filterPipelineScale)}*({orr(clip.MotionShiftXExpr, rangeTime)}))" : "+" + orr(clip.MotionShiftXExpr, rangeTime));
+            string shiftYStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftYExpr) ? "+0" :
+                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"+({FormatScalerDouble(filterPipelineScale)}*({orr(clip.MotionShiftYExpr, rangeTime)}))" : "+" + orr(clip.MotionShiftYExpr, rangeTime));
 
             // Aplica rotação interna e orientação 3D no mesmo translate local, preservando o ponto de
             // rotação do editor/preview durante a animação em vez de usar o centro absoluto do canvas.
@@ -374,12 +378,12 @@ public static partial class RenderPipelineOrchestrator
                     double scaleOffY = clip.CenterPointY * filterPipelineScale;
                     double exportRot = clip.HasKeyframedPlacement ? clip.SourceRotation + clip.RotationZ : clip.Rotation + clip.RotationZ;
                     string angleExpr = Math.Abs(exportRot) > 1e-9 ? $"({clip.MotionRotationExpr}+{FormatInvariantDouble(exportRot)})" : clip.MotionRotationExpr;
-                    string angExpr = "(" + angleExpr + ")";
-                    // This keeps the editor's pivot fixed during rotation. For a pivot of (c, d)
-                    // and angle a, it subtracts c(1-cos a)+d sin a in x and d(1-cos a)-c sin a in
-                    // y.
-                    shiftXStr = shiftXStr + $"-({FormatInvariantDouble(scaleOffX)}*(1-cos{angExpr})+{FormatInvariantDouble(scaleOffY)}*sin{angExpr})";
-                    shiftYStr = shiftYStr + $"-({FormatInvariantDouble(scaleOffY)}*(1-cos{angExpr})-{FormatInvariantDouble(scaleOffX)}*sin{angExpr})";
+                    string angExpr = "((" + angleExpr + ")*PI/180)";
+                    // This keeps the editor's pivot fixed during rotation, as ComputePlacementOffset
+                    // does for a still angle. For a pivot of (c, d) and angle a (degrees, in radians
+                    // for cos and sin), it adds c(1-cos a)+d sin a in x and d(1-cos a)-c sin a in y.
+                    shiftXStr = shiftXStr + $"+({FormatInvariantDouble(scaleOffX)}*(1-cos{angExpr})+{FormatInvariantDouble(scaleOffY)}*sin{angExpr})";
+                    shiftYStr = shiftYStr + $"+({FormatInvariantDouble(scaleOffY)}*(1-cos{angExpr})-{FormatInvariantDouble(scaleOffX)}*sin{angExpr})";
                 }
             }
 
@@ -395,13 +399,14 @@ public static partial class RenderPipelineOrchestrator
                 string transformLabel = $"[vout_tfm{sd}]";
                 string canvasLabel = $"[canvas{sd}]";
                 string postTransformLabel = $"[vout_post{sd}]";
-                filterLines.Add(currentLabel + string.Join(";", videoFilters) + transformLabel);
-                // A transparent canvas at the output size, lasting as long as the clip, is the
-                // target the transformed clip is overlaid onto. Note that r= is given outputLabel.
-                filterLines.Add("color=c=black@0:s=" + width + "x" + height + ":r=" + outputLabel + ":d=" + clip.Duration.TotalSeconds.ToString("0.######", Invariant) + canvasLabel);
+                filterLines.Add(currentLabel + Chain(videoFilters) + transformLabel);
+                // A transparent canvas at the output size and frame rate, lasting as long as the
+                // clip, is the target the transformed clip is overlaid onto. Both start at 0, so the
+                // overlay's t is the clip's time.
+                filterLines.Add("color=c=black@0:s=" + width + "x" + height + ":r=" + F(fps) + ":d=" + clip.Duration.TotalSeconds.ToString("0.######", Invariant) + canvasLabel);
                 // eval=frame re-evaluates the position on every frame, so the motion expressions
-                // animate.
-                filterLines.Add(canvasLabel + transformLabel + "overlay=x='(" + FormatScalerDouble(localShiftDx) + ")" + shiftXFinal + "':y='(" + FormatScalerDouble(localShiftDy) + ")" + shiftYFinal + "':eval=frame,format=rgba" + postTransformLabel);
+                // animate. The frame's centre lands on the canvas's centre plus the shifts.
+                filterLines.Add(canvasLabel + transformLabel + "overlay=x='(W-w)/2+(" + FormatScalerDouble(localShiftDx) + ")" + shiftXFinal + "':y='(H-h)/2+(" + FormatScalerDouble(localShiftDy) + ")" + shiftYFinal + "':eval=frame,format=rgba" + postTransformLabel);
                 currentLabel = postTransformLabel;
                 videoFilters.Clear();
             }
@@ -409,9 +414,10 @@ public static partial class RenderPipelineOrchestrator
             {
                 int postW = Math.Max(width, 2);
                 int postH = Math.Max(height, 2);
-                // Without graph lines, only the static local shift applies: pad by twice the
-                // shift, offset, and crop back. Animated expressions are dropped.
-                videoFilters.Add("pad=" + postW + "+2*abs(" + FormatScalerDouble(localShiftDx) + "):" + postH + "+2*abs(" + FormatScalerDouble(localShiftDy) + "):(ow-iw)/2+" + FormatScalerDouble(localShiftDx) + ":(oh-ih)/2+" + FormatScalerDouble(localShiftDy) + ":color=black@0,crop=" + postW + ":" + postH + ":(iw-" + postW + ")/2:(ih-" + postH + ")/2");
+                // Without graph lines, only the static local shift applies: pad the frame (at least
+                // as large as the rotated clip) by twice the shift, offset, and crop back. Animated
+                // expressions are dropped.
+                videoFilters.Add("pad='max(iw," + postW + ")+2*abs(" + FormatScalerDouble(localShiftDx) + ")':'max(ih," + postH + ")+2*abs(" + FormatScalerDouble(localShiftDy) + ")':(ow-iw)/2+" + FormatScalerDouble(localShiftDx) + ":(oh-ih)/2+" + FormatScalerDouble(localShiftDy) + ":color=black@0,crop=" + postW + ":" + postH + ":(iw-" + postW + ")/2:(ih-" + postH + ")/2");
             }
         }
 
@@ -434,7 +440,7 @@ public static partial class RenderPipelineOrchestrator
 
                     if (videoFilters.Count > 0)
                     {
-                        filterLines.Add(currentLabel + string.Join(";", videoFilters) + vInLabel);
+                        filterLines.Add(currentLabel + Chain(videoFilters) + vInLabel);
                         videoFilters.Clear();
                     }
                     else
@@ -442,8 +448,11 @@ public static partial class RenderPipelineOrchestrator
                         vInLabel = currentLabel;
                     }
 
-                    filterLines.Add($"[{e.MaskInputIndex.Value}:v]scale={width}:{height}:flags=lanczos,format=rgba{mInLabel}");
-                    filterLines.Add($"{vInLabel}{mInLabel}alphamerge,format=rgba{mOutLabel}");
+                    filterLines.Add($"[{e.MaskInputIndex.Value}:v]scale={width}:{height}:flags=lanczos,format=gray{mInLabel}");
+                    // The matte multiplies the clip's own alpha, so the clear canvas around a scaled,
+                    // turned or cropped clip stays clear.
+                    filterLines.Add($"{vInLabel}split[vk{sd}_{i}][vc{sd}_{i}];[vc{sd}_{i}]alphaextract[va{sd}_{i}];[va{sd}_{i}]{mInLabel}blend=all_mode=multiply[ma{sd}_{i}];" +
+                                    $"[vk{sd}_{i}][ma{sd}_{i}]alphamerge,format=rgba{mOutLabel}");
                     currentLabel = mOutLabel;
                 }
                 else
@@ -471,8 +480,8 @@ public static partial class RenderPipelineOrchestrator
         }
 
         bool hasBlendMode = !string.IsNullOrEmpty(FFmpegFilterGenerator.MapBlendModeToFFmpeg(clip.BlendMode));
-        // When a blend mode is set, opacity is skipped here; a clip without one gets it as an
-        // alpha multiplier.
+        // When a blend mode is set, the blend step (BuildFFmpegFilters) applies the opacity; a clip
+        // without one gets it here as an alpha multiplier.
         if (clip.Opacity < 0.99 && !hasBlendMode)
         {
             videoFilters.Add("lutrgb=a=val*" + FormatScalerDouble(Math.Clamp(clip.Opacity, 0.0, 1.0)));
