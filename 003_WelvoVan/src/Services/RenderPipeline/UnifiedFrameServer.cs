@@ -335,7 +335,9 @@ public static class UnifiedFrameServer
 
                         // Rebuild the entry with the cycle-time-evaluated values. Every other field
                         // (visibility flags, crop, color grading, transitions, mask points, …) comes
-                        // from the upstream LayerVideoEntry that LayerVideoCompositor produced.
+                        // from the upstream LayerVideoEntry that LayerVideoCompositor produced. Its
+                        // position and scale are the segment's (BuildSegments) moved and scaled by a
+                        // slide, push or zoom transition; that change stays on the evaluated values.
                         effectiveEntry = new LayerVideoEntry
                         {
                             Frame = e.Frame,
@@ -350,10 +352,10 @@ public static class UnifiedFrameServer
                             TrackIndex = e.TrackIndex,
                             SegmentId = e.SegmentId,
                             RotationDegrees = evaluated.RotationDegrees,
-                            PositionX = evaluated.PositionX,
-                            PositionY = evaluated.PositionY,
-                            ScaleX = evaluated.ScaleX,
-                            ScaleY = evaluated.ScaleY,
+                            PositionX = evaluated.PositionX + (e.PositionX - compCtx.PositionX),
+                            PositionY = evaluated.PositionY + (e.PositionY - compCtx.PositionY),
+                            ScaleX = evaluated.ScaleX * (e.ScaleX / (compCtx.ScaleX > 0 ? compCtx.ScaleX * compCtx.Scale : compCtx.Scale)),
+                            ScaleY = evaluated.ScaleY * (e.ScaleY / (compCtx.ScaleY > 0 ? compCtx.ScaleY * compCtx.Scale : compCtx.Scale)),
                             CenterPointX = evaluated.CenterPointX,
                             CenterPointY = evaluated.CenterPointY,
                             CropLeft = e.CropLeft,
