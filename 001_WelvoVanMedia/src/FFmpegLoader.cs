@@ -13,7 +13,8 @@ public static class FFmpegLoader
     /// Разрешение:
     ///   1. переменная окружения (явное указание);
     ///   2. базовый каталог приложения и его подкаталоги;
-    ///   3. подкаталоги в каталоге сборки или ближайшем предке.
+    ///   3. подкаталоги в каталоге сборки или ближайшем предке;
+    ///   4. каталоги PATH.
     /// Если ни один из вариантов не сработал, выбрасывается InvalidOperationException.
     /// </summary>
     public static string Initialize()
@@ -54,6 +55,9 @@ public static class FFmpegLoader
         var fixedRidPath = Path.Combine(AppContext.BaseDirectory, T("FFmpeg.NativeDir"));
         if (HasLibraries(fixedRidPath)) return fixedRidPath;
 
+        var binPath = Path.Combine(AppContext.BaseDirectory, T("FFmpeg.BundledDir"), T("FFmpeg.BinDir"));
+        if (HasLibraries(binPath)) return binPath;
+
         // 3. Поиск в каталоге сборки и его предках.
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
         {
@@ -67,6 +71,10 @@ public static class FFmpegLoader
                 T("FFmpeg.Version"));
             if (HasLibraries(sharedCacheDir)) return sharedCacheDir;
         }
+
+        // 4. Каталоги PATH, где FFmpegService ищет и сам ffmpeg.
+        foreach (var pathDir in (Environment.GetEnvironmentVariable(T("FFmpeg.EnvPath")) ?? string.Empty).Split(Path.PathSeparator))
+            if (HasLibraries(pathDir)) return pathDir;
 
         // Null means nothing was found; Initialize turns this into an exception.
         return null;

@@ -18,6 +18,8 @@ public static class Strings
         ["FFmpeg.LibrariesNotFound"] = "The FFmpeg shared libraries were not found.",
         ["FFmpeg.EnvShared"] = "FFMPEG_SHARED_DIR",
         ["FFmpeg.BundledDir"] = "ffmpeg",
+        ["FFmpeg.BinDir"] = "bin",
+        ["FFmpeg.EnvPath"] = "PATH",
         ["FFmpeg.Version"] = "7.1",
         ["FFmpeg.RuntimesDir"] = "runtimes",
         ["FFmpeg.SharedNativeSubdir"] = Path.Combine(RuntimeInformation.RuntimeIdentifier, "native"),
