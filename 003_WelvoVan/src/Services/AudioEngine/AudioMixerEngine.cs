@@ -324,13 +324,14 @@ namespace WelvoVan.Services.AudioEngine
                 SelectOutputDeviceIfNeeded();
             }
 
-            // With no clip under the playhead, the clock and decoder head follow the playhead
-            // directly and the device counters restart from zero.
+            // With no clip under the playhead, the clock follows the playhead directly and the
+            // device counters restart from zero. So does the decoder head, except that while
+            // playing it stays past the silence already queued.
             if (_cachedActiveClips.Count == 0)
             {
                 lock (_lock)
                 {
-                    _audioDecoderHeadSeconds = newPlayheadSeconds;
+                    _audioDecoderHeadSeconds = _isTimelinePlaying ? Math.Max(_audioDecoderHeadSeconds, newPlayheadSeconds) : newPlayheadSeconds;
                     _cachedPlaybackPositionSeconds = newPlayheadSeconds;
                 }
                 Interlocked.Exchange(ref _totalFramesPlayed, 0L);
@@ -1132,7 +1133,9 @@ namespace WelvoVan.Services.AudioEngine
                     }
                 }
 
-                if (engine == null || !engine.IsAvailable || _cachedActiveAudioSources.Count == 0)
+                // With no source under the head the chunk below is silence; it still moves the
+                // head, so a clip that starts after it joins in its own chunk.
+                if (engine == null || !engine.IsAvailable)
                 {
                     Thread.Sleep(1);
                     continue;
