@@ -399,10 +399,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
             delta = TimeSpan.FromMilliseconds(Math.Min(delta.TotalMilliseconds, 250));
         }
 
-        var playbackSpeedAtClock = GetEffectivePlaybackSpeedAt(Timeline.PlayheadPosition);
-        // The per-clip speed of the topmost visible clip is multiplied by the global
-        // PlaybackSpeed. Example: a 2.0x clip at 0.5x global gives 1.0x.
-        double deltaAdvanceSeconds = delta.TotalSeconds * playbackSpeedAtClock * PlaybackSpeed;
+        // The playhead moves in timeline time at the global PlaybackSpeed, as the audio clock
+        // does. A clip's own speed is already in its Duration and its source offsets.
+        double deltaAdvanceSeconds = delta.TotalSeconds * PlaybackSpeed;
 
         TimeSpan nextPosition;
 
