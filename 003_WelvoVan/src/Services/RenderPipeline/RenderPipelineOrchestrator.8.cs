@@ -43,7 +43,7 @@ namespace WelvoVan.Services.RenderPipeline
                 // The pixels are converted to planar 32-bit float first, so that exposure works on
                 // float data. The value is clamped again to ±3, so a merged 5 is written as 3.
                 filters.Add(
-                    "format=gbrpf32le," +
+                    "format=gbrapf32le," +
                     $"exposure=exposure={Inv(Math.Clamp(mergedExp, -3, 3))}");
             }
 
