@@ -203,7 +203,7 @@ namespace WelvoVan.Services.RenderPipeline
                 var hue = Math.Clamp(ctx.ColorizeHue, 0.0, 360.0);
                 var colSat = Math.Clamp(ctx.ColorizeSaturation / 100.0, 0.0, 1.0);
                 var str = Math.Clamp(ctx.ColorizeAmount / 100.0, 0.0, 1.0);
-                filters.Add($"colorize=hue={Inv(hue)}:saturation={Inv(colSat)}:strength={Inv(str)}");
+                filters.Add($"colorize=hue={Inv(hue)}:saturation={Inv(colSat)}:mix={Inv(str)}");
             }
 
             // ── 8. Grayscale ──────────────────────────────────────────────────
