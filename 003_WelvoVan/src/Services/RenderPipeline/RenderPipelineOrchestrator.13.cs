@@ -262,13 +262,10 @@ public static partial class RenderPipelineOrchestrator
         clip.IsColorAdjustBypassed ? string.Empty : BuildCorrectionFilter(clip, tempDir, clipIndex);
 
     /// <summary>
-    /// True for the kinds that move whole clips (slides, pushes, zooms): they are transitions between
-    /// two clips, not a fade of one, so the clip's own fade pass leaves them out.
+    /// True when a clip's fade kind is drawn by a clip-level transition pass. This back-end has none,
+    /// so every kind (slides, pushes and zooms too) takes the clip's own fade pass.
     /// </summary>
-    private static bool HasClipTransition(string? kind) =>
-        !string.IsNullOrEmpty(kind) &&
-        (kind.StartsWith("Slide", StringComparison.OrdinalIgnoreCase) || kind.StartsWith("Push", StringComparison.OrdinalIgnoreCase) ||
-         kind == TransitionKind.ZoomIn || kind == TransitionKind.ZoomOut);
+    private static bool HasClipTransition(string? kind) => false;
 
     private static string ApplyEasing(string progressExpr, string? easing) => WrapEasedExpression(progressExpr, easing);
 
