@@ -43,7 +43,7 @@ namespace WelvoVan.Services.RenderPipeline
                 // The pixels are converted to planar 32-bit float first, so that exposure works on
                 // float data. The value is clamped again to ±3, so a merged 5 is written as 3.
                 filters.Add(
-                    "format=gbrpf32le," +
+                    "format=gbrapf32le," +
                     $"exposure=exposure={Inv(Math.Clamp(mergedExp, -3, 3))}");
             }
 
@@ -203,7 +203,7 @@ namespace WelvoVan.Services.RenderPipeline
                 var hue = Math.Clamp(ctx.ColorizeHue, 0.0, 360.0);
                 var colSat = Math.Clamp(ctx.ColorizeSaturation / 100.0, 0.0, 1.0);
                 var str = Math.Clamp(ctx.ColorizeAmount / 100.0, 0.0, 1.0);
-                filters.Add($"colorize=hue={Inv(hue)}:saturation={Inv(colSat)}:strength={Inv(str)}");
+                filters.Add($"colorize=hue={Inv(hue)}:saturation={Inv(colSat)}:mix={Inv(str)}");
             }
 
             // ── 8. Grayscale ──────────────────────────────────────────────────
