@@ -117,15 +117,16 @@ public class FilterGraphExportTests : IDisposable
         var graded = Clip(Make("grey.mp4", $"color=gray:s={W}x{H}:r=10"), 1, ("Scale", 0.5), ("IsUniformScale", true),
             ("Exposure", 0.5), ("ColorizeHue", 120.0), ("ColorizeSaturation", 100.0), ("ColorizeAmount", 100.0));
         var sliding = Clip(Make("red.mp4", $"color=red:s={W}x{H}:r=10"), 0, ("Scale", 0.25), ("IsUniformScale", true),
-            ("PositionX", 120.0), ("FadeOutDuration", TimeSpan.FromSeconds(1)), ("FadeOutTransition", "Slide Left"), ("FadeOutEasing", "Linear"));
+            ("PositionX", 120.0), ("Duration", TimeSpan.FromSeconds(10)), ("FadeOutDuration", TimeSpan.FromSeconds(10)),
+            ("FadeOutTransition", "Slide Left"), ("FadeOutEasing", "Elastic"));
 
         byte[] rgb = Export(below, graded, sliding);
 
-        // The graded clip turns green and the area around it stays blue; halfway through its 1 s
-        // slide fade-out, the red clip is half over the blue.
+        // The graded clip turns green and the area around it stays blue; 5 % into its elastic slide
+        // fade-out (eased 1+2^-0.5·sin(-π/6) = 0.646), the red clip is at 0.354 over the blue.
         byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
         Assert.True(Px(160, 90)[1] > 2 * Px(160, 90)[0] && Px(160, 90)[1] > 2 * Px(160, 90)[2], "graded clip: " + string.Join(",", Px(160, 90)));
         Assert.True(Px(10, 10)[2] > 200, "around the graded clip: " + string.Join(",", Px(10, 10)));
-        Assert.All(Px(280, 90).Zip(new byte[] { 128, 0, 127 }), p => Assert.InRange(p.First, p.Second - 20, p.Second + 20));
+        Assert.All(Px(280, 90).Zip(new byte[] { 90, 0, 165 }), p => Assert.InRange(p.First, p.Second - 20, p.Second + 20));
     }
 }

@@ -137,7 +137,8 @@ namespace WelvoVan.Services.RenderPipeline
                     // Standard ease-out bounce: 4 arcs returning to 1.
                     return $"if(lt(({expr}),{FormatConstant(4.0 / 11.0)}),7.5625*({expr})*({expr}),if(lt(({expr}),{FormatConstant(8.0 / 11.0)}),7.5625*(({expr})-{FormatConstant(6.0 / 11.0)})*(({expr})-{FormatConstant(6.0 / 11.0)})+0.75,if(lt(({expr}),{FormatConstant(10.0 / 11.0)}),7.5625*(({expr})-{FormatConstant(9.0 / 11.0)})*(({expr})-{FormatConstant(9.0 / 11.0)})+0.9375,7.5625*(({expr})-{FormatConstant(21.0 / 22.0)})*(({expr})-{FormatConstant(21.0 / 22.0)})+0.984375)))";
                 case "elastic":
-                    return $"1+2*sin(({expr})*PI*6.5)*exp((({expr})-1)*5)";
+                    // The preview's elastic ease-out: 0 at 0, 1 at 1, overshooting past 1 between.
+                    return $"1+pow(2,-10*({expr}))*sin((({expr})*10-0.75)*2*PI/3)";
                 case "sine":
                     // Classic 0.5*(1-cos(πt)) sine ease in/out.
                     return "0.5*(1-cos((" + expr + ")*PI))";

@@ -348,7 +348,7 @@ public static partial class RenderPipelineOrchestrator
             // geq evaluates "T" as the frame time, so the ramp runs inside the expression. The
             // enable window keeps the filter out of the chain outside the fade span.
             var easedExpr = ApplyEasing(BuildProgressExpr(start, duration, "T"), easing);
-            var opacityExpr = isFadeIn ? easedExpr : "(1-(" + easedExpr + "))";
+            var opacityExpr = "clip(" + (isFadeIn ? easedExpr : "1-(" + easedExpr + ")") + ",0,1)";
             var enableExpr = $":enable='between(t,{FormatDouble(start)},{FormatDouble(start + duration)})'";
             parts.Add("format=rgba,geq=r='r(X,Y)':g='g(X,Y)':b='b(X,Y)':a='alpha(X,Y)*(" + opacityExpr + ")'" + enableExpr);
             return;
@@ -366,7 +366,7 @@ public static partial class RenderPipelineOrchestrator
         // Kinds without a mask fall back to a plain eased alpha fade rather than producing no fade
         // at all.
         var fallbackEased = ApplyEasing(BuildProgressExpr(start, duration, "T"), easing);
-        var fallbackOpacity = isFadeIn ? fallbackEased : "(1-(" + fallbackEased + "))";
+        var fallbackOpacity = "clip(" + (isFadeIn ? fallbackEased : "1-(" + fallbackEased + ")") + ",0,1)";
         var fallbackEnable = $":enable='between(t,{FormatDouble(start)},{FormatDouble(start + duration)})'";
         parts.Add("format=rgba,geq=r='r(X,Y)':g='g(X,Y)':b='b(X,Y)':a='alpha(X,Y)*(" + fallbackOpacity + ")'" + fallbackEnable);
     }
