@@ -238,7 +238,7 @@ namespace WelvoVan.Services
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 var (w, h) = ProxySize(item);
                 string scale = w > 0 && h > 0 ? $"scale={w}:{h}" : $"scale=-2:{ResolutionThreshold / 2}";
-                var args = new List<string> { "-y", "-v", "error", "-progress", "pipe:1", "-i", item.FilePath, "-vf", scale };
+                var args = new List<string> { "-y", "-v", "error", "-progress", "pipe:1", "-noautorotate", "-i", item.FilePath, "-vf", scale };
                 if (item.Type == MediaType.Image) args.AddRange(new[] { "-frames:v", "1", "-q:v", "3", "-f", "image2" });
                 else args.AddRange(new[] { "-c:v", "libx264", "-preset", "veryfast", "-crf", "23", "-pix_fmt", "yuv420p", "-c:a", "aac", "-b:a", "128k", "-movflags", "+faststart", "-f", "mp4" });
                 args.Add(part);
