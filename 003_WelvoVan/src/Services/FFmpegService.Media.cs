@@ -40,7 +40,7 @@ namespace WelvoVan.Services
             if (string.IsNullOrEmpty(ffmpeg) || !File.Exists(source)) return false;
             var args = new List<string> { "-y", "-v", "error", "-ss", Seconds(position), "-i", source, "-frames:v", "1", "-an" };
             if (width > 0) args.AddRange(new[] { "-vf", $"scale={width}:-2" });
-            args.AddRange(new[] { "-q:v", "3", target });
+            args.AddRange(new[] { "-q:v", "3", "-update", "1", target });
             var r = await RunAsync(ffmpeg, args, ct);
             if (r.ExitCode == 0 && File.Exists(target) && new FileInfo(target).Length > 0) return true;
             // A seek past the end gives no frame; the first frame is used instead.
