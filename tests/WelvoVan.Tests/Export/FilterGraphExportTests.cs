@@ -13,7 +13,7 @@ namespace WelvoVan.Tests.Export;
 public class FilterGraphExportTests : IDisposable
 {
     private const int W = 320, H = 180;
-    private static readonly Assembly Editor = LoadEditor();
+    internal static readonly Assembly Editor = LoadEditor();
     private readonly string _dir = Directory.CreateTempSubdirectory("graph").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
