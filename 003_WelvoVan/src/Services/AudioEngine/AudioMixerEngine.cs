@@ -500,6 +500,10 @@ namespace WelvoVan.Services.AudioEngine
                         {
                             processor.Reset();
                         }
+                        foreach (var stretcher in _stretchers.Values)
+                        {
+                            stretcher.Reset();
+                        }
                     }
                 }
 
@@ -1085,6 +1089,7 @@ namespace WelvoVan.Services.AudioEngine
                                 if (sourceOffset < 0) sourceOffset = 0;
 
                                 try { _nativeEngine.SeekSource(kvp.Value, sourceOffset); } catch { }
+                                if (_stretchers.TryGetValue(kvp.Value, out var stretcher)) stretcher.Reset();
                             }
                         }
                     }
@@ -1153,9 +1158,17 @@ namespace WelvoVan.Services.AudioEngine
                     if (engine.IsSourceEof(nativeSourceId)) continue;
 
                     double speed = PlaybackSpeed > 0d ? PlaybackSpeed : 1d;
+                    // A clip's own speed is time-stretched, keeping its pitch as the export does;
+                    // only the playback speed is left to the resampling below.
+                    WsolaTimeStretcher? stretcher = null;
+                    if (Math.Abs(desc.Speed - 1.0) >= 0.005 && !_stretchers.TryGetValue(nativeSourceId, out stretcher))
+                        _stretchers[nativeSourceId] = stretcher = new WsolaTimeStretcher();
+                    Func<float[], int, int> readSource = stretcher == null
+                        ? (buffer, count) => engine.ReadSource(nativeSourceId, buffer, count)
+                        : (buffer, count) => stretcher.Process((b, n) => engine.ReadSource(nativeSourceId, b, n), buffer, count, desc.Speed);
                     // Rates below 0.05 are raised to 0.05. A rate of zero would divide by zero
                     // when computing framesOut and would stall the decoder head.
-                    double rate = Math.Max(0.05, desc.Speed * speed);
+                    double rate = Math.Max(0.05, (stretcher == null ? desc.Speed : 1d) * speed);
                     int framesWanted = chunkSize / 2;
                     int produced;
                     // A clip that starts inside this chunk is read into the frames from its start on.
@@ -1167,13 +1180,13 @@ namespace WelvoVan.Services.AudioEngine
                     // samples straight through with no interpolation cost.
                     if (Math.Abs(rate - 1.0) < 0.005)
                     {
-                        produced = engine.ReadSource(nativeSourceId, sourceBuffer, framesWanted * 2);
+                        produced = readSource(sourceBuffer, framesWanted * 2);
                     }
                     else
                     {
                         // Linear-interpolation resampling to apply the playback rate
                         int samplesToRead = Math.Min(((int)Math.Ceiling(framesWanted * rate) + 4) * 2, resampleBuffer.Length);
-                        int read = engine.ReadSource(nativeSourceId, resampleBuffer, samplesToRead);
+                        int read = readSource(resampleBuffer, samplesToRead);
                         if (read <= 0) continue;
 
                         int framesRead = read / 2;
