@@ -31,4 +31,20 @@ public unsafe class StackBlenderTests
         // Multiply: 128 * 64 / 255 (normal would give 128).
         Assert.InRange(dst[(1 * 8 + 1) * 4 + 2], 31, 33);
     }
+
+    [Fact]
+    public void DrawTransformed_TurnsAboutTheSamePivotWhateverTheSourceSize()
+    {
+        // A 10 px source on a 40 px canvas (fitted 4x) at half size, pivot 10 px right of the
+        // middle: unturned it spans x = 15..35, and a hair's turn must leave it there.
+        var src = Solid(10, 10, 0, 0, 255);
+        var dst = new byte[40 * 40 * 4];
+        fixed (byte* s = src, d = dst)
+        {
+            StackBlender.FillBlack(d, 40, 40);
+            StackBlender.DrawTransformed(s, 10, 10, d, 40, 40, 0, 0, 0.5, 0.5, 0.02, RectF.Full, 1f, "normal", false, centerPointX: 10);
+        }
+        Assert.Equal(0, dst[(20 * 40 + 12) * 4 + 2]);
+        Assert.True(dst[(20 * 40 + 25) * 4 + 2] > 250);
+    }
 }

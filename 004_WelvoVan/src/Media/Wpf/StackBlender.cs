@@ -553,8 +553,9 @@ namespace WelvoVan.Media.Wpf
             float centerY = dstH * 0.5f + (float)posY + (float)centerPointY;
             float scaleXFactor = (float)(absScaleX * (mFitW / Math.Max(1, srcW)));
             float scaleYFactor = (float)(absScaleY * (mFitH / Math.Max(1, srcH)));
-            float srcCenterX = srcW * 0.5f + (float)centerPointX;
-            float srcCenterY = srcH * 0.5f + (float)centerPointY;
+            // The pivot is in canvas pixels at scale 1; the fitted size spans the whole source.
+            float srcCenterX = srcW * 0.5f + (float)(centerPointX * srcW / mFitW);
+            float srcCenterY = srcH * 0.5f + (float)(centerPointY * srcH / mFitH);
 
             float tRad = (float)(rotationDegrees * Math.PI / 180.0);
             float cosRotation = MathF.Cos(tRad);
