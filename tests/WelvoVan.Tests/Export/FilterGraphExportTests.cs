@@ -96,6 +96,20 @@ public class FilterGraphExportTests : IDisposable
     }
 
     [Fact]
+    public void HalfSizeClipWithAnchor_ShrinksTowardsItsAnchorAsThePreviewDoes()
+    {
+        var red = Clip(Make("red.mp4", $"color=red:s={W}x{H}:r=10"), 0, ("Scale", 0.5), ("IsUniformScale", true), ("CenterPointX", 40.0));
+
+        byte[] rgb = Export(Clip(Make("blue.png", $"color=blue:s={W}x{H}"), 1), red);
+
+        // The preview scales about the anchor 40 px right of the middle: the 160 px wide clip's
+        // middle moves 40·(1-0.5) = 20 px right, to x = 100..260.
+        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        Assert.InRange(reds.Min(i => i % W), 98, 102);
+        Assert.InRange(reds.Max(i => i % W), 257, 261);
+    }
+
+    [Fact]
     public void BlendModeClip_MultipliesWhatLiesBelowAtItsOpacity()
     {
         var below = Clip(Make("below.png", $"color=0xC87828:s={W}x{H}"), 1);

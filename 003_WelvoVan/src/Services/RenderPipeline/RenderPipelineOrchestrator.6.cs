@@ -589,7 +589,7 @@ public static partial class RenderPipelineOrchestrator
     }
 
     /// <summary>
-    /// Placement offset in pixels; a static rotation about an off-centre pivot adds
+    /// Placement offset in pixels; a static scale and rotation about an off-centre pivot add
     /// the pivot's displacement.
     /// </summary>
     private static (double x, double y) ComputePlacementOffset(ClipRenderContext ctx, double scale)
@@ -603,18 +603,19 @@ public static partial class RenderPipelineOrchestrator
             if (Math.Abs(ctx.CenterPointX) > 0.001 || Math.Abs(ctx.CenterPointY) > 0.001)
             {
                 double rotationDeg = ctx.Rotation + ctx.RotationZ;
-                if (Math.Abs(rotationDeg) > 0.01)
-                {
-                    double radians = rotationDeg * Math.PI / 180.0;
-                    double cos = Math.Cos(radians);
-                    double sin = Math.Sin(radians);
-                    double pivotX = ctx.CenterPointX * scale;
-                    double pivotY = ctx.CenterPointY * scale;
-                    // This is the offset from rotating about the pivot instead of the centre. With
-                    // pivot (100,0) at 90°, x gains 100 and y loses 100.
-                    x += pivotX * (1.0 - cos) + pivotY * sin;
-                    y += pivotY * (1.0 - cos) - pivotX * sin;
-                }
+                double radians = rotationDeg * Math.PI / 180.0;
+                double cos = Math.Cos(radians);
+                double sin = Math.Sin(radians);
+                double pivotX = ctx.CenterPointX * scale;
+                double pivotY = ctx.CenterPointY * scale;
+                // The clip's own scale, as ApplyClipTransform sizes it.
+                double sx = ctx.IsUniformScale ? ctx.Scale : (ctx.ScaleX > 0.0 ? ctx.ScaleX : ctx.Scale);
+                double sy = ctx.IsUniformScale ? ctx.Scale : (ctx.ScaleY > 0.0 ? ctx.ScaleY : ctx.Scale);
+                // This is the offset from scaling and rotating about the pivot instead of the
+                // centre, as the preview does. With pivot (100,0), scale 1 and 90°, x gains 100
+                // and y loses 100; with scale 0.5 and no rotation, x gains 50.
+                x += pivotX * (1.0 - sx * cos) + pivotY * sy * sin;
+                y += pivotY * (1.0 - sy * cos) - pivotX * sx * sin;
             }
         }
         return (x, y);
