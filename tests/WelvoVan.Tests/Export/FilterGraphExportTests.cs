@@ -110,6 +110,21 @@ public class FilterGraphExportTests : IDisposable
     }
 
     [Fact]
+    public void FrameServerSegments_KeepAHalfSizeClipNearTheEdgeVisible()
+    {
+        // The frame server's segments (UnifiedFrameServer.BuildSegments) decide which layers its
+        // compositor skips. A half-size clip 1300 px right on a 1920x1080 canvas spans 1780..2740,
+        // so 140 px of it show in the preview.
+        var clip = Clip(Make("red.png", $"color=red:s={W}x{H}"), 0, ("Scale", 0.5), ("ScaleX", 0.5), ("ScaleY", 0.5), ("IsUniformScale", true), ("PositionX", 1300.0));
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clip.GetType()))!;
+        list.Add(clip);
+        var built = Editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
+            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [list, 1920, 1080])!;
+        var segment = ((List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!).Single();
+        Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, WelvoVan.Media.LayerOcclusion.Classify(segment, 1920, 1080, out _));
+    }
+
+    [Fact]
     public void BlendModeClip_MultipliesWhatLiesBelowAtItsOpacity()
     {
         var below = Clip(Make("below.png", $"color=0xC87828:s={W}x{H}"), 1);

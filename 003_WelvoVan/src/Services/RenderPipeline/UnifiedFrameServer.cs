@@ -354,8 +354,8 @@ public static class UnifiedFrameServer
                             RotationDegrees = evaluated.RotationDegrees,
                             PositionX = evaluated.PositionX + (e.PositionX - compCtx.PositionX),
                             PositionY = evaluated.PositionY + (e.PositionY - compCtx.PositionY),
-                            ScaleX = evaluated.ScaleX * (e.ScaleX / (compCtx.ScaleX > 0 ? compCtx.ScaleX * compCtx.Scale : compCtx.Scale)),
-                            ScaleY = evaluated.ScaleY * (e.ScaleY / (compCtx.ScaleY > 0 ? compCtx.ScaleY * compCtx.Scale : compCtx.Scale)),
+                            ScaleX = evaluated.ScaleX * (e.ScaleX / (compCtx.IsUniformScale || compCtx.ScaleX <= 0 ? compCtx.Scale : compCtx.ScaleX)),
+                            ScaleY = evaluated.ScaleY * (e.ScaleY / (compCtx.IsUniformScale || compCtx.ScaleY <= 0 ? compCtx.Scale : compCtx.ScaleY)),
                             CenterPointX = evaluated.CenterPointX,
                             CenterPointY = evaluated.CenterPointY,
                             CropLeft = e.CropLeft,
@@ -652,9 +652,10 @@ public static class UnifiedFrameServer
             double sEnd = sStart + (ctx.Duration.TotalSeconds * spd);
 
             double baseScale = ctx.Scale;
-            // A zero or negative per-axis scale falls back to the uniform scale alone.
-            double scaleX = ctx.ScaleX > 0 ? ctx.ScaleX * baseScale : baseScale;
-            double scaleY = ctx.ScaleY > 0 ? ctx.ScaleY * baseScale : baseScale;
+            // Uniform scale is Scale alone; otherwise a zero or negative per-axis scale falls back
+            // to it, as ClipMotionEvaluator and the preview read them.
+            double scaleX = ctx.IsUniformScale || ctx.ScaleX <= 0 ? baseScale : ctx.ScaleX;
+            double scaleY = ctx.IsUniformScale || ctx.ScaleY <= 0 ? baseScale : ctx.ScaleY;
 
             // Only the two ProRes 4444 extensions are treated as carrying source alpha.
             bool alphaFormat = System.IO.Path.GetExtension(rawFile).Equals(AppConstants.ProresFourFourFourFourExtension, StringComparison.OrdinalIgnoreCase)
