@@ -115,7 +115,8 @@ public sealed class TimelineSegment
     public static bool IsOpacityFade(string? transitionKind)
     {
         if (string.IsNullOrWhiteSpace(transitionKind)) return true;
-        var normalized = transitionKind.Trim().ToLowerInvariant();
+        // Spaces are dropped, so the timeline's "Cross Dissolve" reads as crossdissolve.
+        var normalized = transitionKind.Trim().ToLowerInvariant().Replace(" ", string.Empty);
         return normalized is "fade" or "crossfade" or "dip-to-black"
             || normalized.StartsWith("roll")
             || normalized.StartsWith("crossdissolve");

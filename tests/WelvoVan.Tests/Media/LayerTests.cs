@@ -65,6 +65,17 @@ public class LayerTests
     }
 
     [Fact]
+    public void ComputeOpacity_RampsTheTimelinesCrossDissolve()
+    {
+        // "Cross Dissolve" is the kind the timeline stores for its default crossfades and fades.
+        var dissolve = Segment(10, 20);
+        dissolve.FadeInDuration = 2;
+        dissolve.FadeInEasing = "linear";
+        dissolve.HeadTransitionKind = "Cross Dissolve";
+        Assert.Equal(0.5f, dissolve.ComputeOpacity(11), 4);
+    }
+
+    [Fact]
     public void Scheduler_RejectsEmptyAndInvalidSegments()
     {
         Assert.Throws<ArgumentException>(() => new TimelineClipScheduler(Array.Empty<TimelineSegment>()));
