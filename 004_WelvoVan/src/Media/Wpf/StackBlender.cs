@@ -527,11 +527,15 @@ namespace WelvoVan.Media.Wpf
                 double mmHalfW = (absScaleX * (mFitW / targetWD)) / 2.0;
                 double mmHalfH = (absScaleY * (mFitH / targetHD)) / 2.0;
 
+                // A crop keeps its place in the layer, as the turned path below leaves it: only the
+                // cropped part of the rectangle is drawn, mirrored with a flip.
+                float cx0 = flipHEffective ? 1f - srcRect.X1 : srcRect.X0, cx1 = flipHEffective ? 1f - srcRect.X0 : srcRect.X1;
+                float cy0 = flipVEffective ? 1f - srcRect.Y1 : srcRect.Y0, cy1 = flipVEffective ? 1f - srcRect.Y0 : srcRect.Y1;
                 var pixDstRect = new RectF(
-                    (float)(mmCx - mmHalfW),
-                    (float)(mmCy - mmHalfH),
-                    (float)(mmCx + mmHalfW),
-                    (float)(mmCy + mmHalfH));
+                    (float)(mmCx - mmHalfW + 2 * mmHalfW * cx0),
+                    (float)(mmCy - mmHalfH + 2 * mmHalfH * cy0),
+                    (float)(mmCx - mmHalfW + 2 * mmHalfW * cx1),
+                    (float)(mmCy - mmHalfH + 2 * mmHalfH * cy1));
 
                 DrawScaled(src, srcW, srcH, dst, dstW, dstH, pixDstRect, srcRect,
                     opacity, blendMode, hasAlpha, flipHEffective, flipVEffective,
