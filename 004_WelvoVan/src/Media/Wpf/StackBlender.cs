@@ -527,11 +527,15 @@ namespace WelvoVan.Media.Wpf
                 double mmHalfW = (absScaleX * (mFitW / targetWD)) / 2.0;
                 double mmHalfH = (absScaleY * (mFitH / targetHD)) / 2.0;
 
+                // A crop keeps its place in the layer, as the turned path below leaves it: only the
+                // cropped part of the rectangle is drawn, mirrored with a flip.
+                float cx0 = flipHEffective ? 1f - srcRect.X1 : srcRect.X0, cx1 = flipHEffective ? 1f - srcRect.X0 : srcRect.X1;
+                float cy0 = flipVEffective ? 1f - srcRect.Y1 : srcRect.Y0, cy1 = flipVEffective ? 1f - srcRect.Y0 : srcRect.Y1;
                 var pixDstRect = new RectF(
-                    (float)(mmCx - mmHalfW),
-                    (float)(mmCy - mmHalfH),
-                    (float)(mmCx + mmHalfW),
-                    (float)(mmCy + mmHalfH));
+                    (float)(mmCx - mmHalfW + 2 * mmHalfW * cx0),
+                    (float)(mmCy - mmHalfH + 2 * mmHalfH * cy0),
+                    (float)(mmCx - mmHalfW + 2 * mmHalfW * cx1),
+                    (float)(mmCy - mmHalfH + 2 * mmHalfH * cy1));
 
                 DrawScaled(src, srcW, srcH, dst, dstW, dstH, pixDstRect, srcRect,
                     opacity, blendMode, hasAlpha, flipHEffective, flipVEffective,
@@ -553,8 +557,9 @@ namespace WelvoVan.Media.Wpf
             float centerY = dstH * 0.5f + (float)posY + (float)centerPointY;
             float scaleXFactor = (float)(absScaleX * (mFitW / Math.Max(1, srcW)));
             float scaleYFactor = (float)(absScaleY * (mFitH / Math.Max(1, srcH)));
-            float srcCenterX = srcW * 0.5f + (float)centerPointX;
-            float srcCenterY = srcH * 0.5f + (float)centerPointY;
+            // The pivot is in canvas pixels at scale 1; the fitted size spans the whole source.
+            float srcCenterX = srcW * 0.5f + (float)(centerPointX * srcW / mFitW);
+            float srcCenterY = srcH * 0.5f + (float)(centerPointY * srcH / mFitH);
 
             float tRad = (float)(rotationDegrees * Math.PI / 180.0);
             float cosRotation = MathF.Cos(tRad);
