@@ -46,7 +46,7 @@ public static partial class RenderPipelineOrchestrator
             }
             string outLabel = string.Empty;
             BuildClipFilterChain(clip, filters, bridgedEdges, ref outLabel, w, h, clipInput, fps, clipIndex == 0,
-                TimeSpan.FromSeconds(Math.Max(0.0, start)), clipIndex, $"track{clip.TrackIndex}", null, tempDir, scaleFactor);
+                TimeSpan.FromSeconds(start), clipIndex, $"track{clip.TrackIndex}", null, tempDir, scaleFactor);
 
             // Clips that went through the post-transform path already carry their placement.
             bool placed = clip.IsTransformBeforeMask || clip.HasPostTransformEffects;
@@ -122,11 +122,13 @@ public static partial class RenderPipelineOrchestrator
     {
         // The crop is cut from the source, as the frame server does; then the source is fitted inside
         // the canvas, so the scale step keeps its aspect ratio.
-        var chain = new List<string> { "setpts=PTS-STARTPTS", $"format=rgba{BuildSourceCrop(clip)},scale={outputWidth}:{outputHeight}:force_original_aspect_ratio=decrease," +
+        // The chain's t is the clip's own time (keyed turns and scales and the fades run on it): a head
+        // that the input left out, where the range begins inside the clip, is put back in its timestamps.
+        double headTrim = Math.Max(0.0, -offset.TotalSeconds), speed = Math.Abs(clip.Speed) > 0.0001 ? clip.Speed : 1.0;
+        var chain = new List<string> { $"setpts=PTS-STARTPTS+{F(headTrim * (clip.HasSpeedEffect ? Math.Abs(speed) : 1.0))}/TB", $"format=rgba{BuildSourceCrop(clip)},scale={outputWidth}:{outputHeight}:force_original_aspect_ratio=decrease," +
             $"pad={outputWidth}:{outputHeight}:(ow-iw)/2:(oh-ih)/2:color=black@0" };
         string currentLabel = inputLabel;
-        double speed = Math.Abs(clip.Speed) > 0.0001 ? clip.Speed : 1.0;
-        // The chain's t starts at the clip's place on the output timeline (offset).
+        // The clip starts at offset on the output timeline (before 0 when the range begins inside it).
         ApplyClipVisualFiltersWithPostTransform(clip, chain, filters, ref currentLabel, outputWidth, outputHeight, string.Empty,
             speed, false, offset, clipIndex, null, null, tempDir, scaleFactor, fps);
 
@@ -135,8 +137,8 @@ public static partial class RenderPipelineOrchestrator
             extendedHead: bridgedEdges?.Contains((clip.ClipId, true)) == true,
             extendedTail: bridgedEdges?.Contains((clip.ClipId, false)) == true);
 
-        // The clip's frames start at its place on the output timeline.
-        chain.Add($"fps={F(fps)},setpts=PTS-STARTPTS+{F(offset.TotalSeconds)}/TB");
+        // The clip's frames from the range's start on start at its place on the output timeline.
+        chain.Add($"fps={F(fps)},trim=start={F(headTrim)},setpts=PTS-STARTPTS+{F(Math.Max(0.0, offset.TotalSeconds))}/TB");
         outputLabel = $"[clip{clipIndex}]";
         filters.Add(currentLabel + Chain(chain) + outputLabel);
     }
