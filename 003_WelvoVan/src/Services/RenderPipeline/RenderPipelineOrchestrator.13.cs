@@ -182,7 +182,11 @@ public static partial class RenderPipelineOrchestrator
             if (s.HasVolume) chain.Add("volume=" + FormatVolumeFilterValue(s.Volume));
             if (s.HasPan) chain.Add(FFmpegFilterGenerator.BuildAudioPanFilter(s.Pan));
             chain.AddRange(s.Effects.Where(e => e.IsEnabled && Constants.EffectToAudioFilter.ContainsKey(e.EffectType)).Select(BuildAudioFilterString));
+            // The fades run on the clip's own time, so a head left out before the range is put back
+            // in the timestamps around them.
+            if (headTrim > 0) chain.Add($"asetpts=PTS-STARTPTS+{F(headTrim)}/TB");
             chain.AddRange(RenderPipelinePatch.BuildAudioFadeFilters(s));
+            if (headTrim > 0) chain.Add("asetpts=PTS-STARTPTS");
             long delayMs = (long)Math.Round(Math.Max(0.0, start) * 1000.0);
             if (delayMs > 0) chain.Add($"adelay={delayMs}|{delayMs}");
             chain.Add("aformat=sample_rates=48000:channel_layouts=stereo");
