@@ -58,7 +58,8 @@ public static partial class RenderPipelineOrchestrator
                 if (!string.IsNullOrWhiteSpace(clip.MotionShiftXExpr)) x += $"+{F(scaleFactor)}*({clip.MotionShiftXExpr})";
                 if (!string.IsNullOrWhiteSpace(clip.MotionShiftYExpr)) y += $"+{F(scaleFactor)}*({clip.MotionShiftYExpr})";
             }
-            string next = $"[base{clipIndex + 1}]", enable = $"enable='between(t,{F(Math.Max(0.0, start))},{F(end)})'";
+            // A clip shows from its start up to, not at, its end, as the preview's segments do.
+            string next = $"[base{clipIndex + 1}]", enable = $"enable='gte(t,{F(Math.Max(0.0, start))})*lt(t,{F(end)})'";
             string? mode = FFmpegFilterGenerator.MapBlendModeToFFmpeg(clip.BlendMode);
             if (mode == null)
                 filters.Add($"{baseLabel}{outLabel}overlay=x='{x}':y='{y}':eval=frame:{enable}{next}");
