@@ -15,6 +15,7 @@ public class FilterGraphExportTests : IDisposable
     private const int W = 320, H = 180;
     private static readonly Assembly Editor = LoadEditor();
     private readonly string _dir = Directory.CreateTempSubdirectory("graph").FullName;
+    private TimeSpan _from; // the export range's start
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -53,21 +54,26 @@ public class FilterGraphExportTests : IDisposable
         New("Services.RenderPipeline.ClipRenderContext", [("ClipId", Guid.NewGuid()), ("SourcePath", path), ("TrackIndex", track),
             ("Duration", TimeSpan.FromSeconds(1)), ("IsStillImage", path.EndsWith(".png")), ("IsTransformBeforeMask", true), .. values]);
 
-    /// <summary>Builds and runs the graph of a 1 s, 10 fps, 320x180 export; returns frame 5 (t = 0.5 s) as RGB.</summary>
+    /// <summary>
+    /// Builds and runs the graph of a 1 s, 10 fps, 320x180 export from _from; returns frame 5 (t = 0.5 s) as RGB,
+    /// and writes the mixed audio from 0.45 to 0.55 s, when a clip has any, to frame.rgb.pcm.
+    /// </summary>
     private byte[] Export(params object[] clips)
     {
-        var job = New("Services.RenderPipeline.RenderJob", ("RangeEnd", TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("IncludeAudio", false));
+        var job = New("Services.RenderPipeline.RenderJob", ("RangeStart", _from), ("RangeEnd", _from + TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("IncludeAudio", true));
         job.GetType().GetProperty("CanvasWidth")!.SetValue(job, W);
         job.GetType().GetProperty("CanvasHeight")!.SetValue(job, H);
         var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clips[0].GetType()))!;
         foreach (var c in clips) list.Add(c);
         var graph = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderPipelineOrchestrator", true)!
             .GetMethod("BuildFFmpegFilters", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [job, list, Activator.CreateInstance(list.GetType()), _dir])!;
+            .Invoke(null, [job, list, list, _dir])!;
         var (inputs, filters) = ((List<string>)graph.GetType().GetField("Item1")!.GetValue(graph)!, (List<string>)graph.GetType().GetField("Item2")!.GetValue(graph)!);
+        string audioMap = (string)graph.GetType().GetField("Item4")!.GetValue(graph)!;
         File.WriteAllText(Path.Combine(_dir, "filter.txt"), string.Join(";\n", filters));
         string frame = Path.Combine(_dir, "frame.rgb");
-        Run($"{string.Join(" ", inputs)} -filter_complex_script \"{Path.Combine(_dir, "filter.txt")}\" -map \"[vout]\" -ss 0.5 -frames:v 1 -f rawvideo -pix_fmt rgb24 \"{frame}\"");
+        Run($"{string.Join(" ", inputs)} -filter_complex_script \"{Path.Combine(_dir, "filter.txt")}\" -map \"[vout]\" -ss 0.5 -frames:v 1 -f rawvideo -pix_fmt rgb24 \"{frame}\"" +
+            (audioMap.Length > 0 ? $" {audioMap} -ss 0.45 -t 0.1 -ac 1 -f f32le \"{frame}.pcm\"" : ""));
         return File.ReadAllBytes(frame);
     }
 
@@ -128,5 +134,30 @@ public class FilterGraphExportTests : IDisposable
         Assert.True(Px(160, 90)[1] > 2 * Px(160, 90)[0] && Px(160, 90)[1] > 2 * Px(160, 90)[2], "graded clip: " + string.Join(",", Px(160, 90)));
         Assert.True(Px(10, 10)[2] > 200, "around the graded clip: " + string.Join(",", Px(10, 10)));
         Assert.All(Px(280, 90).Zip(new byte[] { 90, 0, 165 }), p => Assert.InRange(p.First, p.Second - 20, p.Second + 20));
+    }
+
+    [Fact]
+    public void RangeBeginningInsideClips_TheyKeepTheirOwnTimeAndLeaveAtTheirOutPoint()
+    {
+        _from = TimeSpan.FromSeconds(2);
+        string tone = Path.Combine(_dir, "tone.wav");
+        Run($"-f lavfi -i sine=f=440:d=4 \"{tone}\"");
+        var fadeOut = new (string, object)[] { ("Duration", TimeSpan.FromSeconds(4)), ("FadeOutDuration", TimeSpan.FromSeconds(2)), ("FadeOutTransition", "Fade"), ("FadeOutEasing", "Linear") };
+        var below = Clip(Make("blue.png", $"color=blue:s={W}x{H}"), 2, ("Duration", TimeSpan.FromSeconds(4)));
+        var turning = Clip(Make("red.png", $"color=red:s={W}x{H}"), 1, [("Scale", 0.5), ("IsUniformScale", true), ("MotionRotationExpr", "(36*t)"), .. fadeOut]);
+        var ending = Clip(Make("green.png", $"color=lime:s={W}x{H}"), 0, ("Duration", TimeSpan.FromSeconds(2.5)), ("Scale", 0.25), ("IsUniformScale", true), ("PositionX", -120.0));
+        var sound = Clip(tone, 0, [("HasAudio", true), ("SkipVideo", true), .. fadeOut]);
+
+        byte[] rgb = Export(below, turning, ending, sound);
+
+        // At 2.5 s, 2.5 s into each clip: the red clip has turned 90° (160x90 stands as 90x160, so it covers
+        // (160, 30)) and is 1/4 through its fade-out (0.75 over blue); the green clip ended at 2.5 s, so the
+        // blue below shows where it stood; the tone (amplitude 1/8) is at 0.75 of it too.
+        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
+        Assert.All(Px(160, 30).Zip(new byte[] { 191, 0, 64 }), p => Assert.InRange(p.First, p.Second - 12, p.Second + 12));
+        Assert.All(Px(40, 90).Zip(new byte[] { 0, 0, 255 }), p => Assert.InRange(p.First, p.Second - 12, p.Second + 12));
+        float[] pcm = new float[new FileInfo(Path.Combine(_dir, "frame.rgb.pcm")).Length / 4];
+        Buffer.BlockCopy(File.ReadAllBytes(Path.Combine(_dir, "frame.rgb.pcm")), 0, pcm, 0, pcm.Length * 4);
+        Assert.InRange(Math.Sqrt(pcm.Average(v => v * v)) * Math.Sqrt(2) * 8, 0.7, 0.8);
     }
 }
