@@ -105,7 +105,17 @@ public static partial class RenderPipelineOrchestrator
                     list5.Add(text3);
                 }
             }
+            // The fades run on the clip's own time, so the head left out before the range is put
+            // back in the timestamps around them.
+            if (val > 0.0)
+            {
+                list5.Add($"asetpts=PTS-STARTPTS+{F(val)}/TB");
+            }
             list5.AddRange(RenderPipelinePatch.BuildAudioFadeFilters(s));
+            if (val > 0.0)
+            {
+                list5.Add("asetpts=PTS-STARTPTS");
+            }
             // adelay takes milliseconds per channel, so the same value is given twice for the left
             // and right channels.
             if (num2 > 0)
