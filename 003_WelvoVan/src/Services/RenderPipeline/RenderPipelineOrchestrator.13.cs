@@ -46,7 +46,7 @@ public static partial class RenderPipelineOrchestrator
             }
             string outLabel = string.Empty;
             BuildClipFilterChain(clip, filters, bridgedEdges, ref outLabel, w, h, clipInput, fps, clipIndex == 0,
-                TimeSpan.FromSeconds(Math.Max(0.0, start)), clipIndex, $"track{clip.TrackIndex}", null, tempDir, scaleFactor);
+                TimeSpan.FromSeconds(start), clipIndex, $"track{clip.TrackIndex}", null, tempDir, scaleFactor);
 
             // Clips that went through the post-transform path already carry their placement.
             bool placed = clip.IsTransformBeforeMask || clip.HasPostTransformEffects;
@@ -58,7 +58,8 @@ public static partial class RenderPipelineOrchestrator
                 if (!string.IsNullOrWhiteSpace(clip.MotionShiftXExpr)) x += $"+{F(scaleFactor)}*({clip.MotionShiftXExpr})";
                 if (!string.IsNullOrWhiteSpace(clip.MotionShiftYExpr)) y += $"+{F(scaleFactor)}*({clip.MotionShiftYExpr})";
             }
-            string next = $"[base{clipIndex + 1}]", enable = $"enable='between(t,{F(Math.Max(0.0, start))},{F(end)})'";
+            // A clip shows from its start up to, not at, its end, as the preview's segments do.
+            string next = $"[base{clipIndex + 1}]", enable = $"enable='gte(t,{F(Math.Max(0.0, start))})*lt(t,{F(end)})'";
             string? mode = FFmpegFilterGenerator.MapBlendModeToFFmpeg(clip.BlendMode);
             if (mode == null)
                 filters.Add($"{baseLabel}{outLabel}overlay=x='{x}':y='{y}':eval=frame:{enable}{next}");
@@ -122,11 +123,13 @@ public static partial class RenderPipelineOrchestrator
     {
         // The crop is cut from the source, as the frame server does; then the source is fitted inside
         // the canvas, so the scale step keeps its aspect ratio.
-        var chain = new List<string> { "setpts=PTS-STARTPTS", $"format=rgba{BuildSourceCrop(clip)},scale={outputWidth}:{outputHeight}:force_original_aspect_ratio=decrease," +
+        // The chain's t is the clip's own time (keyed turns and scales and the fades run on it): a head
+        // that the input left out, where the range begins inside the clip, is put back in its timestamps.
+        double headTrim = Math.Max(0.0, -offset.TotalSeconds), speed = Math.Abs(clip.Speed) > 0.0001 ? clip.Speed : 1.0;
+        var chain = new List<string> { $"setpts=PTS-STARTPTS+{F(headTrim * (clip.HasSpeedEffect ? Math.Abs(speed) : 1.0))}/TB", $"format=rgba{BuildSourceCrop(clip)},scale={outputWidth}:{outputHeight}:force_original_aspect_ratio=decrease," +
             $"pad={outputWidth}:{outputHeight}:(ow-iw)/2:(oh-ih)/2:color=black@0" };
         string currentLabel = inputLabel;
-        double speed = Math.Abs(clip.Speed) > 0.0001 ? clip.Speed : 1.0;
-        // The chain's t starts at the clip's place on the output timeline (offset).
+        // The clip starts at offset on the output timeline (before 0 when the range begins inside it).
         ApplyClipVisualFiltersWithPostTransform(clip, chain, filters, ref currentLabel, outputWidth, outputHeight, string.Empty,
             speed, false, offset, clipIndex, null, null, tempDir, scaleFactor, fps);
 
@@ -135,8 +138,8 @@ public static partial class RenderPipelineOrchestrator
             extendedHead: bridgedEdges?.Contains((clip.ClipId, true)) == true,
             extendedTail: bridgedEdges?.Contains((clip.ClipId, false)) == true);
 
-        // The clip's frames start at its place on the output timeline.
-        chain.Add($"fps={F(fps)},setpts=PTS-STARTPTS+{F(offset.TotalSeconds)}/TB");
+        // The clip's frames from the range's start on start at its place on the output timeline.
+        chain.Add($"fps={F(fps)},trim=start={F(headTrim)},setpts=PTS-STARTPTS+{F(Math.Max(0.0, offset.TotalSeconds))}/TB");
         outputLabel = $"[clip{clipIndex}]";
         filters.Add(currentLabel + Chain(chain) + outputLabel);
     }
@@ -180,7 +183,11 @@ public static partial class RenderPipelineOrchestrator
             if (s.HasVolume) chain.Add("volume=" + FormatVolumeFilterValue(s.Volume));
             if (s.HasPan) chain.Add(FFmpegFilterGenerator.BuildAudioPanFilter(s.Pan));
             chain.AddRange(s.Effects.Where(e => e.IsEnabled && Constants.EffectToAudioFilter.ContainsKey(e.EffectType)).Select(BuildAudioFilterString));
+            // The fades run on the clip's own time, so a head left out before the range is put back
+            // in the timestamps around them.
+            if (headTrim > 0) chain.Add($"asetpts=PTS-STARTPTS+{F(headTrim)}/TB");
             chain.AddRange(RenderPipelinePatch.BuildAudioFadeFilters(s));
+            if (headTrim > 0) chain.Add("asetpts=PTS-STARTPTS");
             long delayMs = (long)Math.Round(Math.Max(0.0, start) * 1000.0);
             if (delayMs > 0) chain.Add($"adelay={delayMs}|{delayMs}");
             chain.Add("aformat=sample_rates=48000:channel_layouts=stereo");
