@@ -115,9 +115,10 @@ public sealed class TimelineSegment
     public static bool IsOpacityFade(string? transitionKind)
     {
         if (string.IsNullOrWhiteSpace(transitionKind)) return true;
-        // Spaces are dropped, so the timeline's "Cross Dissolve" reads as crossdissolve.
+        // Spaces are dropped, so the timeline's "Cross Dissolve" reads as crossdissolve and its
+        // "Fade to Black" as fadetoblack, the dip to black.
         var normalized = transitionKind.Trim().ToLowerInvariant().Replace(" ", string.Empty);
-        return normalized is "fade" or "crossfade" or "dip-to-black"
+        return normalized is "fade" or "crossfade" or "dip-to-black" or "fadetoblack"
             || normalized.StartsWith("roll")
             || normalized.StartsWith("crossdissolve");
     }
@@ -181,9 +182,10 @@ public sealed class TimelineSegment
     private static double ApplyEasing(double t, string? easing)
     {
         t = Math.Clamp(t, 0d, 1d);
-        // Input is clamped to [0, 1]. Names are compared after trimming and ignoring case. Null or
-        // unknown names fall back to a cosine curve: 0 at t=0, 0.5 at t=0.5, 1 at t=1.
-        return easing?.Trim().ToLowerInvariant() switch
+        // Input is clamped to [0, 1]. Names are compared after trimming, ignoring case and dropping
+        // spaces and hyphens, so the timeline's "Ease In-Out" reads as easeinout. Null or unknown
+        // names fall back to a cosine curve: 0 at t=0, 0.5 at t=0.5, 1 at t=1.
+        return easing?.Trim().ToLowerInvariant().Replace(" ", string.Empty).Replace("-", string.Empty) switch
         {
             "linear" => t,
             "easein" => Math.Sin(t * Math.PI * 0.5),

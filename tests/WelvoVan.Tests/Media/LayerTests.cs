@@ -76,6 +76,25 @@ public class LayerTests
     }
 
     [Fact]
+    public void ComputeOpacity_ReadsTheTimelinesEasingAndDipNames()
+    {
+        // The timeline's easing menu stores "Ease In-Out" and "Ease In"; its dip menu "Fade to Black".
+        var fade = Segment(10, 20);
+        fade.FadeInDuration = 2;
+        fade.FadeInEasing = "Ease In-Out";
+        fade.FadeOutDuration = 2;
+        fade.FadeOutEasing = "Ease In";
+        Assert.Equal(4 * 0.25 * 0.25 * 0.25, fade.ComputeOpacity(10.5), 4);
+        Assert.Equal(Math.Sin(0.75 * Math.PI * 0.5), fade.ComputeOpacity(18.5), 4);
+
+        var dip = Segment(10, 20);
+        dip.FadeInDuration = 2;
+        dip.FadeInEasing = "Linear";
+        dip.HeadTransitionKind = "Fade to Black";
+        Assert.Equal(0.5f, dip.ComputeOpacity(11), 4);
+    }
+
+    [Fact]
     public void Scheduler_RejectsEmptyAndInvalidSegments()
     {
         Assert.Throws<ArgumentException>(() => new TimelineClipScheduler(Array.Empty<TimelineSegment>()));
