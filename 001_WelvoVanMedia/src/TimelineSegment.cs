@@ -170,8 +170,9 @@ public sealed class TimelineSegment
             }
             else if (FadeOutDuration > 0.0001 && timelineSeconds >= TimelineOutSeconds - FadeOutDuration)
             {
+                // One less the eased elapsed part, as the preview and the export fade out.
                 var raw = Math.Clamp((TimelineOutSeconds - timelineSeconds) / FadeOutDuration, 0, 1);
-                multiplier = Math.Min(multiplier, ApplyEasing(raw, FadeOutEasing));
+                multiplier = Math.Min(multiplier, 1.0 - ApplyEasing(1.0 - raw, FadeOutEasing));
             }
         }
 

@@ -85,7 +85,7 @@ public class LayerTests
         fade.FadeOutDuration = 2;
         fade.FadeOutEasing = "Ease In";
         Assert.Equal(4 * 0.25 * 0.25 * 0.25, fade.ComputeOpacity(10.5), 4);
-        Assert.Equal(Math.Sin(0.75 * Math.PI * 0.5), fade.ComputeOpacity(18.5), 4);
+        Assert.Equal(1 - Math.Sin(0.25 * Math.PI * 0.5), fade.ComputeOpacity(18.5), 4);
 
         var dip = Segment(10, 20);
         dip.FadeInDuration = 2;
