@@ -116,6 +116,23 @@ public class FilterGraphExportTests : IDisposable
     }
 
     [Fact]
+    public void PhoneClipWithRotationTag_IsTurnedOnceAsThePreviewTurnsIt()
+    {
+        string rot = Path.Combine(_dir, "rot.mp4");
+        Run($"-i \"{Make("plain.mp4", $"color=blue:s={W}x{H}:r=10,drawbox=x=0:y=0:w=80:h=45:c=red:t=fill")}\" -c copy -metadata:s:v rotate=90 \"{rot}\"");
+
+        // The probe reads the tag as 270°, which ClipRenderContext.FromClip adds to the clip's 0°.
+        byte[] rgb = Export(Clip(rot, 0, ("Rotation", 270.0), ("SourceRotation", 270.0)));
+
+        // The preview decodes the stored 320x180 frame, red in its top left, and turns it by 270°
+        // once: it stands 180 wide at x = 70..250 with the red corner at its bottom left.
+        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        Assert.InRange(reds.Min(i => i % W), 68, 72);
+        Assert.InRange(reds.Max(i => i % W), 112, 117);
+        Assert.InRange(reds.Min(i => i / W), 168, 173);
+    }
+
+    [Fact]
     public void FrameServerSegments_KeepAHalfSizeClipNearTheEdgeVisible()
     {
         // The frame server's segments (UnifiedFrameServer.BuildSegments) decide which layers its

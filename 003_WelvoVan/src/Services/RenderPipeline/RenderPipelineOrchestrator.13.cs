@@ -86,7 +86,7 @@ public static partial class RenderPipelineOrchestrator
         return (inputs, filters, "-map \"[vout]\"", audioMap);
     }
 
-    /// <summary>The ffmpeg input of one clip: a looped still, a frame sequence, or the used window of a video.</summary>
+    /// <summary>The ffmpeg input of one clip: a looped still, a frame sequence, or the used window of a video as stored (the chain turns it by its SourceRotation, as the preview does).</summary>
     private static string BuildClipInput(ClipRenderContext clip, string path, double fps, double headTrim)
     {
         double length = Math.Max(0.01, clip.Duration.TotalSeconds - headTrim);
@@ -96,7 +96,7 @@ public static partial class RenderPipelineOrchestrator
             return $"-framerate {F(fps)} -i \"{path}\"";
         double speed = Math.Abs(clip.Speed) > 0.0001 ? Math.Abs(clip.Speed) : 1.0;
         double from = clip.SourceStartTime.TotalSeconds + (clip.IsReversed ? 0.0 : headTrim * speed);
-        return $"-ss {F(from)} -t {F(length * speed)} -i \"{path}\"";
+        return $"-noautorotate -ss {F(from)} -t {F(length * speed)} -i \"{path}\"";
     }
 
     /// <summary>
