@@ -90,13 +90,14 @@ public class FilterGraphExportTests : IDisposable
         byte[] rgb = Export(Clip(Make("blue.png", $"color=blue:s={W}x{H}"), 1), red);
 
         // At t = 0.5, 0.3 s into the clip (rotation and scale run on the clip's time, the shift on
-        // the export's): the 160x90 clip with its source's left 20 % cut, turned 90° still and 90° by
-        // key (the cut now on its right) about the anchor (10, 10), so its middle moves by (20, 20),
-        // scaled by 0.75 and moved 40 px right; the matte keeps y < 130.
+        // the export's): the 160x90 clip with its source's left 20 % cut, scaled by 0.75 (0.375 in
+        // all) and turned 90° still and 90° by key (the cut now on its right) about the anchor
+        // (10, 10), so its middle moves by (10, 10)·(1 + 0.375) = (13.75, 13.75), and moved 40 px
+        // right; the matte keeps y < 130.
         var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
-        Assert.InRange(reds.Min(i => i % W), 158, 162);
-        Assert.InRange(reds.Max(i => i % W), 251, 256);
-        Assert.InRange(reds.Min(i => i / W), 74, 79);
+        Assert.InRange(reds.Min(i => i % W), 152, 156);
+        Assert.InRange(reds.Max(i => i % W), 245, 250);
+        Assert.InRange(reds.Min(i => i / W), 68, 72);
         Assert.InRange(reds.Max(i => i / W), 127, 131);
         Assert.True(rgb[(10 * W + 10) * 3 + 2] > 200, "the matte must not cover the track below where the clip is not");
     }

@@ -379,11 +379,15 @@ public static partial class RenderPipelineOrchestrator
                     double exportRot = clip.HasKeyframedPlacement ? clip.SourceRotation + clip.RotationZ : clip.Rotation + clip.RotationZ;
                     string angleExpr = Math.Abs(exportRot) > 1e-9 ? $"({clip.MotionRotationExpr}+{FormatInvariantDouble(exportRot)})" : clip.MotionRotationExpr;
                     string angExpr = "((" + angleExpr + ")*PI/180)";
-                    // This keeps the editor's pivot fixed during rotation, as ComputePlacementOffset
-                    // does for a still angle. For a pivot of (c, d) and angle a (degrees, in radians
-                    // for cos and sin), it adds c(1-cos a)+d sin a in x and d(1-cos a)-c sin a in y.
-                    shiftXStr = shiftXStr + $"+({FormatInvariantDouble(scaleOffX)}*(1-cos{angExpr})+{FormatInvariantDouble(scaleOffY)}*sin{angExpr})";
-                    shiftYStr = shiftYStr + $"+({FormatInvariantDouble(scaleOffY)}*(1-cos{angExpr})-{FormatInvariantDouble(scaleOffX)}*sin{angExpr})";
+                    // The clip's whole scale, still and keyframed, as the chain sizes it.
+                    string motionScale = string.IsNullOrWhiteSpace(clip.MotionScaleExpr) ? "" : $"*({clip.MotionScaleExpr})";
+                    string kx = FormatInvariantDouble(sy) + motionScale, ky = FormatInvariantDouble(sy2) + motionScale;
+                    // This keeps the editor's pivot fixed while the clip scales and turns about it,
+                    // as ComputePlacementOffset does for a still angle. For a pivot of (c, d), scale
+                    // (kx, ky) and angle a (degrees, in radians for cos and sin), it adds
+                    // c(1-kx cos a)+d ky sin a in x and d(1-ky cos a)-c kx sin a in y.
+                    shiftXStr = shiftXStr + $"+({FormatInvariantDouble(scaleOffX)}*(1-{kx}*cos{angExpr})+{FormatInvariantDouble(scaleOffY)}*{ky}*sin{angExpr})";
+                    shiftYStr = shiftYStr + $"+({FormatInvariantDouble(scaleOffY)}*(1-{ky}*cos{angExpr})-{FormatInvariantDouble(scaleOffX)}*{kx}*sin{angExpr})";
                 }
             }
 
