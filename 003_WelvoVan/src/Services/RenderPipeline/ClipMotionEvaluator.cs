@@ -73,7 +73,8 @@ public static class ClipMotionEvaluator
             // Same fallback rules as the static values, applied to the sampled frame.
             msx = ctx.IsUniformScale ? baseMotionScale : (motionSample.ScaleX > 0 ? motionSample.ScaleX : baseMotionScale);
             msy = ctx.IsUniformScale ? baseMotionScale : (motionSample.ScaleY > 0 ? motionSample.ScaleY : baseMotionScale);
-            rot = motionSample.Rotation;
+            // The source's own rotation stays under the keyed turn, as in the preview and the filter graph.
+            rot = motionSample.Rotation + ctx.SourceRotation;
             cpx = motionSample.CenterPointX;
             cpy = motionSample.CenterPointY;
         }
