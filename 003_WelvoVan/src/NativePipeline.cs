@@ -1035,13 +1035,18 @@ namespace WelvoVan
                 if (layer.Frame is null) continue;
 
                 var frame = layer.Frame;
+                // The layer's scale is its fitted box over the canvas (BuildNativeSegments), while
+                // DrawTransformed fits the source itself: the clip's own scale goes on, so the fit
+                // counts once.
+                var (fitW, fitH) = StackBlender.ComputeFittedSize(frame.Width, frame.Height, width, height);
+                double scaleX = layer.ScaleX * width / fitW, scaleY = layer.ScaleY * height / fitH;
                 var dims = StackBlender.ComputeConversionSize(
                     frame.Width,
                     frame.Height,
                     width,
                     height,
-                    layer.ScaleX,
-                    layer.ScaleY);
+                    scaleX,
+                    scaleY);
                 int convWidth = dims.Item1;
                 int convHeight = dims.Item2;
 
@@ -1067,8 +1072,8 @@ namespace WelvoVan
                         height,
                         layer.PositionX,
                         layer.PositionY,
-                        layer.ScaleX,
-                        layer.ScaleY,
+                        scaleX,
+                        scaleY,
                         layer.RotationDegrees,
                         layer.Src,
                         layer.Opacity,
