@@ -122,12 +122,27 @@ public class FilterGraphExportTests : IDisposable
         // compositor skips. A half-size clip 1300 px right on a 1920x1080 canvas spans 1780..2740,
         // so 140 px of it show in the preview.
         var clip = Clip(Make("red.png", $"color=red:s={W}x{H}"), 0, ("Scale", 0.5), ("ScaleX", 0.5), ("ScaleY", 0.5), ("IsUniformScale", true), ("PositionX", 1300.0));
+        Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, FrameServerCover(clip));
+    }
+
+    [Fact]
+    public void FrameServerSegments_LeaveThePillarboxOfA4By3ClipToTheTrackBelow()
+    {
+        // A 4:3 clip at scale 1 is fitted to 1440x1080 on a 1920x1080 canvas, so the track below
+        // shows on either side and must not be skipped.
+        var clip = Clip(Make("red.png", "color=red:s=240x180"), 0);
+        Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, FrameServerCover(clip));
+    }
+
+    /// <summary>How the frame server's compositor takes the clip's one segment (UnifiedFrameServer.BuildSegments) on a 1920x1080 canvas.</summary>
+    private static WelvoVan.Media.LayerOcclusion.Kind FrameServerCover(object clip)
+    {
         var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clip.GetType()))!;
         list.Add(clip);
         var built = Editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
             .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [list, 1920, 1080])!;
         var segment = ((List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!).Single();
-        Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, WelvoVan.Media.LayerOcclusion.Classify(segment, 1920, 1080, out _));
+        return WelvoVan.Media.LayerOcclusion.Classify(segment, 1920, 1080, out _);
     }
 
     [Fact]

@@ -332,6 +332,9 @@ public static class UnifiedFrameServer
                     {
                         double elapsedInClip = currentTime - compCtx.StartTime.TotalSeconds;
                         var evaluated = ClipMotionEvaluator.Evaluate(compCtx, elapsedInClip);
+                        // The segment's scale carries the clip's fit (BuildSegments); DrawTransformed
+                        // fits the frame itself, so the fit is divided out with the clip's own scale.
+                        var (fitW, fitH) = StackBlender.ComputeFittedSize(e.Frame.Width, e.Frame.Height, safeWidth, safeHeight);
 
                         // Rebuild the entry with the cycle-time-evaluated values. Every other field
                         // (visibility flags, crop, color grading, transitions, mask points, …) comes
@@ -354,8 +357,8 @@ public static class UnifiedFrameServer
                             RotationDegrees = evaluated.RotationDegrees,
                             PositionX = evaluated.PositionX + (e.PositionX - compCtx.PositionX),
                             PositionY = evaluated.PositionY + (e.PositionY - compCtx.PositionY),
-                            ScaleX = evaluated.ScaleX * (e.ScaleX / (compCtx.IsUniformScale || compCtx.ScaleX <= 0 ? compCtx.Scale : compCtx.ScaleX)),
-                            ScaleY = evaluated.ScaleY * (e.ScaleY / (compCtx.IsUniformScale || compCtx.ScaleY <= 0 ? compCtx.Scale : compCtx.ScaleY)),
+                            ScaleX = evaluated.ScaleX * (e.ScaleX * safeWidth / fitW / (compCtx.IsUniformScale || compCtx.ScaleX <= 0 ? compCtx.Scale : compCtx.ScaleX)),
+                            ScaleY = evaluated.ScaleY * (e.ScaleY * safeHeight / fitH / (compCtx.IsUniformScale || compCtx.ScaleY <= 0 ? compCtx.Scale : compCtx.ScaleY)),
                             CenterPointX = evaluated.CenterPointX,
                             CenterPointY = evaluated.CenterPointY,
                             CropLeft = e.CropLeft,
@@ -656,6 +659,10 @@ public static class UnifiedFrameServer
             // to it, as ClipMotionEvaluator and the preview read them.
             double scaleX = ctx.IsUniformScale || ctx.ScaleX <= 0 ? baseScale : ctx.ScaleX;
             double scaleY = ctx.IsUniformScale || ctx.ScaleY <= 0 ? baseScale : ctx.ScaleY;
+            // The compositor reads a segment's scale as its share of the canvas, so the media's fit
+            // is taken in, as the preview's segments carry it: a pillarboxed clip covers no full canvas.
+            WelvoVan.NativeCore.NativeImageTools.TryProbe(rawFile, out var probe);
+            var (fitW, fitH) = StackBlender.ComputeFittedSize(probe.Width, probe.Height, canvasWidth, canvasHeight);
 
             // Only the two ProRes 4444 extensions are treated as carrying source alpha.
             bool alphaFormat = System.IO.Path.GetExtension(rawFile).Equals(AppConstants.ProresFourFourFourFourExtension, StringComparison.OrdinalIgnoreCase)
@@ -676,8 +683,8 @@ public static class UnifiedFrameServer
                 BlendMode = ctx.BlendMode,
                 PositionX = ctx.PositionX,
                 PositionY = ctx.PositionY,
-                ScaleX = scaleX,
-                ScaleY = scaleY,
+                ScaleX = scaleX * fitW / Math.Max(1, canvasWidth),
+                ScaleY = scaleY * fitH / Math.Max(1, canvasHeight),
                 RotationDegrees = ctx.Rotation,
                 FlipH = ctx.IsFlipH,
                 FlipV = ctx.IsFlipV,
