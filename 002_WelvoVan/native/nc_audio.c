@@ -30,6 +30,8 @@ typedef pthread_mutex_t nc_mutex;
 #endif
 
 #define REVERSE_WINDOW_SECONDS 0.5
+#define SEEK_PREROLL_SECONDS 0.1 /* decoded and dropped before a seek target: MP3, AAC and Opus
+                                  * decode a frame only from the ones before it */
 #define PEAKS_RATE 44100
 
 typedef struct Source {
@@ -80,11 +82,11 @@ static Source* find_source(Mixer* m, int id)
     return NULL;
 }
 
-/* Positions the decoder at t seconds; samples before t are dropped as they arrive. */
+/* Positions the decoder before t seconds; samples before t are dropped as they arrive. */
 static void decoder_seek(Source* s, double t)
 {
     if (t < 0) t = 0;
-    av_seek_frame(s->fmt, -1, (int64_t)(t * AV_TIME_BASE), AVSEEK_FLAG_BACKWARD);
+    av_seek_frame(s->fmt, -1, (int64_t)(fmax(t - SEEK_PREROLL_SECONDS, 0) * AV_TIME_BASE), AVSEEK_FLAG_BACKWARD);
     avcodec_flush_buffers(s->dec);
     swr_init(s->swr);
     s->len = s->pos = 0;
@@ -113,16 +115,17 @@ static void append(Source* s, Mixer* m, AVFrame* frm)
 {
     int in = frm ? frm->nb_samples : 0;
     int max = swr_get_out_samples(s->swr, in);
+    int64_t held = swr_get_delay(s->swr, m->rate); /* output samples that come before frm's own */
     if (max <= 0 || reserve(s, max * m->channels) < 0) return;
     uint8_t* dst = (uint8_t*)(s->buf + s->len);
     int got = swr_convert(s->swr, &dst, max, frm ? (const uint8_t**)frm->extended_data : NULL, in);
-    if (got <= 0) return;
+    if (got <= 0 || (!frm && s->skip_until >= 0)) return; /* nothing reached the seek target */
     int drop = 0;
     if (s->skip_until >= 0 && frm && frm->best_effort_timestamp != AV_NOPTS_VALUE) {
         AVStream* st = s->fmt->streams[s->stream];
         int64_t start = st->start_time != AV_NOPTS_VALUE ? st->start_time : 0;
         double t = (frm->best_effort_timestamp - start) * av_q2d(st->time_base);
-        drop = (int)((s->skip_until - t) * m->rate + 0.5);
+        drop = (int)((s->skip_until - t) * m->rate + held + 0.5);
         if (drop < 0) drop = 0;
         if (drop >= got) return;
     }

@@ -131,6 +131,24 @@ public sealed class NativeCoreTests : IDisposable
     }
 
     [Fact]
+    public void Source_SoundsRightAfterASeekAndGivesNothingPastItsEnd()
+    {
+        // A scrub seeks and reads one ~45 ms block; MP3 decodes a frame only from the ones before it.
+        var mp3 = Make("tone.mp3", "-f lavfi -i aevalsrc=0.5*sin(2*PI*440*t):s=48000:d=2 -c:a libmp3lame");
+        var aac = Make("tone.m4a", "-f lavfi -i aevalsrc=0.5*sin(2*PI*440*t):s=48000:d=1 -c:a aac");
+        using var engine = new NativeAudioEngine(44100, 2);
+        var buf = new float[3968];
+        var id = engine.AddSource(mp3, 0, 1, 0, 1f, false);
+        engine.SeekSource(id, 1.0);
+        Assert.Equal(buf.Length, engine.ReadSource(id, buf, buf.Length));
+        Assert.True(buf[..1000].Max() > 0.4f);
+
+        var past = engine.AddSource(aac, 5.0, 1, 0, 1f, false);
+        Assert.Equal(0, engine.ReadSource(past, buf, buf.Length));
+        Assert.True(engine.IsSourceEof(past));
+    }
+
+    [Fact]
     public void Thumbnail_IsTheFrameAtItsTimeOrTheFirstNonBlackOne()
     {
         var clip = MakeBlackStart();
