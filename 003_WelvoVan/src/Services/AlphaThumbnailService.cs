@@ -209,7 +209,7 @@ public static class AlphaThumbnailService
     /// <summary>
     /// Renders <paramref name="sliceCount"/> alpha-preserving slice PNGs to map to
     /// hover-scrub frames in the UI. Files are written as
-    /// <c>{outputDir}/{baseName}001.png</c> .. <c>{baseName}###.png</c> and the actual count
+    /// <c>{outputDir}/{baseName}01.png</c> .. <c>{baseName}##.png</c>, as HoverScrubService reads them, and the actual count
     /// written is returned. Returns 0 for non-alpha sources.
     /// </summary>
     public static int TryWriteHoverSlicesPng(
@@ -268,7 +268,7 @@ public static class AlphaThumbnailService
                     // Names are 1-based and zero-padded to three digits, such as 001. Indexes of
                     // failed slices are skipped and not renumbered, so the returned count can be
                     // less than the highest file number.
-                    var outFile = Path.Combine(outputDir, $"{baseName}{i + 1:D3}.png");
+                    var outFile = Path.Combine(outputDir, $"{baseName}{i + 1:00}.png");
                     WritePng(source, outFile);
                     written++;
                 }
