@@ -65,20 +65,10 @@ public class LayerTests
     }
 
     [Fact]
-    public void ComputeOpacity_RampsTheTimelinesCrossDissolve()
-    {
-        // "Cross Dissolve" is the kind the timeline stores for its default crossfades and fades.
-        var dissolve = Segment(10, 20);
-        dissolve.FadeInDuration = 2;
-        dissolve.FadeInEasing = "linear";
-        dissolve.HeadTransitionKind = "Cross Dissolve";
-        Assert.Equal(0.5f, dissolve.ComputeOpacity(11), 4);
-    }
-
-    [Fact]
     public void ComputeOpacity_ReadsTheTimelinesEasingAndDipNames()
     {
-        // The timeline's easing menu stores "Ease In-Out" and "Ease In"; its dip menu "Fade to Black".
+        // The timeline's easing menu stores "Ease In-Out" and "Ease In"; its dip menu "Fade to Black";
+        // "Cross Dissolve" is its default crossfade and fade kind.
         var fade = Segment(10, 20);
         fade.FadeInDuration = 2;
         fade.FadeInEasing = "Ease In-Out";
@@ -91,6 +81,8 @@ public class LayerTests
         dip.FadeInDuration = 2;
         dip.FadeInEasing = "Linear";
         dip.HeadTransitionKind = "Fade to Black";
+        Assert.Equal(0.5f, dip.ComputeOpacity(11), 4);
+        dip.HeadTransitionKind = "Cross Dissolve";
         Assert.Equal(0.5f, dip.ComputeOpacity(11), 4);
     }
 

@@ -33,34 +33,24 @@ public unsafe class StackBlenderTests
     }
 
     [Fact]
-    public void DrawTransformed_TurnsAboutTheSamePivotWhateverTheSourceSize()
+    public void DrawTransformed_KeepsThePivotAndTheCropInPlace()
     {
-        // A 10 px source on a 40 px canvas (fitted 4x) at half size, pivot 10 px right of the
-        // middle: unturned it spans x = 15..35, and a hair's turn must leave it there.
-        var src = Solid(10, 10, 0, 0, 255);
         var dst = new byte[40 * 40 * 4];
-        fixed (byte* s = src, d = dst)
+        fixed (byte* s = Solid(10, 10, 0, 0, 255), d = dst)
         {
+            // A 10 px source on a 40 px canvas (fitted 4x) at half size, pivot 10 px right of the
+            // middle: unturned it spans x = 15..35, and a hair's turn must leave it there.
             StackBlender.FillBlack(d, 40, 40);
             StackBlender.DrawTransformed(s, 10, 10, d, 40, 40, 0, 0, 0.5, 0.5, 0.02, RectF.Full, 1f, "normal", false, centerPointX: 10);
-        }
-        Assert.Equal(0, dst[(20 * 40 + 12) * 4 + 2]);
-        Assert.True(dst[(20 * 40 + 25) * 4 + 2] > 250);
-    }
+            Assert.Equal(0, dst[(20 * 40 + 12) * 4 + 2]);
+            Assert.True(dst[(20 * 40 + 25) * 4 + 2] > 250);
 
-    [Fact]
-    public void DrawTransformed_HidesACroppedPartInPlace()
-    {
-        // The right half of a half-size 40 px layer kept: the layer spans x = 10..30, the crop
-        // shows at 20..30 and leaves 10..20 clear, as the turned path and the preview's clip do.
-        var src = Solid(40, 40, 0, 0, 255);
-        var dst = new byte[40 * 40 * 4];
-        fixed (byte* s = src, d = dst)
-        {
+            // The right half of the half-size layer kept: it spans x = 10..30, the crop shows at
+            // 20..30 and leaves 10..20 clear, as the turned path and the preview's clip do.
             StackBlender.FillBlack(d, 40, 40);
-            StackBlender.DrawTransformed(s, 40, 40, d, 40, 40, 0, 0, 0.5, 0.5, 0, new RectF(0.5f, 0f, 1f, 1f), 1f, "normal", false);
+            StackBlender.DrawTransformed(s, 10, 10, d, 40, 40, 0, 0, 0.5, 0.5, 0, new RectF(0.5f, 0f, 1f, 1f), 1f, "normal", false);
+            Assert.Equal(0, dst[(20 * 40 + 15) * 4 + 2]);
+            Assert.True(dst[(20 * 40 + 25) * 4 + 2] > 250);
         }
-        Assert.Equal(0, dst[(20 * 40 + 15) * 4 + 2]);
-        Assert.True(dst[(20 * 40 + 25) * 4 + 2] > 250);
     }
 }
