@@ -160,7 +160,7 @@ namespace WelvoVan.Services.RenderPipeline
 
             var bi = a.VideoClips.Where(bj =>
                 (bj.Type == ClipType.Video || bj.Type == ClipType.Image || bj.Type == ClipType.GIF)
-                && System.IO.File.Exists(bj.SourcePath))
+                && (bj.IsGraphic || System.IO.File.Exists(MediaSourceResolver.Resolve(bj.MediaItem, b))))
                 .Select(bl => jl(bl, an, ao, a, b))
                 .Where(bm => (bm.IsSpace3D || Math.Abs(bm.Space3DDepth) >= 0.001 || Math.Abs(bm.PositionZ) >= 0.001) ? !(bm.Space3DDepth == 0 && bm.PositionZ == 0) : true)
                 .OrderBy(bn => bn, System.Collections.Generic.Comparer<ClipRenderContext>.Create(CompareClips))
