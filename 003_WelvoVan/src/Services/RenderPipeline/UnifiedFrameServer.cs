@@ -425,9 +425,9 @@ public static class UnifiedFrameServer
                 {
                     // The frame index is counted from the clip's own start, not from the range
                     // start. Example: 1.5 s into the clip at 30 fps gives frame 45. The pattern is
-                    // a composite format string with the index as argument {0}.
+                    // the rasterizer's printf-style pattern (frame_%05d.png).
                     int frameIndex = (int)Math.Round((currentTime - start) * frameRate);
-                    path = string.Format(ctx.AnimatedFramePattern, frameIndex);
+                    path = ctx.AnimatedFramePattern.Replace("%05d", frameIndex.ToString("D5"));
                 }
                 else if (!string.IsNullOrEmpty(ctx.RasterizedGraphicPath))
                 {
