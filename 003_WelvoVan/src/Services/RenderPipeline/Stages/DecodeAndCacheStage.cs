@@ -11,7 +11,8 @@ public sealed class DecodeAndCacheStage
     {
         var state = RenderJobState.Of(job);
         if (job.IsAudioOnly) return;
-        await GraphicsRasterizer.RasterizeAllAsync(state.VisualContexts, job.CanvasWidth, job.CanvasHeight,
+        // Graphics are drawn in project pixels; the export fits them to its own size.
+        await GraphicsRasterizer.RasterizeAllAsync(state.VisualContexts, job.ResolvedProjectCanvasWidth, job.ResolvedProjectCanvasHeight,
             job.FrameRate, state.TempDirectory, null, job.CancellationToken);
         if (Space3DRasterizer.HasSpace3DClips(job))
         {
