@@ -114,18 +114,18 @@ namespace WelvoVan.Services.RenderPipeline
                 // A flat segment needs no lerp and emits a plain step, which keeps the expression
                 // shorter.
                 if (System.Math.Abs(delta) < 1e-9 || System.Math.Round(segLen, 6) <= 0)
-                    expr = $"if(gte({timeExpr}\\,{FormatNumber(n.Time)})\\,{FormatNumber(cVal)}\\,{acc})";
+                    expr = $"if(lt({timeExpr}\\,{FormatNumber(n.Time)})\\,{FormatNumber(cVal)}\\,{acc})";
                 else
                 {
                     // Per-keyframe easing: the segment's easing function applies to the normalised
-                    // segment time fed in here.
-                    string linExpr = $"between({timeExpr}\\,{FormatNumber(c.Time)}\\,{FormatNumber(segLen)})";
+                    // segment time fed in here, held at 0 before the segment as Sample holds it.
+                    string linExpr = $"clip(({timeExpr}-{FormatNumber(c.Time)})/{FormatNumber(segLen)}\\,0\\,1)";
                     string normExpr = RenderPipelineOrchestrator.ApplyClipKeyframeEasing(linExpr, c.Easing);
                     string lerp = $"({FormatNumber(cVal)}+{FormatNumber(delta)}*({normExpr}))";
-                    // gte(t, next) picks the later, already nested branch once the segment ends;
-                    // before that the lerp applies. Example: keyframes 0→10 at t=0 and t=2 give
-                    // 0+10*(eased between(t,0,2)).
-                    string segFull = $"if(gte({timeExpr}\\,{FormatNumber(n.Time)})\\,{lerp}\\,{acc})";
+                    // Before the next keyframe the lerp applies; from it on, the later, already
+                    // nested branch. Example: keyframes 0→10 at t=0 and t=2 give
+                    // 0+10*(eased clip((t-0)/2,0,1)).
+                    string segFull = $"if(lt({timeExpr}\\,{FormatNumber(n.Time)})\\,{lerp}\\,{acc})";
                     expr = segFull;
                 }
                 acc = expr;

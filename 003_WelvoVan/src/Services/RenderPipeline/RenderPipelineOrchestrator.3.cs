@@ -123,12 +123,20 @@ namespace WelvoVan.Services.RenderPipeline
 
         internal static string WrapEasedExpression(string expr, string? curve)
         {
-            // The curve name is trimmed and lower-cased before matching. A null or unrecognised
-            // name uses the same cosine ease as "sine".
-            switch (curve?.Trim().ToLowerInvariant())
+            // The curve name is trimmed, lower-cased and stripped of spaces and hyphens before
+            // matching, so the keyframe menu's "Ease In-Out" reads as easeinout, with the curve the
+            // native preview (TimelineSegment) gives that name. A null or unrecognised name uses
+            // the same cosine ease as "sine".
+            switch (curve?.Trim().ToLowerInvariant().Replace(" ", string.Empty).Replace("-", string.Empty))
             {
                 case "linear":
                     return expr;
+                case "easein":
+                    return $"sin(({expr})*PI/2)";
+                case "easeout":
+                    return $"1-cos(({expr})*PI/2)";
+                case "easeinout":
+                    return $"if(lt(({expr}),0.5),4*pow(({expr}),3),1-pow(2-2*({expr}),3)/2)";
                 case "cubic":
                     return "(1-2*({0}))".Replace("{0}", expr) +
                         $"*" +

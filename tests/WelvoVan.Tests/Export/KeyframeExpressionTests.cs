@@ -1,0 +1,58 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace WelvoVan.Tests.Export;
+
+// The export's keyframe expressions, built by the editor's own build and evaluated by ffmpeg (geq,
+// one frame every 0.05 s), against the curves the preview samples.
+public class KeyframeExpressionTests
+{
+    private static readonly Assembly Editor = FilterGraphExportTests.Editor;
+
+    private static double[] Evaluate(string expr)
+    {
+        string script = Path.GetTempFileName();
+        File.WriteAllText(script, $"format=gray,geq=lum=clip(100+{Regex.Replace(expr, @"(?<![A-Za-z_])t(?![A-Za-z_(])", "T").Replace(",", "\\,").Replace("\\\\,", "\\,")}\\,0\\,255)");
+        using var p = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i color=black:s=2x2:r=20:d=2 -filter_script:v {script} -f rawvideo -pix_fmt gray -") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var frames = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(frames);
+        string err = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        File.Delete(script);
+        Assert.True(p.ExitCode == 0, err);
+        return frames.ToArray().Where((_, i) => i % 4 == 0).Select(b => b - 100.0).ToArray();
+    }
+
+    [Fact]
+    public void MenuEasingsAndEffectKeys_ReachTheExportAsThePreviewSamplesThem()
+    {
+        // The keyframe menu's "Ease In" and "Ease In-Out" on a shift from 0 to 100, keyed at 0.2
+        // and 1.2 s of a clip at 0.3 s, run the native preview's curves (TimelineSegment).
+        var build = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderPipelineOrchestrator", true)!.GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+            .First(m => m.Name == "BuildKeyframeExpression" && m.GetParameters()[0].ParameterType.Name == "MotionKeyframeTrack");
+        foreach (var (easing, expected) in new[] { ("Ease In", 100 * Math.Sin(Math.PI / 4)), ("Ease In-Out", 50.0) })
+        {
+            var track = Activator.CreateInstance(Editor.GetType("WelvoVan.Models.MotionKeyframeTrack", true)!)!;
+            var add = track.GetType().GetMethods().First(m => m.Name == "AddOrUpdate" && m.GetParameters().Length == 6);
+            add.Invoke(track, [0.2, 0.0, 0.0, 1.0, 0.0, easing]);
+            add.Invoke(track, [1.2, 100.0, 0.0, 1.0, 0.0, easing]);
+            Func<object, double> x = k => (double)k.GetType().GetProperty("PositionX")!.GetValue(k)!;
+            double[] v = Evaluate((string)build.Invoke(null, [track, x, 0.3, 0.0])!);
+            Assert.Equal(expected, v[20], 1.0); // t 1.0: halfway
+            Assert.Equal(easing == "Ease In" ? 100 * Math.Sin(Math.PI / 8) : 4 * 100 * Math.Pow(0.25, 3), v[15], 1.0); // t 0.75: a quarter in
+        }
+
+        // An effect's keys 0, 50, 100 at 0.2, 0.7 and 1.2 s hold before and after, and ease
+        // between, as Sample does.
+        var effect = Activator.CreateInstance(Editor.GetType("WelvoVan.Models.ClipEffect", true)!)!;
+        var keys = Activator.CreateInstance(Editor.GetType("WelvoVan.Models.EffectKeyframeTrack", true)!)!;
+        effect.GetType().GetProperty("KeyframeTrack")!.SetValue(effect, keys);
+        foreach (var (time, value) in new[] { (0.2, 0.0), (0.7, 50.0), (1.2, 100.0) })
+            keys.GetType().GetMethod("AddOrUpdate")!.Invoke(keys, [time, new Dictionary<string, double> { ["Amount"] = value }, null, "Smooth"]);
+        double[] fx = Evaluate((string)Editor.GetType("WelvoVan.Services.RenderPipeline.EffectAnimationCompiler", true)!.GetMethod("CompileRaw")!.Invoke(null, [effect, "Amount", 0.0, "t"])!);
+        for (int i = 0; i < 40; i += 3)
+            Assert.Equal((double)keys.GetType().GetMethod("Sample")!.Invoke(keys, [i / 20.0, "Amount", 0.0])!, fx[i], 1.0);
+    }
+}
