@@ -14,6 +14,8 @@ public class ClipSnapshot
 {
     public double PositionX { get; set; }
     public double PositionY { get; set; }
+    public double CenterPointX { get; set; }
+    public double CenterPointY { get; set; }
     public double Scale { get; set; } = 1.0;
     public double ScaleX { get; set; } = 1.0;
     public double ScaleY { get; set; } = 1.0;
@@ -55,6 +57,7 @@ public class ClipSnapshot
     public double CropBottom { get; set; }
     public double CropCornerRadius { get; set; }
     public double CropRotation { get; set; }
+    public double CropFeather { get; set; }
 
     /// <summary>Snapshot of the clip's camera keyframes (clone deep).</summary>
     public List<CameraKeyframe>? CameraKeyframes { get; set; }
@@ -65,6 +68,9 @@ public class ClipSnapshot
     public List<DeformKeyframe>? DeformKeyframes { get; set; }
     /// <summary>Whether the DeformTrack is enabled.</summary>
     public bool DeformTrackEnabled { get; set; } = true;
+
+    /// <summary>Copy of the clip's Space3D keyframe track (keys and enabled flag).</summary>
+    public Space3DKeyframeTrack? Space3DTrack { get; set; }
 
     public bool IsSpace3D { get; set; }
     public double Space3DDepth { get; set; }
@@ -229,6 +235,7 @@ public class ClipSnapshot
         var snap = new ClipSnapshot
         {
             PositionX = clip.PositionX, PositionY = clip.PositionY,
+            CenterPointX = clip.CenterPointX, CenterPointY = clip.CenterPointY,
             Scale = clip.Scale, ScaleX = clip.ScaleX, ScaleY = clip.ScaleY,
             IsUniformScale = clip.IsUniformScale, IsCropBeforeTransform = clip.IsCropBeforeTransform,
             Rotation = clip.Rotation, RotationX = clip.RotationX, RotationY = clip.RotationY, RotationZ = clip.RotationZ,
@@ -250,12 +257,14 @@ public class ClipSnapshot
         snap.CropBottom = clip.CropBottom;
         snap.CropCornerRadius = clip.CropCornerRadius;
         snap.CropRotation = clip.CropRotation;
+        snap.CropFeather = clip.CropFeather;
         snap.CameraKeyframes = clip.CameraTrack?.ToList()?.Select(k => k.Clone()).ToList();
         // With no camera track, the enabled flag falls back to true.
         snap.CameraTrackEnabled = clip.CameraTrack?.Enabled ?? true;
         snap.DeformKeyframes = clip.DeformTrack?.ToList()?.Select(k => k.Clone()).ToList();
         // With no deform track, the enabled flag falls back to true.
         snap.DeformTrackEnabled = clip.DeformTrack?.Enabled ?? true;
+        snap.Space3DTrack = clip.Space3DTrack?.Clone();
 
         snap.IsSpace3D = clip.IsSpace3D;
         snap.Space3DDepth = clip.Space3DDepth;
@@ -371,6 +380,7 @@ public class ClipSnapshot
     public void Apply(TimelineClip clip)
     {
         clip.PositionX = PositionX; clip.PositionY = PositionY;
+        clip.CenterPointX = CenterPointX; clip.CenterPointY = CenterPointY;
         // Uniform scale is applied first; the per-axis scale follows afterwards
         // to preserve the captured non-uniform state.
         clip.IsUniformScale = IsUniformScale;
@@ -431,6 +441,7 @@ public class ClipSnapshot
         clip.CropBottom = CropBottom;
         clip.CropCornerRadius = CropCornerRadius;
         clip.CropRotation = CropRotation;
+        clip.CropFeather = CropFeather;
 
         // Same null-means-no-track rule as the motion track. Keyframes are cloned before loading.
         if (CameraKeyframes != null)
@@ -455,6 +466,8 @@ public class ClipSnapshot
         {
             clip.DeformTrack = null;
         }
+        // Same null-means-no-track rule; the track is cloned so the snapshot stays independent.
+        clip.Space3DTrack = Space3DTrack?.Clone();
 
         clip.IsSpace3D = IsSpace3D;
         clip.Space3DDepth = Space3DDepth;
