@@ -217,7 +217,9 @@ public class PasteAttributesAction : IUndoableAction
         {
             clip.PositionX = snap.PositionX;
             clip.PositionY = snap.PositionY;
+            clip.IsUniformScale = snap.IsUniformScale;
             clip.Scale = snap.Scale;
+            if (!snap.IsUniformScale) { clip.ScaleX = snap.ScaleX; clip.ScaleY = snap.ScaleY; }
             clip.Rotation = snap.Rotation;
             clip.RotationX = snap.RotationX;
             clip.RotationY = snap.RotationY;
@@ -297,6 +299,7 @@ public class PasteAttributesAction : IUndoableAction
             // A null look in the snapshot is stored as "None".
             clip.CreativeLook = snap.CreativeLook ?? "None";
             clip.CreativeLookIntensity = snap.CreativeLookIntensity;
+            clip.LutPath = snap.LutPath;
             // Selective colour is applied only when all three arrays are present.
             if (snap.SelectiveHues != null && snap.SelectiveSats != null && snap.SelectiveLums != null)
             {
@@ -309,6 +312,13 @@ public class PasteAttributesAction : IUndoableAction
                     if (i < snap.SelectiveLums.Length) clip.SetSelectiveLum(i, snap.SelectiveLums[i]);
                 }
             }
+            if (snap.SelectiveRanges != null)
+                for (int i = 0; i < Math.Min(8, snap.SelectiveRanges.Length); i++)
+                {
+                    clip.SetSelectiveRange(i, snap.SelectiveRanges[i]);
+                    if (snap.SelectiveShades != null && i < snap.SelectiveShades.Length) clip.SetSelectiveShade(i, snap.SelectiveShades[i]);
+                    if (snap.SelectiveSmooths != null && i < snap.SelectiveSmooths.Length) clip.SetSelectiveSmooth(i, snap.SelectiveSmooths[i]);
+                }
             clip.IsColorAdjustBypassed = snap.IsColorAdjustBypassed;
         }
 
@@ -359,6 +369,7 @@ public class PasteAttributesAction : IUndoableAction
             clip.CropBottom = snap.CropBottom;
             clip.CropCornerRadius = snap.CropCornerRadius;
             clip.CropRotation = snap.CropRotation;
+            clip.CropFeather = snap.CropFeather;
             if (snap.CropKeyframes != null)
             {
                 var track = new CropKeyframeTrack();

@@ -88,7 +88,9 @@ public partial class TimelineViewModel : ObservableObject
         {
             target.PositionX = source.PositionX;
             target.PositionY = source.PositionY;
+            target.IsUniformScale = source.IsUniformScale;
             target.Scale = source.Scale;
+            if (!source.IsUniformScale) { target.ScaleX = source.ScaleX; target.ScaleY = source.ScaleY; }
             target.Rotation = source.Rotation;
             target.RotationX = source.RotationX;
             target.RotationY = source.RotationY;
@@ -238,6 +240,7 @@ public partial class TimelineViewModel : ObservableObject
             target.CropBottom = source.CropBottom;
             target.CropCornerRadius = source.CropCornerRadius;
             target.CropRotation = source.CropRotation;
+            target.CropFeather = source.CropFeather;
             // Replace the whole crop track — clones so the copy is independent
             if (source.CropKeyframes != null)
             {
