@@ -455,6 +455,7 @@ public class ReplaceClipMediaAction : IUndoableAction
     private readonly string _oldFilmstrip;
     private readonly GraphicClipData? _oldGraphicData;
     private readonly string? _oldColorHex;
+    private readonly bool _oldIsReversed;
     
     // New state
     private readonly MediaItem _newMedia;
@@ -475,7 +476,7 @@ public class ReplaceClipMediaAction : IUndoableAction
         string oldThumb, string oldMidThumb, string oldTailThumb, string oldFilmstrip,
         MediaItem newMedia, TimeSpan newSourceStart, TimeSpan newDuration, string newName,
         GraphicClipData? oldGraphicData = null, GraphicClipData? newGraphicData = null,
-        string? oldColorHex = null, string? newColorHex = null)
+        string? oldColorHex = null, string? newColorHex = null, bool oldIsReversed = false)
     {
         _timeline = timeline;
         _clip = clip;
@@ -490,6 +491,7 @@ public class ReplaceClipMediaAction : IUndoableAction
         _oldFilmstrip = oldFilmstrip;
         _oldGraphicData = oldGraphicData;
         _oldColorHex = oldColorHex;
+        _oldIsReversed = oldIsReversed;
         
         _newMedia = newMedia;
         _newSourceStart = newSourceStart;
@@ -503,16 +505,16 @@ public class ReplaceClipMediaAction : IUndoableAction
     {
         // Execute passes null thumbnail and filmstrip paths, so the clip's old images are cleared
         // for the new media, while Undo restores the old paths.
-        ApplyState(_newMedia, _newSourceStart, _newDuration, _newName, null, null, null, null, _newGraphicData, _newColorHex);
+        ApplyState(_newMedia, _newSourceStart, _newDuration, _newName, null, null, null, null, _newGraphicData, _newColorHex, false);
     }
 
     public void Undo()
     {
-        ApplyState(_oldMedia, _oldSourceStart, _oldDuration, _oldName, _oldThumb, _oldMidThumb, _oldTailThumb, _oldFilmstrip, _oldGraphicData, _oldColorHex);
+        ApplyState(_oldMedia, _oldSourceStart, _oldDuration, _oldName, _oldThumb, _oldMidThumb, _oldTailThumb, _oldFilmstrip, _oldGraphicData, _oldColorHex, _oldIsReversed);
     }
 
     private void ApplyState(MediaItem media, TimeSpan sourceStart, TimeSpan duration, string name, 
-        string? thumb, string? midThumb, string? tailThumb, string? filmstrip, GraphicClipData? graphicData, string? colorHex)
+        string? thumb, string? midThumb, string? tailThumb, string? filmstrip, GraphicClipData? graphicData, string? colorHex, bool isReversed)
     {
         _clip.MediaItem = media;
         _clip.GraphicData = graphicData;
@@ -527,6 +529,7 @@ public class ReplaceClipMediaAction : IUndoableAction
         _clip.MidFrameThumbnailPath = midThumb;
         _clip.TailFrameThumbnailPath = tailThumb;
         _clip.ClipFilmstripPath = filmstrip;
+        _clip.IsReversed = isReversed;
 
         _timeline.MainViewModel?.InvalidateEffectiveVideoSource(_clip.Id);
         _timeline.NotifyClipModified();

@@ -376,12 +376,13 @@ public readonly record struct ReplaceWholeClipState(
     string? OldMidThumb,
     string? OldTailThumb,
     string? OldFilmstrip,
-    TimeSpan NewDuration);
+    TimeSpan NewDuration,
+    bool OldIsReversed = false);
 
 /// <summary>
 /// Undoable action that replaces one source MediaItem with another across every clip
-/// referencing it. Each affected clip's MediaItem swaps, SourceStartTime/Duration reset to
-/// 0/newDuration, and the thumbnail and filmstrip fields are cleared.
+/// referencing it. Each affected clip's MediaItem swaps, SourceStartTime is kept, Duration becomes
+/// newDuration, reverse is cleared, and the thumbnail and filmstrip fields are cleared.
 /// </summary>
 public class ReplaceWholeMediaAction : IUndoableAction
 {
@@ -426,11 +427,12 @@ public class ReplaceWholeMediaAction : IUndoableAction
     {
         foreach (ReplaceWholeClipState state in _clips)
         {
-            // Every affected clip restarts at the head of the new source, so a clip trimmed to
-            // 00:05–00:12 of the old file plays 0 to NewDuration of the new one, and it takes the
-            // new file name. The thumbnail and filmstrip arguments are left null, which makes
-            // ApplyWholeToClip regenerate the start thumbnail.
-            ApplyWholeToClip(state.Clip, _newMedia, TimeSpan.Zero, state.NewDuration, _newMedia.FileName);
+            // Every affected clip keeps its source offset, as the replacement itself does, so a
+            // clip trimmed to 00:05–00:12 of the old file plays from 00:05 of the new one, and it
+            // takes the new file name. The thumbnail and filmstrip arguments are left null, which
+            // makes ApplyWholeToClip regenerate the start thumbnail.
+            ApplyWholeToClip(state.Clip, _newMedia, state.OldSourceStart, state.NewDuration, _newMedia.FileName);
+            state.Clip.IsReversed = false;
         }
 
         _pool.MediaItems.Remove(_oldMedia);
@@ -465,6 +467,7 @@ public class ReplaceWholeMediaAction : IUndoableAction
                 state.OldMidThumb,
                 state.OldTailThumb,
                 state.OldFilmstrip);
+            state.Clip.IsReversed = state.OldIsReversed;
         }
 
         // Only media that this action added is taken out again. Media that was already in the pool

@@ -80,7 +80,8 @@ namespace WelvoVan.ViewModels
                     affected.MidFrameThumbnailPath,
                     affected.TailFrameThumbnailPath,
                     affected.ClipFilmstripPath,
-                    newDuration));
+                    newDuration,
+                    affected.IsReversed));
             }
 
             foreach (var state in states)

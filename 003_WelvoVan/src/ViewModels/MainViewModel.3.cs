@@ -152,6 +152,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var oldMidThumbnail = clip.MidFrameThumbnailPath;
         var oldTailThumbnail = clip.TailFrameThumbnailPath;
         var oldFilmstrip = clip.ClipFilmstripPath;
+        var oldIsReversed = clip.IsReversed;
         // A non-positive speed is treated as 1.0 so the division below never divides by zero or
         // flips sign.
         double currentSpeed = clip.Speed > 0 ? clip.Speed : 1.0;
@@ -222,7 +223,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             oldGraphicData,
             null,
             oldColorHex,
-            newColorHex));
+            newColorHex,
+            oldIsReversed));
 
         // Only the start thumbnail is regenerated right away; the mid, tail and filmstrip paths
         // stay null until something else fills them.
@@ -258,6 +260,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var oldMidThumbnail = clip.MidFrameThumbnailPath;
         var oldTailThumbnail = clip.TailFrameThumbnailPath;
         var oldFilmstrip = clip.ClipFilmstripPath;
+        var oldIsReversed = clip.IsReversed;
 
         var (projectWidth, projectHeight) = TimelineViewModel.GetProjectResolution();
         GraphicClipData data;
@@ -388,7 +391,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             oldGraphicData,
             data,
             oldColorHex,
-            newColorHex));
+            newColorHex,
+            oldIsReversed));
 
         InvalidateEffectiveVideoSource(clip.Id);
         Timeline.UpdateTimelineDuration();
@@ -430,6 +434,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var oldMidThumbnail = clip.MidFrameThumbnailPath;
         var oldTailThumbnail = clip.TailFrameThumbnailPath;
         var oldFilmstrip = clip.ClipFilmstripPath;
+        var oldIsReversed = clip.IsReversed;
         double currentSpeed = clip.Speed > 0 ? clip.Speed : 1.0;
 
         // The old state is captured before the await. If the clip is edited while the import runs,
@@ -488,7 +493,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             oldGraphicData,
             null,
             oldColorHex,
-            newColorHex));
+            newColorHex,
+            oldIsReversed));
 
         if (clip.CanGenerateStartThumbnail)
         {
