@@ -56,6 +56,7 @@ namespace WelvoVan.Models
         public double CropBottom { get; set; }
         public double CropCornerRadius { get; set; }
         public double CropRotation { get; set; }
+        public double CropFeather { get; set; }
         /// <summary>
         /// The crop values are stored even when this is false.
         /// </summary>

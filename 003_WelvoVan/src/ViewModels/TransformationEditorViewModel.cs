@@ -442,6 +442,7 @@ public partial class TransformationEditorViewModel : ObservableObject
                     presetKey.CropBottom = cropKey.Bottom;
                     presetKey.CropCornerRadius = cropKey.CornerRadius;
                     presetKey.CropRotation = cropKey.Rotation;
+                    presetKey.CropFeather = cropKey.Feather;
                 }
             }
 
@@ -567,7 +568,7 @@ public partial class TransformationEditorViewModel : ObservableObject
                         var time = Math.Clamp(key.TimeFraction, 0, 1) * durationSeconds;
                         cropTrack.AddOrUpdate(time,
                             key.CropLeft, key.CropTop, key.CropRight, key.CropBottom,
-                            key.CropCornerRadius, key.CropRotation,
+                            key.CropCornerRadius, key.CropRotation, key.CropFeather,
                             string.IsNullOrWhiteSpace(key.Easing) ? WelvoVan.Models.TransitionRegistry.DefaultId : key.Easing);
                     }
                     target.NotifyCropTrackChanged();
