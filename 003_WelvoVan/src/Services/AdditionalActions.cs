@@ -217,7 +217,9 @@ public class PasteAttributesAction : IUndoableAction
         {
             clip.PositionX = snap.PositionX;
             clip.PositionY = snap.PositionY;
+            clip.IsUniformScale = snap.IsUniformScale;
             clip.Scale = snap.Scale;
+            if (!snap.IsUniformScale) { clip.ScaleX = snap.ScaleX; clip.ScaleY = snap.ScaleY; }
             clip.Rotation = snap.Rotation;
             clip.RotationX = snap.RotationX;
             clip.RotationY = snap.RotationY;
@@ -297,6 +299,7 @@ public class PasteAttributesAction : IUndoableAction
             // A null look in the snapshot is stored as "None".
             clip.CreativeLook = snap.CreativeLook ?? "None";
             clip.CreativeLookIntensity = snap.CreativeLookIntensity;
+            clip.LutPath = snap.LutPath;
             // Selective colour is applied only when all three arrays are present.
             if (snap.SelectiveHues != null && snap.SelectiveSats != null && snap.SelectiveLums != null)
             {
@@ -309,6 +312,13 @@ public class PasteAttributesAction : IUndoableAction
                     if (i < snap.SelectiveLums.Length) clip.SetSelectiveLum(i, snap.SelectiveLums[i]);
                 }
             }
+            if (snap.SelectiveRanges != null)
+                for (int i = 0; i < Math.Min(8, snap.SelectiveRanges.Length); i++)
+                {
+                    clip.SetSelectiveRange(i, snap.SelectiveRanges[i]);
+                    if (snap.SelectiveShades != null && i < snap.SelectiveShades.Length) clip.SetSelectiveShade(i, snap.SelectiveShades[i]);
+                    if (snap.SelectiveSmooths != null && i < snap.SelectiveSmooths.Length) clip.SetSelectiveSmooth(i, snap.SelectiveSmooths[i]);
+                }
             clip.IsColorAdjustBypassed = snap.IsColorAdjustBypassed;
         }
 
@@ -359,6 +369,7 @@ public class PasteAttributesAction : IUndoableAction
             clip.CropBottom = snap.CropBottom;
             clip.CropCornerRadius = snap.CropCornerRadius;
             clip.CropRotation = snap.CropRotation;
+            clip.CropFeather = snap.CropFeather;
             if (snap.CropKeyframes != null)
             {
                 var track = new CropKeyframeTrack();
@@ -444,6 +455,7 @@ public class ReplaceClipMediaAction : IUndoableAction
     private readonly string _oldFilmstrip;
     private readonly GraphicClipData? _oldGraphicData;
     private readonly string? _oldColorHex;
+    private readonly bool _oldIsReversed;
     
     // New state
     private readonly MediaItem _newMedia;
@@ -464,7 +476,7 @@ public class ReplaceClipMediaAction : IUndoableAction
         string oldThumb, string oldMidThumb, string oldTailThumb, string oldFilmstrip,
         MediaItem newMedia, TimeSpan newSourceStart, TimeSpan newDuration, string newName,
         GraphicClipData? oldGraphicData = null, GraphicClipData? newGraphicData = null,
-        string? oldColorHex = null, string? newColorHex = null)
+        string? oldColorHex = null, string? newColorHex = null, bool oldIsReversed = false)
     {
         _timeline = timeline;
         _clip = clip;
@@ -479,6 +491,7 @@ public class ReplaceClipMediaAction : IUndoableAction
         _oldFilmstrip = oldFilmstrip;
         _oldGraphicData = oldGraphicData;
         _oldColorHex = oldColorHex;
+        _oldIsReversed = oldIsReversed;
         
         _newMedia = newMedia;
         _newSourceStart = newSourceStart;
@@ -492,16 +505,16 @@ public class ReplaceClipMediaAction : IUndoableAction
     {
         // Execute passes null thumbnail and filmstrip paths, so the clip's old images are cleared
         // for the new media, while Undo restores the old paths.
-        ApplyState(_newMedia, _newSourceStart, _newDuration, _newName, null, null, null, null, _newGraphicData, _newColorHex);
+        ApplyState(_newMedia, _newSourceStart, _newDuration, _newName, null, null, null, null, _newGraphicData, _newColorHex, false);
     }
 
     public void Undo()
     {
-        ApplyState(_oldMedia, _oldSourceStart, _oldDuration, _oldName, _oldThumb, _oldMidThumb, _oldTailThumb, _oldFilmstrip, _oldGraphicData, _oldColorHex);
+        ApplyState(_oldMedia, _oldSourceStart, _oldDuration, _oldName, _oldThumb, _oldMidThumb, _oldTailThumb, _oldFilmstrip, _oldGraphicData, _oldColorHex, _oldIsReversed);
     }
 
     private void ApplyState(MediaItem media, TimeSpan sourceStart, TimeSpan duration, string name, 
-        string? thumb, string? midThumb, string? tailThumb, string? filmstrip, GraphicClipData? graphicData, string? colorHex)
+        string? thumb, string? midThumb, string? tailThumb, string? filmstrip, GraphicClipData? graphicData, string? colorHex, bool isReversed)
     {
         _clip.MediaItem = media;
         _clip.GraphicData = graphicData;
@@ -516,6 +529,7 @@ public class ReplaceClipMediaAction : IUndoableAction
         _clip.MidFrameThumbnailPath = midThumb;
         _clip.TailFrameThumbnailPath = tailThumb;
         _clip.ClipFilmstripPath = filmstrip;
+        _clip.IsReversed = isReversed;
 
         _timeline.MainViewModel?.InvalidateEffectiveVideoSource(_clip.Id);
         _timeline.NotifyClipModified();
