@@ -7,8 +7,8 @@
 //     value is raised to 1/gamma.
 //  3. Temperature and Tint (-100..100): warm/cool and magenta/green shifts, weighted by tonal
 //     range (more in the highlights).
-//  4. Shadows, Midtones, Highlights (-100..100): a tone curve whose input points at the quarter,
-//     half and three-quarter marks move by value/400.
+//  4. Shadows, Midtones, Highlights (-100..100): a tone curve whose outputs at the quarter, half
+//     and three-quarter marks move by value/400.
 //  5. Hue (degrees): rotation of the hue.
 
 sampler2D input : register(s0);
@@ -26,13 +26,13 @@ float hue : register(c10);
 
 static const float3 Luma = float3(0.2126, 0.7152, 0.0722);
 
-// Piecewise linear curve through (0,0) (s,0.25) (m,0.5) (h,0.75) (1,1).
+// Piecewise linear curve through (0,0) (0.25,s) (0.5,m) (0.75,h) (1,1).
 float3 ToneCurve(float3 x, float s, float m, float h)
 {
-    float3 y = x / s * 0.25;
-    y = x > s ? 0.25 + (x - s) / (m - s) * 0.25 : y;
-    y = x > m ? 0.5 + (x - m) / (h - m) * 0.25 : y;
-    y = x > h ? 0.75 + (x - h) / (1 - h) * 0.25 : y;
+    float3 y = x * 4 * s;
+    y = x > 0.25 ? s + (x - 0.25) * 4 * (m - s) : y;
+    y = x > 0.5 ? m + (x - 0.5) * 4 * (h - m) : y;
+    y = x > 0.75 ? h + (x - 0.75) * 4 * (1 - h) : y;
     return y;
 }
 
@@ -66,9 +66,9 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     rgb = saturate(rgb + shift);
 
     // 4. Shadows, midtones, highlights
-    float s = clamp((25 + shadows * 0.25) / 100, 0.01, 0.97);
-    float m = clamp((50 + midtones * 0.25) / 100, s + 0.01, 0.98);
-    float h = clamp((75 + highlights * 0.25) / 100, m + 0.01, 0.99);
+    float s = saturate((25 + shadows * 0.25) / 100);
+    float m = saturate((50 + midtones * 0.25) / 100);
+    float h = saturate((75 + highlights * 0.25) / 100);
     rgb = ToneCurve(rgb, s, m, h);
 
     // 5. Hue rotation around the grey axis

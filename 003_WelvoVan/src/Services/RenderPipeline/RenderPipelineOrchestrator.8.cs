@@ -189,7 +189,7 @@ namespace WelvoVan.Services.RenderPipeline
             if (Math.Abs(shadowIn - 0.25) > 0.002 || Math.Abs(midIn - 0.50) > 0.002 || Math.Abs(highIn - 0.75) > 0.002)
             {
                 filters.Add(
-                    $"curves=master='0/0 {Inv(shadowIn)}/0.25 {Inv(midIn)}/0.5 {Inv(highIn)}/0.75 1/1'");
+                    $"curves=master='0/0 0.25/{Inv(shadowIn)} 0.5/{Inv(midIn)} 0.75/{Inv(highIn)} 1/1'");
             }
 
             // ── 6. HSL Hue — global hue rotation ─────────────────────────────
