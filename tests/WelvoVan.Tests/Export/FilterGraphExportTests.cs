@@ -199,6 +199,21 @@ public class FilterGraphExportTests : IDisposable
     }
 
     [Fact]
+    public void ShadowsAtTheSlidersEndAndHue_LiftAndTurnAsThePreviewShaderDoes()
+    {
+        var turned = Clip(Make("orange.mp4", $"color=0xC87828:s={W}x{H}:r=10"), 1, ("Hue", 90.0));
+        var lifted = Clip(Make("dark.mp4", $"color=0x1E1E1E:s={W}x{H}:r=10"), 0, ("Scale", 0.5), ("IsUniformScale", true), ("Shadows", 100.0));
+
+        byte[] rgb = Export(turned, lifted);
+
+        // ColorAdjustEffect.hlsl: shadows 100 puts 0.5 out at the quarter mark, so 30 is lifted to 60;
+        // hue 90 turns (200,120,40) about the grey axis to (74,212,74).
+        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
+        Assert.All(Px(160, 90), p => Assert.InRange(p, 50, 85));
+        Assert.All(Px(10, 10).Zip(new byte[] { 74, 212, 74 }), p => Assert.InRange(p.First, p.Second - 15, p.Second + 15));
+    }
+
+    [Fact]
     public void RangeBeginningInsideClips_TheyKeepTheirOwnTimeAndLeaveAtTheirOutPoint()
     {
         _from = TimeSpan.FromSeconds(2);

@@ -194,7 +194,7 @@ namespace WelvoVan.Services.RenderPipeline
 
             // ── 6. HSL Hue — global hue rotation ─────────────────────────────
             if (Math.Abs(ctx.Hue) > 0.001)
-                filters.Add("huesaturation=hue=" + Inv(Math.Clamp(ctx.Hue, -180, 180)));
+                filters.Add("huesaturation=hue=" + Inv(Math.Clamp(ctx.Hue, -180, 180)) + ":strength=100");
 
             // ── 7. Colorize ───────────────────────────────────────────────────
             if (ctx.ColorizeAmount > 0.01)
