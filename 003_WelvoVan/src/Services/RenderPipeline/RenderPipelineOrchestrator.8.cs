@@ -189,12 +189,12 @@ namespace WelvoVan.Services.RenderPipeline
             if (Math.Abs(shadowIn - 0.25) > 0.002 || Math.Abs(midIn - 0.50) > 0.002 || Math.Abs(highIn - 0.75) > 0.002)
             {
                 filters.Add(
-                    $"curves=master='0/0 {Inv(shadowIn)}/0.25 {Inv(midIn)}/0.5 {Inv(highIn)}/0.75 1/1'");
+                    $"curves=master='0/0 0.25/{Inv(shadowIn)} 0.5/{Inv(midIn)} 0.75/{Inv(highIn)} 1/1'");
             }
 
             // ── 6. HSL Hue — global hue rotation ─────────────────────────────
             if (Math.Abs(ctx.Hue) > 0.001)
-                filters.Add("huesaturation=hue=" + Inv(Math.Clamp(ctx.Hue, -180, 180)));
+                filters.Add("huesaturation=hue=" + Inv(Math.Clamp(ctx.Hue, -180, 180)) + ":strength=100");
 
             // ── 7. Colorize ───────────────────────────────────────────────────
             if (ctx.ColorizeAmount > 0.01)
