@@ -413,10 +413,8 @@ public class SwapMediaAction : IUndoableAction
 
     public void Execute()
     {
-        // Execute always clears IsReversed after swapping in the new media.
         _clip.MediaItem = _newMedia;
         _clip.SourceStartTime = _newSourceStart;
-        _clip.IsReversed = false;
         // The cached video source is invalidated both through the timeline's main view model and
         // through the main window's data context, when either is available.
         _timeline.MainViewModel?.InvalidateEffectiveVideoSource(_clip.Id);
