@@ -23,6 +23,8 @@ namespace WelvoVan.Services
         private readonly TimeSpan _originalFadeOutDuration;
         private readonly string _originalFadeOutTransition;
         private readonly ClipSnapshot _firstClipSnapshot;
+        // The split head as Undo found it, so a redo puts back its trimmed keys and cleared fade.
+        private ClipSnapshot? _firstClipAfterSnapshot;
 
         public string Description => "Split " + _firstClip.Name + ".";
 
@@ -35,7 +37,8 @@ namespace WelvoVan.Services
             TimeSpan splitDuration,
             bool originalSplitTail,
             TimeSpan? originalFadeOutDuration = null,
-            string? originalFadeOutTransition = null)
+            string? originalFadeOutTransition = null,
+            ClipSnapshot? firstClipSnapshot = null)
         {
             _timeline = timeline;
             _firstClip = firstClip;
@@ -51,7 +54,7 @@ namespace WelvoVan.Services
             _originalFadeOutTransition = originalFadeOutTransition ?? firstClip.FadeOutTransition;
             // Taken before any change, so Undo can restore the source window and effects, not only
             // the duration.
-            _firstClipSnapshot = ClipSnapshot.Capture(firstClip);
+            _firstClipSnapshot = firstClipSnapshot ?? ClipSnapshot.Capture(firstClip);
         }
 
         public void Execute()
@@ -61,6 +64,7 @@ namespace WelvoVan.Services
             if (target is null)
                 return;
 
+            _firstClipAfterSnapshot?.Apply(_firstClip);
             _firstClip.Duration = _splitDuration;
             _firstClip.IsSplitTail = true;
 
@@ -79,6 +83,7 @@ namespace WelvoVan.Services
                 return;
 
             target.Clips.Remove(_secondClip);
+            _firstClipAfterSnapshot = ClipSnapshot.Capture(_firstClip);
 
             // Restore the first clip's source in/out and effects, not just its
             // Duration — otherwise the left half keeps the second half's trimmed

@@ -155,6 +155,7 @@ namespace WelvoVan.ViewModels
                 bool oldIsSplitTail = clipToSplit.IsSplitTail;
                 TimeSpan originalFadeOutDuration = clipToSplit.FadeOutDuration;
                 string originalFadeOutTransition = clipToSplit.FadeOutTransition;
+                var headBeforeSplit = ClipSnapshot.Capture(clipToSplit);
 
                 // Preserve the original clip-to-clip crossfade for the transition into the split.
                 // Audio and transition state move to the new Tail clip; the old Head only fades into black.
@@ -496,7 +497,8 @@ namespace WelvoVan.ViewModels
                     offset,
                     oldIsSplitTail,
                     originalFadeOutDuration,
-                    originalFadeOutTransition));
+                    originalFadeOutTransition,
+                    headBeforeSplit));
 
                 // Prevent the Head clip from carrying over the Tail's boundary movements.
                 // NOTE: The Head clip holds the FIRST half of the split. Its Motion keyframes
