@@ -124,6 +124,8 @@ namespace WelvoVan.ViewModels
                 var oldStart = clip.StartTime;
                 var oldDuration = clip.Duration;
                 var oldSourceStart = clip.SourceStartTime;
+                // The trim moves or rescales the clip's keys; undo puts them back from this.
+                var keysBefore = ClipSnapshot.Capture(clip);
                 // Speed 0 or below counts as 1.0, so the source offset never collapses to zero or
                 // goes negative.
                 var speed = clip.Speed > 0 ? clip.Speed : 1.0;
@@ -252,6 +254,7 @@ namespace WelvoVan.ViewModels
                 else
                     actions.Add(new TrimClipAction(this, clip, oldStart, clip.StartTime, oldDuration, clip.Duration, oldSourceStart, clip.SourceStartTime));
 
+                actions.Add(new ModifyClipFullStateAction(clip, keysBefore, ClipSnapshot.Capture(clip), NotifyClipModified));
                 // Modifier fixes after the span change go into the same action list, so one undo
                 // reverts them with the trim.
                 RecordIfAnyInto(actions, ReconcileModifiersAfterSpanEdit(clip));
@@ -292,6 +295,8 @@ namespace WelvoVan.ViewModels
                 var oldStart = clip.StartTime;
                 var oldDuration = clip.Duration;
                 var oldSourceStart = clip.SourceStartTime;
+                // The trim moves or rescales the clip's keys; undo puts them back from this.
+                var keysBefore = ClipSnapshot.Capture(clip);
 
                 // TrimEnd keeps the part before the playhead as the new duration. Motion keys are
                 // rescaled to fit, and SourceStartTime stays as it was.
@@ -444,6 +449,7 @@ namespace WelvoVan.ViewModels
                     actions.Add(new TrimClipAction(this, clip, oldStart, clip.StartTime, oldDuration, clip.Duration, oldSourceStart, clip.SourceStartTime));
                 }
 
+                actions.Add(new ModifyClipFullStateAction(clip, keysBefore, ClipSnapshot.Capture(clip), NotifyClipModified));
                 RecordIfAnyInto(actions, ReconcileModifiersAfterSpanEdit(clip));
                 AppLogger.LogInfo($"Trimmed end of clip '{clip.Name}' by {remainingDuration.TotalSeconds:0.000}s.", LogCategory);
                 clip.UpdateStartThumbnailAsync();
