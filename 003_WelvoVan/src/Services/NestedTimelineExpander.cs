@@ -65,12 +65,14 @@ public sealed class NestedTimelineExpander
                 if (nest == null)
                     continue;
 
-                // Offset from inner time to host time. Example: nest at 10s with source start 2s
-                // gives offset 8s, so an inner clip at 3s lands at 11s.
-                var offset = nestClip.StartTime - nestClip.SourceStartTime;
+                // Host time is inner time over the nest's speed plus this offset. Example: nest at
+                // 10s with source start 2s gives offset 8s, so an inner clip at 3s lands at 11s;
+                // at speed 2 the offset is 9s and the clip lands at 10.5s.
+                var speed = nestClip.Speed > 0 ? nestClip.Speed : 1.0;
+                var offset = nestClip.StartTime - nestClip.SourceStartTime / speed;
                 var nestStart = nestClip.StartTime;
                 var nestEnd = nestClip.StartTime + nestClip.Duration;
-                ExpandNest(result, sequences, nest, offset, nestStart, nestEnd, nestClip, depth: 0);
+                ExpandNest(result, sequences, nest, offset, speed, nestStart, nestEnd, nestClip, depth: 0);
             }
         }
 
@@ -85,6 +87,7 @@ public sealed class NestedTimelineExpander
         IReadOnlyList<TimelineSequence> sequences,
         TimelineSequence nest,
         TimeSpan hostOffset,
+        double speed,
         TimeSpan nestStart,
         TimeSpan nestEnd,
         TimelineClip nestClip,
@@ -108,17 +111,20 @@ public sealed class NestedTimelineExpander
                     continue;
 
                 // Adjustment clips live on layer.Clips but don't produce pixels
-                var expanded = ExpandClip(clip, hostOffset, nestClip, nestTrackCount - 1 - i);
+                var expanded = ExpandClip(clip, hostOffset, speed, nestClip, nestTrackCount - 1 - i);
                 // Trims the head to the nest window and advances the source start by the same
-                // amount. Example: clip from 9s to 15s in a window starting 10s becomes 10s to 15s
-                // with source start +1s.
+                // amount of source time. Example: clip from 9s to 15s in a window starting 10s
+                // becomes 10s to 15s with source start +1s (+2s at speed 2). A reversed clip plays
+                // its source backwards, so its head trim cuts the source end and its tail trim the
+                // source start, as the export reads it.
                 if (expanded.StartTime < nestStart)
                 {
                     var delta = nestStart - expanded.StartTime;
                     if (expanded.Duration <= delta)
                         continue;
                     expanded.StartTime = nestStart;
-                    expanded.SourceStartTime += delta;
+                    if (!expanded.IsReversed)
+                        expanded.SourceStartTime += delta * expanded.Speed;
                     expanded.Duration -= delta;
                 }
 
@@ -126,7 +132,11 @@ public sealed class NestedTimelineExpander
                     continue;
                 var expEnd = expanded.StartTime + expanded.Duration;
                 if (expEnd > nestEnd)
+                {
+                    if (expanded.IsReversed)
+                        expanded.SourceStartTime += (expEnd - nestEnd) * expanded.Speed;
                     expanded.Duration = nestEnd - expanded.StartTime;
+                }
                 if (expanded.Duration <= TimeSpan.Zero)
                     continue;
 
@@ -137,7 +147,7 @@ public sealed class NestedTimelineExpander
 
         // Runs after all tracks are trimmed because adjustments reach every track below their own,
         // not only earlier ones.
-        ApplyAdjustmentClips(nest, hostOffset, nestClipsPerTrack);
+        ApplyAdjustmentClips(nest, hostOffset, speed, nestClipsPerTrack);
 
         for (int i = 0; i < nest.Tracks.Count; i++)
         {
@@ -159,14 +169,16 @@ public sealed class NestedTimelineExpander
                     continue;
 
                 // Relative to the whole root timeline, not only the current nest.
-                var deeperHost = hostOffset + deeper.StartTime;
+                var deeperHost = hostOffset + deeper.StartTime / speed;
                 var deeperStart = deeperHost;
-                var deeperEnd = deeperHost + deeper.Duration;
-                var innerOffset = deeperHost - deeper.SourceStartTime;
+                var deeperEnd = deeperHost + deeper.Duration / speed;
+                var deeperSpeed = speed * (deeper.Speed > 0 ? deeper.Speed : 1.0);
+                var innerOffset = deeperHost - deeper.SourceStartTime / deeperSpeed;
                 // The window is intersected with the current one so a deeper nest never shows
                 // outside any enclosing nest.
                 ExpandNest(output, sequences, deeperNest,
                     innerOffset,
+                    deeperSpeed,
                     TimeSpan.FromTicks(Math.Max(deeperStart.Ticks, nestStart.Ticks)),
                     TimeSpan.FromTicks(Math.Min(deeperEnd.Ticks, nestEnd.Ticks)),
                     deeper,
@@ -178,6 +190,7 @@ public sealed class NestedTimelineExpander
     private static void ApplyAdjustmentClips(
         TimelineSequence nest,
         TimeSpan hostOffset,
+        double speed,
         List<List<TimelineClip>> nestClipsPerTrack)
     {
         for (int trackIndex = 0; trackIndex < nest.Tracks.Count; trackIndex++)
@@ -188,8 +201,8 @@ public sealed class NestedTimelineExpander
                     continue;
 
                 // Adjustment times are shifted into host time to match the already expanded clips.
-                var adjStart = adj.StartTime + hostOffset;
-                var adjEnd = adj.EndTime + hostOffset;
+                var adjStart = adj.StartTime / speed + hostOffset;
+                var adjEnd = adj.EndTime / speed + hostOffset;
 
                 // Tracks below the adjustment only (After Effects-style)
                 for (int below = trackIndex + 1; below < nestClipsPerTrack.Count; below++)
@@ -251,6 +264,7 @@ public sealed class NestedTimelineExpander
     private static TimelineClip ExpandClip(
         TimelineClip src,
         TimeSpan hostOffset,
+        double speed,
         TimelineClip nestClip,
         int depth)
     {
@@ -280,7 +294,17 @@ public sealed class NestedTimelineExpander
         dst.Effects = new ObservableCollection<ClipEffect>(src.Effects.Select(e => e.Clone()));
         dst.ChildLayerIds = new ObservableCollection<Guid>(src.ChildLayerIds);
         dst.Id = Guid.NewGuid();
-        dst.StartTime = src.StartTime + hostOffset;
+        // The nest's speed shortens its clips, their fades and crossfade windows, and speeds them
+        // up by the same factor.
+        dst.StartTime = src.StartTime / speed + hostOffset;
+        dst.Duration = src.Duration / speed;
+        dst.Speed = src.Speed * speed;
+        dst.FadeInDuration = src.FadeInDuration / speed;
+        dst.FadeOutDuration = src.FadeOutDuration / speed;
+        dst.HeadOverlapStart = src.HeadOverlapStart / speed;
+        dst.HeadOverlapEnd = src.HeadOverlapEnd / speed;
+        dst.TailOverlapStart = src.TailOverlapStart / speed;
+        dst.TailOverlapEnd = src.TailOverlapEnd / speed;
         dst.TrackIndex = nestClip.TrackIndex;
         dst.Name = src.Name;
         // Example: a ZIndex 2 clip on the row one step from the bottom becomes 1002.
