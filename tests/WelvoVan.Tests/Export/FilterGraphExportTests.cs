@@ -214,12 +214,13 @@ public class FilterGraphExportTests : IDisposable
 
         // At 2.5 s, 2.5 s into each clip: the red clip has turned 90° (160x90 stands as 90x160, so it covers
         // (160, 30)) and is 1/4 through its fade-out (0.75 over blue); the green clip ended at 2.5 s, so the
-        // blue below shows where it stood; the tone (amplitude 1/8) is at 0.75 of it too.
+        // blue below shows where it stood; the tone (amplitude 1/8) is at cos(π/8) = 0.924 of it, on the
+        // preview's equal-power fade-out (FadeEvaluation.CalculateAudioGain).
         byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
         Assert.All(Px(160, 30).Zip(new byte[] { 191, 0, 64 }), p => Assert.InRange(p.First, p.Second - 12, p.Second + 12));
         Assert.All(Px(40, 90).Zip(new byte[] { 0, 0, 255 }), p => Assert.InRange(p.First, p.Second - 12, p.Second + 12));
         float[] pcm = new float[new FileInfo(Path.Combine(_dir, "frame.rgb.pcm")).Length / 4];
         Buffer.BlockCopy(File.ReadAllBytes(Path.Combine(_dir, "frame.rgb.pcm")), 0, pcm, 0, pcm.Length * 4);
-        Assert.InRange(Math.Sqrt(pcm.Average(v => v * v)) * Math.Sqrt(2) * 8, 0.7, 0.8);
+        Assert.InRange(Math.Sqrt(pcm.Average(v => v * v)) * Math.Sqrt(2) * 8, 0.89, 0.96);
     }
 }

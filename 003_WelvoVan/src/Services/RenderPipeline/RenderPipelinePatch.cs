@@ -7,7 +7,8 @@ namespace WelvoVan.Services.RenderPipeline
     public static class RenderPipelinePatch
     {
         /// <summary>
-        /// Produces FFmpeg audio filter chain segments for clip fades.
+        /// Produces FFmpeg audio filter chain segments for clip fades, on the preview's equal-power
+        /// curves (FadeEvaluation.CalculateAudioGain): a quarter sine in, its mirror out.
         /// </summary>
         public static List<string> BuildAudioFadeFilters(ClipRenderContext ctx)
         {
@@ -21,7 +22,7 @@ namespace WelvoVan.Services.RenderPipeline
             // Capped at the clip length, so a 5 s fade on a 3 s clip becomes a 3 s fade.
             double fadeInDur = Math.Min(ctx.Duration.TotalSeconds, fadeIn);
             if (fadeInDur > 0)
-                filters.Add($"afade=t=in:ss=0:d={S(fadeInDur)}");
+                filters.Add($"afade=t=in:ss=0:d={S(fadeInDur)}:curve=qsin");
 
             double fadeOut = Math.Max(ctx.FadeOutDuration > TimeSpan.Zero ? ctx.FadeOutDuration.TotalSeconds : 0,
                                       ctx.TailOverlapSpan > TimeSpan.Zero ? ctx.TailOverlapSpan.TotalSeconds : 0);
@@ -31,7 +32,7 @@ namespace WelvoVan.Services.RenderPipeline
                 // The fade-out ends exactly at the clip end: a 10 s clip with a 2 s fade starts
                 // fading at 8 s. Both fades may overlap on short clips.
                 double fadeStart = Math.Max(0, ctx.Duration.TotalSeconds - fadeOutDur);
-                filters.Add($"afade=t=out:st={S(fadeStart)}:d={S(fadeOutDur)}");
+                filters.Add($"afade=t=out:st={S(fadeStart)}:d={S(fadeOutDur)}:curve=qsin");
             }
 
             return filters;
