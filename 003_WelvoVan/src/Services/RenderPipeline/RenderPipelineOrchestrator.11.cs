@@ -21,7 +21,7 @@ public static partial class RenderPipelineOrchestrator
         TimeSpan timeSpan3 = timeSpan.Item1;
         // Clips taken from both lists are deduplicated by Id and sorted by start time. Only those
         // with sound that overlap the range are kept.
-        List<ClipRenderContext> list = (from c in (from c in job.AudioClips.Where((TimelineClip c) => !c.EffectiveIsMuted).Concat(job.VideoClips.Where((TimelineClip c) => !c.EffectiveIsMuted)).DistinctBy((TimelineClip c) => c.Id)
+        List<ClipRenderContext> list = (from c in (from c in job.AudioClips.Where((TimelineClip c) => !c.EffectiveIsAudioMuted).Concat(job.VideoClips.Where((TimelineClip c) => !c.EffectiveIsAudioMuted)).DistinctBy((TimelineClip c) => c.Id)
                                                     orderby c.StartTime
                                                     select c).Select((TimelineClip audioClip) => new ClipRenderContext
                                                     {
@@ -122,9 +122,9 @@ public static partial class RenderPipelineOrchestrator
             {
                 list5.Add($"adelay={num2}|{num2}");
             }
-            // Every stream is trimmed to the grid length, so a delayed clip cannot run past the
-            // export.
-            list5.Add("atrim=end=" + FormatInvariantFloat(gridDuration));
+            // Every stream is padded and trimmed to the grid length, so a delayed clip cannot run past
+            // the export and a range that ends after the last clip keeps its silent tail.
+            list5.Add($"apad=whole_dur={FormatInvariantFloat(gridDuration)},atrim=end={FormatInvariantFloat(gridDuration)}");
             string text4 = $"[a{num}]";
             list3.Add($"[{num}:a]" + string.Join(",", list5) + text4);
             list4.Add(text4);
