@@ -141,6 +141,10 @@ public class FilterGraphExportTests : IDisposable
         // so 140 px of it show in the preview.
         var clip = Clip(Make("red.png", $"color=red:s={W}x{H}"), 0, ("Scale", 0.5), ("ScaleX", 0.5), ("ScaleY", 0.5), ("IsUniformScale", true), ("PositionX", 1300.0));
         Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, FrameServerCover(clip));
+        // Exported at 1280x720, the same clip at full size stands 1300·2/3 = 867 px right and still
+        // shows; left in project pixels it would lie past the canvas and be skipped.
+        clip = Clip(Make("red.png", $"color=red:s={W}x{H}"), 0, ("PositionX", 1300.0));
+        Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, FrameServerCover(clip, 1280, 720, 1280 / 1920.0));
     }
 
     [Fact]
@@ -152,15 +156,15 @@ public class FilterGraphExportTests : IDisposable
         Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, FrameServerCover(clip));
     }
 
-    /// <summary>How the frame server's compositor takes the clip's one segment (UnifiedFrameServer.BuildSegments) on a 1920x1080 canvas.</summary>
-    private static WelvoVan.Media.LayerOcclusion.Kind FrameServerCover(object clip)
+    /// <summary>How the frame server's compositor takes the clip's one segment (UnifiedFrameServer.BuildSegments) on a 1920x1080 canvas, or a given export size and its scale from the project.</summary>
+    private static WelvoVan.Media.LayerOcclusion.Kind FrameServerCover(object clip, int w = 1920, int h = 1080, double posScale = 1.0)
     {
         var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clip.GetType()))!;
         list.Add(clip);
         var built = Editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
-            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [list, 1920, 1080])!;
+            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [list, w, h, posScale])!;
         var segment = ((List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!).Single();
-        return WelvoVan.Media.LayerOcclusion.Classify(segment, 1920, 1080, out _);
+        return WelvoVan.Media.LayerOcclusion.Classify(segment, w, h, out _);
     }
 
     [Fact]

@@ -80,8 +80,12 @@ public static class UnifiedFrameServer
 
         ReportProgress(5, FrontendStrings.WireRed1DecoderIndexing);
 
+        // Positions and centre points are stored in project pixels; the output may be smaller or
+        // larger, so they are scaled to it as the filter graph scales them.
+        double posScale = job.ResolvedProjectCanvasWidth > 0 ? (double)Math.Max(2, job.CanvasWidth & ~1) / job.ResolvedProjectCanvasWidth : 1.0;
+
         // Build segment list for Stage 4 decode graph + layer compositor
-        var (segments, contextLookup) = BuildSegments(visualContexts, job.CanvasWidth, job.CanvasHeight);
+        var (segments, contextLookup) = BuildSegments(visualContexts, job.CanvasWidth, job.CanvasHeight, posScale);
         AppLogger.LogInfo($"[RenderPipeline] Mapped {segments.Count} timeline segments (Canvas: {job.CanvasWidth}x{job.CanvasHeight}).");
 
         // Pre-flight: sanitize dimensions — FFmpeg requires even frame bounds
@@ -204,7 +208,7 @@ public static class UnifiedFrameServer
                 {
                     ComposeActiveStackCached(activeFrameResult?.Stack, contextLookup, visualContexts,
                         currentTimelineTime, outMap, safeWidth, safeHeight,
-                        converterCache, converterPool, rasterizedSurfaces, rate, gpuCompositor);
+                        converterCache, converterPool, rasterizedSurfaces, rate, gpuCompositor, posScale);
 
                     // Copy the native frame into the managed buffer and pump it straight into FFmpeg stdin
                     Marshal.Copy(outMap.Pointer, rowBuffer, 0, rowBuffer.Length);
@@ -306,7 +310,8 @@ public static class UnifiedFrameServer
         FrameSurfacePool converterPool,
         Dictionary<string, FrameSurface> rasterizedSurfaces,
         double frameRate,
-        GpuStackCompositor gpuCompositor)
+        GpuStackCompositor gpuCompositor,
+        double posScale)
     {
         // Unified list — video and graphic layers must compete by z-order in the GPU path so the
         // smooth-zoom photo above a video track lands at compCtx.TrackIndex, not glued at the bottom.
@@ -355,12 +360,12 @@ public static class UnifiedFrameServer
                             TrackIndex = e.TrackIndex,
                             SegmentId = e.SegmentId,
                             RotationDegrees = evaluated.RotationDegrees,
-                            PositionX = evaluated.PositionX + (e.PositionX - compCtx.PositionX),
-                            PositionY = evaluated.PositionY + (e.PositionY - compCtx.PositionY),
+                            PositionX = (evaluated.PositionX - compCtx.PositionX) * posScale + e.PositionX,
+                            PositionY = (evaluated.PositionY - compCtx.PositionY) * posScale + e.PositionY,
                             ScaleX = evaluated.ScaleX * (e.ScaleX * safeWidth / fitW / (compCtx.IsUniformScale || compCtx.ScaleX <= 0 ? compCtx.Scale : compCtx.ScaleX)),
                             ScaleY = evaluated.ScaleY * (e.ScaleY * safeHeight / fitH / (compCtx.IsUniformScale || compCtx.ScaleY <= 0 ? compCtx.Scale : compCtx.ScaleY)),
-                            CenterPointX = evaluated.CenterPointX,
-                            CenterPointY = evaluated.CenterPointY,
+                            CenterPointX = evaluated.CenterPointX * posScale,
+                            CenterPointY = evaluated.CenterPointY * posScale,
                             CropLeft = e.CropLeft,
                             CropTop = e.CropTop,
                             CropRight = e.CropRight,
@@ -458,13 +463,13 @@ public static class UnifiedFrameServer
                     FlipH = ctx.IsFlipH,
                     FlipV = ctx.IsFlipV,
                     TrackIndex = ctx.TrackIndex,
-                    PositionX = evalG.PositionX,
-                    PositionY = evalG.PositionY,
+                    PositionX = evalG.PositionX * posScale,
+                    PositionY = evalG.PositionY * posScale,
                     ScaleX = evalG.ScaleX,
                     ScaleY = evalG.ScaleY,
                     RotationDegrees = evalG.RotationDegrees,
-                    CenterPointX = evalG.CenterPointX,
-                    CenterPointY = evalG.CenterPointY,
+                    CenterPointX = evalG.CenterPointX * posScale,
+                    CenterPointY = evalG.CenterPointY * posScale,
                     Brightness = (float)ctx.Brightness,
                     Contrast = (float)ctx.Contrast,
                     Saturation = (float)ctx.Saturation,
@@ -631,7 +636,7 @@ public static class UnifiedFrameServer
     }
 
     private static (List<TimelineSegment> Segments, Dictionary<long, ClipRenderContext> ContextLookup) BuildSegments(
-        IReadOnlyList<ClipRenderContext> contexts, int canvasWidth, int canvasHeight)
+        IReadOnlyList<ClipRenderContext> contexts, int canvasWidth, int canvasHeight, double posScale)
     {
         var segments = new List<TimelineSegment>();
         var lookup = new Dictionary<long, ClipRenderContext>();
@@ -681,8 +686,8 @@ public static class UnifiedFrameServer
                 VisualRank = ctx.TrackIndex,
                 Opacity = (float)Math.Clamp(ctx.Opacity, 0.0, 1.0),
                 BlendMode = ctx.BlendMode,
-                PositionX = ctx.PositionX,
-                PositionY = ctx.PositionY,
+                PositionX = ctx.PositionX * posScale,
+                PositionY = ctx.PositionY * posScale,
                 ScaleX = scaleX * fitW / Math.Max(1, canvasWidth),
                 ScaleY = scaleY * fitH / Math.Max(1, canvasHeight),
                 RotationDegrees = ctx.Rotation,
