@@ -1028,6 +1028,9 @@ namespace WelvoVan
                 baseApplied = true;
             }
 
+            // Positions and centre points are in canvas pixels; the surface may be smaller (render size).
+            double posScale = canvasPixelWidth > 0 ? (double)width / canvasPixelWidth : 1.0;
+
             // And perform transformed layering over it
             for (int i = startIndex; i < stack.Count; i++)
             {
@@ -1070,8 +1073,8 @@ namespace WelvoVan
                         (byte*)dest.Pointer,
                         width,
                         height,
-                        layer.PositionX,
-                        layer.PositionY,
+                        layer.PositionX * posScale,
+                        layer.PositionY * posScale,
                         scaleX,
                         scaleY,
                         layer.RotationDegrees,
@@ -1090,8 +1093,8 @@ namespace WelvoVan
                         layer.TransitionKind,
                         layer.TransitionProgress,
                         layer.IsTransitionOutgoing,
-                        layer.CenterPointX,
-                        layer.CenterPointY);
+                        layer.CenterPointX * posScale,
+                        layer.CenterPointY * posScale);
                 }
                 finally
                 {
