@@ -259,6 +259,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             Inspector.ApplyPreferenceSettings(settings);
         }
+        // The pool's proxy switch is what the import reads.
+        MediaPool.IsCreateProxiesEnabled = settings.AutoGenerateProxies;
         // A missing layout position counts as center; any other value selects the right-hand
         // layout.
         var layoutPos = settings.PreviewLayoutPosition ?? AppSettings.PreviewLayoutCenter;

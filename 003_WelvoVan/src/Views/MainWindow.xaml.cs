@@ -527,6 +527,10 @@ namespace WelvoVan.Views
 
         private void OnPreferencesClicked(object sender, RoutedEventArgs e)
         {
+            // The window edits the stored settings, so the live toggles (snap, thumbnails,
+            // preview quality, native engine, layer height) are stored first; OK would put the
+            // old values back otherwise.
+            SaveWindowSettings();
             var win = new PreferencesWindow { Owner = this };
             win.ShowDialog();
         }
@@ -652,6 +656,7 @@ namespace WelvoVan.Views
             settings.LayerHeightScale = _viewModel.Timeline.LayerHeightScale;
             settings.TimelineThumbnailMode = _viewModel.Timeline.TimelineThumbnailMode;
             settings.PreviewQuality = _viewModel.Preview.PreviewQuality;
+            settings.AutoGenerateProxies = _viewModel.MediaPool.IsCreateProxiesEnabled;
             _settingsService.Save();
         }
 
