@@ -306,12 +306,11 @@ public class SettingsService : ISettingsService
 
             try
             {
-                // The .bak file is the previous primary file. Save writes it in the compressed
-                // format, so reading it as plain JSON fails and settings fall back to defaults.
+                // The .bak file is the previous primary file, in the same compressed format.
                 var backup = PreferencesFilePath + ".bak";
                 if (File.Exists(backup))
                 {
-                    var json = File.ReadAllText(backup);
+                    var json = Deobfuscate(File.ReadAllBytes(backup))!;
                     CurrentSettings = JsonSerializer.Deserialize<AppSettings>(json, new JsonSerializerOptions()) ?? new();
                     AppLogger.LogInfo($"Restored preferences from backup {backup}", AppLogger.Category.General);
                     return;
