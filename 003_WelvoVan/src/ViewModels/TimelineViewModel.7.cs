@@ -201,6 +201,14 @@ namespace WelvoVan.ViewModels
                     {
                         var ripplePerformedActions = new List<IUndoableAction>();
                         var actualRemoved = clipsToDelete.ToList();
+                        // The delete actions are built while the clips still sit on their tracks,
+                        // so undo puts each one back at its old place in the track's list.
+                        // One removed clip records a single delete action, several record one
+                        // batch action, so one undo restores them all.
+                        if (actualRemoved.Count == 1)
+                            ripplePerformedActions.Add(new DeleteClipAction(this, actualRemoved[0], actualRemoved[0].TrackIndex));
+                        else if (actualRemoved.Count > 1)
+                            ripplePerformedActions.Add(new BatchDeleteClipsAction(this, actualRemoved));
                         foreach (var clip in actualRemoved)
                         {
                             clip.IsSelected = false;
@@ -214,13 +222,6 @@ namespace WelvoVan.ViewModels
                                 }
                             }
                         }
-
-                        // One removed clip records a single delete action, several record one
-                        // batch action, so one undo restores them all.
-                        if (actualRemoved.Count == 1)
-                            ripplePerformedActions.Add(new DeleteClipAction(this, actualRemoved[0], actualRemoved[0].TrackIndex));
-                        else if (actualRemoved.Count > 1)
-                            ripplePerformedActions.Add(new BatchDeleteClipsAction(this, actualRemoved));
 
                         jjf = null;
                         if (rippleSession.Operations.Count > 0)
@@ -246,6 +247,11 @@ namespace WelvoVan.ViewModels
 
                         // Non-ripple: remove clips without closing gap
                         var actualRemoved = clipsToDelete.ToList();
+                        // Built while the clips still sit on their tracks, so undo puts each one
+                        // back at its old place in the track's list.
+                        IUndoableAction deleteAction = actualRemoved.Count == 1
+                            ? new DeleteClipAction(this, actualRemoved[0], actualRemoved[0].TrackIndex)
+                            : new BatchDeleteClipsAction(this, actualRemoved);
                         foreach (var clip in actualRemoved)
                         {
                             clip.IsSelected = false;
@@ -264,19 +270,18 @@ namespace WelvoVan.ViewModels
 
                         if (actualRemoved.Count == 1)
                         {
-                            var singleAction = actualRemoved[0];
                             List<IUndoableAction> deletionActions;
                             if (modifierRemovalAction != null)
                             {
                                 deletionActions = new List<IUndoableAction>
                                 {
                                     modifierRemovalAction,
-                                    new DeleteClipAction(this, singleAction, singleAction.TrackIndex)
+                                    deleteAction
                                 };
                             }
                             else
                             {
-                                deletionActions = new List<IUndoableAction> { new DeleteClipAction(this, singleAction, singleAction.TrackIndex) };
+                                deletionActions = new List<IUndoableAction> { deleteAction };
                             }
                             RecordCompound(deletionActions, "Delete Clip");
                         }
@@ -288,12 +293,12 @@ namespace WelvoVan.ViewModels
                                 deletionActions = new List<IUndoableAction>
                                 {
                                     modifierRemovalAction,
-                                    new BatchDeleteClipsAction(this, actualRemoved)
+                                    deleteAction
                                 };
                             }
                             else
                             {
-                                deletionActions = new List<IUndoableAction> { new BatchDeleteClipsAction(this, actualRemoved) };
+                                deletionActions = new List<IUndoableAction> { deleteAction };
                             }
                             RecordCompound(deletionActions, $"Delete {actualRemoved.Count} Clips");
                         }
@@ -347,10 +352,10 @@ namespace WelvoVan.ViewModels
 
                 // Record each removed track together with the index it had when removed
                 var removedInfos = new List<(TimelineLayer Track, int Index)>();
-                foreach (var track in toRemove)
+                // Removed from the highest index down, so each index read just before its removal is the
+                // track's original position, which is what undo reinserts at in ascending order.
+                foreach (var track in Enumerable.Reverse(toRemove))
                 {
-                    // Each index is read just before its removal, so it is the position at that
-                    // moment; undo depends on these indexes being restored in order.
                     int idx = Tracks.IndexOf(track);
                     if (idx >= 0)
                     {
