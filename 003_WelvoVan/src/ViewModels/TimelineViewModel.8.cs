@@ -544,6 +544,8 @@ public partial class TimelineViewModel : ObservableObject
                 // the two clips dissolve between each other at their new shared time.
                 (TimelineClip Clip, string? OldTransition, string? OldEasing, string? NewTransition, string? NewEasing)? anchorFadeSnapshot = null;
                 (TimelineClip Clip, string? OldTransition, string? OldEasing, string? NewTransition, string? NewEasing)? firstClipFadeSnapshot = null;
+                // ApplyCrossfadePair also shadows and zeroes the pair's fades; full snapshots put those back.
+                var pairActions = new List<IUndoableAction>();
                 if (hasCrossfade && anchorClip != null && op.ClipsToMove.Count > 0)
                 {
                     // The crossfade is applied to the first clip in the operation's list, which is
@@ -555,11 +557,18 @@ public partial class TimelineViewModel : ObservableObject
                     // the previous crossfade back.
                     anchorFadeSnapshot = (anchorClip, anchorClip.TailCrossfadeTransition, anchorClip.TailCrossfadeEasing, txTransition, txEasing);
                     firstClipFadeSnapshot = (firstMoved, firstMoved.HeadCrossfadeTransition, firstMoved.HeadCrossfadeEasing, txTransition, txEasing);
+                    var anchorBefore = ClipSnapshot.Capture(anchorClip);
+                    var firstBefore = ClipSnapshot.Capture(firstMoved);
                     ApplyCrossfadePair(anchorClip, firstMoved, txTransition, txEasing);
+                    pairActions.Add(new ModifyClipFullStateAction(anchorClip, anchorBefore, ClipSnapshot.Capture(anchorClip), NotifyClipModified));
+                    pairActions.Add(new ModifyClipFullStateAction(firstMoved, firstBefore, ClipSnapshot.Capture(firstMoved), NotifyClipModified));
                 }
 
                 var rippleAction = new RippleDeleteSpaceAction(this, track.TrackIndex, batchEntries, anchorFadeSnapshot, firstClipFadeSnapshot, markerSnapshot);
                 actions.Add(rippleAction);
+                actions.AddRange(pairActions);
+                // The ripple action puts markers back on undo only; this one also shifts them again on redo.
+                RecordIfAnyInto(actions, BuildMarkerRestoreAction(markerSnapshot));
             }
         }
 
