@@ -378,6 +378,8 @@ namespace WelvoVan.ViewModels
                         var firstNeighbor = neighbors.Count > 0 ? neighbors[0] : null;
                         if (firstNeighbor != null)
                         {
+                            // ApplyCrossfadePair below also changes the neighbour; undo puts it back from this.
+                            var neighborBefore = ClipSnapshot.Capture(firstNeighbor);
                             // With a crossfade, the first neighbour is pulled back by the fade
                             // length to overlap the new end. New end 8 s with a 0.5 s fade gives a
                             // neighbour start of 7.5 s.
@@ -422,6 +424,7 @@ namespace WelvoVan.ViewModels
                                             ? TimelineEditConstants.DefaultTransitionEasing
                                             : DefaultTransitionEasing);
                                     ApplyCrossfadePair(clip, firstNeighbor, transitionValue, easingValue);
+                                    actions.Add(new ModifyClipFullStateAction(firstNeighbor, neighborBefore, ClipSnapshot.Capture(firstNeighbor), NotifyClipModified));
                                 }
 
                                 // Markers from the target up to where the first neighbour used to
