@@ -580,6 +580,8 @@ namespace WelvoVan.Views
                 {
                     _edgeDragAffected.Add((clip, clip.StartTime, clip.Duration, clip.SourceStartTime));
                 }
+                _edgeDragBefore.Clear();
+                foreach (var peer in _edgeDragAffected) _edgeDragBefore[peer.Clip] = ClipSnapshot.Capture(peer.Clip);
 
                 // Ripple delete (setting on or Z held): snapshot the downstream clips of the edited
                 // clip's own track with their pre-drag starts, ordered by start time.

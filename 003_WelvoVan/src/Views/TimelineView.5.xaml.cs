@@ -90,6 +90,8 @@ namespace WelvoVan.Views
             {
                 dzm.Add((pairedClip, pairedClip.StartTime, pairedClip.Duration, pairedClip.SourceStartTime));
             }
+            _edgeDragBefore.Clear();
+            foreach (var peer in dzm) _edgeDragBefore[peer.Clip] = Services.ClipSnapshot.Capture(peer.Clip);
 
             // Snapshot downstream clips on the same track when rippling.
             dzo.Clear();

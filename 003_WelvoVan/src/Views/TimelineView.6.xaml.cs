@@ -114,6 +114,8 @@ public partial class TimelineView : UserControl
             // A ripple move alone counts as a change even when no trimmed clip differs from its
             // original.
             var hasChange = rippleOriginals.Count > 0;
+            // Every trimmed clip, its rescaled keys and any ripple go into one undo step.
+            var trimActions = new List<IUndoableAction>();
             foreach (var (clip, origStart, origDur, origSrc) in _trimClips)
             {
                 if (clip.StartTime != origStart || clip.Duration != origDur || clip.SourceStartTime != origSrc)
@@ -125,15 +127,16 @@ public partial class TimelineView : UserControl
                     // plain trim actions.
                     if (rippleOriginals.Count > 0 && ReferenceEquals(clip, _dragClip))
                     {
-                        vm.UndoRedoService?.Record(new TrimClipWithRippleAction(
+                        trimActions.Add(new TrimClipWithRippleAction(
                             vm, clip, origStart, clip.StartTime, origDur, clip.Duration, origSrc, clip.SourceStartTime,
                             rippleOriginals));
                     }
                     else
                     {
-                        vm.UndoRedoService?.Record(new TrimClipAction(
+                        trimActions.Add(new TrimClipAction(
                             vm, clip, origStart, clip.StartTime, origDur, clip.Duration, origSrc, clip.SourceStartTime));
                     }
+                    trimActions.Add(new ModifyClipFullStateAction(clip, _edgeDragBefore[clip], ClipSnapshot.Capture(clip), vm.NotifyClipModified));
                 }
             }
 
@@ -280,7 +283,8 @@ public partial class TimelineView : UserControl
                         // ripple-delete mode applies it immediately.
                         if (vm.RippleDeleteActive)
                         {
-                            vm.ExecuteRippleSession(session, true);
+                            vm.ExecuteRippleSession(session, false, out var rippleActions);
+                            trimActions.AddRange(rippleActions);
                         }
                         else
                         {
@@ -289,6 +293,7 @@ public partial class TimelineView : UserControl
                     }
                 }
 
+                vm.RecordCompound(trimActions, "Trim Clips");
                 vm.UpdateTimelineDuration();
                 vm.NotifyClipDragPreviewRefresh(force: true);
                 vm.NotifyClipModified();

@@ -140,6 +140,8 @@ public partial class TimelineView
     private readonly List<(TimelineClip Clip, TimeSpan OriginalStart)> _edgeDragRippled = new();
     private List<(TimelineClip Clip, TimeSpan OriginalStart)> dxl => _edgeDragRippled;
     private List<(TimelineClip Clip, TimeSpan OriginalStart)> _leadingCloseStartTimes => _edgeDragRippled;
+    // Each trimmed clip's whole state at press time; the keys a trim rescales come back from it on undo.
+    private readonly Dictionary<TimelineClip, ClipSnapshot> _edgeDragBefore = new();
     private readonly List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, double OriginalSpeed)> _speedDragOriginal = new();
     private List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, double OriginalSpeed)> dzo => _speedDragOriginal;
     private List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, double OriginalSpeed)> _stretchClips => _speedDragOriginal;
