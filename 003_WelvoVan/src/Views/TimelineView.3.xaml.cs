@@ -160,14 +160,14 @@ namespace WelvoVan.Views
                                     var targetTrack = viewModel.Tracks[clampedNewTrack];
                                     // A clip not found on its shifted lane is left alone and is
                                     // not recorded, so undo never moves a clip this loop did not
-                                    // move.
+                                    // move. The shifted lane is what undo returns it to.
                                     if (sourceTrack.Clips.Contains(clip))
                                     {
                                         sourceTrack.Clips.Remove(clip);
                                         clip.StartTime = newStart;
                                         clip.TrackIndex = clampedNewTrack;
                                         targetTrack.Clips.Add(clip);
-                                        moved.Add((clip, originalTrackIdx, clampedNewTrack, startTime, newStart));
+                                        moved.Add((clip, newTrack, clampedNewTrack, startTime, newStart));
                                     }
                                 }
                                 if (moved.Count == 1)
@@ -392,7 +392,10 @@ namespace WelvoVan.Views
                                         // Otherwise it is only registered and the timeline is left
                                         // unrippled for now.
                                         if (viewModel.RippleDeleteActive)
-                                            viewModel.ExecuteRippleSession(session, true);
+                                        {
+                                            viewModel.ExecuteRippleSession(session, false, out var rippleActions);
+                                            compoundActions.AddRange(rippleActions);
+                                        }
                                         else
                                             viewModel.RegisterPendingRipple(session);
                                     }
