@@ -511,6 +511,9 @@ namespace WelvoVan.Views
                             {
                                 effect.IsBeingDragged = false;
                                 _draggedEffect = null;
+                                // Live reorders during the drag are committed here, wherever the
+                                // drop lands; after a drop on another effect nothing is left to commit.
+                                vm.CommitSnapshotAfterEdit("Reorder Effect: " + effect.Name);
                             }
                         }
                     }
@@ -620,9 +623,8 @@ namespace WelvoVan.Views
 
                             effect.IsBeingDragged = true;
                             // The snapshot is taken before the drag, and live reorders edit the
-                            // list during it. The matching commit happens in OnEffectRowDrop. A
-                            // drag that ends outside a drop target records a snapshot but never
-                            // commits.
+                            // list during it. The matching commit happens in OnEffectRowDrop, or
+                            // below when the drag ends outside a drop target.
                             vm.RecordSnapshotBeforeEdit();
                             try
                             {
@@ -635,6 +637,7 @@ namespace WelvoVan.Views
                                 // Resetting the throttle lets the next drag reorder on its first
                                 // DragOver.
                                 _lastEffectReorderHit = DateTime.MinValue;
+                                vm.CommitSnapshotAfterEdit("Reorder Effect: " + effect.Name);
                             }
                         }
                     }
