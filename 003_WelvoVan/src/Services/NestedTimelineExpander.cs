@@ -72,7 +72,7 @@ public sealed class NestedTimelineExpander
                 var offset = nestClip.StartTime - nestClip.SourceStartTime / speed;
                 var nestStart = nestClip.StartTime;
                 var nestEnd = nestClip.StartTime + nestClip.Duration;
-                ExpandNest(result, sequences, nest, offset, speed, nestStart, nestEnd, nestClip, depth: 0);
+                ExpandNest(result, sequences, nest, offset, speed, nestStart, nestEnd, nestClip, depth: 0, nestClip.TrackIndex, rowMuted);
             }
         }
 
@@ -91,7 +91,9 @@ public sealed class NestedTimelineExpander
         TimeSpan nestStart,
         TimeSpan nestEnd,
         TimelineClip nestClip,
-        int depth)
+        int depth,
+        int hostTrackIndex,
+        bool hostMuted)
     {
         // Depth counts from 0 at the first nest, so nests beyond MaxDepth are dropped silently.
         if (depth > NestedTimelineResolver.MaxDepth)
@@ -112,6 +114,9 @@ public sealed class NestedTimelineExpander
 
                 // Adjustment clips live on layer.Clips but don't produce pixels
                 var expanded = ExpandClip(clip, hostOffset, speed, nestClip, nestTrackCount - 1 - i);
+                // A deeper nest's clips keep the top-level track they play on, whose mute, solo and
+                // paint order the export reads by index.
+                expanded.TrackIndex = hostTrackIndex;
                 // Trims the head to the nest window and advances the source start by the same
                 // amount of source time. Example: clip from 9s to 15s in a window starting 10s
                 // becomes 10s to 15s with source start +1s (+2s at speed 2). A reversed clip plays
@@ -152,9 +157,9 @@ public sealed class NestedTimelineExpander
         for (int i = 0; i < nest.Tracks.Count; i++)
         {
             var track = nest.Tracks[i];
-            var rowMuted = track.IsMuted || (anyNestSolo && !track.IsSolo);
-            // A video-muted nest clip mutes all of its rows, even tracks that are soloed inside
-            // the nest.
+            // A muted (or soloed-out) row holding the nest mutes all of its rows, as a video-muted
+            // nest clip does, even tracks that are soloed inside the nest.
+            var rowMuted = hostMuted || track.IsMuted || (anyNestSolo && !track.IsSolo);
             if (nestClip.IsVideoMuted)
                 rowMuted = true;
 
@@ -182,7 +187,9 @@ public sealed class NestedTimelineExpander
                     TimeSpan.FromTicks(Math.Max(deeperStart.Ticks, nestStart.Ticks)),
                     TimeSpan.FromTicks(Math.Min(deeperEnd.Ticks, nestEnd.Ticks)),
                     deeper,
-                    depth + 1);
+                    depth + 1,
+                    hostTrackIndex,
+                    rowMuted);
             }
         }
     }
@@ -305,7 +312,6 @@ public sealed class NestedTimelineExpander
         dst.HeadOverlapEnd = src.HeadOverlapEnd / speed;
         dst.TailOverlapStart = src.TailOverlapStart / speed;
         dst.TailOverlapEnd = src.TailOverlapEnd / speed;
-        dst.TrackIndex = nestClip.TrackIndex;
         dst.Name = src.Name;
         // Example: a ZIndex 2 clip on the row one step from the bottom becomes 1002.
         dst.ZIndex = src.ZIndex + depth * 1000;
