@@ -573,17 +573,6 @@ public partial class MainViewModel
                     if (activeVideoLayerIndex < 0 && clip.MediaItem != null && clip.MediaItem.Type == MediaType.Video && clip.ContainsTime(playhead))
                         activeVideoLayerIndex = layerIndex;
 
-                    if (track.NestHost != null)
-                    {
-                        var nestHost = track.NestHost;
-                        // Clips inside a nest also take on the nest host's own fade.
-                        if (nestHost.FadeInDuration > TimeSpan.Zero || nestHost.FadeOutDuration > TimeSpan.Zero)
-                        {
-                            double nestFade = ComputeClipFadeFactor(nestHost, playhead);
-                            renderOpacity *= nestFade;
-                        }
-                    }
-
                     PopulatePreviewLayer(layerIndex, clip, renderOpacity, clipPriority, playhead, isPlayingUpdate, transitionType, easedProgress, isTailOut, adjustmentTarget, envelopeOpacity, isCrossfade, track.NestHost);
                     occupiedLayers.Add(layerIndex);
                 }
