@@ -25,10 +25,10 @@ public static class RenderJobFactory
 	/// <summary>
 	/// Adjustment clips count as visual, so a project with only adjustment layers and audio is not
 	/// treated as audio-only. A timeline with no clips at all is not audio-only either, because
-	/// hasAudio is false.
+	/// hasAudio is false. Nests count by the clips they hold, as the export reads them.
 	/// </summary>
 	public static bool IsAudioOnlyProject(MainViewModel vm) =>
-		vm.Timeline.Tracks.SelectMany(t => t.Clips).ToList() is var clips &&
+		new NestedTimelineExpander().Expand(vm.Timeline.Tracks, vm.Timeline.Timelines).SelectMany(t => t.Clips).ToList() is var clips &&
 		clips.Any(c => c.HasVisualPresence || c.IsAdjustmentClip) is var hasVisual &&
 		clips.Any(c => c.HasAudioPresence) is var hasAudio &&
 		!hasVisual && hasAudio;
