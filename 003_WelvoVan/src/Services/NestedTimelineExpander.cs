@@ -113,7 +113,7 @@ public sealed class NestedTimelineExpander
                     continue;
 
                 // Adjustment clips live on layer.Clips but don't produce pixels
-                var expanded = ExpandClip(clip, hostOffset, speed, nestClip, nestTrackCount - 1 - i);
+                var expanded = ExpandClip(clip, hostOffset, speed, nestClip, nestStart, nestEnd, nestTrackCount - 1 - i);
                 // A deeper nest's clips keep the top-level track they play on, whose mute, solo and
                 // paint order the export reads by index.
                 expanded.TrackIndex = hostTrackIndex;
@@ -273,6 +273,8 @@ public sealed class NestedTimelineExpander
         TimeSpan hostOffset,
         double speed,
         TimelineClip nestClip,
+        TimeSpan nestStart,
+        TimeSpan nestEnd,
         int depth)
     {
         var dst = new TimelineClip();
@@ -433,9 +435,10 @@ public sealed class NestedTimelineExpander
         }
 
         // The nest's fade only applies to clips starting within 50 ms of the nest start; the fade
-        // out likewise applies only to clips ending within 50 ms of its end.
+        // out likewise applies only to clips ending within 50 ms of its end. The edges are those of
+        // the window in host time, since a nest inside a nest keeps its own times in its parent.
         if (nestClip.FadeInDuration > TimeSpan.Zero
-            && dst.StartTime <= nestClip.StartTime + TimeSpan.FromMilliseconds(50))
+            && dst.StartTime <= nestStart + TimeSpan.FromMilliseconds(50))
         {
             dst.FadeInDuration = nestClip.FadeInDuration;
             dst.FadeInTransition = nestClip.FadeInTransition;
@@ -443,7 +446,7 @@ public sealed class NestedTimelineExpander
         }
 
         if (nestClip.FadeOutDuration > TimeSpan.Zero
-            && dst.EndTime >= nestClip.EndTime - TimeSpan.FromMilliseconds(50))
+            && dst.EndTime >= nestEnd - TimeSpan.FromMilliseconds(50))
         {
             dst.FadeOutDuration = nestClip.FadeOutDuration;
             dst.FadeOutTransition = nestClip.FadeOutTransition;
