@@ -5,9 +5,9 @@ public static class BuiltInEffectNames
 {
     public const string Blur = "Blur";
     public const string Deform = "Deform";
-    public const string EdgeSharpen = "Edge Sharpen";
+    public const string EdgeSharpen = "Sharpen";
     public const string Mask = Constants.Masks.Shape;
-    public const string MotionBlur = "Motion Blur";
+    public const string MotionBlur = "Blur";
     public const string MotionBlurCv = "Motion Blur CV";
     public const string Pixelate = "Pixelate";
     // The strobe and its two variants (as the catalog names the base one).

@@ -32,7 +32,7 @@ public static class BuiltInEffectParams
     public const string Intensity = "Intensity";
     public const string Mode = "Mode";
     public const string Radius = "Radius";
-    public const string Size = "Size";
+    public const string Size = "Block Size";
     public const string Speed = "Speed";
     public const string Wavelength = "Wavelength";
     public const string WavelengthX = "Wavelength X";

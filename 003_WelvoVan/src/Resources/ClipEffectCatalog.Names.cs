@@ -12,7 +12,7 @@ namespace WelvoVan.Models
         public const string ColorBalanceBlue = "Color Balance Blue";
         public const string ColorBalanceGreen = "Color Balance Green";
         public const string ColorBalanceRed = "Color Balance Red";
-        public const string ColorIntensity = "Color Intensity";
+        public const string ColorIntensity = "Strength";
         public const string ColorWheels = "Color Wheels";
         public const string ColorWheelsHue = "Color Wheels Hue";
         public const string Contrast = "Contrast";
@@ -32,7 +32,7 @@ namespace WelvoVan.Models
         public const string CropBottomInset = "Crop Bottom Inset";
         public const string CropLeft = "Crop Left";
         public const string CropRight = "Crop Right";
-        public const string CropRotation = "Crop Rotation";
+        public const string CropRotation = "Rotation";
         public const string CropTop = "Crop Top";
         public const string CropTopInset = "Crop Top Inset";
         public const string CropTrim = "Crop Trim";

@@ -153,7 +153,7 @@ public static class HistoryEffectNames
     public static string MidPoint() => "Mid Point";
     public static string MidtoneBalance() => "Midtone Balance";
     public static string Monochrome() => "Monochrome";
-    public static string Mosaic() => "Mosaic";
+    public static string Mosaic() => "Pixelate";
     public static string MosaicDescription() => "Mosaic effect.";
     public static string Motion() => "Motion";
     public static string NegativeColor() => "Negative";
