@@ -135,10 +135,10 @@ private Brush? BuildCropBrushFromEffects(bool preTransform)
                 continue;
             }
 
-            // Despite its name, maxRot carries the largest feather softness and is handed to
+            // Despite its name, maxRot carries the largest feather or softness and is handed to
             // CreateBrushFromGeometry.
-            maxRot = Math.Max(maxRot, softness);
-            var geom = CreateCropGeometry(mediaRect, left, right, top, bottom, feather, rotation);
+            maxRot = Math.Max(maxRot, Math.Max(feather, softness));
+            var geom = CreateCropGeometry(mediaRect, left, right, top, bottom, rotation);
             // An empty crop region hides everything, so a transparent brush masks the whole layer
             // and the remaining effects are not looked at. This result bypasses the cache.
             if (geom is null || geom.IsEmpty())
