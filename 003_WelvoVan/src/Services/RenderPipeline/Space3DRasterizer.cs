@@ -239,9 +239,8 @@ public static class Space3DRasterizer
         {
             ct.ThrowIfCancellationRequested();
 
-            // clipT is measured from the window start, not from the camera's own start. When the
-            // job range cuts into the camera, the camera keyframes are sampled from 0 at
-            // RangeStart.
+            // clipT is measured from the window start; the camera keyframes are sampled on the
+            // camera's own time, as the preview samples them.
             double clipT = frameIdx / fps;
             TimeSpan playheadTime = windowStart + TimeSpan.FromSeconds(clipT);
 
@@ -251,7 +250,7 @@ public static class Space3DRasterizer
             if (File.Exists(framePath) && new FileInfo(framePath).Length > 0)
                 continue;
 
-            var cameraData = SampleCamera3D(cam, clipT, DetectRatio(job.CanvasWidth, job.ResolvedProjectCanvasWidth));
+            var cameraData = SampleCamera3D(cam, (playheadTime - cam.StartTime).TotalSeconds, DetectRatio(job.CanvasWidth, job.ResolvedProjectCanvasWidth));
             var layers = BuildCameraLayers(cam, containedVisuals, playheadTime,
                 job.CanvasWidth, job.CanvasHeight,
                 job.ResolvedProjectCanvasWidth, job.ResolvedProjectCanvasHeight);
@@ -444,7 +443,7 @@ public static class Space3DRasterizer
                 layer.ShapeFillColor   = graphicData.FillColorHex;
                 layer.ShapeStrokeColor = graphicData.StrokeColorHex;
                 layer.ShapeStrokeThickness = graphicData.StrokeThickness * ratio;
-                layer.ShapeCornerRadius    = graphicData.CornerRadius * ratio;
+                layer.ShapeCornerRadius    = graphicData.ShapeCornerRadius * ratio;
             }
 
             list.Add(layer);
