@@ -203,14 +203,16 @@ function source(l) {
   if (l.type === 'video' && !el.seeking && Math.abs(el.currentTime - l.videoOffset) > 0.02) { el.currentTime = l.videoOffset; el.onseeked = () => draw(); }
   return el;
 }
+const focal = cam => cv.height / 2 / Math.tan((cam.fov || 68) * Math.PI / 360);
 function draw() {
   const s = scene; cv.width = s.canvasW || 1920; cv.height = s.canvasH || 1080;
   g.clearRect(0, 0, cv.width, cv.height);
-  // The camera's Y is its distance (800 = scale 1) and its Z the height; a layer's PosY points up.
-  const cam = s.camera || { posX: 0, posY: 800, posZ: 0 };
+  // The camera's Y is its distance and its Z the height; a layer's PosY points up. A pinhole of the
+  // camera's field of view: 800 away at 68 degrees fills a 1080-high canvas (scale 1).
+  const cam = s.camera || { posX: 0, posY: 800, posZ: 0 }, f = focal(cam);
   const layers = [...s.layers].sort((a, b) => b.depthZ - a.depthZ);
   for (const l of layers) {
-    const zoom = 800 / Math.max(1, (cam.posY || 800) + l.depthZ);
+    const zoom = f / Math.max(1, (cam.posY || 800) + l.depthZ);
     g.save(); g.globalAlpha = l.opacity;
     g.translate(cv.width / 2 + (l.posX - cam.posX) * zoom, cv.height / 2 - (l.posY - cam.posZ) * zoom);
     g.rotate(l.rotZ * Math.PI / 180); g.scale(l.scale * zoom, l.scale * zoom);
@@ -240,7 +242,7 @@ chrome.webview.addEventListener('message', e => {
 cv.addEventListener('click', e => {
   if (!scene) return;
   const r = cv.getBoundingClientRect(), x = (e.clientX - r.left) * cv.width / r.width - cv.width / 2, y = (e.clientY - r.top) * cv.height / r.height - cv.height / 2;
-  const cam = scene.camera || { posX: 0, posY: 800, posZ: 0 }, k = l => 800 / Math.max(1, (cam.posY || 800) + l.depthZ);
+  const cam = scene.camera || { posX: 0, posY: 800, posZ: 0 }, k = l => focal(cam) / Math.max(1, (cam.posY || 800) + l.depthZ);
   const hit = [...scene.layers].sort((a, b) => a.depthZ - b.depthZ).find(l => Math.abs(x / k(l) - (l.posX - cam.posX)) <= l.width * l.scale / 2 && Math.abs(-y / k(l) - (l.posY - cam.posZ)) <= l.height * l.scale / 2);
   if (hit) post({ type: 'layerSelected', id: hit.id });
 });
