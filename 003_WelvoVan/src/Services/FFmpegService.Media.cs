@@ -89,13 +89,14 @@ namespace WelvoVan.Services
 
         /// <summary>
         /// One image with <paramref name="columns"/> frames side by side, spread evenly over the
-        /// source span (ffmpeg fps + tile filters). Returns the cached file.
+        /// source span (ffmpeg fps + tile filters). Returns the cached file. The count is not
+        /// quantized: the clip draws each column one frame wide, so extra columns would push the
+        /// span's end past its right edge.
         /// </summary>
         public static async Task<string?> GenerateFilmstripForClipAsync(string sourcePath, TimeSpan sourceStart, TimeSpan duration, int columns, double aspectRatio)
         {
             string ffmpeg = FFmpegExecutablePath;
             if (string.IsNullOrEmpty(ffmpeg) || !File.Exists(sourcePath) || duration <= TimeSpan.Zero) return null;
-            columns = QuantizeFilmstripColumns(columns);
             string? target = GetFilmstripCachePath(sourcePath, sourceStart, duration, columns, aspectRatio);
             if (target == null) return null;
             if (File.Exists(target)) return target;

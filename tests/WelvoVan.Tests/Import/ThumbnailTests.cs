@@ -18,4 +18,21 @@ public class ThumbnailTests
         Assert.True(thumb != null && File.Exists(thumb), "no thumbnail");
         File.Delete(thumb);
     }
+
+    // The clip draws each strip column one frame wide, so the strip holds the columns the clip asked for.
+    [Fact]
+    public async Task Filmstrip_HasTheColumnsTheClipAskedFor()
+    {
+        string dir = Directory.CreateTempSubdirectory("strip").FullName;
+        string video = Path.Combine(dir, "take.mkv");
+        using (var p = Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc2=s=320x180:r=10:d=20 \"{video}\"")) p.WaitForExit();
+        var strip = Export.FilterGraphExportTests.Editor.GetType("WelvoVan.Services.FFmpegService", true)!.GetMethod("GenerateFilmstripForClipAsync")!;
+        string? path = await (Task<string?>)strip.Invoke(null, [video, TimeSpan.Zero, TimeSpan.FromSeconds(20), 14, 16.0 / 9])!;
+        Directory.Delete(dir, true);
+        Assert.NotNull(path);
+        using var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream=width -of csv=p=0 \"{path}\"") { RedirectStandardOutput = true })!;
+        string width = probe.StandardOutput.ReadToEnd().Trim();
+        File.Delete(path);
+        Assert.Equal((14 * 128).ToString(), width);
+    }
 }
