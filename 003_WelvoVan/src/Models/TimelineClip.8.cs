@@ -277,7 +277,7 @@ namespace WelvoVan.Models
                 {
                     // Example: a clip trimmed to start at 10 s with a 6 s duration samples its mid
                     // frame at source time 13 s.
-                    TimeSpan midTime = SourceStartTime + TimeSpan.FromSeconds(Duration.TotalSeconds / 2);
+                    TimeSpan midTime = SourceStartTime + TimeSpan.FromSeconds(Duration.TotalSeconds * Math.Max(Speed, 0.01) / 2);
                     MidFrameThumbnailPath = await FFmpegService.ExtractFrameThumbnailForClipAsync(sourcePath, midTime, MediaItem!.Type);
                 }
 
@@ -285,7 +285,7 @@ namespace WelvoVan.Models
                 {
                     // The tail frame is sampled 0.1 s before the clip end, which avoids seeking
                     // exactly to the end. Clips shorter than 0.1 s use offset 0, the first frame.
-                    double tailOffset = Math.Max(0, Duration.TotalSeconds - 0.1);
+                    double tailOffset = Math.Max(0, Duration.TotalSeconds * Math.Max(Speed, 0.01) - 0.1);
                     TimeSpan tailTime = SourceStartTime + TimeSpan.FromSeconds(tailOffset);
                     TailFrameThumbnailPath = await FFmpegService.ExtractFrameThumbnailForClipAsync(sourcePath, tailTime, MediaItem!.Type);
                 }
@@ -348,6 +348,8 @@ namespace WelvoVan.Models
                 TimeSpan sourceStartTime = SourceStartTime;
                 TimeSpan durationSnapshot = Duration;
                 double ar = AspectRatio;
+                // The strip spans the source the clip plays: 4 s at speed 2 cover 8 s of source.
+                TimeSpan sourceSpan = durationSnapshot * Math.Max(Speed, 0.01);
                 string? sourcePath = MediaItem?.EffectiveVideoSourcePath;
 
                 if (string.IsNullOrEmpty(sourcePath))
@@ -378,7 +380,7 @@ namespace WelvoVan.Models
                 // The cache path uses the quantized column count while generation below uses the
                 // raw count, so this check only skips work when the assigned path already equals
                 // the quantized name and the file exists.
-                string potentialCacheName = FFmpegService.GetFilmstripCachePath(sourcePath, sourceStartTime, durationSnapshot, FFmpegService.QuantizeFilmstripColumns(columns), ar);
+                string potentialCacheName = FFmpegService.GetFilmstripCachePath(sourcePath, sourceStartTime, sourceSpan, FFmpegService.QuantizeFilmstripColumns(columns), ar);
                 if (potentialCacheName != null && ClipFilmstripPath == potentialCacheName && System.IO.File.Exists(potentialCacheName))
                 {
                     // Already assigned and exists on disk, nothing to do
@@ -398,7 +400,7 @@ namespace WelvoVan.Models
 
                     try
                     {
-                        generatedPath = await FFmpegService.GenerateFilmstripForClipAsync(sourcePath, sourceStartTime, durationSnapshot, columns, ar);
+                        generatedPath = await FFmpegService.GenerateFilmstripForClipAsync(sourcePath, sourceStartTime, sourceSpan, columns, ar);
                     }
                     catch { }
                 }
@@ -450,6 +452,8 @@ namespace WelvoVan.Models
                 OnPropertyChanged(nameof(HasBorder));
                 OnPropertyChanged(nameof(HasShadow));
                 OnPropertyChanged(nameof(BorderThickness));
+                OnPropertyChanged(nameof(EffectiveFilmstripThumbnailPath));
+                RefreshWaveform();
             }
         }
 
