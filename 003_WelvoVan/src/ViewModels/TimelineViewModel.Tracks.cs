@@ -361,8 +361,13 @@ public partial class TimelineViewModel
     }
 
     /// <summary>Reloads a split half's stills: its start frame when its start moved, else its mid and tail frames.</summary>
-    private System.Threading.Tasks.Task RegenerateStillsAsync(TimelineClip clip, bool startMoved) =>
-        startMoved ? clip.EnsureThumbnailAsync() : clip.EnsureMidAndTailThumbnailsAsync();
+    private System.Threading.Tasks.Task RegenerateStillsAsync(TimelineClip clip, bool startMoved)
+    {
+        if (startMoved) return clip.EnsureThumbnailAsync();
+        // EnsureMidAndTailThumbnailsAsync fills only missing paths; the head's are the whole clip's.
+        clip.MidFrameThumbnailPath = clip.TailFrameThumbnailPath = null;
+        return clip.EnsureMidAndTailThumbnailsAsync();
+    }
 
     #endregion
 }
