@@ -437,9 +437,11 @@ public partial class MainViewModel
                     bool isInTailOverlap = clip.TailOverlapSpan > TimeSpan.Zero && playhead >= clip.EndTime - clip.TailOverlapSpan;
                     string headTransitionKind = clip.HeadCrossfadeTransition;
                     string tailTransitionKind = clip.TailCrossfadeTransition;
-                    // An empty head kind counts as a plain crossfade.
+                    // An empty head kind counts as a plain crossfade, as do the menu's Fade and the
+                    // timeline's Cross Dissolve.
                     bool headIsCrossfade = string.IsNullOrEmpty(headTransitionKind)
-                        || string.Equals(headTransitionKind, WelvoVan.Models.TransitionKind.Crossfade, StringComparison.OrdinalIgnoreCase);
+                        || string.Equals(headTransitionKind, WelvoVan.Models.TransitionKind.Crossfade, StringComparison.OrdinalIgnoreCase)
+                        || headTransitionKind is WelvoVan.Models.TransitionKind.Fade or WelvoVan.Models.TransitionKind.CrossDissolve;
                     bool isCrossfade = isHeadIn | isInTailOverlap;
 
                     if (isCrossfade)
@@ -501,12 +503,12 @@ public partial class MainViewModel
                             var inStart = clip.StartTime + clip.HeadOverlapStart;
                             var inEnd = clip.StartTime + clip.HeadOverlapEnd;
                             double rawProgress = WelvoVan.Services.TransitionMath.FractionInWindow(playhead, inStart, inEnd);
-                            // Opacity uses raw progress, not eased progress. EaseInEaseOut keeps
-                            // the incoming clip hidden for the first half: at 0.75 progress it is
+                            // Opacity uses raw progress, not eased progress. EaseInEaseOut and the
+                            // dips keep the incoming clip hidden for the first half: at 0.75 progress it is
                             // (0.75-0.5)*2 = 0.5.
                             if (headIsCrossfade)
                                 opacityMultiplier = rawProgress;
-                            else if (string.Equals(headTransitionKind, WelvoVan.Models.TransitionKind.EaseInEaseOut, StringComparison.OrdinalIgnoreCase))
+                            else if (string.Equals(headTransitionKind, WelvoVan.Models.TransitionKind.EaseInEaseOut, StringComparison.OrdinalIgnoreCase) || WelvoVan.Models.TransitionKind.IsDipToColour(headTransitionKind))
                                 opacityMultiplier = Math.Clamp((rawProgress - 0.5) * 2.0, 0.0, 1.0);
                             // Constant-power envelope on the overlap region.
                             envelopeOpacityMultiplier = Math.Sin(rawProgress * Math.PI * 0.5);
@@ -517,11 +519,12 @@ public partial class MainViewModel
                             var outEnd = clip.StartTime + clip.TailOverlapEnd;
                             double rawProgress = WelvoVan.Services.TransitionMath.FractionInWindow(playhead, outStart, outEnd);
                             bool tailIsCrossfade = string.IsNullOrEmpty(tailTransitionKind)
-                                || string.Equals(tailTransitionKind, WelvoVan.Models.TransitionKind.Crossfade, StringComparison.OrdinalIgnoreCase);
+                                || string.Equals(tailTransitionKind, WelvoVan.Models.TransitionKind.Crossfade, StringComparison.OrdinalIgnoreCase)
+                                || tailTransitionKind is WelvoVan.Models.TransitionKind.Fade or WelvoVan.Models.TransitionKind.CrossDissolve;
                             double tailCarry = 1.0;
                             if (tailIsCrossfade)
                                 tailCarry = Math.Clamp(1.0 - rawProgress, 0.0, 1.0);
-                            else if (string.Equals(tailTransitionKind, WelvoVan.Models.TransitionKind.EaseInEaseOut, StringComparison.OrdinalIgnoreCase))
+                            else if (string.Equals(tailTransitionKind, WelvoVan.Models.TransitionKind.EaseInEaseOut, StringComparison.OrdinalIgnoreCase) || WelvoVan.Models.TransitionKind.IsDipToColour(tailTransitionKind))
                                 tailCarry = Math.Clamp(1.0 - rawProgress * 2.0, 0.0, 1.0);
                             else if (string.Equals(tailTransitionKind, WelvoVan.Models.TransitionKind.Rotate, StringComparison.OrdinalIgnoreCase))
                                 tailCarry = Math.Clamp((1.0 - rawProgress) / 0.4, 0.0, 1.0);
@@ -543,7 +546,7 @@ public partial class MainViewModel
                         // Fades with a non-dissolve transition type keep full opacity, because the
                         // transition itself handles the reveal. Rotate fade-outs are the exception
                         // and ramp over the final 40% of eased progress.
-                        if (transitionType != null && transitionType != WelvoVan.Models.TransitionKind.Crossfade && !WelvoVan.Models.TransitionKind.IsDipToColour(transitionType))
+                        if (transitionType != null && transitionType is not (WelvoVan.Models.TransitionKind.Crossfade or WelvoVan.Models.TransitionKind.Fade or WelvoVan.Models.TransitionKind.CrossDissolve) && !WelvoVan.Models.TransitionKind.IsDipToColour(transitionType))
                         {
                             if (string.Equals(transitionType, WelvoVan.Models.TransitionKind.Rotate, StringComparison.OrdinalIgnoreCase) & isTailOut)
                                 clipFadeFactor = Math.Clamp((1.0 - easedProgress) / 0.4, 0.0, 1.0);
