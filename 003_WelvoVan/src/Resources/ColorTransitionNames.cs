@@ -3,5 +3,6 @@ namespace WelvoVan.Models;
 
 public static class ColorTransitionNames
 {
-    public const string NoColor = "None";
+    // The plain crossfade, through no colour: the kind an overlap and the Crossfade command get by default.
+    public const string NoColor = TransitionKind.Crossfade;
 }
