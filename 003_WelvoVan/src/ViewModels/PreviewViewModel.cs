@@ -59,7 +59,8 @@ namespace WelvoVan.ViewModels
             if (s == null) return;
 
             ShowSafeAreaGuides = s.ShowSafeAreaGuides;
-            LoopPlayback = s.LoopPlayback;
+            // The preference is the loop state playback starts with.
+            IsLooping = LoopPlayback = s.LoopPlayback;
             PreloadNextClip = s.PreloadNextClip;
             PreviewScaleMode = s.PreviewScaleMode;
             PreviewQuality = s.PreviewQuality;
