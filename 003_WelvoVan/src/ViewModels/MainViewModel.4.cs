@@ -535,6 +535,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         Timeline.SetPlayhead(nextPosition, notify: false);
         Preview.CurrentTime = nextPosition;
+        // The timeline keeps the playing playhead in the middle of its view when the preference asks.
+        if (Timeline.FollowPlayheadWhilePlaying)
+        {
+            Timeline.ScrollPlayheadIntoView();
+        }
 
         LogPlaybackDeepTick(nextPosition, "TICK-FREE", delta.TotalMilliseconds);
 
