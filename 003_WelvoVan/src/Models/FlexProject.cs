@@ -120,6 +120,11 @@ namespace WelvoVan.Models
         /// </summary>
         public string KeyColorHex { get; set; } = null!;
         public bool ApplyBeforeTransform { get; set; }
+        /// <summary>
+        /// A stabilized clip plays its stabilized file; the original path lets the stabilizer revert it.
+        /// </summary>
+        public bool IsStabilized { get; set; }
+        public string? OriginalMediaFilePath { get; set; }
         public List<ProjectEffectParameter> Parameters { get; set; } = new List<ProjectEffectParameter>();
         public List<ProjectEffectKeyframe> Keyframes { get; set; } = new List<ProjectEffectKeyframe>();
         public bool KeyframeTrackEnabled { get; set; } = true;

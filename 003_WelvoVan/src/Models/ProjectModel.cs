@@ -117,6 +117,10 @@ public class ProjectLayer
         set => LayerIndex = value;
     }
     public double Height { get; set; }
+    /// <summary>
+    /// A height the user set; fitting the lanes to the viewport leaves it alone.
+    /// </summary>
+    public bool IsHeightCustomised { get; set; }
     public bool IsMuted { get; set; } = false;
     public bool IsLocked { get; set; } = false;
     public bool IsSolo { get; set; } = false;

@@ -203,6 +203,27 @@ namespace WelvoVan.Services
                 }
             }
 
+            // LUT files go with the media, and a stabilizer's original-media path follows its copy.
+            foreach (var clip in mainVm.Timeline.Tracks.Concat(mainVm.Timeline.Timelines.SelectMany(t => t.Tracks)).SelectMany(t => t.Clips).Distinct())
+            {
+                try
+                {
+                    if (!string.IsNullOrWhiteSpace(clip.LutPath) && File.Exists(clip.LutPath))
+                        clip.LutPath = await CopyFileIntoFolderAsync(clip.LutPath, destinationMediaFolder, copiedSources, usedMediaFileNames, overwriteExisting);
+                }
+                catch (Exception ex)
+                {
+                    string warning = $"Failed to copy LUT '{clip.LutPath}': {ex.Message}";
+                    warnings.Add(warning);
+                    AppLogger.LogWarning(warning, "ProjectCollectorService");
+                }
+                foreach (var effect in clip.Effects.Where(e => !string.IsNullOrEmpty(e.OriginalMediaFilePath)))
+                {
+                    if (copiedSources.TryGetValue(Path.GetFullPath(effect.OriginalMediaFilePath!), out var copiedOriginal))
+                        effect.OriginalMediaFilePath = copiedOriginal;
+                }
+            }
+
             // Collect nests (nested timelines)
             if (options.CollectNests && mainVm.Timeline.Timelines.Count > 1)
             {
@@ -669,6 +690,7 @@ namespace WelvoVan.Services
                     Name = track.Name,
                     TrackIndex = track.TrackIndex,
                     Height = track.Height,
+                    IsHeightCustomised = track.IsHeightCustomised,
                     IsMuted = track.IsMuted,
                     IsLocked = track.IsLocked,
                     IsSolo = track.IsSolo,

@@ -115,6 +115,7 @@ namespace WelvoVan.Services
                         Name = track.Name,
                         TrackIndex = track.TrackIndex,
                         Height = track.Height,
+                        IsHeightCustomised = track.IsHeightCustomised,
                         IsMuted = track.IsMuted,
                         IsLocked = track.IsLocked,
                         IsSolo = track.IsSolo,
@@ -123,7 +124,7 @@ namespace WelvoVan.Services
                     };
                     foreach (var clip in track.Clips)
                     {
-                        projTrack.Clips.Add(ToProjectClip(clip));
+                        projTrack.Clips.Add(ToProjectClip(clip, filePath));
                     }
                     activeProjectTracks.Add(projTrack);
                     project.Tracks.Add(projTrack);
@@ -171,6 +172,7 @@ namespace WelvoVan.Services
                                 Name = track.Name,
                                 TrackIndex = track.TrackIndex,
                                 Height = track.Height,
+                                IsHeightCustomised = track.IsHeightCustomised,
                                 IsMuted = track.IsMuted,
                                 IsLocked = track.IsLocked,
                                 IsSolo = track.IsSolo,
@@ -179,7 +181,7 @@ namespace WelvoVan.Services
                             };
                             foreach (var clip in track.Clips)
                             {
-                                projTrack.Clips.Add(ToProjectClip(clip));
+                                projTrack.Clips.Add(ToProjectClip(clip, filePath));
                             }
                             projTimeline.Tracks.Add(projTrack);
                         }
@@ -782,6 +784,7 @@ namespace WelvoVan.Services
                             Name = pTrack.Name,
                             TrackIndex = pTrack.TrackIndex,
                             Height = pTrack.Height,
+                            IsHeightCustomised = pTrack.IsHeightCustomised,
                             IsMuted = pTrack.IsMuted,
                             IsLocked = pTrack.IsLocked,
                             IsSolo = pTrack.IsSolo,
@@ -790,7 +793,7 @@ namespace WelvoVan.Services
                         };
                         foreach (var pClip in pTrack.Clips)
                         {
-                            var clip = ToTimelineClip(pClip, mediaMap, mainVm.Preview.CanvasWidth, mainVm.Preview.CanvasHeight);
+                            var clip = ToTimelineClip(pClip, mediaMap, mainVm.Preview.CanvasWidth, mainVm.Preview.CanvasHeight, mainVm.ProjectFilePath);
                             track.Clips.Add(clip);
                         }
                         tSeq.Tracks.Add(track);
@@ -907,6 +910,7 @@ namespace WelvoVan.Services
                         Name = pTrack.Name,
                         TrackIndex = pTrack.TrackIndex,
                         Height = pTrack.Height,
+                        IsHeightCustomised = pTrack.IsHeightCustomised,
                         IsMuted = pTrack.IsMuted,
                         IsLocked = pTrack.IsLocked,
                         IsSolo = pTrack.IsSolo,
@@ -915,7 +919,7 @@ namespace WelvoVan.Services
                     };
                     foreach (var pClip in pTrack.Clips)
                     {
-                        var clip = ToTimelineClip(pClip, mediaMap, mainVm.Preview.CanvasWidth, mainVm.Preview.CanvasHeight);
+                        var clip = ToTimelineClip(pClip, mediaMap, mainVm.Preview.CanvasWidth, mainVm.Preview.CanvasHeight, mainVm.ProjectFilePath);
                         track.Clips.Add(clip);
                         loadedClips++;
                         mediaLoadThrottle.Report(MapProgress(loadedClips, totalClips, 25, 85),
@@ -952,9 +956,9 @@ namespace WelvoVan.Services
 
         /// <summary>
         /// Copies every clip setting into the save model. Speed 0 or below is written as 1.0, and
-        /// focal length 0 or below as 50.
+        /// focal length 0 or below as 50. File paths inside the project folder are written relative to it.
         /// </summary>
-        internal static ProjectClip ToProjectClip(TimelineClip clip)
+        internal static ProjectClip ToProjectClip(TimelineClip clip, string? projectFilePath = null)
         {
             var projClip = new ProjectClip
             {
@@ -1101,7 +1105,7 @@ namespace WelvoVan.Services
                 Sepia = clip.Sepia,
                 CreativeLook = clip.CreativeLook,
                 CreativeLookIntensity = clip.CreativeLookIntensity,
-                LutPath = clip.LutPath,
+                LutPath = MakePathRelative(clip.LutPath, projectFilePath!),
                 SelectiveHues = Enumerable.Range(0, 8).Select(i => clip.GetSelectiveHue(i)).ToList(),
                 SelectiveSats = Enumerable.Range(0, 8).Select(i => clip.GetSelectiveSat(i)).ToList(),
                 SelectiveLums = Enumerable.Range(0, 8).Select(i => clip.GetSelectiveLum(i)).ToList(),
@@ -1173,7 +1177,9 @@ namespace WelvoVan.Services
                         CustomName = effect.CustomName,
                         // Chroma Key — persisted so reloads keep the picked
                         // key colour even for non-default keys.
-                        KeyColorHex = effect.KeyColorHex
+                        KeyColorHex = effect.KeyColorHex,
+                        IsStabilized = effect.IsStabilized,
+                        OriginalMediaFilePath = MakePathRelative(effect.OriginalMediaFilePath!, projectFilePath!)
                     };
 
                     foreach (var param in effect.Parameters)
@@ -1221,7 +1227,7 @@ namespace WelvoVan.Services
         /// Rebuilds a live clip from the save model, filling defaults for unset values and
         /// restoring its effect stack.
         /// </summary>
-        private static TimelineClip ToTimelineClip(ProjectClip projClip, Dictionary<Guid, MediaItem> mediaMap, int canvasW, int canvasH)
+        private static TimelineClip ToTimelineClip(ProjectClip projClip, Dictionary<Guid, MediaItem> mediaMap, int canvasW, int canvasH, string projectFilePath)
         {
             MediaItem? mediaItem = null;
             if (projClip.MediaItemId != Guid.Empty)
@@ -1416,7 +1422,7 @@ namespace WelvoVan.Services
                 Sepia = projClip.Sepia,
                 CreativeLook = string.IsNullOrEmpty(projClip.CreativeLook) ? VideoFilterNames.None : projClip.CreativeLook,
                 CreativeLookIntensity = projClip.CreativeLookIntensity > 0 ? projClip.CreativeLookIntensity : 100.0,
-                LutPath = projClip.LutPath,
+                LutPath = MakePathAbsolute(projClip.LutPath!, projectFilePath),
                 IsColorAdjustBypassed = projClip.IsColorAdjustBypassed,
                 // Transitions
                 FadeInDuration = projClip.FadeInDuration,
@@ -1486,6 +1492,8 @@ namespace WelvoVan.Services
 
                     definition.IsEnabled = projEffect.IsEnabled;
                     definition.IsExpanded = projEffect.IsExpanded;
+                    definition.IsStabilized = projEffect.IsStabilized;
+                    definition.OriginalMediaFilePath = MakePathAbsolute(projEffect.OriginalMediaFilePath!, projectFilePath);
                     definition.Order = projEffect.Order;
                     if (!string.IsNullOrWhiteSpace(projEffect.CustomName))
                     {
