@@ -1062,6 +1062,7 @@ namespace WelvoVan.Services
                 new XElement("CropBottom", clip.CropBottom.ToString("0.000", Inv)),
                 new XElement("CropCornerRadius", clip.CropCornerRadius.ToString("0.000", Inv)),
                 new XElement("CropRotation", clip.CropRotation.ToString("0.000", Inv)),
+                new XElement("CropFeather", clip.CropFeather.ToString("0.000", Inv)),
                 new XElement("CropEnabled", (clip.CropTrack?.Enabled ?? true) ? "true" : "false")
             );
 

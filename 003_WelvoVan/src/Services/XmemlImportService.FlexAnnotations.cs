@@ -40,13 +40,15 @@ public static partial class XmemlImportService
             clip.ScaleY = ParseDouble(transformNode.Element("ScaleY")?.Value, clip.ScaleY);
             clip.ScaleZ = ParseDouble(transformNode.Element("ScaleZ")?.Value, clip.ScaleZ);
             clip.IsUniformScale = bool.TryParse(transformNode.Element("IsUniformScale")?.Value, out var uni) ? uni : clip.IsUniformScale;
-            // Rotation defaults to 0 here, not to the current value, and all other rotation axes
-            // are always reset.
+            // Rotation defaults to 0 here, not to the current value; the source rotation is reset.
             clip.Rotation = ParseDouble(transformNode.Element("rotation")?.Value, 0.0);
             clip.SourceRotation = 0.0;
-            clip.RotationX = 0.0;
-            clip.RotationY = 0.0;
-            clip.RotationZ = 0.0;
+            clip.RotationX = ParseDouble(transformNode.Element("RotationX")?.Value, 0.0);
+            clip.RotationY = ParseDouble(transformNode.Element("RotationY")?.Value, 0.0);
+            clip.RotationZ = ParseDouble(transformNode.Element("RotationZ")?.Value, 0.0);
+            clip.CenterPointX = ParseDouble(transformNode.Element("CenterPointX")?.Value, clip.CenterPointX);
+            clip.CenterPointY = ParseDouble(transformNode.Element("CenterPointY")?.Value, clip.CenterPointY);
+            clip.IsCropBeforeTransform = bool.TryParse(transformNode.Element("IsCropBeforeTransform")?.Value, out var cbt) && cbt;
             clip.Opacity = ParseDouble(transformNode.Element("opacity")?.Value, clip.Opacity);
             var blend = transformNode.Element("BlendMode")?.Value;
             if (blend is not null && !string.IsNullOrWhiteSpace(blend)) clip.BlendMode = blend;
@@ -61,8 +63,7 @@ public static partial class XmemlImportService
             var motionKeysNode = transformNode.Element("MotionKeyframes");
             if (motionKeysNode != null)
             {
-                // Stored keyframes replace any keyframes built from animated Motion parameters;
-                // their rotations are always imported as 0.
+                // Stored keyframes replace any keyframes built from animated Motion parameters.
                 clip.MotionKeyframes = new List<ProjectMotionKeyframe>();
                 foreach (var keyframeNode in motionKeysNode.Elements("keyframe"))
                 {
@@ -73,11 +74,15 @@ public static partial class XmemlImportService
                         PositionY = ParseDouble(keyframeNode.Element("PositionY")?.Value, 0.0),
                         PositionZ = ParseDouble(keyframeNode.Element("PositionZ")?.Value, 0.0),
                         Scale = ParseDouble(keyframeNode.Element("scale")?.Value, 1.0),
+                        ScaleX = ParseDouble(keyframeNode.Element("ScaleX")?.Value, 1.0),
+                        ScaleY = ParseDouble(keyframeNode.Element("ScaleY")?.Value, 1.0),
                         ScaleZ = ParseDouble(keyframeNode.Element("ScaleZ")?.Value, 1.0),
-                        Rotation = 0.0,
-                        RotationX = 0.0,
-                        RotationY = 0.0,
-                        RotationZ = 0.0,
+                        CenterPointX = ParseDouble(keyframeNode.Element("CenterPointX")?.Value, 0.0),
+                        CenterPointY = ParseDouble(keyframeNode.Element("CenterPointY")?.Value, 0.0),
+                        Rotation = ParseDouble(keyframeNode.Element("rotation")?.Value, 0.0),
+                        RotationX = ParseDouble(keyframeNode.Element("RotationX")?.Value, 0.0),
+                        RotationY = ParseDouble(keyframeNode.Element("RotationY")?.Value, 0.0),
+                        RotationZ = ParseDouble(keyframeNode.Element("RotationZ")?.Value, 0.0),
                         Easing = keyframeNode.Element("easing")?.Value ?? "Linear",
                     };
                     clip.MotionKeyframes.Add(kfx);
@@ -85,14 +90,57 @@ public static partial class XmemlImportService
             }
         }
 
-        // Crop is reset on import.
-        clip.CropLeft = 0.0;
-        clip.CropTop = 0.0;
-        clip.CropRight = 0.0;
-        clip.CropBottom = 0.0;
-        clip.CropCornerRadius = 0.0;
-        clip.CropRotation = 0.0;
-        clip.CropKeyframes = null;
+        // Crop comes from the stored Crop block; without one it is reset.
+        var cropNode = flexNode.Element("Crop");
+        clip.CropLeft = ParseDouble(cropNode?.Element("CropLeft")?.Value, 0.0);
+        clip.CropTop = ParseDouble(cropNode?.Element("CropTop")?.Value, 0.0);
+        clip.CropRight = ParseDouble(cropNode?.Element("CropRight")?.Value, 0.0);
+        clip.CropBottom = ParseDouble(cropNode?.Element("CropBottom")?.Value, 0.0);
+        clip.CropCornerRadius = ParseDouble(cropNode?.Element("CropCornerRadius")?.Value, 0.0);
+        clip.CropRotation = ParseDouble(cropNode?.Element("CropRotation")?.Value, 0.0);
+        clip.CropFeather = ParseDouble(cropNode?.Element("CropFeather")?.Value, 0.0);
+        clip.CropTrackEnabled = !bool.TryParse(cropNode?.Element("CropEnabled")?.Value, out var cre) || cre;
+        clip.CropKeyframes = cropNode?.Element("CropKeyframes")?.Elements("keyframe").Select(k => new ProjectCropKeyframe
+        {
+            Time = ParseDouble(k.Element("time")?.Value, 0.0),
+            Left = ParseDouble(k.Element("Left")?.Value, 0.0),
+            Top = ParseDouble(k.Element("Top")?.Value, 0.0),
+            Right = ParseDouble(k.Element("Right")?.Value, 0.0),
+            Bottom = ParseDouble(k.Element("Bottom")?.Value, 0.0),
+            CornerRadius = ParseDouble(k.Element("CornerRadius")?.Value, 0.0),
+            Rotation = ParseDouble(k.Element("rotation")?.Value, 0.0),
+            Feather = ParseDouble(k.Element("Feather")?.Value, 0.0),
+            Easing = k.Element("easing")?.Value ?? "Linear",
+        }).ToList();
+
+        var deformNode = flexNode.Element("Deform");
+        if (deformNode != null)
+        {
+            clip.DeformTrackEnabled = !bool.TryParse(deformNode.Element("DeformEnabled")?.Value, out var dfe) || dfe;
+            clip.DeformKeyframes = deformNode.Element("DeformKeyframes")?.Elements("keyframe").Select(k => new ProjectDeformKeyframe
+            {
+                Time = ParseDouble(k.Element("time")?.Value, 0.0),
+                SkewX = ParseDouble(k.Element("SkewX")?.Value, 0.0),
+                SkewY = ParseDouble(k.Element("SkewY")?.Value, 0.0),
+                Pinch = ParseDouble(k.Element("Pinch")?.Value, 0.0),
+                PinchRadius = ParseDouble(k.Element("PinchRadius")?.Value, 50.0),
+                ScaleWidth = ParseDouble(k.Element("ScaleWidth")?.Value, 100.0),
+                ScaleHeight = ParseDouble(k.Element("ScaleHeight")?.Value, 100.0),
+                EdgeLeft = ParseDouble(k.Element("EdgeLeft")?.Value, 100.0),
+                EdgeRight = ParseDouble(k.Element("EdgeRight")?.Value, 100.0),
+                EdgeTop = ParseDouble(k.Element("EdgeTop")?.Value, 100.0),
+                EdgeBottom = ParseDouble(k.Element("EdgeBottom")?.Value, 100.0),
+                CurveTop = ParseDouble(k.Element("CurveTop")?.Value, 0.0),
+                CurveBottom = ParseDouble(k.Element("CurveBottom")?.Value, 0.0),
+                CurveLeft = ParseDouble(k.Element("CurveLeft")?.Value, 0.0),
+                CurveRight = ParseDouble(k.Element("CurveRight")?.Value, 0.0),
+                RadiusTopLeft = ParseDouble(k.Element("RadiusTopLeft")?.Value, 0.0),
+                RadiusTopRight = ParseDouble(k.Element("RadiusTopRight")?.Value, 0.0),
+                RadiusBottomRight = ParseDouble(k.Element("RadiusBottomRight")?.Value, 0.0),
+                RadiusBottomLeft = ParseDouble(k.Element("RadiusBottomLeft")?.Value, 0.0),
+                Easing = k.Element("easing")?.Value ?? "Linear",
+            }).ToList();
+        }
 
         var space3dNode = flexNode.Element("Space3D");
         if (space3dNode != null)
@@ -103,6 +151,20 @@ public static partial class XmemlImportService
             clip.Space3DScale = ParseDouble(space3dNode.Element("Space3DScale")?.Value, 1.0);
             clip.Space3DPosX = ParseDouble(space3dNode.Element("Space3DPosX")?.Value, 0.0);
             clip.Space3DPosY = ParseDouble(space3dNode.Element("Space3DPosY")?.Value, 0.0);
+            clip.Space3DPosZ = ParseDouble(space3dNode.Element("Space3DPosZ")?.Value, 0.0);
+            clip.Space3DTrackEnabled = !bool.TryParse(space3dNode.Element("Space3DEnabled")?.Value, out var s3e) || s3e;
+            clip.Space3DKeyframes = space3dNode.Element("Space3DKeyframes")?.Elements("keyframe").Select(k => new ProjectSpace3DKeyframe
+            {
+                Time = ParseDouble(k.Element("time")?.Value, 0.0),
+                PosX = ParseDouble(k.Element("PosX")?.Value, 0.0),
+                PosY = ParseDouble(k.Element("PosY")?.Value, 0.0),
+                PosZ = ParseDouble(k.Element("PosZ")?.Value, 0.0),
+                Scale = ParseDouble(k.Element("scale")?.Value, 1.0),
+                RotX = ParseDouble(k.Element("RotX")?.Value, 0.0),
+                RotY = ParseDouble(k.Element("RotY")?.Value, 0.0),
+                RotZ = ParseDouble(k.Element("RotZ")?.Value, 0.0),
+                Easing = k.Element("easing")?.Value ?? "Linear",
+            }).ToList();
             clip.Space3DRotationX = ParseDouble(space3dNode.Element("Space3DRotationX")?.Value, 0.0);
             clip.Space3DRotationY = ParseDouble(space3dNode.Element("Space3DRotationY")?.Value, 0.0);
             clip.Space3DRotationZ = ParseDouble(space3dNode.Element("Space3DRotationZ")?.Value, 0.0);
@@ -163,6 +225,10 @@ public static partial class XmemlImportService
                         SceneRoll = ParseDouble(keyframeNode.Element("SceneRoll")?.Value, 0.0),
                         Fov = ParseDouble(keyframeNode.Element("Fov")?.Value, 68.0),
                         FocalLength = ParseDouble(keyframeNode.Element("FocalLength")?.Value, 50.0),
+                        AnchorPoint = ParseDouble(keyframeNode.Element("AnchorPoint")?.Value, 0.0),
+                        AutoCenter = bool.TryParse(keyframeNode.Element("AutoCenter")?.Value, out var kfAc) && kfAc,
+                        ChangeBlur = !bool.TryParse(keyframeNode.Element("ChangeBlur")?.Value, out var kfCb) || kfCb,
+                        ChangeLight = !bool.TryParse(keyframeNode.Element("ChangeLight")?.Value, out var kfCl) || kfCl,
                         DofEnabled = bool.TryParse(keyframeNode.Element("DofEnabled")?.Value, out var kfDof) && kfDof,
                         FocusDistance = ParseDouble(keyframeNode.Element("FocusDistance")?.Value, 800.0),
                         BlurAmount = ParseDouble(keyframeNode.Element("BlurAmount")?.Value, 2.8),
@@ -270,6 +336,9 @@ public static partial class XmemlImportService
                 clip.SelectiveHues = new List<double>();
                 clip.SelectiveSats = new List<double>();
                 clip.SelectiveLums = new List<double>();
+                clip.SelectiveRanges = selc.Elements("SelectiveColor").Select(e => ParseDouble(e.Element("Range")?.Value, 50.0)).ToList();
+                clip.SelectiveShades = selc.Elements("SelectiveColor").Select(e => ParseDouble(e.Element("Shade")?.Value, 100.0)).ToList();
+                clip.SelectiveSmooths = selc.Elements("SelectiveColor").Select(e => ParseDouble(e.Element("Smooth")?.Value, 50.0)).ToList();
                 // The three lists are filled in step, so index i of each list describes the same
                 // entry.
                 foreach (var entry in selc.Elements("SelectiveColor"))
@@ -311,6 +380,8 @@ public static partial class XmemlImportService
                     SubCategory = effectNode.Element("sub_category")?.Value ?? "General",
                     Description = effectNode.Element("description")?.Value ?? string.Empty,
                     IsEnabled = !bool.TryParse(effectNode.Element("is_enabled")?.Value, out var on) || on,
+                    IsExpanded = !bool.TryParse(effectNode.Element("expanded")?.Value, out var exp) || exp,
+                    KeyframeTrackEnabled = !bool.TryParse(effectNode.Element("keyframes")?.Element("enabled")?.Value, out var kfe) || kfe,
                     CustomName = effectNode.Element("custom_name")?.Value ?? string.Empty,
                     KeyColorHex = effectNode.Element("keycolorhex")?.Value,
                     Order = int.TryParse(effectNode.Element("order")?.Value, out var ord) ? ord : 0,
@@ -461,6 +532,9 @@ public static partial class XmemlImportService
             if (hex is not null && !string.IsNullOrWhiteSpace(hex)) clip.HeadCrossfadeTransition = hex;
             var txe = audioNode.Element("TailCrossfadeTransition")?.Value;
             if (txe is not null && !string.IsNullOrWhiteSpace(txe)) clip.TailCrossfadeTransition = txe;
+            clip.FadeInEasing = audioNode.Element("FadeInEasing")?.Value ?? clip.FadeInEasing;
+            clip.FadeOutEasing = audioNode.Element("FadeOutEasing")?.Value ?? clip.FadeOutEasing;
+            clip.CrossfadeEasing = audioNode.Element("CrossfadeEasing")?.Value ?? clip.CrossfadeEasing;
             var hcf = audioNode.Element("HeadCrossfadeEasing")?.Value;
             if (hcf is not null && !string.IsNullOrWhiteSpace(hcf)) clip.HeadCrossfadeEasing = hcf;
             var tcf = audioNode.Element("TailCrossfadeEasing")?.Value;
