@@ -72,7 +72,9 @@ public sealed class NestedTimelineExpander
                 var offset = nestClip.StartTime - nestClip.SourceStartTime / speed;
                 var nestStart = nestClip.StartTime;
                 var nestEnd = nestClip.StartTime + nestClip.Duration;
-                ExpandNest(result, sequences, nest, offset, speed, nestStart, nestEnd, nestClip, depth: 0, nestClip.TrackIndex, rowMuted);
+                // A reversed nest mirrors its content in its window: host time t becomes start + end - t.
+                TimeSpan? mirror = nestClip.IsReversed ? nestStart + nestEnd : null;
+                ExpandNest(result, sequences, nest, offset, speed, nestStart, nestEnd, nestClip, depth: 0, nestClip.TrackIndex, rowMuted, mirror);
             }
         }
 
@@ -93,7 +95,8 @@ public sealed class NestedTimelineExpander
         TimelineClip nestClip,
         int depth,
         int hostTrackIndex,
-        bool hostMuted)
+        bool hostMuted,
+        TimeSpan? mirror)
     {
         // Depth counts from 0 at the first nest, so nests beyond MaxDepth are dropped silently.
         if (depth > NestedTimelineResolver.MaxDepth)
@@ -113,7 +116,7 @@ public sealed class NestedTimelineExpander
                     continue;
 
                 // Adjustment clips live on layer.Clips but don't produce pixels
-                var expanded = ExpandClip(clip, hostOffset, speed, nestClip, nestStart, nestEnd, nestTrackCount - 1 - i);
+                var expanded = ExpandClip(clip, hostOffset, speed, nestClip, nestStart, nestEnd, nestTrackCount - 1 - i, mirror);
                 // A deeper nest's clips keep the top-level track they play on, whose mute, solo and
                 // paint order the export reads by index.
                 expanded.TrackIndex = hostTrackIndex;
@@ -152,7 +155,7 @@ public sealed class NestedTimelineExpander
 
         // Runs after all tracks are trimmed because adjustments reach every track below their own,
         // not only earlier ones.
-        ApplyAdjustmentClips(nest, hostOffset, speed, nestClipsPerTrack);
+        ApplyAdjustmentClips(nest, hostOffset, speed, nestClipsPerTrack, mirror);
 
         for (int i = 0; i < nest.Tracks.Count; i++)
         {
@@ -174,11 +177,13 @@ public sealed class NestedTimelineExpander
                     continue;
 
                 // Relative to the whole root timeline, not only the current nest.
-                var deeperHost = hostOffset + deeper.StartTime / speed;
-                var deeperStart = deeperHost;
-                var deeperEnd = deeperHost + deeper.Duration / speed;
+                var deeperStart = hostOffset + deeper.StartTime / speed;
+                var deeperEnd = deeperStart + deeper.Duration / speed;
+                // In a reversed nest the deeper nest's window is mirrored and its direction flips.
+                if (mirror is TimeSpan m)
+                    (deeperStart, deeperEnd) = (m - deeperEnd, m - deeperStart);
                 var deeperSpeed = speed * (deeper.Speed > 0 ? deeper.Speed : 1.0);
-                var innerOffset = deeperHost - deeper.SourceStartTime / deeperSpeed;
+                var innerOffset = deeperStart - deeper.SourceStartTime / deeperSpeed;
                 // The window is intersected with the current one so a deeper nest never shows
                 // outside any enclosing nest.
                 ExpandNest(output, sequences, deeperNest,
@@ -189,7 +194,8 @@ public sealed class NestedTimelineExpander
                     deeper,
                     depth + 1,
                     hostTrackIndex,
-                    rowMuted);
+                    rowMuted,
+                    (mirror != null) != deeper.IsReversed ? deeperStart + deeperEnd : null);
             }
         }
     }
@@ -198,7 +204,8 @@ public sealed class NestedTimelineExpander
         TimelineSequence nest,
         TimeSpan hostOffset,
         double speed,
-        List<List<TimelineClip>> nestClipsPerTrack)
+        List<List<TimelineClip>> nestClipsPerTrack,
+        TimeSpan? mirror)
     {
         for (int trackIndex = 0; trackIndex < nest.Tracks.Count; trackIndex++)
         {
@@ -210,6 +217,8 @@ public sealed class NestedTimelineExpander
                 // Adjustment times are shifted into host time to match the already expanded clips.
                 var adjStart = adj.StartTime / speed + hostOffset;
                 var adjEnd = adj.EndTime / speed + hostOffset;
+                if (mirror is TimeSpan m)
+                    (adjStart, adjEnd) = (m - adjEnd, m - adjStart);
 
                 // Tracks below the adjustment only (After Effects-style)
                 for (int below = trackIndex + 1; below < nestClipsPerTrack.Count; below++)
@@ -275,7 +284,8 @@ public sealed class NestedTimelineExpander
         TimelineClip nestClip,
         TimeSpan nestStart,
         TimeSpan nestEnd,
-        int depth)
+        int depth,
+        TimeSpan? mirror)
     {
         var dst = new TimelineClip();
         foreach (var prop in ClipProps)
@@ -314,6 +324,17 @@ public sealed class NestedTimelineExpander
         dst.HeadOverlapEnd = src.HeadOverlapEnd / speed;
         dst.TailOverlapStart = src.TailOverlapStart / speed;
         dst.TailOverlapEnd = src.TailOverlapEnd / speed;
+        // A reversed nest mirrors the clip in its window and plays the same source span backwards,
+        // so its fade in becomes its fade out. Example: a 0s to 4s clip in a reversed nest at 10s
+        // to 20s with source start 0s would sit at 10s to 14s and lands at 30s - 14s = 16s to 20s.
+        if (mirror is TimeSpan axis)
+        {
+            dst.StartTime = axis - dst.StartTime - dst.Duration;
+            dst.IsReversed = !src.IsReversed;
+            (dst.FadeInDuration, dst.FadeOutDuration) = (dst.FadeOutDuration, dst.FadeInDuration);
+            (dst.FadeInTransition, dst.FadeOutTransition) = (dst.FadeOutTransition, dst.FadeInTransition);
+            (dst.FadeInEasing, dst.FadeOutEasing) = (dst.FadeOutEasing, dst.FadeInEasing);
+        }
         dst.Name = src.Name;
         // Example: a ZIndex 2 clip on the row one step from the bottom becomes 1002.
         dst.ZIndex = src.ZIndex + depth * 1000;
@@ -436,11 +457,12 @@ public sealed class NestedTimelineExpander
 
         // The nest's fade only applies to clips starting within 50 ms of the nest start; the fade
         // out likewise applies only to clips ending within 50 ms of its end. The edges are those of
-        // the window in host time, since a nest inside a nest keeps its own times in its parent.
+        // the window in host time, since a nest inside a nest keeps its own times in its parent,
+        // and its fade lengths shrink by its parent's speed (speed over its own).
         if (nestClip.FadeInDuration > TimeSpan.Zero
             && dst.StartTime <= nestStart + TimeSpan.FromMilliseconds(50))
         {
-            dst.FadeInDuration = nestClip.FadeInDuration;
+            dst.FadeInDuration = nestClip.FadeInDuration * (nestClip.Speed > 0 ? nestClip.Speed : 1.0) / speed;
             dst.FadeInTransition = nestClip.FadeInTransition;
             dst.FadeInEasing = nestClip.FadeInEasing;
         }
@@ -448,7 +470,7 @@ public sealed class NestedTimelineExpander
         if (nestClip.FadeOutDuration > TimeSpan.Zero
             && dst.EndTime >= nestEnd - TimeSpan.FromMilliseconds(50))
         {
-            dst.FadeOutDuration = nestClip.FadeOutDuration;
+            dst.FadeOutDuration = nestClip.FadeOutDuration * (nestClip.Speed > 0 ? nestClip.Speed : 1.0) / speed;
             dst.FadeOutTransition = nestClip.FadeOutTransition;
             dst.FadeOutEasing = nestClip.FadeOutEasing;
         }

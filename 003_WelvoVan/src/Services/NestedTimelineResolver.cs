@@ -82,8 +82,11 @@ public static class NestedTimelineResolver
                 if (nested != null)
                 {
                     // Maps host time into the nest. Example: nest at 10s trimmed to start 2s into
-                    // its timeline; host time 13s gives inner time 5s (8s at speed 2).
-                    var innerLocal = (localTime - best.StartTime) * (best.Speed > 0 ? best.Speed : 1.0) + best.SourceStartTime;
+                    // its timeline; host time 13s gives inner time 5s (8s at speed 2). A reversed nest
+                    // counts back from its end: 6s long, host 13s gives inner time 2s + 3s = 5s too,
+                    // host 11s gives 7s.
+                    var innerLocal = (best.IsReversed ? best.EndTime - localTime : localTime - best.StartTime)
+                        * (best.Speed > 0 ? best.Speed : 1.0) + best.SourceStartTime;
                     var source = FindTopFrameSourceAt(
                         sequences, nested, innerLocal, out var resolved, depth + 1);
                     if (source != null)
