@@ -32,7 +32,7 @@ namespace WelvoVan.Models
         public const string CropBottomInset = "Crop Bottom Inset";
         public const string CropLeft = "Crop Left";
         public const string CropRight = "Crop Right";
-        public const string CropRotation = "Rotation";
+        public const string CropRotation = "Corner Radius";
         public const string CropTop = "Crop Top";
         public const string CropTopInset = "Crop Top Inset";
         public const string CropTrim = "Crop Trim";
@@ -42,8 +42,9 @@ namespace WelvoVan.Models
         public const string CurvesRgb = "Curves Rgb";
         public const string CurvesWhitePoint = "Curves White Point";
         public const string Exposure = "Exposure";
-        public const string Feather = "Feather";
-        public const string FeatherSoftness = "Feather Softness";
+        // The crop mask turns by Feather, rounds its corners by CropRotation and blurs its edge by FeatherSoftness.
+        public const string Feather = "Rotation";
+        public const string FeatherSoftness = "Feather";
         public const string Gamma = "Gamma";
         public const string Glow = "Glow";
         public const string GrayscaleLegacy = "Grayscale Legacy";

@@ -22,7 +22,7 @@ private Brush? BuildCropBrushFromEffects(bool preTransform)
                                          string.Equals(e.Name, ClipEffectCatalog.CropTrim, StringComparison.OrdinalIgnoreCase)))
             .ToList();
         var cropEffects = stackEffects
-            .Where(e => ClipEffectCatalog.CropBeforeTransform(e.Parameters) == preTransform)
+            .Where(_ => IsCropBeforeTransform == preTransform)
             .ToList();
         // Before the transform the mask follows the media content rect, unless the transform is
         // bypassed; after the transform it always spans the whole canvas.
@@ -128,17 +128,17 @@ private Brush? BuildCropBrushFromEffects(bool preTransform)
               .Append(rotation.ToString(CultureInfo.InvariantCulture)).Append('_')
               .Append(feather.ToString(CultureInfo.InvariantCulture)).Append('_')
               .Append(softness.ToString(CultureInfo.InvariantCulture)).Append(';');
-            // Unlike the legacy path, rotation alone keeps an effect active. Feather and softness
-            // alone do not.
+            // Unlike the legacy path, a corner radius (read as rotation) alone keeps an effect
+            // active. The turn and the feather alone do not.
             if (left <= 0.001 && right <= 0.001 && top <= 0.001 && bottom <= 0.001 && rotation <= 0.001)
             {
                 continue;
             }
 
-            // Despite its name, maxRot carries the largest feather or softness and is handed to
+            // Despite its name, maxRot carries the largest feather softness and is handed to
             // CreateBrushFromGeometry.
-            maxRot = Math.Max(maxRot, Math.Max(feather, softness));
-            var geom = CreateCropGeometry(mediaRect, left, right, top, bottom, rotation);
+            maxRot = Math.Max(maxRot, softness);
+            var geom = CreateCropGeometry(mediaRect, left, right, top, bottom, feather, rotation);
             // An empty crop region hides everything, so a transparent brush masks the whole layer
             // and the remaining effects are not looked at. This result bypasses the cache.
             if (geom is null || geom.IsEmpty())

@@ -19,6 +19,8 @@ public class EffectNameJoinTests
             (Const("BuiltInEffectNames", "MotionBlur"), Const("BuiltInEffectParams", "Radius")),
             (Const("ClipEffectCatalog", "Sepia"), Const("ClipEffectCatalog", "ColorIntensity")),
             (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "CropRotation")),
+            (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "Feather")),
+            (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "FeatherSoftness")),
         })
         {
             var fx = catalog.GetMethod("CreateEffect")!.Invoke(null, new object[] { effect });
