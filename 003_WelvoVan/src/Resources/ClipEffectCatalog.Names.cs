@@ -37,7 +37,7 @@ namespace WelvoVan.Models
         public const string CropTopInset = "Crop Top Inset";
         public const string CropTrim = "Crop Trim";
         public const string CurvesBlackPoint = "Curves Black Point";
-        public const string CurvesManual = "Curves Manual";
+        public const string CurvesManual = "Curves";
         public const string CurvesMidtones = "Curves Midtones";
         public const string CurvesRgb = "Curves Rgb";
         public const string CurvesWhitePoint = "Curves White Point";
@@ -52,9 +52,9 @@ namespace WelvoVan.Models
         public const string Hue = "Hue";
         public const string LegacyTransformationEffectName = "Transform";
         public const string Levels = "Levels";
-        public const string ManualHighlights = "Manual Highlights";
-        public const string ManualMidtones = "Manual Midtones";
-        public const string ManualShadows = "Manual Shadows";
+        public const string ManualHighlights = "Curve Highlights";
+        public const string ManualMidtones = "Curve Midtones";
+        public const string ManualShadows = "Curve Shadows";
         public const string Saturation = "Saturation";
         public const string Sepia = "Sepia";
         public const string Shadows = "Shadows";

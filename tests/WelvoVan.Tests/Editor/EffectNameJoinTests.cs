@@ -21,6 +21,9 @@ public class EffectNameJoinTests
             (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "CropRotation")),
             (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "Feather")),
             (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "FeatherSoftness")),
+            (Const("ClipEffectCatalog", "CurvesManual"), Const("ClipEffectCatalog", "ManualShadows")),
+            (Const("ClipEffectCatalog", "CurvesManual"), Const("ClipEffectCatalog", "ManualMidtones")),
+            (Const("ClipEffectCatalog", "CurvesManual"), Const("ClipEffectCatalog", "ManualHighlights")),
         })
         {
             var fx = catalog.GetMethod("CreateEffect")!.Invoke(null, new object[] { effect });
