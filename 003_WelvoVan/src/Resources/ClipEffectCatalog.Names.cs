@@ -32,18 +32,19 @@ namespace WelvoVan.Models
         public const string CropBottomInset = "Crop Bottom Inset";
         public const string CropLeft = "Crop Left";
         public const string CropRight = "Crop Right";
-        public const string CropRotation = "Rotation";
+        public const string CropRotation = "Corner Radius";
         public const string CropTop = "Crop Top";
         public const string CropTopInset = "Crop Top Inset";
         public const string CropTrim = "Crop Trim";
         public const string CurvesBlackPoint = "Curves Black Point";
-        public const string CurvesManual = "Curves Manual";
+        public const string CurvesManual = "Curves";
         public const string CurvesMidtones = "Curves Midtones";
         public const string CurvesRgb = "Curves Rgb";
         public const string CurvesWhitePoint = "Curves White Point";
         public const string Exposure = "Exposure";
-        public const string Feather = "Feather";
-        public const string FeatherSoftness = "Feather Softness";
+        // The crop mask turns by Feather, rounds its corners by CropRotation and blurs its edge by FeatherSoftness.
+        public const string Feather = "Rotation";
+        public const string FeatherSoftness = "Feather";
         public const string Gamma = "Gamma";
         public const string Glow = "Glow";
         public const string GrayscaleLegacy = "Grayscale Legacy";
@@ -51,9 +52,9 @@ namespace WelvoVan.Models
         public const string Hue = "Hue";
         public const string LegacyTransformationEffectName = "Transform";
         public const string Levels = "Levels";
-        public const string ManualHighlights = "Manual Highlights";
-        public const string ManualMidtones = "Manual Midtones";
-        public const string ManualShadows = "Manual Shadows";
+        public const string ManualHighlights = "Curve Highlights";
+        public const string ManualMidtones = "Curve Midtones";
+        public const string ManualShadows = "Curve Shadows";
         public const string Saturation = "Saturation";
         public const string Sepia = "Sepia";
         public const string Shadows = "Shadows";

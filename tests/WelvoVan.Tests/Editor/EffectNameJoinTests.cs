@@ -19,6 +19,11 @@ public class EffectNameJoinTests
             (Const("BuiltInEffectNames", "MotionBlur"), Const("BuiltInEffectParams", "Radius")),
             (Const("ClipEffectCatalog", "Sepia"), Const("ClipEffectCatalog", "ColorIntensity")),
             (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "CropRotation")),
+            (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "Feather")),
+            (Const("ClipEffectCatalog", "Crop"), Const("ClipEffectCatalog", "FeatherSoftness")),
+            (Const("ClipEffectCatalog", "CurvesManual"), Const("ClipEffectCatalog", "ManualShadows")),
+            (Const("ClipEffectCatalog", "CurvesManual"), Const("ClipEffectCatalog", "ManualMidtones")),
+            (Const("ClipEffectCatalog", "CurvesManual"), Const("ClipEffectCatalog", "ManualHighlights")),
         })
         {
             var fx = catalog.GetMethod("CreateEffect")!.Invoke(null, new object[] { effect });
