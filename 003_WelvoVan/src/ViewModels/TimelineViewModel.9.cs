@@ -176,6 +176,14 @@ namespace WelvoVan.ViewModels
                 // SourceStartTime by 8 s of source media. A Speed of zero or below is treated as
                 // 1.0, so the tail starts exactly at the split point in the source.
                 TimeSpan headToTailDelta = TimeSpan.FromSeconds(offset.TotalSeconds * effSpeed);
+                // A reversed clip plays its source window backwards, so the head plays the window's
+                // end: the head's start moves forward by the tail's source length and the tail
+                // keeps the original start.
+                if (clipToSplit.IsReversed)
+                {
+                    headToTailDelta = -TimeSpan.FromSeconds((originalDuration - offset).TotalSeconds * effSpeed);
+                    clipToSplit.SourceStartTime -= headToTailDelta;
+                }
                 clipToSplit.ClearCrossfadeState();
 
                 // Trim the original clip down to the head.
