@@ -198,70 +198,28 @@ namespace WelvoVan.ViewModels
                         clipToSplit.Space3DGroupColor = Constants.AccentCyan;
                 }
 
-                // Create the new Tail clip.
-                var newClip = new TimelineClip
-                {
-                    MediaItem         = clipToSplit.MediaItem,
-                    TrackIndex        = trackIndex,
-                    StartTime         = PlayheadPosition,
-                    Duration          = originalDuration - offset,
-                    SourceStartTime   = clipToSplit.SourceStartTime + headToTailDelta,
-                    Name              = clipToSplit.Name,
-                    ColorHex          = clipToSplit.ColorHex,
-                    IsSplitHead       = true,
-                    IsSplitTail       = oldIsSplitTail,
-                    ZIndex            = clipToSplit.ZIndex,
-
-                    // Carry over properties explicitly rather than a shallow copy, so no shared reference leaks between clips.
-                    Volume            = clipToSplit.Volume,
-                    Pan               = clipToSplit.Pan,
-                    Speed             = clipToSplit.Speed,
-                    IsReversed        = clipToSplit.IsReversed,
-                    FadeOutDuration   = originalFadeOutDuration,
-                    FadeOutTransition = originalFadeOutTransition,
-                    FadeOutEasing       = originalFadeOutEasing,
-                    TailCrossfadeTransition = originalTailCrossfadeTransition,
-                    TailCrossfadeEasing     = originalTailCrossfadeEasing,
-                    IsAudioMuted      = clipToSplit.IsAudioMuted,
-                    IsVideoMuted      = clipToSplit.IsVideoMuted,
-                    
-                    PositionX         = clipToSplit.PositionX,
-                    PositionY         = clipToSplit.PositionY,
-                    Scale             = clipToSplit.Scale,
-                    Rotation          = clipToSplit.Rotation,
-                    RotationX         = clipToSplit.RotationX,
-                    RotationY         = clipToSplit.RotationY,
-                    RotationZ         = clipToSplit.RotationZ,
-                    ScaleZ = clipToSplit.ScaleZ,
-                    IsFlippedHorizontally = clipToSplit.IsFlippedHorizontally,
-                    IsFlippedVertically   = clipToSplit.IsFlippedVertically,
-                    Opacity           = clipToSplit.Opacity,
-                    IsTransformBypassed = clipToSplit.IsTransformBypassed,
-                    Filter            = clipToSplit.Filter,
-
-                    Exposure          = clipToSplit.Exposure,
-                    Brightness        = clipToSplit.Brightness,
-                    Contrast          = clipToSplit.Contrast,
-                    Saturation        = clipToSplit.Saturation,
-                    Gamma             = clipToSplit.Gamma,
-                    Highlights        = clipToSplit.Highlights,
-                    Midtones          = clipToSplit.Midtones,
-                    Shadows           = clipToSplit.Shadows,
-                    Temperature       = clipToSplit.Temperature,
-                    Tint              = clipToSplit.Tint,
-                    Hue               = clipToSplit.Hue,
-                    Vibrance          = clipToSplit.Vibrance,
-                    InvertColors      = clipToSplit.InvertColors,
-
-                    GraphicData       = clipToSplit.GraphicData?.Clone(),
-
-                    IsAdjustmentClip  = clipToSplit.IsAdjustmentClip,
-                    IsSpace3D         = clipToSplit.IsSpace3D,
-                    GroupId           = splitGroupId,
-                    Space3DGroupColor = splitGroupId != null
-                        ? (hasAdjustmentOrSpace3D ? adjGroupColor : Constants.AccentCyan)
-                        : null
-                };
+                // Create the new Tail clip: a full copy of the head (crop, blend, grading, LUT and
+                // the rest), with its own span, source start, fades and group.
+                var newClip = clipToSplit.Clone();
+                newClip.StartTime = PlayheadPosition;
+                newClip.Duration = originalDuration - offset;
+                newClip.SourceStartTime = clipToSplit.SourceStartTime + headToTailDelta;
+                newClip.IsSplitHead = true;
+                newClip.IsSplitTail = oldIsSplitTail;
+                newClip.FadeInDuration = TimeSpan.Zero;
+                newClip.HeadCrossfadeTransition = null;
+                newClip.HeadCrossfadeEasing = null;
+                newClip.FadeOutDuration = originalFadeOutDuration;
+                newClip.FadeOutTransition = originalFadeOutTransition;
+                newClip.FadeOutEasing = originalFadeOutEasing;
+                newClip.TailCrossfadeTransition = originalTailCrossfadeTransition;
+                newClip.TailCrossfadeEasing = originalTailCrossfadeEasing;
+                newClip.ModifiesClipId = null;
+                newClip.ChildLayerIds.Clear();
+                newClip.GroupId = splitGroupId;
+                newClip.Space3DGroupColor = splitGroupId != null
+                    ? (hasAdjustmentOrSpace3D ? adjGroupColor : Constants.AccentCyan)
+                    : null;
                 // Cached thumbnail and filmstrip paths would show the head's frames. They are
                 // cleared so the tail gets its own.
                 newClip.ClipThumbnailPath = null;
@@ -269,18 +227,6 @@ namespace WelvoVan.ViewModels
                 newClip.MidFrameThumbnailPath = null;
                 newClip.TailFrameThumbnailPath = null;
                 newClip.ClearCrossfadeState();
-
-                // 既存クリップのエフェクトを深いコピーして変更を分離
-                if (clipToSplit.Effects != null)
-                {
-                    foreach (var effect in clipToSplit.Effects)
-                    {
-                        // Each effect is cloned, so editing the tail's effects or keyframes never
-                        // alters the head's list. The tail-keyframe pass below relies on this,
-                        // because it clears these tracks in place.
-                        newClip.Effects.Add(effect.Clone());
-                    }
-                }
 
                 // Preserve filter/transform keyframes across the split. Head keeps intro keyframes,
                 // tail (new clip) keeps the rest with times rebased so the tail's own intro works too.
