@@ -231,9 +231,11 @@ namespace WelvoVan.ViewModels
                 // Preserve filter/transform keyframes across the split. Head keeps intro keyframes,
                 // tail (new clip) keeps the rest with times rebased so the tail's own intro works too.
                 double splitClipTime = offset.TotalSeconds;
+                // The tail copies every keyed track, shifted; a disabled motion track with two or more
+                // keys still plays (ResolveTransform), so it is shifted too.
                 {
                     var motion = clipToSplit.MotionTrack;
-                    if (motion != null && motion.HasKeyframes && motion.Enabled)
+                    if (motion != null && motion.HasKeyframes && (motion.Enabled || motion.Keyframes.Count > 1))
                     {
                         var tailMotion = new MotionKeyframeTrack { Enabled = motion.Enabled };
                         // Prepend a synthetic keyframe at the tail's local zero holding the
@@ -274,7 +276,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     var crop = clipToSplit.CropTrack;
-                    if (crop != null && crop.HasKeyframes && crop.Enabled)
+                    if (crop != null && crop.HasKeyframes)
                     {
                         var tailCrop = new CropKeyframeTrack { Enabled = crop.Enabled };
                         var atSplit = crop.Sample(splitClipTime);
@@ -298,7 +300,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     var deform = clipToSplit.DeformTrack;
-                    if (deform != null && deform.HasKeyframes && deform.Enabled)
+                    if (deform != null && deform.HasKeyframes)
                     {
                         var tailDeform = new DeformKeyframeTrack { Enabled = deform.Enabled };
                         var atSplit = deform.Sample(splitClipTime);
@@ -328,7 +330,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     var camera = clipToSplit.CameraTrack;
-                    if (camera != null && camera.HasKeyframes && camera.Enabled)
+                    if (camera != null && camera.HasKeyframes)
                     {
                         var tailCamera = new CameraKeyframeTrack { Enabled = camera.Enabled };
                         var atSplit = camera.Sample(splitClipTime);
@@ -354,7 +356,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     var space3d = clipToSplit.Space3DTrack;
-                    if (space3d != null && space3d.HasKeyframes && space3d.Enabled)
+                    if (space3d != null && space3d.HasKeyframes)
                     {
                         var tailS3 = new Space3DKeyframeTrack { Enabled = space3d.Enabled };
                         var atSplit = clipToSplit.ResolveSpace3D(splitClipTime);
