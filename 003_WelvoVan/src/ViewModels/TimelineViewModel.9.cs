@@ -176,6 +176,14 @@ namespace WelvoVan.ViewModels
                 // SourceStartTime by 8 s of source media. A Speed of zero or below is treated as
                 // 1.0, so the tail starts exactly at the split point in the source.
                 TimeSpan headToTailDelta = TimeSpan.FromSeconds(offset.TotalSeconds * effSpeed);
+                // A reversed clip plays its source window backwards, so the head plays the window's
+                // end: the head's start moves forward by the tail's source length and the tail
+                // keeps the original start.
+                if (clipToSplit.IsReversed)
+                {
+                    headToTailDelta = -TimeSpan.FromSeconds((originalDuration - offset).TotalSeconds * effSpeed);
+                    clipToSplit.SourceStartTime -= headToTailDelta;
+                }
                 clipToSplit.ClearCrossfadeState();
 
                 // Trim the original clip down to the head.
@@ -190,70 +198,28 @@ namespace WelvoVan.ViewModels
                         clipToSplit.Space3DGroupColor = Constants.AccentCyan;
                 }
 
-                // Create the new Tail clip.
-                var newClip = new TimelineClip
-                {
-                    MediaItem         = clipToSplit.MediaItem,
-                    TrackIndex        = trackIndex,
-                    StartTime         = PlayheadPosition,
-                    Duration          = originalDuration - offset,
-                    SourceStartTime   = clipToSplit.SourceStartTime + headToTailDelta,
-                    Name              = clipToSplit.Name,
-                    ColorHex          = clipToSplit.ColorHex,
-                    IsSplitHead       = true,
-                    IsSplitTail       = oldIsSplitTail,
-                    ZIndex            = clipToSplit.ZIndex,
-
-                    // Carry over properties explicitly rather than a shallow copy, so no shared reference leaks between clips.
-                    Volume            = clipToSplit.Volume,
-                    Pan               = clipToSplit.Pan,
-                    Speed             = clipToSplit.Speed,
-                    IsReversed        = clipToSplit.IsReversed,
-                    FadeOutDuration   = originalFadeOutDuration,
-                    FadeOutTransition = originalFadeOutTransition,
-                    FadeOutEasing       = originalFadeOutEasing,
-                    TailCrossfadeTransition = originalTailCrossfadeTransition,
-                    TailCrossfadeEasing     = originalTailCrossfadeEasing,
-                    IsAudioMuted      = clipToSplit.IsAudioMuted,
-                    IsVideoMuted      = clipToSplit.IsVideoMuted,
-                    
-                    PositionX         = clipToSplit.PositionX,
-                    PositionY         = clipToSplit.PositionY,
-                    Scale             = clipToSplit.Scale,
-                    Rotation          = clipToSplit.Rotation,
-                    RotationX         = clipToSplit.RotationX,
-                    RotationY         = clipToSplit.RotationY,
-                    RotationZ         = clipToSplit.RotationZ,
-                    ScaleZ = clipToSplit.ScaleZ,
-                    IsFlippedHorizontally = clipToSplit.IsFlippedHorizontally,
-                    IsFlippedVertically   = clipToSplit.IsFlippedVertically,
-                    Opacity           = clipToSplit.Opacity,
-                    IsTransformBypassed = clipToSplit.IsTransformBypassed,
-                    Filter            = clipToSplit.Filter,
-
-                    Exposure          = clipToSplit.Exposure,
-                    Brightness        = clipToSplit.Brightness,
-                    Contrast          = clipToSplit.Contrast,
-                    Saturation        = clipToSplit.Saturation,
-                    Gamma             = clipToSplit.Gamma,
-                    Highlights        = clipToSplit.Highlights,
-                    Midtones          = clipToSplit.Midtones,
-                    Shadows           = clipToSplit.Shadows,
-                    Temperature       = clipToSplit.Temperature,
-                    Tint              = clipToSplit.Tint,
-                    Hue               = clipToSplit.Hue,
-                    Vibrance          = clipToSplit.Vibrance,
-                    InvertColors      = clipToSplit.InvertColors,
-
-                    GraphicData       = clipToSplit.GraphicData?.Clone(),
-
-                    IsAdjustmentClip  = clipToSplit.IsAdjustmentClip,
-                    IsSpace3D         = clipToSplit.IsSpace3D,
-                    GroupId           = splitGroupId,
-                    Space3DGroupColor = splitGroupId != null
-                        ? (hasAdjustmentOrSpace3D ? adjGroupColor : Constants.AccentCyan)
-                        : null
-                };
+                // Create the new Tail clip: a full copy of the head (crop, blend, grading, LUT and
+                // the rest), with its own span, source start, fades and group.
+                var newClip = clipToSplit.Clone();
+                newClip.StartTime = PlayheadPosition;
+                newClip.Duration = originalDuration - offset;
+                newClip.SourceStartTime = clipToSplit.SourceStartTime + headToTailDelta;
+                newClip.IsSplitHead = true;
+                newClip.IsSplitTail = oldIsSplitTail;
+                newClip.FadeInDuration = TimeSpan.Zero;
+                newClip.HeadCrossfadeTransition = null;
+                newClip.HeadCrossfadeEasing = null;
+                newClip.FadeOutDuration = originalFadeOutDuration;
+                newClip.FadeOutTransition = originalFadeOutTransition;
+                newClip.FadeOutEasing = originalFadeOutEasing;
+                newClip.TailCrossfadeTransition = originalTailCrossfadeTransition;
+                newClip.TailCrossfadeEasing = originalTailCrossfadeEasing;
+                newClip.ModifiesClipId = null;
+                newClip.ChildLayerIds.Clear();
+                newClip.GroupId = splitGroupId;
+                newClip.Space3DGroupColor = splitGroupId != null
+                    ? (hasAdjustmentOrSpace3D ? adjGroupColor : Constants.AccentCyan)
+                    : null;
                 // Cached thumbnail and filmstrip paths would show the head's frames. They are
                 // cleared so the tail gets its own.
                 newClip.ClipThumbnailPath = null;
@@ -262,24 +228,14 @@ namespace WelvoVan.ViewModels
                 newClip.TailFrameThumbnailPath = null;
                 newClip.ClearCrossfadeState();
 
-                // 既存クリップのエフェクトを深いコピーして変更を分離
-                if (clipToSplit.Effects != null)
-                {
-                    foreach (var effect in clipToSplit.Effects)
-                    {
-                        // Each effect is cloned, so editing the tail's effects or keyframes never
-                        // alters the head's list. The tail-keyframe pass below relies on this,
-                        // because it clears these tracks in place.
-                        newClip.Effects.Add(effect.Clone());
-                    }
-                }
-
                 // Preserve filter/transform keyframes across the split. Head keeps intro keyframes,
                 // tail (new clip) keeps the rest with times rebased so the tail's own intro works too.
                 double splitClipTime = offset.TotalSeconds;
+                // The tail copies every keyed track, shifted; a disabled motion track with two or more
+                // keys still plays (ResolveTransform), so it is shifted too.
                 {
                     var motion = clipToSplit.MotionTrack;
-                    if (motion != null && motion.HasKeyframes && motion.Enabled)
+                    if (motion != null && motion.HasKeyframes && (motion.Enabled || motion.Keyframes.Count > 1))
                     {
                         var tailMotion = new MotionKeyframeTrack { Enabled = motion.Enabled };
                         // Prepend a synthetic keyframe at the tail's local zero holding the
@@ -320,7 +276,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     var crop = clipToSplit.CropTrack;
-                    if (crop != null && crop.HasKeyframes && crop.Enabled)
+                    if (crop != null && crop.HasKeyframes)
                     {
                         var tailCrop = new CropKeyframeTrack { Enabled = crop.Enabled };
                         var atSplit = crop.Sample(splitClipTime);
@@ -344,7 +300,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     var deform = clipToSplit.DeformTrack;
-                    if (deform != null && deform.HasKeyframes && deform.Enabled)
+                    if (deform != null && deform.HasKeyframes)
                     {
                         var tailDeform = new DeformKeyframeTrack { Enabled = deform.Enabled };
                         var atSplit = deform.Sample(splitClipTime);
@@ -374,7 +330,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     var camera = clipToSplit.CameraTrack;
-                    if (camera != null && camera.HasKeyframes && camera.Enabled)
+                    if (camera != null && camera.HasKeyframes)
                     {
                         var tailCamera = new CameraKeyframeTrack { Enabled = camera.Enabled };
                         var atSplit = camera.Sample(splitClipTime);
@@ -400,7 +356,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     var space3d = clipToSplit.Space3DTrack;
-                    if (space3d != null && space3d.HasKeyframes && space3d.Enabled)
+                    if (space3d != null && space3d.HasKeyframes)
                     {
                         var tailS3 = new Space3DKeyframeTrack { Enabled = space3d.Enabled };
                         var atSplit = clipToSplit.ResolveSpace3D(splitClipTime);
