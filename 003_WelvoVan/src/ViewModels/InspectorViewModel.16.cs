@@ -101,6 +101,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
         if (selectedClips.Count == 0 && TargetClip != null)
             selectedClips.Add(TargetClip);
+        var swaps = new List<IUndoableAction>();
 
         foreach (var clip in selectedClips)
         {
@@ -299,6 +300,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                         string.Equals(m.FilePath, eff.OriginalMediaFilePath, StringComparison.OrdinalIgnoreCase));
                     if (originalItem != null)
                     {
+                        swaps.Add(new SwapMediaAction(fnb, clip, clip.MediaItem, clip.SourceStartTime, originalItem, clip.SourceStartTime));
                         clip.MediaItem = originalItem;
                         (System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(clip.Id);
                     }
@@ -332,8 +334,8 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         fnc();
         (System.Windows.Application.Current?.MainWindow?.DataContext as WelvoVan.ViewModels.MainViewModel)?.FlushPendingTransformRefresh();
         // The snapshot taken by RecordSnapshotBeforeEdit at the start is committed here, as one
-        // undo entry covering every clip touched.
-        CommitSnapshotAfterEdit("Remove effect " + effect.Name, captureSnapshotAfter: false);
+        // undo entry covering every clip touched, with the media swaps back to an original.
+        CommitSnapshotAfterEdit("Remove effect " + effect.Name, captureSnapshotAfter: false, withActions: swaps);
     }
 
 
@@ -416,21 +418,25 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         if (originalItem is not null)
         {
             var oldItem = TargetClip.MediaItem;
+            var before = ClipSnapshot.Capture(TargetClip);
             TargetClip.MediaItem = originalItem;
             effect.IsStabilized = false;
             effect.StabilizeStatus = WpfStringHelper.LoadString("stabilizeNotDone", "Pas encore fait");
             effect.OriginalMediaFilePath = null;
             (Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(TargetClip.Id);
 
-            // Record the action for undo
-            fnb?.UndoRedoService?.Record(
+            // Record the action for undo; the effect's stabilised state comes back with the media
+            fnb?.UndoRedoService?.Record(new CompoundAction(new List<IUndoableAction>
+            {
                 new SwapMediaAction(
                     fnb!,
                     TargetClip,
                     oldItem,
                     TargetClip.SourceStartTime,
                     originalItem,
-                    TargetClip.SourceStartTime));
+                    TargetClip.SourceStartTime),
+                new ModifyClipFullStateAction(TargetClip, before, ClipSnapshot.Capture(TargetClip), fnb!.NotifyClipModified)
+            }, "Revert Stabilize"));
 
             fnb?.NotifyClipModified();
         }

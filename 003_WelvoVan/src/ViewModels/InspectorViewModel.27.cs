@@ -88,6 +88,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 if (stabilizedItem != null)
                 {
                     MediaItem originalItem = clip.MediaItem;
+                    ClipSnapshot before = ClipSnapshot.Capture(clip);
                     // Only the first stabilisation records the original path, so re-stabilising an
                     // already stabilised clip still points back to the true source rather than the
                     // previous output.
@@ -100,9 +101,13 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
                     (Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(clip.Id);
                     // Source start time is passed unchanged for both sides, so the swap assumes
-                    // the stabilised file keeps the source's timing.
-                    _timelineViewModel?.UndoRedoService?.Record(new SwapMediaAction(
-                        _timelineViewModel, clip, originalItem, clip.SourceStartTime, stabilizedItem, clip.SourceStartTime));
+                    // the stabilised file keeps the source's timing. The effect's stabilised state
+                    // is undone and redone with the swap, in the same step.
+                    _timelineViewModel?.UndoRedoService?.Record(new CompoundAction(new List<IUndoableAction>
+                    {
+                        new SwapMediaAction(_timelineViewModel, clip, originalItem, clip.SourceStartTime, stabilizedItem, clip.SourceStartTime),
+                        new ModifyClipFullStateAction(clip, before, ClipSnapshot.Capture(clip), _timelineViewModel.NotifyClipModified)
+                    }, "Stabilize"));
                     _timelineViewModel?.NotifyClipModified();
                 }
             }

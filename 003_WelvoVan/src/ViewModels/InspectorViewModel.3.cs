@@ -184,7 +184,8 @@ namespace WelvoVan.ViewModels
         /// <remarks>Every commit is its own undo step and raises no event of its own, which is what the
         /// coalesce, raiseClipEdited and captureSnapshotAfter flags of the callers ask for.</remarks>
         public void CommitSnapshotAfterEdit(string description = "Modify Clip", bool force = false, bool coalesce = false,
-            bool coalesceTransformRecords = false, bool raiseClipEdited = false, bool captureSnapshotAfter = true)
+            bool coalesceTransformRecords = false, bool raiseClipEdited = false, bool captureSnapshotAfter = true,
+            IEnumerable<IUndoableAction>? withActions = null)
         {
             // With no undo service the captured snapshots are dropped rather than kept, so a later
             // commit cannot pair them with unrelated changes.
@@ -205,7 +206,8 @@ namespace WelvoVan.ViewModels
                 return;
             }
 
-            var actions = new List<IUndoableAction>();
+            // Actions the edit made beside the snapshots (e.g. a media swap) are undone in the same step.
+            var actions = new List<IUndoableAction>(withActions ?? []);
             foreach (var pair in this.fyb)
             {
                 var clip = pair.Key;

@@ -302,6 +302,7 @@ public partial class TimelineViewModel : ObservableObject
         // Only the first stabilizer effect on the clip is used. If the catalog cannot create one,
         // the hard-coded defaults below drive the run instead.
         var existingStab = clip.Effects.FirstOrDefault(e => e.IsStabilizer);
+        bool stabAdded = existingStab == null;
         if (existingStab == null)
         {
             existingStab = ClipEffectCatalog.CreateEffect(LocalizationService.Get("Effect.Stabilize"));
@@ -356,6 +357,10 @@ public partial class TimelineViewModel : ObservableObject
                 ?? throw new InvalidOperationException(LocalizationService.Get("TL.AddedStabUnavailable"));
 
             var oldMediaItem = clip.MediaItem;
+            // The undo state is taken now, without the effect this job added, so undo takes that
+            // effect off again along with the stabilised state.
+            var before = ClipSnapshot.Capture(clip);
+            if (stabAdded) before.Effects?.RemoveAll(e => e.Id == existingStab?.Id);
             if (existingStab != null)
             {
                 // The original path is written only once. Re-stabilizing an already stabilized
@@ -374,9 +379,12 @@ public partial class TimelineViewModel : ObservableObject
             (Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(clip.Id);
 
             // The source offset is the same before and after the swap, because the stabilized file
-            // is frame-aligned with the original.
-            UndoRedoService?.Record(new SwapMediaAction(
-                this, clip, oldMediaItem, clip.SourceStartTime, newMediaItem, clip.SourceStartTime));
+            // is frame-aligned with the original. The effect's state is undone with the swap.
+            UndoRedoService?.Record(new CompoundAction(new List<IUndoableAction>
+            {
+                new SwapMediaAction(this, clip, oldMediaItem, clip.SourceStartTime, newMediaItem, clip.SourceStartTime),
+                new ModifyClipFullStateAction(clip, before, ClipSnapshot.Capture(clip), NotifyClipModified)
+            }, "Stabilize"));
             NotifyClipModified();
 
             AppLogger.LogInfo(string.Format(
