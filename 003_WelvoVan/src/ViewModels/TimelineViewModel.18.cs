@@ -226,7 +226,9 @@ public partial class TimelineViewModel : ObservableObject
             if (isImage || newMediaItem.Type == MediaType.Image)
             {
                 newMediaItem.ThumbnailPath = result.OutputPath;
-                clip.ClipThumbnailPath = result.OutputPath;
+                // The clip shows the item's thumbnail, the output itself: a clip thumbnail path is
+                // deleted by InvalidateAlphaThumbnails below, which would delete the baked image.
+                clip.ClipThumbnailPath = null;
                 clip.ClipFilmstripPath = null;
             }
             clip.InvalidateAlphaThumbnails();
