@@ -133,7 +133,9 @@ namespace WelvoVan.ViewModels
                 // media.
                 var sourceOffset = TimeSpan.FromSeconds(offset.TotalSeconds * speed);
 
-                clip.SourceStartTime += sourceOffset;
+                // A reversed clip plays its source window backwards, so its head is the window's end
+                // and the source start stays.
+                if (!clip.IsReversed) clip.SourceStartTime += sourceOffset;
                 clip.Duration -= offset;
                 clip.RippleKeyframesStartTrim(offset.TotalSeconds);
 
@@ -299,8 +301,10 @@ namespace WelvoVan.ViewModels
                 var keysBefore = ClipSnapshot.Capture(clip);
 
                 // TrimEnd keeps the part before the playhead as the new duration. Motion keys are
-                // rescaled to fit, and SourceStartTime stays as it was.
+                // rescaled to fit, and SourceStartTime stays as it was, unless the clip is reversed:
+                // then its tail plays the window's start, which moves on by the cut.
                 clip.SetDurationWithMotionKeyRescale(offset);
+                if (clip.IsReversed) clip.SourceStartTime += TimeSpan.FromSeconds(remainingDuration.TotalSeconds * (clip.Speed > 0 ? clip.Speed : 1.0));
                 var trimEndTime = clip.EndTime;
 
                 var shifted = new List<(TimelineClip Clip, TimeSpan FromStart, TimeSpan ToStart)>();
