@@ -219,10 +219,13 @@ namespace WelvoVan.Views
                     double speedL = dzg.Speed > 0 ? dzg.Speed : 1.0;
                     // The start can move earlier only as far as source content exists before
                     // SourceStartTime, converted by speed. Example: a source start of 4 s at 2x
-                    // allows 2 s earlier. Still clips can go back to zero.
+                    // allows 2 s earlier. A reversed clip's head plays its source window's end, so
+                    // the room is what lies after that end. Still clips can go back to zero.
                     TimeSpan lowerBoundL = isStillClip
                         ? TimeSpan.Zero
-                        : dzi - TimeSpan.FromSeconds(dzk.TotalSeconds / speedL);
+                        : dzi - TimeSpan.FromSeconds((!dzg.IsReversed ? dzk.TotalSeconds
+                            : dzg.MediaItem.Duration > TimeSpan.Zero ? Math.Max(0, (dzg.MediaItem.Duration - dzk).TotalSeconds - dzj.TotalSeconds * speedL)
+                            : dzi.TotalSeconds * speedL) / speedL);
                     if (rawEdge < lowerBoundL) rawEdge = lowerBoundL;
                     // Keeps at least 50 ms of clip.
                     TimeSpan maxEdge = leftUpperBound - minDur;
@@ -250,9 +253,11 @@ namespace WelvoVan.Views
                         groupClip.StartTime = newSt;
                         groupClip.SetDurationWithMotionKeyRescale(origEnd - newSt);
                         // The source start advances by the timeline shift times speed. Example: +1
-                        // s at 2x means +2 s of source.
+                        // s at 2x means +2 s of source. A reversed clip keeps it: its head is the
+                        // window's end.
                         groupClip.SourceStartTime = isStill
                             ? TimeSpan.Zero
+                            : groupClip.IsReversed ? origSrc
                             : origSrc + TimeSpan.FromSeconds((newSt - origSt).TotalSeconds * gSpeed);
                     }
 
@@ -280,8 +285,10 @@ namespace WelvoVan.Views
                     if (!isStillClip && dzg.MediaItem.Duration > TimeSpan.Zero)
                     {
                         // The end can't run past the remaining source. Example: 10 s of media,
-                        // source start 4 s, speed 2x gives at most 3 s. The minimum is 0.05 s.
-                        double remainingSecs = (dzg.MediaItem.Duration - dzk).TotalSeconds / speedO;
+                        // source start 4 s, speed 2x gives at most 3 s. The minimum is 0.05 s. A
+                        // reversed clip's tail plays the window's start, so it can grow only until
+                        // the source start reaches zero: 3 s at 2x from 4 s gives at most 5 s.
+                        double remainingSecs = dzg.IsReversed ? dzj.TotalSeconds + dzk.TotalSeconds / speedO : (dzg.MediaItem.Duration - dzk).TotalSeconds / speedO;
                         TimeSpan sourceBound = TimeSpan.FromSeconds(Math.Max(0.05, remainingSecs));
                         if (newDur > sourceBound)
                             newDur = sourceBound;
@@ -295,7 +302,7 @@ namespace WelvoVan.Views
                     // Snapping may push past the source end, so the bound is applied again.
                     if (!isStillClip && dzg.MediaItem.Duration > TimeSpan.Zero)
                     {
-                        TimeSpan sourceBound = TimeSpan.FromSeconds(Math.Max(0.05, (dzg.MediaItem.Duration - dzk).TotalSeconds / speedO));
+                        TimeSpan sourceBound = TimeSpan.FromSeconds(Math.Max(0.05, dzg.IsReversed ? dzj.TotalSeconds + dzk.TotalSeconds / speedO : (dzg.MediaItem.Duration - dzk).TotalSeconds / speedO));
                         if (candidateDur > sourceBound)
                             candidateDur = sourceBound;
                     }
@@ -311,10 +318,12 @@ namespace WelvoVan.Views
                         if (groupNewDur < minDur) groupNewDur = minDur;
                         if (!isStill && groupClip.MediaItem.Duration > TimeSpan.Zero)
                         {
-                            TimeSpan bound = TimeSpan.FromSeconds(Math.Max(0.05, (groupClip.MediaItem.Duration - origSrc).TotalSeconds / gSpeed));
+                            TimeSpan bound = TimeSpan.FromSeconds(Math.Max(0.05, groupClip.IsReversed ? origDur.TotalSeconds + origSrc.TotalSeconds / gSpeed : (groupClip.MediaItem.Duration - origSrc).TotalSeconds / gSpeed));
                             if (groupNewDur > bound) groupNewDur = bound;
                         }
                         groupClip.SetDurationWithMotionKeyRescale(groupNewDur);
+                        // A reversed clip's source start moves on by the cut times speed (back by an extension).
+                        if (groupClip.IsReversed && !isStill) groupClip.SourceStartTime = origSrc + TimeSpan.FromSeconds((origDur - groupNewDur).TotalSeconds * gSpeed);
                     }
 
                     if (dxl.Count > 0)
