@@ -547,6 +547,9 @@ namespace WelvoVan.Views
                 // The start, duration and speed are stored so the speed change can be measured and
                 // undone against pre-drag values.
                 _speedDragOriginal.Add((clip, clip.StartTime, clip.Duration, clip.Speed));
+                // Each move rescales the keys; undo puts them back from this.
+                _edgeDragBefore.Clear();
+                _edgeDragBefore[clip] = ClipSnapshot.Capture(clip);
             }
             else
             {

@@ -48,6 +48,7 @@ public partial class TimelineView : UserControl
         if (_edgeMode == EdgeDragMode.Stretch && _dragClip is not null)
         {
             var anySpeedChanged = false;
+            var speedActions = new List<IUndoableAction>();
             // One speed action per stretched clip whose speed moved by more than 0.001 or whose
             // duration changed at all; the tolerance ignores floating-point drift, e.g. 1.0 to
             // 1.0004 records nothing.
@@ -58,10 +59,11 @@ public partial class TimelineView : UserControl
                     anySpeedChanged = true;
                     // The reverse flag is passed as both old and new value because a stretch never
                     // flips direction.
-                    vm.UndoRedoService?.Record(new ModifyClipSpeedAction(clip, vm,
+                    speedActions.Add(new ModifyClipSpeedAction(clip, vm,
                         origSpeed, clip.IsReversed,
                         origDur, clip.Speed, clip.IsReversed, clip.Duration,
                         oldStartTime: origStart, newStartTime: clip.StartTime));
+                    speedActions.Add(new ModifyClipFullStateAction(clip, _edgeDragBefore[clip], ClipSnapshot.Capture(clip), vm.NotifyClipModified));
                 }
             }
             _stretchClips.Clear();
@@ -72,6 +74,7 @@ public partial class TimelineView : UserControl
             // unchanged drag only re-evaluates overlaps.
             if (anySpeedChanged)
             {
+                vm.RecordCompound(speedActions, speedActions[0].Description);
                 vm.UpdateTimelineDuration();
                 vm.NotifyClipDragPreviewRefresh(force: true);
                 vm.NotifyClipModified();
