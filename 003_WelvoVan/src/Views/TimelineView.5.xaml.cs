@@ -410,10 +410,13 @@ namespace WelvoVan.Views
         }
 	    /// <summary>
 	    /// Runs when capture ends for any reason, so cleanup happens on release and on interruption
-	    /// alike.
+	    /// alike. A drag still active (capture taken away before the release) is committed as the
+	    /// release would, so the edit it leaves in place is recorded for undo.
 	    /// </summary>
 	    private void OnClipTrimLostMouseCapture(object sender, MouseEventArgs e)
         {
+            if (dzn != EdgeDragMode.None)
+                OnClipTrimMouseUp(sender, new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left) { RoutedEvent = MouseLeftButtonUpEvent });
             ClearTrimHighlights();
             HideDragStartGuide();
             Mouse.OverrideCursor = null;
