@@ -17,6 +17,8 @@ namespace WelvoVan.Models
         private static readonly SemaphoreSlim _filmstripGenerationSemaphore = new(1, 1);
         public static readonly TimeSpan ProbingPlaceholderDuration = TimeSpan.FromSeconds(5);
         private static bool _filmstripDiggedOut = true;
+        // Zoom and picture height of the last strip the timeline asked for; calls without them reuse these.
+        private double _filmstripPixelsPerSecond = 50, _filmstripClipHeight = 35;
 
         /// <summary>
         /// Returns an independent copy under a new Id. Graphic data, keyframe tracks, child layer
@@ -357,9 +359,9 @@ namespace WelvoVan.Models
                     return;
                 }
 
-                double pps = pixelsPerSecondOverride > 0 ? pixelsPerSecondOverride : 50;
+                double pps = pixelsPerSecondOverride > 0 ? _filmstripPixelsPerSecond = pixelsPerSecondOverride : _filmstripPixelsPerSecond;
                 double tileWidth = durationSnapshot.TotalSeconds * pps;
-                double clipHeight = clipHeightOverride > 0 ? clipHeightOverride : 35;
+                double clipHeight = clipHeightOverride > 0 ? _filmstripClipHeight = clipHeightOverride : _filmstripClipHeight;
                 // The 10 px floor keeps a near-zero aspect ratio from producing a huge column
                 // count.
                 double thumbWidth = Math.Max(10, clipHeight * ar);

@@ -507,6 +507,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             if (TargetClip.MediaItem is not null && TargetClip.MediaItem.Duration > TimeSpan.Zero)
             {
                 TargetClip.Duration = TargetClip.MediaItem.Duration;
+                fnb.RefreshFilmstrip(TargetClip);
                 fnb.UpdateTimelineDuration();
                 fnb.NotifyClipModified();
             }

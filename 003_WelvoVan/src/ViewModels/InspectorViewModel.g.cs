@@ -444,6 +444,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                     time2 = TimeSpan.FromSeconds(0.05);
                 }
                 TargetClip.Duration = time2;
+                editor.RefreshFilmstrip(TargetClip);
                 editor.UpdateTimelineDuration();
                 editor.NotifyClipModified();
             }

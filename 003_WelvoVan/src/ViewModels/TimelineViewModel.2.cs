@@ -138,6 +138,14 @@ public partial class TimelineViewModel : ObservableObject
         }
     }
 
+    /// <summary>Rebuilds one clip's filmstrip at the current zoom and its lane's height, as a zoom
+    /// change does, after an edit changed the span or speed it draws.</summary>
+    public void RefreshFilmstrip(TimelineClip clip)
+    {
+        if (Tracks.FirstOrDefault(t => t.Clips.Contains(clip)) is { } layer)
+            _ = clip.UpdateFilmstripAsync(PixelsPerSecond, layer.Height * clip.ThumbnailHeightRatio);
+    }
+
     public ObservableCollection<TimelineMarker> Markers => jfj;
 
     /// <summary>

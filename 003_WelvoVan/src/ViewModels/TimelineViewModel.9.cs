@@ -440,6 +440,8 @@ namespace WelvoVan.ViewModels
                     RegenerateStillsAsync(clipToSplit, false);
                     RegenerateStillsAsync(newClip, true);
                 }
+                RefreshFilmstrip(clipToSplit);
+                RefreshFilmstrip(newClip);
 
                 AppLogger.LogInfo($"{"\"{"}{clipToSplit.Name}{"\""}{"を"}{"分"}{"割"}{"し"}{"ま"}{"し"}{"た"}{"。"} {PlayheadPosition}", Constants.TimelineSource);
                 // The undo action receives the values captured before mutation, not the current

@@ -346,6 +346,7 @@ public partial class TimelineViewModel
         var delta = clip.EndTime - oldEnd;
         if (ripple && delta != TimeSpan.Zero && Tracks.FirstOrDefault(t => t.Clips.Contains(clip)) is { } track)
             foreach (var c in track.Clips.Where(c => c != clip && c.StartTime >= oldEnd).ToList()) c.StartTime += delta;
+        RefreshFilmstrip(clip);
         UpdateTimelineDuration();
         NotifyClipModified();
     }

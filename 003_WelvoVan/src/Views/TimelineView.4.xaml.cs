@@ -409,6 +409,7 @@ namespace WelvoVan.Views
                     // cleared, then regenerated along with any outbound transition caches.
                     clip.MidFrameThumbnailPath = null;
                     clip.TailFrameThumbnailPath = null;
+                    vm.RefreshFilmstrip(clip);
                     clip.RegenerateStillsAsync(invalidateOutboundTransitionVideoCaches: true, emitDiagnostics: true);
                 }
             }

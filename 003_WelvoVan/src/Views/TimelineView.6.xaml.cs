@@ -56,6 +56,7 @@ public partial class TimelineView : UserControl
                 if (Math.Abs(clip.Speed - origSpeed) > 0.001 || clip.Duration != origDur)
                 {
                     anySpeedChanged = true;
+                    vm.RefreshFilmstrip(clip);
                     // The reverse flag is passed as both old and new value because a stretch never
                     // flips direction.
                     vm.UndoRedoService?.Record(new ModifyClipSpeedAction(clip, vm,
@@ -121,6 +122,7 @@ public partial class TimelineView : UserControl
                 if (clip.StartTime != origStart || clip.Duration != origDur || clip.SourceStartTime != origSrc)
                 {
                     hasChange = true;
+                    vm.RefreshFilmstrip(clip);
 
                     // The ripple is attached only to the dragged clip's action, so undoing that
                     // one step restores both the trim and the moved neighbours; other clips get
