@@ -57,7 +57,7 @@ public static class UnifiedFrameServer
             {
                 Percentage = p,
                 Stage = stage,
-                TotalFrames = (long)Math.Round(job.TotalSeconds * (job.FrameRate > 0 ? job.FrameRate : 30.0)),
+                TotalFrames = Math.Max(1L, job.FrameCount),
             });
         }
 
@@ -95,10 +95,10 @@ public static class UnifiedFrameServer
         double rate = job.FrameRate > 0 ? job.FrameRate : 30.0;
         double rangeStartSec = job.RangeStart.TotalSeconds;
         double rangeEndSec = job.RangeEnd.TotalSeconds;
-        // Frame count rounds the range length times the rate and is never below one, so an empty
-        // or inverted range still emits a single frame. Example: a 10.01 s range at 29.97 fps
-        // gives round(299.99...) = 300 frames.
-        long frameCount = Math.Max(1L, (long)Math.Round((rangeEndSec - rangeStartSec) * rate));
+        // Frame count is the job's grid count (the -t below is its duration) and is never below
+        // one, so an empty or inverted range still emits a single frame. Example: a 1.06 s range
+        // at 25 fps gives 26.5, rounded up to 27 frames.
+        long frameCount = Math.Max(1L, job.FrameCount);
 
         string gridStr = job.GridDuration.ToString("g", Inv);
         string encArgs = UnifiedFrameServer.BuildEncoderArgs(job, encoder, hasAudio);
