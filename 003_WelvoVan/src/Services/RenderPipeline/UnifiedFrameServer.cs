@@ -109,6 +109,8 @@ public static class UnifiedFrameServer
         string args =
             $"-y -f rawvideo -pix_fmt bgra -s {safeWidth}x{safeHeight} -r {job.FrameRateStr} " +
             $"-i - {audioTrackStr}{AppConstants.CommandLine}{encArgsPad}{AppConstants.CommandLine}{encArgs} " +
+            // The BGRA frames are converted with the BT.709 matrix that the tags name.
+            $"-vf scale=out_color_matrix=bt709:out_range=tv{RenderPipelineConstants.CodecHdrColorspace} " +
             $"-r {job.FrameRateStr} -video_track_timescale 11664000 -t {gridStr} \"{job.OutputPath}\"";
 
         AppLogger.LogInfo($"[RenderPipeline] Unified renderer assembled FFmpeg command args: {args}");
