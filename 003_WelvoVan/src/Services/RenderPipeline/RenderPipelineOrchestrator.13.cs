@@ -80,7 +80,9 @@ public static partial class RenderPipelineOrchestrator
             baseLabel = next;
             clipIndex++;
         }
-        filters.Add($"{baseLabel}format=yuv420p[vout]");
+        // HD output is tagged BT.709 (BuildNativeCodecArgs), so it is converted with that matrix too.
+        string hdMatrix = h >= 720 || w >= 1280 ? "scale=out_color_matrix=bt709:out_range=tv," : string.Empty;
+        filters.Add($"{baseLabel}{hdMatrix}format=yuv420p[vout]");
 
         string audioMap = job.IncludeAudio ? BuildAudioMix(job, audioClips, inputs, filters) : string.Empty;
         return (inputs, filters, "-map \"[vout]\"", audioMap);
