@@ -131,7 +131,9 @@ namespace WelvoVan.Models
                 // cannot reuse the cached opaque image.
                 TryDeleteThumbnail(ClipFilmstripPath);
                 ClipFilmstripPath = null;
-                TryDeleteThumbnail(ClipThumbnailPath);
+                // The media item's own thumbnail (for an image, the image file itself) is shared
+                // with the pool, and is not the clip's to delete.
+                if (ClipThumbnailPath != MediaItem?.ThumbnailPath) TryDeleteThumbnail(ClipThumbnailPath);
                 ClipThumbnailPath = null;
                 UpdateStartThumbnailAsync();
                 UpdateFilmstripAsync(0, 0);
