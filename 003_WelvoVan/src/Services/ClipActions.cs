@@ -529,6 +529,7 @@ namespace WelvoVan.Services
             _clip.IsReversed = _newIsReversed;
             _clip.Duration = _newDuration;
             _clip.StartTime = _newStartTime;
+            _timeline.RefreshFilmstrip(_clip);
             // The timeline length is recomputed because a change in speed changes the clip's
             // duration.
             _timeline.UpdateTimelineDuration();
@@ -542,6 +543,7 @@ namespace WelvoVan.Services
             _clip.IsReversed = _oldIsReversed;
             _clip.Duration = _oldDuration;
             _clip.StartTime = _oldStartTime;
+            _timeline.RefreshFilmstrip(_clip);
             _timeline.UpdateTimelineDuration();
             _timeline.NotifyClipModified();
             _onChanged?.Invoke();

@@ -72,6 +72,7 @@ namespace WelvoVan.Services
             if (!target.Clips.Contains(_secondClip))
                 target.Clips.Add(_secondClip);
             _timeline.SelectClipProgrammatically(_secondClip);
+            _timeline.RefreshFilmstrip(_firstClip);
             _timeline.UpdateTimelineDuration();
             _timeline.NotifyClipModified();
         }
@@ -96,6 +97,7 @@ namespace WelvoVan.Services
             _firstClip.FadeOutDuration = _originalFadeOutDuration;
             _firstClip.FadeOutTransition = _originalFadeOutTransition;
             _timeline.SelectClipProgrammatically(_firstClip);
+            _timeline.RefreshFilmstrip(_firstClip);
             _timeline.UpdateTimelineDuration();
             _timeline.NotifyClipModified();
         }

@@ -204,6 +204,7 @@ namespace WelvoVan.Services
             // Selecting the clip on both redo and undo keeps the trimmed clip in focus whichever
             // way the step runs.
             _timeline.SelectClipProgrammatically(_clip);
+            _timeline.RefreshFilmstrip(_clip);
             _timeline.UpdateTimelineDuration();
             _timeline.NotifyClipModified();
         }
@@ -214,6 +215,7 @@ namespace WelvoVan.Services
             _clip.Duration = _oldDuration;
             _clip.SourceStartTime = _oldSourceStartTime;
             _timeline.SelectClipProgrammatically(_clip);
+            _timeline.RefreshFilmstrip(_clip);
             _timeline.UpdateTimelineDuration();
             _timeline.NotifyClipModified();
         }
@@ -278,6 +280,7 @@ namespace WelvoVan.Services
                 shiftedClip.StartTime = newTime;
             }
 
+            _timeline.RefreshFilmstrip(_clip);
             _timeline.UpdateTimelineDuration();
             _timeline.NotifyClipModified();
             // The thumbnail call is not awaited; the action returns before the thumbnail refresh
@@ -296,6 +299,7 @@ namespace WelvoVan.Services
                 shiftedClip.StartTime = oldTime;
             }
 
+            _timeline.RefreshFilmstrip(_clip);
             _timeline.UpdateTimelineDuration();
             _timeline.NotifyClipModified();
             // The start thumbnail is refreshed on undo too, because the source start time may have
