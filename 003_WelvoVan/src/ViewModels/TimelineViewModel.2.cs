@@ -112,9 +112,9 @@ public partial class TimelineViewModel : ObservableObject
     /// Rebuilds thumbnail filmstrips for any clip whose interval now intersects the
     /// playhead's viewport window. Triggered after a zoom change so the filmstrip
     /// resolution matches the new pixels-per-second; without this rebuild the strip
-    /// would stay pixelated even after the user zoomed in.
+    /// would stay pixelated even after the user zoomed in. A lane height change calls it too.
     /// </summary>
-    private void RefreshFilmstripsForZoom()
+    internal void RefreshFilmstripsForZoom()
     {
         double pps = PixelsPerSecond;
         // A zero or negative zoom would give a meaningless filmstrip resolution, so nothing is

@@ -246,6 +246,7 @@ public partial class TimelineViewModel
         if (Math.Abs(LayerHeightScale - 1.0) > 0.001) return;
         double height = Math.Max(TimelineLayer.MinHeight, availableHeight / Tracks.Count);
         foreach (var t in Tracks.Where(t => !t.IsHeightCustomised)) t.Height = Math.Min(height, TimelineLayer.DefaultHeight);
+        RefreshFilmstripsForZoom();
     }
 
     #endregion

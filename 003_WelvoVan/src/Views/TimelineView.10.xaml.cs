@@ -456,6 +456,7 @@ namespace WelvoVan.Views
             if (trackHeightChanges.Count > 0)
             {
                 vm.UndoRedoService?.Record(new SetTrackHeightsAction(trackHeightChanges));
+                vm.RefreshFilmstripsForZoom();
             }
         }
 

@@ -320,6 +320,7 @@ namespace WelvoVan.Views
 
             GetTimelineViewModel()?.UndoRedoService?.Record(
                 new WelvoVan.Services.SetTrackHeightsAction(changes));
+            GetTimelineViewModel()?.RefreshFilmstripsForZoom();
         }
 
         // --- Keep the header column width in sync with the left panel ---

@@ -341,6 +341,7 @@ public partial class TimelineView : UserControl
                 if (changedTracks.Count > 0)
                 {
                     viewModel.UndoRedoService?.Record(new SetTrackHeightsAction(changedTracks));
+                    viewModel.RefreshFilmstripsForZoom();
                 }
 
                 // Sync global slider - find first of selected or hovered else first track
