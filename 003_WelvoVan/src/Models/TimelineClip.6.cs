@@ -131,9 +131,9 @@ namespace WelvoVan.Models
                 // cannot reuse the cached opaque image.
                 TryDeleteThumbnail(ClipFilmstripPath);
                 ClipFilmstripPath = null;
-                // The media item's own thumbnail (for an image, the image file itself) is shared
-                // with the pool, and is not the clip's to delete.
-                if (ClipThumbnailPath != MediaItem?.ThumbnailPath) TryDeleteThumbnail(ClipThumbnailPath);
+                // The media item's own thumbnail is shared with the pool, and an image clip's
+                // thumbnail is the image (or its proxy) itself: neither is the clip's to delete.
+                if (MediaItem?.Type != MediaType.Image && ClipThumbnailPath != MediaItem?.ThumbnailPath) TryDeleteThumbnail(ClipThumbnailPath);
                 ClipThumbnailPath = null;
                 UpdateStartThumbnailAsync();
                 UpdateFilmstripAsync(0, 0);
