@@ -366,7 +366,7 @@ namespace WelvoVan.Services
         }
 
         /// <summary>
-        /// Collects the old .flex proxies from the old render folders under Videos and Temp into
+        /// Collects the old proxies (name.proxy.ext, as ProxyService names them) from the old render folders under Videos and Temp into
         /// Proxies; other files there may be the user's renders, which the proxy cache cleanup
         /// would delete. MyVideos may be blank, in which case only the Temp folder is scanned.
         /// </summary>
@@ -389,7 +389,7 @@ namespace WelvoVan.Services
                 {
                     if (!System.IO.Directory.Exists(oldDir)) continue;
 
-                    string[] files = System.IO.Directory.GetFiles(oldDir, "*.flex", System.IO.SearchOption.TopDirectoryOnly);
+                    string[] files = System.IO.Directory.GetFiles(oldDir, "*.proxy.*", System.IO.SearchOption.TopDirectoryOnly);
                     foreach (string file in files)
                     {
                         try
