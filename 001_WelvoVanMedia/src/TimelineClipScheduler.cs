@@ -770,7 +770,7 @@ public sealed class TimelineClipScheduler : IDisposable
             {
                 DecodedFrame cached = _reverseCache[ci];
                 double dist = Math.Abs(cached.TimestampSeconds - sourceSeconds);
-                if (dist < bestDist)
+                if (dist < bestDist && cached.TimestampSeconds < segment.SourceOutSeconds)
                 {
                     bestDist = dist;
                     best = cached;
@@ -782,7 +782,10 @@ public sealed class TimelineClipScheduler : IDisposable
         ResetReverseCacheLocked();
         _reverseCacheFilePath = segment.FilePath;
 
-        DecodedFrame? first = _activeDecoder.SeekToTime(TimeSpan.FromSeconds(sourceSeconds));
+        // The seek lands on the first frame at or after its target, so it aims one frame (two half
+        // steps) early: the frame just before the target is in the window, and the nearest frame
+        // of the segment can be picked.
+        DecodedFrame? first = _activeDecoder.SeekToTime(TimeSpan.FromSeconds(sourceSeconds - 2 * FrameStepSeconds()));
         if (first is null)
             return null;
 
@@ -813,7 +816,7 @@ public sealed class TimelineClipScheduler : IDisposable
         {
             DecodedFrame cached = _reverseCache[ci];
             double dist = Math.Abs(cached.TimestampSeconds - sourceSeconds);
-            if (dist < matchDist)
+            if (dist < matchDist && cached.TimestampSeconds < segment.SourceOutSeconds)
             {
                 matchDist = dist;
                 bestMatch = cached;
