@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using System;
-using System.Linq;
 using WelvoVan.Models;
 
 namespace WelvoVan.ViewModels
@@ -24,13 +23,9 @@ namespace WelvoVan.ViewModels
         partial void OnAudioVolumeChanged(double value) => OnPropertyChanged(nameof(Volume));
 
         /// <summary>
-        /// A finished proxy replaces the source of every layer showing that media, so the layers are
-        /// re-announced and the view rebinds their sources.
+        /// A finished proxy replaces the source of every clip showing that media, so each clip's
+        /// decode source is resolved again and the frame at the playhead redrawn.
         /// </summary>
-        public void HandleProxyCompleted(MediaItem item)
-        {
-            if (_layers.Any(l => ReferenceEquals(l.BoundClip?.MediaItem, item)))
-                OnPropertyChanged(nameof(VisualLayers));
-        }
+        public void HandleProxyCompleted(MediaItem item) => MainViewModel?.NotifyPreviewSourcePolicyChanged();
     }
 }
