@@ -189,6 +189,9 @@ public partial class MediaItem : ObservableObject
     [ObservableProperty] private string? _waveformPath;
     [ObservableProperty] private string? _waveformImagePath;
 
+    /// <summary>The probe's pixel format tells whether the media carries alpha.</summary>
+    partial void OnPixelFormatChanged(string value) => HasAlpha = WelvoVan.Media.PixelFormats.HasAlpha(value);
+
     /// <summary>
     /// The pool card shows <see cref="Thumbnail"/>; a thumbnail file set later (project load, the
     /// first-frame extraction, relink) becomes that bitmap, decoded small and frozen for any thread.
