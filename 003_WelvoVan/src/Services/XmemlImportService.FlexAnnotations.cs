@@ -13,7 +13,7 @@ public static partial class XmemlImportService
     {
         if (flexNode == null) return;
 
-        // ClipProject identifiers (id, color, z-index).
+        // ClipProject identifiers (id, color, z-index, split flags, modifier target).
         var projectNode = flexNode.Element("Clip");
         if (projectNode != null)
         {
@@ -26,6 +26,10 @@ public static partial class XmemlImportService
                 clip.ColorHex = colorHex;
             if (int.TryParse(projectNode.Element("ZIndex")?.Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var z))
                 clip.ZIndex = z;
+            clip.IsSplitHead = bool.TryParse(projectNode.Element("IsSplitHead")?.Value, out var sh) && sh;
+            clip.IsSplitTail = bool.TryParse(projectNode.Element("IsSplitTail")?.Value, out var st) && st;
+            if (Guid.TryParse(projectNode.Element("ModifiesClipId")?.Value, out var modId))
+                clip.ModifiesClipId = modId;
         }
 
         // Transform: position, scale, rotation, opacity, blend mode, flips, bypass, motion.
@@ -479,6 +483,7 @@ public static partial class XmemlImportService
                 AnimationType = graphicNode.Element("AnimationType")?.Value ?? "None",
                 AnimationExitType = graphicNode.Element("AnimationExitType")?.Value ?? "None",
                 AnimationEndPercent = ParseDouble(graphicNode.Element("AnimationEndPercent")?.Value, 100.0),
+                AnimationExitStartPercent = ParseDouble(graphicNode.Element("AnimationExitStartPercent")?.Value, 75.0),
                 AnimationEasing = graphicNode.Element("AnimationEasing")?.Value ?? "EaseOut",
                 TypingMode = graphicNode.Element("TypingMode")?.Value ?? "CharacterLevel",
                 AnimationFadeInOut = bool.TryParse(graphicNode.Element("AnimationFadeInOut")?.Value, out var fadeIO) && fadeIO,
@@ -490,6 +495,7 @@ public static partial class XmemlImportService
                 Padding = ParseDouble(graphicNode.Element("Padding")?.Value, 20.0),
                 BackgroundWidth = ParseDouble(graphicNode.Element("BackgroundWidth")?.Value, 0.0),
                 BackgroundHeight = ParseDouble(graphicNode.Element("BackgroundHeight")?.Value, 0.0),
+                UseRichText = !bool.TryParse(graphicNode.Element("UseRichText")?.Value, out var grt) || grt,
                 FillColorHex = graphicNode.Element("FillColor")?.Value ?? "#FF0055FF",
                 StrokeColorHex = graphicNode.Element("StrokeColor")?.Value ?? "#FFFFFF",
                 StrokeThickness = ParseDouble(graphicNode.Element("StrokeThickness")?.Value, 2.0),
@@ -539,6 +545,8 @@ public static partial class XmemlImportService
             if (hcf is not null && !string.IsNullOrWhiteSpace(hcf)) clip.HeadCrossfadeEasing = hcf;
             var tcf = audioNode.Element("TailCrossfadeEasing")?.Value;
             if (tcf is not null && !string.IsNullOrWhiteSpace(tcf)) clip.TailCrossfadeEasing = tcf;
+            if (ParseDouble(audioNode.Element("ShadowedFadeInDuration")?.Value) is double sfi) clip.ShadowedFadeInDuration = TimeSpan.FromSeconds(sfi);
+            if (ParseDouble(audioNode.Element("ShadowedFadeOutDuration")?.Value) is double sfo) clip.ShadowedFadeOutDuration = TimeSpan.FromSeconds(sfo);
         }
     }
 }
