@@ -458,21 +458,26 @@ public sealed class NestedTimelineExpander
         // The nest's fade only applies to clips starting within 50 ms of the nest start; the fade
         // out likewise applies only to clips ending within 50 ms of its end. The edges are those of
         // the window in host time, since a nest inside a nest keeps its own times in its parent,
-        // and its fade lengths shrink by its parent's speed (speed over its own).
-        if (nestClip.FadeInDuration > TimeSpan.Zero
+        // and its fade lengths shrink by its parent's speed (speed over its own). A nest inside a
+        // reversed nest runs backwards in host time, so its fade in and fade out swap ends.
+        var flip = (mirror != null) != nestClip.IsReversed;
+        var (inLen, outLen) = flip ? (nestClip.FadeOutDuration, nestClip.FadeInDuration) : (nestClip.FadeInDuration, nestClip.FadeOutDuration);
+        var (inName, outName) = flip ? (nestClip.FadeOutTransition, nestClip.FadeInTransition) : (nestClip.FadeInTransition, nestClip.FadeOutTransition);
+        var (inEase, outEase) = flip ? (nestClip.FadeOutEasing, nestClip.FadeInEasing) : (nestClip.FadeInEasing, nestClip.FadeOutEasing);
+        if (inLen > TimeSpan.Zero
             && dst.StartTime <= nestStart + TimeSpan.FromMilliseconds(50))
         {
-            dst.FadeInDuration = nestClip.FadeInDuration * (nestClip.Speed > 0 ? nestClip.Speed : 1.0) / speed;
-            dst.FadeInTransition = nestClip.FadeInTransition;
-            dst.FadeInEasing = nestClip.FadeInEasing;
+            dst.FadeInDuration = inLen * (nestClip.Speed > 0 ? nestClip.Speed : 1.0) / speed;
+            dst.FadeInTransition = inName;
+            dst.FadeInEasing = inEase;
         }
 
-        if (nestClip.FadeOutDuration > TimeSpan.Zero
+        if (outLen > TimeSpan.Zero
             && dst.EndTime >= nestEnd - TimeSpan.FromMilliseconds(50))
         {
-            dst.FadeOutDuration = nestClip.FadeOutDuration * (nestClip.Speed > 0 ? nestClip.Speed : 1.0) / speed;
-            dst.FadeOutTransition = nestClip.FadeOutTransition;
-            dst.FadeOutEasing = nestClip.FadeOutEasing;
+            dst.FadeOutDuration = outLen * (nestClip.Speed > 0 ? nestClip.Speed : 1.0) / speed;
+            dst.FadeOutTransition = outName;
+            dst.FadeOutEasing = outEase;
         }
 
         // The nest's keyframe tracks are copied only onto children that have no keyframes of their
