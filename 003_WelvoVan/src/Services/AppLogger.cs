@@ -70,7 +70,8 @@ namespace WelvoVan.Services
         /// </summary>
         private const long _maxLogFileSizeBytes = 8 * 1024 * 1024;
         /// <summary>
-        /// Number of newest daily logs, and separately of crash logs, that survive CleanupOldLogs.
+        /// Number of newest daily logs, and separately of rotated (.old) and of crash logs, that survive
+        /// CleanupOldLogs.
         /// </summary>
         private const int _maxRotatedFiles = 5;
 
@@ -224,6 +225,15 @@ namespace WelvoVan.Services
                 for (int i = _maxRotatedFiles; i < dailyFiles.Count; i++)
                 {
                     try { dailyFiles[i].Delete(); } catch { }
+                }
+
+                // Size rotation renames a full daily log to ".old"; those are kept the same way.
+                var rotatedFiles = di.GetFiles("WelvoVan_Log_*.old")
+                                     .OrderByDescending(f => f.LastWriteTime)
+                                     .ToList();
+                for (int i = _maxRotatedFiles; i < rotatedFiles.Count; i++)
+                {
+                    try { rotatedFiles[i].Delete(); } catch { }
                 }
 
                 var crashFiles = di.GetFiles("WelvoVan_Crash_Log_*.txt")
