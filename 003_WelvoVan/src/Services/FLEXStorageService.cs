@@ -111,7 +111,7 @@ namespace WelvoVan.Services
                 }
                 catch (Exception ex)
                 {
-                    try { AppLogger.LogError("StorageService", "Migration initialization failed", ex); } catch { }
+                    try { AppLogger.LogError("Migration initialization failed", "StorageService", ex); } catch { }
                 }
             }
         }

@@ -223,7 +223,7 @@ namespace WelvoVan.ViewModels
                 catch (Exception ex)
                 {
                     StatusMessage = "공유용 저장 실패: " + ex.Message;
-                    AppLogger.LogError("ProjectSettings", "Failed to collect and save project", ex);
+                    AppLogger.LogError("Failed to collect and save project", "ProjectSettings", ex);
                     AppDialog.Show(ownerWindow, "공유용 저장에 실패했습니다.\n" + ex.Message, "공유용 저장 실패", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }

@@ -435,8 +435,8 @@ namespace WelvoVan.Views
                     if (!_nativePipeline.IsRunning &&
                         _viewModel.NativeEngineAvailable)
                     {
-                        AppLogger.LogError("Preview",
-                            "Native engine failed to start; using WPF pipeline.", null);
+                        AppLogger.LogError("Native engine failed to start; using WPF pipeline.",
+                            "Preview", null);
                         _viewModel.NativeEngineAvailable = false;
                         _viewModel.NativeEngineEngaged = false;
                     }
