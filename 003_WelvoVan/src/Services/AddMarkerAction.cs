@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using WelvoVan.Models;
 
 namespace WelvoVan.Services;
@@ -12,7 +13,8 @@ public class AddMarkerAction : IUndoableAction
     private readonly string _name;
     /// <summary>
     /// Holds the marker instance that was added, so Undo removes that exact object and not another
-    /// marker at the same time.
+    /// marker at the same time. A rename or drag on the ruler swaps in a new instance; Undo then
+    /// removes the marker at the added time.
     /// </summary>
     private TimelineMarker? _createdMarker;
 
@@ -40,9 +42,12 @@ public class AddMarkerAction : IUndoableAction
 
     public void Undo()
     {
-        if (_createdMarker != null && _markers.Contains(_createdMarker))
+        var marker = _createdMarker != null && _markers.Contains(_createdMarker)
+            ? _createdMarker
+            : _markers.FirstOrDefault(m => m.Time == _position);
+        if (marker != null)
         {
-            _markers.Remove(_createdMarker);
+            _markers.Remove(marker);
         }
     }
 }

@@ -404,9 +404,10 @@ public partial class TimelineViewModel : ObservableObject
         // One marker per exact time; adding at a time that already has one does nothing and
         // records no undo.
         if (Markers.Any(m => m.Time == PlayheadPosition)) return;
-        TimelineMarker newMarker = new() { Time = PlayheadPosition };
-        Markers.Add(newMarker);
-        UndoRedoService?.Record(new AddMarkerAction(Markers, PlayheadPosition));
+        // The action adds the marker itself, so it holds the instance that Undo removes.
+        AddMarkerAction addAction = new(Markers, PlayheadPosition, new TimelineMarker().Name);
+        addAction.Execute();
+        UndoRedoService?.Record(addAction);
         AppLogger.LogInfo($"Marker added at {PlayheadPosition}", "Marker");
     }
 

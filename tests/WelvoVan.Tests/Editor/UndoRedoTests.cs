@@ -38,6 +38,18 @@ public class UndoRedoTests
     }
 
     [Fact]
+    public void AddedMarker_RenamedOnTheRuler_IsRemovedByUndo()
+    {
+        var markers = new ObservableCollection<TimelineMarker>();
+        var undo = new UndoRedoService();
+        undo.Execute(new AddMarkerAction(markers, TimeSpan.FromSeconds(1), "Marker"));
+        // The name editor swaps in a new instance, as TimelineView.CommitMarkerName does.
+        markers[0] = new TimelineMarker { Time = TimeSpan.FromSeconds(1), Name = "Intro" };
+        Assert.True(undo.Undo());
+        Assert.Empty(markers);
+    }
+
+    [Fact]
     public void FailedUndo_StaysUndoableAndHistoryKeepsTheNewest500()
     {
         var undo = new UndoRedoService();
