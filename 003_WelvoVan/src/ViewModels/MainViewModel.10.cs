@@ -567,6 +567,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             RescaleGraphicsForResolution(ProjectWidth, ProjectHeight, newWidth, newHeight);
             ProjectWidth = newWidth;
             ProjectHeight = newHeight;
+            if (IsLandscapeMode != (newWidth >= newHeight)) ApplyOrientationFlags(newWidth >= newHeight, newWidth < newHeight);
         }
 
         if (fpsChanged)

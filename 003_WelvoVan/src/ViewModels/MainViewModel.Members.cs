@@ -256,6 +256,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         RescaleGraphicsForResolution(ProjectWidth, ProjectHeight, width, height);
         ProjectWidth = width;
         ProjectHeight = height;
+        if (IsLandscapeMode != (width >= height)) ApplyOrientationFlags(width >= height, width < height);
         RefreshAfterProjectSettingsChange();
         if (markModified) MarkModified();
     }
