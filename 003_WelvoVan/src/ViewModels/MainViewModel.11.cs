@@ -102,6 +102,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             Preview.CanvasWidth = value;
         }
+        if (MediaPool is not null) MediaPool.ProjectWidth = value;
     }
 
     partial void OnProjectHeightChanged(int value)
@@ -110,6 +111,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             Preview.CanvasHeight = value;
         }
+        if (MediaPool is not null) MediaPool.ProjectHeight = value;
     }
 
     partial void OnProjectFpsChanged(double value)
