@@ -74,7 +74,7 @@ public partial class TimelineViewModel
     // A rename is a metadata change: the tab strip and the nest items in the pool follow it.
     private Action<TimelineSequence>? TimelineRenamed => jic;
 
-    public double ProjectFps { get; set; } = 25.0;
+    [ObservableProperty] private double projectFps = 25.0;
     public double TimelineDurationMs => TimelineDuration.TotalMilliseconds;
     public List<TimelineClip> SelectedClips => GetSelectedClips();
 
