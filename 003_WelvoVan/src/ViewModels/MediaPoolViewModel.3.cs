@@ -184,6 +184,7 @@ namespace WelvoVan.ViewModels
             // IndexOf returns -1 when the bin is not in Bins; undo then reinserts it at the top
             // instead of at an invalid index.
             if (originalIndex < 0) originalIndex = 0;
+            var removal = new RemoveMediaBinAction(this, bin, originalIndex);
 
             // Items are unbinned before the bin leaves Bins, so no item is left pointing to a bin
             // id that no longer exists.
@@ -196,7 +197,7 @@ namespace WelvoVan.ViewModels
             RefreshBinState();
             RaisePoolCountsChanged();
 
-            UndoRedoService?.Record(new RemoveMediaBinAction(this, bin, originalIndex));
+            UndoRedoService?.Record(removal);
 
             StatusMessage = inBin > 0
                 ? $"{Strings.Status_Deleted} '{bin.Name}'{Strings.ExtractAudio_Done_Sep} {inBin} {(inBin == 1 ? Strings.Item_Singular : Strings.Item_Plural)} {Strings.Status_Removed}"
