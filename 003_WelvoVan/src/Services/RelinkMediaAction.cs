@@ -56,9 +56,8 @@ public class RelinkMediaAction : IUndoableAction
 
     public void Execute()
     {
-        // Execute always clears ProxyDisabled while keeping the old proxy path, active and
-        // suppressed flags, pixel format and bit depth.
-        ApplyState(_newPath, _newFileName, _oldProxyPath, _oldProxyActive, _oldProxySuppressed, false, _oldPixelFormat, _oldBitDepth);
+        // As the relink itself: the old file's proxy and format data are cleared with the path.
+        ApplyState(_newPath, _newFileName, null!, false, false, false, string.Empty, 0);
     }
 
     public void Undo()
