@@ -85,6 +85,7 @@ public partial class MediaItem : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveVideoSourcePath))]
+    [NotifyPropertyChangedFor(nameof(IsMissing))]
     private string _filePath = string.Empty;
 
     [ObservableProperty]
@@ -149,7 +150,8 @@ public partial class MediaItem : ObservableObject
     // Pool state.
     [ObservableProperty] private bool _isSelected;
     [ObservableProperty] private bool _isOnTimeline;
-    [ObservableProperty] private bool _isMissing;
+    /// <summary>A file item whose file is not on disk (moved or deleted); a relink to a present file clears it.</summary>
+    public bool IsMissing => !string.IsNullOrEmpty(FilePath) && !File.Exists(FilePath);
     [ObservableProperty] private bool _isMediaLoading;
     [ObservableProperty] private MediaItemState _state;
 
