@@ -348,9 +348,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void OnMediaPropForDirty(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName != null && DirtyMediaPropsSet.Contains(e.PropertyName)) MarkModified();
-        // Switching a proxy on or off (pool, timeline, undo) changes the file the preview decodes;
-        // the redraw is queued on the UI thread, after the toggle has set all of the item's fields.
-        if (e.PropertyName == nameof(MediaItem.IsProxyActive))
+        // Switching a proxy on or off (pool, timeline, undo) or relinking the item changes the file
+        // the preview decodes; the redraw is queued on the UI thread, after the toggle has set all
+        // of the item's fields.
+        if (e.PropertyName is nameof(MediaItem.IsProxyActive) or nameof(MediaItem.FilePath))
             Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(NotifyPreviewSourcePolicyChanged));
     }
 
