@@ -40,6 +40,7 @@ public class AddMediaBinAction : IUndoableAction
     public void Undo()
     {
         _pool.Bins.Remove(_bin);
+        if (_pool.ActiveBinId == _bin.Id) _pool.ActiveBinId = null;
         _pool.RefreshBinState();
     }
 }
