@@ -204,10 +204,11 @@ namespace WelvoVan.Views
             if (e.Key == Key.M && Keyboard.Modifiers == ModifierKeys.None && !IsTextEditingContext(e))
             {
                 vm.AddMarker();
-                // The new marker is assumed to be the last item in the list, so its name editor
-                // opens next to it.
-                if (vm.Markers.Count > 0)
-                    ShowMarkerNameEditor(vm.Markers[vm.Markers.Count - 1]);
+                // The editor opens on the marker at the playhead: the new one, or the one already
+                // there when AddMarker added nothing.
+                var playheadMarker = vm.Markers.FirstOrDefault(m => m.Time == vm.PlayheadPosition);
+                if (playheadMarker != null)
+                    ShowMarkerNameEditor(playheadMarker);
                 e.Handled = true;
                 return;
             }
