@@ -666,8 +666,8 @@ public class RenameMarkerAction : IUndoableAction
     private void ApplyName(string name)
     {
         var target = _target;
-        // The marker found earlier is reused while it is still in the collection, so Undo renames
-        // the same object even though its name has changed.
+        // The instance put in place by the last rename is reused while it is still in the
+        // collection, so Undo renames the same marker even though its name has changed.
         if (target == null || !_markers.Contains(target))
         {
             // The lookup uses the old name first, then any marker at that time.
@@ -676,8 +676,10 @@ public class RenameMarkerAction : IUndoableAction
         }
         // If no marker exists at the position, the rename does nothing.
         if (target == null) return;
-        _target = target;
-        target.Name = name;
+        // A new instance replaces the marker, as the name editor does, so the collection's
+        // replace notification makes the ruler redraw the name.
+        _target = new TimelineMarker { Time = target.Time, Name = name };
+        _markers[_markers.IndexOf(target)] = _target;
     }
 }
 

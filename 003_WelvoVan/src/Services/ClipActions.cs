@@ -679,8 +679,8 @@ namespace WelvoVan.Services
         private readonly TimeSpan _oldTime;
         private readonly TimeSpan _newTime;
         /// <summary>
-        /// The marker that was moved is remembered, so later calls move that same marker even when
-        /// another marker shares the time.
+        /// The instance put in place by the last move is remembered, so later calls move that same
+        /// marker even when another marker shares the time.
         /// </summary>
         private TimelineMarker? _attachedMarker;
 
@@ -715,8 +715,10 @@ namespace WelvoVan.Services
             if (marker == null)
                 return;
 
-            _attachedMarker = marker;
-            marker.Time = toTime;
+            // A new instance replaces the marker, as the ruler drag does, so the collection's
+            // replace notification makes the ruler redraw it at its new time.
+            _attachedMarker = new TimelineMarker { Time = toTime, Name = marker.Name };
+            _markers[_markers.IndexOf(marker)] = _attachedMarker;
         }
     }
 }
