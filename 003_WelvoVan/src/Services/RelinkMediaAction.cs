@@ -80,6 +80,8 @@ public class RelinkMediaAction : IUndoableAction
         _item.ProxyDisabled = proxyDisabled;
         _item.PixelFormat = pixelFormat;
         _item.BitDepth = bitDepth;
+        if (_item.Type == MediaType.Audio || _item.HasAudioStream)
+            _ = System.Threading.Tasks.Task.Run(() => MediaWaveformService.EnsureWaveformAsync(_item));
         _pool.RefreshAfterMediaPoolMutation();
     }
 }

@@ -588,6 +588,9 @@ public partial class MediaPoolViewModel : ObservableObject
 
         if (item.Type == MediaType.Video)
             _ = Task.Run(item.ExtractThumbnailsAsync);
+        // Peaks are keyed by path: the new file's peaks replace the old ones, and clips follow.
+        if (item.Type == MediaType.Audio || item.HasAudioStream)
+            _ = Task.Run(() => MediaWaveformService.EnsureWaveformAsync(item));
 
         // The collection itself is unchanged, so bindings to MediaItems are refreshed by hand to
         // show the item's new path.
