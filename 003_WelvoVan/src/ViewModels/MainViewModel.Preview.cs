@@ -437,11 +437,7 @@ public partial class MainViewModel
                     bool isInTailOverlap = clip.TailOverlapSpan > TimeSpan.Zero && playhead >= clip.EndTime - clip.TailOverlapSpan;
                     string headTransitionKind = clip.HeadCrossfadeTransition;
                     string tailTransitionKind = clip.TailCrossfadeTransition;
-                    // An empty head kind counts as a plain crossfade, as do the menu's Fade and the
-                    // timeline's Cross Dissolve.
-                    bool headIsCrossfade = string.IsNullOrEmpty(headTransitionKind)
-                        || string.Equals(headTransitionKind, WelvoVan.Models.TransitionKind.Crossfade, StringComparison.OrdinalIgnoreCase)
-                        || headTransitionKind is WelvoVan.Models.TransitionKind.Fade or WelvoVan.Models.TransitionKind.CrossDissolve;
+                    bool headIsCrossfade = IsCrossfadeKind(headTransitionKind);
                     bool isCrossfade = isHeadIn | isInTailOverlap;
 
                     if (isCrossfade)
@@ -518,9 +514,7 @@ public partial class MainViewModel
                             var outStart = clip.StartTime + clip.TailOverlapStart;
                             var outEnd = clip.StartTime + clip.TailOverlapEnd;
                             double rawProgress = WelvoVan.Services.TransitionMath.FractionInWindow(playhead, outStart, outEnd);
-                            bool tailIsCrossfade = string.IsNullOrEmpty(tailTransitionKind)
-                                || string.Equals(tailTransitionKind, WelvoVan.Models.TransitionKind.Crossfade, StringComparison.OrdinalIgnoreCase)
-                                || tailTransitionKind is WelvoVan.Models.TransitionKind.Fade or WelvoVan.Models.TransitionKind.CrossDissolve;
+                            bool tailIsCrossfade = IsCrossfadeKind(tailTransitionKind);
                             double tailCarry = 1.0;
                             if (tailIsCrossfade)
                                 tailCarry = Math.Clamp(1.0 - rawProgress, 0.0, 1.0);
@@ -546,7 +540,7 @@ public partial class MainViewModel
                         // Fades with a non-dissolve transition type keep full opacity, because the
                         // transition itself handles the reveal. Rotate fade-outs are the exception
                         // and ramp over the final 40% of eased progress.
-                        if (transitionType != null && transitionType is not (WelvoVan.Models.TransitionKind.Crossfade or WelvoVan.Models.TransitionKind.Fade or WelvoVan.Models.TransitionKind.CrossDissolve) && !WelvoVan.Models.TransitionKind.IsDipToColour(transitionType))
+                        if (!IsCrossfadeKind(transitionType) && !WelvoVan.Models.TransitionKind.IsDipToColour(transitionType))
                         {
                             if (string.Equals(transitionType, WelvoVan.Models.TransitionKind.Rotate, StringComparison.OrdinalIgnoreCase) & isTailOut)
                                 clipFadeFactor = Math.Clamp((1.0 - easedProgress) / 0.4, 0.0, 1.0);
@@ -810,4 +804,13 @@ public partial class MainViewModel
             Preview.NotifyLayersUpdated();
         }
     }
+
+    /// <summary>
+    /// An empty kind counts as a plain crossfade, as do the menu's Fade and the timeline's Cross
+    /// Dissolve; the kinds are compared ignoring case, as the other kinds of the preview are.
+    /// </summary>
+    private static bool IsCrossfadeKind(string? kind) => string.IsNullOrEmpty(kind)
+        || string.Equals(kind, WelvoVan.Models.TransitionKind.Crossfade, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(kind, WelvoVan.Models.TransitionKind.Fade, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(kind, WelvoVan.Models.TransitionKind.CrossDissolve, StringComparison.OrdinalIgnoreCase);
 }
