@@ -457,10 +457,9 @@ public partial class PreviewVisualLayer : ObservableObject
             }
 
             // Without a noise effect the mono frame is still returned; NoiseGrainOpacity is 0
-            // then, so it does not show. This assumes izb was already built, otherwise the
-            // null-forgiving access throws.
+            // then, so it does not show. Before any layer has built the frames there is none.
             int idx = Math.Abs(izd) % 8;
-            return izb![idx];
+            return izb?[idx];
         }
     }
 
