@@ -1040,7 +1040,7 @@ namespace WelvoVan.Services
                 new XElement("fade_out_duration", clip.FadeOutDuration.TotalSeconds.ToString("0.000", Inv)),
                 new XElement("FadeInTransition", clip.FadeInTransition.ToString()),
                 new XElement("FadeOutTransition", clip.FadeOutTransition.ToString()),
-                new XElement("CrossfadeTransition", clip.CrossfadeTransition.ToString()),
+                new XElement("CrossfadeTransition", clip.CrossfadeTransition ?? string.Empty),
                 new XElement("crossfade_edge", clip.CrossfadeEdge.ToString()),
                 new XElement("FadeInEasing", clip.FadeInEasing ?? "linear"),
                 new XElement("FadeOutEasing", clip.FadeOutEasing ?? "linear"),
