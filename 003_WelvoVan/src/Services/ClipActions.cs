@@ -148,6 +148,14 @@ namespace WelvoVan.Services
             _clipIndex = _timeline.GetClipIndex(trackIndex, clip);
         }
 
+        /// <summary>For a clip on a track of any sequence, the open one or another.</summary>
+        public DeleteClipAction(TimelineViewModel timeline, TimelineClip clip, TimelineLayer track)
+            : this(timeline, clip, timeline.Tracks.IndexOf(track))
+        {
+            _trackId = track.Id;
+            _clipIndex = track.Clips.IndexOf(clip);
+        }
+
         public void Execute()
         {
             var targetTrack = _timeline.FindTrackById(_trackId, _trackIndex);

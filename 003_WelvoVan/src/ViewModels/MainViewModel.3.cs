@@ -56,9 +56,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Removes every timeline clip whose media path matches a removed media item. It then records
-    /// one compound undo step that also carries the media pool's pending removal, so a single undo
-    /// restores both the media and the clips.
+    /// Removes every clip, in every sequence, whose media path matches a removed media item. It
+    /// then records one compound undo step that also carries the media pool's pending removal, so
+    /// a single undo restores both the media and the clips.
     /// </summary>
     private void OnMediaItemsRemovalRequested(IReadOnlyList<MediaItem> removedMedia)
     {
@@ -73,7 +73,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // while enumerating it would throw.
         var clipsToRemove = new List<(TimelineLayer layer, TimelineClip clip)>();
 
-        foreach (var track in Timeline.Tracks)
+        // Every sequence, nests included, as the pool's usage check counts them: the open one
+        // through Tracks, the others through their own Tracks.
+        foreach (var track in Timeline.Tracks.Concat(Timeline.Timelines.Where(s => !ReferenceEquals(s, Timeline.ActiveTimeline)).SelectMany(s => s.Tracks)))
         {
             foreach (var clip in track.Clips)
             {
@@ -98,9 +100,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             var clip = item.clip;
 
             // The delete action is built before the clip is removed, so it keeps the clip's slot;
-            // its undo puts the clip back on the same track.
-            int trackIndex = Timeline.Tracks.IndexOf(track);
-            allActions.Add(new DeleteClipAction(Timeline, clip, trackIndex));
+            // its undo puts the clip back on the same track, in whichever sequence it stands.
+            allActions.Add(new DeleteClipAction(Timeline, clip, track));
             track.Clips.Remove(clip);
         }
 
