@@ -1005,7 +1005,6 @@ namespace WelvoVan.Services
                     new XElement("AnimationType", grpData.AnimationType ?? string.Empty),
                     new XElement("AnimationExitType", grpData.AnimationExitType ?? string.Empty),
                     new XElement("AnimationEndPercent", grpData.AnimationEndPercent.ToString("0.000", Inv)),
-                    new XElement("AnimationExitStartPercent", grpData.AnimationExitStartPercent.ToString("0.000", Inv)),
                     new XElement("AnimationEasing", grpData.AnimationEasing ?? string.Empty),
                     new XElement("TypingMode", grpData.TypingMode ?? string.Empty),
                     new XElement("AnimationFadeInOut", grpData.AnimationFadeInOut ? "true" : "false"),
@@ -1017,7 +1016,6 @@ namespace WelvoVan.Services
                     new XElement("Padding", grpData.Padding.ToString("0.000", Inv)),
                     new XElement("BackgroundWidth", grpData.BackgroundWidth.ToString("0.000", Inv)),
                     new XElement("BackgroundHeight", grpData.BackgroundHeight.ToString("0.000", Inv)),
-                    new XElement("UseRichText", grpData.UseRichText ? "true" : "false"),
                     new XElement("ShapeType", grpData.ShapeType.ToString()),
                     new XElement("FillColor", grpData.FillColorHex ?? string.Empty),
                     new XElement("StrokeColor", grpData.StrokeColorHex ?? string.Empty),
@@ -1064,7 +1062,6 @@ namespace WelvoVan.Services
                 new XElement("CropBottom", clip.CropBottom.ToString("0.000", Inv)),
                 new XElement("CropCornerRadius", clip.CropCornerRadius.ToString("0.000", Inv)),
                 new XElement("CropRotation", clip.CropRotation.ToString("0.000", Inv)),
-                new XElement("CropFeather", clip.CropFeather.ToString("0.000", Inv)),
                 new XElement("CropEnabled", (clip.CropTrack?.Enabled ?? true) ? "true" : "false")
             );
 

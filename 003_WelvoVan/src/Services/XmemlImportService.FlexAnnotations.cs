@@ -102,7 +102,6 @@ public static partial class XmemlImportService
         clip.CropBottom = ParseDouble(cropNode?.Element("CropBottom")?.Value, 0.0);
         clip.CropCornerRadius = ParseDouble(cropNode?.Element("CropCornerRadius")?.Value, 0.0);
         clip.CropRotation = ParseDouble(cropNode?.Element("CropRotation")?.Value, 0.0);
-        clip.CropFeather = ParseDouble(cropNode?.Element("CropFeather")?.Value, 0.0);
         clip.CropTrackEnabled = !bool.TryParse(cropNode?.Element("CropEnabled")?.Value, out var cre) || cre;
         clip.CropKeyframes = cropNode?.Element("CropKeyframes")?.Elements("keyframe").Select(k => new ProjectCropKeyframe
         {
@@ -483,7 +482,6 @@ public static partial class XmemlImportService
                 AnimationType = graphicNode.Element("AnimationType")?.Value ?? "None",
                 AnimationExitType = graphicNode.Element("AnimationExitType")?.Value ?? "None",
                 AnimationEndPercent = ParseDouble(graphicNode.Element("AnimationEndPercent")?.Value, 100.0),
-                AnimationExitStartPercent = ParseDouble(graphicNode.Element("AnimationExitStartPercent")?.Value, 75.0),
                 AnimationEasing = graphicNode.Element("AnimationEasing")?.Value ?? "EaseOut",
                 TypingMode = graphicNode.Element("TypingMode")?.Value ?? "CharacterLevel",
                 AnimationFadeInOut = bool.TryParse(graphicNode.Element("AnimationFadeInOut")?.Value, out var fadeIO) && fadeIO,
@@ -495,7 +493,6 @@ public static partial class XmemlImportService
                 Padding = ParseDouble(graphicNode.Element("Padding")?.Value, 20.0),
                 BackgroundWidth = ParseDouble(graphicNode.Element("BackgroundWidth")?.Value, 0.0),
                 BackgroundHeight = ParseDouble(graphicNode.Element("BackgroundHeight")?.Value, 0.0),
-                UseRichText = !bool.TryParse(graphicNode.Element("UseRichText")?.Value, out var grt) || grt,
                 FillColorHex = graphicNode.Element("FillColor")?.Value ?? "#FF0055FF",
                 StrokeColorHex = graphicNode.Element("StrokeColor")?.Value ?? "#FFFFFF",
                 StrokeThickness = ParseDouble(graphicNode.Element("StrokeThickness")?.Value, 2.0),
