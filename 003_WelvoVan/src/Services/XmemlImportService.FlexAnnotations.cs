@@ -13,7 +13,7 @@ public static partial class XmemlImportService
     {
         if (flexNode == null) return;
 
-        // ClipProject identifiers (id, color, z-index, split flags, modifier target).
+        // Clip identifiers (id, color, z-index, split flags, modifier target).
         var projectNode = flexNode.Element("Clip");
         if (projectNode != null)
         {
