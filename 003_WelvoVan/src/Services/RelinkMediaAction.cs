@@ -56,7 +56,9 @@ public class RelinkMediaAction : IUndoableAction
 
     public void Execute()
     {
-        // As the relink itself: the old file's proxy and format data are cleared with the path.
+        // The relink itself and its redo: the old file's proxy job stops, and its proxy and format
+        // data are cleared with the path.
+        ProxyService.CancelProxy(_item);
         ApplyState(_newPath, _newFileName, null!, false, false, false, string.Empty, 0);
     }
 
@@ -80,6 +82,7 @@ public class RelinkMediaAction : IUndoableAction
         _item.ProxyDisabled = proxyDisabled;
         _item.PixelFormat = pixelFormat;
         _item.BitDepth = bitDepth;
+        // Peaks are keyed by path: the path's own peaks replace the others, and clips follow.
         if (_item.Type == MediaType.Audio || _item.HasAudioStream)
             _ = System.Threading.Tasks.Task.Run(() => MediaWaveformService.EnsureWaveformAsync(_item));
         _pool.RefreshAfterMediaPoolMutation();

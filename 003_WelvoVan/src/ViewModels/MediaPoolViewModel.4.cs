@@ -571,26 +571,13 @@ public partial class MediaPoolViewModel : ObservableObject
             item.PixelFormat, item.BitDepth,
             newPath, Path.GetFileName(newPath));
 
-        // The proxy and format data belong to the old file, so they are reset before the path
-        // switches and are filled again from the new file.
-        ProxyService.CancelProxy(item);
-        item.ProxyFilePath = null;
-        item.IsProxyActive = false;
-        item.IsProxyGenerating = false;
-        item.ProxySuppressed = false;
-        item.ProxyDisabled = false;
-        item.PixelFormat = string.Empty;
-        item.BitDepth = 0;
-        item.FilePath = newPath;
-        item.FileName = Path.GetFileName(newPath);
-
+        // The proxy and format data belong to the old file, so the action resets them as it
+        // switches the path, and they are filled again from the new file.
+        action.Execute();
         UndoRedoService?.Record(action);
 
         if (item.Type == MediaType.Video)
             _ = Task.Run(item.ExtractThumbnailsAsync);
-        // Peaks are keyed by path: the new file's peaks replace the old ones, and clips follow.
-        if (item.Type == MediaType.Audio || item.HasAudioStream)
-            _ = Task.Run(() => MediaWaveformService.EnsureWaveformAsync(item));
 
         // The collection itself is unchanged, so bindings to MediaItems are refreshed by hand to
         // show the item's new path.
