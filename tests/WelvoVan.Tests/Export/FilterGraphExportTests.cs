@@ -145,15 +145,9 @@ public class FilterGraphExportTests : IDisposable
         // shows; left in project pixels it would lie past the canvas and be skipped.
         clip = Clip(Make("red.png", $"color=red:s={W}x{H}"), 0, ("PositionX", 1300.0));
         Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, FrameServerCover(clip, 1280, 720, 1280 / 1920.0));
-    }
-
-    [Fact]
-    public void FrameServerSegments_LeaveThePillarboxOfA4By3ClipToTheTrackBelow()
-    {
         // A 4:3 clip at scale 1 is fitted to 1440x1080 on a 1920x1080 canvas, so the track below
         // shows on either side and must not be skipped.
-        var clip = Clip(Make("red.png", "color=red:s=240x180"), 0);
-        Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, FrameServerCover(clip));
+        Assert.Equal(WelvoVan.Media.LayerOcclusion.Kind.Transparent, FrameServerCover(Clip(Make("red.png", "color=red:s=240x180"), 0)));
     }
 
     /// <summary>How the frame server's compositor takes the clip's one segment (UnifiedFrameServer.BuildSegments) on a 1920x1080 canvas, or a given export size and its scale from the project.</summary>
@@ -215,6 +209,18 @@ public class FilterGraphExportTests : IDisposable
         byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
         Assert.All(Px(160, 90), p => Assert.InRange(p, 50, 85));
         Assert.All(Px(10, 10).Zip(new byte[] { 74, 212, 74 }), p => Assert.InRange(p.First, p.Second - 15, p.Second + 15));
+    }
+
+    [Fact]
+    public void CrossfadeOfTwoClipsOnATrack_IsOneDissolveWithNoDipInItsMiddle()
+    {
+        var red = Clip(Make("red.mp4", $"color=red:s={W}x{H}:r=10"), 0, ("Duration", TimeSpan.FromSeconds(0.7)), ("TailOverlapSpan", TimeSpan.FromSeconds(0.4)));
+        var blue = Clip(Make("blue.mp4", $"color=blue:s={W}x{H}:r=10"), 0, ("StartTime", TimeSpan.FromSeconds(0.3)), ("HeadOverlapSpan", TimeSpan.FromSeconds(0.4)));
+
+        byte[] rgb = Export(red, blue);
+
+        // Halfway through the 0.3..0.7 s overlap, the preview's crossfade shows each clip at one half.
+        Assert.All(rgb[((90 * W + 160) * 3)..((90 * W + 160) * 3 + 3)].Zip(new byte[] { 128, 0, 128 }), p => Assert.InRange(p.First, p.Second - 3, p.Second + 3));
     }
 
     [Fact]

@@ -25,6 +25,9 @@ public static partial class RenderPipelineOrchestrator
         var inputs = new List<string>();
         var filters = new List<string> { $"color=c=black:s={w}x{h}:r={job.FrameRateStr}:d={F(duration)},format=rgba[base0]" };
         var bridgedEdges = new HashSet<(Guid, bool)>();
+        // Two overlapping clips of a track are joined by one xfade instead of fading each on its own.
+        var bridges = FindCrossfadeBridges(visualClips, bridgedEdges);
+        var outgoing = new Dictionary<ClipRenderContext, (string Label, double Start)>();
 
         string baseLabel = "[base0]";
         int clipIndex = 0;
@@ -47,6 +50,19 @@ public static partial class RenderPipelineOrchestrator
             string outLabel = string.Empty;
             BuildClipFilterChain(clip, filters, bridgedEdges, ref outLabel, w, h, clipInput, fps, clipIndex == 0,
                 TimeSpan.FromSeconds(start), clipIndex, $"track{clip.TrackIndex}", null, tempDir, scaleFactor);
+            // The clip a crossfade leads into joins the outgoing clip's held-back chain, drawn from that clip's start.
+            if (bridges.Find(b => b.Next == clip) is { } into && outgoing.Remove(into.Prev, out var from))
+            {
+                filters.Add($"{from.Label}{outLabel}xfade=transition={into.XFade}:duration={F(into.OverlapSeconds)}:offset={F(start - Math.Max(0.0, from.Start))}[xf{clipIndex}]");
+                (outLabel, start) = ($"[xf{clipIndex}]", from.Start);
+            }
+            // A clip that crossfades into a later one within the range waits for it.
+            if (bridges.Find(b => b.Prev == clip) is { } onward && onward.NextIndex > onward.PrevIndex && (onward.Next.StartTime - job.RangeStart).TotalSeconds < duration)
+            {
+                outgoing[clip] = (outLabel, start);
+                clipIndex++;
+                continue;
+            }
 
             // Clips that went through the post-transform path already carry their placement.
             bool placed = clip.IsTransformBeforeMask || clip.HasPostTransformEffects;
