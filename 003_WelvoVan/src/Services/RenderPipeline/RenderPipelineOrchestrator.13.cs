@@ -51,9 +51,11 @@ public static partial class RenderPipelineOrchestrator
             BuildClipFilterChain(clip, filters, bridgedEdges, ref outLabel, w, h, clipInput, fps, clipIndex == 0,
                 TimeSpan.FromSeconds(start), clipIndex, $"track{clip.TrackIndex}", null, tempDir, scaleFactor);
             // The clip a crossfade leads into joins the outgoing clip's held-back chain, drawn from that clip's start.
+            // xfade takes frames of one size, so each side (a turned clip is larger) is centred on the canvas as the overlay centres it.
             if (bridges.Find(b => b.Next == clip) is { } into && outgoing.Remove(into.Prev, out var from))
             {
-                filters.Add($"{from.Label}{outLabel}xfade=transition={into.XFade}:duration={F(into.OverlapSeconds)}:offset={F(start - Math.Max(0.0, from.Start))}[xf{clipIndex}]");
+                string fit = $"pad='max(iw,{w})':'max(ih,{h})':(ow-iw)/2:(oh-ih)/2:color=black@0,crop={w}:{h}";
+                filters.Add($"{from.Label}{fit}[xa{clipIndex}];{outLabel}{fit}[xb{clipIndex}];[xa{clipIndex}][xb{clipIndex}]xfade=transition={into.XFade}:duration={F(into.OverlapSeconds)}:offset={F(start - Math.Max(0.0, from.Start))}[xf{clipIndex}]");
                 (outLabel, start) = ($"[xf{clipIndex}]", from.Start);
             }
             // A clip that crossfades into a later one within the range waits for it.
