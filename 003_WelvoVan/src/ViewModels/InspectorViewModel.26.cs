@@ -72,6 +72,7 @@ namespace WelvoVan.ViewModels
                 WelvoVan.Localization.LocalizationHelper.Get("CollapseShrink"),
             };
 
+        private static readonly HashSet<string> ExcludedPaletteEffectNames = new(StringComparer.OrdinalIgnoreCase) { ClippingMaskEffectName };
         /// <summary>
         /// Built once per process by BuildEffectPalette and shared by every instance; changes to it
         /// are seen by all inspectors.

@@ -116,7 +116,6 @@ public partial class InspectorViewModel
     private const string PositionXPropertyName = nameof(PositionX);
     private const string TransformPositionXParamKey = "offsetX";
     private const string ClippingMaskEffectName = "Clipping Mask";
-    private static readonly HashSet<string> ExcludedPaletteEffectNames = new(StringComparer.OrdinalIgnoreCase) { ClippingMaskEffectName };
     private static class EasingLibrary { public const string Linear = Constants.EasingLinear; }
     private static class KeyframeEasing { public const string Default = Constants.EasingLinear; }
     private static class AnimationExitTypes { public const string None = "None"; }
