@@ -41,6 +41,7 @@ namespace WelvoVan.Views
 
         private bool _refitScheduled;
         private bool _isClosingAfterSave;
+        private bool _settingsApplied;
         private DispatcherTimer? _queueToastTimer;
         private bool _timelineDebugEnabled = false;
         private bool _isUpdateAvailable = false;
@@ -422,6 +423,7 @@ namespace WelvoVan.Views
 
             // Now safe to sync preview from persisted settings (IsLandscapeMode etc.)
             _viewModel.ApplyLoadedSettings();
+            _settingsApplied = true;
             AppLogger.LogUiLayoutAndSettings(this, _viewModel, "OnMainWindowLoaded:settings-synced");
 
 
@@ -645,6 +647,8 @@ namespace WelvoVan.Views
 
         private void SaveWindowSettings()
         {
+            // Until OnMainWindowLoaded applies the stored settings the window holds defaults only.
+            if (!_settingsApplied) return;
             var settings = _settingsService.CurrentSettings;
             settings.IsMaximized = (WindowState == WindowState.Maximized);
             settings.IsLandscapeMode = _viewModel.IsLandscapeMode;
