@@ -140,6 +140,10 @@ namespace WelvoVan.Views
             {
                 var _ = Path.GetFileName(ffmpegPath);
             }
+            // FFmpeg's shared libraries (ffmpeg/bin, PATH, FFMPEG_SHARED_DIR) are looked for once here,
+            // before any decoder, thumbnail or export needs them; without them the editor still starts.
+            try { WelvoVan.Media.FFmpegLoader.Initialize(); }
+            catch (Exception ex) { AppLogger.LogWarning("FFmpeg shared libraries not found: " + ex.Message, nameof(SplashScreenWindow)); }
             await Task.Delay(100);
 
             UpdateStatus((Bxm.Qpl.Xxn()), (Bxm.Qpl.Xxo()), 40.0);
