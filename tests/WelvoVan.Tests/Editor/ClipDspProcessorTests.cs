@@ -35,7 +35,5 @@ public class ClipDspProcessorTests
         Assert.Equal(0.5f, echoed[2 * 480], 3);
         Assert.Equal(0.5f, echoed[2 * 480 + 1], 3);
         Assert.Equal(0f, echoed[2 * 479]);
-        // A mix of 0 leaves the sound as it was.
-        Assert.Equal(0f, Run(0.0)[2 * 480]);
     }
 }

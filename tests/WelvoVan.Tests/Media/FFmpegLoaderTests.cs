@@ -4,22 +4,28 @@ using Xunit;
 
 namespace WelvoVan.Tests.Media;
 
+// PATH is emptied for a moment: no other test may start ffmpeg meanwhile.
+[CollectionDefinition(nameof(FFmpegLoaderTests), DisableParallelization = true), Collection(nameof(FFmpegLoaderTests))]
 public class FFmpegLoaderTests
 {
     [Fact]
     public void Initialize_TakesTheExplicitFolderAndFailsWithoutOne()
     {
         var dir = Directory.CreateTempSubdirectory("ffmpeg-libs").FullName;
+        var (shared, path) = (Environment.GetEnvironmentVariable("FFMPEG_SHARED_DIR"), Environment.GetEnvironmentVariable("PATH"));
         try
         {
             Environment.SetEnvironmentVariable("FFMPEG_SHARED_DIR", dir);
             Assert.Equal(dir, FFmpegLoader.Initialize());
+            // Nothing named and nothing on PATH (only the empty folder): the libraries are not found.
             Environment.SetEnvironmentVariable("FFMPEG_SHARED_DIR", null);
+            Environment.SetEnvironmentVariable("PATH", dir);
             Assert.Throws<InvalidOperationException>(() => FFmpegLoader.Initialize());
         }
         finally
         {
-            Environment.SetEnvironmentVariable("FFMPEG_SHARED_DIR", null);
+            Environment.SetEnvironmentVariable("FFMPEG_SHARED_DIR", shared);
+            Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(dir, true);
         }
     }
@@ -33,7 +39,7 @@ public class FFmpegLoaderTests
         {
             foreach (var lib in new[] { "AVUtilLib", "SwScaleLib", "AVFormatLib", "AVCodecLib" })
                 File.WriteAllBytes(Path.Combine(dir, Strings.T("FFmpeg." + lib)), []);
-            Environment.SetEnvironmentVariable("PATH", path + Path.PathSeparator + dir);
+            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
             Assert.Equal(dir, FFmpegLoader.Initialize());
         }
         finally

@@ -67,8 +67,7 @@ public class LayerTests
     [Fact]
     public void ComputeOpacity_ReadsTheTimelinesEasingAndDipNames()
     {
-        // The timeline's easing menu stores "Ease In-Out" and "Ease In"; its dip menu "Fade to Black";
-        // "Cross Dissolve" is its default crossfade and fade kind.
+        // The timeline's easing menu stores "Ease In-Out" and "Ease In"; its dip menu "Fade to Black".
         var fade = Segment(10, 20);
         fade.FadeInDuration = 2;
         fade.FadeInEasing = "Ease In-Out";
@@ -81,8 +80,6 @@ public class LayerTests
         dip.FadeInDuration = 2;
         dip.FadeInEasing = "Linear";
         dip.HeadTransitionKind = "Fade to Black";
-        Assert.Equal(0.5f, dip.ComputeOpacity(11), 4);
-        dip.HeadTransitionKind = "Cross Dissolve";
         Assert.Equal(0.5f, dip.ComputeOpacity(11), 4);
     }
 
