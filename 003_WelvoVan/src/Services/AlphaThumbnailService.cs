@@ -265,7 +265,7 @@ public static class AlphaThumbnailService
                     }
 
                     var source = CreateBgraBitmap(cell, cellWidth, cellHeight);
-                    // Names are 1-based and zero-padded to three digits, such as 001. Indexes of
+                    // Names are 1-based and zero-padded to two digits, such as 01. Indexes of
                     // failed slices are skipped and not renumbered, so the returned count can be
                     // less than the highest file number.
                     var outFile = Path.Combine(outputDir, $"{baseName}{i + 1:00}.png");
