@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Diagnostics;
+using System.Reflection;
 using Xunit;
 
 namespace WelvoVan.Tests.Export;
@@ -23,9 +24,48 @@ public class FrameServerExportTests
         await (Task)editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!.GetMethod("ExecuteAsync")!
             .Invoke(null, [job, none, none, encoder, "ffmpeg", dir, null, null, CancellationToken.None])!;
 
-        // 1.06 s at 25 fps is 26.5 frames on the grid, so 27 (the -t is 1.08 s); the frame server fed 26.
+        // 1.06 s at 25 fps is 26.5 frames on the grid, so the frame server feeds 27 and all of them
+        // are written (the -t is 1.08 s).
         using var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -count_frames -show_entries stream=nb_read_frames,color_space -of csv=p=0 \"{Path.Combine(dir, "out.mp4")}\"") { RedirectStandardOutput = true })!;
         Assert.Equal("bt709,27", probe.StandardOutput.ReadToEnd().Trim());
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void CrossfadeOfTwoPlainClips_TakesTheFrameServerWithTheIncomingClipOnTheOtherLaneAndOnTop()
+    {
+        var editor = FilterGraphExportTests.Editor;
+        string dir = Directory.CreateTempSubdirectory("fs").FullName, png = Path.Combine(dir, "red.png");
+        Process.Start("ffmpeg", $"-v error -f lavfi -i color=red:s=64x36 -frames:v 1 \"{png}\"")!.WaitForExit();
+        Type context = editor.GetType("WelvoVan.Services.RenderPipeline.ClipRenderContext", true)!;
+        var clips = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(context))!;
+        foreach (var (start, head) in new[] { (0.0, 0.0), (1.5, 0.5) })
+        {
+            object clip = Activator.CreateInstance(context)!;
+            foreach (var (name, value) in new (string, object)[] { ("SourcePath", png), ("StartTime", TimeSpan.FromSeconds(start)),
+                         ("Duration", TimeSpan.FromSeconds(2)), ("HeadOverlapSpan", TimeSpan.FromSeconds(head)) })
+                context.GetProperty(name)!.SetValue(clip, value);
+            clips.Add(clip);
+        }
+
+        // The back-end chosen (PrecomputeStage) for an MP4 of clips with the default look "None".
+        object job = Activator.CreateInstance(editor.GetType("WelvoVan.Services.RenderPipeline.RenderJob", true)!)!;
+        Type stateType = editor.GetType("WelvoVan.Services.RenderPipeline.Stages.RenderJobState", true)!;
+        object state = stateType.GetMethod("Of")!.Invoke(null, [job])!;
+        object encoder = Activator.CreateInstance(editor.GetType("WelvoVan.Services.RenderPipeline.DetectedEncoder", true)!)!;
+        encoder.GetType().GetProperty("Name")!.SetValue(encoder, "libx264");
+        stateType.GetProperty("Encoder")!.SetValue(state, encoder);
+        stateType.GetProperty("VisualContexts")!.SetValue(state, clips);
+        object stage = Activator.CreateInstance(editor.GetType("WelvoVan.Services.RenderPipeline.Stages.PrecomputeStage", true)!)!;
+        ((Task)stage.GetType().GetMethod("ibe")!.Invoke(stage, [job])!).Wait();
+        Assert.True((bool)stateType.GetProperty("UseFrameServer")!.GetValue(state)!);
+
+        // Its segments (BuildSegments), as the preview's: the incoming clip takes the track's other
+        // lane, so both clips are decoded in the overlap, and the lower rank, so it is drawn on top.
+        var built = editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
+            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [clips, 1920, 1080, 1.0])!;
+        var segments = (List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!;
+        Assert.Equal(new[] { (0, 1), (1, 0) }, segments.Select(s => (s.TrackIndex, s.VisualRank)));
         Directory.Delete(dir, true);
     }
 }

@@ -231,7 +231,7 @@ public static class ClipMotionEvaluator
             if (ctx.SkipVideo) continue;
             if (ctx.Has3D || ctx.HasMotionEffects || ctx.HasFilter) return false;
             if (!string.IsNullOrEmpty(ctx.LutPath)) return false;
-            if (!string.IsNullOrEmpty(ctx.CreativeLook) &&
+            if (!string.IsNullOrEmpty(ctx.CreativeLook) && ctx.CreativeLook != Constants.CreativeLooks.None &&
                 !string.Equals(ctx.CreativeLook, "Flex Neutral", StringComparison.OrdinalIgnoreCase))
             {
                 return false;

@@ -86,6 +86,7 @@ public static class UnifiedFrameServer
 
         // Build segment list for Stage 4 decode graph + layer compositor
         var (segments, contextLookup) = BuildSegments(visualContexts, job.CanvasWidth, job.CanvasHeight, posScale);
+        var ranks = segments.ToDictionary(s => s.Id, s => s.VisualRank);
         AppLogger.LogInfo($"[RenderPipeline] Mapped {segments.Count} timeline segments (Canvas: {job.CanvasWidth}x{job.CanvasHeight}).");
 
         // Pre-flight: sanitize dimensions — FFmpeg requires even frame bounds
@@ -208,7 +209,7 @@ public static class UnifiedFrameServer
 
                 try
                 {
-                    ComposeActiveStackCached(activeFrameResult?.Stack, contextLookup, visualContexts,
+                    ComposeActiveStackCached(activeFrameResult?.Stack, contextLookup, ranks, visualContexts,
                         currentTimelineTime, outMap, safeWidth, safeHeight,
                         converterCache, converterPool, rasterizedSurfaces, rate, gpuCompositor, posScale);
 
@@ -304,6 +305,7 @@ public static class UnifiedFrameServer
     private static unsafe void ComposeActiveStackCached(
         IReadOnlyList<LayerVideoEntry>? stack,
         Dictionary<long, ClipRenderContext> contextLookup,
+        Dictionary<long, int> ranks,
         IReadOnlyList<ClipRenderContext> visualContexts,
         double currentTime,
         FrameSurface dst,
@@ -503,8 +505,11 @@ public static class UnifiedFrameServer
                 return;
             }
 
-            // Z-order: highest TrackIndex first → earliest paint cycle → furthest back.
-            unifiedInputs.Sort(static (a, b) => b.Entry.TrackIndex.CompareTo(a.Entry.TrackIndex));
+            // Z-order by the preview's rank (BuildSegments; a graphic takes its track's plain rank):
+            // highest rank first → earliest paint cycle → furthest back.
+            int Rank(GpuStackCompositor.UnifiedLayerInput u) => ranks.TryGetValue(u.Entry.SegmentId, out int r)
+                ? r : u.Entry.TrackIndex * WelvoVan.ViewModels.MainViewModel.MaxPreviewLayers + 1;
+            unifiedInputs.Sort((a, b) => Rank(b).CompareTo(Rank(a)));
 
             // GPU path: composite + read back into dst.
             if (gpuCompositor is not null &&
@@ -644,6 +649,8 @@ public static class UnifiedFrameServer
         var lookup = new Dictionary<long, ClipRenderContext>();
 
         long nextId = 1;
+        ClipRenderContext? previous = null;
+        int rankLane = 0;
         // Segment ids are assigned in track order and then start order. The lookup maps each id
         // back to its context for motion evaluation.
         foreach (var ctx in contexts.OrderBy(c => c.TrackIndex).ThenBy(c => c.StartTime))
@@ -651,6 +658,14 @@ public static class UnifiedFrameServer
             // Graphic clips are composited separately from rasterized images, so they never become
             // decoded segments.
             if (ctx.SkipVideo || ctx.IsGraphic) continue;
+            // As in the preview's native segments (MainViewModel.BuildNativeSegments): a clip that
+            // starts before the previous clip of its track ends, or has a head overlap, enters by a
+            // crossfade. It takes the track's other lane (TrackIndex*2 or *2+1), so both clips of the
+            // overlap are decoded, and the lower rank of the track's block of MaxPreviewLayers, so it
+            // is drawn over the outgoing clip.
+            bool startsWithHeadOverlap = previous?.TrackIndex == ctx.TrackIndex &&
+                (ctx.StartTime < previous.EndTime || ctx.HeadOverlapSpan > TimeSpan.Zero);
+            previous = ctx;
 
             string? rawFile = ctx.EffectiveSourcePath;
             if (string.IsNullOrEmpty(rawFile) || !File.Exists(rawFile)) continue;
@@ -675,6 +690,7 @@ public static class UnifiedFrameServer
             bool alphaFormat = System.IO.Path.GetExtension(rawFile).Equals(AppConstants.ProresFourFourFourFourExtension, StringComparison.OrdinalIgnoreCase)
                             || System.IO.Path.GetExtension(rawFile).Equals(AppConstants.ProresFourFourFourFourXqExtension, StringComparison.OrdinalIgnoreCase);
 
+            rankLane = startsWithHeadOverlap && rankLane == ctx.TrackIndex * 2 ? ctx.TrackIndex * 2 + 1 : ctx.TrackIndex * 2;
             var seg = new TimelineSegment
             {
                 Id = nextId++,
@@ -684,8 +700,9 @@ public static class UnifiedFrameServer
                 TimelineInSeconds = ctx.StartTime.TotalSeconds,
                 TimelineOutSeconds = ctx.EndTime.TotalSeconds,
                 IsReversed = ctx.IsReversed,
-                TrackIndex = ctx.TrackIndex,
-                VisualRank = ctx.TrackIndex,
+                TrackIndex = rankLane,
+                VisualRank = ctx.TrackIndex * WelvoVan.ViewModels.MainViewModel.MaxPreviewLayers
+                    + (ctx.HeadOverlapSpan > TimeSpan.Zero || startsWithHeadOverlap ? 0 : 1),
                 Opacity = (float)Math.Clamp(ctx.Opacity, 0.0, 1.0),
                 BlendMode = ctx.BlendMode,
                 PositionX = ctx.PositionX * posScale,
