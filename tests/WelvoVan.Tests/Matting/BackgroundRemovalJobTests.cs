@@ -7,7 +7,7 @@ using Xunit;
 namespace WelvoVan.Tests.Matting;
 
 // The background-removal job: the model download from the (local) model server, then the bake
-// that decodes with ffmpeg, mattes each frame and encodes a transparent VP9 clip.
+// that decodes with ffmpeg, mattes each frame and encodes a transparent ProRes 4444 clip.
 public class BackgroundRemovalJobTests
 {
     private static byte[] Run(string exe, params string[] args)
@@ -43,12 +43,13 @@ public class BackgroundRemovalJobTests
 
         Assert.Equal((80, 48), (result.Width, result.Height));
         string probe = System.Text.Encoding.UTF8.GetString(Run("ffprobe", "-v", "error", "-count_frames", "-show_entries",
-            "stream=codec_name,width,height,nb_read_frames:stream_tags=alpha_mode", "-of", "default=nw=1", result.OutputPath));
-        Assert.Contains("codec_name=vp9", probe);
+            "stream=codec_name,width,height,nb_read_frames", "-of", "default=nw=1", result.OutputPath));
+        Assert.Contains("codec_name=prores", probe);
         Assert.Contains("width=80\nheight=48", probe);
         Assert.Contains("nb_read_frames=10", probe);
-        Assert.Contains("alpha_mode=1", probe);
-        byte[] rgba = Run("ffmpeg", "-v", "error", "-c:v", "libvpx-vp9", "-i", result.OutputPath, "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "rgba", "-");
+        // Read back as the export reads its inputs, with ffmpeg's own decoder: where the alpha is
+        // none, the track below shows.
+        byte[] rgba = Run("ffmpeg", "-v", "error", "-i", result.OutputPath, "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "rgba", "-");
         byte[] red = rgba.AsSpan((24 * 80 + 10) * 4, 4).ToArray(), black = rgba.AsSpan((24 * 80 + 70) * 4, 4).ToArray();
         // The test model's alpha is the channel mean: a third for red, none for black.
         Assert.True(red[0] > 200 && red[2] < 60 && Math.Abs(red[3] - 85) < 20, string.Join(",", red));

@@ -115,8 +115,8 @@ namespace WelvoVan.Services.BackgroundRemoval
             return null!;
         }
 
-        /// The transparent video's extension: libvpx-vp9 with alpha, which the mov muxer refuses.
-        public const string VideoOutputExtension = ".webm";
+        /// The transparent video's extension: ProRes 4444 with alpha, as the frame server's alpha output.
+        public const string VideoOutputExtension = ".mov";
 
         private static readonly object _sessionSync = new();
         private static MattingModelSession? _session;
@@ -390,7 +390,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                 // a broken-pipe write failure. It is reported as an encoder error instead of the
                 // raw IO exception.
                 if (encoderExited && encoderExitCode != 0)
-                    throw new InvalidOperationException($"FFmpeg encoder failed while writing transparent video (exit code {encoderExitCode}). The bake is using libvpx-vp9 with transparency; verify FFmpeg was built with libvpx-vp9 available.");
+                    throw new InvalidOperationException($"FFmpeg encoder failed while writing transparent video (exit code {encoderExitCode}). The bake is using prores_ks (ProRes 4444) with transparency; verify FFmpeg was built with prores_ks available.");
                 throw;
             }
             finally
@@ -540,11 +540,11 @@ namespace WelvoVan.Services.BackgroundRemoval
             // The matte was made at the processing size; the result goes back to the clip's own size.
             args.AddRange(new[] { "-vf", Quote($"scale={request.SourceWidth}:{request.SourceHeight}") });
             if (request.HasAudio)
-                args.AddRange(new[] { "-map", "1:a:0", "-c:a", "libopus" });
+                args.AddRange(new[] { "-map", "1:a:0", "-c:a", "aac" });
 
-            // With -b:v 0 and a CRF value, libvpx-vp9 runs in constant-quality mode. yuva420p
-            // keeps the alpha plane.
-            args.AddRange(new[] { "-c:v", "libvpx-vp9", "-b:v", "0", "-pix_fmt", "yuva420p", "-crf", "12", Quote(request.OutputPath) });
+            // ProRes 4444 (profile 4) in yuva444p10le keeps the alpha plane, and ffmpeg's own
+            // decoder, which the export and the preview use, reads it back.
+            args.AddRange(new[] { "-c:v", "prores_ks", "-profile:v", "4", "-pix_fmt", "yuva444p10le", Quote(request.OutputPath) });
             return string.Join<string>(' ', args);
         }
 
