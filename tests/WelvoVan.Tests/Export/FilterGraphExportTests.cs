@@ -43,14 +43,14 @@ public class FilterGraphExportTests : IDisposable
         Assert.True(p.ExitCode == 0, err);
     }
 
-    private string Make(string name, string lavfi)
+    internal string Make(string name, string lavfi)
     {
         string path = Path.Combine(_dir, name);
         Run($"-f lavfi -i \"{lavfi}\" -frames:v 10 {(name.EndsWith(".png") ? "-frames:v 1" : "-c:v libx264 -pix_fmt yuv444p -qp 0")} \"{path}\"");
         return path;
     }
 
-    private static object Clip(string path, int track, params (string, object)[] values) =>
+    internal static object Clip(string path, int track, params (string, object)[] values) =>
         New("Services.RenderPipeline.ClipRenderContext", [("ClipId", Guid.NewGuid()), ("SourcePath", path), ("TrackIndex", track),
             ("Duration", TimeSpan.FromSeconds(1)), ("IsStillImage", path.EndsWith(".png")), ("IsTransformBeforeMask", true), .. values]);
 
@@ -58,7 +58,7 @@ public class FilterGraphExportTests : IDisposable
     /// Builds and runs the graph of a 1 s, 10 fps, 320x180 export from _from; returns frame 5 (t = 0.5 s) as RGB,
     /// and writes the mixed audio from 0.45 to 0.55 s, when a clip has any, to frame.rgb.pcm.
     /// </summary>
-    private byte[] Export(params object[] clips)
+    internal byte[] Export(params object[] clips)
     {
         var job = New("Services.RenderPipeline.RenderJob", ("RangeStart", _from), ("RangeEnd", _from + TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("IncludeAudio", true));
         job.GetType().GetProperty("CanvasWidth")!.SetValue(job, W);

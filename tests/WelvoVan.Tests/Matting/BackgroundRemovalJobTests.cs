@@ -47,13 +47,15 @@ public class BackgroundRemovalJobTests
         Assert.Contains("codec_name=prores", probe);
         Assert.Contains("width=80\nheight=48", probe);
         Assert.Contains("nb_read_frames=10", probe);
-        // Read back as the export reads its inputs, with ffmpeg's own decoder: where the alpha is
-        // none, the track below shows.
-        byte[] rgba = Run("ffmpeg", "-v", "error", "-i", result.OutputPath, "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "rgba", "-");
-        byte[] red = rgba.AsSpan((24 * 80 + 10) * 4, 4).ToArray(), black = rgba.AsSpan((24 * 80 + 70) * 4, 4).ToArray();
-        // The test model's alpha is the channel mean: a third for red, none for black.
-        Assert.True(red[0] > 200 && red[2] < 60 && Math.Abs(red[3] - 85) < 20, string.Join(",", red));
-        Assert.True(black[3] < 20, string.Join(",", black));
+        // Exported over a blue track through the editor's filter graph, which reads its inputs with
+        // ffmpeg's own decoder: the 80x48 clip stands 300x180 in the middle of the 320x180 frame.
+        // The test model's alpha is the channel mean: a third over the red half, none over the black.
+        using var graph = new Export.FilterGraphExportTests();
+        byte[] rgb = graph.Export(Export.FilterGraphExportTests.Clip(graph.Make("blue.png", "color=blue:s=320x180"), 1),
+            Export.FilterGraphExportTests.Clip(result.OutputPath, 0));
+        byte[] red = rgb.AsSpan((90 * 320 + 85) * 3, 3).ToArray(), black = rgb.AsSpan((90 * 320 + 235) * 3, 3).ToArray();
+        Assert.True(Math.Abs(red[0] - 85) < 20 && Math.Abs(red[2] - 170) < 20, string.Join(",", red));
+        Assert.True(black[0] < 20 && black[2] > 230, string.Join(",", black));
     }
 
     [Fact]
