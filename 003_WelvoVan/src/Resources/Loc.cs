@@ -10,7 +10,7 @@ public static class Loc
     {
         [("Dialogs", "Title_ImportMedia")] = "Import media",
         [("Dialogs", "Title_BrowseMedia")] = "Browse media",
-        // The same filter as the timeline's import dialog.
+        // Every extension that import accepts (MediaItem.SupportedExtensions).
         [("Dialogs", "Filter_Media")] = "All supported media|*.mp4;*.mov;*.mkv;*.avi;*.webm;*.m4v;*.mxf;*.mts;*.m2ts;*.wmv;*.flv;*.mpg;*.mpeg;*.ts;*.mp3;*.wav;*.aac;*.m4a;*.flac;*.ogg;*.wma;*.opus;*.aiff;*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.webp|Video files|*.mp4;*.mov;*.mkv;*.avi;*.webm;*.m4v;*.mxf;*.mts;*.m2ts;*.wmv;*.flv;*.mpg;*.mpeg;*.ts|Audio files|*.mp3;*.wav;*.aac;*.m4a;*.flac;*.ogg;*.wma;*.opus;*.aiff|Image files|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.webp|All files|*.*",
         [("Fonts", "Item_Arial")] = "Arial",
         [("Fonts", "Item_Segoe_UI")] = "Segoe UI",
