@@ -149,10 +149,8 @@ namespace WelvoVan.ViewModels
                     DeleteMemory = DeleteTargetMemory.MediaClip;
                 }
             };
-            // Every sequence counts, nests included: the open one through Tracks, the others
-            // through their own Tracks, so media used only elsewhere is not taken for unused.
-            MediaPool.TimelineUsageProvider = () => Timeline.Tracks
-                .Concat(Timeline.Timelines.Where(s => !ReferenceEquals(s, Timeline.ActiveTimeline)).SelectMany(s => s.Tracks))
+            // Every sequence counts, nests included, so media used only elsewhere is not taken for unused.
+            MediaPool.TimelineUsageProvider = () => Timeline.TracksOfAllSequences
                 .SelectMany(t => t.Clips)
                 .Where(c => c.MediaItem != null && !string.IsNullOrEmpty(c.MediaItem.FilePath))
                 .Select(c => c.MediaItem.FilePath)

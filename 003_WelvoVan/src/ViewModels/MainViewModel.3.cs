@@ -73,9 +73,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // while enumerating it would throw.
         var clipsToRemove = new List<(TimelineLayer layer, TimelineClip clip)>();
 
-        // Every sequence, nests included, as the pool's usage check counts them: the open one
-        // through Tracks, the others through their own Tracks.
-        foreach (var track in Timeline.Tracks.Concat(Timeline.Timelines.Where(s => !ReferenceEquals(s, Timeline.ActiveTimeline)).SelectMany(s => s.Tracks)))
+        // Every sequence, nests included, as the pool's usage check counts them.
+        foreach (var track in Timeline.TracksOfAllSequences)
         {
             foreach (var clip in track.Clips)
             {

@@ -143,10 +143,13 @@ public partial class TimelineViewModel
     public Guid GetTrackUid(int trackIndex) => GetTrackId(trackIndex);
     public Guid ResolveLayerId(int trackIndex) => GetTrackId(trackIndex);
 
+    /// <summary>Every sequence's tracks, nests included: the open one's through Tracks, then the others' through their own Tracks.</summary>
+    public IEnumerable<TimelineLayer> TracksOfAllSequences =>
+        Tracks.Concat(Timelines.Where(s => !ReferenceEquals(s, ActiveTimeline)).SelectMany(s => s.Tracks));
+
     /// <summary>The track with <paramref name="trackId"/>, in the open sequence or another, else the open one's at <paramref name="trackIndex"/>.</summary>
     public TimelineLayer? FindTrackById(Guid trackId, int trackIndex) =>
-        Tracks.FirstOrDefault(t => t.Id == trackId)
-        ?? Timelines.Where(s => !ReferenceEquals(s, ActiveTimeline)).SelectMany(s => s.Tracks).FirstOrDefault(t => t.Id == trackId)
+        TracksOfAllSequences.FirstOrDefault(t => t.Id == trackId)
         ?? (trackIndex >= 0 && trackIndex < Tracks.Count ? Tracks[trackIndex] : null);
     public TimelineLayer? GetTrackByUidOrIndex(Guid trackUid, int trackIndex) => FindTrackById(trackUid, trackIndex);
     public TimelineLayer? ResolveLayer(Guid layerId, int trackIndex) => FindTrackById(layerId, trackIndex);
