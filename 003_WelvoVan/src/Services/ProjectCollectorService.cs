@@ -204,7 +204,7 @@ namespace WelvoVan.Services
             }
 
             // LUT files go with the media, and a stabilizer's original-media path follows its copy.
-            foreach (var clip in mainVm.Timeline.Tracks.Concat(mainVm.Timeline.Timelines.SelectMany(t => t.Tracks)).SelectMany(t => t.Clips).Distinct())
+            foreach (var clip in mainVm.Timeline.TracksOfAllSequences.SelectMany(t => t.Clips))
             {
                 try
                 {
