@@ -2,8 +2,9 @@
  * samples (the mixer's channel count, stereo in the editor) at the mixer's rate, from its offset,
  * forwards or, when reversed, backwards. Volume, pan and speed are kept with the source; the C#
  * callers apply gain, pan, fades and speed to what nc_audio_source_read hands back, and
- * nc_audio_mixer_read applies them itself: at the mixer's timeline position t each source stands at
- * offset + t * speed (offset - t * speed when reversed). Also the peaks (nc_audio_peaks_*). */
+ * nc_audio_mixer_read applies volume, pan and speed itself: at the mixer's timeline position t
+ * each source stands at offset + t * speed (offset - t * speed when reversed). Also the peaks
+ * (nc_audio_peaks_*). */
 #include <math.h>
 #include <stdlib.h>
 #include <string.h>

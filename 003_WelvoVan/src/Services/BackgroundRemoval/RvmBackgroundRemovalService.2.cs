@@ -401,7 +401,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                 try { encoderIn.Close(); } catch { }
             }
 
-            // The encoder gets a long wait because it may still be flushing VP9 output after its
+            // The encoder gets a long wait because it may still be flushing its output after its
             // input closes. The decoder only has to exit after its output was read to EOF.
             if (!encoder.WaitForExit(TimeSpan.FromSeconds(300)))
                 TryKillProcess(encoder);
@@ -637,7 +637,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             return scratch;
         }
 
-        /// Composes RGBA from RGB + alpha (VP9 alpha is straight, not premultiplied).
+        /// Composes RGBA from RGB + alpha (the alpha is straight, not premultiplied).
         private static void Compose(byte[] bgraOut, byte[] rgbIn, MattingModelSession.MattingFrame matte, int pixels)
         {
             float[] srcAlpha = matte.Alpha;
