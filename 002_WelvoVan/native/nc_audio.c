@@ -399,13 +399,8 @@ NC_API int nc_audio_source_is_eof(void* mixer, int sourceId)
 /* 1 while the source is in the mixer and has not reached its end. */
 NC_API int nc_audio_source_is_running(void* mixer, int sourceId)
 {
-    Mixer* m = mixer;
-    if (!m) return NC_ERR_INVALID_ARG;
-    mutex_lock(&m->lock);
-    Source* s = find_source(m, sourceId);
-    int running = s && !s->eof;
-    mutex_unlock(&m->lock);
-    return running;
+    int eof = nc_audio_source_is_eof(mixer, sourceId);
+    return eof < 0 ? eof : !eof;
 }
 
 NC_API int nc_audio_mixer_source_count(void* mixer)

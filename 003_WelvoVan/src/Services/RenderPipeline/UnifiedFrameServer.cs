@@ -80,18 +80,18 @@ public static class UnifiedFrameServer
 
         ReportProgress(5, FrontendStrings.WireRed1DecoderIndexing);
 
+        // Pre-flight: sanitize dimensions — FFmpeg requires even frame bounds
+        int safeWidth = Math.Max(2, job.CanvasWidth & (~1));
+        int safeHeight = Math.Max(2, job.CanvasHeight & (~1));
+
         // Positions and centre points are stored in project pixels; the output may be smaller or
         // larger, so they are scaled to it as the filter graph scales them.
-        double posScale = job.ResolvedProjectCanvasWidth > 0 ? (double)Math.Max(2, job.CanvasWidth & ~1) / job.ResolvedProjectCanvasWidth : 1.0;
+        double posScale = job.ResolvedProjectCanvasWidth > 0 ? (double)safeWidth / job.ResolvedProjectCanvasWidth : 1.0;
 
         // Build segment list for Stage 4 decode graph + layer compositor
         var (segments, contextLookup) = BuildSegments(visualContexts, job.CanvasWidth, job.CanvasHeight, posScale);
         var ranks = segments.ToDictionary(s => s.Id, s => s.VisualRank);
         AppLogger.LogInfo($"[RenderPipeline] Mapped {segments.Count} timeline segments (Canvas: {job.CanvasWidth}x{job.CanvasHeight}).");
-
-        // Pre-flight: sanitize dimensions — FFmpeg requires even frame bounds
-        int safeWidth = Math.Max(2, job.CanvasWidth & (~1));
-        int safeHeight = Math.Max(2, job.CanvasHeight & (~1));
 
         double rate = job.FrameRate > 0 ? job.FrameRate : 30.0;
         double rangeStartSec = job.RangeStart.TotalSeconds;
