@@ -2,8 +2,9 @@
  * samples (the mixer's channel count, stereo in the editor) at the mixer's rate, from its offset,
  * forwards or, when reversed, backwards. Volume, pan and speed are kept with the source; the C#
  * callers apply gain, pan, fades and speed to what nc_audio_source_read hands back, and
- * nc_audio_mixer_read applies them itself: at the mixer's timeline position t each source stands at
- * offset + t * speed (offset - t * speed when reversed). Also the peaks (nc_audio_peaks_*). */
+ * nc_audio_mixer_read applies volume, pan and speed itself: at the mixer's timeline position t
+ * each source stands at offset + t * speed (offset - t * speed when reversed). Also the peaks
+ * (nc_audio_peaks_*). */
 #include <math.h>
 #include <stdlib.h>
 #include <string.h>
@@ -398,13 +399,8 @@ NC_API int nc_audio_source_is_eof(void* mixer, int sourceId)
 /* 1 while the source is in the mixer and has not reached its end. */
 NC_API int nc_audio_source_is_running(void* mixer, int sourceId)
 {
-    Mixer* m = mixer;
-    if (!m) return NC_ERR_INVALID_ARG;
-    mutex_lock(&m->lock);
-    Source* s = find_source(m, sourceId);
-    int running = s && !s->eof;
-    mutex_unlock(&m->lock);
-    return running;
+    int eof = nc_audio_source_is_eof(mixer, sourceId);
+    return eof < 0 ? eof : !eof;
 }
 
 NC_API int nc_audio_mixer_source_count(void* mixer)
