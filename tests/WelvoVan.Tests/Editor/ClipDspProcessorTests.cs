@@ -11,26 +11,21 @@ public class ClipDspProcessorTests
     [Fact]
     public void Echo_ReadsTheCatalogsDelayAndMix()
     {
-        float[] Run(double mix)
+        var echoed = new float[2 * 1000];
+        echoed[0] = echoed[1] = 1f;
+        var echo = new AudioEffectDescriptor
         {
-            var buffer = new float[2 * 1000];
-            buffer[0] = buffer[1] = 1f;
-            var echo = new AudioEffectDescriptor
+            Name = HistoryEffectNames.Echo(),
+            Parameters = new(StringComparer.OrdinalIgnoreCase)
             {
-                Name = HistoryEffectNames.Echo(),
-                Parameters = new(StringComparer.OrdinalIgnoreCase)
-                {
-                    [HistoryEffectNames.EchoDelay()] = 10.0,
-                    [HistoryEffectNames.EchoDecay()] = 50.0,
-                    [HistoryEffectNames.EchoMix()] = mix,
-                },
-            };
-            new ClipDspProcessor(48000).Process(buffer, buffer.Length, new[] { echo });
-            return buffer;
-        }
+                [HistoryEffectNames.EchoDelay()] = 10.0,
+                [HistoryEffectNames.EchoDecay()] = 50.0,
+                [HistoryEffectNames.EchoMix()] = 50.0,
+            },
+        };
+        new ClipDspProcessor(48000).Process(echoed, echoed.Length, new[] { echo });
 
         // 10 ms at 48 kHz is 480 frames: the repeat comes back at the mix level.
-        var echoed = Run(50.0);
         Assert.Equal(1f, echoed[0]);
         Assert.Equal(0.5f, echoed[2 * 480], 3);
         Assert.Equal(0.5f, echoed[2 * 480 + 1], 3);
