@@ -28,19 +28,38 @@ public class FilterGraphExportTests : IDisposable
         return AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(bin, "WelvoVan.dll"));
     }
 
-    private static object New(string type, params (string Name, object Value)[] values)
+    internal static object New(string type, params (string Name, object Value)[] values)
     {
         object o = Activator.CreateInstance(Editor.GetType("WelvoVan." + type, true)!)!;
         foreach (var (name, value) in values) o.GetType().GetProperty(name)!.SetValue(o, value);
         return o;
     }
 
-    private static void Run(string args)
+    /// <summary>A List&lt;ClipRenderContext&gt; of the clips, as the stages hand them on.</summary>
+    internal static IList Contexts(params object[] clips)
     {
-        using var p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + args) { RedirectStandardError = true })!;
-        string err = p.StandardError.ReadToEnd();
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Editor.GetType("WelvoVan.Services.RenderPipeline.ClipRenderContext", true)!))!;
+        foreach (var c in clips) list.Add(c);
+        return list;
+    }
+
+    /// <summary>The frame server's segments of the clips (UnifiedFrameServer.BuildSegments) at an export size and its scale from the project.</summary>
+    internal static List<WelvoVan.Media.TimelineSegment> Segments(IList clips, int w, int h, double posScale)
+    {
+        var built = Editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
+            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [clips, w, h, posScale])!;
+        return (List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!;
+    }
+
+    internal static byte[] Run(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var err = p.StandardError.ReadToEndAsync();
+        var output = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(output);
         p.WaitForExit();
-        Assert.True(p.ExitCode == 0, err);
+        Assert.True(p.ExitCode == 0, err.Result);
+        return output.ToArray();
     }
 
     internal string Make(string name, string lavfi)
@@ -60,11 +79,9 @@ public class FilterGraphExportTests : IDisposable
     /// </summary>
     internal byte[] Export(params object[] clips)
     {
-        var job = New("Services.RenderPipeline.RenderJob", ("RangeStart", _from), ("RangeEnd", _from + TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("IncludeAudio", true));
-        job.GetType().GetProperty("CanvasWidth")!.SetValue(job, W);
-        job.GetType().GetProperty("CanvasHeight")!.SetValue(job, H);
-        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clips[0].GetType()))!;
-        foreach (var c in clips) list.Add(c);
+        var job = New("Services.RenderPipeline.RenderJob", ("RangeStart", _from), ("RangeEnd", _from + TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("IncludeAudio", true),
+            ("CanvasWidth", W), ("CanvasHeight", H));
+        var list = Contexts(clips);
         var graph = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderPipelineOrchestrator", true)!
             .GetMethod("BuildFFmpegFilters", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [job, list, list, _dir])!;
@@ -151,15 +168,8 @@ public class FilterGraphExportTests : IDisposable
     }
 
     /// <summary>How the frame server's compositor takes the clip's one segment (UnifiedFrameServer.BuildSegments) on a 1920x1080 canvas, or a given export size and its scale from the project.</summary>
-    private static WelvoVan.Media.LayerOcclusion.Kind FrameServerCover(object clip, int w = 1920, int h = 1080, double posScale = 1.0)
-    {
-        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clip.GetType()))!;
-        list.Add(clip);
-        var built = Editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
-            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [list, w, h, posScale])!;
-        var segment = ((List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!).Single();
-        return WelvoVan.Media.LayerOcclusion.Classify(segment, w, h, out _);
-    }
+    private static WelvoVan.Media.LayerOcclusion.Kind FrameServerCover(object clip, int w = 1920, int h = 1080, double posScale = 1.0) =>
+        WelvoVan.Media.LayerOcclusion.Classify(Segments(Contexts(clip), w, h, posScale).Single(), w, h, out _);
 
     [Fact]
     public void BlendModeClip_MultipliesWhatLiesBelowAtItsOpacity()

@@ -1,6 +1,4 @@
-using System.Collections;
 using System.Diagnostics;
-using System.Reflection;
 using Xunit;
 
 namespace WelvoVan.Tests.Export;
@@ -12,16 +10,12 @@ public class FrameServerExportTests
     [Fact]
     public async Task FrameServerWritesTheGridFrameCountWithBt709Tags()
     {
-        var editor = FilterGraphExportTests.Editor;
         string dir = Directory.CreateTempSubdirectory("fs").FullName;
-        object job = Activator.CreateInstance(editor.GetType("WelvoVan.Services.RenderPipeline.RenderJob", true)!)!;
-        foreach (var (name, value) in new (string, object)[] { ("RangeEnd", TimeSpan.FromSeconds(1.06)), ("FrameRate", 25.0),
-                     ("CanvasWidth", 64), ("CanvasHeight", 36), ("OutputPath", Path.Combine(dir, "out.mp4")) })
-            job.GetType().GetProperty(name)!.SetValue(job, value);
-        var none = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(editor.GetType("WelvoVan.Services.RenderPipeline.ClipRenderContext", true)!))!;
-        object encoder = Activator.CreateInstance(editor.GetType("WelvoVan.Services.RenderPipeline.DetectedEncoder", true)!)!;
-        encoder.GetType().GetProperty("Name")!.SetValue(encoder, "libx264");
-        await (Task)editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!.GetMethod("ExecuteAsync")!
+        object job = FilterGraphExportTests.New("Services.RenderPipeline.RenderJob", ("RangeEnd", TimeSpan.FromSeconds(1.06)), ("FrameRate", 25.0),
+            ("CanvasWidth", 64), ("CanvasHeight", 36), ("OutputPath", Path.Combine(dir, "out.mp4")));
+        var none = FilterGraphExportTests.Contexts();
+        object encoder = FilterGraphExportTests.New("Services.RenderPipeline.DetectedEncoder", ("Name", "libx264"));
+        await (Task)FilterGraphExportTests.Editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!.GetMethod("ExecuteAsync")!
             .Invoke(null, [job, none, none, encoder, "ffmpeg", dir, null, null, CancellationToken.None])!;
 
         // 1.06 s at 25 fps is 26.5 frames on the grid, so the frame server feeds 27 and all of them
@@ -34,38 +28,25 @@ public class FrameServerExportTests
     [Fact]
     public void CrossfadeOfTwoPlainClips_TakesTheFrameServerWithTheIncomingClipOnTheOtherLaneAndOnTop()
     {
-        var editor = FilterGraphExportTests.Editor;
         string dir = Directory.CreateTempSubdirectory("fs").FullName, png = Path.Combine(dir, "red.png");
         Process.Start("ffmpeg", $"-v error -f lavfi -i color=red:s=64x36 -frames:v 1 \"{png}\"")!.WaitForExit();
-        Type context = editor.GetType("WelvoVan.Services.RenderPipeline.ClipRenderContext", true)!;
-        var clips = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(context))!;
-        foreach (var (start, head) in new[] { (0.0, 0.0), (1.5, 0.5) })
-        {
-            object clip = Activator.CreateInstance(context)!;
-            foreach (var (name, value) in new (string, object)[] { ("SourcePath", png), ("StartTime", TimeSpan.FromSeconds(start)),
-                         ("Duration", TimeSpan.FromSeconds(2)), ("HeadOverlapSpan", TimeSpan.FromSeconds(head)) })
-                context.GetProperty(name)!.SetValue(clip, value);
-            clips.Add(clip);
-        }
+        object Clip(double start, double head) => FilterGraphExportTests.New("Services.RenderPipeline.ClipRenderContext", ("SourcePath", png),
+            ("StartTime", TimeSpan.FromSeconds(start)), ("Duration", TimeSpan.FromSeconds(2)), ("HeadOverlapSpan", TimeSpan.FromSeconds(head)));
+        var clips = FilterGraphExportTests.Contexts(Clip(0.0, 0.0), Clip(1.5, 0.5));
 
         // The back-end chosen (PrecomputeStage) for an MP4 of clips with the default look "None".
-        object job = Activator.CreateInstance(editor.GetType("WelvoVan.Services.RenderPipeline.RenderJob", true)!)!;
-        Type stateType = editor.GetType("WelvoVan.Services.RenderPipeline.Stages.RenderJobState", true)!;
+        object job = FilterGraphExportTests.New("Services.RenderPipeline.RenderJob");
+        Type stateType = FilterGraphExportTests.Editor.GetType("WelvoVan.Services.RenderPipeline.Stages.RenderJobState", true)!;
         object state = stateType.GetMethod("Of")!.Invoke(null, [job])!;
-        object encoder = Activator.CreateInstance(editor.GetType("WelvoVan.Services.RenderPipeline.DetectedEncoder", true)!)!;
-        encoder.GetType().GetProperty("Name")!.SetValue(encoder, "libx264");
-        stateType.GetProperty("Encoder")!.SetValue(state, encoder);
+        stateType.GetProperty("Encoder")!.SetValue(state, FilterGraphExportTests.New("Services.RenderPipeline.DetectedEncoder", ("Name", "libx264")));
         stateType.GetProperty("VisualContexts")!.SetValue(state, clips);
-        object stage = Activator.CreateInstance(editor.GetType("WelvoVan.Services.RenderPipeline.Stages.PrecomputeStage", true)!)!;
+        object stage = FilterGraphExportTests.New("Services.RenderPipeline.Stages.PrecomputeStage");
         ((Task)stage.GetType().GetMethod("ibe")!.Invoke(stage, [job])!).Wait();
         Assert.True((bool)stateType.GetProperty("UseFrameServer")!.GetValue(state)!);
 
         // Its segments (BuildSegments), as the preview's: the incoming clip takes the track's other
         // lane, so both clips are decoded in the overlap, and the lower rank, so it is drawn on top.
-        var built = editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
-            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [clips, 1920, 1080, 1.0])!;
-        var segments = (List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!;
-        Assert.Equal(new[] { (0, 1), (1, 0) }, segments.Select(s => (s.TrackIndex, s.VisualRank)));
+        Assert.Equal(new[] { (0, 1), (1, 0) }, FilterGraphExportTests.Segments(clips, 1920, 1080, 1.0).Select(s => (s.TrackIndex, s.VisualRank)));
         Directory.Delete(dir, true);
     }
 }

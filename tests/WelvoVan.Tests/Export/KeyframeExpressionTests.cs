@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -15,14 +14,9 @@ public class KeyframeExpressionTests
     {
         string script = Path.GetTempFileName();
         File.WriteAllText(script, $"format=gray,geq=lum=clip(100+{Regex.Replace(expr, @"(?<![A-Za-z_])t(?![A-Za-z_(])", "T").Replace(",", "\\,").Replace("\\\\,", "\\,")}\\,0\\,255)");
-        using var p = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i color=black:s=2x2:r=20:d=2 -filter_script:v {script} -f rawvideo -pix_fmt gray -") { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var frames = new MemoryStream();
-        p.StandardOutput.BaseStream.CopyTo(frames);
-        string err = p.StandardError.ReadToEnd();
-        p.WaitForExit();
+        byte[] frames = FilterGraphExportTests.Run($"-f lavfi -i color=black:s=2x2:r=20:d=2 -filter_script:v {script} -f rawvideo -pix_fmt gray -");
         File.Delete(script);
-        Assert.True(p.ExitCode == 0, err);
-        return frames.ToArray().Where((_, i) => i % 4 == 0).Select(b => b - 100.0).ToArray();
+        return frames.Where((_, i) => i % 4 == 0).Select(b => b - 100.0).ToArray();
     }
 
     [Fact]
@@ -34,7 +28,7 @@ public class KeyframeExpressionTests
             .First(m => m.Name == "BuildKeyframeExpression" && m.GetParameters()[0].ParameterType.Name == "MotionKeyframeTrack");
         foreach (var (easing, expected) in new[] { ("Ease In", 100 * Math.Sin(Math.PI / 4)), ("Ease In-Out", 50.0) })
         {
-            var track = Activator.CreateInstance(Editor.GetType("WelvoVan.Models.MotionKeyframeTrack", true)!)!;
+            var track = FilterGraphExportTests.New("Models.MotionKeyframeTrack");
             var add = track.GetType().GetMethods().First(m => m.Name == "AddOrUpdate" && m.GetParameters().Length == 6);
             add.Invoke(track, [0.2, 0.0, 0.0, 1.0, 0.0, easing]);
             add.Invoke(track, [1.2, 100.0, 0.0, 1.0, 0.0, easing]);
@@ -46,9 +40,8 @@ public class KeyframeExpressionTests
 
         // An effect's keys 0, 50, 100 at 0.2, 0.7 and 1.2 s hold before and after, and ease
         // between, as Sample does.
-        var effect = Activator.CreateInstance(Editor.GetType("WelvoVan.Models.ClipEffect", true)!)!;
-        var keys = Activator.CreateInstance(Editor.GetType("WelvoVan.Models.EffectKeyframeTrack", true)!)!;
-        effect.GetType().GetProperty("KeyframeTrack")!.SetValue(effect, keys);
+        var keys = FilterGraphExportTests.New("Models.EffectKeyframeTrack");
+        var effect = FilterGraphExportTests.New("Models.ClipEffect", ("KeyframeTrack", keys));
         foreach (var (time, value) in new[] { (0.2, 0.0), (0.7, 50.0), (1.2, 100.0) })
             keys.GetType().GetMethod("AddOrUpdate")!.Invoke(keys, [time, new Dictionary<string, double> { ["Amount"] = value }, null, "Smooth"]);
         double[] fx = Evaluate((string)Editor.GetType("WelvoVan.Services.RenderPipeline.EffectAnimationCompiler", true)!.GetMethod("CompileRaw")!.Invoke(null, [effect, "Amount", 0.0, "t"])!);
