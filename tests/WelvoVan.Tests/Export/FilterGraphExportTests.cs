@@ -94,6 +94,16 @@ public class FilterGraphExportTests : IDisposable
         return File.ReadAllBytes(frame);
     }
 
+    /// <summary>The RGB of pixel (x, y) of an exported frame.</summary>
+    internal static byte[] Px(byte[] rgb, int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
+
+    /// <summary>Pixel (x, y) of an exported frame is the expected RGB, each channel within the tolerance.</summary>
+    private static void AssertPixel(byte[] rgb, int x, int y, int tolerance, params int[] expected) =>
+        Assert.All(Px(rgb, x, y).Zip(expected), p => Assert.InRange(p.First, p.Second - tolerance, p.Second + tolerance));
+
+    /// <summary>The indices of an exported frame's red pixels.</summary>
+    private static List<int> Reds(byte[] rgb) => Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+
     [Fact]
     public void KeyframedTurnedCroppedMaskedClip_LandsWhereThePreviewPutsIt()
     {
@@ -111,7 +121,7 @@ public class FilterGraphExportTests : IDisposable
         // all) and turned 90° still and 90° by key (the cut now on its right) about the anchor
         // (10, 10), so its middle moves by (10, 10)·(1 + 0.375) = (13.75, 13.75), and moved 40 px
         // right; the matte keeps y < 130.
-        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        var reds = Reds(rgb);
         Assert.InRange(reds.Min(i => i % W), 152, 156);
         Assert.InRange(reds.Max(i => i % W), 245, 250);
         Assert.InRange(reds.Min(i => i / W), 68, 72);
@@ -128,7 +138,7 @@ public class FilterGraphExportTests : IDisposable
 
         // The preview scales about the anchor 40 px right of the middle: the 160 px wide clip's
         // middle moves 40·(1-0.5) = 20 px right, to x = 100..260.
-        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        var reds = Reds(rgb);
         Assert.InRange(reds.Min(i => i % W), 98, 102);
         Assert.InRange(reds.Max(i => i % W), 257, 261);
     }
@@ -144,7 +154,7 @@ public class FilterGraphExportTests : IDisposable
 
         // The preview decodes the stored 320x180 frame, red in its top left, and turns it by 270°
         // once: it stands 180 wide at x = 70..250 with the red corner at its bottom left.
-        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        var reds = Reds(rgb);
         Assert.InRange(reds.Min(i => i % W), 68, 72);
         Assert.InRange(reds.Max(i => i % W), 112, 117);
         Assert.InRange(reds.Min(i => i / W), 168, 173);
@@ -181,9 +191,8 @@ public class FilterGraphExportTests : IDisposable
         byte[] rgb = Export(below, top);
 
         // StackBlender: (200,120,40) + ((200,120,40)·(100,59,200)/255 - (200,120,40))·0.5 = (139,74,36); outside the clip, the colour below.
-        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
-        Assert.All(Px(160, 90).Zip(new byte[] { 139, 74, 36 }), p => Assert.InRange(p.First, p.Second - 5, p.Second + 5));
-        Assert.All(Px(10, 10).Zip(new byte[] { 200, 120, 40 }), p => Assert.InRange(p.First, p.Second - 5, p.Second + 5));
+        AssertPixel(rgb, 160, 90, 5, 139, 74, 36);
+        AssertPixel(rgb, 10, 10, 5, 200, 120, 40);
     }
 
     [Fact]
@@ -200,10 +209,10 @@ public class FilterGraphExportTests : IDisposable
 
         // The graded clip turns green and the area around it stays blue; 5 % into its elastic slide
         // fade-out (eased 1+2^-0.5·sin(-π/6) = 0.646), the red clip is at 0.354 over the blue.
-        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
-        Assert.True(Px(160, 90)[1] > 2 * Px(160, 90)[0] && Px(160, 90)[1] > 2 * Px(160, 90)[2], "graded clip: " + string.Join(",", Px(160, 90)));
-        Assert.True(Px(10, 10)[2] > 200, "around the graded clip: " + string.Join(",", Px(10, 10)));
-        Assert.All(Px(280, 90).Zip(new byte[] { 90, 0, 165 }), p => Assert.InRange(p.First, p.Second - 20, p.Second + 20));
+        byte[] middle = Px(rgb, 160, 90);
+        Assert.True(middle[1] > 2 * middle[0] && middle[1] > 2 * middle[2], "graded clip: " + string.Join(",", middle));
+        Assert.True(Px(rgb, 10, 10)[2] > 200, "around the graded clip: " + string.Join(",", Px(rgb, 10, 10)));
+        AssertPixel(rgb, 280, 90, 20, 90, 0, 165);
     }
 
     [Fact]
@@ -216,9 +225,8 @@ public class FilterGraphExportTests : IDisposable
 
         // ColorAdjustEffect.hlsl: shadows 100 puts 0.5 out at the quarter mark, so 30 is lifted to 60;
         // hue 90 turns (200,120,40) about the grey axis to (74,212,74).
-        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
-        Assert.All(Px(160, 90), p => Assert.InRange(p, 50, 85));
-        Assert.All(Px(10, 10).Zip(new byte[] { 74, 212, 74 }), p => Assert.InRange(p.First, p.Second - 15, p.Second + 15));
+        Assert.All(Px(rgb, 160, 90), p => Assert.InRange(p, 50, 85));
+        AssertPixel(rgb, 10, 10, 15, 74, 212, 74);
     }
 
     [Fact]
@@ -230,7 +238,7 @@ public class FilterGraphExportTests : IDisposable
         byte[] rgb = Export(red, blue);
 
         // Halfway through the 0.3..0.7 s overlap, the preview's crossfade shows each clip at one half.
-        Assert.All(rgb[((90 * W + 160) * 3)..((90 * W + 160) * 3 + 3)].Zip(new byte[] { 128, 0, 128 }), p => Assert.InRange(p.First, p.Second - 3, p.Second + 3));
+        AssertPixel(rgb, 160, 90, 3, 128, 0, 128);
     }
 
     [Fact]
@@ -251,9 +259,8 @@ public class FilterGraphExportTests : IDisposable
         // (160, 30)) and is 1/4 through its fade-out (0.75 over blue); the green clip ended at 2.5 s, so the
         // blue below shows where it stood; the tone (amplitude 1/8) is at cos(π/8) = 0.924 of it, on the
         // preview's equal-power fade-out (FadeEvaluation.CalculateAudioGain).
-        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
-        Assert.All(Px(160, 30).Zip(new byte[] { 191, 0, 64 }), p => Assert.InRange(p.First, p.Second - 12, p.Second + 12));
-        Assert.All(Px(40, 90).Zip(new byte[] { 0, 0, 255 }), p => Assert.InRange(p.First, p.Second - 12, p.Second + 12));
+        AssertPixel(rgb, 160, 30, 12, 191, 0, 64);
+        AssertPixel(rgb, 40, 90, 12, 0, 0, 255);
         float[] pcm = new float[new FileInfo(Path.Combine(_dir, "frame.rgb.pcm")).Length / 4];
         Buffer.BlockCopy(File.ReadAllBytes(Path.Combine(_dir, "frame.rgb.pcm")), 0, pcm, 0, pcm.Length * 4);
         Assert.InRange(Math.Sqrt(pcm.Average(v => v * v)) * Math.Sqrt(2) * 8, 0.89, 0.96);

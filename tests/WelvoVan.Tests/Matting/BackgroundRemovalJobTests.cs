@@ -53,7 +53,7 @@ public class BackgroundRemovalJobTests
         using var graph = new Export.FilterGraphExportTests();
         byte[] rgb = graph.Export(Export.FilterGraphExportTests.Clip(graph.Make("blue.png", "color=blue:s=320x180"), 1),
             Export.FilterGraphExportTests.Clip(result.OutputPath, 0));
-        byte[] red = rgb.AsSpan((90 * 320 + 85) * 3, 3).ToArray(), black = rgb.AsSpan((90 * 320 + 235) * 3, 3).ToArray();
+        byte[] red = Export.FilterGraphExportTests.Px(rgb, 85, 90), black = Export.FilterGraphExportTests.Px(rgb, 235, 90);
         Assert.True(Math.Abs(red[0] - 85) < 20 && Math.Abs(red[2] - 170) < 20, string.Join(",", red));
         Assert.True(black[0] < 20 && black[2] > 230, string.Join(",", black));
     }
