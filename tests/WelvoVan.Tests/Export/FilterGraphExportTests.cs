@@ -28,19 +28,38 @@ public class FilterGraphExportTests : IDisposable
         return AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(bin, "WelvoVan.dll"));
     }
 
-    private static object New(string type, params (string Name, object Value)[] values)
+    internal static object New(string type, params (string Name, object Value)[] values)
     {
         object o = Activator.CreateInstance(Editor.GetType("WelvoVan." + type, true)!)!;
         foreach (var (name, value) in values) o.GetType().GetProperty(name)!.SetValue(o, value);
         return o;
     }
 
-    private static void Run(string args)
+    /// <summary>A List&lt;ClipRenderContext&gt; of the clips, as the stages hand them on.</summary>
+    internal static IList Contexts(params object[] clips)
     {
-        using var p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + args) { RedirectStandardError = true })!;
-        string err = p.StandardError.ReadToEnd();
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Editor.GetType("WelvoVan.Services.RenderPipeline.ClipRenderContext", true)!))!;
+        foreach (var c in clips) list.Add(c);
+        return list;
+    }
+
+    /// <summary>The frame server's segments of the clips (UnifiedFrameServer.BuildSegments) at an export size and its scale from the project.</summary>
+    internal static List<WelvoVan.Media.TimelineSegment> Segments(IList clips, int w, int h, double posScale)
+    {
+        var built = Editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
+            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [clips, w, h, posScale])!;
+        return (List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!;
+    }
+
+    internal static byte[] Run(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var err = p.StandardError.ReadToEndAsync();
+        var output = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(output);
         p.WaitForExit();
-        Assert.True(p.ExitCode == 0, err);
+        Assert.True(p.ExitCode == 0, err.Result);
+        return output.ToArray();
     }
 
     internal string Make(string name, string lavfi)
@@ -60,11 +79,9 @@ public class FilterGraphExportTests : IDisposable
     /// </summary>
     internal byte[] Export(params object[] clips)
     {
-        var job = New("Services.RenderPipeline.RenderJob", ("RangeStart", _from), ("RangeEnd", _from + TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("IncludeAudio", true));
-        job.GetType().GetProperty("CanvasWidth")!.SetValue(job, W);
-        job.GetType().GetProperty("CanvasHeight")!.SetValue(job, H);
-        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clips[0].GetType()))!;
-        foreach (var c in clips) list.Add(c);
+        var job = New("Services.RenderPipeline.RenderJob", ("RangeStart", _from), ("RangeEnd", _from + TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("IncludeAudio", true),
+            ("CanvasWidth", W), ("CanvasHeight", H));
+        var list = Contexts(clips);
         var graph = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderPipelineOrchestrator", true)!
             .GetMethod("BuildFFmpegFilters", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [job, list, list, _dir])!;
@@ -76,6 +93,16 @@ public class FilterGraphExportTests : IDisposable
             (audioMap.Length > 0 ? $" {audioMap} -ss 0.45 -t 0.1 -ac 1 -f f32le \"{frame}.pcm\"" : ""));
         return File.ReadAllBytes(frame);
     }
+
+    /// <summary>The RGB of pixel (x, y) of an exported frame.</summary>
+    internal static byte[] Px(byte[] rgb, int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
+
+    /// <summary>Pixel (x, y) of an exported frame is the expected RGB, each channel within the tolerance.</summary>
+    private static void AssertPixel(byte[] rgb, int x, int y, int tolerance, params int[] expected) =>
+        Assert.All(Px(rgb, x, y).Zip(expected), p => Assert.InRange(p.First, p.Second - tolerance, p.Second + tolerance));
+
+    /// <summary>The indices of an exported frame's red pixels.</summary>
+    private static List<int> Reds(byte[] rgb) => Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
 
     [Fact]
     public void KeyframedTurnedCroppedMaskedClip_LandsWhereThePreviewPutsIt()
@@ -94,7 +121,7 @@ public class FilterGraphExportTests : IDisposable
         // all) and turned 90° still and 90° by key (the cut now on its right) about the anchor
         // (10, 10), so its middle moves by (10, 10)·(1 + 0.375) = (13.75, 13.75), and moved 40 px
         // right; the matte keeps y < 130.
-        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        var reds = Reds(rgb);
         Assert.InRange(reds.Min(i => i % W), 152, 156);
         Assert.InRange(reds.Max(i => i % W), 245, 250);
         Assert.InRange(reds.Min(i => i / W), 68, 72);
@@ -111,7 +138,7 @@ public class FilterGraphExportTests : IDisposable
 
         // The preview scales about the anchor 40 px right of the middle: the 160 px wide clip's
         // middle moves 40·(1-0.5) = 20 px right, to x = 100..260.
-        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        var reds = Reds(rgb);
         Assert.InRange(reds.Min(i => i % W), 98, 102);
         Assert.InRange(reds.Max(i => i % W), 257, 261);
     }
@@ -127,7 +154,7 @@ public class FilterGraphExportTests : IDisposable
 
         // The preview decodes the stored 320x180 frame, red in its top left, and turns it by 270°
         // once: it stands 180 wide at x = 70..250 with the red corner at its bottom left.
-        var reds = Enumerable.Range(0, W * H).Where(i => rgb[i * 3] > 200 && rgb[i * 3 + 2] < 60).ToList();
+        var reds = Reds(rgb);
         Assert.InRange(reds.Min(i => i % W), 68, 72);
         Assert.InRange(reds.Max(i => i % W), 112, 117);
         Assert.InRange(reds.Min(i => i / W), 168, 173);
@@ -151,15 +178,8 @@ public class FilterGraphExportTests : IDisposable
     }
 
     /// <summary>How the frame server's compositor takes the clip's one segment (UnifiedFrameServer.BuildSegments) on a 1920x1080 canvas, or a given export size and its scale from the project.</summary>
-    private static WelvoVan.Media.LayerOcclusion.Kind FrameServerCover(object clip, int w = 1920, int h = 1080, double posScale = 1.0)
-    {
-        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(clip.GetType()))!;
-        list.Add(clip);
-        var built = Editor.GetType("WelvoVan.Services.RenderPipeline.UnifiedFrameServer", true)!
-            .GetMethod("BuildSegments", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [list, w, h, posScale])!;
-        var segment = ((List<WelvoVan.Media.TimelineSegment>)built.GetType().GetField("Item1")!.GetValue(built)!).Single();
-        return WelvoVan.Media.LayerOcclusion.Classify(segment, w, h, out _);
-    }
+    private static WelvoVan.Media.LayerOcclusion.Kind FrameServerCover(object clip, int w = 1920, int h = 1080, double posScale = 1.0) =>
+        WelvoVan.Media.LayerOcclusion.Classify(Segments(Contexts(clip), w, h, posScale).Single(), w, h, out _);
 
     [Fact]
     public void BlendModeClip_MultipliesWhatLiesBelowAtItsOpacity()
@@ -171,9 +191,8 @@ public class FilterGraphExportTests : IDisposable
         byte[] rgb = Export(below, top);
 
         // StackBlender: (200,120,40) + ((200,120,40)·(100,59,200)/255 - (200,120,40))·0.5 = (139,74,36); outside the clip, the colour below.
-        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
-        Assert.All(Px(160, 90).Zip(new byte[] { 139, 74, 36 }), p => Assert.InRange(p.First, p.Second - 5, p.Second + 5));
-        Assert.All(Px(10, 10).Zip(new byte[] { 200, 120, 40 }), p => Assert.InRange(p.First, p.Second - 5, p.Second + 5));
+        AssertPixel(rgb, 160, 90, 5, 139, 74, 36);
+        AssertPixel(rgb, 10, 10, 5, 200, 120, 40);
     }
 
     [Fact]
@@ -190,10 +209,10 @@ public class FilterGraphExportTests : IDisposable
 
         // The graded clip turns green and the area around it stays blue; 5 % into its elastic slide
         // fade-out (eased 1+2^-0.5·sin(-π/6) = 0.646), the red clip is at 0.354 over the blue.
-        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
-        Assert.True(Px(160, 90)[1] > 2 * Px(160, 90)[0] && Px(160, 90)[1] > 2 * Px(160, 90)[2], "graded clip: " + string.Join(",", Px(160, 90)));
-        Assert.True(Px(10, 10)[2] > 200, "around the graded clip: " + string.Join(",", Px(10, 10)));
-        Assert.All(Px(280, 90).Zip(new byte[] { 90, 0, 165 }), p => Assert.InRange(p.First, p.Second - 20, p.Second + 20));
+        byte[] middle = Px(rgb, 160, 90);
+        Assert.True(middle[1] > 2 * middle[0] && middle[1] > 2 * middle[2], "graded clip: " + string.Join(",", middle));
+        Assert.True(Px(rgb, 10, 10)[2] > 200, "around the graded clip: " + string.Join(",", Px(rgb, 10, 10)));
+        AssertPixel(rgb, 280, 90, 20, 90, 0, 165);
     }
 
     [Fact]
@@ -206,9 +225,8 @@ public class FilterGraphExportTests : IDisposable
 
         // ColorAdjustEffect.hlsl: shadows 100 puts 0.5 out at the quarter mark, so 30 is lifted to 60;
         // hue 90 turns (200,120,40) about the grey axis to (74,212,74).
-        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
-        Assert.All(Px(160, 90), p => Assert.InRange(p, 50, 85));
-        Assert.All(Px(10, 10).Zip(new byte[] { 74, 212, 74 }), p => Assert.InRange(p.First, p.Second - 15, p.Second + 15));
+        Assert.All(Px(rgb, 160, 90), p => Assert.InRange(p, 50, 85));
+        AssertPixel(rgb, 10, 10, 15, 74, 212, 74);
     }
 
     [Fact]
@@ -220,7 +238,7 @@ public class FilterGraphExportTests : IDisposable
         byte[] rgb = Export(red, blue);
 
         // Halfway through the 0.3..0.7 s overlap, the preview's crossfade shows each clip at one half.
-        Assert.All(rgb[((90 * W + 160) * 3)..((90 * W + 160) * 3 + 3)].Zip(new byte[] { 128, 0, 128 }), p => Assert.InRange(p.First, p.Second - 3, p.Second + 3));
+        AssertPixel(rgb, 160, 90, 3, 128, 0, 128);
     }
 
     [Fact]
@@ -241,9 +259,8 @@ public class FilterGraphExportTests : IDisposable
         // (160, 30)) and is 1/4 through its fade-out (0.75 over blue); the green clip ended at 2.5 s, so the
         // blue below shows where it stood; the tone (amplitude 1/8) is at cos(π/8) = 0.924 of it, on the
         // preview's equal-power fade-out (FadeEvaluation.CalculateAudioGain).
-        byte[] Px(int x, int y) => rgb[((y * W + x) * 3)..((y * W + x) * 3 + 3)];
-        Assert.All(Px(160, 30).Zip(new byte[] { 191, 0, 64 }), p => Assert.InRange(p.First, p.Second - 12, p.Second + 12));
-        Assert.All(Px(40, 90).Zip(new byte[] { 0, 0, 255 }), p => Assert.InRange(p.First, p.Second - 12, p.Second + 12));
+        AssertPixel(rgb, 160, 30, 12, 191, 0, 64);
+        AssertPixel(rgb, 40, 90, 12, 0, 0, 255);
         float[] pcm = new float[new FileInfo(Path.Combine(_dir, "frame.rgb.pcm")).Length / 4];
         Buffer.BlockCopy(File.ReadAllBytes(Path.Combine(_dir, "frame.rgb.pcm")), 0, pcm, 0, pcm.Length * 4);
         Assert.InRange(Math.Sqrt(pcm.Average(v => v * v)) * Math.Sqrt(2) * 8, 0.89, 0.96);
