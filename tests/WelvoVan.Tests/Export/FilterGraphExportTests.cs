@@ -23,9 +23,45 @@ public class FilterGraphExportTests : IDisposable
     {
         string bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "WelvoVan.Tests", "bin"), Path.Combine("003_WelvoVan", "bin"))
             .TrimEnd(Path.DirectorySeparatorChar) + "-windows";
-        AssemblyLoadContext.Default.Resolving += (ctx, name) =>
-            File.Exists(Path.Combine(bin, name.Name + ".dll")) ? ctx.LoadFromAssemblyPath(Path.Combine(bin, name.Name + ".dll")) : null;
-        return AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(bin, "WelvoVan.dll"));
+        return new EditorContext(bin).LoadFromAssemblyPath(Path.Combine(bin, "WelvoVan.dll"));
+    }
+
+    /// <summary>
+    /// Loads the editor with WPF's own assemblies from the Windows runtime pack, so its models (MediaItem
+    /// holds a Color) load here. Those assemblies are precompiled for Windows, so each is written again
+    /// as plain IL, without its module initialiser, which starts Windows' C++ runtime. WelvoVan.Media
+    /// is the tests' own copy, so the segments the frame server builds are the tests' type.
+    /// </summary>
+    private sealed class EditorContext(string bin) : AssemblyLoadContext
+    {
+        private static readonly string Wpf = typeof(EditorContext).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "WpfRuntime").Value!;
+
+        protected override Assembly? Load(AssemblyName name)
+        {
+            string path = Path.Combine(Wpf, name.Name + ".dll");
+            if (File.Exists(path))
+            {
+                using var wpf = Mono.Cecil.AssemblyDefinition.ReadAssembly(path, new() { AssemblyResolver = Resolver });
+                wpf.MainModule.Attributes = Mono.Cecil.ModuleAttributes.ILOnly;
+                wpf.MainModule.Architecture = Mono.Cecil.TargetArchitecture.I386;
+                var module = wpf.MainModule.GetType("<Module>");
+                module.Methods.Remove(module.Methods.FirstOrDefault(m => m.IsConstructor));
+                var il = new MemoryStream();
+                wpf.Write(il);
+                il.Position = 0;
+                return LoadFromStream(il);
+            }
+            path = Path.Combine(bin, name.Name + ".dll");
+            return name.Name != "WelvoVan.Media" && File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+        }
+
+        private static readonly Mono.Cecil.DefaultAssemblyResolver Resolver = NewResolver();
+        private static Mono.Cecil.DefaultAssemblyResolver NewResolver()
+        {
+            var resolver = new Mono.Cecil.DefaultAssemblyResolver();
+            resolver.AddSearchDirectory(Wpf);
+            return resolver;
+        }
     }
 
     internal static object New(string type, params (string Name, object Value)[] values)
