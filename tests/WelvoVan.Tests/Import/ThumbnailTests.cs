@@ -11,7 +11,7 @@ public class ThumbnailTests
     {
         string dir = Directory.CreateTempSubdirectory("thumb").FullName;
         string video = Path.Combine(dir, "take%1d.mkv");
-        using (var p = Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc2=s=320x180:r=10:d=1 \"{video}\"")) p.WaitForExit();
+        Export.FilterGraphExportTests.Run($"-f lavfi -i testsrc2=s=320x180:r=10:d=1 \"{video}\"");
         var extract = Export.FilterGraphExportTests.Editor.GetType("WelvoVan.Services.FFmpegService", true)!.GetMethod("ExtractThumbnailAsync")!;
         string? thumb = await (Task<string?>)extract.Invoke(null, [video, TimeSpan.FromSeconds(0.5), CancellationToken.None])!;
         Directory.Delete(dir, true);
@@ -25,7 +25,7 @@ public class ThumbnailTests
     {
         string dir = Directory.CreateTempSubdirectory("strip").FullName;
         string video = Path.Combine(dir, "take.mkv");
-        using (var p = Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc2=s=320x180:r=10:d=20 \"{video}\"")) p.WaitForExit();
+        Export.FilterGraphExportTests.Run($"-f lavfi -i testsrc2=s=320x180:r=10:d=20 \"{video}\"");
         var strip = Export.FilterGraphExportTests.Editor.GetType("WelvoVan.Services.FFmpegService", true)!.GetMethod("GenerateFilmstripForClipAsync")!;
         string? path = await (Task<string?>)strip.Invoke(null, [video, TimeSpan.Zero, TimeSpan.FromSeconds(20), 14, 16.0 / 9])!;
         Directory.Delete(dir, true);
