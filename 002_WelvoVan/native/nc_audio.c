@@ -122,7 +122,7 @@ static void append(Source* s, Mixer* m, AVFrame* frm)
     int got = swr_convert(s->swr, &dst, max, frm ? (const uint8_t**)frm->extended_data : NULL, in);
     if (got <= 0 || (!frm && s->skip_until >= 0)) return; /* nothing reached the seek target */
     int drop = 0;
-    if (s->skip_until >= 0 && frm && frm->best_effort_timestamp != AV_NOPTS_VALUE) {
+    if (s->skip_until >= 0 && frm->best_effort_timestamp != AV_NOPTS_VALUE) {
         AVStream* st = s->fmt->streams[s->stream];
         int64_t start = st->start_time != AV_NOPTS_VALUE ? st->start_time : 0;
         double t = (frm->best_effort_timestamp - start) * av_q2d(st->time_base);

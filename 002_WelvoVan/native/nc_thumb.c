@@ -265,7 +265,7 @@ NC_API int nc_thumb_audio_waveform(const char* path, int width, int height, int 
     rc = NC_ERR_FAILED;
     rgb->format = AV_PIX_FMT_RGB24; rgb->width = width; rgb->height = height;
     if (count <= 0 || av_frame_get_buffer(rgb, 0) < 0) goto done;
-    for (int y = 0; y < height; y++) memset(rgb->data[0] + (int64_t)y * rgb->linesize[0], 0, (size_t)width * 3);
+    memset(rgb->data[0], 0, (size_t)rgb->linesize[0] * height);
     for (int x = 0; x < width; x++) {
         int from = (int)((int64_t)x * count / width), to = (int)((int64_t)(x + 1) * count / width);
         float p = peaks[from];

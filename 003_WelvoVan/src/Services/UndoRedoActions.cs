@@ -377,7 +377,7 @@ public readonly record struct ReplaceWholeClipState(
     string? OldTailThumb,
     string? OldFilmstrip,
     TimeSpan NewDuration,
-    bool OldIsReversed = false);
+    bool OldIsReversed);
 
 /// <summary>
 /// Undoable action that replaces one source MediaItem with another across every clip
@@ -497,7 +497,7 @@ public class ReplaceWholeMediaAction : IUndoableAction
 
     /// <summary>
     /// Applies the WholeClip shape to a single clip — preserves StartTime+TrackLayer position,
-    /// swaps MediaItem, resets the trim window and writes the given thumbnail and filmstrip paths.
+    /// swaps MediaItem and writes the given source start, duration, thumbnail and filmstrip paths.
     /// </summary>
     private void ApplyWholeToClip(
         TimelineClip clip,

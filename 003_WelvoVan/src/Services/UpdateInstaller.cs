@@ -107,7 +107,7 @@ namespace WelvoVan.Services
             System.Windows.Application.Current?.Shutdown();
         }
 
-        /// <summary>Deletes installers left in the updates folder by earlier downloads.</summary>
+        /// <summary>Deletes installers and their signatures left in the updates folder by earlier downloads.</summary>
         public static void CleanExistingSetupFiles()
         {
             try

@@ -426,7 +426,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             (Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(TargetClip.Id);
 
             // Record the action for undo; the effect's stabilised state comes back with the media
-            fnb?.UndoRedoService?.Record(new CompoundAction(new List<IUndoableAction>
+            fnb?.RecordCompound(new List<IUndoableAction>
             {
                 new SwapMediaAction(
                     fnb!,
@@ -436,7 +436,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                     originalItem,
                     TargetClip.SourceStartTime),
                 new ModifyClipFullStateAction(TargetClip, before, ClipSnapshot.Capture(TargetClip), fnb!.NotifyClipModified)
-            }, "Revert Stabilize"));
+            }, "Revert Stabilize");
 
             fnb?.NotifyClipModified();
         }

@@ -103,11 +103,11 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                     // Source start time is passed unchanged for both sides, so the swap assumes
                     // the stabilised file keeps the source's timing. The effect's stabilised state
                     // is undone and redone with the swap, in the same step.
-                    _timelineViewModel?.UndoRedoService?.Record(new CompoundAction(new List<IUndoableAction>
+                    _timelineViewModel?.RecordCompound(new List<IUndoableAction>
                     {
                         new SwapMediaAction(_timelineViewModel, clip, originalItem, clip.SourceStartTime, stabilizedItem, clip.SourceStartTime),
                         new ModifyClipFullStateAction(clip, before, ClipSnapshot.Capture(clip), _timelineViewModel.NotifyClipModified)
-                    }, "Stabilize"));
+                    }, "Stabilize");
                     _timelineViewModel?.NotifyClipModified();
                 }
             }

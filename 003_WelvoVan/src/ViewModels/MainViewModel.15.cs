@@ -234,7 +234,7 @@ namespace WelvoVan.ViewModels
                 await ProjectService.SaveProjectAsync(autoSavePath, this, originalProjectName ?? ProjectName ?? "未保存的项目");
 
                 // The AutoSaved folder the backup went to is pruned down to 20 backups.
-                PruneAutoSaveBackups(autoSaveBackupDir ?? Path.GetDirectoryName(autoSavePath)!, 20);
+                PruneAutoSaveBackups(Path.GetDirectoryName(autoSavePath)!, 20);
                 OnPropertyChanged(nameof(AutoSavedProjectsForDisplay));
                 StatusMessage = $"自动保存: {Path.GetFileName(autoSavePath)}";
                 AppLogger.LogInfo($"项目已自动保存: {autoSavePath}", "Autosave");

@@ -21,9 +21,7 @@ private Brush? BuildCropBrushFromEffects(bool preTransform)
             .Where(e => e.IsEnabled && (string.Equals(e.Name, ClipEffectCatalog.Crop, StringComparison.OrdinalIgnoreCase) ||
                                          string.Equals(e.Name, ClipEffectCatalog.CropTrim, StringComparison.OrdinalIgnoreCase)))
             .ToList();
-        var cropEffects = stackEffects
-            .Where(_ => IsCropBeforeTransform == preTransform)
-            .ToList();
+        var cropEffects = IsCropBeforeTransform == preTransform ? stackEffects : new List<ClipEffect>();
         // Before the transform the mask follows the media content rect, unless the transform is
         // bypassed; after the transform it always spans the whole canvas.
         var mediaRect = preTransform

@@ -146,7 +146,7 @@ public partial class TimelineViewModel : ObservableObject
         FLEXStorageService.EnsureDirectory(bakeDir);
         var ts = DateTime.Now.ToString("yyyyMMddHHmmss");
         var srcBase = Path.GetFileNameWithoutExtension(mediaItem.FilePath);
-        var ext = isImage ? ".png" : RvmBackgroundRemovalService.VideoOutputExtension;
+        var ext = isImage ? ".png" : Services.RenderPipeline.AppConstants.ProresFourFourFourFourExtension;
         var outputPath = Path.Combine(bakeDir, $"{srcBase}_alpha_{ts}{ext}");
 
         var request = new BackgroundRemovalRequest
@@ -382,11 +382,11 @@ public partial class TimelineViewModel : ObservableObject
 
             // The source offset is the same before and after the swap, because the stabilized file
             // is frame-aligned with the original. The effect's state is undone with the swap.
-            UndoRedoService?.Record(new CompoundAction(new List<IUndoableAction>
+            RecordCompound(new List<IUndoableAction>
             {
                 new SwapMediaAction(this, clip, oldMediaItem, clip.SourceStartTime, newMediaItem, clip.SourceStartTime),
                 new ModifyClipFullStateAction(clip, before, ClipSnapshot.Capture(clip), NotifyClipModified)
-            }, "Stabilize"));
+            }, "Stabilize");
             NotifyClipModified();
 
             AppLogger.LogInfo(string.Format(

@@ -27,7 +27,7 @@ public class BackgroundRemovalJobTests
         Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"color=black:size=80x48:rate=10:duration=1,{clip}", "-pix_fmt", "yuv420p", input);
         return RvmBackgroundRemovalService.BakeAsync(new BackgroundRemovalRequest
         {
-            InputPath = input, OutputPath = Path.Combine(dir, name + RvmBackgroundRemovalService.VideoOutputExtension),
+            InputPath = input, OutputPath = Path.Combine(dir, name + ".mov"),
             ModelPath = MattingTests.Model("rvm_test.onnx"), SourceWidth = 80, SourceHeight = 48, FrameRate = 10,
             Duration = TimeSpan.FromSeconds(1), Engine = MattingEngine.Rvm,
         });

@@ -115,9 +115,6 @@ namespace WelvoVan.Services.BackgroundRemoval
             return null!;
         }
 
-        /// The transparent video's extension: ProRes 4444 with alpha, as the frame server's alpha output.
-        public const string VideoOutputExtension = ".mov";
-
         private static readonly object _sessionSync = new();
         private static MattingModelSession? _session;
 

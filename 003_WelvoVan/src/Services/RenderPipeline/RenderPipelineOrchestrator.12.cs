@@ -13,7 +13,7 @@ public static partial class RenderPipelineOrchestrator
     /// <summary>Culture of every number written into an ffmpeg argument.</summary>
     private static readonly CultureInfo orm = CultureInfo.InvariantCulture;
 
-    /// <summary>The -hwaccel method found by the first probe (see ResolveHardwareAccelerationAsync).</summary>
+    /// <summary>The -hwaccel method, always auto (see ResolveHardwareAccelerationAsync).</summary>
     private static string? _resolvedHardwareAcceleration;
 
     /// <summary>Two neighbouring clips of one track joined by an xfade instead of two fades.</summary>

@@ -180,6 +180,11 @@ public static partial class RenderPipelineOrchestrator
         return $",geq=r='r(X,Y)':g='g(X,Y)':b='b(X,Y)':a='alpha(X,Y)*between(X/W,{F(l)},{F(1 - r)})*between(Y/H,{F(t)},{F(1 - b)})'";
     }
 
+    /// <summary>A clip's audio fades, which run on its own time: a head left out before the range is put back in the timestamps around them.</summary>
+    private static IEnumerable<string> BuildClipTimeAudioFades(ClipRenderContext clip, double headTrim) => headTrim > 0
+        ? [$"asetpts=PTS-STARTPTS+{F(headTrim)}/TB", .. RenderPipelinePatch.BuildAudioFadeFilters(clip), "asetpts=PTS-STARTPTS"]
+        : RenderPipelinePatch.BuildAudioFadeFilters(clip);
+
     /// <summary>Mixes every audible clip into [aout]; returns the map argument, or empty when none is audible.</summary>
     private static string BuildAudioMix(RenderJob job, List<ClipRenderContext> audioClips, List<string> inputs, List<string> filters)
     {
@@ -203,11 +208,7 @@ public static partial class RenderPipelineOrchestrator
             if (s.HasVolume) chain.Add("volume=" + FormatVolumeFilterValue(s.Volume));
             if (s.HasPan) chain.Add(FFmpegFilterGenerator.BuildAudioPanFilter(s.Pan));
             chain.AddRange(s.Effects.Where(e => e.IsEnabled && Constants.EffectToAudioFilter.ContainsKey(e.EffectType)).Select(BuildAudioFilterString));
-            // The fades run on the clip's own time, so a head left out before the range is put back
-            // in the timestamps around them.
-            if (headTrim > 0) chain.Add($"asetpts=PTS-STARTPTS+{F(headTrim)}/TB");
-            chain.AddRange(RenderPipelinePatch.BuildAudioFadeFilters(s));
-            if (headTrim > 0) chain.Add("asetpts=PTS-STARTPTS");
+            chain.AddRange(BuildClipTimeAudioFades(s, headTrim));
             long delayMs = (long)Math.Round(Math.Max(0.0, start) * 1000.0);
             if (delayMs > 0) chain.Add($"adelay={delayMs}|{delayMs}");
             chain.Add("aformat=sample_rates=48000:channel_layouts=stereo");

@@ -608,7 +608,7 @@ public static partial class RenderPipelineOrchestrator
                 double sin = Math.Sin(radians);
                 double pivotX = ctx.CenterPointX * scale;
                 double pivotY = ctx.CenterPointY * scale;
-                // The clip's own scale, as ApplyClipTransform sizes it.
+                // The clip's own scale, as ApplyClipVisualFiltersWithPostTransform sizes it (sy, sy2).
                 double sx = ctx.IsUniformScale ? ctx.Scale : (ctx.ScaleX > 0.0 ? ctx.ScaleX : ctx.Scale);
                 double sy = ctx.IsUniformScale ? ctx.Scale : (ctx.ScaleY > 0.0 ? ctx.ScaleY : ctx.Scale);
                 // This is the offset from scaling and rotating about the pivot instead of the
