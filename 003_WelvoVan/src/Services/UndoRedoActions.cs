@@ -377,7 +377,7 @@ public readonly record struct ReplaceWholeClipState(
     string? OldTailThumb,
     string? OldFilmstrip,
     TimeSpan NewDuration,
-    bool OldIsReversed);
+    bool OldIsReversed = false);
 
 /// <summary>
 /// Undoable action that replaces one source MediaItem with another across every clip

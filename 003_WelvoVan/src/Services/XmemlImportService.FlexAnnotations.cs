@@ -281,38 +281,58 @@ public static partial class XmemlImportService
             clip.Hue = ParseDouble(cadNode.Element("Hue")?.Value, 0.0);
             clip.InvertColors = bool.TryParse(cadNode.Element("InvertColors")?.Value, out var inv) && inv;
             clip.IsColorAdjustBypassed = bool.TryParse(cadNode.Element("IsColorAdjustBypassed")?.Value, out var byp) && byp;
-            clip.LiftHue = ParseDouble(cadNode.Element("LiftHue")?.Value, 0.0);
-            clip.LiftSaturation = ParseDouble(cadNode.Element("LiftSaturation")?.Value, 0.0);
-            clip.LiftLuminance = ParseDouble(cadNode.Element("LiftLuminance")?.Value, 0.0);
-            clip.GammaHue = ParseDouble(cadNode.Element("GammaHue")?.Value, 0.0);
-            clip.GammaSaturation = ParseDouble(cadNode.Element("GammaSaturation")?.Value, 0.0);
-            clip.GammaLuminance = ParseDouble(cadNode.Element("GammaLuminance")?.Value, 0.0);
-            clip.GainHue = ParseDouble(cadNode.Element("GainHue")?.Value, 0.0);
-            clip.GainSaturation = ParseDouble(cadNode.Element("GainSaturation")?.Value, 0.0);
-            clip.GainLuminance = ParseDouble(cadNode.Element("GainLuminance")?.Value, 0.0);
-            clip.OffsetHue = ParseDouble(cadNode.Element("OffsetHue")?.Value, 0.0);
-            clip.OffsetSaturation = ParseDouble(cadNode.Element("OffsetSaturation")?.Value, 0.0);
-            clip.OffsetLuminance = ParseDouble(cadNode.Element("OffsetLuminance")?.Value, 0.0);
-            clip.LevelsBlackPoint = ParseDouble(cadNode.Element("LevelsBlackPoint")?.Value, 0.0);
-            clip.LevelsMidpoint = ParseDouble(cadNode.Element("LevelsMidpoint")?.Value, 1.0);
-            clip.LevelsWhitePoint = ParseDouble(cadNode.Element("LevelsWhitePoint")?.Value, 255.0);
-            clip.LevelsOutputBlack = ParseDouble(cadNode.Element("LevelsOutputBlack")?.Value, 0.0);
-            clip.LevelsOutputWhite = ParseDouble(cadNode.Element("LevelsOutputWhite")?.Value, 255.0);
-            clip.ColorBalanceRed = ParseDouble(cadNode.Element("ColorBalanceRed")?.Value, 0.0);
-            clip.ColorBalanceGreen = ParseDouble(cadNode.Element("ColorBalanceGreen")?.Value, 0.0);
-            clip.ColorBalanceBlue = ParseDouble(cadNode.Element("ColorBalanceBlue")?.Value, 0.0);
-            clip.CurvesShadows = ParseDouble(cadNode.Element("CurvesShadows")?.Value, 25.0);
-            clip.CurvesMidtones = ParseDouble(cadNode.Element("CurvesMidtones")?.Value, 50.0);
-            clip.CurvesHighlights = ParseDouble(cadNode.Element("CurvesHighlights")?.Value, 75.0);
-            clip.Filter = cadNode.Element("filter")?.Value ?? "None";
-            clip.ColorizeHue = ParseDouble(cadNode.Element("ColorizeHue")?.Value, 180.0);
-            clip.ColorizeSaturation = ParseDouble(cadNode.Element("ColorizeSaturation")?.Value, 50.0);
-            clip.ColorizeAmount = ParseDouble(cadNode.Element("ColorizeAmount")?.Value, 0.0);
-            clip.Grayscale = ParseDouble(cadNode.Element("Grayscale")?.Value, 0.0);
-            clip.Sepia = ParseDouble(cadNode.Element("Sepia")?.Value, 0.0);
-            clip.CreativeLook = cadNode.Element("CreativeLook")?.Value ?? "None";
-            clip.CreativeLookIntensity = ParseDouble(cadNode.Element("CreativeLookIntensity")?.Value, 100.0);
-            clip.LutPath = cadNode.Element("LutPath")?.Value;
+            var wheels = cadNode;
+            if (wheels != null)
+            {
+                clip.LiftHue = ParseDouble(wheels.Element("LiftHue")?.Value, 0.0);
+                clip.LiftSaturation = ParseDouble(wheels.Element("LiftSaturation")?.Value, 0.0);
+                clip.LiftLuminance = ParseDouble(wheels.Element("LiftLuminance")?.Value, 0.0);
+                clip.GammaHue = ParseDouble(wheels.Element("GammaHue")?.Value, 0.0);
+                clip.GammaSaturation = ParseDouble(wheels.Element("GammaSaturation")?.Value, 0.0);
+                clip.GammaLuminance = ParseDouble(wheels.Element("GammaLuminance")?.Value, 0.0);
+                clip.GainHue = ParseDouble(wheels.Element("GainHue")?.Value, 0.0);
+                clip.GainSaturation = ParseDouble(wheels.Element("GainSaturation")?.Value, 0.0);
+                clip.GainLuminance = ParseDouble(wheels.Element("GainLuminance")?.Value, 0.0);
+                clip.OffsetHue = ParseDouble(wheels.Element("OffsetHue")?.Value, 0.0);
+                clip.OffsetSaturation = ParseDouble(wheels.Element("OffsetSaturation")?.Value, 0.0);
+                clip.OffsetLuminance = ParseDouble(wheels.Element("OffsetLuminance")?.Value, 0.0);
+            }
+            var lvl = cadNode;
+            if (lvl != null)
+            {
+                clip.LevelsBlackPoint = ParseDouble(lvl.Element("LevelsBlackPoint")?.Value, 0.0);
+                clip.LevelsMidpoint = ParseDouble(lvl.Element("LevelsMidpoint")?.Value, 1.0);
+                clip.LevelsWhitePoint = ParseDouble(lvl.Element("LevelsWhitePoint")?.Value, 255.0);
+                clip.LevelsOutputBlack = ParseDouble(lvl.Element("LevelsOutputBlack")?.Value, 0.0);
+                clip.LevelsOutputWhite = ParseDouble(lvl.Element("LevelsOutputWhite")?.Value, 255.0);
+            }
+            var bal = cadNode;
+            if (bal != null)
+            {
+                clip.ColorBalanceRed = ParseDouble(bal.Element("ColorBalanceRed")?.Value, 0.0);
+                clip.ColorBalanceGreen = ParseDouble(bal.Element("ColorBalanceGreen")?.Value, 0.0);
+                clip.ColorBalanceBlue = ParseDouble(bal.Element("ColorBalanceBlue")?.Value, 0.0);
+            }
+            var curv = cadNode;
+            if (curv != null)
+            {
+                clip.CurvesShadows = ParseDouble(curv.Element("CurvesShadows")?.Value, 25.0);
+                clip.CurvesMidtones = ParseDouble(curv.Element("CurvesMidtones")?.Value, 50.0);
+                clip.CurvesHighlights = ParseDouble(curv.Element("CurvesHighlights")?.Value, 75.0);
+            }
+            var filt = cadNode;
+            if (filt != null)
+            {
+                clip.Filter = filt.Element("filter")?.Value ?? "None";
+                clip.ColorizeHue = ParseDouble(filt.Element("ColorizeHue")?.Value, 180.0);
+                clip.ColorizeSaturation = ParseDouble(filt.Element("ColorizeSaturation")?.Value, 50.0);
+                clip.ColorizeAmount = ParseDouble(filt.Element("ColorizeAmount")?.Value, 0.0);
+                clip.Grayscale = ParseDouble(filt.Element("Grayscale")?.Value, 0.0);
+                clip.Sepia = ParseDouble(filt.Element("Sepia")?.Value, 0.0);
+                clip.CreativeLook = filt.Element("CreativeLook")?.Value ?? "None";
+                clip.CreativeLookIntensity = ParseDouble(filt.Element("CreativeLookIntensity")?.Value, 100.0);
+                clip.LutPath = filt.Element("LutPath")?.Value;
+            }
             var selc = cadNode.Element("SelectiveColors");
             if (selc != null)
             {

@@ -21,7 +21,9 @@ private Brush? BuildCropBrushFromEffects(bool preTransform)
             .Where(e => e.IsEnabled && (string.Equals(e.Name, ClipEffectCatalog.Crop, StringComparison.OrdinalIgnoreCase) ||
                                          string.Equals(e.Name, ClipEffectCatalog.CropTrim, StringComparison.OrdinalIgnoreCase)))
             .ToList();
-        var cropEffects = IsCropBeforeTransform == preTransform ? stackEffects : new List<ClipEffect>();
+        var cropEffects = stackEffects
+            .Where(_ => IsCropBeforeTransform == preTransform)
+            .ToList();
         // Before the transform the mask follows the media content rect, unless the transform is
         // bypassed; after the transform it always spans the whole canvas.
         var mediaRect = preTransform

@@ -268,10 +268,40 @@ namespace WelvoVan.ViewModels
                         SelectedClip = null;
                         UpdateTimelineDuration();
 
-                        var deletionActions = new List<IUndoableAction> { deleteAction };
-                        if (modifierRemovalAction != null)
-                            deletionActions.Insert(0, modifierRemovalAction);
-                        RecordCompound(deletionActions, actualRemoved.Count == 1 ? "Delete Clip" : $"Delete {actualRemoved.Count} Clips");
+                        if (actualRemoved.Count == 1)
+                        {
+                            List<IUndoableAction> deletionActions;
+                            if (modifierRemovalAction != null)
+                            {
+                                deletionActions = new List<IUndoableAction>
+                                {
+                                    modifierRemovalAction,
+                                    deleteAction
+                                };
+                            }
+                            else
+                            {
+                                deletionActions = new List<IUndoableAction> { deleteAction };
+                            }
+                            RecordCompound(deletionActions, "Delete Clip");
+                        }
+                        else
+                        {
+                            List<IUndoableAction> deletionActions;
+                            if (modifierRemovalAction != null)
+                            {
+                                deletionActions = new List<IUndoableAction>
+                                {
+                                    modifierRemovalAction,
+                                    deleteAction
+                                };
+                            }
+                            else
+                            {
+                                deletionActions = new List<IUndoableAction> { deleteAction };
+                            }
+                            RecordCompound(deletionActions, $"Delete {actualRemoved.Count} Clips");
+                        }
                     }
                 }
                 finally

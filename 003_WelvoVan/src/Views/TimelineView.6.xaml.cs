@@ -47,6 +47,7 @@ public partial class TimelineView : UserControl
 
         if (_edgeMode == EdgeDragMode.Stretch && _dragClip is not null)
         {
+            var anySpeedChanged = false;
             var speedActions = new List<IUndoableAction>();
             // One speed action per stretched clip whose speed moved by more than 0.001 or whose
             // duration changed at all; the tolerance ignores floating-point drift, e.g. 1.0 to
@@ -55,6 +56,7 @@ public partial class TimelineView : UserControl
             {
                 if (Math.Abs(clip.Speed - origSpeed) > 0.001 || clip.Duration != origDur)
                 {
+                    anySpeedChanged = true;
                     vm.RefreshFilmstrip(clip);
                     // The reverse flag is passed as both old and new value because a stretch never
                     // flips direction.
@@ -71,7 +73,7 @@ public partial class TimelineView : UserControl
             _dragClip = null;
             // Only a real change needs the duration, media preview and modified notification; an
             // unchanged drag only re-evaluates overlaps.
-            if (speedActions.Count > 0)
+            if (anySpeedChanged)
             {
                 vm.RecordCompound(speedActions, speedActions[0].Description);
                 vm.UpdateTimelineDuration();

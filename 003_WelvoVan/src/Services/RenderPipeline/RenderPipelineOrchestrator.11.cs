@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using WelvoVan.Media;
@@ -213,16 +214,42 @@ public static partial class RenderPipelineOrchestrator
         await FFmpegRunner.RunWithProgressAsync(ffmpegPath, arguments2, job.TotalSeconds, progress2, 80.0, 99.0, job.CancellationToken, job.FrameRate, "finalize");
     }
 
-    private static Task<string> ResolveHardwareAccelerationAsync(string ffmpegPath, CancellationToken cancellationToken = default(CancellationToken))
+    private static async Task<string> ResolveHardwareAccelerationAsync(string ffmpegPath, CancellationToken cancellationToken = default(CancellationToken))
     {
-        // ffmpeg -hwaccels lists what ffmpeg was built with, not a working device, so cuda is never
-        // forced: auto still takes CUDA where a device answers and decodes in software elsewhere.
-        // The result is cached for the process lifetime and logged on the first call.
-        if (_resolvedHardwareAcceleration == null)
+        // The result is cached for the process lifetime, so the encoder is probed only on the
+        // first call.
+        if (_resolvedHardwareAcceleration != null)
         {
-            _resolvedHardwareAcceleration = "auto";
-            AppLogger.LogInfo("Hardware acceleration resolved optimally as: " + _resolvedHardwareAcceleration, "FFmpeg");
+            return _resolvedHardwareAcceleration;
         }
-        return Task.FromResult(_resolvedHardwareAcceleration);
+        try
+        {
+            using Process process = new Process
+            {
+                StartInfo = new ProcessStartInfo
+                {
+                    FileName = ffmpegPath,
+                    Arguments = "-hide_banner -hwaccels",
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true
+                }
+            };
+            process.Start();
+            string text = await process.StandardOutput.ReadToEndAsync(cancellationToken);
+            await process.WaitForExitAsync(cancellationToken);
+            // The probe lists what ffmpeg was built with, not a working device, so cuda is never
+            // forced: auto still takes CUDA where a device answers and decodes in software elsewhere.
+            _resolvedHardwareAcceleration = "auto";
+        }
+        catch
+        {
+            // Any failure to start or read the probe falls back to auto, and that result is also
+            // cached.
+            _resolvedHardwareAcceleration = "auto";
+        }
+        AppLogger.LogInfo("Hardware acceleration resolved optimally as: " + _resolvedHardwareAcceleration, "FFmpeg");
+        return _resolvedHardwareAcceleration;
     }
 }

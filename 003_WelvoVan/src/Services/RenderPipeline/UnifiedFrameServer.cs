@@ -95,6 +95,7 @@ public static class UnifiedFrameServer
 
         double rate = job.FrameRate > 0 ? job.FrameRate : 30.0;
         double rangeStartSec = job.RangeStart.TotalSeconds;
+        double rangeEndSec = job.RangeEnd.TotalSeconds;
         // Frame count is the job's grid count (the -t below is its duration) and is never below
         // one, so an empty or inverted range still emits a single frame. Example: a 1.06 s range
         // at 25 fps gives 26.5, rounded up to 27 frames.
