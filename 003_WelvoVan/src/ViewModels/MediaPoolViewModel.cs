@@ -405,19 +405,19 @@ public partial class MediaPoolViewModel : ObservableObject
         if (item == null) return;
         var oldProxyPath = item.ProxyFilePath;
         var oldProxyActive = item.IsProxyActive;
-        var detach = new DetachProxyAction(item, oldProxyPath, oldProxyActive);
         // Another pool item of the same file (imported again, Duplicate) uses the same proxy
         // file; that file stays and this item only lets go of it.
         if (oldProxyPath != null && MediaItems.Any(m => m != item && string.Equals(m.ProxyFilePath, oldProxyPath, StringComparison.OrdinalIgnoreCase)))
         {
             ProxyService.CancelProxy(item);
-            detach.Execute();
+            item.ProxyFilePath = null;
+            item.IsProxyActive = false;
         }
         else
         {
             ProxyService.DeleteProxy(item);
         }
-        _undoService?.Record(detach);
+        _undoService?.Record(new DetachProxyAction(item, oldProxyPath, oldProxyActive));
         StatusMessage = $"Proxy deleted for {item.FileName}.";
     }
 
