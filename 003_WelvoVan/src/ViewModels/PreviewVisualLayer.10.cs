@@ -14,7 +14,7 @@ public partial class PreviewVisualLayer : ObservableObject
     /// means adding its name to this list.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveTranslateX), nameof(EffectiveTranslateY), nameof(EffectiveScaleX), nameof(EffectiveScaleY), nameof(TransitionScaleX), nameof(TransitionScaleY), nameof(EffectiveClipGeometry))]
+    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveTranslateX), nameof(EffectiveTranslateY), nameof(EffectiveScaleX), nameof(EffectiveScaleY), nameof(TransitionScaleX), nameof(TransitionScaleY), nameof(EffectiveClipGeometry), nameof(DipPlateOpacity))]
     public partial double TransitionProgress { get; set; }
 
     /// <summary>
@@ -23,7 +23,7 @@ public partial class PreviewVisualLayer : ObservableObject
     /// listed, so direction alone does not refresh them.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveTranslateX), nameof(EffectiveTranslateY), nameof(EffectiveZIndex), nameof(EffectiveClipGeometry))]
+    [NotifyPropertyChangedFor(nameof(TransitionOpacity), nameof(EffectiveOpacity), nameof(TransitionOffsetX), nameof(TransitionOffsetY), nameof(EffectiveTranslateX), nameof(EffectiveTranslateY), nameof(EffectiveZIndex), nameof(EffectiveClipGeometry), nameof(DipPlateOpacity))]
     public partial bool IsTransitionOutgoing { get; set; }
 
     /// <summary>

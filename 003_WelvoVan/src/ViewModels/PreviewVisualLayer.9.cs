@@ -212,5 +212,6 @@ public partial class PreviewVisualLayer : ObservableObject
     [NotifyPropertyChangedFor(nameof(TransitionOpacity))]
     [NotifyPropertyChangedFor(nameof(EffectiveClipGeometry))]
     [NotifyPropertyChangedFor(nameof(IsTransitionActive))]
+    [NotifyPropertyChangedFor(nameof(DipPlateOpacity))]
     private string? _activeTransitionKind;
 }
