@@ -677,6 +677,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         activeLayer.IsVideo = false;
                         activeLayer.IsGraphic = false;
                         activeLayer.ImageSource = alphaFrame;
+                        activeLayer.ImageUri = null;
                         activeLayer.VideoSourceUri = null;
                     }
                     else
