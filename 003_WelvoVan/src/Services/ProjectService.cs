@@ -1250,9 +1250,10 @@ namespace WelvoVan.Services
             }
 
             // Loading is also a migration step. Zero or negative numeric values count as unset and
-            // get defaults: Scale 1, Volume 1, CameraFov 68, CameraFocalLength 50,
+            // get defaults: Scale 1, CameraFov 68, CameraFocalLength 50,
             // CameraBlurAmount 2.8, CameraFocusDistance 800, LevelsWhitePoint 255, Curves
-            // 25/50/75, CreativeLookIntensity 100. ScaleX and ScaleY fall back to Scale before 1.
+            // 25/50/75, CreativeLookIntensity 100; a negative Volume gets 1, while 0 is a muted
+            // clip. ScaleX and ScaleY fall back to Scale before 1.
             // Opacity is clamped to 0..1 and Pan to -1..1. Range limits at or below 10 (0.1 for
             // the scale limit) are replaced by defaults such as 5000, 1920 or 360.
             var timelineClip = new TimelineClip
@@ -1299,7 +1300,7 @@ namespace WelvoVan.Services
                 IsFlippedHorizontally = projClip.IsFlippedHorizontally,
                 IsFlippedVertically = projClip.IsFlippedVertically,
                 // Audio
-                Volume = projClip.Volume > 0 ? projClip.Volume : 1.0,
+                Volume = projClip.Volume >= 0 ? projClip.Volume : 1.0,
                 Pan = Math.Clamp(projClip.Pan, -1.0, 1.0),
                 // Playback
                 Speed = projClip.Speed > 0 ? projClip.Speed : 1.0,

@@ -44,9 +44,9 @@ namespace WelvoVan.Services
             // XMEML wants an integer timebase, so the rate is rounded. For example, 29.97 gives
             // 30, 23.976 gives 24 and 59.94 gives 60.
             int timebase = (int)Math.Round(fps);
-            // Rates within 0.05 of the three fractional rates are flagged as NTSC. A rate of 29.95
-            // counts as NTSC, but 29.9 does not.
-            bool ntsc = Math.Abs(fps - 29.97) < 0.05 || Math.Abs(fps - 23.976) < 0.05 || Math.Abs(fps - 59.94) < 0.05;
+            // Rates within 0.05 of the three fractional rates are flagged as NTSC, but a whole
+            // rate is not. A rate of 29.95 counts as NTSC, but 29.9 and 30 do not.
+            bool ntsc = fps != timebase && (Math.Abs(fps - 29.97) < 0.05 || Math.Abs(fps - 23.976) < 0.05 || Math.Abs(fps - 59.94) < 0.05);
 
             // Zero or negative project dimensions fall back to 1920x1080. These values also stand
             // in for media whose own size is unknown.

@@ -22,7 +22,8 @@ public class XmlExportTests
         for (int i = 0; i < 3; i++)
             items.Add(New("Models.MediaItem", ("Id", Guid.NewGuid()), ("FilePath", $"/media/clip{i}.mp4"), ("FileName", $"clip{i}.mp4"), ("Duration", TimeSpan.FromSeconds(2))));
         var timeline = New("ViewModels.TimelineViewModel");
-        timeline.GetType().GetMethod("AddClips")!.Invoke(timeline, [items, 0, TimeSpan.Zero]);
+        var added = (IList)timeline.GetType().GetMethod("AddClips")!.Invoke(timeline, [items, 0, TimeSpan.Zero])!;
+        ((dynamic)added[1]!).Volume = 0.0;
 
         // MainViewModel's constructor applies the theme to the WPF application, which needs Windows;
         // the export reads only its timeline and pool.
@@ -30,11 +31,21 @@ public class XmlExportTests
         object main = RuntimeHelpers.GetUninitializedObject(mainType);
         mainType.GetField("_timelineViewModel", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, timeline);
         mainType.GetField("_mediaPoolViewModel", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, pool);
+        mainType.GetField("_projectFps", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, 30.0);
         Editor.GetType("WelvoVan.Services.XmemlExportService", true)!.GetMethod("Export")!.Invoke(null, [xml, main]);
 
         dynamic project = ((dynamic)Editor.GetType("WelvoVan.Services.XmemlImportService", true)!.GetMethod("Import")!.Invoke(null, [xml, null])!).Project;
-        Assert.Equal(["clip0.mp4", "clip1.mp4", "clip2.mp4"], ((IEnumerable<dynamic>)project.Layers[0].Clips)
+        var clips = ((IEnumerable<dynamic>)project.Layers[0].Clips).ToList();
+        Assert.Equal(["clip0.mp4", "clip1.mp4", "clip2.mp4"], clips
             .Select(c => (string)((IEnumerable<dynamic>)project.MediaItems).Single(m => m.Id == c.MediaItemId).FileName));
+        // A whole 30 fps is not NTSC's 29.97, which would stretch every clip time by 1.001.
+        Assert.Equal(30.0, (double)project.FrameRate);
+        Assert.Equal(TimeSpan.FromSeconds(2), (TimeSpan)clips[1].StartTime);
+        // The editor takes the imported clips in through ProjectService.ToTimelineClip, as it opens a project.
+        var media = Activator.CreateInstance(typeof(Dictionary<,>).MakeGenericType(typeof(Guid), Editor.GetType("WelvoVan.Models.MediaItem", true)!));
+        dynamic muted = Editor.GetType("WelvoVan.Services.ProjectService", true)!.GetMethod("ToTimelineClip", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [clips[1], media, 1920, 1080, ""])!;
+        Assert.Equal(0.0, (double)muted.Volume);
         Directory.Delete(Path.GetDirectoryName(xml)!, true);
     }
 }
