@@ -129,7 +129,7 @@ public static partial class XmemlImportService
             FrameRate = assetFrameRate,
             FileSizeBytes = TryGetLength(path),
             HasVideoStream = type == MediaType.Audio ? false : hasVideo,
-            HasAudioStream = type == MediaType.Video ? hasAudio : true,
+            HasAudioStream = type == MediaType.Video ? hasAudio : type == MediaType.Audio,
         };
 
         mediaItemByPath[path] = asset;

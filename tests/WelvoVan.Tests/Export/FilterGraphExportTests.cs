@@ -273,7 +273,7 @@ public class FilterGraphExportTests : IDisposable
 
         byte[] rgb = Export(red, blue);
 
-        // Halfway through the 0.3..0.7 s overlap, the preview's crossfade shows each clip at one half.
+        // Halfway through the 0.3..0.7 s overlap, the export's one xfade dissolve (FindCrossfadeBridges) shows each clip at one half.
         AssertPixel(rgb, 160, 90, 3, 128, 0, 128);
     }
 
