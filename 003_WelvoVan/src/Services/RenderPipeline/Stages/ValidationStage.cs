@@ -21,7 +21,9 @@ public sealed class ValidationStage
         if (job.IsAudioOnly ? job.AudioClips.Count == 0 : job.VideoClips.Count == 0 && job.AudioClips.Count == 0)
             throw new InvalidOperationException("Nothing to render in the chosen range.");
 
-        foreach (var source in job.AllClips.Where(c => !c.IsGraphic).Select(c => Models.MediaSourceResolver.Resolve(c.MediaItem, Models.RenderSourcePolicy.OriginalOnly)).Where(p => !string.IsNullOrEmpty(p) && !File.Exists(p)))
+        foreach (var source in job.AllClips.Where(c => !c.IsGraphic)
+                     .Select(c => Models.MediaSourceResolver.Resolve(c.MediaItem, Models.RenderSourcePolicy.OriginalOnly))
+                     .Where(p => !string.IsNullOrEmpty(p) && !File.Exists(p)))
             AppLogger.LogWarning($"[RenderPipeline] Source missing, clip left out: {source}", "Render");
         foreach (var ctx in state.VisualContexts)
             foreach (var name in EffectAnimationCompiler.CollectNonExportableAnimations(ctx.Effects))
