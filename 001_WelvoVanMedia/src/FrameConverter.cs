@@ -116,6 +116,7 @@ public sealed unsafe class FrameConverter : IDisposable
         int width, int height)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
+        ValidateFrame(frame);
         // The destination stride is computed from the width argument and not from OutputWidth, so
         // the caller's buffer must match the output size the context was built with.
         int linesize = width * 4;
