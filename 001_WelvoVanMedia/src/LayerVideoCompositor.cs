@@ -111,6 +111,8 @@ public sealed class LayerVideoCompositor : IDisposable
                         visualOnly = false;
                         break;
                     }
+                    if (old.TrackIndex != updated.TrackIndex)
+                        return false;
                 }
                 if (!visualOnly) break;
             }
