@@ -296,7 +296,8 @@ public sealed class TimelineClipScheduler : IDisposable
         if (_heldFrame is null && _currentQueue.IsEmpty)
         {
             // Queue starved: check pre-decode cache first (instant), else seek decoder
-            if (TimelinePreDecodeCache.Instance.TryGetClonedFrames(segment, out List<DecodedFrame>? cached2) && cached2.Count > 0)
+            if (Clamp(MapToSource(segment, timelineSeconds), segment.SourceInSeconds, Math.BitDecrement(segment.SourceOutSeconds)) <= segment.SourceInSeconds + 0.120
+                && TimelinePreDecodeCache.Instance.TryGetClonedFrames(segment, out List<DecodedFrame>? cached2) && cached2.Count > 0)
             {
                 foreach (var f in cached2)
                 {
@@ -646,13 +647,14 @@ public sealed class TimelineClipScheduler : IDisposable
             _preRollCts = null;
             _preRollTask = null;
 
-            // Wait for old task with timeout, then release CTS asynchronously
-            // to avoid stalling the caller (lock is held by callers of this method).
+            // Wait for old task to finish, then release CTS asynchronously
+            // once the task has ended.
             if (pendingTask is not null)
             {
-                // The wait is capped at 50 ms because callers hold _lock. The token source is
-                // disposed only after the task ends, since the task may still observe it.
-                try { pendingTask.Wait(50); } catch { }
+                // The worker may still be using the free decoder, so the wait runs until it ends.
+                // The token source is disposed only after the task ends, since the task may still
+                // observe it.
+                try { pendingTask.Wait(); } catch { }
                 pendingTask.ContinueWith(static (t, state) =>
                 {
                     ((CancellationTokenSource)state!).Dispose();
@@ -684,7 +686,8 @@ public sealed class TimelineClipScheduler : IDisposable
 
     private void DisposeHeldFrameLocked()
     {
-        _heldFrame?.Dispose();
+        if (_heldFrame is not null && !_reverseCache.Exists(f => ReferenceEquals(f, _heldFrame)))
+            _heldFrame.Dispose();
         _heldFrame = null;
     }
 
@@ -748,6 +751,8 @@ public sealed class TimelineClipScheduler : IDisposable
 
     private void ResetReverseCacheLocked()
     {
+        if (_heldFrame is not null && _reverseCache.Exists(f => ReferenceEquals(f, _heldFrame)))
+            _heldFrame = null;
         foreach (DecodedFrame f in _reverseCache) f.Dispose();
         _reverseCache.Clear();
         _reverseCacheMinTs = double.MaxValue;
