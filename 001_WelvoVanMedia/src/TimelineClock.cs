@@ -166,7 +166,9 @@ public sealed class TimelineClock
             if (!_isPlaying)
                 return;
 
-            double localSeconds = GetPositionTicksLocked() / TicksPerSecond;
+            _offsetTicks = GetPositionTicksLocked();
+            _monotonicAnchorTicks = Stopwatch.GetTimestamp();
+            double localSeconds = _offsetTicks / TicksPerSecond;
             double drift = referenceSeconds - localSeconds;
             _driftSeconds = drift;
 
@@ -233,7 +235,12 @@ public sealed class TimelineClock
 
         // Decay speedup/slowdown to unity after ~500 ms to avoid perpetual micro-rate error.
         if (_drainMultiplier != 1.0 && ((now - _syncAnchorTicks) / (double)Stopwatch.Frequency) > 0.5)
+        {
+            _offsetTicks += elapsedTicks;
+            _monotonicAnchorTicks = now;
+            elapsedTicks = 0;
             _drainMultiplier = 1.0;
+        }
 
         return Math.Max(0, _offsetTicks + elapsedTicks);
     }
