@@ -4,8 +4,9 @@ using NativeInterop;
 namespace WelvoVan.NativeCore;
 
 /// <summary>
-/// Owns one native mixer handle. Source management, seeking and queries all take _lock. The Read
-/// and ReadSource overloads never take it and go to the native side directly.
+/// Owns one native mixer handle. Source management, seeking, queries, the pointer Read and the array
+/// ReadSource all take _lock. The other Read and ReadSource overloads never take it and go to the
+/// native side directly.
 /// </summary>
 public sealed class NativeAudioEngine : IDisposable
 {
@@ -64,8 +65,11 @@ public sealed class NativeAudioEngine : IDisposable
     {
         // Unlike the array overload, the pointer overload returns 0 samples after disposal instead
         // of throwing.
-        if (_disposed || _handle == IntPtr.Zero) return 0;
-        return NativeMethods.AudioMixerRead(_handle, (IntPtr)destBuffer, maxSamples);
+        lock (_lock)
+        {
+            if (_disposed || _handle == IntPtr.Zero) return 0;
+            return NativeMethods.AudioMixerRead(_handle, (IntPtr)destBuffer, maxSamples);
+        }
     }
 
     public unsafe int Read(float[] destBuffer, int maxSamples)
@@ -130,9 +134,12 @@ public sealed class NativeAudioEngine : IDisposable
 
     public unsafe int ReadSource(int sourceId, float[] destBuffer, int maxSamples)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
-        fixed (float* ptr = destBuffer)
-            return NativeMethods.AudioSourceRead(_handle, sourceId, (IntPtr)ptr, maxSamples);
+        lock (_lock)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            fixed (float* ptr = destBuffer)
+                return NativeMethods.AudioSourceRead(_handle, sourceId, (IntPtr)ptr, maxSamples);
+        }
     }
 
     public bool IsSourceEof(int sourceId)
