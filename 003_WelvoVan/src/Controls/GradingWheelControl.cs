@@ -445,11 +445,22 @@ namespace WelvoVan.Controls
             }
         }
 
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            _isDragging = false;
+        }
+
         protected override void OnMouseDoubleClick(MouseButtonEventArgs e)
         {
             base.OnMouseDoubleClick(e);
-            // A double-click also delivers the preceding press, so a drag has already started. The
-            // reset returns Hue and Saturation to 0 and leaves Luminance as is.
+            // A double-click also delivers the preceding press, so a drag has already started and
+            // is ended here. The reset returns Hue and Saturation to 0 and leaves Luminance as is.
+            if (_isDragging)
+            {
+                _isDragging = false;
+                ReleaseMouseCapture();
+            }
             ResetWheel();
         }
 
