@@ -67,7 +67,11 @@ public sealed class AudioWaveformToPathConverter : IMultiValueConverter
         if (values.Length >= 7 && values[6] is int rate && rate > 0)
             peaksPerSecond = rate;
         else if (values.Length >= 8 && values[7] is TimeSpan sourceDuration && sourceDuration.TotalSeconds > 0)
+        {
             peaksPerSecond = peaks.Length / sourceDuration.TotalSeconds;
+            if (peaks.Length % 4 == 0 && peaksPerSecond <= 1000)
+                peaksPerSecond /= 4;
+        }
 
         // Speeds at or below 0.01 in magnitude fall back to 1 so source time still advances.
         double speed = values.Length >= 9 && values[8] is double speedValue && Math.Abs(speedValue) > 0.01
