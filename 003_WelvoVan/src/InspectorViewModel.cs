@@ -333,9 +333,9 @@ private void RotateBy(double degrees)
     OnPropertyChanged(nameof(Scale));
     OnPropertyChanged(nameof(CenterPointX));
     OnPropertyChanged(nameof(CenterPointY));
-    if (IsBasicAnimateChecked || IsAutoKeyEnabled)
+    if ((IsBasicAnimateChecked || IsAutoKeyEnabled) && TargetClip != null)
     {
-        // This relies on TargetClip being non-null whenever the animate or auto-key option is on.
+        // Keyframes are synced for the target clip only, so this is skipped when none is set.
         SyncKeyframeOnPropertyEdited(nameof(Rotation), TargetClip!.Rotation);
         SyncKeyframeOnPropertyEdited(nameof(Scale), TargetClip!.Scale);
     }
