@@ -179,10 +179,20 @@ public class CameraKeyframeTrack : ObservableObject
             ChangeLight = changeLight,
             Easing = easing ?? (Keyframes.Count > 0 ? Lang.Default.Easing_Liner : Lang.Default.Easing_Objed)
         };
-        // Add fires CollectionChanged, which re-sorts, so the new key may not end up at the last
-        // index.
-        Keyframes.Add(key);
+        // The key is inserted at its sorted position, so it may not end up at the last index.
+        InsertSorted(key);
         return key;
+    }
+
+    /// <summary>
+    /// Inserts after the last key whose Time is not greater, so equal Times keep insertion order.
+    /// </summary>
+    void InsertSorted(CameraKeyframe key)
+    {
+        Sort();
+        int i = Keyframes.Count;
+        while (i > 0 && Keyframes[i - 1].Time > key.Time) i--;
+        Keyframes.Insert(i, key);
     }
 
     public bool RemoveNear(double time, double tolerance = MergeTolerance)
@@ -297,15 +307,15 @@ public class CameraKeyframeTrack : ObservableObject
     }).ToList();
 
     /// <summary>
-    /// Adds the given instances themselves, not clones. Each Add re-sorts, so input order does not
-    /// matter.
+    /// Adds the given instances themselves, not clones. Each key is inserted at its sorted
+    /// position, so input order does not matter.
     /// </summary>
     public void LoadFrom(IEnumerable<CameraKeyframe> keys, bool enabled = true)
     {
         Enabled = enabled;
         Keyframes.Clear();
         foreach (var k in keys)
-            Keyframes.Add(k);
+            InsertSorted(k);
     }
 
     /// <summary>
