@@ -332,9 +332,10 @@ namespace WelvoVan.Models
                 Feather = feather,
                 Easing = easing ?? (Keyframes.Count > 0 ? Constants.EASING_PRESET_LINEAR : Constants.EASING_PRESET_LINEAR)
             };
-            // Add triggers the re-sort, so the new keyframe ends up at its time-ordered position,
-            // not at the end.
-            Keyframes.Add(kf);
+            // Inserted at its time-ordered position, not at the end, so the re-sort has nothing
+            // to move.
+            int index = Keyframes.Count(k => k.Time <= kf.Time);
+            Keyframes.Insert(index, kf);
             return kf;
         }
 
@@ -434,8 +435,8 @@ namespace WelvoVan.Models
             if (source != null)
             {
                 // Each keyframe is cloned so the caller's instances never become live members of
-                // this track; every Add re-sorts by Time.
-                foreach (var k in source) Keyframes.Add(k.Clone());
+                // this track; they are added in Time order.
+                foreach (var k in source.OrderBy(k => k.Time)) Keyframes.Add(k.Clone());
             }
         }
 
