@@ -325,9 +325,26 @@ namespace WelvoVan.Models
         /// Readonly so the CollectionChanged handler hooked in the constructor stays attached for
         /// the track's lifetime.
         /// </summary>
-        private readonly ObservableCollection<DeformKeyframe> keyframes = new ObservableCollection<DeformKeyframe>();
+        private readonly ObservableCollection<DeformKeyframe> keyframes = new SortedKeyframeCollection();
         /// <summary>Guards against re-entering the sort while it rebuilds the collection.</summary>
         private bool isSorting;
+
+        /// <summary>Places each inserted key at its time-ordered position before any listener is notified.</summary>
+        private sealed class SortedKeyframeCollection : ObservableCollection<DeformKeyframe>
+        {
+            protected override void InsertItem(int index, DeformKeyframe item)
+            {
+                while (index > 0 && this[index - 1].Time > item.Time)
+                {
+                    index--;
+                }
+                while (index < Count && this[index].Time <= item.Time)
+                {
+                    index++;
+                }
+                base.InsertItem(index, item);
+            }
+        }
 
         /// <summary>
         /// Hooking here makes every later Add, Remove or Clear keep the list sorted, which Sample
@@ -467,7 +484,7 @@ namespace WelvoVan.Models
                 RadiusBottomRight = radiusBottomRight,
                 RadiusBottomLeft = radiusBottomLeft
             };
-            // The add triggers a re-sort, so the new key may end up at any index.
+            // The add places the key at its time position, so it may end up at any index.
             Keyframes.Add(k);
             return k;
         }
@@ -614,7 +631,7 @@ namespace WelvoVan.Models
             {
                 foreach (var k in source)
                 {
-                    // Each add re-sorts, so the source need not be ordered.
+                    // Each add is placed by time, so the source need not be ordered.
                     Keyframes.Add(k.Clone());
                 }
             }
