@@ -90,7 +90,7 @@ public static class MaskEffectHelper
         // threads re-enter through Invoke.
         if (Application.Current?.Dispatcher != null && !Application.Current.Dispatcher.CheckAccess())
             return Application.Current.Dispatcher.Invoke(() =>
-                BuildMaskBrush(masks, canvasWidth, canvasHeight, unmaskedAlpha));
+                ToFrozenBrush(BuildMaskBrush(masks, canvasWidth, canvasHeight, unmaskedAlpha), canvasWidth, canvasHeight));
 
         var validMasks = masks?.ToList();
         if (validMasks == null || validMasks.Count == 0) return null;
@@ -162,6 +162,28 @@ public static class MaskEffectHelper
             AutoLayoutContent = false
         };
         return visualBrush;
+    }
+
+    // A VisualBrush cannot be frozen, so it is rendered to a bitmap that can be used on any thread.
+    private static Brush? ToFrozenBrush(Brush? brush, double width, double height)
+    {
+        if (brush == null || brush.IsFrozen) return brush;
+        var visual = new DrawingVisual();
+        using (var dc = visual.RenderOpen())
+            dc.DrawRectangle(brush, null, new Rect(0, 0, width, height));
+        var rtb = new RenderTargetBitmap(Math.Max(1, (int)Math.Ceiling(width)), Math.Max(1, (int)Math.Ceiling(height)), 96, 96, PixelFormats.Pbgra32);
+        rtb.Render(visual);
+        rtb.Freeze();
+        var imageBrush = new ImageBrush(rtb)
+        {
+            Stretch = Stretch.None,
+            Viewbox = new Rect(0, 0, width, height),
+            ViewboxUnits = BrushMappingMode.Absolute,
+            Viewport = new Rect(0, 0, width, height),
+            ViewportUnits = BrushMappingMode.Absolute
+        };
+        imageBrush.Freeze();
+        return imageBrush;
     }
 
     /// <summary>
