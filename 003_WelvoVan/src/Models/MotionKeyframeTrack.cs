@@ -150,7 +150,9 @@ public partial class MotionKeyframeTrack : ObservableObject
             CenterPointY = centerPointY,
             Easing = easing ?? (_keyframes.Count > 0 ? Q.EasingSmooth : Q.EasingInstant)
         };
-        _keyframes.Add(mk);
+        var index = 0;
+        while (index < _keyframes.Count && _keyframes[index].Time <= mk.Time) index++;
+        _keyframes.Insert(index, mk);
         return mk;
     }
 
@@ -330,10 +332,10 @@ public partial class MotionKeyframeTrack : ObservableObject
         _keyframes.Clear();
         if (source != null)
         {
-            foreach (var k in source)
+            foreach (var k in source.OrderBy(m => m.Time))
             {
-                // Cloning keeps the preset's keyframes independent of this track. The collection
-                // re-sorts the keyframes whatever their order in the source.
+                // Cloning keeps the preset's keyframes independent of this track. The keyframes
+                // are added in time order whatever their order in the source.
                 _keyframes.Add(k.Clone());
             }
         }
