@@ -25,6 +25,7 @@ public partial class TimelineLayer : ObservableObject
     #region Fields
     private double _height = DefaultHeight;
     private readonly ObservableCollection<TimelineClip> _clips = new();
+    private readonly List<TimelineClip> _attachedClips = new();
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsMotionLayer))]
@@ -98,9 +99,8 @@ public partial class TimelineLayer : ObservableObject
     #region Partial Event Handlers
     partial void OnIsEditingNameChanged(bool value)
     {
-        // Keeps the first name seen in an edit session so CancelRename can restore it; it is
-        // cleared only by CancelRename.
-        if (value && OriginalNameBeforeEdit == null)
+        // Records the name as each edit session starts so CancelRename can restore it.
+        if (value)
         {
             OriginalNameBeforeEdit = Name;
         }
@@ -244,6 +244,24 @@ public partial class TimelineLayer : ObservableObject
                 clip.NotifyTrackStateChanged();
             }
         }
+
+        if (e.Action == NotifyCollectionChangedAction.Reset)
+        {
+            foreach (var clip in _attachedClips)
+            {
+                if (!Clips.Contains(clip))
+                {
+                    if (clip.ParentTrack == this)
+                    {
+                        clip.ParentTrack = null;
+                    }
+                    clip.NotifyTrackStateChanged();
+                }
+            }
+        }
+
+        _attachedClips.Clear();
+        _attachedClips.AddRange(Clips);
     }
 
     /// <summary>
