@@ -347,6 +347,7 @@ namespace WelvoVan
         {
             CancellationTokenSource? localCts;
             Task? localTask;
+            Task? runningTask = null;
             lock (sync)
             {
                 localCts = cancellationSource;
@@ -372,6 +373,7 @@ namespace WelvoVan
                     if (localTask is not null && !localTask.Wait(30))
                     {
                         _ = localTask.ContinueWith(_ => { try { localCts.Dispose(); } catch { } }, TaskScheduler.Default);
+                        runningTask = localTask;
                         localTask = null;
                     }
                     else
@@ -385,22 +387,22 @@ namespace WelvoVan
                 }
             }
 
+            LayerVideoCompositor? oldStack;
+            SurfacePipe? oldPipe;
+            FrameConverter[] oldConverters;
             lock (sync)
             {
-                // Compositor, pipe and converters are disposed under sync. The producer takes the
-                // same lock around seeks and converter lookups, and it stops using these
-                // references once it observes null on its next wake.
-                compositor?.Dispose();
+                // Compositor, pipe and converters are detached under sync and disposed once the
+                // producer has exited, since it may still be using them outside the lock.
+                oldStack = compositor;
                 compositor = null;
 
-                surfacePipe?.Dispose();
+                oldPipe = surfacePipe;
                 surfacePipe = null;
 
-                // Dispose FFmpeg SWS conversion contexts
-                foreach (var converter in converters.Values)
-                {
-                    try { converter.Dispose(); } catch { }
-                }
+                // Detach FFmpeg SWS conversion contexts
+                oldConverters = new FrameConverter[converters.Count];
+                converters.Values.CopyTo(oldConverters, 0);
                 converters.Clear();
 
                 maxSegmentEnd = 0;
@@ -411,6 +413,24 @@ namespace WelvoVan
                 lastProducedTime = -1;
                 lastPulledIndex = -1;
                 consecutiveFailures = 0;
+            }
+
+            Action release = () =>
+            {
+                oldStack?.Dispose();
+                oldPipe?.Dispose();
+                foreach (var converter in oldConverters)
+                {
+                    try { converter.Dispose(); } catch { }
+                }
+            };
+            if (runningTask is not null)
+            {
+                _ = runningTask.ContinueWith(_ => { try { release(); } catch { } }, TaskScheduler.Default);
+            }
+            else
+            {
+                release();
             }
 
             IsRunning = false;
@@ -912,7 +932,15 @@ namespace WelvoVan
                                 }
 
                                 FrameSurface surface = framePool.Acquire(surfaceWidth, surfaceHeight);
-                                ComposeFrameStack(compositeResult.Stack, surface, surfaceWidth, surfaceHeight);
+                                try
+                                {
+                                    ComposeFrameStack(compositeResult.Stack, surface, surfaceWidth, surfaceHeight);
+                                }
+                                catch
+                                {
+                                    framePool.Return(surface);
+                                    throw;
+                                }
                                 // The surface is stamped with the grid time it was composited for,
                                 // not the live target. TryPullFrame matches against this stamp
                                 // within epsilon.
