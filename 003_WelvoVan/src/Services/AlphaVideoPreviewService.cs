@@ -46,6 +46,7 @@ public static class AlphaVideoPreviewService
         public double FrameInterval = 0.033;
         public string DecoderSourcePath = string.Empty;
         public BitmapSource? CurrentFrame;
+        public volatile bool Failed;
 
         public ConcurrentQueue<CachedFrame> Queue => _queue;
 
@@ -92,6 +93,7 @@ public static class AlphaVideoPreviewService
         }
 
         private double _pendingSeekSeconds = -1;
+        private double _lastDecodedSeconds = -1;
 
         private void DecodeLoop()
         {
@@ -180,6 +182,7 @@ public static class AlphaVideoPreviewService
             }
             catch (Exception ex)
             {
+                Failed = true;
                 AppLogger.LogWarning($"Alpha preview decode loop failed for '{DecoderSourcePath}': {ex.Message}", "AlphaPreview");
             }
         }
@@ -224,8 +227,8 @@ public static class AlphaVideoPreviewService
                 // timestamp is used, or, when absent, the previous time plus one interval.
                 var ts = publishedTimestamp >= 0
                     ? publishedTimestamp
-                    : (frame.TimestampSeconds >= 0 ? frame.TimestampSeconds : CurrentTimestampSeconds + FrameInterval);
-                CurrentTimestampSeconds = ts;
+                    : (frame.TimestampSeconds >= 0 ? frame.TimestampSeconds : _lastDecodedSeconds + FrameInterval);
+                _lastDecodedSeconds = ts;
 
                 _queue.Enqueue(new CachedFrame(ts, FrameInterval, bitmap));
             }
@@ -308,6 +311,12 @@ public static class AlphaVideoPreviewService
             session = new AlphaPlaybackSession();
             session.StartDecoder(sourcePath);
             _sessions[clip.Id] = session;
+        }
+
+        // A session whose worker has stopped on an error cannot produce frames.
+        if (session.Failed)
+        {
+            return session.CurrentFrame;
         }
 
         // Fast path: current frame still satisfies the timestamp.
