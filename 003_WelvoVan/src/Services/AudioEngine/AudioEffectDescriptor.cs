@@ -46,9 +46,12 @@ namespace WelvoVan.Services.AudioEngine
 			}
 			init
 			{
-				// A dictionary set here replaces the default one, and its own comparer then
-				// applies to lookups.
-				parameters = value;
+				// A dictionary set here is copied into one that matches names ignoring case.
+				parameters = new Dictionary<string, double>(System.StringComparer.OrdinalIgnoreCase);
+				foreach (KeyValuePair<string, double> pair in value)
+				{
+					parameters[pair.Key] = pair.Value;
+				}
 			}
 		}
 
