@@ -985,30 +985,33 @@ namespace WelvoVan.Services.AudioEngine
 
             // An engine that exists but reports itself unavailable is disposed before a
             // replacement is built.
-            _nativeEngine?.Dispose();
-            _nativeEngine = null;
-
-            try
+            lock (_lock)
             {
-                _nativeEngine = new NativeAudioEngine(SampleRate, Channels);
-            }
-            catch (Exception ex)
-            {
+                _nativeEngine?.Dispose();
                 _nativeEngine = null;
-                _nativeEngineUnavailable = true;
-                AppLogger.LogWarning(
-                    $"Native audio engine unavailable: {ex.GetType().Name}: {ex.Message}. " +
-                    "Multi-track audio will be disabled for the current run.",
-                    nameof(AudioMixerEngine));
-                return;
+
+                try
+                {
+                    _nativeEngine = new NativeAudioEngine(SampleRate, Channels);
+                }
+                catch (Exception ex)
+                {
+                    _nativeEngine = null;
+                    _nativeEngineUnavailable = true;
+                    AppLogger.LogWarning(
+                        $"Native audio engine unavailable: {ex.GetType().Name}: {ex.Message}. " +
+                        "Multi-track audio will be disabled for the current run.",
+                        nameof(AudioMixerEngine));
+                    return;
+                }
+
+
+                // A newly created engine has no sources, so all source bookkeeping is cleared to match
+                // it.
+                _sourceIds.Clear();
+                _sourceDescriptors.Clear();
+                _sourceDspProcessors.Clear();
             }
-
-
-            // A newly created engine has no sources, so all source bookkeeping is cleared to match
-            // it.
-            _sourceIds.Clear();
-            _sourceDescriptors.Clear();
-            _sourceDspProcessors.Clear();
         }
 
         private void StopSources()
@@ -1161,8 +1164,14 @@ namespace WelvoVan.Services.AudioEngine
                     // A clip's own speed is time-stretched, keeping its pitch as the export does;
                     // only the playback speed is left to the resampling below.
                     WsolaTimeStretcher? stretcher = null;
-                    if (Math.Abs(desc.Speed - 1.0) >= 0.005 && !_stretchers.TryGetValue(nativeSourceId, out stretcher))
-                        _stretchers[nativeSourceId] = stretcher = new WsolaTimeStretcher();
+                    if (Math.Abs(desc.Speed - 1.0) >= 0.005)
+                    {
+                        lock (_lock)
+                        {
+                            if (!_stretchers.TryGetValue(nativeSourceId, out stretcher))
+                                _stretchers[nativeSourceId] = stretcher = new WsolaTimeStretcher();
+                        }
+                    }
                     Func<float[], int, int> readSource = stretcher == null
                         ? (buffer, count) => engine.ReadSource(nativeSourceId, buffer, count)
                         : (buffer, count) => stretcher.Process((b, n) => engine.ReadSource(nativeSourceId, b, n), buffer, count, desc.Speed);
@@ -1185,7 +1194,7 @@ namespace WelvoVan.Services.AudioEngine
                     else
                     {
                         // Linear-interpolation resampling to apply the playback rate
-                        int samplesToRead = Math.Min(((int)Math.Ceiling(framesWanted * rate) + 4) * 2, resampleBuffer.Length);
+                        int samplesToRead = Math.Min((int)Math.Ceiling(framesWanted * rate) * 2, resampleBuffer.Length);
                         int read = readSource(resampleBuffer, samplesToRead);
                         if (read <= 0) continue;
 
@@ -1227,10 +1236,14 @@ namespace WelvoVan.Services.AudioEngine
                         // A DSP processor is created lazily for each clip and kept until the
                         // clip's source is removed. Filter state therefore carries over between
                         // chunks.
-                        if (!_sourceDspProcessors.TryGetValue(desc.ClipId, out var proc))
+                        ClipDspProcessor? proc;
+                        lock (_lock)
                         {
-                            proc = new ClipDspProcessor(SampleRate);
-                            _sourceDspProcessors[desc.ClipId] = proc;
+                            if (!_sourceDspProcessors.TryGetValue(desc.ClipId, out proc))
+                            {
+                                proc = new ClipDspProcessor(SampleRate);
+                                _sourceDspProcessors[desc.ClipId] = proc;
+                            }
                         }
                         proc.Process(sourceBuffer, produced, desc.AudioEffects);
                     }
