@@ -95,7 +95,7 @@ namespace WelvoVan.Services.AudioEngine
 
 
         private BiQuadFilter? _eq3LowL, _eq3LowR, _eq3MidL, _eq3MidR, _eq3HighL, _eq3HighR;
-        private double _eq3Low, _eq3Mid, _eq3High, _eq3LowFreq, _eq3HighFreq;
+        private double _eq3Low, _eq3Mid, _eq3High, _eq3LowFreq, _eq3HighFreq, _eq3MidFreq;
 
 
         /// <summary>
@@ -131,14 +131,14 @@ namespace WelvoVan.Services.AudioEngine
                 _eq3Low = low;
                 _eq3LowFreq = lowFreq;
             }
-            // The mid band is checked only against its gain. A change in lowFreq or highFreq alone
-            // moves midFreq, but the mid filter keeps its old centre until the mid gain also
-            // changes.
-            if (_eq3MidL == null || Math.Abs(mid - _eq3Mid) > 0.01)
+            // The mid band is checked against its gain and its centre frequency, so a change in
+            // lowFreq or highFreq that moves midFreq also rebuilds the mid filter.
+            if (_eq3MidL == null || Math.Abs(mid - _eq3Mid) > 0.01 || Math.Abs(midFreq - _eq3MidFreq) > 1)
             {
                 _eq3MidL = BiQuadFilter.PeakingEQ(_sampleRate, (float)midFreq, 1f, (float)mid);
                 _eq3MidR = BiQuadFilter.PeakingEQ(_sampleRate, (float)midFreq, 1f, (float)mid);
                 _eq3Mid = mid;
+                _eq3MidFreq = midFreq;
             }
             if (_eq3HighL == null || Math.Abs(high - _eq3High) > 0.01 || Math.Abs(highFreq - _eq3HighFreq) > 1)
             {
