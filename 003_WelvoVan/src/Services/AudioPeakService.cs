@@ -334,7 +334,15 @@ public class AudioPeakService
         // The wait comes before the counter and the try block. A wait cancelled through ct throws
         // here, leaving _busyCount unchanged and the semaphore unreleased. Because the count is 1,
         // only one decode runs at a time and the others queue here.
-        await _semaphore.WaitAsync(ct);
+        try
+        {
+            await _semaphore.WaitAsync(ct);
+        }
+        catch
+        {
+            _pendingJobs.TryRemove(mediaFilePath, out _);
+            throw;
+        }
 
         Interlocked.Increment(ref _busyCount);
         string fileName = Path.GetFileName(mediaFilePath);
