@@ -108,6 +108,16 @@ namespace WelvoVan.Services.BackgroundRemoval
 
             foreach (string name in candidates)
             {
+                string file = Path.GetFileName(name);
+                if (File.Exists(name) && (name == envOverride
+                    || file.Contains("birefnet", StringComparison.OrdinalIgnoreCase)
+                    || file.Contains("ben2", StringComparison.OrdinalIgnoreCase)
+                    || file.Contains("b-e-n-2", StringComparison.OrdinalIgnoreCase)))
+                    return name;
+            }
+
+            foreach (string name in candidates)
+            {
                 if (File.Exists(name))
                     return name;
             }
