@@ -22,6 +22,8 @@ private readonly Task<VideoClipDecoder> _decoderTask;
 private readonly ConcurrentDictionary<string, BitmapSource> _frameCache;
 private readonly ConcurrentDictionary<string, Task<BitmapSource>> _pendingFrames;
 private int _disposed;
+// Serializes decoder use between decodes and Dispose.
+private readonly object _decoderLock = new object();
 
 private LiveFrameSession(string filePath)
 {
@@ -85,7 +87,15 @@ var decoder = await _decoderTask;
 // Returns null when the open failed or the session was disposed while waiting.
 if (decoder == null || Volatile.Read(in _disposed) != 0)
 return null;
-return await Task.Run(() => DecodeFrame(decoder, position, targetWidth));
+return await Task.Run(() =>
+{
+lock (_decoderLock)
+{
+    if (Volatile.Read(in _disposed) != 0)
+        return (BitmapSource)null;
+    return DecodeFrame(decoder, position, targetWidth);
+}
+});
 }
 
 private static BitmapSource DecodeFrame(VideoClipDecoder decoder, TimeSpan position, int targetWidth)
@@ -141,7 +151,10 @@ if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
 // Waits for the open to finish, so a decoder that is still opening is also disposed.
 _decoderTask.ContinueWith((Task<VideoClipDecoder> t) =>
 {
+lock (_decoderLock)
+{
 try { t.Result?.Dispose(); } catch { }
+}
 }, TaskScheduler.Default);
 }
 }
