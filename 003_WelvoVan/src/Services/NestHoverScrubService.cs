@@ -236,7 +236,7 @@ public static class NestHoverScrubService
     {
         var key = item.Id.ToString();
         if (!FlattenPending.TryAdd(key, 0)) return;
-        _ = Task.Run(() =>
+        var thread = new System.Threading.Thread(() =>
         {
             string? path = null;
             try
@@ -272,6 +272,9 @@ public static class NestHoverScrubService
             item.FilmstripPath = path;
             ApplyArtworkToNestClips(item, sequences);
         });
+        thread.SetApartmentState(System.Threading.ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
     }
 
     private static string? BuildStripMontagePath(MediaItem item, string[] strip)
@@ -364,7 +367,7 @@ public static class NestHoverScrubService
             full.CacheOption = BitmapCacheOption.OnLoad;
             full.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             full.EndInit();
-            // Freezing is required because this runs on a thread-pool thread and the bitmap is
+            // Freezing is required because this runs on a background thread and the bitmap is
             // later drawn elsewhere.
             full.Freeze();
             if (full.PixelHeight <= 0 || full.PixelWidth <= 0)
