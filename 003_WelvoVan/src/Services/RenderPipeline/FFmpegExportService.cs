@@ -226,6 +226,9 @@ namespace WelvoVan.Services.RenderPipeline
                 if (TotalFrames > 0 && CurrentFrame < TotalFrames)
                     CurrentFrame = TotalFrames;
                 OnPropertyChanged(nameof(IsSelected));
+                OnPropertyChanged(nameof(Progress));
+                OnPropertyChanged(nameof(CurrentFrame));
+                OnPropertyChanged(nameof(EstimatedRemaining));
             }
             // Derived properties such as StatusLabel have no setters that raise events, so each
             // one is announced here whenever the status changes.
