@@ -107,7 +107,7 @@ public static class GraphicsRasterizer
                     }
                     batchTasks.Add(
                         RenderGraphicToFileAsync(g, canvasW, canvasH, path, frameProgress, graphicDisplayScale)
-                            .ContinueWith(_ => reportProgress(),
+                            .ContinueWith(rt => { reportProgress(); rt.GetAwaiter().GetResult(); },
                                 TaskContinuationOptions.ExecuteSynchronously));
                 }
                 await Task.WhenAll(batchTasks).ConfigureAwait(false);
@@ -170,8 +170,9 @@ public static class GraphicsRasterizer
         }
         catch (Exception ex)
         {
-            // Errors are logged and swallowed, so one failed frame does not stop the batch.
+            // Errors are logged and passed on to the caller.
             AppLogger.LogError($"Failed to rasterize graphic to {outputPath}: {ex.Message}", FileDiagnostics.ModuleName, ex);
+            throw;
         }
     }
 
