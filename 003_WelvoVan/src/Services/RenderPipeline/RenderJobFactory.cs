@@ -263,7 +263,7 @@ public static class RenderJobFactory
 			RenderOutputFormat.Mp4Av1 => Constants.FILE_FILTER_MP4,
 			RenderOutputFormat.MovH264 => Constants.FILE_FILTER_MOV,
 			RenderOutputFormat.MovProRes422 => Constants.FILE_FILTER_MOV_PRORES,
-			RenderOutputFormat.MovDnxhd => Constants.FILE_FILTER_MXF,
+			RenderOutputFormat.MovDnxhd => Constants.FILE_FILTER_MOV,
 			RenderOutputFormat.WebmVp9 => Constants.FILE_FILTER_WEBM,
 			RenderOutputFormat.WebmAv1 => Constants.FILE_FILTER_WEBM,
 			RenderOutputFormat.Mp3Audio => Constants.FILE_FILTER_MP3,
