@@ -174,10 +174,10 @@ public static partial class RenderPipelineOrchestrator
         double cz = focalLength - centerZ;
 
         double halfW = cw / 2.0, halfH = ch / 2.0;
-        var topLeft = Project(-halfW, -halfH);
-        var topRight = Project(halfW, -halfH);
-        var bottomLeft = Project(-halfW, halfH);
-        var bottomRight = Project(halfW, halfH);
+        var topLeft = Project(-halfW, halfH);
+        var topRight = Project(halfW, halfH);
+        var bottomLeft = Project(-halfW, -halfH);
+        var bottomRight = Project(halfW, -halfH);
 
         // Any corner at the depth clamp makes the quad no longer a true projection, so callers
         // must not use a flat warp for it.
