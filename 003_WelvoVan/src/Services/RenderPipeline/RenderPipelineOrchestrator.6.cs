@@ -67,7 +67,7 @@ public static partial class RenderPipelineOrchestrator
                     $"x1={xTR}:y1={yTR}:" +
                     $"x2={xBL}:y2={yBL}:" +
                     $"x3={xBR}:y3={yBR}:" +
-                    $"interpolation=cubic[raw]");
+                    $"interpolation=cubic:eval=frame[raw]");
             }
             else
             {
@@ -95,7 +95,7 @@ public static partial class RenderPipelineOrchestrator
         }
         else if (!string.IsNullOrEmpty(ctx.MotionScaleExpr))
         {
-            parts.Add("[0:v]scale=iw*sar:ih:flags=lanczos,setsar=1[raw]");
+            parts.Add("[0:v]scale=iw*sar:ih:flags=lanczos,setsar=1[sqpx]");
 
             string scaleToken = $"({scale})";
             string SubstituteScale(string source) => FFmpegFilterGenerator.FormatExpr(source, scaleToken);
@@ -140,8 +140,8 @@ public static partial class RenderPipelineOrchestrator
 
                 // The shift is scaled by the zoom margin, so at zoom 1 there is no margin and no
                 // pan, and a shift of ±1 moves the window by the full margin it has.
-                var offsetX = $"(({shiftXExpr})*{marginExpr})";
-                var offsetY = $"(({shiftYExpr})*{marginExpr})";
+                var offsetX = $"(({shiftXExpr})*{insetXExpr})";
+                var offsetY = $"(({shiftYExpr})*{insetYExpr})";
 
                 left = $"({insetXExpr}-{offsetX})";
                 right = $"(W-{insetXExpr}-{offsetX})";
@@ -157,7 +157,7 @@ public static partial class RenderPipelineOrchestrator
             }
 
             parts.Add(
-                $"[0:v]format=rgba,eq=gamma=1,perspective=" +
+                $"[sqpx]format=rgba,eq=gamma=1,perspective=" +
                 $"extrapolation=clamp:" +
                 $"x0={left}:y0={top}:" +
                 $"x1={right}:y1={top}:" +
