@@ -73,7 +73,7 @@ namespace WelvoVan.Services.RenderPipeline
                             videoCodec = $"-c:v prores_ks -profile:v {RenderPipelineConstants.CodecProResProfile422}";
                             break;
                         case RenderOutputFormat.MovDnxhd:
-                            videoCodec = $"-c:v dnxhd -preset ({RenderPipelineConstants.CodecDnxHdDestIntra})";
+                            videoCodec = $"-c:v dnxhd -profile:v {RenderPipelineConstants.CodecDnxHdDestIntra}";
                             break;
                         case RenderOutputFormat.WebmVp9:
                             videoCodec = useCustomBitrate
