@@ -260,7 +260,7 @@ public static partial class RenderPipelineOrchestrator
                     // Easing comes from the camera track first, then motion, then Space3D; only
                     // one source is ever used.
                     double cabShiftSec = boundCam != null ? (boundCam.StartTime - cameraClip.StartTime).TotalSeconds : 0.0;
-                    double camT = t + cabShiftSec;
+                    double camT = t - cabShiftSec;
                     // Before the first keyframe, the first keyframe's easing is used.
                     var kf = camTrack.Keyframes.LastOrDefault(k => k.Time <= camT) ?? camTrack.Keyframes[0];
                     if (!string.IsNullOrEmpty(kf.Easing)) easeExpr = kf.Easing;
