@@ -210,7 +210,7 @@ public static class SliderBehaviors
                         if (prop.PropertyType == typeof(int))
                             prop.SetValue(source, (int)Math.Round(newValue));
                         else
-                            prop.SetValue(source, Math.Round(newValue, 2));
+                            prop.SetValue(source, Convert.ChangeType(Math.Round(newValue, 2), Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType));
 
                         e.Handled = true;
                     }
