@@ -576,7 +576,7 @@ namespace WelvoVan.Services
                     total += w;
                     var spacing = i < components.Count - 1 && !string.IsNullOrEmpty(components[i].TrailingSeparator)
                         ? MeasureText(components[i].TrailingSeparator, sourceRuns.Last(), container)
-                        : 0;
+                        : i < components.Count - 1 && components[i].Level == TextBreakLevel.Character ? container.Tracking : 0;
                     spacings.Add(spacing);
                     total += spacing;
                 }
