@@ -205,7 +205,7 @@ namespace WelvoVan.Services
             ["SectionHeaderBrush"] = "#F7F9FC",
             ["ChildPanelBrush"] = "#FCFDFE",
             ["TrackHeaderBrush"] = "#FAFBFC",
-            ["TrackHeightDividerBrush"] = "#E5E7EB00",
+            ["TrackHeightDividerBrush"] = "#00E5E7EB",
             ["TrackHeightDragAreaBrush"] = "#F5F7FA",
             ["ScrollBarThumbBrush"] = "#D1D5DB",
             ["ScrollBarThumbHoverBrush"] = "#9CA3AF",
