@@ -11,7 +11,7 @@ public static partial class XmemlImportService
             string lower = NormalizeEffectName(effect);
             // Matches the normalized effect id or name, so "Audio Levels" and an effectid like
             // "audiolevels" both reach this branch.
-            if (lower.Contains("audio levels") || lower == "level" || lower == "volume")
+            if (lower.Contains("audio levels") || lower.Contains("audiolevels") || lower == "level" || lower == "volume")
             {
                 // Levels are stored in dB; magnitudes up to 2.0 are taken as linear gain and -60 dB or less as silence.
                 var param = effect.FindParameter("Level", "level", "sequencegain", "volume", "gain", "Volume");
