@@ -227,7 +227,15 @@ namespace WelvoVan.ViewModels
             else if (clip != null && (clip.IsVAClip || clip.IsAudioClip))
             {
                 // An existing placeholder is reused across rebuilds rather than recreated, so
-                // values already set on it are kept.
+                // values already set on it are kept. An effect that belongs to a clip is not a
+                // placeholder and is released instead.
+                if (currentField != null && fnb != null &&
+                    fnb.Tracks.SelectMany(t => t.Clips).Any(c => c.Effects?.Contains(currentField) == true))
+                {
+                    foreach (var p in currentField.Parameters)
+                        p.PropertyChanged -= OnEffectParameterPropertyChanged;
+                    currentField = null;
+                }
                 if (currentField == null)
                 {
                     currentField = ClipEffectCatalog.CreateEffect(effectName);
