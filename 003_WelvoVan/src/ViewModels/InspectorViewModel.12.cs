@@ -122,6 +122,9 @@ namespace WelvoVan.ViewModels
             var snapshot = ClipSnapshot.Capture(clip);
             var track = clip.DeformTrack;
             bool changed = false;
+            // Re-adds are deferred until all removals are done, so a key moved onto another's old
+            // time is not overwritten and then relocated by a later move in the same batch.
+            var pending = new List<Action>();
             foreach (var move in moves)
             {
                 var keyframe = track.KeyframeNear(move.From, 0.02);
@@ -140,24 +143,24 @@ namespace WelvoVan.ViewModels
                     track.Keyframes.Remove(keyframe);
                 }
 
-                track.AddOrUpdate(
+                pending.Add(() => track.AddOrUpdate(
                     newTime,
                     cloned.SkewX, cloned.SkewY, cloned.Pinch, cloned.PinchRadius,
                     cloned.ScaleWidth, cloned.ScaleHeight,
                     cloned.EdgeLeft, cloned.EdgeRight, cloned.EdgeTop, cloned.EdgeBottom,
                     cloned.CurveTop, cloned.CurveBottom, cloned.CurveLeft, cloned.CurveRight,
                     cloned.RadiusTopLeft, cloned.RadiusTopRight, cloned.RadiusBottomRight, cloned.RadiusBottomLeft,
-                    cloned.Easing);
+                    cloned.Easing));
                 changed = true;
             }
+            foreach (var add in pending) add();
             if (!changed) return;
 
             clip.NotifyDeformTrackChanged();
             RecordSnapshotForClip(clip, snapshot, isCopy ? LanguageService.T("UndoAction.CopyDeformKeyframe") : LanguageService.T("UndoAction.MoveDeformKeyframe"));
-            // Selection uses the requested targets rather than the clamped times; moves that were
-            // skipped or clamped may leave selected times that match no key until the next
-            // refresh.
-            SetDeformSelectedTimes(moves.Select(m => m.To).ToList());
+            // The selection takes the clamped times, so keys dragged past either end are selected
+            // where they now sit.
+            SetDeformSelectedTimes(moves.Select(m => Math.Clamp(m.To, 0, DeformTrackDuration)).ToList());
             RefreshDeformKeyframeTimes();
             fnc();
         }
