@@ -29,10 +29,10 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             selectedClips.Add(TargetClip);
 
         var movementEffect = ClipEffectCatalog.CreateEffect(effectName);
-        // The flag is true whenever the effect is not a transition, including when the catalog
-        // returns null. So non-transition effects get the "reactivate existing by name" path, and
+        // The flag is true only when the effect is a transition; a null from the catalog counts
+        // as not a transition. So non-transition effects get the "reactivate existing by name" path, and
         // transitions always add a new instance.
-        bool isTransition = movementEffect == null || !movementEffect.IsTransition;
+        bool isTransition = movementEffect != null && movementEffect.IsTransition;
         // Motion effects apply only to the first selected clip; the multi-clip loop below is never
         // reached for them while any clip is available.
         if (movementEffect != null && movementEffect.IsMotionEffect)
