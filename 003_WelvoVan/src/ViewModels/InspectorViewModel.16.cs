@@ -189,10 +189,10 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
                     if (fnb != null)
                     {
-                        // Every clip on every track other than this one has its transforms, motion
-                        // track and transformation state reset here, whether or not that clip was
-                        // selected. ToList takes a copy of the clip list before the loop.
-                        foreach (var c in fnb.Tracks.SelectMany(t => t.Clips).Where(c => c != clip).ToList())
+                        // Any other clip that still holds this same effect instance has its transforms,
+                        // motion track and transformation state reset here. ToList takes a copy of the
+                        // clip list before the loop.
+                        foreach (var c in fnb.Tracks.SelectMany(t => t.Clips).Where(c => c != clip && c.Effects != null && c.Effects.Contains(eff)).ToList())
                         {
                             c.ResetTransforms();
                             c.MotionTrack = null;
