@@ -49,7 +49,9 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         if (effect.IsStabilizing)
             return;
 
-        string sourcePath = clip.MediaItem.FilePath;
+        string sourcePath = !string.IsNullOrEmpty(effect.OriginalMediaFilePath)
+            ? effect.OriginalMediaFilePath
+            : clip.MediaItem.FilePath;
         if (!File.Exists(sourcePath))
         {
             AppDialog.Show(AppStrings.StabilizeSourceMissing + sourcePath, AppStrings.StabilizeDialogTitle,
