@@ -374,10 +374,10 @@ namespace WelvoVan.ViewModels
 
             double projectAspect = (double)projW / projH;
 
-            // Each dimension falls back to the project size on its own, so a media item with a
-            // width but no height mixes the source width with the project height.
-            double sourceW = clip.MediaItem is { } item && item.Width > 0 ? (double)item.Width : projW;
-            double sourceH = clip.MediaItem is { } mi  && mi.Height  > 0 ? (double)mi.Height  : projH;
+            // A missing dimension stays 0 here so the lookups below can fill it in before the
+            // project size is used as the last fallback.
+            double sourceW = clip.MediaItem is { } item && item.Width > 0 ? (double)item.Width : 0;
+            double sourceH = clip.MediaItem is { } mi  && mi.Height  > 0 ? (double)mi.Height  : 0;
 
             // Adjustment clips are virtual and have no media source, so their
             // dimensions fall back to the project size. Use the underlying video
