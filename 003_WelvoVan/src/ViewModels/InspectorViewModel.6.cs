@@ -729,12 +729,11 @@ namespace WelvoVan.ViewModels
             if (target == null) return;
 
             double dx = CameraPosX - target.Space3DPosX;
-            // The axes are taken differently from the keyframe loops in the focus-target setters:
-            // camera Y is measured against the layer's Space3DDepth and camera Z against its
-            // Space3DPosY. Those loops pair keyframe PosY with Space3DPosY and PosZ with
-            // Space3DDepth, so the two paths can give different distances for the same layer.
-            double dy = CameraPosY - target.Space3DDepth;
-            double dz = CameraPosZ - target.Space3DPosY;
+            // The axes are paired as in the keyframe loops in the focus-target setters:
+            // camera Y is measured against the layer's Space3DPosY and camera Z against its
+            // Space3DDepth, so both paths give the same distance for the same layer.
+            double dy = CameraPosY - target.Space3DPosY;
+            double dz = CameraPosZ - target.Space3DDepth;
             double dist3D = Math.Sqrt(dx * dx + dy * dy + dz * dz);
             CameraFocusDistance = Math.Round(Math.Max(10, dist3D), 0);
         }
