@@ -232,7 +232,8 @@ namespace WelvoVan.ViewModels
 
             // Selected times are matched within 0.0001 s, so a selection made from rounded display
             // values still finds its keyframes. ToList fixes the set before any time is changed.
-            foreach (var k in track.Keyframes.Where(k => Space3DSelectedTimes.Any(t => Math.Abs(t - k.Time) < 0.0001)).ToList())
+            var selectedKeys = track.Keyframes.Where(k => Space3DSelectedTimes.Any(t => Math.Abs(t - k.Time) < 0.0001)).ToList();
+            foreach (var k in selectedKeys)
             {
                 // Keys are clamped to the track range, so several keys pushed past an end can land
                 // on the same time. Example: delta +3 on keys at 2 s and 3.5 s with a 4 s track
@@ -252,6 +253,7 @@ namespace WelvoVan.ViewModels
                 clip.Space3DTrack.Sort();
                 clip.NotifySpace3DTrackChanged();
                 RecordSnapshotForClip(clip, before, "Move 3D Keys");
+                SetSpace3DSelectedTimes(selectedKeys.Select(k => k.Time).ToList());
                 RefreshSpace3DKeyframeTimes();
                 fnc();
             }
@@ -561,7 +563,7 @@ namespace WelvoVan.ViewModels
                 }
                 if (clip.HeadOverlapSpan > TimeSpan.Zero)
                 {
-                    AddAffected(track.Clips.FirstOrDefault(c => c.EffectiveEnd < clip.EffectiveStart));
+                    AddAffected(track.Clips.Where(c => c.EffectiveEnd < clip.EffectiveStart).OrderByDescending(c => c.EffectiveEnd).FirstOrDefault());
                 }
             }
 
@@ -591,7 +593,7 @@ namespace WelvoVan.ViewModels
                 if (clip.HeadOverlapSpan > TimeSpan.Zero)
                 {
                     clip.SetCrossfadeTransition(OverlapEdge.Start, transitionName);
-                    var prevClip = track.Clips.FirstOrDefault(c => c.EffectiveEnd < clip.EffectiveStart);
+                    var prevClip = track.Clips.Where(c => c.EffectiveEnd < clip.EffectiveStart).OrderByDescending(c => c.EffectiveEnd).FirstOrDefault();
                     if (prevClip != null)
                     {
                         prevClip.SetCrossfadeTransition(OverlapEdge.End, transitionName);
