@@ -142,10 +142,10 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 double kfCenterY = propertyName == q.ahb.tlo() ? value : current.CenterPointY;
                 // ScaleX and ScaleY fall back to the uniform Scale when the sampled axis value is
                 // not positive, which treats zero as unset.
-                double kfScaleX = (propertyName == q.ahb.tlg() || (IsUniformScale && propertyName == q.ahb.tgr()))
+                double kfScaleX = (propertyName == q.ahb.tlg() || (IsUniformScale && (propertyName == q.ahb.tgr() || propertyName == q.ahb.tlh())))
                     ? value
                     : (current.ScaleX > 0 ? current.ScaleX : current.Scale);
-                double kfScaleY = (propertyName == q.ahb.tlh() || (IsUniformScale && propertyName == q.ahb.tgr()))
+                double kfScaleY = (propertyName == q.ahb.tlh() || (IsUniformScale && (propertyName == q.ahb.tgr() || propertyName == q.ahb.tlg())))
                     ? value
                     : (current.ScaleY > 0 ? current.ScaleY : current.Scale);
 
