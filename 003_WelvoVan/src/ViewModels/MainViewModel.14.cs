@@ -46,6 +46,11 @@ namespace WelvoVan.ViewModels
                         {
                             await SaveProjectAsync();
                         }
+                        // A cancelled or failed save keeps the current project as it is.
+                        if (IsProjectModified || string.IsNullOrEmpty(ProjectFilePath))
+                        {
+                            return;
+                        }
                         // No, and a closed dialog, fall through here and the current work is
                         // discarded.
                         break;
