@@ -63,7 +63,8 @@ namespace WelvoVan.ViewModels
                     // The clip may not run past the end of the new source at its playback speed;
                     // for example, 10 s of media at speed 2 allows at most 5 s, so an 8 s clip is
                     // cut to 5 s.
-                    TimeSpan maxDuration = TimeSpan.FromSeconds(newMedia.Duration.TotalSeconds / speed);
+                    // Only the part of the new source after the kept source offset is available.
+                    TimeSpan maxDuration = TimeSpan.FromSeconds(Math.Max(0d, newMedia.Duration.TotalSeconds - affected.SourceStartTime.TotalSeconds) / speed);
                     if (newDuration > maxDuration)
                         newDuration = maxDuration;
                 }
