@@ -70,6 +70,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
             digest = FnvMix(digest, clip.CreativeLook);
             digest = FnvMix(digest, clip.Grayscale);
             digest = FnvMix(digest, clip.Sepia);
+            digest = FnvMix(digest, clip.Opacity);
+            digest = FnvMix(digest, clip.IsTransformBypassed);
+            digest = FnvMix(digest, clip.IsColorAdjustBypassed);
+            digest = FnvMix(digest, clip.CenterPointX);
+            digest = FnvMix(digest, clip.CenterPointY);
             
             // Motion keyframes for live scrub
             digest = FnvMix(digest, clip.HasMotionKeyframes);
@@ -87,6 +92,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     digest = FnvMix(digest, fx.Name);
                     digest = FnvMix(digest, fx.IsEnabled);
                     digest = FnvMix(digest, fx.Order);
+                    digest = FnvMix(digest, fx.KeyColorHex);
                     if (fx.Parameters == null) continue;
                     for (var pi = 0; pi < fx.Parameters.Count; pi++)
                     {
