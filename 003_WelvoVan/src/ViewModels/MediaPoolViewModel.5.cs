@@ -189,20 +189,21 @@ namespace WelvoVan.ViewModels
         [RelayCommand]
         private async Task ImportIntoBinAsync(MediaBin? bin)
         {
-            // Imports land in the active bin, or unassigned. Then every unassigned item is moved
-            // into this bin, including ones that were unassigned before this import.
+            // Imports land in the active bin, or unassigned. Then only the items added by this
+            // import are moved into this bin.
+            var mediaBeforeImport = new HashSet<MediaItem>(Media);
             await ImportMediaAsync();
 
             if (bin == null)
                 return;
 
             // Move new imports into this bin via MoveMediaToBinCommand
-            var unassigned = Media.Where(m => m.BinId == null).ToList();
-            if (unassigned.Count == 0)
+            var imported = Media.Where(m => !mediaBeforeImport.Contains(m) && m.BinId != bin.Id).ToList();
+            if (imported.Count == 0)
                 return;
 
             var cmd = new Actions.MoveMediaToBinCommand(
-                MoveMediaItemsToBinContext.ForImportAssignAll(ProjectVM, bin, unassigned));
+                MoveMediaItemsToBinContext.ForImportAssignAll(ProjectVM, bin, imported));
             ProjectVM.HistoryManager.Execute(cmd);
         }
 
