@@ -128,8 +128,7 @@ public partial class PreviewVisualLayer : ObservableObject
             var wave = ActiveEffects.FirstOrDefault(e => e.IsEnabled
                 && (string.Equals(e.Name, BuiltInEffectNames.Wave, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(e.Name, BuiltInEffectNames.WaveOk, StringComparison.OrdinalIgnoreCase)));
-            // The lookup accepts Wave or WaveOk, but BuildWaveEffect only sums entries named Wave.
-            // A stack holding only WaveOk therefore gets null from the builder.
+            // The lookup accepts Wave or WaveOk, and BuildWaveEffect sums entries under either name.
             if (wave == null || IsEffectAfterMask(BuiltInEffectNames.Wave)) return null;
             return BuildWaveEffect();
         }
@@ -161,7 +160,8 @@ public partial class PreviewVisualLayer : ObservableObject
         foreach (var effect in ActiveEffects)
         {
             if (!effect.IsEnabled) continue;
-            if (!string.Equals(effect.Name, BuiltInEffectNames.Wave, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!string.Equals(effect.Name, BuiltInEffectNames.Wave, StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(effect.Name, BuiltInEffectNames.WaveOk, StringComparison.OrdinalIgnoreCase)) continue;
             double amplitude = effect.SampleParamValue(BuiltInEffectParams.AmplitudeX, LayerPlayheadSeconds,
                                                       effect.SampleParamValue(BuiltInEffectParams.Amplitude, LayerPlayheadSeconds, 15));
             double wavelength = effect.SampleParamValue(BuiltInEffectParams.WavelengthX, LayerPlayheadSeconds,
