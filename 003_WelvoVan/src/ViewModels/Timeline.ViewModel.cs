@@ -183,10 +183,11 @@ namespace WelvoVan.ViewModels
                         .OrderBy(c => c.StartTime)
                         .ToList();
 
-                    // This is the same query as neighbors, but a separate list. The pending plan
-                    // keeps its own list, apart from the one the ripple loop walks.
+                    // Unlike neighbors, this list also holds the trimmed clip itself, which the gap
+                    // close moves back first. The pending plan keeps its own list, apart from the
+                    // one the ripple loop walks.
                     var clipsToMove = isVideo.Clips
-                        .Where(c => c.StartTime >= clip.EndTime)
+                        .Where(c => c == clip || c.StartTime >= clip.EndTime)
                         .OrderBy(c => c.StartTime)
                         .ToList();
 
@@ -240,7 +241,7 @@ namespace WelvoVan.ViewModels
                         clip.StartTime = oldStart;
                         // Markers are shifted to match the clips. Clips are clamped at zero and
                         // markers use the same offset.
-                        ShiftMarkersForRipple(oldStart - offset, oldStart, offset.TotalSeconds);
+                        ShiftMarkersForRipple(oldStart + oldDuration - offset, oldStart + oldDuration, offset.TotalSeconds);
                     }
                     else
                     {
