@@ -27,7 +27,7 @@ float ElementWidth;  // Width of the element in pixels
 float4 main(float2 uv : TEXCOORD) : COLOR
 {
     // Convert UV to pixel position
-    float2 pos = uv * float2(TrackHeight + Amplitude, ElementWidth);
+    float2 pos = uv * float2(ElementWidth, TrackHeight + Amplitude);
     
     // Scroll horizontally over time
     pos.x += Time * Velocity;
@@ -60,7 +60,8 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     // Main element over shadow: (Color.rgb * mainAlpha) + (Black * (1 - mainAlpha))
     // and alpha composite properly - fully opaque inside, shadow visible outside
     float3 finalRgb = (Color.rgb * alpha) + (float3(0.0, 0.0, 0.0) * (1.0 - alpha));
-    return float4(finalRgb, 1.0);
+    float finalAlpha = alpha + shadowAlpha * (1.0 - alpha);
+    return float4(finalRgb, finalAlpha);
 }
 ";
 
