@@ -346,9 +346,9 @@ public partial class TimelineViewModel : ObservableObject
 
         LoopInPosition = PlayheadPosition;
         // If there was no region or Out would not follow In, Out moves to the end of the last
-        // clip, or to the timeline end when no clip ends after zero.
+        // clip, or to the timeline end when no clip ends after In.
         if (!HasLoopRegion || LoopOutPosition <= LoopInPosition)
-            LoopOutPosition = MaxClipEndTime > TimeSpan.Zero ? MaxClipEndTime : TimelineDuration;
+            LoopOutPosition = MaxClipEndTime > LoopInPosition ? MaxClipEndTime : TimelineDuration;
         HasLoopRegion = true;
 
         UndoRedoService?.Record(new SetLoopRegionAction(
