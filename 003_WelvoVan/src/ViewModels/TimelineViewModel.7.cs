@@ -413,10 +413,11 @@ namespace WelvoVan.ViewModels
         [RelayCommand]
         public void CutClips()
         {
+            bool hasClipSelection = SelectedClip != null || Tracks.SelectMany(t => t.Clips).Any(c => c.IsSelected);
             CopyClips();
             // Deletion follows only when something was copied, so a cut with nothing selected
             // removes no tracks.
-            if (Clipboard.Count > 0)
+            if (hasClipSelection && Clipboard.Count > 0)
             {
                 DeleteSelectedClip();
             }
@@ -538,13 +539,10 @@ namespace WelvoVan.ViewModels
                             }
                         }
 
-                        if (updatedChildInfos.Count > 0)
+                        newClip.ChildLayerIds.Clear();
+                        foreach (var newId in updatedChildInfos)
                         {
-                            newClip.ChildLayerIds.Clear();
-                            foreach (var newId in updatedChildInfos)
-                            {
-                                newClip.ChildLayerIds.Add(newId);
-                            }
+                            newClip.ChildLayerIds.Add(newId);
                         }
                     }
 
