@@ -341,7 +341,9 @@ namespace WelvoVan.ViewModels
                             Pitch = atSplit.Pitch, Yaw = atSplit.Yaw, Roll = atSplit.Roll, Fov = atSplit.Fov,
                             AnchorPoint = atSplit.AnchorPoint, AutoCenter = atSplit.AutoCenter,
                             DofEnabled = atSplit.DofEnabled, FocusDistance = atSplit.FocusDistance,
-                            BlurAmount = atSplit.BlurAmount, FocalLength = atSplit.FocalLength
+                            BlurAmount = atSplit.BlurAmount, FocalLength = atSplit.FocalLength,
+                            ChangeBlur = atSplit.ChangeBlur, ChangeLight = atSplit.ChangeLight,
+                            ScenePitch = atSplit.ScenePitch, SceneYaw = atSplit.SceneYaw, SceneRoll = atSplit.SceneRoll
                         });
                         foreach (var kfm in camera.Keyframes)
                         {
