@@ -578,10 +578,8 @@ public partial class TransformationEditorViewModel : ObservableObject
                 target.RefreshMotionClipName(false);
 
                 target.NotifyTransformChanged();
-                // Only the edited clip gets an undo entry; changes to other selected clips are not
-                // undone with it.
-                if (target == clip)
-                    RecordUndo(clip, before, WelvoVan.Strings.TransformationPresetApplyName);
+                // Every target clip gets its own undo entry.
+                RecordUndo(target, before, WelvoVan.Strings.TransformationPresetApplyName);
             }
         }
 
@@ -696,6 +694,9 @@ public partial class TransformationEditorViewModel : ObservableObject
         pendingBefore ??= ClipSnapshot.Capture(clip);
         var track = clip.MotionTrack;
         var moved = false;
+        // Re-adds are deferred until all removals are done, so a key moved onto another's old
+        // time is not overwritten and then relocated by a later move in the same batch.
+        var pending = new List<Action>();
 
         foreach (var move in moves)
         {
@@ -714,10 +715,11 @@ public partial class TransformationEditorViewModel : ObservableObject
             if (!isCopy)
                 track.Keyframes.Remove(key);
 
-            track.AddOrUpdate(targetTime, px, py, s, r,
-                rx, ry, rz, zs, pz, e);
+            pending.Add(() => track.AddOrUpdate(targetTime, px, py, s, r,
+                rx, ry, rz, zs, pz, e));
             moved = true;
         }
+        foreach (var add in pending) add();
 
         if (!moved) return;
 
@@ -727,9 +729,9 @@ public partial class TransformationEditorViewModel : ObservableObject
             : WelvoVan.Strings.TransformationKeyMoveName;
         EnsureCommitTimer();
 
-        // The selection takes the requested times, not the clamped ones; keys dragged past either
-        // end are selected at times where no key sits.
-        var targetTimes = moves.Select(m => m.To).ToList();
+        // The selection takes the clamped times, so keys dragged past either end are selected
+        // where they now sit.
+        var targetTimes = moves.Select(m => Math.Clamp(m.To, 0, TrackDuration)).ToList();
         SetSelectedTimes(targetTimes, seekToFirst: false);
         Refresh();
         RequestPreviewRefresh();
@@ -853,9 +855,10 @@ public partial class TransformationEditorViewModel : ObservableObject
         if (clip?.MotionTrack is null) return;
         var key = clip.MotionTrack.KeyframeNear(seconds, SameKeyframeToleranceSeconds);
         if (key is null) return;
-        // Only 2D values are checked, so a key whose 3D rotation or depth scale alone differs is
-        // left unreset; PositionZ is never reset here.
-        if (key.PositionX == 0 && key.PositionY == 0 && Math.Abs(key.Scale - 1) < NumericEpsilon && key.Rotation == 0)
+        // All 2D and 3D values are checked; a key that is already neutral is left as it is.
+        if (key.PositionX == 0 && key.PositionY == 0 && Math.Abs(key.Scale - 1) < NumericEpsilon && key.Rotation == 0
+            && key.RotationX == 0 && key.RotationY == 0 && key.RotationZ == 0
+            && Math.Abs(key.ScaleZ - 1) < NumericEpsilon && key.PositionZ == 0)
             return;
 
         var before = ClipSnapshot.Capture(clip);
@@ -867,6 +870,7 @@ public partial class TransformationEditorViewModel : ObservableObject
         key.RotationY = 0;
         key.RotationZ = 0;
         key.ScaleZ = 1;
+        key.PositionZ = 0;
 
         clip.NotifyMotionTrackChanged();
         RecordUndo(clip, before, WelvoVan.Strings.TransformationKeyResetName);
@@ -894,6 +898,7 @@ public partial class TransformationEditorViewModel : ObservableObject
         clip.RotationY = 0;
         clip.RotationZ = 0;
         clip.ScaleZ = 1;
+        clip.PositionZ = 0;
         clip.IsFlippedHorizontally = false;
         clip.IsFlippedVertically = false;
         // The filter is cleared only when it is one of the flip filters; other filters remain.
