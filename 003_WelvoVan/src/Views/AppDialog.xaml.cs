@@ -130,7 +130,9 @@ namespace WelvoVan.Views
         {
             if (e.Key == System.Windows.Input.Key.Escape)
             {
-                this.result = MessageBoxResult.Cancel;
+                this.result = this.CancelButton.Visibility == Visibility.Visible
+                    ? MessageBoxResult.Cancel
+                    : this.result;
                 this.DialogResult = false;
                 this.Close();
             }
