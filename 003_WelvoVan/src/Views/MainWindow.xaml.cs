@@ -445,7 +445,7 @@ namespace WelvoVan.Views
             _ = CheckForUpdatesAsync(isStartup: true);
         }
 
-        public void ShowNewProjectDialog(bool isStartup = false)
+        public async void ShowNewProjectDialog(bool isStartup = false)
         {
             // Skip the save prompt on startup (fresh default project, nothing to lose)
             if (!isStartup)
@@ -457,7 +457,12 @@ namespace WelvoVan.Views
                 {
                     var result = AppDialog.Show(this, string.Format(AppResources.MainWindowSaveProjectBeforeChangingPrompt, _viewModel.ProjectName), "FLEX Editor", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
                     if (result == MessageBoxResult.Yes)
-                        _viewModel.SaveProjectCommand.Execute(null);
+                    {
+                        await _viewModel.SaveProjectAsync();
+                        // A cancelled or failed save keeps the current project as it is.
+                        if (_viewModel.IsProjectModified || string.IsNullOrEmpty(_viewModel.ProjectFilePath))
+                            return;
+                    }
                     else if (result == MessageBoxResult.Cancel)
                         return;
                 }
@@ -1503,6 +1508,7 @@ namespace WelvoVan.Views
             {
                 // Always hide busy indicator when queue is empty (even if it was never started)
                 BackgroundRenderStatusButton.Visibility = Visibility.Collapsed;
+                return;
             }
 
             int total = jobs.Count;
@@ -1519,6 +1525,7 @@ namespace WelvoVan.Views
                     OnBackgroundQueueCompleted();
                 else if (_queueCompletionTimer == null)
                     BackgroundRenderStatusButton.Visibility = Visibility.Collapsed;
+                return;
             }
 
             _queueCompletionTimer?.Stop();
