@@ -663,8 +663,8 @@ namespace WelvoVan.Views
                                 if (Math.Abs(cX) > 0.001 || Math.Abs(cY) > 0.001)
                                 {
                                     double renderRotDblClick = GetAnchorRenderRotationDegrees(vmInspector);
-                                    double unrotX = cX;
-                                    double unrotY = cY;
+                                    double unrotX = 0.0;
+                                    double unrotY = 0.0;
                                     if (Math.Abs(renderRotDblClick) > 0.0001)
                                     {
                                         // Moves the position by the anchor offset minus its
