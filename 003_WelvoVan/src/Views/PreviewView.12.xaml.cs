@@ -378,7 +378,7 @@ namespace WelvoVan.Views
                 double eased = EasingEquations.Ease(GraphicData.AnimationEasing ?? q.ahb.acoh(), progress);
                 // The unit starts 38 units below its resting place (positive Y is down in WPF) and
                 // eases up to offset 0.
-                double offsetY = -(1d - eased) * 38d;
+                double offsetY = (1d - eased) * 38d;
                 if (HasOutAnimation && Elapsed >= OutAnimationStart)
                 {
                     // The out phase runs from OutAnimationStart to 1, with 0.01 as the shortest
