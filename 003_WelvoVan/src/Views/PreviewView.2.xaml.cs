@@ -511,6 +511,24 @@ public partial class PreviewView : UserControl
                 // The 15 px threshold keeps a small jitter from spawning a copy.
                 if (distToStart > 15.0)
                 {
+                    // The original goes back to where the drag began; the clone takes over the move.
+                    if (selectedMask.ShapeType == MaskShapeType.Freeform && selectedMask.Points != null && maskDragInitialPoints != null && maskDragInitialPoints.Count == selectedMask.Points.Count)
+                    {
+                        for (int i = 0; i < selectedMask.Points.Count; i++)
+                        {
+                            selectedMask.Points[i].X = maskDragInitialPoints[i].X;
+                            selectedMask.Points[i].Y = maskDragInitialPoints[i].Y;
+                            selectedMask.Points[i].ControlX = maskDragInitialPoints[i].ControlX;
+                            selectedMask.Points[i].ControlY = maskDragInitialPoints[i].ControlY;
+                        }
+                        selectedMask.UpdateBoundsFromPoints();
+                    }
+                    else
+                    {
+                        selectedMask.X = maskDragInitialX;
+                        selectedMask.Y = maskDragInitialY;
+                    }
+
                     // The snapshot is retaken here, so the undo step covers the newly added clone.
                     Preview?.Inspector?.RecordSnapshotBeforeEdit();
                     // Duplicate the mask!
@@ -537,7 +555,7 @@ public partial class PreviewView : UserControl
 
                     // The saved points are reset to the clone's points so the offsets below apply
                     // to the clone. The clone's points equal the originals at this moment, since
-                    // freeform moves write from the saved copy.
+                    // the original was put back to its starting points above.
                     maskDragInitialPoints = selectedMask.Points?.Select(p => p.Clone()).ToList();
                     isMaskPendingDuplicateCreated = true;
                 }
