@@ -341,16 +341,24 @@ public partial class PreviewView : UserControl
 
         if (typingMode == q.ahb.vbn())
         {
-            // The line splitter uses three separator strings, so the sum below adds one char per
-            // break; a two-char separator would leave the count short of the true offset.
-            string[] lines = fullText.Split(new[] { q.ahb.vbo(), q.ahb.vbp(), q.ahb.uoj() }, StringSplitOptions.None);
+            // The line splitter uses three separator strings, so the loop below adds the length of
+            // the separator actually found after each revealed line.
+            string[] seps = { q.ahb.vbo(), q.ahb.vbp(), q.ahb.uoj() };
+            string[] lines = fullText.Split(seps, StringSplitOptions.None);
             int revealedLines = (int)Math.Floor(progress * lines.Length);
             if (revealedLines <= 0 && progress > 0) revealedLines = 1;
             revealedLines = Math.Clamp(revealedLines, 0, lines.Length);
             // Example: lines "ab","cde" at progress 0.6 gives floor(1.2)=1 line, 2 chars; at 1.0
-            // would be handled above. The extra revealedLines-1 counts one separator between each
-            // revealed line.
-            revealedChars = lines.Take(revealedLines).Sum(l => l.Length) + Math.Max(0, revealedLines - 1);
+            // would be handled above. Each separator between revealed lines is counted at its
+            // true length.
+            revealedChars = 0;
+            for (int i = 0; i < revealedLines; i++)
+            {
+                revealedChars += lines[i].Length;
+                if (i < revealedLines - 1)
+                    revealedChars += seps.FirstOrDefault(s => !string.IsNullOrEmpty(s)
+                        && string.CompareOrdinal(fullText, revealedChars, s, 0, s.Length) == 0)?.Length ?? 1;
+            }
         }
         else if (typingMode == q.ahb.vbq())
         {
