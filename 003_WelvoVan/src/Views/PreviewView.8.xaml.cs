@@ -445,6 +445,7 @@ namespace WelvoVan.Views
                     g.AnimationType.StartsWith(Strings.SlideDown, StringComparison.OrdinalIgnoreCase) ||
                     g.AnimationType.StartsWith(Strings.Punch, StringComparison.OrdinalIgnoreCase) ||
                     g.AnimationType.StartsWith(Strings.SlideLeft, StringComparison.OrdinalIgnoreCase) ||
+                    g.AnimationType.StartsWith(Strings.SlideRight, StringComparison.OrdinalIgnoreCase) ||
                     g.AnimationType.StartsWith(Strings.Zoom, StringComparison.OrdinalIgnoreCase) ||
                     g.AnimationType.StartsWith(Strings.SlideUp, StringComparison.OrdinalIgnoreCase));
 
