@@ -49,20 +49,29 @@ namespace WelvoVan.Views
             if (Owner is not MainWindow { DataContext: ViewModels.MainViewModel vm } ||
                 vm.Inspector is null) return;
 
-            // The dialog hides so it does not cover the screen area being sampled; both the pick
-            // and the cancel callbacks must show it again or it stays invisible.
-            Hide();
+            // The dialog minimizes so it does not cover the screen area being sampled while its
+            // modal loop keeps running. That loop disables the owner, so the owner is enabled for
+            // the pick; both the pick and the cancel callbacks must disable it again and restore
+            // the dialog, or it stays minimized.
+            var ownerHandle = new System.Windows.Interop.WindowInteropHelper(Owner).Handle;
+            void Restore()
+            {
+                if (!IsVisible) return;
+                EnableWindow(ownerHandle, false);
+                WindowState = WindowState.Normal;
+                Activate();
+            }
+            WindowState = WindowState.Minimized;
+            EnableWindow(ownerHandle, true);
             vm.Inspector.StartGenericEyedropper(HexPickerConstants.EyedropperContext, Hex =>
             {
                 SetColorFromHex(Hex);
-                Show();
-                Activate();
-            }, () =>
-            {
-                Show();
-                Activate();
-            });
+                Restore();
+            }, Restore);
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
 
         private void PopulateSwatchRow(ItemsControl container, string[] colors)
         {
