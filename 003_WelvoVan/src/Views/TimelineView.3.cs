@@ -403,10 +403,10 @@ namespace WelvoVan.Views
                                             affected[parent] = ClipSnapshot.Capture(parent);
                                         parent.ChildLayerIds.Remove(c.Id);
                                         // This runs after the removal above. c still holds
-                                        // Space3DParentId here, so the check finds remaining
-                                        // children only while c is still counted. The group is
+                                        // Space3DParentId here, so the check skips c when it
+                                        // looks for remaining children. The group is
                                         // cleared only when c's GroupId matches the parent's.
-                                        if (!vm.Tracks.SelectMany(t => t.Clips).Any(x => x.Space3DParentId == parent.Id))
+                                        if (!vm.Tracks.SelectMany(t => t.Clips).Any(x => x != c && x.Space3DParentId == parent.Id))
                                         {
                                             // No children left: drop the parent from the shared group as well.
                                             if (parent.GroupId == c.GroupId)
