@@ -18,6 +18,8 @@ namespace WelvoVan.Views
 {
     public partial class TimelineView : UserControl
     {
+        private bool _slipPreviewRerun;
+
         /// <summary>
         /// Undoes a slip in progress by putting every affected clip back to its pre-drag source
         /// start. Bumping the generation makes any preview worker still in flight drop its frames
@@ -250,12 +252,16 @@ namespace WelvoVan.Views
 
         private void RequestSlipPreviewFrames(TimelineClip clip)
         {
-            // While a worker for the current generation is running, further requests are dropped
-            // rather than starting a second worker.
+            // While a worker for the current generation is running, further requests mark it to
+            // run again rather than starting a second worker.
             if (_slipPreviewBusy && _slipPreviewDirtyGeneration == _slipPreviewGeneration)
+            {
+                _slipPreviewRerun = true;
                 return;
+            }
 
             _slipPreviewBusy = true;
+            _slipPreviewRerun = false;
             _slipPreviewDirtyGeneration = _slipPreviewGeneration;
             _ = RunSlipPreviewWorkerAsync(clip, _slipPreviewGeneration);
         }
@@ -285,10 +291,10 @@ namespace WelvoVan.Views
                     if (!_isSlipDragging || generation != _slipPreviewGeneration)
                         return;
 
-                    if (_slipPreviewDirtyGeneration == generation)
+                    if (!_slipPreviewRerun)
                         return;
 
-                    _slipPreviewDirtyGeneration = generation;
+                    _slipPreviewRerun = false;
                 }
             }
             finally
