@@ -35,7 +35,7 @@ namespace WelvoVan.Views
                     .OrderBy(x => x.EndTime).FirstOrDefault()
                 : vm.Tracks.SelectMany(t => t.Clips)
                     .Where(x => Math.Abs(x.EndTime.TotalSeconds - leftClip.StartTime.TotalSeconds) < 0.000001)
-                    .OrderBy(x => x.StartTime).FirstOrDefault();
+                    .OrderByDescending(x => x.StartTime).FirstOrDefault();
 
             // With no neighbour at the seam, or a locked one, the click is still marked handled so
             // no other drag starts from it.
@@ -244,7 +244,7 @@ namespace WelvoVan.Views
                     foreach (var (groupClip, origSt, origDur, origSrc) in dzm)
                     {
                         // Unlike isStillClip, this check doesn't count adjustment clips as still.
-                        bool isStill = groupClip.MediaItem.Type == MediaType.Image || groupClip.IsGraphic;
+                        bool isStill = groupClip.MediaItem?.Type == MediaType.Image || groupClip.IsGraphic;
                         double gSpeed = groupClip.Speed > 0 ? groupClip.Speed : 1.0;
                         TimeSpan newSt = origSt + deltaApplied;
                         if (newSt < TimeSpan.Zero) newSt = TimeSpan.Zero;
@@ -312,11 +312,11 @@ namespace WelvoVan.Views
                     TimeSpan deltaApplied = candidateDur - dzj;
                     foreach (var (groupClip, _, origDur, origSrc) in dzm)
                     {
-                        bool isStill = groupClip.MediaItem.Type == MediaType.Image || groupClip.IsGraphic;
+                        bool isStill = groupClip.MediaItem?.Type == MediaType.Image || groupClip.IsGraphic;
                         double gSpeed = groupClip.Speed > 0 ? groupClip.Speed : 1.0;
                         TimeSpan groupNewDur = origDur + deltaApplied;
                         if (groupNewDur < minDur) groupNewDur = minDur;
-                        if (!isStill && groupClip.MediaItem.Duration > TimeSpan.Zero)
+                        if (!isStill && groupClip.MediaItem?.Duration > TimeSpan.Zero)
                         {
                             TimeSpan bound = TimeSpan.FromSeconds(Math.Max(0.05, groupClip.IsReversed ? origDur.TotalSeconds + origSrc.TotalSeconds / gSpeed : (groupClip.MediaItem.Duration - origSrc).TotalSeconds / gSpeed));
                             if (groupNewDur > bound) groupNewDur = bound;
