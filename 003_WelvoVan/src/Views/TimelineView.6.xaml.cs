@@ -838,15 +838,16 @@ public partial class TimelineView : UserControl
         vm.SetActiveEditClip(null);
         CommitVolumeDrag(vm, Lang._TimelineView.Get("ClipVolume"));
 
-        // Capture is released only if still held; releasing raises lost capture, which then finds
-        // the drag still active but only the changed volume matters there.
-        if (_volumeHandleElement is not null && _volumeHandleElement.IsMouseCaptured)
-        {
-            _volumeHandleElement.ReleaseMouseCapture();
-        }
-        // Ending after release means the lost-capture handler, raised during release, still sees
-        // the drag active and may commit a second time.
+        var volumeHandle = _volumeHandleElement;
+        // Ending before release means the lost-capture handler, raised during release, finds the
+        // drag already inactive and does not commit a second time.
         EndVolumeDrag();
+
+        // Capture is released only if still held.
+        if (volumeHandle is not null && volumeHandle.IsMouseCaptured)
+        {
+            volumeHandle.ReleaseMouseCapture();
+        }
         e.Handled = true;
     }
 
