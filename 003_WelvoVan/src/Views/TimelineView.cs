@@ -260,6 +260,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 		this.ech.Visibility = System.Windows.Visibility.Hidden;
 		this.ece.Visibility = System.Windows.Visibility.Hidden;
 		this.ebt.Visibility = System.Windows.Visibility.Hidden;
+		HideMultiClipGhosts();
 		if (this.DataContext is WelvoVan.ViewModels.TimelineViewModel vm)
 		{
 			foreach (var track in vm.Tracks)
