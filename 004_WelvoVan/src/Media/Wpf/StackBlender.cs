@@ -352,6 +352,7 @@ namespace WelvoVan.Media.Wpf
             // source, full opacity, no colour or transition work, and unity rectangles both ways.
             // Any of these makes a plain copy or resample wrong.
             if (blendKind == BlendNormal && !hasAlpha && !needsColorAdjust &&
+                !flipH && !flipV &&
                 string.IsNullOrEmpty(transitionKind) &&
                 destLeft == 0 && destTop == 0 && dstRight == dstW && dstBottom == dstH &&
                 isUnityDst && isUnitySrc && opacityScale >= 256)
