@@ -53,4 +53,17 @@ public unsafe class StackBlenderTests
             Assert.True(dst[(20 * 40 + 25) * 4 + 2] > 250);
         }
     }
+
+    [Fact]
+    public void DrawScaled_MirrorsAFullFrameLayer()
+    {
+        // Left half red, right half blue, drawn over the whole canvas with a horizontal flip.
+        var src = Solid(8, 1, 0, 0, 255);
+        for (int x = 4; x < 8; x++) { src[x * 4] = 255; src[x * 4 + 2] = 0; }
+        var dst = new byte[8 * 4];
+        fixed (byte* s = src, d = dst)
+            StackBlender.DrawScaled(s, 8, 1, d, 8, 1, RectF.Full, RectF.Full, 1f, "normal", hasAlpha: false, flipH: true);
+        Assert.True(dst[1 * 4] > 250, "blue at the left");
+        Assert.True(dst[6 * 4 + 2] > 250, "red at the right");
+    }
 }
