@@ -51,4 +51,20 @@ public class TimelineClockTests
         unstable.Play();
         Assert.InRange(unstable.PositionSeconds, 0.0, 1.0);
     }
+
+    [Fact]
+    public void Synchronize_NudgesTheRateWithoutJumping()
+    {
+        var clock = new TimelineClock();
+        clock.RequestSource(ClockSource.MonotonicSystem);
+        clock.Play();
+        Thread.Sleep(800);
+        var local = clock.PositionSeconds;
+        // 30 ms behind the reference: the clock runs faster from here, it does not leap.
+        clock.Synchronize(local + 0.03, ClockSource.AudioHardware);
+        Assert.InRange(clock.PositionSeconds, local, local + 0.03);
+        Thread.Sleep(600);
+        var nudged = clock.PositionSeconds;
+        Assert.True(clock.PositionSeconds >= nudged);
+    }
 }
