@@ -98,4 +98,17 @@ public class LayerTests
         Assert.True(compositor.IsNearSegmentBoundary(6.01, 0.02));
         Assert.False(compositor.IsNearSegmentBoundary(5, 0.02));
     }
+
+    [Fact]
+    public void Compositor_RebuildsWhenAClipMovesToAnotherTrack()
+    {
+        TimelineSegment Clip(long id, int track) => new()
+        {
+            Id = id, FilePath = "clip.mp4", SourceInSeconds = 0, SourceOutSeconds = 4,
+            TimelineInSeconds = 0, TimelineOutSeconds = 4, TrackIndex = track,
+        };
+        using var compositor = new LayerVideoCompositor(new[] { Clip(1, 0), Clip(2, 1) });
+        Assert.True(compositor.TryUpdateVisualProperties(new[] { Clip(1, 0), Clip(2, 1) }));
+        Assert.False(compositor.TryUpdateVisualProperties(new[] { Clip(1, 1), Clip(2, 1) }));
+    }
 }
