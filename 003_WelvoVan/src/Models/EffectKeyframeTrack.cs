@@ -123,9 +123,10 @@ public class EffectKeyframeTrack : ObservableObject
                 kf.SetColor(kv.Key, kv.Value);
             }
         }
-        // Adding triggers a re-sort, so the new keyframe ends up at its time position and not at
-        // the end.
-        _keyframes.Add(kf);
+        // Inserted at its time position and not at the end, so the re-sort has nothing to move.
+        var index = 0;
+        while (index < _keyframes.Count && _keyframes[index].Time <= kf.Time) index++;
+        _keyframes.Insert(index, kf);
         return kf;
     }
 
