@@ -170,8 +170,8 @@ public partial class Space3DKeyframeTrack : ObservableObject
             RotZ = rotZ,
             Easing = easing ?? (Keyframes.Count > 0 ? "linear" : "easeOut"),
         };
-        // The Add triggers a sort, so the new keyframe may not end up last.
-        Keyframes.Add(keyframe);
+        // Inserted at its time position, so the new keyframe may not end up last.
+        Keyframes.Insert(Keyframes.Count(k => k.Time <= keyframe.Time), keyframe);
         return keyframe;
     }
 
