@@ -48,4 +48,22 @@ public class KeyframeExpressionTests
         for (int i = 0; i < 40; i += 3)
             Assert.Equal((double)keys.GetType().GetMethod("Sample")!.Invoke(keys, [i / 20.0, "Amount", 0.0])!, fx[i], 1.0);
     }
+
+    [Fact]
+    public void KeysAddedOutOfOrder_WhileAListWatchesTheTrack_LandInTimeOrder()
+    {
+        // A list bound to Keyframes is a second CollectionChanged listener, so a track that
+        // re-sorts inside that event throws instead of adding the key.
+        foreach (string name in new[] { "Motion", "Camera", "Crop", "Deform", "Effect", "Space3D" })
+        {
+            var track = FilterGraphExportTests.New($"Models.{name}KeyframeTrack");
+            var keys = (System.Collections.IList)track.GetType().GetProperty("Keyframes")!.GetValue(track)!;
+            ((System.Collections.Specialized.INotifyCollectionChanged)keys).CollectionChanged += (_, _) => { };
+            var add = track.GetType().GetMethods().Where(m => m.Name == "AddOrUpdate").MinBy(m => m.GetParameters().Length)!;
+            foreach (double time in new[] { 2.0, 1.0 })
+                add.Invoke(track, add.GetParameters().Select((p, i) => i == 0 ? (object?)time
+                    : p.HasDefaultValue ? p.DefaultValue : p.ParameterType == typeof(double) ? 0.0 : (object)new Dictionary<string, double>()).ToArray());
+            Assert.Equal([1.0, 2.0], keys.Cast<object>().Select(k => (double)k.GetType().GetProperty("Time")!.GetValue(k)!));
+        }
+    }
 }
