@@ -166,6 +166,23 @@ public class FilterGraphExportTests : IDisposable
     }
 
     [Fact]
+    public void DnxhdExport_IsEncodedAsTheFilterGraphBackEndRunsIt()
+    {
+        var job = New("Services.RenderPipeline.RenderJob", ("RangeEnd", TimeSpan.FromSeconds(1)), ("FrameRate", 10.0), ("CanvasWidth", W), ("CanvasHeight", H),
+            ("Format", Enum.Parse(Editor.GetType("WelvoVan.Services.RenderPipeline.RenderOutputFormat", true)!, "MovDnxhd")));
+        var list = Contexts(Clip(Make("red.png", $"color=red:s={W}x{H}"), 0));
+        var orchestrator = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderPipelineOrchestrator", true)!;
+        dynamic graph = orchestrator.GetMethod("BuildFFmpegFilters", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [job, list, list, _dir])!;
+        File.WriteAllText(Path.Combine(_dir, "filter.txt"), string.Join(";\n", (List<string>)graph.Item2));
+        // VideoCompositionStage: the job's software encoder (SelectFor) and its arguments (BuildNativeCodecArgs).
+        object encoder = Editor.GetType("WelvoVan.Services.RenderPipeline.HardwareEncoderDetector", true)!.GetMethod("SelectFor")!
+            .Invoke(null, [job, Activator.CreateInstance(typeof(List<>).MakeGenericType(Editor.GetType("WelvoVan.Services.RenderPipeline.DetectedEncoder", true)!))])!;
+        string codec = (string)orchestrator.GetMethod("BuildNativeCodecArgs", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [job, encoder, false])!;
+
+        Run($"{string.Join(" ", (List<string>)graph.Item1)} -filter_complex_script \"{Path.Combine(_dir, "filter.txt")}\" {graph.Item3} {codec} -t 1 \"{Path.Combine(_dir, "out.mov")}\"");
+    }
+
+    [Fact]
     public void HalfSizeClipWithAnchor_ShrinksTowardsItsAnchorAsThePreviewDoes()
     {
         var red = Clip(Make("red.mp4", $"color=red:s={W}x{H}:r=10"), 0, ("Scale", 0.5), ("IsUniformScale", true), ("CenterPointX", 40.0));
