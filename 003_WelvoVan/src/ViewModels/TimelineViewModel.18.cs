@@ -345,7 +345,8 @@ public partial class TimelineViewModel : ObservableObject
             });
 
             var result = await stabilizer.StabilizeVideoAsync(
-                mediaItem.FilePath, null, shakiness, accuracy, smoothing, zoom, progress, cts.Token);
+                string.IsNullOrEmpty(existingStab?.OriginalMediaFilePath) ? mediaItem.FilePath : existingStab.OriginalMediaFilePath,
+                null, shakiness, accuracy, smoothing, zoom, progress, cts.Token);
 
             MediaPoolViewModel mediaPool = (Application.Current?.MainWindow?.DataContext as MainViewModel)?.MediaPool
                 ?? throw new InvalidOperationException(LocalizationService.Get("TL.MediaPoolUnavailable"));
