@@ -163,7 +163,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // at 2x gives at most 5 s, so an 8 s clip shrinks to 5 s while a 4 s clip stays 4 s.
         if (newMedia.Type != MediaType.Image && newMedia.Duration > TimeSpan.Zero)
         {
-            var newMaxDuration = TimeSpan.FromSeconds(newMedia.Duration.TotalSeconds / currentSpeed);
+            var newMaxDuration = TimeSpan.FromSeconds(Math.Max(0d, newMedia.Duration.TotalSeconds - oldSourceStart.TotalSeconds) / currentSpeed);
             if (newDuration > newMaxDuration)
             {
                 newDuration = newMaxDuration;
