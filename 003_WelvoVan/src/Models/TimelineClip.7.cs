@@ -328,7 +328,12 @@ namespace WelvoVan.Models
                     DofEnabled = restSample.DofEnabled,
                     FocusDistance = restSample.FocusDistance,
                     BlurAmount = restSample.BlurAmount,
-                    FocalLength = restSample.FocalLength
+                    FocalLength = restSample.FocalLength,
+                    ChangeBlur = restSample.ChangeBlur,
+                    ChangeLight = restSample.ChangeLight,
+                    ScenePitch = restSample.ScenePitch,
+                    SceneYaw = restSample.SceneYaw,
+                    SceneRoll = restSample.SceneRoll
                 });
                 foreach (var kf in shifted)
                 {
