@@ -1,7 +1,12 @@
+using System.Collections;
 using System.Collections.ObjectModel;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using WelvoVan.Models;
 using WelvoVan.Services;
 using Xunit;
+using WelvoVan.Tests.Export;
+using static WelvoVan.Tests.Export.FilterGraphExportTests;
 
 namespace WelvoVan.Tests.Editor;
 
@@ -64,5 +69,61 @@ public class UndoRedoTests
         while (undo.Undo()) undone++;
         Assert.Equal(500, undone);
         Assert.Equal(new[] { "0" }, markers.Select(m => m.Name));
+    }
+
+    /// <summary>The editor's timeline (its own build) with clips of these lengths in seconds, end to end on track 0.</summary>
+    private static dynamic Timeline(out IList clips, params double[] seconds)
+    {
+        var items = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(FilterGraphExportTests.Editor.GetType("WelvoVan.Models.MediaItem", true)!))!;
+        foreach (double s in seconds)
+            items.Add(New("Models.MediaItem", ("Id", Guid.NewGuid()), ("FilePath", "/media/a.mp4"), ("FileName", "a.mp4"), ("Duration", TimeSpan.FromSeconds(s))));
+        object timeline = New("ViewModels.TimelineViewModel");
+        clips = (IList)timeline.GetType().GetMethod("AddClips")!.Invoke(timeline, [items, 0, TimeSpan.Zero])!;
+        // An edit marks the project modified; the editor's MainViewModel needs WPF's application, so
+        // a bare one with marking off stands in.
+        Type mainType = FilterGraphExportTests.Editor.GetType("WelvoVan.ViewModels.MainViewModel", true)!;
+        object main = RuntimeHelpers.GetUninitializedObject(mainType);
+        mainType.GetField("_suppressMarkModified", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, true);
+        timeline.GetType().GetProperty("MainViewModel")!.SetValue(timeline, main);
+        return timeline;
+    }
+
+    [Fact]
+    public void CutWithNoClipSelected_KeepsTheSelectedTrack()
+    {
+        dynamic timeline = Timeline(out var clips, 4);
+        ((dynamic)clips[0]!).IsSelected = true;
+        timeline.CopyClips();
+        ((dynamic)clips[0]!).IsSelected = false;
+        timeline.SelectedClip = null;
+        timeline.AddTrack();
+        int tracks = timeline.Tracks.Count;
+        timeline.Tracks[tracks - 1].IsSelected = true;
+        // The clipboard still holds the copied clip, but nothing is selected to cut.
+        timeline.CutClips();
+        Assert.Equal(tracks, (int)timeline.Tracks.Count);
+    }
+
+    [Fact]
+    public void TrimStart_ThenCloseGap_MovesTheTrimmedClipBack()
+    {
+        dynamic timeline = Timeline(out var clips, 4, 4);
+        timeline.PlayheadPosition = TimeSpan.FromSeconds(1);
+        timeline.TrimStart((dynamic)clips[0]!);
+        timeline.ExecuteRippleDelete();
+        Assert.Equal([0.0, 3.0], clips.Cast<dynamic>().Select(c => ((TimeSpan)c.StartTime).TotalSeconds));
+    }
+
+    [Fact]
+    public void RippleTrimStart_KeepsMarkersBeforeTheClip()
+    {
+        dynamic timeline = Timeline(out var clips, 2, 4);
+        timeline.Markers.Add((dynamic)New("Models.TimelineMarker", ("Time", TimeSpan.FromSeconds(1))));
+        timeline.Markers.Add((dynamic)New("Models.TimelineMarker", ("Time", TimeSpan.FromSeconds(7))));
+        timeline.IsRippleDeleteEnabled = true;
+        timeline.PlayheadPosition = TimeSpan.FromSeconds(3);
+        timeline.TrimStart((dynamic)clips[1]!);
+        // The clip ends a second earlier, so the marker after it moves a second left with the clips.
+        Assert.Equal([1.0, 6.0], ((IEnumerable)timeline.Markers).Cast<dynamic>().Select(m => ((TimeSpan)m.Time).TotalSeconds));
     }
 }
