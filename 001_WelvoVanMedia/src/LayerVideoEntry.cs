@@ -79,10 +79,10 @@ public sealed class LayerVideoEntry
     #region Filter grading (forwarded only when the adjustment stack is enabled — enforced upstream).
     public float Brightness { get; init; }
 
-    /// <summary>Contrast multiplier centered on neutral 1.</summary>
+    /// <summary>Contrast change, neutral at 0 (1 is +100%).</summary>
     public float Contrast { get; init; }
 
-    /// <summary>Saturation multiplier centered on neutral 1.</summary>
+    /// <summary>Saturation change, neutral at 0 (1 is +100%).</summary>
     public float Saturation { get; init; }
 
     public float Temperature { get; init; }
