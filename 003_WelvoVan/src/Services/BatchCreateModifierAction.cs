@@ -5,8 +5,8 @@ using WelvoVan.ViewModels;
 
 namespace WelvoVan.Services;
 
-// Action for creating a modifier from one clip by adding a new track
-// and moving the source clip onto it. Supports proper undo/redo.
+// Action for creating a modifier clip on a new track
+// and placing it there. Supports proper undo/redo.
 public class BatchCreateModifierAction : IUndoableAction
 {
     private readonly TimelineViewModel _timeline;
@@ -42,7 +42,7 @@ public class BatchCreateModifierAction : IUndoableAction
             _timeline.ReindexAndRenameTracks();
         }
 
-        // Ensure the source clip is on the created track
+        // Ensure the modifier clip is on the created track
         var finalTrackIndex = GetClipTrackIndex();
         if (finalTrackIndex >= 0 && finalTrackIndex < _timeline.Tracks.Count)
         {
@@ -59,7 +59,7 @@ public class BatchCreateModifierAction : IUndoableAction
 
     public void Undo()
     {
-        // Remove the source clip from the created track
+        // Remove the modifier clip from the created track
         foreach (var track in _timeline.Tracks)
         {
             // The clip is removed from every track because its host track may have changed since

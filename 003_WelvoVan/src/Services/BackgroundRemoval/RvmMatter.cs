@@ -69,28 +69,28 @@ internal sealed class RvmMatter : System.IDisposable
   }
 
   /// <summary>
-  /// Run matting on a BGR24 frame. Returns the matte plus a copy of the source pixels
+  /// Run matting on an RGB24 frame. Returns the matte plus a copy of the source pixels
   /// the matte was computed against.
   /// </summary>
-  public WelvoVan.Services.BackgroundRemoval.MatteResult Matte(byte[] bgr, int width, int height)
+  public WelvoVan.Services.BackgroundRemoval.MatteResult Matte(byte[] rgb, int width, int height)
   {
     System.ObjectDisposedException.ThrowIf(this._disposed, this);
 
-    byte[] bin = RunMatte(bgr, width, height);
+    byte[] bin = RunMatte(rgb, width, height);
     WelvoVan.Services.BackgroundRemoval.MatteResult result = new WelvoVan.Services.BackgroundRemoval.MatteResult
     {
       Width = width,
       Height = height,
     };
     result.Rgb = new byte[width * height * 3];
-    // Copies bgr.Length bytes, so bgr must be exactly width*height*3 long or the copy throws.
-    System.Array.Copy(bgr, result.Rgb, bgr.Length);
+    // Copies rgb.Length bytes, so rgb must be exactly width*height*3 long or the copy throws.
+    System.Array.Copy(rgb, result.Rgb, rgb.Length);
     result.Alpha = new byte[width * height];
     System.Array.Copy(bin, result.Alpha, width * height);
     return result;
   }
 
-  private byte[] RunMatte(byte[] bgr, int width, int height)
+  private byte[] RunMatte(byte[] rgb, int width, int height)
   {
     int target = this._inferenceSize;
     int plane = target * target;
@@ -125,8 +125,8 @@ internal sealed class RvmMatter : System.IDisposable
 
         for (int c = 0; c < 3; c++)
         {
-          float top = bgr[p00 + c] * (1f - fx) + bgr[p01 + c] * fx;
-          float bot = bgr[p10 + c] * (1f - fx) + bgr[p11 + c] * fx;
+          float top = rgb[p00 + c] * (1f - fx) + rgb[p01 + c] * fx;
+          float bot = rgb[p10 + c] * (1f - fx) + rgb[p11 + c] * fx;
           float chan = (top * (1f - fy) + bot * fy) * (1f / 255f);
           // Output is planar NCHW: each channel fills its own plane of target*target floats, in
           // the frame's byte order.
