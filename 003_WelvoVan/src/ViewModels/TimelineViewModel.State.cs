@@ -13,7 +13,7 @@ namespace WelvoVan.ViewModels;
 /// </summary>
 public partial class TimelineViewModel
 {
-    // Joined to the fields and events of TimelineViewModel.cs / TimelineViewModel.3.cs.
+    // Joined to the fields and events of TimelineViewModel.cs / TimelineViewModel.EventsAndOverlaps.cs.
     private PendingRippleSession? jjf { get => pendingRipple; set => pendingRipple = value; }
     private TimelineSpaceSnapshot? jjg { get => spaceSnapshot; set => spaceSnapshot = value; }
     private TimelineLayer? jjm { get => anchorLayer; set => anchorLayer = value; }
