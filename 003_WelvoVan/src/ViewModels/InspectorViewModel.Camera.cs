@@ -569,9 +569,9 @@ namespace WelvoVan.ViewModels
         /// </summary>
         public double Space3DTrackDuration => Math.Max(0.0001, TargetClip?.Duration.TotalSeconds ?? 5.0);
 
-        public ObservableCollection<double> Space3DKeyframeTimes => fzf;
-        public ObservableCollection<KeyEasingInfo> Space3DKeyEasings => fzg;
-        public ObservableCollection<double> Space3DSelectedTimes => fzh;
+        public ObservableCollection<double> Space3DKeyframeTimes => _space3DKeyframeTimes;
+        public ObservableCollection<KeyEasingInfo> Space3DKeyEasings => _space3DKeyEasings;
+        public ObservableCollection<double> Space3DSelectedTimes => _space3DSelectedKeyTimes;
 
         public bool IsLayerKeyframeTrackVisible => IsLayerSpaceMode;
 

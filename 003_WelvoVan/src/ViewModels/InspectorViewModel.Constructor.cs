@@ -410,21 +410,21 @@ namespace WelvoVan.ViewModels
             Services.ISettingsService? settingsService = null)
         {
             fnb = timeline;
-            fnd = onTransformChanged;
+            _onApplyTransform = onTransformChanged;
             // Preview updates go through the throttler, so many slider changes lead to few calls
-            // of the transform callback. The lambda reads fne when it runs, so it must not be
+            // of the transform callback. The lambda reads _previewUpdateThrottler when it runs, so it must not be
             // called before the next step sets it.
             fnc = () =>
             {
-                fne.RequestUpdate();
+                _previewUpdateThrottler.RequestUpdate();
             };
             // The throttle rate follows the monitor refresh rate, so previews are not drawn faster
             // than the screen can show them.
-            fne = new Services.PreviewUpdateThrottler(
-                fnd,
+            _previewUpdateThrottler = new Services.PreviewUpdateThrottler(
+                _onApplyTransform,
                 MainViewModel.DetectMonitorRefreshRate());
-            fnf = projectSizeProvider;
-            fnh = settingsService;
+            _getCanvasResolution = projectSizeProvider;
+            _settingsService = settingsService;
 
             // Global drag-state signals: any Slider in the app reports drag start and end.
             Services.SliderBehaviors.DragStarted += OnAnySliderDragStarted;
@@ -435,14 +435,14 @@ namespace WelvoVan.ViewModels
 
             // The editor gets getters instead of values, so it always reads the current timeline,
             // active clip and project size, never a copy taken at construction.
-            fto = new TransformationEditorViewModel(
+            _transformationEditor = new TransformationEditorViewModel(
                 () => fnb,
                 () => ResolveActiveTransformationClip(),
                 () =>
                 {
                     // Without a size provider, or when it returns null, the editor works against a
                     // 1920 by 1080 frame.
-                    var (width, height) = fnf?.Invoke() ?? (1920, 1080);
+                    var (width, height) = _getCanvasResolution?.Invoke() ?? (1920, 1080);
                     return ((double)width, (double)height);
                 },
                 () =>
@@ -479,7 +479,7 @@ namespace WelvoVan.ViewModels
 
             // With no settings service or no saved list, the pinned set starts empty and holds
             // only the forced entries below.
-            var visibleNames = fnh?.CurrentSettings?.PinnedEffectNames ?? new List<string>();
+            var visibleNames = _settingsService?.CurrentSettings?.PinnedEffectNames ?? new List<string>();
             // Transformation is always pinned and goes first. Names are compared without case, so
             // a saved name that differs only in case is not added twice.
             if (!visibleNames.Any(p => string.Equals(p, LOC("InspectorVM.EffectNames.Transformation"), StringComparison.OrdinalIgnoreCase))) visibleNames.Insert(0, LOC("InspectorVM.EffectNames.Transformation"));
@@ -524,11 +524,11 @@ namespace WelvoVan.ViewModels
         }
 
         /// <summary>
-        /// The fnj flag makes a second call do nothing. Handlers come off in the order they were
+        /// The _isDisposed flag makes a second call do nothing. Handlers come off in the order they were
         /// added, effect events are unhooked from the target clip, and any pending preview update
         /// is flushed so the last change is drawn.
         /// </summary>
-        public void Dispose() { if (fnj) return; fnj = true; Services.SliderBehaviors.DragStarted -= OnAnySliderDragStarted; Services.SliderBehaviors.DragEnded -= OnAnySliderDragEnded; if (fnb != null) { fnb.PropertyChanged -= OnTimelinePropertyChanged; } if (_presetService != null) { _presetService.Changed -= OnPresetsChanged; _presetService.EffectPresetsChanged -= RefreshEffectPresets; _presetService.PackagesChanged -= RefreshEffectsPackages; } if (Transformation != null) { Transformation.KeyframeSelectionChanged -= NotifyKeyframeSelectionChanged; } UnhookEffectEvents(TargetClip); fne?.FlushImmediately(); }
+        public void Dispose() { if (_isDisposed) return; _isDisposed = true; Services.SliderBehaviors.DragStarted -= OnAnySliderDragStarted; Services.SliderBehaviors.DragEnded -= OnAnySliderDragEnded; if (fnb != null) { fnb.PropertyChanged -= OnTimelinePropertyChanged; } if (_presetService != null) { _presetService.Changed -= OnPresetsChanged; _presetService.EffectPresetsChanged -= RefreshEffectPresets; _presetService.PackagesChanged -= RefreshEffectsPackages; } if (Transformation != null) { Transformation.KeyframeSelectionChanged -= NotifyKeyframeSelectionChanged; } UnhookEffectEvents(TargetClip); _previewUpdateThrottler?.FlushImmediately(); }
 
         // Keyframe diamond commands.
         [RelayCommand]

@@ -486,9 +486,9 @@ namespace WelvoVan.ViewModels
         /// Without a target clip it uses 5 s.
         /// </summary>
         public double CropTrackDuration => Math.Max(0.0001, TargetClip?.Duration.TotalSeconds ?? 5);
-        public ObservableCollection<double> CropKeyframeTimes => fzv;
-        public ObservableCollection<KeyEasingInfo> CropKeyEasings => fzw;
-        public ObservableCollection<double> CropSelectedTimes => fzx;
+        public ObservableCollection<double> CropKeyframeTimes => _cropKeyframeTimes;
+        public ObservableCollection<KeyEasingInfo> CropKeyEasings => _cropKeyEasings;
+        public ObservableCollection<double> CropSelectedTimes => _cropSelectedKeyTimes;
 
         public void OnEffectPlayheadPositionChanged(bool? updateEditTimeFromTimeline = null)
         {
@@ -628,16 +628,16 @@ namespace WelvoVan.ViewModels
         {
             // CropKeyframeTimes and CropKeyEasings are rebuilt together in time order, so their
             // indices line up.
-            fzv.Clear();
-            fzw.Clear();
+            _cropKeyframeTimes.Clear();
+            _cropKeyEasings.Clear();
             var cropTrack = TargetClip?.CropTrack;
             if (cropTrack != null && cropTrack.HasKeyframes)
             {
                 // The track's own order is not relied on here.
                 foreach (var k in cropTrack.Keyframes.OrderBy(k => k.Time))
                 {
-                    fzv.Add(k.Time);
-                    fzw.Add(new KeyEasingInfo(k.Time, k.Easing ?? EasingLibrary.Linear));
+                    _cropKeyframeTimes.Add(k.Time);
+                    _cropKeyEasings.Add(new KeyEasingInfo(k.Time, k.Easing ?? EasingLibrary.Linear));
                 }
             }
         }
@@ -651,9 +651,9 @@ namespace WelvoVan.ViewModels
 
         public void SetCropSelectedTimes(IReadOnlyList<double> times)
 {
-    fzx.Clear();
+    _cropSelectedKeyTimes.Clear();
     foreach (var t in times)
-        fzx.Add(t);
+        _cropSelectedKeyTimes.Add(t);
 }
 
         public void AddCropKeyAt(double seconds)
@@ -740,11 +740,11 @@ namespace WelvoVan.ViewModels
         public void DeleteSelectedCropKeys()
         {
             var track = TargetClip;
-            if (track?.CropTrack == null || fzx.Count == 0) return;
+            if (track?.CropTrack == null || _cropSelectedKeyTimes.Count == 0) return;
 
             var before = ClipSnapshot.Capture(track);
 
-            foreach (var time in fzx)
+            foreach (var time in _cropSelectedKeyTimes)
             {
                 var kf = track.CropTrack.KeyframeNear(time, 0.02);
                 if (kf != null)
@@ -773,10 +773,10 @@ namespace WelvoVan.ViewModels
         public bool CopySelectedCropKeys()
         {
             var track = TargetClip;
-            if (track?.CropTrack == null || fzx.Count == 0) return false;
+            if (track?.CropTrack == null || _cropSelectedKeyTimes.Count == 0) return false;
 
             var keysToCopy = track.CropTrack.Keyframes
-                .Where(k => fzx.Any(t => Math.Abs(k.Time - t) < 0.02))
+                .Where(k => _cropSelectedKeyTimes.Any(t => Math.Abs(k.Time - t) < 0.02))
                 .ToList();
 
             if (keysToCopy.Count == 0) return false;

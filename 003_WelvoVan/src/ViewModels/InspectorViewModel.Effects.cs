@@ -51,7 +51,7 @@ namespace WelvoVan.ViewModels
                 Effects = effects.Select(e => e.Clone()).ToList()
             };
 
-            fng.SavePackage(package);
+            _presetService.SavePackage(package);
             SelectedEffectsSubTabIndex = 1;
         }
 
@@ -100,14 +100,14 @@ namespace WelvoVan.ViewModels
             var name = AskForPresetName(package.Name, isRename: true);
             if (string.IsNullOrWhiteSpace(name)) return;
 
-            fng.RenamePackage(package.Name, name.Trim());
+            _presetService.RenamePackage(package.Name, name.Trim());
         }
 
         [RelayCommand]
         public void DeleteEffectsPackage(EffectsPackage? package)
         {
             if (package == null) return;
-            fng.DeletePackage(package.Name);
+            _presetService.DeletePackage(package.Name);
         }
 
         /// <summary>

@@ -22,14 +22,8 @@ public partial class InspectorViewModel
     private TimelineViewModel playheadProvider => _timelineViewModel;
     private TimelineViewModel editor => _timelineViewModel;
     private TimelineViewModel _mainViewModel => _timelineViewModel;
-    private ref Action fnd => ref _onApplyTransform;
-    private ref PreviewUpdateThrottler fne => ref _previewUpdateThrottler;
     private ref Func<(int width, int height)>? fnf => ref _getCanvasResolution;
     private Func<(int width, int height)>? projectResolutionProvider => _getCanvasResolution;
-    private ref ISettingsService? fnh => ref _settingsService;
-    private ref bool fnj => ref _isDisposed;
-    private ref TransformationEditorViewModel fto => ref _transformationEditor;
-    private ref IUndoRedoService? fya => ref _undoService;
     private ITransformationPresetService fng => _presetService;
     private ITransformationPresetService _presetsService => _presetService;
 
@@ -58,13 +52,10 @@ public partial class InspectorViewModel
 
     /// <summary>Raised while the uniform-scale branch writes the other axis.</summary>
     private bool fnw;
-    private ref double fnx => ref _lastUniformScaleX;
-    private ref double fny => ref _lastUniformScaleY;
     private ref string fwl => ref _lastEffectName;
     private ref string _lastSelectedEffectName => ref _lastEffectName;
 
     // Undo snapshots of a slider drag.
-    private ObservableCollection<string> fxz => _availableFonts;
     private Dictionary<TimelineClip, ClipSnapshot> fyb => _clipSnapshots;
     private bool fyc;
     private DispatcherTimer? fyd;
@@ -84,15 +75,9 @@ public partial class InspectorViewModel
     private ObservableCollection<FocusTargetItem> fzb => _focusTargets;
     private ref FocusTargetItem? fzc => ref _selectedFocusTarget;
     private bool fzd;
-    private ObservableCollection<double> fzf => _space3DKeyframeTimes;
-    private ObservableCollection<KeyEasingInfo> fzg => _space3DKeyEasings;
-    private ObservableCollection<double> fzh => _space3DSelectedKeyTimes;
     private readonly ObservableCollection<double> fzj = new();
     private readonly ObservableCollection<KeyEasingInfo> fzk = new();
     private readonly ObservableCollection<double> fzl = new();
-    private ObservableCollection<double> fzv => _cropKeyframeTimes;
-    private ObservableCollection<KeyEasingInfo> fzw => _cropKeyEasings;
-    private ObservableCollection<double> fzx => _cropSelectedKeyTimes;
     private readonly ObservableCollection<string> fzz = new() { CropPresetNone, "Letterbox 2.39:1", "Letterbox 1.85:1", "Pillarbox 4:3", "Vignette", "Cinemascope" };
     private readonly ObservableCollection<string> gab = new();
     private ObservableCollection<string> _transitionKindOptions => _transitionKinds;
@@ -299,7 +284,7 @@ public partial class InspectorViewModel
         var selected = SelectedDeformPreset;
         names.Clear();
         foreach (var n in new[] { first }.Concat(builtIns)
-                     .Concat(fng.EffectPresets.Where(p => string.Equals(p.EffectName, Strings.Effect_Deform, StringComparison.OrdinalIgnoreCase)).Select(p => p.Name))
+                     .Concat(_presetService.EffectPresets.Where(p => string.Equals(p.EffectName, Strings.Effect_Deform, StringComparison.OrdinalIgnoreCase)).Select(p => p.Name))
                      .Distinct())
             names.Add(n);
         if (!names.Contains(selected)) select(first);
@@ -365,5 +350,5 @@ public partial class InspectorViewModel
     };
 
     /// <summary>Pushes the throttled pending transform write into the clip now.</summary>
-    public void FlushClipEditToModel() => fne?.FlushImmediately();
+    public void FlushClipEditToModel() => _previewUpdateThrottler?.FlushImmediately();
 }

@@ -396,7 +396,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     private bool TryApplyUserDeformPreset(string name, ClipEffect deformEffect)
     {
-        EffectPreset presetByName = fng.EffectPresets.FirstOrDefault((EffectPreset p) => p.Name == name);
+        EffectPreset presetByName = _presetService.EffectPresets.FirstOrDefault((EffectPreset p) => p.Name == name);
         // Returns false when no preset has this name or the preset holds no values, so the caller
         // falls back to the built-in names.
         if (presetByName?.ParameterValues == null || presetByName.ParameterValues.Count == 0)
@@ -450,7 +450,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             }
         }
 
-        fng.SaveEffectPreset(effectPreset);
+        _presetService.SaveEffectPreset(effectPreset);
         RefreshEffectPresets();
         if (!DeformPresetNames.Contains(text2))
         {
@@ -511,7 +511,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             effectPreset.KeyframeTrack = eff.KeyframeTrack.Clone();
         }
 
-        fng.SaveEffectPreset(effectPreset);
+        _presetService.SaveEffectPreset(effectPreset);
         if (!eff.EffectPresetNames.Contains(text))
         {
             eff.EffectPresetNames.Add(text);
@@ -691,7 +691,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         string text = AskForPresetName(preset.Name, true);
         if (!string.IsNullOrWhiteSpace(text))
         {
-            fng.RenameEffectPreset(preset.Name, text.Trim());
+            _presetService.RenameEffectPreset(preset.Name, text.Trim());
         }
     }
 
@@ -700,7 +700,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     {
         if (preset != null)
         {
-            fng.DeleteEffectPreset(preset.Name);
+            _presetService.DeleteEffectPreset(preset.Name);
         }
     }
 }

@@ -31,12 +31,12 @@ namespace WelvoVan.ViewModels
                 var selectedClipObj = selectedClips[0];
                 // Effect event hooks move only when the selected clip changes. Unhooking before
                 // hooking keeps a clip from staying subscribed after it loses focus. The name of
-                // the selected effect is kept in fwl before SelectedVideoEffect is cleared.
+                // the selected effect is kept in _lastEffectName before SelectedVideoEffect is cleared.
                 if (previousClip != selectedClipObj)
                 {
                     if (SelectedVideoEffect != null)
                     {
-                        fwl = SelectedVideoEffect.Name;
+                        _lastEffectName = SelectedVideoEffect.Name;
                     }
                     UnhookEffectEvents(previousClip);
                     SelectedVideoEffect = null;
@@ -72,7 +72,7 @@ namespace WelvoVan.ViewModels
 
                 // fni is raised while values are loaded into the inspector, so property setters
                 // can tell that the values are being loaded rather than typed in by the user. The
-                // finally block always lowers it and clears fyb, even if loading throws.
+                // finally block always lowers it and clears _clipSnapshots, even if loading throws.
                 fni = true;
                 try
                 {
@@ -483,7 +483,7 @@ namespace WelvoVan.ViewModels
                 }
                 finally
                 {
-                    fyb.Clear();
+                    _clipSnapshots.Clear();
                     fni = false;
                 }
             }
@@ -664,7 +664,7 @@ namespace WelvoVan.ViewModels
                 }
                 finally
                 {
-                    fyb.Clear();
+                    _clipSnapshots.Clear();
                     fni = false;
                 }
             }

@@ -150,11 +150,11 @@ namespace WelvoVan.ViewModels
         /// <summary>Gets whether the selected shape type is Box (for showing corner radius).</summary>
         public bool IsShapeBox => this.ShapeType == GraphicShapeType.Box;
 
-        public ObservableCollection<string> AvailableFonts => this.fxz;
+        public ObservableCollection<string> AvailableFonts => this._availableFonts;
         public IUndoRedoService? UndoRedoService
         {
-            get => this.fya;
-            set => this.fya = value;
+            get => this._undoService;
+            set => this._undoService = value;
         }
 
         /// <summary>True while a knob/slider drag is in progress; used to record one undo for the whole drag.</summary>
@@ -173,9 +173,9 @@ namespace WelvoVan.ViewModels
                 // A clip already in the map keeps its first snapshot, so repeated drag-start calls
                 // during one drag never move the "before" state forward; undo returns to the value
                 // from before the drag began.
-                if (!this.fyb.ContainsKey(clip))
+                if (!this._clipSnapshots.ContainsKey(clip))
                 {
-                    this.fyb[clip] = ClipSnapshot.Capture(clip);
+                    this._clipSnapshots[clip] = ClipSnapshot.Capture(clip);
                 }
             }
         }
@@ -189,9 +189,9 @@ namespace WelvoVan.ViewModels
         {
             // With no undo service the captured snapshots are dropped rather than kept, so a later
             // commit cannot pair them with unrelated changes.
-            if (this.UndoRedoService == null || this.fyb.Count == 0)
+            if (this.UndoRedoService == null || this._clipSnapshots.Count == 0)
             {
-                this.fyb.Clear();
+                this._clipSnapshots.Clear();
                 return;
             }
 
@@ -208,7 +208,7 @@ namespace WelvoVan.ViewModels
 
             // Actions the edit made beside the snapshots (e.g. a media swap) are undone in the same step.
             var actions = new List<IUndoableAction>(withActions ?? []);
-            foreach (var pair in this.fyb)
+            foreach (var pair in this._clipSnapshots)
             {
                 var clip = pair.Key;
                 var before = pair.Value;
@@ -225,7 +225,7 @@ namespace WelvoVan.ViewModels
 
             // The map is cleared before recording, so the next edit always starts with fresh
             // before-snapshots even if recording throws.
-            this.fyb.Clear();
+            this._clipSnapshots.Clear();
             // Reset the undo description after using it
             this.fye = q.ahb.vyb();
 
@@ -278,7 +278,7 @@ namespace WelvoVan.ViewModels
         public void OnSliderDragEnd(string description = "Modify Clip")
         {
             this.fyc = false;
-            this.fne?.FlushImmediately();
+            this._previewUpdateThrottler?.FlushImmediately();
             // force: true is needed because the commit skips itself while a drag flag is set;
             // clearing the flag first keeps the two paths consistent, and the flush before it
             // pushes pending value writes into the clips so the after-snapshot sees the final
@@ -309,10 +309,10 @@ namespace WelvoVan.ViewModels
                 {
                     // Stopping first makes the timer fire only once per settle period.
                     this.fyd!.Stop();
-                    this.fne?.FlushImmediately();
+                    this._previewUpdateThrottler?.FlushImmediately();
                     // The check skips a commit when the drag end already committed and cleared the
                     // map.
-                    if (this.fyb.Count > 0)
+                    if (this._clipSnapshots.Count > 0)
                     {
                         this.CommitSnapshotAfterEdit(this.fye, force: true);
                     }

@@ -160,8 +160,8 @@ namespace WelvoVan.ViewModels
                 fni = true;
                 ScaleX = clampedValue;
                 ScaleY = clampedValue;
-                fnx = clampedValue;
-                fny = clampedValue;
+                _lastUniformScaleX = clampedValue;
+                _lastUniformScaleY = clampedValue;
                 fni = false;
             }
 
@@ -224,10 +224,10 @@ namespace WelvoVan.ViewModels
         {
             if (fni || TargetClip == null)
             {
-                // While fni is set or there is no clip, only fnx is updated, so it tracks the
+                // While fni is set or there is no clip, only _lastUniformScaleX is updated, so it tracks the
                 // slider without touching the clip. A zero or negative value falls back to 1
                 // instead of being stored.
-                fnx = value > 0 ? value : 1;
+                _lastUniformScaleX = value > 0 ? value : 1;
                 return;
             }
             if (TargetClip.IsFittedToProject)
@@ -254,8 +254,8 @@ namespace WelvoVan.ViewModels
                 {
                     ScaleY = clampedValue;
                     Scale = clampedValue;
-                    fnx = clampedValue;
-                    fny = clampedValue;
+                    _lastUniformScaleX = clampedValue;
+                    _lastUniformScaleY = clampedValue;
                 }
                 finally
                 {
@@ -303,7 +303,7 @@ namespace WelvoVan.ViewModels
             }
             else if (!IsUniformScale)
             {
-                fnx = clampedValue;
+                _lastUniformScaleX = clampedValue;
                 if (activeEffect != null)
                     activeEffect.SetParamValue("scaleX", clampedValue * 100);
                 if (_isxSec && activeEffect != null)
@@ -340,9 +340,9 @@ namespace WelvoVan.ViewModels
         {
             if (fni || TargetClip == null)
             {
-                // Same as the ScaleX case: fny follows the slider while updates are suppressed,
+                // Same as the ScaleX case: _lastUniformScaleY follows the slider while updates are suppressed,
                 // and values at or below zero are stored as 1.
-                fny = value > 0 ? value : 1;
+                _lastUniformScaleY = value > 0 ? value : 1;
                 return;
             }
             if (TargetClip.IsFittedToProject)
@@ -367,8 +367,8 @@ namespace WelvoVan.ViewModels
                 {
                     ScaleX = clampedValue;
                     Scale = clampedValue;
-                    fnx = clampedValue;
-                    fny = clampedValue;
+                    _lastUniformScaleX = clampedValue;
+                    _lastUniformScaleY = clampedValue;
                 }
                 finally
                 {
@@ -411,7 +411,7 @@ namespace WelvoVan.ViewModels
             }
             else if (!IsUniformScale)
             {
-                fny = clampedValue;
+                _lastUniformScaleY = clampedValue;
                 if (activeEffect != null)
                     activeEffect.SetParamValue("scaleY", clampedValue * 100);
                 if (_ismSec && activeEffect != null)
