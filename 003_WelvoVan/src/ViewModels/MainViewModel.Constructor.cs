@@ -62,30 +62,30 @@ namespace WelvoVan.ViewModels
             _settingsService = settingsService;
             _dialogService = dialogService;
 
-            string layoutPosition = hfv.CurrentSettings.PreviewLayoutPosition ?? "";
+            string layoutPosition = _settingsService.CurrentSettings.PreviewLayoutPosition ?? "";
             _isStandardPreviewLayout = layoutPosition != "";
             hgv = layoutPosition == "";
 
-            string theme = hfv.CurrentSettings.Theme ?? "";
+            string theme = _settingsService.CurrentSettings.Theme ?? "";
             _isStandardTheme = theme != "";
             hgy = theme == "";
             ThemeManager.ApplyTheme(hgy ? AppTheme.Light : AppTheme.Dark);
 
             _mediaPoolViewModel = new MediaPoolViewModel(ffmpegService, dialogService);
             MediaPool.IsCreateProxiesEnabled = true;
-            MediaPool.ViewMode = hfv.CurrentSettings.MediaPoolViewMode;
+            MediaPool.ViewMode = _settingsService.CurrentSettings.MediaPoolViewMode;
             MediaPool.ViewModeChangedCallback = mode =>
             {
-                hfv.CurrentSettings.MediaPoolViewMode = mode;
-                hfv.Save();
+                _settingsService.CurrentSettings.MediaPoolViewMode = mode;
+                _settingsService.Save();
             };
 
             _timelineViewModel = new TimelineViewModel
             {
                 UndoRedoService = UndoRedo,
                 ProjectFps = ProjectFps,
-                DefaultLayerHeight = hfv.CurrentSettings.DefaultLayerHeight > 0d ? hfv.CurrentSettings.DefaultLayerHeight : 80d,
-                TimelineThumbnailMode = hfv.CurrentSettings.TimelineThumbnailMode
+                DefaultLayerHeight = _settingsService.CurrentSettings.DefaultLayerHeight > 0d ? _settingsService.CurrentSettings.DefaultLayerHeight : 80d,
+                TimelineThumbnailMode = _settingsService.CurrentSettings.TimelineThumbnailMode
             };
             // Timecode.DefaultFps is static, so it is set here to match the project rate.
             Timecode.DefaultFps = ProjectFps;
@@ -98,7 +98,7 @@ namespace WelvoVan.ViewModels
                 PreviewQuality = PreviewQualityMode.Optimized
             };
 
-            _inspectorViewModel = new InspectorViewModel(Timeline, OnClipTransformChanged, () => (Preview.CanvasWidth, Preview.CanvasHeight), hfv)
+            _inspectorViewModel = new InspectorViewModel(Timeline, OnClipTransformChanged, () => (Preview.CanvasWidth, Preview.CanvasHeight), _settingsService)
             {
                 UndoRedoService = UndoRedo
             };
@@ -243,7 +243,7 @@ namespace WelvoVan.ViewModels
 
             // The mixer's background thread is started before ApplyPreferences, which follows it.
             _audioMixerEngine = new AudioMixerEngine(FFmpegService.FFmpegExecutablePath);
-            hgi.StartBackgroundThread();
+            _audioMixerEngine.StartBackgroundThread();
 
             ApplyPreferences();
 
@@ -251,10 +251,10 @@ namespace WelvoVan.ViewModels
 
             _autoSaveTimer = new DispatcherTimer(DispatcherPriority.Background)
             {
-                Interval = TimeSpan.FromMinutes(Math.Clamp(hfv.CurrentSettings.AutoSaveIntervalMinutes, 1, 120))
+                Interval = TimeSpan.FromMinutes(Math.Clamp(_settingsService.CurrentSettings.AutoSaveIntervalMinutes, 1, 120))
             };
-            hgf.Tick += (s, _) => AutoSaveTick(s);
-            hgf.Start();
+            _autoSaveTimer.Tick += (s, _) => AutoSaveTick(s);
+            _autoSaveTimer.Start();
 
             // Peak service events can come from other threads and are sent to the UI thread. With
             // no current application they are dropped.
@@ -371,8 +371,8 @@ namespace WelvoVan.ViewModels
             string propertyName = e.PropertyName;
             if (propertyName == "" || propertyName == "")
             {
-                hgi.SetMonitorMode(Preview.AudioMonitorMode);
-                hgi.SetNormalizeTargetDb(Preview.AudioNormalizeTargetDb);
+                _audioMixerEngine.SetMonitorMode(Preview.AudioMonitorMode);
+                _audioMixerEngine.SetNormalizeTargetDb(Preview.AudioNormalizeTargetDb);
                 return;
             }
 

@@ -85,9 +85,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         hey = Timeline.Tracks.Count > 0 ? VisibleClipAt(Timeline.Tracks[0], pos)?.Id : (Guid?)null;
 
-        if (hgi.IsAudioPlaying)
+        if (_audioMixerEngine.IsAudioPlaying)
         {
-            var audioSec = hgi.GetPlaybackPositionSeconds();
+            var audioSec = _audioMixerEngine.GetPlaybackPositionSeconds();
             // A positive value means the audio mixer is ahead of the video playhead. For example,
             // mixer at 10.020 s and playhead at 10.000 s gives +20.000 ms.
             var audioDeltaMs = (audioSec - pos.TotalSeconds) * 1000;

@@ -25,13 +25,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public const string EasingConstant = EasingCurve.Names.Hold;
 
     // Services, sub view models, timers and engines set in the constructor.
-    private ISettingsService hfv => _settingsService;
     private IDialogService? _messageService => _dialogService;
-    private AudioMixerEngine hgi => _audioMixerEngine;
     private AudioMixerEngine _audioMixer => _audioMixerEngine;
     private AudioMixerEngine _audioGraph => _audioMixerEngine;
     private AudioMixerEngine _audioPlayback => _audioMixerEngine;
-    private DispatcherTimer hgf => _autoSaveTimer;
     private DispatcherTimer? hgb;
     private DispatcherTimer? _playbackAdvanceTimer => hgb;
     private IUndoRedoService TimelinePanel => UndoRedo;
@@ -58,10 +55,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private string _lastNativeCombinedSignature = string.Empty;
     private string _lastNativePreDecodeSignature = string.Empty;
     private string _nativeLastLoggedCombinedSignature = string.Empty;
-    private string her { get => _lastNativeSignature; set => _lastNativeSignature = value; }
-    private string hes { get => _lastNativeVisualSignature; set => _lastNativeVisualSignature = value; }
-    private string heq { get => _lastNativeCombinedSignature; set => _lastNativeCombinedSignature = value; }
-    private string het { get => _lastNativePreDecodeSignature; set => _lastNativePreDecodeSignature = value; }
     private bool _lastNativeEngageState;
     private bool _nativeFramePushPending;
     private long _previewLastAppliedFrameIndex = -1L;

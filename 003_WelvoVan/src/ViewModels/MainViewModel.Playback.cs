@@ -47,8 +47,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             Timeline.IsPlaying = false;
             Preview.IsPlaying = false;
             hfz = null;
-            hgi?.Pause();
-            hgi?.Seek(position.TotalSeconds);
+            _audioMixerEngine?.Pause();
+            _audioMixerEngine?.Seek(position.TotalSeconds);
             Services.AppLogger.LogInfo("TIMELINE|AUTO-PAUSE", $"Timeline moved during playback; paused and moved playhead to {Timecode.FromTimeSpan(position)} ({position.TotalMilliseconds:F1}ms).");
         }
 
@@ -94,7 +94,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Gaps of 5 ms or less give velocity 0, so bursts of events in the same frame don't make
         // velocity huge.
         var velocity = deltaSeconds > 0.005 ? distanceSeconds / deltaSeconds : 0;
-        var audioScrubEnabled = hfv?.CurrentSettings?.EnableAudioScrubbing ?? true;
+        var audioScrubEnabled = _settingsService?.CurrentSettings?.EnableAudioScrubbing ?? true;
         bool isFastScrub;
         // With audio scrubbing disabled, every move counts as fast scrub. Audio then only gets the
         // fast-scrub call, and snapshots are never pushed.
@@ -118,7 +118,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         hfh = isFastScrub;
         if (isFastScrub)
         {
-            hgi?.ScrubAudio(position.TotalSeconds, isFastSeeking: true);
+            _audioMixerEngine?.ScrubAudio(position.TotalSeconds, isFastSeeking: true);
         }
 
         // hfc means a deferred flush is already queued. Later moves only update the state above
@@ -145,7 +145,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (!isFastScrub && audioScrubEnabled)
         {
             PushAudioSnapshot(position, true);
-            hgi?.ScrubAudio(position.TotalSeconds, isFastSeeking: false);
+            _audioMixerEngine?.ScrubAudio(position.TotalSeconds, isFastSeeking: false);
         }
     }
 
@@ -159,7 +159,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         hfg = 0d;
         hfh = false;
         Preview.IsUserScrubPending = false;
-        hgi?.EndScrub();
+        _audioMixerEngine?.EndScrub();
 
         if (TimelineDebugLogger.Enabled)
         {
@@ -169,7 +169,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // One unthrottled final render and an audio seek settle on the exact playhead after
         // throttled updates.
         UpdatePreviewForPlayhead(Timeline.PlayheadPosition, targetChanged: false);
-        hgi?.Seek(Timeline.PlayheadPosition.TotalSeconds);
+        _audioMixerEngine?.Seek(Timeline.PlayheadPosition.TotalSeconds);
         Preview.RaiseScrubEnded();
         if (TimelineDebugLogger.Enabled)
         {
@@ -190,14 +190,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
             ClearSecondaryLayers();
             Timeline.IsPlaying = false;
             Preview.IsPlaying = false;
-            hgi?.Pause();
-            hgi?.Seek(position.TotalSeconds);
+            _audioMixerEngine?.Pause();
+            _audioMixerEngine?.Seek(position.TotalSeconds);
 
             Services.AppLogger.LogInfo("PREVIEW|AUTO-PAUSE", $"Preview control moved during playback; paused and moved playhead to {Timecode.FromTimeSpan(position)} ({position.TotalMilliseconds:F1}ms).");
         }
         else
         {
-            hgi?.Seek(position.TotalSeconds);
+            _audioMixerEngine?.Seek(position.TotalSeconds);
         }
 
         hfz = null;
@@ -226,9 +226,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
 
         Services.AppLogger.LogInfo("PREVIEW|PLAY", $"Preview play requested at {Timecode.FromTimeSpan(Timeline.PlayheadPosition)} ({Timeline.PlayheadPosition.TotalMilliseconds:F1}ms), fps={ProjectFps}.");
-        hgi?.UpdateSnapshot(Timeline.PlayheadPosition, GetFlattenedAudioClips());
-        hgi?.Seek(Timeline.PlayheadPosition.TotalSeconds);
-        hgi?.Play();
+        _audioMixerEngine?.UpdateSnapshot(Timeline.PlayheadPosition, GetFlattenedAudioClips());
+        _audioMixerEngine?.Seek(Timeline.PlayheadPosition.TotalSeconds);
+        _audioMixerEngine?.Play();
         Preview.IsUserScrubPending = false;
 
         // Image clips are preloaded at play start, so the first pass over them doesn't stall
@@ -257,8 +257,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         hfz = null;
         Services.AppLogger.LogInfo("PREVIEW|PAUSE", $"Preview paused at {Timecode.FromTimeSpan(Timeline.PlayheadPosition)} ({Timeline.PlayheadPosition.TotalMilliseconds:F1}ms).");
         UpdatePreviewForPlayhead(Timeline.PlayheadPosition, targetChanged: false);
-        hgi?.Pause();
-        hgi?.Seek(Timeline.PlayheadPosition.TotalSeconds);
+        _audioMixerEngine?.Pause();
+        _audioMixerEngine?.Seek(Timeline.PlayheadPosition.TotalSeconds);
         Preview.IsUserScrubPending = false;
     }
 
@@ -275,7 +275,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         Services.AppLogger.LogInfo("PREVIEW|STOP", $"Preview stopped at {Timecode.FromTimeSpan(Timeline.PlayheadPosition)} ({Timeline.PlayheadPosition.TotalMilliseconds:F1}ms); reset to 00:00:00:00.");
         Timeline.SetPlayhead(TimeSpan.Zero, true);
         UpdatePreviewForPlayhead(TimeSpan.Zero, targetChanged: false);
-        hgi?.Stop();
+        _audioMixerEngine?.Stop();
     }
 
     private void ClearSecondaryLayers()
@@ -405,9 +405,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         TimeSpan nextPosition;
 
-        if (hgi?.IsAudioPlaying == true)
+        if (_audioMixerEngine?.IsAudioPlaying == true)
         {
-            double audioPlaybackSeconds = hgi.GetPlaybackPositionSeconds();
+            double audioPlaybackSeconds = _audioMixerEngine.GetPlaybackPositionSeconds();
             double currentSeconds = Timeline.PlayheadPosition.TotalSeconds;
             double idealNextSeconds = currentSeconds + deltaAdvanceSeconds;
             // Positive drift means audio is ahead of where video would land this tick. The
@@ -426,7 +426,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             }
             else if (driftSeconds < -reseekThresholdSeconds)
             {
-                hgi.Seek(idealNextSeconds);
+                _audioMixerEngine.Seek(idealNextSeconds);
                 nextPosition = Timeline.PlayheadPosition + TimeSpan.FromSeconds(deltaAdvanceSeconds);
             }
             else if (Math.Abs(driftSeconds) <= deadbandSeconds)
@@ -482,7 +482,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 nextPosition = Timeline.LoopInPosition;
                 Timeline.SetPlayhead(nextPosition, notify: false);
                 Preview.CurrentTime = nextPosition;
-                hgi?.Seek(nextPosition.TotalSeconds);
+                _audioMixerEngine?.Seek(nextPosition.TotalSeconds);
                 UpdatePreviewForPlayhead(nextPosition, targetChanged: true);
                 return;
             }
@@ -502,7 +502,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 nextPosition = TimeSpan.Zero;
                 Timeline.SetPlayhead(nextPosition, notify: false);
                 Preview.CurrentTime = nextPosition;
-                hgi?.Seek(nextPosition.TotalSeconds);
+                _audioMixerEngine?.Seek(nextPosition.TotalSeconds);
                 UpdatePreviewForPlayhead(nextPosition, targetChanged: true);
                 return;
             }
@@ -520,9 +520,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
 
         // Capture audio drift and the active clock for telemetry display.
-        if (hgi?.IsAudioPlaying == true)
+        if (_audioMixerEngine?.IsAudioPlaying == true)
         {
-            var audioPlaybackSeconds = hgi.GetPlaybackPositionSeconds();
+            var audioPlaybackSeconds = _audioMixerEngine.GetPlaybackPositionSeconds();
             var driftMs = (audioPlaybackSeconds - Timeline.PlayheadPosition.TotalSeconds) * 1000.0;
             PreviewTelemetry.Instance.UpdateDrift(driftMs);
             PreviewTelemetry.Instance.UpdateClockMaster("Audio");

@@ -538,7 +538,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         InvalidateNativeSignature();
         // Cached preview state is cleared before notifying clips, so handlers triggered by
         // NotifyTransformChanged do not read stale data.
-        hep.Invalidate();
+        _nestedExpander.Invalidate();
         NestHoverScrubService.Invalidate();
         Array.Clear(hek, 0, hek.Length);
 
@@ -712,7 +712,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // The caches are invalidated and the pending flag is forced, so a refresh happens even if
         // no move was queued.
-        hep.Invalidate();
+        _nestedExpander.Invalidate();
         NestHoverScrubService.Invalidate();
         hfj = true;
         FlushTransformRefresh();
@@ -755,20 +755,20 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return false;
         }
         string structureSignatureState = NativeStructureSignature();
-        if (structureSignatureState != her)
+        if (structureSignatureState != _lastNativeSignature)
         {
             return false; // активные клипы/параметры дрифтнули — нужен полный пересбор
         }
         string visualSignatureState = NativeVisualSignature();
         // An unchanged visual signature means nothing needs pushing, but it still counts as
         // handled so no full refresh runs.
-        if (visualSignatureState == hes)
+        if (visualSignatureState == _lastNativeVisualSignature)
         {
             return true;
         }
-        hes = visualSignatureState;
+        _lastNativeVisualSignature = visualSignatureState;
         // The combined signature is kept in step with the segments just pushed.
-        heq = $"{structureSignatureState}|{visualSignatureState}";
+        _lastNativeCombinedSignature = $"{structureSignatureState}|{visualSignatureState}";
         Preview.NativeSegments = BuildNativeSegments();
         return true;
     }

@@ -636,20 +636,20 @@ namespace WelvoVan.ViewModels
         {
             // Clearing the cached signatures makes the next comparison differ from any computed
             // signature, forcing a rebuild.
-            heq = string.Empty;
-            her = string.Empty;
-            hes = string.Empty;
+            _lastNativeCombinedSignature = string.Empty;
+            _lastNativeSignature = string.Empty;
+            _lastNativeVisualSignature = string.Empty;
             // The predecode signature is cleared only on request, so ordinary invalidations keep
             // predecoded state.
             if (forcePredecode)
             {
-                het = string.Empty;
+                _lastNativePreDecodeSignature = string.Empty;
             }
         }
 
         public void InvalidateTrackCaches()
         {
-            hep.Invalidate();
+            _nestedExpander.Invalidate();
             NestHoverScrubService.Invalidate();
         }
 

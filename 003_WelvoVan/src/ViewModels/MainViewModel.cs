@@ -228,7 +228,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     public IReadOnlyList<Services.ExpandedTimelineTrack> GetExpandedTracks()
     {
-        return hep.Expand(Timeline.Tracks, Timeline.Timelines);
+        return _nestedExpander.Expand(Timeline.Tracks, Timeline.Timelines);
     }
 
     /// <summary>
