@@ -152,8 +152,8 @@ public partial class MediaPoolViewModel : ObservableObject
     public bool IsMediaCardGridVisible => !IsGraphicFilterActive;
     public Action<MediaPoolViewMode>? ViewModeChangedCallback
     {
-        get => idz;
-        set => idz = value;
+        get => _viewModeChangeRequested;
+        set => _viewModeChangeRequested = value;
     }
     public bool IsThumbnailsView => ViewMode == MediaPoolViewMode.Thumbnails;
     public bool IsListView => ViewMode == MediaPoolViewMode.List;
@@ -167,7 +167,7 @@ public partial class MediaPoolViewModel : ObservableObject
     [RelayCommand] public void SetThumbnailsView() => ViewMode = MediaPoolViewMode.Thumbnails;
     [RelayCommand] public void SetListView() => ViewMode = MediaPoolViewMode.List;
 
-    public ObservableCollection<TimelineClip> VisibleTimelineGraphicItems => iec;
+    public ObservableCollection<TimelineClip> VisibleTimelineGraphicItems => _timelineClips;
     public TimelineClip? SelectedTimelineGraphicItem
     {
         get => ied;

@@ -50,8 +50,8 @@ public partial class MediaPoolViewModel : ObservableObject
 
     public MediaPoolViewModel(IFFmpegService ffmpegService, IDialogService dialogService)
     {
-        idd = ffmpegService;
-        ide = dialogService;
+        _ff = ffmpegService;
+        _dialog = dialogService;
 
         MediaItems.CollectionChanged += (s, e) =>
         {
@@ -103,7 +103,7 @@ public partial class MediaPoolViewModel : ObservableObject
         // Only IsSelected changes reach the selection callback. Other property updates during
         // probing, such as thumbnail and proxy state, do not raise it.
         if (e.PropertyName == nameof(MediaItem.IsSelected))
-            iei?.Invoke();
+            PoolSelectionChanged?.Invoke();
     }
 
     /// <summary>
@@ -112,8 +112,8 @@ public partial class MediaPoolViewModel : ObservableObject
     /// </summary>
     public void NotifyPoolSelectionChanged()
     {
-        iei?.Invoke();
-        iej?.Invoke();
+        PoolSelectionChanged?.Invoke();
+        _poolCountsChanged?.Invoke();
     }
 
     // ------------------------------------------------------------------
@@ -128,7 +128,7 @@ public partial class MediaPoolViewModel : ObservableObject
     {
         AppLogger.LogInfo("Import media: opening file dialog", nameof(MediaPoolViewModel));
 
-        List<string> paths = ide.OpenMediaFilesDialog()?.ToList() ?? new();
+        List<string> paths = _dialog.OpenMediaFilesDialog()?.ToList() ?? new();
         if (paths.Count == 0) return;
 
         AppLogger.LogInfo($"Import media: {paths.Count} file(s) selected", nameof(MediaPoolViewModel));
@@ -144,7 +144,7 @@ public partial class MediaPoolViewModel : ObservableObject
     {
         // The field is cleared only when it still refers to this source, so a newer import that
         // has already replaced it keeps its own token.
-        if (ido == cts) ido = null;
+        if (_cancellationSource == cts) _cancellationSource = null;
         loadingWin?.Close();
         try { cts.Dispose(); } catch { /* already disposed */ }
     }
@@ -202,7 +202,7 @@ public partial class MediaPoolViewModel : ObservableObject
                 AppLogger.LogInfo($"Thumbnail: Starte Hintergrund-Extraktion · Scopes {(showScopes ? "im Ergebnis aktiv" : "aus")} · Current {(enableCurrentGradingInput ? "im Ergebnis aktiv" : "aus")}", "MediaPool");
 
                 // Video thumbnails are taken at 2.0 s. Other types use 0.
-                var thumbInfo = await idd.ExtractThumbnailAndInfoAsync(
+                var thumbInfo = await _ff.ExtractThumbnailAndInfoAsync(
                     media.FilePath,
                     media.Type == MediaType.Video ? 2.0 : 0,
                     media.DroppedFrames,
@@ -243,7 +243,7 @@ public partial class MediaPoolViewModel : ObservableObject
                 // LastMotionMetadata is read on the UI thread, so it is read on that thread and
                 // not on this background continuation.
                 media.MotionMetadata = await Application.Current.Dispatcher.InvokeAsync(() =>
-                    idd.LastMotionMetadata);
+                    _ff.LastMotionMetadata);
 
                 // Generate the video strip once the thumbnail was extracted
                 if (media.Type == MediaType.Video && media.DurationMs > 0)
@@ -254,7 +254,7 @@ public partial class MediaPoolViewModel : ObservableObject
                     // this gives 2, 4, 6 and 8 s, so no frame falls on the first or the last
                     // instant.
                     var times = Enumerable.Range(0, frames).Select(i => totalSec * (i + 1) / (frames + 1)).ToList();
-                    var stripFrames = await idd.ExtractThumbnailsAsync(media.FilePath, times, media.DroppedFrames, ct: ct);
+                    var stripFrames = await _ff.ExtractThumbnailsAsync(media.FilePath, times, media.DroppedFrames, ct: ct);
 
                     if (stripFrames != null)
                     {
@@ -368,7 +368,7 @@ public partial class MediaPoolViewModel : ObservableObject
 
         // The dialog runs last, after the pool is already consistent, because ShowMessage may
         // block.
-        ide.ShowMessage(UnsupportedCodecService.BuildRejectionMessage(media.FileName), LocalizationService.T("wt_23") + " " + LocalizationService.T("dlg_54"));
+        _dialog.ShowMessage(UnsupportedCodecService.BuildRejectionMessage(media.FileName), LocalizationService.T("wt_23") + " " + LocalizationService.T("dlg_54"));
     }
 
     // ------------------------------------------------------------------
@@ -474,7 +474,7 @@ public partial class MediaPoolViewModel : ObservableObject
         {
             string names = string.Join(", ", usedItems.Select(m => m.FileName));
             // The count shown is all items being deleted, not only the ones used on the timeline.
-            if (!ide.Confirm($"{itemsToDelete.Count} Medien von der Timeline verwendet.\n\nVerwendet: {names}\n\nTrotzdem löschen? Verknüpfungen werden von der Timeline entfernt." + LocalizationService.T("calc_1e2"), LocalizationService.T("calc_1e3")))
+            if (!_dialog.Confirm($"{itemsToDelete.Count} Medien von der Timeline verwendet.\n\nVerwendet: {names}\n\nTrotzdem löschen? Verknüpfungen werden von der Timeline entfernt." + LocalizationService.T("calc_1e2"), LocalizationService.T("calc_1e3")))
             {
                 AppLogger.LogInfo("[UNDO] Delete cancelled — timeline-used media kept", "MediaPool");
                 return;
@@ -489,7 +489,7 @@ public partial class MediaPoolViewModel : ObservableObject
         // PendingRemovalAction is only set while the removal callback and Execute run, so handlers
         // can attach to the same undo action. It is null again before the method returns.
         PendingRemovalAction = action;
-        ieh?.Invoke(itemsToDelete);
+        MediaItemsRemovalRequested?.Invoke(itemsToDelete);
         action.Execute();
 
         if (SelectedMediaItem != null && !MediaItems.Contains(SelectedMediaItem))
@@ -511,13 +511,13 @@ public partial class MediaPoolViewModel : ObservableObject
     private void ClearAll()
     {
         if (MediaItems.Count == 0) return;
-        if (!ide.Confirm(LocalizationService.T("calc_20f"), LocalizationService.T("calc_210"))) return;
+        if (!_dialog.Confirm(LocalizationService.T("calc_20f"), LocalizationService.T("calc_210"))) return;
         AppLogger.LogInfo(LocalizationService.T("calc_211"), "MediaPool");
 
         var allItems = MediaItems.ToList();
         var action = new RemoveMediaItemsAction(this, allItems);
         PendingRemovalAction = action;
-        ieh?.Invoke(allItems);
+        MediaItemsRemovalRequested?.Invoke(allItems);
         action.Execute();
 
         // After ClearAll the pool is empty, so the selection is set to null directly.
@@ -532,7 +532,7 @@ public partial class MediaPoolViewModel : ObservableObject
         if (item != null)
         {
             AppLogger.LogInfo($"Pool: Double-click on {item.FileName}, sending to viewer", "MediaPool");
-            iee?.Invoke(item);
+            MediaDoubleClicked?.Invoke(item);
         }
     }
 
@@ -542,7 +542,7 @@ public partial class MediaPoolViewModel : ObservableObject
         if (itemList.Count == 0) return;
 
         AppLogger.LogInfo($"Adding {itemList.Count} items to timeline", "MediaPool");
-        ief?.Invoke(itemList);
+        MediaSelectionAddRequested?.Invoke(itemList);
     }
 
     [RelayCommand]
@@ -550,14 +550,14 @@ public partial class MediaPoolViewModel : ObservableObject
     {
         if (item == null) return;
 
-        string? newPath = ide.OpenMediaFileDialogSingle();
+        string? newPath = _dialog.OpenMediaFileDialogSingle();
         if (string.IsNullOrEmpty(newPath) || !File.Exists(newPath))
             return;
 
         if (UnsupportedCodecService.IsUnsupportedFile(newPath))
         {
             AppLogger.LogWarning($"Relink rejected: \"{newPath}\" uses an unsupported codec.", "MediaPool", null);
-            ide.ShowMessage(UnsupportedCodecService.BuildRejectionMessage(Path.GetFileName(newPath)), LocalizationService.T("wt_23") + " " + LocalizationService.T("dlg_54"));
+            _dialog.ShowMessage(UnsupportedCodecService.BuildRejectionMessage(Path.GetFileName(newPath)), LocalizationService.T("wt_23") + " " + LocalizationService.T("dlg_54"));
             return;
         }
 

@@ -102,11 +102,11 @@ public partial class MediaPoolViewModel : ObservableObject
         RefreshTimelineGraphicItems();
     }
 
-    public int ProjectWidth { get => idh; set => idh = value; }
+    public int ProjectWidth { get => _projectWidth; set => _projectWidth = value; }
 
-    public int ProjectHeight { get => idi; set => idi = value; }
+    public int ProjectHeight { get => _projectHeight; set => _projectHeight = value; }
 
-    public double ProjectFps { get => idj; set => idj = value; }
+    public double ProjectFps { get => _projectFrameRate; set => _projectFrameRate = value; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSelectedMedia))]
@@ -607,9 +607,9 @@ public partial class MediaPoolViewModel : ObservableObject
     public double ThumbnailHeight => System.Math.Round(CardWidth * 0.5625); // 16:9 aspect ratio
 
     // ── Collections ──
-    public ObservableCollection<MediaItem> MediaItems => idq;
+    public ObservableCollection<MediaItem> MediaItems => _allMediaItems;
 
-    public ObservableCollection<MediaItem> VisibleMediaItems => idr;
+    public ObservableCollection<MediaItem> VisibleMediaItems => _visibleItems;
 
     public ObservableCollection<MediaBin> Bins => ids;
 
