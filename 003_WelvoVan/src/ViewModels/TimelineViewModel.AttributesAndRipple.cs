@@ -361,13 +361,13 @@ public partial class TimelineViewModel : ObservableObject
     /// <summary>Registers a pending ripple session created by the "Mark Ripple" context menu.</summary>
     public void RegisterPendingRipple(PendingRippleSession session)
     {
-        jjf = session;
+        pendingRipple = session;
     }
 
     /// <summary>Clears any pending ripple session without executing it.</summary>
     public void ClearPendingRipple()
     {
-        jjf = null;
+        pendingRipple = null;
     }
 
     /// <summary>

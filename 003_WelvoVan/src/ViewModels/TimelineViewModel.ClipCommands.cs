@@ -273,7 +273,7 @@ public partial class TimelineViewModel : ObservableObject
 
         AppLogger.LogInfo($"Hiển thị thông tin thuộc tính clip '{target.Name}'", "FLEX.Timeline.ClipProperties");
         Views.AppDialog.Show(System.Windows.Application.Current.MainWindow, info.ToString().TrimEnd(), $"Thuộc tính - {target.Name}", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
-        jjh?.Invoke(target);
+        clipActivated?.Invoke(target);
     }
 
     [RelayCommand]

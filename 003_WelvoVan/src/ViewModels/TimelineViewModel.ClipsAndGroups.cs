@@ -252,7 +252,7 @@ namespace WelvoVan.ViewModels
 
         public void NotifySelectionChanged()
         {
-            jii?.Invoke();
+            SelectionChanged?.Invoke();
             SyncTrackSelectionFromClips();
         }
 

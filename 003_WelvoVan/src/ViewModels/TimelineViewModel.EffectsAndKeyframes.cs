@@ -345,7 +345,7 @@ namespace WelvoVan.ViewModels
         }
         public void DeselectAllClips()
         {
-            // Re-entrancy guard: clearing SelectedClip or the jii callback can call back into this
+            // Re-entrancy guard: clearing SelectedClip or the SelectionChanged callback can call back into this
             // method, and the guard stops that loop.
             if (jjc)
                 return;
@@ -363,7 +363,7 @@ namespace WelvoVan.ViewModels
             }
 
             SelectedClip = null;
-            jii?.Invoke();
+            SelectionChanged?.Invoke();
             }
             finally
             {

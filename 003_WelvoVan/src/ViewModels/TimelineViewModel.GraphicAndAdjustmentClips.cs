@@ -169,7 +169,7 @@ public partial class TimelineViewModel : ObservableObject
             if (tracksToPlaceOn.Count == 1) SelectTrack(tracksToPlaceOn[0], makePrimary: false);
             SetPlayhead(insertedClips[0].StartTime);
             SelectClip(insertedClips[0]);
-            jfo?.Invoke(insertedClips[0]);
+            clipEditRequested?.Invoke(insertedClips[0]);
         }
         else if (insertedClips.Count > 1)
         {
@@ -187,7 +187,7 @@ public partial class TimelineViewModel : ObservableObject
                         clip.IsPrimarySelected = (clip == insertedClips[0]);
                     }
                 SelectedClip = insertedClips[0];
-                jii?.Invoke();
+                SelectionChanged?.Invoke();
             }
             finally { jjc = false; }
         }
@@ -356,7 +356,7 @@ public partial class TimelineViewModel : ObservableObject
             if (tracksToPlaceOn.Count == 1) SelectTrack(tracksToPlaceOn[0], makePrimary: false);
             SetPlayhead(insertedClips[0].StartTime);
             SelectClip(insertedClips[0]);
-            jfo?.Invoke(insertedClips[0]);
+            clipEditRequested?.Invoke(insertedClips[0]);
         }
         else if (insertedClips.Count > 1)
         {
@@ -370,7 +370,7 @@ public partial class TimelineViewModel : ObservableObject
                         clip.IsPrimarySelected = (clip == insertedClips[0]);
                     }
                 SelectedClip = insertedClips[0];
-                jii?.Invoke();
+                SelectionChanged?.Invoke();
             }
             finally { jjc = false; }
         }

@@ -351,12 +351,12 @@ namespace WelvoVan.ViewModels
         {
              if (track == null) return;
 
-             // A range needs an anchor in jjm; without one, the click falls through to multi or
+             // A range needs an anchor in anchorLayer; without one, the click falls through to multi or
              // single selection.
-             if (isRange && jjm != null)
+             if (isRange && anchorLayer != null)
              {
-                 int firstIdx = Math.Min(Tracks.IndexOf(jjm), Tracks.IndexOf(track));
-                 int lastIdx = Math.Max(Tracks.IndexOf(jjm), Tracks.IndexOf(track));
+                 int firstIdx = Math.Min(Tracks.IndexOf(anchorLayer), Tracks.IndexOf(track));
+                 int lastIdx = Math.Max(Tracks.IndexOf(anchorLayer), Tracks.IndexOf(track));
                  // The range replaces the previous selection: tracks outside firstIdx..lastIdx are
                  // cleared.
                  for (int i = 0; i < Tracks.Count; i++)
@@ -373,25 +373,25 @@ namespace WelvoVan.ViewModels
                  {
                      // The most recently added track becomes the anchor for the next range
                      // selection.
-                     jjm = track;
+                     anchorLayer = track;
                      track.IsHighlighted = true;
                  }
-                 else if (jjm == track)
+                 else if (anchorLayer == track)
                  {
                      // When the anchor is deselected it passes to the topmost remaining selected
                      // track, or null when none remain.
-                     jjm = Tracks.FirstOrDefault(t => t.IsSelected);
+                     anchorLayer = Tracks.FirstOrDefault(t => t.IsSelected);
                  }
              }
              else
              {
                  // A plain click selects exactly this track and, with makePrimary, makes it the active target.
                  foreach (var t in Tracks) t.IsSelected = (t == track);
-                 jjm = track;
+                 anchorLayer = track;
                  if (makePrimary) SetActiveTargetTrack(track);
              }
-             jij?.Invoke();
-             jik?.Invoke();
+             TrackSelectionChanged?.Invoke();
+             layersChanged?.Invoke();
         }
 
         public void SelectLayer(TimelineLayer layer, bool isMulti = false, bool isRange = false) => SelectTrack(layer, isMulti, isRange);
@@ -400,13 +400,13 @@ namespace WelvoVan.ViewModels
         {
             bool wasAnySelected = Tracks.Any(t => t.IsSelected);
             foreach (var track in Tracks) track.IsSelected = false;
-            jjm = null;
+            anchorLayer = null;
             // Callbacks fire only when the selection actually changed, avoiding redundant
             // notifications.
             if (wasAnySelected)
             {
-                jij?.Invoke();
-                jik?.Invoke();
+                TrackSelectionChanged?.Invoke();
+                layersChanged?.Invoke();
             }
         }
 

@@ -176,22 +176,22 @@ public partial class TimelineViewModel : ObservableObject
 
     public event Action<TimelineClip>? RequestOpenGraphicProperties
     {
-        add => jfo += value;
-        remove => jfo -= value;
+        add => clipEditRequested += value;
+        remove => clipEditRequested -= value;
     }
 
     public void RequestGraphicPropertiesDialog(TimelineClip clip)
     {
         // A null clip is dropped here, so subscribers never receive one.
         if (clip is null) return;
-        jfo?.Invoke(clip);
+        clipEditRequested?.Invoke(clip);
     }
 
     // Core dependencies
     public MainViewModel? MainViewModel
     {
-        get => jgr;
-        set => jgr = value;
+        get => mainViewModel;
+        set => mainViewModel = value;
     }
 
     // --------------------------------------------------------------------
@@ -205,8 +205,8 @@ public partial class TimelineViewModel : ObservableObject
     // --------------------------------------------------------------------
     public Action? RequestTimelineVisualRefresh
     {
-        get => jhl;
-        set => jhl = value;
+        get => refreshRequested;
+        set => refreshRequested = value;
     }
 
     // --------------------------------------------------------------------
@@ -400,8 +400,8 @@ public partial class TimelineViewModel : ObservableObject
     // --------------------------------------------------------------------
     public event Action<TimelineSequence>? ActiveTimelineChanged
     {
-        add => jhz += value;
-        remove => jhz -= value;
+        add => sequenceOpened += value;
+        remove => sequenceOpened -= value;
     }
 
     public event Action<TimelineSequence>? TimelineCreated
@@ -412,8 +412,8 @@ public partial class TimelineViewModel : ObservableObject
 
     public event Action<TimelineSequence>? TimelineClosed
     {
-        add => jib += value;
-        remove => jib -= value;
+        add => sequenceClosed += value;
+        remove => sequenceClosed -= value;
     }
 
     public event Action<TimelineSequence>? TimelineMetadataChanged
@@ -485,7 +485,7 @@ public partial class TimelineViewModel : ObservableObject
     /// </summary>
     public void NotifyTimelineClosed(TimelineSequence? sequence)
     {
-        jib?.Invoke(sequence);
+        sequenceClosed?.Invoke(sequence);
     }
 
     /// <summary>
@@ -596,12 +596,12 @@ public partial class TimelineViewModel : ObservableObject
     {
         // Re-entrant calls are ignored while a switch is in progress, because the handlers raised
         // during the switch could otherwise start another one.
-        if (target is null || jid) return;
+        if (target is null || isSwitchingSequence) return;
         // A switch to the already active sequence still goes ahead when Tracks is empty, so an
         // unpopulated view can be reloaded.
         if (ActiveTimeline == target && Tracks.Count > 0) return;
         
-        jid = true;
+        isSwitchingSequence = true;
         try
         {
             // 1. Save current state changes to the active sequence model
@@ -665,13 +665,13 @@ public partial class TimelineViewModel : ObservableObject
             // fully-stamped target canvas.
             NotifyClipModified();
 
-            jhz?.Invoke(target);
+            sequenceOpened?.Invoke(target);
         }
         finally
         {
             // The guard is cleared in a finally block, so an exception during a switch does not
             // block every later switch.
-            jid = false;
+            isSwitchingSequence = false;
         }
     }
 

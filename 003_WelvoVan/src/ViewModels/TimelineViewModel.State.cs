@@ -16,21 +16,10 @@ public partial class TimelineViewModel
     // Joined to the fields and events of TimelineViewModel.cs / TimelineViewModel.EventsAndOverlaps.cs.
     private PendingRippleSession? jjf { get => pendingRipple; set => pendingRipple = value; }
     private TimelineSpaceSnapshot? jjg { get => spaceSnapshot; set => spaceSnapshot = value; }
-    private TimelineLayer? jjm { get => anchorLayer; set => anchorLayer = value; }
-    private MainViewModel? jgr { get => mainViewModel; set => mainViewModel = value; }
     private IUndoRedoService? jjb { get => undoRedoService; set => undoRedoService = value!; }
-    private bool jid { get => isSwitchingSequence; set => isSwitchingSequence = value; }
     private bool jiz { get => isDragging; set => isDragging = value; }
     private bool jja { get => isBatchUpdating; set => isBatchUpdating = value; }
-    private Action? jhl { get => refreshRequested; set => refreshRequested = value; }
-    private Action<TimelineClip>? jfo { get => clipEditRequested; set => clipEditRequested = value; }
-    private Action<TimelineClip>? jjh => clipActivated;
-    private Action<TimelineSequence>? jhz { get => sequenceOpened; set => sequenceOpened = value; }
-    private Action<TimelineSequence>? jib { get => sequenceClosed; set => sequenceClosed = value; }
     private Action<TimeSpan>? jih => PlayheadMoved;
-    private Action? jii => SelectionChanged;
-    private Action? jij => TrackSelectionChanged;
-    private Action? jik => layersChanged;
     private Action? jir => RequestCenterOnPlayhead;
     private Comparison<TimelineClip> crossfadeWorkComparison => clipStartComparison;
 
