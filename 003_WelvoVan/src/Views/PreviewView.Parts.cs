@@ -64,7 +64,6 @@ public partial class PreviewView
     private double maskDragInitialRotation { get => _maskInitRotation; set => _maskInitRotation = value; }
     private Rect maskDrawRect { get => _maskDrawRect; set => _maskDrawRect = value; }
     private Rect cachedInvertRect => _invertButtonHitRect;
-    private Rect djl => _invertButtonHitRect;
 
     // Inline text editing and the transform gestures (pressed in PreviewView.9, moved in .10, released in .11).
     private bool _isEditingInline => _isInlineTextEditing;

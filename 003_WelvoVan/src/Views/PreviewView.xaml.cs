@@ -543,9 +543,9 @@ namespace WelvoVan.Views
             if (maskEffect == null) return;
 
             var m = maskEffect.SelectedMaskItem;
-            // A non-empty djl rectangle under the pointer takes priority over every mask hit test,
+            // A non-empty _invertButtonHitRect rectangle under the pointer takes priority over every mask hit test,
             // so the hand cursor wins even over rotation brackets and handles.
-            if (m != null && !djl.IsEmpty && djl.Contains(mouseCanvasPos))
+            if (m != null && !_invertButtonHitRect.IsEmpty && _invertButtonHitRect.Contains(mouseCanvasPos))
             {
                 PreviewCanvasClickLayer.Cursor = Cursors.Hand;
                 return;
