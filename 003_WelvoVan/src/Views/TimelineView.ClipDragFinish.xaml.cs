@@ -42,49 +42,49 @@ namespace WelvoVan.Views
 
             // Drop handling runs only when a drag was armed and has a grabbed clip. Cleanup below
             // runs on every path.
-            if (dwv && dxb != null)
+            if (_isClipPressed && _draggedClip != null)
             {
                 if (DataContext is TimelineViewModel viewModel)
                 {
-                    if (dxi)
+                    if (_isDragging)
                     {
                         // --- Drop ---
-                        TimeSpan actualDelta = dxg - dwz;
-                        if (dwx)
+                        TimeSpan actualDelta = _lastCalculatedSnappedTime - _dragStartTime;
+                        if (_isCopyDrag)
                         {
-                            int landingTrack = dxh;
-                            if (dxf)
+                            int landingTrack = _lastCalculatedTrackIndex;
+                            if (_isDraggingClipOverLockTrack)
                             {
                                 // A new lane added at the top or bottom becomes the landing lane
                                 // for every copy.
                                 viewModel.AddTrack(0);
                                 landingTrack = 0;
                             }
-                            else if (dxe)
+                            else if (_isDraggingClipOverNewTimeline)
                             {
                                 viewModel.AddTrackToBottom();
                                 landingTrack = viewModel.Tracks.Count - 1;
                             }
-                            int delta = landingTrack - dxa;
+                            int delta = landingTrack - _dragStartTrackIndex;
                             var copiedClips = new List<TimelineClip>();
-                            foreach (var (clip, startTime, trackIdx) in dyl)
+                            foreach (var (clip, startTime, trackIdx) in _multiClipMoveTargets)
                             {
                                 var cloned = clip.Clone();
                                 // The copy needs a new Id and no group, so it is not treated as
                                 // the same clip or group as its source.
                                 cloned.Id = Guid.NewGuid();
                                 cloned.GroupId = null;
-                                // The grabbed clip takes the exact drop time dxg. Every other clip
+                                // The grabbed clip takes the exact drop time _lastCalculatedSnappedTime. Every other clip
                                 // keeps its offset from it by adding actualDelta. For example,
-                                // with dwz = 5s and dxg = 8s, a clip at 2s moves to 5s and one at
+                                // with _dragStartTime = 5s and _lastCalculatedSnappedTime = 8s, a clip at 2s moves to 5s and one at
                                 // 1s moves to 4s. Any result below zero is floored at zero, which
                                 // can collapse offsets near the start.
-                                TimeSpan newStart = clip == dxb ? dxg : startTime + actualDelta;
+                                TimeSpan newStart = clip == _draggedClip ? _lastCalculatedSnappedTime : startTime + actualDelta;
                                 if (newStart < TimeSpan.Zero) newStart = TimeSpan.Zero;
                                 // When a new lane was added, every copy goes onto that lane.
-                                // Otherwise the copies keep their lane offsets from dxa, clamped
+                                // Otherwise the copies keep their lane offsets from _dragStartTrackIndex, clamped
                                 // to the existing lanes.
-                                int newTrack = (dxf || dxe) ? landingTrack
+                                int newTrack = (_isDraggingClipOverLockTrack || _isDraggingClipOverNewTimeline) ? landingTrack
                                     : Math.Clamp(trackIdx + delta, 0, viewModel.Tracks.Count - 1);
                                 cloned.StartTime = newStart;
                                 cloned.TrackIndex = newTrack;
@@ -137,22 +137,22 @@ namespace WelvoVan.Views
                         else
                         {
                             var compoundActions = new List<IUndoableAction>();
-                            if (dxf)
+                            if (_isDraggingClipOverLockTrack)
                             {
                                 viewModel.AddTrack(0);
                                 // AddTrack(0) has just pushed every existing lane down by one, so
                                 // a clip that sat on lane N before the drop is now on lane N + 1.
-                                // The landing lane dxa moves to dxa + 1 in the same way.
-                                int shiftedLanding = dxa + 1;
+                                // The landing lane _dragStartTrackIndex moves to _dragStartTrackIndex + 1 in the same way.
+                                int shiftedLanding = _dragStartTrackIndex + 1;
                                 var moved = new List<(TimelineClip clip, int oldTrack, int newTrack, TimeSpan oldStart, TimeSpan newStart)>();
-                                foreach (var (clip, startTime, originalTrackIdx) in dyl)
+                                foreach (var (clip, startTime, originalTrackIdx) in _multiClipMoveTargets)
                                 {
-                                    TimeSpan newStart = clip == dxb ? dxg : startTime + actualDelta;
+                                    TimeSpan newStart = clip == _draggedClip ? _lastCalculatedSnappedTime : startTime + actualDelta;
                                     if (newStart < TimeSpan.Zero) newStart = TimeSpan.Zero;
                                     int newTrack = originalTrackIdx + 1;
-                                    // This is originalTrackIdx - dxa, so the clip on lane dxa
+                                    // This is originalTrackIdx - _dragStartTrackIndex, so the clip on lane _dragStartTrackIndex
                                     // lands on the new lane 0 and the others keep their offset
-                                    // from it. For example, with dxa = 2, a clip from lane 3 is
+                                    // from it. For example, with _dragStartTrackIndex = 2, a clip from lane 3 is
                                     // now on lane 4 and goes to lane 4 - 3 = 1. Negative results
                                     // clamp to 0.
                                     int clampedNewTrack = Math.Clamp(newTrack - shiftedLanding, 0, viewModel.Tracks.Count - 1);
@@ -175,15 +175,15 @@ namespace WelvoVan.Views
                                 else if (moved.Count > 1)
                                     compoundActions.Add(new BatchMoveClipsAction(viewModel, moved));
                             }
-                            else if (dxe)
+                            else if (_isDraggingClipOverNewTimeline)
                             {
                                 // Snapshot lane and start before the loop below rewrites
                                 // StartTime. The `changed` comparison needs the values from before
                                 // the drop.
-                                var entries = dyl.Select(s => (clip: s.Item1, trackIdx: s.Item1.TrackIndex, startTime: s.Item1.StartTime)).ToList();
-                                foreach (var (clip, startTime, _) in dyl)
+                                var entries = _multiClipMoveTargets.Select(s => (clip: s.Item1, trackIdx: s.Item1.TrackIndex, startTime: s.Item1.StartTime)).ToList();
+                                foreach (var (clip, startTime, _) in _multiClipMoveTargets)
                                 {
-                                    TimeSpan newStart = clip == dxb ? dxg : startTime + actualDelta;
+                                    TimeSpan newStart = clip == _draggedClip ? _lastCalculatedSnappedTime : startTime + actualDelta;
                                     if (newStart < TimeSpan.Zero) newStart = TimeSpan.Zero;
                                     clip.StartTime = newStart;
                                 }
@@ -191,7 +191,7 @@ namespace WelvoVan.Views
                                 // worked out afterwards against the snapshot. Nothing is recorded
                                 // when it returns null, even though the start times were already
                                 // changed.
-                                var newTrack = viewModel.DropDraggedClipsToNewTrack(dyl, dxb!);
+                                var newTrack = viewModel.DropDraggedClipsToNewTrack(_multiClipMoveTargets, _draggedClip!);
                                 if (newTrack != null)
                                 {
                                     compoundActions.Add(new AddTrackAction(viewModel, newTrack, viewModel.Tracks.IndexOf(newTrack)));
@@ -207,16 +207,16 @@ namespace WelvoVan.Views
                             }
                             else
                             {
-                                int normalDelta = dxh - dxa;
+                                int normalDelta = _lastCalculatedTrackIndex - _dragStartTrackIndex;
                                 var moved = new List<(TimelineClip clip, int oldTrack, int newTrack, TimeSpan oldStart, TimeSpan newStart)>();
-                                foreach (var (clip, startTime, originalTrackIdx) in dyl)
+                                foreach (var (clip, startTime, originalTrackIdx) in _multiClipMoveTargets)
                                 {
-                                    TimeSpan newStart = clip == dxb ? dxg : startTime + actualDelta;
+                                    TimeSpan newStart = clip == _draggedClip ? _lastCalculatedSnappedTime : startTime + actualDelta;
                                     if (newStart < TimeSpan.Zero) newStart = TimeSpan.Zero;
-                                    // When dxk is set, only the grabbed clip dxb changes lane and
+                                    // When dxk is set, only the grabbed clip _draggedClip changes lane and
                                     // every other clip keeps its own lane. Otherwise all clips
                                     // shift by the same lane delta, clamped to the existing lanes.
-                                    int newTrack = dxk && clip != dxb
+                                    int newTrack = dxk && clip != _draggedClip
                                         ? originalTrackIdx
                                         : Math.Clamp(originalTrackIdx + normalDelta, 0, viewModel.Tracks.Count - 1);
                                     // A clip that ends up with the same lane and the same start is
@@ -290,7 +290,7 @@ namespace WelvoVan.Views
                                         string? crossfadeTransition = null;
                                         string? crossfadeEasing = null;
                                         PreDragFollowingClipRelationship? followerRelationship =
-                                            dyn.FirstOrDefault(rel => rel.FollowerClip == clipsToMove[0]);
+                                            _preDragFollowingClipRelationships.FirstOrDefault(rel => rel.FollowerClip == clipsToMove[0]);
                                         // If dragged clips also landed on this lane, followers
                                         // close up behind the one that ends last. Otherwise they
                                         // shift relative to the gesture time.
@@ -414,7 +414,7 @@ namespace WelvoVan.Views
                             // the video moves AND its effects re-anchor back to
                             // where they were.
                             {
-                                var draggedClips = dyl
+                                var draggedClips = _multiClipMoveTargets
                                     .Select(s => s.Item1).ToList();
                                 compoundActions.Add(viewModel.RelinkDraggedModifiers(draggedClips));
                                 compoundActions.Add(viewModel.ReconcileModifiersAfterSpanEdit(draggedClips));
@@ -425,12 +425,12 @@ namespace WelvoVan.Views
                     else
                     {
                         // --- Click without movement ---
-                        if (dxd is { } duplicateClip)
+                        if (_deferredLassoToggleClip is { } duplicateClip)
                         {
                             // A click with no movement on the freshly made duplicate drops it from
                             // the selection. SelectedClip and AnchorClip move to the first clip
                             // that is still selected, or to null.
-                            dxd = null;
+                            _deferredLassoToggleClip = null;
                             duplicateClip.IsSelected = false;
                             duplicateClip.IsPrimarySelected = false;
                             if (viewModel.SelectedClip == duplicateClip)
@@ -439,35 +439,35 @@ namespace WelvoVan.Views
                                 viewModel.AnchorClip = viewModel.SelectedClip;
                             viewModel.NotifySelectionChanged();
                         }
-                        else if (dxc is { } clip)
+                        else if (_dragCandidateClip is { } clip)
                         {
                             // A plain click commits the selection only on release, so a drag can
                             // begin without the selection changing first.
                             viewModel.SelectClip(clip);
-                            dxc = null;
+                            _dragCandidateClip = null;
                         }
 
-                        TryJumpPlayheadOnClick(dyi, dyh);
+                        TryJumpPlayheadOnClick(_potentialDragScreenPoint, _potentialDragStartTime);
                     }
                 }
             }
 
             // All drag state is reset no matter which branch ran, so the next press starts from a
             // clean slate.
-            dxd = null;
-            dxc = null;
-            dwv = false;
+            _deferredLassoToggleClip = null;
+            _dragCandidateClip = null;
+            _isClipPressed = false;
             dww = false;
-            dxb = null;
-            dxi = false;
-            dxf = false;
-            dxe = false;
-            dyl.Clear();
-            dym.Clear();
-            dyn.Clear();
-            dxj.Clear();
+            _draggedClip = null;
+            _isDragging = false;
+            _isDraggingClipOverLockTrack = false;
+            _isDraggingClipOverNewTimeline = false;
+            _multiClipMoveTargets.Clear();
+            _movingClipsSet.Clear();
+            _preDragFollowingClipRelationships.Clear();
+            _pendingAdjacentClipMoves.Clear();
             dxk = false;
-            dwx = false;
+            _isCopyDrag = false;
 
             // Both the canvas capture and any other capture are released, so stray mouse-move
             // events do not keep driving a finished gesture.
@@ -479,22 +479,22 @@ namespace WelvoVan.Views
         {
             // The checks are ordered so only one gesture is finished per release. A slip drag
             // takes precedence over a clip drag, which takes precedence over a marquee.
-            if (dys)
+            if (_isSlipDragging)
             {
                 FinishSlipDrag();
                 e.Handled = true;
             }
-            else if (dwv)
+            else if (_isClipPressed)
             {
                 FinishClipDrag();
                 e.Handled = true;
             }
-            else if (dyb)
+            else if (_isSelectingDragBox)
             {
                 // Ending the marquee publishes the selection change once, on release.
-                dyb = false;
+                _isSelectingDragBox = false;
                 ecc.Visibility = Visibility.Collapsed;
-                dyd = false;
+                _isCanvasDown = false;
 
                 if (DataContext is TimelineViewModel vm)
                 {
@@ -503,24 +503,24 @@ namespace WelvoVan.Views
 
                 if (ebz.IsMouseCaptured) ebz.ReleaseMouseCapture();
             }
-            else if (dyd)
+            else if (_isCanvasDown)
             {
-                dyd = false;
+                _isCanvasDown = false;
                 // Quick click + release: move the playhead to where the user clicked.
                 if (e.ChangedButton == MouseButton.Left)
                 {
-                    TryJumpPlayheadOnClick(dyg, dyf);
-                    dyf = default;
+                    TryJumpPlayheadOnClick(_mouseDownPos, _mouseDownTime);
+                    _mouseDownTime = default;
                 }
                 if (ebz.IsMouseCaptured) ebz.ReleaseMouseCapture();
             }
-            else if (dyj)
+            else if (_isDragCandidateLockedOrLockedTrack)
             {
-                dyj = false;
+                _isDragCandidateLockedOrLockedTrack = false;
                 if (e.ChangedButton == MouseButton.Left)
                 {
-                    TryJumpPlayheadOnClick(dyi, dyh);
-                    dyh = default;
+                    TryJumpPlayheadOnClick(_potentialDragScreenPoint, _potentialDragStartTime);
+                    _potentialDragStartTime = default;
                 }
                 if (ebz.IsMouseCaptured) ebz.ReleaseMouseCapture();
             }
@@ -534,27 +534,27 @@ namespace WelvoVan.Views
         {
             // Capture can be lost while the button is still held, for example when another element
             // takes it. Gestures are ended only once the button is actually up.
-            if (dys && Mouse.LeftButton != MouseButtonState.Pressed)
+            if (_isSlipDragging && Mouse.LeftButton != MouseButtonState.Pressed)
                 FinishSlipDrag();
-            if (dwv && Mouse.LeftButton != MouseButtonState.Pressed)
+            if (_isClipPressed && Mouse.LeftButton != MouseButtonState.Pressed)
                 FinishClipDrag();
-            if (dyd && Mouse.LeftButton != MouseButtonState.Pressed)
+            if (_isCanvasDown && Mouse.LeftButton != MouseButtonState.Pressed)
             {
                 // A click that never became a selection drag still moves the playhead.
-                if (!dyb)
+                if (!_isSelectingDragBox)
                 {
-                    TryJumpPlayheadOnClick(dyg, dyf);
-                    dyf = default;
+                    TryJumpPlayheadOnClick(_mouseDownPos, _mouseDownTime);
+                    _mouseDownTime = default;
                 }
-                dyd = false;
-                dyb = false;
+                _isCanvasDown = false;
+                _isSelectingDragBox = false;
                 ecc.Visibility = Visibility.Collapsed;
             }
         }
 
         private void OnClipLostMouseCapture(object sender, MouseEventArgs e)
         {
-            if (dys)
+            if (_isSlipDragging)
             {
                 // While a slip is still held, capture is moved back to the canvas so the slip
                 // keeps going instead of ending.
@@ -566,7 +566,7 @@ namespace WelvoVan.Views
                 }
                 FinishSlipDrag();
             }
-            if (dwv)
+            if (_isClipPressed)
             {
                 // A clip drag is finished even while the button is down. The canvas takes capture
                 // first so the later release still reaches its handlers.

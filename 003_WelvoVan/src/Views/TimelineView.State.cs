@@ -15,52 +15,36 @@ public partial class TimelineView
 {
     // ── Clip move drag: armed on press (OnClipMouseDown), moved in OnClipMouseMove, dropped in FinishClipDrag ──
     private bool _isClipPressed;
-    private ref bool dwv => ref _isClipPressed;
     private ref bool _isDraggingClip => ref _isClipPressed;
     private bool _isDragging;
-    private ref bool dxi => ref _isDragging;
     private ref bool _isMovingClip => ref _isDragging;
     private TimelineClip? _draggedClip;
     private ref TimelineClip? dxb => ref _draggedClip;
     private Point _dragStartPoint;
     private TimeSpan _dragStartTime;
-    private ref TimeSpan dwz => ref _dragStartTime;
     private int _dragStartTrackIndex;
     private ref int dxa => ref _dragStartTrackIndex;
     private TimeSpan _lastCalculatedSnappedTime;
-    private ref TimeSpan dxg => ref _lastCalculatedSnappedTime;
     private int _lastCalculatedTrackIndex;
-    private ref int dxh => ref _lastCalculatedTrackIndex;
     private bool _isCopyDrag;
-    private ref bool dwx => ref _isCopyDrag;
     // The strip above the first track drops onto a new top track; below the last, onto a new bottom track.
     private bool _isDraggingClipOverLockTrack;
-    private ref bool dxf => ref _isDraggingClipOverLockTrack;
     private bool _isDraggingClipOverNewTimeline;
-    private ref bool dxe => ref _isDraggingClipOverNewTimeline;
     private readonly List<(TimelineClip Clip, TimeSpan StartTimeOffset, int TrackIndex)> _multiClipMoveTargets = new();
     private List<(TimelineClip Clip, TimeSpan StartTimeOffset, int TrackIndex)> dyl => _multiClipMoveTargets;
     private List<(TimelineClip Clip, TimeSpan StartTimeOffset, int TrackIndex)> _moveStartTimes => _multiClipMoveTargets;
     private (TimelineClip Clip, TimeSpan StartTimeOffset, int TrackIndex) _leadMovedClipInfo;
     private readonly HashSet<TimelineClip> _movingClipsSet = new();
-    private HashSet<TimelineClip> dym => _movingClipsSet;
     private readonly List<PreDragFollowingClipRelationship> _preDragFollowingClipRelationships = new();
-    private List<PreDragFollowingClipRelationship> dyn => _preDragFollowingClipRelationships;
     private readonly List<TimelineClip> _pendingAdjacentClipMoves = new();
-    private List<TimelineClip> dxj => _pendingAdjacentClipMoves;
     // Ctrl+press on a selected clip: removed from the selection on a release without movement.
     private TimelineClip? _deferredLassoToggleClip;
-    private ref TimelineClip? dxd => ref _deferredLassoToggleClip;
     // Plain press inside a multi-selection: selected alone on a release without movement.
     private TimelineClip? _dragCandidateClip;
-    private ref TimelineClip? dxc => ref _dragCandidateClip;
     private ref TimelineClip? _clickedClip => ref _dragCandidateClip;
     private Point _potentialDragScreenPoint;
-    private ref Point dyi => ref _potentialDragScreenPoint;
     private DateTime _potentialDragStartTime;
-    private ref DateTime dyh => ref _potentialDragStartTime;
     private bool _isDragCandidateLockedOrLockedTrack;
-    private ref bool dyj => ref _isDragCandidateLockedOrLockedTrack;
     private bool dww;
     private bool dxk;
     private bool _hasJumpedPlayheadThisDrag;
@@ -78,13 +62,9 @@ public partial class TimelineView
 
     // ── Canvas press, click and selection box ──
     private bool _isCanvasDown;
-    private ref bool dyd => ref _isCanvasDown;
     private bool _isSelectingDragBox;
-    private ref bool dyb => ref _isSelectingDragBox;
     private Point _mouseDownPos;
-    private ref Point dyg => ref _mouseDownPos;
     private DateTime _mouseDownTime;
-    private ref DateTime dyf => ref _mouseDownTime;
     private bool _isResizingClip;
     private HashSet<TimelineClip> _initialSelectedClips = new();
     private bool _isPanning;
@@ -94,7 +74,6 @@ public partial class TimelineView
 
     // ── Slip drag (Alt+drag) ──
     private bool _isSlipDragging;
-    private ref bool dys => ref _isSlipDragging;
     private ref bool _isSlipping => ref _isSlipDragging;
     private TimelineClip? _slipDragClip;
     private Point _slipDragStart;
@@ -192,9 +171,7 @@ public partial class TimelineView
 
     // ── Transition / easing menus ──
     private TimelineClip? _transitionMenuTargetClip;
-    private ref TimelineClip? eau => ref _transitionMenuTargetClip;
     private string? _transitionMenuMode;
-    private ref string? eav => ref _transitionMenuMode;
     private string? _transitionMenuEdge;
     // The easing last chosen from a transition menu.
     private string? _transEase;
@@ -203,7 +180,6 @@ public partial class TimelineView
 
     // ── Track heights: header resize drag and height slider ──
     private bool _suppressSliderCallbacks;
-    private ref bool eaz => ref _suppressSliderCallbacks;
     private Dictionary<TimelineLayer, double>? eba;
     private Dictionary<TimelineLayer, double>? _pendingUndoOldHeights;
     private readonly DispatcherTimer _pendingUndoTimer = new() { Interval = TimeSpan.FromMilliseconds(400) };

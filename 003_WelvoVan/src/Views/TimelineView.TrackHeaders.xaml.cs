@@ -20,7 +20,7 @@ namespace WelvoVan.Views
         private void ApplyTransitionEasing(string easing)
         {
             _transEase = easing;
-            var clip = this.eau;
+            var clip = this._transitionMenuTargetClip;
             if (clip is null) return;
 
             var vm = DataContext as global::WelvoVan.ViewModels.TimelineViewModel;
@@ -28,7 +28,7 @@ namespace WelvoVan.Views
 
             // In the transition mode only the clicked clip is a target. Every other mode expands
             // it to a target set through ResolveTransitionTargets.
-            var affectedClips = this.eav == nameof(global::WelvoVan.UI.Strings.zh.OverlapInTransition)
+            var affectedClips = this._transitionMenuMode == nameof(global::WelvoVan.UI.Strings.zh.OverlapInTransition)
             ? new global::System.Collections.Generic.List<global::WelvoVan.Models.TimelineClip> { clip }
             : this.ResolveTransitionTargets(clip);
 
@@ -36,7 +36,7 @@ namespace WelvoVan.Views
             // undo entry exists.
             if (affectedClips.Count == 0)
             {
-                this.eau = null;
+                this._transitionMenuTargetClip = null;
                 return;
             }
 
@@ -49,7 +49,7 @@ namespace WelvoVan.Views
             }
 
             // ── Apply easing ──
-            switch (this.eav)
+            switch (this._transitionMenuMode)
             {
                 case nameof(global::WelvoVan.UI.Strings.zh.OverlapInEasingOut):
                     // Write the same easing string to FadeOutEasing on every selected clip,
@@ -127,7 +127,7 @@ namespace WelvoVan.Views
             }
 
             // ── Record undo ──
-            string description = this.eav switch
+            string description = this._transitionMenuMode switch
             {
                 var edge when edge == nameof(global::WelvoVan.UI.Strings.zh.OverlapInTransition) => this._transitionMenuIsHeadEdge ? nameof(global::WelvoVan.UI.Strings.zh.OverlapInTransitionEasingIn) : nameof(global::WelvoVan.UI.Strings.zh.OverlapInTransitionEasingOut),
                 var out_ when out_ == nameof(global::WelvoVan.UI.Strings.zh.OverlapInEasingOut) => nameof(global::WelvoVan.UI.Strings.zh.OverlapInEasingOutDescription),
@@ -175,7 +175,7 @@ namespace WelvoVan.Views
             vm.NotifyClipModified();
 
             // The pending menu clip is cleared so the next menu interaction starts without it.
-            this.eau = null;
+            this._transitionMenuTargetClip = null;
         }
 
     }
@@ -258,9 +258,9 @@ namespace WelvoVan.Views
             double refHeight = vm.DefaultLayerHeight > 0 ? vm.DefaultLayerHeight : 80.0;
             // The flag must be set before the assignment and cleared after it. Otherwise the
             // slider's change handler would resize the row being synced.
-            eaz = true;   // suppress ApplyingHeightSlider side-effects
+            _suppressSliderCallbacks = true;   // suppress ApplyingHeightSlider side-effects
             ebu.Value = System.Math.Clamp(track.Height / refHeight, ebu.Minimum, ebu.Maximum);
-            eaz = false;
+            _suppressSliderCallbacks = false;
         }
 
         // Starting a height-resize gesture clears stale pre-drag heights; DragDelta records them
