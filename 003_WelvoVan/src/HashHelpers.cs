@@ -17,7 +17,7 @@ namespace WelvoVan
                 {
                     // Each UTF-16 char is folded in whole, not per byte, so results differ from
                     // byte-wise FNV-1a over UTF-8; multiplication wraps modulo 2^32.
-                    result = ((uint)text[i] ^ result) * 16777619u;
+                    result = (text[i] ^ result) * 16777619u;
                 }
             }
             return result;

@@ -82,7 +82,7 @@ namespace WelvoVan.Converters
                 }
             }
             // The cast keeps the boxed result a double, matching the other branches.
-            return (double)0.0;
+            return 0.0;
 
         }
 
@@ -296,7 +296,7 @@ using (StreamGeometryContext ctx = geom.Open())
                 double.TryParse(p, NumberStyles.Any, CultureInfo.InvariantCulture, out double m))
                 return d * m;
             // If the value or parameter does not fit, the value passes through unscaled.
-            return value ?? (object)0.0;
+            return value ?? 0.0;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

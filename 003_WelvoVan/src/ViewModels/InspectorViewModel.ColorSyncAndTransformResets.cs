@@ -597,7 +597,7 @@ namespace WelvoVan.ViewModels
                         rotationZ,
                         scaleZ,
                         positionZ,
-                        (string)null);
+                        null);
                 }
 
                 // At time zero, or when this is the only key, the static clip values are also

@@ -443,7 +443,7 @@ namespace WelvoVan.ViewModels
                     // Without a size provider, or when it returns null, the editor works against a
                     // 1920 by 1080 frame.
                     var (width, height) = _getCanvasResolution?.Invoke() ?? (1920, 1080);
-                    return ((double)width, (double)height);
+                    return (width, height);
                 },
                 () =>
                 {

@@ -83,7 +83,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         line.Append($"; nativeOverlay={IsActiveVideoClipUnderCursor()} nativeEng={Preview.UseNativeEngine}/avail{Preview.NativeEngineAvailable}/engaged{Preview.NativeEngineEngaged}/segs={Preview.NativeSegments?.Count ?? 0}");
         line.Append($"; scrub={Preview.IsUserScrubPending} isPlaying={Preview.IsPlaying}");
 
-        hey = Timeline.Tracks.Count > 0 ? VisibleClipAt(Timeline.Tracks[0], pos)?.Id : (Guid?)null;
+        hey = Timeline.Tracks.Count > 0 ? VisibleClipAt(Timeline.Tracks[0], pos)?.Id : null;
 
         if (_audioMixerEngine.IsAudioPlaying)
         {

@@ -121,7 +121,7 @@ public partial class PreviewVisualLayer : ObservableObject
                 if (temp > 0)
                 {
                     byte r = (byte)Math.Min(255, 255);
-                    byte g = (byte)153;
+                    byte g = 153;
                     byte b = (byte)Math.Max(0, 0);
                     return new SolidColorBrush(Color.FromArgb(255, r, g, b));
                 }
@@ -138,14 +138,14 @@ public partial class PreviewVisualLayer : ObservableObject
                 if (tint > 0)
                 {
                     byte r = (byte)Math.Min(255, 233);
-                    byte g = (byte)30;
+                    byte g = 30;
                     byte b = (byte)Math.Min(255, 99);
                     return new SolidColorBrush(Color.FromArgb(255, r, g, b));
                 }
                 if (tint < 0)
                 {
                     byte r = (byte)Math.Max(0, 76);
-                    byte g = (byte)175;
+                    byte g = 175;
                     byte b = (byte)Math.Max(0, 80);
                     return new SolidColorBrush(Color.FromArgb(255, r, g, b));
                 }

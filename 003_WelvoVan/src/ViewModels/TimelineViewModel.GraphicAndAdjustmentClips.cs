@@ -214,7 +214,7 @@ public partial class TimelineViewModel : ObservableObject
     [RelayCommand]
     public void AddCircleShapeClip()
     {
-        AddShapeClip((TimelineLayer?)null, (TimeSpan?)null, GraphicShapeType.Circle);
+        AddShapeClip(null, null, GraphicShapeType.Circle);
     }
 
     [RelayCommand]

@@ -106,7 +106,7 @@ namespace WelvoVan.Views
             {
                 // The call re-enters itself on the UI thread. The return after it keeps the
                 // heartbeat from being started or stopped on the caller's thread.
-                Dispatcher.BeginInvoke((Action)(() => OnTimelineDebugActiveChanged(active)));
+                Dispatcher.BeginInvoke(() => OnTimelineDebugActiveChanged(active));
                 return;
             }
 

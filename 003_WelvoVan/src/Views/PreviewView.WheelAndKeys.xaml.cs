@@ -403,7 +403,7 @@ namespace WelvoVan.Views
                 // Mouse positions are reported in layout space, so the canvas render transform is
                 // inverted to map the point into overlay coordinates. Any exception is swallowed,
                 // so a refresh failure never breaks key handling.
-                var transform = _overlayCursorCanvas.RenderTransform.Inverse as GeneralTransform;
+                var transform = _overlayCursorCanvas.RenderTransform.Inverse;
                 if (transform != null)
                 {
                     pt = transform.Transform(pt);

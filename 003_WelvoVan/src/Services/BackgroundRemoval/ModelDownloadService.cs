@@ -20,14 +20,14 @@ public sealed class ModelMetadata
       // Thresholds use binary units: 1073741824 is 1024^3 and 1048576 is 1024^2.
       if (this.SizeBytes >= 1073741824L)
       {
-        return ((double)this.SizeBytes / 1073741824.0).ToString(q.ahb.uzr()) + q.ahb.yxo();
+        return (this.SizeBytes / 1073741824.0).ToString(q.ahb.uzr()) + q.ahb.yxo();
       }
       if (this.SizeBytes >= 1048576L)
       {
-        return ((double)this.SizeBytes / 1048576.0).ToString(q.ahb.uzr()) + q.ahb.uxd();
+        return (this.SizeBytes / 1048576.0).ToString(q.ahb.uzr()) + q.ahb.uxd();
       }
       // Sizes below 1 MiB are always shown in KiB, including sizes under 1 KiB.
-      return ((double)this.SizeBytes / 1024.0).ToString(q.ahb.uzr()) + q.ahb.yxp();
+      return (this.SizeBytes / 1024.0).ToString(q.ahb.uzr()) + q.ahb.yxp();
     }
   }
 }
@@ -45,12 +45,12 @@ public sealed class DownloadProgressInfo
   {
     get
     {
-      double num = (double)this.BytesDownloaded / 1048576.0;
+      double num = this.BytesDownloaded / 1048576.0;
       // A non-positive TotalBytes means the total is unknown, so only the downloaded amount is
       // shown.
       if (this.TotalBytes > 0)
       {
-        double num2 = (double)this.TotalBytes / 1048576.0;
+        double num2 = this.TotalBytes / 1048576.0;
         // Both values are in MiB and share one unit suffix, e.g. 5242880 of 10485760 bytes gives 5
         // and 10 with the MiB format.
         return num.ToString(q.ahb.uzr()) + q.ahb.vuw() + num2.ToString(q.ahb.uzr()) + q.ahb.uxd();

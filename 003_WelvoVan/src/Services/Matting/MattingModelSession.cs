@@ -139,20 +139,20 @@ internal sealed class MattingModelSession : IDisposable
 		{
 			// Outputs are copied to arrays before the result collection is disposed at the end of
 			// this method.
-			Tensor<float> tensor = ((NamedOnnxValue)disposableNamedOnnxValue.First((DisposableNamedOnnxValue value) => string.Equals(value.Name, foregroundOutputName, StringComparison.OrdinalIgnoreCase))).AsTensor<float>();
+			Tensor<float> tensor = disposableNamedOnnxValue.First((DisposableNamedOnnxValue value) => string.Equals(value.Name, foregroundOutputName, StringComparison.OrdinalIgnoreCase)).AsTensor<float>();
 			frame.Foreground = tensor.ToArray();
-			Tensor<float> tensor2 = ((NamedOnnxValue)disposableNamedOnnxValue.First((DisposableNamedOnnxValue value) => string.Equals(value.Name, alphaOutputName, StringComparison.OrdinalIgnoreCase))).AsTensor<float>();
+			Tensor<float> tensor2 = disposableNamedOnnxValue.First((DisposableNamedOnnxValue value) => string.Equals(value.Name, alphaOutputName, StringComparison.OrdinalIgnoreCase)).AsTensor<float>();
 			frame.Alpha = tensor2.ToArray();
 			for (int i = 0; i < recurrentOutputNames.Count; i++)
 			{
-				Tensor<float> tensor3 = ((NamedOnnxValue)disposableNamedOnnxValue.First((DisposableNamedOnnxValue value) => string.Equals(value.Name, recurrentOutputNames[i], StringComparison.OrdinalIgnoreCase))).AsTensor<float>();
+				Tensor<float> tensor3 = disposableNamedOnnxValue.First((DisposableNamedOnnxValue value) => string.Equals(value.Name, recurrentOutputNames[i], StringComparison.OrdinalIgnoreCase)).AsTensor<float>();
 				recurrentStates[i] = tensor3.ToArray();
 				recurrentShapes[i] = tensor3.Dimensions.ToArray();
 			}
 		}
 		catch
 		{
-			((IDisposable)frame).Dispose();
+			frame.Dispose();
 			throw;
 		}
 		return frame;
@@ -198,11 +198,11 @@ internal sealed class MattingModelSession : IDisposable
 
 	private bool IsForegroundValue(DisposableNamedOnnxValue value)
 	{
-		return string.Equals(((NamedOnnxValue)value).Name, foregroundOutputName, StringComparison.OrdinalIgnoreCase);
+		return string.Equals(value.Name, foregroundOutputName, StringComparison.OrdinalIgnoreCase);
 	}
 
 	private bool IsAlphaValue(DisposableNamedOnnxValue value)
 	{
-		return string.Equals(((NamedOnnxValue)value).Name, alphaOutputName, StringComparison.OrdinalIgnoreCase);
+		return string.Equals(value.Name, alphaOutputName, StringComparison.OrdinalIgnoreCase);
 	}
 }
