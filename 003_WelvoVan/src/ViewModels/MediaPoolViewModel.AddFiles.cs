@@ -58,7 +58,7 @@ namespace WelvoVan.ViewModels
             var candidates = filePaths.Where(File.Exists)
                 .Where(p => !p.EndsWith(MetaSidecarService.SidecarExtension, StringComparison.OrdinalIgnoreCase)).ToList();
 
-            // Phase 14.2 — block unsupported file types at the import door so the user
+            // Block unsupported file types at the import door so the user
             // never sees a clip that imports successfully and then fails to decode at
             // playback. We surface a single dialog listing every rejected file rather
             // than popping one dialog per clip.
@@ -112,7 +112,7 @@ namespace WelvoVan.ViewModels
                 return;
             }
 
-            // VM.06: Phase 1 spawns the loading window on the UI thread up-front so
+            // Phase 1 spawns the loading window on the UI thread up-front so
             // the user gets immediate visual feedback. The window is handed to
             // FinishImport when the batch ends.
             var phase1Total = candidates.Count;
@@ -209,7 +209,7 @@ namespace WelvoVan.ViewModels
                     _ = Task.Run(() => RunPhase2ForSingleItemAsync(item, token));
 
                     // Phase 2b — route thumbnail + waveform generation through the shared
-                    // BackgroundTaskScheduler (Phase 4 — VM.07).
+                    // BackgroundTaskScheduler.
                     BackgroundTaskScheduler.Media.Enqueue(
                         work: async () => await RunThumbnailAndWaveformForItemAsync(item, token).ConfigureAwait(true),
                         label: item.FileName);
@@ -230,7 +230,7 @@ namespace WelvoVan.ViewModels
                 }
             }
 
-            // VM.15: Push the entire batch as a single undo step.
+            // Push the entire batch as a single undo step.
             // One undo removes every clip added in this import.
             if (phase1Items.Count > 0)
                 UndoRedoService?.Record(new AddMediaItemsAction(this, phase1Items));

@@ -877,7 +877,7 @@ namespace WelvoVan.ViewModels
             }
         }
 
-        // ── Frame Accurate Timecode (Phase 2) ───────────────────────────
+        // ── Frame Accurate Timecode ───────────────────────────────────
 
         /// <summary>Current playhead time formatted as an exact, frame-accurate SMPTE timecode.</summary>
         public string FormattedCurrentTime => Timecode.FromTimeSpan(CurrentTime, ProjectFps);

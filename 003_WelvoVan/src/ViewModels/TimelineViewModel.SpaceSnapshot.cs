@@ -21,7 +21,6 @@ namespace WelvoVan.ViewModels
         /// <summary>
         /// A lightweight representation of a clip's spatial placement, used for collision detection
         /// and for writing a TimelineTrackSpace to the database after a drag completes.
-        /// Phase 3: TimelineTrack replaced by TimelineLayer; this record is renamed to match.
         /// </summary>
         public partial class TrackSpaceEvent
         {
