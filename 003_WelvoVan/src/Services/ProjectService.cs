@@ -1351,8 +1351,8 @@ namespace WelvoVan.Services
                 CameraFocalLength = projClip.CameraFocalLength > 0 ? projClip.CameraFocalLength : 50.0,
                 CameraAutoCenter = projClip.CameraAutoCenter,
                 CameraDofEnabled = projClip.CameraDofEnabled,
-                CameraFocusDistance = projClip.CameraFocusDistance != 0.0 ? projClip.CameraFocusDistance : 800.0,
-                CameraBlurAmount = projClip.CameraBlurAmount > 0 ? projClip.CameraBlurAmount : 2.8,
+                CameraFocusDistance = projClip.CameraFocusDistance != 0.0 ? projClip.CameraFocusDistance : CameraKeyframe.DefaultFocusDistance,
+                CameraBlurAmount = projClip.CameraBlurAmount > 0 ? projClip.CameraBlurAmount : CameraKeyframe.DefaultAperture,
                 CameraApertureChangeBlur = projClip.CameraApertureChangeBlur,
                 CameraApertureChangeLight = projClip.CameraApertureChangeLight,
                 IsFocusOnTargetObject = projClip.IsFocusOnTargetObject,
@@ -1721,7 +1721,7 @@ namespace WelvoVan.Services
                 AutoCenter = k.AutoCenter,
                 DofEnabled = k.DofEnabled,
                 FocusDistance = k.FocusDistance,
-                BlurAmount = k.BlurAmount > 0 ? k.BlurAmount : 2.8,
+                BlurAmount = k.BlurAmount > 0 ? k.BlurAmount : CameraKeyframe.DefaultAperture,
                 ChangeBlur = k.ChangeBlur,
                 ChangeLight = k.ChangeLight
             }), enabled);

@@ -197,8 +197,8 @@ public static partial class XmemlImportService
             clip.CameraFocalLength = ParseDouble(cameraViewNode.Element("CameraFocalLength")?.Value, 50.0);
             clip.CameraAutoCenter = bool.TryParse(cameraViewNode.Element("CameraAutoCenter")?.Value, out var ac) && ac;
             clip.CameraDofEnabled = bool.TryParse(cameraViewNode.Element("CameraDofEnabled")?.Value, out var dof) && dof;
-            clip.CameraFocusDistance = ParseDouble(cameraViewNode.Element("CameraFocusDistance")?.Value, 800.0);
-            clip.CameraBlurAmount = ParseDouble(cameraViewNode.Element("CameraBlurAmount")?.Value, 2.8);
+            clip.CameraFocusDistance = ParseDouble(cameraViewNode.Element("CameraFocusDistance")?.Value, CameraKeyframe.DefaultFocusDistance);
+            clip.CameraBlurAmount = ParseDouble(cameraViewNode.Element("CameraBlurAmount")?.Value, CameraKeyframe.DefaultAperture);
             // These two flags default to true: only an explicit "false" turns them off.
             clip.CameraApertureChangeBlur = !bool.TryParse(cameraViewNode.Element("CameraApertureChangeBlur")?.Value, out var acb) || acb;
             clip.CameraApertureChangeLight = !bool.TryParse(cameraViewNode.Element("CameraApertureChangeLight")?.Value, out var acl) || acl;
@@ -233,8 +233,8 @@ public static partial class XmemlImportService
                         ChangeBlur = !bool.TryParse(keyframeNode.Element("ChangeBlur")?.Value, out var kfCb) || kfCb,
                         ChangeLight = !bool.TryParse(keyframeNode.Element("ChangeLight")?.Value, out var kfCl) || kfCl,
                         DofEnabled = bool.TryParse(keyframeNode.Element("DofEnabled")?.Value, out var kfDof) && kfDof,
-                        FocusDistance = ParseDouble(keyframeNode.Element("FocusDistance")?.Value, 800.0),
-                        BlurAmount = ParseDouble(keyframeNode.Element("BlurAmount")?.Value, 2.8),
+                        FocusDistance = ParseDouble(keyframeNode.Element("FocusDistance")?.Value, CameraKeyframe.DefaultFocusDistance),
+                        BlurAmount = ParseDouble(keyframeNode.Element("BlurAmount")?.Value, CameraKeyframe.DefaultAperture),
                         Easing = keyframeNode.Element("easing")?.Value ?? "Linear",
                     };
                     clip.CameraKeyframes.Add(kf);

@@ -152,8 +152,8 @@ namespace WelvoVan.ViewModels
                     CameraDofEnabled = clip.CameraDofEnabled;
                     // Depth-of-field values come from the clip, not the sample, so they stay the
                     // same at every key time; zero or negative values fall back to 800 and 2.8.
-                    CameraFocusDistance = Math.Round(clip.CameraFocusDistance > 0 ? clip.CameraFocusDistance : 800.0, 1);
-                    CameraBlurAmount = Math.Round(clip.CameraBlurAmount > 0 ? clip.CameraBlurAmount : 2.8, 1);
+                    CameraFocusDistance = Math.Round(clip.CameraFocusDistance > 0 ? clip.CameraFocusDistance : CameraKeyframe.DefaultFocusDistance, 1);
+                    CameraBlurAmount = Math.Round(clip.CameraBlurAmount > 0 ? clip.CameraBlurAmount : CameraKeyframe.DefaultAperture, 1);
                     CameraApertureChangeBlur = clip.CameraApertureChangeBlur;
                     CameraApertureChangeLight = clip.CameraApertureChangeLight;
                 }
@@ -533,8 +533,8 @@ namespace WelvoVan.ViewModels
                 kf.FocalLength = 50.0;
                 kf.AutoCenter = false;
                 kf.DofEnabled = false;
-                kf.FocusDistance = 800.0;
-                kf.BlurAmount = 2.8;
+                kf.FocusDistance = CameraKeyframe.DefaultFocusDistance;
+                kf.BlurAmount = CameraKeyframe.DefaultAperture;
                 clip.NotifyCameraTrackChanged();
                 RecordSnapshotForClip(clip, before, "Reset camera key");
                 OnCameraPlayheadPositionChanged();

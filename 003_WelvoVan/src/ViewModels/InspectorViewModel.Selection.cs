@@ -348,8 +348,8 @@ namespace WelvoVan.ViewModels
                     // stored.
                     CameraAutoCenter = false;
                     CameraDofEnabled = selectedClipObj.CameraDofEnabled;
-                    CameraFocusDistance = selectedClipObj.CameraFocusDistance != 0.0 ? selectedClipObj.CameraFocusDistance : 800.0;
-                    CameraBlurAmount = selectedClipObj.CameraBlurAmount > 0 ? selectedClipObj.CameraBlurAmount : 2.8;
+                    CameraFocusDistance = selectedClipObj.CameraFocusDistance != 0.0 ? selectedClipObj.CameraFocusDistance : CameraKeyframe.DefaultFocusDistance;
+                    CameraBlurAmount = selectedClipObj.CameraBlurAmount > 0 ? selectedClipObj.CameraBlurAmount : CameraKeyframe.DefaultAperture;
                     CameraApertureChangeBlur = selectedClipObj.CameraApertureChangeBlur;
                     CameraApertureChangeLight = selectedClipObj.CameraApertureChangeLight;
 

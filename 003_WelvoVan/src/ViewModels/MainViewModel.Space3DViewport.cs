@@ -615,8 +615,8 @@ namespace WelvoVan.ViewModels
                         AnchorPoint = 0.0,
                         AutoCenter = false,
                         DofEnabled = false,
-                        FocusDistance = 800.0,
-                        BlurAmount = 2.8,
+                        FocusDistance = CameraKeyframe.DefaultFocusDistance,
+                        BlurAmount = CameraKeyframe.DefaultAperture,
                         ChangeBlur = true,
                         ChangeLight = true
                     };
