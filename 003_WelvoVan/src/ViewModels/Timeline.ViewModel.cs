@@ -28,13 +28,13 @@ namespace WelvoVan.ViewModels
             // Empty or null snapshots are ignored so they never replace the last space that was
             // registered.
             if (snapshot != null && snapshot.Spaces.Count > 0)
-                jjg = snapshot;
+                spaceSnapshot = snapshot;
         }
 
         public void ClearLastSpace()
         {
-            jjg = null;
-            jjf = null;
+            spaceSnapshot = null;
+            pendingRipple = null;
         }
 
         public void DeleteSelectedClipWithRipple()
@@ -67,10 +67,10 @@ namespace WelvoVan.ViewModels
             ResetSnapHysteresis();
             // The session is cleared before it runs, so running it again or running it from inside
             // cannot apply the same operations twice.
-            if (jjf != null && jjf.Operations.Count > 0)
+            if (pendingRipple != null && pendingRipple.Operations.Count > 0)
             {
-                var session = jjf;
-                jjf = null;
+                var session = pendingRipple;
+                pendingRipple = null;
                 ExecuteRippleSession(session, recordUndo: true);
             }
             else
@@ -85,7 +85,7 @@ namespace WelvoVan.ViewModels
             ExecuteRippleDelete();
         }
         
-        public bool HasGapAtPlayhead => jjf != null && jjf.Operations.Count > 0;
+        public bool HasGapAtPlayhead => pendingRipple != null && pendingRipple.Operations.Count > 0;
 
         public bool HasAnyGapToClose()
         {
@@ -224,7 +224,7 @@ namespace WelvoVan.ViewModels
                     // longer fit the new layout.
                     if (RippleDeleteActive)
                     {
-                        jjf = null;
+                        pendingRipple = null;
 
                         foreach (var neighbor in neighbors)
                         {
@@ -378,7 +378,7 @@ namespace WelvoVan.ViewModels
 
                     if (RippleDeleteActive)
                     {
-                        jjf = null;
+                        pendingRipple = null;
 
                         var firstNeighbor = neighbors.Count > 0 ? neighbors[0] : null;
                         if (firstNeighbor != null)

@@ -223,7 +223,7 @@ namespace WelvoVan.ViewModels
                             }
                         }
 
-                        jjf = null;
+                        pendingRipple = null;
                         if (rippleSession.Operations.Count > 0)
                         {
                             // Ripple operations run only after the clips are removed, so the gap

@@ -14,13 +14,6 @@ namespace WelvoVan.ViewModels;
 public partial class TimelineViewModel
 {
     // Joined to the fields and events of TimelineViewModel.cs / TimelineViewModel.EventsAndOverlaps.cs.
-    private PendingRippleSession? jjf { get => pendingRipple; set => pendingRipple = value; }
-    private TimelineSpaceSnapshot? jjg { get => spaceSnapshot; set => spaceSnapshot = value; }
-    private IUndoRedoService? jjb { get => undoRedoService; set => undoRedoService = value!; }
-    private bool jiz { get => isDragging; set => isDragging = value; }
-    private bool jja { get => isBatchUpdating; set => isBatchUpdating = value; }
-    private Action<TimeSpan>? jih => PlayheadMoved;
-    private Action? jir => RequestCenterOnPlayhead;
     private Comparison<TimelineClip> crossfadeWorkComparison => clipStartComparison;
 
     private Action<TimelineSequence>? jia;

@@ -273,8 +273,8 @@ public partial class TimelineViewModel : ObservableObject
 
     private void OnClipMediaDurationSynced() => UpdateTimelineDuration();
 
-    public bool IsClipDragInProgress { get => jiz; set => jiz = value; }
-    public bool IsBatchModifying { get => jja; set => jja = value; }
+    public bool IsClipDragInProgress { get => isDragging; set => isDragging = value; }
+    public bool IsBatchModifying { get => isBatchUpdating; set => isBatchUpdating = value; }
 
     private void OnClipPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
@@ -463,14 +463,14 @@ public partial class TimelineViewModel : ObservableObject
         if (PlayheadPosition == position)
         {
             // Same value — still fire the action.
-            if (notify) jih?.Invoke(position);
+            if (notify) PlayheadMoved?.Invoke(position);
             return;
         }
         if (notify)
         {
             PlayheadPosition = position;
             // When notifying, the callback fires for a changed position only during playback.
-            if (IsPlaying) jih?.Invoke(position);
+            if (IsPlaying) PlayheadMoved?.Invoke(position);
         }
         else
         {
@@ -497,7 +497,7 @@ public partial class TimelineViewModel : ObservableObject
         // Midpoint of the span: clips from 10 s to 30 s put the playhead at 20 s.
         TimeSpan mid = minStart + (maxEnd - minStart) / 2;
         SetPlayhead(mid);
-        jir?.Invoke();
+        RequestCenterOnPlayhead?.Invoke();
     }
 
     [RelayCommand]
@@ -518,8 +518,8 @@ public partial class TimelineViewModel : ObservableObject
 
     public void ScrollPlayheadIntoView()
     {
-        jir?.Invoke();
+        RequestCenterOnPlayhead?.Invoke();
     }
 
-    public IUndoRedoService? UndoRedoService { get => jjb; set => jjb = value; }
+    public IUndoRedoService? UndoRedoService { get => undoRedoService; set => undoRedoService = value!; }
 }
