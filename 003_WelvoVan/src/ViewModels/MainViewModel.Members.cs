@@ -32,7 +32,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private DispatcherTimer? hgb;
     private DispatcherTimer? _playbackAdvanceTimer => hgb;
     private IUndoRedoService TimelinePanel => UndoRedo;
-    private NestedTimelineExpander hep => _nestedExpander;
     private NestedTimelineExpander _expander => _nestedExpander;
     private NestedTimelineExpander _nestedTimelineExpander => _nestedExpander;
 

@@ -236,7 +236,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var result = new List<TimelineClip>();
         // Expand flattens the tracks together with the nested timelines, so clips inside nested
         // timelines are included here.
-        var expanded = hep.Expand(Timeline.Tracks, Timeline.Timelines);
+        var expanded = _nestedExpander.Expand(Timeline.Tracks, Timeline.Timelines);
 
         foreach (var track in expanded)
         {
