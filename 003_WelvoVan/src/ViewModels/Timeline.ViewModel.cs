@@ -203,7 +203,7 @@ namespace WelvoVan.ViewModels
                         // With no anchor, the clip's old start is used.
                         var desiredStart = (hasPairCrossfade && overlapped != null && pairDuration > TimeSpan.Zero)
                             ? overlapped.EndTime - pairDuration
-                            : (TimeSpan?)overlapped?.EndTime ?? oldStart;
+                            : overlapped?.EndTime ?? oldStart;
                         if (desiredStart < TimeSpan.Zero) desiredStart = TimeSpan.Zero;
                         plan.Operations.Add(new TimelineViewModel.PendingRippleOperation
                         {
