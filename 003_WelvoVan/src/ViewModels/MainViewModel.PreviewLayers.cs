@@ -362,7 +362,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             signature = FnvMix(signature, clip.IsReversed);
             signature = FnvMix(signature, adjSignature);
             // The effects hash is folded in as a double, not as its raw 64-bit value.
-            signature = FnvMix(signature, (double)effectsHash);
+            signature = FnvMix(signature, effectsHash);
             signature = FnvMix(signature, clip.IsSpace3D);
             signature = FnvMix(signature, R2(space3DPosZ));
             signature = FnvMix(signature, R2(space3DPosX));
