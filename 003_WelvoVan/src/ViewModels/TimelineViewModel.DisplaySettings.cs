@@ -401,7 +401,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
         UpdateTimelineDuration();
     }
 
-    // Vector 7 Task 4: Layer pre-roll padding area between track header and filmstrip
+    // Layer pre-roll padding area between track header and filmstrip
     [ObservableProperty]
     private double _laneHeaderPadding = 8.0;
 
@@ -430,7 +430,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
     [ObservableProperty]
     private double _busyProgress;
 
-    // Vector 9: Copy/paste clipboard for timeline clips
+    // Copy/paste clipboard for timeline clips
     [ObservableProperty]
     [field: AllowNull, MaybeNull]
     private List<TimelineClip> _clipboard = new();
