@@ -14,22 +14,22 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// cached image. ConcurrentDictionary allows reads and writes from several threads without an
     /// outside lock.
     /// </summary>
-    private static readonly ConcurrentDictionary<string, BitmapImage> hhf = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, BitmapImage> BitmapCache = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// ConcurrentQueue keeps first-in, first-out order and can be enqueued and dequeued from
     /// several threads at once.
     /// </summary>
-    private static readonly ConcurrentQueue<string> hhg = new();
+    private static readonly ConcurrentQueue<string> BitmapCacheOrder = new();
     /// <summary>
     /// Unlike the concurrent collections beside it, a plain HashSet is not thread-safe. Any access
     /// from more than one thread needs outside synchronization. Lookups ignore case.
     /// </summary>
-    private static readonly HashSet<string> hhi = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly HashSet<string> BitmapsLoading = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// A private static object that only this class can reference, so it can serve as a lock target
     /// that no outside code can also lock on.
     /// </summary>
-    private static readonly object hhj = new();
+    private static readonly object BitmapsLoadingLock = new();
     /// <summary>
     /// This set ignores case, while the sets below use ordinal, case-sensitive comparison. A value
     /// here matches in any casing; the sets below match only the exact casing.

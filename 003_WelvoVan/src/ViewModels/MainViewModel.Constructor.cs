@@ -64,12 +64,12 @@ namespace WelvoVan.ViewModels
 
             string layoutPosition = _settingsService.CurrentSettings.PreviewLayoutPosition ?? "";
             _isStandardPreviewLayout = layoutPosition != "";
-            hgv = layoutPosition == "";
+            _isAlternatePreviewLayout = layoutPosition == "";
 
             string theme = _settingsService.CurrentSettings.Theme ?? "";
             _isStandardTheme = theme != "";
-            hgy = theme == "";
-            ThemeManager.ApplyTheme(hgy ? AppTheme.Light : AppTheme.Dark);
+            _isLightTheme = theme == "";
+            ThemeManager.ApplyTheme(_isLightTheme ? AppTheme.Light : AppTheme.Dark);
 
             _mediaPoolViewModel = new MediaPoolViewModel(ffmpegService, dialogService);
             MediaPool.IsCreateProxiesEnabled = true;
@@ -232,11 +232,11 @@ namespace WelvoVan.ViewModels
 
             // The tick interval is one frame. For example, 25 fps gives 40 ms. A non-positive fps
             // falls back to 25.
-            hgb = new DispatcherTimer(DispatcherPriority.Render)
+            _playbackAdvanceTimer = new DispatcherTimer(DispatcherPriority.Render)
             {
                 Interval = TimeSpan.FromSeconds(1d / (ProjectFps > 0d ? ProjectFps : 25d))
             };
-            hgb.Tick += OnFreePlayTick;
+            _playbackAdvanceTimer.Tick += OnFreePlayTick;
 
             MonitorRefreshRate = DetectMonitorRefreshRate();
             PreviewTelemetry.Instance.TargetFps = ProjectFps > 0d ? ProjectFps : 25d;
@@ -424,7 +424,7 @@ namespace WelvoVan.ViewModels
         /// </summary>
         private void ScheduleDeferredClipMaintenance()
         {
-            if (hhc)
+            if (_clipMaintenanceQueued)
             {
                 return;
             }
@@ -438,12 +438,12 @@ namespace WelvoVan.ViewModels
                 return;
             }
 
-            hhc = true;
+            _clipMaintenanceQueued = true;
             // Background priority lets input and rendering run first, so a drag that fires many
             // ClipModified events stays responsive.
             dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
             {
-                hhc = false;
+                _clipMaintenanceQueued = false;
                 try
                 {
                     UpdateMediaPoolTimelineUsage();
@@ -472,12 +472,12 @@ namespace WelvoVan.ViewModels
 
             // A first clip is a change from zero clips to more than zero. For example, 0 to 1
             // counts, but 1 to 2 does not. The count is stored on every call, so emptying the
-            // timeline and adding a clip counts again, but hhd still limits the save to once until
+            // timeline and adding a clip counts again, but _firstClipAutoSaved still limits the save to once until
             // ResetFirstClipAutoSave runs.
-            bool isFirstClip = hhe == 0 && clipCount > 0;
-            hhe = clipCount;
+            bool isFirstClip = _lastTimelineClipCount == 0 && clipCount > 0;
+            _lastTimelineClipCount = clipCount;
 
-            if (!hhd & isFirstClip && !hgn)
+            if (!_firstClipAutoSaved & isFirstClip && !_suppressFirstClipAutoSave)
             {
                 // A project that was never saved gets a path in the temp folder, so the first save
                 // has somewhere to write.
@@ -488,7 +488,7 @@ namespace WelvoVan.ViewModels
                     ProjectFilePath = Path.Combine(folder, $"autosave_{DateTime.Now:yyyyMMdd_HHmmss}{Localization.AppResources.ProjectFileExtension}");
                 }
 
-                hhd = true;
+                _firstClipAutoSaved = true;
                 AppLogger.LogInfo(ProjectName, "");
                 // The returned task is not awaited, so clip editing carries on while the save
                 // runs.
@@ -502,8 +502,8 @@ namespace WelvoVan.ViewModels
         /// </summary>
         private void ResetFirstClipAutoSave(int existingClipCount = 0)
         {
-            hhd = false;
-            hhe = existingClipCount;
+            _firstClipAutoSaved = false;
+            _lastTimelineClipCount = existingClipCount;
         }
 
         private void OnClipPreviewRefreshRequested()

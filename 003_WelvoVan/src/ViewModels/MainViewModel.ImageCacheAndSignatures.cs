@@ -83,7 +83,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         line.Append($"; nativeOverlay={IsActiveVideoClipUnderCursor()} nativeEng={Preview.UseNativeEngine}/avail{Preview.NativeEngineAvailable}/engaged{Preview.NativeEngineEngaged}/segs={Preview.NativeSegments?.Count ?? 0}");
         line.Append($"; scrub={Preview.IsUserScrubPending} isPlaying={Preview.IsPlaying}");
 
-        hey = Timeline.Tracks.Count > 0 ? VisibleClipAt(Timeline.Tracks[0], pos)?.Id : null;
+        _lastDescribedTopClipId = Timeline.Tracks.Count > 0 ? VisibleClipAt(Timeline.Tracks[0], pos)?.Id : null;
 
         if (_audioMixerEngine.IsAudioPlaying)
         {
@@ -185,16 +185,16 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     private static void CacheBitmap(string path, BitmapImage bitmap)
     {
-        hhf[path] = bitmap;
+        BitmapCache[path] = bitmap;
         // Re-caching a path enqueues it again, so the queue can hold duplicates of one path.
-        hhg.Enqueue(path);
-        var toRemove = hhf.Count - 64;
+        BitmapCacheOrder.Enqueue(path);
+        var toRemove = BitmapCache.Count - 64;
         // toRemove only drops when an entry is actually removed, so stale duplicate queue entries
         // do not count. For example, 66 entries gives toRemove = 2, and dequeuing continues until
         // two real removals happen or the queue runs out.
-        while (toRemove > 0 && hhg.TryDequeue(out var oldest))
+        while (toRemove > 0 && BitmapCacheOrder.TryDequeue(out var oldest))
         {
-            if (hhf.TryRemove(oldest, out _)) toRemove--;
+            if (BitmapCache.TryRemove(oldest, out _)) toRemove--;
         }
     }
 
@@ -202,8 +202,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         try
         {
-            hhf.Clear();
-            while (hhg.TryDequeue(out _)) { }
+            BitmapCache.Clear();
+            while (BitmapCacheOrder.TryDequeue(out _)) { }
         }
         catch { }
     }
@@ -213,7 +213,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // A null or empty path never triggers a load or a callback.
         if (string.IsNullOrEmpty(path)) return;
 
-        if (hhf.TryGetValue(path, out var cached))
+        if (BitmapCache.TryGetValue(path, out var cached))
         {
             // On a cache hit the callback runs synchronously on the calling thread, not through
             // the dispatcher.
@@ -221,11 +221,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        lock (hhj)
+        lock (BitmapsLoadingLock)
         {
             // Only one load per path runs at a time. A second request for a path that is already
             // loading returns without registering its callback.
-            if (!hhi.Add(path))
+            if (!BitmapsLoading.Add(path))
                 return;
         }
 
@@ -248,9 +248,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 // The in-flight mark is released even when loading throws or returns null, so a
                 // later call can try the path again.
-                lock (hhj)
+                lock (BitmapsLoadingLock)
                 {
-                    hhi.Remove(path);
+                    BitmapsLoading.Remove(path);
                 }
             }
         });
@@ -271,7 +271,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         if (string.IsNullOrEmpty(path)) return null;
 
-        if (hhf.TryGetValue(path, out var cached))
+        if (BitmapCache.TryGetValue(path, out var cached))
         {
             return cached;
         }
@@ -339,7 +339,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // After removal, the next GetEffectiveVideoSource call recomputes the path and stores it
         // again.
-        hgm.Remove(clipId);
+        _effectiveVideoSources.Remove(clipId);
         AlphaVideoPreviewService.InvalidateClip(clipId);
     }
 
@@ -369,14 +369,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // A cached path that matches ignoring case is returned as the same string instance. A
         // differing path overwrites the cache entry.
-        if (hgm.TryGetValue(clip!.Id, out var cached)
+        if (_effectiveVideoSources.TryGetValue(clip!.Id, out var cached)
             && !string.IsNullOrEmpty(cached)
             && string.Equals(cached, source, StringComparison.OrdinalIgnoreCase))
         {
             return cached;
         }
 
-        hgm[clip.Id] = source;
+        _effectiveVideoSources[clip.Id] = source;
         return source;
     }
 

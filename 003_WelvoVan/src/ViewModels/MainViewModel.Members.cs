@@ -29,19 +29,16 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private AudioMixerEngine _audioMixer => _audioMixerEngine;
     private AudioMixerEngine _audioGraph => _audioMixerEngine;
     private AudioMixerEngine _audioPlayback => _audioMixerEngine;
-    private DispatcherTimer? hgb;
-    private DispatcherTimer? _playbackAdvanceTimer => hgb;
+    private DispatcherTimer? _playbackAdvanceTimer;
     private IUndoRedoService TimelinePanel => UndoRedo;
     private NestedTimelineExpander _expander => _nestedExpander;
     private NestedTimelineExpander _nestedTimelineExpander => _nestedExpander;
 
     // Per-layer state, grown together by EnsureLastLayerClipIdsCapacity.
-    private Guid?[] hej = new Guid?[LayerSignatureCapacity];
-    private bool[] hek = new bool[LayerSignatureCapacity];
-    private ulong[] hel = new ulong[LayerSignatureCapacity];
-    private bool[] _lastLayerSignatureValid => hek;
-    private ulong[] _lastLayerSignatures => hel;
-    private readonly HashSet<int> hem = new();
+    private Guid?[] _lastLayerClipIds = new Guid?[LayerSignatureCapacity];
+    private bool[] _lastLayerSignatureValid = new bool[LayerSignatureCapacity];
+    private ulong[] _lastLayerSignatures = new ulong[LayerSignatureCapacity];
+    private readonly HashSet<int> _secondaryLayerIndices = new();
     private readonly bool[] _previewLayersWithContent = new bool[LayerSignatureCapacity];
     private readonly int[] _idleFramesPerLayer = new int[LayerSignatureCapacity];
     private readonly double[] _lastVideoRenderSamples = new double[LayerSignatureCapacity];
@@ -57,12 +54,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _lastNativeEngageState;
     private bool _nativeFramePushPending;
     private long _previewLastAppliedFrameIndex = -1L;
-    private long hev;
+    private long _lastNativeSignatureRefreshTick;
     private readonly List<TimelineLayer> _nativeLayerScratch = new();
-    private readonly List<TimelineClip> hhm = new();
-    private readonly List<TimelineLayer> hhn = new();
-    private readonly Dictionary<Guid, string> hgm = new();
-    private Guid? hey;
+    private readonly List<TimelineClip> _nativeEligibleClips = new();
+    private readonly List<TimelineLayer> _nativeEligibleTracks = new();
+    private readonly Dictionary<Guid, string> _effectiveVideoSources = new();
+    private Guid? _lastDescribedTopClipId;
 
     // Codecs the in-process decoder plays; any other known codec needs the fallback path.
     private static readonly HashSet<string> NativeDecodableCodecs = new(StringComparer.OrdinalIgnoreCase) { "h264", "hevc", "vp8", "vp9", "av1", "mpeg4", "mpeg2video", "prores", "mjpeg" };
@@ -73,34 +70,34 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private IReadOnlyList<TimelineClip> _cachedFlatClips = Array.Empty<TimelineClip>();
 
     // Scrubbing and free play.
-    private double hfi = -1d;
-    private TimeSpan hfd;
-    private long hfe;
-    private TimeSpan hff;
-    private double hfg;
-    private bool hfh;
-    private bool hfc;
-    private DateTime hfa = DateTime.MinValue;
-    private bool hfq;
-    private TimelineClip? hfz;
-    private TimeSpan hga = TimeSpan.MinValue;
-    private long hgc;
-    private bool hgd;
+    private double _lastLoggedPlayheadSeconds = -1d;
+    private TimeSpan _pendingPreviewPosition;
+    private long _lastScrubTicks;
+    private TimeSpan _lastScrubPosition;
+    private double _scrubVelocity;
+    private bool _isFastScrubbing;
+    private bool _previewFlushQueued;
+    private DateTime _lastScrubPreviewTime = DateTime.MinValue;
+    private bool _loopRangeEntered;
+    private TimelineClip? _clipUnderCursor;
+    private TimeSpan _lastPreviewPosition = TimeSpan.MinValue;
+    private long _lastFreePlayTicks;
+    private bool _advanceOneFrameOnNextTick;
     private long hge = -1L;
 
     // Transform refresh coalescing.
-    private bool hfj;
-    private bool hfk;
-    private DispatcherTimer? hfl;
+    private bool _transformRefreshPending;
+    private bool _transformRefreshQueued;
+    private DispatcherTimer? _transformRefreshFallbackTimer;
 
     // Layout and theme read at start, and the first-clip auto-save.
-    private bool hgv;
-    private bool hgy;
-    private bool hhc;
-    private bool hhd;
-    private int hhe;
-    private bool hgn;
-    private DateTime hib = DateTime.Now;
+    private bool _isAlternatePreviewLayout;
+    private bool _isLightTheme;
+    private bool _clipMaintenanceQueued;
+    private bool _firstClipAutoSaved;
+    private int _lastTimelineClipCount;
+    private bool _suppressFirstClipAutoSave;
+    private DateTime _projectCreatedDate = DateTime.Now;
 
     // Project state.
     private bool _suppressMarkModified;
@@ -130,9 +127,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         if (_isDisposed) return;
         _isDisposed = true;
-        hgb?.Stop();
+        _playbackAdvanceTimer?.Stop();
         _autoSaveTimer?.Stop();
-        hfl?.Stop();
+        _transformRefreshFallbackTimer?.Stop();
         AppLogger.EntryLogged -= OnAppLogEntry;
         _audioMixerEngine?.Dispose();
     }
@@ -160,9 +157,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void FlushUpdatePreviewAsync()
     {
         // Renders the position held back by the scrub throttle.
-        hfc = false;
-        hfa = DateTime.UtcNow;
-        UpdatePreviewForPlayhead(hfd);
+        _previewFlushQueued = false;
+        _lastScrubPreviewTime = DateTime.UtcNow;
+        UpdatePreviewForPlayhead(_pendingPreviewPosition);
     }
 
     private void UpdatePeakQueueStatus(bool isBusy, string name, double progress)

@@ -28,9 +28,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         if (TimelineDebugLogger.Enabled)
         {
-            var previousPlayhead = hfi;
+            var previousPlayhead = _lastLoggedPlayheadSeconds;
             var userScrub = Preview.IsUserScrubPending;
-            hfi = position.TotalSeconds;
+            _lastLoggedPlayheadSeconds = position.TotalSeconds;
             var hasAnyTrackVisual = Timeline.Tracks.Any(static t => t.IsInPreviewStack);
             TimelineDebugLogger.Log(
                 "PLAYHEAD",
@@ -46,7 +46,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             ClearSecondaryLayers();
             Timeline.IsPlaying = false;
             Preview.IsPlaying = false;
-            hfz = null;
+            _clipUnderCursor = null;
             _audioMixerEngine?.Pause();
             _audioMixerEngine?.Seek(position.TotalSeconds);
             Services.AppLogger.LogInfo("TIMELINE|AUTO-PAUSE", $"Timeline moved during playback; paused and moved playhead to {Timecode.FromTimeSpan(position)} ({position.TotalMilliseconds:F1}ms).");
@@ -54,17 +54,17 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // The cached clip under the cursor is cleared on every move, since it may no longer cover
         // the new position.
-        hfz = null;
+        _clipUnderCursor = null;
 
         // The loop-entry flag follows the new position, so a seek into the range arms the loop
         // right away.
         if (Preview.IsLooping && Timeline.HasLoopRegion && Timeline.LoopOutPosition > Timeline.LoopInPosition)
         {
-            hfq = position >= Timeline.LoopInPosition && position < Timeline.LoopOutPosition;
+            _loopRangeEntered = position >= Timeline.LoopInPosition && position < Timeline.LoopOutPosition;
         }
         else
         {
-            hfq = false;
+            _loopRangeEntered = false;
         }
 
         var hasVisualNow = Timeline.Tracks.Any(static t => t.IsInPreviewStack);
@@ -73,7 +73,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         Preview.IsUserScrubPending = true;
         Preview.HasActiveVisual = hasVisualNow;
         Preview.CurrentTime = position;
-        hfd = position;
+        _pendingPreviewPosition = position;
 
         if (Inspector != null && !Inspector.IsSliderDragging)
         {
@@ -83,13 +83,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // The scrub velocity uses the real time between playhead events. The first event after a
         // scrub reset assumes 0.1 s.
         var nowTicks = Stopwatch.GetTimestamp();
-        var deltaSeconds = hfe > 0
-            ? (nowTicks - hfe) / (double)Stopwatch.Frequency
+        var deltaSeconds = _lastScrubTicks > 0
+            ? (nowTicks - _lastScrubTicks) / (double)Stopwatch.Frequency
             : 0.1;
-        hfe = nowTicks;
+        _lastScrubTicks = nowTicks;
 
-        var distanceSeconds = Math.Abs((position - hff).TotalSeconds);
-        hff = position;
+        var distanceSeconds = Math.Abs((position - _lastScrubPosition).TotalSeconds);
+        _lastScrubPosition = position;
 
         // Gaps of 5 ms or less give velocity 0, so bursts of events in the same frame don't make
         // velocity huge.
@@ -106,39 +106,39 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             // For rapid events, the velocity is smoothed with 70% weight on the newest sample.
             // Above 2.5 timeline-seconds per second, or a jump over 0.4 s, counts as fast.
-            hfg = hfg * 0.3 + velocity * 0.7;
-            isFastScrub = hfg > 2.5 || distanceSeconds > 0.4;
+            _scrubVelocity = _scrubVelocity * 0.3 + velocity * 0.7;
+            isFastScrub = _scrubVelocity > 2.5 || distanceSeconds > 0.4;
         }
         else
         {
-            hfg = velocity;
+            _scrubVelocity = velocity;
             isFastScrub = distanceSeconds > 0.4;
         }
 
-        hfh = isFastScrub;
+        _isFastScrubbing = isFastScrub;
         if (isFastScrub)
         {
             _audioMixerEngine?.ScrubAudio(position.TotalSeconds, isFastSeeking: true);
         }
 
-        // hfc means a deferred flush is already queued. Later moves only update the state above
+        // _previewFlushQueued means a deferred flush is already queued. Later moves only update the state above
         // and let that flush render.
         var now = DateTime.UtcNow;
-        if (hfc)
+        if (_previewFlushQueued)
         {
             return;
         }
 
         // Preview updates are throttled to about 60 per second. A move inside 16 ms queues one
         // Input-priority flush instead of rendering.
-        if ((now - hfa).TotalMilliseconds < 16)
+        if ((now - _lastScrubPreviewTime).TotalMilliseconds < 16)
         {
-            hfc = true;
+            _previewFlushQueued = true;
             _ = Application.Current?.Dispatcher?.BeginInvoke(() => FlushUpdatePreviewAsync(), DispatcherPriority.Input);
             return;
         }
 
-        hfa = now;
+        _lastScrubPreviewTime = now;
 
         UpdatePreviewForPlayhead(position, targetChanged: false);
 
@@ -153,11 +153,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // The pending-flush flag and throttle timestamp are cleared, so the next move renders
         // immediately.
-        hfc = false;
-        hfa = DateTime.MinValue;
-        hfe = 0L;
-        hfg = 0d;
-        hfh = false;
+        _previewFlushQueued = false;
+        _lastScrubPreviewTime = DateTime.MinValue;
+        _lastScrubTicks = 0L;
+        _scrubVelocity = 0d;
+        _isFastScrubbing = false;
         Preview.IsUserScrubPending = false;
         _audioMixerEngine?.EndScrub();
 
@@ -200,7 +200,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _audioMixerEngine?.Seek(position.TotalSeconds);
         }
 
-        hfz = null;
+        _clipUnderCursor = null;
         Preview.IsUserScrubPending = false;
         Timeline.SetPlayhead(position);
         Services.AppLogger.LogInfo("PREVIEW|POSITION", $"Playhead set to {Timecode.FromTimeSpan(position)} ({position.TotalMilliseconds:F1}ms) from preview control.");
@@ -210,19 +210,19 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void OnPlayRequested()
     {
         Timeline.IsPlaying = true;
-        hfz = null;
+        _clipUnderCursor = null;
         // MinValue forces the next preview update to treat the position as new.
-        hga = TimeSpan.MinValue;
+        _lastPreviewPosition = TimeSpan.MinValue;
         Preview.IsUserScrubPending = false;
 
         
         if (Preview.IsLooping && Timeline.HasLoopRegion && Timeline.LoopOutPosition > Timeline.LoopInPosition)
         {
-        hfq = Timeline.PlayheadPosition >= Timeline.LoopInPosition && Timeline.PlayheadPosition < Timeline.LoopOutPosition;
+        _loopRangeEntered = Timeline.PlayheadPosition >= Timeline.LoopInPosition && Timeline.PlayheadPosition < Timeline.LoopOutPosition;
         }
         else
         {
-        hfq = false;
+        _loopRangeEntered = false;
         }
 
         Services.AppLogger.LogInfo("PREVIEW|PLAY", $"Preview play requested at {Timecode.FromTimeSpan(Timeline.PlayheadPosition)} ({Timeline.PlayheadPosition.TotalMilliseconds:F1}ms), fps={ProjectFps}.");
@@ -243,7 +243,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         UpdatePreviewForPlayhead(Timeline.PlayheadPosition, targetChanged: true);
         // This set flag makes the first tick advance one frame. It is set before
         // EnsurePlaybackEngine hooks the render loop.
-        hgd = true;
+        _advanceOneFrameOnNextTick = true;
 
         EnsurePlaybackEngine();
     }
@@ -254,7 +254,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         ClearSecondaryLayers();
         Timeline.IsPlaying = false;
         Preview.IsPlaying = false;
-        hfz = null;
+        _clipUnderCursor = null;
         Services.AppLogger.LogInfo("PREVIEW|PAUSE", $"Preview paused at {Timecode.FromTimeSpan(Timeline.PlayheadPosition)} ({Timeline.PlayheadPosition.TotalMilliseconds:F1}ms).");
         UpdatePreviewForPlayhead(Timeline.PlayheadPosition, targetChanged: false);
         _audioMixerEngine?.Pause();
@@ -268,10 +268,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         ClearSecondaryLayers();
         Timeline.IsPlaying = false;
         Preview.IsPlaying = false;
-        hfz = null;
+        _clipUnderCursor = null;
         Preview.IsUserScrubPending = false;
-        // Every secondary-layer active flag is cleared, including those not listed in hem.
-        Array.Clear(hek, 0, hek.Length);
+        // Every secondary-layer active flag is cleared, including those not listed in _secondaryLayerIndices.
+        Array.Clear(_lastLayerSignatureValid, 0, _lastLayerSignatureValid.Length);
         Services.AppLogger.LogInfo("PREVIEW|STOP", $"Preview stopped at {Timecode.FromTimeSpan(Timeline.PlayheadPosition)} ({Timeline.PlayheadPosition.TotalMilliseconds:F1}ms); reset to 00:00:00:00.");
         Timeline.SetPlayhead(TimeSpan.Zero, true);
         UpdatePreviewForPlayhead(TimeSpan.Zero, targetChanged: false);
@@ -281,36 +281,36 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void ClearSecondaryLayers()
     {
         if (Preview == null) return;
-        // Indices out of range of VisualLayers or hek are skipped. hem is emptied either way.
-        foreach (var layerIndex in hem)
+        // Indices out of range of VisualLayers or _lastLayerSignatureValid are skipped. _secondaryLayerIndices is emptied either way.
+        foreach (var layerIndex in _secondaryLayerIndices)
         {
             if (layerIndex >= 0 && layerIndex < Preview.VisualLayers.Count)
             {
                 Preview.VisualLayers[layerIndex].Reset();
-                if (layerIndex < hek.Length)
+                if (layerIndex < _lastLayerSignatureValid.Length)
                 {
-                    hek[layerIndex] = false;
+                    _lastLayerSignatureValid[layerIndex] = false;
                 }
             }
         }
-        hem.Clear();
+        _secondaryLayerIndices.Clear();
     }
 
     private bool IsActiveVideoClipUnderCursor()
     {
-        if (hfz == null || hfz.IsGraphic || hfz.MediaItem == null || hfz.MediaItem.Type == Models.MediaType.Image)
+        if (_clipUnderCursor == null || _clipUnderCursor.IsGraphic || _clipUnderCursor.MediaItem == null || _clipUnderCursor.MediaItem.Type == Models.MediaType.Image)
         {
             return false;
         }
 
         var pos = Timeline.PlayheadPosition;
-        return pos >= hfz.StartTime && pos < hfz.EndTime;
+        return pos >= _clipUnderCursor.StartTime && pos < _clipUnderCursor.EndTime;
     }
 
     private void StartFreePlay()
     {
-        hgc = Stopwatch.GetTimestamp();
-        hgd = true;
+        _lastFreePlayTicks = Stopwatch.GetTimestamp();
+        _advanceOneFrameOnNextTick = true;
         // Unsubscribing first stops repeated starts from attaching the handler twice, which would
         // advance the playhead twice per frame.
         CompositionTarget.Rendering -= OnFreePlayRendering;
@@ -320,11 +320,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void StopFreePlay()
     {
         CompositionTarget.Rendering -= OnFreePlayRendering;
-        hgc = 0L;
+        _lastFreePlayTicks = 0L;
         hge = -1L;
-        if (hgb != null && hgb.IsEnabled)
+        if (_playbackAdvanceTimer != null && _playbackAdvanceTimer.IsEnabled)
         {
-            hgb.Stop();
+            _playbackAdvanceTimer.Stop();
         }
     }
 
@@ -379,18 +379,18 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // If ProjectFps isn't positive, 25 fps is assumed for the first-frame step.
         var fps = ProjectFps > 0 ? ProjectFps : 25.0;
         var nowTicks = Stopwatch.GetTimestamp();
-        var elapsedSeconds = hgc > 0
-            ? (nowTicks - hgc) / (double)Stopwatch.Frequency
+        var elapsedSeconds = _lastFreePlayTicks > 0
+            ? (nowTicks - _lastFreePlayTicks) / (double)Stopwatch.Frequency
             : 1.0 / fps;
-        hgc = nowTicks;
+        _lastFreePlayTicks = nowTicks;
 
         var delta = TimeSpan.FromSeconds(elapsedSeconds);
 
         // The first tick after play or StartFreePlay advances exactly one frame. The stopwatch gap
         // since the request isn't real playback time.
-        if (hgd)
+        if (_advanceOneFrameOnNextTick)
         {
-            hgd = false;
+            _advanceOneFrameOnNextTick = false;
             var frameInterval = TimeSpan.FromSeconds(1.0 / fps);
             delta = frameInterval;
         }
@@ -470,14 +470,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (Preview.IsLooping && Timeline.HasLoopRegion && Timeline.LoopOutPosition > Timeline.LoopInPosition)
         {
             // Loop in and out points explicitly defined
-            if (!hfq && nextPosition >= Timeline.LoopInPosition && nextPosition < Timeline.LoopOutPosition)
+            if (!_loopRangeEntered && nextPosition >= Timeline.LoopInPosition && nextPosition < Timeline.LoopOutPosition)
             {
-                hfq = true;
+                _loopRangeEntered = true;
             }
 
             // The loop returns early, so the duration growth, telemetry and Inspector sync below
             // are skipped on the wrap tick.
-            if (hfq && nextPosition >= Timeline.LoopOutPosition)
+            if (_loopRangeEntered && nextPosition >= Timeline.LoopOutPosition)
             {
                 nextPosition = Timeline.LoopInPosition;
                 Timeline.SetPlayhead(nextPosition, notify: false);

@@ -181,12 +181,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private List<TimelineClip> NativeEligibleClips(bool hasSolo, out int trackCount)
     {
-        // The results land in the shared field hhm, and the track scratch list hhn is reused. The
+        // The results land in the shared field _nativeEligibleClips, and the track scratch list _nativeEligibleTracks is reused. The
         // returned list is overwritten by the next call, so callers must finish with it before
         // calling again.
-        hhm.Clear();
+        _nativeEligibleClips.Clear();
         trackCount = 0;
-        var tracks = hhn;
+        var tracks = _nativeEligibleTracks;
         tracks.Clear();
         foreach (var track in Timeline.Tracks)
         {
@@ -203,7 +203,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 var clip = source[i];
                 if (clip.MediaItem is { Type: MediaType.Video } && !clip.IsVideoMuted && IsNativeEligibleClip(clip))
-                    hhm.Add(clip);
+                    _nativeEligibleClips.Add(clip);
             }
             // This counts the visible tracks visited, including tracks that contributed no clips.
             trackCount++;
@@ -212,7 +212,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // This is a total order: start time, then higher ZIndex first, then track, then Id. Clips
         // that tie on start time still enumerate in a fixed order, which keeps the signature
         // stable between calls.
-        hhm.Sort(static (a, b) =>
+        _nativeEligibleClips.Sort(static (a, b) =>
         {
             var start = a.StartTime.CompareTo(b.StartTime);
             if (start != 0) return start;
@@ -221,7 +221,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             var track = a.TrackIndex.CompareTo(b.TrackIndex);
             return track != 0 ? track : a.Id.CompareTo(b.Id);
         });
-        return hhm;
+        return _nativeEligibleClips;
     }
 
     // ---------- Live-audio clip source for the native (decode-less) playback mode ----------

@@ -540,7 +540,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // NotifyTransformChanged do not read stale data.
         _nestedExpander.Invalidate();
         NestHoverScrubService.Invalidate();
-        Array.Clear(hek, 0, hek.Length);
+        Array.Clear(_lastLayerSignatureValid, 0, _lastLayerSignatureValid.Length);
 
         var selectedClips = Timeline?.Tracks
             .SelectMany(t => t.Clips)
@@ -645,11 +645,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // The pending flag is set on every call, but only one Render-priority flush is queued
         // until it runs. Rapid moves therefore coalesce into one refresh per render pass.
-        hfj = true;
+        _transformRefreshPending = true;
 
-        if (!hfk)
+        if (!_transformRefreshQueued)
         {
-            hfk = true;
+            _transformRefreshQueued = true;
             System.Windows.Application.Current?.Dispatcher?.BeginInvoke(
                 DispatcherPriority.Render,
                 new Action(FlushTransformRefresh));
@@ -661,9 +661,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         EnsureTransformRefreshFallbackTimer();
         // The fallback timer is started only if it is not already running, so repeated calls do
         // not keep pushing back its 250 ms tick.
-        if (hfl is { IsEnabled: false })
+        if (_transformRefreshFallbackTimer is { IsEnabled: false })
         {
-            hfl.Start();
+            _transformRefreshFallbackTimer.Start();
         }
     }
 
@@ -671,12 +671,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // Both the queued flush and the fallback timer end up here. Clearing the queue flag and
         // stopping the timer lets the next change schedule fresh work.
-        hfk = false;
-        hfl?.Stop();
+        _transformRefreshQueued = false;
+        _transformRefreshFallbackTimer?.Stop();
 
-        if (hfj)
+        if (_transformRefreshPending)
         {
-            hfj = false;
+            _transformRefreshPending = false;
 
             // Путь нативного движка: обновить размещение сегментов прямо
             // в нативном дереве при той же структуре без пересборки дерева
@@ -693,14 +693,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Background priority: the timer must not run while the user is still
         // dragging the mouse, otherwise it would coalesce with the per-move
         // Render-priority dispatcher work and defeat the throttling.
-        if (hfl == null)
+        if (_transformRefreshFallbackTimer == null)
         {
-            hfl = new DispatcherTimer(DispatcherPriority.Background)
+            _transformRefreshFallbackTimer = new DispatcherTimer(DispatcherPriority.Background)
             {
                 Interval = TimeSpan.FromMilliseconds(250)
             };
 
-            hfl.Tick += (_, _) => FlushTransformRefresh();
+            _transformRefreshFallbackTimer.Tick += (_, _) => FlushTransformRefresh();
         }
     }
 
@@ -714,7 +714,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // no move was queued.
         _nestedExpander.Invalidate();
         NestHoverScrubService.Invalidate();
-        hfj = true;
+        _transformRefreshPending = true;
         FlushTransformRefresh();
     }
 

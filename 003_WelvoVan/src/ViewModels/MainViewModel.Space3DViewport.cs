@@ -658,7 +658,7 @@ namespace WelvoVan.ViewModels
             // A source policy change can alter which file each clip decodes from, so predecode
             // state is dropped too before the preview is redrawn.
             InvalidateNativeSignature(forcePredecode: true);
-            hgm.Clear();
+            _effectiveVideoSources.Clear();
             UpdatePreviewForPlayhead(Timeline.PlayheadPosition);
         }
 
@@ -667,14 +667,14 @@ namespace WelvoVan.ViewModels
             long now = Environment.TickCount64;
             // Throttles signature refreshes to at most one per 16 ms window; calls inside the
             // window return false without touching the stored tick.
-            if (now - hev < 16)
+            if (now - _lastNativeSignatureRefreshTick < 16)
             {
                 return false;
             }
 
             // The stored tick only advances when a refresh is granted, so a steady stream of calls
             // still refreshes about once per 16 ms.
-            hev = now;
+            _lastNativeSignatureRefreshTick = now;
             return true;
         }
 

@@ -210,8 +210,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     public DateTime ProjectCreatedDate
     {
-        get { return hib; }
-        set { hib = value; }
+        get { return _projectCreatedDate; }
+        set { _projectCreatedDate = value; }
     }
 
     private void EnsureLastLayerClipIdsCapacity(int capacity)
@@ -219,11 +219,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Grows the three parallel arrays together so an index valid in one is valid in all.
         // Doubling keeps repeated growth amortised: with length 8 and capacity 9 all three become
         // 16.
-        if (hej.Length >= capacity) return;
-        int newSize = Math.Max(capacity, hej.Length * 2);
-        Array.Resize(ref hej, newSize);
-        Array.Resize(ref hek, newSize);
-        Array.Resize(ref hel, newSize);
+        if (_lastLayerClipIds.Length >= capacity) return;
+        int newSize = Math.Max(capacity, _lastLayerClipIds.Length * 2);
+        Array.Resize(ref _lastLayerClipIds, newSize);
+        Array.Resize(ref _lastLayerSignatureValid, newSize);
+        Array.Resize(ref _lastLayerSignatures, newSize);
     }
 
     public IReadOnlyList<Services.ExpandedTimelineTrack> GetExpandedTracks()
