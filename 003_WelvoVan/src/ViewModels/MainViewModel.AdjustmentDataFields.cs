@@ -13,33 +13,33 @@ public partial class MainViewModel : ObservableObject, IDisposable
         /// Scale, opacity, contrast, saturation and gamma start at 1, the multiplicative identity,
         /// so a new adjustment leaves its targets unchanged.
         /// </summary>
-        private double hkb = 1d;
-        private double hkc = 1d;
-        private double hkd = 1d;
-        private double hki = 1d;
-        private double hku = 1d;
-        private double hkv = 1d;
+        private double _scaleMultiplier = 1d;
+        private double _scaleXMultiplier = 1d;
+        private double _scaleYMultiplier = 1d;
+        private double _scaleZ = 1d;
+        private double _opacityMultiplier = 1d;
+        private double _motionScaleMultiplier = 1d;
         /// <summary>
         /// Intensity is on a 0 to 100 scale, unlike the 1-based factors above; 100 is the full
         /// default.
         /// </summary>
-        private double hlx = 100d;
-        private readonly List<ClipEffect> hmd = new List<ClipEffect>();
-        private string hme = string.Empty;
+        private double _creativeLookIntensity = 100d;
+        private readonly List<ClipEffect> _effects = new List<ClipEffect>();
+        private string _cacheSignature = string.Empty;
         /// <summary>
         /// A HashSet keeps each target layer id once, so adding the same layer twice is ignored.
         /// </summary>
-        private readonly HashSet<Guid> hmf = new HashSet<Guid>();
-        private readonly List<TimelineClip> hmg = new List<TimelineClip>();
-        private double hmj = 800d;
-        private double hmo = 60d;
-        private double hmp = 50d;
-        private double hmr = 800d;
-        private bool hmt = true;
+        private readonly HashSet<Guid> _appliedAdjustmentClipIds = new HashSet<Guid>();
+        private readonly List<TimelineClip> _appliedClips = new List<TimelineClip>();
+        private double _cameraPosY = 800d;
+        private double _cameraFov = 60d;
+        private double _cameraFocalLength = 50d;
+        private double _cameraFocusDistance = 800d;
+        private bool _cameraChangeBlur = true;
         /// <summary>
         /// Starts true, so a new adjustment reaches every layer, not only the ones in the target
         /// sets.
         /// </summary>
-        private bool hmu = true;
+        private bool _cameraChangeLight = true;
     }
 }

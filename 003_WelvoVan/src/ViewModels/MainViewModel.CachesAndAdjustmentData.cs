@@ -299,14 +299,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         /// These multipliers are read and written through explicit backing fields instead of
         /// auto-properties.
         /// </summary>
-        public double ScaleMultiplier { get => hkb; set => hkb = value; }
-        public double ScaleXMultiplier { get => hkc; set => hkc = value; }
-        public double ScaleYMultiplier { get => hkd; set => hkd = value; }
+        public double ScaleMultiplier { get => _scaleMultiplier; set => _scaleMultiplier = value; }
+        public double ScaleXMultiplier { get => _scaleXMultiplier; set => _scaleXMultiplier = value; }
+        public double ScaleYMultiplier { get => _scaleYMultiplier; set => _scaleYMultiplier = value; }
         public double Rotation { get; set; }
         public double RotationX { get; set; }
         public double RotationY { get; set; }
         public double RotationZ { get; set; }
-        public double ScaleZ { get => hki; set => hki = value; }
+        public double ScaleZ { get => _scaleZ; set => _scaleZ = value; }
         public double PositionZ { get; set; }
         public bool HasKeyframedTransform { get; set; }
         public bool HasKeyframedDeform { get; set; }
@@ -321,8 +321,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         /// Nullable. Null means no crop keyframe track is attached.
         /// </summary>
         public CropKeyframeTrack? CropTrack { get; set; }
-        public double OpacityMultiplier { get => hku; set => hku = value; }
-        public double MotionScaleMultiplier { get => hkv; set => hkv = value; }
+        public double OpacityMultiplier { get => _opacityMultiplier; set => _opacityMultiplier = value; }
+        public double MotionScaleMultiplier { get => _motionScaleMultiplier; set => _motionScaleMultiplier = value; }
         public double MotionTranslateX { get; set; }
         public double MotionTranslateY { get; set; }
         public double MotionRotation { get; set; }
@@ -354,7 +354,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         /// should not assume it is non-null until it has been set.
         /// </summary>
         public string CreativeLook { get; set; }
-        public double CreativeLookIntensity { get => hlx; set => hlx = value; }
+        public double CreativeLookIntensity { get => _creativeLookIntensity; set => _creativeLookIntensity = value; }
         public string LutPath { get; set; }
         public string Filter { get; set; }
         public bool InvertColors { get; set; }
@@ -364,21 +364,21 @@ public partial class MainViewModel : ObservableObject, IDisposable
         /// Get-only, so callers can change the list's contents but can never swap in a different
         /// list instance.
         /// </summary>
-        public List<ClipEffect> Effects => hmd;
+        public List<ClipEffect> Effects => _effects;
         /// <summary>
         /// Settable string that callers can compare to decide whether cached output still matches
         /// these settings.
         /// </summary>
-        public string CacheSignature { get => hme; set => hme = value; }
+        public string CacheSignature { get => _cacheSignature; set => _cacheSignature = value; }
         /// <summary>
         /// Get-only set of clip IDs. HashSet ignores a Guid that is already present, so each
         /// adjustment clip is recorded at most once.
         /// </summary>
-        public HashSet<Guid> AppliedAdjustmentClipIds => hmf;
+        public HashSet<Guid> AppliedAdjustmentClipIds => _appliedAdjustmentClipIds;
         /// <summary>
         /// Get-only list. Unlike the ID set above, a List accepts the same clip more than once.
         /// </summary>
-        public List<TimelineClip> AppliedClips => hmg;
+        public List<TimelineClip> AppliedClips => _appliedClips;
 
         // 3D Camera
         public bool HasCamera3D { get; set; }
@@ -387,18 +387,18 @@ public partial class MainViewModel : ObservableObject, IDisposable
         /// themselves carry no on/off state.
         /// </summary>
         public double CameraPosX { get; set; }
-        public double CameraPosY { get => hmj; set => hmj = value; }
+        public double CameraPosY { get => _cameraPosY; set => _cameraPosY = value; }
         public double CameraPosZ { get; set; }
         public double CameraPitch { get; set; }
         public double CameraYaw { get; set; }
         public double CameraRoll { get; set; }
-        public double CameraFov { get => hmo; set => hmo = value; }
-        public double CameraFocalLength { get => hmp; set => hmp = value; }
+        public double CameraFov { get => _cameraFov; set => _cameraFov = value; }
+        public double CameraFocalLength { get => _cameraFocalLength; set => _cameraFocalLength = value; }
         public bool CameraDofEnabled { get; set; }
-        public double CameraFocusDistance { get => hmr; set => hmr = value; }
+        public double CameraFocusDistance { get => _cameraFocusDistance; set => _cameraFocusDistance = value; }
         public double CameraBlurAmount { get; set; }
-        public bool CameraChangeBlur { get => hmt; set => hmt = value; }
-        public bool CameraChangeLight { get => hmu; set => hmu = value; }
+        public bool CameraChangeBlur { get => _cameraChangeBlur; set => _cameraChangeBlur = value; }
+        public bool CameraChangeLight { get => _cameraChangeLight; set => _cameraChangeLight = value; }
 
         // 3D Scene
         public double ScenePitch { get; set; }
