@@ -34,7 +34,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         private double _cameraPosY = 800d;
         private double _cameraFov = 60d;
         private double _cameraFocalLength = 50d;
-        private double _cameraFocusDistance = 800d;
+        private double _cameraFocusDistance = CameraKeyframe.DefaultFocusDistance;
         private bool _cameraChangeBlur = true;
         /// <summary>
         /// Starts true, so a new adjustment reaches every layer, not only the ones in the target
