@@ -18,7 +18,7 @@ public partial class TimelineViewModel : ObservableObject
 {
     public void PasteAttributes()
     {
-        if (jje == null)
+        if (copiedClipSnapshot == null)
         {
             AppDialog.Show(Strings.DlgNoAttributesCopied, Strings.DlgCopyAttributes, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -36,7 +36,7 @@ public partial class TimelineViewModel : ObservableObject
         }
 
         // Show selective paste dialog
-        var dialog = new PasteAttributesDialog(jje, targets.Count) { Owner = Application.Current.MainWindow };
+        var dialog = new PasteAttributesDialog(copiedClipSnapshot, targets.Count) { Owner = Application.Current.MainWindow };
         if (dialog.ShowDialog() != true) return;
 
         // Capture before snapshots for undo
@@ -49,10 +49,10 @@ public partial class TimelineViewModel : ObservableObject
         // Apply selected attribute categories to all target clips
         foreach (var clip in targets)
         {
-            ApplySelectedAttributes(clip, jje, dialog);
+            ApplySelectedAttributes(clip, copiedClipSnapshot, dialog);
         }
         // The same snapshot object is handed to the undo action, which applies it again on redo.
-        var clipSnapshotForUndo = jje;
+        var clipSnapshotForUndo = copiedClipSnapshot;
 
         // One action covers every target and records which categories were pasted, so undo and
         // redo touch only those categories.

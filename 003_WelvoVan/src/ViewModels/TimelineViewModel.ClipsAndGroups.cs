@@ -199,8 +199,8 @@ namespace WelvoVan.ViewModels
 
         public bool IsRestoringSelection
         {
-            get => jjd;
-            private set => jjd = value;
+            get => isRestoringSelection;
+            private set => isRestoringSelection = value;
         }
 
         public void SelectClipProgrammatically(TimelineClip clip)
@@ -217,8 +217,8 @@ namespace WelvoVan.ViewModels
             // Re-entrancy guard. If setting selection flags triggers handlers that call SelectClip
             // again, the inner call returns without doing anything. The flag is cleared in finally
             // so an exception cannot leave selection blocked.
-            if (jjc) return;
-            jjc = true;
+            if (isUpdatingSelection) return;
+            isUpdatingSelection = true;
             try
             {
                 foreach (var track in Tracks)
@@ -246,7 +246,7 @@ namespace WelvoVan.ViewModels
             }
             finally
             {
-                jjc = false;
+                isUpdatingSelection = false;
             }
         }
 

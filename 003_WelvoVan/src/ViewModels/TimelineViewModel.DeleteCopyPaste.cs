@@ -619,7 +619,7 @@ namespace WelvoVan.ViewModels
             
             if (sourceClip == null) return;
 
-            jje = ClipSnapshot.Capture(sourceClip);
+            copiedClipSnapshot = ClipSnapshot.Capture(sourceClip);
             AppLogger.LogInfo("Copied attributes from clip: " + sourceClip.Name, "Timeline");
         }
     }

@@ -347,10 +347,10 @@ namespace WelvoVan.ViewModels
         {
             // Re-entrancy guard: clearing SelectedClip or the SelectionChanged callback can call back into this
             // method, and the guard stops that loop.
-            if (jjc)
+            if (isUpdatingSelection)
                 return;
 
-            jjc = true;
+            isUpdatingSelection = true;
             try
             {
             foreach (var track in Tracks)
@@ -367,7 +367,7 @@ namespace WelvoVan.ViewModels
             }
             finally
             {
-                jjc = false;
+                isUpdatingSelection = false;
             }
         }
 

@@ -175,7 +175,7 @@ public partial class TimelineViewModel : ObservableObject
         {
             // The flag is held while selection flags are set in bulk and is reset in finally even
             // if a handler throws.
-            jjc = true;
+            isUpdatingSelection = true;
             try
             {
                 foreach (var track in Tracks)
@@ -189,7 +189,7 @@ public partial class TimelineViewModel : ObservableObject
                 SelectedClip = insertedClips[0];
                 SelectionChanged?.Invoke();
             }
-            finally { jjc = false; }
+            finally { isUpdatingSelection = false; }
         }
 
         // The timeline length is refreshed after insertion because the new clip may end past the
@@ -360,7 +360,7 @@ public partial class TimelineViewModel : ObservableObject
         }
         else if (insertedClips.Count > 1)
         {
-            jjc = true;
+            isUpdatingSelection = true;
             try
             {
                 foreach (var track in Tracks)
@@ -372,7 +372,7 @@ public partial class TimelineViewModel : ObservableObject
                 SelectedClip = insertedClips[0];
                 SelectionChanged?.Invoke();
             }
-            finally { jjc = false; }
+            finally { isUpdatingSelection = false; }
         }
 
         UpdateTimelineDuration();

@@ -146,15 +146,15 @@ public partial class TimelineViewModel : ObservableObject
             _ = clip.UpdateFilmstripAsync(PixelsPerSecond, layer.Height * clip.ThumbnailHeightRatio);
     }
 
-    public ObservableCollection<TimelineMarker> Markers => jfj;
+    public ObservableCollection<TimelineMarker> Markers => _markers;
 
     /// <summary>
     /// The currently open clip for graphic editing (e.g. lower-third), if any.
     /// </summary>
     public TimelineClip? ActiveEditClip
     {
-        get => jfk;
-        private set => jfk = value;
+        get => activeEditClip;
+        private set => activeEditClip = value;
     }
 
     public void SetActiveEditClip(TimelineClip? clip)
@@ -164,13 +164,13 @@ public partial class TimelineViewModel : ObservableObject
         {
             // The clip's start and end are copied when the clip is opened; later moves of the clip
             // do not update these stored bounds.
-            jfl = clip.StartTime;
-            jfm = clip.EndTime;
+            activeEditClipStart = clip.StartTime;
+            activeEditClipEnd = clip.EndTime;
         }
         else
         {
-            jfl = TimeSpan.Zero;
-            jfm = TimeSpan.Zero;
+            activeEditClipStart = TimeSpan.Zero;
+            activeEditClipEnd = TimeSpan.Zero;
         }
     }
 
@@ -378,11 +378,11 @@ public partial class TimelineViewModel : ObservableObject
     public string FormattedTimelineDuration => Timecode.FromTimeSpan(TimelineDuration, ProjectFps);
 
     // 1. Tracks/Layers are now delegated to the active sequence
-    public ObservableCollection<TimelineLayer> Tracks => jhu;
+    public ObservableCollection<TimelineLayer> Tracks => _tracks;
 
     public ObservableCollection<TimelineLayer> Layers => Tracks;
 
-    public ObservableCollection<TimelineSequence> Timelines => jhv;
+    public ObservableCollection<TimelineSequence> Timelines => _timelines;
 
     /// <summary>
     /// True when there's at least two sequences open — i.e. closing the
@@ -406,8 +406,8 @@ public partial class TimelineViewModel : ObservableObject
 
     public event Action<TimelineSequence>? TimelineCreated
     {
-        add => jia += value;
-        remove => jia -= value;
+        add => sequenceCreated += value;
+        remove => sequenceCreated -= value;
     }
 
     public event Action<TimelineSequence>? TimelineClosed
@@ -418,8 +418,8 @@ public partial class TimelineViewModel : ObservableObject
 
     public event Action<TimelineSequence>? TimelineMetadataChanged
     {
-        add => jic += value;
-        remove => jic -= value;
+        add => sequenceMetadataChanged += value;
+        remove => sequenceMetadataChanged -= value;
     }
 
     /// <summary>
@@ -476,7 +476,7 @@ public partial class TimelineViewModel : ObservableObject
     /// </summary>
     public void NotifyTimelineCreated(TimelineSequence? sequence)
     {
-        jia?.Invoke(sequence);
+        sequenceCreated?.Invoke(sequence);
     }
 
     /// <summary>
@@ -495,7 +495,7 @@ public partial class TimelineViewModel : ObservableObject
     /// </summary>
     public void NotifyTimelineMetadataChanged(TimelineSequence? sequence)
     {
-        jic?.Invoke(sequence);
+        sequenceMetadataChanged?.Invoke(sequence);
     }
 
     /// <summary>
@@ -506,7 +506,7 @@ public partial class TimelineViewModel : ObservableObject
         if (ActiveTimeline is null) return;
         // While a switch is repopulating Tracks, saving would write the half-cleared collection
         // back into the outgoing sequence.
-        if (jiy) return; // Bypassed when actively switching to prevent modification loop corruption
+        if (isSwitchingTimeline) return; // Bypassed when actively switching to prevent modification loop corruption
         
         // The sequence's lists are replaced in full, so anything added straight to the sequence
         // model since the last save is lost.
@@ -575,7 +575,7 @@ public partial class TimelineViewModel : ObservableObject
         // BEFORE we switch — otherwise SwitchToTimeline's
         // SwitchTimelineSurface call has no canvas to swap to and the
         // new sequence ends up drawing into a stub.
-        jia?.Invoke(newSeq);
+        sequenceCreated?.Invoke(newSeq);
 
         SwitchToTimeline(newSeq);
 
@@ -619,7 +619,7 @@ public partial class TimelineViewModel : ObservableObject
             
             // Guarding the Clear and Add calls stops the collection-change handlers from saving
             // into the sequence while the collection is half built.
-            jiy = true; // Breaks the cascade loop
+            isSwitchingTimeline = true; // Breaks the cascade loop
             try
             {
                 Tracks.Clear();
@@ -635,7 +635,7 @@ public partial class TimelineViewModel : ObservableObject
             {
                 // The guard is cleared in a finally block, so a failure part-way through the
                 // rebuild cannot leave later saves disabled.
-                jiy = false;
+                isSwitchingTimeline = false;
             }
 
             Markers.Clear();

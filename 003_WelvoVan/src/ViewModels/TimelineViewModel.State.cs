@@ -16,23 +16,23 @@ public partial class TimelineViewModel
     // Joined to the fields and events of TimelineViewModel.cs / TimelineViewModel.EventsAndOverlaps.cs.
     private Comparison<TimelineClip> crossfadeWorkComparison => clipStartComparison;
 
-    private Action<TimelineSequence>? jia;
-    private Action<TimelineSequence>? jic;
-    private readonly ObservableCollection<TimelineMarker> jfj = new();
-    private readonly ObservableCollection<TimelineLayer> jhu = new();
-    private readonly ObservableCollection<TimelineSequence> jhv = new();
-    private TimelineClip? jfk;
+    private Action<TimelineSequence>? sequenceCreated;
+    private Action<TimelineSequence>? sequenceMetadataChanged;
+    private readonly ObservableCollection<TimelineMarker> _markers = new();
+    private readonly ObservableCollection<TimelineLayer> _tracks = new();
+    private readonly ObservableCollection<TimelineSequence> _timelines = new();
+    private TimelineClip? activeEditClip;
     private TimelineClip? anchorClip;
-    private ClipSnapshot? jje;
+    private ClipSnapshot? copiedClipSnapshot;
     /// <summary>Span of the clip opened for graphic editing, taken when it was opened.</summary>
-    private TimeSpan jfl, jfm;
+    private TimeSpan activeEditClipStart, activeEditClipEnd;
     /// <summary>Set while the playhead is written without notifying seek listeners.</summary>
-    private bool jfb;
+    private bool isSilentPlayheadWrite;
     /// <summary>Set while Tracks is rebuilt by a timeline switch.</summary>
-    private bool jiy;
+    private bool isSwitchingTimeline;
     /// <summary>Re-entrancy guard of the clip selection.</summary>
-    private bool jjc;
-    private bool jjd;
+    private bool isUpdatingSelection;
+    private bool isRestoringSelection;
     private bool suppressOverlapUpdate;
     private long lastDragPreviewRefreshMs;
     private readonly List<TimelineClip> activeCrossfadePins = new();
@@ -41,9 +41,9 @@ public partial class TimelineViewModel
     private readonly Dictionary<TimelineLayer, string> _trackNameBeforeEdit = new();
     private TimeSpan? _snapAnchorTime, _snapClipAnchorTime, _snapTrimAnchorTime;
 
-    private bool _isInitializing => jfb;
-    private TimeSpan MsaaPreviewStart => jfl;
-    private TimeSpan MsaaPreviewEnd => jfm;
+    private bool _isInitializing => isSilentPlayheadWrite;
+    private TimeSpan MsaaPreviewStart => activeEditClipStart;
+    private TimeSpan MsaaPreviewEnd => activeEditClipEnd;
     private const string LogCategory = "Timeline";
 
     private const string DefaultPlayheadPlacementMode = "Center";
@@ -54,7 +54,7 @@ public partial class TimelineViewModel
 
     private Action<TimeSpan>? OnTimelineSeek => PlayheadMoved;
     // A rename is a metadata change: the tab strip and the nest items in the pool follow it.
-    private Action<TimelineSequence>? TimelineRenamed => jic;
+    private Action<TimelineSequence>? TimelineRenamed => sequenceMetadataChanged;
 
     [ObservableProperty] private double projectFps = 25.0;
     public double TimelineDurationMs => TimelineDuration.TotalMilliseconds;

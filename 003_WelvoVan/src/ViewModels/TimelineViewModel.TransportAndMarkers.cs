@@ -210,8 +210,8 @@ public partial class TimelineViewModel : ObservableObject
             if (e.NewItems != null) foreach (TimelineLayer t in e.NewItems) HookTrack(t);
             if (e.OldItems != null) foreach (TimelineLayer t in e.OldItems) UnhookTrack(t);
 
-            // While jiy is set, layer list changes rewire events but skip the project refresh.
-            if (!jiy)
+            // While isSwitchingTimeline is set, layer list changes rewire events but skip the project refresh.
+            if (!isSwitchingTimeline)
                 NotifyClipModified();
         };
 
@@ -474,11 +474,11 @@ public partial class TimelineViewModel : ObservableObject
         }
         else
         {
-            // jfb marks the write as silent; the finally resets it even if a property-change
+            // isSilentPlayheadWrite marks the write as silent; the finally resets it even if a property-change
             // handler throws.
-            jfb = true;
+            isSilentPlayheadWrite = true;
             try { PlayheadPosition = position; }
-            finally { jfb = false; }
+            finally { isSilentPlayheadWrite = false; }
         }
     }
 
