@@ -25,16 +25,16 @@ namespace WelvoVan.ViewModels
         public partial class TrackSpaceEvent
         {
             /// <summary>ID of the clip immediately to the right (for clip_spaces). Null = no adjacent clip.</summary>
-            public Guid? NextClipId { get => jov; set => jov = value; }
+            public Guid? NextClipId { get => nextClipId; set => nextClipId = value; }
 
             // Space transition/easing are owned by TimelineTransition, not TimelineTrackSpace.
             // TrackSpaceEvent is kept as a lightweight collision-detection helper only.
-            public bool HasCrossfade { get => jow; set => jow = value; }
+            public bool HasCrossfade { get => hasCrossfade; set => hasCrossfade = value; }
             /// <summary>Duration of the crossfade. Only meaningful when HasCrossfade is true.</summary>
-            public TimeSpan CrossfadeDuration { get => jox; set => jox = value; }
+            public TimeSpan CrossfadeDuration { get => crossfadeDuration; set => crossfadeDuration = value; }
             /// <summary>Transition type for the overlap (Fade, Wipe, etc.). Only meaningful when HasCrossfade is true.</summary>
-            public string CrossfadeTransition { get => joy; set => joy = value; }
-            public string CrossfadeEasing { get => joz; set => joz = value; }
+            public string CrossfadeTransition { get => crossfadeTransition; set => crossfadeTransition = value; }
+            public string CrossfadeEasing { get => crossfadeEasing; set => crossfadeEasing = value; }
         }
 
         /// <summary>

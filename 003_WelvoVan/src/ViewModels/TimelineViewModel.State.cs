@@ -97,10 +97,10 @@ public partial class TimelineViewModel
 
     public partial class TrackSpaceEvent
     {
-        private Guid? jov;
-        private bool jow;
-        private TimeSpan jox;
-        private string? joy, joz;
+        private Guid? nextClipId;
+        private bool hasCrossfade;
+        private TimeSpan crossfadeDuration;
+        private string? crossfadeTransition, crossfadeEasing;
     }
 }
 
