@@ -78,7 +78,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             
             // Motion keyframes for live scrub
             digest = FnvMix(digest, clip.HasMotionKeyframes);
-            // A6 (Wave 4): keyframe count/time/value must invalidate (sample array is in-place)
+            // Keyframe count/time/value must invalidate (sample array is in-place)
             digest = FnvMix(digest, clip.MotionTrack?.Keyframes.Count ?? 0);
             // The keyframe samples are edited in place, so the track reference never changes. The
             // count and the per-keyframe signature are what make an edit show up here.
