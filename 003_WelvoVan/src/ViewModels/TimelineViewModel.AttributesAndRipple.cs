@@ -355,7 +355,7 @@ public partial class TimelineViewModel : ObservableObject
     }
 
     // ===================================================================
-    // Ripple Delete (V2) — marker-based session
+    // Ripple Delete — marker-based session
     // ===================================================================
 
     /// <summary>Registers a pending ripple session created by the "Mark Ripple" context menu.</summary>
