@@ -237,7 +237,7 @@ namespace WelvoVan.ViewModels
                 if (MediaWidth > 0 && MediaHeight > 0 && CanvasWidth > 0 && CanvasHeight > 0)
                 {
                     double mediaAspect = MediaWidth / MediaHeight;
-                    double canvasAspect = (double)CanvasWidth / (double)CanvasHeight;
+                    double canvasAspect = (double)CanvasWidth / CanvasHeight;
                     double diff = Math.Abs(mediaAspect - canvasAspect) / canvasAspect;
                     if (diff > 0.0001 && diff < 0.025)
                     {
