@@ -244,10 +244,10 @@ namespace WelvoVan.Models
         public bool RippleDelete { get; set; } = false;
 
         /// <summary>
-        /// When enabled, plain mouse-wheel over the timeline body zooms (+/-). Inverted from
-        /// the v1 default — wheel zoom is now opt-out. Off falls back to v1 D-14 wheel-scroll
+        /// When enabled, plain mouse-wheel over the timeline body zooms (+/-); wheel zoom is
+        /// opt-out. Off falls back to the plain wheel-scroll
         /// + new Alt+wheel timeline-zoom passthrough (TimelineView.xaml.cs MouseWheel
-        /// handler). Added in v8.
+        /// handler).
         /// </summary>
         public bool ScrollWheelZooms { get; set; } = true;
 
@@ -378,7 +378,7 @@ namespace WelvoVan.Models
 
         /// <summary>
         /// Default per-clip volume applied to newly added timeline clips.
-        /// v8.1: Default moved from 0.75 to 1.0 (unity gain).
+        /// The default is 1.0 (unity gain).
         /// </summary>
         public double DefaultClipVolume { get; set; } = 1.0;
 
@@ -434,7 +434,7 @@ namespace WelvoVan.Models
         public bool ConfirmOnExit { get; set; } = true;
 
         // -----------------------------------------------------------------
-        // v8.1 Theme 6: Preferences window
+        // Preferences window
         // -----------------------------------------------------------------
         /// <summary>Preferences window width, restored on open.</summary>
         public int PreferencesWindowWidth { get; set; }
