@@ -12,40 +12,40 @@ public partial class TimelineClip : ObservableObject, IDisposable
     /// </summary>
     public double Pan
     {
-        get => sdd;
-        set => SetProperty(ref sdd, value, nameof(Pan));
+        get => _pan;
+        set => SetProperty(ref _pan, value, nameof(Pan));
     }
 
     public bool IsVideoMuted
     {
-        get => sde;
-        set => SetProperty(ref sde, value, nameof(IsVideoMuted));
+        get => _isVideoMuted;
+        set => SetProperty(ref _isVideoMuted, value, nameof(IsVideoMuted));
     }
 
     public bool IsAudioMuted
     {
-        get => sdf;
-        set => SetProperty(ref sdf, value, nameof(IsAudioMuted));
+        get => _isAudioMuted;
+        set => SetProperty(ref _isAudioMuted, value, nameof(IsAudioMuted));
     }
 
     public int ZIndex
     {
-        get => sdg;
-        set => SetProperty(ref sdg, value, nameof(ZIndex));
+        get => _zIndex;
+        set => SetProperty(ref _zIndex, value, nameof(ZIndex));
     }
 
     public DeformKeyframeTrack? DeformTrack
     {
-        get => sdj;
+        get => _deformTrack;
         set
         {
             // The value is compared before any event is raised, so setting the same track again
             // raises no changing or changed events.
-            if (EqualityComparer<DeformKeyframeTrack?>.Default.Equals(sdj, value))
+            if (EqualityComparer<DeformKeyframeTrack?>.Default.Equals(_deformTrack, value))
                 return;
             OnPropertyChanging(nameof(DeformTrack));
             OnPropertyChanging(nameof(HasDeformKeyframes));
-            sdj = value;
+            _deformTrack = value;
             OnPropertyChanged(nameof(DeformTrack));
             OnPropertyChanged(nameof(HasDeformKeyframes));
         }
@@ -53,17 +53,17 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public CropKeyframeTrack? CropTrack
     {
-        get => sdk;
+        get => _cropTrack;
         set
         {
-            if (EqualityComparer<CropKeyframeTrack?>.Default.Equals(sdk, value))
+            if (EqualityComparer<CropKeyframeTrack?>.Default.Equals(_cropTrack, value))
                 return;
             OnPropertyChanging(nameof(CropTrack));
             OnPropertyChanging(nameof(HasCropKeyframes));
             // HasCrop depends on both the track and the static values, so it is raised from here
             // and from every crop value setter.
             OnPropertyChanging(nameof(HasCrop));
-            sdk = value;
+            _cropTrack = value;
             OnPropertyChanged(nameof(CropTrack));
             OnPropertyChanged(nameof(HasCropKeyframes));
             OnPropertyChanged(nameof(HasCrop));
@@ -72,13 +72,13 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double CropLeft
     {
-        get => sdl;
+        get => _cropLeft;
         set
         {
             // Crop edges, radius and feather are clamped to 0..100. Setting 150 stores 100, and
             // setting -5 stores 0. SetProperty compares against the clamped value, so setting 150
             // again when 100 is stored raises nothing.
-            if (SetProperty(ref sdl, Math.Clamp(value, 0, 100), nameof(CropLeft)))
+            if (SetProperty(ref _cropLeft, Math.Clamp(value, 0, 100), nameof(CropLeft)))
             {
                 OnPropertyChanged(nameof(HasCrop));
                 OnPropertyChanged(nameof(HasCropKeyframes));
@@ -88,10 +88,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double CropTop
     {
-        get => sdm;
+        get => _cropTop;
         set
         {
-            if (SetProperty(ref sdm, Math.Clamp(value, 0, 100), nameof(CropTop)))
+            if (SetProperty(ref _cropTop, Math.Clamp(value, 0, 100), nameof(CropTop)))
             {
                 OnPropertyChanged(nameof(HasCrop));
                 OnPropertyChanged(nameof(HasCropKeyframes));
@@ -101,10 +101,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double CropRight
     {
-        get => sdn;
+        get => _cropRight;
         set
         {
-            if (SetProperty(ref sdn, Math.Clamp(value, 0, 100), nameof(CropRight)))
+            if (SetProperty(ref _cropRight, Math.Clamp(value, 0, 100), nameof(CropRight)))
             {
                 OnPropertyChanged(nameof(HasCrop));
                 OnPropertyChanged(nameof(HasCropKeyframes));
@@ -114,10 +114,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double CropBottom
     {
-        get => sdo;
+        get => _cropBottom;
         set
         {
-            if (SetProperty(ref sdo, Math.Clamp(value, 0, 100), nameof(CropBottom)))
+            if (SetProperty(ref _cropBottom, Math.Clamp(value, 0, 100), nameof(CropBottom)))
             {
                 OnPropertyChanged(nameof(HasCrop));
                 OnPropertyChanged(nameof(HasCropKeyframes));
@@ -127,10 +127,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double CropCornerRadius
     {
-        get => sdp;
+        get => _cropCornerRadius;
         set
         {
-            if (SetProperty(ref sdp, Math.Clamp(value, 0, 100), nameof(CropCornerRadius)))
+            if (SetProperty(ref _cropCornerRadius, Math.Clamp(value, 0, 100), nameof(CropCornerRadius)))
             {
                 OnPropertyChanged(nameof(HasCrop));
                 OnPropertyChanged(nameof(HasCropKeyframes));
@@ -140,11 +140,11 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double CropRotation
     {
-        get => sdq;
+        get => _cropRotation;
         set
         {
             // Rotation is clamped to -360..360, so 400 is stored as 360 and not wrapped to 40.
-            if (SetProperty(ref sdq, Math.Clamp(value, -360, 360), nameof(CropRotation)))
+            if (SetProperty(ref _cropRotation, Math.Clamp(value, -360, 360), nameof(CropRotation)))
             {
                 OnPropertyChanged(nameof(HasCrop));
                 OnPropertyChanged(nameof(HasCropKeyframes));
@@ -154,10 +154,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double CropFeather
     {
-        get => sji;
+        get => _cropFeather;
         set
         {
-            if (SetProperty(ref sji, Math.Clamp(value, 0, 100), nameof(CropFeather)))
+            if (SetProperty(ref _cropFeather, Math.Clamp(value, 0, 100), nameof(CropFeather)))
             {
                 OnPropertyChanged(nameof(HasCrop));
                 OnPropertyChanged(nameof(HasCropKeyframes));
@@ -178,14 +178,14 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public MotionKeyframeTrack? MotionTrack
     {
-        get => sdi;
+        get => _motionTrack;
         set
         {
-            if (EqualityComparer<MotionKeyframeTrack?>.Default.Equals(sdi, value))
+            if (EqualityComparer<MotionKeyframeTrack?>.Default.Equals(_motionTrack, value))
                 return;
             OnPropertyChanging(nameof(MotionTrack));
             OnPropertyChanging(nameof(HasMotionKeyframes));
-            sdi = value;
+            _motionTrack = value;
             // Called after the field is assigned but before the change notifications, so the
             // attach step sees the new track and listeners see its result.
             OnMotionTrackAttached(value);
@@ -197,19 +197,19 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public GraphicClipData? GraphicData
     {
-        get => sdr;
+        get => _graphicData;
         set
         {
-            if (EqualityComparer<GraphicClipData?>.Default.Equals(sdr, value))
+            if (EqualityComparer<GraphicClipData?>.Default.Equals(_graphicData, value))
                 return;
             OnPropertyChanging(nameof(GraphicData));
             // Unhooks from the old instance before replacing it. Without this, the old object
             // would keep raising changes into this clip and keep it alive.
-            if (sdr is not null)
-                sdr.PropertyChanged -= GraphicData_PropertyChanged;
-            sdr = value;
-            if (sdr is not null)
-                sdr.PropertyChanged += GraphicData_PropertyChanged;
+            if (_graphicData is not null)
+                _graphicData.PropertyChanged -= GraphicData_PropertyChanged;
+            _graphicData = value;
+            if (_graphicData is not null)
+                _graphicData.PropertyChanged += GraphicData_PropertyChanged;
             // Runs after the handler is attached and before GraphicData's change is raised, so
             // listeners see the new data already wired up.
             OnGraphicDataAttached(value);
@@ -219,14 +219,14 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public bool IsAdjustmentClip
     {
-        get => sds;
+        get => _isAdjustmentClip;
         set
         {
-            if (EqualityComparer<bool>.Default.Equals(sds, value))
+            if (EqualityComparer<bool>.Default.Equals(_isAdjustmentClip, value))
                 return;
             OnPropertyChanging(nameof(IsAdjustmentClip));
             OnPropertyChanging(nameof(HasMotion));
-            sds = value;
+            _isAdjustmentClip = value;
             OnPropertyChanged(nameof(IsAdjustmentClip));
             OnPropertyChanged(nameof(HasMotion));
             // These derived values depend on IsAdjustmentClip, but they have no OnPropertyChanging
@@ -260,10 +260,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
     /// <summary>3D group color (#RRGGBB) shared across the group; set on each member.</summary>
     public string? Space3DGroupColor
     {
-        get => sfz;
+        get => _space3DGroupColor;
         set
         {
-            if (SetProperty(ref sfz, value, nameof(Space3DGroupColor)))
+            if (SetProperty(ref _space3DGroupColor, value, nameof(Space3DGroupColor)))
             {
                 OnPropertyChanged(nameof(EffectiveGroupColor));
                 OnPropertyChanged(nameof(HasSpace3DGroup));
@@ -275,10 +275,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
     /// <summary>Adjustment clip this visual clip gets latched to as a 3D child.</summary>
     public Guid? Space3DParentId
     {
-        get => sga;
+        get => _space3DParentId;
         set
         {
-            if (SetProperty(ref sga, value, nameof(Space3DParentId)))
+            if (SetProperty(ref _space3DParentId, value, nameof(Space3DParentId)))
             {
                 OnPropertyChanged(nameof(HasSpace3DGroup));
                 OnPropertyChanged(nameof(IsGrouped));
@@ -326,10 +326,10 @@ public partial class TimelineClip : ObservableObject, IDisposable
     /// <summary>Turns this clip into a 3D group lift key.</summary>
     public bool IsSpace3D
     {
-        get => sdt;
+        get => _isSpace3D;
         set
         {
-            if (SetProperty(ref sdt, value, nameof(IsSpace3D)))
+            if (SetProperty(ref _isSpace3D, value, nameof(IsSpace3D)))
             {
                 OnPropertyChanged(nameof(Is3DSwitchOn));
                 OnPropertyChanged(nameof(HasMotion));
@@ -345,39 +345,39 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double Space3DDepth
     {
-        get => sdx;
+        get => _space3DPosY;
         set
         {
             // Depth has no field of its own for reading: the getter returns the Space3DPosY field,
             // and this setter forwards the value to Space3DPosY, so Depth and PosY always read the
             // same number.
-            SetProperty(ref sdu, value, nameof(Space3DDepth));
+            SetProperty(ref _space3DDepth, value, nameof(Space3DDepth));
             Space3DPosY = value;
         }
     }
 
     public double Space3DScale
     {
-        get => sdv;
-        set => SetProperty(ref sdv, value, nameof(Space3DScale));
+        get => _space3DScale;
+        set => SetProperty(ref _space3DScale, value, nameof(Space3DScale));
     }
 
     public double Space3DPosX
     {
-        get => sdw;
-        set => SetProperty(ref sdw, value, nameof(Space3DPosX));
+        get => _space3DPosX;
+        set => SetProperty(ref _space3DPosX, value, nameof(Space3DPosX));
     }
 
     public double Space3DPosY
     {
-        get => sdx;
+        get => _space3DPosY;
         set
         {
-            if (SetProperty(ref sdx, value, nameof(Space3DPosY)))
+            if (SetProperty(ref _space3DPosY, value, nameof(Space3DPosY)))
             {
                 // Keeps the depth field in step with PosY and raises Depth's change as well, so
                 // bindings on either name refresh when only one is set.
-                sdu = value;
+                _space3DDepth = value;
                 OnPropertyChanged(nameof(Space3DDepth));
             }
         }
@@ -385,26 +385,26 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double Space3DPosZ
     {
-        get => sep;
-        set => SetProperty(ref sep, value, nameof(Space3DPosZ));
+        get => _space3DPosZ;
+        set => SetProperty(ref _space3DPosZ, value, nameof(Space3DPosZ));
     }
 
     public double Space3DRotationX
     {
-        get => sdy;
-        set => SetProperty(ref sdy, value, nameof(Space3DRotationX));
+        get => _space3DRotationX;
+        set => SetProperty(ref _space3DRotationX, value, nameof(Space3DRotationX));
     }
 
     public double Space3DRotationY
     {
-        get => sdz;
-        set => SetProperty(ref sdz, value, nameof(Space3DRotationY));
+        get => _space3DRotationY;
+        set => SetProperty(ref _space3DRotationY, value, nameof(Space3DRotationY));
     }
 
     public double Space3DRotationZ
     {
-        get => sea;
-        set => SetProperty(ref sea, value, nameof(Space3DRotationZ));
+        get => _space3DRotationZ;
+        set => SetProperty(ref _space3DRotationZ, value, nameof(Space3DRotationZ));
     }
 
     public double Space3DDepthRangeLimit
@@ -420,14 +420,14 @@ public partial class TimelineClip : ObservableObject, IDisposable
         // The setter stores at least 10, but the getter treats 10 or less as unset. Setting 5 or
         // -5 stores 10 and reads back as 2000, while setting 11 reads back as 11. An unset field
         // (0) also reads as 2000.
-        get => seb > 10 ? seb : 2000;
-        set => SetProperty(ref seb, Math.Max(10, Math.Abs(value)), nameof(PositionXRangeLimit));
+        get => _positionXRangeLimit > 10 ? _positionXRangeLimit : 2000;
+        set => SetProperty(ref _positionXRangeLimit, Math.Max(10, Math.Abs(value)), nameof(PositionXRangeLimit));
     }
 
     public double PositionYRangeLimit
     {
-        get => sec > 10 ? sec : 2000;
-        set => SetProperty(ref sec, Math.Max(10, Math.Abs(value)), nameof(PositionYRangeLimit));
+        get => _positionYRangeLimit > 10 ? _positionYRangeLimit : 2000;
+        set => SetProperty(ref _positionYRangeLimit, Math.Max(10, Math.Abs(value)), nameof(PositionYRangeLimit));
     }
 
     public double ScaleRangeLimit
@@ -435,103 +435,103 @@ public partial class TimelineClip : ObservableObject, IDisposable
         // The setter stores at least 0.5, and anything above 0.1 is kept, so setting 0.2 reads
         // back as 0.5. Only an unset field (0) falls back to 10.0. Negative input is made positive
         // first: -3 stores 3.
-        get => sed > 0.1 ? sed : 10.0;
-        set => SetProperty(ref sed, Math.Max(0.5, Math.Abs(value)), nameof(ScaleRangeLimit));
+        get => _scaleRangeLimit > 0.1 ? _scaleRangeLimit : 10.0;
+        set => SetProperty(ref _scaleRangeLimit, Math.Max(0.5, Math.Abs(value)), nameof(ScaleRangeLimit));
     }
 
     public double ScaleXRangeLimit
     {
-        get => see > 0.1 ? see : 10.0;
-        set => SetProperty(ref see, Math.Max(0.5, Math.Abs(value)), nameof(ScaleXRangeLimit));
+        get => _scaleXRangeLimit > 0.1 ? _scaleXRangeLimit : 10.0;
+        set => SetProperty(ref _scaleXRangeLimit, Math.Max(0.5, Math.Abs(value)), nameof(ScaleXRangeLimit));
     }
 
     public double ScaleYRangeLimit
     {
-        get => sef > 0.1 ? sef : 10.0;
-        set => SetProperty(ref sef, Math.Max(0.5, Math.Abs(value)), nameof(ScaleYRangeLimit));
+        get => _scaleYRangeLimit > 0.1 ? _scaleYRangeLimit : 10.0;
+        set => SetProperty(ref _scaleYRangeLimit, Math.Max(0.5, Math.Abs(value)), nameof(ScaleYRangeLimit));
     }
 
     public double RotationRangeLimit
     {
-        get => seg > 10 ? seg : 1000.0;
-        set => SetProperty(ref seg, Math.Max(10, Math.Abs(value)), nameof(RotationRangeLimit));
+        get => _rotationRangeLimit > 10 ? _rotationRangeLimit : 1000.0;
+        set => SetProperty(ref _rotationRangeLimit, Math.Max(10, Math.Abs(value)), nameof(RotationRangeLimit));
     }
 
     public double ScaleZRangeLimit
     {
-        get => seh > 0.1 ? seh : 10.0;
-        set => SetProperty(ref seh, Math.Max(0.5, Math.Abs(value)), nameof(ScaleZRangeLimit));
+        get => _scaleZRangeLimit > 0.1 ? _scaleZRangeLimit : 10.0;
+        set => SetProperty(ref _scaleZRangeLimit, Math.Max(0.5, Math.Abs(value)), nameof(ScaleZRangeLimit));
     }
 
     public double RotationXRangeLimit
     {
-        get => sei > 10 ? sei : 1000.0;
-        set => SetProperty(ref sei, Math.Max(10, Math.Abs(value)), nameof(RotationXRangeLimit));
+        get => _rotationXRangeLimit > 10 ? _rotationXRangeLimit : 1000.0;
+        set => SetProperty(ref _rotationXRangeLimit, Math.Max(10, Math.Abs(value)), nameof(RotationXRangeLimit));
     }
 
     public double RotationYRangeLimit
     {
-        get => sej > 10 ? sej : 1000.0;
-        set => SetProperty(ref sej, Math.Max(10, Math.Abs(value)), nameof(RotationYRangeLimit));
+        get => _rotationYRangeLimit > 10 ? _rotationYRangeLimit : 1000.0;
+        set => SetProperty(ref _rotationYRangeLimit, Math.Max(10, Math.Abs(value)), nameof(RotationYRangeLimit));
     }
 
     public double RotationZRangeLimit
     {
-        get => sek > 10 ? sek : 1000.0;
-        set => SetProperty(ref sek, Math.Max(10, Math.Abs(value)), nameof(RotationZRangeLimit));
+        get => _rotationZRangeLimit > 10 ? _rotationZRangeLimit : 1000.0;
+        set => SetProperty(ref _rotationZRangeLimit, Math.Max(10, Math.Abs(value)), nameof(RotationZRangeLimit));
     }
 
     public double Space3DScaleRangeLimit
     {
-        get => sel > 0.1 ? sel : 2.0;
-        set => SetProperty(ref sel, Math.Max(0.5, Math.Abs(value)), nameof(Space3DScaleRangeLimit));
+        get => _space3DScaleRangeLimit > 0.1 ? _space3DScaleRangeLimit : 2.0;
+        set => SetProperty(ref _space3DScaleRangeLimit, Math.Max(0.5, Math.Abs(value)), nameof(Space3DScaleRangeLimit));
     }
 
     public double Space3DPosXRangeLimit
     {
-        get => sem > 10 ? sem : 1920.0;
-        set => SetProperty(ref sem, Math.Max(10, Math.Abs(value)), nameof(Space3DPosXRangeLimit));
+        get => _space3DPosXRangeLimit > 10 ? _space3DPosXRangeLimit : 1920.0;
+        set => SetProperty(ref _space3DPosXRangeLimit, Math.Max(10, Math.Abs(value)), nameof(Space3DPosXRangeLimit));
     }
 
     public double Space3DPosYRangeLimit
     {
-        get => sen > 10 ? sen : 5000.0;
+        get => _space3DPosYRangeLimit > 10 ? _space3DPosYRangeLimit : 5000.0;
         // The minimum stored here is 100, above the fallback threshold of 10, so small inputs read
         // back as 100, not 5000. Setting 50 stores and returns 100. Only an unset field returns
         // 5000.
-        set => SetProperty(ref sen, Math.Max(100, Math.Abs(value)), nameof(Space3DPosYRangeLimit));
+        set => SetProperty(ref _space3DPosYRangeLimit, Math.Max(100, Math.Abs(value)), nameof(Space3DPosYRangeLimit));
     }
 
     public double Space3DPosZRangeLimit
     {
-        get => seo > 10 ? seo : 5000.0;
-        set => SetProperty(ref seo, Math.Max(100, Math.Abs(value)), nameof(Space3DPosZRangeLimit));
+        get => _space3DPosZRangeLimit > 10 ? _space3DPosZRangeLimit : 5000.0;
+        set => SetProperty(ref _space3DPosZRangeLimit, Math.Max(100, Math.Abs(value)), nameof(Space3DPosZRangeLimit));
     }
 
     public double Space3DRotationXRangeLimit
     {
-        get => ser > 10 ? ser : 1000.0;
-        set => SetProperty(ref ser, Math.Max(10, Math.Abs(value)), nameof(Space3DRotationXRangeLimit));
+        get => _space3DRotationXRangeLimit > 10 ? _space3DRotationXRangeLimit : 1000.0;
+        set => SetProperty(ref _space3DRotationXRangeLimit, Math.Max(10, Math.Abs(value)), nameof(Space3DRotationXRangeLimit));
     }
 
     public double Space3DRotationYRangeLimit
     {
-        get => ses > 10 ? ses : 1000.0;
-        set => SetProperty(ref ses, Math.Max(10, Math.Abs(value)), nameof(Space3DRotationYRangeLimit));
+        get => _space3DRotationYRangeLimit > 10 ? _space3DRotationYRangeLimit : 1000.0;
+        set => SetProperty(ref _space3DRotationYRangeLimit, Math.Max(10, Math.Abs(value)), nameof(Space3DRotationYRangeLimit));
     }
 
     public double Space3DRotationZRangeLimit
     {
-        get => seu > 10 ? seu : 1000.0;
-        set => SetProperty(ref seu, Math.Max(10, Math.Abs(value)), nameof(Space3DRotationZRangeLimit));
+        get => _space3DRotationZRangeLimit > 10 ? _space3DRotationZRangeLimit : 1000.0;
+        set => SetProperty(ref _space3DRotationZRangeLimit, Math.Max(10, Math.Abs(value)), nameof(Space3DRotationZRangeLimit));
     }
 
     public Space3DKeyframeTrack? Space3DTrack
     {
-        get => sgc;
+        get => _space3DTrack;
         set
         {
-            if (SetProperty(ref sgc, value, nameof(Space3DTrack)))
+            if (SetProperty(ref _space3DTrack, value, nameof(Space3DTrack)))
             {
                 OnPropertyChanged(nameof(HasMotion));
                 OnPropertyChanged(nameof(HasSpace3DKeyframes));
@@ -589,190 +589,190 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public double ScenePitchRangeLimit
     {
-        get => sev > 10 ? sev : 1000.0;
-        set => SetProperty(ref sev, Math.Max(10, Math.Abs(value)), nameof(ScenePitchRangeLimit));
+        get => _scenePitchRangeLimit > 10 ? _scenePitchRangeLimit : 1000.0;
+        set => SetProperty(ref _scenePitchRangeLimit, Math.Max(10, Math.Abs(value)), nameof(ScenePitchRangeLimit));
     }
 
     public double SceneYawRangeLimit
     {
-        get => sew > 10 ? sew : 1000.0;
-        set => SetProperty(ref sew, Math.Max(10, Math.Abs(value)), nameof(SceneYawRangeLimit));
+        get => _sceneYawRangeLimit > 10 ? _sceneYawRangeLimit : 1000.0;
+        set => SetProperty(ref _sceneYawRangeLimit, Math.Max(10, Math.Abs(value)), nameof(SceneYawRangeLimit));
     }
 
     public double SceneRollRangeLimit
     {
-        get => sex > 10 ? sex : 1000.0;
-        set => SetProperty(ref sex, Math.Max(10, Math.Abs(value)), nameof(SceneRollRangeLimit));
+        get => _sceneRollRangeLimit > 10 ? _sceneRollRangeLimit : 1000.0;
+        set => SetProperty(ref _sceneRollRangeLimit, Math.Max(10, Math.Abs(value)), nameof(SceneRollRangeLimit));
     }
 
     public double CameraPitchRangeLimit
     {
-        get => sey > 10 ? sey : 1000.0;
-        set => SetProperty(ref sey, Math.Max(10, Math.Abs(value)), nameof(CameraPitchRangeLimit));
+        get => _cameraPitchRangeLimit > 10 ? _cameraPitchRangeLimit : 1000.0;
+        set => SetProperty(ref _cameraPitchRangeLimit, Math.Max(10, Math.Abs(value)), nameof(CameraPitchRangeLimit));
     }
 
     public double CameraYawRangeLimit
     {
-        get => sez > 10 ? sez : 1000.0;
-        set => SetProperty(ref sez, Math.Max(10, Math.Abs(value)), nameof(CameraYawRangeLimit));
+        get => _cameraYawRangeLimit > 10 ? _cameraYawRangeLimit : 1000.0;
+        set => SetProperty(ref _cameraYawRangeLimit, Math.Max(10, Math.Abs(value)), nameof(CameraYawRangeLimit));
     }
 
     public double CameraRollRangeLimit
     {
-        get => sfa > 10 ? sfa : 1000.0;
-        set => SetProperty(ref sfa, Math.Max(10, Math.Abs(value)), nameof(CameraRollRangeLimit));
+        get => _cameraRollRangeLimit > 10 ? _cameraRollRangeLimit : 1000.0;
+        set => SetProperty(ref _cameraRollRangeLimit, Math.Max(10, Math.Abs(value)), nameof(CameraRollRangeLimit));
     }
 
     public double CameraPosX
     {
-        get => sfb;
-        set => SetProperty(ref sfb, value, nameof(CameraPosX));
+        get => _cameraPosX;
+        set => SetProperty(ref _cameraPosX, value, nameof(CameraPosX));
     }
 
     public double CameraPosXRangeLimit
     {
-        get => sfc > 10 ? sfc : 5000.0;
-        set => SetProperty(ref sfc, Math.Max(100, Math.Abs(value)), nameof(CameraPosXRangeLimit));
+        get => _cameraPosXRangeLimit > 10 ? _cameraPosXRangeLimit : 5000.0;
+        set => SetProperty(ref _cameraPosXRangeLimit, Math.Max(100, Math.Abs(value)), nameof(CameraPosXRangeLimit));
     }
 
     public double CameraPosY
     {
-        get => sfd;
-        set => SetProperty(ref sfd, value, nameof(CameraPosY));
+        get => _cameraPosY;
+        set => SetProperty(ref _cameraPosY, value, nameof(CameraPosY));
     }
 
     public double CameraPosYRangeLimit
     {
-        get => sfe > 10 ? sfe : 5000.0;
-        set => SetProperty(ref sfe, Math.Max(100, Math.Abs(value)), nameof(CameraPosYRangeLimit));
+        get => _cameraPosYRangeLimit > 10 ? _cameraPosYRangeLimit : 5000.0;
+        set => SetProperty(ref _cameraPosYRangeLimit, Math.Max(100, Math.Abs(value)), nameof(CameraPosYRangeLimit));
     }
 
     public double CameraPosZ
     {
-        get => sff;
-        set => SetProperty(ref sff, value, nameof(CameraPosZ));
+        get => _cameraPosZ;
+        set => SetProperty(ref _cameraPosZ, value, nameof(CameraPosZ));
     }
 
     public double CameraPosZRangeLimit
     {
-        get => sfg > 10 ? sfg : 5000.0;
-        set => SetProperty(ref sfg, Math.Max(100, Math.Abs(value)), nameof(CameraPosZRangeLimit));
+        get => _cameraPosZRangeLimit > 10 ? _cameraPosZRangeLimit : 5000.0;
+        set => SetProperty(ref _cameraPosZRangeLimit, Math.Max(100, Math.Abs(value)), nameof(CameraPosZRangeLimit));
     }
 
     public double CameraPitch
     {
-        get => sfh;
-        set => SetProperty(ref sfh, value, nameof(CameraPitch));
+        get => _cameraPitch;
+        set => SetProperty(ref _cameraPitch, value, nameof(CameraPitch));
     }
 
     public double CameraYaw
     {
-        get => sfi;
-        set => SetProperty(ref sfi, value, nameof(CameraYaw));
+        get => _cameraYaw;
+        set => SetProperty(ref _cameraYaw, value, nameof(CameraYaw));
     }
 
     public double CameraRoll
     {
-        get => sfj;
-        set => SetProperty(ref sfj, value, nameof(CameraRoll));
+        get => _cameraRoll;
+        set => SetProperty(ref _cameraRoll, value, nameof(CameraRoll));
     }
 
     public double ScenePitch
     {
-        get => sfk;
-        set => SetProperty(ref sfk, value, nameof(ScenePitch));
+        get => _scenePitch;
+        set => SetProperty(ref _scenePitch, value, nameof(ScenePitch));
     }
 
     public double SceneYaw
     {
-        get => sfl;
-        set => SetProperty(ref sfl, value, nameof(SceneYaw));
+        get => _sceneYaw;
+        set => SetProperty(ref _sceneYaw, value, nameof(SceneYaw));
     }
 
     public double SceneRoll
     {
-        get => sfm;
-        set => SetProperty(ref sfm, value, nameof(SceneRoll));
+        get => _sceneRoll;
+        set => SetProperty(ref _sceneRoll, value, nameof(SceneRoll));
     }
 
     public double CameraAnchorPoint
     {
-        get => sfn;
-        set => SetProperty(ref sfn, value, nameof(CameraAnchorPoint));
+        get => _cameraAnchorPoint;
+        set => SetProperty(ref _cameraAnchorPoint, value, nameof(CameraAnchorPoint));
     }
 
     public double CameraFov
     {
-        get => sfo;
-        set => SetProperty(ref sfo, value, nameof(CameraFov));
+        get => _cameraFov;
+        set => SetProperty(ref _cameraFov, value, nameof(CameraFov));
     }
 
     public double CameraFocalLength
     {
         // Stored 0 or negative reads as 50. The setter accepts any value, so a negative stored
         // value is hidden by this fallback.
-        get => sfp > 0 ? sfp : 50;
-        set => SetProperty(ref sfp, value, nameof(CameraFocalLength));
+        get => _cameraFocalLength > 0 ? _cameraFocalLength : 50;
+        set => SetProperty(ref _cameraFocalLength, value, nameof(CameraFocalLength));
     }
 
     public bool CameraAutoCenter
     {
-        get => sfq;
-        set => SetProperty(ref sfq, value, nameof(CameraAutoCenter));
+        get => _cameraAutoCenter;
+        set => SetProperty(ref _cameraAutoCenter, value, nameof(CameraAutoCenter));
     }
 
     public bool CameraDofEnabled
     {
-        get => sfr;
-        set => SetProperty(ref sfr, value, nameof(CameraDofEnabled));
+        get => _cameraDofEnabled;
+        set => SetProperty(ref _cameraDofEnabled, value, nameof(CameraDofEnabled));
     }
 
     public double CameraFocusDistance
     {
-        get => sfs;
-        set => SetProperty(ref sfs, value, nameof(CameraFocusDistance));
+        get => _cameraFocusDistance;
+        set => SetProperty(ref _cameraFocusDistance, value, nameof(CameraFocusDistance));
     }
 
     public double CameraBlurAmount
     {
-        get => sft;
-        set => SetProperty(ref sft, value, nameof(CameraBlurAmount));
+        get => _cameraBlurAmount;
+        set => SetProperty(ref _cameraBlurAmount, value, nameof(CameraBlurAmount));
     }
 
     public bool CameraApertureChangeBlur
     {
-        get => sfu;
-        set => SetProperty(ref sfu, value, nameof(CameraApertureChangeBlur));
+        get => _cameraApertureChangeBlur;
+        set => SetProperty(ref _cameraApertureChangeBlur, value, nameof(CameraApertureChangeBlur));
     }
 
     public bool CameraApertureChangeLight
     {
-        get => sfv;
-        set => SetProperty(ref sfv, value, nameof(CameraApertureChangeLight));
+        get => _cameraApertureChangeLight;
+        set => SetProperty(ref _cameraApertureChangeLight, value, nameof(CameraApertureChangeLight));
     }
 
     public bool IsFocusOnTargetObject
     {
-        get => sfw;
-        set => SetProperty(ref sfw, value, nameof(IsFocusOnTargetObject));
+        get => _isFocusOnTargetObject;
+        set => SetProperty(ref _isFocusOnTargetObject, value, nameof(IsFocusOnTargetObject));
     }
 
     public Guid? CameraFocusTargetId
     {
-        get => sfx;
-        set => SetProperty(ref sfx, value, nameof(CameraFocusTargetId));
+        get => _cameraFocusTargetId;
+        set => SetProperty(ref _cameraFocusTargetId, value, nameof(CameraFocusTargetId));
     }
 
     public CameraKeyframeTrack? CameraTrack
     {
-        get => sgb;
+        get => _cameraTrack;
         set
         {
-            if (EqualityComparer<CameraKeyframeTrack?>.Default.Equals(sgb, value))
+            if (EqualityComparer<CameraKeyframeTrack?>.Default.Equals(_cameraTrack, value))
                 return;
             OnPropertyChanging(nameof(CameraTrack));
             OnPropertyChanging(nameof(HasCameraKeyframes));
-            sgb = value;
+            _cameraTrack = value;
             OnPropertyChanged(nameof(CameraTrack));
             OnPropertyChanged(nameof(HasCameraKeyframes));
         }

@@ -15,106 +15,106 @@ namespace WelvoVan.Models
         /// </summary>
         public string Filter
         {
-            get => sgd;
-            set => SetProperty(ref sgd, value);
+            get => _filter;
+            set => SetProperty(ref _filter, value);
         }
 
         /// <summary>
         /// Every grading property below goes through SetRenderingValue, so any real change also
         /// notifies AffectsRendering.
         /// </summary>
-        public double Exposure { get => sge; set => SetRenderingValue(ref sge, value); }
+        public double Exposure { get => _exposure; set => SetRenderingValue(ref _exposure, value); }
 
-        public double Brightness { get => sgf; set => SetRenderingValue(ref sgf, value); }
+        public double Brightness { get => _brightness; set => SetRenderingValue(ref _brightness, value); }
 
-        public double Contrast { get => sgg; set => SetRenderingValue(ref sgg, value); }
+        public double Contrast { get => _contrast; set => SetRenderingValue(ref _contrast, value); }
 
-        public double Saturation { get => sgh; set => SetRenderingValue(ref sgh, value); }
+        public double Saturation { get => _saturation; set => SetRenderingValue(ref _saturation, value); }
 
-        public double Gamma { get => sgi; set => SetRenderingValue(ref sgi, value); }
+        public double Gamma { get => _gamma; set => SetRenderingValue(ref _gamma, value); }
 
-        public double Highlights { get => sgj; set => SetRenderingValue(ref sgj, value); }
+        public double Highlights { get => _highlights; set => SetRenderingValue(ref _highlights, value); }
 
-        public double Midtones { get => sgk; set => SetRenderingValue(ref sgk, value); }
+        public double Midtones { get => _midtones; set => SetRenderingValue(ref _midtones, value); }
 
-        public double Shadows { get => sgl; set => SetRenderingValue(ref sgl, value); }
+        public double Shadows { get => _shadows; set => SetRenderingValue(ref _shadows, value); }
 
-        public double Temperature { get => sgm; set => SetRenderingValue(ref sgm, value); }
+        public double Temperature { get => _temperature; set => SetRenderingValue(ref _temperature, value); }
 
-        public double Tint { get => sgn; set => SetRenderingValue(ref sgn, value); }
+        public double Tint { get => _tint; set => SetRenderingValue(ref _tint, value); }
 
-        public double Hue { get => sgo; set => SetRenderingValue(ref sgo, value); }
+        public double Hue { get => _hue; set => SetRenderingValue(ref _hue, value); }
 
-        public double Vibrance { get => sgp; set => SetRenderingValue(ref sgp, value); }
+        public double Vibrance { get => _vibrance; set => SetRenderingValue(ref _vibrance, value); }
 
-        public bool InvertColors { get => sgq; set => SetRenderingValue(ref sgq, value); }
+        public bool InvertColors { get => _invertColors; set => SetRenderingValue(ref _invertColors, value); }
 
-        public bool IsColorAdjustBypassed { get => sgr; set => SetRenderingValue(ref sgr, value); }
+        public bool IsColorAdjustBypassed { get => _isColorAdjustBypassed; set => SetRenderingValue(ref _isColorAdjustBypassed, value); }
 
 
-        public double Whites { get => sgs; set => SetRenderingValue(ref sgs, value); }
+        public double Whites { get => _whites; set => SetRenderingValue(ref _whites, value); }
 
-        public double Blacks { get => sgt; set => SetRenderingValue(ref sgt, value); }
+        public double Blacks { get => _blacks; set => SetRenderingValue(ref _blacks, value); }
 
-        public double LiftHue { get => sgu; set => SetRenderingValue(ref sgu, value); }
+        public double LiftHue { get => _liftHue; set => SetRenderingValue(ref _liftHue, value); }
 
-        public double LiftSaturation { get => sgv; set => SetRenderingValue(ref sgv, value); }
+        public double LiftSaturation { get => _liftSaturation; set => SetRenderingValue(ref _liftSaturation, value); }
 
-        public double LiftLuminance { get => sgw; set => SetRenderingValue(ref sgw, value); }
+        public double LiftLuminance { get => _liftLuminance; set => SetRenderingValue(ref _liftLuminance, value); }
 
-        public double GammaHue { get => sgx; set => SetRenderingValue(ref sgx, value); }
+        public double GammaHue { get => _gammaHue; set => SetRenderingValue(ref _gammaHue, value); }
 
-        public double GammaSaturation { get => sgy; set => SetRenderingValue(ref sgy, value); }
+        public double GammaSaturation { get => _gammaSaturation; set => SetRenderingValue(ref _gammaSaturation, value); }
 
-        public double GammaLuminance { get => sgz; set => SetRenderingValue(ref sgz, value); }
+        public double GammaLuminance { get => _gammaLuminance; set => SetRenderingValue(ref _gammaLuminance, value); }
 
-        public double GainHue { get => sha; set => SetRenderingValue(ref sha, value); }
+        public double GainHue { get => _gainHue; set => SetRenderingValue(ref _gainHue, value); }
 
-        public double GainSaturation { get => shb; set => SetRenderingValue(ref shb, value); }
+        public double GainSaturation { get => _gainSaturation; set => SetRenderingValue(ref _gainSaturation, value); }
 
-        public double GainLuminance { get => shc; set => SetRenderingValue(ref shc, value); }
+        public double GainLuminance { get => _gainLuminance; set => SetRenderingValue(ref _gainLuminance, value); }
 
-        public double OffsetHue { get => shd; set => SetRenderingValue(ref shd, value); }
+        public double OffsetHue { get => _offsetHue; set => SetRenderingValue(ref _offsetHue, value); }
 
-        public double OffsetSaturation { get => she; set => SetRenderingValue(ref she, value); }
+        public double OffsetSaturation { get => _offsetSaturation; set => SetRenderingValue(ref _offsetSaturation, value); }
 
-        public double OffsetLuminance { get => shf; set => SetRenderingValue(ref shf, value); }
+        public double OffsetLuminance { get => _offsetLuminance; set => SetRenderingValue(ref _offsetLuminance, value); }
 
-        public double LevelsBlackPoint { get => shg; set => SetRenderingValue(ref shg, value); }
+        public double LevelsBlackPoint { get => _levelsBlackPoint; set => SetRenderingValue(ref _levelsBlackPoint, value); }
 
-        public double LevelsMidpoint { get => shh; set => SetRenderingValue(ref shh, value); }
+        public double LevelsMidpoint { get => _levelsMidpoint; set => SetRenderingValue(ref _levelsMidpoint, value); }
 
-        public double LevelsWhitePoint { get => shi; set => SetRenderingValue(ref shi, value); }
+        public double LevelsWhitePoint { get => _levelsWhitePoint; set => SetRenderingValue(ref _levelsWhitePoint, value); }
 
-        public double LevelsOutputBlack { get => shj; set => SetRenderingValue(ref shj, value); }
+        public double LevelsOutputBlack { get => _levelsOutputBlack; set => SetRenderingValue(ref _levelsOutputBlack, value); }
 
-        public double LevelsOutputWhite { get => shk; set => SetRenderingValue(ref shk, value); }
+        public double LevelsOutputWhite { get => _levelsOutputWhite; set => SetRenderingValue(ref _levelsOutputWhite, value); }
 
-        public double ColorBalanceRed { get => shl; set => SetRenderingValue(ref shl, value); }
+        public double ColorBalanceRed { get => _colorBalanceRed; set => SetRenderingValue(ref _colorBalanceRed, value); }
 
-        public double ColorBalanceGreen { get => shm; set => SetRenderingValue(ref shm, value); }
+        public double ColorBalanceGreen { get => _colorBalanceGreen; set => SetRenderingValue(ref _colorBalanceGreen, value); }
 
-        public double ColorBalanceBlue { get => shn; set => SetRenderingValue(ref shn, value); }
+        public double ColorBalanceBlue { get => _colorBalanceBlue; set => SetRenderingValue(ref _colorBalanceBlue, value); }
 
-        public double CurvesShadows { get => sho; set => SetRenderingValue(ref sho, value); }
+        public double CurvesShadows { get => _curvesShadows; set => SetRenderingValue(ref _curvesShadows, value); }
 
-        public double CurvesMidtones { get => shp; set => SetRenderingValue(ref shp, value); }
+        public double CurvesMidtones { get => _curvesMidtones; set => SetRenderingValue(ref _curvesMidtones, value); }
 
-        public double CurvesHighlights { get => shq; set => SetRenderingValue(ref shq, value); }
+        public double CurvesHighlights { get => _curvesHighlights; set => SetRenderingValue(ref _curvesHighlights, value); }
 
-        public double ColorizeHue { get => shr; set => SetRenderingValue(ref shr, value); }
+        public double ColorizeHue { get => _colorizeHue; set => SetRenderingValue(ref _colorizeHue, value); }
 
-        public double ColorizeSaturation { get => shs; set => SetRenderingValue(ref shs, value); }
+        public double ColorizeSaturation { get => _colorizeSaturation; set => SetRenderingValue(ref _colorizeSaturation, value); }
 
-        public double ColorizeAmount { get => sht; set => SetRenderingValue(ref sht, value); }
+        public double ColorizeAmount { get => _colorizeAmount; set => SetRenderingValue(ref _colorizeAmount, value); }
 
-        public double Grayscale { get => shu; set => SetRenderingValue(ref shu, value); }
+        public double Grayscale { get => _grayscale; set => SetRenderingValue(ref _grayscale, value); }
 
-        public double Sepia { get => shv; set => SetRenderingValue(ref shv, value); }
+        public double Sepia { get => _sepia; set => SetRenderingValue(ref _sepia, value); }
 
-        public string CreativeLook { get => shw; set => SetRenderingValue(ref shw, value); }
+        public string CreativeLook { get => _creativeLook; set => SetRenderingValue(ref _creativeLook, value); }
 
-        public double CreativeLookIntensity { get => shx; set => SetRenderingValue(ref shx, value); }
+        public double CreativeLookIntensity { get => _creativeLookIntensity; set => SetRenderingValue(ref _creativeLookIntensity, value); }
 
         /// <summary>
         /// Shared setter for every grading property. An equal value returns before any event, so no
@@ -135,7 +135,7 @@ namespace WelvoVan.Models
         /// <summary>
         /// An index outside 0..7 reads as 0 and does not throw.
         /// </summary>
-        public double GetSelectiveHue(int index) => (index >= 0 && index < 8) ? shz[index] : 0;
+        public double GetSelectiveHue(int index) => (index >= 0 && index < 8) ? _selectiveHues[index] : 0;
 
         /// <summary>
         /// Written out by hand with the same changing/write/changed order as SetRenderingValue. The
@@ -144,14 +144,14 @@ namespace WelvoVan.Models
         /// </summary>
         public string LutPath
         {
-            get => sjj;
+            get => _lutPath;
             set
             {
-                if (sjj != value)
+                if (_lutPath != value)
                 {
                     OnPropertyChanging();
                     OnPropertyChanging(nameof(AffectsRendering));
-                    sjj = value;
+                    _lutPath = value;
                     OnPropertyChanged();
 
                     // 🔥 ĐẢM BẢO NOTIFY AFFECT ON RENDERING
@@ -166,11 +166,11 @@ namespace WelvoVan.Models
         /// raises nothing. Events name the whole array property, not the single band, so bindings
         /// re-read the array.
         /// </summary>
-        public void SetSelectiveHue(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(shz[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveHues)); shz[index] = value; OnPropertyChanged(nameof(SelectiveHues)); OnPropertyChanged(nameof(AffectsRendering)); } } }
-        public double GetSelectiveSat(int index) => (index >= 0 && index < 8) ? sia[index] : 0;
-        public void SetSelectiveSat(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(sia[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveSats)); sia[index] = value; OnPropertyChanged(nameof(SelectiveSats)); OnPropertyChanged(nameof(AffectsRendering)); } } }
-        public double GetSelectiveLum(int index) => (index >= 0 && index < 8) ? sib[index] : 0;
-        public void SetSelectiveLum(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(sib[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveLums)); sib[index] = value; OnPropertyChanged(nameof(SelectiveLums)); OnPropertyChanged(nameof(AffectsRendering)); } } }
+        public void SetSelectiveHue(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(_selectiveHues[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveHues)); _selectiveHues[index] = value; OnPropertyChanged(nameof(SelectiveHues)); OnPropertyChanged(nameof(AffectsRendering)); } } }
+        public double GetSelectiveSat(int index) => (index >= 0 && index < 8) ? _selectiveSats[index] : 0;
+        public void SetSelectiveSat(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(_selectiveSats[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveSats)); _selectiveSats[index] = value; OnPropertyChanged(nameof(SelectiveSats)); OnPropertyChanged(nameof(AffectsRendering)); } } }
+        public double GetSelectiveLum(int index) => (index >= 0 && index < 8) ? _selectiveLums[index] : 0;
+        public void SetSelectiveLum(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(_selectiveLums[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveLums)); _selectiveLums[index] = value; OnPropertyChanged(nameof(SelectiveLums)); OnPropertyChanged(nameof(AffectsRendering)); } } }
 
         /// <summary>
         /// An index in 0..7 returns the stored centre hue. Only an out-of-range index reaches the
@@ -178,42 +178,42 @@ namespace WelvoVan.Models
         /// </summary>
         public double GetSelectiveCenterHue(int index)
         {
-            if (index >= 0 && index < 8) return shy[index];
+            if (index >= 0 && index < 8) return _selectiveCenterHues[index];
             return index switch { 0 => 0, 1 => 30, 2 => 60, 3 => 120, 4 => 180, 5 => 240, 6 => 280, _ => 320 };
         }
-        public void SetSelectiveCenterHue(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(shy[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveCenterHues)); shy[index] = value; OnPropertyChanged(nameof(SelectiveCenterHues)); OnPropertyChanged(nameof(AffectsRendering)); } } }
+        public void SetSelectiveCenterHue(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(_selectiveCenterHues[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveCenterHues)); _selectiveCenterHues[index] = value; OnPropertyChanged(nameof(SelectiveCenterHues)); OnPropertyChanged(nameof(AffectsRendering)); } } }
 
         /// <summary>
         /// These return the live backing arrays. Writing an element through them raises no change
         /// event and does not flag a redraw; only the Set methods do.
         /// </summary>
-        public double[] SelectiveCenterHues => shy;
-        public double[] SelectiveHues => shz;
-        public double[] SelectiveSats => sia;
-        public double[] SelectiveLums => sib;
-        public double[] SelectiveRanges => sic;
-        public double[] SelectiveShades => sid;
-        public double[] SelectiveSmooths => sie;
+        public double[] SelectiveCenterHues => _selectiveCenterHues;
+        public double[] SelectiveHues => _selectiveHues;
+        public double[] SelectiveSats => _selectiveSats;
+        public double[] SelectiveLums => _selectiveLums;
+        public double[] SelectiveRanges => _selectiveRanges;
+        public double[] SelectiveShades => _selectiveShades;
+        public double[] SelectiveSmooths => _selectiveSmooths;
 
         /// <summary>
         /// A stored range at or below 0.001, including the 0 of an array that was never set, reads
         /// as 50. For example, 0 reads as 50, 0.0005 reads as 50 and 12 reads as 12. An
         /// out-of-range index also gives 50.
         /// </summary>
-        public double GetSelectiveRange(int index) => (index >= 0 && index < 8) ? (sic[index] > 0.001 ? sic[index] : 50.0) : 50.0;
-        public void SetSelectiveRange(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(sic[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveRanges)); sic[index] = value; OnPropertyChanged(nameof(SelectiveRanges)); OnPropertyChanged(nameof(AffectsRendering)); } } }
+        public double GetSelectiveRange(int index) => (index >= 0 && index < 8) ? (_selectiveRanges[index] > 0.001 ? _selectiveRanges[index] : 50.0) : 50.0;
+        public void SetSelectiveRange(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(_selectiveRanges[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveRanges)); _selectiveRanges[index] = value; OnPropertyChanged(nameof(SelectiveRanges)); OnPropertyChanged(nameof(AffectsRendering)); } } }
 
         /// <summary>
         /// Same rule as the range getter, but the fallback is 100. An unset or near-zero shade
         /// reads as 100.
         /// </summary>
-        public double GetSelectiveShade(int index) => (index >= 0 && index < 8) ? (sid[index] > 0.001 ? sid[index] : 100.0) : 100.0;
-        public void SetSelectiveShade(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(sid[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveShades)); sid[index] = value; OnPropertyChanged(nameof(SelectiveShades)); OnPropertyChanged(nameof(AffectsRendering)); } } }
+        public double GetSelectiveShade(int index) => (index >= 0 && index < 8) ? (_selectiveShades[index] > 0.001 ? _selectiveShades[index] : 100.0) : 100.0;
+        public void SetSelectiveShade(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(_selectiveShades[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveShades)); _selectiveShades[index] = value; OnPropertyChanged(nameof(SelectiveShades)); OnPropertyChanged(nameof(AffectsRendering)); } } }
 
         /// <summary>
         /// Same rule as the range getter: an unset or near-zero smooth reads as 50.
         /// </summary>
-        public double GetSelectiveSmooth(int index) => (index >= 0 && index < 8) ? (sie[index] > 0.001 ? sie[index] : 50.0) : 50.0;
-        public void SetSelectiveSmooth(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(sie[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveSmooths)); sie[index] = value; OnPropertyChanged(nameof(SelectiveSmooths)); OnPropertyChanged(nameof(AffectsRendering)); } } }
+        public double GetSelectiveSmooth(int index) => (index >= 0 && index < 8) ? (_selectiveSmooths[index] > 0.001 ? _selectiveSmooths[index] : 50.0) : 50.0;
+        public void SetSelectiveSmooth(int index, double value) { if (index >= 0 && index < 8) { if (Math.Abs(_selectiveSmooths[index] - value) > 0.001) { OnPropertyChanging(nameof(AffectsRendering)); OnPropertyChanging(nameof(SelectiveSmooths)); _selectiveSmooths[index] = value; OnPropertyChanged(nameof(SelectiveSmooths)); OnPropertyChanged(nameof(AffectsRendering)); } } }
     }
 }

@@ -186,16 +186,16 @@ public partial class TimelineClip
     }
 
     // Selective colour: the eight bands of TimelineClip.5 under the names the other pieces use.
-    public double[] SelectiveHueCenters => shy;
-    public double[] SelectiveHueWidths => sic;
-    public double[] SelectiveHueSoftness => sie;
-    public double[] SelectiveSaturations => sia;
-    public double[] SelectiveLuminances => sib;
-    public double[] SelectiveOpacities => sid;
+    public double[] SelectiveHueCenters => _selectiveCenterHues;
+    public double[] SelectiveHueWidths => _selectiveRanges;
+    public double[] SelectiveHueSoftness => _selectiveSmooths;
+    public double[] SelectiveSaturations => _selectiveSats;
+    public double[] SelectiveLuminances => _selectiveLums;
+    public double[] SelectiveOpacities => _selectiveShades;
     public bool SelectiveHslActive => HasAnySelectiveColor;
-    private double[] SelectiveColorCorrections => shz;
-    private double[] SelectiveColorCyan => sia;
-    private double[] SelectiveColorBlue => sib;
+    private double[] SelectiveColorCorrections => _selectiveHues;
+    private double[] SelectiveColorCyan => _selectiveSats;
+    private double[] SelectiveColorBlue => _selectiveLums;
 
     /// <summary>
     /// Sets every value of the band whose default centre hue is nearest to <paramref name="centerHue"/>.

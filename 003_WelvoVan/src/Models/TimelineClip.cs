@@ -33,14 +33,14 @@ public partial class TimelineClip : ObservableObject, IDisposable
 
     public Guid Id
     {
-        get => siv;
-        set => siv = value;
+        get => _clipId;
+        set => _clipId = value;
     }
 
     public static bool EnableFilmstripGeneration
     {
-        get => siw;
-        set => siw = value;
+        get => _enableFilmstripGeneration;
+        set => _enableFilmstripGeneration = value;
     }
 
     public int LayerIndex
@@ -331,15 +331,15 @@ public partial class TimelineClip : ObservableObject, IDisposable
     /// <summary>User slider value (0.2–1.0) = fraction of clip height. Thumbnail floor is 70% of height at 100%.</summary>
     public double ThumbnailHeightScale
     {
-        get => sdh;
+        get => _thumbnailHeightScale;
         // Values outside 0.2–1.0 are clamped before the comparison, so setting 0 stores 0.2 and
         // setting 5 stores 1.0. Changes under 0.001 count as no change and raise no notifications.
         set
         {
             var clamped = Math.Clamp(value, 0.2, 1.0);
-            if (Math.Abs(sdh - clamped) < 0.001)
+            if (Math.Abs(_thumbnailHeightScale - clamped) < 0.001)
                 return;
-            sdh = clamped;
+            _thumbnailHeightScale = clamped;
             OnPropertyChanged(nameof(ThumbnailHeightScale));
             OnPropertyChanged(nameof(ClipContentHeightRatio));
             OnPropertyChanged(nameof(WaveformHeightRatio));
@@ -359,7 +359,7 @@ public partial class TimelineClip : ObservableObject, IDisposable
             // the frames take 0.7 of the height, and at the minimum of 0.2 they take 0.14.
             // WaveformHeightRatio stays at 0.3 in both cases, so the two ratios only add up to 1
             // at full scale.
-            return 0.7 * sdh;
+            return 0.7 * _thumbnailHeightScale;
         }
     }
 
