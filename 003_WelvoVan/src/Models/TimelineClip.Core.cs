@@ -134,14 +134,6 @@ public partial class TimelineClip
     // The eight selective-colour bands.
     private readonly double[] _selectiveCenterHues = { 0, 30, 60, 120, 180, 240, 280, 320 };
     private readonly double[] _selectiveHues = new double[8], _selectiveSats = new double[8], _selectiveLums = new double[8], _selectiveRanges = new double[8], _selectiveShades = new double[8], _selectiveSmooths = new double[8];
-    // The names ResetSelectiveColors writes through, in the order of SetSelectiveColorAdjust's arguments.
-    private double[] _selectiveHueCenters => _selectiveCenterHues;
-    private double[] _selectiveHueWidths => _selectiveHues;
-    private double[] _selectiveHueSoftness => _selectiveSats;
-    private double[] _selectiveSaturations => _selectiveLums;
-    private double[] _selectiveOpacities => _selectiveRanges;
-    private double[] _selectiveBlendModes => _selectiveShades;
-    private double[] _selectiveInverts => _selectiveSmooths;
     private double _scale = 1.0, _scaleX = 1.0, _scaleY = 1.0, _positionZ, _centerPointX, _centerPointY;
     private bool _isUniformScale = true, _isCropBeforeTransform, _is3DTransformBeforeMask;
     private bool _disposed;

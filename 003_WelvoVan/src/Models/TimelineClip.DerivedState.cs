@@ -184,13 +184,13 @@ namespace WelvoVan.Models
             {
                 // All three arrays must exist; a missing one reports no selective colour rather
                 // than throwing. Each array is indexed 0 to 7, so each needs at least 8 entries.
-                if (SelectiveColorCorrections == null || SelectiveColorCyan == null || SelectiveColorBlue == null) return false;
+                if (_selectiveHues == null || _selectiveSats == null || _selectiveLums == null) return false;
                 for (int i = 0; i < 8; i++)
                 {
                     // A tolerance of 0.001 treats slider rounding noise as zero.
-                    if (Math.Abs(SelectiveColorCorrections[i]) > 0.001d) return true;
-                    if (Math.Abs(SelectiveColorCyan[i]) > 0.001d) return true;
-                    if (Math.Abs(SelectiveColorBlue[i]) > 0.001d) return true;
+                    if (Math.Abs(_selectiveHues[i]) > 0.001d) return true;
+                    if (Math.Abs(_selectiveSats[i]) > 0.001d) return true;
+                    if (Math.Abs(_selectiveLums[i]) > 0.001d) return true;
                 }
                 return false;
             }

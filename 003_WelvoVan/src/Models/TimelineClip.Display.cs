@@ -193,9 +193,6 @@ public partial class TimelineClip
     public double[] SelectiveLuminances => _selectiveLums;
     public double[] SelectiveOpacities => _selectiveShades;
     public bool SelectiveHslActive => HasAnySelectiveColor;
-    private double[] SelectiveColorCorrections => _selectiveHues;
-    private double[] SelectiveColorCyan => _selectiveSats;
-    private double[] SelectiveColorBlue => _selectiveLums;
 
     /// <summary>
     /// Sets every value of the band whose default centre hue is nearest to <paramref name="centerHue"/>.

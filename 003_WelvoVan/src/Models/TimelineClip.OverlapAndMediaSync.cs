@@ -83,13 +83,13 @@ namespace WelvoVan.Models
             double[] defaultCenters = { 0, 30, 60, 120, 180, 240, 280, 320 };
             for (int i = 0; i < 8; i++)
             {
-                _selectiveHueCenters[i] = defaultCenters[i];
-                _selectiveHueWidths[i] = 0.0;
-                _selectiveHueSoftness[i] = 0.0;
-                _selectiveSaturations[i] = 0.0;
-                _selectiveOpacities[i] = 50.0;
-                _selectiveBlendModes[i] = 100.0;
-                _selectiveInverts[i] = 50.0;
+                _selectiveCenterHues[i] = defaultCenters[i];
+                _selectiveHues[i] = 0.0;
+                _selectiveSats[i] = 0.0;
+                _selectiveLums[i] = 0.0;
+                _selectiveRanges[i] = 50.0;
+                _selectiveShades[i] = 100.0;
+                _selectiveSmooths[i] = 50.0;
             }
 
             OnPropertyChanged(nameof(SelectiveHueCenters));
