@@ -89,7 +89,7 @@ public partial class TimelineClip
     [ObservableProperty] private bool _isFlippedHorizontally;
     [ObservableProperty] private bool _isFlippedVertically;
 
-    // Fades and crossfades; durations and easings are in the fields of TimelineClip.7.
+    // Fades and crossfades; durations and easings are in the fields of TimelineClip.Lifecycle.
     [ObservableProperty] private string _fadeInTransition = TimelineTransition.Crossfade;
     [ObservableProperty] private string _fadeOutTransition = TimelineTransition.Crossfade;
     [ObservableProperty] private string? _headCrossfadeTransition;

@@ -185,7 +185,7 @@ public partial class TimelineClip
         catch (FormatException) { return Colors.Transparent; }
     }
 
-    // Selective colour: the eight bands of TimelineClip.5 under the names the other pieces use.
+    // Selective colour: the eight bands of TimelineClip.ColorGrading under the names the other pieces use.
     public double[] SelectiveHueCenters => _selectiveCenterHues;
     public double[] SelectiveHueWidths => _selectiveRanges;
     public double[] SelectiveHueSoftness => _selectiveSmooths;

@@ -10,7 +10,7 @@ namespace WelvoVan.Views
         /// </summary>
         public static class L
         {
-            // Menu modes; TimelineView.7 compares the same mode against these zh names.
+            // Menu modes; TimelineView compares the same mode against these zh names.
             public const string ModeCrossfade = nameof(WelvoVan.UI.Strings.zh.OverlapInTransition);
             public const string ModeFadeOut = nameof(WelvoVan.UI.Strings.zh.OverlapInEasingOut);
             public const string ModeFadeIn = "OverlapInStep";
