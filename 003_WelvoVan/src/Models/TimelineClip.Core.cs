@@ -120,7 +120,7 @@ public partial class TimelineClip
     private double _space3DDepth, _space3DScale = 1.0, _space3DPosX, _space3DPosY, _space3DPosZ, _space3DRotationX, _space3DRotationY, _space3DRotationZ;
     // Range limits; each getter falls back to its default while the field is 0.
     private double _positionXRangeLimit, _positionYRangeLimit, _scaleRangeLimit, _scaleXRangeLimit, _scaleYRangeLimit, _rotationRangeLimit, _scaleZRangeLimit, _rotationXRangeLimit, _rotationYRangeLimit, _rotationZRangeLimit, _space3DScaleRangeLimit, _space3DPosXRangeLimit, _space3DPosYRangeLimit, _space3DPosZRangeLimit, _space3DRotationXRangeLimit, _space3DRotationYRangeLimit, _space3DRotationZRangeLimit, _scenePitchRangeLimit, _sceneYawRangeLimit, _sceneRollRangeLimit, _cameraPitchRangeLimit, _cameraYawRangeLimit, _cameraRollRangeLimit, _cameraPosXRangeLimit, _cameraPosYRangeLimit, _cameraPosZRangeLimit;
-    private double _cameraPosX, _cameraPosY = 800.0, _cameraPosZ, _cameraPitch, _cameraYaw, _cameraRoll, _scenePitch, _sceneYaw, _sceneRoll, _cameraAnchorPoint, _cameraFov = 68.0, _cameraFocalLength = 50.0, _cameraFocusDistance = 800.0, _cameraBlurAmount = 2.8;
+    private double _cameraPosX, _cameraPosY = 800.0, _cameraPosZ, _cameraPitch, _cameraYaw, _cameraRoll, _scenePitch, _sceneYaw, _sceneRoll, _cameraAnchorPoint, _cameraFov = 68.0, _cameraFocalLength = 50.0, _cameraFocusDistance = CameraKeyframe.DefaultFocusDistance, _cameraBlurAmount = CameraKeyframe.DefaultAperture;
     private bool _cameraApertureChangeBlur = true, _cameraApertureChangeLight = true;
     private Guid? _cameraFocusTargetId, _space3DParentId;
     private string? _space3DGroupColor;
