@@ -85,7 +85,7 @@ namespace WelvoVan.ViewModels
             // Clearing the legacy flags and the text, shape and nest filters first leaves
             // ActiveTypeFilter as the only filter in effect.
             _showAudiosOnly = _showImagesOnly = _showGraphicsOnly = false;
-            idw = idy = ieb = false;
+            _isTextFilterActive = _isShapeFilterActive = _isNestFilterActive = false;
             // Choosing the type that is already active clears the filter, so the same command
             // switches it on and off.
             ActiveTypeFilter = ActiveTypeFilter == MediaType.Audio ? null : MediaType.Audio;
@@ -96,7 +96,7 @@ namespace WelvoVan.ViewModels
         private void ShowImages()
         {
             _showAudiosOnly = _showImagesOnly = _showGraphicsOnly = false;
-            idw = idy = ieb = false;
+            _isTextFilterActive = _isShapeFilterActive = _isNestFilterActive = false;
             ActiveTypeFilter = ActiveTypeFilter == MediaType.Image ? null : MediaType.Image;
             ApplyFilter();
         }

@@ -61,9 +61,9 @@ public partial class MediaPoolViewModel : ObservableObject
         // When the last nest disappears while the nest filter is on, the filter is turned off and
         // the full ApplyFilter runs so the pool does not stay on an empty filter with no button to
         // leave it; otherwise only the lighter refresh runs and the current selection is kept.
-        if (!IsNestFilterVisible && ieb)
+        if (!IsNestFilterVisible && _isNestFilterActive)
         {
-            ieb = false;
+            _isNestFilterActive = false;
             ApplyFilter();
         }
         else
@@ -130,24 +130,24 @@ public partial class MediaPoolViewModel : ObservableObject
     public bool IsVideoFilterActive => ActiveTypeFilter == MediaType.Video && !IsGraphicFilterActive;
     public bool IsAudioFilterActive => ActiveTypeFilter == MediaType.Audio && !IsGraphicFilterActive;
     public bool IsImageFilterActive => ActiveTypeFilter == MediaType.Image && !IsGraphicFilterActive;
-    public bool IsNestFilterActive => ieb;
+    public bool IsNestFilterActive => _isNestFilterActive;
 
     public int TextCount => Timeline?.Tracks.SelectMany(t => t.Clips).Count(c => c.IsTextGraphic) ?? 0;
     public int ShapeCount => Timeline?.Tracks.SelectMany(t => t.Clips).Count(c => c.IsShapeGraphic) ?? 0;
 
     public bool IsTextFilterActive
     {
-        get => idw;
-        set => SetProperty(ref idw, value);
+        get => _isTextFilterActive;
+        set => SetProperty(ref _isTextFilterActive, value);
     }
 
     public bool IsShapeFilterActive
     {
-        get => idy;
-        set => SetProperty(ref idy, value);
+        get => _isShapeFilterActive;
+        set => SetProperty(ref _isShapeFilterActive, value);
     }
 
-    public bool IsGraphicFilterActive => idw || idy;
+    public bool IsGraphicFilterActive => _isTextFilterActive || _isShapeFilterActive;
 
     public bool IsMediaCardGridVisible => !IsGraphicFilterActive;
     public Action<MediaPoolViewMode>? ViewModeChangedCallback
@@ -170,8 +170,8 @@ public partial class MediaPoolViewModel : ObservableObject
     public ObservableCollection<TimelineClip> VisibleTimelineGraphicItems => _timelineClips;
     public TimelineClip? SelectedTimelineGraphicItem
     {
-        get => ied;
-        set => SetProperty(ref ied, value);
+        get => _selectedTimelineGraphicItem;
+        set => SetProperty(ref _selectedTimelineGraphicItem, value);
     }
 
     public string EmptyStateTitle
@@ -370,9 +370,9 @@ public partial class MediaPoolViewModel : ObservableObject
     {
         // Backing fields are set directly and not through the properties, so no change event fires
         // here; ApplyFilter raises them all once afterwards.
-        idw = false;
-        idy = false;
-        ieb = false;
+        _isTextFilterActive = false;
+        _isShapeFilterActive = false;
+        _isNestFilterActive = false;
         IsBinPanelOpen = false;
         ActiveBinId = null;
         ActiveTypeFilter = null;
@@ -384,9 +384,9 @@ public partial class MediaPoolViewModel : ObservableObject
     {
         if (bin is null)
             return;
-        idw = false;
-        idy = false;
-        ieb = false;
+        _isTextFilterActive = false;
+        _isShapeFilterActive = false;
+        _isNestFilterActive = false;
         IsBinPanelOpen = false;
         ActiveBinId = bin.Id;
         ApplyFilter();
@@ -401,9 +401,9 @@ public partial class MediaPoolViewModel : ObservableObject
     [RelayCommand]
     private void ShowAllItems()
     {
-        idw = false;
-        idy = false;
-        ieb = false;
+        _isTextFilterActive = false;
+        _isShapeFilterActive = false;
+        _isNestFilterActive = false;
         ActiveTypeFilter = null;
         ApplyFilter();
     }
@@ -411,9 +411,9 @@ public partial class MediaPoolViewModel : ObservableObject
     [RelayCommand]
     private void ShowVideos()
     {
-        idw = false;
-        idy = false;
-        ieb = false;
+        _isTextFilterActive = false;
+        _isShapeFilterActive = false;
+        _isNestFilterActive = false;
         // Pressing Video again while the video filter is on clears the type filter.
         ActiveTypeFilter = ActiveTypeFilter == MediaType.Video ? null : MediaType.Video;
         ApplyFilter();
@@ -424,11 +424,11 @@ public partial class MediaPoolViewModel : ObservableObject
     {
         // The text, shape and nest filters each toggle; turning one on turns the others and the
         // type filter off, so at most one of them is active at a time.
-        idw = !idw;
-        if (idw)
+        _isTextFilterActive = !_isTextFilterActive;
+        if (_isTextFilterActive)
         {
-            idy = false;
-            ieb = false;
+            _isShapeFilterActive = false;
+            _isNestFilterActive = false;
             ActiveTypeFilter = null;
         }
         ApplyFilter();
@@ -437,11 +437,11 @@ public partial class MediaPoolViewModel : ObservableObject
     [RelayCommand]
     private void ShowShapes()
     {
-        idy = !idy;
-        if (idy)
+        _isShapeFilterActive = !_isShapeFilterActive;
+        if (_isShapeFilterActive)
         {
-            idw = false;
-            ieb = false;
+            _isTextFilterActive = false;
+            _isNestFilterActive = false;
             ActiveTypeFilter = null;
         }
         ApplyFilter();
@@ -450,11 +450,11 @@ public partial class MediaPoolViewModel : ObservableObject
     [RelayCommand]
     private void ShowNests()
     {
-        ieb = !ieb;
-        if (ieb)
+        _isNestFilterActive = !_isNestFilterActive;
+        if (_isNestFilterActive)
         {
-            idw = false;
-            idy = false;
+            _isTextFilterActive = false;
+            _isShapeFilterActive = false;
             ActiveTypeFilter = null;
         }
         ApplyFilter();

@@ -16,11 +16,11 @@ public partial class MediaPoolViewModel
     private IFFmpegService _mediaInfoService => _ff;
     private CancellationTokenSource? _enrichmentCts { get => _cancellationSource; set => _cancellationSource = value; }
     private System.Collections.ObjectModel.ObservableCollection<MediaBin> ids => _bins;
-    private TimelineClip? ied;
+    private TimelineClip? _selectedTimelineGraphicItem;
     private Action? OnTimelineGraphChanged => _refreshRequested;
 
     // Filter flags: text, shape and nest filters, and the old single-type flags.
-    private bool idw, idy, ieb;
+    private bool _isTextFilterActive, _isShapeFilterActive, _isNestFilterActive;
     private bool _showAudiosOnly, _showImagesOnly, _showGraphicsOnly;
     private bool _isBinMenuOpen, _isBinContextMenuOpen;
 

@@ -87,22 +87,22 @@ private Brush? BuildCropBrushFromEffects(bool preTransform)
             // same frame and would evict each other if they shared one.
             if (preTransform)
             {
-                if (legacyKey == iyz && iyy is not null)
+                if (legacyKey == _preTransformCropKey && _preTransformCropBrush is not null)
                 {
-                    return iyy;
+                    return _preTransformCropBrush;
                 }
 
-                iyz = legacyKey;
-                return iyy = CreateCropBrush(mediaRect, l, r, t, b, rot, f, 0);
+                _preTransformCropKey = legacyKey;
+                return _preTransformCropBrush = CreateCropBrush(mediaRect, l, r, t, b, rot, f, 0);
             }
 
-            if (legacyKey == iyx && iyw is not null)
+            if (legacyKey == _afterTransformCropKey && _afterTransformCropBrush is not null)
             {
-                return iyw;
+                return _afterTransformCropBrush;
             }
 
-            iyx = legacyKey;
-            return iyw = CreateCropBrush(mediaRect, l, r, t, b, rot, f, 0);
+            _afterTransformCropKey = legacyKey;
+            return _afterTransformCropBrush = CreateCropBrush(mediaRect, l, r, t, b, rot, f, 0);
         }
 
         // The key is built from every sampled effect, including the ones skipped below, so a
@@ -161,22 +161,22 @@ private Brush? BuildCropBrushFromEffects(bool preTransform)
         var key = sb.ToString();
         if (preTransform)
         {
-            if (key == iyz && iyy is not null)
+            if (key == _preTransformCropKey && _preTransformCropBrush is not null)
             {
-                return iyy;
+                return _preTransformCropBrush;
             }
 
-            iyz = key;
-            return iyy = CreateBrushFromGeometry(combined, maxRot);
+            _preTransformCropKey = key;
+            return _preTransformCropBrush = CreateBrushFromGeometry(combined, maxRot);
         }
 
-        if (key == iyx && iyw is not null)
+        if (key == _afterTransformCropKey && _afterTransformCropBrush is not null)
         {
-            return iyw;
+            return _afterTransformCropBrush;
         }
 
-        iyx = key;
-        return iyw = CreateBrushFromGeometry(combined, maxRot);
+        _afterTransformCropKey = key;
+        return _afterTransformCropBrush = CreateBrushFromGeometry(combined, maxRot);
     }
 
     /// <summary>Mask that clips the fully transformed stack.</summary>

@@ -18,19 +18,19 @@ public partial class PreviewVisualLayer
     /// <summary>The blend mode that needs no blend effect; Reset puts layers back on it.</summary>
     public const string NormalBlendMode = "normal";
 
-    // Crop mask caches: iyw/iyx hold the after-transform brush and its key, iyy/iyz the
-    // pre-transform brush and its key.
-    private Brush? iyw;
-    private string? iyx;
-    private Brush? iyy;
-    private string? iyz;
+    // Crop mask caches: the after-transform brush and its key, and the pre-transform brush and
+    // its key.
+    private Brush? _afterTransformCropBrush;
+    private string? _afterTransformCropKey;
+    private Brush? _preTransformCropBrush;
+    private string? _preTransformCropKey;
 
-    // Shared film grain frames: iza is the grain size they were built for, izb the mono and izc
-    // the colour frames, izd the animation frame counter.
-    private static double iza;
-    private static ImageBrush[]? izb;
-    private static ImageBrush[]? izc;
-    private static int izd;
+    // Shared film grain frames: the grain size they were built for, the mono and the colour
+    // frames, and the animation frame counter.
+    private static double _grainFrameSize;
+    private static ImageBrush[]? _monoGrainFrames;
+    private static ImageBrush[]? _colorGrainFrames;
+    private static int _grainFrameIndex;
 
     [ObservableProperty]
     private bool _isForegroundGraphic;

@@ -324,7 +324,7 @@ public partial class PreviewVisualLayer : ObservableObject
     {
         // Only the low three bits of the counter matter; it wraps at 8 so it always indexes an
         // existing grain frame. It is static, so every layer shares one animation phase.
-        izd = (izd + 1) % 8;
+        _grainFrameIndex = (_grainFrameIndex + 1) % 8;
     }
 
     public void NotifyGrainAnimationChanged()
@@ -339,11 +339,11 @@ public partial class PreviewVisualLayer : ObservableObject
     /// </summary>
     private static void EnsureGrainFramesForSize(double size)
     {
-        if (Math.Abs(iza - size) > 0.05)
+        if (Math.Abs(_grainFrameSize - size) > 0.05)
         {
-            iza = size;
-            izb = CreateGrainFrames(false, size);
-            izc = CreateGrainFrames(true, size);
+            _grainFrameSize = size;
+            _monoGrainFrames = CreateGrainFrames(false, size);
+            _colorGrainFrames = CreateGrainFrames(true, size);
         }
     }
 
@@ -420,10 +420,10 @@ public partial class PreviewVisualLayer : ObservableObject
                 double size = Math.Clamp(noiseEffect.SampleParamValue(EffectKeys.Size, LayerPlayheadSeconds, 1.0), 1.0, 10.0);
                 EnsureGrainFramesForSize(size);
 
-                // Math.Abs guards the index even though AdvanceFilmGrainAnimation keeps izd in
+                // Math.Abs guards the index even though AdvanceFilmGrainAnimation keeps _grainFrameIndex in
                 // 0..7.
-                int frameIdx = Math.Abs(izd) % 8;
-                var tileBrush = isColor ? izc![frameIdx] : izb![frameIdx];
+                int frameIdx = Math.Abs(_grainFrameIndex) % 8;
+                var tileBrush = isColor ? _colorGrainFrames![frameIdx] : _monoGrainFrames![frameIdx];
 
                 // Grain follows the layer transform only when the noise effect comes after the
                 // first enabled transform in the effect order; noise earlier in the list stays
@@ -458,8 +458,8 @@ public partial class PreviewVisualLayer : ObservableObject
 
             // Without a noise effect the mono frame is still returned; NoiseGrainOpacity is 0
             // then, so it does not show. Before any layer has built the frames there is none.
-            int idx = Math.Abs(izd) % 8;
-            return izb?[idx];
+            int idx = Math.Abs(_grainFrameIndex) % 8;
+            return _monoGrainFrames?[idx];
         }
     }
 

@@ -9,10 +9,10 @@ namespace WelvoVan.ViewModels
     {
         public PreviewViewModel? ParentPreview
         {
-            get => iua;
+            get => _parentPreview;
             set
             {
-                iua = value;
+                _parentPreview = value;
             }
         }
 
@@ -114,8 +114,8 @@ namespace WelvoVan.ViewModels
 
         public void NotifyAllActiveEffectsChanged()
         {
-            iyx = null;
-            iyz = null;
+            _afterTransformCropKey = null;
+            _preTransformCropKey = null;
             OnPropertyChanged(nameof(HasColorGrading));
             OnPropertyChanged(nameof(HasColorWheels));
             OnPropertyChanged(nameof(HasSelectiveColor));
@@ -330,11 +330,11 @@ namespace WelvoVan.ViewModels
             WelvoVan.Effects.Perspective3DEffect eff;
             if (!preTransform)
             {
-                eff = iyu ??= new WelvoVan.Effects.Perspective3DEffect();
+                eff = _afterTransformPerspective ??= new WelvoVan.Effects.Perspective3DEffect();
             }
             else
             {
-                eff = iyv ??= new WelvoVan.Effects.Perspective3DEffect();
+                eff = _preTransformPerspective ??= new WelvoVan.Effects.Perspective3DEffect();
             }
 
             double aspect = CanvasWidth > 0 && CanvasHeight > 0 ? (double)CanvasWidth / CanvasHeight : (16.0 / 9.0);

@@ -38,7 +38,7 @@ public partial class PreviewVisualLayer : ObservableObject
     /// <summary>
     /// This non-nullable field is not assigned anywhere in this file.
     /// </summary>
-    private PreviewViewModel iua;
+    private PreviewViewModel _parentPreview;
 
     [ObservableProperty]
     private bool isVisible;
@@ -727,8 +727,8 @@ public partial class PreviewVisualLayer : ObservableObject
     /// One perspective instance is kept for after the mask and one for before it. Both are
     /// refreshed by the same perspective inputs.
     /// </summary>
-    private Perspective3DEffect? iyu;
-    private Perspective3DEffect? iyv;
+    private Perspective3DEffect? _afterTransformPerspective;
+    private Perspective3DEffect? _preTransformPerspective;
     /// <summary>
     /// Each cached brush sits next to the key it was built for. Updating one of the pair without
     /// the other leaves them out of step.
