@@ -423,19 +423,19 @@ namespace WelvoVan.Models
                     _effects.Insert(0, def); IsTransformBypassed = false;
                 }
             }
-            var Xfm = _effects.FirstOrDefault(e => ClipEffectCatalog.IsTransformationEffect(e.Name));
-            if (Xfm != null)
+            var transformEffect = _effects.FirstOrDefault(e => ClipEffectCatalog.IsTransformationEffect(e.Name));
+            if (transformEffect != null)
             {
                 // Motion keyframes are copied into the transform effect only when the effect has
                 // none of its own. The return that follows stops the reverse copy below from
                 // running on the same call.
-                if (MotionTrack != null && MotionTrack.HasKeyframes && (Xfm.KeyframeTrack == null || !Xfm.KeyframeTrack.HasKeyframes))
+                if (MotionTrack != null && MotionTrack.HasKeyframes && (transformEffect.KeyframeTrack == null || !transformEffect.KeyframeTrack.HasKeyframes))
                 {
-                    Xfm.KeyframeTrack ??= new EffectKeyframeTrack();
-                    Xfm.KeyframeTrack.Enabled = MotionTrack.Enabled;
+                    transformEffect.KeyframeTrack ??= new EffectKeyframeTrack();
+                    transformEffect.KeyframeTrack.Enabled = MotionTrack.Enabled;
                     // The effect is marked animated only when there are two or more keyframes; a
                     // single keyframe is a static value.
-                    Xfm.IsAnimated = MotionTrack.Keyframes.Count > 1;
+                    transformEffect.IsAnimated = MotionTrack.Keyframes.Count > 1;
                     foreach (var kf in MotionTrack.Keyframes)
                     {
                         // The motion track stores scale as a factor and the effect stores it as a
@@ -446,17 +446,17 @@ namespace WelvoVan.Models
                             ["x"] = kf.PositionX, ["y"] = kf.PositionY, ["scale"] = (kf.Scale <= 0 ? 1.0 : kf.Scale) * 100.0,
                             ["xscale"] = (kf.Scale <= 0 ? 1.0 : kf.Scale) * 100.0, ["yscale"] = (kf.Scale <= 0 ? 1.0 : kf.Scale) * 100.0, ["rot"] = kf.Rotation, ["opacity"] = 1.0
                         };
-                        Xfm.KeyframeTrack.AddOrUpdate(kf.Time, d, new Dictionary<string, string>(), kf.Easing ?? TimelineFlatAssetKind.None);
+                        transformEffect.KeyframeTrack.AddOrUpdate(kf.Time, d, new Dictionary<string, string>(), kf.Easing ?? TimelineFlatAssetKind.None);
                     }
-                    Xfm.RefreshKeyframeTimes(); Xfm.IsEnabled = true; IsTransformBypassed = false; return;
+                    transformEffect.RefreshKeyframeTimes(); transformEffect.IsEnabled = true; IsTransformBypassed = false; return;
                 }
                 // This is the reverse direction. The effect's keyframes seed an empty motion
                 // track, and any key an effect keyframe lacks falls back to the clip's current
                 // value.
-                if (Xfm.KeyframeTrack != null && Xfm.KeyframeTrack.HasKeyframes && (MotionTrack == null || !MotionTrack.HasKeyframes))
+                if (transformEffect.KeyframeTrack != null && transformEffect.KeyframeTrack.HasKeyframes && (MotionTrack == null || !MotionTrack.HasKeyframes))
                 {
-                    MotionTrack ??= new MotionKeyframeTrack(); MotionTrack.Enabled = Xfm.KeyframeTrack.Enabled;
-                    foreach (var kf in Xfm.KeyframeTrack.Keyframes)
+                    MotionTrack ??= new MotionKeyframeTrack(); MotionTrack.Enabled = transformEffect.KeyframeTrack.Enabled;
+                    foreach (var kf in transformEffect.KeyframeTrack.Keyframes)
                     {
                         double px = kf.Values.TryGetValue("x", out var x) ? x : PositionX, py = kf.Values.TryGetValue("y", out var y) ? y : PositionY;
                         // The percent is converted back to a factor, so 150 becomes 1.5. A result
@@ -464,7 +464,7 @@ namespace WelvoVan.Models
                         double sc = kf.Values.TryGetValue("scale", out var s) ? s / 100.0 : Scale, rf = kf.Values.TryGetValue("rot", out var r) ? r : Rotation;
                         MotionTrack.AddOrUpdate(kf.Time, px, py, sc <= 0 ? 1.0 : sc, rf, RotationX, RotationY, RotationZ, ScaleZ <= 0 ? 1.0 : ScaleZ, PositionZ, kf.Easing ?? TimelineFlatAssetKind.None);
                     }
-                    Xfm.IsEnabled = true; IsTransformBypassed = false;
+                    transformEffect.IsEnabled = true; IsTransformBypassed = false;
                 }
             }
         }
