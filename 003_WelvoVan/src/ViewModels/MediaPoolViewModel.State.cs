@@ -15,7 +15,6 @@ public partial class MediaPoolViewModel
     private IDialogService _dialogService => _dialog;
     private IFFmpegService _mediaInfoService => _ff;
     private CancellationTokenSource? _enrichmentCts { get => _cancellationSource; set => _cancellationSource = value; }
-    private System.Collections.ObjectModel.ObservableCollection<MediaBin> ids => _bins;
     private TimelineClip? _selectedTimelineGraphicItem;
     private Action? OnTimelineGraphChanged => _refreshRequested;
 

@@ -611,7 +611,7 @@ public partial class MediaPoolViewModel : ObservableObject
 
     public ObservableCollection<MediaItem> VisibleMediaItems => _visibleItems;
 
-    public ObservableCollection<MediaBin> Bins => ids;
+    public ObservableCollection<MediaBin> Bins => _bins;
 
     /// <summary>True if the media is a generated graphics asset or has no file on disk.</summary>
     public static bool IsGraphicMedia(MediaItem? m)
