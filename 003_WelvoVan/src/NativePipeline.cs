@@ -1023,7 +1023,7 @@ namespace WelvoVan
                 FrameConverter baseConverter;
                 lock (sync)
                 {
-                    baseConverter = GetOrCreateConverter(baseFrame!.Width, baseFrame.Height, (int)baseFrame.PixelFormat, width, height);
+                    baseConverter = GetOrCreateConverter(baseFrame!.Width, baseFrame.Height, baseFrame.PixelFormat, width, height);
                 }
                 baseConverter.ConvertToBgra(baseFrame, dest.Pointer, width, height);
                 baseApplied = true;
@@ -1084,7 +1084,7 @@ namespace WelvoVan
                 FrameConverter converter;
                 lock (sync)
                 {
-                    converter = GetOrCreateConverter(frame.Width, frame.Height, (int)frame.PixelFormat, convWidth, convHeight);
+                    converter = GetOrCreateConverter(frame.Width, frame.Height, frame.PixelFormat, convWidth, convHeight);
                 }
 
                 // Each layer is converted into a scratch surface at its scaled size, and then

@@ -39,7 +39,7 @@ try
 catch (Exception ex)
 {
     AppLogger.LogWarning("LiveFrameSession open failed for " + filePath + ": " + ex.Message, q.ahb.zwz(), null);
-    return (VideoClipDecoder)null;
+    return null;
 }
 });
 }
@@ -139,7 +139,7 @@ if (targetWidth <= 0 || sourceWidth <= 0)
 {
     return sourceHeight;
 }
-int height = (int)System.Math.Round((double)sourceHeight * ((double)targetWidth / (double)sourceWidth));
+int height = (int)System.Math.Round(sourceHeight * ((double)targetWidth / sourceWidth));
 // Clears the low bit to keep the height even, never below 2; 1080 scaled from 1920 to 640 gives
 // 360.
 return System.Math.Max(2, height & -2);

@@ -71,7 +71,7 @@ public static partial class RenderPipelineOrchestrator
             double sceneRoll, double camFocalLength,
             double pivotX, double pivotY, double pivotZ, int w, int h)
     {
-        double cw = (double)w, ch = (double)h;
+        double cw = w, ch = h;
         // A zero or near-zero scale product falls back to 1 so corners never collapse to a single
         // point.
         double s = scaleProduct > 0.0001 ? scaleProduct : 1.0;
