@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using RvmProc = System.Diagnostics.Process;
 using WelvoVan.Services.Matting;
 
 namespace WelvoVan.Services.BackgroundRemoval
@@ -224,9 +223,9 @@ namespace WelvoVan.Services.BackgroundRemoval
             // decoder reaches EOF.
             int expectedFrames = (int)Math.Max(1, Math.Round(request.Duration.TotalSeconds * fps));
 
-            using RvmProc decoder = StartProcess(ffmpegPath,
+            using Process decoder = StartProcess(ffmpegPath,
                 BuildDecodeArguments(request, targetWidth, targetHeight), redirectStdin: true);
-            using RvmProc encoder = StartProcess(ffmpegPath,
+            using Process encoder = StartProcess(ffmpegPath,
                 BuildEncodeArguments(request, targetWidth, targetHeight, fps), redirectStdin: true);
 
             // The decoder's error output is read continuously so FFmpeg never blocks on a full
@@ -565,7 +564,7 @@ namespace WelvoVan.Services.BackgroundRemoval
 
         private static string Quote(string path) => "\"" + path + "\"";
 
-        private static RvmProc StartProcess(string exePath, string arguments, bool redirectStdin)
+        private static Process StartProcess(string exePath, string arguments, bool redirectStdin)
         {
             ProcessStartInfo psi = new()
             {
@@ -578,7 +577,7 @@ namespace WelvoVan.Services.BackgroundRemoval
                 RedirectStandardError = true,
             };
 
-            RvmProc process = RvmProc.Start(psi) ?? throw new InvalidOperationException($"Failed to start FFmpeg process '{exePath}'.");
+            Process process = Process.Start(psi) ?? throw new InvalidOperationException($"Failed to start FFmpeg process '{exePath}'.");
             return process;
         }
 
@@ -597,7 +596,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             return true;
         }
 
-        private static async Task DrainStdoutAsync(RvmProc process)
+        private static async Task DrainStdoutAsync(Process process)
         {
             try
             {
@@ -614,7 +613,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             }
         }
 
-        private static async Task DrainStderrWithCaptureAsync(RvmProc process, string tag)
+        private static async Task DrainStderrWithCaptureAsync(Process process, string tag)
         {
             try
             {
@@ -680,7 +679,7 @@ namespace WelvoVan.Services.BackgroundRemoval
             return (byte)(b < 0 ? 0 : (b > 255 ? 255 : b));
         }
 
-        private static void TryKillProcess(RvmProc process)
+        private static void TryKillProcess(Process process)
         {
             try
             {
