@@ -57,7 +57,7 @@ public static partial class RenderPipelineOrchestrator
                                  cameraClip.MotionTrack is { HasKeyframes: true, Enabled: true } &&
                                  cameraClip.MotionTrack.Keyframes.Count > 1);
 
-        // Issue 16: 3D Space keyframes (position/rotation/scale over time) must also
+        // 3D Space keyframes (position/rotation/scale over time) must also
         // partition the DOF timeline — the camera + AA motion can be constant while the
         // Space3D transform animates, and that transform moves the volume relative to the
         // camera, so the blur/light value grid must re-sample at those key times too.
@@ -104,7 +104,7 @@ public static partial class RenderPipelineOrchestrator
                 if (kf.Time >= -0.05 && kf.Time <= dur + 0.05)
                     times.Add(Math.Clamp(kf.Time, 0, dur));
         }
-        // Issue 16: Space3D keyframes partition the timeline ONLY when the 3D transform is
+        // Space3D keyframes partition the timeline ONLY when the 3D transform is
         // actually animated. A static transform with animated camera/motion is NOT moving
         // the volume (position is constant), so we don't add new DOF events from it.
         if (space3dIsAnimated && cameraClip.Space3DTrack != null)
@@ -126,7 +126,7 @@ public static partial class RenderPipelineOrchestrator
             }
         }
 
-        // Issue G: collapse near-coincident sample times. A keyframe seated within ~20 ms of the
+        // Collapse near-coincident sample times. A keyframe seated within ~20 ms of the
         // clip start/end used to survive the Clamp step at, e.g., t=-0.01 or t=dur+0.01 and then
         // add a degenerate event pair the renderer had to deduplicate downstream. Snap one-sided
         // near-boundary times to the exact endpoint before the dedupe filter below.
@@ -214,7 +214,7 @@ public static partial class RenderPipelineOrchestrator
                 ? (cameraClip.ResolveTransform(t).Rotation + cameraClip.ResolveTransform(t).RotationZ + cameraClip.SourceRotation) 
                 : (cameraClip.Rotation + cameraClip.RotationZ + cameraClip.SourceRotation));
 
-            // Issue 16: APPLY the motion clip's own keyframes (a 3D motion clip over a Space3D shape) to each
+            // APPLY the motion clip's own keyframes (a 3D motion clip over a Space3D shape) to each
             // sample — previously they were only MARKED for evaluation but never
             // baked in, leaving the horizon lock spin frozen at frame 1.
             if (motionBindingForDof != null)
@@ -272,7 +272,7 @@ public static partial class RenderPipelineOrchestrator
                 }
                 else if (space3dIsAnimated && cameraClip.Space3DTrack != null && cameraClip.Space3DTrack.Keyframes.Count > 0)
                 {
-                    // Issue 16: a 3D-shape-only transform animation still needs its easing to carry
+                    // A 3D-shape-only transform animation still needs its easing to carry
                     // into the per-corner segment expressions — without it the whole 3D object
                     // would always interpolate linearly no matter what Space3D easing says.
                     var kf = cameraClip.Space3DTrack.Keyframes.LastOrDefault(k => k.Time <= t) ?? cameraClip.Space3DTrack.Keyframes[0];

@@ -88,7 +88,7 @@ public static class UnifiedFrameServer
         // larger, so they are scaled to it as the filter graph scales them.
         double posScale = job.ResolvedProjectCanvasWidth > 0 ? (double)safeWidth / job.ResolvedProjectCanvasWidth : 1.0;
 
-        // Build segment list for Stage 4 decode graph + layer compositor
+        // Build segment list for the decode graph + layer compositor
         var (segments, contextLookup) = BuildSegments(visualContexts, job.CanvasWidth, job.CanvasHeight, posScale);
         var ranks = segments.ToDictionary(s => s.Id, s => s.VisualRank);
         AppLogger.LogInfo($"[RenderPipeline] Mapped {segments.Count} timeline segments (Canvas: {job.CanvasWidth}x{job.CanvasHeight}).");
@@ -172,7 +172,7 @@ public static class UnifiedFrameServer
         using var gpuCompositor = new GpuStackCompositor();
         try
         {
-            // Stage 4: build layer compositor
+            // Build layer compositor
             using var compositor = new LayerVideoCompositor(segments, lookaheadSeconds: 0.2, prerollFrameCount: 6,
                 canvasWidth: safeWidth, canvasHeight: safeHeight);
 
