@@ -215,8 +215,8 @@ public sealed class ClipRenderContext
     public string? CapturedSequencePath { get; set; }
 
     public bool CameraDofEnabled { get; set; }
-    public double CameraFocusDistance { get; set; } = 800;
-    public double CameraBlurAmount { get; set; } = 2.8;
+    public double CameraFocusDistance { get; set; } = CameraKeyframe.DefaultFocusDistance;
+    public double CameraBlurAmount { get; set; } = CameraKeyframe.DefaultAperture;
     public bool CameraChangeBlur { get; set; } = true;
     public bool CameraChangeLight { get; set; } = true;
     public bool HasSpace3DDof { get; set; }

@@ -14,7 +14,7 @@ public static partial class RenderPipelineOrchestrator
         // DOF off returns no blur and neutral light.
         if (!sample.DofEnabled) return (0, 1);
         // An unset aperture defaults to 2.8.
-        double aperture = sample.BlurAmount > 0 ? sample.BlurAmount : 2.8;
+        double aperture = sample.BlurAmount > 0 ? sample.BlurAmount : CameraKeyframe.DefaultAperture;
         // Maps aperture to a factor from 0 to 1: f/1 gives 1, f/22 gives 0, and the default 2.8
         // gives about 0.914.
         double blurFactor = Math.Clamp((22 - aperture) / 21.0, 0, 1);
@@ -29,7 +29,7 @@ public static partial class RenderPipelineOrchestrator
         // Absolute distance of the point along the camera's viewing direction, built from yaw and
         // pitch.
         double depthAway = Math.Abs(dx * Math.Sin(yawR) * Math.Cos(pitchR) + dy * Math.Sin(pitchR) + dz * cam);
-        double focusDistance = sample.FocusDistance > 0.1 ? sample.FocusDistance : 800;
+        double focusDistance = sample.FocusDistance > 0.1 ? sample.FocusDistance : CameraKeyframe.DefaultFocusDistance;
         const double depthNearFar = 800;
         double depthDelta = Math.Abs(depthAway - focusDistance);
         // Blur grows linearly with distance from the focus plane. Example: 400 units off focus at
