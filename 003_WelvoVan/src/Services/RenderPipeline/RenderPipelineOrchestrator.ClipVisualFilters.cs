@@ -360,9 +360,9 @@ public static partial class RenderPipelineOrchestrator
             // Motion shifts move the clip the way PositionX/Y do. A scale other than 1 wraps the
             // expression as +(scale*(expr)); scale 1 just prefixes a plus sign.
             string shiftXStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftXExpr) ? "+0" :
-                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"+({FormatScalerDouble(filterPipelineScale)}*({orr(clip.MotionShiftXExpr, rangeTime)}))" : "+" + orr(clip.MotionShiftXExpr, rangeTime));
+                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"+({FormatScalerDouble(filterPipelineScale)}*({SubstituteTime(clip.MotionShiftXExpr, rangeTime)}))" : "+" + SubstituteTime(clip.MotionShiftXExpr, rangeTime));
             string shiftYStr = retainSingleMotionWhenOptimized || string.IsNullOrWhiteSpace(clip.MotionShiftYExpr) ? "+0" :
-                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"+({FormatScalerDouble(filterPipelineScale)}*({orr(clip.MotionShiftYExpr, rangeTime)}))" : "+" + orr(clip.MotionShiftYExpr, rangeTime));
+                                (Math.Abs(filterPipelineScale - 1.0) >= 0.000001 ? $"+({FormatScalerDouble(filterPipelineScale)}*({SubstituteTime(clip.MotionShiftYExpr, rangeTime)}))" : "+" + SubstituteTime(clip.MotionShiftYExpr, rangeTime));
 
             // Aplica rotação interna e orientação 3D no mesmo translate local, preservando o ponto de
             // rotação do editor/preview durante a animação em vez de usar o centro absoluto do canvas.

@@ -12,7 +12,7 @@ namespace WelvoVan.Services.RenderPipeline;
 /// </summary>
 public static partial class RenderPipelineOrchestrator
 {
-    private static CultureInfo Invariant => orm;
+    private static CultureInfo Invariant => ArgumentCulture;
 
     internal static (List<string> inputs, List<string> filters, string outputMap, string audioMap) BuildFFmpegFilters(
         RenderJob job, List<ClipRenderContext> visualClips, List<ClipRenderContext> audioClips, string tempDir)

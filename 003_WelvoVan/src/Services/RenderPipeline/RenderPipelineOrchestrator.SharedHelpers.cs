@@ -6,12 +6,12 @@ namespace WelvoVan.Services.RenderPipeline;
 
 /// <summary>
 /// The orchestrator's small shared pieces: number formatting for filter strings, the short
-/// overloads of orp, the time substitution orr, and the clip context builder jl.
+/// overloads of orp, the time substitution SubstituteTime, and the clip context builder BuildClipContext.
 /// </summary>
 public static partial class RenderPipelineOrchestrator
 {
     /// <summary>Culture of every number written into an ffmpeg argument.</summary>
-    private static readonly CultureInfo orm = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo ArgumentCulture = CultureInfo.InvariantCulture;
 
     /// <summary>The -hwaccel method, always auto (see ResolveHardwareAccelerationAsync).</summary>
     private static string? _resolvedHardwareAcceleration;
@@ -21,7 +21,7 @@ public static partial class RenderPipelineOrchestrator
         double OverlapSeconds, string XFade, string? Kind);
 
     // Every number in a filter string is written with a dot and without exponent.
-    private static string F(double v) => v.ToString("0.######", orm);
+    private static string F(double v) => v.ToString("0.######", ArgumentCulture);
     private static string FmtD(double v) => F(v);
     private static string FormatDouble(double v) => F(v);
     private static string FormatValue(double v) => F(v);
@@ -32,9 +32,9 @@ public static partial class RenderPipelineOrchestrator
     private static string FormatScalerDouble(double v) => F(v);
     private static string FormatAudioFilterValue(double v) => F(v);
     private static string FormatVolumeFilterValue(double v) => F(v);
-    private static string FormatInvariantDouble(double v) => v.ToString("0.##########", orm);
-    private static string FormatInvariantFloat(double v) => v.ToString("0.000000", orm);
-    private static string FormatFixed(double v) => v.ToString("0.000", orm);
+    private static string FormatInvariantDouble(double v) => v.ToString("0.##########", ArgumentCulture);
+    private static string FormatInvariantFloat(double v) => v.ToString("0.000000", ArgumentCulture);
+    private static string FormatFixed(double v) => v.ToString("0.000", ArgumentCulture);
 
     /// <summary>A time or value as an expression constant.</summary>
     private static string orp(double value) => F(value);
@@ -69,11 +69,11 @@ public static partial class RenderPipelineOrchestrator
     }
 
     /// <summary>The expression with its time variable t replaced by <paramref name="timeTerm"/>.</summary>
-    private static string orr(string expr, string timeTerm) =>
+    private static string SubstituteTime(string expr, string timeTerm) =>
         Regex.Replace(expr, @"(?<![A-Za-z0-9_])t(?![A-Za-z0-9_(])", timeTerm);
 
     /// <summary>The export context of a clip, with its motion expressions (see orp).</summary>
-    private static ClipRenderContext jl(TimelineClip clip, int width, int height, RenderJob job, RenderSourcePolicy policy)
+    private static ClipRenderContext BuildClipContext(TimelineClip clip, int width, int height, RenderJob job, RenderSourcePolicy policy)
     {
         var (scale, shiftX, shiftY, rotation, rotationX, rotationY, scaleZ) = orp(clip, job, width, height, job.VideoClips);
         return ClipRenderContext.From(clip, job.TrackStates, policy, scale, shiftX, shiftY, rotation, rotationX, rotationY, scaleZ);

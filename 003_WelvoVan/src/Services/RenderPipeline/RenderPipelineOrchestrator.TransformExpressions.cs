@@ -172,15 +172,15 @@ public static partial class RenderPipelineOrchestrator
                 // Zoom scale is driven by clip-relative time, but its position offsets use
                 // range-relative time. The two must stay in their own bases or they will drift
                 // apart when the clip does not start at the range start.
-                scaleExpr = $"{Lang.ahb.aapq()}{orr(intensityExpr, clipStartTerm)}{Lang.ahb.veg()}{clipEased}{Lang.ahb.wxi()}{orr(intensityExpr, clipStartTerm)}{Lang.ahb.ugr()}";
-                positionXExpr = $"{Lang.ahb.zqe()}{orr(centerXExpr, trackStartTerm)}{Lang.ahb.wxi()}{orr(intensityExpr, trackStartTerm)}{Lang.ahb.zqr()}{trackEased}{Lang.ahb.zfo()}";
-                positionYExpr = $"{Lang.ahb.zqe()}{orr(centerYExpr, trackStartTerm)}{Lang.ahb.wxi()}{orr(intensityExpr, trackStartTerm)}{Lang.ahb.zqr()}{trackEased}{Lang.ahb.zfo()}";
+                scaleExpr = $"{Lang.ahb.aapq()}{SubstituteTime(intensityExpr, clipStartTerm)}{Lang.ahb.veg()}{clipEased}{Lang.ahb.wxi()}{SubstituteTime(intensityExpr, clipStartTerm)}{Lang.ahb.ugr()}";
+                positionXExpr = $"{Lang.ahb.zqe()}{SubstituteTime(centerXExpr, trackStartTerm)}{Lang.ahb.wxi()}{SubstituteTime(intensityExpr, trackStartTerm)}{Lang.ahb.zqr()}{trackEased}{Lang.ahb.zfo()}";
+                positionYExpr = $"{Lang.ahb.zqe()}{SubstituteTime(centerYExpr, trackStartTerm)}{Lang.ahb.wxi()}{SubstituteTime(intensityExpr, trackStartTerm)}{Lang.ahb.zqr()}{trackEased}{Lang.ahb.zfo()}";
             }
             else if (String.Equals(name, Lang.ahb.uhq(), StringComparison.OrdinalIgnoreCase))
             {
-                scaleExpr = $"{Lang.ahb.aapq()}{clipEased}{Lang.ahb.wxi()}{orr(intensityExpr, clipStartTerm)}{Lang.ahb.ugr()}";
-                positionXExpr = $"{Lang.ahb.zqe()}{orr(centerXExpr, trackStartTerm)}{Lang.ahb.wxi()}{trackEased}{Lang.ahb.wxi()}{orr(intensityExpr, trackStartTerm)}{Lang.ahb.ugr()}";
-                positionYExpr = $"{Lang.ahb.zqe()}{orr(centerYExpr, trackStartTerm)}{Lang.ahb.wxi()}{trackEased}{Lang.ahb.wxi()}{orr(intensityExpr, trackStartTerm)}{Lang.ahb.ugr()}";
+                scaleExpr = $"{Lang.ahb.aapq()}{clipEased}{Lang.ahb.wxi()}{SubstituteTime(intensityExpr, clipStartTerm)}{Lang.ahb.ugr()}";
+                positionXExpr = $"{Lang.ahb.zqe()}{SubstituteTime(centerXExpr, trackStartTerm)}{Lang.ahb.wxi()}{trackEased}{Lang.ahb.wxi()}{SubstituteTime(intensityExpr, trackStartTerm)}{Lang.ahb.ugr()}";
+                positionYExpr = $"{Lang.ahb.zqe()}{SubstituteTime(centerYExpr, trackStartTerm)}{Lang.ahb.wxi()}{trackEased}{Lang.ahb.wxi()}{SubstituteTime(intensityExpr, trackStartTerm)}{Lang.ahb.ugr()}";
             }
             else if (String.Equals(name, Lang.ahb.vyq(), StringComparison.OrdinalIgnoreCase))
             {
@@ -190,12 +190,12 @@ public static partial class RenderPipelineOrchestrator
                 var amplitude = orp(entry.Effect, Lang.ahb.wun(), 15.0, 1.0, null);
                 var zoom = orp(entry.Effect, Lang.ahb.wuo(), 8.0, 0.01, null);
                 var angle = orp(entry.Effect, Lang.ahb.wup(), 1.5, 1.0, null);
-                scaleExpr = Lang.ahb.aapq() + orr(zoom, clipStartTerm) + Lang.ahb.ugr();
+                scaleExpr = Lang.ahb.aapq() + SubstituteTime(zoom, clipStartTerm) + Lang.ahb.ugr();
                 // Both position and rotation shake oscillate using the entry's start as phase
                 // origin. X and Y use different text pieces, so their motion is not identical.
-                positionXExpr = $"{Lang.ahb.uic()}{orr(amplitude, trackStartTerm)}{Lang.ahb.aapr()}{orr(frequency, trackStartTerm)}{Lang.ahb.aaps()}{trackStartText}{Lang.ahb.aapt()}{orr(frequency, trackStartTerm)}{Lang.ahb.aapu()}{trackStartText}{Lang.ahb.aapv()}";
-                positionYExpr = $"{Lang.ahb.uic()}{orr(amplitude, trackStartTerm)}{Lang.ahb.aapw()}{orr(frequency, trackStartTerm)}{Lang.ahb.aapx()}{trackStartText}{Lang.ahb.aapy()}{orr(frequency, trackStartTerm)}{Lang.ahb.aapz()}{trackStartText}{Lang.ahb.aapv()}";
-                rotationExpr = $"{Lang.ahb.uic()}{orr(angle, clipStartTerm)}{Lang.ahb.aaqa()}{orr(frequency, clipStartTerm)}{Lang.ahb.aaqb()}{startText}{Lang.ahb.aaqc()}{orr(frequency, clipStartTerm)}{Lang.ahb.aaqd()}{startText}{Lang.ahb.aapv()}";
+                positionXExpr = $"{Lang.ahb.uic()}{SubstituteTime(amplitude, trackStartTerm)}{Lang.ahb.aapr()}{SubstituteTime(frequency, trackStartTerm)}{Lang.ahb.aaps()}{trackStartText}{Lang.ahb.aapt()}{SubstituteTime(frequency, trackStartTerm)}{Lang.ahb.aapu()}{trackStartText}{Lang.ahb.aapv()}";
+                positionYExpr = $"{Lang.ahb.uic()}{SubstituteTime(amplitude, trackStartTerm)}{Lang.ahb.aapw()}{SubstituteTime(frequency, trackStartTerm)}{Lang.ahb.aapx()}{trackStartText}{Lang.ahb.aapy()}{SubstituteTime(frequency, trackStartTerm)}{Lang.ahb.aapz()}{trackStartText}{Lang.ahb.aapv()}";
+                rotationExpr = $"{Lang.ahb.uic()}{SubstituteTime(angle, clipStartTerm)}{Lang.ahb.aaqa()}{SubstituteTime(frequency, clipStartTerm)}{Lang.ahb.aaqb()}{startText}{Lang.ahb.aaqc()}{SubstituteTime(frequency, clipStartTerm)}{Lang.ahb.aaqd()}{startText}{Lang.ahb.aapv()}";
             }
 
             // Each part is limited to its own window: clip-relative for scale and rotation,

@@ -16,40 +16,40 @@ namespace WelvoVan.Services.RenderPipeline
         private static string _ffmpegPath = null;
         private const double FallbackImageDuration = 0.5;
 
-        private static string FormatDouble1(double a) => a.ToString(q.ahb.aakm(), orm);
-        private static string FormatDouble2(double a) => a.ToString(q.ahb.aapn(), orm);
-        private static string FormatDouble3(double a) => a.ToString(q.ahb.zej(), orm);
-        private static string FormatDouble4(double a) => a.ToString(q.ahb.ulf(), orm);
-        private static string FormatDouble5(double a) => a.ToString(q.ahb.vei(), orm);
+        private static string FormatDouble1(double a) => a.ToString(q.ahb.aakm(), ArgumentCulture);
+        private static string FormatDouble2(double a) => a.ToString(q.ahb.aapn(), ArgumentCulture);
+        private static string FormatDouble3(double a) => a.ToString(q.ahb.zej(), ArgumentCulture);
+        private static string FormatDouble4(double a) => a.ToString(q.ahb.ulf(), ArgumentCulture);
+        private static string FormatDouble5(double a) => a.ToString(q.ahb.vei(), ArgumentCulture);
         /// <summary>
         /// Rounds to the nearest integer before the cast, so 2.6 becomes "3".
         /// </summary>
-        private static string FormatRoundedInt(double a) => ((int)System.Math.Round(a)).ToString(orm);
+        private static string FormatRoundedInt(double a) => ((int)System.Math.Round(a)).ToString(ArgumentCulture);
 
         /// <summary>
         /// Core FFmpeg execution wrapper.
         /// </summary>
-        internal static async Task<string> RunFfmpegAsync(string a, CancellationToken b = default)
+        internal static async Task<string> RunFfmpegAsync(string arguments, CancellationToken cancellationToken = default)
         {
-            string al = "ffmpeg";
+            string ffmpegPath = "ffmpeg";
 
-            using Process bw = new Process();
-            bw.StartInfo.FileName = al;
+            using Process process = new Process();
+            process.StartInfo.FileName = ffmpegPath;
             // Overwrites outputs without prompting and limits log output to errors, which are the
             // only text returned.
-            bw.StartInfo.Arguments = $"-y -hide_banner -loglevel error {a}";
-            bw.StartInfo.UseShellExecute = false;
-            bw.StartInfo.CreateNoWindow = true;
-            bw.StartInfo.RedirectStandardError = true;
+            process.StartInfo.Arguments = $"-y -hide_banner -loglevel error {arguments}";
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.CreateNoWindow = true;
+            process.StartInfo.RedirectStandardError = true;
 
 
-            bw.Start();
+            process.Start();
             // Standard error is read to the end before waiting for exit, so a full pipe cannot
             // stall the encoder.
-            string back = await bw.StandardError.ReadToEndAsync();
+            string errorOutput = await process.StandardError.ReadToEndAsync();
             // The token cancels only the wait for exit; the encoder process is not stopped here.
-            await bw.WaitForExitAsync(b);
-            return back;
+            await process.WaitForExitAsync(cancellationToken);
+            return errorOutput;
         }
 
         public static Task ExecuteAsync(RenderJob job, IProgress<double> progress) =>
@@ -66,26 +66,26 @@ namespace WelvoVan.Services.RenderPipeline
             await job.hd(1.0 / StageUnits);
             RenderJobState.Of(job).Progress = progressInfo;
 
-            string ac = null;
-            List<string> ad = null;
+            string outputPath = null;
+            List<string> tempFiles = null;
 
             try
             {
-                var ah = new ValidationStage();
+                var validationStage = new ValidationStage();
                 // Masking runs before validation, between the 1/20 and 2/20 progress marks.
                 await new MaskingStage().ibe(job);
                 await job.hd(2.0 / StageUnits);
-                await ah.ibe(job);
+                await validationStage.ibe(job);
                 await job.hd(3.0 / StageUnits);
 
-                var ai = new PreProcessStage();
-                await ai.ibe(job);
+                var preProcessStage = new PreProcessStage();
+                await preProcessStage.ibe(job);
 
-                var am = new MetadataExtractionStage();
-                await am.ibe(job);
+                var metadataStage = new MetadataExtractionStage();
+                await metadataStage.ibe(job);
 
-                var ag = new GeminiStructuralStage();
-                await ag.ibe(job);
+                var structuralStage = new GeminiStructuralStage();
+                await structuralStage.ibe(job);
 
                 await job.hd(4.0 / StageUnits);
 
@@ -105,13 +105,13 @@ namespace WelvoVan.Services.RenderPipeline
 
                 // Composition reports progress from 8/20 (0.40) upward at 0.75/20 per track, so
                 // track 2 reports 0.40 + 0.075 = 0.475.
-                var an = new VideoCompositionStage(
+                var compositionStage = new VideoCompositionStage(
                     track => progress?.Report(
                         8.0 / StageUnits + track * 0.75 / StageUnits));
-                var aj = await an.iar(job);
+                var result = await compositionStage.iar(job);
 
-                ac = aj.OutputPath;
-                ad = aj.TempFiles;
+                outputPath = result.OutputPath;
+                tempFiles = result.TempFiles;
 
                 await job.dee(job);
             }
@@ -119,54 +119,54 @@ namespace WelvoVan.Services.RenderPipeline
             {
                 // The in-progress flag is cleared only when composition produced an output path;
                 // if an earlier stage throws, the flag is left unchanged.
-                if (ac != null) q.aeh.IsVideoRenderInProgress = false;
+                if (outputPath != null) q.aeh.IsVideoRenderInProgress = false;
             }
         }
 
         /// <summary>
         /// Collect valid (renderable) clips, sorted by depth, track index, ZIndex and start time.
         /// </summary>
-        internal static List<ClipRenderContext> CollectRenderableClips(RenderJob a, RenderSourcePolicy b = RenderSourcePolicy.OriginalOnly)
+        internal static List<ClipRenderContext> CollectRenderableClips(RenderJob job, RenderSourcePolicy policy = RenderSourcePolicy.OriginalOnly)
         {
-            var an = a.CanvasWidth;
-            var ao = a.CanvasHeight;
+            var width = job.CanvasWidth;
+            var height = job.CanvasHeight;
 
             // Compute the centroid of 3D clips so they always project to the dead center.
             // This prevents clips at X=0 from slamming into the left edge of split-screens.
-            double ap = double.MaxValue, aq = double.MinValue;
-            double ar = double.MaxValue, au = double.MinValue;
-            double av = double.MaxValue, aw = double.MinValue;
-            bool ax = false;
+            double minZ = double.MaxValue, maxZ = double.MinValue;
+            double minX = double.MaxValue, maxX = double.MinValue;
+            double minY = double.MaxValue, maxY = double.MinValue;
+            bool any3D = false;
             // Only clips flagged 3D or with a non-negligible depth or Z offset (0.001 or more)
             // widen the bounds; if none do, the centre stays at 0,0,0.
-            foreach (var ay in a.VideoClips)
+            foreach (var clip in job.VideoClips)
             {
-                if (ay.IsSpace3D || Math.Abs(ay.Space3DDepth) >= 0.001 || Math.Abs(ay.PositionZ) >= 0.001)
+                if (clip.IsSpace3D || Math.Abs(clip.Space3DDepth) >= 0.001 || Math.Abs(clip.PositionZ) >= 0.001)
                 {
-                    var az = ay.Space3DDepth + ay.PositionZ;
-                    var ba = ay.Space3DPosX + ay.PositionX;
-                    var bb = ay.Space3DPosY + ay.PositionY;
-                    if (az < ap) ap = az; if (az > aq) aq = az;
-                    if (ba < ar) ar = ba; if (ba > au) au = ba;
-                    if (bb < av) av = bb; if (bb > aw) aw = bb;
-                    ax = true;
+                    var z = clip.Space3DDepth + clip.PositionZ;
+                    var x = clip.Space3DPosX + clip.PositionX;
+                    var y = clip.Space3DPosY + clip.PositionY;
+                    if (z < minZ) minZ = z; if (z > maxZ) maxZ = z;
+                    if (x < minX) minX = x; if (x > maxX) maxX = x;
+                    if (y < minY) minY = y; if (y > maxY) maxY = y;
+                    any3D = true;
                 }
             }
             // The centre on each axis is the midpoint of its min and max, e.g. X from -4 to 10
             // gives 3.
-            var bc = ax ? (ar + au) / 2.0 : 0.0;
-            var bd = ax ? (av + aw) / 2.0 : 0.0;
-            var be = ax ? (ap + aq) / 2.0 : 0.0;
+            var centerX = any3D ? (minX + maxX) / 2.0 : 0.0;
+            var centerY = any3D ? (minY + maxY) / 2.0 : 0.0;
+            var centerZ = any3D ? (minZ + maxZ) / 2.0 : 0.0;
 
-            var bi = a.VideoClips.Where(bj =>
-                (bj.Type == ClipType.Video || bj.Type == ClipType.Image || bj.Type == ClipType.GIF)
-                && (bj.IsGraphic || System.IO.File.Exists(MediaSourceResolver.Resolve(bj.MediaItem, b))))
-                .Select(bl => jl(bl, an, ao, a, b))
-                .Where(bm => (bm.IsSpace3D || Math.Abs(bm.Space3DDepth) >= 0.001 || Math.Abs(bm.PositionZ) >= 0.001) ? !(bm.Space3DDepth == 0 && bm.PositionZ == 0) : true)
-                .OrderBy(bn => bn, System.Collections.Generic.Comparer<ClipRenderContext>.Create(CompareClips))
+            var clips = job.VideoClips.Where(c =>
+                (c.Type == ClipType.Video || c.Type == ClipType.Image || c.Type == ClipType.GIF)
+                && (c.IsGraphic || System.IO.File.Exists(MediaSourceResolver.Resolve(c.MediaItem, policy))))
+                .Select(c => BuildClipContext(c, width, height, job, policy))
+                .Where(c => (c.IsSpace3D || Math.Abs(c.Space3DDepth) >= 0.001 || Math.Abs(c.PositionZ) >= 0.001) ? !(c.Space3DDepth == 0 && c.PositionZ == 0) : true)
+                .OrderBy(c => c, System.Collections.Generic.Comparer<ClipRenderContext>.Create(CompareClips))
                 .ToList();
 
-            return bi;
+            return clips;
         }
 
         private static int CompareClips(ClipRenderContext a, ClipRenderContext b)
