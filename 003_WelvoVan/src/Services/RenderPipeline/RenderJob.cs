@@ -158,7 +158,7 @@ public sealed record RenderJob
     public IReadOnlyList<string> TheaterMaskAssets { get; init; } = [];
 
     /// <summary>Reports pipeline progress (0..1), and stops the pipeline here once the job is cancelled.</summary>
-    public Task hd(double fraction)
+    public Task ReportProgress(double fraction)
     {
         CancellationToken.ThrowIfCancellationRequested();
         Progress?.Report(fraction);
@@ -166,7 +166,7 @@ public sealed record RenderJob
     }
 
     /// <summary>Start of the encode: the output folder exists, a stale output is gone, the render flag is up.</summary>
-    public Task ded(RenderJob job)
+    public Task BeginEncode(RenderJob job)
     {
         job.CancellationToken.ThrowIfCancellationRequested();
         var state = RenderJobState.Of(job);
@@ -182,7 +182,7 @@ public sealed record RenderJob
     }
 
     /// <summary>End of the encode: the output must exist; the job's temporary folder is removed.</summary>
-    public Task dee(RenderJob job)
+    public Task FinishEncode(RenderJob job)
     {
         var state = RenderJobState.Of(job);
         bool written = File.Exists(job.OutputPath) || (Directory.Exists(job.OutputPath) && Directory.EnumerateFiles(job.OutputPath).Any());

@@ -63,7 +63,7 @@ namespace WelvoVan.Services.RenderPipeline
             // Stage progress is given as units out of 20, so 4.0 / StageUnits means 0.20 complete.
             const double StageUnits = 20.0;
 
-            await job.hd(1.0 / StageUnits);
+            await job.ReportProgress(1.0 / StageUnits);
             RenderJobState.Of(job).Progress = progressInfo;
 
             string outputPath = null;
@@ -74,9 +74,9 @@ namespace WelvoVan.Services.RenderPipeline
                 var validationStage = new ValidationStage();
                 // Masking runs before validation, between the 1/20 and 2/20 progress marks.
                 await new MaskingStage().ibe(job);
-                await job.hd(2.0 / StageUnits);
+                await job.ReportProgress(2.0 / StageUnits);
                 await validationStage.ibe(job);
-                await job.hd(3.0 / StageUnits);
+                await job.ReportProgress(3.0 / StageUnits);
 
                 var preProcessStage = new PreProcessStage();
                 await preProcessStage.ibe(job);
@@ -87,17 +87,17 @@ namespace WelvoVan.Services.RenderPipeline
                 var structuralStage = new GeminiStructuralStage();
                 await structuralStage.ibe(job);
 
-                await job.hd(4.0 / StageUnits);
+                await job.ReportProgress(4.0 / StageUnits);
 
                 await job.DecodeAndCacheStage.ibe(job);
-                await job.hd(5.0 / StageUnits);
+                await job.ReportProgress(5.0 / StageUnits);
 
                 await job.PrecomputeStage.ibe(job);
-                await job.hd(6.0 / StageUnits);
+                await job.ReportProgress(6.0 / StageUnits);
 
                 await job.LutBakeStage.ibe(job);
-                await job.hd(8.0 / StageUnits);
-                await job.ded(job);
+                await job.ReportProgress(8.0 / StageUnits);
+                await job.BeginEncode(job);
 
                 // The theater mask stage runs only when the job has theater mask assets.
                 if (job.TheaterMaskAssets.Any())
@@ -113,7 +113,7 @@ namespace WelvoVan.Services.RenderPipeline
                 outputPath = result.OutputPath;
                 tempFiles = result.TempFiles;
 
-                await job.dee(job);
+                await job.FinishEncode(job);
             }
             finally
             {
