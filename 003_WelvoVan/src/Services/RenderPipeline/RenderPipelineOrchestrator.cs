@@ -108,7 +108,7 @@ namespace WelvoVan.Services.RenderPipeline
                 var compositionStage = new VideoCompositionStage(
                     track => progress?.Report(
                         8.0 / StageUnits + track * 0.75 / StageUnits));
-                var result = await compositionStage.iar(job);
+                var result = await compositionStage.ComposeAsync(job);
 
                 outputPath = result.OutputPath;
                 tempFiles = result.TempFiles;

@@ -18,7 +18,7 @@ public sealed class VideoCompositionStage
     /// <param name="trackProgress">Called with the count of video tracks composed so far.</param>
     public VideoCompositionStage(Action<int>? trackProgress) => _trackProgress = trackProgress;
 
-    public async Task<Result> iar(RenderJob job)
+    public async Task<Result> ComposeAsync(RenderJob job)
     {
         var state = RenderJobState.Of(job);
         var ct = job.CancellationToken;
