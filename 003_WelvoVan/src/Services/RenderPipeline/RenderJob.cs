@@ -176,7 +176,7 @@ public sealed record RenderJob
             if (File.Exists(job.OutputPath)) File.Delete(job.OutputPath);
         }
         else Directory.CreateDirectory(job.OutputPath);
-        q.aeh.IsVideoRenderInProgress = !job.IsAudioOnly;
+        q.RenderFlags.IsVideoRenderInProgress = !job.IsAudioOnly;
         AppLogger.LogInfo($"[RenderPipeline] Composing {job.JobName}: {state.VisualContexts.Count} visual, {state.AudioContexts.Count} audio clips, encoder {state.Encoder?.Name}", "Render");
         return Task.CompletedTask;
     }

@@ -119,7 +119,7 @@ namespace WelvoVan.Services.RenderPipeline
             {
                 // The in-progress flag is cleared only when composition produced an output path;
                 // if an earlier stage throws, the flag is left unchanged.
-                if (outputPath != null) q.aeh.IsVideoRenderInProgress = false;
+                if (outputPath != null) q.RenderFlags.IsVideoRenderInProgress = false;
             }
         }
 
