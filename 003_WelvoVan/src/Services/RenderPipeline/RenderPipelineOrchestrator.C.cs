@@ -11,9 +11,9 @@ public static partial class RenderPipelineOrchestrator
     {
         // colorbalance=: shadows, midtones and highlights of red, green and blue.
         public const string Cc = "colorbalance=";
-        public const string Cll = "rs", Cls = "gs", Clh = "bs";
-        public const string Cmll = "rm", Cmls = "gm", Cmlh = "bm";
-        public const string Chll = "rh", Chls = "gh", Chlh = "bh";
+        public const string ShadowsRed = "rs", ShadowsGreen = "gs", ShadowsBlue = "bs";
+        public const string MidtonesRed = "rm", MidtonesGreen = "gm", MidtonesBlue = "bm";
+        public const string HighlightsRed = "rh", HighlightsGreen = "gh", HighlightsBlue = "bh";
         public const string Rgbinv = "negate";
         public const string Fmt = "format=rgba";
 

@@ -148,15 +148,15 @@ namespace WelvoVan.Services.RenderPipeline
             // The nine values go lift, gamma, gain, each as R, G, B. The filter is added only if
             // at least one part was appended.
             var parts = new List<string>();
-            AppendColorBalanceCmd(C.Cll, lMidR, ref parts);
-            AppendColorBalanceCmd(C.Cls, lMidG, ref parts);
-            AppendColorBalanceCmd(C.Clh, lMidB, ref parts);
-            AppendColorBalanceCmd(C.Cmll, gMidR, ref parts);
-            AppendColorBalanceCmd(C.Cmls, gMidG, ref parts);
-            AppendColorBalanceCmd(C.Cmlh, gMidB, ref parts);
-            AppendColorBalanceCmd(C.Chll, gaMidR, ref parts);
-            AppendColorBalanceCmd(C.Chls, gaMidG, ref parts);
-            AppendColorBalanceCmd(C.Chlh, gaMidB, ref parts);
+            AppendColorBalanceCmd(C.ShadowsRed, lMidR, ref parts);
+            AppendColorBalanceCmd(C.ShadowsGreen, lMidG, ref parts);
+            AppendColorBalanceCmd(C.ShadowsBlue, lMidB, ref parts);
+            AppendColorBalanceCmd(C.MidtonesRed, gMidR, ref parts);
+            AppendColorBalanceCmd(C.MidtonesGreen, gMidG, ref parts);
+            AppendColorBalanceCmd(C.MidtonesBlue, gMidB, ref parts);
+            AppendColorBalanceCmd(C.HighlightsRed, gaMidR, ref parts);
+            AppendColorBalanceCmd(C.HighlightsGreen, gaMidG, ref parts);
+            AppendColorBalanceCmd(C.HighlightsBlue, gaMidB, ref parts);
             if (parts.Count > 0)
                 filters.Add(C.Cc + string.Join(":", parts));
 
