@@ -29,21 +29,19 @@ public sealed class LayerVideoCompositor : IDisposable
         double canvasHeight = 0)
     {
         _tracks = Array.Empty<Track>();
-        var la = lookaheadSeconds;
-        var pf = prerollFrameCount;
         _canvasW = Math.Max(0, canvasWidth);
         _canvasH = Math.Max(0, canvasHeight);
         // This floor keeps Process from using a lookahead window near zero, so clips about to
         // start are still found. For example, 0.01 becomes 0.05.
-        _lookaheadSeconds = Math.Max(0.05, la);
+        _lookaheadSeconds = Math.Max(0.05, lookaheadSeconds);
         _tracks = allSegments
             .GroupBy(s => s.TrackIndex)
             .Select(g => new Track(
                 g.Key,
                 g.Min(s => s.VisualRank),
                 g,
-                la,
-                pf))
+                lookaheadSeconds,
+                prerollFrameCount))
             .OrderBy(t => t.VisualRank)
             .ToArray();
     }
