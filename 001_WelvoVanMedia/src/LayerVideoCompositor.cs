@@ -837,20 +837,20 @@ public sealed class LayerVideoCompositor : IDisposable
             VisualRank = visualRank;
             // Segments are kept sorted by timeline in-point, and MinStart and MaxEnd bound the
             // lane's ±1 s activity window.
-            var ab = segs.OrderBy(s => s.TimelineInSeconds).ToArray();
-            Segments = ab;
-            MinStart = ab.Length > 0 ? ab.Min(s => s.TimelineInSeconds) : 0;
-            MaxEnd = ab.Length > 0 ? ab.Max(s => s.TimelineOutSeconds) : 0;
-            Scheduler = new TimelineClipScheduler(ab, lookaheadSeconds, prerollFrames);
+            var sorted = segs.OrderBy(s => s.TimelineInSeconds).ToArray();
+            Segments = sorted;
+            MinStart = sorted.Length > 0 ? sorted.Min(s => s.TimelineInSeconds) : 0;
+            MaxEnd = sorted.Length > 0 ? sorted.Max(s => s.TimelineOutSeconds) : 0;
+            Scheduler = new TimelineClipScheduler(sorted, lookaheadSeconds, prerollFrames);
         }
 
         public void UpdateSegments(IEnumerable<TimelineSegment> segs)
         {
-            var ab = segs.OrderBy(s => s.TimelineInSeconds).ToArray();
-            Segments = ab;
-            MinStart = ab.Length > 0 ? ab.Min(s => s.TimelineInSeconds) : 0;
-            MaxEnd = ab.Length > 0 ? ab.Max(s => s.TimelineOutSeconds) : 0;
-            Scheduler.UpdateSegments(ab);
+            var sorted = segs.OrderBy(s => s.TimelineInSeconds).ToArray();
+            Segments = sorted;
+            MinStart = sorted.Length > 0 ? sorted.Min(s => s.TimelineInSeconds) : 0;
+            MaxEnd = sorted.Length > 0 ? sorted.Max(s => s.TimelineOutSeconds) : 0;
+            Scheduler.UpdateSegments(sorted);
         }
 
         /// <summary>The segment covering the given timeline position, or null.</summary>
