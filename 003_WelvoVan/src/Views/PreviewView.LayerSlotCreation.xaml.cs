@@ -20,16 +20,16 @@ public partial class PreviewView : UserControl
 {
     /// <summary>
     /// Builds one preview layer's visual tree bound to its PreviewVisualLayer. Slots are only
-    /// appended: an index already below dki.Count returns at once, so slots must be created in
-    /// order for dki to line up with indexes.
+    /// appended: an index already below _dualBufferLayers.Count returns at once, so slots must be created in
+    /// order for _dualBufferLayers to line up with indexes.
     /// </summary>
     private void CreateDynamicLayerSlot(int index)
     {
-        if (index < dki.Count) return;
-        // Without djo no layer model exists to bind to, so no slot is made.
-        if (djo == null) return;
+        if (index < _dualBufferLayers.Count) return;
+        // Without viewModel no layer model exists to bind to, so no slot is made.
+        if (viewModel == null) return;
 
-        PreviewVisualLayer dVl = djo.GetOrCreateLayer(index);
+        PreviewVisualLayer dVl = viewModel.GetOrCreateLayer(index);
 
         // layer group
         var aGroup = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
@@ -292,11 +292,11 @@ public partial class PreviewView : UserControl
         dly.Children.Add(arTouch);
 
         // Register the slot
-        dkj[index] = aGroup;
-        dkk[index] = ajGhost;
+        _dynamicSourceHosts[index] = aGroup;
+        _dynamicGraphicHosts[index] = ajGhost;
         dkl[index] = yHost;
-        // dki grows by one per call, which is what the index check at the top relies on.
-        dki.Add(new DualBufferSlot(index));
+        // _dualBufferLayers grows by one per call, which is what the index check at the top relies on.
+        _dualBufferLayers.Add(new DualBufferSlot(index));
     }
 
     // ══════════════════════════════════════════════════════════════════════
@@ -307,10 +307,10 @@ public partial class PreviewView : UserControl
         // Changed clips are queued even when the refresh below is skipped, so a later refresh can
         // still pick them up.
         if (sender is GraphicClipData gcd)
-            dlb.Add(gcd);
+            _graphicsPendingRebuild.Add(gcd);
 
-        // While any of these flags is set or dlc is pending, the overlay is not refreshed here.
-        if (djp || djt || dlc != null)
+        // While any of these flags is set or _geoDraggingHandle is pending, the overlay is not refreshed here.
+        if (_isDraggingUniqueOverlayUI || _isResizingUniqueOverlayUI || _geoDraggingHandle != null)
             return;
 
         UpdateGraphicOverlay(true);

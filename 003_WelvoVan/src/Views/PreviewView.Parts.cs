@@ -14,7 +14,6 @@ public partial class PreviewView
     private PreviewViewModel? _vm => viewModel;
     private PreviewViewModel? mainViewModel => viewModel;
     private PreviewViewModel? Preview => viewModel;
-    private PreviewViewModel? djo => viewModel;
     private InspectorViewModel? _inspector => viewModel?.Inspector;
     private NativeFramePresenter _framePresenter => _nativePresenter;
     private NativeFramePresenter _cachedPreview => _nativePresenter;
@@ -42,15 +41,8 @@ public partial class PreviewView
     private ContentPresenter PART_GraphicSlot9 => VisualLayer10GraphicHost;
 
     // Layer slots and their dynamic hosts.
-    private List<DualBufferSlot> dki => _dualBufferLayers;
     private List<DualBufferSlot> _slots => _dualBufferLayers;
     private List<DualBufferSlot> _dualBufferSlots => _dualBufferLayers;
-    private Dictionary<int, Grid> dkj => _dynamicSourceHosts;
-    private Dictionary<int, ContentPresenter> dkk => _dynamicGraphicHosts;
-    private HashSet<GraphicClipData> dlb => _graphicsPendingRebuild;
-    private bool djp => _isDraggingUniqueOverlayUI;
-    private bool djt => _isResizingUniqueOverlayUI;
-    private FrameworkElement? dlc => _geoDraggingHandle;
 
     // Mask drag state (PreviewView.xaml.cs holds the fields).
     private MaskDragMode maskDragMode { get => _maskDragMode; set => _maskDragMode = value; }
