@@ -52,21 +52,21 @@ namespace WelvoVan.Views
             vm.SetActiveEditClip(pairedClip);
 
             // Store the drag state
-            dzn = EdgeDragMode.Trim;
-            dzf = edge;
-            dzg = pairedClip;
-            dzl = fe;
+            _edgeDragMode = EdgeDragMode.Trim;
+            _edgeDragEdge = edge;
+            _edgeDragClip = pairedClip;
+            _edgeDragElement = fe;
             // Every later move measures from this press point rather than from the previous move,
             // so rounding errors don't build up over the drag.
-            dzh = e.GetPosition(ebz);
+            _edgeDragStart = e.GetPosition(ebz);
             // Seeding the last X with the press point makes the move handler ignore jitter near
             // the press position.
-            dzq = dzh.X;
+            _edgeDragLastPixels = _edgeDragStart.X;
             // These originals are the base for all trim math during the drag. The clip's live
             // values are overwritten on each move.
-            dzi = pairedClip.StartTime;
-            dzj = pairedClip.Duration;
-            dzk = pairedClip.SourceStartTime;
+            _edgeDragOriginalStart = pairedClip.StartTime;
+            _edgeDragOriginalDuration = pairedClip.Duration;
+            _edgeDragOriginalSourceStartTime = pairedClip.SourceStartTime;
 
             // Reset hysteresis state so the first snapped move is clean
             vm.ResetSnapHysteresis();
@@ -74,7 +74,7 @@ namespace WelvoVan.Views
             BeginCrossfadeEdgePins(vm, pairedClip, edge, leftClip);
 
             // Snapshot all clips in the same group (or just this clip if ungrouped).
-            dzm.Clear();
+            _edgeDragAffected.Clear();
             // The group query matches pairedClip's own GroupId, so the paired clip is always part
             // of the snapshot.
             if (pairedClip.GroupId.HasValue)
@@ -84,18 +84,18 @@ namespace WelvoVan.Views
                     .Where(c => c.GroupId == pairedClip.GroupId)
                     .ToList();
                 foreach (var gc in groupClips)
-                    dzm.Add((gc, gc.StartTime, gc.Duration, gc.SourceStartTime));
+                    _edgeDragAffected.Add((gc, gc.StartTime, gc.Duration, gc.SourceStartTime));
             }
             else
             {
-                dzm.Add((pairedClip, pairedClip.StartTime, pairedClip.Duration, pairedClip.SourceStartTime));
+                _edgeDragAffected.Add((pairedClip, pairedClip.StartTime, pairedClip.Duration, pairedClip.SourceStartTime));
             }
             _edgeDragBefore.Clear();
-            foreach (var peer in dzm) _edgeDragBefore[peer.Clip] = Services.ClipSnapshot.Capture(peer.Clip);
+            foreach (var peer in _edgeDragAffected) _edgeDragBefore[peer.Clip] = Services.ClipSnapshot.Capture(peer.Clip);
 
             // Snapshot downstream clips on the same track when rippling.
-            dzo.Clear();
-            dxl.Clear();
+            _speedDragOriginal.Clear();
+            _edgeDragRippled.Clear();
             // Ripple runs when the setting is on or Z is held down. The index check guards the
             // Tracks lookup.
             if ((vm.IsRippleDeleteEnabled || Keyboard.IsKeyDown(Key.Z)) &&
@@ -108,7 +108,7 @@ namespace WelvoVan.Views
                                     .OrderBy(x => x.StartTime)
                                     .ToList())
                 {
-                    dxl.Add((c, c.StartTime));
+                    _edgeDragRippled.Add((c, c.StartTime));
                 }
             }
 
@@ -135,18 +135,18 @@ namespace WelvoVan.Views
             if (e.LeftButton != MouseButtonState.Pressed) return;
 
             // The slip branch runs only when at least one slip entry was recorded.
-            if (dzn == EdgeDragMode.Slip && dzf != TrimEdge.None && dzg != null && dzo.Count > 0)
+            if (_edgeDragMode == EdgeDragMode.Slip && _edgeDragEdge != TrimEdge.None && _edgeDragClip != null && _speedDragOriginal.Count > 0)
             {
                 var slipCur = e.GetPosition(ebz);
                 // Moves under 1 px since the last handled move are ignored.
-                if (!double.IsNaN(dzq) && Math.Abs(slipCur.X - dzq) < 1.0)
+                if (!double.IsNaN(_edgeDragLastPixels) && Math.Abs(slipCur.X - _edgeDragLastPixels) < 1.0)
                 {
                     e.Handled = true; return;
                 }
-                dzq = slipCur.X;
-                double slipDX = (slipCur.X - dzh.X) / vm.PixelsPerSecond;
+                _edgeDragLastPixels = slipCur.X;
+                double slipDX = (slipCur.X - _edgeDragStart.X) / vm.PixelsPerSecond;
                 var minDur = TimeSpan.FromSeconds(0.05);
-                foreach (var (slipClip, origSt, origDur, origSpeed) in dzo)
+                foreach (var (slipClip, origSt, origDur, origSpeed) in _speedDragOriginal)
                 {
                     // The source content covered stays fixed, and speed follows from it. Example:
                     // 4 s at 1.5x covers 6 s of source. Stretching the clip to 3 s gives a speed
@@ -154,13 +154,13 @@ namespace WelvoVan.Views
                     double contentSeconds = origDur.TotalSeconds * origSpeed;
                     TimeSpan newDur;
                     TimeSpan? newStart = null;
-                    if (dzf == TrimEdge.Start)
+                    if (_edgeDragEdge == TrimEdge.Start)
                     {
                         TimeSpan origEnd = origSt + origDur;
                         TimeSpan proposedStart = origSt + TimeSpan.FromSeconds(slipDX);
                         if (proposedStart < TimeSpan.Zero) proposedStart = TimeSpan.Zero;
                         if (proposedStart > origEnd - minDur) proposedStart = origEnd - minDur;
-                        TimeSpan snapped = vm.SnapTrimTime(proposedStart, dzg, 12.0, null);
+                        TimeSpan snapped = vm.SnapTrimTime(proposedStart, _edgeDragClip, 12.0, null);
                         // The snapped value is used only if it stays in range. Otherwise the
                         // clamped unsnapped start is kept.
                         if (snapped >= TimeSpan.Zero && snapped <= origEnd - minDur)
@@ -172,7 +172,7 @@ namespace WelvoVan.Views
                     {
                         TimeSpan proposedDur = origDur + TimeSpan.FromSeconds(slipDX);
                         if (proposedDur < minDur) proposedDur = minDur;
-                        TimeSpan snappedDur = vm.SnapTrimTime(origSt + proposedDur, dzg, 12.0, null) - origSt;
+                        TimeSpan snappedDur = vm.SnapTrimTime(origSt + proposedDur, _edgeDragClip, 12.0, null) - origSt;
                         if (snappedDur >= minDur) proposedDur = snappedDur;
                         newDur = proposedDur;
                     }
@@ -185,63 +185,63 @@ namespace WelvoVan.Views
                     if (newStart.HasValue) slipClip.StartTime = newStart.Value;
                     slipClip.SetDurationWithMotionKeyRescale(newDur);
                 }
-                double guideX = (dzf == TrimEdge.Start ? dzg.StartTime.TotalSeconds : dzg.EndTime.TotalSeconds) * vm.PixelsPerSecond;
-                UpdateSpeedGuide(dzg.Speed, dzg.Duration, guideX);
+                double guideX = (_edgeDragEdge == TrimEdge.Start ? _edgeDragClip.StartTime.TotalSeconds : _edgeDragClip.EndTime.TotalSeconds) * vm.PixelsPerSecond;
+                UpdateSpeedGuide(_edgeDragClip.Speed, _edgeDragClip.Duration, guideX);
                 vm.NotifyClipDragPreviewRefresh();
                 e.Handled = true;
                 return;
             }
 
-            if (dzn == EdgeDragMode.Trim && dzf != TrimEdge.None && dzg != null)
+            if (_edgeDragMode == EdgeDragMode.Trim && _edgeDragEdge != TrimEdge.None && _edgeDragClip != null)
             {
                 var cur = e.GetPosition(ebz);
                 // The trim filter is finer than the slip filter: 0.25 px.
-                if (!double.IsNaN(dzq) && Math.Abs(cur.X - dzq) < 0.25)
+                if (!double.IsNaN(_edgeDragLastPixels) && Math.Abs(cur.X - _edgeDragLastPixels) < 0.25)
                 {
                     e.Handled = true; return;
                 }
 
-                dzq = cur.X;
-                double deltaPixels = cur.X - dzh.X;
+                _edgeDragLastPixels = cur.X;
+                double deltaPixels = cur.X - _edgeDragStart.X;
                 double deltaSeconds = deltaPixels / vm.PixelsPerSecond;
 
                 var minDur = TimeSpan.FromSeconds(0.05);
-                bool isStillClip = dzg.MediaItem?.Type == MediaType.Image
-                                   || dzg.IsGraphic
-                                   || dzg.IsAdjustmentClip;
+                bool isStillClip = _edgeDragClip.MediaItem?.Type == MediaType.Image
+                                   || _edgeDragClip.IsGraphic
+                                   || _edgeDragClip.IsAdjustmentClip;
                 // An empty target list is passed as null.
                 var snapTargets = dzr.Count > 0 ? dzr : null;
-                if (dzf == TrimEdge.Start)
+                if (_edgeDragEdge == TrimEdge.Start)
                 {
-                    TimeSpan leftUpperBound = dzi + dzj;
-                    TimeSpan rawEdge = dzi + TimeSpan.FromSeconds(deltaSeconds);
+                    TimeSpan leftUpperBound = _edgeDragOriginalStart + _edgeDragOriginalDuration;
+                    TimeSpan rawEdge = _edgeDragOriginalStart + TimeSpan.FromSeconds(deltaSeconds);
                     if (rawEdge < TimeSpan.Zero) rawEdge = TimeSpan.Zero;
-                    double speedL = dzg.Speed > 0 ? dzg.Speed : 1.0;
+                    double speedL = _edgeDragClip.Speed > 0 ? _edgeDragClip.Speed : 1.0;
                     // The start can move earlier only as far as source content exists before
                     // SourceStartTime, converted by speed. Example: a source start of 4 s at 2x
                     // allows 2 s earlier. A reversed clip's head plays its source window's end, so
                     // the room is what lies after that end. Still clips can go back to zero.
                     TimeSpan lowerBoundL = isStillClip
                         ? TimeSpan.Zero
-                        : dzi - TimeSpan.FromSeconds((!dzg.IsReversed ? dzk.TotalSeconds
-                            : dzg.MediaItem.Duration > TimeSpan.Zero ? Math.Max(0, (dzg.MediaItem.Duration - dzk).TotalSeconds - dzj.TotalSeconds * speedL)
-                            : dzi.TotalSeconds * speedL) / speedL);
+                        : _edgeDragOriginalStart - TimeSpan.FromSeconds((!_edgeDragClip.IsReversed ? _edgeDragOriginalSourceStartTime.TotalSeconds
+                            : _edgeDragClip.MediaItem.Duration > TimeSpan.Zero ? Math.Max(0, (_edgeDragClip.MediaItem.Duration - _edgeDragOriginalSourceStartTime).TotalSeconds - _edgeDragOriginalDuration.TotalSeconds * speedL)
+                            : _edgeDragOriginalStart.TotalSeconds * speedL) / speedL);
                     if (rawEdge < lowerBoundL) rawEdge = lowerBoundL;
                     // Keeps at least 50 ms of clip.
                     TimeSpan maxEdge = leftUpperBound - minDur;
                     if (rawEdge > maxEdge) rawEdge = maxEdge;
 
                     // Snapping can pull the edge outside the bounds, so it is clamped again.
-                    TimeSpan snapped = vm.SnapTrimTime(rawEdge, dzg, 16.0, snapTargets);
+                    TimeSpan snapped = vm.SnapTrimTime(rawEdge, _edgeDragClip, 16.0, snapTargets);
                     if (snapped < TimeSpan.Zero) snapped = TimeSpan.Zero;
                     if (snapped < lowerBoundL) snapped = lowerBoundL;
                     if (snapped > maxEdge) snapped = maxEdge;
 
                     // Every group member shifts by the same delta, taken from the paired clip's
                     // final clamped edge.
-                    TimeSpan deltaApplied = snapped - dzi;
+                    TimeSpan deltaApplied = snapped - _edgeDragOriginalStart;
 
-                    foreach (var (groupClip, origSt, origDur, origSrc) in dzm)
+                    foreach (var (groupClip, origSt, origDur, origSrc) in _edgeDragAffected)
                     {
                         // Unlike isStillClip, this check doesn't count adjustment clips as still.
                         bool isStill = groupClip.MediaItem?.Type == MediaType.Image || groupClip.IsGraphic;
@@ -262,55 +262,55 @@ namespace WelvoVan.Views
                     }
 
                     // Ripple: keep the group at its original position and shift downstream clips instead.
-                    if (dxl.Count > 0)
+                    if (_edgeDragRippled.Count > 0)
                     {
                         // With ripple, the group keeps its original start but keeps the shortened
                         // duration. Downstream clips move earlier by the same amount and stop at
                         // zero. Example: a start trim of +1 s pulls them 1 s earlier.
-                        foreach (var (groupClip, origSt, _, _) in dzm)
+                        foreach (var (groupClip, origSt, _, _) in _edgeDragAffected)
                             groupClip.StartTime = origSt;
-                        foreach (var (downstreamClip, origStart) in dxl)
+                        foreach (var (downstreamClip, origStart) in _edgeDragRippled)
                         {
                             TimeSpan newStart = origStart - deltaApplied;
                             downstreamClip.StartTime = newStart < TimeSpan.Zero ? TimeSpan.Zero : newStart;
                         }
                     }
                 }
-                else if (dzf == TrimEdge.End)
+                else if (_edgeDragEdge == TrimEdge.End)
                 {
-                    double speedO = dzg.Speed > 0 ? dzg.Speed : 1.0;
-                    TimeSpan newDur = dzj + TimeSpan.FromSeconds(deltaSeconds);
+                    double speedO = _edgeDragClip.Speed > 0 ? _edgeDragClip.Speed : 1.0;
+                    TimeSpan newDur = _edgeDragOriginalDuration + TimeSpan.FromSeconds(deltaSeconds);
                     if (newDur < minDur) newDur = minDur;
 
-                    if (!isStillClip && dzg.MediaItem.Duration > TimeSpan.Zero)
+                    if (!isStillClip && _edgeDragClip.MediaItem.Duration > TimeSpan.Zero)
                     {
                         // The end can't run past the remaining source. Example: 10 s of media,
                         // source start 4 s, speed 2x gives at most 3 s. The minimum is 0.05 s. A
                         // reversed clip's tail plays the window's start, so it can grow only until
                         // the source start reaches zero: 3 s at 2x from 4 s gives at most 5 s.
-                        double remainingSecs = dzg.IsReversed ? dzj.TotalSeconds + dzk.TotalSeconds / speedO : (dzg.MediaItem.Duration - dzk).TotalSeconds / speedO;
+                        double remainingSecs = _edgeDragClip.IsReversed ? _edgeDragOriginalDuration.TotalSeconds + _edgeDragOriginalSourceStartTime.TotalSeconds / speedO : (_edgeDragClip.MediaItem.Duration - _edgeDragOriginalSourceStartTime).TotalSeconds / speedO;
                         TimeSpan sourceBound = TimeSpan.FromSeconds(Math.Max(0.05, remainingSecs));
                         if (newDur > sourceBound)
                             newDur = sourceBound;
                     }
 
-                    TimeSpan rawOutPoint = dzi + newDur;
-                    TimeSpan candidateDur = vm.SnapTrimTime(rawOutPoint, dzg, 16.0, snapTargets) - dzi;
+                    TimeSpan rawOutPoint = _edgeDragOriginalStart + newDur;
+                    TimeSpan candidateDur = vm.SnapTrimTime(rawOutPoint, _edgeDragClip, 16.0, snapTargets) - _edgeDragOriginalStart;
                     if (candidateDur < minDur)
                         candidateDur = minDur;
 
                     // Snapping may push past the source end, so the bound is applied again.
-                    if (!isStillClip && dzg.MediaItem.Duration > TimeSpan.Zero)
+                    if (!isStillClip && _edgeDragClip.MediaItem.Duration > TimeSpan.Zero)
                     {
-                        TimeSpan sourceBound = TimeSpan.FromSeconds(Math.Max(0.05, dzg.IsReversed ? dzj.TotalSeconds + dzk.TotalSeconds / speedO : (dzg.MediaItem.Duration - dzk).TotalSeconds / speedO));
+                        TimeSpan sourceBound = TimeSpan.FromSeconds(Math.Max(0.05, _edgeDragClip.IsReversed ? _edgeDragOriginalDuration.TotalSeconds + _edgeDragOriginalSourceStartTime.TotalSeconds / speedO : (_edgeDragClip.MediaItem.Duration - _edgeDragOriginalSourceStartTime).TotalSeconds / speedO));
                         if (candidateDur > sourceBound)
                             candidateDur = sourceBound;
                     }
 
                     // Each member applies the paired clip's delta but is clamped by its own source
                     // length. Members can therefore end up with different changes.
-                    TimeSpan deltaApplied = candidateDur - dzj;
-                    foreach (var (groupClip, _, origDur, origSrc) in dzm)
+                    TimeSpan deltaApplied = candidateDur - _edgeDragOriginalDuration;
+                    foreach (var (groupClip, _, origDur, origSrc) in _edgeDragAffected)
                     {
                         bool isStill = groupClip.MediaItem?.Type == MediaType.Image || groupClip.IsGraphic;
                         double gSpeed = groupClip.Speed > 0 ? groupClip.Speed : 1.0;
@@ -326,9 +326,9 @@ namespace WelvoVan.Views
                         if (groupClip.IsReversed && !isStill) groupClip.SourceStartTime = origSrc + TimeSpan.FromSeconds((origDur - groupNewDur).TotalSeconds * gSpeed);
                     }
 
-                    if (dxl.Count > 0)
+                    if (_edgeDragRippled.Count > 0)
                     {
-                        foreach (var (downstreamClip, origStart) in dxl)
+                        foreach (var (downstreamClip, origStart) in _edgeDragRippled)
                         {
                             // Downstream clips shift by the paired clip's delta, not by each
                             // member's clamped change.
@@ -352,15 +352,15 @@ namespace WelvoVan.Views
                 }
 
                 // Register trimmed clips in the thumbnail 'dirty' cache
-                if (dzf == TrimEdge.End)
+                if (_edgeDragEdge == TrimEdge.End)
                 {
                     // Only end trims mark clips for thumbnail regeneration.
-                    foreach (var (groupClip, _, _, _) in dzm)
+                    foreach (var (groupClip, _, _, _) in _edgeDragAffected)
                         if (groupClip.CanGenerateStartThumbnail)
                             dzp.Add(groupClip);
                 }
 
-                double edgeSeconds = dzf == TrimEdge.Start ? dzg.StartTime.TotalSeconds : dzg.EndTime.TotalSeconds;
+                double edgeSeconds = _edgeDragEdge == TrimEdge.Start ? _edgeDragClip.StartTime.TotalSeconds : _edgeDragClip.EndTime.TotalSeconds;
                 double edgeXTrim = edgeSeconds * vm.PixelsPerSecond;
                 UpdateTrimGuide(TimeSpan.FromSeconds(edgeSeconds), edgeXTrim);
                 vm.NotifyClipDragPreviewRefresh();
@@ -375,18 +375,18 @@ namespace WelvoVan.Views
 	    private void ClearTrimHighlights()
         {
             EndCrossfadeEdgePins();
-            if (dzg != null)
+            if (_edgeDragClip != null)
             {
-                dzg.IsStartEdgeTrimming = false;
-                dzg.IsEndEdgeTrimming = false;
+                _edgeDragClip.IsStartEdgeTrimming = false;
+                _edgeDragClip.IsEndEdgeTrimming = false;
             }
             // Clear group members that were highlighted
-            foreach (var (groupClip, _, _, _) in dzm)
+            foreach (var (groupClip, _, _, _) in _edgeDragAffected)
             {
                 groupClip.IsStartEdgeTrimming = false;
                 groupClip.IsEndEdgeTrimming = false;
             }
-            foreach (var (moveClip, _, _, _) in dzo)
+            foreach (var (moveClip, _, _, _) in _speedDragOriginal)
             {
                 moveClip.IsStartEdgeTrimming = false;
                 moveClip.IsEndEdgeTrimming = false;
@@ -415,30 +415,30 @@ namespace WelvoVan.Views
 	    /// </summary>
 	    private void OnClipTrimLostMouseCapture(object sender, MouseEventArgs e)
         {
-            if (dzn != EdgeDragMode.None)
+            if (_edgeDragMode != EdgeDragMode.None)
                 OnClipTrimMouseUp(sender, new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left) { RoutedEvent = MouseLeftButtonUpEvent });
             ClearTrimHighlights();
             HideDragStartGuide();
             Mouse.OverrideCursor = null;
 
             // NaN turns off the jitter filter until the next press seeds it.
-            dzq = double.NaN;
+            _edgeDragLastPixels = double.NaN;
 
             // Highlights and cursor are always reset. Drag state is reset only if a drag mode was
             // active.
-            if (DataContext is TimelineViewModel vm && dzn != EdgeDragMode.None)
+            if (DataContext is TimelineViewModel vm && _edgeDragMode != EdgeDragMode.None)
             {
                 // Reset hysteresis so the next drag starts fresh
                 vm.ResetSnapHysteresis();
 
                 // Clean up
                 dzt = null;
-                dzm.Clear();
-                dzo.Clear();
-                dxl.Clear();
-                dzn = EdgeDragMode.None;
-                dzf = TrimEdge.None;
-                dzg = null;
+                _edgeDragAffected.Clear();
+                _speedDragOriginal.Clear();
+                _edgeDragRippled.Clear();
+                _edgeDragMode = EdgeDragMode.None;
+                _edgeDragEdge = TrimEdge.None;
+                _edgeDragClip = null;
                 vm.IsClipDragInProgress = false;
                 vm.SetActiveEditClip(null);
                 // During the drag the duration was only extended, with throttling, so it is

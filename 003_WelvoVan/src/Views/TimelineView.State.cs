@@ -19,11 +19,9 @@ public partial class TimelineView
     private bool _isDragging;
     private ref bool _isMovingClip => ref _isDragging;
     private TimelineClip? _draggedClip;
-    private ref TimelineClip? dxb => ref _draggedClip;
     private Point _dragStartPoint;
     private TimeSpan _dragStartTime;
     private int _dragStartTrackIndex;
-    private ref int dxa => ref _dragStartTrackIndex;
     private TimeSpan _lastCalculatedSnappedTime;
     private int _lastCalculatedTrackIndex;
     private bool _isCopyDrag;
@@ -31,7 +29,6 @@ public partial class TimelineView
     private bool _isDraggingClipOverLockTrack;
     private bool _isDraggingClipOverNewTimeline;
     private readonly List<(TimelineClip Clip, TimeSpan StartTimeOffset, int TrackIndex)> _multiClipMoveTargets = new();
-    private List<(TimelineClip Clip, TimeSpan StartTimeOffset, int TrackIndex)> dyl => _multiClipMoveTargets;
     private List<(TimelineClip Clip, TimeSpan StartTimeOffset, int TrackIndex)> _moveStartTimes => _multiClipMoveTargets;
     private (TimelineClip Clip, TimeSpan StartTimeOffset, int TrackIndex) _leadMovedClipInfo;
     private readonly HashSet<TimelineClip> _movingClipsSet = new();
@@ -90,39 +87,27 @@ public partial class TimelineView
 
     // ── Edge drag: trim, speed stretch and crossfade-edge trim (OnClipTrimMouseDown/OnCrossfadeEdgeMouseDown → Move → Up) ──
     private EdgeDragMode _edgeDragMode;
-    private ref EdgeDragMode dzn => ref _edgeDragMode;
     private ref EdgeDragMode _edgeMode => ref _edgeDragMode;
     private TrimEdge _edgeDragEdge;
-    private ref TrimEdge dzf => ref _edgeDragEdge;
     private ref TrimEdge _selectedEdge => ref _edgeDragEdge;
     private TimelineClip? _edgeDragClip;
-    private ref TimelineClip? dzg => ref _edgeDragClip;
     private ref TimelineClip? _dragClip => ref _edgeDragClip;
     private FrameworkElement? _edgeDragElement;
-    private ref FrameworkElement? dzl => ref _edgeDragElement;
     private ref FrameworkElement? _trimCaptureTarget => ref _edgeDragElement;
     private Point _edgeDragStart;
-    private ref Point dzh => ref _edgeDragStart;
     // X of the last handled move; NaN turns the jitter filter off.
     private double _edgeDragLastPixels = double.NaN;
-    private ref double dzq => ref _edgeDragLastPixels;
     private ref double _dragToleranceOffset => ref _edgeDragLastPixels;
     private TimeSpan _edgeDragOriginalStart;
-    private ref TimeSpan dzi => ref _edgeDragOriginalStart;
     private TimeSpan _edgeDragOriginalDuration;
-    private ref TimeSpan dzj => ref _edgeDragOriginalDuration;
     private TimeSpan _edgeDragOriginalSourceStartTime;
-    private ref TimeSpan dzk => ref _edgeDragOriginalSourceStartTime;
     private readonly List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, TimeSpan OriginalSourceStart)> _edgeDragAffected = new();
-    private List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, TimeSpan OriginalSourceStart)> dzm => _edgeDragAffected;
     private List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, TimeSpan OriginalSourceStart)> _trimClips => _edgeDragAffected;
     private readonly List<(TimelineClip Clip, TimeSpan OriginalStart)> _edgeDragRippled = new();
-    private List<(TimelineClip Clip, TimeSpan OriginalStart)> dxl => _edgeDragRippled;
     private List<(TimelineClip Clip, TimeSpan OriginalStart)> _leadingCloseStartTimes => _edgeDragRippled;
     // Each trimmed clip's whole state at press time; the keys a trim rescales come back from it on undo.
     private readonly Dictionary<TimelineClip, ClipSnapshot> _edgeDragBefore = new();
     private readonly List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, double OriginalSpeed)> _speedDragOriginal = new();
-    private List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, double OriginalSpeed)> dzo => _speedDragOriginal;
     private List<(TimelineClip Clip, TimeSpan OriginalStart, TimeSpan OriginalDuration, double OriginalSpeed)> _stretchClips => _speedDragOriginal;
     private readonly List<(TimelineClip Clip, OverlapEdge Edge)> _edgeDragCrossfadePins = new();
     private readonly List<TimelineClip> _edgeDragCrossfadePinSnapshot = new();

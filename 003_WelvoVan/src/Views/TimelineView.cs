@@ -309,24 +309,24 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 
 	private void UpdateMultiClipGhosts(WelvoVan.ViewModels.TimelineViewModel vm, System.TimeSpan snappedStartTime, System.TimeSpan effectiveDelta, int targetTrackIndex, bool dragAbove, bool dragBelow, double totalTrackHeight)
 	{
-		// Single-clip moves use the main ghost only, and dxb is the anchor clip, so without one
+		// Single-clip moves use the main ghost only, and _draggedClip is the anchor clip, so without one
 		// there is nothing to project.
-		if (dyl.Count <= 1 || this.dxb == null)
+		if (_multiClipMoveTargets.Count <= 1 || this._draggedClip == null)
 		{
 			HideMultiClipGhosts();
 			return;
 		}
 
 		double pps = vm.PixelsPerSecond > 0 ? vm.PixelsPerSecond : 50.0;
-		int trackIndexOffset = targetTrackIndex - this.dxa;
+		int trackIndexOffset = targetTrackIndex - this._dragStartTrackIndex;
 
 		int visibleIdx = 0;
-		foreach (var (clip, originalStart, originalTrackIndex) in dyl)
+		foreach (var (clip, originalStart, originalTrackIndex) in _multiClipMoveTargets)
 		{
 			// The clip under the pointer follows the snapped time exactly, while the rest keep
 			// their offsets by shifting with effectiveDelta. For example, a clip at 3 s with a
 			// delta of 1.5 s lands at 4.5 s, and a negative result is pinned to 0.
-			System.TimeSpan projectedStart = ((object)clip == (object)this.dxb) ? snappedStartTime : originalStart + effectiveDelta;
+			System.TimeSpan projectedStart = ((object)clip == (object)this._draggedClip) ? snappedStartTime : originalStart + effectiveDelta;
 			if (projectedStart < System.TimeSpan.Zero) projectedStart = System.TimeSpan.Zero;
 			double projectedX = projectedStart.TotalSeconds * pps;
 			double projectedWidth = System.Math.Max(6, clip.Duration.TotalSeconds * pps);
@@ -346,7 +346,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			}
 			else
 			{
-				// Each clip keeps its track offset from the anchor track dxa, clamped into the
+				// Each clip keeps its track offset from the anchor track _dragStartTrackIndex, clamped into the
 				// existing tracks. Moving the anchor from track 1 to track 3 sends a clip on track
 				// 2 to track 4, or to the last track if fewer exist.
 				int targetIdx = System.Math.Clamp(originalTrackIndex + trackIndexOffset, 0, vm.Tracks.Count - 1);
