@@ -611,7 +611,7 @@ namespace WelvoVan.Views
         private void OnGraphicHostMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (sender is not FrameworkElement host || host.Tag is not GraphicClipData gObj) return;
-            var mainVm = (Application.Current.MainWindow as Window)?.DataContext as WelvoVan.ViewModels.MainViewModel;
+            var mainVm = Application.Current.MainWindow?.DataContext as WelvoVan.ViewModels.MainViewModel;
             if (mainVm == null) return;
 
             var matchingClip = mainVm.Timeline.Tracks

@@ -363,7 +363,7 @@ namespace WelvoVan.Views
                 // share, with 0.04 as the shortest span. With AnimationDuration 1 and UnitCount
                 // 10, unit 3 starts at 0.285 and finishes at 0.38.
                 double window = AnimationDuration * 0.95;
-                double start = (double)unitIndex / (double)UnitCount * window;
+                double start = (double)unitIndex / UnitCount * window;
                 double span = Math.Max(0.04, window / UnitCount);
                 if (Elapsed < start)
                 {
@@ -396,7 +396,7 @@ namespace WelvoVan.Views
             internal Inline CreatePopInline(string text, int unitIndex)
             {
                 double window = AnimationDuration * 0.95;
-                double start = (double)unitIndex / (double)UnitCount * window;
+                double start = (double)unitIndex / UnitCount * window;
                 double span = Math.Max(0.04, window / UnitCount);
                 if (Elapsed < start)
                 {
@@ -442,7 +442,7 @@ namespace WelvoVan.Views
                 // Units resolve over the first 90% of the duration. Until its start time, a unit
                 // shows a placeholder glyph from the q.ahb.acoi() set.
                 double window = AnimationDuration * 0.9;
-                double start = (double)unitIndex / (double)UnitCount * window;
+                double start = (double)unitIndex / UnitCount * window;
                 if (Elapsed < start)
                 {
                     // The glyph changes about 150 times per unit of Elapsed and is offset by the
