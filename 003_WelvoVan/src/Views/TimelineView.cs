@@ -326,7 +326,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			// The clip under the pointer follows the snapped time exactly, while the rest keep
 			// their offsets by shifting with effectiveDelta. For example, a clip at 3 s with a
 			// delta of 1.5 s lands at 4.5 s, and a negative result is pinned to 0.
-			System.TimeSpan projectedStart = ((object)clip == (object)this._draggedClip) ? snappedStartTime : originalStart + effectiveDelta;
+			System.TimeSpan projectedStart = (clip == this._draggedClip) ? snappedStartTime : originalStart + effectiveDelta;
 			if (projectedStart < System.TimeSpan.Zero) projectedStart = System.TimeSpan.Zero;
 			double projectedX = projectedStart.TotalSeconds * pps;
 			double projectedWidth = System.Math.Max(6, clip.Duration.TotalSeconds * pps);
