@@ -213,10 +213,10 @@ namespace WelvoVan.Views
                                 {
                                     TimeSpan newStart = clip == _draggedClip ? _lastCalculatedSnappedTime : startTime + actualDelta;
                                     if (newStart < TimeSpan.Zero) newStart = TimeSpan.Zero;
-                                    // When dxk is set, only the grabbed clip _draggedClip changes lane and
+                                    // When _onlyDraggedClipChangesTrack is set, only the grabbed clip _draggedClip changes lane and
                                     // every other clip keeps its own lane. Otherwise all clips
                                     // shift by the same lane delta, clamped to the existing lanes.
-                                    int newTrack = dxk && clip != _draggedClip
+                                    int newTrack = _onlyDraggedClipChangesTrack && clip != _draggedClip
                                         ? originalTrackIdx
                                         : Math.Clamp(originalTrackIdx + normalDelta, 0, viewModel.Tracks.Count - 1);
                                     // A clip that ends up with the same lane and the same start is
@@ -466,7 +466,7 @@ namespace WelvoVan.Views
             _movingClipsSet.Clear();
             _preDragFollowingClipRelationships.Clear();
             _pendingAdjacentClipMoves.Clear();
-            dxk = false;
+            _onlyDraggedClipChangesTrack = false;
             _isCopyDrag = false;
 
             // Both the canvas capture and any other capture are released, so stray mouse-move

@@ -116,7 +116,7 @@ namespace WelvoVan.Views
 
             vm.IsClipDragInProgress = true;
 
-            dzt = leftClip;
+            _crossfadeEdgePressedClip = leftClip;
 
             // Highlight trim edges
             pairedClip.IsStartEdgeTrimming = edge == TrimEdge.Start;
@@ -210,7 +210,7 @@ namespace WelvoVan.Views
                                    || _edgeDragClip.IsGraphic
                                    || _edgeDragClip.IsAdjustmentClip;
                 // An empty target list is passed as null.
-                var snapTargets = dzr.Count > 0 ? dzr : null;
+                var snapTargets = _trimSnapExcludedClips.Count > 0 ? _trimSnapExcludedClips : null;
                 if (_edgeDragEdge == TrimEdge.Start)
                 {
                     TimeSpan leftUpperBound = _edgeDragOriginalStart + _edgeDragOriginalDuration;
@@ -343,9 +343,9 @@ namespace WelvoVan.Views
                         long now = Environment.TickCount64;
                         // The timeline is extended at most every 120 ms while the raw out point is
                         // past its current length.
-                        if (rawOutPoint > vm.TimelineDuration && now - dzu > 120)
+                        if (rawOutPoint > vm.TimelineDuration && now - _lastEndTrimExtendTick > 120)
                         {
-                            dzu = now;
+                            _lastEndTrimExtendTick = now;
                             vm.UpdateTimelineDuration();
                         }
                     }
@@ -357,7 +357,7 @@ namespace WelvoVan.Views
                     // Only end trims mark clips for thumbnail regeneration.
                     foreach (var (groupClip, _, _, _) in _edgeDragAffected)
                         if (groupClip.CanGenerateStartThumbnail)
-                            dzp.Add(groupClip);
+                            _endTrimmedClips.Add(groupClip);
                 }
 
                 double edgeSeconds = _edgeDragEdge == TrimEdge.Start ? _edgeDragClip.StartTime.TotalSeconds : _edgeDragClip.EndTime.TotalSeconds;
@@ -391,10 +391,10 @@ namespace WelvoVan.Views
                 moveClip.IsStartEdgeTrimming = false;
                 moveClip.IsEndEdgeTrimming = false;
             }
-            if (dzw != null)
+            if (_crossfadeEdgePressedClip != null)
             {
-                dzw.IsStartEdgeTrimming = false;
-                dzw.IsEndEdgeTrimming = false;
+                _crossfadeEdgePressedClip.IsStartEdgeTrimming = false;
+                _crossfadeEdgePressedClip.IsEndEdgeTrimming = false;
             }
 
             // Defensive sweep anywhere to capture broken highlights
@@ -432,7 +432,7 @@ namespace WelvoVan.Views
                 vm.ResetSnapHysteresis();
 
                 // Clean up
-                dzt = null;
+                _crossfadeEdgePressedClip = null;
                 _edgeDragAffected.Clear();
                 _speedDragOriginal.Clear();
                 _edgeDragRippled.Clear();

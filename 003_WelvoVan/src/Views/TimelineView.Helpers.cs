@@ -115,13 +115,13 @@ public partial class TimelineView
     /// <summary>Rebuilds the mid and tail frames of the clips whose end was trimmed during the drag.</summary>
     private void FlushTrimThumbnails()
     {
-        foreach (var clip in dzp)
+        foreach (var clip in _endTrimmedClips)
         {
             clip.MidFrameThumbnailPath = null;
             clip.TailFrameThumbnailPath = null;
             _ = clip.EnsureMidAndTailThumbnailsAsync();
         }
-        dzp.Clear();
+        _endTrimmedClips.Clear();
     }
 
     // ── Transition menus ──
@@ -159,15 +159,12 @@ public partial class TimelineView
     private static void CaptureNeighborSnapshot(TimelineClip clip, Dictionary<TimelineClip, ClipSnapshot> snapshots) =>
         CaptureTransitionSnapshot(clip, snapshots);
 
-    private void edm(TimelineClip clip, Dictionary<TimelineClip, ClipSnapshot> snapshots) => CaptureTransitionSnapshot(clip, snapshots);
-
-    private void edn(TimelineClip clip, Dictionary<TimelineClip, ClipSnapshot> snapshots) => CaptureNeighborSnapshot(clip, snapshots);
 
     /// <summary>
     /// Writes the chosen easing to one crossfade edge of a clip, if the clip has a crossfade
     /// there; the transition on that edge stays.
     /// </summary>
-    private void edo(TimelineClip clip, bool isHead, Dictionary<TimelineClip, ClipSnapshot> snapshots)
+    private void ApplyEasingToCrossfadeEdge(TimelineClip clip, bool isHead, Dictionary<TimelineClip, ClipSnapshot> snapshots)
     {
         var edge = isHead ? OverlapEdge.Start : OverlapEdge.End;
         if ((clip.CrossfadeEdge & edge) == 0 || _transEase is null) return;

@@ -43,7 +43,7 @@ public partial class TimelineView
     private DateTime _potentialDragStartTime;
     private bool _isDragCandidateLockedOrLockedTrack;
     private bool dww;
-    private bool dxk;
+    private bool _onlyDraggedClipChangesTrack;
     private bool _hasJumpedPlayheadThisDrag;
     private bool _wasPlayingBeforePlayheadDrag;
     private bool _wasDraggedClipUnderPlayhead;
@@ -53,8 +53,8 @@ public partial class TimelineView
     private ref TimelineClip? _cachedDragEdgeClip => ref _edgeDragClip;
 
     // ── Media drag from the pool: snapped drop time and the pooled multi-item ghosts ──
-    private TimeSpan? dyk;
-    private readonly List<Border> dyq = new();
+    private TimeSpan? _mediaDropSnappedTime;
+    private readonly List<Border> _multiClipGhosts = new();
     private int _fileDropTrackIndex;
 
     // ── Canvas press, click and selection box ──
@@ -112,14 +112,13 @@ public partial class TimelineView
     private readonly List<(TimelineClip Clip, OverlapEdge Edge)> _edgeDragCrossfadePins = new();
     private readonly List<TimelineClip> _edgeDragCrossfadePinSnapshot = new();
     // Clips whose end was trimmed; their thumbnails are rebuilt once on release.
-    private readonly HashSet<TimelineClip> dzp = new();
+    private readonly HashSet<TimelineClip> _endTrimmedClips = new();
     // Clips left out of trim snapping.
-    private readonly List<TimelineClip> dzr = new();
+    private readonly List<TimelineClip> _trimSnapExcludedClips = new();
     // The pressed clip of a crossfade-edge drag (its neighbour is the one trimmed).
-    private TimelineClip? dzt;
-    private ref TimelineClip? dzw => ref dzt;
+    private TimelineClip? _crossfadeEdgePressedClip;
     // Environment.TickCount64 of the last timeline extension during an end trim.
-    private long dzu;
+    private long _lastEndTrimExtendTick;
     private object? _resizeGhostState;
 
     // ── Fade handles ──
@@ -165,7 +164,7 @@ public partial class TimelineView
 
     // ── Track heights: header resize drag and height slider ──
     private bool _suppressSliderCallbacks;
-    private Dictionary<TimelineLayer, double>? eba;
+    private Dictionary<TimelineLayer, double>? _headerResizeOldHeights;
     private Dictionary<TimelineLayer, double>? _pendingUndoOldHeights;
     private readonly DispatcherTimer _pendingUndoTimer = new() { Interval = TimeSpan.FromMilliseconds(400) };
 

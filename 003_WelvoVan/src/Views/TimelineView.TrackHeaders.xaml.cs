@@ -45,7 +45,7 @@ namespace WelvoVan.Views
             var beforeSnapshots = new global::System.Collections.Generic.Dictionary<global::WelvoVan.Models.TimelineClip, global::WelvoVan.Services.ClipSnapshot>();
             foreach (var target in affectedClips)
             {
-                this.edm(target, beforeSnapshots);
+                CaptureTransitionSnapshot(target, beforeSnapshots);
             }
 
             // ── Apply easing ──
@@ -87,25 +87,25 @@ namespace WelvoVan.Views
                             {
                                 // The target gets the true edge and every other clip on the track
                                 // gets the opposite one. The end part below reverses this.
-                                this.edo(target, true, beforeSnapshots);
-                                // ToList fixes the set of clips before edn/edo run, so the loop
+                                this.ApplyEasingToCrossfadeEdge(target, true, beforeSnapshots);
+                                // ToList fixes the set of clips before CaptureNeighborSnapshot/ApplyEasingToCrossfadeEdge run, so the loop
                                 // does not enumerate a collection those calls may change.
                                 foreach (var interior in track.Clips.Where(c => c != target).ToList())
                                 {
                                     // The snapshot dictionary is passed in, so clips beyond the
                                     // targets can be captured before they are modified.
-                                    this.edn(interior, beforeSnapshots);
-                                    this.edo(interior, false, beforeSnapshots);
+                                    CaptureNeighborSnapshot(interior, beforeSnapshots);
+                                    this.ApplyEasingToCrossfadeEdge(interior, false, beforeSnapshots);
                                 }
                             }
 
                             if (endsPart)
                             {
-                                this.edo(target, false, beforeSnapshots);
+                                this.ApplyEasingToCrossfadeEdge(target, false, beforeSnapshots);
                                 foreach (var interior in track.Clips.Where(c => c != target).ToList())
                                 {
-                                    this.edn(interior, beforeSnapshots);
-                                    this.edo(interior, true, beforeSnapshots);
+                                    CaptureNeighborSnapshot(interior, beforeSnapshots);
+                                    this.ApplyEasingToCrossfadeEdge(interior, true, beforeSnapshots);
                                 }
                             }
                         }
@@ -142,7 +142,7 @@ namespace WelvoVan.Views
 
             var undoAction = new global::System.Collections.Generic.List<global::WelvoVan.Services.IUndoableAction>();
             // One entry is created per snapshotted clip. This can include track neighbours
-            // captured by edn, not just affectedClips.
+            // captured by CaptureNeighborSnapshot, not just affectedClips.
             foreach (var (target, before) in beforeSnapshots)
             {
                 undoAction.Add(new global::WelvoVan.Services.ModifyClipFullStateAction(
@@ -267,7 +267,7 @@ namespace WelvoVan.Views
         // so that the full drag can be committed as one undoable SetTrackHeightsAction.
         private void OnTrackHeaderResizeDragStarted(object sender, DragStartedEventArgs e)
         {
-            eba?.Clear();
+            _headerResizeOldHeights?.Clear();
         }
 
         private void OnTrackHeaderResizeDragDelta(object sender, DragDeltaEventArgs e)
@@ -277,10 +277,10 @@ namespace WelvoVan.Views
             if (track is null) return;
 
             // Snapshot first-drag height for undo.
-            if (eba is null) eba = new global::System.Collections.Generic.Dictionary<TimelineLayer, double>();
+            if (_headerResizeOldHeights is null) _headerResizeOldHeights = new global::System.Collections.Generic.Dictionary<TimelineLayer, double>();
             // Only the first delta for a track stores its height, so the undo keeps the pre-drag
             // value rather than an intermediate one.
-            if (!eba.ContainsKey(track)) eba[track] = track.Height;
+            if (!_headerResizeOldHeights.ContainsKey(track)) _headerResizeOldHeights[track] = track.Height;
 
             // Height stays within 30–300. For example, 290 plus a 25 px drag gives 300.
             var newH = global::System.Math.Clamp(track.Height + e.VerticalChange, 30.0, 300.0);
@@ -303,10 +303,10 @@ namespace WelvoVan.Views
 
         private void OnTrackHeaderResizeDragCompleted(object sender, DragCompletedEventArgs e)
         {
-            var snapshots = eba;
+            var snapshots = _headerResizeOldHeights;
             // The dictionary is detached before anything else, so the next drag starts empty even
             // if this one records nothing.
-            eba = null;
+            _headerResizeOldHeights = null;
             if (snapshots is null || snapshots.Count == 0) return;
 
             // The 0.01 tolerance drops tracks that were dragged back to their starting height. If

@@ -41,7 +41,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			!e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
 		{
 			HideDragStartGuide();
-			dyk = null;
+			_mediaDropSnappedTime = null;
 			this.ecg.Visibility = System.Windows.Visibility.Hidden;
 			this.ech.Visibility = System.Windows.Visibility.Hidden;
 			this.ece.Visibility = System.Windows.Visibility.Hidden;
@@ -112,7 +112,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 				// For example, 0.2 s at 50 px/s would be 10 px and is drawn as 20.
 				double guideWidth = System.Math.Max(20, duration.TotalSeconds * pps);
 
-				dyk = snappedStartTime;
+				_mediaDropSnappedTime = snappedStartTime;
 
                 // Collect dragged items to draw multi-clip ghosts
                 System.Collections.Generic.List<WelvoVan.Models.MediaItem> droppedItems = null;
@@ -255,7 +255,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 	private void OnTrackDragLeave(object sender, System.Windows.DragEventArgs e)
 	{
 		HideDragStartGuide();
-		dyk = null;
+		_mediaDropSnappedTime = null;
 		this.ecg.Visibility = System.Windows.Visibility.Hidden;
 		this.ech.Visibility = System.Windows.Visibility.Hidden;
 		this.ece.Visibility = System.Windows.Visibility.Hidden;
@@ -365,8 +365,8 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			ghost.Visibility = System.Windows.Visibility.Visible;
 		}
 
-		for (int i = visibleIdx; i < dyq.Count; i++)
-			dyq[i].Visibility = System.Windows.Visibility.Hidden;
+		for (int i = visibleIdx; i < _multiClipGhosts.Count; i++)
+			_multiClipGhosts[i].Visibility = System.Windows.Visibility.Hidden;
 	}
 
 	/// <summary>
@@ -375,7 +375,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 	/// </summary>
 	private System.Windows.Controls.Border GetMultiClipGhost(int index)
 	{
-		while (dyq.Count <= index)
+		while (_multiClipGhosts.Count <= index)
 		{
 			var ghost = new System.Windows.Controls.Border
 			{
@@ -386,10 +386,10 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 				IsHitTestVisible = false,
 				Visibility = System.Windows.Visibility.Hidden
 			};
-			this.dyq.Add(ghost);
+			this._multiClipGhosts.Add(ghost);
 			this.ecd.Children.Add(ghost);
 		}
-		return this.dyq[index];
+		return this._multiClipGhosts[index];
 	}
 
 	/// <summary>
@@ -412,13 +412,13 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			ghost.Visibility = System.Windows.Visibility.Visible;
 			currentStartSec += dur;
 		}
-		for (int i = visibleIdx; i < dyq.Count; i++)
-			dyq[i].Visibility = System.Windows.Visibility.Hidden;
+		for (int i = visibleIdx; i < _multiClipGhosts.Count; i++)
+			_multiClipGhosts[i].Visibility = System.Windows.Visibility.Hidden;
 	}
 
 	private void HideMultiClipGhosts()
 	{
-		foreach (var ghost in dyq)
+		foreach (var ghost in _multiClipGhosts)
 			ghost.Visibility = System.Windows.Visibility.Hidden;
 	}
 
@@ -489,10 +489,10 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 		}
 
 		// Use the stored drop time if we have it, else fall back to raw X position
-		System.TimeSpan dropTime = this.dyk ?? System.TimeSpan.FromSeconds(
+		System.TimeSpan dropTime = this._mediaDropSnappedTime ?? System.TimeSpan.FromSeconds(
 			System.Math.Max(0, dropPoint.X / vm.PixelsPerSecond));
 		// Clear after consuming
-		this.dyk = null;
+		this._mediaDropSnappedTime = null;
 
 		// Also reset target highlight
 		if (this.DataContext is WelvoVan.ViewModels.TimelineViewModel viewModel)
