@@ -29,13 +29,13 @@ public partial class PreviewView : UserControl
         // Without viewModel no layer model exists to bind to, so no slot is made.
         if (viewModel == null) return;
 
-        PreviewVisualLayer dVl = viewModel.GetOrCreateLayer(index);
+        PreviewVisualLayer visualLayer = viewModel.GetOrCreateLayer(index);
 
         // layer group
         var aGroup = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                 VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
-        // Children inherit this DataContext, so every binding path below resolves against dVl.
-        aGroup.DataContext = dVl;
+        // Children inherit this DataContext, so every binding path below resolves against visualLayer.
+        aGroup.DataContext = visualLayer;
         // The converter must exist in Resources under this key, or the cast fails with a null
         // converter or throws on a wrong type.
         IValueConverter bToVis = (IValueConverter)Resources[q.ahb.vbl()];
@@ -280,7 +280,7 @@ public partial class PreviewView : UserControl
         // outer slot group
         var outerGroup = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                     VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
-        outerGroup.DataContext = dVl;
+        outerGroup.DataContext = visualLayer;
         outerGroup.SetBinding(UIElement.OpacityMaskProperty, new Binding(q.ahb.uaj()));
         // The outer group carries the same z-index as the inner group because it is the element
         // that is a child of dly, where z-order is actually applied.
@@ -294,7 +294,7 @@ public partial class PreviewView : UserControl
         // Register the slot
         _dynamicSourceHosts[index] = aGroup;
         _dynamicGraphicHosts[index] = ajGhost;
-        dkl[index] = yHost;
+        _dynamicMediaHosts[index] = yHost;
         // _dualBufferLayers grows by one per call, which is what the index check at the top relies on.
         _dualBufferLayers.Add(new DualBufferSlot(index));
     }

@@ -30,7 +30,7 @@ public partial class PreviewView
     // Layer slots beyond the ten in PreviewView.xaml
     private readonly Dictionary<int, Grid> _dynamicSourceHosts = new();
     private readonly Dictionary<int, ContentPresenter> _dynamicGraphicHosts = new();
-    private readonly Dictionary<int, Grid> dkl = new();
+    private readonly Dictionary<int, Grid> _dynamicMediaHosts = new();
     private readonly HashSet<GraphicClipData> _graphicsPendingRebuild = new();
     private bool _updatingSlots;
     private bool _isDraggingUniqueOverlayUI;
