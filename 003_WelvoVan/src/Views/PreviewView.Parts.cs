@@ -57,10 +57,10 @@ public partial class PreviewView
     private Rect maskDrawRect { get => _maskDrawRect; set => _maskDrawRect = value; }
     private Rect cachedInvertRect => _invertButtonHitRect;
 
-    // Inline text editing and the transform gestures (pressed in PreviewView.9, moved in .10, released in .11).
+    // Inline text editing and the transform gestures (pressed in PreviewView.TextEditing, moved in .EyedropAndPointer, released in .WheelAndKeys).
     private bool _isEditingInline => _isInlineTextEditing;
     private bool _isTransformDragging { get => _isMouseDown || _isAnchorDragging; set => _isMouseDown = _isAnchorDragging = value; }
-    // The box handles capture PreviewRoot (PreviewView.9); ending the gesture releases it too.
+    // The box handles capture PreviewRoot (PreviewView.TextEditing); ending the gesture releases it too.
     private bool _isTransformRotating
     {
         get => _transformDragMode != null;
