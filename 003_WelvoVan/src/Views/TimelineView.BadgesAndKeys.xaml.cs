@@ -399,7 +399,7 @@ namespace WelvoVan.Views
 
             // Fall back to 80 when the default height is zero or negative. Example: scale 1.5 on
             // an 80 default gives 120 for every track.
-            var defaultH = vm.DefaultLayerHeight > 0 ? vm.DefaultLayerHeight : 80.0;
+            var defaultH = vm.DefaultLayerHeight > 0 ? vm.DefaultLayerHeight : TimelineLayer.DefaultHeight;
             var targetHeight = Math.Round(defaultH * scale);
             vm.LayerHeightScale = scale;
 

@@ -31,7 +31,7 @@ public partial class TimelineView
         // still has a scale to work with.
         var trackHeight = _opacityEditingClip.TrackIndex >= 0 && _opacityEditingClip.TrackIndex < vm.Tracks.Count
             ? vm.Tracks[_opacityEditingClip.TrackIndex].Height
-            : 80.0;
+            : TimelineLayer.DefaultHeight;
         // The 5 px is taken off the track height, and the result is floored at 1 so the division
         // below can never hit zero or go negative on tiny tracks.
         var usableHeight = Math.Max(1.0, trackHeight - 5.0);

@@ -771,7 +771,7 @@ public partial class TimelineView : UserControl
         // Falls back to 80 px when the clip's track index is out of range.
         var trackHeight = (_volumeDragClip.TrackIndex >= 0 && _volumeDragClip.TrackIndex < vm.Tracks.Count)
             ? vm.Tracks[_volumeDragClip.TrackIndex].Height
-            : 80.0;
+            : TimelineLayer.DefaultHeight;
         const double clipInset = 5.0;
         // The floor of 1 keeps the division finite on a very short track.
         var usableHeight = Math.Max(1.0, trackHeight - clipInset);

@@ -537,7 +537,7 @@ namespace WelvoVan.Views
 
             vm.SetActiveEditClip(clip);
             // Any Tag other than "StartEdge", including a missing one, is treated as the End edge.
-            var edge = fe.Tag?.ToString() == "StartEdge" ? TrimEdge.Start : TrimEdge.End;
+            var edge = fe.Tag?.ToString() == TrimEdgeTag.Start ? TrimEdge.Start : TrimEdge.End;
 
             // Ctrl+drag on an edge changes the clip's speed instead of trimming it.
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)

@@ -255,7 +255,7 @@ namespace WelvoVan.Views
             if (ebu is null || track is null) return;
             // The reference height falls back to 80 when the default is not positive. For example,
             // a 120 px track against 80 gives 1.5, then clamped to the slider range.
-            double refHeight = vm.DefaultLayerHeight > 0 ? vm.DefaultLayerHeight : 80.0;
+            double refHeight = vm.DefaultLayerHeight > 0 ? vm.DefaultLayerHeight : TimelineLayer.DefaultHeight;
             // The flag must be set before the assignment and cleared after it. Otherwise the
             // slider's change handler would resize the row being synced.
             _suppressSliderCallbacks = true;   // suppress ApplyingHeightSlider side-effects
@@ -283,7 +283,7 @@ namespace WelvoVan.Views
             if (!_headerResizeOldHeights.ContainsKey(track)) _headerResizeOldHeights[track] = track.Height;
 
             // Height stays within 30–300. For example, 290 plus a 25 px drag gives 300.
-            var newH = global::System.Math.Clamp(track.Height + e.VerticalChange, 30.0, 300.0);
+            var newH = global::System.Math.Clamp(track.Height + e.VerticalChange, TimelineLayer.MinHeight, 300.0);
             track.Height = newH;
             track.IsHeightCustomised = true;
 
