@@ -32,24 +32,24 @@ public partial class PreviewView : UserControl
         PreviewVisualLayer visualLayer = viewModel.GetOrCreateLayer(index);
 
         // layer group
-        var aGroup = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+        var layerGroup = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                 VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
         // Children inherit this DataContext, so every binding path below resolves against visualLayer.
-        aGroup.DataContext = visualLayer;
+        layerGroup.DataContext = visualLayer;
         // The converter must exist in Resources under this key, or the cast fails with a null
         // converter or throws on a wrong type.
-        IValueConverter bToVis = (IValueConverter)Resources[q.ahb.vbl()];
-        aGroup.SetBinding(UIElement.VisibilityProperty,
-            new System.Windows.Data.Binding(q.ahb.tik()) { Converter = bToVis });
-        aGroup.SetBinding(Panel.ZIndexProperty, new Binding(q.ahb.tze()));
-        aGroup.SetBinding(UIElement.OpacityProperty, new System.Windows.Data.Binding(q.ahb.tmm()));
+        IValueConverter visibilityConverter = (IValueConverter)Resources[q.ahb.vbl()];
+        layerGroup.SetBinding(UIElement.VisibilityProperty,
+            new System.Windows.Data.Binding(q.ahb.tik()) { Converter = visibilityConverter });
+        layerGroup.SetBinding(Panel.ZIndexProperty, new Binding(q.ahb.tze()));
+        layerGroup.SetBinding(UIElement.OpacityProperty, new System.Windows.Data.Binding(q.ahb.tmm()));
 
         var r = new System.Windows.Media.MatrixTransform();
         System.Windows.Data.BindingOperations.SetBinding(r,
             MatrixTransform.MatrixProperty, new System.Windows.Data.Binding(q.ahb.tzv()));
         // The layer transform sits on the outer group, so it moves the media, overlays and effects
         // together.
-        aGroup.RenderTransform = r;
+        layerGroup.RenderTransform = r;
 
         // content effect groups
         var bContent = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
@@ -67,23 +67,23 @@ public partial class PreviewView : UserControl
         eGroup.SetBinding(UIElement.EffectProperty, new Binding(q.ahb.udd()));
 
         // bitmap container
-        var fContainer = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+        var bitmapContainer = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                                     VerticalAlignment   = System.Windows.VerticalAlignment.Top };
         // Fixed width and height with Left/Top alignment give the bitmap a set size rather than
         // stretching to the preview, so clip and mask coordinates refer to that size.
-        fContainer.SetBinding(FrameworkElement.WidthProperty,  new Binding(q.ahb.txl()));
-        fContainer.SetBinding(FrameworkElement.HeightProperty, new Binding(q.ahb.txz()));
-        fContainer.SetBinding(UIElement.ClipProperty,          new Binding(q.ahb.uba()));
-        fContainer.SetBinding(UIElement.OpacityMaskProperty,   new Binding(q.ahb.uai()));
+        bitmapContainer.SetBinding(FrameworkElement.WidthProperty,  new Binding(q.ahb.txl()));
+        bitmapContainer.SetBinding(FrameworkElement.HeightProperty, new Binding(q.ahb.txz()));
+        bitmapContainer.SetBinding(UIElement.ClipProperty,          new Binding(q.ahb.uba()));
+        bitmapContainer.SetBinding(UIElement.OpacityMaskProperty,   new Binding(q.ahb.uai()));
 
         // text animation wrapper
-        var gTextWrapper = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+        var textAnimationWrapper = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                       VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
         var h = new System.Windows.Media.MatrixTransform();
         System.Windows.Data.BindingOperations.SetBinding(h,
             MatrixTransform.MatrixProperty, new System.Windows.Data.Binding(q.ahb.tzu()));
         // This second transform applies only inside the bitmap container, after its clip and mask.
-        gTextWrapper.RenderTransform = h;
+        textAnimationWrapper.RenderTransform = h;
 
         // effect layers
         var lEffect = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
@@ -121,25 +121,25 @@ public partial class PreviewView : UserControl
         xEffect.SetBinding(UIElement.EffectProperty, new Binding(q.ahb.uda()));
 
         // media host
-        var yHost = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+        var mediaHost = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
 
         // media image
-        var aiSelImg = new Image { Stretch = System.Windows.Media.Stretch.Fill,
+        var mediaImage = new Image { Stretch = System.Windows.Media.Stretch.Fill,
                                    HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                                    VerticalAlignment   = System.Windows.VerticalAlignment.Top };
         // High-quality scaling matters here as the image is stretched to fill its host.
-        RenderOptions.SetBitmapScalingMode(aiSelImg, BitmapScalingMode.HighQuality);
-        aiSelImg.SetBinding(Image.SourceProperty,                 new Binding(q.ahb.tzj()));
-        aiSelImg.SetBinding(UIElement.VisibilityProperty,         new Binding(q.ahb.tzh()) { Converter = bToVis });
-        yHost.Children.Add(aiSelImg);
+        RenderOptions.SetBitmapScalingMode(mediaImage, BitmapScalingMode.HighQuality);
+        mediaImage.SetBinding(Image.SourceProperty,                 new Binding(q.ahb.tzj()));
+        mediaImage.SetBinding(UIElement.VisibilityProperty,         new Binding(q.ahb.tzh()) { Converter = visibilityConverter });
+        mediaHost.Children.Add(mediaImage);
 
         // ghost frame
-        var ajGhost = new ContentPresenter { HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+        var ghostFrame = new ContentPresenter { HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                                               VerticalAlignment   = System.Windows.VerticalAlignment.Top };
         // The ghost frame sits above the media image within the bounds group.
-        Panel.SetZIndex(ajGhost, 3);
-        ajGhost.SetBinding(UIElement.VisibilityProperty, new Binding(q.ahb.tzi()) { Converter = bToVis });
+        Panel.SetZIndex(ghostFrame, 3);
+        ghostFrame.SetBinding(UIElement.VisibilityProperty, new Binding(q.ahb.tzi()) { Converter = visibilityConverter });
 
         // color overlay rectangles
         var akColor = new System.Windows.Shapes.Rectangle { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
@@ -215,21 +215,21 @@ public partial class PreviewView : UserControl
         arTouch.SetBinding(UIElement.OpacityProperty,                 new Binding(q.ahb.uay()));
 
         // bounds group holding media and ghost frame
-        var as2Bounds = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+        var boundsGroup = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                    VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
-        as2Bounds.SetBinding(FrameworkElement.MarginProperty, new Binding(q.ahb.udl()));
-        as2Bounds.Children.Add(yHost);
-        as2Bounds.Children.Add(ajGhost);
+        boundsGroup.SetBinding(FrameworkElement.MarginProperty, new Binding(q.ahb.udl()));
+        boundsGroup.Children.Add(mediaHost);
+        boundsGroup.Children.Add(ghostFrame);
 
         // copy rectangle
-        var auBounds = new System.Windows.Shapes.Rectangle { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+        var copyRectangle = new System.Windows.Shapes.Rectangle { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                                               VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
-        auBounds.IsHitTestVisible = false;
-        auBounds.SetBinding(FrameworkElement.MarginProperty, new Binding(q.ahb.udl()));
-        auBounds.SetBinding(UIElement.VisibilityProperty, new Binding(q.ahb.ubc()) { Converter = bToVis });
+        copyRectangle.IsHitTestVisible = false;
+        copyRectangle.SetBinding(FrameworkElement.MarginProperty, new Binding(q.ahb.udl()));
+        copyRectangle.SetBinding(UIElement.VisibilityProperty, new Binding(q.ahb.ubc()) { Converter = visibilityConverter });
         // The copy rectangle is placed in effectGroup before maskGroup, so it is drawn under the
         // masked content and is not affected by the inner masks.
-        AttachOriginalCopy(auBounds, as2Bounds);
+        AttachOriginalCopy(copyRectangle, boundsGroup);
 
         var maskGroup = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                    VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
@@ -237,7 +237,7 @@ public partial class PreviewView : UserControl
 
         // Each effect grid can hold one Effect, so the effects are nested one per grid; xEffect is
         // applied first and lEffect last.
-        xEffect.Children.Add(as2Bounds);
+        xEffect.Children.Add(boundsGroup);
         xEffect.Children.Add(akColor);
         xEffect.Children.Add(alBlock);
         xEffect.Children.Add(amBlur);
@@ -261,7 +261,7 @@ public partial class PreviewView : UserControl
                                      VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
         // Effect on this group applies to the copy rectangle and the masked content together.
         effectGroup.SetBinding(UIElement.EffectProperty, new Binding(q.ahb.uah()));
-        effectGroup.Children.Add(auBounds);
+        effectGroup.Children.Add(copyRectangle);
         effectGroup.Children.Add(maskGroup);
 
         var maskWrap = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
@@ -269,13 +269,13 @@ public partial class PreviewView : UserControl
         maskWrap.SetBinding(UIElement.OpacityMaskProperty, new Binding(q.ahb.uak()));
         maskWrap.Children.Add(effectGroup);
 
-        gTextWrapper.Children.Add(maskWrap);
-        fContainer.Children.Add(gTextWrapper);
-        eGroup.Children.Add(fContainer);
+        textAnimationWrapper.Children.Add(maskWrap);
+        bitmapContainer.Children.Add(textAnimationWrapper);
+        eGroup.Children.Add(bitmapContainer);
         dGroup.Children.Add(eGroup);
         cGroup.Children.Add(dGroup);
         bContent.Children.Add(cGroup);
-        aGroup.Children.Add(bContent);
+        layerGroup.Children.Add(bContent);
 
         // outer slot group
         var outerGroup = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
@@ -285,16 +285,16 @@ public partial class PreviewView : UserControl
         // The outer group carries the same z-index as the inner group because it is the element
         // that is a child of dly, where z-order is actually applied.
         outerGroup.SetBinding(Panel.ZIndexProperty, new Binding(q.ahb.tze()));
-        outerGroup.Children.Add(aGroup);
+        outerGroup.Children.Add(layerGroup);
 
         // outerGroup is added before arTouch; both are direct children of dly.
         dly.Children.Add(outerGroup);
         dly.Children.Add(arTouch);
 
         // Register the slot
-        _dynamicSourceHosts[index] = aGroup;
-        _dynamicGraphicHosts[index] = ajGhost;
-        _dynamicMediaHosts[index] = yHost;
+        _dynamicSourceHosts[index] = layerGroup;
+        _dynamicGraphicHosts[index] = ghostFrame;
+        _dynamicMediaHosts[index] = mediaHost;
         // _dualBufferLayers grows by one per call, which is what the index check at the top relies on.
         _dualBufferLayers.Add(new DualBufferSlot(index));
     }
