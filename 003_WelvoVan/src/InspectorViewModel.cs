@@ -33,7 +33,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable {
         activeEffect.RefreshKeyframeTimes();
         TargetClip?.NotifyEffectsChanged();
         SyncFromActiveTransformation();
-        fnb?.NotifyClipModified();
+        _timelineViewModel?.NotifyClipModified();
         fnc.Invoke();
         (Application.Current?.MainWindow?.DataContext as MainViewModel)?.FlushPendingTransformRefresh();
         CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform);
@@ -46,7 +46,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable {
 [RelayCommand]
 public void ToggleFitToProject()
 {
-    var clipsToEdit = fnb.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
+    var clipsToEdit = _timelineViewModel.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
     if (clipsToEdit.Count == 0 && TargetClip != null) clipsToEdit.Add(TargetClip);
     if (clipsToEdit.Count == 0) return;
     RecordSnapshotBeforeEdit();
@@ -68,7 +68,7 @@ public void ToggleFitToProject()
 
     // The batch flag is always cleared in the finally block, even if one clip throws partway
     // through the loop.
-    fnb.IsBatchModifying = true;
+    _timelineViewModel.IsBatchModifying = true;
     try
     {
         foreach (var clip in clipsToEdit)
@@ -99,8 +99,8 @@ public void ToggleFitToProject()
                     // The keyframe time is taken from the playhead relative to the clip start,
                     // clamped to the effect track length, or from the effect's edit time when
                     // playhead sync is off.
-                    var effTargetTime = IsTransformSyncPlayhead && fnb != null
-                        ? Math.Clamp((fnb.PlayheadPosition - clip.StartTime).TotalSeconds, 0, eff.TrackDuration)
+                    var effTargetTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                        ? Math.Clamp((_timelineViewModel.PlayheadPosition - clip.StartTime).TotalSeconds, 0, eff.TrackDuration)
                         : eff.EditTime;
                     var effParameters = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
                     {
@@ -154,13 +154,13 @@ public void ToggleFitToProject()
             }
             if (clip.HasMotionKeyframes || IsBasicAnimateChecked)
             {
-                var track = fnb.EnsureMotionTrack(clip);
+                var track = _timelineViewModel.EnsureMotionTrack(clip);
                 track.Enabled = true;
                 // The upper bound is at least 0.0001 s, so a zero-length clip still gives Clamp a
                 // range with max not below min.
                 var motionTargetTime = !IsTransformSyncPlayhead && Transformation != null
                     ? Math.Clamp(Transformation.EditTime, 0, Math.Max(0.0001, clip.Duration.TotalSeconds))
-                    : Math.Clamp((fnb.PlayheadPosition - clip.StartTime).TotalSeconds, 0, Math.Max(0.0001, clip.Duration.TotalSeconds));
+                    : Math.Clamp((_timelineViewModel.PlayheadPosition - clip.StartTime).TotalSeconds, 0, Math.Max(0.0001, clip.Duration.TotalSeconds));
                 // A ScaleZ of zero or less is written to the keyframe as 1.
                 track.AddOrUpdate(motionTargetTime, 0, 0, targetScale, clip.Rotation, clip.RotationX, clip.RotationY, clip.RotationZ, clip.ScaleZ <= 0 ? 1.0 : clip.ScaleZ, clip.PositionZ, LocalizedStrings.EasingEaseInOut);
                 clip.NotifyMotionTrackChanged();
@@ -171,10 +171,10 @@ public void ToggleFitToProject()
     }
     finally
     {
-        fnb.IsBatchModifying = false;
+        _timelineViewModel.IsBatchModifying = false;
     }
     if (TargetClip != null) SyncFromActiveTransformation();
-    fnb.NotifyClipModified();
+    _timelineViewModel.NotifyClipModified();
     fnc.Invoke();
     (Application.Current?.MainWindow?.DataContext as MainViewModel)?.FlushPendingTransformRefresh();
     CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform);
@@ -189,7 +189,7 @@ public void FlipHorizontal()
     // When only some clips are flipped, all of them become flipped; only when every clip is
     // already flipped are they all unflipped.
     var allFlipped = clipsToEdit.All(c => c.IsFlipH);
-    fnb.IsBatchModifying = true;
+    _timelineViewModel.IsBatchModifying = true;
     try
     {
         foreach (var clip in clipsToEdit)
@@ -204,14 +204,14 @@ public void FlipHorizontal()
     }
     finally
     {
-        fnb.IsBatchModifying = false;
+        _timelineViewModel.IsBatchModifying = false;
     }
     // fni suppresses the setter's write-back while the panel toggle is updated to match the clips.
     fni = true;
     IsFlippedHorizontally = !allFlipped;
     fni = false;
     fnc.Invoke();
-    fnb?.NotifyClipModified();
+    _timelineViewModel?.NotifyClipModified();
     CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform);
 }
 
@@ -224,7 +224,7 @@ public void FlipVertical()
     // This uses the same rule as the horizontal flip: a mixed selection is flipped, and only a
     // fully flipped selection is unflipped.
     var allFlipped = clipsToEdit.All(c => c.IsFlipV);
-    fnb.IsBatchModifying = true;
+    _timelineViewModel.IsBatchModifying = true;
     try
     {
         foreach (var clip in clipsToEdit)
@@ -237,13 +237,13 @@ public void FlipVertical()
     }
     finally
     {
-        fnb.IsBatchModifying = false;
+        _timelineViewModel.IsBatchModifying = false;
     }
     fni = true;
     IsFlippedVertically = !allFlipped;
     fni = false;
     fnc.Invoke();
-    fnb?.NotifyClipModified();
+    _timelineViewModel?.NotifyClipModified();
     CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform);
 }
 
@@ -256,7 +256,7 @@ private void RotateBy(double degrees)
     var clipsToEdit = GetClipsToEdit().Where(c => !c.IsAudioClip).ToList();
     if (clipsToEdit.Count == 0) return;
     RecordSnapshotBeforeEdit();
-    fnb.IsBatchModifying = true;
+    _timelineViewModel.IsBatchModifying = true;
     try
     {
         foreach (var clip in clipsToEdit)
@@ -301,7 +301,7 @@ private void RotateBy(double degrees)
     }
     finally
     {
-        fnb.IsBatchModifying = false;
+        _timelineViewModel.IsBatchModifying = false;
     }
     var displayClip = TargetClip != null && !TargetClip.IsAudioClip ? TargetClip : clipsToEdit[0];
     // While fni is set, the property setters below only mirror the clip's values into the panel
@@ -340,7 +340,7 @@ private void RotateBy(double degrees)
         SyncKeyframeOnPropertyEdited(nameof(Scale), TargetClip!.Scale);
     }
     RefreshFitToProjectState(TargetClip);
-    fnb.NotifyClipModified();
+    _timelineViewModel.NotifyClipModified();
     fnc.Invoke();
     (Application.Current?.MainWindow?.DataContext as MainViewModel)?.FlushPendingTransformRefresh();
     CommitSnapshotAfterEdit(degrees > 0 ? LocalizedStrings.UndoRotateClockwise : LocalizedStrings.UndoRotateCounterClockwise);
@@ -393,7 +393,7 @@ private void UpdateSelectedGraphicIfAny()
     // writes back into the graphics.
     if (fni) return;
     OnSliderDragStart();
-    var selected = fnb.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected && c.GraphicData != null).ToList();
+    var selected = _timelineViewModel.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected && c.GraphicData != null).ToList();
     if (selected.Count == 0 && TargetClip?.GraphicData != null) selected.Add(TargetClip);
     bool hasChanges = false;
 
@@ -466,7 +466,7 @@ private void UpdateSelectedGraphicIfAny()
 
 private void OnEffectSavedPresetSelected(ClipEffect eff, string presetName)
 {
-    var preset = fng.EffectPresets.FirstOrDefault(p => p.Name == presetName);
+    var preset = _presetService.EffectPresets.FirstOrDefault(p => p.Name == presetName);
     if (preset == null) return;
     var clip = TargetClip;
     if (clip == null) return;

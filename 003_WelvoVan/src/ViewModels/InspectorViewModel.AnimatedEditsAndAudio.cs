@@ -64,9 +64,9 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         if (clip is null) return;
         // The first pre-edit snapshot of each animated clip is kept. Later edits in the same
         // gesture do not overwrite it, so undo returns to the state before the first change.
-        if (!fyb.ContainsKey(clip))
+        if (!_clipSnapshots.ContainsKey(clip))
         {
-            fyb[clip] = ClipSnapshot.Capture(clip);
+            _clipSnapshots[clip] = ClipSnapshot.Capture(clip);
         }
     }
 
@@ -78,10 +78,10 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     /// </summary>
     private void RecordAnimatedProperty(string propertyName, double value)
     {
-        if (TargetClip is null || fnb is null) return;
+        if (TargetClip is null || _timelineViewModel is null) return;
         TimelineClip? animClip = ResolveActiveTransformationClip();
         if (animClip is null) return;
-        MotionKeyframeTrack? track = fnb?.EnsureMotionTrack(animClip);
+        MotionKeyframeTrack? track = _timelineViewModel?.EnsureMotionTrack(animClip);
         if (track is null) return;
 
         // Ensure the track records
@@ -89,7 +89,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
         // Scope-relative time: the transformation editor's EditTime, or the
         // playhead when transform editing is synced to it.
-        TimeSpan playheadAbs = fnb!.PlayheadPosition;
+        TimeSpan playheadAbs = _timelineViewModel!.PlayheadPosition;
         // Scope time is seconds relative to the clip start, clamped to [0, duration]. The upper
         // bound is at least 0.0001 so a zero-length clip still gives a valid range for Math.Clamp.
         // Example: playhead 12.5 s, clip start 10 s, duration 4 s gives 2.5; playhead 16 s gives
@@ -185,11 +185,11 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         // Also set the base clip value so it shows when playhead is off keyframes.
-        bool pv = fnb.IsBatchModifying;
+        bool pv = _timelineViewModel.IsBatchModifying;
         // Batch mode is held over the several property writes and notifications. The previous
         // value is restored in finally so that nested callers keep their own batch state, even if
         // a write throws.
-        fnb.IsBatchModifying = true;
+        _timelineViewModel.IsBatchModifying = true;
         try
         {
             // The base clip value is written only at the clip start (within 1 ms) or when the
@@ -220,7 +220,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            fnb.IsBatchModifying = pv;
+            _timelineViewModel.IsBatchModifying = pv;
         }
 
         Transformation?.Refresh();
@@ -269,8 +269,8 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 // With playhead sync on, the key time is the playhead minus the clip start,
                 // clamped to the effect's track duration. Otherwise the effect's own EditTime is
                 // used.
-                double editTime = IsTransformSyncPlayhead && fnb is not null && TargetClip is not null
-                    ? Math.Clamp((fnb.PlayheadPosition - TargetClip.StartTime).TotalSeconds, 0.0, activeEffect.TrackDuration)
+                double editTime = IsTransformSyncPlayhead && _timelineViewModel is not null && TargetClip is not null
+                    ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip.StartTime).TotalSeconds, 0.0, activeEffect.TrackDuration)
                     : activeEffect.EditTime;
                 RecordEffectAnimatedProperty(activeEffect, secondaryKey, secondaryValue, editTime);
 
@@ -285,7 +285,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
             // Re-sync the inspector values so the textboxes show the reset values.
             SyncFromActiveTransformation();
-            fnb?.NotifyClipModified();
+            _timelineViewModel?.NotifyClipModified();
             fnc();
             // Flush pending transform refresh before committing the snapshot.
             (System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel)?.FlushPendingTransformRefresh();
@@ -310,12 +310,12 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         if (isMajorAxis ? IsBasicAnimateChecked : Is3DAnimateChecked)
         {
             TimelineClip? animClip = ResolveActiveTransformationClip();
-            if (animClip is not null && fnb is not null)
+            if (animClip is not null && _timelineViewModel is not null)
             {
-                MotionKeyframeTrack? track = fnb.EnsureMotionTrack(animClip);
+                MotionKeyframeTrack? track = _timelineViewModel.EnsureMotionTrack(animClip);
                 if (track is not null)
                 {
-                    TimeSpan playheadAbs = fnb.PlayheadPosition;
+                    TimeSpan playheadAbs = _timelineViewModel.PlayheadPosition;
                     // Unlike the recording path, this one ignores playhead sync. It uses
                     // Transformation.EditTime whenever a transformation editor exists.
                     double scopeRelative = Transformation is null
@@ -507,9 +507,9 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             if (TargetClip.MediaItem is not null && TargetClip.MediaItem.Duration > TimeSpan.Zero)
             {
                 TargetClip.Duration = TargetClip.MediaItem.Duration;
-                fnb.RefreshFilmstrip(TargetClip);
-                fnb.UpdateTimelineDuration();
-                fnb.NotifyClipModified();
+                _timelineViewModel.RefreshFilmstrip(TargetClip);
+                _timelineViewModel.UpdateTimelineDuration();
+                _timelineViewModel.NotifyClipModified();
             }
             fnc();
             // With no target clip, the snapshot recorded above is never committed.

@@ -20,7 +20,7 @@ namespace WelvoVan.ViewModels
             // and the seed key.
             RecordSnapshotBeforeEdit();
             EnsureClipSpace3DEnabled();
-            var track = fnb.EnsureCameraTrack(clip);
+            var track = _timelineViewModel.EnsureCameraTrack(clip);
             track.Enabled = true;
 
             // Only an empty track gets a seed key; re-enabling keeps the existing keys.
@@ -64,15 +64,15 @@ namespace WelvoVan.ViewModels
         {
             // Skipped while values are being pushed from a sample and when no clip is selected.
             if (fni || TargetClip == null) return;
-            if (fnb?.IsPlaying ?? false) return;        // playback drives the camera instead
-            if (fnb?.ActiveEditClip != null) return;     // entering edit mode — don't record
+            if (_timelineViewModel?.IsPlaying ?? false) return;        // playback drives the camera instead
+            if (_timelineViewModel?.ActiveEditClip != null) return;     // entering edit mode — don't record
 
             var clip = TargetClip;
-            var pp = fnb?.PlayheadPosition ?? TimeSpan.Zero;
+            var pp = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
             // Key time is relative to the clip start and clamped to the track length. With the
             // playhead at 12.5 s and a clip starting at 10 s on a 4 s track, the key lands at 2.5
             // s; a playhead before the clip gives 0.
-            double t = (IsCameraSyncPlayhead || null == fnb)
+            double t = (IsCameraSyncPlayhead || null == _timelineViewModel)
                 ? Math.Clamp((pp - clip.StartTime).TotalSeconds, 0.0, CameraTrackDuration)
                 : Math.Clamp(CameraEditTime, 0.0, CameraTrackDuration);
             CameraEditTime = t;
@@ -119,7 +119,7 @@ namespace WelvoVan.ViewModels
 
             if ((updateEditTimeFromTimeline ?? IsCameraSyncPlayhead))
             {
-                var pp = fnb?.PlayheadPosition ?? TimeSpan.Zero;
+                var pp = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
                 CameraEditTime = Math.Clamp((pp - clip.StartTime).TotalSeconds, 0.0, CameraTrackDuration);
             }
 
@@ -207,7 +207,7 @@ namespace WelvoVan.ViewModels
             if (null == clip) return;
 
             EnsureClipSpace3DEnabled();
-            var track = fnb.EnsureCameraTrack(clip);
+            var track = _timelineViewModel.EnsureCameraTrack(clip);
             track.Enabled = true;
             // The snapshot is taken after the track is ensured, so the undo step restores keys on
             // an existing track.
@@ -231,7 +231,7 @@ namespace WelvoVan.ViewModels
         [RelayCommand]
         public void AddCameraKeyAtPlayhead()
         {
-            var pp = fnb?.PlayheadPosition ?? TimeSpan.Zero;
+            var pp = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
             double t = TargetClip != null
                 ? Math.Clamp((pp - TargetClip.StartTime).TotalSeconds, 0.0, CameraTrackDuration)
                 : CameraEditTime;
@@ -252,7 +252,7 @@ namespace WelvoVan.ViewModels
             var track = clip?.CameraTrack;
             if (null == track || !track.HasKeyframes) return;
 
-            var pp = fnb?.PlayheadPosition ?? TimeSpan.Zero;
+            var pp = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
             double t = (null != TargetClip && IsCameraSyncPlayhead)
                 ? Math.Clamp((pp - TargetClip.StartTime).TotalSeconds, 0.0, CameraTrackDuration)
                 : CameraEditTime;
@@ -279,8 +279,8 @@ namespace WelvoVan.ViewModels
             var track = clip?.CameraTrack;
             if (null == track || !track.HasKeyframes) return;
 
-            var pp = fnb?.PlayheadPosition ?? TimeSpan.Zero;
-            double curTime = (IsCameraSyncPlayhead && null != fnb)
+            var pp = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
+            double curTime = (IsCameraSyncPlayhead && null != _timelineViewModel)
                 ? (pp - clip.StartTime).TotalSeconds
                 : CameraEditTime;
 
@@ -295,8 +295,8 @@ namespace WelvoVan.ViewModels
                 t = clip.ClampInsideClip(t);
                 if (t < TimeSpan.Zero) t = TimeSpan.Zero;
 
-                if (IsCameraSyncPlayhead && null != fnb)
-                    fnb.SetPlayhead(t, notify: true);
+                if (IsCameraSyncPlayhead && null != _timelineViewModel)
+                    _timelineViewModel.SetPlayhead(t, notify: true);
                 CameraEditTime = prev.Time;
                 SetCameraSelectedTimes(new[] { prev.Time });
                 // false keeps the edit time just set from being replaced by the playhead position.
@@ -312,8 +312,8 @@ namespace WelvoVan.ViewModels
             var track = clip?.CameraTrack;
             if (null == track || !track.HasKeyframes) return;
 
-            var pp = fnb?.PlayheadPosition ?? TimeSpan.Zero;
-            double curTime = (IsCameraSyncPlayhead && null != fnb)
+            var pp = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
+            double curTime = (IsCameraSyncPlayhead && null != _timelineViewModel)
                 ? (pp - clip.StartTime).TotalSeconds
                 : CameraEditTime;
 
@@ -325,8 +325,8 @@ namespace WelvoVan.ViewModels
                 t = clip.ClampInsideClip(t);
                 if (t < TimeSpan.Zero) t = TimeSpan.Zero;
 
-                if (IsCameraSyncPlayhead && null != fnb)
-                    fnb.SetPlayhead(t, notify: true);
+                if (IsCameraSyncPlayhead && null != _timelineViewModel)
+                    _timelineViewModel.SetPlayhead(t, notify: true);
                 CameraEditTime = next.Time;
                 SetCameraSelectedTimes(new[] { next.Time });
                 OnCameraPlayheadPositionChanged(false);
@@ -478,7 +478,7 @@ namespace WelvoVan.ViewModels
 
             EnsureClipSpace3DEnabled();
             var before = ClipSnapshot.Capture(clip);
-            var track = fnb.EnsureCameraTrack(clip);
+            var track = _timelineViewModel.EnsureCameraTrack(clip);
             track.Enabled = true;
 
             var keys = KeyframeClipboardService.CopiedCameraKeys;
@@ -595,7 +595,7 @@ namespace WelvoVan.ViewModels
 
             RecordSnapshotBeforeEdit();
             EnsureClipSpace3DEnabled();
-            var track = fnb.EnsureSpace3DTrack(clip);
+            var track = _timelineViewModel.EnsureSpace3DTrack(clip);
             track.Enabled = true;
 
             if (!track.HasKeyframes)
@@ -634,14 +634,14 @@ namespace WelvoVan.ViewModels
         private void RecordSpace3DKeyframeIfActive()
         {
             if (fni || TargetClip == null) return;
-            if (fnb?.IsPlaying ?? false) return;        // playback drives the object instead
-            if (fnb?.ActiveEditClip != null) return;     // entering edit mode — don't record
+            if (_timelineViewModel?.IsPlaying ?? false) return;        // playback drives the object instead
+            if (_timelineViewModel?.ActiveEditClip != null) return;     // entering edit mode — don't record
 
             var clip = TargetClip;
-            var pp = fnb?.PlayheadPosition ?? TimeSpan.Zero;
+            var pp = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
             // Same relative, clamped time rule as camera recording, against the object track
             // length.
-            double t = (IsSpace3DSyncPlayhead || null == fnb)
+            double t = (IsSpace3DSyncPlayhead || null == _timelineViewModel)
                 ? Math.Clamp((pp - clip.StartTime).TotalSeconds, 0.0, Space3DTrackDuration)
                 : Math.Clamp(Space3DEditTime, 0.0, Space3DTrackDuration);
             Space3DEditTime = t;

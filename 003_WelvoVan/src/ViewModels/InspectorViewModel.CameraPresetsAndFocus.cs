@@ -97,15 +97,15 @@ namespace WelvoVan.ViewModels
 
         public void EnsurePlayheadAtClip(TimelineClip clip)
         {
-            if (clip == null || fnb == null) return;
+            if (clip == null || _timelineViewModel == null) return;
 
             // Ensure the playhead is located within the clip start boundary to avoid out of bounds evaluations
-            if (fnb.PlayheadPosition < clip.StartTime || fnb.PlayheadPosition >= clip.EndTime)
+            if (_timelineViewModel.PlayheadPosition < clip.StartTime || _timelineViewModel.PlayheadPosition >= clip.EndTime)
             {
                 // The playhead moves to 100 ms into the clip, or to the middle for clips shorter
                 // than 200 ms. A 150 ms clip lands at 75 ms, which keeps the position before
                 // EndTime.
-                fnb.PlayheadPosition = clip.StartTime + TimeSpan.FromMilliseconds(Math.Min(100, clip.Duration.TotalMilliseconds / 2));
+                _timelineViewModel.PlayheadPosition = clip.StartTime + TimeSpan.FromMilliseconds(Math.Min(100, clip.Duration.TotalMilliseconds / 2));
             }
         }
 
@@ -224,25 +224,25 @@ namespace WelvoVan.ViewModels
             }
         }
 
-        public ObservableCollection<double> CameraKeyframeTimes => fyu;
+        public ObservableCollection<double> CameraKeyframeTimes => _cameraKeyframeTimes;
 
-        public ObservableCollection<KeyEasingInfo> CameraKeyEasings => fyv;
+        public ObservableCollection<KeyEasingInfo> CameraKeyEasings => _cameraKeyEasings;
 
-        public ObservableCollection<double> CameraSelectedTimes => fyw;
+        public ObservableCollection<double> CameraSelectedTimes => _cameraSelectedKeyTimes;
 
         public bool IsCameraKeyframeTrackVisible => IsCameraSpaceMode;
 
         // Preset Management
-        public ObservableCollection<string> CameraPresetNames => fyx;
+        public ObservableCollection<string> CameraPresetNames => _cameraPresets;
 
         public string? SelectedCameraPreset
         {
-            get => fyy;
+            get => _selectedCameraPreset;
             set
             {
                 // SetProperty must report a real change before the preset runs. Choosing the same
                 // preset name again does nothing, and the blank option only clears the selection.
-                if (SetProperty(ref fyy, value) && !string.IsNullOrEmpty(value) && value != Strings.Bugger_BlankOption)
+                if (SetProperty(ref _selectedCameraPreset, value) && !string.IsNullOrEmpty(value) && value != Strings.Bugger_BlankOption)
                 {
                     ApplyCameraPreset(value);
                 }
@@ -253,14 +253,14 @@ namespace WelvoVan.ViewModels
         {
             // Presets apply only to an adjustment clip with a timeline present. Otherwise nothing
             // is recorded or changed.
-            if (TargetClip == null || !TargetClip.IsAdjustmentClip || fnb == null) return;
+            if (TargetClip == null || !TargetClip.IsAdjustmentClip || _timelineViewModel == null) return;
 
             RecordSnapshotBeforeEdit();
 
             TargetClip.IsSpace3D = true;
 
             // 1. Get all available clips on the timeline (excluding audio clips)
-            var allClips = fnb.Tracks.SelectMany(t => t.Clips).ToList();
+            var allClips = _timelineViewModel.Tracks.SelectMany(t => t.Clips).ToList();
             // Only non-audio clips whose time range overlaps the adjustment clip are taken. The
             // overlap test uses strict comparisons, so a clip that only touches an edge is left
             // out. Ordering by TrackIndex decides which layer gets which depth.
@@ -317,7 +317,7 @@ namespace WelvoVan.ViewModels
             }
 
             // 2. Clear previous camera tracks and assign perfectly mapped Master Camera parameters at start/end
-            var track = fnb.EnsureCameraTrack(TargetClip);
+            var track = _timelineViewModel.EnsureCameraTrack(TargetClip);
             track.Enabled = true;
             // Existing keyframes are cleared first, so the preset replaces the whole animation
             // rather than merging into it.
@@ -403,7 +403,7 @@ namespace WelvoVan.ViewModels
         // Anchor Point options
         // ══════════════
 
-        public ObservableCollection<CameraAnchorOption> CameraAnchorOptions => fyz;
+        public ObservableCollection<CameraAnchorOption> CameraAnchorOptions => _cameraAnchorOptions;
 
         public CameraAnchorOption? SelectedCameraAnchorOption
         {
@@ -411,13 +411,13 @@ namespace WelvoVan.ViewModels
             {
                 // The first option is picked lazily when none is set, so a null option is only
                 // returned when the list is empty.
-                if (fza == null)
-                    fza = CameraAnchorOptions.FirstOrDefault();
-                return fza;
+                if (_selectedCameraAnchor == null)
+                    _selectedCameraAnchor = CameraAnchorOptions.FirstOrDefault();
+                return _selectedCameraAnchor;
             }
             set
             {
-                if (SetProperty(ref fza, value) && value != null)
+                if (SetProperty(ref _selectedCameraAnchor, value) && value != null)
                 {
                     // The anchor value is only written when it differs by more than 0.01, which
                     // avoids feedback when the sync below sets the option from the value.
@@ -452,9 +452,9 @@ namespace WelvoVan.ViewModels
 
             // The backing field is set directly so that the setter doesn't push the option's value
             // back into CameraAnchorPoint.
-            if (fza != newOption)
+            if (_selectedCameraAnchor != newOption)
             {
-                fza = newOption;
+                _selectedCameraAnchor = newOption;
                 OnPropertyChanged(nameof(SelectedCameraAnchorOption));
             }
         }
@@ -463,14 +463,14 @@ namespace WelvoVan.ViewModels
         // Focus Target options
         // ══════════════
 
-        public ObservableCollection<FocusTargetItem> FocusTargetOptions => fzb;
+        public ObservableCollection<FocusTargetItem> FocusTargetOptions => _focusTargets;
 
         public FocusTargetItem? SelectedFocusTarget
         {
-            get => fzc;
+            get => _selectedFocusTarget;
             set
             {
-                if (SetProperty(ref fzc, value))
+                if (SetProperty(ref _selectedFocusTarget, value))
                 {
                     if (TargetClip != null)
                     {
@@ -487,9 +487,9 @@ namespace WelvoVan.ViewModels
                     if (IsFocusOnTargetObject)
                     {
                         var track = TargetClip?.CameraTrack;
-                        if (track != null && value != null && fnb != null)
+                        if (track != null && value != null && _timelineViewModel != null)
                         {
-                            var target = fnb.Tracks
+                            var target = _timelineViewModel.Tracks
                                 .SelectMany(t => t.Clips)
                                 .FirstOrDefault(c => c.Id == value.Id);
 
@@ -540,10 +540,10 @@ namespace WelvoVan.ViewModels
                     {
                         // Distances are only recalculated when the target clip is still found on
                         // the timeline. Otherwise the keyframes keep their old focus distances.
-                        if (value && SelectedFocusTarget != null && fnb != null)
+                        if (value && SelectedFocusTarget != null && _timelineViewModel != null)
                         {
                             // Sync current distance on enable
-                            var target = fnb.Tracks
+                            var target = _timelineViewModel.Tracks
                                 .SelectMany(t => t.Clips)
                                 .FirstOrDefault(c => c.Id == SelectedFocusTarget.Id);
 
@@ -571,7 +571,7 @@ namespace WelvoVan.ViewModels
         public void RefreshFocusTargetOptions()
         {
             var current = TargetClip;
-            if (current == null || fnb == null)
+            if (current == null || _timelineViewModel == null)
             {
                 // With no clip or timeline the list is emptied and the selection cleared, so no
                 // stale target stays selectable.
@@ -580,14 +580,14 @@ namespace WelvoVan.ViewModels
                 return;
             }
 
-            var allClips = fnb.Tracks.SelectMany(t => t.Clips).ToList();
+            var allClips = _timelineViewModel.Tracks.SelectMany(t => t.Clips).ToList();
 
             var candidates = new List<TimelineClip>();
 
             if (current.ChildLayerIds != null && current.ChildLayerIds.Count > 0)
             {
                 // Explicit children tracking
-                foreach (var track in fnb.Tracks)
+                foreach (var track in _timelineViewModel.Tracks)
                 {
                     if (track.IsMuted) continue;
                     // A track id listed in ChildLayerIds makes every eligible clip on that track a
@@ -610,9 +610,9 @@ namespace WelvoVan.ViewModels
             else
             {
                 // Default spatial selection: clips on tracks directly below
-                for (int i = current.TrackIndex + 1; i < fnb.Tracks.Count; i++)
+                for (int i = current.TrackIndex + 1; i < _timelineViewModel.Tracks.Count; i++)
                 {
-                    var track = fnb.Tracks[i];
+                    var track = _timelineViewModel.Tracks[i];
                     if (track.IsMuted) continue;
                     foreach (var clip in track.Clips)
                     {
@@ -628,9 +628,9 @@ namespace WelvoVan.ViewModels
                 // Fallback if nothing spatially synced below: add all non-adjustment non-audio clips below regardless of time overlap
                 if (candidates.Count == 0)
                 {
-                    for (int i = current.TrackIndex + 1; i < fnb.Tracks.Count; i++)
+                    for (int i = current.TrackIndex + 1; i < _timelineViewModel.Tracks.Count; i++)
                     {
-                        var track = fnb.Tracks[i];
+                        var track = _timelineViewModel.Tracks[i];
                         if (track.IsMuted) continue;
                         foreach (var clip in track.Clips)
                         {
@@ -720,9 +720,9 @@ namespace WelvoVan.ViewModels
             if (!IsFocusOnTargetObject || SelectedFocusTarget == null || SelectedFocusTarget.Id == Guid.Empty) return;
 
             var current = TargetClip;
-            if (current == null || fnb == null) return;
+            if (current == null || _timelineViewModel == null) return;
 
-            var target = fnb.Tracks
+            var target = _timelineViewModel.Tracks
                 .SelectMany(t => t.Clips)
                 .FirstOrDefault(c => c.Id == SelectedFocusTarget.Id);
 

@@ -409,7 +409,7 @@ namespace WelvoVan.ViewModels
             Func<(int Width, int Height)>? projectSizeProvider = null,
             Services.ISettingsService? settingsService = null)
         {
-            fnb = timeline;
+            _timelineViewModel = timeline;
             _onApplyTransform = onTransformChanged;
             // Preview updates go through the throttler, so many slider changes lead to few calls
             // of the transform callback. The lambda reads _previewUpdateThrottler when it runs, so it must not be
@@ -436,7 +436,7 @@ namespace WelvoVan.ViewModels
             // The editor gets getters instead of values, so it always reads the current timeline,
             // active clip and project size, never a copy taken at construction.
             _transformationEditor = new TransformationEditorViewModel(
-                () => fnb,
+                () => _timelineViewModel,
                 () => ResolveActiveTransformationClip(),
                 () =>
                 {
@@ -468,7 +468,7 @@ namespace WelvoVan.ViewModels
             RefreshEffectsPackages();
 
             // Subscribe to timeline property changes
-            fnb.PropertyChanged += OnTimelinePropertyChanged;
+            _timelineViewModel.PropertyChanged += OnTimelinePropertyChanged;
 
             // Initialize properties
             PopulateFonts();
@@ -528,7 +528,7 @@ namespace WelvoVan.ViewModels
         /// added, effect events are unhooked from the target clip, and any pending preview update
         /// is flushed so the last change is drawn.
         /// </summary>
-        public void Dispose() { if (_isDisposed) return; _isDisposed = true; Services.SliderBehaviors.DragStarted -= OnAnySliderDragStarted; Services.SliderBehaviors.DragEnded -= OnAnySliderDragEnded; if (fnb != null) { fnb.PropertyChanged -= OnTimelinePropertyChanged; } if (_presetService != null) { _presetService.Changed -= OnPresetsChanged; _presetService.EffectPresetsChanged -= RefreshEffectPresets; _presetService.PackagesChanged -= RefreshEffectsPackages; } if (Transformation != null) { Transformation.KeyframeSelectionChanged -= NotifyKeyframeSelectionChanged; } UnhookEffectEvents(TargetClip); _previewUpdateThrottler?.FlushImmediately(); }
+        public void Dispose() { if (_isDisposed) return; _isDisposed = true; Services.SliderBehaviors.DragStarted -= OnAnySliderDragStarted; Services.SliderBehaviors.DragEnded -= OnAnySliderDragEnded; if (_timelineViewModel != null) { _timelineViewModel.PropertyChanged -= OnTimelinePropertyChanged; } if (_presetService != null) { _presetService.Changed -= OnPresetsChanged; _presetService.EffectPresetsChanged -= RefreshEffectPresets; _presetService.PackagesChanged -= RefreshEffectsPackages; } if (Transformation != null) { Transformation.KeyframeSelectionChanged -= NotifyKeyframeSelectionChanged; } UnhookEffectEvents(TargetClip); _previewUpdateThrottler?.FlushImmediately(); }
 
         // Keyframe diamond commands.
         [RelayCommand]

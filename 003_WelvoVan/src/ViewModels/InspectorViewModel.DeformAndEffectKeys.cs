@@ -36,13 +36,13 @@ namespace WelvoVan.ViewModels
                 SetDeformSelectedTimes(new[] { nextKey.Time });
 
                 // Move the timeline playhead synchronously when Sync is enabled.
-                if (IsDeformSyncPlayhead && fnb != null)
+                if (IsDeformSyncPlayhead && _timelineViewModel != null)
                 {
                     // Keyframe time is relative to the clip, so the clip start is added to get a
                     // timeline position, which is then kept inside the clip.
                     var clipPos = clip.StartTime + TimeSpan.FromSeconds(nextKey.Time);
                     clipPos = clip.ClampInsideClip(clipPos);
-                    fnb.SetPlayhead(clipPos, true);
+                    _timelineViewModel.SetPlayhead(clipPos, true);
                 }
 
                 OnDeformPlayheadPositionChanged(false);
@@ -61,7 +61,7 @@ namespace WelvoVan.ViewModels
             // The snapshot is taken before the track is created or changed, so undo also removes a
             // track that EnsureDeformTrack had to create.
             var snapshot = ClipSnapshot.Capture(clip);
-            var track = fnb.EnsureDeformTrack(clip);
+            var track = _timelineViewModel.EnsureDeformTrack(clip);
             // Times are clip-local seconds limited to the track length; for example, -1 becomes 0
             // and a time past the end becomes DeformTrackDuration.
             double t = Math.Clamp(seconds, 0, DeformTrackDuration);
@@ -235,7 +235,7 @@ namespace WelvoVan.ViewModels
             if (clip == null || KeyframeClipboardService.CopiedDeformKeys == null || KeyframeClipboardService.CopiedDeformKeys.Count == 0) return;
 
             var snapshot = ClipSnapshot.Capture(clip);
-            var track = fnb.EnsureDeformTrack(clip);
+            var track = _timelineViewModel.EnsureDeformTrack(clip);
             // Pasting turns the track back on in case it was disabled, so pasted keys take effect.
             track.Enabled = true;
 
@@ -389,9 +389,9 @@ namespace WelvoVan.ViewModels
             double time = eff.EditTime;
             // In sync mode the key goes at the playhead's offset into the clip, and the effect's
             // edit time is moved there too, so later edits land on the same key.
-            if (IsEffectSyncPlayhead && fnb != null)
+            if (IsEffectSyncPlayhead && _timelineViewModel != null)
             {
-                var timelineTime = fnb.PlayheadPosition - TargetClip.StartTime;
+                var timelineTime = _timelineViewModel.PlayheadPosition - TargetClip.StartTime;
                 time = Math.Clamp(timelineTime.TotalSeconds, 0, eff.TrackDuration);
                 eff.EditTime = time;
             }
@@ -484,7 +484,7 @@ namespace WelvoVan.ViewModels
                     AddCropKeyAt(t);
                 }
                 Transformation?.Refresh();
-                fnb?.NotifyClipModified();
+                _timelineViewModel?.NotifyClipModified();
             }
             clip.NotifyEffectsChanged();
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.AddKeyframeEffect").Replace("{0}", eff.Name));
@@ -537,7 +537,7 @@ namespace WelvoVan.ViewModels
                 }
 
                 Transformation?.Refresh();
-                fnb?.NotifyClipModified();
+                _timelineViewModel?.NotifyClipModified();
             }
             clip.NotifyEffectsChanged();
             RecordSnapshotForClip(clip, snapshot, isCopy
@@ -589,7 +589,7 @@ namespace WelvoVan.ViewModels
                 }
 
                 Transformation?.Refresh();
-                fnb?.NotifyClipModified();
+                _timelineViewModel?.NotifyClipModified();
             }
             clip.NotifyEffectsChanged();
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.DeleteKeyframeEffect").Replace("{0}", eff.Name));
@@ -656,7 +656,7 @@ namespace WelvoVan.ViewModels
             {
                 clip.SyncMotionTrackFromEffect(eff);
                 Transformation?.Refresh();
-                fnb?.NotifyClipModified();
+                _timelineViewModel?.NotifyClipModified();
             }
 
             clip.NotifyEffectsChanged();
@@ -698,7 +698,7 @@ namespace WelvoVan.ViewModels
                 }
 
                 Transformation?.Refresh();
-                fnb?.NotifyClipModified();
+                _timelineViewModel?.NotifyClipModified();
             }
             clip.NotifyEffectsChanged();
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.ResetKeyframeEffect").Replace("{0}", eff.Name));

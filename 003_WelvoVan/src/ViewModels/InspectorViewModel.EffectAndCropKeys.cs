@@ -41,7 +41,7 @@ namespace WelvoVan.ViewModels
             {
                 TargetClip?.SyncMotionTrackFromEffect(eff);
                 Transformation?.Refresh();
-                fnb?.NotifyClipModified();
+                _timelineViewModel?.NotifyClipModified();
             }
 
             TargetClip?.NotifyEffectsChanged();
@@ -55,7 +55,7 @@ namespace WelvoVan.ViewModels
                     ClipSnapshot.Capture(TargetClip),
                     () =>
                     {
-                        fnb.NotifyClipModified();
+                        _timelineViewModel.NotifyClipModified();
                         fnc();
                         UpdateSelectionState();
                     },
@@ -141,13 +141,13 @@ namespace WelvoVan.ViewModels
                 }
             }
 
-            if (ShouldSyncEffectPlayhead(eff) && fnb != null)
+            if (ShouldSyncEffectPlayhead(eff) && _timelineViewModel != null)
             {
                 // The clip-relative time is turned into timeline time and kept inside the clip.
                 // For example, a clip starting at 10 s with effNorm 2.5 puts the playhead at 12.5
                 // s.
                 var tl = clip.ClampInsideClip(clip.StartTime + TimeSpan.FromSeconds(effNorm));
-                fnb.SetPlayhead(tl, true);
+                _timelineViewModel.SetPlayhead(tl, true);
             }
 
             // The effect sliders are only driven from keyframes when the effect is animated and
@@ -169,10 +169,10 @@ namespace WelvoVan.ViewModels
 
             // When synced, the key goes at the playhead relative to the clip start, clamped into
             // the effect track, and the edit time moves there as well.
-            if (IsEffectSyncPlayhead && fnb != null && TargetClip != null)
+            if (IsEffectSyncPlayhead && _timelineViewModel != null && TargetClip != null)
             {
                 effTime = Math.Clamp(
-                    (fnb.PlayheadPosition - TargetClip.StartTime).TotalSeconds,
+                    (_timelineViewModel.PlayheadPosition - TargetClip.StartTime).TotalSeconds,
                     0, eff.TrackDuration);
                 eff.EditTime = effTime;
             }
@@ -193,9 +193,9 @@ namespace WelvoVan.ViewModels
                 return;
             }
 
-            if (IsEffectSyncPlayhead && fnb != null && TargetClip != null)
+            if (IsEffectSyncPlayhead && _timelineViewModel != null && TargetClip != null)
                 eff.EditTime = Math.Clamp(
-                    (fnb.PlayheadPosition - TargetClip.StartTime).TotalSeconds,
+                    (_timelineViewModel.PlayheadPosition - TargetClip.StartTime).TotalSeconds,
                     0, eff.TrackDuration);
 
             // The edit time becomes a one-item selection so the usual selected-key delete path is
@@ -213,8 +213,8 @@ namespace WelvoVan.ViewModels
             var track = eff?.KeyframeTrack;
             if (track == null || !track.HasKeyframes) return;
 
-            double currentTime = IsEffectSyncPlayhead && fnb != null
-                ? Math.Clamp((fnb.PlayheadPosition - clip.StartTime).TotalSeconds, 0, eff.TrackDuration)
+            double currentTime = IsEffectSyncPlayhead && _timelineViewModel != null
+                ? Math.Clamp((_timelineViewModel.PlayheadPosition - clip.StartTime).TotalSeconds, 0, eff.TrackDuration)
                 : eff.EditTime;
 
             // A key within 0.001 s of the current time counts as "here" and is skipped, so
@@ -230,11 +230,11 @@ namespace WelvoVan.ViewModels
             eff.SelectedTimes.Clear();
             eff.SelectedTimes.Add(prev.Time);
 
-            if (IsEffectSyncPlayhead && fnb != null)
+            if (IsEffectSyncPlayhead && _timelineViewModel != null)
             {
                 var tl = clip.StartTime + TimeSpan.FromSeconds(prev.Time);
                 tl = clip.ClampInsideClip(tl);
-                fnb.SetPlayhead(tl, true);
+                _timelineViewModel.SetPlayhead(tl, true);
             }
 
             fnc();
@@ -248,8 +248,8 @@ namespace WelvoVan.ViewModels
             var track = eff?.KeyframeTrack;
             if (track == null || !track.HasKeyframes) return;
 
-            var currentTime = IsEffectSyncPlayhead && fnb != null
-                ? Math.Clamp((fnb.PlayheadPosition - clip.StartTime).TotalSeconds, 0, eff.TrackDuration)
+            var currentTime = IsEffectSyncPlayhead && _timelineViewModel != null
+                ? Math.Clamp((_timelineViewModel.PlayheadPosition - clip.StartTime).TotalSeconds, 0, eff.TrackDuration)
                 : eff.EditTime;
 
             // This mirrors the previous-key search: the 0.001 s margin skips the key at the
@@ -264,11 +264,11 @@ namespace WelvoVan.ViewModels
             eff.SelectedTimes.Clear();
             eff.SelectedTimes.Add(next.Time);
 
-            if (IsEffectSyncPlayhead && fnb != null)
+            if (IsEffectSyncPlayhead && _timelineViewModel != null)
             {
                 var tl = clip.StartTime + TimeSpan.FromSeconds(next.Time);
                 tl = clip.ClampInsideClip(tl);
-                fnb.SetPlayhead(tl, true);
+                _timelineViewModel.SetPlayhead(tl, true);
             }          
 
             fnc();
@@ -447,7 +447,7 @@ namespace WelvoVan.ViewModels
         public void JumpToKeyframe(double seconds)
         {
             var track = TargetClip;
-            if (track == null || fnb == null) return;
+            if (track == null || _timelineViewModel == null) return;
 
             // Jumping moves the transform and camera editors, and the playhead, to the same
             // clip-relative time.
@@ -455,7 +455,7 @@ namespace WelvoVan.ViewModels
             CameraEditTime = Math.Clamp(seconds, 0, CameraTrackDuration);
 
             var tl = track.ClampInsideClip(track.StartTime + TimeSpan.FromSeconds(seconds));
-            fnb.SetPlayhead(tl, true);
+            _timelineViewModel.SetPlayhead(tl, true);
         }
 
         public void OnUnifiedTransformPlayheadDragged(double seconds)
@@ -465,10 +465,10 @@ namespace WelvoVan.ViewModels
 
             // The crop fields are only re-sampled in the unsynced branch, because in the synced
             // case the playhead move is expected to update them.
-            if (IsTransformSyncPlayhead && fnb != null)
+            if (IsTransformSyncPlayhead && _timelineViewModel != null)
             {
                 var tl = clip.ClampInsideClip(clip.StartTime + TimeSpan.FromSeconds(seconds));
-                fnb.SetPlayhead(tl, true);
+                _timelineViewModel.SetPlayhead(tl, true);
                 Transformation?.SeekEditTime(seconds);
                 CropEditTime = Math.Clamp(seconds, 0, CropTrackDuration);
             }
@@ -493,12 +493,12 @@ namespace WelvoVan.ViewModels
         public void OnEffectPlayheadPositionChanged(bool? updateEditTimeFromTimeline = null)
         {
             var clip = TargetClip;
-            if (clip == null || fnb == null) return;
+            if (clip == null || _timelineViewModel == null) return;
 
             // The playhead position is made relative to the clip and clamped into [0, clip
             // duration]. A playhead before the clip gives 0.
             double clipRelSeconds = Math.Clamp(
-                (fnb.PlayheadPosition - clip.StartTime).TotalSeconds,
+                (_timelineViewModel.PlayheadPosition - clip.StartTime).TotalSeconds,
                 0, Math.Max(0.0001, clip.Duration.TotalSeconds));
 
             if (clip.Effects != null)
@@ -541,12 +541,12 @@ namespace WelvoVan.ViewModels
             if (IsCropAnimateChecked)
             {
 
-                var cropTrack = fnb.EnsureCropTrack(TargetClip);
+                var cropTrack = _timelineViewModel.EnsureCropTrack(TargetClip);
                 cropTrack.Enabled = true;
                 // The key goes at the playhead when crop sync is on, otherwise at the stored crop
                 // edit time. Both are clamped to the crop track length.
-                double curTime = IsCropSyncPlayhead && fnb != null
-                    ? Math.Clamp((fnb.PlayheadPosition - TargetClip.StartTime).TotalSeconds, 0, CropTrackDuration)
+                double curTime = IsCropSyncPlayhead && _timelineViewModel != null
+                    ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip.StartTime).TotalSeconds, 0, CropTrackDuration)
                     : Math.Clamp(CropEditTime, 0, CropTrackDuration);
 
                 CropEditTime = curTime;
@@ -578,7 +578,7 @@ namespace WelvoVan.ViewModels
             bool syncCrop = updateEditTimeFromTimeline ?? IsCropSyncPlayhead;
             if (syncCrop)
             {
-                var playhead = fnb?.PlayheadPosition ?? TimeSpan.Zero;
+                var playhead = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
                 CropEditTime = Math.Clamp((playhead - track.StartTime).TotalSeconds, 0, CropTrackDuration);
             }
 
@@ -606,7 +606,7 @@ namespace WelvoVan.ViewModels
             var track = TargetClip;
             if (track == null) return;
 
-            var cropTrack = fnb.EnsureCropTrack(track);
+            var cropTrack = _timelineViewModel.EnsureCropTrack(track);
             cropTrack.Enabled = true;
             // The transformation editor's time wins over the crop edit time, so crop keys land on
             // the same time as transform keys.
@@ -661,7 +661,7 @@ namespace WelvoVan.ViewModels
             var track = TargetClip;
             if (track == null) return;
 
-            var cropTrack = fnb.EnsureCropTrack(track);
+            var cropTrack = _timelineViewModel.EnsureCropTrack(track);
             cropTrack.Enabled = true;
             IsCropAnimated = true;
 
@@ -803,7 +803,7 @@ namespace WelvoVan.ViewModels
             if (track == null || KeyframeClipboardService.CopiedCropKeys == null || KeyframeClipboardService.CopiedCropKeys.Count == 0) return;
 
             var before = ClipSnapshot.Capture(track);
-            var cropTrack = fnb.EnsureCropTrack(track);
+            var cropTrack = _timelineViewModel.EnsureCropTrack(track);
             cropTrack.Enabled = true;
             IsCropAnimated = true;
 

@@ -94,7 +94,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
         // Selected clips on all tracks take priority. The target clip is used only when nothing is
         // selected.
-        var selectedClips = fnb.Tracks
+        var selectedClips = _timelineViewModel.Tracks
             .SelectMany(t => t.Clips)
             .Where(c => c.IsSelected)
             .ToList();
@@ -187,12 +187,12 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                         }
                     }
 
-                    if (fnb != null)
+                    if (_timelineViewModel != null)
                     {
                         // Any other clip that still holds this same effect instance has its transforms,
                         // motion track and transformation state reset here. ToList takes a copy of the
                         // clip list before the loop.
-                        foreach (var c in fnb.Tracks.SelectMany(t => t.Clips).Where(c => c != clip && c.Effects != null && c.Effects.Contains(eff)).ToList())
+                        foreach (var c in _timelineViewModel.Tracks.SelectMany(t => t.Clips).Where(c => c != clip && c.Effects != null && c.Effects.Contains(eff)).ToList())
                         {
                             c.ResetTransforms();
                             c.MotionTrack = null;
@@ -300,7 +300,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                         string.Equals(m.FilePath, eff.OriginalMediaFilePath, StringComparison.OrdinalIgnoreCase));
                     if (originalItem != null)
                     {
-                        swaps.Add(new SwapMediaAction(fnb, clip, clip.MediaItem, clip.SourceStartTime, originalItem, clip.SourceStartTime));
+                        swaps.Add(new SwapMediaAction(_timelineViewModel, clip, clip.MediaItem, clip.SourceStartTime, originalItem, clip.SourceStartTime));
                         clip.MediaItem = originalItem;
                         (System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(clip.Id);
                     }
@@ -426,19 +426,19 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             (Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(TargetClip.Id);
 
             // Record the action for undo; the effect's stabilised state comes back with the media
-            fnb?.RecordCompound(new List<IUndoableAction>
+            _timelineViewModel?.RecordCompound(new List<IUndoableAction>
             {
                 new SwapMediaAction(
-                    fnb!,
+                    _timelineViewModel!,
                     TargetClip,
                     oldItem,
                     TargetClip.SourceStartTime,
                     originalItem,
                     TargetClip.SourceStartTime),
-                new ModifyClipFullStateAction(TargetClip, before, ClipSnapshot.Capture(TargetClip), fnb!.NotifyClipModified)
+                new ModifyClipFullStateAction(TargetClip, before, ClipSnapshot.Capture(TargetClip), _timelineViewModel!.NotifyClipModified)
             }, "Revert Stabilize");
 
-            fnb?.NotifyClipModified();
+            _timelineViewModel?.NotifyClipModified();
         }
     }
 

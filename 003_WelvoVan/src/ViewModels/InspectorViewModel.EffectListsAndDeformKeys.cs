@@ -25,9 +25,9 @@ namespace WelvoVan.ViewModels
             // lost, causing the gizmos to disappear.  We restore it after rebuilding.
             string preSelectedVideoEffectId = SelectedVideoEffect?.Id;
             // Captured before the collections are cleared. When no video effect is selected, the
-            // name falls back to fwl, which is set after each rebuild (see below), so the
+            // name falls back to _lastEffectName, which is set after each rebuild (see below), so the
             // name-only restore branch can still run.
-            string preSelectedVideoEffectName = SelectedVideoEffect?.Name ?? fwl;
+            string preSelectedVideoEffectName = SelectedVideoEffect?.Name ?? _lastEffectName;
 
             ActiveEffects.Clear();
             ActiveColorEffects.Clear();
@@ -50,8 +50,8 @@ namespace WelvoVan.ViewModels
 
             // Counts selected clips across all tracks; with more than one, stabilizer effects are
             // hidden and the selection restore below is skipped.
-            bool hasMultipleSelection = fnb != null &&
-                fnb.Tracks.SelectMany(t => t.Clips).Count(c => c.IsSelected) > 1;
+            bool hasMultipleSelection = _timelineViewModel != null &&
+                _timelineViewModel.Tracks.SelectMany(t => t.Clips).Count(c => c.IsSelected) > 1;
 
             if (clip?.Effects != null)
             {
@@ -70,7 +70,7 @@ namespace WelvoVan.ViewModels
                     item.SavedPresetSelected += OnEffectSavedPresetSelected;
 
                     // Populate the effect's saved-preset names from the cached preset list.
-                    try { item.RefreshEffectPresetNames(fng.EffectPresets.Where(p => MatchesEffectPreset(p, item)).Select(p => p.Name)); } catch { }
+                    try { item.RefreshEffectPresetNames(_presetService.EffectPresets.Where(p => MatchesEffectPreset(p, item)).Select(p => p.Name)); } catch { }
 
                     // Case-insensitive match. Every effect whose category is not audio, including
                     // one with no category, goes to the video list.
@@ -183,9 +183,9 @@ namespace WelvoVan.ViewModels
 
             if (SelectedVideoEffect != null)
             {
-                // fwl is remembered here so the next rebuild can restore by name.
+                // _lastEffectName is remembered here so the next rebuild can restore by name.
                 SelectedVideoEffect.IsSelected = true;
-                fwl = SelectedVideoEffect.Name;
+                _lastEffectName = SelectedVideoEffect.Name;
             }
 
             // Ensure [SelectedMotionEffect] is valid for the new clip
@@ -229,8 +229,8 @@ namespace WelvoVan.ViewModels
                 // An existing placeholder is reused across rebuilds rather than recreated, so
                 // values already set on it are kept. An effect that belongs to a clip is not a
                 // placeholder and is released instead.
-                if (currentField != null && fnb != null &&
-                    fnb.Tracks.SelectMany(t => t.Clips).Any(c => c.Effects?.Contains(currentField) == true))
+                if (currentField != null && _timelineViewModel != null &&
+                    _timelineViewModel.Tracks.SelectMany(t => t.Clips).Any(c => c.Effects?.Contains(currentField) == true))
                 {
                     foreach (var p in currentField.Parameters)
                         p.PropertyChanged -= OnEffectParameterPropertyChanged;
@@ -296,7 +296,7 @@ namespace WelvoVan.ViewModels
             // already set.
             if (updateEditTimeFromTimeline ?? IsDeformSyncPlayhead)
             {
-                var playhead = fnb?.PlayheadPosition ?? TimeSpan.Zero;
+                var playhead = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
                 // Clip-local time. For example, a playhead at 12 s on a clip starting at 10 s with
                 // a 5 s duration gives 2 s. A playhead at 8 s gives -2 s, which is clamped to 0.
                 double localSec = (playhead - clip.StartTime).TotalSeconds;
@@ -371,12 +371,12 @@ namespace WelvoVan.ViewModels
                 return;
             }
 
-            var track = fnb.EnsureDeformTrack(clip);
+            var track = _timelineViewModel.EnsureDeformTrack(clip);
             track.Enabled = true;
 
             // Uses the same clip-local, clamped time as playback sync when the playhead is
             // followed. Otherwise DeformEditTime is clamped to 0 through DeformTrackDuration.
-            double targetTime = (IsDeformSyncPlayhead && fnb != null) ? Math.Clamp((fnb.PlayheadPosition - clip.StartTime).TotalSeconds, 0.0, DeformTrackDuration) : Math.Clamp(DeformEditTime, 0.0, DeformTrackDuration);
+            double targetTime = (IsDeformSyncPlayhead && _timelineViewModel != null) ? Math.Clamp((_timelineViewModel.PlayheadPosition - clip.StartTime).TotalSeconds, 0.0, DeformTrackDuration) : Math.Clamp(DeformEditTime, 0.0, DeformTrackDuration);
             DeformEditTime = targetTime;
 
             // Reads the effect's current values, with defaults for missing parameters: 50 for
@@ -514,13 +514,13 @@ namespace WelvoVan.ViewModels
                 DeformEditTime = prev.Time;
                 SetDeformSelectedTimes(new[] { prev.Time });
 
-                if (IsDeformSyncPlayhead && fnb != null)
+                if (IsDeformSyncPlayhead && _timelineViewModel != null)
                 {
                     var globalTime = clip.StartTime + TimeSpan.FromSeconds(prev.Time);
                     // The key time is converted to timeline time and kept inside the clip before
                     // the playhead moves.
                     globalTime = clip.ClampInsideClip(globalTime);
-                    fnb.SetPlayhead(globalTime, true);
+                    _timelineViewModel.SetPlayhead(globalTime, true);
                 }
                 // Passing false keeps DeformEditTime at prev.Time. Re-deriving it from the
                 // playhead could give a different value after ClampInsideClip.

@@ -116,11 +116,11 @@ namespace WelvoVan.ViewModels
         /// </summary>
         private void RecordSnapshotForClip(TimelineClip clip, ClipSnapshot before, string description)
         {
-            fnb?.UndoRedoService?.Record(new ModifyClipFullStateAction(
+            _timelineViewModel?.UndoRedoService?.Record(new ModifyClipFullStateAction(
                 clip,
                 before,
                 ClipSnapshot.Capture(clip),
-                () => fnb.NotifyClipModified(),
+                () => _timelineViewModel.NotifyClipModified(),
                 description));
         }
 
@@ -193,7 +193,7 @@ namespace WelvoVan.ViewModels
         {
             // The timing parameter is read as a percentage of clip length, clamped to 1–100%. On a
             // 4 s clip, a value of 50 gives 2 s after the clip start.
-            if (clip == null || fnb == null) return;
+            if (clip == null || _timelineViewModel == null) return;
 
             var effect = clip.Effects?.FirstOrDefault(e => e.IsEnabled && e.IsMotionEffect);
             if (effect == null) return;
@@ -235,9 +235,9 @@ namespace WelvoVan.ViewModels
             targetTime = clip.ClampInsideClip(targetTime);
             // A tolerance of 2 ms avoids re-seeking, and re-rendering, when the playhead is
             // already at the target.
-            if (Math.Abs((fnb.PlayheadPosition - targetTime).TotalMilliseconds) > 2)
+            if (Math.Abs((_timelineViewModel.PlayheadPosition - targetTime).TotalMilliseconds) > 2)
             {
-                fnb.SetPlayhead(targetTime, true);
+                _timelineViewModel.SetPlayhead(targetTime, true);
             }
         }
 

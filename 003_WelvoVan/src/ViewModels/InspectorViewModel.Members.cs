@@ -16,15 +16,12 @@ namespace WelvoVan.ViewModels;
 public partial class InspectorViewModel
 {
     // The timeline, its change callbacks and the services handed to the constructor.
-    private ref TimelineViewModel fnb => ref _timelineViewModel;
     private TimelineViewModel _timeline => _timelineViewModel;
     private TimelineViewModel _timelineVm => _timelineViewModel;
     private TimelineViewModel playheadProvider => _timelineViewModel;
     private TimelineViewModel editor => _timelineViewModel;
     private TimelineViewModel _mainViewModel => _timelineViewModel;
-    private ref Func<(int width, int height)>? fnf => ref _getCanvasResolution;
     private Func<(int width, int height)>? projectResolutionProvider => _getCanvasResolution;
-    private ITransformationPresetService fng => _presetService;
     private ITransformationPresetService _presetsService => _presetService;
 
     /// <summary>Asks for a throttled preview redraw through the transform callback.</summary>
@@ -34,7 +31,7 @@ public partial class InspectorViewModel
     private Action _refreshCanvas => fnc;
 
     /// <summary>Tells the timeline that the target clip changed and redraws the preview.</summary>
-    private void refreshAfterEffectMutation() { fnb?.NotifyClipModified(); fnc(); }
+    private void refreshAfterEffectMutation() { _timelineViewModel?.NotifyClipModified(); fnc(); }
     private void _notifyAllChanged() => refreshAfterEffectMutation();
     private Action _refreshKeyframingPanelState => RefreshInlineKeyframeProperties;
 
@@ -52,11 +49,9 @@ public partial class InspectorViewModel
 
     /// <summary>Raised while the uniform-scale branch writes the other axis.</summary>
     private bool fnw;
-    private ref string fwl => ref _lastEffectName;
     private ref string _lastSelectedEffectName => ref _lastEffectName;
 
     // Undo snapshots of a slider drag.
-    private Dictionary<TimelineClip, ClipSnapshot> fyb => _clipSnapshots;
     private bool fyc;
     private DispatcherTimer? fyd;
     private string? fye;
@@ -65,15 +60,6 @@ public partial class InspectorViewModel
     private readonly Dictionary<Guid, double> fyq = new();
 
     // Camera, 3D space, deform and crop keyframe lists.
-    private ObservableCollection<double> fyu => _cameraKeyframeTimes;
-    private ObservableCollection<KeyEasingInfo> fyv => _cameraKeyEasings;
-    private ObservableCollection<double> fyw => _cameraSelectedKeyTimes;
-    private ObservableCollection<string> fyx => _cameraPresets;
-    private ref string fyy => ref _selectedCameraPreset;
-    private ObservableCollection<CameraAnchorOption> fyz => _cameraAnchorOptions;
-    private ref CameraAnchorOption? fza => ref _selectedCameraAnchor;
-    private ObservableCollection<FocusTargetItem> fzb => _focusTargets;
-    private ref FocusTargetItem? fzc => ref _selectedFocusTarget;
     private bool fzd;
     private readonly ObservableCollection<double> fzj = new();
     private readonly ObservableCollection<KeyEasingInfo> fzk = new();
@@ -306,7 +292,7 @@ public partial class InspectorViewModel
 
     private void OnAdjustmentBindingsChanged()
     {
-        fnb?.NotifyClipModified();
+        _timelineViewModel?.NotifyClipModified();
         MotionLayout();
     }
     /// <summary>

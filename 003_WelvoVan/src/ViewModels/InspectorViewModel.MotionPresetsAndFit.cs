@@ -16,11 +16,11 @@ namespace WelvoVan.ViewModels
     {
         private void ToggleKeyframeForProperty()
         {
-            if (TargetClip == null || fnb == null)
+            if (TargetClip == null || _timelineViewModel == null)
                 return;
 
             var clip = TargetClip;
-            var track = fnb.EnsureMotionTrack(clip);
+            var track = _timelineViewModel.EnsureMotionTrack(clip);
             if (track == null)
                 return;
 
@@ -29,8 +29,8 @@ namespace WelvoVan.ViewModels
             // time wins over the playhead when it is present.
             double localTime = Transformation != null
                 ? Math.Clamp(Transformation.EditTime, 0.0, Math.Max(0.0001, clip.Duration.TotalSeconds))
-                : (fnb != null
-                    ? Math.Clamp((fnb.PlayheadPosition - clip.StartTime).TotalSeconds, 0.0, Math.Max(0.0001, clip.Duration.TotalSeconds))
+                : (_timelineViewModel != null
+                    ? Math.Clamp((_timelineViewModel.PlayheadPosition - clip.StartTime).TotalSeconds, 0.0, Math.Max(0.0001, clip.Duration.TotalSeconds))
                     : 0.0);
 
             // A keyframe within 0.02 s counts as "at" the playhead, so this toggles: an existing
@@ -74,7 +74,7 @@ namespace WelvoVan.ViewModels
         /// </summary>
         public void RefreshInlineKeyframeProperties()
         {
-            if (TargetClip?.MotionTrack == null || fnb == null)
+            if (TargetClip?.MotionTrack == null || _timelineViewModel == null)
             {
                 IsPositionXKeyframed = false;
                 IsPositionYKeyframed = false;
@@ -87,7 +87,7 @@ namespace WelvoVan.ViewModels
             // This uses the same clamp and 0.02 s tolerance as ToggleKeyframeForProperty, so the
             // indicators match what a toggle would hit.
             double localTime = Math.Clamp(
-                (fnb.PlayheadPosition - TargetClip.StartTime).TotalSeconds,
+                (_timelineViewModel.PlayheadPosition - TargetClip.StartTime).TotalSeconds,
                 0.0,
                 Math.Max(0.0001, TargetClip.Duration.TotalSeconds));
 
@@ -214,7 +214,7 @@ namespace WelvoVan.ViewModels
             if (preset == null) return;
             
             // Determine which clips to target
-            var targetClips = fnb?.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
+            var targetClips = _timelineViewModel?.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
             if (targetClips == null || targetClips.Count == 0)
             {
                 // Fallback to current target clip if none selected in timeline (e.g. opened from context menu)
@@ -306,7 +306,7 @@ namespace WelvoVan.ViewModels
         public void DeleteMotionPreset(TransformationPreset? preset)
         {
             if (preset == null) return;
-            fng.Delete(preset.Name);
+            _presetService.Delete(preset.Name);
         }
 
         private void PopulateFonts()
@@ -338,10 +338,10 @@ namespace WelvoVan.ViewModels
         /// A range limit of 10 or below counts as unset, and the project width (1920 without a size
         /// provider) is used instead. The minimum mirrors the maximum.
         /// </summary>
-        public double PositionSliderMaxX => PositionXRangeLimit > 10 ? PositionXRangeLimit : (fnf?.Invoke().Item1 ?? 1920);
+        public double PositionSliderMaxX => PositionXRangeLimit > 10 ? PositionXRangeLimit : (_getCanvasResolution?.Invoke().Item1 ?? 1920);
         public double PositionSliderMinX => -PositionSliderMaxX;
 
-        public double PositionSliderMaxY => PositionYRangeLimit > 10 ? PositionYRangeLimit : (fnf?.Invoke().Item2 ?? 1080);
+        public double PositionSliderMaxY => PositionYRangeLimit > 10 ? PositionYRangeLimit : (_getCanvasResolution?.Invoke().Item2 ?? 1080);
         public double PositionSliderMinY => -PositionSliderMaxY;
 
         /// <summary>
@@ -362,7 +362,7 @@ namespace WelvoVan.ViewModels
 
         private (double X, double Y) GetClipFitScales(TimelineClip? clip)
         {
-            var (projW, projH) = fnf?.Invoke() ?? (1920, 1080);
+            var (projW, projH) = _getCanvasResolution?.Invoke() ?? (1920, 1080);
             // A non-positive project size falls back to 1920x1080 so the aspect division cannot
             // divide by zero.
             if (projW <= 0 || projH <= 0)
@@ -386,7 +386,7 @@ namespace WelvoVan.ViewModels
             {
                 // The match is the overlapping non-adjustment clip on the lowest-indexed track
                 // beneath this one.
-                var belowClip = fnb?.Tracks
+                var belowClip = _timelineViewModel?.Tracks
                         .Where(t => t.TrackIndex < clip.TrackIndex)
                         .SelectMany(t => t.Clips)
                         .Where(c => !c.IsAdjustmentClip &&

@@ -201,7 +201,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
         // Other selected clips receive the target's final crop values. Their keyframes are left
         // alone and only a change notification is sent.
-        List<TimelineClip> list = this.fnb?.Tracks.SelectMany((TimelineLayer t) => t.Clips).Where((TimelineClip c) => c.IsSelected).ToList();
+        List<TimelineClip> list = this._timelineViewModel?.Tracks.SelectMany((TimelineLayer t) => t.Clips).Where((TimelineClip c) => c.IsSelected).ToList();
         if (list != null)
         {
             foreach (TimelineClip item in list)
@@ -350,7 +350,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
         TargetClip?.NotifyEffectsChanged();
         fnc();
-        List<TimelineClip> list = fnb?.Tracks.SelectMany((TimelineLayer t) => t.Clips).Where((TimelineClip c) => c.IsSelected).ToList();
+        List<TimelineClip> list = _timelineViewModel?.Tracks.SelectMany((TimelineLayer t) => t.Clips).Where((TimelineClip c) => c.IsSelected).ToList();
         if (list != null)
         {
             foreach (TimelineClip item in list)
@@ -549,7 +549,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
         // Applies to every selected clip. With no selection it falls back to the target clip
         // alone, and with no target either it shows a dialog and stops.
-        List<TimelineClip>? list = fnb?.Tracks.SelectMany((TimelineLayer t) => t.Clips).Where((TimelineClip c) => c.IsSelected).ToList();
+        List<TimelineClip>? list = _timelineViewModel?.Tracks.SelectMany((TimelineLayer t) => t.Clips).Where((TimelineClip c) => c.IsSelected).ToList();
         if (list == null || list.Count == 0)
         {
             if (TargetClip != null)

@@ -25,7 +25,7 @@ namespace WelvoVan.ViewModels
             // the edit-time handoff at the end can still refer to the clip being left.
             var previousClip = TargetClip;
             // Robustly find any selected clip on ANY track, not just TargetTrack
-            var selectedClips = fnb.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
+            var selectedClips = _timelineViewModel.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
             if (selectedClips.Count == 1)
             {
                 var selectedClipObj = selectedClips[0];
@@ -153,9 +153,9 @@ namespace WelvoVan.ViewModels
                     if (IsAnimateChecked)
                     {
                         var localEasingClip = selectedClipObj;
-                        if (fnb != null)
+                        if (_timelineViewModel != null)
                         {
-                            double localTime = Math.Clamp((fnb.PlayheadPosition - localEasingClip.StartTime).TotalSeconds, 0, Math.Max(0.0001, localEasingClip.Duration.TotalSeconds));
+                            double localTime = Math.Clamp((_timelineViewModel.PlayheadPosition - localEasingClip.StartTime).TotalSeconds, 0, Math.Max(0.0001, localEasingClip.Duration.TotalSeconds));
                             var resolved = localEasingClip.ResolveTransform(localTime);
                             
                             PositionX = resolved.PositionX;
@@ -491,7 +491,7 @@ namespace WelvoVan.ViewModels
             {
                 // For several clips, the primary clip is the timeline's SelectedClip, or the first
                 // match if that is null. All shared values shown are read from this one clip.
-                var primaryClip = fnb.SelectedClip ?? selectedClips[0];
+                var primaryClip = _timelineViewModel.SelectedClip ?? selectedClips[0];
                 
                 // Ensure primary template is initialized for preview (non-destructively)
                 if (primaryClip != null && (primaryClip.HasVisualPresence || primaryClip.IsAdjustmentClip))
@@ -770,10 +770,10 @@ namespace WelvoVan.ViewModels
                         // When a clip is revisited, an editor only gets the stored time if it is
                         // not synced to the playhead and playback is stopped. A synced editor
                         // follows the playhead instead, and moving edit times during playback
-                        // would fight the playing position. A null fnb counts as not playing.
+                        // would fight the playing position. A null _timelineViewModel counts as not playing.
                         if (!IsTransformSyncPlayhead)
                         {
-                            if (!(fnb?.IsPlaying ?? false))
+                            if (!(_timelineViewModel?.IsPlaying ?? false))
                             {
                                 Transformation?.SeekEditTime(nextTime);
                             }
@@ -781,7 +781,7 @@ namespace WelvoVan.ViewModels
 
                         if (!IsDeformSyncPlayhead)
                         {
-                            if (!(fnb?.IsPlaying ?? false))
+                            if (!(_timelineViewModel?.IsPlaying ?? false))
                             {
                                 DeformEditTime = nextTime;
                                 OnDeformPlayheadPositionChanged(false);
@@ -790,7 +790,7 @@ namespace WelvoVan.ViewModels
 
                         if (!IsCropSyncPlayhead)
                         {
-                            if (!(fnb?.IsPlaying ?? false))
+                            if (!(_timelineViewModel?.IsPlaying ?? false))
                             {
                                 CropEditTime = nextTime;
                                 OnCropPlayheadPositionChanged(false);
@@ -799,7 +799,7 @@ namespace WelvoVan.ViewModels
 
                         if (!IsCameraSyncPlayhead)
                         {
-                            if (!(fnb?.IsPlaying ?? false))
+                            if (!(_timelineViewModel?.IsPlaying ?? false))
                             {
                                 CameraEditTime = nextTime;
                                 OnCameraPlayheadPositionChanged(false);
@@ -808,7 +808,7 @@ namespace WelvoVan.ViewModels
 
                         if (!IsSpace3DSyncPlayhead)
                         {
-                            if (!(fnb?.IsPlaying ?? false))
+                            if (!(_timelineViewModel?.IsPlaying ?? false))
                             {
                                 Space3DEditTime = nextTime;
                                 OnSpace3DPlayheadPositionChanged(false);
@@ -824,7 +824,7 @@ namespace WelvoVan.ViewModels
                                 // playhead.
                                 if (!ShouldSyncEffectPlayhead(eff))
                                 {
-                                    if (!(fnb?.IsPlaying ?? false))
+                                    if (!(_timelineViewModel?.IsPlaying ?? false))
                                     {
                                         eff.EditTime = nextTime;
                                     }

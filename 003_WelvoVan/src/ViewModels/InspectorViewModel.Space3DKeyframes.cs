@@ -28,7 +28,7 @@ namespace WelvoVan.ViewModels
                 // With no timeline the playhead reads as zero, so the edit time clamps to the clip
                 // start. Example: playhead 12.5 s, clip start 10 s, duration 4 s gives an edit
                 // time of 2.5 s; a playhead before the clip gives 0.
-                var rel = fnb?.PlayheadPosition ?? TimeSpan.Zero;
+                var rel = _timelineViewModel?.PlayheadPosition ?? TimeSpan.Zero;
                 Space3DEditTime = Math.Clamp((rel - TargetClip.StartTime).TotalSeconds, 0, Space3DTrackDuration);
             }
             var track = TargetClip.Space3DTrack;
@@ -111,7 +111,7 @@ namespace WelvoVan.ViewModels
             }
             var before = ClipSnapshot.Capture(clip);
             EnsureClipSpace3DEnabled();
-            var track = fnb.EnsureSpace3DTrack(clip);
+            var track = _timelineViewModel.EnsureSpace3DTrack(clip);
             track.Enabled = true;
             track.AddOrUpdate(
                 t,
@@ -184,10 +184,10 @@ namespace WelvoVan.ViewModels
             var k = track.Keyframes.Where(k => k.Time < t - 0.001).OrderByDescending(k => k.Time).FirstOrDefault();
             if (k != null)
             {
-                if (IsSpace3DSyncPlayhead && fnb != null)
+                if (IsSpace3DSyncPlayhead && _timelineViewModel != null)
                 {
                     // The playhead moves only when synced; the edit time is set either way.
-                    fnb.PlayheadPosition = clip.StartTime + TimeSpan.FromSeconds(k.Time);
+                    _timelineViewModel.PlayheadPosition = clip.StartTime + TimeSpan.FromSeconds(k.Time);
                 }
                 Space3DEditTime = k.Time;
                 SetSpace3DSelectedTimes(new[] { k.Time });
@@ -210,9 +210,9 @@ namespace WelvoVan.ViewModels
             var k = track.Keyframes.Where(k => k.Time > t + 0.001).OrderBy(k => k.Time).FirstOrDefault();
             if (k != null)
             {
-                if (IsSpace3DSyncPlayhead && fnb != null)
+                if (IsSpace3DSyncPlayhead && _timelineViewModel != null)
                 {
-                    fnb.PlayheadPosition = clip.StartTime + TimeSpan.FromSeconds(k.Time);
+                    _timelineViewModel.PlayheadPosition = clip.StartTime + TimeSpan.FromSeconds(k.Time);
                 }
                 Space3DEditTime = k.Time;
                 SetSpace3DSelectedTimes(new[] { k.Time });
@@ -367,7 +367,7 @@ namespace WelvoVan.ViewModels
             // track but leaves that enablement in place.
             EnsureClipSpace3DEnabled();
             var before = ClipSnapshot.Capture(clip);
-            var track = fnb.EnsureSpace3DTrack(clip);
+            var track = _timelineViewModel.EnsureSpace3DTrack(clip);
             track.Enabled = true;
             // Pasted keys keep their spacing relative to the first copied key, which lands on the
             // target time. Example: copied keys at 1.0 s and 1.5 s pasted at 3.0 s land at 3.0 s
@@ -521,7 +521,7 @@ namespace WelvoVan.ViewModels
         {
             if (TargetClip != null && TargetClip.IsVAClip)
             {
-                fnb.DetachAudio(TargetClip);
+                _timelineViewModel.DetachAudio(TargetClip);
             }
         }
 
@@ -531,7 +531,7 @@ namespace WelvoVan.ViewModels
             if (string.IsNullOrEmpty(transitionName) || transitionName == "None") return;
 
             // Selected clips plus the inspector's target, which is added if not selected.
-            var clipsToEdit = fnb.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
+            var clipsToEdit = _timelineViewModel.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
             if (TargetClip != null && !clipsToEdit.Contains(TargetClip))
             {
                 clipsToEdit.Add(TargetClip);
@@ -552,7 +552,7 @@ namespace WelvoVan.ViewModels
                 if (clip.IsGraphic || clip.IsAudioClip) continue;
 
                 AddAffected(clip);
-                var track = fnb.Tracks.FirstOrDefault(t => t.Clips.Contains(clip));
+                var track = _timelineViewModel.Tracks.FirstOrDefault(t => t.Clips.Contains(clip));
                 if (track == null) continue;
 
                 // A clip overlapping at its tail also affects the next clip, found as one starting
@@ -575,7 +575,7 @@ namespace WelvoVan.ViewModels
             {
                 if (clip.IsGraphic || clip.IsAudioClip) continue;
 
-                var track = fnb.Tracks.FirstOrDefault(t => t.Clips.Contains(clip));
+                var track = _timelineViewModel.Tracks.FirstOrDefault(t => t.Clips.Contains(clip));
                 if (track == null) continue;
 
                 // Both sides of an overlap receive the same transition name so the pair stays
@@ -619,7 +619,7 @@ namespace WelvoVan.ViewModels
         {
             // With several selected clips they are all edited; otherwise only the target clip, or
             // the single selection if there is no target.
-            var allSelectedClips = fnb.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
+            var allSelectedClips = _timelineViewModel.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected).ToList();
             if (allSelectedClips.Count > 1) return allSelectedClips;
             if (TargetClip != null) return new List<TimelineClip> { TargetClip };
             return allSelectedClips;
@@ -652,7 +652,7 @@ namespace WelvoVan.ViewModels
             // before the edit.
             RecordSnapshotBeforeEdit();
             // Batch structural mutation while the whole set of clips is modified.
-            fnb.IsBatchModifying = true;
+            _timelineViewModel.IsBatchModifying = true;
             try
             {
                 foreach (var clip in clipsToEdit)
@@ -665,7 +665,7 @@ namespace WelvoVan.ViewModels
             {
                 // The batch flag is cleared in finally so an exception in the apply delegate does
                 // not leave the timeline in batch mode.
-                fnb.IsBatchModifying = false;
+                _timelineViewModel.IsBatchModifying = false;
             }
         }
     }

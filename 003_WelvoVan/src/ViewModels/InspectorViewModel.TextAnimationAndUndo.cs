@@ -217,7 +217,7 @@ namespace WelvoVan.ViewModels
                 // after the clip state is swapped.
                 actions.Add(new ModifyClipFullStateAction(clip, before, after, () =>
                 {
-                    this.fnb.NotifyClipModified();
+                    this._timelineViewModel.NotifyClipModified();
                     this.fnc();
                     this.UpdateSelectionState();
                 }, description));
@@ -251,7 +251,7 @@ namespace WelvoVan.ViewModels
         public void OnSliderDragStart()
         {
             // Don't record operations while timeline is playing
-            if (this.fnb?.IsPlaying == true)
+            if (this._timelineViewModel?.IsPlaying == true)
             {
                 return;
             }

@@ -51,8 +51,8 @@ namespace WelvoVan.ViewModels
                 // playhead offset from the clip start, clamped to 0 through TrackDuration. For
                 // example, with the playhead at 12 s, a clip start of 10 s and a duration of 1.5
                 // s, the time becomes 1.5.
-                var posYSubTime = IsTransformSyncPlayhead && fnb != null
-                    ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
+                var posYSubTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                    ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
                     : activeEffect.EditTime;
                 // Either flag makes this edit a keyframe. The snapshot is taken before recording
                 // so the edit can be undone, and the animate flag is then forced on so later edits
@@ -117,8 +117,8 @@ namespace WelvoVan.ViewModels
             }
             if (_scIsSec && activeEffect != null)
             {
-                double _scale_subTime = IsTransformSyncPlayhead && fnb != null
-                    ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
+                double _scale_subTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                    ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
                     : activeEffect.EditTime;
                 if (IsBasicAnimateChecked || IsAutoKeyEnabled)
                 {
@@ -272,8 +272,8 @@ namespace WelvoVan.ViewModels
                 }
                 if (_isxSec && activeEffect != null)
                 {
-                    double _scx_subTime = IsTransformSyncPlayhead && fnb != null
-                        ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
+                    double _scx_subTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                        ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
                         : activeEffect.EditTime;
                     if (IsBasicAnimateChecked || IsAutoKeyEnabled)
                     {
@@ -308,8 +308,8 @@ namespace WelvoVan.ViewModels
                     activeEffect.SetParamValue("scaleX", clampedValue * 100);
                 if (_isxSec && activeEffect != null)
                 {
-                    double _sx_subTime = IsTransformSyncPlayhead && fnb != null
-                        ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
+                    double _sx_subTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                        ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
                         : activeEffect.EditTime;
                     if (IsBasicAnimateChecked || IsAutoKeyEnabled)
                     {
@@ -382,8 +382,8 @@ namespace WelvoVan.ViewModels
                 }
                 if (_ismSec && activeEffect != null)
                 {
-                    double _sc_subTime = IsTransformSyncPlayhead && fnb != null
-                        ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
+                    double _sc_subTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                        ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
                         : activeEffect.EditTime;
                     if (IsBasicAnimateChecked || IsAutoKeyEnabled)
                     {
@@ -416,8 +416,8 @@ namespace WelvoVan.ViewModels
                     activeEffect.SetParamValue("scaleY", clampedValue * 100);
                 if (_ismSec && activeEffect != null)
                 {
-                    double _sy_subTime = IsTransformSyncPlayhead && fnb != null
-                        ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
+                    double _sy_subTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                        ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, activeEffect.TrackDuration)
                         : activeEffect.EditTime;
                     if (IsBasicAnimateChecked || IsAutoKeyEnabled)
                     {
@@ -457,8 +457,8 @@ namespace WelvoVan.ViewModels
             if (_br_isSec && _br_activeEffect != null)
             {
                 _br_activeEffect.SetParamValue("rotation", _br_clamped);
-                double _br_subTime = IsTransformSyncPlayhead && fnb != null
-                    ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, _br_activeEffect.TrackDuration)
+                double _br_subTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                    ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, _br_activeEffect.TrackDuration)
                     : _br_activeEffect.EditTime;
                 if (IsBasicAnimateChecked || IsAutoKeyEnabled)
                 {
@@ -496,8 +496,8 @@ namespace WelvoVan.ViewModels
             if (_cpx_isSec && _cpx_subEffect != null)
             {
                 _cpx_subEffect.SetParamValue("centerX", _cpx_clamped);
-                double _cpx_subTime = IsTransformSyncPlayhead && fnb != null
-                    ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, _cpx_subEffect.TrackDuration)
+                double _cpx_subTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                    ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, _cpx_subEffect.TrackDuration)
                     : _cpx_subEffect.EditTime;
                 if (IsBasicAnimateChecked || IsAutoKeyEnabled)
                 {
@@ -545,8 +545,8 @@ namespace WelvoVan.ViewModels
             if (_cpy_isSec && _cpy_subEffect != null)
             {
                 _cpy_subEffect.SetParamValue("centerY", _cpy_clamped);
-                double _cpy_subTime = IsTransformSyncPlayhead && fnb != null
-                    ? Math.Clamp((fnb.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, _cpy_subEffect.TrackDuration)
+                double _cpy_subTime = IsTransformSyncPlayhead && _timelineViewModel != null
+                    ? Math.Clamp((_timelineViewModel.PlayheadPosition - TargetClip!.StartTime).TotalSeconds, 0, _cpy_subEffect.TrackDuration)
                     : _cpy_subEffect.EditTime;
                 if (IsBasicAnimateChecked || IsAutoKeyEnabled)
                 {
