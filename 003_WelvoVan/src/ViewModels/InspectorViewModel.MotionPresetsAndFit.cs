@@ -376,8 +376,8 @@ namespace WelvoVan.ViewModels
 
             // A missing dimension stays 0 here so the lookups below can fill it in before the
             // project size is used as the last fallback.
-            double sourceW = clip.MediaItem is { } item && item.Width > 0 ? (double)item.Width : 0;
-            double sourceH = clip.MediaItem is { } mi  && mi.Height  > 0 ? (double)mi.Height  : 0;
+            double sourceW = clip.MediaItem is { } item && item.Width > 0 ? item.Width : 0;
+            double sourceH = clip.MediaItem is { } mi  && mi.Height  > 0 ? mi.Height  : 0;
 
             // Adjustment clips are virtual and have no media source, so their
             // dimensions fall back to the project size. Use the underlying video
