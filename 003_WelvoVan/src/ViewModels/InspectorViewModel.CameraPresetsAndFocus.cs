@@ -154,7 +154,7 @@ namespace WelvoVan.ViewModels
             CameraFocalLength = 50;
             CameraFov = 68;
             CameraDofEnabled = false;
-            CameraFocusDistance = 800;
+            CameraFocusDistance = CameraKeyframe.DefaultFocusDistance;
             CameraBlurAmount = 15;
             CameraApertureChangeBlur = true;
             CameraApertureChangeLight = true;
@@ -356,7 +356,7 @@ namespace WelvoVan.ViewModels
 
             // Zero or negative blur and focal length fall back to 2.8 and 50, so keyframes never
             // store a non-positive value.
-            var currentBlur = CameraBlurAmount > 0 ? CameraBlurAmount : 2.8;
+            var currentBlur = CameraBlurAmount > 0 ? CameraBlurAmount : CameraKeyframe.DefaultAperture;
             var currentLen = CameraFocalLength > 0 ? CameraFocalLength : 50;
 
             track.AddOrUpdate(
