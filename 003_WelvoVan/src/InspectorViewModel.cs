@@ -6,7 +6,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable {
 /// With more than one clip selected, every selected transform is reset; a single selected broken
 /// graphic component is reset on its own, inside its own undo step.
 /// </summary>
-[RelayCommand] public void ResetTransform() { var clipsToEdit = GetClipsToEdit(); if (clipsToEdit.Count > 1) { ResetAllTransforms(); return; } var comp = SelectedBrokenComponent; if (comp != null && TargetClip?.GraphicData is { } gfx) { RecordSnapshotBeforeEdit(); comp.PositionX = 0; comp.PositionY = 0; comp.Scale = 1.0; comp.Rotation = 0; gfx.NotifyBrokenComponentsChanged(); fnc?.Invoke(); NotifyBrokenComponentSelectionChanged(); CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform); return; }
+[RelayCommand] public void ResetTransform() { var clipsToEdit = GetClipsToEdit(); if (clipsToEdit.Count > 1) { ResetAllTransforms(); return; } var comp = SelectedBrokenComponent; if (comp != null && TargetClip?.GraphicData is { } gfx) { RecordSnapshotBeforeEdit(); comp.PositionX = 0; comp.PositionY = 0; comp.Scale = 1.0; comp.Rotation = 0; gfx.NotifyBrokenComponentsChanged(); _requestPreviewUpdate?.Invoke(); NotifyBrokenComponentSelectionChanged(); CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform); return; }
 
     if (IsSelectedTextTransformActive)
     {
@@ -34,7 +34,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable {
         TargetClip?.NotifyEffectsChanged();
         SyncFromActiveTransformation();
         _timelineViewModel?.NotifyClipModified();
-        fnc.Invoke();
+        _requestPreviewUpdate.Invoke();
         (Application.Current?.MainWindow?.DataContext as MainViewModel)?.FlushPendingTransformRefresh();
         CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform);
         return;
@@ -175,7 +175,7 @@ public void ToggleFitToProject()
     }
     if (TargetClip != null) SyncFromActiveTransformation();
     _timelineViewModel.NotifyClipModified();
-    fnc.Invoke();
+    _requestPreviewUpdate.Invoke();
     (Application.Current?.MainWindow?.DataContext as MainViewModel)?.FlushPendingTransformRefresh();
     CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform);
 }
@@ -206,11 +206,11 @@ public void FlipHorizontal()
     {
         _timelineViewModel.IsBatchModifying = false;
     }
-    // fni suppresses the setter's write-back while the panel toggle is updated to match the clips.
-    fni = true;
+    // _isLoadingFromModel suppresses the setter's write-back while the panel toggle is updated to match the clips.
+    _isLoadingFromModel = true;
     IsFlippedHorizontally = !allFlipped;
-    fni = false;
-    fnc.Invoke();
+    _isLoadingFromModel = false;
+    _requestPreviewUpdate.Invoke();
     _timelineViewModel?.NotifyClipModified();
     CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform);
 }
@@ -239,10 +239,10 @@ public void FlipVertical()
     {
         _timelineViewModel.IsBatchModifying = false;
     }
-    fni = true;
+    _isLoadingFromModel = true;
     IsFlippedVertically = !allFlipped;
-    fni = false;
-    fnc.Invoke();
+    _isLoadingFromModel = false;
+    _requestPreviewUpdate.Invoke();
     _timelineViewModel?.NotifyClipModified();
     CommitSnapshotAfterEdit(LocalizedStrings.UndoEditTransform);
 }
@@ -304,10 +304,10 @@ private void RotateBy(double degrees)
         _timelineViewModel.IsBatchModifying = false;
     }
     var displayClip = TargetClip != null && !TargetClip.IsAudioClip ? TargetClip : clipsToEdit[0];
-    // While fni is set, the property setters below only mirror the clip's values into the panel
+    // While _isLoadingFromModel is set, the property setters below only mirror the clip's values into the panel
     // and write nothing back to the clips; the explicit notifications after the block then refresh
     // the bindings.
-    fni = true;
+    _isLoadingFromModel = true;
     try
     {
         Rotation = displayClip.Rotation;
@@ -322,7 +322,7 @@ private void RotateBy(double degrees)
     }
     finally
     {
-        fni = false;
+        _isLoadingFromModel = false;
     }
     OnPropertyChanged(nameof(Rotation));
     OnPropertyChanged(nameof(ScaleX));
@@ -341,7 +341,7 @@ private void RotateBy(double degrees)
     }
     RefreshFitToProjectState(TargetClip);
     _timelineViewModel.NotifyClipModified();
-    fnc.Invoke();
+    _requestPreviewUpdate.Invoke();
     (Application.Current?.MainWindow?.DataContext as MainViewModel)?.FlushPendingTransformRefresh();
     CommitSnapshotAfterEdit(degrees > 0 ? LocalizedStrings.UndoRotateClockwise : LocalizedStrings.UndoRotateCounterClockwise);
 }
@@ -384,14 +384,14 @@ public void SelectPaletteColor(string param)
 
 public void NotifyGraphicChanged()
 {
-    fnc?.Invoke();
+    _requestPreviewUpdate?.Invoke();
 }
 
 private void UpdateSelectedGraphicIfAny()
 {
     // This is skipped while the panel is being mirrored from a clip, so loading a clip never
     // writes back into the graphics.
-    if (fni) return;
+    if (_isLoadingFromModel) return;
     OnSliderDragStart();
     var selected = _timelineViewModel.Tracks.SelectMany(t => t.Clips).Where(c => c.IsSelected && c.GraphicData != null).ToList();
     if (selected.Count == 0 && TargetClip?.GraphicData != null) selected.Add(TargetClip);
@@ -460,7 +460,7 @@ private void UpdateSelectedGraphicIfAny()
 
     if (hasChanges)
     {
-        fnc.Invoke();
+        _requestPreviewUpdate.Invoke();
     }
 }
 
@@ -501,7 +501,7 @@ private void OnEffectSavedPresetSelected(ClipEffect eff, string presetName)
     }
 
     clip.NotifyEffectsChanged();
-    fnc.Invoke();
+    _requestPreviewUpdate.Invoke();
     CommitSnapshotAfterEdit(string.Format(WelvoVan.Strings.LocalizedStrings.UndoApplyNamed, preset.Name));
 }
 

@@ -286,7 +286,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             // Re-sync the inspector values so the textboxes show the reset values.
             SyncFromActiveTransformation();
             _timelineViewModel?.NotifyClipModified();
-            fnc();
+            _requestPreviewUpdate();
             // Flush pending transform refresh before committing the snapshot.
             (System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel)?.FlushPendingTransformRefresh();
             CommitSnapshotAfterEdit(q.ahb.wew() + propertyName, raiseClipEdited: false);
@@ -379,16 +379,16 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
         // The inspector's own properties are set while this flag is raised, and it is cleared in
         // finally so a throwing setter cannot leave it stuck on.
-        fni = true;
+        _isLoadingFromModel = true;
         try
         {
             SetPropertyByName(propertyName, defaultValue);
         }
         finally
         {
-            fni = false;
+            _isLoadingFromModel = false;
         }
-        fnc();
+        _requestPreviewUpdate();
         CommitSnapshotAfterEdit(q.ahb.wew() + propertyName, raiseClipEdited: false);
     }
 
@@ -479,7 +479,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         if (TargetClip is not null)
         {
             TargetClip.BlendMode = q.ahb.vbi();
-            fnc();
+            _requestPreviewUpdate();
         }
         CommitSnapshotAfterEdit(q.ahb.wey(), raiseClipEdited: false);
     }
@@ -493,10 +493,10 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         RecordSnapshotBeforeEdit();
         // The flag wraps the inspector property writes so they are set without the usual side
         // path. The clip is then updated directly below.
-        fni = true;
+        _isLoadingFromModel = true;
         Speed = 1.0;
         IsReversed = false;
-        fni = false;
+        _isLoadingFromModel = false;
 
         if (TargetClip is not null)
         {
@@ -511,7 +511,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 _timelineViewModel.UpdateTimelineDuration();
                 _timelineViewModel.NotifyClipModified();
             }
-            fnc();
+            _requestPreviewUpdate();
             // With no target clip, the snapshot recorded above is never committed.
             CommitSnapshotAfterEdit(q.ahb.wez(), raiseClipEdited: false);
         }
@@ -523,10 +523,10 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     public void ResetAudio()
     {
         RecordSnapshotBeforeEdit();
-        fni = true;
+        _isLoadingFromModel = true;
         Volume = 1.0;
         Pan = 0.0;
-        fni = false;
+        _isLoadingFromModel = false;
         if (TargetClip is not null)
         {
             TargetClip.Volume = 1.0;
@@ -534,7 +534,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
         // Fades are cleared as part of the same undo step as volume and pan.
         ResetAudioFadesCore();
-        fnc();
+        _requestPreviewUpdate();
         CommitSnapshotAfterEdit(q.ahb.wfa(), raiseClipEdited: false);
     }
 
@@ -566,12 +566,12 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     public void ResetAudioVolume()
     {
         RecordSnapshotBeforeEdit();
-        fni = true;
+        _isLoadingFromModel = true;
         Volume = 1.0;
-        fni = false;
+        _isLoadingFromModel = false;
         if (TargetClip is not null)
             TargetClip.Volume = 1.0;
-        fnc();
+        _requestPreviewUpdate();
         CommitSnapshotAfterEdit(q.ahb.wfb(), raiseClipEdited: false);
     }
 
@@ -579,12 +579,12 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     public void ResetAudioPan()
     {
         RecordSnapshotBeforeEdit();
-        fni = true;
+        _isLoadingFromModel = true;
         Pan = 0.0;
-        fni = false;
+        _isLoadingFromModel = false;
         if (TargetClip is not null)
             TargetClip.Pan = 0.0;
-        fnc();
+        _requestPreviewUpdate();
         CommitSnapshotAfterEdit(q.ahb.wfc(), raiseClipEdited: false);
     }
 
@@ -652,7 +652,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         // removed effect.
         RebuildEffectsLists(TargetClip);
         OnPropertyChanged(q.ahb.wfd());
-        fnc();
+        _requestPreviewUpdate();
         CommitSnapshotAfterEdit((enable ? q.ahb.wff() : q.ahb.wfe()) + q.ahb.uyv() + effectName, raiseClipEdited: false);
     }
 

@@ -41,7 +41,7 @@ namespace WelvoVan.ViewModels
             OnPropertyChanged(nameof(IsCameraAnimated));
             OnPropertyChanged(nameof(HasCameraKeyframes));
             RefreshCameraKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit("Enable camera animation");
         }
 
@@ -56,14 +56,14 @@ namespace WelvoVan.ViewModels
             OnPropertyChanged(nameof(IsCameraAnimated));
             OnPropertyChanged(nameof(HasCameraKeyframes));
             RefreshCameraKeyframeItems();
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit("Disable camera animation");
         }
 
         private void RecordCameraKeyframeIfActive()
         {
             // Skipped while values are being pushed from a sample and when no clip is selected.
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             if (_timelineViewModel?.IsPlaying ?? false) return;        // playback drives the camera instead
             if (_timelineViewModel?.ActiveEditClip != null) return;     // entering edit mode — don't record
 
@@ -130,7 +130,7 @@ namespace WelvoVan.ViewModels
                 // Setting the properties below re-enters the record path through their setters;
                 // this flag makes RecordCameraKeyframeIfActive return early, so sampling never
                 // writes a key back into the track.
-                fni = true;
+                _isLoadingFromModel = true;
                 try
                 {
                     CameraPosX = Math.Round(sample.PosX, 1);
@@ -159,7 +159,7 @@ namespace WelvoVan.ViewModels
                 }
                 finally
                 {
-                    fni = false;
+                    _isLoadingFromModel = false;
                 }
             }
         }
@@ -225,7 +225,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, before, "Edit camera keyframes");
             RefreshCameraKeyframeTimes();
             SetCameraSelectedTimes(new[] { t });
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -268,7 +268,7 @@ namespace WelvoVan.ViewModels
                 clip.NotifyCameraTrackChanged();
                 RefreshCameraKeyframeTimes();
                 CommitSnapshotAfterEdit("Delete camera keyframe");
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -301,7 +301,7 @@ namespace WelvoVan.ViewModels
                 SetCameraSelectedTimes(new[] { prev.Time });
                 // false keeps the edit time just set from being replaced by the playhead position.
                 OnCameraPlayheadPositionChanged(false);
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -330,7 +330,7 @@ namespace WelvoVan.ViewModels
                 CameraEditTime = next.Time;
                 SetCameraSelectedTimes(new[] { next.Time });
                 OnCameraPlayheadPositionChanged(false);
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -391,7 +391,7 @@ namespace WelvoVan.ViewModels
                 foreach (var c in movedClones)
                     CameraSelectedTimes.Add(c.Time);
                 RefreshCameraKeyframeTimes();
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -415,7 +415,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, before, "Delete camera keyframes");
             CameraSelectedTimes.Clear();
             RefreshCameraKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -439,9 +439,9 @@ namespace WelvoVan.ViewModels
             RefreshCameraKeyframeTimes();
             CameraEditTime = 0;
             // The stored value for this clip is reset to 0 along with the edit time.
-            fyq[clip.Id] = 0;
+            _clipEditTimes[clip.Id] = 0;
             OnCameraPlayheadPositionChanged(false);
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public bool CopySelectedCameraKeys()
@@ -506,7 +506,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, before, "Paste camera keyframes");
             SetCameraSelectedTimes(newTimes);
             RefreshCameraKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void ResetCameraKey(double seconds)
@@ -539,7 +539,7 @@ namespace WelvoVan.ViewModels
                 RecordSnapshotForClip(clip, before, "Reset camera key");
                 OnCameraPlayheadPositionChanged();
                 RefreshCameraKeyframeTimes();
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -560,7 +560,7 @@ namespace WelvoVan.ViewModels
             clip.NotifyCameraTrackChanged();
             RecordSnapshotForClip(clip, before, "Change camera easing");
             RefreshCameraKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         /// <summary>
@@ -612,7 +612,7 @@ namespace WelvoVan.ViewModels
             OnPropertyChanged(nameof(IsSpace3DAnimated));
             OnPropertyChanged(nameof(HasSpace3DKeyframes));
             RefreshSpace3DKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit("Enable object animation");
         }
 
@@ -627,13 +627,13 @@ namespace WelvoVan.ViewModels
             OnPropertyChanged(nameof(IsSpace3DAnimated));
             OnPropertyChanged(nameof(HasSpace3DKeyframes));
             RefreshSpace3DKeyframeItems();
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit("Disable object animation");
         }
 
         private void RecordSpace3DKeyframeIfActive()
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             if (_timelineViewModel?.IsPlaying ?? false) return;        // playback drives the object instead
             if (_timelineViewModel?.ActiveEditClip != null) return;     // entering edit mode — don't record
 

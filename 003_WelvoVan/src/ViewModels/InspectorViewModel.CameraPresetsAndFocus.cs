@@ -87,7 +87,7 @@ namespace WelvoVan.ViewModels
 
         public void RequestTransformRefresh()
         {
-            fnc?.Invoke();
+            _requestPreviewUpdate?.Invoke();
         }
 
 
@@ -159,7 +159,7 @@ namespace WelvoVan.ViewModels
             CameraApertureChangeBlur = true;
             CameraApertureChangeLight = true;
             CommitSnapshotAfterEdit(Strings.Bugger_ResetCamera, false);
-            fnc.Invoke();
+            _requestPreviewUpdate.Invoke();
         }
 
         [RelayCommand]
@@ -168,7 +168,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotBeforeEdit();
             Reset3DLayerTransform();
             CommitSnapshotAfterEdit(Strings.Bugger_Reset3DTransform, false);
-            fnc.Invoke();
+            _requestPreviewUpdate.Invoke();
         }
 
         [RelayCommand]
@@ -393,7 +393,7 @@ namespace WelvoVan.ViewModels
             OnPropertyChanged(nameof(CameraHasAudioSource));
             RefreshCameraKeyframeItems();
 
-            fnc.Invoke();
+            _requestPreviewUpdate.Invoke();
             // The snapshot is committed after the refresh, so the undo entry also covers the
             // keyframe and child-layer changes made above.
             CommitSnapshotAfterEdit(Strings.Bugger_ApplyPreset + presetName, false);
@@ -512,17 +512,17 @@ namespace WelvoVan.ViewModels
                     }
 
                     RecordCameraKeyframeIfActive();
-                    fnc.Invoke();
+                    _requestPreviewUpdate.Invoke();
                 }
             }
         }
 
         public bool IsFocusOnTargetObject
         {
-            get => fzd;
+            get => _isFocusOnTargetObject;
             set
             {
-                if (SetProperty(ref fzd, value))
+                if (SetProperty(ref _isFocusOnTargetObject, value))
                 {
                     if (TargetClip != null)
                     {
@@ -563,7 +563,7 @@ namespace WelvoVan.ViewModels
                     }
 
                     RecordCameraKeyframeIfActive();
-                    fnc.Invoke();
+                    _requestPreviewUpdate.Invoke();
                 }
             }
         }

@@ -414,7 +414,7 @@ namespace WelvoVan.ViewModels
             // Preview updates go through the throttler, so many slider changes lead to few calls
             // of the transform callback. The lambda reads _previewUpdateThrottler when it runs, so it must not be
             // called before the next step sets it.
-            fnc = () =>
+            _requestPreviewUpdate = () =>
             {
                 _previewUpdateThrottler.RequestUpdate();
             };
@@ -450,7 +450,7 @@ namespace WelvoVan.ViewModels
                     // The playhead refresh runs before the throttled preview request, so the
                     // preview is drawn with the values at the playhead.
                     OnTimelinePlayheadMoved();
-                    fnc();
+                    _requestPreviewUpdate();
                 },
                 _presetService,
                 (suggested, isEdit) => AskForPresetName(suggested, isEdit),

@@ -46,7 +46,7 @@ namespace WelvoVan.ViewModels
                 }
 
                 OnDeformPlayheadPositionChanged(false);
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -111,7 +111,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.AddDeformKeyframe"));
             SetDeformSelectedTimes(new[] { keyframe.Time });
             RefreshDeformKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void MoveDeformKeys(IReadOnlyList<KeyframeMove> moves, bool isCopy = false)
@@ -162,7 +162,7 @@ namespace WelvoVan.ViewModels
             // where they now sit.
             SetDeformSelectedTimes(moves.Select(m => Math.Clamp(m.To, 0, DeformTrackDuration)).ToList());
             RefreshDeformKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -199,7 +199,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.DeleteDeformKeyframe"));
             DeformSelectedTimes.Clear();
             RefreshDeformKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public bool CopySelectedDeformKeys()
@@ -265,7 +265,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.PasteDeformKeyframe"));
             SetDeformSelectedTimes(newSelectedTimes);
             RefreshDeformKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void ResetDeformKey(double seconds)
@@ -291,7 +291,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.ResetDeformKeyframe"));
             OnDeformPlayheadPositionChanged();
             RefreshDeformKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void SetDeformEasingForSelected(string easing)
@@ -309,7 +309,7 @@ namespace WelvoVan.ViewModels
             clip.NotifyDeformTrackChanged();
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.ChangeDeformEasing"));
             RefreshDeformKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -332,7 +332,7 @@ namespace WelvoVan.ViewModels
             RefreshDeformKeyframeTimes();
             DeformEditTime = 0;
             OnDeformPlayheadPositionChanged(false);
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void SyncEffectSlidersFromKeyframes(ClipEffect? eff, double time)
@@ -354,7 +354,7 @@ namespace WelvoVan.ViewModels
             // The flag stays set while sliders are written from sampled values, so
             // RecordEffectKeyframeFromEdit returns early and the sampling does not write itself
             // back as a new keyframe; the finally clears it even if sampling throws.
-            fni = true;
+            _isLoadingFromModel = true;
             try
             {
                 foreach (var p in eff.Parameters)
@@ -376,7 +376,7 @@ namespace WelvoVan.ViewModels
             }
             finally
             {
-                fni = false;
+                _isLoadingFromModel = false;
             }
         }
 
@@ -384,7 +384,7 @@ namespace WelvoVan.ViewModels
         {
             // Returns while sliders are being filled from keyframes, so only real user edits
             // become keyframes.
-            if (fni || eff == null || eff.IsMask || TargetClip == null) { return; }
+            if (_isLoadingFromModel || eff == null || eff.IsMask || TargetClip == null) { return; }
 
             double time = eff.EditTime;
             // In sync mode the key goes at the playhead's offset into the clip, and the effect's
@@ -421,7 +421,7 @@ namespace WelvoVan.ViewModels
             eff.KeyframeTrack.AddOrUpdate(time, values, colorValues, TimelineClip.DefaultEasing);
             eff.RefreshKeyframeTimes();
             TargetClip.NotifyEffectsChanged();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void AddEffectKeyAt(ClipEffect? eff, double seconds)
@@ -488,7 +488,7 @@ namespace WelvoVan.ViewModels
             }
             clip.NotifyEffectsChanged();
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.AddKeyframeEffect").Replace("{0}", eff.Name));
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void MoveEffectKeys(ClipEffect? eff, IReadOnlyList<KeyframeMove> moves, bool isCopy = false)
@@ -544,7 +544,7 @@ namespace WelvoVan.ViewModels
                 ? LanguageService.T("UndoAction.CopyKeyframeEffect").Replace("{0}", eff.Name)
                 : LanguageService.T("UndoAction.MoveKeyframeEffect").Replace("{0}", eff.Name));
             eff.RefreshKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void DeleteSelectedEffectKeys(ClipEffect? eff)
@@ -595,7 +595,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.DeleteKeyframeEffect").Replace("{0}", eff.Name));
             eff.SelectedTimes.Clear();
             eff.RefreshKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public bool CopySelectedEffectKeys(ClipEffect? eff)
@@ -663,7 +663,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, snapshot, LanguageService.T("UndoAction.PasteKeyframeEffect").Replace("{0}", eff.Name));
             SetEffectSelectedTimes(eff, newSelectedTimes);
             eff.RefreshKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void ResetEffectKey(ClipEffect? eff, double seconds)
@@ -709,7 +709,7 @@ namespace WelvoVan.ViewModels
             {
                 SyncEffectSlidersFromKeyframes(eff, seconds);
             }
-            fnc();
+            _requestPreviewUpdate();
         }
     }
 }

@@ -45,7 +45,7 @@ namespace WelvoVan.ViewModels
             }
 
             TargetClip?.NotifyEffectsChanged();
-            fnc();
+            _requestPreviewUpdate();
 
             if (snapshot != null && TargetClip != null)
             {
@@ -56,7 +56,7 @@ namespace WelvoVan.ViewModels
                     () =>
                     {
                         _timelineViewModel.NotifyClipModified();
-                        fnc();
+                        _requestPreviewUpdate();
                         UpdateSelectionState();
                     },
                     $"Set {easing}"));
@@ -98,11 +98,11 @@ namespace WelvoVan.ViewModels
                     {
                         CropEditTime = effNorm;
                         var cropSample = TargetClip.CropTrack.Sample(effNorm);
-                        // fni makes OnCropParamChanged return at once, so filling the crop
+                        // _isLoadingFromModel makes OnCropParamChanged return at once, so filling the crop
                         // properties from the sampled track does not write them back to the clip
                         // or add a keyframe. It is reset in finally so an exception cannot leave
                         // edits suppressed.
-                        fni = true;
+                        _isLoadingFromModel = true;
                         try
                         {
                             CropLeft = cropSample.Left;
@@ -113,7 +113,7 @@ namespace WelvoVan.ViewModels
                             CropRotation = cropSample.Rotation;
                             CropFeather = cropSample.Feather;
                         }
-                        finally { fni = false; }
+                        finally { _isLoadingFromModel = false; }
                     }
                 }
 
@@ -125,7 +125,7 @@ namespace WelvoVan.ViewModels
                         var motionSample = TargetClip.ResolveTransform(effNorm);
                         // The same guard as for crop stops these property writes from being
                         // treated as user edits.
-                        fni = true;
+                        _isLoadingFromModel = true;
                         try
                         {
                             RotationX = motionSample.RotationX;
@@ -136,7 +136,7 @@ namespace WelvoVan.ViewModels
                             ScaleZ = motionSample.ScaleZ <= 0 ? 1.0 : motionSample.ScaleZ;
                             PositionZ = motionSample.PositionZ;
                         }
-                        finally { fni = false; }
+                        finally { _isLoadingFromModel = false; }
                     }
                 }
             }
@@ -237,7 +237,7 @@ namespace WelvoVan.ViewModels
                 _timelineViewModel.SetPlayhead(tl, true);
             }
 
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -271,7 +271,7 @@ namespace WelvoVan.ViewModels
                 _timelineViewModel.SetPlayhead(tl, true);
             }          
 
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -330,7 +330,7 @@ namespace WelvoVan.ViewModels
             }
 
             clip.NotifyEffectsChanged();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -375,7 +375,7 @@ namespace WelvoVan.ViewModels
             // that has no keys.
             Transformation?.SeekEditTime(0);
 
-            fyq[track.Id] = 0;
+            _clipEditTimes[track.Id] = 0;
             CropEditTime = 0;
             OnCropPlayheadPositionChanged(false);
 
@@ -387,23 +387,23 @@ namespace WelvoVan.ViewModels
             }
 
             // Undo is only recorded, and the animate toggles only reset, when a track actually
-            // existed. The toggles are set under fni so the changes are not taken as crop edits.
+            // existed. The toggles are set under _isLoadingFromModel so the changes are not taken as crop edits.
             if (cleared)
             {
                 RecordSnapshotForClip(track, before, "Clear all transform keys");
                 Transformation?.Refresh();
                 RefreshCropKeyframeTimes();
 
-                fni = true;
+                _isLoadingFromModel = true;
                 IsBasicAnimateChecked = false;
                 Is3DAnimateChecked = false;
                 IsCropAnimated = false;
                 IsBasicAnimateChecked = false;
                 Is3DAnimateChecked = false;
                 IsAnimateChecked = false;
-                fni = false;
+                _isLoadingFromModel = false;
                                 
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -527,9 +527,9 @@ namespace WelvoVan.ViewModels
 
         private void OnCropParamChanged()
         {
-            // fni is set while fields are filled from the track, so this returns then and only
+            // _isLoadingFromModel is set while fields are filled from the track, so this returns then and only
             // real user edits reach the clip.
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             TargetClip.CropLeft = CropLeft;
             TargetClip.CropTop = CropTop;
             TargetClip.CropRight = CropRight;
@@ -560,7 +560,7 @@ namespace WelvoVan.ViewModels
 
             TargetClip.NotifyCropTrackChanged();
             TargetClip.NotifyTransformChanged();
-            fnc();
+            _requestPreviewUpdate();
         }
 
 
@@ -586,7 +586,7 @@ namespace WelvoVan.ViewModels
             if (cropTrack != null && cropTrack.HasKeyframes && cropTrack.Enabled)
             {
                 var sample = cropTrack.Sample(CropEditTime);
-                fni = true;
+                _isLoadingFromModel = true;
                 try
                 {
                     CropLeft = Math.Round(sample.Left, 2);
@@ -597,7 +597,7 @@ namespace WelvoVan.ViewModels
                     CropRotation = Math.Round(sample.Rotation, 2);
                     CropFeather = Math.Round(sample.Feather, 2);
                 }
-                finally { fni = false; }
+                finally { _isLoadingFromModel = false; }
             }
         }
 
@@ -673,7 +673,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(track, before, "Add Crop Key");
 
             RefreshCropKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void MoveCropKeys(IReadOnlyList<KeyframeMove> moves, bool isCopy = false)
@@ -733,7 +733,7 @@ namespace WelvoVan.ViewModels
                 RecordSnapshotForClip(track, before, isCopy ? "Copy Crop Keys" : "Move Crop Keys");
                 RefreshCropKeyframeTimes();
 
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -767,7 +767,7 @@ namespace WelvoVan.ViewModels
             CropSelectedTimes.Clear();
             RefreshCropKeyframeTimes();
 
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public bool CopySelectedCropKeys()
@@ -828,7 +828,7 @@ namespace WelvoVan.ViewModels
             SetCropSelectedTimes(newTimes);
             RefreshCropKeyframeTimes();
 
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void ResetCropKey(double seconds)
@@ -855,7 +855,7 @@ namespace WelvoVan.ViewModels
             // The crop fields are re-sampled so the inspector shows the reset values at once.
             OnCropPlayheadPositionChanged();
             RefreshCropKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
     }
 }

@@ -53,7 +53,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         {
             var dlg = new EffectSettingsDialog(effect, () =>
             {
-                fnc();
+                _requestPreviewUpdate();
             });
 
             dlg.Owner = Application.Current.MainWindow;
@@ -163,10 +163,10 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                         }
                         else
                         {
-                            // While fni is set, the inspector property setters below run with that
+                            // While _isLoadingFromModel is set, the inspector property setters below run with that
                             // flag raised, and it is always cleared in the finally block even if a
                             // setter throws.
-                            fni = true;
+                            _isLoadingFromModel = true;
                             try
                             {
                                 PositionX = 0; PositionY = 0; Scale = 1.0; ScaleX = 1.0; ScaleY = 1.0; Rotation = 0;
@@ -179,7 +179,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                             }
                             finally
                             {
-                                fni = false;
+                                _isLoadingFromModel = false;
                             }
 
                             Transformation?.SelectedTimes.Clear();
@@ -218,11 +218,11 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
                     if (clip == TargetClip)
                     {
-                        fni = true;
+                        _isLoadingFromModel = true;
                         try
                         {
                             // These reset the inspector's crop fields to match the clip values
-                            // cleared above, with fni raised during the assignments.
+                            // cleared above, with _isLoadingFromModel raised during the assignments.
                             CropLeft = 0; CropTop = 0; CropRight = 0; CropBottom = 0; CropCornerRadius = 0; CropRotation = 0;
                             IsCropAnimated = false;
                             IsBasicAnimateChecked = false;
@@ -231,7 +231,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                         }
                         finally
                         {
-                            fni = false;
+                            _isLoadingFromModel = false;
                         }
                         ClearCropKeys();
                     }
@@ -261,7 +261,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                     if (clip == TargetClip)
                     {
                         Transformation?.Reset3D();
-                        fni = true;
+                        _isLoadingFromModel = true;
                         try
                         {
                             RotationX = 0; RotationY = 0; RotationZ = 0;
@@ -274,7 +274,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                         }
                         finally
                         {
-                            fni = false;
+                            _isLoadingFromModel = false;
                         }
                     }
                 }
@@ -331,7 +331,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             OnPropertyChanged(nameof(ActiveVideoEffects));
         }
 
-        fnc();
+        _requestPreviewUpdate();
         (System.Windows.Application.Current?.MainWindow?.DataContext as WelvoVan.ViewModels.MainViewModel)?.FlushPendingTransformRefresh();
         // The snapshot taken by RecordSnapshotBeforeEdit at the start is committed here, as one
         // undo entry covering every clip touched, with the media swaps back to an original.
@@ -448,10 +448,10 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
     public event Action? KeyframeSelectionChanged
     {
-        add { gar += value; }
-        remove { gar -= value; }
+        add { _keyframeSelectionChanged += value; }
+        remove { _keyframeSelectionChanged -= value; }
     }
-    public void NotifyKeyframeSelectionChanged() => gar?.Invoke();
+    public void NotifyKeyframeSelectionChanged() => _keyframeSelectionChanged?.Invoke();
 
     /// <summary>
     /// Check if any keyframe panel has selected keyframes

@@ -108,9 +108,9 @@ namespace WelvoVan.ViewModels
             HasAudioEffects = ActiveAudioEffects.Count > 0;
 
             // The previous value is restored in finally, so an exception from a setter cannot
-            // leave fni changed.
-            bool prevFlag = fni;
-            fni = true;
+            // leave _isLoadingFromModel changed.
+            bool prevFlag = _isLoadingFromModel;
+            _isLoadingFromModel = true;
             try
             {
                 IsNoiseReductionEnabled = clip?.Effects?.Any(e => string.Equals(e.Name, Strings.EffectNoiseReduction, StringComparison.OrdinalIgnoreCase)) == true;
@@ -123,7 +123,7 @@ namespace WelvoVan.ViewModels
             }
             finally
             {
-                fni = prevFlag;
+                _isLoadingFromModel = prevFlag;
             }
 
             // Each dedicated audio field is re-pointed at the new clip's effect, or at a
@@ -279,9 +279,9 @@ namespace WelvoVan.ViewModels
             }
         }
 
-        public ObservableCollection<double> DeformKeyframeTimes => fzj;
-        public ObservableCollection<WelvoVan.Controls.KeyEasingInfo> DeformKeyEasings => fzk;
-        public ObservableCollection<double> DeformSelectedTimes => fzl;
+        public ObservableCollection<double> DeformKeyframeTimes => _deformKeyframeTimes;
+        public ObservableCollection<WelvoVan.Controls.KeyEasingInfo> DeformKeyEasings => _deformKeyEasings;
+        public ObservableCollection<double> DeformSelectedTimes => _deformSelectedKeyTimes;
 
         public void OnDeformPlayheadPositionChanged(bool? updateEditTimeFromTimeline = null)
         {
@@ -312,7 +312,7 @@ namespace WelvoVan.ViewModels
                 var effect = clip.Effects?.FirstOrDefault(e => string.Equals(e.Name, Strings.EffectNameDeform, StringComparison.OrdinalIgnoreCase));
                 if (effect != null)
                 {
-                    fni = true;
+                    _isLoadingFromModel = true;
                     try
                     {
                         // Map interpolated parameters to deform effect parameters
@@ -337,7 +337,7 @@ namespace WelvoVan.ViewModels
                     }
                     finally
                     {
-                        fni = false;
+                        _isLoadingFromModel = false;
                     }
                 }
             }
@@ -490,7 +490,7 @@ namespace WelvoVan.ViewModels
                 clip.NotifyDeformTrackChanged();
                 RecordSnapshotForClip(clip, snap, Strings.UndoDeleteDeformKey);
                 RefreshDeformKeyframeTimes();
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -525,7 +525,7 @@ namespace WelvoVan.ViewModels
                 // Passing false keeps DeformEditTime at prev.Time. Re-deriving it from the
                 // playhead could give a different value after ClampInsideClip.
                 OnDeformPlayheadPositionChanged(false);
-                fnc();
+                _requestPreviewUpdate();
             }
         }
     }

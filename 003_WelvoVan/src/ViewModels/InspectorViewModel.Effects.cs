@@ -88,7 +88,7 @@ namespace WelvoVan.ViewModels
 
             clip.NotifyEffectsChanged();
             RecordSnapshotForClip(clip, before, q.ahb.wje() + package.Name + q.ahb.vwo());
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -164,7 +164,7 @@ namespace WelvoVan.ViewModels
                 RecordSnapshotBeforeEdit();
 
                 TargetClip?.NotifyEffectsChanged();
-                fnc();
+                _requestPreviewUpdate();
                 
                 CommitSnapshotAfterEdit(q.ahb.wjf());
                 return;
@@ -172,14 +172,14 @@ namespace WelvoVan.ViewModels
             if (e.PropertyName == q.ahb.wjg())
             {
                 TargetClip?.NotifyEffectsChanged();
-                fnc();
+                _requestPreviewUpdate();
                 return;
             }
             if (e.PropertyName == q.ahb.tfm())
             {
                 RecordSnapshotBeforeEdit();
                 TargetClip?.NotifyEffectsChanged();
-                fnc();
+                _requestPreviewUpdate();
                 (System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel)?.Preview?.RefreshMasks();
                 CommitSnapshotAfterEdit(q.ahb.wjh());
             }
@@ -243,9 +243,9 @@ namespace WelvoVan.ViewModels
 
         private void OnEffectParameterPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            // fni is set while this handler writes back to the clip and inspector. Returning here
+            // _isLoadingFromModel is set while this handler writes back to the clip and inspector. Returning here
             // stops those writes from re-entering the handler and looping.
-            if (fni) return;
+            if (_isLoadingFromModel) return;
 
             if (e.PropertyName == q.ahb.tdy() || e.PropertyName == q.ahb.teg() || e.PropertyName == q.ahb.wjj())
             {
@@ -283,7 +283,7 @@ namespace WelvoVan.ViewModels
                             // transform values. Later, cascaded ones update the inspector fields
                             // only while that effect is selected.
                             var isCascadedTransform = transformEffects.IndexOf(effect) > 0;
-                            fni = true;
+                            _isLoadingFromModel = true;
                             // The finally block clears the guard even if a setter throws;
                             // otherwise every later parameter change would be ignored.
                             try
@@ -300,7 +300,7 @@ namespace WelvoVan.ViewModels
                             }
                             finally
                             {
-                                fni = false;
+                                _isLoadingFromModel = false;
                             }
                             // Cascaded transforms leave the clip's base transform untouched, so no
                             // transform notification is raised for them.
@@ -311,7 +311,7 @@ namespace WelvoVan.ViewModels
                                  || string.Equals(effect.Name, q.ahb.vwr(), StringComparison.OrdinalIgnoreCase)
                                  || string.Equals(effect.Name, q.ahb.vzv(), StringComparison.OrdinalIgnoreCase))
                         {
-                            fni = true;
+                            _isLoadingFromModel = true;
                             try
                             {
                                 // Reset all crop values before setting just the changed one
@@ -332,18 +332,18 @@ namespace WelvoVan.ViewModels
                             }
                             finally
                             {
-                                fni = false;
+                                _isLoadingFromModel = false;
                             }
                             TargetClip.NotifyCropTrackChanged();
                             TargetClip.NotifyTransformChanged();
                             TargetClip.NotifyEffectsChanged();
-                            fnc();
+                            _requestPreviewUpdate();
                         }
                         else if (effect.Is3DTransform
                                  || string.Equals(effect.Name, q.ahb.vzu(), StringComparison.OrdinalIgnoreCase)
                                  || string.Equals(effect.Name, q.ahb.vwu(), StringComparison.OrdinalIgnoreCase))
                         {
-                            fni = true;
+                            _isLoadingFromModel = true;
                             try
                             {
                                 // Each 3D value is written to both the clip and the inspector
@@ -371,7 +371,7 @@ namespace WelvoVan.ViewModels
                             }
                             finally
                             {
-                                fni = false;
+                                _isLoadingFromModel = false;
                             }
                             TargetClip.NotifySpace3DTrackChanged();
                             TargetClip.NotifyTransformChanged();
@@ -412,7 +412,7 @@ namespace WelvoVan.ViewModels
                 }
                 
                 TargetClip?.NotifyEffectsChanged();
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -433,7 +433,7 @@ namespace WelvoVan.ViewModels
                 RebuildEffectsLists(TargetClip);
                 TargetClip.NotifyEffectsChanged();
                 
-                fnc();
+                _requestPreviewUpdate();
                 CommitSnapshotAfterEdit(q.ahb.vgi() + effect.Name + q.ahb.wjm());
             }
         }
@@ -451,7 +451,7 @@ namespace WelvoVan.ViewModels
                 RebuildEffectsLists(TargetClip);
                 TargetClip.NotifyEffectsChanged();
                 
-                fnc();
+                _requestPreviewUpdate();
                 CommitSnapshotAfterEdit(q.ahb.vgi() + effect.Name + q.ahb.wjn());
             }
         }
@@ -473,7 +473,7 @@ namespace WelvoVan.ViewModels
                 UpdateEffectOrderIndices();
                 TargetClip.NotifyEffectsChanged();
 
-                fnc();
+                _requestPreviewUpdate();
             }
 
             int vOld = ActiveVideoEffects.IndexOf(source);
@@ -508,7 +508,7 @@ namespace WelvoVan.ViewModels
             UpdateEffectOrderIndices();
             TargetClip.NotifyEffectsChanged();
             
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit(q.ahb.unk() + (source?.Name ?? q.ahb.wjo()));
         }
 
@@ -527,7 +527,7 @@ namespace WelvoVan.ViewModels
                     effect.KeyColorHex = hex;
 
                     TargetClip?.NotifyEffectsChanged();
-                    fnc();
+                    _requestPreviewUpdate();
                     CommitSnapshotAfterEdit(q.ahb.unw() + hex);
                 },
                 () =>
@@ -547,7 +547,7 @@ namespace WelvoVan.ViewModels
                 ActiveEyedropperEffect.KeyColorHex = hex;
 
                 TargetClip?.NotifyEffectsChanged();
-                fnc();
+                _requestPreviewUpdate();
                 CommitSnapshotAfterEdit(q.ahb.unw() + hex);
             }
             IsEyedropperActive = false;
@@ -569,11 +569,11 @@ namespace WelvoVan.ViewModels
             // the callbacks are replaced.
             if (IsGenericEyedropperActive)
             {
-                gae?.Invoke();
+                _genericEyedropperCancelled?.Invoke();
             }
             GenericEyedropperTarget = target;
-            gad = onPicked;
-            gae = onCancelled;
+            _genericEyedropperPicked = onPicked;
+            _genericEyedropperCancelled = onCancelled;
             IsGenericEyedropperActive = true;
         }
 
@@ -582,10 +582,10 @@ namespace WelvoVan.ViewModels
             // State is cleared before the callback runs, so the callback can start a new session
             // without it being wiped. A supplied callback takes precedence over the target-name
             // routing below.
-            var callback = gad;
+            var callback = _genericEyedropperPicked;
             var targetName = GenericEyedropperTarget;
-            gad = null;
-            gae = null;
+            _genericEyedropperPicked = null;
+            _genericEyedropperCancelled = null;
             IsGenericEyedropperActive = false;
             GenericEyedropperTarget = string.Empty;
 
@@ -627,9 +627,9 @@ namespace WelvoVan.ViewModels
         {
             // The callback is captured and the state cleared before invoking it, for the same
             // re-entrancy reason as when a colour is applied.
-            var callback = gae;
-            gad = null;
-            gae = null;
+            var callback = _genericEyedropperCancelled;
+            _genericEyedropperPicked = null;
+            _genericEyedropperCancelled = null;
             IsGenericEyedropperActive = false;
             GenericEyedropperTarget = string.Empty;
 
@@ -661,7 +661,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotBeforeEdit();
             effect.ResetToDefaults();
             TargetClip?.NotifyEffectsChanged();
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit(q.ahb.wew() + effect.Name);
         }
 
@@ -673,7 +673,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotBeforeEdit();
             parameter.Reset();
             TargetClip?.NotifyEffectsChanged();
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit(q.ahb.wew() + parameter.DisplayName);
         }
 
@@ -691,7 +691,7 @@ namespace WelvoVan.ViewModels
                 fx.ResetToDefaults();
             }
             TargetClip.NotifyEffectsChanged();
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit(q.ahb.wjq());
         }
 
@@ -715,7 +715,7 @@ namespace WelvoVan.ViewModels
             // The lists are rebuilt after clearing, so the inspector does not keep showing effects
             // that were removed.
             RebuildEffectsLists(TargetClip);
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit(q.ahb.wjr());
         }
     }

@@ -25,13 +25,13 @@ public partial class InspectorViewModel
     private ITransformationPresetService _presetsService => _presetService;
 
     /// <summary>Asks for a throttled preview redraw through the transform callback.</summary>
-    private Action fnc = null!;
-    private Action notifyClipChanged => fnc;
-    private Action _updateClipAndRefresh => fnc;
-    private Action _refreshCanvas => fnc;
+    private Action _requestPreviewUpdate = null!;
+    private Action notifyClipChanged => _requestPreviewUpdate;
+    private Action _updateClipAndRefresh => _requestPreviewUpdate;
+    private Action _refreshCanvas => _requestPreviewUpdate;
 
     /// <summary>Tells the timeline that the target clip changed and redraws the preview.</summary>
-    private void refreshAfterEffectMutation() { _timelineViewModel?.NotifyClipModified(); fnc(); }
+    private void refreshAfterEffectMutation() { _timelineViewModel?.NotifyClipModified(); _requestPreviewUpdate(); }
     private void _notifyAllChanged() => refreshAfterEffectMutation();
     private Action _refreshKeyframingPanelState => RefreshInlineKeyframeProperties;
 
@@ -39,40 +39,40 @@ public partial class InspectorViewModel
     /// Raised while values are loaded from the model into the inspector, so the change hooks do not
     /// write them back.
     /// </summary>
-    private bool fni;
-    private ref bool _isUpdating => ref fni;
-    private ref bool _updating => ref fni;
-    private ref bool isSyncing => ref fni;
-    private ref bool _isSyncing => ref fni;
-    private ref bool _isSyncingFromModel => ref fni;
-    private ref bool _isRefreshingTransformation => ref fni;
+    private bool _isLoadingFromModel;
+    private ref bool _isUpdating => ref _isLoadingFromModel;
+    private ref bool _updating => ref _isLoadingFromModel;
+    private ref bool isSyncing => ref _isLoadingFromModel;
+    private ref bool _isSyncing => ref _isLoadingFromModel;
+    private ref bool _isSyncingFromModel => ref _isLoadingFromModel;
+    private ref bool _isRefreshingTransformation => ref _isLoadingFromModel;
 
     /// <summary>Raised while the uniform-scale branch writes the other axis.</summary>
-    private bool fnw;
+    private bool _isSyncingUniformScale;
     private ref string _lastSelectedEffectName => ref _lastEffectName;
 
     // Undo snapshots of a slider drag.
-    private bool fyc;
-    private DispatcherTimer? fyd;
-    private string? fye;
+    private bool _isSliderDragging;
+    private DispatcherTimer? _sliderCommitTimer;
+    private string? _pendingEditDescription;
 
     /// <summary>The last edit time of each clip, by clip id.</summary>
-    private readonly Dictionary<Guid, double> fyq = new();
+    private readonly Dictionary<Guid, double> _clipEditTimes = new();
 
     // Camera, 3D space, deform and crop keyframe lists.
-    private bool fzd;
-    private readonly ObservableCollection<double> fzj = new();
-    private readonly ObservableCollection<KeyEasingInfo> fzk = new();
-    private readonly ObservableCollection<double> fzl = new();
-    private readonly ObservableCollection<string> fzz = new() { CropPresetNone, "Letterbox 2.39:1", "Letterbox 1.85:1", "Pillarbox 4:3", "Vignette", "Cinemascope" };
-    private readonly ObservableCollection<string> gab = new();
+    private bool _isFocusOnTargetObject;
+    private readonly ObservableCollection<double> _deformKeyframeTimes = new();
+    private readonly ObservableCollection<KeyEasingInfo> _deformKeyEasings = new();
+    private readonly ObservableCollection<double> _deformSelectedKeyTimes = new();
+    private readonly ObservableCollection<string> _cropPresetNames = new() { CropPresetNone, "Letterbox 2.39:1", "Letterbox 1.85:1", "Pillarbox 4:3", "Vignette", "Cinemascope" };
+    private readonly ObservableCollection<string> _deformPresetNames = new();
     private ObservableCollection<string> _transitionKindOptions => _transitionKinds;
     private ObservableCollection<string> _transitionEasingOptions => _transitionEasings;
 
     // Eyedropper callbacks and the keyframe selection event.
-    private Action<string?>? gad;
-    private Action? gae;
-    private Action? gar;
+    private Action<string?>? _genericEyedropperPicked;
+    private Action? _genericEyedropperCancelled;
+    private Action? _keyframeSelectionChanged;
     // Names and defaults the pieces compare against.
     private const string CreativeNone = Constants.CreativeLooks.None;
     private const string OpacityBlendMode = Constants.BlendModes.Normal;
@@ -133,9 +133,9 @@ public partial class InspectorViewModel
     private bool _is3DAnimationTransitionPending;
     private double _lastUserSpace3DPosY;
     private double _crossfadeDurationSeconds = 0.5;
-    private ref bool _suppressTransform3DForwarding => ref fni;
+    private ref bool _suppressTransform3DForwarding => ref _isLoadingFromModel;
     private bool _suppressBrokenComponentSelectionRaise;
-    private Action RequestGraphicRedraw => fnc;
+    private Action RequestGraphicRedraw => _requestPreviewUpdate;
     private Action<double?, double?, double?, double?>? _applyTextTransform => RequestApplySelectedTextTransform;
 
     // Bounds a slider may bind to: a value that is not finite falls back to the given one.
@@ -287,7 +287,7 @@ public partial class InspectorViewModel
     {
         OnPropertyChanged(nameof(HasActiveItems));
         OnPropertyChanged(nameof(PreviewEffects));
-        fnc();
+        _requestPreviewUpdate();
     }
 
     private void OnAdjustmentBindingsChanged()

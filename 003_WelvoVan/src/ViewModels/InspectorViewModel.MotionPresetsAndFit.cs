@@ -65,7 +65,7 @@ namespace WelvoVan.ViewModels
 
             // Re-render the preview so the keyframe edit appears immediately,
             // even when the transport is paused.
-            fnc();
+            _requestPreviewUpdate();
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace WelvoVan.ViewModels
             }
             
             // Trigger preview refresh to show the preset immediately
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]

@@ -43,7 +43,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         targetClip.NotifyCropTrackChanged();
         RecordSnapshotForClip(targetClip, beforeSnap, Strings.Inspector_SnapshotEditCropEasing);
         RefreshCropKeyframeTimes();
-        fnc();
+        _requestPreviewUpdate();
     }
 
     [RelayCommand]
@@ -78,7 +78,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         CropEditTime = 0.0;
         // Force a re-apply at time 0.
         OnCropPlayheadPositionChanged(false);
-        fnc();
+        _requestPreviewUpdate();
     }
 
     [RelayCommand]
@@ -132,7 +132,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     {
         get
         {
-            return fzz;
+            return _cropPresetNames;
         }
     }
 
@@ -142,7 +142,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
 
         // The flag stays raised while the six crop values are set and is lowered in finally, even
         // if a setter throws. The combined change is then pushed once through OnCropParamChanged.
-        fni = true;
+        _isLoadingFromModel = true;
         try
         {
             // The names are matched literally. Any other name, including a user-saved one, resets
@@ -194,7 +194,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            fni = false;
+            _isLoadingFromModel = false;
         }
 
         OnCropParamChanged();
@@ -247,7 +247,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     {
         get
         {
-            return gab;
+            return _deformPresetNames;
         }
     }
 
@@ -272,7 +272,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         if (TryApplyUserDeformPreset(name, clipEffect))
         {
             TargetClip?.NotifyEffectsChanged();
-            fnc();
+            _requestPreviewUpdate();
         	CommitSnapshotAfterEdit(Strings.Inspector_SnapshotApplyDeformPreset + name, false);
             return;
         }
@@ -349,7 +349,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         TargetClip?.NotifyEffectsChanged();
-        fnc();
+        _requestPreviewUpdate();
         List<TimelineClip> list = _timelineViewModel?.Tracks.SelectMany((TimelineLayer t) => t.Clips).Where((TimelineClip c) => c.IsSelected).ToList();
         if (list != null)
         {
@@ -675,7 +675,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
             SelectedTab = InspectorTab.Effects;
         }
 
-	    fnc();
+	    _requestPreviewUpdate();
     }
 
     [RelayCommand]

@@ -16,7 +16,7 @@ namespace WelvoVan.ViewModels
         /// Rebuilds the inspector from the timeline selection, in one of three modes: exactly one
         /// selected clip loads that clip's values, several selected clips load a shared view taken
         /// from a primary clip, and no selection clears the panels. Afterwards the keyframe panels
-        /// are refreshed and, if the target clip changed, the per-clip edit times stored in fyq are
+        /// are refreshed and, if the target clip changed, the per-clip edit times stored in _clipEditTimes are
         /// saved for the old clip and restored for the new one.
         /// </summary>
         public void UpdateSelectionState()
@@ -70,10 +70,10 @@ namespace WelvoVan.ViewModels
                 IsTransformEnabled = true;
                 TransformStatusMessage = "Transform: " + selectedClipObj.Name;
 
-                // fni is raised while values are loaded into the inspector, so property setters
+                // _isLoadingFromModel is raised while values are loaded into the inspector, so property setters
                 // can tell that the values are being loaded rather than typed in by the user. The
                 // finally block always lowers it and clears _clipSnapshots, even if loading throws.
-                fni = true;
+                _isLoadingFromModel = true;
                 try
                 {
                     PositionX = selectedClipObj.PositionX;
@@ -484,7 +484,7 @@ namespace WelvoVan.ViewModels
                 finally
                 {
                     _clipSnapshots.Clear();
-                    fni = false;
+                    _isLoadingFromModel = false;
                 }
             }
             else if (selectedClips.Count > 1)
@@ -520,7 +520,7 @@ namespace WelvoVan.ViewModels
                 IsTransformEnabled = true;
                 TransformStatusMessage = $"Transforming {selectedClips.Count} clips...";
 
-                fni = true;
+                _isLoadingFromModel = true;
                 try
                 {
                     // Only the transform, opacity, blend and speed come from the primary clip.
@@ -665,7 +665,7 @@ namespace WelvoVan.ViewModels
                 finally
                 {
                     _clipSnapshots.Clear();
-                    fni = false;
+                    _isLoadingFromModel = false;
                 }
             }
             else
@@ -733,18 +733,18 @@ namespace WelvoVan.ViewModels
                     // CameraEditTime, a Space3D clip saves Space3DEditTime, and any other clip
                     // saves the transformation edit time, or 0.0 if Transformation is null.
                     double currentPlayhead = previousClip.IsAdjustmentClip ? CameraEditTime : (previousClip.IsSpace3D ? Space3DEditTime : (Transformation?.EditTime ?? 0.0));
-                    fyq[previousClip.Id] = currentPlayhead;
+                    _clipEditTimes[previousClip.Id] = currentPlayhead;
                 }
                 
                 if (TargetClip != null)
                 {
-                    // The first time a clip is targeted, it has no entry in fyq, so every editor
+                    // The first time a clip is targeted, it has no entry in _clipEditTimes, so every editor
                     // (transform, deform, crop, camera, Space3D and each effect) starts at 0.0.
                     // The 0.0 is also stored, so later visits take the restore branch.
-                    if (!fyq.TryGetValue(TargetClip.Id, out double nextTime))
+                    if (!_clipEditTimes.TryGetValue(TargetClip.Id, out double nextTime))
                     {
                         nextTime = 0.0;
-                        fyq[TargetClip.Id] = 0.0;
+                        _clipEditTimes[TargetClip.Id] = 0.0;
                         
                         Transformation?.SeekEditTime(0.0);
 

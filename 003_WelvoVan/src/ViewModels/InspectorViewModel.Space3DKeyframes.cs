@@ -37,7 +37,7 @@ namespace WelvoVan.ViewModels
                 var s = track.Sample(Space3DEditTime);
                 // The flag stays set while sampled values are pushed into the editable properties,
                 // and the finally block clears it even if a setter throws.
-                fni = true;
+                _isLoadingFromModel = true;
                 try
                 {
                     Space3DPosX = Math.Round(s.PosX, 1);
@@ -54,7 +54,7 @@ namespace WelvoVan.ViewModels
                 }
                 finally
                 {
-                    fni = false;
+                    _isLoadingFromModel = false;
                 }
             }
         }
@@ -122,7 +122,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, before, "Add 3D Key");
             RefreshSpace3DKeyframeTimes();
             SetSpace3DSelectedTimes(new[] { t });
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -165,7 +165,7 @@ namespace WelvoVan.ViewModels
                 clip.NotifySpace3DTrackChanged();
                 RefreshSpace3DKeyframeTimes();
                 CommitSnapshotAfterEdit("Delete 3D Key", false);
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -192,7 +192,7 @@ namespace WelvoVan.ViewModels
                 Space3DEditTime = k.Time;
                 SetSpace3DSelectedTimes(new[] { k.Time });
                 OnSpace3DPlayheadPositionChanged(false);
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -217,7 +217,7 @@ namespace WelvoVan.ViewModels
                 Space3DEditTime = k.Time;
                 SetSpace3DSelectedTimes(new[] { k.Time });
                 OnSpace3DPlayheadPositionChanged(false);
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -255,7 +255,7 @@ namespace WelvoVan.ViewModels
                 RecordSnapshotForClip(clip, before, "Move 3D Keys");
                 SetSpace3DSelectedTimes(selectedKeys.Select(k => k.Time).ToList());
                 RefreshSpace3DKeyframeTimes();
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 
@@ -327,7 +327,7 @@ namespace WelvoVan.ViewModels
                 Space3DSelectedTimes.Add(add.Time);
             }
             RefreshSpace3DKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void CutSelectedSpace3DKeys()
@@ -387,7 +387,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, before, "Paste 3D Keyframes");
             SetSpace3DSelectedTimes(pasted);
             RefreshSpace3DKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void DeleteSelectedSpace3DKeys()
@@ -409,7 +409,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, before, "Delete 3D Key");
             Space3DSelectedTimes.Clear();
             RefreshSpace3DKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         [RelayCommand]
@@ -436,9 +436,9 @@ namespace WelvoVan.ViewModels
             RefreshSpace3DKeyframeTimes();
             Space3DEditTime = 0;
             // The stored edit time for this clip is reset along with the current one.
-            fyq[clip.Id] = 0;
+            _clipEditTimes[clip.Id] = 0;
             OnSpace3DPlayheadPositionChanged(false);
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void ResetSpace3DKey(double seconds)
@@ -462,7 +462,7 @@ namespace WelvoVan.ViewModels
             RecordSnapshotForClip(clip, before, "Reset 3D Key");
             OnSpace3DPlayheadPositionChanged();
             RefreshSpace3DKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public void SetSpace3DEasingForSelected(string easing)
@@ -487,7 +487,7 @@ namespace WelvoVan.ViewModels
             clip.NotifySpace3DTrackChanged();
             RecordSnapshotForClip(clip, before, "Set 3D Key Easing");
             RefreshSpace3DKeyframeTimes();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         public bool IsTabVisible(int index)
@@ -638,7 +638,7 @@ namespace WelvoVan.ViewModels
                 // Enabling the effect also clears the clip's transform bypass.
                 clip.IsTransformBypassed = false; // Engage effect
                 clip.NotifyEffectsChanged();
-                fnc();
+                _requestPreviewUpdate();
             }
         }
 

@@ -158,7 +158,7 @@ namespace WelvoVan.ViewModels
         }
 
         /// <summary>True while a knob/slider drag is in progress; used to record one undo for the whole drag.</summary>
-        public bool IsSliderDragging => this.fyc;
+        public bool IsSliderDragging => this._isSliderDragging;
 
         /// <summary>Capture snapshot of the clip(s) about to be modified (call before applying changes).</summary>
         public void RecordSnapshotBeforeEdit()
@@ -200,7 +200,7 @@ namespace WelvoVan.ViewModels
             // just one entry when the drag is released. If a drag interaction never
             // generates DragCompleted (e.g. a click on the knob), the safety timer will commit the
             // snapshot after a short period so the change is still undoable.
-            if (!force && this.fyc)
+            if (!force && this._isSliderDragging)
             {
                 this.EnsureSliderCommitTimer();
                 return;
@@ -218,7 +218,7 @@ namespace WelvoVan.ViewModels
                 actions.Add(new ModifyClipFullStateAction(clip, before, after, () =>
                 {
                     this._timelineViewModel.NotifyClipModified();
-                    this.fnc();
+                    this._requestPreviewUpdate();
                     this.UpdateSelectionState();
                 }, description));
             }
@@ -227,7 +227,7 @@ namespace WelvoVan.ViewModels
             // before-snapshots even if recording throws.
             this._clipSnapshots.Clear();
             // Reset the undo description after using it
-            this.fye = q.ahb.vyb();
+            this._pendingEditDescription = q.ahb.vyb();
 
             if (actions.Count == 0)
             {
@@ -244,8 +244,8 @@ namespace WelvoVan.ViewModels
         /// <summary>Called when any slider thumb drag ends (thumb released).</summary>
         public void ResetSliderDragging()
         {
-            this.fyc = false;
-            this.fyd?.Stop();
+            this._isSliderDragging = false;
+            this._sliderCommitTimer?.Stop();
         }
 
         public void OnSliderDragStart()
@@ -258,9 +258,9 @@ namespace WelvoVan.ViewModels
 
             // Only the first start of a drag captures snapshots; later starts only restart the
             // settle timer.
-            if (!this.fyc)
+            if (!this._isSliderDragging)
             {
-                this.fyc = true;
+                this._isSliderDragging = true;
                 this.RecordSnapshotBeforeEdit();
             }
 
@@ -269,7 +269,7 @@ namespace WelvoVan.ViewModels
 
         public void BeginEdit(string description)
         {
-            this.fye = description;
+            this._pendingEditDescription = description;
             // The description stored here is the one the settle timer commits with; a normal drag
             // end passes its own description instead.
             this.OnSliderDragStart();
@@ -277,14 +277,14 @@ namespace WelvoVan.ViewModels
 
         public void OnSliderDragEnd(string description = "Modify Clip")
         {
-            this.fyc = false;
+            this._isSliderDragging = false;
             this._previewUpdateThrottler?.FlushImmediately();
             // force: true is needed because the commit skips itself while a drag flag is set;
             // clearing the flag first keeps the two paths consistent, and the flush before it
             // pushes pending value writes into the clips so the after-snapshot sees the final
             // values.
             this.CommitSnapshotAfterEdit(description, force: true);
-            this.fyd?.Stop();
+            this._sliderCommitTimer?.Stop();
         }
 
         /// <summary>
@@ -293,36 +293,36 @@ namespace WelvoVan.ViewModels
         /// </summary>
         private void EnsureSliderCommitTimer()
         {
-            if (this.fyd == null)
+            if (this._sliderCommitTimer == null)
             {
                 // Timer that waits for the drag to "settle" and then commits a single
                 // undo entry. Each mouse movement generates lots of PropertyChanged
                 // notifications on Slider; we don't want undo actions recorded for each.
-                this.fyd = new DispatcherTimer
+                this._sliderCommitTimer = new DispatcherTimer
                 {
                     // Long enough for a continuous drag (tens of ms per tick) to finish
                     // without triggering intermediate commits, but short enough that
                     // subsequent actions are still undone as a separate step.
                     Interval = TimeSpan.FromMilliseconds(500)
                 };
-                this.fyd.Tick += (_, _) =>
+                this._sliderCommitTimer.Tick += (_, _) =>
                 {
                     // Stopping first makes the timer fire only once per settle period.
-                    this.fyd!.Stop();
+                    this._sliderCommitTimer!.Stop();
                     this._previewUpdateThrottler?.FlushImmediately();
                     // The check skips a commit when the drag end already committed and cleared the
                     // map.
                     if (this._clipSnapshots.Count > 0)
                     {
-                        this.CommitSnapshotAfterEdit(this.fye, force: true);
+                        this.CommitSnapshotAfterEdit(this._pendingEditDescription, force: true);
                     }
                 };
             }
 
             // Restart timer each time so the undo entry
             // is recorded at the end of the drag, not for every mouse move.
-            this.fyd.Stop();
-            this.fyd.Start();
+            this._sliderCommitTimer.Stop();
+            this._sliderCommitTimer.Start();
         }
 
         // Handle drag-start when a slider's thumb is pressed

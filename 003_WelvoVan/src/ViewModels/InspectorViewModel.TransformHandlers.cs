@@ -15,9 +15,9 @@ namespace WelvoVan.ViewModels
     {
         partial void OnPositionYChanged(double value)
         {
-            // fni suppresses the handler during programmatic updates. Without a target clip there
+            // _isLoadingFromModel suppresses the handler during programmatic updates. Without a target clip there
             // is nothing to edit.
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             // If the user manually repositioned the clip, unfit it so values reflect their edits.
             if (TargetClip.IsFittedToProject)
             {
@@ -79,12 +79,12 @@ namespace WelvoVan.ViewModels
             // Called after every edit path. The handler's own name does not match when in the drag
             // this runs.
             OnSliderDragStart();
-			fnc();
+			_requestPreviewUpdate();
         }
 
         partial void OnScaleChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             if (TargetClip.IsFittedToProject)
             {
                 TargetClip.IsFittedToProject = false;
@@ -154,24 +154,24 @@ namespace WelvoVan.ViewModels
 
             if (IsUniformScale)
             {
-                // fni is raised so the ScaleX and ScaleY handlers return early here. Otherwise
+                // _isLoadingFromModel is raised so the ScaleX and ScaleY handlers return early here. Otherwise
                 // their uniform branch would write Scale again and record a second set of
                 // keyframes for this one edit.
-                fni = true;
+                _isLoadingFromModel = true;
                 ScaleX = clampedValue;
                 ScaleY = clampedValue;
                 _lastUniformScaleX = clampedValue;
                 _lastUniformScaleY = clampedValue;
-                fni = false;
+                _isLoadingFromModel = false;
             }
 
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnIsUniformScaleChanged(bool value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
 
             var activeEffect = ActiveTransformationEffect;
             if (IsActiveTransformationSecondary && activeEffect != null)
@@ -199,32 +199,32 @@ namespace WelvoVan.ViewModels
                 // Copies Scale into both axes with the handlers suppressed, so turning uniform on
                 // does not itself write or keyframe anything. If the axes differed before, they
                 // now match Scale.
-                fni = true;
+                _isLoadingFromModel = true;
                 ScaleX = Scale;
                 ScaleY = Scale;
-                fni = false;
+                _isLoadingFromModel = false;
             }
 
-            fnc();
+            _requestPreviewUpdate();
             // The toggle is committed as its own undo step with a descriptive label.
             CommitSnapshotAfterEdit(value ? "Enable Uniform Scale" : "Disable Uniform Scale", false);
         }
 
         partial void OnIsCropBeforeTransformChanged(bool value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             // Crop order applies to the clip only, with no routing through a transformation
             // effect.
             ApplyTransform(c => c.IsCropBeforeTransform = value);
-            fnc();
+            _requestPreviewUpdate();
             CommitSnapshotAfterEdit(value ? "Enable Crop Before Transform" : "Disable Crop Before Transform", false);
         }
 
         partial void OnScaleXChanged(double value)
         {
-            if (fni || TargetClip == null)
+            if (_isLoadingFromModel || TargetClip == null)
             {
-                // While fni is set or there is no clip, only _lastUniformScaleX is updated, so it tracks the
+                // While _isLoadingFromModel is set or there is no clip, only _lastUniformScaleX is updated, so it tracks the
                 // slider without touching the clip. A zero or negative value falls back to 1
                 // instead of being stored.
                 _lastUniformScaleX = value > 0 ? value : 1;
@@ -244,12 +244,12 @@ namespace WelvoVan.ViewModels
             var activeEffect = ActiveTransformationEffect;
             bool _isxSec = IsActiveTransformationSecondary;
             // Re-entrancy guard: setting ScaleY and Scale below fires their handlers, and ScaleY's
-            // own uniform branch would otherwise set ScaleX again and recurse. With fnw raised,
+            // own uniform branch would otherwise set ScaleX again and recurse. With _isSyncingUniformScale raised,
             // those nested handlers skip their uniform branch and, because IsUniformScale is true,
             // also skip the non-uniform branch.
-            if (IsUniformScale && !fnw)
+            if (IsUniformScale && !_isSyncingUniformScale)
             {
-                fnw = true;
+                _isSyncingUniformScale = true;
                 try
                 {
                     ScaleY = clampedValue;
@@ -261,8 +261,8 @@ namespace WelvoVan.ViewModels
                 {
                     // Cleared in finally so an exception in a nested handler cannot leave the
                     // guard stuck. A stuck guard would make every later uniform ScaleX or ScaleY
-                    // edit do nothing but the drag-start and fnc calls.
-                    fnw = false;
+                    // edit do nothing but the drag-start and _requestPreviewUpdate calls.
+                    _isSyncingUniformScale = false;
                 }
                 if (activeEffect != null)
                 {
@@ -333,12 +333,12 @@ namespace WelvoVan.ViewModels
             }
 
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnScaleYChanged(double value)
         {
-            if (fni || TargetClip == null)
+            if (_isLoadingFromModel || TargetClip == null)
             {
                 // Same as the ScaleX case: _lastUniformScaleY follows the slider while updates are suppressed,
                 // and values at or below zero are stored as 1.
@@ -358,11 +358,11 @@ namespace WelvoVan.ViewModels
 
             var activeEffect = ActiveTransformationEffect;
             bool _ismSec = IsActiveTransformationSecondary;
-            // Mirror of the ScaleX uniform path. Here the nested ScaleX assignment is what the fnw
+            // Mirror of the ScaleX uniform path. Here the nested ScaleX assignment is what the _isSyncingUniformScale
             // guard keeps from bouncing back into this handler.
-            if (IsUniformScale && !fnw)
+            if (IsUniformScale && !_isSyncingUniformScale)
             {
-                fnw = true;
+                _isSyncingUniformScale = true;
                 try
                 {
                     ScaleX = clampedValue;
@@ -372,7 +372,7 @@ namespace WelvoVan.ViewModels
                 }
                 finally
                 {
-                    fnw = false;
+                    _isSyncingUniformScale = false;
                 }
                 if (activeEffect != null)
                 {
@@ -441,12 +441,12 @@ namespace WelvoVan.ViewModels
             }
 
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnRotationChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             EnsureTransformationEnabled();
             // Rotation is rounded to 0.1 degrees but not range-clamped here, and the rotation
             // range limit is not widened by this handler.
@@ -480,12 +480,12 @@ namespace WelvoVan.ViewModels
                 SyncKeyframeOnPropertyEdited("Rotation", _br_clamped);
             }
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnCenterPointXChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             EnsureTransformationEnabled();
             double _cpx_clamped = Math.Round(value, 1);
 
@@ -531,12 +531,12 @@ namespace WelvoVan.ViewModels
                 TargetClip!.NotifyEffectsChanged();
             }
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnCenterPointYChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             EnsureTransformationEnabled();
             double _cpy_clamped = Math.Round(value, 1);
 
@@ -576,12 +576,12 @@ namespace WelvoVan.ViewModels
                 TargetClip!.NotifyEffectsChanged();
             }
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnRotationXChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             var snapped = Math.Round(value, 1);
             Space3DLogger.Log("RX", $"ViewModel_SetVal '{TargetClip?.Name}' val={snapped}°");
             // 3D edits keyframe only under Is3DAnimateChecked. The basic animate and auto-key
@@ -589,52 +589,52 @@ namespace WelvoVan.ViewModels
             if (Is3DAnimateChecked) { RecordSnapshotBeforeAnimatedEdit(); RecordAnimatedProperty("RotationX", snapped); }
             else ApplyTransform(c => c.RotationX = snapped);
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnRotationYChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             var snapped = Math.Round(value, 1);
             Space3DLogger.Log("RX", $"ViewModel_SetVal '{TargetClip?.Name}' val={snapped}°");
             if (Is3DAnimateChecked) { RecordSnapshotBeforeAnimatedEdit(); RecordAnimatedProperty("RotationY", snapped); }
             else ApplyTransform(c => c.RotationY = snapped);
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnRotationZChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             var snapped = Math.Round(value, 1);
             Space3DLogger.Log("RX", $"ViewModel_SetVal '{TargetClip?.Name}' val={snapped}°");
             if (Is3DAnimateChecked) { RecordSnapshotBeforeAnimatedEdit(); RecordAnimatedProperty("RotationZ", snapped); }
             else ApplyTransform(c => c.RotationZ = snapped);
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnScaleZChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             // ScaleZ keeps two decimals while the 3D rotations and PositionZ keep one.
             var snapped = Math.Round(value, 2);
             Space3DLogger.Log("ZZ", $"ViewModel_SetVal '{TargetClip?.Name}' val={snapped}");
             if (Is3DAnimateChecked) { RecordSnapshotBeforeAnimatedEdit(); RecordAnimatedProperty("ScaleZ", snapped); }
             else ApplyTransform(c => c.ScaleZ = snapped);
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         partial void OnPositionZChanged(double value)
         {
-            if (fni || TargetClip == null) return;
+            if (_isLoadingFromModel || TargetClip == null) return;
             var snapped = Math.Round(value, 1);
             Space3DLogger.Log("Z", $"ViewModel_SetVal '{TargetClip?.Name}' val={snapped}");
             if (Is3DAnimateChecked) { RecordSnapshotBeforeAnimatedEdit(); RecordAnimatedProperty("PositionZ", snapped); }
             else ApplyTransform(c => c.PositionZ = snapped);
             OnSliderDragStart();
-            fnc();
+            _requestPreviewUpdate();
         }
 
         #region Range Limit Handlers
