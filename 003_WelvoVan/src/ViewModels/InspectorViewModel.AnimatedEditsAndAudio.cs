@@ -185,7 +185,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
 
         // Also set the base clip value so it shows when playhead is off keyframes.
-        bool pv = _timelineViewModel.IsBatchModifying;
+        bool wasBatchModifying = _timelineViewModel.IsBatchModifying;
         // Batch mode is held over the several property writes and notifications. The previous
         // value is restored in finally so that nested callers keep their own batch state, even if
         // a write throws.
@@ -220,7 +220,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            _timelineViewModel.IsBatchModifying = pv;
+            _timelineViewModel.IsBatchModifying = wasBatchModifying;
         }
 
         Transformation?.Refresh();

@@ -383,10 +383,10 @@ namespace WelvoVan.ViewModels
             // pinch radius, 100 for source size and edges, 0 for the rest.
             double skX = effect.GetParamValue(Strings.PropSkewX, 0.0);
             double skY = effect.GetParamValue(Strings.PropSkewY, 0.0);
-            double pch = effect.GetParamValue(Strings.PropPinch, 0.0);
-            double pur = effect.GetParamValue(Strings.PropPinchRadius, 50.0);
-            double swd = effect.GetParamValue(Strings.PropDistortPipelineSrcW, 100.0);
-            double shgt = effect.GetParamValue(Strings.PropDistortPipelineSrcH, 100.0);
+            double pinch = effect.GetParamValue(Strings.PropPinch, 0.0);
+            double pinchR = effect.GetParamValue(Strings.PropPinchRadius, 50.0);
+            double srcW = effect.GetParamValue(Strings.PropDistortPipelineSrcW, 100.0);
+            double srcH = effect.GetParamValue(Strings.PropDistortPipelineSrcH, 100.0);
             double eL = effect.GetParamValue(Strings.PropEdgeLeft, 100.0);
             double eR = effect.GetParamValue(Strings.PropEdgeRight, 100.0);
             double eT = effect.GetParamValue(Strings.PropEdgeTop, 100.0);
@@ -403,7 +403,7 @@ namespace WelvoVan.ViewModels
             // A key already at targetTime is updated, otherwise a new key is added. New keys
             // always get this easing string.
             track.AddOrUpdate(targetTime,
-                skX, skY, pch, pur, swd, shgt,
+                skX, skY, pinch, pinchR, srcW, srcH,
                 eL, eR, eT, eB,
                 cT, cB, cL, cR,
                 rTL, rTR, rBR, rBL,

@@ -373,11 +373,11 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 return false;
             }
 
-            List<ClipEffect> txs = TargetClip.Effects.Where(e => e.IsTransformation || TimelineClip.IsTransformationEffect(e)).ToList();
+            List<ClipEffect> transformEffects = TargetClip.Effects.Where(e => e.IsTransformation || TimelineClip.IsTransformationEffect(e)).ToList();
             // A transformation is secondary when it is not the first transformation effect in the
             // clip's chain. If the active effect is absent from the list, IndexOf gives -1, so it
             // is not secondary.
-            return txs.IndexOf(active) > 0;
+            return transformEffects.IndexOf(active) > 0;
         }
     }
 
