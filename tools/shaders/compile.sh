@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Compiles the pixel shaders of 003_WelvoVan/src/Effects and embeds the bytecode.
+# Compiles the pixel shaders of WelvoVan/src/Effects and embeds the bytecode.
 #
 # Each Effects/Name.hlsl names its profile on a line "// profile: ps_2_0" (or ps_3_0); its entry
 # point is main. The script compiles it with D3DCompiler_47_cor3.dll, Microsoft's HLSL compiler
@@ -14,7 +14,7 @@
 set -euo pipefail
 
 root=$(cd "$(dirname "$0")/../.." && pwd)
-effects="$root/003_WelvoVan/src/Effects"
+effects="$root/WelvoVan/src/Effects"
 work=${SHADER_WORK:-${TMPDIR:-/tmp}/welvovan-shaders}
 runtime_version=10.0.0
 mkdir -p "$work"

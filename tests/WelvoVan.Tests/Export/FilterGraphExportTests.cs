@@ -21,7 +21,7 @@ public class FilterGraphExportTests : IDisposable
 
     private static Assembly LoadEditor()
     {
-        string bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "WelvoVan.Tests", "bin"), Path.Combine("003_WelvoVan", "bin"))
+        string bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "WelvoVan.Tests", "bin"), Path.Combine("WelvoVan", "bin"))
             .TrimEnd(Path.DirectorySeparatorChar) + "-windows";
         return new EditorContext(bin).LoadFromAssemblyPath(Path.Combine(bin, "WelvoVan.dll"));
     }
