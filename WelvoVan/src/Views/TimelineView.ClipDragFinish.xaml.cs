@@ -31,7 +31,7 @@ namespace WelvoVan.Views
             ecg.Visibility = Visibility.Collapsed;
             ech.Visibility = Visibility.Collapsed;
             ece.Visibility = Visibility.Collapsed;
-            ebt.Visibility = Visibility.Collapsed;
+            DropTargetGhost.Visibility = Visibility.Collapsed;
             HideMultiClipGhosts();
 
             // --- Restore cursor ---
@@ -493,7 +493,7 @@ namespace WelvoVan.Views
             {
                 // Ending the marquee publishes the selection change once, on release.
                 _isSelectingDragBox = false;
-                ecc.Visibility = Visibility.Collapsed;
+                SelectionBox.Visibility = Visibility.Collapsed;
                 _isCanvasDown = false;
 
                 if (DataContext is TimelineViewModel vm)
@@ -548,7 +548,7 @@ namespace WelvoVan.Views
                 }
                 _isCanvasDown = false;
                 _isSelectingDragBox = false;
-                ecc.Visibility = Visibility.Collapsed;
+                SelectionBox.Visibility = Visibility.Collapsed;
             }
         }
 

@@ -19,10 +19,10 @@ namespace WelvoVan.Views
 			PreviewMouseDown += OnTimelinePreviewMouseDown;
 
 			// Task search box and task list
-			ebe.TextChanged += OnTaskSearchTextChanged;
-			ebe.KeyDown += OnTaskSearchKeyDown;
-			ebf.Click += OnClearTaskSearchClick;
-			ebg.PreviewMouseWheel += OnTasksScrollViewerPreviewMouseWheel;
+			TaskSearchTextBox.TextChanged += OnTaskSearchTextChanged;
+			TaskSearchTextBox.KeyDown += OnTaskSearchKeyDown;
+			ClearTaskSearchButton.Click += OnClearTaskSearchClick;
+			TasksScrollViewer.PreviewMouseWheel += OnTasksScrollViewerPreviewMouseWheel;
 
 			// Track headers
 			ebr.DragOver += OnTrackDragOver;
@@ -34,7 +34,7 @@ namespace WelvoVan.Views
 			ebr.PreviewMouseLeftButtonDown += OnTrackHeadersScrollViewerPreviewMouseDown;
 			ebr.MouseLeftButtonDown += OnTrackHeadersScrollViewerMouseDown;
 
-			ebu.ValueChanged += OnTrackHeightSliderValueChanged;
+			TrackHeightSlider.ValueChanged += OnTrackHeightSliderValueChanged;
 
 			// Tracks area
 			ebv.ScrollChanged += OnTracksScrollChanged;

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using System.Windows.Shapes;
 
 namespace WelvoVan.Views;
 
@@ -7,10 +6,6 @@ namespace WelvoVan.Views;
 // second names of the same elements.
 public partial class TimelineView
 {
-    private TextBox TaskSearchTextBox => ebe;
-    private Button ClearTaskSearchButton => ebf;
-    private ScrollViewer TasksScrollViewer => ebg;
-    private Slider TrackHeightSlider => ebu;
     private ScrollViewer TracksScrollViewer => ebv;
     // The track-header list, which follows the tracks' vertical offset.
     private ScrollViewer RulerScrollViewer => ebr;
@@ -24,11 +19,6 @@ public partial class TimelineView
     private Canvas ClipDragCanvas => eco;
     private Canvas Canvas => eci;
     private Canvas SlipOverlayCanvas => eco;
-    private Border DropTargetGhost => ebt;
-    private Rectangle SelectionBox => ecc;
-    private Rectangle SnapStartGuide => ecl;
-    private Border SnapStartGuideAdorner => ecm;
-    private TextBlock SnapStartGuideText => ecn;
 
     /// <summary>The Tag values of the clip trim handles in TimelineView.xaml.</summary>
     private static class TrimEdgeTag

@@ -252,14 +252,14 @@ namespace WelvoVan.Views
         /// </summary>
         private void SyncHeightSliderTo(global::WelvoVan.ViewModels.TimelineViewModel vm, TimelineLayer? track)
         {
-            if (ebu is null || track is null) return;
+            if (TrackHeightSlider is null || track is null) return;
             // The reference height falls back to 80 when the default is not positive. For example,
             // a 120 px track against 80 gives 1.5, then clamped to the slider range.
             double refHeight = vm.DefaultLayerHeight > 0 ? vm.DefaultLayerHeight : TimelineLayer.DefaultHeight;
             // The flag must be set before the assignment and cleared after it. Otherwise the
             // slider's change handler would resize the row being synced.
             _suppressSliderCallbacks = true;   // suppress ApplyingHeightSlider side-effects
-            ebu.Value = System.Math.Clamp(track.Height / refHeight, ebu.Minimum, ebu.Maximum);
+            TrackHeightSlider.Value = System.Math.Clamp(track.Height / refHeight, TrackHeightSlider.Minimum, TrackHeightSlider.Maximum);
             _suppressSliderCallbacks = false;
         }
 

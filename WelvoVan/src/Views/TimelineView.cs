@@ -45,7 +45,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			this.ecg.Visibility = System.Windows.Visibility.Hidden;
 			this.ech.Visibility = System.Windows.Visibility.Hidden;
 			this.ece.Visibility = System.Windows.Visibility.Hidden;
-			this.ebt.Visibility = System.Windows.Visibility.Hidden;
+			this.DropTargetGhost.Visibility = System.Windows.Visibility.Hidden;
 			if (this.DataContext is WelvoVan.ViewModels.TimelineViewModel vm)
 			{
 				foreach (var track in vm.Tracks)
@@ -142,8 +142,8 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 					this.ece.Visibility = System.Windows.Visibility.Visible;
 
 					// Show the start-track ghost for the empty area -- y=0, height=defaultH
-					this.ebt.Height = defaultH;
-					this.ebt.Visibility = System.Windows.Visibility.Visible;
+					this.DropTargetGhost.Height = defaultH;
+					this.DropTargetGhost.Visibility = System.Windows.Visibility.Visible;
 
 					System.Windows.Controls.Canvas.SetLeft(this.ecg, guideX);
 					System.Windows.Controls.Canvas.SetTop(this.ecg, 2);
@@ -162,7 +162,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 				}
 				else
 				{
-					this.ebt.Visibility = System.Windows.Visibility.Hidden;
+					this.DropTargetGhost.Visibility = System.Windows.Visibility.Hidden;
 					this.ece.Visibility = System.Windows.Visibility.Hidden;
 
 					double totalH = 0;
@@ -259,7 +259,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 		this.ecg.Visibility = System.Windows.Visibility.Hidden;
 		this.ech.Visibility = System.Windows.Visibility.Hidden;
 		this.ece.Visibility = System.Windows.Visibility.Hidden;
-		this.ebt.Visibility = System.Windows.Visibility.Hidden;
+		this.DropTargetGhost.Visibility = System.Windows.Visibility.Hidden;
 		HideMultiClipGhosts();
 		if (this.DataContext is WelvoVan.ViewModels.TimelineViewModel vm)
 		{
@@ -287,24 +287,24 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			totalTrackHeight + 100) + 28;
 
 		// 1. Full-height guide:
-		System.Windows.Controls.Canvas.SetLeft(this.ecl, edgeX);
-		System.Windows.Controls.Canvas.SetTop(this.ecl, 0);
-		this.ecl.Height = timelineH;
-		this.ecl.Opacity = 0.40;
-		this.ecl.Visibility = System.Windows.Visibility.Visible;
+		System.Windows.Controls.Canvas.SetLeft(this.SnapStartGuide, edgeX);
+		System.Windows.Controls.Canvas.SetTop(this.SnapStartGuide, 0);
+		this.SnapStartGuide.Height = timelineH;
+		this.SnapStartGuide.Opacity = 0.40;
+		this.SnapStartGuide.Visibility = System.Windows.Visibility.Visible;
 
 		// 2: Time pill just right of the edge
-		System.Windows.Controls.Canvas.SetLeft(this.ecm, System.Math.Max(0, edgeX + 2));
-		System.Windows.Controls.Canvas.SetTop(this.ecm, 3);
-		this.ecm.Opacity = 1.0;
-		this.ecn.Text = WelvoVan.Models.Timecode.FromTimeSpan(edgeTime, vm.ProjectFps);
-		this.ecm.Visibility = System.Windows.Visibility.Visible;
+		System.Windows.Controls.Canvas.SetLeft(this.SnapStartGuideAdorner, System.Math.Max(0, edgeX + 2));
+		System.Windows.Controls.Canvas.SetTop(this.SnapStartGuideAdorner, 3);
+		this.SnapStartGuideAdorner.Opacity = 1.0;
+		this.SnapStartGuideText.Text = WelvoVan.Models.Timecode.FromTimeSpan(edgeTime, vm.ProjectFps);
+		this.SnapStartGuideAdorner.Visibility = System.Windows.Visibility.Visible;
 	}
 
 	private void HideDragStartGuide()
 	{
-		this.ecl.Visibility = System.Windows.Visibility.Hidden;
-		this.ecm.Visibility = System.Windows.Visibility.Hidden;
+		this.SnapStartGuide.Visibility = System.Windows.Visibility.Hidden;
+		this.SnapStartGuideAdorner.Visibility = System.Windows.Visibility.Hidden;
 	}
 
 	private void UpdateMultiClipGhosts(WelvoVan.ViewModels.TimelineViewModel vm, System.TimeSpan snappedStartTime, System.TimeSpan effectiveDelta, int targetTrackIndex, bool dragAbove, bool dragBelow, double totalTrackHeight)
@@ -429,7 +429,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 		this.ecg.Visibility = System.Windows.Visibility.Hidden;
 		this.ech.Visibility = System.Windows.Visibility.Hidden;
 		this.ece.Visibility = System.Windows.Visibility.Hidden;
-		this.ebt.Visibility = System.Windows.Visibility.Hidden;
+		this.DropTargetGhost.Visibility = System.Windows.Visibility.Hidden;
 		this.HideMultiClipGhosts();
 
 		if (!(this.DataContext is WelvoVan.ViewModels.TimelineViewModel vm))
