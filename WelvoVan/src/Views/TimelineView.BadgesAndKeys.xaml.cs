@@ -317,7 +317,7 @@ namespace WelvoVan.Views
             Canvas.SetLeft(nameBox, marker.Time.TotalSeconds * pxPerSecond + 5);
             Canvas.SetTop(nameBox, 0);
 
-            Canvas.Children.Add(nameBox);
+            GuidesCanvas.Children.Add(nameBox);
             nameBox.Focus();
             nameBox.SelectAll();
 
@@ -355,8 +355,8 @@ namespace WelvoVan.Views
             // Both Enter/Escape and the following focus loss call this. The contains check keeps
             // the second call from failing, and the second call finds the new marker instance
             // missing from the list, so it records nothing.
-            if (Canvas.Children.Contains(tb))
-                Canvas.Children.Remove(tb);
+            if (GuidesCanvas.Children.Contains(tb))
+                GuidesCanvas.Children.Remove(tb);
         }
 
         private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject

@@ -37,8 +37,8 @@ public partial class TimelineView : UserControl
         vm.DeselectAllClips();
         vm.SelectTrack(track, false, false);
 
-        var pos = e.GetPosition(ebz);
-        // Maps the click X on ebz to a timeline time, clamped at zero so a click left of the
+        var pos = e.GetPosition(TimelineRootGrid);
+        // Maps the click X on TimelineRootGrid to a timeline time, clamped at zero so a click left of the
         // origin inserts at the start. Example: X = 250 at 100 px/s gives 2.5 s.
         var insertTime = System.TimeSpan.FromSeconds(System.Math.Max(0, pos.X / vm.PixelsPerSecond));
 

@@ -471,7 +471,7 @@ namespace WelvoVan.Views
 
             // Both the canvas capture and any other capture are released, so stray mouse-move
             // events do not keep driving a finished gesture.
-            if (ebz.IsMouseCaptured) ebz.ReleaseMouseCapture();
+            if (TimelineRootGrid.IsMouseCaptured) TimelineRootGrid.ReleaseMouseCapture();
             if (Mouse.Captured != null) Mouse.Capture(null);
         }
 
@@ -501,7 +501,7 @@ namespace WelvoVan.Views
                     vm.NotifySelectionChanged();
                 }
 
-                if (ebz.IsMouseCaptured) ebz.ReleaseMouseCapture();
+                if (TimelineRootGrid.IsMouseCaptured) TimelineRootGrid.ReleaseMouseCapture();
             }
             else if (_isCanvasDown)
             {
@@ -512,7 +512,7 @@ namespace WelvoVan.Views
                     TryJumpPlayheadOnClick(_mouseDownPos, _mouseDownTime);
                     _mouseDownTime = default;
                 }
-                if (ebz.IsMouseCaptured) ebz.ReleaseMouseCapture();
+                if (TimelineRootGrid.IsMouseCaptured) TimelineRootGrid.ReleaseMouseCapture();
             }
             else if (_isDragCandidateLockedOrLockedTrack)
             {
@@ -522,11 +522,11 @@ namespace WelvoVan.Views
                     TryJumpPlayheadOnClick(_potentialDragScreenPoint, _potentialDragStartTime);
                     _potentialDragStartTime = default;
                 }
-                if (ebz.IsMouseCaptured) ebz.ReleaseMouseCapture();
+                if (TimelineRootGrid.IsMouseCaptured) TimelineRootGrid.ReleaseMouseCapture();
             }
-            else if (ebz.IsMouseCaptured)
+            else if (TimelineRootGrid.IsMouseCaptured)
             {
-                ebz.ReleaseMouseCapture();
+                TimelineRootGrid.ReleaseMouseCapture();
             }
         }
 
@@ -560,8 +560,8 @@ namespace WelvoVan.Views
                 // keeps going instead of ending.
                 if (Mouse.LeftButton == MouseButtonState.Pressed)
                 {
-                    if (!ebz.IsMouseCaptured)
-                        ebz.CaptureMouse();
+                    if (!TimelineRootGrid.IsMouseCaptured)
+                        TimelineRootGrid.CaptureMouse();
                     return;
                 }
                 FinishSlipDrag();
@@ -570,8 +570,8 @@ namespace WelvoVan.Views
             {
                 // A clip drag is finished even while the button is down. The canvas takes capture
                 // first so the later release still reaches its handlers.
-                if (Mouse.LeftButton == MouseButtonState.Pressed && !ebz.IsMouseCaptured)
-                    ebz.CaptureMouse();
+                if (Mouse.LeftButton == MouseButtonState.Pressed && !TimelineRootGrid.IsMouseCaptured)
+                    TimelineRootGrid.CaptureMouse();
                 FinishClipDrag();
             }
         }

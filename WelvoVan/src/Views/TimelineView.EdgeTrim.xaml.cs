@@ -58,7 +58,7 @@ namespace WelvoVan.Views
             _edgeDragElement = fe;
             // Every later move measures from this press point rather than from the previous move,
             // so rounding errors don't build up over the drag.
-            _edgeDragStart = e.GetPosition(ebz);
+            _edgeDragStart = e.GetPosition(TimelineRootGrid);
             // Seeding the last X with the press point makes the move handler ignore jitter near
             // the press position.
             _edgeDragLastPixels = _edgeDragStart.X;
@@ -137,7 +137,7 @@ namespace WelvoVan.Views
             // The slip branch runs only when at least one slip entry was recorded.
             if (_edgeDragMode == EdgeDragMode.Slip && _edgeDragEdge != TrimEdge.None && _edgeDragClip != null && _speedDragOriginal.Count > 0)
             {
-                var slipCur = e.GetPosition(ebz);
+                var slipCur = e.GetPosition(TimelineRootGrid);
                 // Moves under 1 px since the last handled move are ignored.
                 if (!double.IsNaN(_edgeDragLastPixels) && Math.Abs(slipCur.X - _edgeDragLastPixels) < 1.0)
                 {
@@ -194,7 +194,7 @@ namespace WelvoVan.Views
 
             if (_edgeDragMode == EdgeDragMode.Trim && _edgeDragEdge != TrimEdge.None && _edgeDragClip != null)
             {
-                var cur = e.GetPosition(ebz);
+                var cur = e.GetPosition(TimelineRootGrid);
                 // The trim filter is finer than the slip filter: 0.25 px.
                 if (!double.IsNaN(_edgeDragLastPixels) && Math.Abs(cur.X - _edgeDragLastPixels) < 0.25)
                 {

@@ -25,59 +25,59 @@ namespace WelvoVan.Views
 			TasksScrollViewer.PreviewMouseWheel += OnTasksScrollViewerPreviewMouseWheel;
 
 			// Track headers
-			ebr.DragOver += OnTrackDragOver;
-			ebr.Drop += OnTrackDrop;
-			ebr.DragLeave += OnTrackDragLeave;
-			ebr.PreviewMouseWheel += OnTrackHeadersPreviewMouseWheel;
+			TrackHeadersScrollViewer.DragOver += OnTrackDragOver;
+			TrackHeadersScrollViewer.Drop += OnTrackDrop;
+			TrackHeadersScrollViewer.DragLeave += OnTrackDragLeave;
+			TrackHeadersScrollViewer.PreviewMouseWheel += OnTrackHeadersPreviewMouseWheel;
 			// The Preview and bubbling left-button handlers both fire for one click, the Preview
 			// one first.
-			ebr.PreviewMouseLeftButtonDown += OnTrackHeadersScrollViewerPreviewMouseDown;
-			ebr.MouseLeftButtonDown += OnTrackHeadersScrollViewerMouseDown;
+			TrackHeadersScrollViewer.PreviewMouseLeftButtonDown += OnTrackHeadersScrollViewerPreviewMouseDown;
+			TrackHeadersScrollViewer.MouseLeftButtonDown += OnTrackHeadersScrollViewerMouseDown;
 
 			TrackHeightSlider.ValueChanged += OnTrackHeightSliderValueChanged;
 
 			// Tracks area
-			ebv.ScrollChanged += OnTracksScrollChanged;
-			ebv.SizeChanged += OnTracksScrollViewerSizeChanged;
-			ebv.PreviewMouseWheel += OnTracksPreviewMouseWheel;
-			ebv.PreviewMouseDown += OnTracksPreviewMouseDown;
-			ebv.PreviewMouseMove += OnTracksPreviewMouseMove;
-			ebv.PreviewMouseUp += OnTracksPreviewMouseUp;
-			ebv.PreviewMouseDoubleClick += OnTracksScrollViewerDoubleClick;
+			TracksScrollViewer.ScrollChanged += OnTracksScrollChanged;
+			TracksScrollViewer.SizeChanged += OnTracksScrollViewerSizeChanged;
+			TracksScrollViewer.PreviewMouseWheel += OnTracksPreviewMouseWheel;
+			TracksScrollViewer.PreviewMouseDown += OnTracksPreviewMouseDown;
+			TracksScrollViewer.PreviewMouseMove += OnTracksPreviewMouseMove;
+			TracksScrollViewer.PreviewMouseUp += OnTracksPreviewMouseUp;
+			TracksScrollViewer.PreviewMouseDoubleClick += OnTracksScrollViewerDoubleClick;
 			// The same three drag handlers go on every surface a dragged clip can pass over, so a
 			// drop is handled whichever nested element is under the pointer.
-			ebv.DragOver += OnTrackDragOver;
-			ebv.Drop += OnTrackDrop;
-			ebv.DragLeave += OnTrackDragLeave;
+			TracksScrollViewer.DragOver += OnTrackDragOver;
+			TracksScrollViewer.Drop += OnTrackDrop;
+			TracksScrollViewer.DragLeave += OnTrackDragLeave;
 
 			ebw.DragOver += OnTrackDragOver;
 			ebw.Drop += OnTrackDrop;
 			ebw.DragLeave += OnTrackDragLeave;
 
 			// Timeline canvas container
-			ebz.Drop += OnTrackDrop;
-			ebz.DragOver += OnTrackDragOver;
-			ebz.DragLeave += OnTrackDragLeave;
-			ebz.MouseDown += OnTimelineCanvasMouseDown;
-			ebz.MouseMove += OnTimelineCanvasMouseMove;
-			ebz.MouseUp += OnTimelineCanvasMouseUp;
-			ebz.MouseRightButtonUp += OnTimelineCanvasRightClick;
-			ebz.PreviewMouseUp += OnTimelineContainerPreviewMouseUp;
+			TimelineRootGrid.Drop += OnTrackDrop;
+			TimelineRootGrid.DragOver += OnTrackDragOver;
+			TimelineRootGrid.DragLeave += OnTrackDragLeave;
+			TimelineRootGrid.MouseDown += OnTimelineCanvasMouseDown;
+			TimelineRootGrid.MouseMove += OnTimelineCanvasMouseMove;
+			TimelineRootGrid.MouseUp += OnTimelineCanvasMouseUp;
+			TimelineRootGrid.MouseRightButtonUp += OnTimelineCanvasRightClick;
+			TimelineRootGrid.PreviewMouseUp += OnTimelineContainerPreviewMouseUp;
 			// Resets drag state when capture is lost without a MouseUp.
-			ebz.LostMouseCapture += OnTimelineCanvasLostMouseCapture;
+			TimelineRootGrid.LostMouseCapture += OnTimelineCanvasLostMouseCapture;
 
 			// Overlay canvases
 			ecd.DragOver += OnTrackDragOver;
 			ecd.Drop += OnTrackDrop;
 			ecd.DragLeave += OnTrackDragLeave;
 
-			eci.DragOver += OnTrackDragOver;
-			eci.Drop += OnTrackDrop;
-			eci.DragLeave += OnTrackDragLeave;
+			GuidesCanvas.DragOver += OnTrackDragOver;
+			GuidesCanvas.Drop += OnTrackDrop;
+			GuidesCanvas.DragLeave += OnTrackDragLeave;
 
-			eco.DragOver += OnTrackDragOver;
-			eco.Drop += OnTrackDrop;
-			eco.DragLeave += OnTrackDragLeave;
+			SlipOverlayCanvas.DragOver += OnTrackDragOver;
+			SlipOverlayCanvas.Drop += OnTrackDrop;
+			SlipOverlayCanvas.DragLeave += OnTrackDragLeave;
 		}
 	}
 }

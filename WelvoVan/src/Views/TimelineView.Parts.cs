@@ -6,19 +6,13 @@ namespace WelvoVan.Views;
 // second names of the same elements.
 public partial class TimelineView
 {
-    private ScrollViewer TracksScrollViewer => ebv;
-    // The track-header list, which follows the tracks' vertical offset.
-    private ScrollViewer RulerScrollViewer => ebr;
-    private ScrollViewer ScrollViewer => ebv;
-    private Grid TimelineCanvas => ebz;
-    private Grid TimelineRootGrid => ebz;
-    private Grid DragCanvas => ebz;
-    private Grid ClipsCanvas => ebz;
-    private Grid NormalTrackSegmentsCanvas => ebz;
-    private Grid SurfaceCanvas => ebz;
-    private Canvas ClipDragCanvas => eco;
-    private Canvas Canvas => eci;
-    private Canvas SlipOverlayCanvas => eco;
+    private ScrollViewer ScrollViewer => TracksScrollViewer;
+    private Grid TimelineCanvas => TimelineRootGrid;
+    private Grid DragCanvas => TimelineRootGrid;
+    private Grid ClipsCanvas => TimelineRootGrid;
+    private Grid NormalTrackSegmentsCanvas => TimelineRootGrid;
+    private Grid SurfaceCanvas => TimelineRootGrid;
+    private Canvas ClipDragCanvas => SlipOverlayCanvas;
 
     /// <summary>The Tag values of the clip trim handles in TimelineView.xaml.</summary>
     private static class TrimEdgeTag

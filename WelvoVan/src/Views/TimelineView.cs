@@ -58,7 +58,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 			e.Effects = System.Windows.DragDropEffects.Copy;
 			if (this.DataContext is WelvoVan.ViewModels.TimelineViewModel vm)
 			{
-				System.Windows.Point dropPoint = e.GetPosition(this.ebz);
+				System.Windows.Point dropPoint = e.GetPosition(this.TimelineRootGrid);
 				// 5 seconds is the assumed ghost length when the item has no positive duration.
 				// For a multi-drag, the first item sets the length.
 				System.TimeSpan duration = System.TimeSpan.FromSeconds(5);
@@ -132,7 +132,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 					// Ghost fills the whole canvas width and the default layer height when the project has no tracks
 					double defaultH = vm.DefaultLayerHeight > 0 ? vm.DefaultLayerHeight : 36;
 					// The width falls back to 2000 px before layout has measured the scroll area.
-					double canvasW = System.Math.Max(vm.TimelineWidth, this.ebv.ActualWidth > 0 ? this.ebv.ActualWidth : 2000);
+					double canvasW = System.Math.Max(vm.TimelineWidth, this.TracksScrollViewer.ActualWidth > 0 ? this.TracksScrollViewer.ActualWidth : 2000);
 
 					System.Windows.Controls.Canvas.SetLeft(this.ece, 0);
 					System.Windows.Controls.Canvas.SetTop(this.ece, 0);
@@ -283,7 +283,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 		// Extends past the tracks by 100 px, or to a 600 px fallback before layout, plus 28 px so
 		// the guide also covers the ruler area.
 		double timelineH = System.Math.Max(
-			this.ebz.ActualHeight > 0 ? this.ebz.ActualHeight : 600,
+			this.TimelineRootGrid.ActualHeight > 0 ? this.TimelineRootGrid.ActualHeight : 600,
 			totalTrackHeight + 100) + 28;
 
 		// 1. Full-height guide:
@@ -435,7 +435,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 		if (!(this.DataContext is WelvoVan.ViewModels.TimelineViewModel vm))
 			return;
 
-		var dropPoint = e.GetPosition(this.ebz);
+		var dropPoint = e.GetPosition(this.TimelineRootGrid);
 		int targetTrackIndex;
 
 		// Determine target track based on drop Y position

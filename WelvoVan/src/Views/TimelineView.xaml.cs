@@ -67,7 +67,7 @@ public partial class TimelineView : UserControl
     private void OnTracksScrollChanged(object sender, ScrollChangedEventArgs e)
     {
         // Synchronise ruler scroll offset vertically
-        RulerScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
+        TrackHeadersScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
         RulerHostScrollViewer.ScrollToHorizontalOffset(TracksScrollViewer.HorizontalOffset);
         
         // Push updated physical constraints into the VM context loop
@@ -97,7 +97,7 @@ public partial class TimelineView : UserControl
             double newOffset = TracksScrollViewer.VerticalOffset - moveAmount;
             TracksScrollViewer.ScrollToVerticalOffset(Math.Max(0, newOffset));
             // The ruler follows the tracks' vertical offset so its rows stay aligned.
-            RulerScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
+            TrackHeadersScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
             e.Handled = true;
         }
         else if (isShift)
@@ -271,7 +271,7 @@ public partial class TimelineView : UserControl
             double moveAmount = e.Delta * 0.85;
             double newOffset = TracksScrollViewer.VerticalOffset - moveAmount;
             TracksScrollViewer.ScrollToVerticalOffset(Math.Max(0, newOffset));
-            RulerScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
+            TrackHeadersScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
             e.Handled = true;
         }
         else if (isCtrl)
@@ -361,7 +361,7 @@ public partial class TimelineView : UserControl
             double moveAmount = e.Delta * 0.85;
             double newOffset = TracksScrollViewer.VerticalOffset - moveAmount;
             TracksScrollViewer.ScrollToVerticalOffset(Math.Max(0, newOffset));
-            RulerScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
+            TrackHeadersScrollViewer.ScrollToVerticalOffset(TracksScrollViewer.VerticalOffset);
             e.Handled = true;
         }
     }
