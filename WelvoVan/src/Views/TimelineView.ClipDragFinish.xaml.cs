@@ -28,9 +28,9 @@ namespace WelvoVan.Views
 
             // --- Remove adorners ---
             // Collapse the overlays so no stale indicator remains.
-            ecg.Visibility = Visibility.Collapsed;
-            ech.Visibility = Visibility.Collapsed;
-            ece.Visibility = Visibility.Collapsed;
+            MediaDropGhost.Visibility = Visibility.Collapsed;
+            InsertAboveGuide.Visibility = Visibility.Collapsed;
+            PlaceholderLayerGhost.Visibility = Visibility.Collapsed;
             DropTargetGhost.Visibility = Visibility.Collapsed;
             HideMultiClipGhosts();
 

@@ -50,9 +50,9 @@ namespace WelvoVan.Views
 			TracksScrollViewer.Drop += OnTrackDrop;
 			TracksScrollViewer.DragLeave += OnTrackDragLeave;
 
-			ebw.DragOver += OnTrackDragOver;
-			ebw.Drop += OnTrackDrop;
-			ebw.DragLeave += OnTrackDragLeave;
+			TracksContentGrid.DragOver += OnTrackDragOver;
+			TracksContentGrid.Drop += OnTrackDrop;
+			TracksContentGrid.DragLeave += OnTrackDragLeave;
 
 			// Timeline canvas container
 			TimelineRootGrid.Drop += OnTrackDrop;
@@ -67,9 +67,9 @@ namespace WelvoVan.Views
 			TimelineRootGrid.LostMouseCapture += OnTimelineCanvasLostMouseCapture;
 
 			// Overlay canvases
-			ecd.DragOver += OnTrackDragOver;
-			ecd.Drop += OnTrackDrop;
-			ecd.DragLeave += OnTrackDragLeave;
+			MultiClipGhostsCanvas.DragOver += OnTrackDragOver;
+			MultiClipGhostsCanvas.Drop += OnTrackDrop;
+			MultiClipGhostsCanvas.DragLeave += OnTrackDragLeave;
 
 			GuidesCanvas.DragOver += OnTrackDragOver;
 			GuidesCanvas.Drop += OnTrackDrop;

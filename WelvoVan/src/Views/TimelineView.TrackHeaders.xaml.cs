@@ -326,20 +326,20 @@ namespace WelvoVan.Views
         // --- Keep the header column width in sync with the left panel ---
         private void OnHeaderSplitterDragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (ecx is null || ebd is null) return;
+            if (TrackHeaderColumn is null || LeftPanelContainer is null) return;
             // The header column copies the left panel's measured width on each splitter move.
-            ecx.Width = new GridLength(ebd.ActualWidth);
+            TrackHeaderColumn.Width = new GridLength(LeftPanelContainer.ActualWidth);
         }
 
         // WPF column Width="Auto" fires changes after a layout measurement pass that can
         // arrive after our DragDelta handler, so we also sync unconditionally here.
         private void OnLeftPanelContainerSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            if (ecx is null) return;
+            if (TrackHeaderColumn is null) return;
             // Zero widths from intermediate layout passes are ignored so the column is not
             // collapsed.
             if (e.NewSize.Width > 0)
-                ecx.Width = new GridLength(e.NewSize.Width);
+                TrackHeaderColumn.Width = new GridLength(e.NewSize.Width);
         }
 
         // --- Empty-space click: clear selection when clicking outside any header ---

@@ -42,9 +42,9 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 		{
 			HideDragStartGuide();
 			_mediaDropSnappedTime = null;
-			this.ecg.Visibility = System.Windows.Visibility.Hidden;
-			this.ech.Visibility = System.Windows.Visibility.Hidden;
-			this.ece.Visibility = System.Windows.Visibility.Hidden;
+			this.MediaDropGhost.Visibility = System.Windows.Visibility.Hidden;
+			this.InsertAboveGuide.Visibility = System.Windows.Visibility.Hidden;
+			this.PlaceholderLayerGhost.Visibility = System.Windows.Visibility.Hidden;
 			this.DropTargetGhost.Visibility = System.Windows.Visibility.Hidden;
 			if (this.DataContext is WelvoVan.ViewModels.TimelineViewModel vm)
 			{
@@ -134,23 +134,23 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 					// The width falls back to 2000 px before layout has measured the scroll area.
 					double canvasW = System.Math.Max(vm.TimelineWidth, this.TracksScrollViewer.ActualWidth > 0 ? this.TracksScrollViewer.ActualWidth : 2000);
 
-					System.Windows.Controls.Canvas.SetLeft(this.ece, 0);
-					System.Windows.Controls.Canvas.SetTop(this.ece, 0);
-					this.ece.Width = canvasW;
-					this.ece.Height = defaultH;
-					this.ecf.Text = WelvoVan.Localization.AppResources.Strings.TimelinePlaceClipsHere;
-					this.ece.Visibility = System.Windows.Visibility.Visible;
+					System.Windows.Controls.Canvas.SetLeft(this.PlaceholderLayerGhost, 0);
+					System.Windows.Controls.Canvas.SetTop(this.PlaceholderLayerGhost, 0);
+					this.PlaceholderLayerGhost.Width = canvasW;
+					this.PlaceholderLayerGhost.Height = defaultH;
+					this.PlaceholderLayerText.Text = WelvoVan.Localization.AppResources.Strings.TimelinePlaceClipsHere;
+					this.PlaceholderLayerGhost.Visibility = System.Windows.Visibility.Visible;
 
 					// Show the start-track ghost for the empty area -- y=0, height=defaultH
 					this.DropTargetGhost.Height = defaultH;
 					this.DropTargetGhost.Visibility = System.Windows.Visibility.Visible;
 
-					System.Windows.Controls.Canvas.SetLeft(this.ecg, guideX);
-					System.Windows.Controls.Canvas.SetTop(this.ecg, 2);
-					this.ecg.Width = guideWidth;
-					this.ecg.Height = System.Math.Max(20, defaultH - 4);
-					this.ecg.Visibility = System.Windows.Visibility.Visible;
-					this.ech.Visibility = System.Windows.Visibility.Hidden;
+					System.Windows.Controls.Canvas.SetLeft(this.MediaDropGhost, guideX);
+					System.Windows.Controls.Canvas.SetTop(this.MediaDropGhost, 2);
+					this.MediaDropGhost.Width = guideWidth;
+					this.MediaDropGhost.Height = System.Math.Max(20, defaultH - 4);
+					this.MediaDropGhost.Visibility = System.Windows.Visibility.Visible;
+					this.InsertAboveGuide.Visibility = System.Windows.Visibility.Hidden;
 
 					// Draw multi-clip ghosts for empty project
 					if (droppedItems != null && droppedItems.Count > 1)
@@ -163,7 +163,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 				else
 				{
 					this.DropTargetGhost.Visibility = System.Windows.Visibility.Hidden;
-					this.ece.Visibility = System.Windows.Visibility.Hidden;
+					this.PlaceholderLayerGhost.Visibility = System.Windows.Visibility.Hidden;
 
 					double totalH = 0;
 					for (int ti = 0; ti < vm.Tracks.Count; ti++)
@@ -201,11 +201,11 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 					if (dragAbove)
 					{
 						guideTop = 1;
-						System.Windows.Controls.Canvas.SetLeft(this.ech, guideX);
-						System.Windows.Controls.Canvas.SetTop(this.ech, 1);
-						this.ech.Width = guideWidth;
-						this.ech.Visibility = System.Windows.Visibility.Visible;
-						this.ecg.Visibility = System.Windows.Visibility.Hidden;
+						System.Windows.Controls.Canvas.SetLeft(this.InsertAboveGuide, guideX);
+						System.Windows.Controls.Canvas.SetTop(this.InsertAboveGuide, 1);
+						this.InsertAboveGuide.Width = guideWidth;
+						this.InsertAboveGuide.Visibility = System.Windows.Visibility.Visible;
+						this.MediaDropGhost.Visibility = System.Windows.Visibility.Hidden;
 					}
 					else
 					{
@@ -230,12 +230,12 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 						
 						guideTop = y;
 
-						System.Windows.Controls.Canvas.SetLeft(this.ecg, guideX);
-						System.Windows.Controls.Canvas.SetTop(this.ecg, y);
-						this.ecg.Width = guideWidth;
-						this.ecg.Height = h;
-						this.ecg.Visibility = System.Windows.Visibility.Visible;
-						this.ech.Visibility = System.Windows.Visibility.Hidden;
+						System.Windows.Controls.Canvas.SetLeft(this.MediaDropGhost, guideX);
+						System.Windows.Controls.Canvas.SetTop(this.MediaDropGhost, y);
+						this.MediaDropGhost.Width = guideWidth;
+						this.MediaDropGhost.Height = h;
+						this.MediaDropGhost.Visibility = System.Windows.Visibility.Visible;
+						this.InsertAboveGuide.Visibility = System.Windows.Visibility.Hidden;
 
 						// Draw ghosts for additional clips in multi-drag
 						if (droppedItems != null && droppedItems.Count > 1)
@@ -256,9 +256,9 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 	{
 		HideDragStartGuide();
 		_mediaDropSnappedTime = null;
-		this.ecg.Visibility = System.Windows.Visibility.Hidden;
-		this.ech.Visibility = System.Windows.Visibility.Hidden;
-		this.ece.Visibility = System.Windows.Visibility.Hidden;
+		this.MediaDropGhost.Visibility = System.Windows.Visibility.Hidden;
+		this.InsertAboveGuide.Visibility = System.Windows.Visibility.Hidden;
+		this.PlaceholderLayerGhost.Visibility = System.Windows.Visibility.Hidden;
 		this.DropTargetGhost.Visibility = System.Windows.Visibility.Hidden;
 		HideMultiClipGhosts();
 		if (this.DataContext is WelvoVan.ViewModels.TimelineViewModel vm)
@@ -387,7 +387,7 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 				Visibility = System.Windows.Visibility.Hidden
 			};
 			this._multiClipGhosts.Add(ghost);
-			this.ecd.Children.Add(ghost);
+			this.MultiClipGhostsCanvas.Children.Add(ghost);
 		}
 		return this._multiClipGhosts[index];
 	}
@@ -426,9 +426,9 @@ public partial class TimelineView : System.Windows.Controls.UserControl, System.
 	{
 		// Clear start drag guide on drop
 		this.HideDragStartGuide();
-		this.ecg.Visibility = System.Windows.Visibility.Hidden;
-		this.ech.Visibility = System.Windows.Visibility.Hidden;
-		this.ece.Visibility = System.Windows.Visibility.Hidden;
+		this.MediaDropGhost.Visibility = System.Windows.Visibility.Hidden;
+		this.InsertAboveGuide.Visibility = System.Windows.Visibility.Hidden;
+		this.PlaceholderLayerGhost.Visibility = System.Windows.Visibility.Hidden;
 		this.DropTargetGhost.Visibility = System.Windows.Visibility.Hidden;
 		this.HideMultiClipGhosts();
 
