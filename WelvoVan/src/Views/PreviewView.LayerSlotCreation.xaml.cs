@@ -208,7 +208,7 @@ public partial class PreviewView : UserControl
         var arTouch = new System.Windows.Shapes.Rectangle { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                                                              VerticalAlignment   = System.Windows.VerticalAlignment.Stretch };
         arTouch.IsHitTestVisible = false;
-        // This rectangle sits on dly beside the slot, not inside it, so it is outside the layer's
+        // This rectangle sits on DynamicLayerSlotsCanvas beside the slot, not inside it, so it is outside the layer's
         // transform, masks and effects; its z-index is bound separately.
         arTouch.SetBinding(Panel.ZIndexProperty, new Binding(q.ahb.tzf()));
         arTouch.SetBinding(System.Windows.Shapes.Shape.FillProperty, new Binding(q.ahb.uaz()));
@@ -283,13 +283,13 @@ public partial class PreviewView : UserControl
         outerGroup.DataContext = visualLayer;
         outerGroup.SetBinding(UIElement.OpacityMaskProperty, new Binding(q.ahb.uaj()));
         // The outer group carries the same z-index as the inner group because it is the element
-        // that is a child of dly, where z-order is actually applied.
+        // that is a child of DynamicLayerSlotsCanvas, where z-order is actually applied.
         outerGroup.SetBinding(Panel.ZIndexProperty, new Binding(q.ahb.tze()));
         outerGroup.Children.Add(layerGroup);
 
-        // outerGroup is added before arTouch; both are direct children of dly.
-        dly.Children.Add(outerGroup);
-        dly.Children.Add(arTouch);
+        // outerGroup is added before arTouch; both are direct children of DynamicLayerSlotsCanvas.
+        DynamicLayerSlotsCanvas.Children.Add(outerGroup);
+        DynamicLayerSlotsCanvas.Children.Add(arTouch);
 
         // Register the slot
         _dynamicSourceHosts[index] = layerGroup;
