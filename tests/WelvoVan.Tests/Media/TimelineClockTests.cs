@@ -60,9 +60,10 @@ public class TimelineClockTests
         clock.Play();
         Thread.Sleep(800);
         var local = clock.PositionSeconds;
-        // 30 ms behind the reference: the clock runs faster from here, it does not leap.
+        // 30 ms behind the reference: the clock runs 8% faster from here, it does not leap the 64 ms
+        // that rescaling the 800 ms since its anchor would give.
         clock.Synchronize(local + 0.03, ClockSource.AudioHardware);
-        Assert.InRange(clock.PositionSeconds, local, local + 0.03);
+        Assert.InRange(clock.PositionSeconds, local, local + 0.05);
         Thread.Sleep(600);
         var nudged = clock.PositionSeconds;
         Assert.True(clock.PositionSeconds >= nudged);
