@@ -34,13 +34,13 @@ public sealed class TimelinePreDecodeCache : IDisposable
 
     public static TimelinePreDecodeCache Instance => LazyInstance.Value;
 
-    /// <summary>Generate a cache key for a given segment, including source in-point and direction.</summary>
-    public static string MakeKey(string filePath, double sourceInSeconds, bool isReversed)
+    /// <summary>Generate a cache key for a given segment, including source in and out points and direction.</summary>
+    public static string MakeKey(string filePath, double sourceInSeconds, double sourceOutSeconds, bool isReversed)
     {
-        // The in point is rounded to three decimals, so in points that differ by less than a
+        // The in and out points are rounded to three decimals, so points that differ by less than a
         // millisecond share one entry. Paths compare case-insensitively, matching the dictionary
         // comparer.
-        return FormattableString.Invariant($"{filePath}|{sourceInSeconds:0.###}|{(isReversed ? "r" : "f")}");
+        return FormattableString.Invariant($"{filePath}|{sourceInSeconds:0.###}|{sourceOutSeconds:0.###}|{(isReversed ? "r" : "f")}");
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ public sealed class TimelinePreDecodeCache : IDisposable
             return false;
         }
 
-        string key = MakeKey(segment.FilePath, segment.SourceInSeconds, segment.IsReversed);
+        string key = MakeKey(segment.FilePath, segment.SourceInSeconds, segment.SourceOutSeconds, segment.IsReversed);
 
         lock (_lock)
         {
@@ -171,7 +171,7 @@ public sealed class TimelinePreDecodeCache : IDisposable
                     break;
                 }
 
-                string key = MakeKey(segment.FilePath, segment.SourceInSeconds, segment.IsReversed);
+                string key = MakeKey(segment.FilePath, segment.SourceInSeconds, segment.SourceOutSeconds, segment.IsReversed);
 
                 lock (_lock)
                 {
@@ -275,7 +275,7 @@ public sealed class TimelinePreDecodeCache : IDisposable
                 (DateTime.UtcNow - _lastEviction).TotalSeconds >= EvictionIntervalSeconds)
             {
                 _lastEviction = DateTime.UtcNow;
-                var activeKeys = new HashSet<string>(segments.Select(static s => MakeKey(s.FilePath, s.SourceInSeconds, s.IsReversed)), StringComparer.OrdinalIgnoreCase);
+                var activeKeys = new HashSet<string>(segments.Select(static s => MakeKey(s.FilePath, s.SourceInSeconds, s.SourceOutSeconds, s.IsReversed)), StringComparer.OrdinalIgnoreCase);
                 var toRemove = _entries.Keys.Where(k => !activeKeys.Contains(k)).ToList();
                 foreach (var k in toRemove)
                 {
