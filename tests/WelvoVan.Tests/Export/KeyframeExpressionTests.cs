@@ -50,6 +50,35 @@ public class KeyframeExpressionTests
     }
 
     [Fact]
+    public void TwoKeysAtOneTimeBeforeMoreKeys_KeepTheLaterSegmentsAsSampleDoes()
+    {
+        // Keys 0, 50 and 100 at 0.52, 0.52 and 1.52 s (a jump, as a loaded project can hold) run
+        // from 50 to 100 after the jump in the export of motion, camera and effect tracks alike.
+        var builds = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderPipelineOrchestrator", true)!.GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+            .Where(m => m.Name == "BuildKeyframeExpression").ToDictionary(m => m.GetParameters()[0].ParameterType.Name);
+        foreach (var (name, value) in new[] { ("Motion", "PositionX"), ("Camera", "PosX"), ("Effect", "Amount") })
+        {
+            var track = FilterGraphExportTests.New($"Models.{name}KeyframeTrack");
+            var add = track.GetType().GetMethods().Where(m => m.Name == "AddOrUpdate").MinBy(m => m.GetParameters().Length)!;
+            var keys = ((System.Collections.IList)track.GetType().GetProperty("Keyframes")!.GetValue(track)!).Cast<object>();
+            foreach (var (time, v) in new[] { (0.52, 0.0), (0.8, 50.0), (1.52, 100.0) })
+                add.Invoke(track, add.GetParameters().Select((p, i) => i == 0 ? time : i == 1 && p.ParameterType == typeof(double) ? v
+                    : p.ParameterType.Name.Contains("Dictionary") && i == 1 ? new Dictionary<string, double> { ["Amount"] = v }
+                    : p.Name == "easing" ? "Smooth" : p.HasDefaultValue ? p.DefaultValue : 0.0).ToArray());
+            keys.ElementAt(1).GetType().GetProperty("Time")!.SetValue(keys.ElementAt(1), 0.52);
+            Func<object, double> score = k => (double)k.GetType().GetProperty(value)!.GetValue(k)!;
+            string expr = name == "Effect"
+                ? (string)Editor.GetType("WelvoVan.Services.RenderPipeline.EffectAnimationCompiler", true)!.GetMethod("CompileRaw")!.Invoke(null, [FilterGraphExportTests.New("Models.ClipEffect", ("KeyframeTrack", track)), "Amount", 0.0, "t"])!
+                : (string)builds[name + "KeyframeTrack"].Invoke(null, [track, score, 0.0, 0.0])!;
+            Func<double, double> sample = name == "Effect" ? t => (double)track.GetType().GetMethod("Sample")!.Invoke(track, [t, "Amount", 0.0])!
+                : t => score(track.GetType().GetMethod("Sample")!.Invoke(track, [t])!);
+            double[] fx = Evaluate(expr);
+            for (int i = 0; i < 40; i += 3)
+                Assert.True(Math.Abs(sample(i / 20.0) - fx[i]) <= 1.0, $"{name} at {i / 20.0} s: {fx[i]}, not {sample(i / 20.0)}");
+        }
+    }
+
+    [Fact]
     public void KeysAddedOutOfOrder_WhileAListWatchesTheTrack_LandInTimeOrder()
     {
         // A list bound to Keyframes is a second CollectionChanged listener, so a track that

@@ -104,10 +104,10 @@ namespace WelvoVan.Services.RenderPipeline
                 double segLen = n.Time - c.Time;
                 double cVal = c.GetValue(paramName, staticFallback);
                 double nVal = n.GetValue(paramName, staticFallback);
-                // Keyframes closer than 1e-4 collapse to the earlier keyframe's constant,
-                // discarding everything nested after them, which also keeps between() from
-                // dividing by a near-zero length.
-                if (segLen <= 1e-4) { acc = FormatNumber(cVal); continue; }
+                // Keyframes closer than 1e-4 are a jump: the earlier value holds until the later
+                // keyframe, then the already nested branch takes over, as Sample jumps; no lerp
+                // divides by the near-zero length.
+                if (segLen <= 1e-4) { acc = $"if(lt({timeExpr}\\,{FormatNumber(n.Time)})\\,{FormatNumber(cVal)}\\,{acc})"; continue; }
                 double delta = nVal - cVal;
 
                 string expr;

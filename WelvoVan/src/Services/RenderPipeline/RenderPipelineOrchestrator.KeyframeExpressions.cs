@@ -38,9 +38,10 @@ namespace WelvoVan.Services.RenderPipeline
             {
                 var start = keys[i];
                 var end = keys[i + 1];
+                // Keys at (almost) one time are a jump: the later key's segment, already in
+                // result, takes over from it, as Sample jumps to the later key.
                 if (end.Time - start.Time <= 0.0001)
                 {
-                    result = F(score(start));
                     continue;
                 }
 
@@ -95,7 +96,6 @@ namespace WelvoVan.Services.RenderPipeline
                 var end = keys[i + 1];
                 if (end.Time - start.Time <= 0.0001)
                 {
-                    result = F(score(start));
                     continue;
                 }
 
