@@ -183,6 +183,16 @@ public class FilterGraphExportTests : IDisposable
     }
 
     [Fact]
+    public void ImageSequences_AreNamedAsThePngSequenceFolderIs()
+    {
+        // Each sequence writes numbered frames into a folder named by ExtensionFor, not a video file's name.
+        var formats = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderOutputFormat", true)!;
+        var ext = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderJob", true)!.GetMethod("ExtensionFor")!;
+        foreach (string format in new[] { "JpegSequence", "TiffSequence", "Exr16Sequence" })
+            Assert.Equal(ext.Invoke(null, [Enum.Parse(formats, "PngSequence")]), ext.Invoke(null, [Enum.Parse(formats, format)]));
+    }
+
+    [Fact]
     public void HalfSizeClipWithAnchor_ShrinksTowardsItsAnchorAsThePreviewDoes()
     {
         var red = Clip(Make("red.mp4", $"color=red:s={W}x{H}:r=10"), 0, ("Scale", 0.5), ("IsUniformScale", true), ("CenterPointX", 40.0));

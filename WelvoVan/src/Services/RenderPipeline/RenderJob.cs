@@ -140,10 +140,7 @@ public sealed record RenderJob
     /// <summary>True when the user chose to render video without audio.</summary>
     public bool IsVideoOnly => !IncludeAudio;
 
-    /// <summary>
-    /// Exr16Sequence counts as a sequence here, but it has no case in ExtensionFor and gets the
-    /// default extension.
-    /// </summary>
+    /// <summary>True when the chosen format writes numbered image files into a folder.</summary>
     public bool IsImageSequence => Format is RenderOutputFormat.PngSequence or RenderOutputFormat.JpegSequence
                                          or RenderOutputFormat.TiffSequence
                                          or RenderOutputFormat.Exr16Sequence;
@@ -213,6 +210,9 @@ public sealed record RenderJob
         RenderOutputFormat.GifAnimation => q.ahb.yek(),
         RenderOutputFormat.ApngAnimation => q.ahb.aamj(),
         RenderOutputFormat.PngSequence  => q.ahb.ujg(),
+        RenderOutputFormat.JpegSequence => q.ahb.ujg(),
+        RenderOutputFormat.TiffSequence => q.ahb.ujg(),
+        RenderOutputFormat.Exr16Sequence => q.ahb.ujg(),
         RenderOutputFormat.VobMpeg2     => q.ahb.zvq(),
         _                               => q.ahb.yef()
     };
