@@ -126,12 +126,13 @@ namespace WelvoVan.ViewModels
         /// Rebuilds one preset name list from the built-in names followed by the user's saved
         /// presets whose EffectName matches effectName, ignoring case. Built-ins always come first,
         /// so a user preset never reorders them. After a rebuild, restoreSelection is called only
-        /// when the old first entry is still in the new list.
+        /// when the selected name passed in is still in the new list.
         /// </summary>
         private void SyncTextAnimationList(
             ObservableCollection<string> names,
             string effectName,
             string[] builtIns,
+            string? selected,
             Action<string> restoreSelection)
         {
             // Build the freshly-expected list from built-ins + user presets
@@ -151,9 +152,8 @@ namespace WelvoVan.ViewModels
             if (names.SequenceEqual(desired, StringComparer.OrdinalIgnoreCase))
                 return;
 
-            // Captured before Clear, because after Clear the collection is empty. An empty list
-            // yields null here, and then nothing is restored.
-            var current = names.FirstOrDefault();
+            // The caller's selection, taken before Clear drops it; null restores nothing.
+            var current = selected;
 
             // Clear raises a Reset notification, so any bound selector loses its selection; the
             // early return above avoids that churn when the list is already correct.
