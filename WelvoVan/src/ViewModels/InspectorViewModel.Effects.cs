@@ -314,21 +314,17 @@ namespace WelvoVan.ViewModels
                             _isLoadingFromModel = true;
                             try
                             {
-                                // Reset all crop values before setting just the changed one
-                                TargetClip.CropLeft = 0;
-                                TargetClip.CropRight = 0;
-                                TargetClip.CropTop = 0;
-                                TargetClip.CropBottom = 0;
-
-                                if (string.Equals(paramChanged!.Name, q.ahb.wgd(), StringComparison.OrdinalIgnoreCase)) CropLeft = paramChanged!.Value;
-                                else if (string.Equals(paramChanged!.Name, q.ahb.wge(), StringComparison.OrdinalIgnoreCase)) CropRight = paramChanged!.Value;
+                                // Only the changed crop value is written, to both the clip and the
+                                // inspector property; the clip's other crop values stay.
+                                if (string.Equals(paramChanged!.Name, q.ahb.wgd(), StringComparison.OrdinalIgnoreCase)) { TargetClip.CropLeft = paramChanged!.Value; CropLeft = paramChanged!.Value; }
+                                else if (string.Equals(paramChanged!.Name, q.ahb.wge(), StringComparison.OrdinalIgnoreCase)) { TargetClip.CropRight = paramChanged!.Value; CropRight = paramChanged!.Value; }
                                 else if (string.Equals(paramChanged!.Name, q.ahb.wgf(), StringComparison.OrdinalIgnoreCase)
-                                         || string.Equals(paramChanged!.Name, q.ahb.wjk(), StringComparison.OrdinalIgnoreCase)) CropTop = paramChanged!.Value;
+                                         || string.Equals(paramChanged!.Name, q.ahb.wjk(), StringComparison.OrdinalIgnoreCase)) { TargetClip.CropTop = paramChanged!.Value; CropTop = paramChanged!.Value; }
                                 else if (string.Equals(paramChanged!.Name, q.ahb.wgg(), StringComparison.OrdinalIgnoreCase)
-                                         || string.Equals(paramChanged!.Name, q.ahb.wjl(), StringComparison.OrdinalIgnoreCase)) CropBottom = paramChanged!.Value;
-                                else if (string.Equals(paramChanged!.Name, q.ahb.wgh(), StringComparison.OrdinalIgnoreCase)) CropCornerRadius = paramChanged!.Value;
-                                else if (string.Equals(paramChanged!.Name, q.ahb.tgf(), StringComparison.OrdinalIgnoreCase)) CropRotation = paramChanged!.Value;
-                                else if (string.Equals(paramChanged!.Name, q.ahb.tgg(), StringComparison.OrdinalIgnoreCase)) CropFeather = paramChanged!.Value;
+                                         || string.Equals(paramChanged!.Name, q.ahb.wjl(), StringComparison.OrdinalIgnoreCase)) { TargetClip.CropBottom = paramChanged!.Value; CropBottom = paramChanged!.Value; }
+                                else if (string.Equals(paramChanged!.Name, q.ahb.wgh(), StringComparison.OrdinalIgnoreCase)) { TargetClip.CropCornerRadius = paramChanged!.Value; CropCornerRadius = paramChanged!.Value; }
+                                else if (string.Equals(paramChanged!.Name, q.ahb.tgf(), StringComparison.OrdinalIgnoreCase)) { TargetClip.CropRotation = paramChanged!.Value; CropRotation = paramChanged!.Value; }
+                                else if (string.Equals(paramChanged!.Name, q.ahb.tgg(), StringComparison.OrdinalIgnoreCase)) { TargetClip.CropFeather = paramChanged!.Value; CropFeather = paramChanged!.Value; }
                             }
                             finally
                             {

@@ -42,4 +42,30 @@ public class InspectorPaletteTests
             [names, "Fx", new[] { "Zoom", "Blur" }, "Blur", (Action<string>)(s => restored = s)]);
         Assert.Equal("Blur", restored);
     }
+
+    // Editing one edge of a clip's crop effect keeps the clip's other crop edges.
+    [Fact]
+    public void CropEffectEdgeEdit_KeepsTheOtherEdges()
+    {
+        var editor = Export.FilterGraphExportTests.Editor;
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        string Hidden(string name) => (string)editor.GetType("q.ahb", true)!.GetMethod(name)!.Invoke(null, null)!;
+        dynamic left = Export.FilterGraphExportTests.New("Models.EffectParameter", ("Name", Hidden("wgd")), ("Value", 30.0));
+        dynamic crop = Export.FilterGraphExportTests.New("Models.ClipEffect", ("Name", "Crop"), ("IsEnabled", true));
+        crop.Parameters.Add(left);
+        dynamic clip = Export.FilterGraphExportTests.New("Models.TimelineClip", ("CropTop", 20.0));
+        clip.Effects.Add(crop);
+        var inspector = editor.GetType("WelvoVan.ViewModels.InspectorViewModel", true)!;
+        object vm = RuntimeHelpers.GetUninitializedObject(inspector);
+        inspector.GetProperty("TargetClip")!.SetValue(vm, clip);
+        // During playback the edit records no undo step, which needs WPF's dispatcher.
+        object timeline = RuntimeHelpers.GetUninitializedObject(editor.GetType("WelvoVan.ViewModels.TimelineViewModel", true)!);
+        timeline.GetType().GetField("_isPlaying", Private)!.SetValue(timeline, true);
+        inspector.GetField("_timelineViewModel", Private)!.SetValue(vm, timeline);
+        inspector.GetField("_requestPreviewUpdate", Private)!.SetValue(vm, (Action)(() => { }));
+
+        inspector.GetMethod("OnEffectParameterPropertyChanged", Private)!.Invoke(vm, [left, new System.ComponentModel.PropertyChangedEventArgs(Hidden("tdy"))]);
+        Assert.Equal(30.0, (double)clip.CropLeft);
+        Assert.Equal(20.0, (double)clip.CropTop);
+    }
 }
