@@ -702,12 +702,13 @@ public partial class MainViewModel
                     {
                         if (vsig != _lastNativeVisualSignature)
                         {
-                            _lastNativeVisualSignature = vsig;
-                            _lastNativeCombinedSignature = sig + "||vis||" + vsig;
                             if (nativeEngageableThisTick)
                             {
-                                // Visual changes update the stored signature, but segments are
-                                // rebuilt only if the engine can engage this tick.
+                                // Segments are rebuilt only if the engine can engage this tick,
+                                // and the signature is stored only with them, so a change made
+                                // while it cannot engage is rebuilt once it can.
+                                _lastNativeVisualSignature = vsig;
+                                _lastNativeCombinedSignature = sig + "||vis||" + vsig;
                                 Preview.NativeSegments = BuildNativeSegments();
                             }
                             if (TimelineDebugLogger.Enabled)
