@@ -1572,6 +1572,8 @@ public partial class TimelineViewModel : ObservableObject
         }
 
         clip.XMPFilePath = clip2.XMPFilePath = FindXMPForSubclip(clip);
+        // The first half now ends at the split point.
+        clip.TimelineDuration = firstDur;
         // The second half joins the same layer and the sequence's clip list; both lists are kept
         // in step.
         clip.Layer.Clips.Add(clip2);
