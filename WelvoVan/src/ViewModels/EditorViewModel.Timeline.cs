@@ -919,15 +919,13 @@ public partial class TimelineViewModel : ObservableObject
                         targetLayer = MainViewModel.ActiveSequence.Tracks[targetLayerValue];
                     }
 
-                    // Only the first clip pasted onto each target layer is added to that layer's
-                    // Clips here; later clips for the same target are only added to the sequence's
-                    // Clips list.
-                    copy.Layer = targetLayer;
-                    targetLayer.Clips.Add(copy);
                     createdLayersByTarget[targetLayerValue] = targetLayer;
                 }
 
+                // Every pasted clip joins its target layer's Clips as well as the sequence's
+                // Clips list.
                 copy.Layer = targetLayer;
+                targetLayer.Clips.Add(copy);
                 copy.OriginalOpacity = copy.Opacity;
                 copy.OriginalPlaybackSpeed = copy.SpeedRatio;
                 copy.IsSelected = true;
