@@ -901,10 +901,9 @@ public partial class TimelineViewModel : ObservableObject
                 }
                 else
                 {
-                    // The lookup uses MainTimeline, but a missing layer is created in
-                    // ActiveSequence, so pasting into a custom timeline can resolve layers
-                    // belonging to the main one.
-                    targetLayer = MainViewModel.MainTimeline.Tracks.FirstOrDefault(l => l.LayerValue == targetLayerValue);
+                    // The layer is looked up in the sequence pasted into, where a missing one is
+                    // also created.
+                    targetLayer = MainViewModel.ActiveSequence.Tracks.FirstOrDefault(l => l.LayerValue == targetLayerValue);
 
                     if (targetLayer == null)
                     {
