@@ -512,14 +512,14 @@ namespace WelvoVan.Models
 
             if (e.PropertyName == nameof(GraphicClipData.TextAlignment))
             {
+                OnPropertyChanged(nameof(IsGraphicContentLeft));
+                OnPropertyChanged(nameof(IsGraphicContentRight));
                 OnPropertyChanged(nameof(IsGraphicContentCenter));
                 return;
             }
 
             if (e.PropertyName == nameof(GraphicClipData.FillColorHex))
             {
-                OnPropertyChanged(nameof(IsGraphicContentLeft));
-                OnPropertyChanged(nameof(IsGraphicContentRight));
                 OnPropertyChanged(nameof(BorderColor));
                 OnPropertyChanged(nameof(HasShadow));
             }

@@ -6,7 +6,8 @@ using static WelvoVan.Tests.Export.FilterGraphExportTests;
 
 namespace WelvoVan.Tests.Editor;
 
-// The Transformation editor's key and clip resets (TransformationEditorViewModel) on the editor's build.
+// The Transformation editor's key and clip resets (TransformationEditorViewModel) on the editor's build,
+// and a graphic clip's alignment flags, which an inspector edit of its text alignment refreshes.
 public class TransformationEditorTests
 {
     private static readonly Assembly Editor = FilterGraphExportTests.Editor;
@@ -43,5 +44,19 @@ public class TransformationEditorTests
         EditorOn(clip).ResetAll();
 
         Assert.Equal(0.0, (double)clip.PositionZ);
+    }
+
+    [Fact]
+    public void GraphicAlignmentChange_RaisesTheLeftAndRightFlags()
+    {
+        dynamic data = New("Models.GraphicClipData");
+        var clip = (System.ComponentModel.INotifyPropertyChanged)New("Models.TimelineClip", ("GraphicData", (object)data));
+        var raised = new List<string?>();
+        clip.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        data.TextAlignment = "Left";
+
+        Assert.Contains("IsGraphicContentLeft", raised);
+        Assert.Contains("IsGraphicContentRight", raised);
     }
 }
