@@ -352,10 +352,12 @@ namespace WelvoVan.Views
                 _pendingTabDrag = null;
                 _isTabDragging = true;
             }
-            // The index is counted in insertion slots, one more than the number of tabs. A drop
-            // past the last tab is clamped to the last index.
+            // The index is counted in insertion slots, one more than the number of tabs. A slot
+            // right of the dragged tab is one past its target, as the tab leaves its own place
+            // first. A drop past the last tab is clamped to the last index.
             int to = DropIndexAt(position);
             int from = vm.TabOrder.IndexOf(_draggedTab);
+            if (to > from) to--;
             // The tab is moved one step at a time while the pointer moves. Each move rebuilds the
             // header, so the dragged tab follows the pointer live.
             if (from < 0 || to < 0 || to == from) return;
