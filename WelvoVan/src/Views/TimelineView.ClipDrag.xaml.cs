@@ -179,8 +179,8 @@ public partial class TimelineView : UserControl
                 _potentialDragScreenPoint = e.GetPosition(DragCanvas);
                 _potentialDragStartTime = DateTime.UtcNow;
 
-                // If locked, allow selection but prevent dragging/trimming
-                if (clip.IsLocked)
+                // If the clip or its track is locked, allow selection but prevent dragging/trimming
+                if (clip.IsLocked || (clip.TrackIndex >= 0 && clip.TrackIndex < vm.Tracks.Count && vm.Tracks[clip.TrackIndex].IsLocked))
                 {
                     _isDragCandidateLockedOrLockedTrack = true;
                     e.Handled = true;
