@@ -272,11 +272,11 @@ namespace WelvoVan.Views
                                         var trackMembers = groupByOldTrack.ToList();
                                         TimeSpan earliestStart = trackMembers.Min(m => m.oldStart);
                                         // Followers are the clips on that lane that were not part
-                                        // of the drag, in time order. The first of them is the
-                                        // clip that the relationship and overlap checks below
-                                        // test.
+                                        // of the drag and start at or after the opened gap, in
+                                        // time order. The first of them is the clip that the
+                                        // relationship and overlap checks below test.
                                         var clipsToMove = targetTrack.Clips
-                                            .Where(c => !moved.Any(m => m.clip == c))
+                                            .Where(c => !moved.Any(m => m.clip == c) && c.StartTime >= earliestStart)
                                             .OrderBy(c => c.StartTime)
                                             .ToList();
                                         if (clipsToMove.Count == 0) continue;
