@@ -695,8 +695,10 @@ public partial class GradientMapControl : UserControl
             return;
         }
 
-        // The sample is read at the pointer's current screen position when the button is clicked,
-        // which is usually over the button itself.
+        // The sample is read at the pointer's screen position: where the left button is released
+        // after a press on the button, which holds the mouse capture while pressed, so dragging
+        // from it picks any point on screen; or where the pointer rests when the button is
+        // pressed from the keyboard.
         if (GetCursorPos(out POINT pt))
         {
             IntPtr screenDc = GetDC(IntPtr.Zero);
