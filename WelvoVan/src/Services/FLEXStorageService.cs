@@ -25,15 +25,13 @@ namespace WelvoVan.Services
 
             try
             {
-                // When <UserProfile>\Documents\WelvoVan exists, that folder becomes the base,
-                // and "WelvoVan" is appended once more below, giving
-                // ...\Documents\WelvoVan\WelvoVan\<folderName>. Creating the root can
-                // therefore move every directory on the next call.
+                // When <UserProfile>\Documents\WelvoVan exists, <UserProfile>\Documents becomes
+                // the base, and "WelvoVan" is appended below, so that folder is the root.
                 string user = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 string fallbackDocuments = Path.Combine(user, "Documents", "WelvoVan");
                 if (Directory.Exists(fallbackDocuments))
                 {
-                    documents = fallbackDocuments;
+                    documents = Path.Combine(user, "Documents");
                 }
             }
             catch { }

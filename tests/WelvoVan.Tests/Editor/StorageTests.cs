@@ -1,0 +1,26 @@
+using WelvoVan.Services;
+using Xunit;
+
+namespace WelvoVan.Tests.Editor;
+
+// The first start's move of the old folders into Documents/WelvoVan (FLEXStorageService, the tests'
+// own copy). Documents is found through HOME, so no other test runs while it points elsewhere.
+[CollectionDefinition(nameof(StorageTests), DisableParallelization = true)]
+[Collection(nameof(StorageTests))]
+public class StorageTests
+{
+    [Fact]
+    public void FirstStart_MovesTheOldProxiesIntoDocumentsWelvoVan()
+    {
+        string? home = Environment.GetEnvironmentVariable("HOME");
+        string temp = Directory.CreateTempSubdirectory("home").FullName;
+        string old = Directory.CreateDirectory(Path.Combine(temp, "Documents", "draveRen", "Projects")).FullName;
+        File.WriteAllText(Path.Combine(old, "clip.flex"), "proxy");
+        Environment.SetEnvironmentVariable("HOME", temp);
+        try { FLEXStorageService.InitializeAndMigrate(); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
+        // The root made at the start holds every folder, rather than a WelvoVan folder inside itself.
+        Assert.True(File.Exists(Path.Combine(temp, "Documents", "WelvoVan", "Proxies", "clip.flxproxy")));
+        Directory.Delete(temp, true);
+    }
+}
