@@ -236,13 +236,13 @@ namespace WelvoVan.Services
                             catch { }
                         }
                     }
-                    // Deletes recursively, so subfolders of the old Projects folder and any files
-                    // that could not be moved are lost here.
-                    try { System.IO.Directory.Delete(oldProjectsDir, true); } catch { }
+                    // Deleted only once empty; subfolders and files that could not be moved keep
+                    // it in place.
+                    try { System.IO.Directory.Delete(oldProjectsDir, false); } catch { }
                 }
 
-                // This enumeration runs after the Projects subfolder was removed, so it never sees
-                // that folder again.
+                // A Projects subfolder still here holds what the proxy move left, and is moved
+                // into Projects with the other entries.
                 string[] entries = System.IO.Directory.GetFileSystemEntries(oldDir);
                 if (entries.Length > 0)
                 {

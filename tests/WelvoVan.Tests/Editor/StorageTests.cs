@@ -14,13 +14,16 @@ public class StorageTests
     {
         string? home = Environment.GetEnvironmentVariable("HOME");
         string temp = Directory.CreateTempSubdirectory("home").FullName;
-        string old = Directory.CreateDirectory(Path.Combine(temp, "Documents", "draveRen", "Projects")).FullName;
+        string old = Directory.CreateDirectory(Path.Combine(temp, "Documents", "draveRen", "Projects", "sub")).Parent!.FullName;
         File.WriteAllText(Path.Combine(old, "clip.flex"), "proxy");
+        File.WriteAllText(Path.Combine(old, "sub", "keep.txt"), "kept");
         Environment.SetEnvironmentVariable("HOME", temp);
         try { FLEXStorageService.InitializeAndMigrate(); }
         finally { Environment.SetEnvironmentVariable("HOME", home); }
         // The root made at the start holds every folder, rather than a WelvoVan folder inside itself.
         Assert.True(File.Exists(Path.Combine(temp, "Documents", "WelvoVan", "Proxies", "clip.flxproxy")));
+        // A subfolder the proxy move leaves behind is not deleted with the old folder.
+        Assert.Single(Directory.GetFiles(temp, "keep.txt", SearchOption.AllDirectories));
         Directory.Delete(temp, true);
     }
 }
