@@ -139,7 +139,7 @@ namespace WelvoVan.Services
                     try
                     {
                         // Checked before the copy, because CopyFileIntoFolderAsync records the
-                        // source. Only the first item using a given file raises copiedMediaCount.
+                        // source. Only the first item copied from a given file raises copiedMediaCount.
                         // Items sharing that file still get their FilePath rewritten.
                         bool isNewCopy = !copiedSources.ContainsKey(Path.GetFullPath(mediaItem.FilePath));
 
@@ -418,11 +418,10 @@ namespace WelvoVan.Services
             string destinationFilePath =
                 Path.GetFullPath(desiredPath);
 
-            // Both maps are filled before the copy starts, so if File.Copy throws, the name stays
-            // reserved and the source stays mapped. A later item with the same source then gets
-            // this path back without a new copy attempt.
+            // The name is reserved before the copy starts, so if File.Copy throws, it stays
+            // reserved; the source is mapped only after the copy, so a later item with the same
+            // source tries a new copy under another name.
             usedDestinationFileNames.Add(desiredPath);
-            copiedSources[fullSourcePath] = destinationFilePath;
 
             // When the source already sits at the chosen destination, as when collecting into the
             // folder it came from, File.Copy is skipped, since a file cannot be copied onto
@@ -440,6 +439,7 @@ namespace WelvoVan.Services
                         destinationFilePath,
                         overwriteExisting));
             }
+            copiedSources[fullSourcePath] = destinationFilePath;
 
             return destinationFilePath;
         }
