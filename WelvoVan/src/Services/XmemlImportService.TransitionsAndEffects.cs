@@ -13,14 +13,14 @@ public static partial class XmemlImportService
             // "audiolevels" both reach this branch.
             if (lower.Contains("audio levels") || lower.Contains("audiolevels") || lower == "level" || lower == "volume")
             {
-                // Levels are stored in dB; magnitudes up to 2.0 are taken as linear gain and -60 dB or less as silence.
+                // Levels are stored in dB; values from 0 to 2.0 are taken as linear gain and -60 dB or less as silence.
                 var param = effect.FindParameter("Level", "level", "sequencegain", "volume", "gain", "Volume");
                 if (param != null)
                 {
                     double dB = param.Scalar;
                     // Example: -6 dB gives about 0.50; 1.5 is taken as linear 1.5; -80 dB gives 0.
                     // The result is clamped to 0..4.
-                    double linear = Math.Abs(dB) <= 2.0 ? dB : dB <= -60.0 ? 0.0 : Math.Pow(10.0, dB / 20.0);
+                    double linear = dB >= 0.0 && dB <= 2.0 ? dB : dB <= -60.0 ? 0.0 : Math.Pow(10.0, dB / 20.0);
                     clip.Volume = Math.Clamp(linear, 0.0, 4.0);
                 }
             }

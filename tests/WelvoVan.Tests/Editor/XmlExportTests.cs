@@ -49,23 +49,26 @@ public class XmlExportTests
         Directory.Delete(Path.GetDirectoryName(xml)!, true);
     }
 
-    [Fact]
-    public void AudioLevelsFilterByItsEffectId_SetsTheImportedClipsVolume()
+    [Theory]
+    [InlineData("0.5", 0.5)]
+    // A negative level is no linear gain but a cut in dB.
+    [InlineData("-1", 0.891)]
+    public void AudioLevelsFilterByItsEffectId_SetsTheImportedClipsVolume(string level, double volume)
     {
         // An audio clip as another editor writes it, with no dfx block: its Audio Levels filter is
         // known by the effectid "audiolevels", which the import prefers to the name.
         string xml = Path.Combine(Directory.CreateTempSubdirectory("xml").FullName, "other.xml");
-        File.WriteAllText(xml, """
+        File.WriteAllText(xml, $"""
             <xmeml version="4"><sequence><name>s</name><rate><timebase>25</timebase></rate><duration>50</duration><media><audio><track>
             <clipitem id="a1"><name>tone</name><start>0</start><end>50</end><in>0</in><out>50</out>
             <file id="f1"><name>tone.wav</name><pathurl>file:///media/tone.wav</pathurl><media><audio/></media></file>
             <filter><effect><name>Audio Levels</name><effectid>audiolevels</effectid>
-            <parameter><parameterid>level</parameterid><name>Level</name><value>0.5</value></parameter></effect></filter>
+            <parameter><parameterid>level</parameterid><name>Level</name><value>{level}</value></parameter></effect></filter>
             </clipitem></track></audio></media></sequence></xmeml>
             """);
 
         dynamic project = ((dynamic)Editor.GetType("WelvoVan.Services.XmemlImportService", true)!.GetMethod("Import")!.Invoke(null, [xml, null])!).Project;
         Directory.Delete(Path.GetDirectoryName(xml)!, true);
-        Assert.Equal(0.5, (double)((IEnumerable<dynamic>)project.Layers[0].Clips).Single().Volume);
+        Assert.Equal(volume, (double)((IEnumerable<dynamic>)project.Layers[0].Clips).Single().Volume, 3);
     }
 }
