@@ -17,12 +17,14 @@ namespace WelvoVan.Services
     {
         /// <summary>
         /// The split is stored as a head clip that was shortened in place plus a separate tail
-        /// clip. Undo restores the head from its snapshot and removes the tail.
+        /// clip. Undo restores the head from its snapshot and removes the tail; redo shortens the
+        /// head again from its snapshot after the split.
         /// </summary>
         private readonly TimelineViewModel _timeline;
         private readonly TimelineClip _headModifier;
         private readonly TimelineClip _tailModifier;
         private readonly ClipSnapshot _headBefore;
+        private readonly ClipSnapshot _headAfter;
         private readonly int _trackIndex;
 
         public string Description => FlexStrings.Undo_SplitModifier;
@@ -33,6 +35,8 @@ namespace WelvoVan.Services
             _headModifier = headModifier;
             _tailModifier = tailModifier;
             _headBefore = headBefore;
+            // The action is built once the head has been shortened.
+            _headAfter = ClipSnapshot.Capture(headModifier);
             // The head's track index is captured when the action is built. It is only a fallback
             // for when the head can no longer be found on any track.
             _trackIndex = headModifier.TrackIndex;
@@ -52,8 +56,8 @@ namespace WelvoVan.Services
                     track.Clips.Add(_tailModifier);
             }
 
-            // The head itself is not changed here. Any shortening of the head on redo has to come
-            // from elsewhere.
+            _headAfter.Apply(_headModifier);
+            _headModifier.NotifyMotionTrackChanged();
             _timeline.UpdateTimelineDuration();
             _timeline.NotifyClipModified();
         }

@@ -115,6 +115,25 @@ public class UndoRedoTests
     }
 
     [Fact]
+    public void SplitOfAClipWithAModifier_RedoneAfterUndo_ShortensTheModifierAgain()
+    {
+        dynamic timeline = Timeline(out var clips, 4);
+        timeline.UndoRedoService = (dynamic)New("Services.UndoRedoService");
+        // Split clears the main view model's nest cache, which the bare stand-in lacks.
+        object main = timeline.MainViewModel;
+        main.GetType().GetField("_nestedExpander", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, New("Services.NestedTimelineExpander"));
+        timeline.AddTrack();
+        dynamic modifier = New("Models.TimelineClip", ("Name", "Motion"), ("Duration", TimeSpan.FromSeconds(4)), ("ModifiesClipId", (Guid?)((dynamic)clips[0]!).Id));
+        timeline.Tracks[timeline.Tracks.Count - 1].Clips.Add(modifier);
+        timeline.PlayheadPosition = TimeSpan.FromSeconds(1);
+        timeline.SplitClipAtPlayhead((dynamic)clips[0]!);
+        timeline.UndoRedoService.Undo();
+        timeline.UndoRedoService.Redo();
+        // The modifier's head ends where its tail starts, as after the split itself.
+        Assert.Equal(TimeSpan.FromSeconds(1), (TimeSpan)modifier.Duration);
+    }
+
+    [Fact]
     public void RippleTrimStart_KeepsMarkersBeforeTheClip()
     {
         dynamic timeline = Timeline(out var clips, 2, 4);
