@@ -397,10 +397,12 @@ public class SwapMediaAction : IUndoableAction
     private readonly TimeSpan _oldSourceStart;
     private readonly MediaItem _newMedia;
     private readonly TimeSpan _newSourceStart;
+    private readonly bool _oldIsReversed;
+    private readonly bool _newIsReversed;
     private readonly string _description;
     public string Description => _description;
 
-    public SwapMediaAction(TimelineViewModel timeline, TimelineClip clip, MediaItem oldMedia, TimeSpan oldSourceStart, MediaItem newMedia, TimeSpan newSourceStart)
+    public SwapMediaAction(TimelineViewModel timeline, TimelineClip clip, MediaItem oldMedia, TimeSpan oldSourceStart, MediaItem newMedia, TimeSpan newSourceStart, bool? oldIsReversed = null)
     {
         _timeline = timeline;
         _clip = clip;
@@ -408,6 +410,9 @@ public class SwapMediaAction : IUndoableAction
         _oldSourceStart = oldSourceStart;
         _newMedia = newMedia;
         _newSourceStart = newSourceStart;
+        // The clip's reversed flag is the swap's own; a swap that clears it passes the old one.
+        _newIsReversed = clip.IsReversed;
+        _oldIsReversed = oldIsReversed ?? clip.IsReversed;
         _description = "Replace Media";
     }
 
@@ -415,6 +420,7 @@ public class SwapMediaAction : IUndoableAction
     {
         _clip.MediaItem = _newMedia;
         _clip.SourceStartTime = _newSourceStart;
+        _clip.IsReversed = _newIsReversed;
         // The cached video source is invalidated both through the timeline's main view model and
         // through the main window's data context, when either is available.
         _timeline.MainViewModel?.InvalidateEffectiveVideoSource(_clip.Id);
@@ -427,6 +433,7 @@ public class SwapMediaAction : IUndoableAction
     {
         _clip.MediaItem = _oldMedia;
         _clip.SourceStartTime = _oldSourceStart;
+        _clip.IsReversed = _oldIsReversed;
         _timeline.MainViewModel?.InvalidateEffectiveVideoSource(_clip.Id);
         var mainVm = System.Windows.Application.Current?.MainWindow?.DataContext as ViewModels.MainViewModel;
         mainVm?.InvalidateEffectiveVideoSource(_clip.Id);

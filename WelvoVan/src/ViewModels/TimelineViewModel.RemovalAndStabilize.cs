@@ -217,6 +217,7 @@ public partial class TimelineViewModel : ObservableObject
 
             var oldMediaItem = clip.MediaItem;
             var oldSourceStart = clip.SourceStartTime;
+            var oldIsReversed = clip.IsReversed;
 
             clip.MediaItem = newMediaItem;
             // The baked file starts at the clip's old in-point, so the source offset is reset to
@@ -238,9 +239,9 @@ public partial class TimelineViewModel : ObservableObject
             MainViewModel?.InvalidateEffectiveVideoSource(clip.Id);
             (Application.Current?.MainWindow?.DataContext as MainViewModel)?.InvalidateEffectiveVideoSource(clip.Id);
 
-            // The undo record is written after the swap is complete. Undo restores both the old
-            // media item and its source offset in one step.
-            UndoRedoService?.Record(new SwapMediaAction(this, clip, oldMediaItem, oldSourceStart, newMediaItem, TimeSpan.Zero));
+            // The undo record is written after the swap is complete. Undo restores the old media
+            // item, its source offset and the reversed flag in one step.
+            UndoRedoService?.Record(new SwapMediaAction(this, clip, oldMediaItem, oldSourceStart, newMediaItem, TimeSpan.Zero, oldIsReversed));
             NotifyClipModified();
             AppLogger.LogInfo(string.Format(
                 LocalizationService.Get("Log.BgRem.ClipReplaced"), clip.Name, newMediaItem.FileName), LocalizationService.Get("Log.Tag.Timeline"));
