@@ -1511,11 +1511,10 @@ public partial class TimelineViewModel : ObservableObject
                     return;
                 }
 
-                // Shrinks the right and bottom crop by the second half's share of the bounds; 100
-                // / RightCropLength is integer division, so a crop length of 0 throws and any
-                // length over 100 yields a zero divisor.
-                v1.RightCropLength -= Convert.ToInt32(clip2.Bounds.Width / (100 / v1.RightCropLength));
-                v1.DownCropLength -= Convert.ToInt32(clip2.Bounds.Height / (100 / v1.DownCropLength));
+                // Shrinks the right and bottom crop by the second half's share of the bounds; the
+                // divisor is a double, so a crop length of 0 or over 100 cannot divide by zero.
+                v1.RightCropLength -= Convert.ToInt32(clip2.Bounds.Width / (100.0 / v1.RightCropLength));
+                v1.DownCropLength -= Convert.ToInt32(clip2.Bounds.Height / (100.0 / v1.DownCropLength));
                 clip.CropKeyframes.Last().Value = v1;
             }
             else if (withEffect.Id == 1)
