@@ -1506,9 +1506,8 @@ public partial class TimelineViewModel : ObservableObject
                 if (v1 == null)
                 {
                     MainViewModel.LogMessageForced($"ERROR: Crop keyframe value has no crop data at this point! {clip.CropKeyframes}");
-                    // Returning here leaves the undo state pushed without a commit and the second
-                    // clip built but never added to the layer or the sequence.
-                    return;
+                    // Only the crop step is skipped; the split goes on and commits its undo state.
+                    continue;
                 }
 
                 // Shrinks the right and bottom crop by the second half's share of the bounds; the
