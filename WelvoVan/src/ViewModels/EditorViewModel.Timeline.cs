@@ -1274,8 +1274,9 @@ public partial class TimelineViewModel : ObservableObject
 
         scope.Arm();
 
-        // When clone siblings are resynced or the clip is in a link group, only the other members
-        // are trimmed; the clip itself is passed over.
+        // When clone siblings are resynced or the clip is in a link group, the other members are
+        // trimmed first, each at the playhead mapped by its start; the clip itself is then trimmed
+        // in the block below.
         if (TrimStartResyncCloneSiblings && LinkedCloneChainClips(clip).Count > 1)
         {
             HashSet<TimelineClip> trimStartCloneFamilySel = [.. LinkedCloneChainClips(clip)];
@@ -1306,7 +1307,6 @@ public partial class TimelineViewModel : ObservableObject
                 PerformTrim(linked, playheadLinked, isStart: true);
             }
         }
-        else
         {
             MainViewModel.ActiveSequence.ApplyClipSelection(clip);
             PerformTrim(clip, playhead, isStart: true);
@@ -1354,7 +1354,6 @@ public partial class TimelineViewModel : ObservableObject
                 PerformTrim(linked, playheadLinked, isStart: false);
             }
         }
-        else
         {
             MainViewModel.ActiveSequence.ApplyClipSelection(clip);
             PerformTrim(clip, playhead, isStart: false);
