@@ -1456,8 +1456,8 @@ public partial class TimelineViewModel : ObservableObject
                     kf2.Add(kf);
                     added = true;
                     // A keyframe exactly on the split point goes to both halves, and the next
-                    // keyframe is re-based to the split so the second half starts with a span;
-                    // this reads index k + 1, so a split keyframe that is last in the list throws.
+                    // keyframe, if any, is re-based to the split so the second half starts with a span.
+                    if (k + 1 < withEffect.Keyframes.Count)
                     kf2.Add(
                         new TimelineEffectKeyframe()
                         {
@@ -1501,7 +1501,7 @@ public partial class TimelineViewModel : ObservableObject
             {
                 clip.CropKeyframes = kf1;
                 clip2.CropKeyframes = kf2;
-                TimelineCropValue v1 = clip.CropKeyframes.Last().Value as TimelineCropValue;
+                TimelineCropValue v1 = clip.CropKeyframes.LastOrDefault()?.Value as TimelineCropValue;
                 if (v1 == null)
                 {
                     MainViewModel.LogMessageForced($"ERROR: Crop keyframe value has no crop data at this point! {clip.CropKeyframes}");
