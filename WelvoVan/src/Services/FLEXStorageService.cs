@@ -388,6 +388,7 @@ namespace WelvoVan.Services
                     if (!System.IO.Directory.Exists(oldDir)) continue;
 
                     string[] files = System.IO.Directory.GetFiles(oldDir, "*.proxy.*", System.IO.SearchOption.TopDirectoryOnly);
+                    if (files.Length > 0) EnsureDirectory(ProxiesDirectory);
                     foreach (string file in files)
                     {
                         try
@@ -396,8 +397,6 @@ namespace WelvoVan.Services
                             string fileName = System.IO.Path.GetFileNameWithoutExtension(file);
                             string targetFileName = (ext == ".flex") ? fileName + ".flxproxy" : System.IO.Path.GetFileName(file);
 
-                            // Unlike MigrateProjects, this does not ensure the Proxies folder
-                            // exists, so moves fail silently until it has been created.
                             string target = System.IO.Path.Combine(ProxiesDirectory, targetFileName);
                             if (!System.IO.File.Exists(target))
                             {

@@ -26,4 +26,20 @@ public class StorageTests
         Assert.Single(Directory.GetFiles(temp, "keep.txt", SearchOption.AllDirectories));
         Directory.Delete(temp, true);
     }
+
+    [Fact]
+    public void FirstStart_MovesTheOldRenderProxiesWhenProxiesIsMissing()
+    {
+        string? home = Environment.GetEnvironmentVariable("HOME");
+        string temp = Directory.CreateTempSubdirectory("home").FullName;
+        Directory.CreateDirectory(Path.Combine(temp, "Documents", "WelvoVan"));
+        string renders = Directory.CreateDirectory(Path.Combine(temp, "Videos", "Renders")).FullName;
+        File.WriteAllText(Path.Combine(renders, "clip.proxy.mp4"), "proxy");
+        Environment.SetEnvironmentVariable("HOME", temp);
+        // The start runs once per process, so its render-folder step is called alone.
+        try { typeof(FLEXStorageService).GetMethod("MigrateTempProxies", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
+        Assert.True(File.Exists(Path.Combine(temp, "Documents", "WelvoVan", "Proxies", "clip.proxy.mp4")));
+        Directory.Delete(temp, true);
+    }
 }
