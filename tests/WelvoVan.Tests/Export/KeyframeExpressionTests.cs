@@ -50,6 +50,24 @@ public class KeyframeExpressionTests
     }
 
     [Fact]
+    public void CubicKey_ReachesTheExportAsTheEditorsCubicEase()
+    {
+        // A "Cubic" shift from 0 to 100 keyed at 0.2 and 1.2 s of a clip at 0.3 s runs
+        // EasingEquations' cubic ease, 1-(1-p)^3.
+        var build = Editor.GetType("WelvoVan.Services.RenderPipeline.RenderPipelineOrchestrator", true)!.GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+            .First(m => m.Name == "BuildKeyframeExpression" && m.GetParameters()[0].ParameterType.Name == "MotionKeyframeTrack");
+        var track = FilterGraphExportTests.New("Models.MotionKeyframeTrack");
+        var add = track.GetType().GetMethods().First(m => m.Name == "AddOrUpdate" && m.GetParameters().Length == 6);
+        add.Invoke(track, [0.2, 0.0, 0.0, 1.0, 0.0, "Cubic"]);
+        add.Invoke(track, [1.2, 100.0, 0.0, 1.0, 0.0, "Cubic"]);
+        Func<object, double> x = k => (double)k.GetType().GetProperty("PositionX")!.GetValue(k)!;
+        double[] v = Evaluate((string)build.Invoke(null, [track, x, 0.3, 0.0])!);
+        var cubic = Editor.GetType("WelvoVan.Services.EasingEquations", true)!.GetMethod("EaseCubicOut")!;
+        foreach (int i in new[] { 15, 20, 25 })
+            Assert.Equal(100 * (double)cubic.Invoke(null, [i / 20.0 - 0.5])!, v[i], 1.0);
+    }
+
+    [Fact]
     public void TwoKeysAtOneTimeBeforeMoreKeys_KeepTheLaterSegmentsAsSampleDoes()
     {
         // Keys 0, 50 and 100 at 0.52, 0.52 and 1.52 s (a jump, as a loaded project can hold) run

@@ -138,9 +138,8 @@ namespace WelvoVan.Services.RenderPipeline
                 case "easeinout":
                     return $"if(lt(({expr}),0.5),4*pow(({expr}),3),1-pow(2-2*({expr}),3)/2)";
                 case "cubic":
-                    return "(1-2*({0}))".Replace("{0}", expr) +
-                        $"*" +
-                        $"({expr})*({expr})*($({expr}))";
+                    // The editor's cubic ease (EasingEquations.EaseCubicOut): 1-(1-t)^3.
+                    return $"1-pow(1-({expr}),3)";
                 case "bounce":
                     // Standard ease-out bounce: 4 arcs returning to 1.
                     return $"if(lt(({expr}),{FormatConstant(4.0 / 11.0)}),7.5625*({expr})*({expr}),if(lt(({expr}),{FormatConstant(8.0 / 11.0)}),7.5625*(({expr})-{FormatConstant(6.0 / 11.0)})*(({expr})-{FormatConstant(6.0 / 11.0)})+0.75,if(lt(({expr}),{FormatConstant(10.0 / 11.0)}),7.5625*(({expr})-{FormatConstant(9.0 / 11.0)})*(({expr})-{FormatConstant(9.0 / 11.0)})+0.9375,7.5625*(({expr})-{FormatConstant(21.0 / 22.0)})*(({expr})-{FormatConstant(21.0 / 22.0)})+0.984375)))";
