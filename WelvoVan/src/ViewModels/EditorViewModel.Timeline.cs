@@ -630,7 +630,8 @@ public partial class TimelineViewModel : ObservableObject
     [RelayCommand]
     public void DeleteSelectedClip()
     {
-        // Only the first selected clip is deleted, even when several are selected.
+        // The first selected clip leads the undo step and the refocus; every selected clip is
+        // deleted.
         var clip = Tracks.SelectMany(x => x.Clips).FirstOrDefault(x => x.IsSelected);
 
         if (clip != null)
@@ -643,7 +644,12 @@ public partial class TimelineViewModel : ObservableObject
             if (layer != null && SelectAfterClipRemoval(sequence, layer, clip))
                 nextFocus = SmartPlaybackSwitching.FirstSelectedClipByStart(sequence);
 
-            if (layer != null) layer.Clips.Remove(clip);
+            // Each selected clip leaves its layer and the sequence's clip list.
+            foreach (var selected in Tracks.SelectMany(x => x.Clips).Where(x => x.IsSelected).ToList())
+            {
+                Tracks.FirstOrDefault(l => l.Clips.Contains(selected))?.Clips.Remove(selected);
+                sequence.Clips.Remove(selected);
+            }
             HasUnsavedChanges = true;
             MainViewModel?.CommitUndoState($"Delete {clip.FileName}");
             ClipSelectedForDeletion?.Invoke(clip);
