@@ -1036,10 +1036,9 @@ public partial class TimelineViewModel : ObservableObject
         for (int i = groupedClips.Count - 1; i >= 0; i--)
         {
             var group = groupedClips[i];
-            // No gap is closed for a group whose clips include one starting at zero; the gap
-            // length is the first clip's duration even when clips sharing a start time differ in
-            // length.
-            TimeSpan gapInTime = group.All(c => c.TimelineInPoint != TimeSpan.Zero) ? group.First().TimelineDuration : TimeSpan.Zero;
+            // The gap length is the first clip's duration even when clips sharing a start time
+            // differ in length; a group starting at zero closes its gap too.
+            TimeSpan gapInTime = group.First().TimelineDuration;
 
             if (gapInTime.TotalSeconds > 0)
             {
