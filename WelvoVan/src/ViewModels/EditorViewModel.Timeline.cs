@@ -1043,6 +1043,9 @@ public partial class TimelineViewModel : ObservableObject
             if (gapInTime.TotalSeconds > 0)
             {
                 var rippleSequence = ActiveTimeline;
+                // The deleted clips leave the sequence's clip list first, so the new total and
+                // later lookups no longer count them.
+                foreach (var c in group) rippleSequence.Clips.Remove(c);
                 foreach (var clip in rippleSequence.Clips)
                 {
                     if (clip.TimelineInPoint > group.Key)
