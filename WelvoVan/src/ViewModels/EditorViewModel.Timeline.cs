@@ -1224,16 +1224,13 @@ public partial class TimelineViewModel : ObservableObject
 
         foreach (var layer in sequence.Tracks)
         {
-            var left = layer.Clips.Any(c => c.TimelineInPoint + c.TimelineDuration <= playheadTime && c.TimelineInPoint >= leftClipEnd);
+            var left = layer.Clips.Any(c => c.TimelineInPoint + c.TimelineDuration <= playheadTime && c.TimelineInPoint + c.TimelineDuration >= leftClipEnd);
             var right = layer.Clips.Any(c => c.TimelineInPoint >= playheadTime && c.TimelineInPoint <= rightClipStart);
 
-            // Only layers holding clips on both sides of the gap, and more than two clips in
-            // total, are changed; the bordering clips are removed and the rest shift left.
-            if (left && right && layer.Clips.Count > 2)
+            // Only layers holding the clips that border the gap on both sides are changed; the
+            // clips from the gap's end on shift left, so the bordering clips meet.
+            if (left && right)
             {
-                layer.Clips.RemoveAll(c => c.TimelineInPoint + c.TimelineDuration <= playheadTime && c.TimelineInPoint >= leftClipEnd);
-                layer.Clips.RemoveAll(c => c.TimelineInPoint >= playheadTime && c.TimelineInPoint <= rightClipStart);
-
                 foreach (var clip in layer.Clips)
                 {
                     clip.IsSelected = true;
@@ -1259,7 +1256,7 @@ public partial class TimelineViewModel : ObservableObject
 
         RebuildMarkersShiftedByPlayheadDelta(sequence, -gapDuration);
 
-        // Max throws on an empty sequence; it is reached after clips were removed above.
+        // Max throws on an empty sequence; a selected clip was required above, so it holds one.
         TimeSpan newTotal = sequence.Clips.Max(c => c.TimelineInPoint + c.TimelineDuration);
         foreach (var clip in sequence.Clips) clip.TotalTimelineDuration = newTotal;
 
