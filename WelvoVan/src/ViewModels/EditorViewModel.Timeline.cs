@@ -1237,7 +1237,8 @@ public partial class TimelineViewModel : ObservableObject
                     if (clip.TimelineInPoint < leftClipEnd) continue;
                     clip.TimelineInPoint -= gapDuration;
                     TimelineClip s = sequence.Clips.FirstOrDefault(x => x.Id == clip.Id);
-                    if (s != null) s.TimelineInPoint -= gapDuration;
+                    // The sequence's list may hold this very clip, already shifted above.
+                    if (s != null && !ReferenceEquals(s, clip)) s.TimelineInPoint -= gapDuration;
                 }
             }
         }
