@@ -46,9 +46,9 @@ namespace WelvoVan.ViewModels
                 .Count > 0;
             if (!hasSelection) return;
 
-            // The old flag is read through RippleDeleteActive, but IsRippleDeleteEnabled is set.
-            // The finally restores the old value even if the delete throws.
-            var previous = RippleDeleteActive;
+            // The session toggle is set for the delete alone; the finally restores its old value
+            // even if the delete throws.
+            var previous = IsRippleDeleteEnabled;
             try
             {
                 IsRippleDeleteEnabled = true;

@@ -145,4 +145,19 @@ public class UndoRedoTests
         // The clip ends a second earlier, so the marker after it moves a second left with the clips.
         Assert.Equal([1.0, 6.0], ((IEnumerable)timeline.Markers).Cast<dynamic>().Select(m => ((TimeSpan)m.Time).TotalSeconds));
     }
+
+    [Fact]
+    public void RippleDeleteOfTheFirstClip_ClosesItsGapAndLeavesTheToggleOff()
+    {
+        dynamic timeline = Timeline(out var clips, 4, 4);
+        // Delete clears the main view model's nest cache, which the bare stand-in lacks.
+        object main = timeline.MainViewModel;
+        main.GetType().GetField("_nestedExpander", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, New("Services.NestedTimelineExpander"));
+        // Ripple delete is on as a preference only; the session toggle is off.
+        timeline.RippleDelete = true;
+        timeline.SelectClip((dynamic)clips[0]!);
+        timeline.DeleteSelectedClipWithRipple();
+        Assert.Equal(TimeSpan.Zero, (TimeSpan)((dynamic)clips[1]!).StartTime);
+        Assert.False((bool)timeline.IsRippleDeleteEnabled);
+    }
 }
