@@ -1022,12 +1022,10 @@ public partial class TimelineViewModel : ObservableObject
     public void ExecuteRippleDelete()
     {
         if (MainViewModel == null) return;
-        // The undo state is pushed before the empty-selection return, so a ripple delete with
-        // nothing selected leaves it pushed without a commit.
-        MainViewModel.PushUndoState("Ripple Delete");
 
         var selectedClips = Tracks.SelectMany(l => l.Clips).Where(c => c.IsSelected).ToList();
         if (selectedClips.Count == 0) return;
+        MainViewModel.PushUndoState("Ripple Delete");
 
         var groupedClips = selectedClips.GroupBy(c => c.TimelineInPoint).OrderBy(g => g.Key).ToList();
 
@@ -1187,6 +1185,7 @@ public partial class TimelineViewModel : ObservableObject
             // When MainViewModel is not null this runs on the composite path too, after the call
             // above, so both paths end with the same audio state.
             omegaAudio.SetOmegaStates(false);
+            MainViewModel.CommitUndoState("Ripple Delete");
         }
     }
 
