@@ -45,11 +45,19 @@ namespace WelvoVan.Services.AudioEngine
         {
             if (floatCount <= 0) return 0;
 
-            // Fast path: unity speed
+            // Fast path: unity speed. Input still buffered from stretching goes out first, from
+            // where the last window's output ended (its first hop was already output).
             if (Math.Abs(speed - 1.0) < 0.005 && _outputBuf.Count == 0)
             {
+                if (_firstWindow) _inputBuf.RemoveRange(0, Math.Min(_inputBuf.Count, HopFrames * Channels));
                 _firstWindow = false;
-                return readSourceFunc(destBuffer, floatCount);
+                int buffered = Math.Min(floatCount, _inputBuf.Count);
+                int read = buffered < floatCount ? readSourceFunc(destBuffer, floatCount - buffered) : 0;
+                if (buffered == 0) return read;
+                Array.Copy(destBuffer, 0, destBuffer, buffered, Math.Max(0, read));
+                _inputBuf.CopyTo(0, destBuffer, 0, buffered);
+                _inputBuf.RemoveRange(0, buffered);
+                return buffered + Math.Max(0, read);
             }
 
             speed = Math.Clamp(speed, 0.05, 10.0);
