@@ -652,10 +652,9 @@ namespace WelvoVan.Services
             var lines = new List<List<TextRun>> { new() };
             foreach (var run in runs)
             {
-                // Every CR, LF and paragraph separator starts a new line. A CR LF pair therefore
-                // yields an empty line between them, which the final filter removes along with any
-                // other empty lines.
-                var parts = (run.Text ?? string.Empty).Split(new[] { TB.CR(), TB.ParagraphSeparator(), TB.LF() }, StringSplitOptions.None);
+                // Every CR LF pair, CR, LF and paragraph separator starts a new line. Empty lines
+                // are kept, so a blank line in the text stays a line of its own.
+                var parts = (run.Text ?? string.Empty).Split(new[] { TB.CR() + TB.LF(), TB.CR(), TB.ParagraphSeparator(), TB.LF() }, StringSplitOptions.None);
                 for (var i = 0; i < parts.Length; i++)
                 {
                     if (i > 0) lines.Add(new List<TextRun>());
@@ -667,7 +666,7 @@ namespace WelvoVan.Services
                     }
                 }
             }
-            return lines.Where(l => l.Count > 0).ToList();
+            return lines;
         }
 
         /// <summary>
